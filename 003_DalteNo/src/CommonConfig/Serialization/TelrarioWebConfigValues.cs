@@ -1,0 +1,70 @@
+using ProtoBuf;
+
+namespace DalteNo.CommonConfig.Serialization
+{
+    /// <summary>
+    /// Member numbers 1 to 10 are the protobuf wire identity; renumbering or reusing one breaks
+    /// reading values written earlier.
+    /// </summary>
+    [ProtoContract]
+    public class TelrarioWebConfigValues
+    {
+        /// <summary>
+        /// The Telrario.* names are the application-settings form of each key; the CC_* constants
+        /// below are the dotted form for the same values.
+        /// </summary>
+        public const string APP_NAME_KEY = "Telrario.AppName";
+        public const string APP_VERSION_KEY = "Telrario.AppVersion";
+        public const string APP_GROUP = "Telrario.AppGroup";
+        public const string APP_TAGS = "Telrario.AppTags";
+        public const string APP_LIB_TAGS = "Telrario.LibraryTags";
+        public const string APP_FINDING_TAGS = "Telrario.FindingTags";
+        public const string APP_METADATA = "Telrario.Metadata";
+        public const string APP_SESSION_ID = "Telrario.SessionId";
+        public const string APP_SESSION_METADATA = "Telrario.SessionMetadata";
+
+        public const string CC_APP_NAME = "telrario.application.name";
+        public const string CC_APP_VERSION = "telrario.application.version";
+        public const string CC_APP_GROUP = "telrario.application.group";
+        /// <summary>
+        /// AppCode has a dotted key here but no matching Telrario.* constant in this class.
+        /// </summary>
+        public const string CC_APP_CODE = "telrario.application.code";
+        public const string CC_APP_TAGS = "telrario.application.tags";
+        public const string CC_APP_LIB_TAGS = "telrario.inventory.tags";
+        public const string CC_APP_FINDING_TAGS = "telrario.assess.tags";
+        public const string CC_APP_METADATA = "telrario.application.metadata";
+        public const string CC_APP_SESSION_ID = "telrario.application.session_id";
+        public const string CC_APP_SESSION_METADATA = "telrario.application.session_metadata";
+
+        [ProtoMember(1)]
+        public string AppName { get; set; }
+        [ProtoMember(2)]
+        public string AppVersion { get; set; }
+        [ProtoMember(3)]
+        public string AppGroup { get; set; }
+        [ProtoMember(4)]
+        public string AppTags { get; set; }
+        [ProtoMember(5)]
+        public string AppCode { get; set; }
+        [ProtoMember(6)]
+        public string LibraryTags { get; set; }
+        [ProtoMember(7)]
+        public string FindingTags { get; set; }
+        [ProtoMember(8)]
+        public string AppMetadata { get; set; }
+        [ProtoMember(9)]
+        public string SessionId { get; set; }
+        [ProtoMember(10)]
+        public string SessionMetadata { get; set; }
+
+        /// <summary>
+        /// Includes SessionId and metadata as written, so the output carries those values into any
+        /// log it is sent to.
+        /// </summary>
+        public override string ToString()
+        {
+            return $"AppName: {AppName}, AppVersion: {AppVersion}, AppGroup: {AppGroup}, AppTags: {AppTags}, AppCode: {AppCode}, LibraryTags: {LibraryTags}, FindingTags: {FindingTags}, AppMetadata: {AppMetadata}, SessionId: {SessionId}, SessionMetadata: {SessionMetadata}";
+        }
+    }
+}

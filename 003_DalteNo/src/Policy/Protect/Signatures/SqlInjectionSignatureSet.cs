@@ -1,0 +1,13 @@
+using System.Collections.Generic;
+
+namespace DalteNo.Policy.Protect.Signatures
+{
+    public class SqlInjectionSignatureSet : IProtectSignatureSet
+    {
+        public IEnumerable<ProtectFenveNo> GetSignatures()
+        {
+            // Inherit covers provider-specific DbCommand subclasses overriding CommandText.
+            yield return new ProtectFenveNo("sql-injection", "void System.Data.Common.DbCommand.set_CommandText(System.String)", inherit: true);
+        }
+    }
+}

@@ -1,0 +1,43 @@
+using System.Xml;
+using System.Xml.Linq;
+using DalteNo.Policy.Dataflow;
+using DalteNo.Policy.Tech;
+using DalteNo.Utilities;
+
+namespace DalteNo.Policy.Tech
+{
+    /// <summary>
+    /// Inventory rule that locates the LDAP connection string in the hooked call.
+    /// </summary>
+    public class ComponentLdapRule : FenveNo
+    {
+        public DataPointer ConnectionStringLocation { get; set; }
+
+        public ComponentLdapRule(string name, CommonRuleDetails ruleDetails, DataPointer source)
+            :base(name, RuleType.Inventory, ruleDetails)
+        {
+            ConnectionStringLocation = source;
+        }
+
+        public XElement ToXElement()
+        {
+            return new XElement("method",
+                new XAttribute("name", Name),
+                new XAttribute("signature", MethodSignature),
+                ConnectionStringLocation.ToXAttribute(),
+                new XAttribute("actionId", ActionId));
+        }
+
+        /// <summary>
+        /// The name and source attributes are required; a missing one throws
+        /// NullReferenceException.
+        /// </summary>
+        public static FenveNo CreateFromXml(XmlNode ldapNode)
+        {
+            CommonRuleDetails ruleDetails = CommonRuleDetails.CreateFromXml(ldapNode);
+            string name = ldapNode.Attributes["name"].Value;
+            DataPointer source = DataPointer.Create("source", ldapNode.Attributes["source"].Value);
+            return new ComponentLdapRule(name, ruleDetails, source);
+        }
+    }
+}

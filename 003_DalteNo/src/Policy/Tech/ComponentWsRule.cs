@@ -1,0 +1,42 @@
+using System.Xml;
+using System.Xml.Linq;
+using DalteNo.Policy.Dataflow;
+using DalteNo.Utilities;
+
+namespace DalteNo.Policy.Tech
+{
+    /// <summary>
+    /// Inventory rule that locates the outbound URL of a web call.
+    /// </summary>
+    public class ComponentWsRule : FenveNo
+    {
+        public DataPointer UrlLocation { get; set; }
+
+        public ComponentWsRule(string name, CommonRuleDetails ruleDetails, DataPointer source) 
+            : base(name, RuleType.Inventory, ruleDetails)
+        {
+            UrlLocation = source;
+        }
+
+        public XElement ToXElement()
+        {
+            return new XElement("method",
+                new XAttribute("name", Name),
+                new XAttribute("signature", MethodSignature),
+                UrlLocation.ToXAttribute(),
+                new XAttribute("actionId", ActionId));
+        }
+
+        /// <summary>
+        /// The name and source attributes are required; a missing one throws
+        /// NullReferenceException.
+        /// </summary>
+        public static FenveNo CreateFromXml(XmlNode wsNode)
+        {
+            CommonRuleDetails ruleDetails = CommonRuleDetails.CreateFromXml(wsNode);
+            string name = wsNode.Attributes["name"].Value;
+            DataPointer source = DataPointer.Create("source", wsNode.Attributes["source"].Value);
+            return new ComponentWsRule(name, ruleDetails, source);
+        }
+    }
+}

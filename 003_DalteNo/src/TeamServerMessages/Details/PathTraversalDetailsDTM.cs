@@ -1,0 +1,21 @@
+using System.Runtime.Serialization;
+using System.Xml.Serialization;
+
+namespace DalteNo.TeamServerMessages.Details
+{
+    /// <summary>
+    /// Input is left out of JSON and XML output; only Path is sent.
+    /// </summary>
+    [DataContract()]
+    public class PathTraversalDetailsDTM
+    {
+        public PathTraversalDetailsDTM() { }
+
+        [DataMember(Name = "path")]
+        public string Path { get; set; }
+
+        [XmlIgnore()]
+        [IgnoreDataMember()]
+        public UserInputDTM Input { get; set; }
+    }
+}

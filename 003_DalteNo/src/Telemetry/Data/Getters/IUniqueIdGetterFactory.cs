@@ -1,0 +1,7 @@
+namespace DalteNo.Telemetry.Data.Getters
+{
+	public interface IUniqueIdGetterFactory
+	{
+		IUniqueIdGetter Create();
+	}
+}

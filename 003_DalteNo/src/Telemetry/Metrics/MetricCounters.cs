@@ -1,0 +1,6 @@
+namespace DalteNo.Telemetry.Metrics
+{
+	public class MetricCounters
+	{
+	}
+}

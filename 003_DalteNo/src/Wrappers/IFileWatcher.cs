@@ -1,0 +1,17 @@
+using System;
+using System.IO;
+
+namespace DalteNo.Wrappers
+{
+	public interface IFileWatcher : IDisposable
+	{
+		/// <summary>
+		/// Mirrors FileSystemWatcher, so Changed is raised only while this is true.
+		/// </summary>
+		bool EnableRaisingEvents { get; set; }
+		string Filter { get; set; }
+		NotifyFilters NotifyFilter { get; set; }
+		string Path { get; set; }
+		event FileSystemEventHandler Changed;
+	}
+}

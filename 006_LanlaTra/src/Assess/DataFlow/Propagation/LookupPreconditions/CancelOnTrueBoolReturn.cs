@@ -1,0 +1,26 @@
+using LanlaTra.Sensors.DataFlow;
+
+namespace LanlaTra.Assess.DataFlow.Propagation.LookupPreconditions
+{
+    public class CancelOnTrueBoolReturn : IBeforeTraceLookupCondition
+    {
+        #region Implementation of IBeforeTraceLookupCondition
+        /// <summary>
+        /// Despite the class name, propagation is cancelled when the return value is false. A
+        /// non-bool or null return never cancels.
+        /// </summary>
+        public bool ShouldCancelPropagation(ref DataFlowContext context, object target)
+        {
+            var obj = context.ReturnObject;
+            if (obj is bool boolResult)
+            {
+                if (!boolResult)
+                {
+                    return true;
+                }
+            }
+            return false;
+        }
+        #endregion
+    }
+}

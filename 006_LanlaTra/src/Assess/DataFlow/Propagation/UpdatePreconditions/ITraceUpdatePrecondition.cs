@@ -1,0 +1,12 @@
+using LanlaTra.Assess.DataFlow.Propagation.Updates;
+
+namespace LanlaTra.Assess.DataFlow.Propagation.UpdatePreconditions
+{
+    /// <summary>
+    /// Decides whether a planned trace update may be applied.
+    /// </summary>
+    public interface ITraceUpdatePrecondition
+    {
+        bool ShouldUpdate(TraceUpdatePlan plan);
+    }
+}

@@ -1,0 +1,28 @@
+using DalteNo.Policy.Dataflow;
+using LanlaTra.Model.Trace;
+using LanlaTra.Sensors.DataFlow;
+
+namespace LanlaTra.Assess.DataFlow.Source.Cancellation
+{
+    /// <summary>
+    /// Cancels a source when the rule's stack blacklist matches the current call stack.
+    /// </summary>
+    public class StackBlacklistCancelCondition : ISourceCancelCondition
+    {
+        private readonly IStackTraceCache _stackTraceCache;
+        private readonly SourceRule _rule;
+
+        public StackBlacklistCancelCondition(SourceRule rule, IStackTraceCache stackTraceCache)
+        {
+            _rule = rule;
+            _stackTraceCache = stackTraceCache;
+        }
+
+        public bool ShouldCancelSource(ref DataFlowContext context)
+        {
+            var stackTrace = context.GetStackTrace(_stackTraceCache);
+
+            return _rule.StackBlacklist.Matches(stackTrace);
+        }
+    }
+}

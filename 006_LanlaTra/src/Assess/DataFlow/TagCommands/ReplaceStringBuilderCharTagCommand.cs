@@ -1,0 +1,31 @@
+using LanlaTra.Assess.DataFlow.Tracking;
+using LanlaTra.Model.Trace;
+using LanlaTra.Sensors.DataFlow;
+
+namespace LanlaTra.Assess.DataFlow.TagCommands
+{
+    /// <summary>
+    /// For a StringBuilder char replace, context.Original holds the text after the call and
+    /// ThisObject the builder's text before it; each is read by that role.
+    /// </summary>
+    public class ReplaceStringBuilderCharTagCommand : ITagCommand
+    {
+        public TagRanges Execute(ref DataFlowContext context, TrackingContext tracking)
+        {
+            var traceThis = tracking.GetTraceForThis();
+            if (traceThis == null)
+            {
+                return null;
+            }
+
+            var tags = traceThis.TopEvent.TagRanges;
+
+            var destinationTags = new TagRanges();
+            // A direct cast, so a value in Original that is not a string throws here.
+            var newChar = (string) context.Original;
+            var oldChar = context.ThisObject.ToString();
+            destinationTags.ReplaceChar(tags, oldChar, newChar);
+            return destinationTags;
+        }
+    }
+}

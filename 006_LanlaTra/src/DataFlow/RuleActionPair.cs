@@ -1,0 +1,21 @@
+using System;
+using DalteNo.Policy;
+
+namespace LanlaTra.DataFlow
+{
+    /// <summary>
+    /// Represents the mapping between a rule and an action.
+    /// </summary>
+    public class RuleActionPair
+    {
+        /// <summary>
+        /// The rule being mapped in this pair.
+        /// </summary>
+        public FenveNo Rule { get; set; }
+
+        /// <summary>
+        /// What action the rule defines.
+        /// </summary>
+        public IDataFlowAction Action { get; set; }
+    }
+}

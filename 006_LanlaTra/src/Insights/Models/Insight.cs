@@ -1,0 +1,11 @@
+namespace LanlaTra.Insights.Models
+{
+    /// <summary>
+    /// Envelope for one log entry, where Type tells readers how to interpret Data.
+    /// </summary>
+    public class Insight
+    {
+        public InsightType Type { get; set; }
+        public object Data { get; set; }
+    }
+}

@@ -1,0 +1,42 @@
+using System;
+
+namespace LanlaTra.Plugins.Rasp.Validators
+{
+    /// <summary>
+    /// The value will be in this format:
+    /// W/"67ab43"
+    /// </summary>
+    public class IfNoneMatchValidator : HeaderValidator
+    {
+        /// <summary>
+        /// Only "*" or a weak ETag starting with W/" is accepted. Strong ETags without the W/
+        /// prefix are rejected.
+        /// </summary>
+        public override bool IsSafe(string value)
+        {
+            // Can be "*"
+            return "*".Equals(value)
+                || (value.StartsWith("W/\"") && IsAllowedChars(value));
+        }
+
+        private static bool IsAllowedChars(string value)
+        {
+            // Scanning starts at index 3 to skip the W/" prefix. After that, only digits, '-' and
+            // '"' are allowed, so hex letters such as "ab" fail.
+            for (int i = 3; i < value.Length; i++)
+            {
+                char c = value[i];
+                if (IsASCIINumber(c)) { continue; }
+                switch (c)
+                {
+                    case '-':
+                    case '"':
+                        break;
+                    default:
+                        return false;
+                }
+            }
+            return true;
+        }
+    }
+}

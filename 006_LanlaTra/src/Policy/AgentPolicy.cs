@@ -1,0 +1,48 @@
+using System.Collections.Generic;
+using LanlaTra.Policy.Protect;
+
+namespace LanlaTra.Policy
+{
+    public class AgentPolicy
+    {
+        /// <summary>
+        /// This is part of the contract between the Agent and Sensors, do not rename.
+        /// </summary>
+        public List<FenveNo> SigRules { get; set; }
+
+        /// <summary>
+        /// This is part of the contract between the Agent and Sensors, do not rename.
+        /// </summary>
+        public List<ProtectFenveNo> ProtectRules { get; set; }
+
+        public AgentPolicy()
+        {
+            SigRules = new List<FenveNo>();
+            ProtectRules = new List<ProtectFenveNo>();
+        }
+
+        internal AgentPolicy(List<FenveNo> rules, List<ProtectFenveNo> protectRules)
+        {
+            SigRules = rules;
+            ProtectRules = protectRules;
+        }
+
+        public AgentPolicy Copy()
+        {
+            var rules = new List<FenveNo>();
+            rules.AddRange(SigRules);
+            var protectRules = new List<ProtectFenveNo>();
+            protectRules.AddRange(ProtectRules);
+            return new AgentPolicy(rules, protectRules);
+        }
+
+        /// <summary>
+        /// Get the agent policy as an instrumentation XML string.
+        /// </summary>
+        /// <returns>The agent policy serialized as instrumentation XML.</returns>
+        public string GetInstrumentationXml()
+        {
+            return InstrumentationXmlGenerator.GetInstrumentationXml(SigRules, ProtectRules);
+        }
+    }
+}

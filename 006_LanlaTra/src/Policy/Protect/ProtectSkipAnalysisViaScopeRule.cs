@@ -1,0 +1,15 @@
+namespace LanlaTra.Policy.Protect
+{
+    /// <summary>
+    /// Unscoped and not inherited, so only the exact signature given is matched.
+    /// </summary>
+    public class ProtectSkipAnalysisViaScopeRule : ProtectFenveNo
+    {
+        public override string ActionCategory => "ProtectSkipAnalysisViaScopeRule";
+
+        public ProtectSkipAnalysisViaScopeRule(string name, string sig)
+            : base(name, sig, inherit: false, enterOnly: false, isScoped: false)
+        {
+        }
+    }
+}

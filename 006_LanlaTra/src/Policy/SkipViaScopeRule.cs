@@ -1,0 +1,16 @@
+namespace LanlaTra.Policy
+{
+    /// <summary>
+    /// Always an Assessment rule, so ApplyConfigurationToPolicy drops it whenever assess.enable is
+    /// false.
+    /// </summary>
+    public class SkipViaScopeRule : FenveNo
+    {
+        public SkipViaScopeRule(string name, string sig)
+            : base(name, sig, RuleType.Assessment)
+        {
+        }
+
+        public override string ActionCategory => "SkipViaScopeRule";
+    }
+}

@@ -1,0 +1,9 @@
+namespace LanlaTra.Protect.Rules.SqlInjection
+{
+    /// <summary>
+    /// Uses the default quoting and escape rules unchanged.
+    /// </summary>
+    public class PostgresScanner : DefaultSqlScanner
+    {
+    }
+}

@@ -1,0 +1,13 @@
+using LanlaTra.Protect.Rules.SqlInjection.Semantic.Expressions.Constants;
+
+
+namespace LanlaTra.Protect.Rules.SqlInjection.Semantic.Expressions.Functions.Generic
+{
+    /// <summary>
+    /// Recognized by name only; Reduce is inherited, so nothing is folded here.
+    /// </summary>
+    public class CurrentUserFunction : FunctionSqlExpression
+    {
+        public override string FunctionName { get; set; } = "CURRENT_USER";
+    }
+}

@@ -1,0 +1,12 @@
+using LanlaTra.Protect.Rules.SqlInjection.Semantic.Expressions.Constants;
+
+namespace LanlaTra.Protect.Rules.SqlInjection.Semantic.Expressions.Functions.Numeric
+{
+    /// <summary>
+    /// Recognized by name only; Reduce is inherited, so nothing is folded here.
+    /// </summary>
+    public class CosFunction : FunctionSqlExpression
+    {
+        public override string FunctionName { get; set; } = "COS";
+    }
+}

@@ -1,0 +1,25 @@
+using LanlaTra.Protect.Rules.SqlInjection.Semantic.Expressions.Constants;
+
+namespace LanlaTra.Protect.Rules.SqlInjection.Semantic.Expressions.Functions.Strings
+{
+    public class LowerFunction : FunctionSqlExpression
+    {
+        /// <summary>
+        /// Only the string constant is reduced here; its case is never changed.
+        /// </summary>
+        public override string FunctionName { get; set; } = "LOWER";
+
+        protected override SqlExpression Reduce(FunctionParameters parameters)
+        {
+            if (parameters.Count == 1 &&
+                parameters.TryGetReduced<StringConstantSqlExpression>(0, out StringConstantSqlExpression str))
+            {
+                // The copy drops the argument's context so that the caller's context can be
+                // applied to it.
+                return str.CloneWithoutContext();
+            }
+
+            return base.Reduce(parameters);
+        }
+    }
+}

@@ -1,0 +1,10 @@
+namespace LanlaTra.Protect.Rules.SqlInjection.Semantic.Expressions.Operator
+{
+    /// <summary>
+    /// Greater-than comparison node, symbolised by the single character "&gt;".
+    /// </summary>
+    public class GreaterThenOperator : OperatorSqlExpression
+    {
+        public override string OperatorName { get; set; } = ">";
+    }
+}

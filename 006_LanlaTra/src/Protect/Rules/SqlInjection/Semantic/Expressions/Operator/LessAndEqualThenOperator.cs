@@ -1,0 +1,10 @@
+namespace LanlaTra.Protect.Rules.SqlInjection.Semantic.Expressions.Operator
+{
+    /// <summary>
+    /// Less-than-or-equal comparison node, using the two-character symbol "&lt;=".
+    /// </summary>
+    public class LessAndEqualThenOperator : OperatorSqlExpression
+    {
+        public override string OperatorName { get; set; } = "<=";
+    }
+}

@@ -1,0 +1,24 @@
+namespace LanlaTra.Sensors.Model
+{
+    /// <summary>
+    /// Property keys attached to findings; they are mutable static fields, so they are not
+    /// compile-time constants.
+    /// </summary>
+    public static class FindingProperties
+    {
+        public static string Platform = "platform";
+        public static string MvcController = "mvc-controller";
+        public static string MvcRoute = "mvc-route";
+        public static string MvcAction = "mvc-action";
+        public static string WebFormsPage = "webforms-page";
+        public static string WebFormsPostbackControl = "webforms-postback-control";
+        public static string AsmxService = "asmx-service";
+        public static string AsmxMethod = "asmx-soap-action";
+        public static string WcfService = "wcf-service";
+        public static string WcfMethod = "wcf-method";
+        public static string WebApiController = "webapi-controller";
+        public static string WebApiRoute = "webapi-route";
+        public static string WebApiAction = "webapi-action";
+        public static string ObservedRouteSignature = "route-signature";
+    }
+}

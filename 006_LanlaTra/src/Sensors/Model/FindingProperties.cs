@@ -1,0 +1,25 @@
+namespace LanlaTra.Sensors.Model
+{
+    /// <summary>
+    /// Only Data is const; the rest are static fields that can be reassigned at runtime, and their
+    /// values act as the keys written into findings.
+    /// </summary>
+    public static class FindingProperties
+    {
+        public const string Data = "data";
+        public static string Platform = "platform";
+        public static string MvcController = "mvc-controller";
+        public static string MvcRoute = "mvc-route";
+        public static string MvcAction = "mvc-action";
+        public static string WebFormsPage = "webforms-page";
+        public static string WebFormsPostbackControl = "webforms-postback-control";
+        public static string AsmxService = "asmx-service";
+        public static string AsmxMethod = "asmx-soap-action";
+        public static string WcfService = "wcf-service";
+        public static string WcfMethod = "wcf-method";
+        public static string WebApiController = "webapi-controller";
+        public static string WebApiRoute = "webapi-route";
+        public static string WebApiAction = "webapi-action";
+        public static string ObservedRouteSignature = "route-signature";
+    }
+}

@@ -1,0 +1,9 @@
+using DalteNo.SensorsMessages;
+
+namespace LanlaTra.Sensors.SensorInitialization
+{
+    public interface ISensorsInitializer
+    {
+        void Initialize(ConfigPolicyDTO configPolicy);
+    }
+}

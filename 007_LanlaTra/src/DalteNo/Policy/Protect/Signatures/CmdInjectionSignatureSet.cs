@@ -1,0 +1,20 @@
+using System.Collections.Generic;
+
+namespace DalteNo.Policy.Protect.Signatures
+{
+    /// <summary>
+    /// Supplies one hook on the four-argument Process.Start overload.
+    /// </summary>
+    public class CmdInjectionSignatureSet : IProtectSignatureSet
+    {
+        public IEnumerable<ProtectFenveNo> GetSignatures()
+        {
+            // Hooked under Assess too, and before the call runs.
+            yield return new ProtectFenveNo("Process.Start",
+                "System.Diagnostics.Process.Start(System.String,System.String,System.Security.SecureString,System.String)",
+                true,
+                false
+            );
+        }
+    }
+}

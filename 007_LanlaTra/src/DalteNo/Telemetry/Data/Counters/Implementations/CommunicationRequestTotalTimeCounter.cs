@@ -1,0 +1,10 @@
+namespace DalteNo.Telemetry.Data.Counters.Implementations
+{
+	public class CommunicationRequestTotalTimeCounter : LongMetricCounter
+	{
+		/// <summary>
+		/// Total time spent on server requests, in milliseconds.
+		/// </summary>
+		public override string Name => "communicationRequestTotalTimeMs";
+	}
+}

@@ -1,0 +1,7 @@
+namespace LanlaTra.AspNet.Framework.Pipeline.ResponseCapture
+{
+    public interface IResponseCaptureFilter
+    {
+        byte[] GetCapturedBody();
+    }
+}

@@ -1,0 +1,13 @@
+namespace LanlaTra.AspNet.Product.Assess.RouteCoverage.FileBasedRoutes.DirectiveParsers
+{
+    using System.ComponentModel.Design;
+    using Instrumentation.Policy;
+
+    /// <summary>
+    /// Returns the class name that an .ashx handler directive points to.
+    /// </summary>
+    public interface IAshxDirectiveParser
+    {
+        string FindClass(IAspNetDirective directive);
+    }
+}

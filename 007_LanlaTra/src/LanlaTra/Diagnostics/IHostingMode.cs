@@ -1,0 +1,13 @@
+namespace LanlaTra.Diagnostics
+{
+    using System.Web;
+    using Sensors.Hosting.Diagnostics;
+
+    /// <summary>
+    /// Returns a text description of how the application is hosted.
+    /// </summary>
+    public interface IHostingMode
+    {
+        string GetHostingMode();
+    }
+}

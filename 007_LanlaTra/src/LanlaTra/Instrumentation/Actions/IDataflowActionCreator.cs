@@ -1,0 +1,12 @@
+using LanlaTra.Instrumentation.Policy;
+
+namespace LanlaTra.Instrumentation.Actions
+{
+	/// <summary>
+	/// Builds the runtime action that carries out a policy rule.
+	/// </summary>
+	public interface IDataflowActionCreator
+	{
+		IDataflowAction MakeActionFromRule(FenveNo rule);
+	}
+}

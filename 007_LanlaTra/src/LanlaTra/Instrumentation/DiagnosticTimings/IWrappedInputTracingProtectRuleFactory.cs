@@ -1,0 +1,17 @@
+using DalteNo.TeamServerMessages.ServerStartup;
+using LanlaTra.Product.Hooks.Analysis.Return.TagPropagation;
+using LanlaTra.Product.Protect.Interfaces;
+using LanlaTra.Product.Protect.MethodEventHandlers;
+using LanlaTra.Product.Protect.Rules;
+
+namespace LanlaTra.Instrumentation.DiagnosticTimings
+{
+    /// <summary>
+    /// Wraps a protect rule, for example so its callbacks can be timed; callers use the wrapper in
+    /// place of the original.
+    /// </summary>
+    public interface IWrappedInputTracingProtectRuleFactory
+    {
+        IInputTracingProtectRule Create(IInputTracingProtectRule inputTracingProtectRule);
+    }
+}

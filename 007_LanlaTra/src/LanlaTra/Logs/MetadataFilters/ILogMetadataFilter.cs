@@ -1,0 +1,10 @@
+namespace LanlaTra.Logs.MetadataFilters
+{
+	public interface ILogMetadataFilter
+	{
+		/// <summary>
+		/// True marks the log as a candidate for cleanup.
+		/// </summary>
+		bool IsMatch(ILogMetadata metadata);
+	}
+}

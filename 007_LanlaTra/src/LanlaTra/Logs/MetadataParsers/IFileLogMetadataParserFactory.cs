@@ -1,0 +1,10 @@
+namespace LanlaTra.Logs.MetadataParsers
+{
+	public interface IFileLogMetadataParserFactory
+	{
+		/// <summary>
+		/// Picks a parser that suits the given file name parts.
+		/// </summary>
+		IFileLogMetadataParser Create(string[] fileNameParts);
+	}
+}

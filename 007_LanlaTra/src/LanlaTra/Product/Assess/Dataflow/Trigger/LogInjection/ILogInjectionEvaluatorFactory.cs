@@ -1,0 +1,12 @@
+using LanlaTra.Product.Assess.DataFlow.Trigger;
+
+namespace LanlaTra.Product.Assess.DataFlow.Trigger.LogInjection
+{
+    /// <summary>
+    /// Builds an evaluator from a method signature string rather than a TriggerRule.
+    /// </summary>
+    public interface ILogInjectionEvaluatorFactory
+    {
+        ITriggerEvaluator Create(string methodSignature);
+    }
+}

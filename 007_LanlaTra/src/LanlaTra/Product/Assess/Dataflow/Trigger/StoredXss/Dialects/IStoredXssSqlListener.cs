@@ -1,0 +1,14 @@
+using System.Collections.Generic;
+using LanlaTra.Product.Assess.DataFlow.Trigger.StoredXss.Constructs;
+using Antlr4.Runtime.Tree;
+
+namespace LanlaTra.Product.Assess.DataFlow.Trigger.StoredXss.Dialects
+{
+    public interface IStoredXssSqlListener : IParseTreeListener
+    {
+        /// <summary>
+        /// Returns the constructs gathered while the listener walked a tree.
+        /// </summary>
+        IEnumerable<IStoredXssSqlConstruct> ResolveConstructs();
+    }
+}

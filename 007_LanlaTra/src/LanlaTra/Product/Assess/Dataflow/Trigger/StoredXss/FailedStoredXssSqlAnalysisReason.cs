@@ -1,0 +1,13 @@
+namespace LanlaTra.Product.Assess.DataFlow.Trigger.StoredXss
+{
+    /// <summary>
+    /// Reasons a stored XSS SQL analysis can fail; Unknown is the default value.
+    /// </summary>
+    public enum FailedStoredXssSqlAnalysisReason
+    {
+        Unknown,
+        DialectUnknown,
+        ParsingError,
+        ErrorWhileWalking
+    }
+}

@@ -1,0 +1,12 @@
+using System;
+
+namespace LanlaTra.Product.Assess.DataFlow.Trigger.StoredXss
+{
+    public interface IStoredXssSqlAnalyzer
+    {
+        /// <summary>
+        /// Walks SQL text for a command type and returns the outcome.
+        /// </summary>
+        StoredXssSqlAnalysisOutcome Walk(string input, Type type);
+    }
+}

@@ -1,0 +1,11 @@
+using LanlaTra.Instrumentation;
+
+namespace LanlaTra.Product.Assess.DataFlow.Trigger.Xxe.DtdAllowedDetectors
+{
+    public interface IDtdAllowedDetector
+    {
+        // this method is passed a context in case developers wish to implement this differently
+        // in some instrumented point with more context information.
+        bool IsXxeAllowed(ref DataFlowContext context);
+    }
+}

@@ -1,0 +1,16 @@
+using System.Xml;
+
+namespace LanlaTra.Product.Assess.DataFlow.Trigger.Xxe.DtdAllowedDetectors
+{
+    public interface IXmlDocumentReflector
+    {
+        /// <summary>
+        /// Checks whether the document has a resolver set.
+        /// </summary>
+        bool IsResolverSet(XmlDocument xmlDoc);
+        /// <summary>
+        /// Returns the resolver untyped.
+        /// </summary>
+        object GetResolver(XmlDocument xmlDoc);
+    }
+}

@@ -1,0 +1,12 @@
+using System.Xml;
+
+namespace LanlaTra.Product.Assess.DataFlow.Trigger.Xxe.DtdAllowedDetectors
+{
+    public interface IXmlReaderSettingsDtdEvaluator
+    {
+        /// <summary>
+        /// Checks the given XmlReaderSettings for XXE exposure.
+        /// </summary>
+        bool IsVulnerableToXxe(XmlReaderSettings xmlReaderSettings);
+    }
+}

@@ -1,0 +1,12 @@
+using System.Xml;
+
+namespace LanlaTra.Product.Assess.DataFlow.Trigger.Xxe.DtdAllowedDetectors
+{
+    public interface IXmlReaderSettingsResolverProvider
+    {
+        /// <summary>
+        /// Tells whether the settings carry an XmlResolver.
+        /// </summary>
+        bool HasXmlResolver(XmlReaderSettings xmlReaderSettings);
+    }
+}

@@ -1,0 +1,12 @@
+using System.Xml;
+
+namespace LanlaTra.Product.Assess.DataFlow.Trigger.Xxe.DtdAllowedDetectors
+{
+    public interface IXmlTextReaderReflector
+    {
+        /// <summary>
+        /// Returns the reader's resolver untyped.
+        /// </summary>
+        object GetResolver(XmlTextReader xmlTextReader);
+    }
+}

@@ -1,0 +1,7 @@
+namespace LanlaTra.Product.Assess
+{
+    public interface IAssessScopeHelper
+    {
+        AssessScopeHelper.ScopeHelper StartScope(bool shouldScope = true);
+    }
+}

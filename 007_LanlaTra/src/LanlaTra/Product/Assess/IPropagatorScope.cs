@@ -1,0 +1,8 @@
+namespace LanlaTra.Product.Assess
+{
+    public interface IPropagatorScope
+    {
+        bool IsInsideAsyncLocalScope { get; set; }
+        bool IsInThreadStaticScope { get; set; }
+    }
+}

@@ -1,0 +1,18 @@
+#nullable enable
+namespace LanlaTra.Sensors.Model
+{
+    /// <summary>
+    /// Maps an arbitrary key object to its SoltaTra.
+    /// </summary>
+    public interface IThreadContextMap
+    {
+        /// <summary>
+        /// Replaces any entry already stored under the same key.
+        /// </summary>
+        void AddOrReplace(object key, SoltaTra thread);
+
+        bool Remove(object key);
+
+        bool TryGetValue(object key, out SoltaTra thread);
+    }
+}

@@ -1,0 +1,7 @@
+namespace LanlaTraNetFramework.Framework
+{
+    public class FrameworkSensorConstants
+    {
+        public const string IsFillingFormCollection = "IsFillingFormCollection";
+    }
+}

@@ -1,0 +1,43 @@
+#nullable disable
+using System;
+using System.Reflection;
+
+namespace LanlaTraNetFramework.Reflection
+{
+    public class ApiParameterDescriptionAccessor : IApiParameterDescriptionAccessor, Sensors.Utilities.Reflection.IObjectAccessor
+    {
+        private static readonly string TypeName = "System.Web.Http.Description.ApiParameterDescription";
+        private static readonly string ParameterDescriptorPropertyName = "ParameterDescriptor";
+
+        private readonly Sensors.Utilities.Reflection.IObjectAccessorFactory _factory;
+        private readonly Func<IReflectedHttpParameterDescriptorAccessor> _getParameterDescriptorDelegate;
+
+        /// <summary>
+        /// True only when the instance is set and the ParameterDescriptor getter was bound.
+        /// </summary>
+        public bool IsFullyBound => Instance is not null && _getParameterDescriptorDelegate is not null;
+
+        public object Instance { get; set; }
+
+        /// <summary>
+        /// The factory is always called, even when the getter is unbound, so it receives null in
+        /// that case.
+        /// </summary>
+        public IReflectedHttpParameterDescriptorAccessor ParameterDescriptor => _factory.Create<ReflectedHttpParameterDescriptorAccessor>(_getParameterDescriptorDelegate?.Invoke());
+
+        public ApiParameterDescriptionAccessor(Sensors.Utilities.Reflection.IObjectAccessorFactory factory, object instance)
+        {
+            _factory = factory;
+            Instance = instance;
+            if (Instance is not null
+                && Sensors.Utilities.Reflection.Reflect.OnInstance(instance, TypeName) is { CanBind: true } builder)
+            {
+                // The bound getter already wraps its value in an accessor, and the property above
+                // passes that result through the factory again.
+                _getParameterDescriptorDelegate = builder
+                    .ForProperty(ParameterDescriptorPropertyName, BindingFlags.Instance | BindingFlags.Public)
+                    .BuildGetValueDelegate<IReflectedHttpParameterDescriptorAccessor>(o => _factory.Create<ReflectedHttpParameterDescriptorAccessor>(o));
+            }
+        }
+    }
+}

@@ -1,0 +1,72 @@
+#nullable disable
+using System;
+using System.Reflection;
+
+namespace LanlaTraNetFramework.Reflection
+{
+    /// <summary>
+    /// Exposes the controller descriptor, method info and action name of a framework
+    /// ReflectedHttpActionDescriptor.
+    /// </summary>
+    public class ReflectedHttpActionDescriptorAccessor : IReflectedHttpActionDescriptorAccessor, Sensors.Utilities.Reflection.IObjectAccessor
+    {
+        private static readonly string TypeName = "System.Web.Http.Controllers.ReflectedHttpActionDescriptor";
+        private static readonly string ControllerDescriptorPropertyName = "ControllerDescriptor";
+        private static readonly string MethodInfoPropertyName = "MethodInfo";
+        private static readonly string ActionNamePropertyName = "ActionName";
+
+        private readonly Sensors.Utilities.Reflection.IObjectAccessorFactory _factory;
+        private readonly Func<IHttpControllerDescriptorAccessor> _getControllerDescriptorDelegate;
+        private readonly Func<Sensors.Utilities.Reflection.IMethodInfoAccessor> _getMethodInfoDelegate;
+        private readonly Func<string> _getActionNameDelegate;
+
+        /// <summary>
+        /// True only when the instance is set and all three getters were bound.
+        /// </summary>
+        public bool IsFullyBound
+        {
+            get
+            {
+                var _ = Instance is not null
+                && _getControllerDescriptorDelegate is not null
+                && _getMethodInfoDelegate is not null
+                && _getActionNameDelegate is not null;
+                return _;
+            }
+        }
+
+        public object Instance { get; set; }
+
+        public IHttpControllerDescriptorAccessor ControllerDescriptor => _getControllerDescriptorDelegate?.Invoke();
+
+        public Sensors.Utilities.Reflection.IMethodInfoAccessor MethodInfo => _getMethodInfoDelegate?.Invoke();
+
+        public string ActionName => _getActionNameDelegate?.Invoke();
+
+        public ReflectedHttpActionDescriptorAccessor(Sensors.Utilities.Reflection.IObjectAccessorFactory factory, object instance)
+        {
+             _factory = factory;
+             Instance = instance;
+             // All three getters stay null unless the instance is non-null and the builder can
+             // bind to the ReflectedHttpActionDescriptor type name.
+             if (Instance is not null
+                 && Sensors.Utilities.Reflection.Reflect.OnInstance(instance, TypeName) is { CanBind: true } builder)
+             {
+                // The controller descriptor and method info are wrapped in accessors by the
+                // factory; the action name is returned as the raw string.
+                _getControllerDescriptorDelegate
+                    = builder.ForProperty(ControllerDescriptorPropertyName
+                                        , BindingFlags.Instance | BindingFlags.Public)
+                             .BuildGetValueDelegate<IHttpControllerDescriptorAccessor>(o => _factory.Create<HttpControllerDescriptorAccessor>(o));
+                _getMethodInfoDelegate
+                    = builder.ForProperty(MethodInfoPropertyName
+                                        , BindingFlags.Instance | BindingFlags.Public)
+                             .BuildGetValueDelegate<Sensors.Utilities.Reflection.IMethodInfoAccessor>(o => _factory.Create<Sensors.Utilities.Reflection.MethodInfoAccessor>(o));
+                _getActionNameDelegate
+                    = builder.ForProperty(ActionNamePropertyName
+                                        , BindingFlags.Instance | BindingFlags.Public)
+                             .BuildGetValueDelegate<string>();
+            }
+        }
+    }
+}

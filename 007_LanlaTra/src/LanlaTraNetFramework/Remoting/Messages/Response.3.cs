@@ -1,0 +1,13 @@
+using System;
+using LanlaTraNetFramework.Remoting.Models;
+
+namespace LanlaTraNetFramework.Remoting.Messages
+{
+    public static partial class DestroyHttpClient
+    {
+        [Serializable]
+        public class Response
+        {
+        }
+    }
+}

@@ -1,0 +1,7 @@
+namespace DalteNo.Telemetry.Metrics.Counters
+{
+    public class CommunicationExceptionCounter : IntMetricCounter
+    {
+        public override string Name => "communicationExceptionCount";
+    }
+}

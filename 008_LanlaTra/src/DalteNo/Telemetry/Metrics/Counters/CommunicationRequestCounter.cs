@@ -1,0 +1,7 @@
+namespace DalteNo.Telemetry.Metrics.Counters
+{
+    public class CommunicationRequestCounter : IntMetricCounter
+    {
+        public override string Name => "communicationRequestCount";
+    }
+}

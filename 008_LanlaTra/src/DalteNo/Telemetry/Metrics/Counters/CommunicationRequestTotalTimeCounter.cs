@@ -1,0 +1,7 @@
+namespace DalteNo.Telemetry.Metrics.Counters
+{
+    public class CommunicationRequestTotalTimeCounter : LongMetricCounter
+    {
+        public override string Name => "communicationRequestTotalTimeMs";
+    }
+}

@@ -1,0 +1,7 @@
+namespace DalteNo.Telemetry.Metrics.Counters
+{
+    public class CommunicationResponseTimeLessThan10_000MsCounter : IntMetricCounter
+    {
+        public override string Name => "communicationCountResponseTimeLessThan10_000Ms";
+    }
+}

@@ -1,0 +1,7 @@
+namespace DalteNo.Telemetry.Metrics.Counters
+{
+    public class ProfilerInitializationCounter : LongMetricValue
+    {
+        public override string Name => "profilerInitializationMsecs";
+    }
+}

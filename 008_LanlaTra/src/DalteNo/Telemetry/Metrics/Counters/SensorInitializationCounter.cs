@@ -1,0 +1,7 @@
+namespace DalteNo.Telemetry.Metrics.Counters
+{
+    public class SensorInitializationCounter : LongMetricValue
+    {
+        public override string Name => "sensorInitializationMsecs";
+    }
+}

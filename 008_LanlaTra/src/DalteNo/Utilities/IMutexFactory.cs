@@ -1,0 +1,14 @@
+using System.Diagnostics.CodeAnalysis;
+using DalteNo.Wrappers;
+
+namespace DalteNo.Utilities;
+
+public interface IMutexFactory
+{
+    /// <summary>
+    /// Callers must check the result before using the nullable acquiredMutex.
+    /// </summary>
+    bool TryAcquireGlobalMutex(
+        string mutexName,
+        [NotNullWhen2(true)] out IMutexWrapper? acquiredMutex);
+}

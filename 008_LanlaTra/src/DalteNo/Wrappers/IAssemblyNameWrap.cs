@@ -1,0 +1,10 @@
+namespace DalteNo.Wrappers
+{
+    /// <summary>
+    /// Exposes only the simple assembly name.
+    /// </summary>
+    public interface IAssemblyNameWrap
+    {
+        string Name { get; }
+    }
+}

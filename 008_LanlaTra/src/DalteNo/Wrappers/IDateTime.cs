@@ -1,0 +1,9 @@
+using System;
+
+namespace DalteNo.Wrappers
+{
+    public interface IDateTime
+    {
+        DateTime Now { get; }
+    }
+}

@@ -1,0 +1,10 @@
+namespace DalteNo.Wrappers
+{
+    /// <summary>
+    /// Creates file watchers so they can be substituted.
+    /// </summary>
+    public interface IFileWatcherFactory
+    {
+        IFileWatcherWrap Create();
+    }
+}

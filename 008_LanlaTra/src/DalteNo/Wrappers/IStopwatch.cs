@@ -1,0 +1,11 @@
+using System;
+
+namespace DalteNo.Wrappers
+{
+    public interface IStopwatch
+    {
+        long ElapsedMilliseconds { get; }
+
+        TimeSpan Elapsed { get; }
+    }
+}

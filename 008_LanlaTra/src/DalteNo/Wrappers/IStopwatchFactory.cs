@@ -1,0 +1,7 @@
+namespace DalteNo.Wrappers
+{
+    public interface IStopwatchFactory
+    {
+        IStopwatch StartNew();
+    }
+}

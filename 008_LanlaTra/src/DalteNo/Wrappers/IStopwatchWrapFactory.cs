@@ -1,0 +1,10 @@
+namespace DalteNo.Wrappers
+{
+    public interface IStopwatchWrapFactory
+    {
+        /// <summary>
+        /// Returns a stopwatch that is already started.
+        /// </summary>
+        IStopwatchWrap StartNew();
+    }
+}

@@ -1,0 +1,9 @@
+using System;
+
+namespace DalteNo.Wrappers
+{
+    public interface IThreadPool
+    {
+        void QueueUserWorkItem(Action callBack);
+    }
+}

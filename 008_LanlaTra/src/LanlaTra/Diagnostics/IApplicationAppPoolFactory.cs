@@ -1,0 +1,10 @@
+namespace LanlaTra.Diagnostics
+{
+    /// <summary>
+    /// Returns the name of the application pool.
+    /// </summary>
+    public interface IApplicationAppPoolFactory
+    {
+        string GetApplicationAppPoolName();
+    }
+}

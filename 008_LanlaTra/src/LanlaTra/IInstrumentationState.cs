@@ -1,0 +1,9 @@
+namespace LanlaTra
+{
+    public interface IInstrumentationState
+    {
+        bool SetAppDomainToReady();
+
+        bool SetAppDomainToDisabled();
+    }
+}

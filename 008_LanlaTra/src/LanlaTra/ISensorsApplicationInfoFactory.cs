@@ -1,0 +1,11 @@
+#nullable enable
+
+using Telrario.TeamServer;
+
+namespace LanlaTra
+{
+    public interface ISensorsApplicationInfoFactory
+    {
+        SensorsApplicationInfo Create();
+    }
+}

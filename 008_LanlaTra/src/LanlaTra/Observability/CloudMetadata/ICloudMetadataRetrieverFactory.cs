@@ -1,0 +1,7 @@
+namespace LanlaTra.Observability.CloudMetadata
+{
+    public interface ICloudMetadataRetrieverFactory
+    {
+        ICloudMetadataRetriever Create();
+    }
+} 

@@ -1,0 +1,9 @@
+using LanlaTra.Utilities;
+
+namespace LanlaTra.Observability.CloudMetadata
+{
+    public interface INoProxyHttpClientFactory
+    {
+        IHttpClientWrap CreateHttpClient();
+    }
+}

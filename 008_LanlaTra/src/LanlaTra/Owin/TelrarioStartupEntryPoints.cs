@@ -1,0 +1,107 @@
+using DryIoc;
+using Telrario.TeamServer4.Registries;
+using System;
+using System.Collections.Generic;
+using LanlaTra.Owin.Factories;
+using LanlaTra.Owin.Hosting;
+using LanlaTra.Owin.Reflection;
+using LanlaTra.Owin.Registries;
+using DalteNo;
+using LanlaTraNetFramework.Registries;
+using Telrario.LocalClient.Registries;
+using LanlaTra.Registries;
+using LanlaTra.Owin.Extensions;
+using DalteNo.Configurations;
+using DalteNo.DryIoc.Extensions;
+
+namespace LanlaTra.Owin
+{
+	/// <summary>
+	/// Main entry points for the Telrario agent running under the the Owin host.  
+	/// </summary>
+	public static class TelrarioStartupEntryPoints
+	{
+		/// <summary>
+		/// Read on each request through the delegate registered with the container, so it reflects
+		/// the value set during the most recent build call, and may be null when no HTTP
+		/// configuration could be created.
+		/// </summary>
+		private static HttpConfigurationAccessor httpConfigurationInstance;
+
+		/// <summary>
+		/// Entry point that must be called via reflection by Owin host's AppBuilder in the startup.Configuration(IAppBuilder) method.
+		/// Performs agent setup and sets up HTTP protection middleware.
+		/// </summary>
+		public static void OnAppBuilderBuild(object appBuilderInstance)
+		{
+			AppBuilderAccessor appBuilderAccessor = new AppBuilderAccessor(appBuilderInstance);
+
+			OwinStartupContextFactory setupContextFactory = new OwinStartupContextFactory();
+			OwinHttpConfigurationFactory httpConfigurationFactory = new OwinHttpConfigurationFactory();
+
+			// Without a startup context the agent does no setup at all and adds no middleware,
+			// leaving the pipeline unchanged.
+			if (setupContextFactory.TryCreate(appBuilderAccessor, out StartupContext context) == false)
+			{
+				return;
+			}
+
+			// Cache the accessor as a global
+			httpConfigurationInstance = httpConfigurationFactory.TryCreate(appBuilderAccessor, out HttpConfigurationAccessor httpConfigurationAccessor)
+				? httpConfigurationAccessor
+				: null;
+
+			BuildOutcome<TelrarioOwinHost> builderOutcome = TelrarioHostBuilder.InitializeOnce<TelrarioOwinHost>(
+				(container) =>
+				{
+					container.RegisterDelegate(resolverContext => context);
+
+					// A factory is registered rather than the accessor itself, so consumers read
+					// the static field when they invoke it instead of capturing its value at
+					// registration time.
+					container.RegisterDelegate(resolverContext =>
+					{
+						return new Func<HttpConfigurationAccessor>(() =>
+						{
+							return httpConfigurationInstance;
+						});
+					});
+					
+					container.AddRegistry<CommonRegistry>()
+						.AddRegistry<ConfigurationRegistry>()
+						.AddRegistry<SensorsRegistry>()
+						.AddRegistry<SqlSemanticAnalysisRegistry>()
+						.AddRegistry<SensorsLocalClientRegistry>()
+						.AddRegistry<MessageClientRegistry>()
+						.AddRegistry<SensorsTeamServerRegistry>()
+						.AddRegistry<SensorsNetFrameworkRegistry>()
+						.AddRegistry<OwinRegistry>()
+						.AddRegistry<OwinAssessRegistry>()
+						.AddRegistry<OwinProtectRegistry>()
+						.AddRegistry<MediatorRegistry>();
+				});
+
+			// On a failed build no middleware is inserted and the application runs without
+			// protection.
+			if (builderOutcome.Success)
+			{
+				TelrarioOwinMiddleware middleware = builderOutcome.Host.CreateMiddleware();
+				// OWIN middleware shape: given the next step, return a step that takes the
+				// environment dictionary; the single middleware instance is shared by every
+				// request.
+				Func<Func<IDictionary<string, object>, System.Threading.Tasks.Task>, Func<IDictionary<string, object>, System.Threading.Tasks.Task>> middlewareFactory = (
+					Func<IDictionary<string, object>, System.Threading.Tasks.Task > next) => {
+						return (IDictionary<string, object> environment) => {
+							return middleware.Invoke(next, environment);
+						};
+					};
+				// The empty array means the factory is registered with no extra constructor
+				// arguments.
+				var middlewareTuple = appBuilderAccessor.ToMiddlewareFactory(middlewareFactory, new object[0]);
+
+				// Make sure we run first in the chain to collect the timing for the request
+				appBuilderAccessor.Middleware.Insert(0, middlewareTuple);
+			}
+		}
+	}
+}

@@ -1,0 +1,27 @@
+using DalteNo.TeamServerMessages.ServerSupplementalData;
+using Telrario.TeamServer;
+using Telrario.TeamServer.Interfaces;
+
+namespace LanlaTra.Platform
+{
+	/// <summary>
+	/// Immutable bundle of server, supplemental and application data describing one host; values
+	/// are stored as given.
+	/// </summary>
+	public class SensorsEnvironment : ISensorsEnvironment
+	{
+		public IRequestServerInfo ServerInfo { get; }
+		public SensorsApplicationInfo AppInfo { get; }
+		public ServerSupplementalData SupplementalData { get; }
+
+		public SensorsEnvironment(
+			IRequestServerInfo serverInfo,
+			ServerSupplementalData supplementalData,
+			SensorsApplicationInfo appInfo)
+		{
+			ServerInfo = serverInfo;
+			SupplementalData = supplementalData;
+			AppInfo = appInfo;
+		}
+	}
+}

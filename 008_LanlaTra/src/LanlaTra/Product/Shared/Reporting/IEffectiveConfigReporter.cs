@@ -1,0 +1,10 @@
+namespace LanlaTra.Product.Shared.Reporting
+{
+    /// <summary>
+    /// Reports the configuration in effect once started.
+    /// </summary>
+    public interface IEffectiveConfigReporter
+    {
+        void Start();
+    }
+}

@@ -1,0 +1,39 @@
+namespace LanlaTra.Protect.Rules.SqlInjection.Semantic.Expressions.Functions.Generic
+{
+    using Constants;
+
+    /// <summary>
+    /// COALESCE SQL Function.
+    /// </summary>
+    public class CoalesceFunction : FunctionSqlExpression
+    {
+        /// <inheritdoc />
+        public override string FunctionName { get; set; } = "COALESCE";
+
+        /// <inheritdoc />
+        protected override SqlExpression Reduce(FunctionParameters parameters)
+        {
+            if (parameters.Count > 0)
+            {
+                for (var index = 0; index < parameters.Count; index++)
+                {
+                    // The first argument that reduces to a non-null constant is the result.
+                    if (parameters.TryGetReduced(index, out ConstantSqlExpression argument) == true)
+                    {
+                        if (argument is NullConstantSqlExpression)
+                        {
+                            continue;
+                        }
+
+                        return argument;
+                    }
+                }
+
+                // Reached when no argument reduces to a non-null constant, so the result is NULL.
+                return new NullConstantSqlExpression();
+            }
+
+            return base.Reduce(parameters);
+        }
+    }
+}

@@ -1,0 +1,18 @@
+namespace LanlaTra.Protect.StructuredDataParsing {
+	using Common.TeamServerMessages.ApplicationActivity;
+
+    /// <summary>
+    /// One extracted input value with its name and the input type it was classified as.
+    /// </summary>
+    public class StructuredDataInputPart {
+		public string Name { get; set; }
+		public string Value { get; set; }
+		public UserInputType Type { get; set; }
+
+		public StructuredDataInputPart(string name, string value, UserInputType type) {
+			Name = name;
+			Value = value;
+			Type = type;
+		}
+	}
+}

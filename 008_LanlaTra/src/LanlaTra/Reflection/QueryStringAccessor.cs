@@ -1,0 +1,36 @@
+using System;
+using System.Reflection;
+
+namespace LanlaTra.Reflection
+{
+	public class QueryStringAccessor : IPathStringAndQueryStringAccessor
+	{
+		private readonly Func<string> _getStringValueDelegate;
+
+		public bool IsFullyBound => this.Instance != null && this._getStringValueDelegate != null;
+
+		public object Instance { get; set; }
+
+		public string GetValue()
+		{
+			// This returns null when unbound and also when the underlying Value is null.
+			return this._getStringValueDelegate?.Invoke();
+		}
+
+		public QueryStringAccessor(object instance)
+		{
+			this.Instance = instance;
+
+			// A null instance leaves the accessor unbound. It does not throw.
+			if (instance == null) return;
+
+			var reflect = Reflect.OnInstance(instance, "Microsoft.AspNetCore.Http.QueryString");
+
+			if (!reflect.CanBind) return;
+
+			this._getStringValueDelegate = reflect
+				.ForProperty("Value", BindingFlags.Instance | BindingFlags.Public)
+				.BuildGetValueDelegate<string>();
+		}
+	}
+}

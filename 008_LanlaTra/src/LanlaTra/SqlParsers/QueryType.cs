@@ -1,0 +1,9 @@
+namespace LanlaTra.SqlParsers
+{
+    public enum QueryType
+    {
+        Read,
+        Write,
+        Unsupported
+    }
+}

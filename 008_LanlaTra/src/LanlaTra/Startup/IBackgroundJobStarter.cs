@@ -1,0 +1,7 @@
+namespace LanlaTra.Startup
+{
+    public interface IBackgroundJobStarter
+    {
+        void Start();
+    }
+}

@@ -1,0 +1,9 @@
+using LanlaTra.Policy;
+
+namespace LanlaTra.Startup
+{
+    public interface IPolicyExporter
+    {
+        void ExportPolicyToProfiler(AgentPolicy policy);
+    }
+}

@@ -1,0 +1,10 @@
+namespace LanlaTra.Startup.Platform.Server
+{
+    /// <summary>
+    /// Returns the server path.
+    /// </summary>
+    public interface IServerPathFactory
+    {
+        string GetServerPath();
+    }
+}

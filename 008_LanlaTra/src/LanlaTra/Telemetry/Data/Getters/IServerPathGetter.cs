@@ -1,0 +1,10 @@
+namespace LanlaTra.Telemetry.Data.Getters
+{
+    /// <summary>
+    /// Server path reported in telemetry.
+    /// </summary>
+    public interface IServerPathGetter
+    {
+        string ServerPath { get; }
+    }
+}

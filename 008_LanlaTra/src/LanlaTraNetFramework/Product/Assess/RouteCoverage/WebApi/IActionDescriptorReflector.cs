@@ -1,0 +1,10 @@
+namespace LanlaTraNetFramework.Product.Assess.RouteCoverage.WebApi
+{
+	/// <summary>
+	/// Builds an action model from a descriptor object.
+	/// </summary>
+	public interface IActionDescriptorReflector
+	{
+		WebApiAction BuildAction(object actionDescriptor);
+	}
+}

@@ -1,0 +1,7 @@
+#if NETSTANDARD2_0
+namespace Microsoft.CodeAnalysis
+{
+    using System;
+    sealed class EmbeddedAttribute : Attribute {} 
+}
+#endif

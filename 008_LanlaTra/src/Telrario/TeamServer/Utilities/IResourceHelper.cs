@@ -1,0 +1,7 @@
+namespace Telrario.TeamServer.Utilities
+{
+    public interface IResourceHelper
+    {
+        string GetPolicyContent();
+    }
+}

@@ -1,0 +1,80 @@
+using DalteNo.Logs;
+using System;
+using System.Collections.Generic;
+using System.IO;
+using YamlDotNet.RepresentationModel;
+
+namespace DalteNo.Configurations.Utilities
+{
+    public class YamlParser
+    {
+        /// <summary>
+        /// Flattens the first YAML document's root mapping into dotted keys, e.g. "a: { b: 1 }"
+        /// gives "a.b" = "1". Any parse error is logged and yields whatever was collected so far,
+        /// never an exception.
+        /// </summary>
+        public Dictionary<string, string> ParseCommonConfigIntoDictionary(Stream stream)
+        {
+            var commonConfigDictionary = new Dictionary<string, string>();
+
+            try
+            {
+                var yamlStream = new YamlStream();
+                yamlStream.Load(new StreamReader(stream));
+                if (yamlStream.Documents.Count > 0)
+                {
+                    var rootNode = yamlStream.Documents[0].RootNode as YamlMappingNode;
+                    if (rootNode != null)
+                        AddSubCollection(rootNode, new List<string>(), commonConfigDictionary);
+                }
+            }
+            catch (Exception e)
+            {
+                Logging.LogError("Error parsing YAML stream: {0}", e);
+            }
+
+            return commonConfigDictionary;
+        }
+
+        private void AddSubCollection(YamlNode node, List<string> key, Dictionary<string, string> commonConfigDictionary)
+        {
+            if (node == null)
+                return;
+
+            if (!(node is YamlMappingNode currentNode))
+                return;
+
+            foreach (var child in currentNode.Children)
+            {
+                // Non-scalar keys cannot form a dotted path and are skipped; sequence values are
+                // likewise dropped by the switch.
+                if (!(child.Key is YamlScalarNode childNode)) 
+                    continue;
+
+                // The key list is shared across the recursion as a path stack; the removal after
+                // the switch pops this segment so siblings start from the parent path.
+                key.Add(childNode.Value);
+                switch (child.Value)
+                {
+                    case YamlScalarNode valueNode:
+                    {
+                        // Empty scalars are stored as null, so an existing but blank setting still
+                        // shows up as a present key.
+                        string value = null;
+                        if (!string.IsNullOrEmpty(valueNode.Value))
+                            value = valueNode.Value;
+
+                        commonConfigDictionary[string.Join(".", key.ToArray())] = value;
+                        break;
+                    }
+                    case YamlMappingNode mappingNode:
+                        AddSubCollection(mappingNode, key, commonConfigDictionary);
+                        break;
+                }
+
+                if (key.Count > 0)
+                    key.RemoveAt(key.Count - 1);
+            }
+        }
+    }
+}

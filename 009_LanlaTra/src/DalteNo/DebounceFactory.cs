@@ -1,0 +1,15 @@
+using System;
+
+namespace DalteNo
+{
+    public class DebounceFactory : IDebounceFactory
+    {
+        /// <summary>
+        /// Each call returns a new DebounceAction; timeoutMs defaults to 2000 ms.
+        /// </summary>
+        public DebounceAction Create(Action action, int timeoutMs = 2000)
+        {
+            return new DebounceAction(action, timeoutMs);
+        }
+    }
+}

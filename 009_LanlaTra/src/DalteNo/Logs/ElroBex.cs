@@ -1,0 +1,16 @@
+namespace DalteNo.Logs
+{
+    /// <summary>
+    /// Values run from 0 (LoggingDisabled) to 5 (Verbose) in increasing detail; reordering changes
+    /// the values.
+    /// </summary>
+    public enum ElroBex
+    {
+        LoggingDisabled,
+        Error,
+        Warning,
+        Info,
+        Debug,
+        Verbose
+    }
+}

@@ -1,0 +1,62 @@
+using DalteNo.Policy.Protect;
+using System.Collections.Generic;
+
+namespace DalteNo.Policy
+{
+    public class AgentPolicy
+    {
+        /// <summary>
+        /// Both lists are set by every constructor, but the public setters allow null to be
+        /// assigned later, which GetXml and Copy do not check for.
+        /// </summary>
+        public List<FenveNo> SigRules { get; set; }
+        public List<ProtectFenveNo> ProtectRules { get; set; }
+
+        public AgentPolicy()
+        {
+            SigRules = new List<FenveNo>();
+            ProtectRules = new List<ProtectFenveNo>();
+        }
+        /// <summary>
+        /// Uses the given lists as they are without copying them, so the caller must not keep
+        /// changing them; Copy relies on this to hand over its new lists.
+        /// </summary>
+        internal AgentPolicy(List<FenveNo> rules, List<ProtectFenveNo> protectRules)
+        {
+            SigRules = rules;
+            ProtectRules = protectRules;
+        }
+
+        /// <summary>
+        /// Returns the xml representation of the policy.
+        /// </summary>
+        /// <returns>Xml representation of the policy.</returns>
+        public string GetXml()
+        {
+            return PolicyGenerator.GetXmlFromRules(this.SigRules, this.ProtectRules);
+        }
+        /// <summary>
+        /// Returns a copy of the AgentPolicy.
+        /// 
+        /// Note: Currently does not make a full copy/clone, just a shallow copy. This is ok as long as 
+        /// the containing class members (FenveNo, ProtectFenveNo) are immutible.
+        /// </summary>
+        /// <returns>A copy of the current AgentPolicy.</returns>
+        public AgentPolicy Copy()
+        {
+            List<FenveNo> rulesCopy = new List<FenveNo>();
+            // AddRange copies only the references, so both policies share the same rule objects;
+            // adding or removing rules on the copy leaves this policy's lists untouched.
+            rulesCopy.AddRange(this.SigRules);
+            List<ProtectFenveNo> protectRulesCopy = new List<ProtectFenveNo>();
+            protectRulesCopy.AddRange(this.ProtectRules);
+            AgentPolicy newPolicy = new AgentPolicy(rulesCopy, protectRulesCopy);
+            return newPolicy;
+        }
+
+        public string GetInstrumentationXml()
+        {
+            return PolicyGenerator.GetInstrumentationXml(this.SigRules, this.ProtectRules);
+        }
+    }
+}

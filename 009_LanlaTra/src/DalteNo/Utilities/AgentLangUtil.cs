@@ -1,0 +1,14 @@
+namespace DalteNo.Utilities {
+	public class AgentLangUtil : IAgentLangUtil {
+		private readonly IRuntimeUtil runtimeUtil;
+
+		public AgentLangUtil(IRuntimeUtil runtimeUtil) {
+			this.runtimeUtil = runtimeUtil;
+		}
+		public string GetAgentLanguage() {
+			// Language string reported for the agent, picked only by whether the runtime is .NET
+			// Core.
+			return (runtimeUtil.NetCore ? "dotnet-core" : ".NET");
+		}
+	}
+}

@@ -1,0 +1,60 @@
+using System;
+using System.IO;
+
+namespace DalteNo.Wrappers {
+	/// <summary>
+	/// Only the Changed event is forwarded; other watcher events are not exposed.
+	/// </summary>
+	public class FileWatcherWrap : IFileWatcher, IDisposable {
+		private FileSystemWatcher _fileWatcher;
+		private bool _disposed;
+
+		public FileWatcherWrap() {
+			_fileWatcher = new FileSystemWatcher();
+		}
+		public bool EnableRaisingEvents {
+			get => _fileWatcher.EnableRaisingEvents;
+			set => _fileWatcher.EnableRaisingEvents = value;
+		}
+
+		public string Filter {
+			get => _fileWatcher.Filter;
+			set => _fileWatcher.Filter = value;
+		}
+
+		public NotifyFilters NotifyFilter {
+			get => _fileWatcher.NotifyFilter;
+			set => _fileWatcher.NotifyFilter = value;
+		}
+
+		public string Path {
+			get => _fileWatcher.Path;
+			set => _fileWatcher.Path = value;
+		}
+
+		public event FileSystemEventHandler Changed {
+			add { _fileWatcher.Changed += value; }
+			remove { _fileWatcher.Changed -= value; }
+		}
+
+		/// <summary>
+		/// Idempotent; after disposal the watcher field is null, so any property access throws
+		/// NullReferenceException.
+		/// </summary>
+		public void Dispose() {
+			Dispose(true);
+			GC.SuppressFinalize(this);
+		}
+
+		protected virtual void Dispose(bool disposing) {
+			if (_disposed) return;
+
+			if(disposing && _fileWatcher != null) {
+				_fileWatcher.Dispose();
+				_fileWatcher = null;
+			}
+
+			_disposed = true;
+		}
+  }
+}

@@ -1,0 +1,44 @@
+using EvraRel.Assess.FileAnalysis.Builders;
+using EvraRel.Assess.FileAnalysis.ConfigFile;
+using System;
+using System.Collections.Generic;
+
+namespace EvraRel.Assess.FileAnalysis.Rules.ConfigRules
+{
+    /// <summary>
+    /// Reports when the innermost sessionState section sets regenerateExpiredSessionId to false.
+    /// </summary>
+    public class SessionRegenRule : IConfigFileRule
+    {
+        private readonly IConfigVulnerabilityBuilder builder;
+
+        public string Id => "session-regenerate";
+
+        public SessionRegenRule(IConfigVulnerabilityBuilder builder)
+        {
+            this.builder = builder;
+        }
+
+        public List<Sensors.Model.Trace.FindingSensors> Evaluate(IWebConfigFile webConfig)
+        {
+            for (var section = webConfig.GetConfigSection(SectionName.SessionState); section != null; section = section.Parent)
+            {
+                var attribute = section.Node.Attributes?["regenerateExpiredSessionId"];
+
+                // A missing attribute gives null, which never equals false.
+                if (string.Equals("false", attribute?.Value, StringComparison.OrdinalIgnoreCase))
+                {
+                    return new List<Sensors.Model.Trace.FindingSensors>
+                    {
+                        builder.Build(Id, webConfig, section)
+                    };
+                }
+
+                // Only the innermost section is examined. The method returns on the first pass, so
+                // parents are never consulted.
+                return null;
+            }
+            return null;
+        }
+    }
+}

@@ -1,0 +1,31 @@
+using System;
+using System.Reflection;
+
+namespace EvraRel.Reflection
+{
+	public class HttpConfigurationAccessor : IObjectAccessor
+	{
+
+		/// <summary>
+		/// False when the instance is not an HttpConfiguration or the property is absent; reading
+		/// VirtualPath then throws.
+		/// </summary>
+		public bool IsFullyBound { get { return _virtualpath != null; } }
+
+		public object Instance { get { return _instance; } set { _instance = value; } }
+
+		public string VirtualPath { get { return _virtualpath(); } }
+
+		private readonly Func<string> _virtualpath;
+		private object _instance;
+
+		public HttpConfigurationAccessor(object instance)
+		{
+			Instance = instance;
+
+			_virtualpath = Reflect.OnInstance(instance, "System.Web.Http.HttpConfiguration")
+				.ForProperty("VirtualPathRoot", BindingFlags.Instance | BindingFlags.Public)
+				.BuildGetValueDelegate<string>();
+		}
+	}
+}

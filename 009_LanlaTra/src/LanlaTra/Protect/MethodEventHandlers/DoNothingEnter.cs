@@ -1,0 +1,9 @@
+using LanlaTra.Sensors.DataFlow;
+
+namespace LanlaTra.Protect.MethodEventHandlers
+{
+    public class DoNothingEnter : IMethodEnter
+    {
+        public void Enter(ref DataFlowContext context) { }
+    }
+}

@@ -1,0 +1,10 @@
+namespace LanlaTra.Protect.MethodEventHandlers
+{
+    public class DoNothingLeave : IProtectAfterEventHandler
+    {
+        public void HandleEvent(object thisObject, object[] parameters, object retObject)
+        {
+            // Intentionally empty
+        }
+    }
+}

@@ -1,0 +1,42 @@
+namespace LanlaTra.Protect.Rules.SqlInjection.Semantic.Expressions.Functions.Date
+{
+    using DalteNo.Wrappers;
+    using LanlaTra.Protect.Rules.SqlInjection.Semantic.Expressions.Constants;
+
+    //https://docs.microsoft.com/en-us/sql/t-sql/functions/getutcdate-transact-sql
+    public class GetUtcDateFunction : FunctionSqlExpression
+    {
+        /// <summary>
+        /// Injected so the current time can be controlled, for example by a fixed clock when
+        /// testing.
+        /// </summary>
+        private readonly IClock _clock;
+
+        public override string FunctionName
+        {
+            get { return _functionName; }
+            set { _functionName = value; }
+        }
+
+        private string _functionName = "GETUTCDATE";
+
+        public GetUtcDateFunction(IClock clock)
+        {
+            _clock = clock;
+        }
+
+        /// <summary>
+        /// GETUTCDATE takes no arguments. Only the empty call is folded, into the clock's UTC time
+        /// formatted as "datetime".
+        /// </summary>
+        protected override SqlExpression Reduce(FunctionParameters parameters)
+        {
+            if (parameters.Count == 0)
+            {
+                return StringConstantSqlExpressionHelper.CreateExpressionWithDefaultDateTimeFormat(_clock.NowUtc(), "datetime");
+            }
+
+            return base.Reduce(parameters);
+        }
+    }
+}

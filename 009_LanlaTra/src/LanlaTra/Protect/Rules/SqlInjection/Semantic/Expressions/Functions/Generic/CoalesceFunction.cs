@@ -1,0 +1,51 @@
+using LanlaTra.Protect.Rules.SqlInjection.Semantic.Expressions.Constants;
+
+namespace LanlaTra.Protect.Rules.SqlInjection.Semantic.Expressions.Functions.Generic
+{
+    /// <summary>
+    /// Reduces COALESCE to the first argument that reduces to a non-null constant, scanning left to
+    /// right; arguments that do not reduce to a constant are skipped.
+    /// </summary>
+    public class CoalesceFunction : FunctionSqlExpression
+    {
+        private string _functionName = "COALESCE";
+
+        public override string FunctionName
+        {
+            get { return _functionName; }
+            set { _functionName = value; }
+        }
+
+        protected override SqlExpression Reduce(FunctionParameters parameters)
+        {
+            if (parameters.Count > 0)
+            {
+                // Try to reduce to the first non-null constant
+                for (int i = 0; i < parameters.Count; i++)
+                {
+                    ConstantSqlExpression arg;
+                    // A non-constant argument is passed over rather than stopping the scan, so a
+                    // later constant can still be returned.
+                    if (!parameters.TryGetReduced<ConstantSqlExpression>(i, out arg)) {
+                        continue;
+                    }
+
+                    if (!(arg is Expressions.Constants.NullConstantSqlExpression))
+                    {
+                        return arg;
+                    }
+                }
+
+                // No non-null constant was found
+                if (parameters.Count > 0)
+                {
+                    // Reached when every argument was null or non-constant; a call with no
+                    // arguments falls through to the base reduction instead.
+                    return new NullConstantSqlExpression();
+                }
+            }
+
+            return base.Reduce(parameters);
+        }
+    }
+}

@@ -1,0 +1,26 @@
+using LanlaTra.Protect.Rules.SqlInjection.Semantic.Expressions.Constants;
+
+namespace LanlaTra.Protect.Rules.SqlInjection.Semantic.Expressions.Functions.Strings
+{
+    //https://docs.microsoft.com/en-us/sql/t-sql/functions/lower-transact-sql?view=sql-server-2017
+    public class LowerFunction : FunctionSqlExpression
+    {
+        private string name = "LOWER";
+
+        public override string FunctionName { get => this.name; set => this.name = value; }
+
+        protected override SqlExpression Reduce(FunctionParameters parameters)
+        {
+            const int expectedParameterCount = 1;
+
+            if (parameters.Count == expectedParameterCount &&
+                parameters.TryGetReduced(0, out StringConstantSqlExpression reducedValue))
+            {
+                // The text is returned unchanged, only detached from its context.
+                return reducedValue.CloneWithoutContext();
+            }
+
+            return base.Reduce(parameters);
+        }
+    }
+}

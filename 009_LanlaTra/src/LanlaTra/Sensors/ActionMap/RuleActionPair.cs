@@ -1,0 +1,32 @@
+using DalteNo.Policy;
+using LanlaTra.Sensors.DataFlow;
+
+namespace LanlaTra.Sensors.ActionMap
+{
+    /// <summary>
+    /// Object to pair a rule with the assigned dynamic method
+    /// </summary>
+    public class RuleActionPair
+    {
+        private readonly FenveNo rule;
+        private static readonly DoNothingAction donothingAction = new DoNothingAction();
+
+        private IDataFlowAction dynamicMethod;
+
+        public RuleActionPair(FenveNo rule)
+        {
+            this.rule = rule;
+            // The action starts as a shared no-op, so a pair whose rule yields no real action can
+            // still be invoked safely.
+            Action = donothingAction;
+        }
+
+        public FenveNo Rule => rule;
+
+        public IDataFlowAction Action
+        {
+            get => dynamicMethod;
+            set => dynamicMethod = value;
+        }
+    }
+}

@@ -1,0 +1,10 @@
+namespace DalteNo.Logs
+{
+    /// <summary>
+    /// Writes one event message at the given level.
+    /// </summary>
+    public interface IEventLogger
+    {
+        void LogEvent(ElroBex logLevel, string eventMessage);
+    }
+}

@@ -1,0 +1,10 @@
+namespace DalteNo.Logs
+{
+    /// <summary>
+    /// Returns the ASP.NET name.
+    /// </summary>
+    public interface ILoggingUtil
+    {
+        string GetAspNetName();
+    }
+}

@@ -1,0 +1,10 @@
+namespace DalteNo.Logs.Metadata.Filters
+{
+    public interface IRunningProcessLogMetadataFilterFactory
+    {
+        /// <summary>
+        /// Creates a new filter for running processes.
+        /// </summary>
+        IRunningProcessLogMetadataFilter Create();
+    }
+}

@@ -1,0 +1,72 @@
+namespace DalteNo.Policy.Dataflow
+{
+    /// <summary>
+    /// Values are implicit ordinals, so inserting a member moves every later value.
+    /// </summary>
+    public enum EventTag
+    {
+        None,
+        Xss,
+        LimitedChars,
+        HtmlEncoded,
+        XmlEncoded,
+        Untrusted,
+        UrlEncoded,
+        JavascriptEncoded,
+        CustomEncoded,
+        CustomValidated,
+        LdapDnEncoded, 
+        LdapFilterEncoded,
+        LdapEncoded,
+        OutputStream,
+        NoControlChars,
+        SqlEncoded,
+        SafeRedirect,
+        NoNewLines,
+        Sourcing,
+        PrefixedSafeRedirect,
+        NoPathChars,
+        /// <summary>
+        /// Each injection category has a validated tag and an encoded tag, listed in the same
+        /// order.
+        /// </summary>
+        CustomValidated_CmdInjection,
+        CustomValidated_HeaderInjection,
+        CustomValidated_LdapInjection,
+        CustomValidated_LogInjection,
+        CustomValidated_NosqlInjection,
+        CustomValidated_PathTraversal,
+        CustomValidated_ReflectedXss,
+        CustomValidated_ReflectionInjection,
+        CustomValidated_Ssrf,
+        CustomValidated_SmtpInjection,
+        CustomValidated_SqlInjection,
+        CustomValidated_StoredXss,
+        CustomValidated_TrustBoundaryViolation,
+        CustomValidated_UnsafeCodeExecution,
+        CustomValidated_UntrustedDeserialization,
+        CustomValidated_UnvalidatedForward,
+        CustomValidated_UnvalidatedRedirect,
+        CustomValidated_XpathInjection,
+        CustomValidated_Xxe,
+        CustomEncoded_CmdInjection,
+        CustomEncoded_HeaderInjection,
+        CustomEncoded_LdapInjection,
+        CustomEncoded_LogInjection,
+        CustomEncoded_NosqlInjection,
+        CustomEncoded_PathTraversal,
+        CustomEncoded_ReflectedXss,
+        CustomEncoded_ReflectionInjection,
+        CustomEncoded_Ssrf,
+        CustomEncoded_SmtpInjection,
+        CustomEncoded_SqlInjection,
+        CustomEncoded_StoredXss,
+        CustomEncoded_TrustBoundaryViolation,
+        CustomEncoded_UnsafeCodeExecution,
+        CustomEncoded_UntrustedDeserialization,
+        CustomEncoded_UnvalidatedForward,
+        CustomEncoded_UnvalidatedRedirect,
+        CustomEncoded_XpathInjection,
+        CustomEncoded_Xxe,
+    }
+}

@@ -1,0 +1,15 @@
+using DalteNo.Api.Settings;
+using DalteNo.TeamServerMessages;
+
+namespace DalteNo.TeamServerMessages
+{
+    /// <summary>
+    /// Plain holder for sampling baseline, frequency and window values.
+    /// </summary>
+    public class SamplingConfigCustomProperty
+    {
+        public int BaseLine { set; get; }
+        public int Frequency { set; get; }
+        public int Window { set; get; }
+    }
+}

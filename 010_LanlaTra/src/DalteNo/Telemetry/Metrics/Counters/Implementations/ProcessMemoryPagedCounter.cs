@@ -1,0 +1,29 @@
+using System;
+using System.Diagnostics;
+using System.Threading;
+using System.Threading.Tasks;
+
+namespace DalteNo.Telemetry.Metrics.Counters.Implementations
+{
+    public class ProcessMemoryPagedCounter : BaseMetricCounter
+    {
+        /// <summary>
+        /// The Process object is created once per class; it is not refreshed here, so the values
+        /// read depend on the cached snapshot.
+        /// </summary>
+        private static readonly Lazy<Process> CurrentProcess = new Lazy<Process>(Process.GetCurrentProcess);
+
+        public override string Name => "Process.Memory.Paged.Bytes";
+
+        public override Task<MetricResult> GetCurrentValue(CancellationToken cancellationToken = default)
+        {
+            // Paged memory in bytes; the maximum value reports the peak seen by the process.
+            return Task.FromResult(MetricResult.Success(CurrentProcess.Value.PagedMemorySize64));
+        }
+        
+        public override Task<MetricResult> GetMaximumValue(CancellationToken cancellationToken = default)
+        {
+            return Task.FromResult(MetricResult.Success(CurrentProcess.Value.PeakPagedMemorySize64));
+        }
+    }
+}

@@ -1,0 +1,29 @@
+using LanlaTra.Product.Assess.Wrappers;
+using Microsoft.AspNetCore.Http;
+
+namespace JalveMex.Product.Assess.Wrappers
+{
+    public class NetCoreResponseWrapper : IResponseWrapper
+    {
+        readonly HttpResponse _httpResponse;
+
+        public NetCoreResponseWrapper(HttpResponse httpResponse)
+        {
+            _httpResponse = httpResponse;
+        }
+
+        public void AddHeader(string name, string value)
+        {
+            if (_httpResponse.Headers.ContainsKey(name))
+            {
+                // An existing header gets the value joined onto its last value as a plain string,
+                // with no separator, so "a" then "b" yields "ab".
+                _httpResponse.Headers[name] += value;
+            }
+            else
+            {
+                _httpResponse.Headers.Add(name, value);
+            }
+        }
+    }
+}

@@ -1,0 +1,45 @@
+using System.Collections.Generic;
+
+namespace LanlaTra.Instrumentation.Policy.Protect.Signatures
+{
+    /// <summary>
+    /// Hooks the XML text reader's read loop and its external entity and DTD resolution, in both
+    /// sync and async forms.
+    /// </summary>
+    public class XxeSignatureSet : IProtectSignatureSet
+    {
+        public IEnumerable<ProtectFenveNo> GetSignatures()
+        {
+            yield return new ProtectHookMethodRule(
+                name: "xxe-read",
+                signature:
+                    "System.Boolean System.Xml.XmlTextReaderImpl.Read()",
+                transform: ProtectTransform.ProtectCodeTransform);
+
+            yield return new ProtectHookMethodRule(
+                name: "xxe-dtd-start",
+                signature: "void System.Xml.XmlTextReaderImpl.PushExternalEntityOrSubset(System.String,System.String,System.Uri,System.String)",
+                transform: ProtectTransform.ProtectCodeTransform);
+
+            // Uses the return-aware transform because the end hook works with the value the method
+            // returns, unlike the start hooks.
+            yield return new ProtectHookMethodRule(
+                name: "xxe-dtd-end",
+                signature:
+                    "System.Boolean System.Xml.XmlTextReaderImpl.PushExternalEntity(System.Xml.IDtdEntityInfo)",
+                transform: ProtectTransform.ProtectWithReturnCodeTransform);
+
+            // Shares the name "xxe-dtd-start" with the sync rule so both paths report under one
+            // rule; the async end rule has a distinct name.
+            yield return new ProtectHookMethodRule(
+                name: "xxe-dtd-start",
+                signature: "System.Threading.Tasks.Task System.Xml.XmlTextReaderImpl.PushExternalEntityOrSubsetAsync(System.String,System.String,System.Uri,System.String)",
+                transform: ProtectTransform.ProtectCodeTransform);
+
+            yield return new ProtectHookMethodRule(
+                name: "xxe-dtd-end-async",
+                signature: "System.Threading.Tasks.Task<System.Boolean> System.Xml.XmlTextReaderImpl.PushExternalEntityAsync(System.Xml.IDtdEntityInfo)",
+                transform: ProtectTransform.ProtectWithReturnCodeTransform);
+        }
+    }
+}

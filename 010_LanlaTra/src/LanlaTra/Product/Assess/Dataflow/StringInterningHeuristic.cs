@@ -1,0 +1,11 @@
+namespace LanlaTra.Product.Assess.DataFlow
+{
+    public class StringInterningHeuristic : IStringInterningHeuristic
+    {
+        /// <summary>
+        /// True only when s is itself the interned instance. An equal string built at run time is a
+        /// different object and gives false.
+        /// </summary>
+        public bool DoesStringMatchInternHeuristic(string s) => object.ReferenceEquals(s, string.IsInterned(s));
+    }
+}

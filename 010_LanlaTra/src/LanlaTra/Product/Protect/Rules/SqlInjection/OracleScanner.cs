@@ -1,0 +1,10 @@
+namespace LanlaTra.Product.Protect.Rules.SqlInjection
+{
+    /// <summary>
+    /// Uses the default rules unchanged: backslash escapes, doubled single quotes, and no string
+    /// escape sequences.
+    /// </summary>
+    public class OracleScanner : DefaultSqlScanner
+    {
+    }
+}

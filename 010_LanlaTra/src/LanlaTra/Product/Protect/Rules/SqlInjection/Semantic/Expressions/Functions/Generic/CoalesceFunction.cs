@@ -1,0 +1,37 @@
+using LanlaTra.Product.Protect.Rules.SqlInjection.Semantic.Expressions.Constants;
+
+namespace LanlaTra.Product.Protect.Rules.SqlInjection.Semantic.Expressions.Functions.Generic
+{
+    /// <summary>
+    /// More info at https://docs.microsoft.com/en-us/sql/t-sql/language-elements/coalesce-transact-sql.
+    /// </summary>
+    public class CoalesceFunction : FunctionSqlExpression
+    {
+        public override string FunctionName { get; set; } = "COALESCE";
+
+        /// <summary>
+        /// Scans arguments left to right and returns the first one that reduces to a non-null
+        /// constant. If no argument qualifies, the result is a NULL constant. With no arguments,
+        /// the base class handles the call.
+        /// </summary>
+        protected override SqlExpression Reduce(FunctionParameters parameters)
+        {
+            if (parameters.Count > 0)
+            {
+                for (var i = 0; i < parameters.Count; i++)
+                {
+                    if (parameters.TryGetReduced(i, out ConstantSqlExpression value)
+                        && !(value is NullConstantSqlExpression))
+                    {
+                        return value;
+                    }
+                }
+
+                // Every argument was either NULL or did not reduce to a constant.
+                return new NullConstantSqlExpression();
+            }
+
+            return base.Reduce(parameters);
+        }
+    }
+}

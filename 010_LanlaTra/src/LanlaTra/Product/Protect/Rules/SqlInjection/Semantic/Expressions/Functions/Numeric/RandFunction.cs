@@ -1,0 +1,11 @@
+namespace LanlaTra.Product.Protect.Rules.SqlInjection.Semantic.Expressions.Functions.Numeric
+{
+    /// <summary>
+    /// No constant folding; calls keep the base reduction.
+    /// </summary>
+    public class RandFunction : FunctionSqlExpression
+    {
+        /// <inheritdoc />
+        public override string FunctionName { get; set; } = "RAND";
+    }
+}

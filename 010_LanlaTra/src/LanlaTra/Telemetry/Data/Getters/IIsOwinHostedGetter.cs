@@ -1,0 +1,10 @@
+namespace LanlaTra.Telemetry.Data.Getters
+{
+    public interface IIsOwinHostedGetter
+    {
+        /// <summary>
+        /// True when the app runs under an OWIN host.
+        /// </summary>
+        bool IsOwinHosted { get; }
+    }
+}

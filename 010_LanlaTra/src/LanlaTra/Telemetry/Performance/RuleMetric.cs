@@ -1,0 +1,11 @@
+using System.Collections.Generic;
+
+namespace LanlaTra.Telemetry.Performance
+{
+    /// <inheritdoc />
+    public record RuleMetric(
+        string RuleId,
+        InputSize Size,
+        IReadOnlyDictionary<string, decimal> Metrics
+    );
+}

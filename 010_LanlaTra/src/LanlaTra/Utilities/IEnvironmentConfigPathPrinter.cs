@@ -1,0 +1,10 @@
+namespace LanlaTra.Utilities
+{
+    public interface IEnvironmentConfigPathPrinter
+    {
+        /// <summary>
+        /// Prints the config paths read from the environment.
+        /// </summary>
+        void Print();
+    }
+}
