@@ -4,6 +4,7 @@ using DalteNo.SensorsMessages;
 using DalteNo.TeamServer;
 using DalteNo.TeamServerMessages;
 using System;
+using DalteNo.TeamServerMessages.AppCreate;
 
 namespace DalteNo.Azure
 {

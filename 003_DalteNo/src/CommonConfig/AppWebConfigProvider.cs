@@ -3,6 +3,8 @@ using System.Collections.Generic;
 
 using DalteNo.TeamServerMessages;
 using DalteNo.Wrappers;
+using DalteNo.IO;
+using DalteNo.TeamServerMessages.AppCreate;
 
 namespace DalteNo.CommonConfig
 {

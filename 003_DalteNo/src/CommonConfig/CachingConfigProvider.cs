@@ -4,6 +4,7 @@ using System.Linq;
 
 using DalteNo.TeamServerMessages;
 using DalteNo.Utilities;
+using DalteNo.TeamServerMessages.AppCreate;
 
 namespace DalteNo.CommonConfig
 {

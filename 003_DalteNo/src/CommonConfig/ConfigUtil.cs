@@ -4,6 +4,7 @@ using DalteNo.Utilities;
 using DalteNo.TeamServerMessages;
 using DalteNo.TeamServerMessages.Protect;
 using DalteNo.CommonConfig;
+using DalteNo.TeamServerMessages.Protect.Syslog;
 
 namespace DalteNo.CommonConfig
 {

@@ -2,6 +2,7 @@ using DalteNo.CommonConfig.TeamServer;
 using DalteNo.TeamServerMessages;
 using System;
 using System.Collections.Generic;
+using DalteNo.TeamServerMessages.AppCreate;
 
 namespace DalteNo.CommonConfig
 {

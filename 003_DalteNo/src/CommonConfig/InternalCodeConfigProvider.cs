@@ -5,6 +5,7 @@ using DalteNo.Utilities;
 using DalteNo.Wrappers;
 using DalteNo.TeamServerMessages;
 using DalteNo.Utilities;
+using DalteNo.TeamServerMessages.AppCreate;
 
 namespace DalteNo.CommonConfig
 {

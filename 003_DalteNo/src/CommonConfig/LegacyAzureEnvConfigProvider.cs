@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using DalteNo.Wrappers;
 using DalteNo.TeamServerMessages;
+using DalteNo.TeamServerMessages.AppCreate;
 
 namespace DalteNo.CommonConfig
 {

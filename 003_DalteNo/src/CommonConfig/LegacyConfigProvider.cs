@@ -11,6 +11,8 @@ using DalteNo.Wrappers;
 using SyslogConnectionType = DalteNo.TeamServerMessages.Protect.SyslogConnectionType;
 using SyslogSeverity = DalteNo.TeamServerMessages.Protect.SyslogSeverity;
 using System.Threading;
+using DalteNo.IO;
+using DalteNo.TeamServerMessages.AppCreate;
 
 namespace DalteNo.CommonConfig
 {

@@ -1,6 +1,7 @@
 using DalteNo.TeamServerMessages;
 using System.Collections.Generic;
 using System;
+using DalteNo.TeamServerMessages.AppCreate;
 
 namespace DalteNo.CommonConfig
 {

@@ -5,6 +5,7 @@ using DalteNo.TeamServerMessages;
 using DalteNo.Utilities;
 using DalteNo.CommonConfig;
 using DalteNo.Wrappers;
+using DalteNo.TeamServerMessages.AppCreate;
 
 namespace DalteNo.CommonConfig
 {

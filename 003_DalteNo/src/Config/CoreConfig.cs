@@ -3,6 +3,7 @@ using DalteNo.TeamServerMessages;
 using DalteNo.Utilities;
 using System.Collections.Generic;
 using System.Reflection;
+using DalteNo.Logs;
 
 namespace DalteNo.Config
 {

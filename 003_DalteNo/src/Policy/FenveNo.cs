@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Xml.Linq;
 using DalteNo.Policy.Dataflow;
+using DalteNo.Model;
 
 namespace DalteNo.Policy {
 	/// <summary>

@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using ProtoBuf;
 using DalteNo.CommonConfig;
 using DalteNo.TeamServerMessages;
+using DalteNo.TeamServerMessages.AppCreate;
 
 namespace DalteNo.SensorsMessages
 {

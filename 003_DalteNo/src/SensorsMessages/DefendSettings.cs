@@ -1,3 +1,4 @@
+using DalteNo.TeamServerMessages.Protect;
 namespace DalteNo.SensorsMessages
 {
     using System.Collections.Generic;

@@ -1,3 +1,4 @@
+using DalteNo.TeamServerMessages.AppCreate;
 namespace DalteNo.TeamServerMessages
 {
     using System.Collections.Generic;

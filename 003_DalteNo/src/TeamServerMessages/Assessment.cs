@@ -3,7 +3,6 @@ namespace DalteNo.TeamServerMessages
     using System.Collections.Generic;
     using System.Runtime.Serialization;
 
-    using DalteNo.Configuration;
     using DalteNo.Utilities;
 
     [DataContract]

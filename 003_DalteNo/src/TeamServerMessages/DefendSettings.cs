@@ -1,9 +1,9 @@
+using DalteNo.TeamServerMessages.Protect;
 namespace DalteNo.TeamServerMessages
 {
     using System.Collections.Generic;
     using System.Runtime.Serialization;
 
-    using DalteNo.Configuration;
     using DalteNo.Utilities;
 
     using ProtoBuf;

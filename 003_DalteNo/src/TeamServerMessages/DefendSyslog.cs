@@ -1,9 +1,9 @@
+using DalteNo.TeamServerMessages.Protect.Syslog;
 namespace DalteNo.TeamServerMessages
 {
     using System.Collections.Generic;
     using System.Runtime.Serialization;
 
-    using DalteNo.Configuration;
 
     /// <summary>
     /// Syslog alert settings nested inside Defend. Equality covers every field.

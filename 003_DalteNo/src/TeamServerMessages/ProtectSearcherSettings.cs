@@ -2,6 +2,7 @@ using System.Collections.Generic;
 using System.Runtime.Serialization;
 using System.Text.RegularExpressions;
 using ProtoBuf;
+using DalteNo.TeamServerMessages.Protect;
 
 namespace DalteNo.TeamServerMessages
 {

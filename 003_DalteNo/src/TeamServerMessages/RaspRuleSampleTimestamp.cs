@@ -2,7 +2,6 @@ namespace DalteNo.TeamServerMessages
 {
     using System.Runtime.Serialization;
 
-    using DalteNo.Persistence;
 
     /// <summary>
     /// RASP Rule Sample's Time Stamp

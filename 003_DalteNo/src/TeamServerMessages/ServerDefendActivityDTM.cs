@@ -3,7 +3,6 @@ namespace DalteNo.TeamServerMessages
     using System.Collections.Generic;
     using System.Runtime.Serialization;
 
-    using DalteNo.Persistence;
 
     /// <summary>
     /// Log enhancer activity sent to Team Server.

@@ -7,6 +7,7 @@ using System.Linq;
 using ProtoBuf;
 
 using DalteNo.Utilities;
+using DalteNo.TeamServerMessages.Finding.Event;
 
 namespace DalteNo.TeamServerMessages
 {

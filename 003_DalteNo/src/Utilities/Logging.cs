@@ -3,6 +3,7 @@ using System.Diagnostics;
 using System.IO;
 using DalteNo.CommonConfig;
 using DalteNo.TeamServerMessages;
+using DalteNo.Logs;
 
 namespace DalteNo.Utilities
 {

@@ -2,6 +2,7 @@ using DalteNo.TeamServerMessages;
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using DalteNo.TeamServerMessages.AppCreate;
 
 
 namespace DalteNo.CommonConfig.TeamServer

@@ -1,5 +1,6 @@
 using System.Collections.Generic;
 using DalteNo.TeamServerMessages;
+using DalteNo.TeamServerMessages.AppCreate;
 
 namespace DalteNo.CommonConfig.TeamServer
 {

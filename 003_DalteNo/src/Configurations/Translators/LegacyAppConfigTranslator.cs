@@ -1,5 +1,6 @@
 using System.Collections.Generic;
 using System.Linq;
+using DalteNo.Configurations.Internals.Translators;
 
 namespace DalteNo.Configurations.Translators
 {

@@ -1,5 +1,7 @@
 using DalteNo.Configurations.Models;
 using DalteNo.Configurations.ValueProviders;
+using DalteNo.Configurations.Internals.Models;
+using DalteNo.Configurations.Internals.ValueOverriders;
 
 namespace DalteNo.Configurations.ValueOverriders
 {

@@ -1,6 +1,8 @@
 using System.Linq;
 using DalteNo.Configurations.Models;
 using DalteNo.Configurations.ValueSources;
+using DalteNo.Configurations.Internals.Models;
+using DalteNo.Configurations.Internals.ValueProviders;
 
 namespace DalteNo.Configurations.ValueProviders
 {

@@ -5,6 +5,8 @@ using System.IO;
 using System.Threading;
 using DalteNo.Wrappers;
 using DalteNo.Utilities;
+using DalteNo.Configurations.Internals.ValueSources;
+using DalteNo.IO;
 
 namespace DalteNo.Configurations.ValueSources
 {

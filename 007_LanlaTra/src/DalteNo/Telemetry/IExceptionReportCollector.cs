@@ -1,8 +1,6 @@
 using System.Threading;
 using DalteNo.Serialization;
 using DalteNo.Telemetry.Models;
-using DalteNo.Telemetry.Models.Exceptions;
-using DalteNo.Utilities.Collections;
 
 namespace DalteNo.Telemetry
 {

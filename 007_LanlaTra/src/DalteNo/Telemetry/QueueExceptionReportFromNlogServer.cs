@@ -4,6 +4,7 @@ using System.Threading.Tasks;
 using DalteNo.Processing;
 using DalteNo.Telemetry.Metrics.Counters.Implementations;
 using DalteNo.Telemetry.Models;
+using DalteNo.Telemetry.Data.Counters.Implementations;
 
 namespace DalteNo.Telemetry
 {

@@ -7,6 +7,7 @@ using DalteNo.Telemetry.Metrics.Counters.Implementations;
 using DalteNo.Telemetry.Models;
 using DalteNo.Wrappers;
 using NLog;
+using DalteNo.Telemetry.Data.Counters.Implementations;
 
 namespace DalteNo.Telemetry
 {

@@ -1,5 +1,6 @@
 using DalteNo.TeamServerMessages.ApplicationActivity;
 using DalteNo.TeamServerMessages.AppUpdate;
+using DalteNo.TeamServerMessages;
 
 namespace DalteNo.Utilities
 {

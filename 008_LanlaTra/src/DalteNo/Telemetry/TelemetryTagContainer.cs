@@ -6,6 +6,7 @@ using DalteNo.Logs;
 using DalteNo.Telemetry.Getters;
 using DalteNo.Utilities;
 using System.Collections.Generic;
+using DalteNo.Telemetry.Data.Getters;
 
 namespace DalteNo.Telemetry
 {

@@ -1,7 +1,5 @@
 using System;
 using DalteNo.Wrappers;
-using LanlaTra.Configuration;
-using LanlaTra.Startup.Logging;
 
 namespace DalteNo.Utilities
 {

@@ -1,4 +1,3 @@
-using LanlaTra.Configuration;
 
 namespace DalteNo.Utilities
 {

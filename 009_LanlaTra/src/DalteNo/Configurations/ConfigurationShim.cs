@@ -2,6 +2,8 @@ using System.Collections.Generic;
 using DalteNo.CommonConfig;
 using DalteNo.Configurations.ValueSources;
 using DalteNo.TeamServerMessages;
+using DalteNo.Configurations.Internals.ValueSources;
+using DalteNo.TeamServerMessages.AppCreate;
 
 namespace DalteNo.Configurations
 {

@@ -1,6 +1,7 @@
 using System.Collections.Generic;
 using DalteNo.TeamServerMessages;
 using ProtoBuf;
+using DalteNo.TeamServerMessages.AppCreate;
 
 namespace DalteNo.SensorsMessages
 {

@@ -1,3 +1,4 @@
+using DalteNo.Telemetry.Clients;
 namespace DalteNo.Telemetry
 {
 	/// <summary>

@@ -1,5 +1,6 @@
 using System.Collections.Specialized;
 using System.Configuration;
+using DalteNo.IO;
 
 namespace DalteNo.Wrappers {
 	public class ConfigurationManagerWrap : IConfigurationManager {

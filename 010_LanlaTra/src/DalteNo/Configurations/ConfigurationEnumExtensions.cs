@@ -3,6 +3,7 @@ using DalteNo.Configurations.Enums;
 using DalteNo.TeamServerMessages.AppCreate;
 using DalteNo.TeamServerMessages.Protect.Syslog;
 using DalteNo.TeamServerMessages.ServerStartup;
+using DalteNo.TeamServerMessages;
 
 namespace DalteNo.Configurations
 {

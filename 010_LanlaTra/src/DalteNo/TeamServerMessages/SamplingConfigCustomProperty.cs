@@ -1,4 +1,3 @@
-using DalteNo.Api.Settings;
 using DalteNo.TeamServerMessages;
 
 namespace DalteNo.TeamServerMessages

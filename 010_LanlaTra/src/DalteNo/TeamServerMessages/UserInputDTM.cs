@@ -1,6 +1,7 @@
 using System.Collections.Generic;
 using System.Runtime.Serialization;
 using System;
+using DalteNo.TeamServerMessages.ApplicationActivity;
 
 namespace DalteNo.TeamServerMessages
 {

@@ -1,6 +1,7 @@
 using System.Collections.Generic;
 using DalteNo.TeamServerMessages;
 using DalteNo.Utilities;
+using DalteNo.TeamServerMessages.AppCreate;
 
 namespace DalteNo.CommonConfig.Providers.TeamServer
 {

@@ -4,6 +4,7 @@ using System.Threading;
 using System.Threading.Tasks;
 using DalteNo.Logs;
 using NLog;
+using DalteNo.Telemetry.Data.Counters;
 
 namespace DalteNo.Telemetry.Metrics.Counters
 {

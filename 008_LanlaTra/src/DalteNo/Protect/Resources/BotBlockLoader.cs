@@ -1,13 +1,14 @@
+using DalteNo.TeamServerMessages.Protect;
 namespace DalteNo.Protect.Resources
 {
     using System;
     using System.Collections.Generic;
     using System.IO;
     using System.Reflection;
-    using Common.Configurations;
-    using Common.Logs;
-    using Common.Serialization;
-    using Common.TeamServerMessages.Protect;
+    using DalteNo.Configurations;
+    using DalteNo.Logs;
+    using DalteNo.Serialization;
+    using DalteNo.TeamServerMessages.Protect;
 
     /// <summary>
     /// Loads the bot block data for the agent to use.

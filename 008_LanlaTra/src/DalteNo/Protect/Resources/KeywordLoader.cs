@@ -6,10 +6,10 @@ namespace DalteNo.Protect.Resources
     using System.Linq;
     using System.Reflection;
     using System.Runtime.CompilerServices;
-    using Common.Configurations;
-    using Common.Logs;
-    using Common.Serialization;
-    using Common.TeamServerMessages.Protect;
+    using DalteNo.Configurations;
+    using DalteNo.Logs;
+    using DalteNo.Serialization;
+    using DalteNo.TeamServerMessages.Protect;
 
     /// <summary>
     /// Loads the keywords data for the agent to use.

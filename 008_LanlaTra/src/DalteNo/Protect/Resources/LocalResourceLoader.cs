@@ -1,3 +1,4 @@
+using DalteNo.Utilities;
 namespace DalteNo.Protect.Resources
 {
     using System;
@@ -5,8 +6,8 @@ namespace DalteNo.Protect.Resources
     using System.IO;
     using System.Linq;
     using System.Reflection;
-    using Common.Logs;
-    using Common.Utilities;
+    using DalteNo.Logs;
+    using DalteNo.Utilities;
 
     /// <summary>
     /// A resource loader that loads from the local filesystem or embedded assembly information.

@@ -4,6 +4,7 @@ using System.IO;
 using DalteNo.CommonConfig.Serialization;
 using DalteNo.Configurations.Util;
 using DalteNo.TeamServerMessages;
+using DalteNo.TeamServerMessages.AppCreate;
 
 namespace DalteNo.CommonConfig.Providers
 {

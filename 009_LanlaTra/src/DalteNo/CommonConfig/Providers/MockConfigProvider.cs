@@ -5,6 +5,7 @@ using DalteNo;
 using DalteNo.TeamServerMessages;
 using DalteNo.CommonConfig;
 using DalteNo.CommonConfig.Serialization;
+using DalteNo.TeamServerMessages.AppCreate;
 
 namespace DalteNo.CommonConfig.Providers
 {

@@ -1,3 +1,4 @@
+using DalteNo.TeamServerMessages.Protect.Syslog;
 namespace DalteNo.Configurations.Util
 {
     using System;

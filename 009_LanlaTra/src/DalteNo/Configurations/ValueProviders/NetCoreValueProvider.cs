@@ -1,9 +1,8 @@
+using DalteNo.Configurations.Internals.Models;
+using DalteNo.Configurations.Internals.ValueProviders;
 namespace DalteNo.Configurations.ValueProviders
 {
-    using Models;
-    using Models.Loggers;
     using DalteNo;
-    using DalteNo.Service;
     using DalteNo.Configurations;
     using DalteNo.Configurations.Models;
 

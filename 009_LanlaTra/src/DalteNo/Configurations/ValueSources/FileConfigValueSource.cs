@@ -7,6 +7,8 @@ using DalteNo.Configurations.Enums;
 using DalteNo.Configurations.Util;
 using DalteNo.Utilities;
 using DalteNo.Wrappers;
+using DalteNo.CommonConfig;
+using DalteNo.Configurations.Internals.ValueSources;
 
 namespace DalteNo.Configurations.ValueSources
 {

@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Xml;
 using System.Xml.Linq;
-using Telrario.Core;
 using DalteNo.Utilities;
 using DalteNo.TeamServerMessages;
 using DalteNo.Logs;

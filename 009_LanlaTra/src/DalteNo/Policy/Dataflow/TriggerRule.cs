@@ -1,3 +1,4 @@
+using DalteNo.Model;
 namespace DalteNo.Policy.Dataflow
 {
     using System.Text.RegularExpressions;

@@ -4,8 +4,6 @@ using System.Linq;
 using Autofac;
 using Autofac.Builder;
 using Autofac.Core;
-using TelrarioDotnetAgent.Aspects;
-using TelrarioDotnetAgent.Reporting;
 
 
 namespace DalteNo.Autofac.Conventions

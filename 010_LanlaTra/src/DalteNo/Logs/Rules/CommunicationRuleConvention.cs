@@ -1,12 +1,12 @@
 using System.IO;
 using System.Text;
 using System.Collections.Generic;
-using DalteNo.Api.Configuration;
 using NLog;
 using NLog.Layouts;
 using NLog.Targets;
 using NLog.Targets.Wrappers;
 using NLog.Config;
+using DalteNo.Logs.Internal.Rules;
 using static NLog.LogLevel;
 
 namespace DalteNo.Logs.Rules

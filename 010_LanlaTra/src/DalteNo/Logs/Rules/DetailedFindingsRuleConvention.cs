@@ -1,6 +1,5 @@
 using System.Collections.Generic;
 using System.IO;
-using DalteNo.Api.Configuration;
 using NLog;
 using NLog.Layouts;
 using NLog.Targets;
@@ -8,6 +7,7 @@ using NLog.Targets.Wrappers;
 using NLog.Config;
 using static NLog.LogLevel;
 using System.Text;
+using DalteNo.Logs.Internal.Rules;
 
 namespace DalteNo.Logs.Rules
 {

@@ -1,4 +1,3 @@
-using Telrario.ApiResponses.Json;
 using System.Runtime.Serialization;
 using System.Collections.Generic;
 using DalteNo.Utilities;

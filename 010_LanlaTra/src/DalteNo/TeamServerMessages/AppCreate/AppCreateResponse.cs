@@ -1,4 +1,3 @@
-using Telrario.ApiResponses.LanguageHandlers;
 using DalteNo.Utilities;
 using System.Collections.Generic;
 using System.Runtime.Serialization;

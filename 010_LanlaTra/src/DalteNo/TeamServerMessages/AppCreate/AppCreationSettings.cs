@@ -1,4 +1,3 @@
-using Telrario.ApiResponses.Json;
 using System.Runtime.Serialization;
 
 namespace DalteNo.TeamServerMessages.AppCreate

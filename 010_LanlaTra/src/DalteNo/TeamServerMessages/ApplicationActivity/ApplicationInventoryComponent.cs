@@ -1,6 +1,6 @@
 using System;
 using DalteNo.TeamServerMessages.Security;
-#if NETCOREAPP3_0
+#if NETCOREAPP3_0 || NETSTANDARD2_0
 using Telrario.AspNetCore.NetStandard.ExternalDependencies;
 using System.Runtime.Serialization;
 using Newtonsoft.Json;

@@ -2,10 +2,8 @@ using System;
 using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.Xml.Serialization;
-using DalteNo.TeamServerMessages.Security;
-using LanlaTra.NetCore.Shared.Util.Extensions;
 
-#if NETCOREAPP3_0
+#if NETCOREAPP3_0 || NETSTANDARD2_0
 using System.Runtime.Serialization;
 using Newtonsoft.Json;
 #endif

@@ -4,7 +4,7 @@ using LanlaTra.NetCore.Shared.Util.Extensions;
 #if Classic
 using Telrario.AspNetCore.Classic.ExternalDependencies;
 #endif
-#if NETCOREAPP3_0
+#if NETCOREAPP3_0 || NETSTANDARD2_0
 using System.Runtime.Serialization;
 using Newtonsoft.Json;
 #endif

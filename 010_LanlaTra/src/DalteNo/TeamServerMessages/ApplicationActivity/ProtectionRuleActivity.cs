@@ -1,7 +1,5 @@
 using System;
-using LanlaTra.NetCore.Shared.Util.Extensions;
-#if NETCOREAPP3_0
-using Telrario.AspNetCore.NetStandard.ExternalDependencies;
+#if NETCOREAPP3_0 || NETSTANDARD2_0
 using System.Runtime.Serialization;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;

@@ -1,9 +1,8 @@
 using System;
 using System.Collections.Generic;
 using System.Text;
-using LanlaTra.NetCore.Shared.Util.Extensions;
 
-#if NETCOREAPP3_0
+#if NETCOREAPP3_0 || NETSTANDARD2_0
 using System.Runtime.Serialization;
 using Newtonsoft.Json.Linq;
 #endif

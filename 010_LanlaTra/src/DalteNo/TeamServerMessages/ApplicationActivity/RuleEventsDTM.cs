@@ -1,8 +1,7 @@
 using System;
 using System.Collections.Generic;
-using LanlaTra.NetCore.Shared.Util.Extensions;
 
-#if NETCOREAPP3_0
+#if NETCOREAPP3_0 || NETSTANDARD2_0
 using System.Runtime.Serialization;
 using Newtonsoft.Json.Linq;
 #endif

@@ -1,4 +1,3 @@
-using DalteNo.Utilities.Scanning;
 using System.Collections.Generic;
 using System.Runtime.Serialization;
 

@@ -1,4 +1,5 @@
 using System.Runtime.Serialization;
+using DalteNo.TeamServerMessages.Protect.Syslog;
 
 namespace DalteNo.TeamServerMessages.Protect
 {

@@ -9,6 +9,7 @@ using DalteNo.Telemetry.Data.Counters;
 using DalteNo.Telemetry.Services.Metrics;
 using DalteNo.Telemetry.StatusReports.TagGenerators;
 using NLog;
+using DalteNo.Telemetry.Metrics;
 
 namespace DalteNo.Telemetry.StatusReports
 {

@@ -1,4 +1,3 @@
-using DalteNo.DryIoc.Extensions.Scanning.Rules;
 
 namespace DalteNo.DryIoc.Extensions.Scanning.Conventions
 {

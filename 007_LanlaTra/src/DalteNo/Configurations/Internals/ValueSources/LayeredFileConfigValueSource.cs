@@ -9,7 +9,6 @@ using DalteNo.Configurations.Utilities;
 using DalteNo.Configurations.Validation;
 using DalteNo.Logs;
 using DalteNo.Wrappers;
-using Telrario.Dotnet.Agent.Assess;
 using NLog;
 
 namespace DalteNo.Configurations.Internals.ValueSources

@@ -2,6 +2,7 @@ using DalteNo.Logs;
 using DalteNo.Telemetry.Metrics.Counters;
 using DalteNo.Telemetry.Models;
 using NLog;
+using DalteNo.Telemetry.Data.Counters;
 
 namespace DalteNo.Telemetry.Metrics.Counters
 {

@@ -1,6 +1,7 @@
 using System;
 using System.Net;
 using DalteNo.Wrappers;
+using DalteNo.Telemetry.Data.Counters;
 
 namespace DalteNo.Telemetry.Metrics.Counters
 {

@@ -1,5 +1,6 @@
 using System.Threading;
 using System.Threading.Tasks;
+using DalteNo.Telemetry.Data.Counters;
 
 namespace DalteNo.Telemetry.Metrics.Counters
 {

@@ -2,6 +2,7 @@ using System.Diagnostics;
 using System.Threading;
 using System.Threading.Tasks;
 using NLog;
+using DalteNo.Telemetry.Data.Counters;
 using logging = DalteNo.Logs.NLogManager;
 
 namespace DalteNo.Telemetry.Metrics.Counters

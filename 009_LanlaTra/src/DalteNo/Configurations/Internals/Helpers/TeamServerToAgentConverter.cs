@@ -3,6 +3,7 @@ using System.Linq;
 using DalteNo.Logs;
 using DalteNo.TeamServerMessages;
 using DalteNo.TeamServerMessages.Protect;
+using DalteNo.TeamServerMessages.AppCreate;
 
 namespace DalteNo.Configurations.Internals.Helpers
 {

@@ -2,10 +2,9 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 
-using DalteNo.Agent.Logging;
-using DalteNo.Configurations.Internals.Events;
 using DalteNo.TeamServerMessages.AppCreate;
 using DalteNo.TeamServerMessages.ServerStartup;
+using DalteNo.TeamServerMessages;
 
 namespace DalteNo.Configurations.Internals.Helpers
 {

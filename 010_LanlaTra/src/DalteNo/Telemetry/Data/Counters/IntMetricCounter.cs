@@ -1,5 +1,6 @@
 using System.Threading;
 using System.Threading.Tasks;
+using DalteNo.Telemetry.Metrics.Counters;
 
 namespace DalteNo.Telemetry.Data.Counters
 {

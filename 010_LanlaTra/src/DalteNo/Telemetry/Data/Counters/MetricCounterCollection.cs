@@ -1,6 +1,8 @@
 using System.Collections.Generic;
 using System.Threading;
 using System.Threading.Tasks;
+using DalteNo.Telemetry.Metrics;
+using DalteNo.Telemetry.Metrics.Counters;
 
 namespace DalteNo.Telemetry.Data.Counters
 {

@@ -5,6 +5,7 @@ using System.Threading.Tasks;
 using DalteNo.Logs;
 using DalteNo.Processing;
 using NLog;
+using DalteNo.Telemetry.Metrics;
 
 namespace DalteNo.Telemetry.Data.Counters
 {

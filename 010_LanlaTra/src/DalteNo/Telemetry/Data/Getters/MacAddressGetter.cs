@@ -9,7 +9,6 @@ using System.Text.RegularExpressions;
 using System.Threading;
 using System.Threading.Tasks;
 using DalteNo.Utilities;
-using Telrario.Core.AspNetCore.Recommendations.Source;
 
 namespace DalteNo.Telemetry.Data.Getters
 {

@@ -1,6 +1,7 @@
 using DalteNo.Serialization;
 using DalteNo.Telemetry.Models;
 using NLog;
+using DalteNo.Telemetry.Metrics.Counters;
 
 namespace DalteNo.Telemetry.Data.Counters.Implementations
 {

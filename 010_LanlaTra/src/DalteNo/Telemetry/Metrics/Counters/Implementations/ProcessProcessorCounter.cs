@@ -2,6 +2,7 @@ using System;
 using System.Diagnostics;
 using System.Threading;
 using System.Threading.Tasks;
+using DalteNo.Telemetry.Data.Counters;
 
 namespace DalteNo.Telemetry.Metrics.Counters.Implementations
 {
