@@ -1,3 +1,4 @@
+using DalteNo.TeamServerMessages.ApplicationActivity;
 namespace DalteNo.TeamServerMessages
 {
     using System.Collections.Generic;

@@ -1,5 +1,6 @@
 using System.Runtime.Serialization;
 using System.Xml.Serialization;
+using DalteNo.TeamServerMessages.ApplicationActivity;
 
 namespace DalteNo.TeamServerMessages.Details
 {

@@ -10,5 +10,5 @@ public interface IMutexFactory
     /// </summary>
     bool TryAcquireGlobalMutex(
         string mutexName,
-        [NotNullWhen2(true)] out IMutexWrapper? acquiredMutex);
+        [NotNullWhen(true)] out IMutexWrapper? acquiredMutex);
 }

@@ -21,5 +21,5 @@ public interface IFileRepository
     /// <summary>
     /// exactPath is nullable; read it only after checking the result.
     /// </summary>
-    bool TryGetExactPath(string path, [NotNullWhen2(true)] out string? exactPath);
+    bool TryGetExactPath(string path, [NotNullWhen(true)] out string? exactPath);
 }

@@ -24,7 +24,7 @@ public interface IFileWrap
     /// The path parameter is nullable, so callers may pass null straight in rather than checking
     /// first.
     /// </summary>
-    bool DirectoryExists([NotNullWhen2(true)] string? path);
+    bool DirectoryExists([NotNullWhen(true)] string? path);
     void CreateDirectory(string path);
     bool IsDirectoryValid(string path);
     void Delete(string path);

@@ -1,5 +1,6 @@
 using System.Collections.Generic;
 using DalteNo.TeamServerMessages;
+using DalteNo.TeamServerMessages.ApplicationActivity;
 
 namespace DalteNo.Utilities
 {

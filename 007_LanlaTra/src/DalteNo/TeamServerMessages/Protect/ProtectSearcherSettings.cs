@@ -1,4 +1,3 @@
-using DalteNo.Configuration;
 using DalteNo.Utilities;
 using System.Collections.Generic;
 

@@ -1,4 +1,3 @@
-using DalteNo.Telemetry.Utilities;
 
 namespace DalteNo.Telemetry.Getters
 {

@@ -1,6 +1,5 @@
 using System.Collections.Concurrent;
 using System.Collections.Generic;
-using LanlaTra.NetCore.Shared.Util.Extensions;
 #if Classic
 using Telrario.AspNetCore.Classic.ExternalDependencies;
 #endif

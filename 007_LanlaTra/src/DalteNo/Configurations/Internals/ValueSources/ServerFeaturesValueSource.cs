@@ -1,6 +1,7 @@
 using System.Diagnostics.CodeAnalysis;
 using DalteNo.Configurations.Internals.Helpers;
 using DalteNo.TeamServerMessages.ServerStartup;
+using DalteNo.TeamServerMessages;
 
 namespace DalteNo.Configurations.Internals.ValueSources
 {

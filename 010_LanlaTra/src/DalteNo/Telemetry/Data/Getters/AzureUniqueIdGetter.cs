@@ -1,6 +1,7 @@
 using System.Threading;
 using System.Threading.Tasks;
 using DalteNo.Wrappers;
+using DalteNo.Telemetry.Getters;
 
 namespace DalteNo.Telemetry.Data.Getters
 {

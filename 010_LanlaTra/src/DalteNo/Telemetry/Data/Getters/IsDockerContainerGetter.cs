@@ -3,6 +3,7 @@ using System.IO;
 using System.Runtime.CompilerServices;
 using System.Security;
 using Microsoft.Win32;
+using DalteNo.Telemetry.Getters;
 
 namespace DalteNo.Telemetry.Data.Getters
 {

@@ -1,6 +1,7 @@
 using System;
 using System.Threading;
 using System.Threading.Tasks;
+using DalteNo.Telemetry.Getters;
 
 namespace DalteNo.Telemetry.Data.Getters
 {

@@ -1,4 +1,5 @@
 using System.Runtime.InteropServices;
+using DalteNo.Telemetry.Getters;
 
 namespace DalteNo.Telemetry.Data.Getters
 {

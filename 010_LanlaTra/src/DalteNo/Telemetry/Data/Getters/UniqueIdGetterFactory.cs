@@ -1,6 +1,7 @@
 using System;
 using DalteNo.Utilities;
 using DalteNo.Wrappers;
+using DalteNo.Telemetry.Getters;
 
 namespace DalteNo.Telemetry.Data.Getters
 {

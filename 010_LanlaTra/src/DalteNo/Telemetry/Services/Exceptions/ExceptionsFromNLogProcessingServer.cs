@@ -5,6 +5,7 @@ using DalteNo.Logs;
 using DalteNo.Processing;
 using DalteNo.Telemetry.Data.Counters.Implementations;
 using NLog;
+using DalteNo.Telemetry.Metrics.Counters.Implementations;
 
 namespace DalteNo.Telemetry.Services.Exceptions
 {

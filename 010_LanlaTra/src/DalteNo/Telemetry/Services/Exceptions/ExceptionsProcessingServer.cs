@@ -5,7 +5,6 @@ using System.Threading.Tasks;
 using DalteNo.Configurations;
 using DalteNo.Logs;
 using DalteNo.Processing;
-using DalteNo.Telemetry.Data.Counters.Implementations.ExceptionReportCounters;
 using DalteNo.Telemetry.Models;
 using DalteNo.Wrappers;
 using NLog;

@@ -1,6 +1,7 @@
 using System;
 using System.Diagnostics.CodeAnalysis;
 using DalteNo.TeamServerMessages.AppCreate;
+using DalteNo.TeamServerMessages;
 
 namespace DalteNo.Configurations.Internals.ValueConverters.Enums
 {

@@ -1,4 +1,5 @@
 using DalteNo.TeamServerMessages.ServerStartup;
+using DalteNo.TeamServerMessages;
 
 namespace DalteNo.Configurations.Internals.ValueConverters.Enums
 {

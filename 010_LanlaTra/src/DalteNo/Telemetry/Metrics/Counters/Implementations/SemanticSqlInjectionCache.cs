@@ -1,4 +1,5 @@
 using DalteNo.Telemetry.Metrics.Counters;
+using DalteNo.Telemetry.Data.Counters;
 
 namespace DalteNo.Telemetry.Metrics.Counters.Implementations
 {
