@@ -295,10 +295,9 @@ namespace DryIoc
             return null;
         }
 
-        private static Factory FindRegistered(IContainer requestContainer, Type serviceType, object serviceKey)
+        private Factory FindRegistered(IContainer requestContainer, Type serviceType, object serviceKey)
         {
-            var container = (Container)requestContainer;
-            var found = Candidates(container, serviceType, serviceKey, false).ToList();
+            var found = Candidates(requestContainer, serviceType, serviceKey, false).ToList();
             if (found.Count > 1)
             {
                 throw new InvalidOperationException($"Expecting a single registration of {serviceType} but found {found.Count}.");
@@ -307,16 +306,17 @@ namespace DryIoc
         }
 
         /// <summary>
-        /// Registered factories of a service whose condition holds: the given key only, or every key
-        /// when <paramref name="anyKey"/> is set; open generic registrations are closed for the type.
+        /// This container's factories of a service whose condition holds for a request from
+        /// <paramref name="requestContainer"/>: the given key only, or every key when
+        /// <paramref name="anyKey"/> is set; open generic registrations are closed for the type.
         /// </summary>
-        private static IEnumerable<Factory> Candidates(Container container, Type serviceType, object serviceKey, bool anyKey)
+        private IEnumerable<Factory> Candidates(IContainer requestContainer, Type serviceType, object serviceKey, bool anyKey)
         {
-            var request = new Request(container, serviceType, serviceKey);
-            IEnumerable<ServiceRegistrationInfo> entries = container.GetEntries(serviceType);
+            var request = new Request(requestContainer, serviceType, serviceKey);
+            IEnumerable<ServiceRegistrationInfo> entries = GetEntries(serviceType);
             if (serviceType.IsGenericType && !serviceType.IsGenericTypeDefinition)
             {
-                entries = entries.Concat(container.GetEntries(serviceType.GetGenericTypeDefinition()));
+                entries = entries.Concat(GetEntries(serviceType.GetGenericTypeDefinition()));
             }
             return entries
                 .Where(e => anyKey || Equals(e.OptionalServiceKey, serviceKey))

@@ -186,6 +186,12 @@ namespace DryIoc
             registrator.Register(new ReflectionFactory(typeof(TImplementation), reuse, made, setup), typeof(TService), serviceKey, ifAlreadyRegistered, true);
         }
 
+        public static void Register<TService, TImplementation>(this IRegistrator registrator, Setup setup)
+            where TImplementation : TService
+        {
+            registrator.Register<TService, TImplementation>(null, null, setup);
+        }
+
         public static void Register<TService>(this IRegistrator registrator, IReuse reuse = null, Made made = null,
             Setup setup = null, IfAlreadyRegistered? ifAlreadyRegistered = null, object serviceKey = null)
         {
