@@ -31,6 +31,12 @@ namespace Telrario.AgentLib
 
         [MarshalAs(UnmanagedType.R8)]
         public double Score;
+
+        /// <summary>
+        /// The ids of what matched, as UTF-8 text padded with NULs to the record's fixed 64 bytes.
+        /// </summary>
+        [MarshalAs(UnmanagedType.ByValArray, SizeConst = 64)]
+        public byte[] MatchedIds;
     }
 
     /// <summary>

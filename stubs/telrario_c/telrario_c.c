@@ -3,8 +3,9 @@
  *
  * This file stands in for the native rules engine `telrario_c` (libtelrario_c.so /
  * telrario_c.dll) that Telrario.AgentLib calls. The real engine cannot be had; this is a
- * small working replacement written from the callers (001_TelrarioAgentLib/src/NativeExports.cs
- * and Bindings.cs), built by build/native.targets with gcc into build/native/libtelrario_c.so.
+ * small working replacement written from the callers (001_TelrarioAgentLib/src/NativeExports.cs,
+ * 007_LanlaTra/src/Telrario/AgentLib/NativeDelegates.cs and Bindings.cs), built by
+ * build/native.targets with gcc into build/native/libtelrario_c.so.
  * It is not the real engine and knows only the simple rules below. Every answer is computed
  * from the input it is given.
  *
@@ -15,10 +16,15 @@
  *     most the given lengths and returns the number of message bytes copied). A successful call
  *     clears the last error.
  *   - evaluate_input / evaluate_header_input hand back an array of CEvalResult
- *     {u64 ruleId, u64 inputType, double score} (24 bytes each) and its count; the caller frees it
- *     once with free_eval_result. The check_*_query exports hand back one record of 4 x u64
- *     {start, end, boundaryOverrun, inputBoundary}, or NULL when the input stays in its token; it
- *     is freed with free_check_query_sink_result. Every free accepts NULL.
+ *     {u64 ruleId, u64 inputType, double score, char matchedIds[64]} (88 bytes each; matchedIds is
+ *     the id of what matched, NUL-padded) and its count; the caller frees it once with
+ *     free_eval_result.
+ *   - evaluate_input_batch / evaluate_grouped_batch read FlatBuffers input and hand back a
+ *     FlatBuffers buffer and its size, freed with free_batch_result (tables: see the batch section
+ *     at the end of this file).
+ *   - The check_*_query exports hand back one record of 4 x u64 {start, end, boundaryOverrun,
+ *     inputBoundary}, or NULL when the input stays in its token; it is freed with
+ *     free_check_query_sink_result. Every free accepts NULL.
  *
  * Logging (init_with_options / change_log_settings)
  *   - The level must be one of ERROR, WARN, INFO, DEBUG, TRACE; any other name is an error.
@@ -77,6 +83,7 @@
 #include <stdio.h>
 #include <stdlib.h>
 #include <string.h>
+#include <time.h>
 
 #if defined(_WIN32)
 #define TC_EXPORT __declspec(dllexport)
@@ -93,6 +100,7 @@ typedef struct
     uint64_t rule_id;
     uint64_t input_type;
     double score;
+    char matched_ids[64]; /* UTF-8, NUL-padded */
 } CEvalResult;
 
 typedef struct
@@ -384,34 +392,52 @@ static const char *const MONGO_OPERATORS[] = {"where", "ne", "gt", "gte", "lt", 
 static const char *const BOT_NAMES[] = {"sqlmap", "nikto", "nmap", "masscan", "zgrab", "dirbuster", "gobuster",
                                         "wpscan", "acunetix", "nessus", "havij", "w3af"};
 
-static double rule_unsafe_file_upload(const char *input)
+/* Each rule returns its score (0: not tripped) and sets *matched to the id of what matched. */
+
+static double rule_unsafe_file_upload(const char *input, const char **matched)
 {
     size_t i;
     for (i = 0; i < COUNT_OF(UPLOAD_EXTENSIONS); i++)
     {
         if (ends_with_ci(input, UPLOAD_EXTENSIONS[i]))
         {
+            *matched = UPLOAD_EXTENSIONS[i];
             return SCORE_ATTACK;
         }
     }
     return 0;
 }
 
-static double rule_path_traversal(const char *input)
+static double rule_path_traversal(const char *input, const char **matched)
 {
-    if (strstr(input, "../") != NULL || strstr(input, "..\\") != NULL || find_ci(input, "%2e%2e") != NULL ||
-        contains_any_ci(input, SYSTEM_FILES, COUNT_OF(SYSTEM_FILES)))
+    size_t i;
+    if (strstr(input, "../") != NULL || strstr(input, "..\\") != NULL || find_ci(input, "%2e%2e") != NULL)
     {
+        *matched = "dot-dot";
         return SCORE_ATTACK;
+    }
+    for (i = 0; i < COUNT_OF(SYSTEM_FILES); i++)
+    {
+        if (find_ci(input, SYSTEM_FILES[i]) != NULL)
+        {
+            *matched = SYSTEM_FILES[i];
+            return SCORE_ATTACK;
+        }
     }
     return 0;
 }
 
-static double rule_reflected_xss(const char *input)
+static double rule_reflected_xss(const char *input, const char **matched)
 {
     const char *tag = strchr(input, '<');
-    if (find_ci(input, "<script") != NULL || find_ci(input, "javascript:") != NULL)
+    if (find_ci(input, "<script") != NULL)
     {
+        *matched = "script-tag";
+        return SCORE_ATTACK;
+    }
+    if (find_ci(input, "javascript:") != NULL)
+    {
+        *matched = "javascript-url";
         return SCORE_ATTACK;
     }
     if (tag != NULL)
@@ -433,6 +459,7 @@ static double rule_reflected_xss(const char *input)
                 }
                 if (*q == '=')
                 {
+                    *matched = "event-handler";
                     return SCORE_ATTACK;
                 }
             }
@@ -442,6 +469,7 @@ static double rule_reflected_xss(const char *input)
         {
             if (isalpha((unsigned char)p[1]))
             {
+                *matched = "html-tag";
                 return SCORE_WORTH_WATCHING;
             }
         }
@@ -449,7 +477,7 @@ static double rule_reflected_xss(const char *input)
     return 0;
 }
 
-static double rule_sql_injection(const char *input)
+static double rule_sql_injection(const char *input, const char **matched)
 {
     const char *quote = strpbrk(input, "'\"");
     const char *union_word;
@@ -460,17 +488,20 @@ static double rule_sql_injection(const char *input)
         {
             if (find_word_ci(input, quote + 1, SQL_KEYWORDS[i]) != NULL)
             {
+                *matched = SQL_KEYWORDS[i];
                 return SCORE_ATTACK;
             }
         }
         if (strstr(quote + 1, "--") != NULL || strchr(quote + 1, '#') != NULL || strstr(quote + 1, "/*") != NULL)
         {
+            *matched = "comment";
             return SCORE_ATTACK;
         }
     }
     union_word = find_word_ci(input, input, "union");
     if (union_word != NULL && find_word_ci(input, union_word + 5, "select") != NULL)
     {
+        *matched = "union-select";
         return SCORE_WORTH_WATCHING;
     }
     return 0;
@@ -490,8 +521,9 @@ static size_t chain_operator_length(const char *p)
     return 0;
 }
 
-static double rule_cmd_injection(const char *input)
+static double rule_cmd_injection(const char *input, const char **matched)
 {
+    static const char *const OPERATOR_IDS[] = {"semicolon", "pipe", "backtick", "and-and", "or-or", "substitution"};
     const char *p;
     for (p = input; *p != '\0'; p++)
     {
@@ -505,6 +537,8 @@ static double rule_cmd_injection(const char *input)
             }
             if (isalpha((unsigned char)*q) || *q == '/' || *q == '.')
             {
+                *matched = n == 1 ? OPERATOR_IDS[*p == ';' ? 0 : *p == '|' ? 1 : 2]
+                                  : OPERATOR_IDS[*p == '&' ? 3 : *p == '|' ? 4 : 5];
                 return SCORE_ATTACK;
             }
         }
@@ -512,7 +546,7 @@ static double rule_cmd_injection(const char *input)
     return 0;
 }
 
-static double rule_nosql_mongo(const char *input)
+static double rule_nosql_mongo(const char *input, const char **matched)
 {
     const char *p;
     for (p = strchr(input, '$'); p != NULL; p = strchr(p + 1, '$'))
@@ -523,6 +557,7 @@ static double rule_nosql_mongo(const char *input)
             size_t n = strlen(MONGO_OPERATORS[i]);
             if (strncmp(p + 1, MONGO_OPERATORS[i], n) == 0 && !is_word_char(p[1 + n]))
             {
+                *matched = MONGO_OPERATORS[i];
                 return SCORE_ATTACK;
             }
         }
@@ -530,42 +565,54 @@ static double rule_nosql_mongo(const char *input)
     return 0;
 }
 
-/* Returns the bot name found in input, or NULL. */
-static const char *find_bot(const char *input)
+/* A known scanner name in a User-Agent value. */
+static double rule_bot_blocker(const char *input, int is_user_agent, const char **matched)
 {
     size_t i;
+    if (!is_user_agent)
+    {
+        return 0;
+    }
     for (i = 0; i < COUNT_OF(BOT_NAMES); i++)
     {
         if (find_ci(input, BOT_NAMES[i]) != NULL)
         {
-            return BOT_NAMES[i];
+            *matched = BOT_NAMES[i];
+            return SCORE_ATTACK;
         }
     }
-    return NULL;
+    return 0;
 }
 
 /* Scores one input against one rule bit; 0 means no record. */
-static double score_rule(uint64_t rule, const char *input, int is_user_agent)
+static double score_rule(uint64_t rule, const char *input, int is_user_agent, const char **matched)
 {
+    *matched = "";
     switch (rule)
     {
     case RULE_UNSAFE_FILE_UPLOAD:
-        return rule_unsafe_file_upload(input);
+        return rule_unsafe_file_upload(input, matched);
     case RULE_PATH_TRAVERSAL:
-        return rule_path_traversal(input);
+        return rule_path_traversal(input, matched);
     case RULE_REFLECTED_XSS:
-        return rule_reflected_xss(input);
+        return rule_reflected_xss(input, matched);
     case RULE_SQL_INJECTION:
-        return rule_sql_injection(input);
+        return rule_sql_injection(input, matched);
     case RULE_CMD_INJECTION:
-        return rule_cmd_injection(input);
+        return rule_cmd_injection(input, matched);
     case RULE_NOSQL_MONGO:
-        return rule_nosql_mongo(input);
+        return rule_nosql_mongo(input, matched);
     case RULE_BOT_BLOCKER:
-        return is_user_agent && find_bot(input) != NULL ? SCORE_ATTACK : 0;
+        return rule_bot_blocker(input, is_user_agent, matched);
     default:
         return 0;
     }
+}
+
+/* Whether a score is reported: an attack always, a worth-watching sign only when asked for. */
+static int is_reported(double score, uint64_t options)
+{
+    return score >= SCORE_ATTACK || (score > 0 && (options & OPT_PREFER_WORTH_WATCHING) != 0);
 }
 
 static int evaluate(const char *function, const char *input, uint64_t input_type, uint64_t rules, uint64_t options,
@@ -586,17 +633,20 @@ static int evaluate(const char *function, const char *input, uint64_t input_type
     }
     for (rule = RULE_UNSAFE_FILE_UPLOAD; rule <= RULE_BOT_BLOCKER; rule <<= 1)
     {
+        const char *matched;
         double score;
         if ((rules & rule) == 0)
         {
             continue;
         }
-        score = score_rule(rule, input, is_user_agent);
-        if (score >= SCORE_ATTACK || (score > 0 && (options & OPT_PREFER_WORTH_WATCHING) != 0))
+        score = score_rule(rule, input, is_user_agent, &matched);
+        if (is_reported(score, options))
         {
+            memset(&found[count], 0, sizeof found[count]);
             found[count].rule_id = rule;
             found[count].input_type = input_type;
             found[count].score = score;
+            strncpy(found[count].matched_ids, matched, sizeof found[count].matched_ids - 1);
             count++;
         }
     }
@@ -938,4 +988,529 @@ TC_EXPORT uint8_t does_file_path_bypass_security(const char *path_text, uint8_t 
         }
     }
     return (uint8_t)(is_custom_code && is_dangerous_path(path_text));
+}
+
+/* ---- batch evaluations (FlatBuffers in, FlatBuffers out) ---------------------------------- */
+
+/*
+ * The buffers follow the FlatBuffers format: little-endian; the buffer starts with the uoffset
+ * of the root table; a table starts with an soffset to its vtable (vtable = table - soffset); a
+ * vtable holds its length, the table's length, then a ushort offset per field (0 = absent); a
+ * uoffset field points forward to a vector (u32 count, then the items) or string (u32 length,
+ * UTF-8, NUL). Tables read here:
+ *   Inputs        {0: [string] input_values, 1: [string] input_keys, 2: [u64] input_types,
+ *                  3: u64 rules, 4: u64 eval_options}
+ *   GroupedInputs {0: u64 rules, 1: u64 eval_options, 2: [GroupInputs] input_groups, 3: bool timing}
+ *   GroupInputs   {0: u64 input_type, 1: [string] inputs (key, value, key, value, ...)}
+ * Tables written:
+ *   Results        {0: [Finding] findings}
+ *   Finding        {0: [string] matched_ids, 1: u64 rule_id, 2: u64 input_type, 3: u32 input_index,
+ *                   4: double score}
+ *   GroupedOutputs {0: [GroupFinding] findings, 1: [Timing] elapsed_times}
+ *   GroupFinding   {0: u64 input_type, 1: u64 rule_id, 2: u32 group_index, 3: u32 input_index
+ *                   (the pair's place in its group), 4: [string] matched_ids, 5: double score}
+ *   Timing         {0: u64 rule_id, 1: i64 nanoseconds}
+ * Each input is evaluated by the rules above (BotBlocker needs a HeaderValue input whose key is
+ * User-Agent). A grouped batch with timing set gets one Timing per input and requested rule, in the
+ * order of the groups, their inputs and the rule bits; the time is measured around the rule.
+ */
+
+
+typedef struct
+{
+    const uint8_t *data;
+    size_t length;
+    int bad; /* set when a read falls outside the buffer */
+} FbReader;
+
+static uint64_t fb_read(FbReader *r, size_t offset, size_t size)
+{
+    uint64_t value = 0;
+    size_t i;
+    if (offset > r->length || size > r->length - offset)
+    {
+        r->bad = 1;
+        return 0;
+    }
+    for (i = 0; i < size; i++)
+    {
+        value |= (uint64_t)r->data[offset + i] << (8 * i);
+    }
+    return value;
+}
+
+/* The position a uoffset at offset points to. */
+static size_t fb_deref(FbReader *r, size_t offset)
+{
+    uint32_t value = (uint32_t)fb_read(r, offset, 4);
+    if (value == 0 || offset + value >= r->length)
+    {
+        r->bad = 1;
+        return 0;
+    }
+    return offset + value;
+}
+
+/* The position of field index of the table at table, or 0 when it is absent. */
+static size_t fb_field(FbReader *r, size_t table, unsigned index)
+{
+    int32_t soffset = (int32_t)(uint32_t)fb_read(r, table, 4);
+    int64_t vtable = (int64_t)table - soffset;
+    uint16_t vtable_length, field;
+    if (vtable < 0 || (uint64_t)vtable >= r->length)
+    {
+        r->bad = 1;
+        return 0;
+    }
+    vtable_length = (uint16_t)fb_read(r, (size_t)vtable, 2);
+    if (4u + 2u * index >= vtable_length)
+    {
+        return 0;
+    }
+    field = (uint16_t)fb_read(r, (size_t)vtable + 4 + 2 * index, 2);
+    return field == 0 ? 0 : table + field;
+}
+
+static uint64_t fb_u64_field(FbReader *r, size_t table, unsigned index)
+{
+    size_t field = fb_field(r, table, index);
+    return field == 0 ? 0 : fb_read(r, field, 8);
+}
+
+/* The vector a uoffset field points to: its item count and where its items start. */
+static size_t fb_vector_field(FbReader *r, size_t table, unsigned index, uint32_t *count)
+{
+    size_t field = fb_field(r, table, index), vector;
+    *count = 0;
+    if (field == 0)
+    {
+        return 0;
+    }
+    vector = fb_deref(r, field);
+    *count = (uint32_t)fb_read(r, vector, 4);
+    if (r->bad || *count > (r->length - vector - 4) / 4)
+    {
+        r->bad = 1;
+        *count = 0;
+        return 0;
+    }
+    return vector + 4;
+}
+
+/* A NUL-terminated copy of the string the uoffset at offset points to (free it), or NULL. */
+static char *fb_string_copy(FbReader *r, size_t offset)
+{
+    size_t string = fb_deref(r, offset), length;
+    char *copy;
+    length = (size_t)fb_read(r, string, 4);
+    if (r->bad || length > r->length - string - 4)
+    {
+        r->bad = 1;
+        return NULL;
+    }
+    copy = (char *)malloc(length + 1);
+    if (copy != NULL)
+    {
+        memcpy(copy, r->data + string + 4, length);
+        copy[length] = '\0';
+    }
+    return copy;
+}
+
+/* Growable output buffer, laid out front to back so that every uoffset points forward. */
+typedef struct
+{
+    uint8_t *data;
+    size_t length;
+    size_t capacity;
+    int failed;
+} FbBuilder;
+
+static size_t fb_allocate(FbBuilder *b, size_t size, size_t alignment)
+{
+    size_t start = (b->length + alignment - 1) / alignment * alignment;
+    if (b->failed)
+    {
+        return 0;
+    }
+    if (start + size > b->capacity)
+    {
+        size_t capacity = b->capacity == 0 ? 256 : b->capacity;
+        uint8_t *grown;
+        while (start + size > capacity)
+        {
+            capacity *= 2;
+        }
+        grown = (uint8_t *)realloc(b->data, capacity);
+        if (grown == NULL)
+        {
+            b->failed = 1;
+            return 0;
+        }
+        memset(grown + b->capacity, 0, capacity - b->capacity);
+        b->data = grown;
+        b->capacity = capacity;
+    }
+    b->length = start + size;
+    return start;
+}
+
+static void fb_write(FbBuilder *b, size_t offset, uint64_t value, size_t size)
+{
+    size_t i;
+    if (b->failed)
+    {
+        return;
+    }
+    for (i = 0; i < size; i++)
+    {
+        b->data[offset + i] = (uint8_t)(value >> (8 * i));
+    }
+}
+
+static void fb_write_uoffset(FbBuilder *b, size_t at, size_t target)
+{
+    fb_write(b, at, (uint64_t)(target - at), 4);
+}
+
+static void fb_write_double(FbBuilder *b, size_t at, double value)
+{
+    uint64_t bits;
+    memcpy(&bits, &value, sizeof bits);
+    fb_write(b, at, bits, 8);
+}
+
+/* Starts a table of size bytes (8-aligned) and points the uoffset at `at` to it. */
+static size_t fb_start_table(FbBuilder *b, size_t at, size_t size)
+{
+    size_t table = fb_allocate(b, size, 8);
+    fb_write_uoffset(b, at, table);
+    return table;
+}
+
+/* Writes the vtable of the table (field_offsets[i] = offset of field i, 0 = absent). */
+static void fb_end_table(FbBuilder *b, size_t table, size_t size, const uint16_t *field_offsets, unsigned fields)
+{
+    size_t vtable_length = 4 + 2 * (size_t)fields, vtable = fb_allocate(b, vtable_length, 2);
+    unsigned i;
+    fb_write(b, vtable, vtable_length, 2);
+    fb_write(b, vtable + 2, size, 2);
+    for (i = 0; i < fields; i++)
+    {
+        fb_write(b, vtable + 4 + 2 * i, field_offsets[i], 2);
+    }
+    fb_write(b, table, (uint64_t)(uint32_t)(int32_t)((int64_t)table - (int64_t)vtable), 4);
+}
+
+/* Starts a vector of count uoffset items and points the uoffset at `at` to it; returns item 0. */
+static size_t fb_start_vector(FbBuilder *b, size_t at, size_t count)
+{
+    size_t vector = fb_allocate(b, 4 + 4 * count, 4);
+    fb_write_uoffset(b, at, vector);
+    fb_write(b, vector, count, 4);
+    return vector + 4;
+}
+
+static void fb_write_string(FbBuilder *b, size_t at, const char *text)
+{
+    size_t length = strlen(text), string = fb_allocate(b, 4 + length + 1, 4);
+    fb_write_uoffset(b, at, string);
+    fb_write(b, string, length, 4);
+    if (!b->failed)
+    {
+        memcpy(b->data + string + 4, text, length + 1);
+    }
+}
+
+/* A finding of a batch, kept until the output is written. */
+typedef struct
+{
+    uint64_t rule_id;
+    uint64_t input_type;
+    uint32_t group_index;
+    uint32_t input_index;
+    double score;
+    const char *matched;
+} BatchFinding;
+
+typedef struct
+{
+    uint64_t rule_id;
+    int64_t nanoseconds;
+} BatchTiming;
+
+typedef struct
+{
+    BatchFinding *findings;
+    size_t finding_count;
+    BatchTiming *timings;
+    size_t timing_count;
+    int failed;
+} BatchOutput;
+
+static void *grow_array(void *items, size_t count, size_t item_size, int *failed)
+{
+    /* grows in steps of 64 items */
+    if (count % 64 == 0)
+    {
+        void *grown = realloc(items, (count + 64) * item_size);
+        if (grown == NULL)
+        {
+            *failed = 1;
+            return items;
+        }
+        return grown;
+    }
+    return items;
+}
+
+static int64_t now_nanoseconds(void)
+{
+    struct timespec ts;
+    clock_gettime(CLOCK_MONOTONIC, &ts);
+    return (int64_t)ts.tv_sec * 1000000000 + ts.tv_nsec;
+}
+
+/* Evaluates one input against every requested rule, adding findings (and timings). */
+static void evaluate_batch_input(BatchOutput *out, const char *key, const char *value, uint64_t input_type,
+                                 uint32_t group_index, uint32_t input_index, uint64_t rules, uint64_t options,
+                                 int with_timing)
+{
+    int is_user_agent = input_type == INPUT_HEADER_VALUE && key != NULL && equals_ci(key, "User-Agent");
+    uint64_t rule;
+    for (rule = RULE_UNSAFE_FILE_UPLOAD; rule <= RULE_BOT_BLOCKER && !out->failed; rule <<= 1)
+    {
+        const char *matched;
+        int64_t started;
+        double score;
+        if ((rules & rule) == 0)
+        {
+            continue;
+        }
+        started = now_nanoseconds();
+        score = score_rule(rule, value, is_user_agent, &matched);
+        if (with_timing)
+        {
+            out->timings = (BatchTiming *)grow_array(out->timings, out->timing_count, sizeof(BatchTiming), &out->failed);
+            if (!out->failed)
+            {
+                out->timings[out->timing_count].rule_id = rule;
+                out->timings[out->timing_count].nanoseconds = now_nanoseconds() - started;
+                out->timing_count++;
+            }
+        }
+        if (is_reported(score, options))
+        {
+            BatchFinding *finding;
+            out->findings = (BatchFinding *)grow_array(out->findings, out->finding_count, sizeof(BatchFinding),
+                                                       &out->failed);
+            if (out->failed)
+            {
+                return;
+            }
+            finding = &out->findings[out->finding_count++];
+            finding->rule_id = rule;
+            finding->input_type = input_type;
+            finding->group_index = group_index;
+            finding->input_index = input_index;
+            finding->score = score;
+            finding->matched = matched;
+        }
+    }
+}
+
+static void free_batch_output(BatchOutput *out)
+{
+    free(out->findings);
+    free(out->timings);
+}
+
+/* Hands the built buffer to the caller, or fails. */
+static int finish_batch(const char *function, FbBuilder *b, size_t *result_size, uint8_t **result)
+{
+    if (b->failed)
+    {
+        free(b->data);
+        return set_error(function, "out of memory");
+    }
+    *result = b->data;
+    *result_size = b->length;
+    return 0;
+}
+
+TC_EXPORT int evaluate_input_batch(const uint8_t *buffer, uint32_t buffer_size, size_t *result_size, uint8_t **result)
+{
+    static const char *const function = "evaluate_input_batch";
+    FbReader r = {buffer, buffer_size, 0};
+    BatchOutput out = {NULL, 0, NULL, 0, 0};
+    FbBuilder b = {NULL, 0, 0, 0};
+    size_t root, values, keys, types, findings, i;
+    uint32_t value_count, key_count, type_count;
+    uint64_t rules, options;
+    clear_error();
+    if (result_size == NULL || result == NULL)
+    {
+        return set_error(function, "result pointers are NULL");
+    }
+    *result_size = 0;
+    *result = NULL;
+    if (buffer == NULL || buffer_size < 8)
+    {
+        return set_error(function, "input buffer is NULL or too short");
+    }
+    root = fb_deref(&r, 0);
+    values = fb_vector_field(&r, root, 0, &value_count);
+    keys = fb_vector_field(&r, root, 1, &key_count);
+    types = fb_vector_field(&r, root, 2, &type_count);
+    rules = fb_u64_field(&r, root, 3);
+    options = fb_u64_field(&r, root, 4);
+    if (!r.bad && type_count != value_count)
+    {
+        return set_error(function, "%u input values but %u input types", value_count, type_count);
+    }
+    if (!r.bad && (types == 0 ? 0 : type_count) > (buffer_size - types) / 8)
+    {
+        r.bad = 1;
+    }
+    for (i = 0; i < value_count && !r.bad && !out.failed; i++)
+    {
+        char *value = fb_string_copy(&r, values + 4 * i);
+        char *key = i < key_count ? fb_string_copy(&r, keys + 4 * i) : NULL;
+        if (value != NULL)
+        {
+            evaluate_batch_input(&out, key, value, fb_read(&r, types + 8 * i, 8), 0, (uint32_t)i, rules, options, 0);
+        }
+        free(value);
+        free(key);
+    }
+    if (r.bad)
+    {
+        free_batch_output(&out);
+        return set_error(function, "malformed Inputs buffer");
+    }
+    log_line(LEVEL_DEBUG, "%s: %u input(s), rules 0x%llx, %u finding(s)", function, value_count,
+             (unsigned long long)rules, (unsigned)out.finding_count);
+
+    /* Results { findings: [Finding] } */
+    fb_allocate(&b, 4, 4);
+    {
+        size_t table = fb_start_table(&b, 0, 8);
+        const uint16_t fields[] = {4};
+        findings = fb_start_vector(&b, table + 4, out.finding_count);
+        for (i = 0; i < out.finding_count; i++)
+        {
+            /* Finding: soffset 0, matched_ids 4, rule_id 8, input_type 16, score 24, input_index 32 */
+            const uint16_t finding_fields[] = {4, 8, 16, 32, 24};
+            size_t finding = fb_start_table(&b, findings + 4 * i, 36);
+            fb_write(&b, finding + 8, out.findings[i].rule_id, 8);
+            fb_write(&b, finding + 16, out.findings[i].input_type, 8);
+            fb_write_double(&b, finding + 24, out.findings[i].score);
+            fb_write(&b, finding + 32, out.findings[i].input_index, 4);
+            fb_write_string(&b, fb_start_vector(&b, finding + 4, 1), out.findings[i].matched);
+            fb_end_table(&b, finding, 36, finding_fields, 5);
+        }
+        fb_end_table(&b, table, 8, fields, 1);
+    }
+    free_batch_output(&out);
+    return finish_batch(function, &b, result_size, result);
+}
+
+TC_EXPORT int evaluate_grouped_batch(const uint8_t *buffer, uint32_t buffer_size, size_t *result_size,
+                                     uint8_t **result)
+{
+    static const char *const function = "evaluate_grouped_batch";
+    FbReader r = {buffer, buffer_size, 0};
+    BatchOutput out = {NULL, 0, NULL, 0, 0};
+    FbBuilder b = {NULL, 0, 0, 0};
+    size_t root, groups, field, i;
+    uint32_t group_count, g;
+    uint64_t rules, options;
+    int with_timing;
+    clear_error();
+    if (result_size == NULL || result == NULL)
+    {
+        return set_error(function, "result pointers are NULL");
+    }
+    *result_size = 0;
+    *result = NULL;
+    if (buffer == NULL || buffer_size < 8)
+    {
+        return set_error(function, "input buffer is NULL or too short");
+    }
+    root = fb_deref(&r, 0);
+    rules = fb_u64_field(&r, root, 0);
+    options = fb_u64_field(&r, root, 1);
+    groups = fb_vector_field(&r, root, 2, &group_count);
+    field = fb_field(&r, root, 3);
+    with_timing = field != 0 && fb_read(&r, field, 1) != 0;
+    for (g = 0; g < group_count && !r.bad && !out.failed; g++)
+    {
+        size_t group = fb_deref(&r, groups + 4 * (size_t)g), inputs;
+        uint64_t input_type = fb_u64_field(&r, group, 0);
+        uint32_t input_count, n;
+        inputs = fb_vector_field(&r, group, 1, &input_count);
+        if (!r.bad && input_count % 2 != 0)
+        {
+            free_batch_output(&out);
+            return set_error(function, "group %u holds %u strings, not key and value pairs", g, input_count);
+        }
+        for (n = 0; n < input_count / 2 && !r.bad && !out.failed; n++)
+        {
+            char *key = fb_string_copy(&r, inputs + 8 * (size_t)n);
+            char *value = fb_string_copy(&r, inputs + 8 * (size_t)n + 4);
+            if (value != NULL)
+            {
+                evaluate_batch_input(&out, key, value, input_type, g, n, rules, options, with_timing);
+            }
+            free(key);
+            free(value);
+        }
+    }
+    if (r.bad)
+    {
+        free_batch_output(&out);
+        return set_error(function, "malformed GroupedInputs buffer");
+    }
+    log_line(LEVEL_DEBUG, "%s: %u group(s), rules 0x%llx, %u finding(s)", function, group_count,
+             (unsigned long long)rules, (unsigned)out.finding_count);
+
+    /* GroupedOutputs { findings: [GroupFinding], elapsed_times: [Timing] } */
+    fb_allocate(&b, 4, 4);
+    {
+        size_t table = fb_start_table(&b, 0, 12), items;
+        const uint16_t fields[] = {4, 8};
+        items = fb_start_vector(&b, table + 4, out.finding_count);
+        for (i = 0; i < out.finding_count; i++)
+        {
+            /* GroupFinding: soffset 0, group_index 4, input_type 8, rule_id 16, score 24,
+               input_index 32, matched_ids 36 */
+            const uint16_t finding_fields[] = {8, 16, 4, 32, 36, 24};
+            size_t finding = fb_start_table(&b, items + 4 * i, 40);
+            fb_write(&b, finding + 4, out.findings[i].group_index, 4);
+            fb_write(&b, finding + 8, out.findings[i].input_type, 8);
+            fb_write(&b, finding + 16, out.findings[i].rule_id, 8);
+            fb_write_double(&b, finding + 24, out.findings[i].score);
+            fb_write(&b, finding + 32, out.findings[i].input_index, 4);
+            fb_write_string(&b, fb_start_vector(&b, finding + 36, 1), out.findings[i].matched);
+            fb_end_table(&b, finding, 40, finding_fields, 6);
+        }
+        items = fb_start_vector(&b, table + 8, out.timing_count);
+        for (i = 0; i < out.timing_count; i++)
+        {
+            /* Timing: soffset 0, rule_id 8, nanoseconds 16 */
+            const uint16_t timing_fields[] = {8, 16};
+            size_t timing = fb_start_table(&b, items + 4 * i, 24);
+            fb_write(&b, timing + 8, out.timings[i].rule_id, 8);
+            fb_write(&b, timing + 16, (uint64_t)out.timings[i].nanoseconds, 8);
+            fb_end_table(&b, timing, 24, timing_fields, 2);
+        }
+        fb_end_table(&b, table, 12, fields, 2);
+    }
+    free_batch_output(&out);
+    return finish_batch(function, &b, result_size, result);
+}
+
+TC_EXPORT void free_batch_result(uint8_t *result)
+{
+    free(result);
 }

@@ -6,6 +6,7 @@
 using System;
 using System.Collections.Generic;
 using System.Runtime.CompilerServices;
+using FlatSharp;
 using FlatSharp.Internal;
 
 namespace AgentLibFlatbuffersBatch

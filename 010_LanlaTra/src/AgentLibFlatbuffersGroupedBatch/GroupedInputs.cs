@@ -8,8 +8,23 @@ namespace AgentLibFlatbuffersGroupedBatch
     /// renumber or reuse them.
     /// </summary>
     [FlatBufferTable]
-    public class GroupedInputs
+    public partial class GroupedInputs
     {
+        public GroupedInputs()
+        {
+        }
+
+        /// <summary>
+        /// Copies each field of source; the groups go through the clone helpers.
+        /// </summary>
+        public GroupedInputs(GroupedInputs source)
+        {
+            rules = source.rules;
+            eval_options = source.eval_options;
+            input_groups = global::FlatSharp.Compiler.Generated.CloneHelpers_a3248d17c3ef4af0a6fefea198b5c5b4.Clone(source.input_groups);
+            timing = source.timing;
+        }
+
         [FlatBufferItem(0)]
         public virtual ulong rules { get; set; }
 

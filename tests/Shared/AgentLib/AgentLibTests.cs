@@ -1,18 +1,25 @@
 using System;
 using System.IO;
 using System.Linq;
+using System.Text;
 using Xunit;
 
 namespace Telrario.AgentLib.Tests
 {
     /// <summary>
-    /// Each AgentLib call once, through the native rules engine's stand-in (stubs/telrario_c).
+    /// Each AgentLibModule call once, through the native rules engine's stand-in
+    /// (stubs/telrario_c), loaded from runtimes/linux-*/native as AgentLibSearcher finds it.
     /// The engine's log settings are process-wide, so these tests share one collection.
     /// </summary>
     [Collection("AgentLib")]
     public class AgentLibTests
     {
-        private readonly AgentLib _agentLib = new AgentLib();
+        private readonly AgentLibModule _agentLib = new AgentLibModule();
+
+        public AgentLibTests()
+        {
+            _agentLib.Init();
+        }
 
         private static string NewLogDir()
         {
@@ -26,7 +33,7 @@ namespace Telrario.AgentLib.Tests
         {
             var dir = NewLogDir();
             _agentLib.InitWithOptions(true, dir, AgentLibLogLevel.Info);
-            _agentLib.ChangeLogSettings(false, AgentLibLogLevel.Warn);
+            _agentLib.ChangeLogSettings(false);
 
             Assert.Contains("[INFO] initialized, log level INFO", File.ReadAllText(Path.Combine(dir, "telrario_c.log")));
         }
@@ -36,10 +43,10 @@ namespace Telrario.AgentLib.Tests
         {
             var dir = NewLogDir();
             _agentLib.InitWithOptions(true, dir, AgentLibLogLevel.Warn);
-            _agentLib.EvaluateInput("before", InputType.ParameterValue, RuleType.SqlInjection, EvalOptions.None);
+            _agentLib.EvaluateInput("before", InputType.ParameterValue, RuleTypes.SqlInjection, EvalOptions.None);
             _agentLib.ChangeLogSettings(true, AgentLibLogLevel.Debug);
-            _agentLib.EvaluateInput("after", InputType.ParameterValue, RuleType.SqlInjection, EvalOptions.None);
-            _agentLib.ChangeLogSettings(false, AgentLibLogLevel.Warn);
+            _agentLib.EvaluateInput("after", InputType.ParameterValue, RuleTypes.SqlInjection, EvalOptions.None);
+            _agentLib.ChangeLogSettings(false);
 
             var lines = File.ReadAllLines(Path.Combine(dir, "telrario_c.log"));
             Assert.Single(lines, l => l.StartsWith("[DEBUG] evaluate_input:"));
@@ -49,7 +56,7 @@ namespace Telrario.AgentLib.Tests
         public void EvaluateInput_ReportsOnlyTheRuleTheInputTrips()
         {
             var results = _agentLib.EvaluateInput("x' OR 1=1 --", InputType.ParameterValue,
-                RuleType.SqlInjection | RuleType.ReflectedXss | RuleType.CmdInjection, EvalOptions.None);
+                RuleTypes.SqlInjection | RuleTypes.ReflectedXss | RuleTypes.CmdInjection, EvalOptions.None);
 
             var result = Assert.Single(results);
             Assert.Equal(RuleType.SqlInjection, result.RuleType);
@@ -58,13 +65,61 @@ namespace Telrario.AgentLib.Tests
         }
 
         [Fact]
-        public void EvaluateHeaderInput_FlagsAScannerUserAgent()
+        public void EvaluateHeaderInput_NamesTheScannerInAUserAgent()
         {
-            var results = _agentLib.EvaluateHeaderInput("User-Agent", "sqlmap/1.7.2#stable", RuleType.BotBlocker, EvalOptions.None);
+            var results = _agentLib.EvaluateHeaderInput("User-Agent", "sqlmap/1.7.2#stable", RuleTypes.BotBlocker, EvalOptions.None);
 
             var result = Assert.Single(results);
             Assert.Equal(RuleType.BotBlocker, result.RuleType);
             Assert.Equal(InputType.HeaderValue, result.InputType);
+            Assert.Equal("sqlmap", Encoding.UTF8.GetString(result.MatchedIds).TrimEnd('\0'));
+        }
+
+        [Fact]
+        public void EvaluateInputBatch_ReportsEachFindingWithItsInput()
+        {
+            var inputs = new[]
+            {
+                new EvaluateInputBatchItem("x' OR 1=1 --", "q", InputType.ParameterValue),
+                new EvaluateInputBatchItem("plain words", "name", InputType.ParameterValue),
+                new EvaluateInputBatchItem("sqlmap/1.7", "User-Agent", InputType.HeaderValue),
+            };
+
+            var results = _agentLib.EvaluateInputBatch(inputs, RuleTypes.SqlInjection | RuleTypes.BotBlocker, EvalOptions.None);
+
+            Assert.Equal(2, results.Count);
+            Assert.Equal("q", results[0].Input.Key);
+            Assert.Equal(RuleType.SqlInjection, results[0].RuleType);
+            Assert.Equal(new[] { "or" }, results[0].MatchedIds);
+            Assert.Equal("sqlmap/1.7", results[1].Input.Value);
+            Assert.Equal(InputType.HeaderValue, results[1].Input.Type);
+            Assert.Equal(RuleType.BotBlocker, results[1].RuleType);
+            Assert.Equal(new[] { "sqlmap" }, results[1].MatchedIds);
+        }
+
+        [Fact]
+        public void EvaluateGroupedBatch_ReportsFindingsAndATimingPerInputAndRule()
+        {
+            var inputs = new[]
+            {
+                new EvaluateInputBatchItem("<script>alert(1)</script>", "a", InputType.ParameterValue),
+                new EvaluateInputBatchItem("fine", "b", InputType.ParameterValue),
+                new EvaluateInputBatchItem("Nikto/2.5", "User-Agent", InputType.HeaderValue),
+            };
+
+            var results = _agentLib.EvaluateGroupedBatch(inputs, RuleTypes.ReflectedXss | RuleTypes.BotBlocker, EvalOptions.None);
+
+            Assert.Equal(2, results.Findings.Count);
+            var xss = results.Findings.Single(f => f.RuleType == RuleType.ReflectedXss);
+            Assert.Equal("<script>alert(1)</script>", xss.Value);
+            Assert.Equal(InputType.ParameterValue, xss.Type);
+            var bot = results.Findings.Single(f => f.RuleType == RuleType.BotBlocker);
+            Assert.Equal("Nikto/2.5", bot.Value);
+            Assert.Equal(new[] { "nikto" }, bot.MatchedIds);
+            Assert.Equal(
+                new[] { "<script>alert(1)</script> ReflectedXss", "<script>alert(1)</script> BotBlocker", "fine ReflectedXss", "fine BotBlocker", "Nikto/2.5 ReflectedXss", "Nikto/2.5 BotBlocker" },
+                results.Timings.Select(t => t.Value + " " + t.RuleType));
+            Assert.All(results.Timings, t => Assert.True(t.Nanoseconds >= 0));
         }
 
         [Fact]
@@ -73,12 +128,13 @@ namespace Telrario.AgentLib.Tests
             const string input = "x' OR '1'='1";
             var query = "SELECT * FROM users WHERE name = '" + input + "'";
 
-            var result = _agentLib.CheckQueryForSqlInjection(query.IndexOf(input, StringComparison.Ordinal), input.Length, DatabaseType.SqlServer, query);
+            var result = _agentLib.CheckQueryForSqlInjection(34, input.Length, DatabaseType.SqlServer, query);
 
             Assert.Equal(33UL, result.StartIndex);
             Assert.Equal(36UL, result.BoundaryOverrunIndex);
             Assert.Equal(46UL, result.EndIndex);
             Assert.Equal(47UL, result.InputBoundaryIndex);
+            Assert.Null(_agentLib.CheckQueryForSqlInjection(34, 3, DatabaseType.SqlServer, "SELECT * FROM users WHERE name = 'bob'"));
         }
 
         [Fact]

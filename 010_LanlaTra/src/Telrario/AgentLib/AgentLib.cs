@@ -15,6 +15,14 @@ namespace Telrario.AgentLib
 
     public readonly struct EvalBatchResult
     {
+        public EvalBatchResult(EvaluateInputBatchItem input, RuleType ruleType, double score, IReadOnlyList<string> matchedIds)
+        {
+            Input = input;
+            RuleType = ruleType;
+            Score = score;
+            MatchedIds = matchedIds;
+        }
+
         public EvaluateInputBatchItem Input { get; }
         public RuleType RuleType { get; }
         public double Score { get; }
@@ -38,11 +46,19 @@ namespace Telrario.AgentLib
     }
 
     /// <summary>
-    /// With get-only properties and no constructor shown, a value created with new has null Value
-    /// and MatchedIds and a zero Score.
+    /// A value created with the parameterless new has null Value and MatchedIds and a zero Score.
     /// </summary>
     public readonly struct EvalGroupedBatchFinding
     {
+        public EvalGroupedBatchFinding(InputType type, string value, RuleType ruleType, double score, IReadOnlyList<string> matchedIds)
+        {
+            Type = type;
+            Value = value;
+            RuleType = ruleType;
+            Score = score;
+            MatchedIds = matchedIds;
+        }
+
         public InputType Type { get; }
         public string Value { get; }
         public RuleType RuleType { get; }
@@ -52,6 +68,14 @@ namespace Telrario.AgentLib
 
     public readonly struct EvalGroupedBatchTiming
     {
+        public EvalGroupedBatchTiming(InputType type, string value, RuleType ruleType, long nanoseconds)
+        {
+            Type = type;
+            Value = value;
+            RuleType = ruleType;
+            Nanoseconds = nanoseconds;
+        }
+
         public InputType Type { get; }
         public string Value { get; }
         public RuleType RuleType { get; }
@@ -71,6 +95,13 @@ namespace Telrario.AgentLib
 
     public readonly struct EvaluateInputBatchItem
     {
+        public EvaluateInputBatchItem(string value, string key, InputType type)
+        {
+            Value = value;
+            Key = key;
+            Type = type;
+        }
+
         public string Value { get; }
         public string Key { get; }
         public InputType Type { get; }

@@ -89,11 +89,11 @@ namespace Telrario.AgentLib
                 var current = results;
                 // The native count is a pointer-sized unsigned value; comparing as ulong avoids
                 // narrowing it to int.
-                for (ulong i = 0uL; i < num.ToUInt64(); i++)
+                for (ulong i = 0uL; i < (ulong)num; i++)
                 {
                     var cevalResult = Marshal.PtrToStructure<CEvalResult>(current);
-                    // Advance by one struct size per element: with a size of 24 bytes, element 2
-                    // starts at results + 48.
+                    // Advance by one struct size per element: with a size of 88 bytes, element 2
+                    // starts at results + 176.
                     current = IntPtr.Add(current, _evalResultSize);
                     list.Add(new EvalResult
                     {
@@ -129,7 +129,7 @@ namespace Telrario.AgentLib
                 var current = results;
                 // Same walk as EvaluateInput; the pointer advance happens after the copy here,
                 // which reads the same elements in the same order.
-                for (ulong i = 0uL; i < num.ToUInt64(); i++)
+                for (ulong i = 0uL; i < (ulong)num; i++)
                 {
                     var cevalResult = Marshal.PtrToStructure<CEvalResult>(current);
                     list.Add(new EvalResult
