@@ -13,7 +13,6 @@ using NLog.Layouts;
 using NLog.LayoutRenderers;
 using NLog.Targets;
 using NLog.Targets.Wrappers;
-using DalteNo.Logs.Internal.Rules;
 
 
 namespace DalteNo.Logs

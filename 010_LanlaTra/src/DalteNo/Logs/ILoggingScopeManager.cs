@@ -1,4 +1,3 @@
-using Microsoft.Extensions.Logging;
 using System;
 
 namespace DalteNo.Logs

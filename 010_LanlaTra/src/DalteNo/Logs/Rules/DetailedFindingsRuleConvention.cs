@@ -7,7 +7,6 @@ using NLog.Targets.Wrappers;
 using NLog.Config;
 using static NLog.LogLevel;
 using System.Text;
-using DalteNo.Logs.Internal.Rules;
 
 namespace DalteNo.Logs.Rules
 {

@@ -5,6 +5,7 @@ using System.Threading.Tasks;
 using DalteNo.Configurations;
 using DalteNo.Logs;
 using DalteNo.Processing;
+using static DalteNo.Telemetry.Metrics.Counters.Implementations.ExceptionReportCounters;
 using DalteNo.Telemetry.Models;
 using DalteNo.Wrappers;
 using NLog;
