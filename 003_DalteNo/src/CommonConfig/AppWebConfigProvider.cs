@@ -3,7 +3,6 @@ using System.Collections.Generic;
 
 using DalteNo.TeamServerMessages;
 using DalteNo.Wrappers;
-using DalteNo.IO;
 using DalteNo.TeamServerMessages.AppCreate;
 
 namespace DalteNo.CommonConfig

@@ -2,6 +2,8 @@ using System;
 using System.Collections.Generic;
 using System.Security.Cryptography;
 using DalteNo.Utilities;
+using DalteNo.CommonConfig.Providers;
+using DalteNo.CommonConfig.Serialization;
 
 namespace DalteNo.CommonConfig
 {
@@ -44,22 +46,22 @@ namespace DalteNo.CommonConfig
 
         private CachingConfigProvider _configCache { get; }
 
-        public virtual string GetStringValue(string name, TeamServerMessages.Features features = null, TeamServerMessages.AppCreationSettings appSettings = null)
+        public virtual string GetStringValue(string name, TeamServerMessages.Features features = null, TeamServerMessages.AppCreate.AppCreationSettings appSettings = null)
         {
             return _configCache.GetStringValue(name, features, appSettings);
         }
 
-        public virtual int GetIntValue(string name, TeamServerMessages.Features features = null, TeamServerMessages.AppCreationSettings appSettings = null)
+        public virtual int GetIntValue(string name, TeamServerMessages.Features features = null, TeamServerMessages.AppCreate.AppCreationSettings appSettings = null)
         {
             return _configCache.GetIntValue(name, features, appSettings);
         }
 
-        public virtual bool GetBoolValue(string name, TeamServerMessages.Features features = null, TeamServerMessages.AppCreationSettings appSettings = null)
+        public virtual bool GetBoolValue(string name, TeamServerMessages.Features features = null, TeamServerMessages.AppCreate.AppCreationSettings appSettings = null)
         {
             return _configCache.GetBoolValue(name, features, appSettings);
         }
 
-        public virtual string[] GetStringArrayValue(string name, TeamServerMessages.Features features = null, TeamServerMessages.AppCreationSettings appSettings = null)
+        public virtual string[] GetStringArrayValue(string name, TeamServerMessages.Features features = null, TeamServerMessages.AppCreate.AppCreationSettings appSettings = null)
         {
             return _configCache.GetStringArrayValue(name, features, appSettings);
         }
@@ -87,7 +89,7 @@ namespace DalteNo.CommonConfig
             _configCache.CheckForServerConfigChanges(currentFeatures, newFeatures);
         }
 
-        public virtual void CheckForAppConfigChanges(TeamServerMessages.AppCreationSettings currentSettings, TeamServerMessages.AppCreationSettings newSettings)
+        public virtual void CheckForAppConfigChanges(TeamServerMessages.AppCreate.AppCreationSettings currentSettings, TeamServerMessages.AppCreate.AppCreationSettings newSettings)
         {
             _configCache.CheckForAppConfigChanges(currentSettings, newSettings);
         }

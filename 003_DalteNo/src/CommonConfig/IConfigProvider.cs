@@ -3,6 +3,7 @@ using DalteNo.TeamServerMessages;
 using System;
 using System.Collections.Generic;
 using DalteNo.TeamServerMessages.AppCreate;
+using DalteNo.CommonConfig.Serialization;
 
 namespace DalteNo.CommonConfig
 {

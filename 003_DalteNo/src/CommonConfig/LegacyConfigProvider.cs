@@ -8,10 +8,9 @@ using DalteNo.TeamServerMessages;
 using DalteNo.Utilities;
 using DalteNo.CommonConfig;
 using DalteNo.Wrappers;
-using SyslogConnectionType = DalteNo.TeamServerMessages.Protect.SyslogConnectionType;
-using SyslogSeverity = DalteNo.TeamServerMessages.Protect.SyslogSeverity;
+using SyslogConnectionType = DalteNo.TeamServerMessages.Protect.Syslog.SyslogConnectionType;
+using SyslogSeverity = DalteNo.TeamServerMessages.Protect.Syslog.SyslogSeverity;
 using System.Threading;
-using DalteNo.IO;
 using DalteNo.TeamServerMessages.AppCreate;
 
 namespace DalteNo.CommonConfig

@@ -4,6 +4,7 @@ using DalteNo.Utilities;
 using System.Collections.Generic;
 using System.Linq;
 using System.Timers;
+using DalteNo.CommonConfig.Providers;
 
 namespace DalteNo.CommonConfig
 {

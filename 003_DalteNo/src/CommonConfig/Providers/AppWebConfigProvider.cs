@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using DalteNo.CommonConfig.Serialization;
 using DalteNo.Wrappers;
 using DalteNo.TeamServerMessages;
+using DalteNo.TeamServerMessages.AppCreate;
 
 namespace DalteNo.CommonConfig.Providers
 {

@@ -9,6 +9,7 @@ using DalteNo.Logs;
 using DalteNo.Utilities;
 using System.Linq;
 using DalteNo.TeamServerMessages;
+using DalteNo.TeamServerMessages.AppCreate;
 
 namespace DalteNo.CommonConfig.Providers
 {

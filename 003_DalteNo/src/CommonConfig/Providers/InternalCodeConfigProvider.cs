@@ -188,7 +188,7 @@ namespace DalteNo.CommonConfig.Providers
         /// <param name="features">Optional set of features.</param>
         /// <param name="appSettings">Optional app settings.</param>
         /// <returns>True if configuration value provided</returns>
-        public bool GetValue(string name, out object value, DalteNo.TeamServerMessages.Features features = null, DalteNo.TeamServerMessages.AppCreationSettings appSettings = null)
+        public bool GetValue(string name, out object value, DalteNo.TeamServerMessages.Features features = null, DalteNo.TeamServerMessages.AppCreate.AppCreationSettings appSettings = null)
 
         {
             // Only this provider's own dictionary is consulted, and features and appSettings are
@@ -231,7 +231,7 @@ namespace DalteNo.CommonConfig.Providers
         /// <param name="newSettings">Ignored.</param>
         /// 
         /// <param name="currentSettings">Ignored.</param>
-        public void CheckForAppConfigChanges(DalteNo.TeamServerMessages.AppCreationSettings currentSettings, DalteNo.TeamServerMessages.AppCreationSettings newSettings)
+        public void CheckForAppConfigChanges(DalteNo.TeamServerMessages.AppCreate.AppCreationSettings currentSettings, DalteNo.TeamServerMessages.AppCreate.AppCreationSettings newSettings)
         {
             return;
         }

@@ -7,6 +7,7 @@ using DalteNo.CommonConfig.Constants;
 using DalteNo.TeamServerMessages;
 using DalteNo.Utilities;
 using DalteNo.Wrappers;
+using DalteNo.TeamServerMessages.AppCreate;
 
 namespace DalteNo.CommonConfig.Providers
 {

@@ -3,6 +3,7 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using DalteNo.TeamServerMessages.AppCreate;
+using DalteNo.CommonConfig.Serialization;
 
 
 namespace DalteNo.CommonConfig.TeamServer

@@ -2,6 +2,7 @@ using DalteNo.CommonConfig.Enums;
 using DalteNo.TeamServerMessages;
 using DalteNo.TeamServerMessages.Protect;
 using System;
+using DalteNo.TeamServerMessages.Protect.Syslog;
 
 namespace DalteNo.CommonConfig.Util
 {

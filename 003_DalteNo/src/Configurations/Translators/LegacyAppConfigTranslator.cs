@@ -13,7 +13,7 @@ namespace DalteNo.Configurations.Translators
         /// Both legacy translators report this same dialect, so the dialect alone does not tell
         /// them apart.
         /// </summary>
-        public Models.KeyDialect Dialect => Models.KeyDialect.LegacyAppConfig;
+        public Internals.Models.KeyDialect Dialect => Internals.Models.KeyDialect.LegacyAppConfig;
 
         /// <summary>
         /// First choice for each modern key: the prefixed web.config name.

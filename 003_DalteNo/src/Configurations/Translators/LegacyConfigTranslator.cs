@@ -12,7 +12,7 @@ namespace DalteNo.Configurations.Translators
         /// <summary>
         /// Shares the LegacyAppConfig dialect with LegacyAppConfigTranslator.
         /// </summary>
-        public Models.KeyDialect Dialect => Models.KeyDialect.LegacyAppConfig;
+        public Internals.Models.KeyDialect Dialect => Internals.Models.KeyDialect.LegacyAppConfig;
 
         /// <summary>
         /// Several modern keys map to the same legacy name, for example both auto_update keys map

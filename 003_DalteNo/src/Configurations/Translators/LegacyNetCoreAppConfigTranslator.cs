@@ -1,5 +1,5 @@
 using System.Collections.Generic;
-using DalteNo.Configurations.Models;
+using DalteNo.Configurations.Internals.Models;
 using DalteNo.Configurations.Internals.Models;
 using DalteNo.Configurations.Internals.Translators;
 

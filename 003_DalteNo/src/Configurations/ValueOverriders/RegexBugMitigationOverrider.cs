@@ -1,4 +1,4 @@
-using DalteNo.Configurations.Models;
+using DalteNo.Configurations.Internals.Models;
 using DalteNo.Configurations.ValueProviders;
 using DalteNo.Configurations.Internals.Models;
 using DalteNo.Configurations.Internals.ValueOverriders;

@@ -1,5 +1,5 @@
 using System.Linq;
-using DalteNo.Configurations.Models;
+using DalteNo.Configurations.Internals.Models;
 using DalteNo.Configurations.ValueSources;
 using DalteNo.Configurations.Internals.Models;
 using DalteNo.Configurations.Internals.ValueProviders;

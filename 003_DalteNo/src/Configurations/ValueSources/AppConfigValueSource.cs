@@ -6,7 +6,6 @@ using System.Threading;
 using DalteNo.Wrappers;
 using DalteNo.Utilities;
 using DalteNo.Configurations.Internals.ValueSources;
-using DalteNo.IO;
 
 namespace DalteNo.Configurations.ValueSources
 {
@@ -51,7 +50,7 @@ namespace DalteNo.Configurations.ValueSources
             _fileWatcher.EnableRaisingEvents = true;
         }
 
-        public bool TryGetValue(string key, out string value)
+        public override bool TryGetValue(string key, out string value)
         {
             NameValueCollection appSettings = _configManager.AppSettings;
             // The protected section is optional. Any section that is not a NameValueCollection

@@ -15,7 +15,7 @@ namespace DalteNo.Configurations
     /// All of this ConfigurationShim is going away in the near future but needs
     /// to be in place to get the new configuration subfolders merged.
     /// </summary>
-    public class ConfigurationShim : Config
+    public class ConfigurationShim : CommonConfig.Config
     {
         private readonly IConfiguration configuration;
         private readonly SensorConfigValueSource configValueSource;

@@ -1,6 +1,5 @@
 using System.Collections.Specialized;
 using System.Configuration;
-using DalteNo.IO;
 
 namespace DalteNo.Wrappers {
 	public class ConfigurationManagerWrap : IConfigurationManager {

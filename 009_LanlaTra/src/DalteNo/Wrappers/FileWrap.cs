@@ -1,6 +1,8 @@
 using DalteNo.Utilities;
 using System;
+using System.Collections.Generic;
 using System.IO;
+using System.Linq;
 
 namespace DalteNo.Wrappers {
 	public class FileWrap : IFile {
@@ -72,6 +74,40 @@ namespace DalteNo.Wrappers {
 				return fi.Name;
 			}
 			return string.Empty;
+		}
+
+		public string GetCurrentDirectory() {
+			return Directory.GetCurrentDirectory();
+		}
+
+		public void CreateDirectory(string path) {
+			Directory.CreateDirectory(path);
+		}
+
+		/// <summary>
+		/// Returns the full path with each part spelled as on disk; the path as given when it does
+		/// not exist or cannot be read.
+		/// </summary>
+		public string GetFullNameWithCorrectCase(string filePath) {
+			if (string.IsNullOrEmpty(filePath) || (!File.Exists(filePath) && !Directory.Exists(filePath))) {
+				return filePath;
+			}
+			try {
+				var parts = new List<string>();
+				FileSystemInfo current = new FileInfo(Path.GetFullPath(filePath));
+				var parent = Directory.GetParent(current.FullName);
+				while (parent != null) {
+					parts.Add(parent.EnumerateFileSystemInfos(current.Name).First().Name);
+					current = parent;
+					parent = parent.Parent;
+				}
+				parts.Add(current.FullName);
+				parts.Reverse();
+				return Path.Combine(parts.ToArray());
+			}
+			catch (Exception) {
+				return filePath;
+			}
 		}
 	}
 }

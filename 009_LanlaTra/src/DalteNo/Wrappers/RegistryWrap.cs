@@ -1,9 +1,15 @@
 using DalteNo.Logs;
 using Microsoft.Win32;
 using System;
+using System.Runtime.InteropServices;
 
 namespace DalteNo.Wrappers {
 	public class RegistryWrap : IRegistry {
+		/// <summary>
+		/// The registry exists only on Windows.
+		/// </summary>
+		public bool IsAvailable => RuntimeInformation.IsOSPlatform(OSPlatform.Windows);
+
 		public object GetValue(string keyName, string valueName, object defaultValue) {
 			return GetValue(keyName, valueName, defaultValue, false);
 		}

@@ -1,3 +1,4 @@
+using DalteNo.TeamServerMessages.AppCreate;
 namespace DalteNo.CommonConfig.Providers
 {
     using System.Collections.Generic;

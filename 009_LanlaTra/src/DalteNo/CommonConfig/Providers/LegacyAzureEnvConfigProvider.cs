@@ -4,6 +4,7 @@ using DalteNo.TeamServerMessages;
 using DalteNo.Wrappers;
 using DalteNo.CommonConfig;
 using DalteNo.CommonConfig.Serialization;
+using DalteNo.TeamServerMessages.AppCreate;
 
 namespace DalteNo.CommonConfig.Providers
 {

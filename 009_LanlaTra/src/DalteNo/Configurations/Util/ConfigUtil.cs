@@ -7,6 +7,7 @@ namespace DalteNo.Configurations.Util
     using DalteNo.TeamServerMessages;
     using DalteNo.TeamServerMessages.Protect;
     using Enums;
+    using StackTraceConfiguration = DalteNo.Configurations.Enums.StackTraceConfiguration;
     using Logs;
 
     /// <summary>

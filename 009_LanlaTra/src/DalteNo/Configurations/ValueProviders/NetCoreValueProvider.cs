@@ -4,7 +4,7 @@ namespace DalteNo.Configurations.ValueProviders
 {
     using DalteNo;
     using DalteNo.Configurations;
-    using DalteNo.Configurations.Models;
+    using DalteNo.Configurations.Internals.Models;
 
     /// <summary>
     /// Handles collecting app config for builds that use .Net Core

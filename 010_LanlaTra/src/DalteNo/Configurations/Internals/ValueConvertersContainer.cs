@@ -31,5 +31,19 @@ namespace DalteNo.Configurations.Internals
 
 			return converter.GetDefaultValue();
 		}
+
+		/// <summary>
+		/// Converts a setting's text to the requested type with the converter registered for it;
+		/// false when the text does not parse. An unregistered type throws.
+		/// </summary>
+		public bool TryConvert(Type requestedFormat, string value, out object result)
+		{
+			if (!_converters.TryGetValue(requestedFormat, out var converter))
+			{
+				throw new Exception($"No value converters found for type {requestedFormat.FullName} to convert value {value ?? "(null)"}.");
+			}
+
+			return converter.TryConvert(value, out result);
+		}
 	}
 }

@@ -77,6 +77,11 @@ namespace DalteNo.Configurations.Internals.ValueSources
             this._configValidator = configValidator;
         }
 
+        public override bool TryGetValue(string key, out string value)
+        {
+            return TryGetValue(key, out value, out _);
+        }
+
         public bool TryGetValue(
             string key,
             [NotNullWhen(true)] out string? value,

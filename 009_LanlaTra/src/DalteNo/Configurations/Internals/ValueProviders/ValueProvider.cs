@@ -1,3 +1,4 @@
+using System.Collections.Generic;
 using DalteNo.Configurations.Internals.Models;
 using DalteNo.Configurations.Internals.ValueSources;
 
@@ -8,18 +9,28 @@ namespace DalteNo.Configurations.Internals.ValueProviders
     /// </summary>
     public abstract class ValueProvider : IValueProvider
     {
-        private readonly IValueSource source;
-
         public abstract int Order { get; }
         public abstract string FriendlyName { get; }
 
+        /// <summary>
+        /// Where this provider's values come from, such as a file path; its name unless a provider
+        /// knows more.
+        /// </summary>
+        public virtual string FriendlyMetadata => FriendlyName;
+
         public abstract ConfigurationResponse HandleRequest(ConfigurationRequest request);
-        public IValueSource Source => source;
+
+        /// <summary>
+        /// Adds the values this provider holds for the given keys to the effective configuration
+        /// report; a provider with nothing to report adds nothing.
+        /// </summary>
+        public virtual void PopulateEffectiveConfig(EffectiveConfigData effectiveConfig, IEnumerable<string> keys) { }
+        public IValueSource Source { get; protected set; }
 
         protected ValueProvider() { }
         protected ValueProvider(IValueSource source)
         {
-            this.source = source;
+            Source = source;
         }
 
         /// <summary>
@@ -28,14 +39,12 @@ namespace DalteNo.Configurations.Internals.ValueProviders
         /// </summary>
         protected ConfigurationResponse Handled(string value, TranslatedDialect translatedDialect)
         {
-            return new ConfigurationResponse()
-            {
-                Handler = GetType(),
-                Handled = true,
-                Value = value,
-                Dialect = translatedDialect.Dialect,
-                SourceTranslation = translatedDialect.Key,
-            };
+            return Handled(value, translatedDialect, FriendlyMetadata);
+        }
+
+        protected ConfigurationResponse Handled(string value, TranslatedDialect translatedDialect, string friendlyMetadata)
+        {
+            return new ConfigurationResponse(true, value, GetType(), translatedDialect.Key, translatedDialect.Dialect, friendlyMetadata);
         }
 
         /// <summary>
@@ -44,13 +53,7 @@ namespace DalteNo.Configurations.Internals.ValueProviders
         /// </summary>
         protected ConfigurationResponse NotFound()
         {
-            return new ConfigurationResponse()
-            {
-                Handler = GetType(),
-                Handled = false,
-                Value = null,
-                Dialect = null,
-            };
+            return new ConfigurationResponse(false, null, GetType(), null, null, null);
         }
     }
 }

@@ -146,7 +146,7 @@ namespace DalteNo.Configurations.Internals.ValueSources
             }
             OnSourceChanged(null);
         }
-        public bool TryGetValue(string key, out string value)
+        public override bool TryGetValue(string key, out string value)
         {
             return Values.TryGetValue(key, out value);
         }

@@ -27,7 +27,7 @@ namespace DalteNo.Configurations.Internals.ValueSources
             OnSourceChanged();
         }
 
-        public bool TryGetValue(string key, out string value)
+        public override bool TryGetValue(string key, out string value)
         {
             return this.values.TryGetValue(key, out value);
         }

@@ -1,6 +1,8 @@
 using System;
+using System.Collections.Generic;
 
 using DalteNo.Configurations.Internals.Models;
+using DalteNo.Configurations.Validation;
 
 namespace DalteNo.Configurations.Internals.ValueSources
 {
@@ -19,6 +21,11 @@ namespace DalteNo.Configurations.Internals.ValueSources
         public bool IsInitialized { get; set; } = false;
 
         /// <summary>
+        /// Problems found in the values this source read; null when it has found none.
+        /// </summary>
+        public List<ConfigIssue> Issues { get; protected set; }
+
+        /// <summary>
         /// Raises SourceChanged with an empty argument object when none is given, so handlers never
         /// receive null. With no subscribers it does nothing.
         /// </summary>
@@ -33,5 +40,12 @@ namespace DalteNo.Configurations.Internals.ValueSources
         }
 
         public virtual void Initialize() { }
+
+        /// <summary>
+        /// Sources whose values can change while the agent runs start watching them here.
+        /// </summary>
+        public virtual void StartMonitoringForChanges(IConfiguration config) { }
+
+        public abstract bool TryGetValue(string key, out string value);
     }
 }

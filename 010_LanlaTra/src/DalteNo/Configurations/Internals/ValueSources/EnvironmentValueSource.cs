@@ -71,6 +71,16 @@ namespace DalteNo.Configurations.Internals.ValueSources
             IsInitialized = true;
         }
 
+        /// <summary>
+        /// Reads the variable a key is set by, for example agent.logger.level from
+        /// TELRARIO__AGENT__LOGGER__LEVEL; an empty variable counts as not set.
+        /// </summary>
+        public override bool TryGetValue(string key, out string value)
+        {
+            value = _environmentWrap.GetEnvironmentVariable("TELRARIO__" + key.Replace(".", "__").ToUpperInvariant());
+            return !string.IsNullOrEmpty(value);
+        }
+
         private string TranslateEnvironmentKeyToConfigKey(string key)
         {
             // Substring assumes the prefix is present, which the caller checks; the prefix length
