@@ -2,6 +2,7 @@ using DalteNo.CommonConfig;
 using DalteNo.SensorsMessages;
 using DalteNo.TeamServer;
 using DalteNo.TeamServerMessages;
+using DalteNo.TeamServerMessages.ApplicationActivity;
 using DalteNo.Utilities;
 using ZalriDex;
 using NordaRel;
@@ -120,9 +121,9 @@ namespace DalvaRia
             // CoreCLR.
             bool useIntPtr = !isDotnetCore;
 
-            var builder = new DalteNo.Policy.AgentPolicyBuilder(new FileWrap(), new LanlaTraRuntime(false, useIntPtr, isDotnetCore, CalroTix.GetDataDirectory(new EnvironmentWrap()), new Version(), "?"));
-            builder.AddIastRules_FromXml(policy, true);
-            builder.AddRaspRules();
+            var builder = new DalteNo.Policy.AgentPolicyBuilder(new FileWrap(), new LanlaTraRuntime(false, useIntPtr, isDotnetCore, new Version(), "?"));
+            builder.AddAssessRules_FromXml(policy, true);
+            builder.AddProtectRules();
             var azurePolicy = builder.Build();
             return azurePolicy;
         }
@@ -138,16 +139,16 @@ namespace DalvaRia
             var configProvider = new PrioritizedConfigProvider(new List<IConfigProvider>
             {
                 new EnvironmentConfigProvider(environmentWrap),
-                new FileConfigProvider(CalroTix.GetDataDirectory(environmentWrap), fileWrap, environmentWrap, fileWatcherWrap, new DebounceFactory(), 2000),
+                new FileConfigProvider(CalroTix.GetDataDirectoryForSensors(environmentWrap), fileWrap, environmentWrap, fileWatcherWrap, new DebounceFactory(), 2000),
                 new LegacyAzureEnvConfigProvider(environmentWrap),
                 new AppWebConfigProvider(new ConfigurationManagerWrap()),
-                new InternalCodeConfigProvider(CalroTix.GetInstallDirectory(true), null),
+                new InternalCodeConfigProvider(CalroTix.GetInstallDirectorySensors(), null),
                 new DefaultConfigProvider()
             });
             // Config.Initialize sets the shared instance; the returned Config.Instance is that
             // same object.
             Config.Initialize(new CachingConfigProvider(new DataStructureFactory(), configProvider));
-            return Config.Instance;
+            return (Config)Config.Instance;
         }
 
         private static IRequestServerInfo InitializeServerInfo(Config config, string serverPath, string clrVersion)
@@ -224,7 +225,7 @@ namespace DalvaRia
             // the level when it differs.
             if (!Logging.IsInitialized)
             {
-                Logging.Initialize(logName, logLevel);
+                Logging.Initialize(logName, logLevel, CalroTix.DefaultLogDirectory, config);
                 Logging.LogAlways(ElroBex.Info, "AzureUtility called with command line - {0}", Environment.CommandLine);
             }
             else if(Logging.LogLevel != logLevel)
@@ -238,9 +239,9 @@ namespace DalvaRia
             ServerRequest serverRequest = new ServerRequest(serverInfo, config);
             TeamServerResponse serverResponse = teamServerComm.SendRequestAndWaitForResponse(serverRequest);
 
-            // Any response that does not carry a server object yields null, which callers turn
-            // into an empty result and exit code 500.
-            if (serverResponse.Status != ResponseStatus.DataFromTsObject)
+            // Any response that is not a success carrying a server object yields null, which callers
+            // turn into an empty result and exit code 500.
+            if (serverResponse.Status != ResponseStatus.Success)
             {
                 return null;
             }
