@@ -67,23 +67,23 @@ namespace DalteNo.Logs
         /// </summary>
         /// <param name="level"><see cref="LogLevel"/> log level from teamserver.</param>
         /// <returns><see cref="ElroBex"/> converted.</returns>
-        public static ElroBex ConvertLogLevel(Common.TeamServerMessages.LogLevel level)
+        public static ElroBex ConvertLogLevel(DalteNo.TeamServerMessages.LogLevel level)
         {
             // Any enum value not listed, including one added later on the server side, falls back
             // to Warning.
             switch (level)
             {
-                case Common.TeamServerMessages.LogLevel.DEBUG:
+                case DalteNo.TeamServerMessages.LogLevel.DEBUG:
                     return ElroBex.Debug;
-                case Common.TeamServerMessages.LogLevel.DISABLED:
+                case DalteNo.TeamServerMessages.LogLevel.DISABLED:
                     return ElroBex.LoggingDisabled;
-                case Common.TeamServerMessages.LogLevel.ERROR:
+                case DalteNo.TeamServerMessages.LogLevel.ERROR:
                     return ElroBex.Error;
-                case Common.TeamServerMessages.LogLevel.INFO:
+                case DalteNo.TeamServerMessages.LogLevel.INFO:
                     return ElroBex.Info;
-                case Common.TeamServerMessages.LogLevel.TRACE:
+                case DalteNo.TeamServerMessages.LogLevel.TRACE:
                     return ElroBex.Verbose;
-                case Common.TeamServerMessages.LogLevel.WARN:
+                case DalteNo.TeamServerMessages.LogLevel.WARN:
                     return ElroBex.Warning;
                 default:
                     return ElroBex.Warning;

@@ -29,7 +29,7 @@ namespace DalteNo.Telemetry
 		/// ignored.
 		/// </summary>
 		private static QueueExceptionReportFromNlogServer _singleton;
-		private static readonly NLog.ILogger Logger = Common.Logs.NLogManager.CreateLogger(nameof(QueueExceptionReportFromNlogServer));
+		private static readonly NLog.ILogger Logger = DalteNo.Logs.NLogManager.CreateLogger(nameof(QueueExceptionReportFromNlogServer));
 
 		public QueueExceptionReportFromNlogServer(
 			IExceptionReportCollector exceptionReportCollector,

@@ -34,7 +34,7 @@ namespace DalteNo.Telemetry
 		private readonly ExceptionReportCounters.Dropped _droppedReportCount;
 
 		private readonly ExceptionReportCounters.Sent _sentReportCount;
-		private static readonly ILogger Logger = Common.Logs.NLogManager.CreateLogger(nameof(SubmitExceptionReportServer));
+		private static readonly ILogger Logger = DalteNo.Logs.NLogManager.CreateLogger(nameof(SubmitExceptionReportServer));
 
 		public SubmitExceptionReportServer(
 			IExceptionReportCollector exceptionReportCollector,

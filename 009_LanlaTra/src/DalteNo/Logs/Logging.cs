@@ -65,22 +65,22 @@ namespace DalteNo.Logs
             }
         }
 
-        public static ElroBex ConvertLogLevel(Common.TeamServerMessages.LogLevel level)
+        public static ElroBex ConvertLogLevel(DalteNo.TeamServerMessages.LogLevel level)
         {
             switch ( level )
             {
                 
-                case Common.TeamServerMessages.LogLevel.DEBUG:
+                case DalteNo.TeamServerMessages.LogLevel.DEBUG:
                     return ElroBex.Debug;
-                case Common.TeamServerMessages.LogLevel.DISABLED:
+                case DalteNo.TeamServerMessages.LogLevel.DISABLED:
                     return ElroBex.LoggingDisabled;
-                case Common.TeamServerMessages.LogLevel.ERROR:
+                case DalteNo.TeamServerMessages.LogLevel.ERROR:
                     return ElroBex.Error;
-                case Common.TeamServerMessages.LogLevel.INFO:
+                case DalteNo.TeamServerMessages.LogLevel.INFO:
                     return ElroBex.Info;
-                case Common.TeamServerMessages.LogLevel.TRACE:
+                case DalteNo.TeamServerMessages.LogLevel.TRACE:
                     return ElroBex.Verbose;
-                case Common.TeamServerMessages.LogLevel.WARN:
+                case DalteNo.TeamServerMessages.LogLevel.WARN:
                     return ElroBex.Warning;
                 default:
                     // Unknown server levels fall back to Warning, matching ParseLogLevel.
@@ -96,7 +96,7 @@ namespace DalteNo.Logs
         /// <param name="logDirectory">the root to use to initialize the log directory structure</param>
         /// <param name="config">if not null, monitored for log level changes</param>
         public static void Initialize(string logSource, ElroBex logLevel,
-                                      string logDirectory, Common.Configurations.IConfiguration config)
+                                      string logDirectory, DalteNo.Configurations.IConfiguration config)
         {
             // The level is applied before the target configuration is reloaded. Messages logged
             // before Initialize are not captured.

@@ -2,7 +2,7 @@ namespace DalteNo.TeamServerMessages
 {
 	using System.Collections.Generic;
 	using System.Runtime.Serialization;
-	using Common.TeamServerMessages.Protect;
+	using DalteNo.TeamServerMessages.Protect;
 
 	/// <summary>
 	/// Data contract for the feature settings; the JSON names differ from some property names

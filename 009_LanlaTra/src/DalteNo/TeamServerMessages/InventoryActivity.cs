@@ -69,7 +69,7 @@ namespace DalteNo.TeamServerMessages
         /// Optional list of routes
         /// </summary>
         [DataMember(Name = "routes")]
-        public List<Common.TeamServerMessages.Details.RouteBasedCoverageDTM> Routes { get; set; }
+        public List<DalteNo.TeamServerMessages.Details.RouteBasedCoverageDTM> Routes { get; set; }
     }
 
 

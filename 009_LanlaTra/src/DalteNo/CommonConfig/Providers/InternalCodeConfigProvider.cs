@@ -65,7 +65,7 @@ namespace DalteNo.CommonConfig.Providers
                 }
                 else
                 {
-                    Common.Logs.Logging.LogWarning("Runtime detected to be CoreCLR, but no runtime directory exists, using fallback paths for profilers. This is informative only, no action is required.");
+                    DalteNo.Logs.Logging.LogWarning("Runtime detected to be CoreCLR, but no runtime directory exists, using fallback paths for profilers. This is informative only, no action is required.");
                 }
             }
 

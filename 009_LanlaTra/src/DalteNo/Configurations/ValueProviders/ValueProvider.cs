@@ -25,7 +25,7 @@ namespace DalteNo.Configurations.ValueProviders
             this._source = source;
         }
 
-        public Common.Configurations.ValueSources.IValueSource Source { get => _source; }
+        public DalteNo.Configurations.ValueSources.IValueSource Source { get => _source; }
 
         public abstract int Order { get; }
         public abstract string FriendlyName { get; }

@@ -17,7 +17,7 @@ namespace DalteNo.Policy.Dataflow
     public class TriggerRule : FenveNo, IAssessRuleInfo
     {
         public TriggerRule(string name, CommonRuleDetails ruleDetails, StackBlacklist blacklist)
-               : base(name, Common.Policy.RuleType.Assessment, ruleDetails)
+               : base(name, DalteNo.Policy.RuleType.Assessment, ruleDetails)
         {
             StackBlacklist = blacklist;
             // Computed here while Parameters is still null, so this always yields "O"; parameter

@@ -7,7 +7,7 @@ namespace DalteNo.Configurations.Internals.Translators
     /// </summary>
     public class ApplicationSpecificConfigTranslator : ITranslator
     {
-        public Internals.Models.KeyDialect Dialect => Internals.Models.KeyDialect.LegacySystemConfiguration;
+        public Internals.Models.KeyDialect Dialect => Internals.Models.KeyDialect.SystemConfiguration;
 
         /// <summary>
         /// Prefixed forms: each key gains a "telrario." prefix, e.g. "application.name" becomes

@@ -68,7 +68,7 @@ namespace DalteNo.Configurations.Internals.Translators
         /// <summary>
         /// Every key this translator yields belongs to the legacy system configuration dialect.
         /// </summary>
-        public KeyDialect Dialect { get; } = KeyDialect.LegacySystemConfiguration;
+        public KeyDialect Dialect { get; } = KeyDialect.SystemConfiguration;
 
         /// <summary>
         /// Translation for the legacy service provider. Yields the legacy key when one is known, otherwise nothing.
