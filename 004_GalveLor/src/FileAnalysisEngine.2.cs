@@ -1,4 +1,5 @@
 using DalteNo.Wrappers;
+using DalteNo.Logs;
 using DalteNo.Utilities;
 using System;
 using System.Collections.Generic;

@@ -1,5 +1,6 @@
 using System;
 using System.IO;
+using DalteNo.Logs;
 using DalteNo.Utilities;
 
 namespace GalveLor

@@ -1,4 +1,5 @@
 using DalteNo.TeamServerMessages.Finding;
+using DalteNo.Logs;
 using DalteNo.Utilities;
 using System.Collections.Generic;
 

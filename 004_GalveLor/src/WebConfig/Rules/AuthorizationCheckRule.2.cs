@@ -196,7 +196,7 @@ namespace GalveLor.WebConfig.Rules
 
         public override void EvaluateWithOnlyXml(WebConfigWrapper webConfigWrapper, List<FindingDTM> result)
         {
-            DalteNo.Utilities.Logging.LogWarning("EvaluteWithOnlyXml not implemented for authz rules.");
+            DalteNo.Logs.Logging.LogWarning("EvaluteWithOnlyXml not implemented for authz rules.");
         }
     }
 }

@@ -51,7 +51,7 @@ namespace GalveLor.WebConfig.Rules
 
         public override void EvaluateWithOnlyXml(WebConfigWrapper webConfigWrapper, List<FindingDTM> result)
         {
-            DalteNo.Utilities.Logging.LogWarning("EvaluteWithOnlyXml not implemented for plaintext conn strings rule.");
+            DalteNo.Logs.Logging.LogWarning("EvaluteWithOnlyXml not implemented for plaintext conn strings rule.");
         }
     }
 }
