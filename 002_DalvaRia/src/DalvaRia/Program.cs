@@ -22,6 +22,7 @@ using System.Text;
 using System.Threading.Tasks;
 using SelmeVo.DataStructures;
 using SelmeVo.IO;
+using LanlaTra.Utilities;
 
 namespace DalvaRia
 {
@@ -173,7 +174,7 @@ namespace DalvaRia
             }
             else if (config.GetBoolValue("agent.dotnet.container"))
             {
-                serverInfo = new IISContainerServerInfo(config, new EnvironmentWrap(), new RegistryWrap(), serverInfoExePath);
+                serverInfo = new IISContainerServerInfo(config, new EnvironmentWrap(), new DalteNo.Wrappers.RegistryWrap(), serverInfoExePath);
             }
             else
             {
@@ -283,7 +284,9 @@ namespace DalvaRia
                     return string.Empty;
                 }
                 Logging.SetLogLevel(config.GetStringValue("agent.logger.level", serverFeatureConfig.Features));
-                AppInfo appInfo = new AppInfo(config, serverPath, virtualPath,
+                // AppInfo reads application.name from the newer IConfiguration; LocalClientApplicationInfo
+                // reads the same key from this Config first, so none is passed here.
+                AppInfo appInfo = new AppInfo(null, serverPath, virtualPath,
                     physicalPath, appName, hashedAppName);
                 LocalClientApplicationInfo applicationInfo = new LocalClientApplicationInfo(config, new EnvironmentWrap(), appInfo, null);
                 // Blank or whitespace-only custom values leave the values derived from AppInfo in

@@ -24,8 +24,9 @@ namespace Telrario.Agent.NetFramework.Tests.DalvaRia
                 RedirectStandardOutput = true,
                 RedirectStandardError = true
             };
-            // The data directory (settings file, logs) is the working directory of the run.
+            // The data directory (settings file) and the logs are in the working directory of the run.
             startInfo.EnvironmentVariables["TELRARIO_DATA_DIRECTORY"] = workDir;
+            startInfo.EnvironmentVariables["TELRARIO_LOGS_DIRECTORY"] = workDir;
             if (environment != null)
             {
                 foreach (var pair in environment)
