@@ -156,7 +156,11 @@ namespace GalveLor.WebConfig
             VirtualDirectoryMapping vDirMapping = new VirtualDirectoryMapping(Path.GetDirectoryName(configFilePath), true, "web.config");
             webConfigurationFileMap.VirtualDirectories.Add(_virtualPath, vDirMapping);
 
-            _webConfig = WebConfigurationManager.OpenMappedWebConfiguration(webConfigurationFileMap, _virtualPath);
+            // Mono's OpenMappedWebConfiguration reads the mapped web.config only inside a hosted
+            // application, so under Mono the file is opened as a mapped configuration file.
+            _webConfig = Type.GetType("Mono.Runtime") == null
+                ? WebConfigurationManager.OpenMappedWebConfiguration(webConfigurationFileMap, _virtualPath)
+                : ConfigurationManager.OpenMappedExeConfiguration(new ExeConfigurationFileMap { ExeConfigFilename = configFilePath }, ConfigurationUserLevel.None);
             _filePath = _webConfig.FilePath;
         }
 
