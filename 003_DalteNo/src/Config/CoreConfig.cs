@@ -4,6 +4,8 @@ using DalteNo.Utilities;
 using System.Collections.Generic;
 using System.Reflection;
 using DalteNo.Logs;
+using DalteNo.CommonConfig;
+using DalteNo.Configurations.Enums;
 
 namespace DalteNo.Config
 {

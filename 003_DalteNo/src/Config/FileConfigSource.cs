@@ -3,6 +3,7 @@ using System.Collections.Specialized;
 using System.Configuration;
 using System.IO;
 using DalteNo.Utilities;
+using DalteNo.Logs;
 
 namespace DalteNo.Config
 {
@@ -39,7 +40,7 @@ namespace DalteNo.Config
 		public FileConfigSource()
 		{
 			// This is the .config file of the current AppDomain, for example web.config under IIS.
-			_configFilePath = AppDomain.CurrentDomain.SetupInformation.ConfigurationFile;
+			_configFilePath = (AppDomain.CurrentDomain.GetData("APP_CONFIG_FILE") as string);
 			_values = new FileConfigValues();
 		}
 

@@ -4,6 +4,7 @@ using System.Collections.Specialized;
 using System.Configuration;
 using System.Runtime.CompilerServices;
 using DalteNo.Utilities;
+using DalteNo.Logs;
 
 namespace DalteNo.Config
 {

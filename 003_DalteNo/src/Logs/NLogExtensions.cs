@@ -9,7 +9,7 @@ namespace DalteNo.Logs
     /// <summary>
     /// Custom NLog extension functions used to inject internal loglevels
     /// </summary>
-    public static class NLogExtensions
+    public static partial class NLogExtensions
     {
         /// <summary>
         /// Logs a message with our app-specific "ALWAYS" log level

@@ -13,6 +13,8 @@ using NLog.Layouts;
 using NLog.LayoutRenderers;
 using NLog.Targets;
 using NLog.Targets.Wrappers;
+using DalteNo.Logs.Internal.Renderers;
+using DalteNo.Logs.Internal.Wrappers;
 
 
 namespace DalteNo.Logs

@@ -10,6 +10,9 @@ using DalteNo.Policy.Protect;
 using DalteNo.Policy.Protect.Signatures;
 using DalteNo.Utilities;
 using DalteNo.Wrappers;
+using DalteNo.Policy.Dataflow;
+using DalteNo.Policy.Rasp.Signatures;
+using DalteNo.Logs;
 
 namespace DalteNo.Policy
 {

@@ -4,6 +4,7 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Xml.Linq;
 using DalteNo.Policy.Dataflow;
+using DalteNo.Logs;
 
 namespace DalteNo.Policy
 {

@@ -3,6 +3,7 @@ using System.Reflection;
 using System.Xml.Serialization;
 using DalteNo.Utilities;
 using System.Collections.Generic;
+using DalteNo.Logs;
 
 
 namespace DalteNo.Policy

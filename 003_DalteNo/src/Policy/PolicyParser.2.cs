@@ -5,6 +5,9 @@ using System.Collections.Generic;
 using System.Diagnostics.CodeAnalysis;
 using System.IO;
 using System.Xml;
+using DalteNo.Policy.Dataflow;
+using DalteNo.Policy.Tech;
+using DalteNo.Logs;
 
 namespace DalteNo.Policy
 {

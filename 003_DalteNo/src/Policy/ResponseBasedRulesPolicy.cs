@@ -2,6 +2,7 @@ using System;
 using System.Xml.Serialization;
 using DalteNo.Utilities;
 using System.Collections.Generic;
+using DalteNo.Logs;
 
 namespace DalteNo.Policy
 {

@@ -2,6 +2,7 @@ using System;
 using System.Linq;
 using System.Reflection;
 using DalteNo.Utilities;
+using DalteNo.Logs;
 
 namespace DalteNo.Utilities
 {

@@ -3,6 +3,7 @@ using DalteNo.Utilities;
 using System.IO;
 using DalteNo.Utilities;
 using DalteNo.Wrappers;
+using DalteNo.Logs;
 
 namespace DalteNo.Utilities
 {

@@ -10,6 +10,7 @@ using DalteNo.Utilities;
 using System.Linq;
 using DalteNo.TeamServerMessages;
 using DalteNo.TeamServerMessages.AppCreate;
+using DalteNo.Configurations.Utilities;
 
 namespace DalteNo.CommonConfig.Providers
 {
@@ -110,7 +111,7 @@ namespace DalteNo.CommonConfig.Providers
                     return;
                 }
 
-                _values = YamlParser.ParseCommonConfigIntoDictionary(stream);
+                _values = Util.YamlParser.ParseCommonConfigIntoDictionary(stream);
             }
         }
 

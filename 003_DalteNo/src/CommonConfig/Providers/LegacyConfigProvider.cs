@@ -8,6 +8,7 @@ using DalteNo.TeamServerMessages;
 using DalteNo.Utilities;
 using DalteNo.Wrappers;
 using DalteNo.TeamServerMessages.AppCreate;
+using DalteNo.Logs;
 
 namespace DalteNo.CommonConfig.Providers
 {
@@ -28,7 +29,7 @@ namespace DalteNo.CommonConfig.Providers
             this.fileWatcher = fileWatcher;
             this.file = file;
 
-            string configFilePath = AppDomain.CurrentDomain.SetupInformation.ConfigurationFile;
+            string configFilePath = (AppDomain.CurrentDomain.GetData("APP_CONFIG_FILE") as string);
             if (!file.Exists(configFilePath))
             {
                 Logging.LogInfo(() => $"Legacy config file not found at:{configFilePath}");
@@ -258,7 +259,7 @@ namespace DalteNo.CommonConfig.Providers
         /// </summary>
         public void StartMonitoringForChanges()
         {
-            string configPath = AppDomain.CurrentDomain.SetupInformation.ConfigurationFile;
+            string configPath = (AppDomain.CurrentDomain.GetData("APP_CONFIG_FILE") as string);
             if (file.Exists(configPath))
             {
                 fileWatcher.Path = Path.GetDirectoryName(configPath);

@@ -4,6 +4,7 @@ using System.Collections.Generic;
 using System.Linq;
 using DalteNo.TeamServerMessages.AppCreate;
 using DalteNo.CommonConfig.Serialization;
+using DalteNo.CommonConfig.Providers.TeamServer;
 
 
 namespace DalteNo.CommonConfig.TeamServer

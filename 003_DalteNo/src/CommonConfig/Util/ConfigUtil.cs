@@ -3,6 +3,7 @@ using DalteNo.TeamServerMessages;
 using DalteNo.TeamServerMessages.Protect;
 using System;
 using DalteNo.TeamServerMessages.Protect.Syslog;
+using DalteNo.Configurations.Enums;
 
 namespace DalteNo.CommonConfig.Util
 {

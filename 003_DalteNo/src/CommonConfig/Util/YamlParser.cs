@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.IO;
 using YamlDotNet.RepresentationModel;
 using DalteNo.Utilities;
+using DalteNo.Logs;
 
 namespace DalteNo.CommonConfig.Util
 {

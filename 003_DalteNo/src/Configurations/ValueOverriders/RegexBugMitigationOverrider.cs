@@ -2,6 +2,7 @@ using DalteNo.Configurations.Internals.Models;
 using DalteNo.Configurations.ValueProviders;
 using DalteNo.Configurations.Internals.Models;
 using DalteNo.Configurations.Internals.ValueOverriders;
+using DalteNo.Configurations.Internals.ValueProviders;
 
 namespace DalteNo.Configurations.ValueOverriders
 {

@@ -6,6 +6,7 @@ using System.Threading;
 using DalteNo.Wrappers;
 using DalteNo.Utilities;
 using DalteNo.Configurations.Internals.ValueSources;
+using DalteNo.Logs;
 
 namespace DalteNo.Configurations.ValueSources
 {
@@ -28,7 +29,7 @@ namespace DalteNo.Configurations.ValueSources
         {
             // This is the host AppDomain's own config file, for example web.config or an app's
             // exe.config.
-            string configFilePath = AppDomain.CurrentDomain.SetupInformation.ConfigurationFile;
+            string configFilePath = (AppDomain.CurrentDomain.GetData("APP_CONFIG_FILE") as string);
 
             if (!_file.Exists(configFilePath))
             {

@@ -6,6 +6,7 @@ using DalteNo.Policy.Protect.Signatures;
 using DalteNo.Policy.Tech;
 using DalteNo.TeamServerMessages;
 using System.Collections.Generic;
+using DalteNo.CommonConfig.Constants;
 
 namespace DalteNo.Policy
 {

@@ -71,6 +71,15 @@ namespace DalteNo.Utilities
         }
 
         /// <summary>
+        /// The runtime checks without an instance, for code that has none at hand.
+        /// </summary>
+        public static bool IsNetCore() => DiscoverIsNetCore();
+
+        public static bool IsNetFramework() => DiscoverIsNetFramework();
+
+        public static bool IsOsLinux() => RuntimeInformation.IsOSPlatform(OSPlatform.Linux);
+
+        /// <summary>
         /// Checks Environment variables to see if Telrario is operating in an Azure environment
         /// </summary>
         /// <param name="environment">IEnvironmentWrap instance to use to retrieve environment variables</param>

@@ -1,4 +1,5 @@
 using System;
+using Autofac;
 
 // ReSharper disable once CheckNamespace
 namespace DalteNo.Autofac

@@ -43,7 +43,7 @@ namespace DalteNo.Configurations
         /// </summary>
         public ConfigKeyAttribute(string description, Type type)
         {
-            Description = description.Intern();
+            Description = SafeStringIntern.Intern(description);
             Type = type;
         }
     }

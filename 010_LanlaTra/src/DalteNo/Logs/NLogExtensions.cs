@@ -4,7 +4,7 @@ using System;
 
 namespace DalteNo.Logs
 {
-    public static class NLogExtensions
+    public static partial class NLogExtensions
     {
         /// <summary>
         /// Logs at Fatal level so the message is not dropped by lower-level filters; the property

@@ -2,6 +2,7 @@ using System.Collections.Generic;
 using DalteNo.TeamServerMessages;
 using DalteNo.Utilities;
 using DalteNo.TeamServerMessages.AppCreate;
+using DalteNo.Logs;
 
 namespace DalteNo.CommonConfig.Providers.TeamServer
 {

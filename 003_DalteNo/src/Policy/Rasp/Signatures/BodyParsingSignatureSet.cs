@@ -1,6 +1,7 @@
 using System.Collections.Generic;
 using DalteNo.Policy;
 using DalteNo.Policy.Rasp;
+using DalteNo.Policy.Dataflow;
 
 namespace DalteNo.Policy.Rasp.Signatures
 {

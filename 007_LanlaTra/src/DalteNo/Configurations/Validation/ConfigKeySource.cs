@@ -3,6 +3,7 @@ using System;
 using System.Reflection;
 using System.Collections.Generic;
 using System.Linq;
+using DalteNo.CommonConfig;
 
 namespace DalteNo.Configurations.Validation
 {

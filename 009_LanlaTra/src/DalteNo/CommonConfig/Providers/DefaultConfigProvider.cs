@@ -5,6 +5,7 @@ using DalteNo.CommonConfig.Serialization;
 using DalteNo.Configurations.Util;
 using DalteNo.TeamServerMessages;
 using DalteNo.TeamServerMessages.AppCreate;
+using DalteNo.CommonConfig.Util;
 
 namespace DalteNo.CommonConfig.Providers
 {

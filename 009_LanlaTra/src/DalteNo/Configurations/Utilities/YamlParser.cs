@@ -6,8 +6,73 @@ using YamlDotNet.RepresentationModel;
 
 namespace DalteNo.Configurations.Utilities
 {
-    public class YamlParser
+    public class YamlParser : IYamlParser
     {
+        /// <summary>
+        /// Flattens the first YAML document's root mapping into dotted keys like
+        /// ParseCommonConfigIntoDictionary, keeping where each setting stands in the file. A stream
+        /// that is not valid YAML gives no settings and a result that says where it failed.
+        /// </summary>
+        public Dictionary<string, YamlSetting> Parse(Stream stream, out ParseResult parseResult)
+        {
+            var settings = new Dictionary<string, YamlSetting>();
+            parseResult = new ParseResult { IsValid = true };
+
+            try
+            {
+                var yamlStream = new YamlStream();
+                yamlStream.Load(new StreamReader(stream));
+                if (yamlStream.Documents.Count > 0 && yamlStream.Documents[0].RootNode is YamlMappingNode rootNode)
+                {
+                    AddSettings(rootNode, new List<string>(), settings);
+                }
+            }
+            catch (YamlDotNet.Core.YamlException e)
+            {
+                parseResult = new ParseResult
+                {
+                    IsValid = false,
+                    LineNumber = (int)e.Start.Line,
+                    StartColumn = (int)e.Start.Column,
+                    EndColumn = (int)e.End.Column,
+                    Error = e.Message
+                };
+                settings.Clear();
+            }
+
+            return settings;
+        }
+
+        private void AddSettings(YamlMappingNode node, List<string> key, Dictionary<string, YamlSetting> settings)
+        {
+            foreach (var child in node.Children)
+            {
+                if (!(child.Key is YamlScalarNode keyNode))
+                    continue;
+
+                key.Add(keyNode.Value);
+                switch (child.Value)
+                {
+                    case YamlScalarNode valueNode:
+                        var name = string.Join(".", key.ToArray());
+                        settings[name] = new YamlSetting(name)
+                        {
+                            Value = string.IsNullOrEmpty(valueNode.Value) ? null : valueNode.Value,
+                            UserKey = name,
+                            Line = (int)keyNode.Start.Line,
+                            KeyColumn = (int)keyNode.Start.Column,
+                            ValueColumn = (int)valueNode.Start.Column
+                        };
+                        break;
+                    case YamlMappingNode mappingNode:
+                        AddSettings(mappingNode, key, settings);
+                        break;
+                }
+
+                key.RemoveAt(key.Count - 1);
+            }
+        }
+
         /// <summary>
         /// Flattens the first YAML document's root mapping into dotted keys, e.g. "a: { b: 1 }"
         /// gives "a.b" = "1". Any parse error is logged and yields whatever was collected so far,

@@ -6,6 +6,7 @@ using System.Xml.Linq;
 using DalteNo.Utilities;
 using DalteNo.TeamServerMessages;
 using DalteNo.Logs;
+using DalteNo.Model;
 
 namespace DalteNo.Policy.Dataflow
 {

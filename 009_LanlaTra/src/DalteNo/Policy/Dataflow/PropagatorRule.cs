@@ -2,6 +2,7 @@ using System;
 using System.Xml;
 using System.Xml.Linq;
 using DalteNo.Utilities;
+using DalteNo.Model;
 
 namespace DalteNo.Policy.Dataflow
 {

@@ -13,10 +13,10 @@ namespace DalteNo.Configurations.Internals.ValueProviders
         public abstract string FriendlyName { get; }
 
         /// <summary>
-        /// Where this provider's values come from, such as a file path; its name unless a provider
-        /// knows more.
+        /// Where this provider's values come from, such as a file path; null when there is nothing
+        /// to add to its name.
         /// </summary>
-        public virtual string FriendlyMetadata => FriendlyName;
+        public virtual string FriendlyMetadata => null;
 
         public abstract ConfigurationResponse HandleRequest(ConfigurationRequest request);
 

@@ -61,7 +61,7 @@ namespace DalteNo.Configurations.Internals.ValueSources
 
             // throwOnError is false so bad environment values are logged as warnings instead of
             // stopping startup.
-            Issues = _configValidator.Validate(settings, "environment", throwOnError: false);
+            Issues = _configValidator.Validate(settings, "environment");
 
             foreach (var issue in Issues)
             {

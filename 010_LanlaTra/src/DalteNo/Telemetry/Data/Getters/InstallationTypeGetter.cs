@@ -1,6 +1,7 @@
 using Microsoft.Win32;
 using System;
 using System.Runtime.Versioning;
+using DalteNo.Telemetry.Getters;
 
 namespace DalteNo.Telemetry.Data.Getters
 {

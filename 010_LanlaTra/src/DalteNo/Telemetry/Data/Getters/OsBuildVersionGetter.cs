@@ -1,3 +1,4 @@
+using DalteNo.Telemetry.Getters;
 namespace DalteNo.Telemetry.Data.Getters
 {
     /// <summary>

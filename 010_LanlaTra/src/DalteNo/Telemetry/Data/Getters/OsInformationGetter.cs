@@ -1,5 +1,6 @@
 using System;
 using System.IO;
+using DalteNo.Telemetry.Getters;
 
 namespace DalteNo.Telemetry.Data.Getters
 {

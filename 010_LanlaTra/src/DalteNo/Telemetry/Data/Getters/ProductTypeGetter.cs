@@ -1,6 +1,7 @@
 using System;
 using System.Globalization;
 using System.Runtime.InteropServices;
+using DalteNo.Telemetry.Getters;
 
 namespace DalteNo.Telemetry.Data.Getters
 {

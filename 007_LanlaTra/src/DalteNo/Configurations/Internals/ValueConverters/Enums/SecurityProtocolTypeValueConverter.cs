@@ -7,7 +7,7 @@ namespace DalteNo.Configurations.Internals.ValueConverters.Enums
         protected override SecurityProtocolType GetDefaultEnumValue()
         {
             // Leaves protocol choice to the framework when unset.
-            return SecurityProtocolType.SystemDefault;
+            return (SecurityProtocolType)0; // SystemDefault, which netstandard2.0 does not name
         }
     }
 }
