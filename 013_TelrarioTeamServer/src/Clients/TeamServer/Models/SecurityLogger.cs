@@ -1,4 +1,5 @@
 using Newtonsoft.Json;
+using Telrario.TeamServer4.Clients.TeamServer.Models;
 
 namespace Telrario.TeamServer.Clients.TeamServer.Models
 {

@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using Telrario.TeamServer4.Clients.TeamServer.Models;
 
 namespace Telrario.TeamServer.Clients.TeamServer.Models
 {

@@ -1,5 +1,6 @@
 using System.Collections.Generic;
 using Newtonsoft.Json;
+using Telrario.TeamServer.Clients.TeamServer.Models;
 
 namespace Telrario.TeamServer4.Clients.TeamServer.Models
 {

@@ -1,5 +1,6 @@
 using Newtonsoft.Json;
 using System.Collections.Generic;
+using Telrario.TeamServer.Clients.TeamServer.Models;
 
 namespace Telrario.TeamServer4.Clients.TeamServer.Models
 {
