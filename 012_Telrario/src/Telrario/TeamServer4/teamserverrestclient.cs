@@ -4,14 +4,16 @@ using System.Net.Http;
 using System.Net.Http.Headers;
 using System.Text;
 using System.Collections.Concurrent;
+using System.Collections.Generic;
 using System.Linq;
 using System.Threading;
 using System.Threading.Tasks;
 using DalteNo.SensorsMessages;
 using DalteNo.TeamServerMessages;
 using DalteNo.Utilities;
-using Telrario.TeamServer4.RestContracts;
-using ObservedRoute = Telrario.TeamServer4.RestContracts.ObservedRoute;
+using Telrario.TeamServer.Clients.TeamServer.Models;
+using Telrario.TeamServer.Utilities;
+using DalteNo.Logs;
 using DalteNo.CommonConfig;
 using System.Diagnostics.CodeAnalysis;
 
@@ -245,7 +247,14 @@ namespace Telrario.TeamServer4
                 EncodedAppLanguage = EncodeString(observedRoute.AppLanguage);
                 EncodedAppName = EncodeString(observedRoute.AppName);
                 EncodedAppPath = EncodeString(observedRoute.AppPath);
-                ObservedRoute = new ObservedRoute(observedRoute);
+                ObservedRoute = new ObservedRoute
+                {
+                    SessionId = observedRoute.SessionId,
+                    Sources = observedRoute.Sources?.Select(s => new EventSource { Name = s.Name, Type = s.Type }).ToList() ?? new List<EventSource>(),
+                    Signature = observedRoute.Signature,
+                    Verb = observedRoute.Verb,
+                    Url = observedRoute.Url
+                };
             }
 
             /// <summary>
