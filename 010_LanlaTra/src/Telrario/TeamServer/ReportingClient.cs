@@ -13,7 +13,6 @@ using DalteNo.Model;
 using DalteNo.Product.Protect;
 using DalteNo.SensorsMessages;
 using DalteNo.Utilities;
-using Telrario.Jsonizer;
 using Telrario.TeamServer.Http;
 using Telrario.TeamServer.Logs;
 using Telrario.TeamServer.Requests;

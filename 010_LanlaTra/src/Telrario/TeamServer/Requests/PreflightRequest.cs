@@ -22,6 +22,11 @@ namespace Telrario.TeamServer.Requests
         public override string ServicePath => "/Telrario/api/ng/preflight";
 
         /// <summary>
+        /// The preflight itself is sent directly.
+        /// </summary>
+        public override bool RequiresPreflight => false;
+
+        /// <summary>
         /// List of requests the preflight will contain.
         /// </summary>
         readonly List<TeamServerBaseRequest> _requests;

@@ -1,5 +1,6 @@
 namespace Telrario.TeamServer.Requests
 {
+    using DalteNo.TeamServerMessages.Details;
     using Telrario.TeamServer.Interfaces;
 
     using System;
@@ -59,6 +60,22 @@ namespace Telrario.TeamServer.Requests
         }
 
         public abstract string ServicePath { get; }
+
+        /// <summary>
+        /// Only requests that require a preflight are asked for this; those override it.
+        /// </summary>
+        public virtual PreflightMessageDTM GetPreflightObject(int key)
+        {
+            throw new NotSupportedException(GetType().Name + " is not sent through a preflight.");
+        }
+
+        /// <summary>
+        /// Hash of the data a preflight message names; only preflighted requests override it.
+        /// </summary>
+        public virtual long GetDataHash()
+        {
+            throw new NotSupportedException(GetType().Name + " is not sent through a preflight.");
+        }
 
         public abstract Task<TeamServerResponse> ProcessHttpResponse(TelrarioHttpResponseMessage response);
     }

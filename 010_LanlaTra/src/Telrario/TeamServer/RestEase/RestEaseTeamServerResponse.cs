@@ -3,7 +3,6 @@ using System.Net;
 using RestEase;
 using Newtonsoft.Json;
 using NLog;
-using Microsoft.Net.Http.Headers;
 
 namespace Telrario.TeamServer.RestEase
 {

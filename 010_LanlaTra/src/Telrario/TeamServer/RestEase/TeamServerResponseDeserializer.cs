@@ -1,3 +1,4 @@
+#nullable enable
 using System;
 using RestEase;
 using System.Net.Http;
