@@ -5,7 +5,8 @@ using DalteNo;
 using DalteNo.TeamServer;
 using DalteNo.TeamServerMessages;
 using DalteNo.Utilities;
-using Telrario.TeamServer4.Requests;
+using Telrario.TeamServer.Requests;
+using Telrario.TeamServer;
 
 namespace Telrario.TeamServer4
 {

@@ -1,5 +1,6 @@
 using System.Collections.Generic;
 using System.Net;
+using Telrario.TeamServer;
 
 namespace Telrario.TeamServer4
 {

@@ -1,10 +1,8 @@
 using DalteNo.SensorsMessages;
 using DalteNo.TeamServerMessages;
 using DalteNo.Utilities;
-using Telrario.TeamServer4.RestContracts;
 using System.Net.Http;
 using System.Net.Http.Headers;
-using ObservedRoute = Telrario.TeamServer4.RestContracts.ObservedRoute;
 using DalteNo.CommonConfig;
 using System.Diagnostics.CodeAnalysis;
 

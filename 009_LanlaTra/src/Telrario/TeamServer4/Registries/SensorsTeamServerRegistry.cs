@@ -2,11 +2,11 @@ using DalteNo.Configurations;
 using DalteNo.DryIoc.Extensions;
 using DalteNo.Logs;
 using DalteNo.Wrappers;
-using Telrario.TeamServer4.Clients.Telrario;
-using Telrario.TeamServer4.Clients.TeamServer;
-using Telrario.TeamServer4.Http;
-using Telrario.TeamServer4.Logs;
-using Telrario.TeamServer4.Services;
+using Telrario.TeamServer;
+using Telrario.TeamServer.Clients.TeamServer;
+using Telrario.TeamServer.Http;
+using Telrario.TeamServer.Logs;
+using Telrario.TeamServer.Services;
 using DryIoc;
 
 namespace Telrario.TeamServer4.Registries

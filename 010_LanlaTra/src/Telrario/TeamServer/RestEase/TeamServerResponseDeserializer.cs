@@ -1,4 +1,3 @@
-#nullable enable
 using System;
 using RestEase;
 using System.Net.Http;
@@ -16,7 +15,7 @@ namespace Telrario.TeamServer.RestEase
 
         public JsonSerializerSettings JsonSerializerSettings { get; set; } = new();
 
-        public override T? Deserialize<T>(string? content, HttpResponseMessage response, ResponseDeserializerInfo info)
+        public override T Deserialize<T>(string? content, HttpResponseMessage response, ResponseDeserializerInfo info)
         {
             // The non-generic response never reads the body, so an empty or non-JSON body does not
             // fail.
