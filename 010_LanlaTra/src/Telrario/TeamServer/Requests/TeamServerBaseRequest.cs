@@ -70,11 +70,12 @@ namespace Telrario.TeamServer.Requests
         }
 
         /// <summary>
-        /// Hash of the data a preflight message names; only preflighted requests override it.
+        /// Hash of the data a preflight message names; only preflighted requests have one and
+        /// override this. 0 means no data hash (the client sends it as Report-Hash).
         /// </summary>
         public virtual long GetDataHash()
         {
-            throw new NotSupportedException(GetType().Name + " is not sent through a preflight.");
+            return 0;
         }
 
         public abstract Task<TeamServerResponse> ProcessHttpResponse(TelrarioHttpResponseMessage response);
