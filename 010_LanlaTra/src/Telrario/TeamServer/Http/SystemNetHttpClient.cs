@@ -112,10 +112,10 @@ namespace Telrario.TeamServer.Http
         {
             using var httpRequest = BuildHttpRequestMessage(request);
             // ResponseHeadersRead returns once headers arrive, and the body is then read by
-            // BuildTeamServerResponse.
+            // the request's ProcessHttpResponse.
             var result = await _httpClient.SendAsync(httpRequest, HttpCompletionOption.ResponseHeadersRead,
                 connectionCancellationToken);
-            return await BuildTeamServerResponse(result);
+            return await request.ProcessHttpResponse(TelrarioHttpResponseMessage.Create(result));
         }
 
         #region Static

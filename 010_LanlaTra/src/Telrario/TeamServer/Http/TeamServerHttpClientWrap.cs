@@ -170,10 +170,10 @@ namespace Telrario.TeamServer.Http
             AddRequestBody(request, httpRequest);
             
             // The field is read at send time, so a request sent during a config change uses
-            // whichever client is current. Non-success status codes do not throw here; they reach
-            // TeamServerResponse.
+            // whichever client is current. Non-success status codes do not throw here; the
+            // request's ProcessHttpResponse turns them into a TeamServerResponse.
             var httpResponse = await _httpClient.SendAsync(httpRequest, connectionCancellationToken);
-            return await TeamServerResponse.CreateAsync(httpResponse);
+            return await request.ProcessHttpResponse(TelrarioHttpResponseMessage.Create(httpResponse));
         }
 
         /// <summary>
