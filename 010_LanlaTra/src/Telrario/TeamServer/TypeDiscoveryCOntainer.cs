@@ -16,6 +16,7 @@ using Telrario.TeamServer.Utilities;
 using MediatR;
 using RestEase;
 using IPausableTeamServerClient = Telrario.TeamServer.IPausableTeamServerClient;
+using Telrario.TeamServer4;
 
 namespace Telrario.TeamServer
 {

@@ -3,6 +3,7 @@ using DalteNo.Autofac.Conventions;
 using DalteNo.Configurations;
 using Telrario.TeamServer.Clients;
 using Telrario.TeamServer.Services;
+using Telrario.TeamServer4;
 
 namespace Telrario.TeamServer.Registries
 {
