@@ -1,5 +1,5 @@
-using DalteNo.Utilities;
-using NordaRel;
+using DalteNo.Logs;
+using Telrario.TeamServer.Logs;
 
 namespace DalvaRia
 {
