@@ -1,4 +1,4 @@
-using Telrario.TeamServer4.Logs;
+using Telrario.TeamServer.Logs;
 using DalteNo.Logs;
 using DalteNo.Utilities;
 using NLog;
