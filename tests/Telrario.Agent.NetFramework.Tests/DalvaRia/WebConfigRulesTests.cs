@@ -2,17 +2,17 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
-using DalteNo.Wrappers;
-using GalveLor;
+using DalteNo.TeamServerMessages.Finding;
+using GalveLor.WebConfig;
 using Xunit;
 
 namespace Telrario.Agent.NetFramework.Tests.DalvaRia
 {
     /// <summary>
-    /// GalveLor's file analysis as DalvaRia's FileAnalysis command runs it: a FileAnalysisEngine over a
-    /// folder holding a web.config, with the System.Web configuration API of Mono reading the file.
+    /// GalveLor's web.config rules as its WebConfigAnalyzer runs them: WebConfigFinder opens the
+    /// application's web.config through the configuration API of Mono and each rule evaluates it.
     /// </summary>
-    public class FileAnalysisEngineTests : IDisposable
+    public class WebConfigRulesTests : IDisposable
     {
         internal const string UnsafeWebConfig =
 @"<?xml version=""1.0""?>
@@ -44,7 +44,7 @@ namespace Telrario.Agent.NetFramework.Tests.DalvaRia
 
         private readonly string _dir = Path.Combine(Path.GetTempPath(), "galvelor-" + Guid.NewGuid().ToString("N"));
 
-        public FileAnalysisEngineTests()
+        public WebConfigRulesTests()
         {
             Directory.CreateDirectory(_dir);
         }
@@ -57,34 +57,31 @@ namespace Telrario.Agent.NetFramework.Tests.DalvaRia
         private List<string> Analyze(string webConfig)
         {
             File.WriteAllText(Path.Combine(_dir, "web.config"), webConfig);
-            File.WriteAllText(Path.Combine(_dir, "jquery-1.4.2.min.js"), "/*! jQuery v1.4.2 jquery.com */");
-            var settings = new FileAnalysisSettings(true, true)
+            // Some rules are internal to GalveLor, so they are created by name.
+            var rules = new[] { "CompileDebugRule", "CustomErrorsRule", "TraceEnabledRule", "PlaintextConnStringsRule" }
+                .Select(n => (BaseWebConfigRule)Activator.CreateInstance(typeof(BaseWebConfigRule).Assembly.GetType("GalveLor.WebConfig.Rules." + n), true))
+                .ToList();
+            var findings = new List<FindingDTM>();
+            foreach (var config in WebConfigFinder.GetWebConfigsForApp(_dir, "/", new List<string>()))
             {
-                PhysicalPath = _dir,
-                VirtualPath = "/",
-                ServerAppPaths = new List<string> { _dir },
-                ShouldBeAnalyzed = true,
-                FrameworkVersion = new Version(4, 0)
-            };
-            var results = new FileAnalysisEngine(new FileWrap()).AnalyzeApplication(settings);
-            return results.Findings.Select(f => f.RuleId).ToList();
+                foreach (var rule in rules)
+                {
+                    rule.Evaluate(config, findings);
+                }
+            }
+            return findings.Select(f => f.RuleId).ToList();
         }
 
         [Fact]
         public void UnsafeWebConfigIsFlaggedByEachRule()
         {
-            var ruleIds = Analyze(UnsafeWebConfig);
-            foreach (var rule in Flagged)
-            {
-                Assert.Contains(rule, ruleIds);
-            }
+            Assert.Equal(Flagged.OrderBy(r => r), Analyze(UnsafeWebConfig).OrderBy(r => r));
         }
 
         [Fact]
         public void SafeWebConfigPassesTheseRules()
         {
-            var ruleIds = Analyze(SafeWebConfig);
-            Assert.Empty(ruleIds.Intersect(Flagged));
+            Assert.Empty(Analyze(SafeWebConfig));
         }
     }
 }
