@@ -5,7 +5,7 @@ namespace DalteNo.Wrappers {
 	/// <summary>
 	/// Only the Changed event is forwarded; other watcher events are not exposed.
 	/// </summary>
-	public class FileWatcherWrap : IFileWatcher, IDisposable {
+	public class FileWatcherWrap : IFileWatcher, IFileWatcherWrap, IDisposable {
 		private FileSystemWatcher _fileWatcher;
 		private bool _disposed;
 

@@ -5,7 +5,7 @@ using System.IO;
 using System.Linq;
 
 namespace DalteNo.Wrappers {
-	public class FileWrap : IFile {
+	public class FileWrap : IFile, IFileWrap {
 		public bool Exists(string filePath) {
 			return File.Exists(filePath);
 		}
@@ -82,6 +82,26 @@ namespace DalteNo.Wrappers {
 
 		public void CreateDirectory(string path) {
 			Directory.CreateDirectory(path);
+		}
+
+		public Stream Open(string path, FileMode mode, FileAccess access, FileShare share) {
+			return File.Open(path, mode, access, share);
+		}
+
+		public long GetSize(string filePath) {
+			return new FileInfo(filePath).Length;
+		}
+
+		public IFileStreamWrap Create(string path) {
+			return new FileStreamWrap(File.Create(path));
+		}
+
+		public string GetFullPath(string path) {
+			return Path.GetFullPath(path);
+		}
+
+		public string GetTempPath() {
+			return Path.GetTempPath();
 		}
 
 		/// <summary>

@@ -47,14 +47,16 @@ namespace DalteNo.Configurations
             _overriders = overriders;
             _keyGenerator = keyGenerator;
 
+            // A source may hand SourceChanged on to sources it creates in Initialize, so the handler
+            // is attached first.
             foreach (var source in _providers.GetOrderedProviders().Select(x => x.Source).Where(x => x != null).Distinct())
             {
+                source.SourceChanged += OnSourceChanged;
                 if (!source.IsInitialized)
                 {
                     source.Initialize();
                 }
 
-                source.SourceChanged += OnSourceChanged;
                 _sources.Add(source);
             }
 

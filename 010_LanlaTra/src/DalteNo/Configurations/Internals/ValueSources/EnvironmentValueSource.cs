@@ -72,12 +72,12 @@ namespace DalteNo.Configurations.Internals.ValueSources
         }
 
         /// <summary>
-        /// Reads the variable a key is set by, for example agent.logger.level from
+        /// Reads the environment variable named by the key's environment spelling, for example
         /// TELRARIO__AGENT__LOGGER__LEVEL; an empty variable counts as not set.
         /// </summary>
         public override bool TryGetValue(string key, out string value)
         {
-            value = _environmentWrap.GetEnvironmentVariable("TELRARIO__" + key.Replace(".", "__").ToUpperInvariant());
+            value = _environmentWrap.GetEnvironmentVariable(key);
             return !string.IsNullOrEmpty(value);
         }
 
