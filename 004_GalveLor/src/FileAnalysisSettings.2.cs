@@ -1,5 +1,6 @@
 using DalteNo.CommonConfig;
 using DalteNo.TeamServerMessages;
+using DalteNo.TeamServerMessages.AppCreate;
 using System;
 using System.Collections.Generic;
 
