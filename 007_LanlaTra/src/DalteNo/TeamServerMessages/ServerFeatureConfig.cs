@@ -36,7 +36,7 @@ namespace DalteNo.TeamServerMessages
             // without null checks.
             defaults.Messages = new List<object>();
             // Only warnings and above are logged until the server sends a different level.
-            defaults.Features.LogLevel = TeamServerLogLevel.WARN;
+            defaults.Features.LogLevel = LogLevel.WARN;
 
             // Assessment is on, but sampling is off. The baseline of 5, frequency of 5 and window
             // of 180 apply only once sampling is enabled.

@@ -1,4 +1,5 @@
 using ProtoBuf;
+using DalteNo.CommonConfig.Serialization;
 
 namespace DalteNo.SensorsMessages
 {

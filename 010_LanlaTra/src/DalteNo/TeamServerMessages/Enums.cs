@@ -14,7 +14,8 @@ namespace DalteNo.TeamServerMessages
         [EnumMember(Value = "URL")] URL,
         [EnumMember(Value = "PARAMETER")] PARAMETER,
         [EnumMember(Value = "HEADER")] HEADER,
-        [EnumMember(Value = "CODE")] CODE
+        [EnumMember(Value = "CODE")] CODE,
+        [EnumMember(Value = "REQUEST_URI")] REQUEST_URI
     }
 
     [DataContract]

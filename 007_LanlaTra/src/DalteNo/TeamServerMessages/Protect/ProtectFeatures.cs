@@ -117,5 +117,26 @@ namespace DalteNo.TeamServerMessages.Protect
             // A reference hash despite value equality. Do not use these objects as hash keys.
             return base.GetHashCode();
         }
+
+        /// <summary>
+        /// Adds to changedKeys the setting keys whose values differ in other.
+        /// </summary>
+        public void IdentifyChangedKeys(ProtectFeatures other, List<string> changedKeys)
+        {
+            if (Enabled != other.Enabled)
+            {
+                changedKeys.Add("protect.enable");
+            }
+
+            if (BotBlocker != other.BotBlocker)
+            {
+                changedKeys.Add("protect.rules.bot-blocker.enable");
+            }
+
+            if (ProtectSyslog != null && other.ProtectSyslog != null)
+            {
+                ProtectSyslog.IdentifyChangedKeys(other.ProtectSyslog, changedKeys);
+            }
+        }
     }
 }

@@ -29,6 +29,7 @@ namespace DalteNo.TeamServerMessages.ApplicationActivity
         DWR_VALUE = 17,
         UNKNOWN = 18,
         METHOD = 19,
-        REQUEST = 20
+        REQUEST = 20,
+        HEADER_NAME = 21
     }
 }
