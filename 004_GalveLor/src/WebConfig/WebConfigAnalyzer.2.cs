@@ -83,7 +83,9 @@ namespace GalveLor.WebConfig
             {
                 // Assumes the trust section is always returned for a mapped web configuration; a
                 // failure here aborts the whole application's analysis.
-                if (wcw.GetTrustSection().LegacyCasModel)
+                // Mono's TrustSection has no LegacyCasModel property, so the attribute is read from
+                // the file's own trust element.
+                if (wcw.VerifyAttributeValue(wcw.GetTrustSection().SectionInformation.GetRawXml(), "legacyCasModel", "true"))
                 {
                     found = true;
                     webConfigWithLegacyCasModelSetting = wcw.GetFilePath();

@@ -2,17 +2,17 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
-using DalteNo.TeamServerMessages.Finding;
-using GalveLor.WebConfig;
+using DalteNo.Wrappers;
+using GalveLor;
 using Xunit;
 
 namespace Telrario.Agent.NetFramework.Tests.DalvaRia
 {
     /// <summary>
-    /// GalveLor's web.config rules as its WebConfigAnalyzer runs them: WebConfigFinder opens the
-    /// application's web.config through the configuration API of Mono and each rule evaluates it.
+    /// GalveLor's file analysis as DalvaRia's FileAnalysis command runs it: a FileAnalysisEngine over an
+    /// application folder, whose web.config Mono's configuration API reads for the rules.
     /// </summary>
-    public class WebConfigRulesTests : IDisposable
+    public class FileAnalysisEngineTests : IDisposable
     {
         internal const string UnsafeWebConfig =
 @"<?xml version=""1.0""?>
@@ -40,11 +40,11 @@ namespace Telrario.Agent.NetFramework.Tests.DalvaRia
   </system.web>
 </configuration>";
 
-        private static readonly string[] Flagged = { "compilation-debug", "custom-errors-off", "trace-enabled", "plaintext-conn-strings" };
+        private static readonly string[] Flagged = { "compilation-debug", "custom-errors-off", "plaintext-conn-strings", "trace-enabled" };
 
         private readonly string _dir = Path.Combine(Path.GetTempPath(), "galvelor-" + Guid.NewGuid().ToString("N"));
 
-        public WebConfigRulesTests()
+        public FileAnalysisEngineTests()
         {
             Directory.CreateDirectory(_dir);
         }
@@ -54,34 +54,33 @@ namespace Telrario.Agent.NetFramework.Tests.DalvaRia
             Directory.Delete(_dir, true);
         }
 
-        private List<string> Analyze(string webConfig)
+        private FileAnalysisResults Analyze(string webConfig)
         {
             File.WriteAllText(Path.Combine(_dir, "web.config"), webConfig);
-            // Some rules are internal to GalveLor, so they are created by name.
-            var rules = new[] { "CompileDebugRule", "CustomErrorsRule", "TraceEnabledRule", "PlaintextConnStringsRule" }
-                .Select(n => (BaseWebConfigRule)Activator.CreateInstance(typeof(BaseWebConfigRule).Assembly.GetType("GalveLor.WebConfig.Rules." + n), true))
-                .ToList();
-            var findings = new List<FindingDTM>();
-            foreach (var config in WebConfigFinder.GetWebConfigsForApp(_dir, "/", new List<string>()))
+            File.WriteAllText(Path.Combine(_dir, "jquery-1.4.2.min.js"), "/*! jQuery v1.4.2 */");
+            var settings = new FileAnalysisSettings(true, true)
             {
-                foreach (var rule in rules)
-                {
-                    rule.Evaluate(config, findings);
-                }
-            }
-            return findings.Select(f => f.RuleId).ToList();
+                PhysicalPath = _dir,
+                VirtualPath = "/",
+                ServerAppPaths = new List<string> { _dir },
+                ShouldBeAnalyzed = true,
+                FrameworkVersion = new Version(4, 0)
+            };
+            return new FileAnalysisEngine(new FileWrap()).AnalyzeApplication(settings);
         }
 
         [Fact]
         public void UnsafeWebConfigIsFlaggedByEachRule()
         {
-            Assert.Equal(Flagged.OrderBy(r => r), Analyze(UnsafeWebConfig).OrderBy(r => r));
+            var results = Analyze(UnsafeWebConfig);
+            Assert.Equal(Flagged, results.Findings.Select(f => f.RuleId).Intersect(Flagged).OrderBy(r => r));
+            Assert.Contains("jQuery", results.Technologies);
         }
 
         [Fact]
         public void SafeWebConfigPassesTheseRules()
         {
-            Assert.Empty(Analyze(SafeWebConfig));
+            Assert.Empty(Analyze(SafeWebConfig).Findings.Select(f => f.RuleId).Intersect(Flagged));
         }
     }
 }
