@@ -1,4 +1,5 @@
 using DalteNo.CommonConfig;
+using DalteNo.CommonConfig.Providers;
 using DalteNo.SensorsMessages;
 using DalteNo.TeamServer;
 using DalteNo.TeamServerMessages;

@@ -3,6 +3,7 @@ using DalteNo;
 using DalteNo.Wrappers;
 using DalteNo;
 using DalteNo.CommonConfig;
+using DalteNo.CommonConfig.Providers;
 using DalteNo.CommonConfig.TeamServer;
 using DalteNo.Utilities;
 using SelmeVo.DataStructures;
@@ -52,7 +53,7 @@ namespace Telrario.AzureUtility
                 new AppWebConfigProvider(new ConfigurationManagerWrap()),
                 new TeamServerConfigProvider(),
                 new InternalCodeConfigProvider(
-                    CalroTix.GetInstallDirectory(true),
+                    CalroTix.GetInstallDirectorySensors(),
                     null
                 ),
                 new DefaultConfigProvider()
