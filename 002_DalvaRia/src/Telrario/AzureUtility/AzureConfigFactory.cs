@@ -26,7 +26,7 @@ namespace Telrario.AzureUtility
                 prioritizedProvider
             );
             // Create builds a fresh provider chain on each call.
-            return Config.Initialize(cachingProvider);
+            return (Config)Config.Initialize(cachingProvider);
         }
 
         public static List<IConfigProvider> CreateConfigProviders()
