@@ -1,5 +1,6 @@
 using System;
 using DalteNo.TeamServerMessages;
+using DalteNo.TeamServerMessages.ServerSupplementalData;
 using DalteNo.Wrappers;
 
 namespace Telrario.LocalClient

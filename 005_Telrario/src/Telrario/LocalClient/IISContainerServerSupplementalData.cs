@@ -3,6 +3,7 @@ using System.Text.RegularExpressions;
 using DalteNo.Logs;
 using DalteNo.TeamServer;
 using DalteNo.TeamServerMessages;
+using DalteNo.TeamServerMessages.ServerSupplementalData;
 using DalteNo.Wrappers;
 
 namespace Telrario.LocalClient

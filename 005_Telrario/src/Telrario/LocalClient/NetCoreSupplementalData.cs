@@ -1,6 +1,7 @@
 using System.Runtime.InteropServices;
 using DalteNo.TeamServer;
 using DalteNo.TeamServerMessages;
+using DalteNo.TeamServerMessages.ServerSupplementalData;
 using DalteNo.Utilities;
 using DalteNo.Wrappers;
 

@@ -3,7 +3,7 @@ using DalteNo.CommonConfig;
 namespace Telrario.LocalClient
 {
 	using DalteNo.Logs;
-	using Telrario.TeamServer4.Logs;
+	using Telrario.TeamServer.Logs;
 
 	/// <summary>
 	/// Logging implementation when the agent lives in a site extension (or local mode).
@@ -26,7 +26,7 @@ namespace Telrario.LocalClient
 
 			// we log errors and above when agent is at info or below
 			// meaning we suppress the team server when the agent log level is, say, warn or error
-			this.ShouldLogExpectedResponses = logLevel >= ElroBex.DEBUG;
+			this.ShouldLogExpectedResponses = logLevel >= ElroBex.Debug;
 
 			// we always log the unexpected responses
 			this.ShouldLogUnexpectedResponses = true;
@@ -88,7 +88,7 @@ namespace Telrario.LocalClient
 
 			// we log errors and above when agent is at info or below
 			// meaning we suppress the team server when the agent log level is, say, warn or error
-			this.ShouldLogExpectedResponses = logLevel >= ElroBex.DEBUG;
+			this.ShouldLogExpectedResponses = logLevel >= ElroBex.Debug;
 
 			// we always log the unexpected responses
 			this.ShouldLogUnexpectedResponses = true;
