@@ -3,6 +3,7 @@ using DalteNo.Configurations;
 using DalteNo.SensorsMessages;
 using DalteNo.TeamServer;
 using DalteNo.TeamServerMessages;
+using DalteNo.TeamServerMessages.ServerSupplementalData;
 using DalteNo.Wrappers;
 using LanlaTra.Sensors;
 
