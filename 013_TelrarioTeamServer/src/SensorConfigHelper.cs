@@ -1,6 +1,6 @@
 using System.Collections.Generic;
 using DalteNo.Configurations;
-using DalteNo.ProtectResources;
+using DalteNo.Protect.Resources;
 using DalteNo.SensorsMessages;
 using DalteNo.TeamServerMessages;
 using DalteNo.Utilities;
