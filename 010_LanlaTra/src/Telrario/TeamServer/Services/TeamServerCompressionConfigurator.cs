@@ -1,4 +1,3 @@
-using DalteNo.Data;
 
 namespace Telrario.TeamServer.Services
 {
