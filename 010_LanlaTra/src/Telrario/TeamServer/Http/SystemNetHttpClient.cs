@@ -183,8 +183,8 @@ namespace Telrario.TeamServer.Http
                 }
             }
 
-            // Trace requests carry no Report-Hash header.
-            if (!(request is TraceRequest))
+            // Only trace requests carry a Report-Hash header.
+            if (request is TraceRequest)
             {
                 httpRequest.Headers.Add("Report-Hash", request.GetDataHash().ToString());
             }

@@ -250,8 +250,8 @@ namespace Telrario.TeamServer.Http
                 }
             }
             
-            // Trace requests are the only ones sent without a Report-Hash.
-            if (!(request is TraceRequest))
+            // Trace requests are the only ones sent with a Report-Hash (the finding's hash).
+            if (request is TraceRequest)
             {
                 httpRequest.Headers.Add("Report-Hash", request.GetDataHash().ToString());
             }
