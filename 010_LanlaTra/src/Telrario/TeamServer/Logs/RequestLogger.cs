@@ -3,7 +3,6 @@ using System.Net;
 using System.Net.Http;
 using System.Text;
 using DalteNo.Utilities;
-using LanlaTra;
 using Telrario.TeamServer.Requests;
 
 namespace Telrario.TeamServer.Logs

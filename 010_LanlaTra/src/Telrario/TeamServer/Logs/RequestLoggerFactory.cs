@@ -1,6 +1,5 @@
 using System.Net.Http;
 using DalteNo.Configurations;
-using LanlaTra;
 
 namespace Telrario.TeamServer.Logs
 {
