@@ -37,7 +37,7 @@ namespace Telrario.TeamServer.Logs
             }
 
             // Encoded routing headers are listed again below in decoded form.
-            if (httpRequest.Headers.HasBase64EncodingHeader())
+            if (HttpUtil.HasBase64EncodingHeader(httpRequest.Headers))
             {
                 AppendBase64EncodedHeaders(sb, httpRequest.Headers);
             }
@@ -58,7 +58,7 @@ namespace Telrario.TeamServer.Logs
                 sb.AppendLine(string.Join(", ", header.Value));
             }
 
-            if (httpResponse.Headers.HasBase64EncodingHeader())
+            if (HttpUtil.HasBase64EncodingHeader(httpResponse.Headers))
             {
                 AppendBase64EncodedHeaders(sb, httpResponse.Headers);
             }
