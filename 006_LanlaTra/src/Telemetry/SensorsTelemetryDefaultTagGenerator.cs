@@ -16,11 +16,11 @@ namespace LanlaTra.Telemetry
     {
         private readonly ApplicationIdGetter _applicationIdGetter;
         private readonly ProfilerChainingGetter _profilerChainingGetter;
-        private readonly Common.Utilities.IRuntimeUtil _runtimeUtil;
+        private readonly DalteNo.Utilities.IRuntimeUtil _runtimeUtil;
         private readonly IEnvironmentWrap _environmentWrap;
         private readonly List<string> _azureEnvVarKeys = new List<string>{ "WEBSITE_PHYSICAL_MEMORY_MB", "WEBSITE_PLATFORM_VERSION", "WEBSITE_SKU" };
 
-        public SensorsTelemetryDefaultTagGenerator(ApplicationIdGetter applicationIdGetter, ProfilerChainingGetter profilerChainingGetter, Common.Utilities.IRuntimeUtil runtimeUtil, IEnvironmentWrap environmentWrap)
+        public SensorsTelemetryDefaultTagGenerator(ApplicationIdGetter applicationIdGetter, ProfilerChainingGetter profilerChainingGetter, DalteNo.Utilities.IRuntimeUtil runtimeUtil, IEnvironmentWrap environmentWrap)
         {
             _applicationIdGetter = applicationIdGetter;
             _profilerChainingGetter = profilerChainingGetter;

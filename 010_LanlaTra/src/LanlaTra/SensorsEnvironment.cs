@@ -14,13 +14,13 @@ namespace LanlaTra
         /// </summary>
         public IRequestServerInfo ServerInfo { get; }
         public SensorsApplicationInfo AppInfo { get; }
-        public Common.TeamServerMessages.ServerSupplementalData SupplementalData { get; }
+        public DalteNo.TeamServerMessages.ServerSupplementalData SupplementalData { get; }
 
         /// <summary>
         /// No argument is checked for null; callers in the factory always pass all three.
         /// </summary>
         public SensorsEnvironment(IRequestServerInfo serverInfo, 
-            Common.TeamServerMessages.ServerSupplementalData supplementalData,
+            DalteNo.TeamServerMessages.ServerSupplementalData supplementalData,
             SensorsApplicationInfo appInfo)
         {
             ServerInfo = serverInfo;

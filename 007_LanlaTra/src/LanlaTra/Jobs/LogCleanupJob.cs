@@ -1,6 +1,6 @@
 namespace LanlaTra.Jobs;
 
-using Common.Logs;
+using DalteNo.Logs;
 using DalteNo.Processing;
 using DalteNo.Utilities;
 using DalteNo.Wrappers;

@@ -1,6 +1,6 @@
 namespace LanlaTra.Model
 {
-    using Common.Observation;
+    using DalteNo.Observation;
 
     /// <summary>
     /// Keys under which detected framework versions are reported; they cannot be renamed.

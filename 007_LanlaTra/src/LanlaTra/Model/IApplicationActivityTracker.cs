@@ -3,8 +3,8 @@ using System.Collections.Generic;
 
 namespace LanlaTra.Model
 {
-    using Common.Configurations;
-    using Common.TeamServerMessages.ApplicationActivity;
+    using DalteNo.Configurations;
+    using DalteNo.TeamServerMessages.ApplicationActivity;
 
     /// <summary>
     /// Tracks request, inventory and protect activity for each reporting period.

@@ -11,7 +11,7 @@ namespace LanlaTra.Exclusions {
     /// exclusions that list no rules for that mode.
     /// </summary>
     public class UrlExclusionProcessor {
-        private static readonly ILogger Logger = Common.Logs.NLogManager.CreateLogger("UrlExclusionProcessor");
+        private static readonly ILogger Logger = DalteNo.Logs.NLogManager.CreateLogger("UrlExclusionProcessor");
         private readonly Dictionary<string, List<UrlExclusionMatcher>> _assessDict = new Dictionary<string, List<UrlExclusionMatcher>>();
         private readonly Dictionary<string, List<UrlExclusionMatcher>> _defendDict = new Dictionary<string, List<UrlExclusionMatcher>>();
 

@@ -12,7 +12,7 @@ namespace LanlaTra.Startup
 	/// <summary>Sends a update organizational server request to populate supplemental information about this server</summary>
 	public class PopulateServerSupplementalDataJob : OneTimeBackgroundJob
 	{
-		private static readonly NLog.ILogger Logger = Common.Logs.NLogManager.CreateLogger(nameof(PopulateServerSupplementalDataJob));
+		private static readonly NLog.ILogger Logger = DalteNo.Logs.NLogManager.CreateLogger(nameof(PopulateServerSupplementalDataJob));
 
 		private readonly ISensorsEnvironment _sensorsEnvironment;
 		private readonly ITeamServerCommunication _teamServerCommunication;

@@ -1,7 +1,7 @@
 namespace LanlaTra.Logs.Upkeep
 {
     using System.Collections.Generic;
-    using Common.Logs.Metadata;
+    using DalteNo.Logs.Metadata;
 
     /// <summary>
     /// Returns the logs in the group that meet the criteria for cleanup.

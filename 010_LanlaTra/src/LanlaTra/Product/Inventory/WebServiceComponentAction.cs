@@ -17,7 +17,7 @@ namespace LanlaTra.Product.Inventory
     /// </summary>
     public class WebServiceComponentAction : IDataflowAction
     {
-        private static readonly NLog.ILogger Logger = Common.Logs.NLogManager.CreateLogger<WebServiceComponentAction>();
+        private static readonly NLog.ILogger Logger = DalteNo.Logs.NLogManager.CreateLogger<WebServiceComponentAction>();
 
         private readonly ComponentWsRule _rule;
         private readonly IApplicationActivityTracker _activityTracker;

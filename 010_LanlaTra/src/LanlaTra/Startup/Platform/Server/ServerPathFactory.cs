@@ -3,8 +3,8 @@ namespace LanlaTra.Startup.Platform.Server
     using System;
     using System.ComponentModel;
     using System.IO;
-    using Common.Logs;
-    using Common.Wrappers;
+    using DalteNo.Logs;
+    using DalteNo.Wrappers;
     using NLog;
 
     /// <inheritdoc />

@@ -1,7 +1,7 @@
 namespace LanlaTra.Startup.Platform.Server
 {
     using System;
-    using Common.TeamServerMessages;
+    using DalteNo.TeamServerMessages;
     using TeamServer.Interfaces;
 
     /// <inheritdoc />

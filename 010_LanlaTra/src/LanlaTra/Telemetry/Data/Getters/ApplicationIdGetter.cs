@@ -4,9 +4,9 @@ namespace LanlaTra.Telemetry.Data.Getters
     using System.Threading;
     using System.Threading.Tasks;
     using Common;
-    using Common.Telemetry.Data.Getters;
-    using Common.Logs;
-    using Common.Telemetry.Data;
+    using DalteNo.Telemetry.Data.Getters;
+    using DalteNo.Logs;
+    using DalteNo.Telemetry.Data;
     using NLog;
 
     /// <summary>

@@ -3,9 +3,9 @@ namespace LanlaTra.Startup.Platform.Server.IIS
     using System;
     using System.Diagnostics.CodeAnalysis;
     using System.IO;
-    using Common.Configurations;
-    using Common.Logs;
-    using Common.Wrappers;
+    using DalteNo.Configurations;
+    using DalteNo.Logs;
+    using DalteNo.Wrappers;
     using NLog;
     using TeamServer.Interfaces;
 

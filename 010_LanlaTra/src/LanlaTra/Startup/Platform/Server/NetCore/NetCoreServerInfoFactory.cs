@@ -1,9 +1,9 @@
 namespace LanlaTra.Startup.Platform.Server.NetCore
 {
-    using Common.Configurations;
-    using Common.Platform;
-    using Common.Utilities;
-    using Common.Wrappers;
+    using DalteNo.Configurations;
+    using DalteNo.Platform;
+    using DalteNo.Utilities;
+    using DalteNo.Wrappers;
     using TeamServer.Interfaces;
 
     /// <summary>

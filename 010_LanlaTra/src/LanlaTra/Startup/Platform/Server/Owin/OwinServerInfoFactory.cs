@@ -1,7 +1,7 @@
 namespace LanlaTra.Startup.Platform.Server.Owin
 {
-    using Common.Configurations;
-    using Common.Wrappers;
+    using DalteNo.Configurations;
+    using DalteNo.Wrappers;
     using TeamServer.Interfaces;
 
     /// <summary>

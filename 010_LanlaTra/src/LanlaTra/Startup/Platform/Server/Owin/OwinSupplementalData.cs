@@ -1,8 +1,8 @@
 namespace LanlaTra.Startup.Platform.Server.Owin
 {
-    using Common.TeamServerMessages.ServerSupplementalData;
-    using Common.Utilities;
-    using Common.Wrappers;
+    using DalteNo.TeamServerMessages.ServerSupplementalData;
+    using DalteNo.Utilities;
+    using DalteNo.Wrappers;
     using Environment = System.Environment;
     using RuntimeInformation = System.Runtime.InteropServices.RuntimeInformation;
 
