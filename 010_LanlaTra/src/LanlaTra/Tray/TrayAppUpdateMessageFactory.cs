@@ -1,3 +1,4 @@
+using LanlaTra.Diagnostics;
 using DalteNo.SensorsMessages;
 using LanlaTra.Startup.Platform;
 using LanlaTra.Startup.Platform.Server;

@@ -33,6 +33,21 @@ namespace LanlaTra.Ipc.Protocol
             return builder.ToString();
         }
 
+        /// <inheritdoc />
+        public virtual bool TryParse(string serverId, out ServerIdParseResult result)
+        {
+            // prefix-pid-random: the prefix holds no separator, so the first two split the parts.
+            var parts = serverId?.Split(new[] { Separator }, 3);
+            if (parts == null || parts.Length != 3 || !int.TryParse(parts[1], out var processId))
+            {
+                result = null;
+                return false;
+            }
+
+            result = new ServerIdParseResult(serverId, parts[0], processId);
+            return true;
+        }
+
         protected virtual string GetPrefix()
         {
             return "agent";

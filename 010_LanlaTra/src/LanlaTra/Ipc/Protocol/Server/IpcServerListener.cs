@@ -1,6 +1,7 @@
 using System;
 using System.Threading;
 using System.Threading.Tasks;
+using LanlaTra.Ipc.Protocol.Messages;
 using LanlaTra.Ipc.Protocol.Server.Framing;
 
 namespace LanlaTra.Ipc.Protocol.Server
