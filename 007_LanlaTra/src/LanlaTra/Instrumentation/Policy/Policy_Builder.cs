@@ -2,11 +2,7 @@ using LanlaTra.Instrumentation.Policy.Protect;
 
 namespace LanlaTra.Instrumentation.Policy
 {
-    using Common;
-    using Common.Observation;
-    using Conventions;
     using System.Data.SqlTypes;
-    using Parsers;
 
     /// <summary>
     /// Builder that adds assess rules from XML and then protect rules before Build is called.

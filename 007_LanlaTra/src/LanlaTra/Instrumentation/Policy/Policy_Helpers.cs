@@ -2,10 +2,8 @@ using LanlaTra.Instrumentation.Policy.Protect;
 
 namespace LanlaTra.Instrumentation.Policy
 {
-    using Common;
-    using Common.TeamServerMessages.ServerStartup;
+    using DalteNo.TeamServerMessages;
     using Dataflow;
-    using Parsers;
     using DalteNo.Model;
 
     /// <summary>

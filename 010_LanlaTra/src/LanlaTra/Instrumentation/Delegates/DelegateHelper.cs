@@ -1,8 +1,7 @@
 using System;
 using System.Reflection;
 using DalteNo.Configurations;
-using DalteNo.Delegates;
-using DalteNo.Logs.Logging;
+using DalteNo.Logs;
 using LanlaTra.Instrumentation.Delegates;
 using NLog;
 

@@ -11,14 +11,14 @@ namespace LanlaTra.Instrumentation.Policy
     /// </summary>
     public class AgentPolicyBuilder : IAgentPolicyBuilder
     {
-        private readonly Common.Utilities.IRuntimeUtil _runtimeUtil;
-        private static readonly NLog.ILogger Logger = Common.Logs.NLogManager.CreateLogger("AgentPolicyBuilder");
+        private readonly DalteNo.Utilities.IRuntimeUtil _runtimeUtil;
+        private static readonly NLog.ILogger Logger = DalteNo.Logs.NLogManager.CreateLogger("AgentPolicyBuilder");
         private readonly List<ProtectFenveNo> _protectRules = new List<ProtectFenveNo>();
         private readonly List<FenveNo> _allRules = new List<FenveNo>();
 
         private readonly IEnumerable<IProtectSignatureSet> _protectSignatureSets;
 
-        public AgentPolicyBuilder(Common.Utilities.IRuntimeUtil runtimeUtil)
+        public AgentPolicyBuilder(DalteNo.Utilities.IRuntimeUtil runtimeUtil)
         {
             _runtimeUtil = runtimeUtil;
             // This is a lazy iterator: the runtime checks and set constructors run again each time

@@ -24,7 +24,7 @@ namespace LanlaTra.Instrumentation.Policy
         /// <summary>
         /// Configuration that is updated to include any new rules sent by TS on each assessment policy update.
         /// </summary>
-        private readonly Common.Configurations.IConfiguration _config;
+        private readonly DalteNo.Configurations.IConfiguration _config;
 
         /// <summary>
         /// Used to generate a ControlRule appropriate to the TS sanitizer and validator entries.
@@ -32,7 +32,7 @@ namespace LanlaTra.Instrumentation.Policy
         /// </summary>
         private readonly IControlRuleBuilder _controlRuleBuilder;
 
-        public TeamServerRulesHelper(Common.Configurations.IConfiguration config, IControlRuleBuilder controlRuleBuilder)
+        public TeamServerRulesHelper(DalteNo.Configurations.IConfiguration config, IControlRuleBuilder controlRuleBuilder)
         {
             _config = config;
             _controlRuleBuilder = controlRuleBuilder;

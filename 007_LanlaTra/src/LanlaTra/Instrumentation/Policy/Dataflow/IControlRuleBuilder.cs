@@ -1,8 +1,6 @@
 namespace LanlaTra.Instrumentation.Policy.Dataflow
 {
-    using Conventions;
     using System;
-    using Parsers;
 
     /// <summary>
     /// Builds control rules from XML entries and throws when a field is invalid.

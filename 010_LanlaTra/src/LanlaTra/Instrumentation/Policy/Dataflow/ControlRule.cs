@@ -1,6 +1,5 @@
 using System.Collections.Generic;
 using System.Xml;
-using DalteNo.Extensions;
 using DalteNo.Logs;
 using DalteNo.Model;
 using DalteNo.Policy.Dataflow;

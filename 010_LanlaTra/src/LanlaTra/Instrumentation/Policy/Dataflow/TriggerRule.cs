@@ -7,7 +7,6 @@ using System.Xml;
 using DalteNo.Model;
 using DalteNo.Policy.Dataflow;
 using DalteNo.Utilities;
-using LanlaTra.Tracking.API;
 
 namespace LanlaTra.Instrumentation.Policy.Dataflow
 {
