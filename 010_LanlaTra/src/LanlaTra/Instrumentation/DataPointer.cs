@@ -12,6 +12,9 @@ namespace LanlaTra.Instrumentation
         private static readonly ILogger Logger = NLogManager.CreateLogger(nameof(DataPointer));
         private string _dataPointerAsStringCache;
 
+        public const string PointerSource = "source";
+        public const string PointerTarget = "target";
+
         public string Name { get; }
         /// <summary>
         /// What type is this sink named by rule section with respect to DataflowContext

@@ -68,5 +68,6 @@ namespace DalteNo.Policy.Dataflow
         CustomEncoded_UnvalidatedRedirect,
         CustomEncoded_XpathInjection,
         CustomEncoded_Xxe,
+        Unknown,
     }
 }
