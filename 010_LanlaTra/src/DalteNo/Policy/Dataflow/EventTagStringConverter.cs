@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.Xml;
-using DalteNo.Logs;
 using NLog;
 
 namespace DalteNo.Policy.Dataflow
@@ -13,7 +12,7 @@ namespace DalteNo.Policy.Dataflow
     /// </summary>
     public static class EventTagStringConverter
     {
-        private static readonly ILogger Logger = NLogManager.CreateLogger("EventTagStringConverter");
+        private static readonly ILogger Logger = LogManager.GetLogger("EventTagStringConverter");
 
         private const string CustomEncodedPrefix = "custom-encoded-";
         private const string CustomValidatedPrefix = "custom-validated-";
