@@ -2,11 +2,11 @@ using System.Threading.Tasks;
 
 namespace LanlaTra.Instrumentation.Delegates
 {
-    public class DebugHelperActionDataFlow : DebugHelper
+    public class DebugHelperActionDataflow : DebugHelper
     {
-        private readonly DataFlowDelegate _profilerDelegate;
+        private readonly DataflowDelegate _profilerDelegate;
 
-        public DebugHelperActionDataFlow(DataFlowDelegate profilerDelegate)
+        public DebugHelperActionDataflow(DataflowDelegate profilerDelegate)
         {
             _profilerDelegate = profilerDelegate;
         }
@@ -16,7 +16,7 @@ namespace LanlaTra.Instrumentation.Delegates
             // The snapshot is taken on the calling thread before the work moves to a pool thread,
             // so the delegate sees the caller's thread-static state.
             var threadStaticFields = ThreadStaticSnapshotter.SnapshotThreadStaticFields();
-            var context = new InvocationContextDataFlow(
+            var context = new InvocationContextDataflow(
                 System.Environment.StackTrace,
                 ruleId,
                 returnObject,
@@ -36,7 +36,7 @@ namespace LanlaTra.Instrumentation.Delegates
             }
         }
 
-        private void Invoke(InvocationContextDataFlow context)
+        private void Invoke(InvocationContextDataflow context)
         {
             // Wait blocks the caller until the delegate finishes, so the restore in the finally
             // always sees the worker's final snapshot; exceptions surface wrapped in an
@@ -50,7 +50,7 @@ namespace LanlaTra.Instrumentation.Delegates
         /// the values were on the calling thread.
         /// </summary>
         /// <param name="context"></param>
-        private void Invoker(InvocationContextDataFlow context)
+        private void Invoker(InvocationContextDataflow context)
         {
             ThreadStaticSnapshotter.RestoreThreadStaticFields(context.ThreadStaticSnapshot);
             _profilerDelegate(context.RuleId, context.ReturnObject, context.ThisObject, context.ParamArray, context.Metadata);
