@@ -40,8 +40,9 @@ namespace LanlaTra.Instrumentation.Delegates
                 }
                 
                 // Type.GetType returns null rather than throwing when the name is not found, so
-                // the check below is what reports a missing container.
-                _containerTypeCache = typeof(object).Assembly.GetType(_instrumentationContainerClassName); // Note: in .Net Core all assemblies share object so this will find the container class assuming it's in the bundled Telrario.Agent.dll
+                // the check below is what reports a missing container. The core assembly is searched
+                // first; an assembly-qualified name also finds the container in another loaded assembly.
+                _containerTypeCache = typeof(object).Assembly.GetType(_instrumentationContainerClassName) ?? Type.GetType(_instrumentationContainerClassName);
             }
 
             // Reached on every call until a lookup succeeds, so each call without a cached type
