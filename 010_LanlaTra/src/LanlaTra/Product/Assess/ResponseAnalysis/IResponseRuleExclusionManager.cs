@@ -1,0 +1,8 @@
+
+namespace LanlaTra.Product.Assess.ResponseAnalysis
+{
+    public interface IResponseRuleExclusionManager
+    {
+        bool IsExcluded(string ruleId);
+    }
+}
