@@ -140,9 +140,9 @@ namespace LanlaTra.Instrumentation.Policy
         private static XElement AddToRuleXml(FenveNo rule, OperationType operation)
         {
             XElement commonRuleXml = rule.GetCommonInstrumentationXml();
-            // Invoke is the default and writes no attribute; only other operations add an
+            // None is the default and writes no attribute; only other operations add an
             // operation attribute to the rule's element.
-            if (operation != OperationType.Invoke)
+            if (operation != OperationType.None)
             {
                 commonRuleXml.Add(new XAttribute("operation", OperationHelper.GetOperationTypeAsString(operation)));
             }
