@@ -1,5 +1,3 @@
-using Telrario.Instrumentation.Configuration;
-using LanlaTra.Product.Internal.Rules;
 
 namespace LanlaTra.Instrumentation.Actions
 {

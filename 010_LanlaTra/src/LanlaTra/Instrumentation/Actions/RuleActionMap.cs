@@ -152,16 +152,15 @@ namespace LanlaTra.Instrumentation.Actions {
             foreach (var rule in _ruleActionMap.Values) {
 
                 switch (rule.Rule.RuleType) {
-                    // Unknown rule types fall through to the Instrumentation case and are left
-                    // untouched.
+                    // Rule types other than Assessment are left untouched.
                     default:
 
-                    case RuleType.Instrumentation:
+                    case RuleType.None:
                         break;
 
-                    case RuleType.Trigger:
-                        // A Trigger rule that is not a TriggerRule is skipped, since it has no
-                        // Name to match.
+                    case RuleType.Assessment:
+                        // An assessment rule that is not a TriggerRule is skipped, since only
+                        // triggers are disabled by name.
                         if (!(rule.Rule is TriggerRule trigger)) {
 
                             continue;

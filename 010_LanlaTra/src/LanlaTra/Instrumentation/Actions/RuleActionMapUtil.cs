@@ -1,6 +1,4 @@
 using LanlaTra.Product.Assess.Dataflow;
-using LanlaTra.Product.Assess.Dataflow.Propagation;
-using LanlaTra.Product.Assess.Rules;
 
 namespace LanlaTra.Instrumentation.Actions {
     public static class RuleActionMapUtil {
@@ -20,7 +18,7 @@ namespace LanlaTra.Instrumentation.Actions {
                 return (ref DataflowContext context) => null;
             }
 
-            if (targetPointer.Type == DataPointerType.This) {
+            if (targetPointer.Type == DataPointerType.ThisObject) {
 
                 return SelectThis;
             }
