@@ -1,5 +1,6 @@
 using DalteNo.TeamServerMessages.ApplicationActivity;
 using DalteNo.TeamServerMessages.Protect;
+using LanlaTra.Plugins.Rasp;
 
 namespace LanlaTra.Product.Protect.Rules
 {

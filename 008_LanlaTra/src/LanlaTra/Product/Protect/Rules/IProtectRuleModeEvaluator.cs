@@ -1,4 +1,5 @@
 using DalteNo.TeamServerMessages.AppCreate;
+using DalteNo.TeamServerMessages;
 
 namespace LanlaTra.Product.Protect.Rules
 {

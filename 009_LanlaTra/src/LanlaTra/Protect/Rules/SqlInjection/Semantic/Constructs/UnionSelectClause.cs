@@ -1,5 +1,6 @@
 using System.Collections.Generic;
 using LanlaTra.Protect.Rules.SqlInjection.Semantic.Models;
+using LanlaTra.Product.Protect.Rules.SqlInjection.Semantic.Models;
 
 namespace LanlaTra.Protect.Rules.SqlInjection.Semantic.Constructs
 {

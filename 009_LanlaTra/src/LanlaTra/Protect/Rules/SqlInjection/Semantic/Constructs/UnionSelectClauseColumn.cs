@@ -1,4 +1,5 @@
 using LanlaTra.Protect.Rules.SqlInjection.Semantic.Models;
+using LanlaTra.Product.Protect.Rules.SqlInjection.Semantic.Models;
 
 namespace LanlaTra.Protect.Rules.SqlInjection.Semantic.Constructs
 {

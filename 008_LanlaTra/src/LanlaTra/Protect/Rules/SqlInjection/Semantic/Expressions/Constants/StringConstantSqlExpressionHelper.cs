@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Concurrent;
+using LanlaTra.Product.Protect.Rules.SqlInjection.Semantic.Expressions.Constants;
 
 
 namespace LanlaTra.Protect.Rules.SqlInjection.Semantic.Expressions.Constants
