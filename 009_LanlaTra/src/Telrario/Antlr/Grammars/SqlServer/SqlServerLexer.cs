@@ -264,7 +264,7 @@ public partial class SqlServerLexer : Lexer {
 
 	public override string[] ModeNames { get { return modeNames; } }
 
-	public override string SerializedAtn { get { return new string(_serializedATN); } }
+	public override int[] SerializedAtn { get { return Array.ConvertAll(_serializedATN, c => (int)c); } }
 
 	private static char[] _serializedATN;
 
