@@ -13,6 +13,8 @@ using LanlaTra.Sensors.Loggers.Protect;
 using LanlaTra.Sensors.Model;
 using Newtonsoft.Json.Linq;
 using static DalteNo.Logs.Logging;
+using LanlaTra.Product.Protect;
+using LanlaTra.Product.Protect.IpAddress;
 
 namespace LanlaTra.Protect.RequestLifecycleListeners
 {

@@ -8,6 +8,7 @@ using LanlaTra.Sensors.BodyParsing;
 using LanlaTra.Sensors.Loggers.Protect;
 using LanlaTra.Sensors.Model;
 using static DalteNo.Logs.Logging;
+using LanlaTra.Product.Protect;
 
 namespace LanlaTra.Protect.RequestLifecycleListeners
 {

@@ -2,6 +2,7 @@ using System;
 using System.Text.RegularExpressions;
 using System.Threading;
 using DalteNo.Logs;
+using LanlaTra.Product.Protect.Rules;
 
 
 namespace LanlaTra.Protect.Rules

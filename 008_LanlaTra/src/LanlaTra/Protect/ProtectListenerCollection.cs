@@ -9,6 +9,9 @@ using LanlaTra.Protect.StructuredDataParsing;
 using LanlaTra.Sensors.Loggers.Protect;
 using LanlaTra.Utilities;
 using System.Collections.Generic;
+using DalteNo.IO;
+using LanlaTra.Product.Protect;
+using LanlaTra.Product.Protect.Probes;
 
 namespace LanlaTra.Protect
 {

@@ -8,6 +8,7 @@ using Newtonsoft.Json.Linq;
 using System;
 using NLog;
 using LanlaTra.Sensors.Loggers;
+using LanlaTra.Product.Protect;
 
 namespace LanlaTra.Protect.Rules.Csrf
 {

@@ -3,6 +3,7 @@ using System.Linq;
 using System.Text.RegularExpressions;
 using DalteNo.Utilities;
 using DalteNo.Utilities.AhoCorasick;
+using LanlaTra.Plugins.Rasp;
 
 namespace LanlaTra.Protect.Rules.SqlInjection
 {

@@ -1,6 +1,7 @@
 using DalteNo.Logs;
 using System;
 using System.Reflection;
+using LanlaTra.Product.Protect.Rules.Xxe;
 
 namespace LanlaTra.Protect.Rules.Xxe
 {

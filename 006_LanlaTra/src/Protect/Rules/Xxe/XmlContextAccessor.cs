@@ -1,4 +1,5 @@
 using System.Threading;
+using LanlaTra.Product.Protect.Rules.Xxe;
 
 namespace LanlaTra.Protect.Rules.Xxe;
 

@@ -1,5 +1,6 @@
 using LanlaTra.Protect.MethodEventHandlers;
 using LanlaTra.Sensors.DataFlow;
+using LanlaTra.Product.Protect.Rules.Xxe;
 
 namespace LanlaTra.Protect.Rules.Xxe
 {

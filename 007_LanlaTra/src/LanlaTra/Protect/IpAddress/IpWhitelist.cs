@@ -2,6 +2,8 @@ using System;
 using System.Collections.Generic;
 using DalteNo.SensorsMessages;
 using LanlaTra.Protect.Rules;
+using LanlaTra.Product.Protect.IpAddress;
+using LanlaTra.Product.Protect.Rules;
 
 namespace LanlaTra.Protect.IpAddress
 {

@@ -11,6 +11,8 @@ using LanlaTra.Protect.Core.RequestLifecycleListeners;
 using LanlaTra.Protect.IpAddress;
 using LanlaTra.Sensors.Loggers.Protect;
 using Newtonsoft.Json.Linq;
+using LanlaTra.Product.Protect;
+using LanlaTra.Product.Protect.IpAddress;
 
 namespace LanlaTra.Protect.RequestLifecycleListeners
 {

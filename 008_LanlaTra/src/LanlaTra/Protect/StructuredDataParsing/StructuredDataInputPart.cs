@@ -1,3 +1,4 @@
+using DalteNo.TeamServerMessages.ApplicationActivity;
 namespace LanlaTra.Protect.StructuredDataParsing {
 	using Common.TeamServerMessages.ApplicationActivity;
 

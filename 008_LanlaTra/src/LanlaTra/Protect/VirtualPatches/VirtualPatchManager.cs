@@ -7,6 +7,7 @@ using LanlaTra.Sensors.Loggers.Protect;
 using NLog;
 using System;
 using System.Collections.Generic;
+using LanlaTra.Product.Protect;
 
 namespace LanlaTra.Protect.VirtualPatches
 {

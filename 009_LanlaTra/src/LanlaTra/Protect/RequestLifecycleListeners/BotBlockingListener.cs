@@ -13,6 +13,8 @@ using LanlaTra.Sensors;
 using LanlaTra.Sensors.Loggers.Protect;
 using LanlaTra.Sensors.Model;
 using Newtonsoft.Json.Linq;
+using DalteNo.IO;
+using LanlaTra.Product.Protect;
 
 namespace LanlaTra.Protect.RequestLifecycleListeners
 {

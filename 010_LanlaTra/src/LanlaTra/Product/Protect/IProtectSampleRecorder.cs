@@ -1,4 +1,5 @@
 using DalteNo.TeamServerMessages.ApplicationActivity;
+using DalteNo.TeamServerMessages;
 
 namespace LanlaTra.Product.Protect
 {

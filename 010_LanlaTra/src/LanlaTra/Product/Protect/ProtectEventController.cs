@@ -13,6 +13,7 @@ using LanlaTra.Startup;
 using NLog;
 using DalteNo.Configurations;
 using DalteNo.Logs;
+using DalteNo.IO;
 
 namespace LanlaTra.Product.Protect
 {

@@ -17,6 +17,8 @@ using LanlaTra.Product.Protect.Rules;
 using LanlaTra.Product.Protect.StructuredDataParsing;
 using LanlaTra.Startup.Platform;
 using NLog;
+using DalteNo.IO;
+using DalteNo.SensorsMessages;
 
 namespace LanlaTra.Product.Protect
 {

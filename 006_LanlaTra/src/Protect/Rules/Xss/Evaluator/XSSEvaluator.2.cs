@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using LanlaTra.Product.Protect.Rules.Evaluators;
 
 namespace LanlaTra.Protect.Rules.Xss.Evaluator
 {

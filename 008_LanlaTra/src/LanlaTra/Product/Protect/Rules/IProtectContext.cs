@@ -5,6 +5,7 @@ using DalteNo.TeamServerMessages.ApplicationActivity;
 using DalteNo.TeamServerMessages.AppCreate;
 using LanlaTra.Product.Protect.Rules.Xxe;
 using LanlaTra.Product.Protect.VirtualPatches;
+using LanlaTra.Protect.VirtualPatches;
 
 
 namespace LanlaTra.Product.Protect.Rules

@@ -1,3 +1,4 @@
+using LanlaTra.Product.Protect.Rules.Xxe;
 namespace LanlaTra.Protect.Rules.Xxe
 {
     public interface ISchemaEntityClr2Reflector

@@ -20,6 +20,7 @@ using LanlaTra.Product.Shared.Exclusions;
 using LanlaTra.Telemetry.Performance;
 using LanlaTra.Utilities;
 using NLog;
+using DalteNo.TeamServerMessages;
 
 namespace LanlaTra.Product.Protect.AgentLib
 {

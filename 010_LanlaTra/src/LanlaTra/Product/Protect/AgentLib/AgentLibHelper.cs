@@ -1,6 +1,7 @@
 using System;
 using Telrario.AgentLib;
 using DalteNo.TeamServerMessages.ApplicationActivity;
+using LanlaTra.Plugins.Rasp;
 
 namespace LanlaTra.Product.Protect.AgentLib
 {

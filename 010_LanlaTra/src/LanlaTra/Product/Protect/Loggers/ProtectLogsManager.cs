@@ -11,6 +11,7 @@ using LanlaTra.Product.Shared.DataMasking;
 using LanlaTra.Startup.Platform;
 
 using Microsoft.AspNetCore.Http;
+using DalteNo.TeamServerMessages;
 
 namespace LanlaTra.Product.Protect.Loggers
 {

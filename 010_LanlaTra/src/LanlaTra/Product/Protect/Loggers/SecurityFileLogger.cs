@@ -9,6 +9,7 @@ using DalteNo.TeamServerMessages.ServerStartup;
 using DalteNo.Utilities;
 using Microsoft.Extensions.Hosting;
 using NLog;
+using DalteNo.IO;
 
 namespace LanlaTra.Product.Protect.Loggers
 {

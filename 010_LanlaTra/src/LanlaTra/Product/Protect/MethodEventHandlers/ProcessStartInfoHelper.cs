@@ -5,6 +5,7 @@ using System.Diagnostics;
 using System.Reflection;
 using DalteNo.Logs;
 using NLog;
+using LanlaTra.Product.Protect.Rules.CmdInjection;
 
 namespace LanlaTra.Product.Protect.MethodEventHandlers
 {

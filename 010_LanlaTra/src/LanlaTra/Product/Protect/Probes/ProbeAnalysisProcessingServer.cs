@@ -15,6 +15,8 @@ using System;
 using System.Collections.Generic;
 using System.Threading;
 using System.Threading.Tasks;
+using DalteNo.Config;
+using DalteNo.IO;
 
 namespace LanlaTra.Product.Protect.Probes
 {

@@ -20,6 +20,8 @@ using LanlaTra.Product.Shared.Exclusions;
 using LanlaTra.Telemetry.Performance;
 using LanlaTra.Utilities;
 using NLog;
+using DalteNo.SensorsMessages;
+using DalteNo.TeamServerMessages;
 
 namespace LanlaTra.Product.Protect.RequestLifecycleListeners
 {

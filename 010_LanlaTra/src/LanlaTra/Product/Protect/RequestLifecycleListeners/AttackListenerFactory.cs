@@ -10,6 +10,7 @@ using LanlaTra.Utilities;
 using NLog;
 using System;
 using System.Threading;
+using DalteNo.IO;
 
 namespace LanlaTra.Product.Protect.RequestLifecycleListeners
 {

@@ -1,6 +1,7 @@
 using DalteNo.TeamServerMessages.AppCreate;
 using DalteNo.TeamServerMessages.Protect;
 using LanlaTra.Model;
+using DalteNo.SensorsMessages;
 
 namespace LanlaTra.Product.Protect.RequestLifecycleListeners
 {

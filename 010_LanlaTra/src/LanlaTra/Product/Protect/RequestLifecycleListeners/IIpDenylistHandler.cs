@@ -1,5 +1,6 @@
 using DalteNo.TeamServerMessages.AppCreate;
 using LanlaTra.Model;
+using DalteNo.SensorsMessages;
 
 namespace LanlaTra.Product.Protect.RequestLifecycleListeners
 {

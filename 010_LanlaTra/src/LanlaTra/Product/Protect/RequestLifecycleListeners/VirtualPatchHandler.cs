@@ -17,6 +17,8 @@ using System;
 using System.Collections.Generic;
 using System.Diagnostics.CodeAnalysis;
 using System.Linq;
+using DalteNo.Config;
+using DalteNo.SensorsMessages;
 
 namespace LanlaTra.Product.Protect.RequestLifecycleListeners
 {

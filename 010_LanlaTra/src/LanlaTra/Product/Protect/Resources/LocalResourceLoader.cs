@@ -6,6 +6,7 @@ using System.IO;
 using System.Linq;
 using System.Reflection;
 using NLog;
+using DalteNo.Protect.Resources;
 
 namespace LanlaTra.Product.Protect.Resources
 {

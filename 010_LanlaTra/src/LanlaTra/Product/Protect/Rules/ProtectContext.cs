@@ -7,6 +7,7 @@ using DalteNo.Utilities;
 using System.Collections.Generic;
 using System.Net;
 using DalteNo.TeamServerMessages.AppCreate;
+using LanlaTra.Protect.VirtualPatches;
 
 namespace LanlaTra.Product.Protect.Rules
 {

@@ -1,6 +1,7 @@
 using DalteNo.Configurations;
 using DalteNo.TeamServerMessages.AppCreate;
 using DalteNo.TeamServerMessages.Protect;
+using LanlaTra.Plugins.Rasp;
 
 namespace LanlaTra.Product.Protect.Rules
 {

@@ -1,5 +1,6 @@
 using LanlaTra.Protect.Rules.Evaluators;
 using System.Text.RegularExpressions;
+using LanlaTra.Product.Protect.Rules.Evaluators;
 
 namespace LanlaTra.Protect.Rules.Xss.Evaluator.Searchers
 {

@@ -2,6 +2,7 @@ using LanlaTra.Protect.Rules.Evaluators;
 using System;
 using System.Text.RegularExpressions;
 using System.Threading;
+using LanlaTra.Product.Protect.Rules.Evaluators;
 
 namespace LanlaTra.Protect.Rules.Xss.Evaluator.Searchers
 {

@@ -4,6 +4,7 @@ using System;
 using System.Collections.Generic;
 using System.Text.RegularExpressions;
 using System.Threading;
+using LanlaTra.Product.Protect.Rules.Evaluators;
 
 namespace LanlaTra.Protect.Rules.Xss.Evaluator.Searchers
 {

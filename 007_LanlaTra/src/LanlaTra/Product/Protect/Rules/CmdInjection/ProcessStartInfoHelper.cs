@@ -6,6 +6,7 @@ using System.Diagnostics;
 using System.Reflection;
 
 using NLog;
+using LanlaTra.Product.Protect.Rules.CmdInjection;
 
 namespace LanlaTra.Product.Protect.Rules.Cmdinjection
 {

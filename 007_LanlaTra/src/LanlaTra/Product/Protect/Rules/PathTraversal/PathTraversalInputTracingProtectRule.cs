@@ -15,6 +15,9 @@ using LanlaTra.Product.Shared;
 using LanlaTra.Utilities;
 using Newtonsoft.Json.Linq;
 using NLog;
+using DalteNo.IO;
+using DalteNo.TeamServerMessages;
+using LanlaTra.Plugins.Rasp;
 
 namespace LanlaTra.Product.Protect.Rules.PathTraversal
 {

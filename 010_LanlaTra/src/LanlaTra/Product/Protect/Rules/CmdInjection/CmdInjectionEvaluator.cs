@@ -1,4 +1,5 @@
 using DalteNo.Configurations;
+using DalteNo.IO;
 
 namespace LanlaTra.Product.Protect.Rules.CmdInjection {
 	public class CmdInjectionEvaluator : Evaluators.SignatureEvaluator {

@@ -8,6 +8,7 @@ using DalteNo.TeamServerMessages.AppCreate;
 using DalteNo.TeamServerMessages.Details;
 using LanlaTra.Product.Shared;
 using NLog;
+using DalteNo.TeamServerMessages;
 
 namespace LanlaTra.Product.Protect.Rules.Deserialization
 {

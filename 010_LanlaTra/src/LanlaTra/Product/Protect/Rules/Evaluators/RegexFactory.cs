@@ -6,6 +6,7 @@ using DalteNo.Configurations;
 using DalteNo.Logs;
 
 using NLog;
+using DalteNo.IO;
 
 namespace LanlaTra.Product.Protect.Rules.Evaluators
 {

@@ -7,6 +7,7 @@ using DalteNo.Logs;
 using DalteNo.Wrappers;
 
 using NLog;
+using DalteNo.IO;
 
 namespace LanlaTra.Product.Protect.Rules.Evaluators
 {

@@ -14,6 +14,7 @@ using DalteNo.TeamServerMessages.ApplicationActivity;
 using DalteNo.TeamServerMessages.Details;
 using DalteNo.Serialization;
 using Newtonsoft.Json.Linq;
+using DalteNo.TeamServerMessages;
 
 namespace LanlaTra.Product.Protect.Rules.MethodTampering
 {

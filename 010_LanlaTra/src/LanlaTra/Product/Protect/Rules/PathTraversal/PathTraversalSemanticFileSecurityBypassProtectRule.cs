@@ -14,6 +14,7 @@ using LanlaTra.Product.Shared;
 using LanlaTra.Utilities;
 using Newtonsoft.Json.Linq;
 using NLog;
+using DalteNo.TeamServerMessages;
 
 namespace LanlaTra.Product.Protect.Rules.PathTraversal
 {

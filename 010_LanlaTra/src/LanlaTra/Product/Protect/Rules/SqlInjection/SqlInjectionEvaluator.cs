@@ -1,6 +1,7 @@
 using DalteNo.Configurations;
 using LanlaTra.Product.Protect.Enums;
 using LanlaTra.Product.Protect.Rules.Evaluators;
+using DalteNo.IO;
 
 namespace LanlaTra.Product.Protect.Rules.SqlInjection
 {

@@ -16,6 +16,7 @@ using LanlaTra.Product.Protect.Rules.Evaluators;
 using LanlaTra.Product.Shared;
 using Newtonsoft.Json.Linq;
 using NLog;
+using LanlaTra.Plugins.Rasp;
 
 namespace LanlaTra.Product.Protect.Rules.SqlInjection
 {

@@ -1,6 +1,8 @@
 using System.Text.RegularExpressions;
 using DalteNo.Utilities;
 using LanlaTra.Utilities.AhoCorasick;
+using DalteNo.Utilities.AhoCorasick;
+using LanlaTra.Plugins.Rasp;
 
 // ReSharper disable StringLiteralTypo
 namespace LanlaTra.Product.Protect.Rules.SqlInjection;

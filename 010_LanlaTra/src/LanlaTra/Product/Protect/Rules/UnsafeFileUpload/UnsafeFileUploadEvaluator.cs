@@ -2,6 +2,7 @@ using DalteNo.Configurations;
 using LanlaTra.Product.Protect.Rules.Evaluators;
 using LanlaTra.StringUtils;
 using NLog;
+using DalteNo.IO;
 
 namespace LanlaTra.Product.Protect.Rules.UnsafeFileUpload
 {

@@ -7,6 +7,9 @@ using DalteNo.TeamServerMessages.Protect;
 using LanlaTra.Product.Protect.Rules.Evaluators;
 using LanlaTra.Product.Shared;
 using NLog;
+using DalteNo.IO;
+using DalteNo.TeamServerMessages;
+using LanlaTra.Plugins.Rasp;
 
 namespace LanlaTra.Product.Protect.Rules.UnsafeFileUpload
 {

@@ -13,6 +13,9 @@ using NLog;
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using DalteNo.IO;
+using DalteNo.TeamServerMessages;
+using LanlaTra.Plugins.Rasp;
 
 namespace LanlaTra.Product.Protect.Rules.Xss
 {

@@ -14,6 +14,7 @@ using LanlaTra.Product.Rules;
 using LanlaTra.Product.Shared;
 using LanlaTra.Utilities;
 using NLog;
+using DalteNo.TeamServerMessages;
 
 namespace LanlaTra.Product.Protect.Rules.Xxe
 {

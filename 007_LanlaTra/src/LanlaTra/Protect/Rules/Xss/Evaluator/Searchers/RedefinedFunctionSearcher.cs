@@ -2,6 +2,7 @@ using System;
 using LanlaTra.Protect.Rules.Evaluators;
 using System.Text.RegularExpressions;
 using System.Threading;
+using LanlaTra.Product.Protect.Rules.Evaluators;
 
 namespace LanlaTra.Protect.Rules.Xss.Evaluator.Searchers
 {

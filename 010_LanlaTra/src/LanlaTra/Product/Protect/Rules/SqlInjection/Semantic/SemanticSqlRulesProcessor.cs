@@ -10,6 +10,7 @@ using LanlaTra.Product.Shared;
 using Newtonsoft.Json.Linq;
 using NLog;
 using DalteNo.Serialization;
+using DalteNo.TeamServerMessages;
 
 namespace LanlaTra.Product.Protect.Rules.SqlInjection.Semantic
 {

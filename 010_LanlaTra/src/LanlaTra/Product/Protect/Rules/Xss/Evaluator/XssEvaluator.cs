@@ -1,5 +1,6 @@
 using DalteNo.Configurations;
 using LanlaTra.Product.Protect.Rules.Evaluators;
+using DalteNo.IO;
 
 namespace LanlaTra.Product.Protect.Rules.Xss.Evaluator
 {

@@ -1,4 +1,5 @@
 using LanlaTra.Protect.Rules.SqlInjection.Semantic.Expressions.Constants;
+using LanlaTra.Product.Protect.Rules.SqlInjection.Semantic.Expressions;
 
 namespace LanlaTra.Protect.Rules.SqlInjection.Semantic.Expressions.Functions.Strings
 {

@@ -2,6 +2,7 @@ using System;
 using System.Linq;
 using System.Text;
 using LanlaTra.Protect.Rules.SqlInjection.Semantic.Expressions.Constants;
+using LanlaTra.Product.Protect.Rules.SqlInjection.Semantic.Expressions;
 
 namespace LanlaTra.Protect.Rules.SqlInjection.Semantic.Expressions.Functions.Strings
 {

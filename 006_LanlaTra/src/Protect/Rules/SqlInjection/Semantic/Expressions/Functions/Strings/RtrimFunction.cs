@@ -1,5 +1,6 @@
 using System;
 using LanlaTra.Protect.Rules.SqlInjection.Semantic.Expressions.Constants;
+using LanlaTra.Product.Protect.Rules.SqlInjection.Semantic.Expressions;
 
 namespace LanlaTra.Protect.Rules.SqlInjection.Semantic.Expressions.Functions.Strings
 {

@@ -1,4 +1,5 @@
 using System.Globalization;
+using LanlaTra.Protect.Rules.SqlInjection.Semantic.Expressions.Constants;
 
 namespace LanlaTra.Product.Protect.Rules.SqlInjection.Semantic.Expressions.Constants
 {

@@ -3,6 +3,7 @@ using System.Linq;
 using System.Text.RegularExpressions;
 
 using LanlaTra.Protect.Rules.SqlInjection.Semantic.Expressions.Constants;
+using LanlaTra.Product.Protect.Rules.SqlInjection.Semantic.Expressions;
 
 namespace LanlaTra.Protect.Rules.SqlInjection.Semantic.Expressions.Functions.Strings
 {
