@@ -12,6 +12,7 @@ using System.Collections.Generic;
 using DalteNo.IO;
 using LanlaTra.Product.Protect;
 using LanlaTra.Product.Protect.Probes;
+using LanlaTra.Product.Protect.Loggers;
 
 namespace LanlaTra.Protect
 {

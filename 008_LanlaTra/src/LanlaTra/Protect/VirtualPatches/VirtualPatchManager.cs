@@ -8,6 +8,7 @@ using NLog;
 using System;
 using System.Collections.Generic;
 using LanlaTra.Product.Protect;
+using LanlaTra.Product.Protect.Loggers;
 
 namespace LanlaTra.Protect.VirtualPatches
 {

@@ -15,6 +15,7 @@ using LanlaTra.Sensors.Model;
 using Newtonsoft.Json.Linq;
 using DalteNo.IO;
 using LanlaTra.Product.Protect;
+using LanlaTra.Product.Protect.Loggers;
 
 namespace LanlaTra.Protect.RequestLifecycleListeners
 {

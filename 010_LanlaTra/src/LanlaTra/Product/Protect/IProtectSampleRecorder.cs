@@ -1,5 +1,5 @@
-using DalteNo.TeamServerMessages.ApplicationActivity;
 using DalteNo.TeamServerMessages;
+using DalteNo.TeamServerMessages.ApplicationActivity;
 
 namespace LanlaTra.Product.Protect
 {
