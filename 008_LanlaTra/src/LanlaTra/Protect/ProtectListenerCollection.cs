@@ -59,7 +59,7 @@ namespace LanlaTra.Protect
             }
         }
 
-        public void Configure(ProtectSettings protectSettings, Common.TeamServerMessages.AppProtectSettings appSettings)
+        public void Configure(ProtectSettings protectSettings, DalteNo.TeamServerMessages.AppProtectSettings appSettings)
         {
             for (int i = 0; i < listeners.Count; i++)
             {

@@ -1,4 +1,3 @@
-using DalteNo.Sensors.SqlParsers;
 
 
 namespace LanlaTra.SqlParsers

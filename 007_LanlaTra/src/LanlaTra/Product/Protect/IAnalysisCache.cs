@@ -1,4 +1,3 @@
-using DalteNo.Agent.Protect.Cache;
 
 namespace LanlaTra.Product.Protect
 {

@@ -7,7 +7,6 @@ using DalteNo.TeamServerMessages;
 using DalteNo.TeamServerMessages.Details;
 using DalteNo.Utilities;
 using LanlaTra.Model.Http;
-using LanlaTra.Protect.Core.RequestLifecycleListeners;
 using LanlaTra.Protect.IpAddress;
 using LanlaTra.Sensors.Loggers.Protect;
 using Newtonsoft.Json.Linq;

@@ -1,6 +1,6 @@
 using DalteNo.TeamServerMessages.ApplicationActivity;
 namespace LanlaTra.Protect.StructuredDataParsing {
-	using Common.TeamServerMessages.ApplicationActivity;
+	using DalteNo.TeamServerMessages.ApplicationActivity;
 
     /// <summary>
     /// One extracted input value with its name and the input type it was classified as.

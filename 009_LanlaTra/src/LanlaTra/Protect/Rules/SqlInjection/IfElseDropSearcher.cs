@@ -33,7 +33,7 @@ namespace LanlaTra.Protect.Rules.SqlInjection
         #region |  Public Methods  |
 
         /// <inheritdoc />
-        public override int ImpactOf(string value)
+        public override int ImpactOf(string value, System.Threading.CancellationToken cancellationToken)
         {
             if (_ifElseDropRegex.IsMatch(value))
             {

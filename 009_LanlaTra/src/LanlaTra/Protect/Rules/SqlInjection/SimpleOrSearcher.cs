@@ -70,7 +70,7 @@ namespace LanlaTra.Protect.Rules.SqlInjection
         #region |  Public Methods  |
 
         /// <inheritdoc />
-        public override int ImpactOf(string value)
+        public override int ImpactOf(string value, System.Threading.CancellationToken cancellationToken)
         {
             bool symbolFound = false;
             // Only ORs with whitespace on both sides are found here, so "'or'1'='1" is left to the

@@ -51,7 +51,7 @@ namespace LanlaTra.Protect.Rules.SqlInjection
         #region |  Public Methods  |
 
         /// <inheritdoc />
-        public override int ImpactOf(string value)
+        public override int ImpactOf(string value, System.Threading.CancellationToken cancellationToken)
         {
             // A double quote followed by -- returns 2 before any color check is made. Whitespace,
             // including newlines, may sit between the quote and the dashes.

@@ -37,7 +37,7 @@ namespace LanlaTra.Protect.Rules.SqlInjection
         #region |  Public Methods  |
 
         /// <inheritdoc />
-        public override int ImpactOf(string value)
+        public override int ImpactOf(string value, System.Threading.CancellationToken cancellationToken)
         {
             // Matches "exec", an optional comment, then "sp_OA" with at least four more letters,
             // in any case, as in "EXEC sp_OACreate". "sp_OAx" is too short. Only a correlated

@@ -41,7 +41,7 @@ namespace LanlaTra.Protect.Rules.SqlInjection
         #region |  Public Methods  |
 
         /// <inheritdoc />
-        public override int ImpactOf(string value)
+        public override int ImpactOf(string value, System.Threading.CancellationToken cancellationToken)
         {
             // Everything after "delay" is optional, so "waitfordelay" alone is a full match.
             // Sysdatetime is checked only afterwards and yields just a correlated result.

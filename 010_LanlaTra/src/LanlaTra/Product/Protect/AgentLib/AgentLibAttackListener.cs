@@ -84,7 +84,7 @@ namespace LanlaTra.Product.Protect.AgentLib
             IProbeAnalysisQueue probeAnalysisQueue,
             IProtectAgentLib protectAgentLib,
             IPerformanceTracker performanceTracker,
-            Common.Configurations.IConfiguration configuration)
+            DalteNo.Configurations.IConfiguration configuration)
         {
             _ruleCollection = ruleCollection;
             _sampleRecorder = sampleRecorder;

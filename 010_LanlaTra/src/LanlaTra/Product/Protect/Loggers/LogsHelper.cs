@@ -2,7 +2,6 @@ using System;
 using System.Net;
 using System.Net.Sockets;
 using System.Reflection;
-using DalteNo.Logs.Logging;
 using DalteNo.TeamServerMessages.ApplicationActivity;
 
 namespace LanlaTra.Product.Protect.Loggers

@@ -3,14 +3,12 @@ using System.Globalization;
 using System.Linq;
 using System.Text;
 
-using DalteNo.Logging;
 using DalteNo.TeamServerMessages.ApplicationActivity;
 using DalteNo.TeamServerMessages.ServerStartup;
 using LanlaTra.Product.Protect.Rules;
 using LanlaTra.Product.Shared.DataMasking;
 using LanlaTra.Startup.Platform;
 
-using Microsoft.AspNetCore.Http;
 using DalteNo.TeamServerMessages;
 
 namespace LanlaTra.Product.Protect.Loggers
@@ -167,7 +165,7 @@ namespace LanlaTra.Product.Protect.Loggers
 			ISecurityFileLogger securityFileLogger,
 			ISyslogLogger syslogLogger,
 			IDataMaskingManager dataMaskingManager,
-			Common.Utilities.IRuntimeUtil runtimeUtil,
+			DalteNo.Utilities.IRuntimeUtil runtimeUtil,
 			ISensorsEnvironment sensorsEnvironment)
 		{
 			_securityFileLogger = securityFileLogger;

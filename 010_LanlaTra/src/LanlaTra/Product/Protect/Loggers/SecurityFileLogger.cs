@@ -7,7 +7,6 @@ using DalteNo.Logs;
 using DalteNo.Logs.Internal.Util;
 using DalteNo.TeamServerMessages.ServerStartup;
 using DalteNo.Utilities;
-using Microsoft.Extensions.Hosting;
 using NLog;
 using DalteNo.IO;
 

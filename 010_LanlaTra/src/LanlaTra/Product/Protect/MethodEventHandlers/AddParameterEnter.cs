@@ -1,4 +1,3 @@
-using DalteNo.Configuration;
 using DalteNo.Logs;
 using LanlaTra.Instrumentation;
 using LanlaTra.Model.Http;

@@ -1,16 +1,12 @@
 using Telrario.AgentLib;
 using DalteNo.Configurations;
-using DalteNo.Http;
-using DalteNo.Linq;
 using DalteNo.Logs;
 using DalteNo.Processing;
 using DalteNo.TeamServerMessages.ApplicationActivity;
-using DalteNo.TeamServerMessages.InicResult;
 using LanlaTra.Model.Http;
 using LanlaTra.Product.Protect.AgentLib;
 using LanlaTra.Product.Protect.Rules;
 using NLog;
-using Sensors.Product.Protect.Verification;
 using System;
 using System.Collections.Generic;
 using System.Threading;

@@ -73,7 +73,7 @@ namespace LanlaTra.Product.Protect.RequestLifecycleListeners
             IStackTraceProvider stackTraceProvider,
             IProbeAnalysisQueue probeAnalysisQueue,
             IPerformanceTracker performanceTracker,
-            Common.Configurations.IConfiguration configuration
+            DalteNo.Configurations.IConfiguration configuration
         )
         {
             _ruleCollection = ruleCollection;

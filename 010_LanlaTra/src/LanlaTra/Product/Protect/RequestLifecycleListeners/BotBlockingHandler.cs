@@ -10,7 +10,6 @@ using DalteNo.TeamServerMessages.Protect;
 using LanlaTra.Model;
 using LanlaTra.Product.Protect.AgentLib;
 using LanlaTra.Product.Protect.Loggers;
-using LanlaTra.Product.Shared.Services;
 using LanlaTra.Utilities.AhoCorasick;
 using Newtonsoft.Json.Linq;
 using NLog;

@@ -41,7 +41,7 @@ namespace LanlaTra.Product.Protect.RequestLifecycleListeners
             _protectLogs = protectLogs;
         }
 
-        public void Configure(ProtectSettings protectSettings, Common.TeamServerMessages.AppCreate.AppProtectSettings appSettings)
+        public void Configure(ProtectSettings protectSettings, DalteNo.TeamServerMessages.AppCreate.AppProtectSettings appSettings)
         {
             _ipDenylist = GetIpDenylist(protectSettings);
             // Cached so every request can skip the scan with one flag check instead of reading the
@@ -62,7 +62,7 @@ namespace LanlaTra.Product.Protect.RequestLifecycleListeners
             }
 
             List<IpBlocklistEntry> denylists = new List<IpBlocklistEntry>();
-            foreach (Common.TeamServerMessages.Protect.IPFilter ipFilter in protectSettings.IpDenylists)
+            foreach (DalteNo.TeamServerMessages.Protect.IPFilter ipFilter in protectSettings.IpDenylists)
             {
                 IpBlocklistEntry entry = IPUtil.ConvertToBlocklistEntry(ipFilter);
                 if (entry != null)
@@ -153,7 +153,7 @@ namespace LanlaTra.Product.Protect.RequestLifecycleListeners
 
                 // Details are serialized up front and wrapped in JRaw so the later sample
                 // serialization embeds them unchanged.
-                sampleDTM.Details = new JRaw(Common.Serialization.JsonUtil.SerializeObject(
+                sampleDTM.Details = new JRaw(DalteNo.Serialization.JsonUtil.SerializeObject(
                     new IPDenylistDetailsDTM()
                     {
                         Ip = remoteIp,

@@ -1,5 +1,4 @@
 using DalteNo.TeamServerMessages.ApplicationActivity;
-using LanlaTra.Product.Protect.Agents;
 using LanlaTra.Product.Protect.Rules.Xxe;
 using LanlaTra.Product.Protect.VirtualPatches;
 using System.Collections.Concurrent;

@@ -9,11 +9,11 @@ namespace LanlaTra.Product.Protect.VirtualPatches
 {
     public class VirtualPatchEvaluator
     {
-        private static readonly List<Common.TeamServerMessages.AppCreate.VirtualPatch> _emptyList = new List<Common.TeamServerMessages.AppCreate.VirtualPatch>();
+        private static readonly List<DalteNo.TeamServerMessages.AppCreate.VirtualPatch> _emptyList = new List<DalteNo.TeamServerMessages.AppCreate.VirtualPatch>();
 
-        private readonly List<Common.TeamServerMessages.AppCreate.VirtualPatch> _patchesWithHeaderConditions;
-        private readonly List<Common.TeamServerMessages.AppCreate.VirtualPatch> _patchesWithParameterConditions;
-        private readonly List<Common.TeamServerMessages.AppCreate.VirtualPatch> _patchesWithUrlConditions;
+        private readonly List<DalteNo.TeamServerMessages.AppCreate.VirtualPatch> _patchesWithHeaderConditions;
+        private readonly List<DalteNo.TeamServerMessages.AppCreate.VirtualPatch> _patchesWithParameterConditions;
+        private readonly List<DalteNo.TeamServerMessages.AppCreate.VirtualPatch> _patchesWithUrlConditions;
 
         public bool HasHeaderVirtualPatches { get; }
 
@@ -21,14 +21,14 @@ namespace LanlaTra.Product.Protect.VirtualPatches
 
         public bool HasUrlVirtualPatches { get; }
 
-        public VirtualPatchEvaluator(IReadOnlyList<Common.TeamServerMessages.AppCreate.VirtualPatch> virtualPatches)
+        public VirtualPatchEvaluator(IReadOnlyList<DalteNo.TeamServerMessages.AppCreate.VirtualPatch> virtualPatches)
         {
             // A null or empty patch list shares one static empty list for all three categories and
             // leaves every Has flag false. The Try methods check these flags first and skip
             // evaluation.
             if (virtualPatches != null && virtualPatches.Count > 0)
             {
-                var list = new List<Common.TeamServerMessages.AppCreate.VirtualPatch>(virtualPatches);
+                var list = new List<DalteNo.TeamServerMessages.AppCreate.VirtualPatch>(virtualPatches);
                 // A patch can appear in more than one category, since each list is filtered
                 // separately. Progress is keyed by patch name, so conditions met in header, URL
                 // and parameter checks all count toward the same patch.
@@ -59,7 +59,7 @@ namespace LanlaTra.Product.Protect.VirtualPatches
             yield return item;
         }
 
-        public bool TryEvaluateHeaders(ProtectInfo protectInfo, out Common.TeamServerMessages.AppCreate.VirtualPatch matchedVirtualPatch)
+        public bool TryEvaluateHeaders(ProtectInfo protectInfo, out DalteNo.TeamServerMessages.AppCreate.VirtualPatch matchedVirtualPatch)
         {
             matchedVirtualPatch = null;
             if (HasHeaderVirtualPatches)
@@ -80,7 +80,7 @@ namespace LanlaTra.Product.Protect.VirtualPatches
             return matchedVirtualPatch != null;
         }
 
-        public bool TryEvaluateUrl(ProtectInfo protectInfo, out Common.TeamServerMessages.AppCreate.VirtualPatch matchedVirtualPatch)
+        public bool TryEvaluateUrl(ProtectInfo protectInfo, out DalteNo.TeamServerMessages.AppCreate.VirtualPatch matchedVirtualPatch)
         {
             matchedVirtualPatch = null;
             if (HasUrlVirtualPatches)
@@ -94,7 +94,7 @@ namespace LanlaTra.Product.Protect.VirtualPatches
             return matchedVirtualPatch != null;
         }
 
-        public bool TryEvaluateParameter(IProtectContext protectContext, string parameterName, IList<string> parameterValues, out Common.TeamServerMessages.AppCreate.VirtualPatch matchedVirtualPatch)
+        public bool TryEvaluateParameter(IProtectContext protectContext, string parameterName, IList<string> parameterValues, out DalteNo.TeamServerMessages.AppCreate.VirtualPatch matchedVirtualPatch)
         {
             matchedVirtualPatch = null;
             if (HasParameterVirtualPatches)
@@ -108,14 +108,14 @@ namespace LanlaTra.Product.Protect.VirtualPatches
             return matchedVirtualPatch != null;
         }
 
-        private Common.TeamServerMessages.AppCreate.VirtualPatch EvaluatePatches(
+        private DalteNo.TeamServerMessages.AppCreate.VirtualPatch EvaluatePatches(
             IProtectContext protectContext,
-            IEnumerable<Common.TeamServerMessages.AppCreate.VirtualPatch> patches,
-            Func<Common.TeamServerMessages.AppCreate.VirtualPatch, IEnumerable<VirtualPatchCondition>> conditionSelector,
+            IEnumerable<DalteNo.TeamServerMessages.AppCreate.VirtualPatch> patches,
+            Func<DalteNo.TeamServerMessages.AppCreate.VirtualPatch, IEnumerable<VirtualPatchCondition>> conditionSelector,
             Func<VirtualPatchCondition, IEnumerable<string>> valueSelector)
         {
             // A null patch sequence is treated as empty, which yields no match.
-            patches ??= Array.Empty<Common.TeamServerMessages.AppCreate.VirtualPatch>();
+            patches ??= Array.Empty<DalteNo.TeamServerMessages.AppCreate.VirtualPatch>();
             // Flattens to one entry per (patch, condition, value) where the condition accepts that
             // value. A patch with two conditions and one value each yields up to two entries; a
             // condition given no values yields none.

@@ -29,7 +29,7 @@ namespace LanlaTra.Protect.Rules.Xss.Evaluator.Searchers
 		/// Scores 0 to 3; 3 is the maximum, so scanning stops as soon as any target reaches it. The
 		/// link score is checked first, and image sources are scored only when no link scored 3.
 		/// </summary>
-		public override int ImpactOf(string value)
+		public override int ImpactOf(string value, System.Threading.CancellationToken cancellationToken)
 		{
 			int retVal = 0;
 			int linkScore = GetImpactOfLinks(value);

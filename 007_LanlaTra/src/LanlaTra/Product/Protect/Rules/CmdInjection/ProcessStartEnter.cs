@@ -135,7 +135,7 @@ namespace LanlaTra.Product.Protect.Rules.CmdInjection
             }
 
             // Protect
-            IReadOnlyList<Common.TeamServerMessages.ApplicationActivity.ProtectionRuleSampleStackTraceElement> stackTrace =
+            IReadOnlyList<DalteNo.TeamServerMessages.ApplicationActivity.ProtectionRuleSampleStackTraceElement> stackTrace =
                 _stackTraceProvider.GenerateProtectStackTrace();
 
             // For the _cmdInjectionRule

@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using DalteNo.Configurations;
-using DalteNo.Exceptions;
 using DalteNo.Logs;
 using DalteNo.Serialization;
 using DalteNo.TeamServerMessages.ApplicationActivity;

@@ -2,7 +2,6 @@ using DalteNo.Serialization;
 using DalteNo.TeamServerMessages.ApplicationActivity;
 using DalteNo.TeamServerMessages.AppCreate;
 using DalteNo.TeamServerMessages.Details;
-using DalteNo.TeamServerMessages.Metrics.Observations.Rules.CmdInjection;
 using DalteNo.TeamServerMessages.Protect;
 using LanlaTra.Model.Http;
 using LanlaTra.Product.Shared.Exclusions;
@@ -38,7 +37,7 @@ namespace LanlaTra.Product.Protect.Rules.CmdInjection
 
 		private readonly IThreadDataContainer _threadDataContainer;
 		private readonly IProtectSampleRecorder _sampleRecorder;
-		private readonly Sensors.Product.Shared.Exclusions.IExclusionManager _exclusionManager;
+		private readonly LanlaTra.Product.Shared.Exclusions.IExclusionManager _exclusionManager;
 		private readonly IRuleExclusionManager _ruleExclusionManager;
 		private readonly IProtectRuleModeEvaluator _ruleModeEvaluator;
 		private readonly IProtectDataSanitizer _protectDataSanitizer;
@@ -46,7 +45,7 @@ namespace LanlaTra.Product.Protect.Rules.CmdInjection
 		public CmdInjectionCommandBackdoorsProtectRule(
 			IThreadDataContainer threadDataContainer,
 			IProtectSampleRecorder sampleRecorder,
-			Sensors.Product.Shared.Exclusions.IExclusionManager exclusionManager,
+			LanlaTra.Product.Shared.Exclusions.IExclusionManager exclusionManager,
 			IRuleExclusionManager ruleExclusionManager,
 			IProtectRuleModeEvaluator ruleModeEvaluator,
 			IProtectDataSanitizer protectDataSanitizer)

@@ -1,7 +1,6 @@
 using System;
 using System.Text.RegularExpressions;
 
-using Assess.Shared;
 using DalteNo.Configurations;
 using DalteNo.Logs;
 

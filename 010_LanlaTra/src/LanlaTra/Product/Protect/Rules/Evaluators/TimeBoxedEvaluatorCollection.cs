@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.Threading;
-using Assess.Shared;
 using DalteNo.Configurations;
 using DalteNo.Logs;
 using DalteNo.Wrappers;

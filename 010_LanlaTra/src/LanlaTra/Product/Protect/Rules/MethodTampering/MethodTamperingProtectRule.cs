@@ -1,9 +1,6 @@
 using DalteNo.TeamServerMessages.AppCreate;
-using LanlaTra.Config;
 using LanlaTra.Model;
 using LanlaTra.Model.Http;
-using LanlaTra.Product.Rules;
-using LanlaTra.Product.Rules.Exclusions;
 using LanlaTra.Product.Shared;
 using NLog;
 using System;

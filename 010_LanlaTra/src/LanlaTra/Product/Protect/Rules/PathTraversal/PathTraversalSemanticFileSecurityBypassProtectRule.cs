@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using DalteNo.Configurations;
-using DalteNo.Extensions;
 using DalteNo.Logs;
 using DalteNo.Serialization;
 using DalteNo.TeamServerMessages.ApplicationActivity;

@@ -1,4 +1,3 @@
-using DalteNo.Enterprise;
 using DalteNo.Logs;
 using LanlaTra.Instrumentation;
 using LanlaTra.Product.Protect.MethodEventHandlers;

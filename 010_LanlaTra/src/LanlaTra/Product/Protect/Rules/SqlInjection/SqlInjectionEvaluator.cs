@@ -1,5 +1,4 @@
 using DalteNo.Configurations;
-using LanlaTra.Product.Protect.Enums;
 using LanlaTra.Product.Protect.Rules.Evaluators;
 using DalteNo.IO;
 

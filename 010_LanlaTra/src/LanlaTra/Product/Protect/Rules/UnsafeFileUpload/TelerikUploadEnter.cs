@@ -3,7 +3,6 @@ using System.Linq;
 using DalteNo.Logs;
 using LanlaTra.Instrumentation;
 using LanlaTra.Product.Protect.MethodEventHandlers;
-using LanlaTra.StringUtils;
 using Newtonsoft.Json.Linq;
 using NLog;
 

@@ -1,6 +1,5 @@
 using DalteNo.Configurations;
 using LanlaTra.Product.Protect.Rules.Evaluators;
-using LanlaTra.StringUtils;
 using NLog;
 using DalteNo.IO;
 

@@ -5,7 +5,7 @@ namespace LanlaTra.Product.Protect.Rules.Xss
 {
     public static class XssConstants
     {
-        private static readonly NLog.ILogger Logger = Common.Logs.NLogManager.CreateLogger(nameof(XssConstants));
+        private static readonly NLog.ILogger Logger = DalteNo.Logs.NLogManager.CreateLogger(nameof(XssConstants));
 
         /// <summary>
         /// The pattern matches a quote, a plus sign and another quote, allowing spaces and one
@@ -28,7 +28,7 @@ namespace LanlaTra.Product.Protect.Rules.Xss
             "postMessage"
         };
 
-        private static readonly Sensors.Utilities.AhoCorasick.AhoCorasickStringSearcher _commonFunctionSearcher = new Sensors.Utilities.AhoCorasick.AhoCorasickStringSearcher(CommonFunctions);
+        private static readonly LanlaTra.Utilities.AhoCorasick.AhoCorasickStringSearcher _commonFunctionSearcher = new LanlaTra.Utilities.AhoCorasick.AhoCorasickStringSearcher(CommonFunctions);
 
         /// <summary>
         /// Removes every concatenation match so split strings rejoin. On a regex timeout the input

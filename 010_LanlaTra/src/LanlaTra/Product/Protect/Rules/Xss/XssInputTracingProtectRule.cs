@@ -131,8 +131,8 @@ namespace LanlaTra.Product.Protect.Rules.Xss
         /// <summary>
         /// The match ignores case, so "ONLOAD" and "&lt;SCRIPT" count as short vectors.
         /// </summary>
-        private static readonly Sensors.Utilities.AhoCorasick.AhoCorasickStringSearcher ShortVectorsDict =
-            new Sensors.Utilities.AhoCorasick.AhoCorasickStringSearcher(Sensors.Utilities.AhoCorasick.CharComparer.OrdinalIgnoreCase, ShortVectors);
+        private static readonly LanlaTra.Utilities.AhoCorasick.AhoCorasickStringSearcher ShortVectorsDict =
+            new LanlaTra.Utilities.AhoCorasick.AhoCorasickStringSearcher(LanlaTra.Utilities.AhoCorasick.CharComparer.OrdinalIgnoreCase, ShortVectors);
 
         private static readonly InputEvaluation HandledByRuleEvaluation = new InputEvaluation(EvaluationResult.HANDLED_BY_RULE);
 

@@ -10,7 +10,6 @@ using DalteNo.Logs;
 using DalteNo.TeamServerMessages.ApplicationActivity;
 using DalteNo.TeamServerMessages.AppCreate;
 using DalteNo.TeamServerMessages.Details;
-using LanlaTra.Product.Rules;
 using LanlaTra.Product.Shared;
 using LanlaTra.Utilities;
 using NLog;

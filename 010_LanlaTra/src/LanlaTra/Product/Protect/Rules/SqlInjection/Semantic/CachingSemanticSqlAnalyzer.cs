@@ -9,7 +9,7 @@ public class CachingSemanticSqlAnalyzer : ISemanticSqlAnalyzer {
 
 	private const string Null = "<null>";
 
-	private static readonly NLog.ILogger Logger = Common.Logs.NLogManager.CreateLogger(nameof(CachingSemanticSqlAnalyzer));
+	private static readonly NLog.ILogger Logger = DalteNo.Logs.NLogManager.CreateLogger(nameof(CachingSemanticSqlAnalyzer));
 
 	private readonly ISemanticSqlAnalyzer _analyzer;
 	/// <summary>

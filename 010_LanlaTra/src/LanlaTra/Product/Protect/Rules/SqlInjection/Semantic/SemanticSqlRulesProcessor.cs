@@ -22,7 +22,7 @@ namespace LanlaTra.Product.Protect.Rules.SqlInjection.Semantic
         /// <summary>
         /// An <see cref="ILogger"/> instance to use for logging.
         /// </summary>
-        private static readonly ILogger Logger = Common.Logs.NLogManager.CreateLogger(nameof(SemanticSqlRulesProcessor));
+        private static readonly ILogger Logger = DalteNo.Logs.NLogManager.CreateLogger(nameof(SemanticSqlRulesProcessor));
 
         /// <summary>
         /// Semantic SQL injection rules and their corresponding modes.
