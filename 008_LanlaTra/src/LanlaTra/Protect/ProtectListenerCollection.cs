@@ -3,7 +3,7 @@ using DalteNo.SensorsMessages;
 using DalteNo.TeamServerMessages.Protect;
 using LanlaTra.Exclusions;
 using LanlaTra.Model.Http;
-using LanlaTra.Protect.Probes;
+using LanlaTra.Product.Protect.Probes;
 using LanlaTra.Protect.RequestLifecycleListeners;
 using LanlaTra.Protect.StructuredDataParsing;
 using LanlaTra.Sensors.Loggers.Protect;

@@ -1,7 +1,7 @@
 using System.Text.RegularExpressions;
 using System.Threading;
 
-using LanlaTra.Protect.Rules.Evaluators;
+using LanlaTra.Product.Protect.Rules.Evaluators;
 using LanlaTra.Product.Protect.Rules.Evaluators;
 
 namespace LanlaTra.Protect.Rules.Cmdinjection

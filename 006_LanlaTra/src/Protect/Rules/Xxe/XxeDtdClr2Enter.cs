@@ -1,4 +1,4 @@
-using LanlaTra.Protect.MethodEventHandlers;
+using LanlaTra.Product.Protect.MethodEventHandlers;
 using LanlaTra.Sensors.DataFlow;
 using LanlaTra.Product.Protect.Rules.Xxe;
 

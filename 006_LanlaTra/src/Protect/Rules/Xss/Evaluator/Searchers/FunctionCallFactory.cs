@@ -1,4 +1,4 @@
-using LanlaTra.Protect.Rules.Evaluators;
+using LanlaTra.Product.Protect.Rules.Evaluators;
 using System.Text.RegularExpressions;
 using LanlaTra.Product.Protect.Rules.Evaluators;
 

@@ -1,5 +1,5 @@
 using DalteNo.Logs;
-using LanlaTra.Protect.Rules.Evaluators;
+using LanlaTra.Product.Protect.Rules.Evaluators;
 using System;
 using System.Text.RegularExpressions;
 using System.Threading;

@@ -1,5 +1,5 @@
 using DalteNo.Logs;
-using LanlaTra.Protect.Rules.Evaluators;
+using LanlaTra.Product.Protect.Rules.Evaluators;
 using System;
 using System.Linq;
 using System.Text.RegularExpressions;

@@ -1,4 +1,4 @@
-using LanlaTra.Protect.Rules.Evaluators;
+using LanlaTra.Product.Protect.Rules.Evaluators;
 using System;
 using System.Text.RegularExpressions;
 using System.Threading;

@@ -1,5 +1,5 @@
 using System;
-using LanlaTra.Protect.Rules.Evaluators;
+using LanlaTra.Product.Protect.Rules.Evaluators;
 using System.Text.RegularExpressions;
 using System.Threading;
 using LanlaTra.Product.Protect.Rules.Evaluators;
