@@ -7,10 +7,12 @@ using DalteNo.TeamServerMessages;
 using DalteNo.TeamServerMessages.Details;
 using DalteNo.Utilities;
 using LanlaTra.Model.Http;
-using LanlaTra.Protect.Core.RequestLifecycleListeners;
 using LanlaTra.Protect.IpAddress;
 using LanlaTra.Sensors.Loggers.Protect;
 using Newtonsoft.Json.Linq;
+using LanlaTra.Product.Protect;
+using LanlaTra.Product.Protect.IpAddress;
+using LanlaTra.Product.Protect.Loggers;
 
 namespace LanlaTra.Protect.RequestLifecycleListeners
 {

@@ -2,7 +2,10 @@ using System;
 using System.Collections.Generic;
 using System.Reflection;
 using System.Text;
+<<<<<<< HEAD
 using System.Xml;
+=======
+>>>>>>> protect
 
 namespace DalteNo.Policy.Dataflow
 {

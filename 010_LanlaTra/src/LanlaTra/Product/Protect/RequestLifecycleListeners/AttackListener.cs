@@ -20,6 +20,8 @@ using LanlaTra.Product.Shared.Exclusions;
 using LanlaTra.Telemetry.Performance;
 using LanlaTra.Utilities;
 using NLog;
+using DalteNo.SensorsMessages;
+using DalteNo.TeamServerMessages;
 
 namespace LanlaTra.Product.Protect.RequestLifecycleListeners
 {
@@ -71,7 +73,7 @@ namespace LanlaTra.Product.Protect.RequestLifecycleListeners
             IStackTraceProvider stackTraceProvider,
             IProbeAnalysisQueue probeAnalysisQueue,
             IPerformanceTracker performanceTracker,
-            Common.Configurations.IConfiguration configuration
+            DalteNo.Configurations.IConfiguration configuration
         )
         {
             _ruleCollection = ruleCollection;

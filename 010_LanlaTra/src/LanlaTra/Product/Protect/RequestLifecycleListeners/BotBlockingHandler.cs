@@ -10,7 +10,6 @@ using DalteNo.TeamServerMessages.Protect;
 using LanlaTra.Model;
 using LanlaTra.Product.Protect.AgentLib;
 using LanlaTra.Product.Protect.Loggers;
-using LanlaTra.Product.Shared.Services;
 using LanlaTra.Utilities.AhoCorasick;
 using Newtonsoft.Json.Linq;
 using NLog;
@@ -18,6 +17,9 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Text;
+using DalteNo.IO;
+using DalteNo.SensorsMessages;
+using DalteNo.Utilities.AhoCorasick;
 
 namespace LanlaTra.Product.Protect.RequestLifecycleListeners
 {

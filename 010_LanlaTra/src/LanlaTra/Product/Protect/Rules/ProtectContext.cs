@@ -1,5 +1,4 @@
 using DalteNo.TeamServerMessages.ApplicationActivity;
-using LanlaTra.Product.Protect.Agents;
 using LanlaTra.Product.Protect.Rules.Xxe;
 using LanlaTra.Product.Protect.VirtualPatches;
 using System.Collections.Concurrent;
@@ -7,6 +6,7 @@ using DalteNo.Utilities;
 using System.Collections.Generic;
 using System.Net;
 using DalteNo.TeamServerMessages.AppCreate;
+using LanlaTra.Protect.VirtualPatches;
 
 namespace LanlaTra.Product.Protect.Rules
 {

@@ -7,18 +7,17 @@ using DalteNo.Logs;
 using DalteNo.TeamServerMessages.ApplicationActivity;
 using DalteNo.TeamServerMessages.AppCreate;
 using DalteNo.TeamServerMessages.Details;
-using DalteNo.TeamServerMessages.HandledExceptions;
 using DalteNo.TeamServerMessages.Protect;
 using DalteNo.Utilities;
 using DalteNo.Serialization;
-using LanlaTra.Product.Common;
 using LanlaTra.Product.Protect.AgentLib;
-using LanlaTra.Product.Protect.Commands;
-using LanlaTra.Product.Protect.Http;
 using LanlaTra.Product.Protect.Probes;
 using LanlaTra.Product.Protect.Rules.Evaluators;
 using Environment = System.Environment;
 using Newtonsoft.Json.Linq;
+using DalteNo.IO;
+using DalteNo.TeamServerMessages;
+using LanlaTra.Plugins.Rasp;
 
 namespace LanlaTra.Product.Protect.Rules.CmdInjection {
 	/// <summary>

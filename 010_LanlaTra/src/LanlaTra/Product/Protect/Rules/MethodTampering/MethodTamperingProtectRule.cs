@@ -1,9 +1,6 @@
 using DalteNo.TeamServerMessages.AppCreate;
-using LanlaTra.Config;
 using LanlaTra.Model;
 using LanlaTra.Model.Http;
-using LanlaTra.Product.Rules;
-using LanlaTra.Product.Rules.Exclusions;
 using LanlaTra.Product.Shared;
 using NLog;
 using System;
@@ -14,6 +11,7 @@ using DalteNo.TeamServerMessages.ApplicationActivity;
 using DalteNo.TeamServerMessages.Details;
 using DalteNo.Serialization;
 using Newtonsoft.Json.Linq;
+using DalteNo.TeamServerMessages;
 
 namespace LanlaTra.Product.Protect.Rules.MethodTampering
 {
