@@ -43,7 +43,7 @@ namespace LanlaTra.Assess.DataFlow.Control
             _traceMapUpdater = traceMapUpdater;
         }
 
-        public override void Execute(string methodSig, ref DataFlowContext context)
+        public override void Execute(string methodSig, ref DataflowContext context)
         {
             if (string.IsNullOrEmpty(methodSig))
             {
@@ -81,7 +81,7 @@ namespace LanlaTra.Assess.DataFlow.Control
             }
         }
 
-        private TraceUpdatePlan CreateTraceUpdatePlan(string methodSig, ref DataFlowContext context, TrackingContext tracking, DataPointer[] sources, string target, int sourceParameterIndex)
+        private TraceUpdatePlan CreateTraceUpdatePlan(string methodSig, ref DataflowContext context, TrackingContext tracking, DataPointer[] sources, string target, int sourceParameterIndex)
         {
             // The tag ranges come from the tracked sources and are applied to the return value.
             var tagRanges = ControlTagCommand.Execute(ref context, tracking, sources, _target, "POTENTIAL_SANITIZED");

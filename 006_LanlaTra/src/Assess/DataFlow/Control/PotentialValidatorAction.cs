@@ -33,7 +33,7 @@ namespace LanlaTra.Assess.DataFlow.Control
             _snapshotCreator = snapshotCreator;
         }
 
-        public override void Execute(string methodSig, ref DataFlowContext context)
+        public override void Execute(string methodSig, ref DataflowContext context)
         {
             if (string.IsNullOrEmpty(methodSig))
             {
@@ -68,7 +68,7 @@ namespace LanlaTra.Assess.DataFlow.Control
             }
         }
 
-        private AssessEvent CreateControlEvent(string methodSig, ref DataFlowContext context, TrackingContext tracking, DataPointer[] sources, int sourceParameterIndex)
+        private AssessEvent CreateControlEvent(string methodSig, ref DataflowContext context, TrackingContext tracking, DataPointer[] sources, int sourceParameterIndex)
         {
             // The tag goes on the tracked parameter itself, since a validator leaves its input in
             // place.

@@ -10,7 +10,7 @@ namespace LanlaTra.Assess.DataFlow.TagCommands
     /// </summary>
     public class SubsetParameterTagCommand : ITagCommand
     {
-        public TagRanges Execute(ref DataFlowContext context, TrackingContext tracking)
+        public TagRanges Execute(ref DataflowContext context, TrackingContext tracking)
         {
             if (!tracking.IsParameterTracked(0))
             {

@@ -3,7 +3,7 @@ using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.Runtime.CompilerServices;
 using LanlaTra.Model.Trace;
-using LanlaTra.Product.Assess.DataFlow;
+using LanlaTra.Product.Assess.Dataflow;
 using LanlaTra.Utilities;
 
 namespace LanlaTra.Product.Assess

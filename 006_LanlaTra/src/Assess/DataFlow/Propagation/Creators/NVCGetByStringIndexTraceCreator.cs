@@ -21,7 +21,7 @@ namespace LanlaTra.Assess.DataFlow.Propagation.Creators
             _assessContext = assessContext;
         }
 
-        public override TraceUpdatePlan Create(ref DataFlowContext context, TrackingContext tracking, object target)
+        public override TraceUpdatePlan Create(ref DataflowContext context, TrackingContext tracking, object target)
         {
             var trace = TraceBuilder.Create(Rule, ref context, tracking, TagCommand);
             if (trace == null)

@@ -18,7 +18,7 @@ namespace LanlaTra.Assess.DataFlow.Source.Cancellation
             _stackTraceCache = stackTraceCache;
         }
 
-        public bool ShouldCancelSource(ref DataFlowContext context)
+        public bool ShouldCancelSource(ref DataflowContext context)
         {
             var stackTrace = context.GetStackTrace(_stackTraceCache);
 

@@ -14,19 +14,19 @@ namespace LanlaTra.Assess.DataFlow.Source.Creation
         /// </summary>
         /// <param name="target">The target string.</param>
         /// <param name="tagRangeStart">The index at which to begin marking the target tainted.</param>
-        AssessEvent BuildForStringTarget(SourceRule rule, string target, ref DataFlowContext context, int tagRangeStart = 0);
+        AssessEvent BuildForStringTarget(SourceRule rule, string target, ref DataflowContext context, int tagRangeStart = 0);
 
         /// <summary>
         /// Builds a source event for a character array target.
         /// </summary>
         /// <param name="target">The target character array.</param>
         /// <param name="tagRangeStart">The index at which to begin marking the target tainted.</param>
-        AssessEvent BuildForCharArrayTarget(SourceRule rule, char[] target, ref DataFlowContext context, int tagRangeStart = 0);
+        AssessEvent BuildForCharArrayTarget(SourceRule rule, char[] target, ref DataflowContext context, int tagRangeStart = 0);
 
         /// <summary>
         /// Builds a source event for an object target.
         /// </summary>
         /// <param name="target">The target object.</param>
-        AssessEvent BuildForObjectTarget(SourceRule rule, object target, ref DataFlowContext context);
+        AssessEvent BuildForObjectTarget(SourceRule rule, object target, ref DataflowContext context);
     }
 }

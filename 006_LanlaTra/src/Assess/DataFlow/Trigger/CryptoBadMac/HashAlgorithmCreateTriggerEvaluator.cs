@@ -40,7 +40,7 @@ public class HashAlgorithmCreateTriggerEvaluator : IHashAlgorithmCreateTriggerEv
         _resultCache = new ConcurrentDictionary<string, bool>(StringComparer.Ordinal);
     }
 
-    public bool IsSatisfied(TriggerRule rule, ref DataFlowContext context, TrackingContext tracking)
+    public bool IsSatisfied(TriggerRule rule, ref DataflowContext context, TrackingContext tracking)
     {
         // One argument is the requested name, while no arguments means the parameterless overload,
         // cached under a fixed key. Any other argument count never matches.

@@ -14,7 +14,7 @@ public class BuildAbsoluteTagCommand : ITagCommand
         _sources = sources;
     }
 
-    public TagRanges? Execute(ref DataFlowContext context, TrackingContext tracking)
+    public TagRanges? Execute(ref DataflowContext context, TrackingContext tracking)
     {
         var returnData = context.ReturnObject as string;
         var returnString = returnData;

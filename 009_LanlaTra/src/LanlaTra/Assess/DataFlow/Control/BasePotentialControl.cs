@@ -25,7 +25,7 @@ namespace LanlaTra.Assess.DataFlow.Control
             _requestContext = requestContext;
         }
 
-        public abstract void Execute(string methodSig, ref DataFlowContext context);
+        public abstract void Execute(string methodSig, ref DataflowContext context);
 
         /// <summary>
         /// Shared array for the common single-string-parameter case, avoiding an allocation per
@@ -35,7 +35,7 @@ namespace LanlaTra.Assess.DataFlow.Control
 
         // Return the string parameters of the method as sources. A single parameter
         // that is not a string gives no sources.
-        protected DataPointer[] GetSourcesForMethod(ref DataFlowContext context)
+        protected DataPointer[] GetSourcesForMethod(ref DataflowContext context)
         {
             // With zero parameters the default branch returns an empty array, whereas one
             // non-string parameter returns null; callers must handle both.

@@ -25,7 +25,7 @@ namespace LanlaTra.Assess.DataFlow.Trigger
         /// The event is built from the method snapshot and the previous traces, whether or not
         /// there are any.
         /// </summary>
-        public AssessEvent CreateTriggerEvent(ref DataFlowContext context, Tracking.TrackingContext tracking)
+        public AssessEvent CreateTriggerEvent(ref DataflowContext context, Tracking.TrackingContext tracking)
         {
             var methodSnapshot = _snapshotCreator.CaptureMethodCall(ref context, _rule.SigInfo, true, true);
             var triggerEvent = AssessEventFactory.CreateForTrigger(_rule, methodSnapshot, tracking.PreviousTraces, _assessContext);

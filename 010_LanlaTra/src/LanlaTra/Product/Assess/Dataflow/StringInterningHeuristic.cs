@@ -1,4 +1,4 @@
-namespace LanlaTra.Product.Assess.DataFlow
+namespace LanlaTra.Product.Assess.Dataflow
 {
     public class StringInterningHeuristic : IStringInterningHeuristic
     {

@@ -1,7 +1,7 @@
 using System;
 using System.Runtime.Serialization;
 
-namespace LanlaTra.Product.Assess.DataFlow.Propagation;
+namespace LanlaTra.Product.Assess.Dataflow.Propagation;
 
 /// <summary>
 /// Raised when a task propagator rule has a return type and target combination that no branch

@@ -1,21 +1,21 @@
 using DalteNo.Logs;
 using LanlaTra.Instrumentation;
-using LanlaTra.Instrumentation.Policy.DataFlow;
+using LanlaTra.Instrumentation.Policy.Dataflow;
 using LanlaTra.Model.Http;
 using LanlaTra.Model.Trace;
-using LanlaTra.Product.Assess.DataFlow.Tracking;
-using LanlaTra.Product.Assess.DataFlow.Trigger.Builders;
-using LanlaTra.Product.Assess.DataFlow.Trigger.Preconditions;
+using LanlaTra.Product.Assess.Dataflow.Tracking;
+using LanlaTra.Product.Assess.Dataflow.Trigger.Builders;
+using LanlaTra.Product.Assess.Dataflow.Trigger.Preconditions;
 using LanlaTra.Product.Assess.Reporting;
 using NLog;
 using System;
 
-namespace LanlaTra.Product.Assess.DataFlow.Trigger
+namespace LanlaTra.Product.Assess.Dataflow.Trigger
 {
     /// <summary>
     /// Coordinate the creation and reporting of a vulnerability given a specific rule and dataflow.
     /// </summary>
-    public class ComposableTriggerAction : IDataFlowAction
+    public class ComposableTriggerAction : IDataflowAction
     {
         private static readonly ILogger Logger = NLogManager.CreateLogger(nameof(ComposableTriggerAction));
 
@@ -57,7 +57,7 @@ namespace LanlaTra.Product.Assess.DataFlow.Trigger
             _checkDenylist = rule.StackDenyList?.Length > 0;
         }
 
-        public void Execute(ref DataFlowContext context)
+        public void Execute(ref DataflowContext context)
         {
             /*
              * First, make sure the current stacktrace is allowed.

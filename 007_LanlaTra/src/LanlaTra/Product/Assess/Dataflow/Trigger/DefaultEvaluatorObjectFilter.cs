@@ -1,6 +1,6 @@
 using System;
 
-namespace LanlaTra.Product.Assess.DataFlow.Trigger
+namespace LanlaTra.Product.Assess.Dataflow.Trigger
 {
     /// <summary>
     /// Default conrete implementation that will always return <code>true</code>

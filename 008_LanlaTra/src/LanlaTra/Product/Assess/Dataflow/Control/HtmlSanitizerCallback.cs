@@ -1,23 +1,23 @@
 using DalteNo.Logs;
 using DalteNo.Policy.Dataflow;
 using LanlaTra.Instrumentation;
-using LanlaTra.Product.Assess.DataFlow.Propagation.Creators;
-using LanlaTra.Product.Assess.DataFlow.Propagation.Lookups;
-using LanlaTra.Product.Assess.DataFlow.Propagation.TraceMapUpdates;
-using LanlaTra.Product.Assess.DataFlow.Propagation.Updates;
-using LanlaTra.Product.Assess.DataFlow.TagCommands;
-using LanlaTra.Product.Assess.DataFlow.Tracking;
+using LanlaTra.Product.Assess.Dataflow.Propagation.Creators;
+using LanlaTra.Product.Assess.Dataflow.Propagation.Lookups;
+using LanlaTra.Product.Assess.Dataflow.Propagation.TraceMapUpdates;
+using LanlaTra.Product.Assess.Dataflow.Propagation.Updates;
+using LanlaTra.Product.Assess.Dataflow.TagCommands;
+using LanlaTra.Product.Assess.Dataflow.Tracking;
 using NLog;
 using LanlaTra.Instrumentation.Policy;
-using LanlaTra.Instrumentation.Policy.DataFlow;
+using LanlaTra.Instrumentation.Policy.Dataflow;
 using LanlaTra.Model.Trace;
 
-namespace LanlaTra.Product.Assess.DataFlow.Control
+namespace LanlaTra.Product.Assess.Dataflow.Control
 {
 	/// <summary>
 	/// Called when HtmlSanitizer's Sanitize method is called.
 	/// </summary>
-	public class HtmlSanitizerCallback : IDataFlowAction
+	public class HtmlSanitizerCallback : IDataflowAction
 	{
 		private static readonly ILogger Logger = NLogManager.CreateLogger(CallBackRuleName);
 
@@ -45,13 +45,13 @@ namespace LanlaTra.Product.Assess.DataFlow.Control
 		/// Used only when the sanitizer has default allow-lists; it adds the HtmlEncoded tag to the
 		/// result.
 		/// </summary>
-		private readonly DataFlowRule _sanitizerRule = new ControlRule("html-sanitize", new CommonRuleDetails(MethodSignature, true, "", false, false, null, null, null), new[] { EventTag.HtmlEncoded }, Target, Sources, LanlaTra.Instrumentation.Policy.DataFlow.TagCommand.CONTROL_SANITIZER, new StackDenylist(null));
+		private readonly DataFlowRule _sanitizerRule = new ControlRule("html-sanitize", new CommonRuleDetails(MethodSignature, true, "", false, false, null, null, null), new[] { EventTag.HtmlEncoded }, Target, Sources, LanlaTra.Instrumentation.Policy.Dataflow.TagCommand.CONTROL_SANITIZER, new StackDenylist(null));
 		
 		/// <summary>
 		/// Used for non-default configurations; the KEEP command carries the source tags to the
 		/// result without adding HtmlEncoded.
 		/// </summary>
-		private readonly DataFlowRule _propagationRule = new PropagatorRule(new CommonRuleDetails(MethodSignature, true, "", false, false, null, null, null), Sources, Target, LanlaTra.Instrumentation.Policy.DataFlow.TagCommand.KEEP, new StackDenylist(null), OperationType.None);
+		private readonly DataFlowRule _propagationRule = new PropagatorRule(new CommonRuleDetails(MethodSignature, true, "", false, false, null, null, null), Sources, Target, LanlaTra.Instrumentation.Policy.Dataflow.TagCommand.KEEP, new StackDenylist(null), OperationType.None);
 
 		public HtmlSanitizerCallback(IHtmlSanitizerReflector sanitizerReflector, NormalTraceLookup traceLookup, IPropagationTraceBuilder traceBuilder, SanitizerTraceMapUpdater sanitizerTraceMapUpdater)
 		{
@@ -61,7 +61,7 @@ namespace LanlaTra.Product.Assess.DataFlow.Control
 			_sanitizerTraceMapUpdater = sanitizerTraceMapUpdater;
 		}
 
-		public void Execute(ref DataFlowContext context)
+		public void Execute(ref DataflowContext context)
 		{
 			var thisObject = context.ThisObject;
 			// Sanitize is an instance method, so without the instance its configuration cannot be

@@ -4,7 +4,7 @@ using System;
 using System.Collections.Generic;
 using System.Reflection;
 
-namespace LanlaTra.Product.Assess.DataFlow.Control
+namespace LanlaTra.Product.Assess.Dataflow.Control
 {
 	/// <summary>
 	/// Reflects on an HtmlSanitizer and gets its allowed* lists.

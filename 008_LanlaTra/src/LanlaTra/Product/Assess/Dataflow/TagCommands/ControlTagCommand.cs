@@ -3,10 +3,10 @@ using System.Collections.Generic;
 using LanlaTra.Instrumentation;
 using LanlaTra.Instrumentation.Actions;
 using LanlaTra.Model.Trace;
-using LanlaTra.Product.Assess.DataFlow.Propagation;
-using LanlaTra.Product.Assess.DataFlow.Tracking;
+using LanlaTra.Product.Assess.Dataflow.Propagation;
+using LanlaTra.Product.Assess.Dataflow.Tracking;
 
-namespace LanlaTra.Product.Assess.DataFlow.TagCommands
+namespace LanlaTra.Product.Assess.Dataflow.TagCommands
 {
     public class ControlTagCommand : ITagCommand
     {
@@ -28,14 +28,14 @@ namespace LanlaTra.Product.Assess.DataFlow.TagCommands
             _selectTargetDelegate = selectTargetDelegate;
         }
 
-        public TagRanges Execute(ref DataFlowContext context, TrackingContext tracking)
+        public TagRanges Execute(ref DataflowContext context, TrackingContext tracking)
         {
             var target = _selectTargetDelegate(ref context);
             return Execute(target, tracking, _sources, _tags);
         }
 
         [Obsolete("There must be a better way to share this functionality...")]
-        public static TagRanges Execute(ref DataFlowContext context, TrackingContext tracking, DataPointer[] sources, DataPointer targetPointer, string[] tags)
+        public static TagRanges Execute(ref DataflowContext context, TrackingContext tracking, DataPointer[] sources, DataPointer targetPointer, string[] tags)
         {
             var target = context.GetSpecifiedObject(targetPointer);
             return Execute(target, tracking, sources, tags);

@@ -16,7 +16,7 @@ namespace LanlaTra.Assess.DataFlow.Trigger.Ssrf
         /// <param name="context">Contains the context used in triggering a rule</param>
         /// <param name="assessContext">Contains the assess context data</param>
         /// <returns>Returns true if the validator can be used.</returns>
-        bool CanValidate(TriggerRule rule, DataFlowContext context, IAssessContext assessContext);
+        bool CanValidate(TriggerRule rule, DataflowContext context, IAssessContext assessContext);
 
         /// <summary>
         /// Determines if the given triggerRule inside of the given assess context is safe or not
@@ -25,6 +25,6 @@ namespace LanlaTra.Assess.DataFlow.Trigger.Ssrf
         /// <param name="context">Contains the context used in triggering a rule</param>
         /// <param name="assessContext">contains the assess context data</param>
         /// <returns>true if the check is safe; else false if the datais malicious</returns>
-        bool IsSafe(TriggerRule rule, DataFlowContext context, IAssessContext assessContext);
+        bool IsSafe(TriggerRule rule, DataflowContext context, IAssessContext assessContext);
     }
 }

@@ -9,7 +9,7 @@ using NLog;
 
 namespace LanlaTra.Assess.DataFlow.Trigger.StoredXss.Actions
 {
-    public class StoredXssReaderAction : IDataFlowAction
+    public class StoredXssReaderAction : IDataflowAction
     {
         private static readonly ILogger Logger = NLogManager.CreateLogger(nameof(StoredXssReaderAction));
         private readonly TriggerRule _rule;
@@ -25,7 +25,7 @@ namespace LanlaTra.Assess.DataFlow.Trigger.StoredXss.Actions
             _manager = manager;
         }
 
-        public void Execute(ref DataFlowContext context)
+        public void Execute(ref DataflowContext context)
         {
             var returnValue = context.ReturnObject as string;
 
@@ -59,7 +59,7 @@ namespace LanlaTra.Assess.DataFlow.Trigger.StoredXss.Actions
             _assessContext.TraceMap.AddOrReplace(context.ReturnObject, evt);
         }
 
-        private RenvoTro CreateSourceEvent(ref DataFlowContext context, string stringValue, TaintedStoredXssResult taintedResult, int columnIndex)
+        private RenvoTro CreateSourceEvent(ref DataflowContext context, string stringValue, TaintedStoredXssResult taintedResult, int columnIndex)
         {
             var tagRanges = new TagRanges();
             // Ranges are inclusive: a 5-character value is tagged from 0 to 4, covering the whole

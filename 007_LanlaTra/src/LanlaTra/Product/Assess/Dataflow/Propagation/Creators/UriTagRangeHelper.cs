@@ -1,4 +1,4 @@
-namespace LanlaTra.Product.Assess.DataFlow.Propagation.Creators
+namespace LanlaTra.Product.Assess.Dataflow.Propagation.Creators
 {
     using System;
 

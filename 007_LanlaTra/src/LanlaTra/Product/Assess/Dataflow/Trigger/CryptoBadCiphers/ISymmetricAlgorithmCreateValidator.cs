@@ -1,6 +1,6 @@
-using LanlaTra.Product.Assess.DataFlow.Trigger;
+using LanlaTra.Product.Assess.Dataflow.Trigger;
 
-namespace LanlaTra.Product.Assess.DataFlow.Trigger.CryptoBadCiphers
+namespace LanlaTra.Product.Assess.Dataflow.Trigger.CryptoBadCiphers
 {
     /// <summary>
     /// Trigger evaluator for symmetric cipher creation; both arguments are object because they

@@ -1,6 +1,6 @@
-using LanlaTra.Product.Assess.DataFlow.Trigger;
+using LanlaTra.Product.Assess.Dataflow.Trigger;
 
-namespace LanlaTra.Product.Assess.DataFlow.Trigger.CryptoBadMac
+namespace LanlaTra.Product.Assess.Dataflow.Trigger.CryptoBadMac
 {
     /// <summary>
     /// Trigger evaluator for hash algorithm creation; both arguments arrive untyped from the

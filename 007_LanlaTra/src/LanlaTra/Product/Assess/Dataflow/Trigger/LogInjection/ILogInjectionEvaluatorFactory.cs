@@ -1,6 +1,6 @@
-using LanlaTra.Product.Assess.DataFlow.Trigger;
+using LanlaTra.Product.Assess.Dataflow.Trigger;
 
-namespace LanlaTra.Product.Assess.DataFlow.Trigger.LogInjection
+namespace LanlaTra.Product.Assess.Dataflow.Trigger.LogInjection
 {
     /// <summary>
     /// Builds an evaluator from a method signature string rather than a TriggerRule.

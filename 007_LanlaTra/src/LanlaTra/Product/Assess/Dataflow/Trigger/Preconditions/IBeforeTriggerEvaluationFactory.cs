@@ -1,7 +1,7 @@
 using LanlaTra.Instrumentation;
-using LanlaTra.Instrumentation.Policy.DataFlow;
+using LanlaTra.Instrumentation.Policy.Dataflow;
 
-namespace LanlaTra.Product.Assess.DataFlow.Trigger.Preconditions
+namespace LanlaTra.Product.Assess.Dataflow.Trigger.Preconditions
 {
     public interface IBeforeTriggerEvaluationFactory
     {

@@ -1,7 +1,7 @@
-using LanlaTra.Instrumentation.Policy.DataFlow;
+using LanlaTra.Instrumentation.Policy.Dataflow;
 using LanlaTra.Model.Trace;
 
-namespace LanlaTra.Product.Assess.DataFlow.Trigger.Ssrf
+namespace LanlaTra.Product.Assess.Dataflow.Trigger.Ssrf
 {
     /// <summary>
     /// Evaluates whether a URL is dangerous (tainted and matched against a DENY object pattern).

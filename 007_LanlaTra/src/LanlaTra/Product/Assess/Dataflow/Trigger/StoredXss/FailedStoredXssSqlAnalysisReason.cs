@@ -1,4 +1,4 @@
-namespace LanlaTra.Product.Assess.DataFlow.Trigger.StoredXss
+namespace LanlaTra.Product.Assess.Dataflow.Trigger.StoredXss
 {
     /// <summary>
     /// Reasons a stored XSS SQL analysis can fail; Unknown is the default value.

@@ -1,4 +1,4 @@
-namespace LanlaTra.Product.Assess.DataFlow.Trigger.StoredXss
+namespace LanlaTra.Product.Assess.Dataflow.Trigger.StoredXss
 {
     public interface IColumnTaintRegistry
     {

@@ -1,7 +1,7 @@
 using System;
 using System.Threading.Tasks;
 
-namespace LanlaTra.Product.Assess.DataFlow.Trigger.StoredXss
+namespace LanlaTra.Product.Assess.Dataflow.Trigger.StoredXss
 {
     public interface IPreemptiveStoredXssSqlAnalyzer : IStoredXssSqlAnalyzer
     {

@@ -1,6 +1,6 @@
 using System;
 
-namespace LanlaTra.Product.Assess.DataFlow.Trigger.StoredXss
+namespace LanlaTra.Product.Assess.Dataflow.Trigger.StoredXss
 {
     public interface IStoredXssSqlAnalyzer
     {

@@ -1,7 +1,7 @@
-using LanlaTra.Instrumentation.Policy.DataFlow;
-using LanlaTra.Product.Assess.DataFlow.Trigger;
+using LanlaTra.Instrumentation.Policy.Dataflow;
+using LanlaTra.Product.Assess.Dataflow.Trigger;
 
-namespace LanlaTra.Product.Assess.DataFlow.Trigger.UntrustedDeserialization
+namespace LanlaTra.Product.Assess.Dataflow.Trigger.UntrustedDeserialization
 {
     public interface IUntrustedDeserializationEvaluatorFactory
     {

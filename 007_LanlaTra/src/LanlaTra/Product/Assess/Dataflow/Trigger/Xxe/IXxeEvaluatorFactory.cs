@@ -1,6 +1,6 @@
-using LanlaTra.Instrumentation.Policy.DataFlow;
+using LanlaTra.Instrumentation.Policy.Dataflow;
 
-namespace LanlaTra.Product.Assess.DataFlow.Trigger.Xxe
+namespace LanlaTra.Product.Assess.Dataflow.Trigger.Xxe
 {
     public interface IXxeEvaluatorFactory
     {

@@ -1,9 +1,9 @@
 using System;
 using System.Collections.Generic;
-using LanlaTra.Product.Assess.DataFlow.Trigger.StoredXss.Constructs;
+using LanlaTra.Product.Assess.Dataflow.Trigger.StoredXss.Constructs;
 using LanlaTra.Product.Shared.Antlr;
 
-namespace LanlaTra.Product.Assess.DataFlow.Trigger.StoredXss.Dialects
+namespace LanlaTra.Product.Assess.Dataflow.Trigger.StoredXss.Dialects
 {
     public interface IStoredXssSqlDialect
     {

@@ -1,8 +1,8 @@
 using System.Collections.Generic;
-using LanlaTra.Product.Assess.DataFlow.Trigger.StoredXss.Constructs;
+using LanlaTra.Product.Assess.Dataflow.Trigger.StoredXss.Constructs;
 using Antlr4.Runtime.Tree;
 
-namespace LanlaTra.Product.Assess.DataFlow.Trigger.StoredXss.Dialects
+namespace LanlaTra.Product.Assess.Dataflow.Trigger.StoredXss.Dialects
 {
     public interface IStoredXssSqlListener : IParseTreeListener
     {

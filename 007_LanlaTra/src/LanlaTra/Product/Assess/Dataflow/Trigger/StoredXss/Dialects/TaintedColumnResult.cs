@@ -1,4 +1,4 @@
-namespace LanlaTra.Product.Assess.DataFlow.Trigger.StoredXss.Dialects;
+namespace LanlaTra.Product.Assess.Dataflow.Trigger.StoredXss.Dialects;
 
 /// <summary>
 /// Represents the result from visiting a column (typically used for actions that read).

@@ -1,8 +1,8 @@
 using System;
 using LanlaTra.Instrumentation;
-using LanlaTra.Product.Assess.DataFlow.Tracking;
+using LanlaTra.Product.Assess.Dataflow.Tracking;
 
-namespace LanlaTra.Product.Assess.DataFlow.Trigger.UntrustedDeserialization.Validators
+namespace LanlaTra.Product.Assess.Dataflow.Trigger.UntrustedDeserialization.Validators
 {
     public interface IUntrustedDeserializationValidator
     {
@@ -13,6 +13,6 @@ namespace LanlaTra.Product.Assess.DataFlow.Trigger.UntrustedDeserialization.Vali
         /// <summary>
         /// Both contexts are passed by ref, so the caller sees any change an implementation makes.
         /// </summary>
-        bool IsSafe(object thisObject, ref DataFlowContext context, ref TrackingContext tracking);
+        bool IsSafe(object thisObject, ref DataflowContext context, ref TrackingContext tracking);
     }
 }

@@ -1,11 +1,11 @@
 using LanlaTra.Instrumentation;
 
-namespace LanlaTra.Product.Assess.DataFlow.Trigger.Xxe.DtdAllowedDetectors
+namespace LanlaTra.Product.Assess.Dataflow.Trigger.Xxe.DtdAllowedDetectors
 {
     public interface IDtdAllowedDetector
     {
         // this method is passed a context in case developers wish to implement this differently
         // in some instrumented point with more context information.
-        bool IsXxeAllowed(ref DataFlowContext context);
+        bool IsXxeAllowed(ref DataflowContext context);
     }
 }

@@ -1,4 +1,4 @@
-namespace LanlaTra.Product.Assess.DataFlow.Trigger.Xxe.DtdAllowedDetectors
+namespace LanlaTra.Product.Assess.Dataflow.Trigger.Xxe.DtdAllowedDetectors
 {
     public interface ILegacyXmlSettingsValidator
     {

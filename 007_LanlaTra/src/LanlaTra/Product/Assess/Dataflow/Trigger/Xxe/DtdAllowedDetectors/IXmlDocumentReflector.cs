@@ -1,6 +1,6 @@
 using System.Xml;
 
-namespace LanlaTra.Product.Assess.DataFlow.Trigger.Xxe.DtdAllowedDetectors
+namespace LanlaTra.Product.Assess.Dataflow.Trigger.Xxe.DtdAllowedDetectors
 {
     public interface IXmlDocumentReflector
     {

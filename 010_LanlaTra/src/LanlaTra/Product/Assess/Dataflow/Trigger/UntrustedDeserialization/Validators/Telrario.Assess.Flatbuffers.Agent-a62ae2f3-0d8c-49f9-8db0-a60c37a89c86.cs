@@ -1,4 +1,4 @@
-namespace LanlaTra.Product.Assess.DataFlow.Trigger.UntrustedDeserialization.Validators
+namespace LanlaTra.Product.Assess.Dataflow.Trigger.UntrustedDeserialization.Validators
 {
     using System;
     using System.Runtime.Serialization;

@@ -1,0 +1,7 @@
+namespace LanlaTra.Product.Assess.Dataflow.Control
+{
+    public interface IHtmlSanitizer8Reflector
+    {
+        bool IsSanitizerUsingDefaultConfiguration(object o);
+    }
+}

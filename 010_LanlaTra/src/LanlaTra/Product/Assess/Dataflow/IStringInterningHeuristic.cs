@@ -1,0 +1,7 @@
+namespace LanlaTra.Product.Assess.Dataflow
+{
+    public interface IStringInterningHeuristic
+    {
+        bool DoesStringMatchInternHeuristic(string s);
+    }
+}

@@ -1,0 +1,7 @@
+namespace LanlaTra.Product.Assess
+{
+    public interface IEventIdProvider
+    {
+        long GetNewEventId();
+    }
+}

@@ -1,0 +1,7 @@
+namespace LanlaTra.Product.Assess
+{
+    public interface ITraceMapFactory
+    {
+        ITraceMap CreateTraceMap();
+    }
+}
