@@ -1,57 +1,11 @@
 using System;
 using System.Collections.Generic;
-<<<<<<< HEAD
-using System.Reflection;
-using System.Text;
-=======
 using System.Xml;
 using NLog;
->>>>>>> instr
 
 namespace DalteNo.Policy.Dataflow
 {
     /// <summary>
-<<<<<<< HEAD
-    /// Converts between <see cref="EventTag"/> values and their names in the policy and in
-    /// reports. A tag named like a constant of <see cref="EventTags"/> has that constant's value
-    /// (Xss is CROSS_SITE); a rule-specific tag is its base name and the rule in lower case
-    /// joined by hyphens (CustomValidated_CmdInjection is custom-validated-cmd-injection); any
-    /// other tag is its name in upper case words joined by underscores.
-    /// </summary>
-    public static class EventTagStringConverter
-    {
-        private static readonly Dictionary<EventTag, string> Names = new Dictionary<EventTag, string>();
-        private static readonly Dictionary<string, EventTag> Tags = new Dictionary<string, EventTag>(StringComparer.OrdinalIgnoreCase);
-
-        static EventTagStringConverter()
-        {
-            var constants = new Dictionary<string, string>();
-            foreach (var field in typeof(EventTags).GetFields(BindingFlags.Public | BindingFlags.Static))
-            {
-                if (field.IsLiteral && field.FieldType == typeof(string))
-                {
-                    constants[field.Name] = (string)field.GetRawConstantValue();
-                }
-            }
-
-            foreach (EventTag tag in Enum.GetValues(typeof(EventTag)))
-            {
-                var enumName = tag.ToString();
-                var separator = enumName.IndexOf('_');
-                string name;
-                if (separator > 0 && constants.TryGetValue(enumName.Substring(0, separator), out var baseName))
-                {
-                    name = baseName + "-" + JoinWords(enumName.Substring(separator + 1), '-').ToLowerInvariant();
-                }
-                else if (!constants.TryGetValue(enumName, out name))
-                {
-                    name = JoinWords(enumName, '_').ToUpperInvariant();
-                }
-
-                Names[tag] = name;
-                Tags[name] = tag;
-            }
-=======
     /// Maps the tag names that policy XML and serialized events use to <see cref="EventTag"/> and back.
     /// The base tags use the names of <see cref="EventTags"/>; the per-rule custom tags are
     /// "custom-encoded-&lt;rule id&gt;" and "custom-validated-&lt;rule id&gt;".
@@ -138,40 +92,10 @@ namespace DalteNo.Policy.Dataflow
                 return tag;
             }
             return EventTag.Unknown;
->>>>>>> instr
         }
 
         public static string GetEventTag(EventTag tag)
         {
-<<<<<<< HEAD
-            return Names.TryGetValue(tag, out var name) ? name : tag.ToString();
-        }
-
-        public static EventTag GetEventTagFromString(string name)
-        {
-            if (name != null && Tags.TryGetValue(name.Trim(), out var tag))
-            {
-                return tag;
-            }
-
-            throw new ArgumentException($"Unknown event tag '{name}'", nameof(name));
-        }
-
-        private static string JoinWords(string name, char separator)
-        {
-            var builder = new StringBuilder(name.Length + 8);
-            for (var i = 0; i < name.Length; i++)
-            {
-                if (char.IsUpper(name[i]) && i > 0)
-                {
-                    builder.Append(separator);
-                }
-
-                builder.Append(name[i]);
-            }
-
-            return builder.ToString();
-=======
             return NamesByTag.TryGetValue(tag, out var name) ? name : tag.ToString();
         }
 
@@ -221,7 +145,6 @@ namespace DalteNo.Policy.Dataflow
             }
 
             return Array.Empty<EventTag>();
->>>>>>> instr
         }
     }
 }
