@@ -45,7 +45,7 @@ namespace LanlaTra.Assess.Reporting.Conversion
             if (finding.Route != null)
             {
                 // Only one route is kept, wrapped in a single-item list.
-                dtm.Routes = new List<Common.TeamServerMessages.Details.RouteBasedCoverageDTM>() { finding.Route };
+                dtm.Routes = new List<DalteNo.TeamServerMessages.Details.RouteBasedCoverageDTM>() { finding.Route };
             }
 
             return dtm;

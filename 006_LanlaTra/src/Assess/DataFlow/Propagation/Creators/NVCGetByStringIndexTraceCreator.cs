@@ -59,7 +59,7 @@ namespace LanlaTra.Assess.DataFlow.Propagation.Creators
 
             // Unlike the int-index creator, this comparison is ordinal and case-sensitive, so
             // "referer" loses CROSS_SITE.
-            if (event1.InputOriginSourceType == Common.TeamServerMessages.Finding.Event.InputOriginSourceType.HTTP_HEADER &&
+            if (event1.InputOriginSourceType == DalteNo.TeamServerMessages.Finding.Event.InputOriginSourceType.HTTP_HEADER &&
                 headerName != "Referer")
             {
                 top.TagRanges.TagRangeList.RemoveAll(tr => tr.Tag == "CROSS_SITE");

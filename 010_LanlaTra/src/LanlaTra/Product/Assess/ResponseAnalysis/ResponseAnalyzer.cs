@@ -54,7 +54,7 @@ namespace LanlaTra.Product.Assess.ResponseAnalysis
         /// The log level is reread only when its key changes. Both scan flags are reread on every
         /// change.
         /// </summary>
-        private void OnConfigChanged(object sender, Common.Configurations.ConfigValuesChangedEventArgs e)
+        private void OnConfigChanged(object sender, DalteNo.Configurations.ConfigValuesChangedEventArgs e)
         {
             if (e.ChangedValueKeys.Contains("agent.logger.level"))
             {

@@ -26,7 +26,7 @@ namespace LanlaTra.Assess.DataFlow.Trigger.Ssrf {
                 return CreateSsrfTriggerProcessor(rule);
             }
             catch (Exception ex) {
-                Common.Logs.Logging.LogError(() => $"Exception creating SSRF Evaluator for method:{rule.MethodSignature}. Error:{ex}");
+                DalteNo.Logs.Logging.LogError(() => $"Exception creating SSRF Evaluator for method:{rule.MethodSignature}. Error:{ex}");
             }
             return neverSatisfiedTriggerEvaluator;
         }
@@ -34,7 +34,7 @@ namespace LanlaTra.Assess.DataFlow.Trigger.Ssrf {
         private ITriggerEvaluator CreateSsrfTriggerProcessor(TriggerRule rule) {
             var pattern = GetFirstMatchingPattern(rule);
             if (pattern == null) {
-                Common.Logs.Logging.LogError(() => "Failed to find ObjectPattern for parameters for SSRF rule method:" + rule.MethodSignature);
+                DalteNo.Logs.Logging.LogError(() => "Failed to find ObjectPattern for parameters for SSRF rule method:" + rule.MethodSignature);
                 return neverSatisfiedTriggerEvaluator;
             }
 
@@ -44,7 +44,7 @@ namespace LanlaTra.Assess.DataFlow.Trigger.Ssrf {
             // A parameter index past the signature's parameter count cannot be evaluated, so the
             // rule is disabled.
             if (parameterIndex >= rule.SigInfo.ParameterTypes.Length) {
-                Common.Logs.Logging.LogError(() => $"Rule pattern parameter index:'{parameterIndex}' does not match number of parameters:{rule.MethodSignature}");
+                DalteNo.Logs.Logging.LogError(() => $"Rule pattern parameter index:'{parameterIndex}' does not match number of parameters:{rule.MethodSignature}");
                 return neverSatisfiedTriggerEvaluator;
             }
 

@@ -32,7 +32,7 @@ namespace LanlaTra.Product.Assess.Reporting.Mutators
         ///     populate the collection-index operation on the Get event
         ///     populate the NameValueCollection access code on the previous event
         /// </summary>
-        public void Mutate(Common.TeamServerMessages.Finding.FindingDTM vulnerability, RequestData request, RequestActivity requestActivity)
+        public void Mutate(DalteNo.TeamServerMessages.Finding.FindingDTM vulnerability, RequestData request, RequestActivity requestActivity)
         {
             // The pairing below is applied only on .NET Core; on other runtimes events are left as
             // they are.

@@ -14,7 +14,7 @@ namespace LanlaTra.Product.Assess.Dataflow.Control.AspNet
         /// The handles are static, so they are resolved once per process from the first validator
         /// seen and shared by every instance.
         /// </summary>
-        private static readonly ILogger Logger = Common.Logs.NLogManager.CreateLogger(nameof(AspNetValidatorReflector));
+        private static readonly ILogger Logger = DalteNo.Logs.NLogManager.CreateLogger(nameof(AspNetValidatorReflector));
         private static volatile bool _failedToInitialize;
         private static volatile bool _initialized;
         private static readonly object _initLock = new object();

@@ -15,7 +15,7 @@ namespace LanlaTra.Product.Assess.Dataflow.Control.AspNet
     /// </summary>
     public class ControlAspValidator : IDataflowAction
     {
-        private static readonly ILogger Logger = Common.Logs.NLogManager.CreateLogger(nameof(ControlAspValidator));
+        private static readonly ILogger Logger = DalteNo.Logs.NLogManager.CreateLogger(nameof(ControlAspValidator));
         private readonly ControlRule _rule;
         private readonly bool _doesNotValidateStringType;
         private readonly ILoggingExtensions _loggingExtensions;

@@ -2,7 +2,7 @@ namespace LanlaTra.Product.Assess.Dataflow.Trigger.Ssrf
 {
     using System.Linq;
     using System.Text.RegularExpressions;
-    using Common.Logs;
+    using DalteNo.Logs;
     using LanlaTra.Instrumentation.Policy.Dataflow;
 
     using NLog;
@@ -10,7 +10,7 @@ namespace LanlaTra.Product.Assess.Dataflow.Trigger.Ssrf
     using Sensors.Model.Http;
     using Sensors.Model.Trace;
 
-    using Common.Policy.Dataflow;
+    using DalteNo.Policy.Dataflow;
 
     /// <inheritdoc />
     /// <summary>

@@ -2,13 +2,13 @@ namespace LanlaTra.Product.Assess.Dataflow.Trigger.Ssrf
 {
     using System;
     using System.Linq;
-    using Common.Logs;
+    using DalteNo.Logs;
     using LanlaTra.Instrumentation.Policy.Dataflow;
     using NLog;
     using Sensors.Model.Http;
     using Sensors.Model.Trace;
 
-    using Common.Policy.Dataflow;
+    using DalteNo.Policy.Dataflow;
 
     /// <inheritdoc />
     /// <summary>

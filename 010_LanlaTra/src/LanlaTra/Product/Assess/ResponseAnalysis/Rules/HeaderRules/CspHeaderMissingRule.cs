@@ -31,7 +31,7 @@ namespace LanlaTra.Product.Assess.ResponseAnalysis.Rules.HeaderRules
             }
         }
 
-        public CspHeaderMissingRule(Common.Configurations.IConfiguration config) : base("csp-header-missing", config)
+        public CspHeaderMissingRule(DalteNo.Configurations.IConfiguration config) : base("csp-header-missing", config)
         {
         }
 

@@ -168,9 +168,9 @@ namespace LanlaTra.Product.Assess.Dataflow.Source.Creation.Strategies
 			{
 				var current = sourceEvents[i];
 				// because of how source events are created on deserialization, the input source type will be BODY here
-				if (current.InputOriginSourceType == Common.TeamServerMessages.Finding.Event.InputOriginSourceType.BODY)
+				if (current.InputOriginSourceType == DalteNo.TeamServerMessages.Finding.Event.InputOriginSourceType.BODY)
 				{
-					current.InputOriginSourceType = Common.TeamServerMessages.Finding.Event.InputOriginSourceType.QUERYSTRING;
+					current.InputOriginSourceType = DalteNo.TeamServerMessages.Finding.Event.InputOriginSourceType.QUERYSTRING;
 					// The body-derived name is cleared because it does not name a query-string
 					// parameter.
 					current.InputOriginSourceName = null;
