@@ -7,6 +7,7 @@ using System.Threading.Tasks;
 using DalteNo.Configurations;
 using DalteNo.Logs;
 using LanlaTra.Instrumentation;
+using LanlaTra.Instrumentation.Actions;
 using LanlaTra.Instrumentation.Policy.Dataflow;
 using LanlaTra.Model.Trace;
 using LanlaTra.Product.Assess.Dataflow.Propagation.CreationPreconditions;

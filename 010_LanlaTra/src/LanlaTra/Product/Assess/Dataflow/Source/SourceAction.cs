@@ -2,7 +2,6 @@ using LanlaTra.Instrumentation;
 using LanlaTra.Instrumentation.Policy.Dataflow;
 using LanlaTra.Product.Assess.Dataflow.Source.Cancellation;
 using LanlaTra.Product.Assess.Dataflow.Source.Creation.Strategies;
-using LanlaTra.Product.Assess.Dataflow.Source.Post;
 
 namespace LanlaTra.Product.Assess.Dataflow.Source
 {

@@ -3,12 +3,10 @@ using LanlaTra.Instrumentation;
 using LanlaTra.Instrumentation.Policy;
 using LanlaTra.Instrumentation.Policy.Dataflow;
 using LanlaTra.Model.Trace;
-using LanlaTra.Product.Assess.Dataflow.Tracing;
 using LanlaTra.Product.Assess.Dataflow.TagCommands.JoinCommands;
 using LanlaTra.Product.Assess.Dataflow.Tracking;
 using NLog;
 using DalteNo.Logs;
-using LanlaTra.Instrumentation.Pool;
 
 namespace LanlaTra.Product.Assess.Dataflow.TagCommands
 {

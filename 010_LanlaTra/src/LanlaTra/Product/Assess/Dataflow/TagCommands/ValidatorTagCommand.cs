@@ -7,7 +7,6 @@ using LanlaTra.Instrumentation.Actions;
 using LanlaTra.Instrumentation.Policy.Dataflow;
 using LanlaTra.Model.Trace;
 using LanlaTra.Product.Assess.Dataflow.Propagation;
-using LanlaTra.Product.Assess.Dataflow.Tracing;
 using LanlaTra.Product.Assess.Dataflow.Tracking;
 
 namespace LanlaTra.Product.Assess.Dataflow.TagCommands

@@ -2,7 +2,6 @@ using System.Collections.Concurrent;
 using System.Collections.Generic;
 using LanlaTra.Instrumentation;
 using LanlaTra.Instrumentation.Policy;
-using LanlaTra.Model.Extensions;
 using LanlaTra.Model.Trace;
 using LanlaTra.Product.Assess.Dataflow.Propagation.Updates;
 using LanlaTra.Product.Assess.Dataflow.TagCommands;

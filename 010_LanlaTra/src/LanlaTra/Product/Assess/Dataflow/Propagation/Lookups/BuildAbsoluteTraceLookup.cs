@@ -1,14 +1,8 @@
 using System;
 using Telrario.ConfigurationProvider;
-using LanlaTra.Common.Logging;
 using LanlaTra.Instrumentation;
-using LanlaTra.Instrumentation.Assess;
 using LanlaTra.Model.Trace;
-using LanlaTra.Product.Assess.Dataflow.Propagation.Note;
-using LanlaTra.Product.Assess.Dataflow.Propagation.Updates.Trackers;
 using LanlaTra.Product.Assess.Dataflow.Tracking;
-using LanlaTra.Product.Assess.Utilities.Assessment;
-using LanlaTra.Product.Assess.Utilities.Contracts;
 using LanlaTra.Utilities.Reflection;
 
 namespace LanlaTra.Product.Assess.Dataflow.Propagation.Lookups

@@ -1,8 +1,5 @@
-using LanlaTra.Common.Logging;
 using LanlaTra.Instrumentation;
-using LanlaTra.Instrumentation.Assess;
 using LanlaTra.Model.Trace;
-using LanlaTra.Product.Assess.Dataflow.Propagation.Updates.Trackers;
 using LanlaTra.Product.Assess.Dataflow.Tracking;
 
 namespace LanlaTra.Product.Assess.Dataflow.Propagation.Lookups

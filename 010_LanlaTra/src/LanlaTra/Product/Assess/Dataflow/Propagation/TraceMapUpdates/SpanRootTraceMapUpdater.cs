@@ -1,12 +1,9 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using LanlaTra.Common.Logging;
-using LanlaTra.Instrumentation.Assess;
 using LanlaTra.Model;
 using LanlaTra.Model.Trace;
 using LanlaTra.Product.Assess.Dataflow.Propagation.Updates;
-using LanlaTra.Product.Assess.Dataflow.Propagation.Updates.TraceMaps;
 
 namespace LanlaTra.Product.Assess.Dataflow.Propagation.TraceMapUpdates
 {

@@ -1,9 +1,5 @@
-using LanlaTra.Common.Logging;
-using LanlaTra.Instrumentation.Assess;
 using LanlaTra.Model.Trace;
 using LanlaTra.Product.Assess.Dataflow.Propagation.Updates;
-using LanlaTra.Product.Assess.Dataflow.Propagation.Updates.TraceMaps;
-using LanlaTra.Product.Assess.Dataflow.Propagation.Updates.Trackers;
 
 namespace LanlaTra.Product.Assess.Dataflow.Propagation.TraceMapUpdates
 {

@@ -1,5 +1,4 @@
 using DalteNo.Policy.Dataflow;
-using LanlaTra.Common;
 using LanlaTra.Instrumentation;
 using LanlaTra.Instrumentation.Policy.Dataflow;
 using LanlaTra.Model.EventCapture;

@@ -1,6 +1,5 @@
 using System;
 using System.IO;
-using LanlaTra.Common;
 using LanlaTra.Instrumentation;
 using LanlaTra.Model.Trace;
 using LanlaTra.Product.Assess.Dataflow.Tracking;

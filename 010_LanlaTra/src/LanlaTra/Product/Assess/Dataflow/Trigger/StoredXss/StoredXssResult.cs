@@ -1,4 +1,3 @@
-using LanlaTra.Product.Assess.Models;
 
 namespace LanlaTra.Product.Assess.Dataflow.Trigger.StoredXss
 {

@@ -1,7 +1,6 @@
 using System.Collections.Generic;
 using System.Linq;
 using Telrario.Antlr.Grammars.TSql;
-using LanlaTra.Product.Agent.Extensions;
 using LanlaTra.Product.Assess.Dataflow.Trigger.StoredXss.Constructs;
 using LanlaTra.Product.Shared.Antlr;
 
