@@ -3,9 +3,6 @@ using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.Diagnostics;
 using System.Diagnostics.CodeAnalysis;
-using Microsoft.AspNetCore.Http;
-using Microsoft.AspNetCore.Http.Features;
-using Microsoft.Extensions.DependencyInjection;
 using NLog;
 using LanlaTra.Model;
 using LanlaTra.Model.Http;
@@ -14,12 +11,10 @@ using LanlaTra.Instrumentation.Actions;
 using LanlaTra.Instrumentation.Delegates;
 using LanlaTra.Instrumentation.DiagnosticTimings;
 using LanlaTra.Instrumentation.Policy;
-using LanlaTra.Instrumentation.Reflection;
 using LanlaTra.Product.Assess;
 using LanlaTra.Product.Protect;
 using LanlaTra.Product.Protect.Rules;
 using DalteNo.Policy;
-using DalteNo.Session;
 using DalteNo.Utilities;
 
 namespace LanlaTra
@@ -207,7 +202,7 @@ namespace LanlaTra
                         // This is captured before StartScope, so it records the scope state of the
                         // instrumented caller and not the scope opened here.
                         context.WasScopedOnCallback = _propagatorScope.IsInsideAsyncLocalScope;
-                        using (var scopeHelper = _assessScopeHelper.StartScope(useIocScope: true))
+                        using (var scopeHelper = _assessScopeHelper.StartScope(shouldScope: true))
                         {
                             ruleActionPair.Action.Execute(ref context);
                         }
@@ -264,7 +259,7 @@ namespace LanlaTra
                     if (!dataflowRule.IsScoped)
                     {
                         context.WasScopedOnCallback = _propagatorScope.IsInsideAsyncLocalScope;
-                        using (var scopeHelper = _assessScopeHelper.StartScope(useIocScope: true))
+                        using (var scopeHelper = _assessScopeHelper.StartScope(shouldScope: true))
                         {
                             ruleActionPair.Action.Execute(ref context);
                         }
@@ -342,7 +337,7 @@ namespace LanlaTra
         {
             // Formatting the values calls ToString on application objects, so it runs inside an
             // assess scope.
-            using (_assessScopeHelper.StartScope(useIocScope: true))
+            using (_assessScopeHelper.StartScope(shouldScope: true))
             {
                 var requestData = _threadDataContainer.ThreadData.Request;
                 try
