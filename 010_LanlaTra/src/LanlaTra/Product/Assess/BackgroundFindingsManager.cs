@@ -1,3 +1,4 @@
+using LanlaTra.Assess;
 using System;
 using System.Collections.Concurrent;
 using System.Collections.Generic;

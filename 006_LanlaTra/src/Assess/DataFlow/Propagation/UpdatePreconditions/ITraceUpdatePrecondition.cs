@@ -1,4 +1,4 @@
-using LanlaTra.Assess.DataFlow.Propagation.Updates;
+using LanlaTra.Product.Assess.Dataflow.Propagation.Updates;
 
 namespace LanlaTra.Assess.DataFlow.Propagation.UpdatePreconditions
 {

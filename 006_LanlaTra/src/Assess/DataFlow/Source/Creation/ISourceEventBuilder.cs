@@ -1,6 +1,6 @@
 using LanlaTra.Model.Trace;
-using LanlaTra.Policy.Dataflow;
-using LanlaTra.Sensors.DataFlow;
+using LanlaTra.Instrumentation.Policy.Dataflow;
+using LanlaTra.Instrumentation;
 
 namespace LanlaTra.Assess.DataFlow.Source.Creation
 {

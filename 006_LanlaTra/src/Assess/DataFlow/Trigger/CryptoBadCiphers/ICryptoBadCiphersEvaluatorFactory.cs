@@ -1,6 +1,6 @@
 using DalteNo;
 using DalteNo.Logs;
-using LanlaTra.Policy;
+using LanlaTra.Product.Assess.Dataflow.Trigger;
 using NLog;
 
 namespace LanlaTra.Assess.DataFlow.Trigger.CryptoBadCiphers

@@ -1,3 +1,4 @@
+using LanlaTra.Assess.DataFlow.Source.Creation;
 using System;
 using System.IO;
 using DalteNo.Policy.Dataflow;

@@ -1,3 +1,4 @@
+using LanlaTra.Assess.DataFlow.Propagation.UpdatePreconditions;
 using LanlaTra.Instrumentation;
 using LanlaTra.Instrumentation.Actions;
 using LanlaTra.Instrumentation.Policy;

@@ -1,3 +1,4 @@
+using LanlaTra.Assess.DataFlow.Trigger.CryptoBadCiphers;
 using LanlaTra.Instrumentation;
 using LanlaTra.Instrumentation.Policy.Dataflow;
 using LanlaTra.Product.Assess.Dataflow.Trigger.CryptoBadCiphers;

@@ -1,3 +1,4 @@
+using LanlaTra.Assess.DataFlow.Propagation.UpdatePreconditions;
 using LanlaTra.Instrumentation.Policy;
 using LanlaTra.Product.Assess.Dataflow.Propagation.Updates;
 

@@ -1,3 +1,4 @@
+using LanlaTra.Assess.DataFlow.Source.Creation;
 using DalteNo.Policy.Dataflow;
 using LanlaTra.Instrumentation;
 using LanlaTra.Instrumentation.Policy.Dataflow;

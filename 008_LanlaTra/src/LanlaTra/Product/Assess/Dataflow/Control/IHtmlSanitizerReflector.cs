@@ -1,0 +1,7 @@
+namespace LanlaTra.Product.Assess.Dataflow.Control
+{
+    public interface IHtmlSanitizerReflector
+    {
+        bool IsSanitizerUsingDefaultConfiguration(object o);
+    }
+}
