@@ -7,6 +7,8 @@ using LanlaTra.Sensors.Loggers.Protect;
 using NLog;
 using System;
 using System.Collections.Generic;
+using LanlaTra.Product.Protect;
+using LanlaTra.Product.Protect.Loggers;
 
 namespace LanlaTra.Protect.VirtualPatches
 {

@@ -20,6 +20,7 @@ using LanlaTra.Product.Shared.Exclusions;
 using LanlaTra.Telemetry.Performance;
 using LanlaTra.Utilities;
 using NLog;
+using DalteNo.TeamServerMessages;
 
 namespace LanlaTra.Product.Protect.AgentLib
 {
@@ -83,7 +84,7 @@ namespace LanlaTra.Product.Protect.AgentLib
             IProbeAnalysisQueue probeAnalysisQueue,
             IProtectAgentLib protectAgentLib,
             IPerformanceTracker performanceTracker,
-            Common.Configurations.IConfiguration configuration)
+            DalteNo.Configurations.IConfiguration configuration)
         {
             _ruleCollection = ruleCollection;
             _sampleRecorder = sampleRecorder;

@@ -7,8 +7,8 @@ using DalteNo.Logs;
 using DalteNo.Logs.Internal.Util;
 using DalteNo.TeamServerMessages.ServerStartup;
 using DalteNo.Utilities;
-using Microsoft.Extensions.Hosting;
 using NLog;
+using DalteNo.IO;
 
 namespace LanlaTra.Product.Protect.Loggers
 {

@@ -1,11 +1,11 @@
 using System;
 using System.Text.RegularExpressions;
 
-using Assess.Shared;
 using DalteNo.Configurations;
 using DalteNo.Logs;
 
 using NLog;
+using DalteNo.IO;
 
 namespace LanlaTra.Product.Protect.Rules.Evaluators
 {

@@ -1,12 +1,12 @@
 using System;
 using System.Collections.Generic;
 using System.Threading;
-using Assess.Shared;
 using DalteNo.Configurations;
 using DalteNo.Logs;
 using DalteNo.Wrappers;
 
 using NLog;
+using DalteNo.IO;
 
 namespace LanlaTra.Product.Protect.Rules.Evaluators
 {
