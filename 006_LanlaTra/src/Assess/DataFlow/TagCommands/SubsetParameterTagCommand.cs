@@ -1,6 +1,7 @@
-using LanlaTra.Assess.DataFlow.Tracking;
+using LanlaTra.Product.Assess.Dataflow.TagCommands;
+using LanlaTra.Product.Assess.Dataflow.Tracking;
 using LanlaTra.Model.Trace;
-using LanlaTra.Sensors.DataFlow;
+using LanlaTra.Instrumentation;
 
 namespace LanlaTra.Assess.DataFlow.TagCommands
 {

@@ -1,8 +1,9 @@
 using System;
 using LanlaTra.Model.Trace;
-using LanlaTra.Policy.Dataflow;
-using LanlaTra.Sensors.DataFlow;
-using LanlaTra.Assess.DataFlow.Tracking;
+using LanlaTra.Instrumentation.Policy.Dataflow;
+using LanlaTra.Instrumentation;
+using LanlaTra.Product.Assess.Dataflow.TagCommands;
+using LanlaTra.Product.Assess.Dataflow.Tracking;
 namespace LanlaTra.Assess.DataFlow.TagCommands;
 
 public class BuildAbsoluteTagCommand : ITagCommand

@@ -2,6 +2,7 @@ using System;
 using LanlaTra.Instrumentation;
 using LanlaTra.Instrumentation.Policy;
 using LanlaTra.Instrumentation.Policy.Dataflow;
+using LanlaTra.Assess.DataFlow.TagCommands;
 using LanlaTra.Model.Trace;
 using LanlaTra.Product.Assess.Dataflow.TagCommands.JoinCommands;
 using LanlaTra.Product.Assess.Dataflow.Tracking;
