@@ -76,6 +76,25 @@ namespace LanlaTra.Product.Assess
         }
 
         /// <summary>
+        /// A null key is never tracked (the weak table would throw on it).
+        /// </summary>
+        public bool TryGetValue(object key, out RenvoTro trace)
+        {
+            trace = null;
+            return key != null && _traceMap.TryGetValue(key, out trace);
+        }
+
+        public bool TryGetValue(long intPinKey, out RenvoTro trace)
+        {
+            throw new NotImplementedException("TraceMap received unexpected call to unimplemented method: TryGetValue(long)");
+        }
+
+        public bool TryGetBackingArray(long intPinKey, out Array backingArray, out int startIndex, out int length)
+        {
+            throw new NotImplementedException("TraceMap received unexpected call to unimplemented method: TryGetBackingArray()");
+        }
+
+        /// <summary>
         /// Nothing is released here because the weak table frees entries once their keys are
         /// collected.
         /// </summary>

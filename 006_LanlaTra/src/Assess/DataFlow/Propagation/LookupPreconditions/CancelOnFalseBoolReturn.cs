@@ -1,5 +1,6 @@
 using System.Linq;
-using LanlaTra.Sensors.DataFlow;
+using LanlaTra.Instrumentation;
+using LanlaTra.Product.Assess.Dataflow.Propagation.LookupPreconditions;
 
 namespace LanlaTra.Assess.DataFlow.Propagation.LookupPreconditions
 {
@@ -9,7 +10,7 @@ namespace LanlaTra.Assess.DataFlow.Propagation.LookupPreconditions
         /// Cancels only when the method returned a boolean false. Any other return, including null,
         /// lets propagation continue.
         /// </summary>
-        public bool ShouldCancelPropagation(ref DataFlowContext context, object target)
+        public bool ShouldCancelPropagation(ref DataflowContext context, object target)
         {
             // see if we returned false from the method, don't require target to not be null
             if (context.ReturnObject is bool returnValue)

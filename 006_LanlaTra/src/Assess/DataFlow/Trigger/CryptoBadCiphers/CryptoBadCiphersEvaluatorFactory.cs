@@ -1,4 +1,6 @@
 using System;
+using LanlaTra.Product.Assess.Dataflow.Trigger;
+using LanlaTra.Product.Assess.Dataflow.Trigger.CryptoBadCiphers;
 
 namespace LanlaTra.Assess.DataFlow.Trigger.CryptoBadCiphers;
 

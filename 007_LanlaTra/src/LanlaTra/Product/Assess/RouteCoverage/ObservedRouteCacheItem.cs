@@ -1,6 +1,6 @@
 using System.Collections.Generic;
 using System.Linq;
-using Telrario.TeamServer.Services.Commands.SendObservedRoute;
+using static Telrario.TeamServer.Services.Commands.SendObservedRoute;
 
 namespace LanlaTra.Product.Assess.RouteCoverage
 {

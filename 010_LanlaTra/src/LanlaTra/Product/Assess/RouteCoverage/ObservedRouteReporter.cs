@@ -6,7 +6,7 @@ using LanlaTra.Startup.Platform;
 using Telrario.TeamServer;
 using Telrario.TeamServer.Interfaces;
 using Telrario.TeamServer.Services;
-using Telrario.TeamServer.Services.Commands.SendObservedRoute;
+using static Telrario.TeamServer.Services.Commands.SendObservedRoute;
 using NLog;
 using System.Collections.Generic;
 using System.Linq;

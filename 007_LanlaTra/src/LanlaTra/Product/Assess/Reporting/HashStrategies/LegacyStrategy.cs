@@ -4,6 +4,8 @@ using System.Text;
 using DalteNo.Utilities;
 using DalteNo.TeamServerMessages.Finding;
 using DalteNo.TeamServerMessages;
+using LanlaTra.Model;
+using LanlaTra.Model.Http;
 using LanlaTra.Model.Trace;
 
 namespace LanlaTra.Product.Assess.Reporting.HashStrategies
@@ -12,7 +14,7 @@ namespace LanlaTra.Product.Assess.Reporting.HashStrategies
     {
         private const string Unknown = "Unknown";
 
-        public string CreateHashData(FindingSensors finding)
+        public string CreateHashData(FindingSensors finding, RequestData request, RequestActivity requestActivity)
         {
             // Builds plain text from the finding; the order of appends is part of the result, so
             // reordering changes every hash.

@@ -1,3 +1,4 @@
+using LanlaTra.Assess.DataFlow.Propagation.LookupPreconditions;
 using LanlaTra.Assess.DataFlow.Propagation.UpdatePreconditions;
 using LanlaTra.Instrumentation;
 using LanlaTra.Instrumentation.Actions;

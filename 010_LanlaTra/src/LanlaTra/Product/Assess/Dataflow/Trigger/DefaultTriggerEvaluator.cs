@@ -3,6 +3,7 @@ using System.Collections;
 using System.Collections.Generic;
 using System.Linq;
 using DalteNo.Policy.Dataflow;
+using ObjectPattern = LanlaTra.Instrumentation.Policy.Dataflow.ObjectPattern;
 using LanlaTra.Instrumentation;
 using LanlaTra.Instrumentation.Policy.Dataflow;
 using LanlaTra.Model.Trace;

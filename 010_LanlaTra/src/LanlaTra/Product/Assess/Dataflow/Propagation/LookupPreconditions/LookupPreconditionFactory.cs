@@ -1,3 +1,4 @@
+using LanlaTra.Assess.DataFlow.Propagation.LookupPreconditions;
 using DalteNo.Configurations;
 using LanlaTra.Instrumentation;
 using LanlaTra.Instrumentation.Policy.Dataflow;

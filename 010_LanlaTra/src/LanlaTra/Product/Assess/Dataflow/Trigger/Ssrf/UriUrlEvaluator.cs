@@ -9,6 +9,7 @@ namespace LanlaTra.Product.Assess.Dataflow.Trigger.Ssrf
     using Sensors.Model.Trace;
 
     using DalteNo.Policy.Dataflow;
+    using ObjectPattern = LanlaTra.Instrumentation.Policy.Dataflow.ObjectPattern;
 
     /// <inheritdoc />
     /// <summary>

@@ -13,6 +13,17 @@ namespace LanlaTra.Product.Assess.Dataflow.Trigger.StoredXss.Actions
         }
 
         /// <summary>
+        /// Runs after DbDataReader.GetName(int): the returned name belongs to the ordinal argument.
+        /// </summary>
+        public void Execute(ref DataflowContext context)
+        {
+            if (context.ParamArray != null && context.ParamArray.Length > 0 && context.ParamArray[0] is int ordinal)
+            {
+                ProcessExecuteReader(context.ReturnObject, context.ThisObject, ordinal);
+            }
+        }
+
+        /// <summary>
         /// Pairs a column name returned by the reader with its ordinal, so later reads by index can
         /// be matched to a column.
         /// </summary>
