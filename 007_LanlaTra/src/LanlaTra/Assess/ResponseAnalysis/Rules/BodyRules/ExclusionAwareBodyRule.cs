@@ -1,7 +1,8 @@
 using System.Collections.Generic;
 using System.Linq;
 using DalteNo.Configurations;
-using LanlaTra.Assess.Config;
+using LanlaTra.Product.Assess.ResponseAnalysis;
+using LanlaTra.Product.Assess.ResponseAnalysis.Rules.BodyRules;
 using LanlaTra.Model;
 using LanlaTra.Model.Trace;
 

@@ -4,6 +4,8 @@ using DalteNo.Configurations;
 using DalteNo.Logs;
 using LanlaTra.Model;
 using LanlaTra.Model.Trace;
+using LanlaTra.Product.Assess;
+using LanlaTra.Product.Assess.ResponseAnalysis.Rules.BodyRules;
 using NLog;
 
 namespace LanlaTra.Assess.ResponseAnalysis.Rules.BodyRules
