@@ -9,7 +9,6 @@ using LanlaTra.Protect.StructuredDataParsing;
 using LanlaTra.Sensors.Loggers.Protect;
 using LanlaTra.Utilities;
 using System.Collections.Generic;
-using DalteNo.IO;
 using LanlaTra.Product.Protect;
 using LanlaTra.Product.Protect.Probes;
 using LanlaTra.Product.Protect.Loggers;

@@ -13,7 +13,6 @@ using LanlaTra.Sensors;
 using LanlaTra.Sensors.Loggers.Protect;
 using LanlaTra.Sensors.Model;
 using Newtonsoft.Json.Linq;
-using DalteNo.IO;
 using LanlaTra.Product.Protect;
 using LanlaTra.Product.Protect.Loggers;
 

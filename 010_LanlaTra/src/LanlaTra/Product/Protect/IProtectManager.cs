@@ -3,8 +3,6 @@ using DalteNo.Configurations;
 using DalteNo.TeamServerMessages.AppCreate;
 using LanlaTra.Model;
 using LanlaTra.Product.Protect.StructuredDataParsing;
-using DalteNo.IO;
-using DalteNo.SensorsMessages;
 
 namespace LanlaTra.Product.Protect
 {

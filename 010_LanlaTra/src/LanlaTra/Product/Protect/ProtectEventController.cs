@@ -13,7 +13,6 @@ using LanlaTra.Startup;
 using NLog;
 using DalteNo.Configurations;
 using DalteNo.Logs;
-using DalteNo.IO;
 
 namespace LanlaTra.Product.Protect
 {

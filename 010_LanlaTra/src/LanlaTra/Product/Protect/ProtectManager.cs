@@ -17,8 +17,6 @@ using LanlaTra.Product.Protect.Rules;
 using LanlaTra.Product.Protect.StructuredDataParsing;
 using LanlaTra.Startup.Platform;
 using NLog;
-using DalteNo.IO;
-using DalteNo.SensorsMessages;
 
 namespace LanlaTra.Product.Protect
 {

@@ -5,7 +5,6 @@ using LanlaTra.Product.Protect.Rules.SqlInjection.Semantic;
 using LanlaTra.Product.Protect.Rules;
 using DalteNo.Configurations;
 using DalteNo.TeamServerMessages.Protect;
-using DalteNo.IO;
 
 namespace LanlaTra.Product.Protect
 {

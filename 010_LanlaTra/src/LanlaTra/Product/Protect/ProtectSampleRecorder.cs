@@ -10,7 +10,6 @@ using DalteNo.Logs;
 using NLog;
 using System;
 using System.Collections.Generic;
-using DalteNo.IO;
 using DalteNo.TeamServerMessages;
 
 namespace LanlaTra.Product.Protect

@@ -13,7 +13,6 @@ using LanlaTra.Instrumentation.Delegates;
 using LanlaTra.Instrumentation.DiagnosticTimings;
 using LanlaTra.Product.Assess;
 using Log = DalteNo.Logs.Log;
-using DalteNo.IO;
 
 namespace LanlaTra.Product.Protect
 {

@@ -2,7 +2,6 @@ using DalteNo.Configurations;
 using DalteNo.TeamServerMessages.ApplicationActivity;
 using System.Collections.Generic;
 using LanlaTra.Utilities;
-using DalteNo.IO;
 using DalteNo.TeamServerMessages;
 
 namespace LanlaTra.Product.Protect

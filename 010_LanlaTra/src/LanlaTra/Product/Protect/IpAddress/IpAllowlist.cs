@@ -5,7 +5,6 @@ using DalteNo.Logs;
 using LanlaTra.Model;
 using LanlaTra.Product.Protect.Rules;
 using NLog;
-using DalteNo.SensorsMessages;
 
 namespace LanlaTra.Product.Protect.IpAddress
 {

@@ -8,7 +8,6 @@ using DalteNo.Logs.Internal.Util;
 using DalteNo.TeamServerMessages.ServerStartup;
 using DalteNo.Utilities;
 using NLog;
-using DalteNo.IO;
 
 namespace LanlaTra.Product.Protect.Loggers
 {

@@ -13,7 +13,6 @@ using NLog.Config;
 using NLog.Targets;
 using NLog.Layouts;
 using LogLevel = NLog.LogLevel;
-using DalteNo.IO;
 
 #endregion
 

@@ -12,7 +12,6 @@ using System.Collections.Generic;
 using System.Threading;
 using System.Threading.Tasks;
 using DalteNo.Config;
-using DalteNo.IO;
 
 namespace LanlaTra.Product.Protect.Probes
 {

@@ -20,7 +20,6 @@ using LanlaTra.Product.Shared.Exclusions;
 using LanlaTra.Telemetry.Performance;
 using LanlaTra.Utilities;
 using NLog;
-using DalteNo.SensorsMessages;
 using DalteNo.TeamServerMessages;
 
 namespace LanlaTra.Product.Protect.RequestLifecycleListeners
@@ -30,7 +29,7 @@ namespace LanlaTra.Product.Protect.RequestLifecycleListeners
     /// events to evaluate inputs (or other protection strategies depending on the rules).  Attacks are sent
     /// back to the Ingress API as samples
     /// </summary>
-    public class AttackListener : IAttackListener
+    public partial class AttackListener : IAttackListener
     {
         /// <summary>
         /// NLog logger shared by every instance; Trace calls below pass lambdas so the message

@@ -10,7 +10,6 @@ using LanlaTra.Utilities;
 using NLog;
 using System;
 using System.Threading;
-using DalteNo.IO;
 
 namespace LanlaTra.Product.Protect.RequestLifecycleListeners
 {

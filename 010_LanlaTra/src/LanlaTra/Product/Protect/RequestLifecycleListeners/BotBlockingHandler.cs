@@ -17,9 +17,6 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Text;
-using DalteNo.IO;
-using DalteNo.SensorsMessages;
-using DalteNo.Utilities.AhoCorasick;
 
 namespace LanlaTra.Product.Protect.RequestLifecycleListeners
 {

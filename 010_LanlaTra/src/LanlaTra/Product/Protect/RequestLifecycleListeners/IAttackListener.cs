@@ -1,7 +1,8 @@
+using System.Collections.Generic;
 using DalteNo.TeamServerMessages.AppCreate;
 using DalteNo.TeamServerMessages.Protect;
 using LanlaTra.Model;
-using DalteNo.SensorsMessages;
+using LanlaTra.Product.Protect.StructuredDataParsing;
 
 namespace LanlaTra.Product.Protect.RequestLifecycleListeners
 {
@@ -15,5 +16,13 @@ namespace LanlaTra.Product.Protect.RequestLifecycleListeners
         void Configure(ProtectSettings protectSettings, AppProtectSettings appSettings);
 
         void OnRequestStart(ProtectInfo protectInfo);
+
+        void OnParametersResolved(ProtectInfo protectInfo, IEnumerable<(string name, IList<string> values)> parameters);
+
+        void OnBodyInputsReceived(ProtectInfo protectInfo, IEnumerable<StructuredDataInputPart> inputs);
+
+        void OnFileUploadsResolved(ProtectInfo protectInfo, IList<string> fileNames);
+
+        void OnRequestEnd(ProtectInfo protectInfo, ResponseDefinition response);
     }
 }

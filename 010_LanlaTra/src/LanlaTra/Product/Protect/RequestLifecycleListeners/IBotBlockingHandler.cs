@@ -1,7 +1,6 @@
 using DalteNo.TeamServerMessages.AppCreate;
 using DalteNo.TeamServerMessages.Protect;
 using LanlaTra.Model;
-using DalteNo.SensorsMessages;
 
 namespace LanlaTra.Product.Protect.RequestLifecycleListeners
 {

@@ -1,6 +1,5 @@
 using DalteNo.TeamServerMessages.AppCreate;
 using LanlaTra.Model;
-using DalteNo.SensorsMessages;
 
 namespace LanlaTra.Product.Protect.RequestLifecycleListeners
 {

@@ -1,7 +1,6 @@
 using System.Collections.Generic;
 using DalteNo.TeamServerMessages.AppCreate;
 using LanlaTra.Model;
-using DalteNo.SensorsMessages;
 
 namespace LanlaTra.Product.Protect.RequestLifecycleListeners
 {

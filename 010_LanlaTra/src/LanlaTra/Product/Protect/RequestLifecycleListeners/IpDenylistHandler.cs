@@ -11,7 +11,6 @@ using LanlaTra.Product.Protect.Loggers;
 using LanlaTra.Product.Protect.Rules;
 using Newtonsoft.Json.Linq;
 using NLog;
-using DalteNo.SensorsMessages;
 
 namespace LanlaTra.Product.Protect.RequestLifecycleListeners
 {

@@ -6,7 +6,6 @@ using DalteNo.Logs;
 using DalteNo.Configurations;
 using DalteNo.Serialization;
 using DalteNo.TeamServerMessages.Protect;
-using DalteNo.IO;
 using DalteNo.Protect.Resources;
 
 namespace LanlaTra.Product.Protect.Resources

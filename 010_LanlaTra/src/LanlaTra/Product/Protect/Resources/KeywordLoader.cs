@@ -8,7 +8,6 @@ using DalteNo.Logs;
 using DalteNo.TeamServerMessages.Protect;
 using DalteNo.Serialization;
 using DalteNo.Configurations;
-using DalteNo.IO;
 using DalteNo.Protect.Resources;
 
 namespace LanlaTra.Product.Protect.Resources

@@ -8,7 +8,6 @@ using System.IO;
 using System.Linq;
 using System.Reflection;
 using NLog;
-using DalteNo.IO;
 using DalteNo.Protect.Resources;
 
 namespace LanlaTra.Product.Protect.Resources

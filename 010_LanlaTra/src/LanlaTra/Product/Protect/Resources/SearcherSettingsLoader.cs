@@ -5,7 +5,6 @@ using DalteNo.Configurations;
 using DalteNo.Logs;
 using DalteNo.TeamServerMessages.Protect;
 using NLog;
-using DalteNo.IO;
 
 namespace LanlaTra.Product.Protect.Resources
 {

@@ -1,7 +1,6 @@
 using System;
 using DalteNo.Configurations;
 using DalteNo.TeamServerMessages.AppCreate;
-using DalteNo.IO;
 using DalteNo.TeamServerMessages;
 
 namespace LanlaTra.Product.Protect.Rules

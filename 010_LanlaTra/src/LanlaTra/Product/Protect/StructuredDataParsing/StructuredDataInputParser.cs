@@ -4,7 +4,6 @@ using LanlaTra.Product.Shared.BodyParsing;
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using DalteNo.IO;
 
 namespace LanlaTra.Product.Protect.StructuredDataParsing
 {

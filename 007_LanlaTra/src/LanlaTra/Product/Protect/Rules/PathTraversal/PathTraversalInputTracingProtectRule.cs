@@ -14,7 +14,6 @@ using LanlaTra.Product.Shared;
 using LanlaTra.Utilities;
 using Newtonsoft.Json.Linq;
 using NLog;
-using DalteNo.IO;
 using DalteNo.TeamServerMessages;
 using LanlaTra.Plugins.Rasp;
 

@@ -1,5 +1,4 @@
 using DalteNo.Configurations;
-using DalteNo.IO;
 
 namespace LanlaTra.Product.Protect.Rules.CmdInjection {
 	public class CmdInjectionEvaluator : Evaluators.SignatureEvaluator {

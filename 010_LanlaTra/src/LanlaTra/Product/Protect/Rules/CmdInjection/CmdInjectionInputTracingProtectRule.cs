@@ -15,7 +15,6 @@ using LanlaTra.Product.Protect.Probes;
 using LanlaTra.Product.Protect.Rules.Evaluators;
 using Environment = System.Environment;
 using Newtonsoft.Json.Linq;
-using DalteNo.IO;
 using DalteNo.TeamServerMessages;
 using LanlaTra.Plugins.Rasp;
 

@@ -10,7 +10,6 @@ using Newtonsoft.Json.Linq;
 using NLog;
 using System;
 using System.Collections.Generic;
-using DalteNo.IO;
 using DalteNo.TeamServerMessages;
 
 namespace LanlaTra.Product.Protect.Rules.CmdInjection

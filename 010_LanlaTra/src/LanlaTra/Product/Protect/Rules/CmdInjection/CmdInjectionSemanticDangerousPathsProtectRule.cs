@@ -12,7 +12,6 @@ using LanlaTra.Product.Protect.AgentLib;
 using LanlaTra.Utilities;
 using Newtonsoft.Json.Linq;
 using NLog;
-using DalteNo.IO;
 using DalteNo.TeamServerMessages;
 
 namespace LanlaTra.Product.Protect.Rules.CmdInjection

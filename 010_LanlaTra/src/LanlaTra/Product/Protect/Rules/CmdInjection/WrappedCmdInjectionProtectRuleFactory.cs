@@ -4,7 +4,6 @@ using DalteNo.Configurations;
 using DalteNo.TeamServerMessages.ApplicationActivity;
 using DalteNo.TeamServerMessages.AppCreate;
 using LanlaTra.Telemetry.Performance;
-using DalteNo.IO;
 using DalteNo.TeamServerMessages;
 
 namespace LanlaTra.Product.Protect.Rules.CmdInjection

@@ -5,7 +5,6 @@ using DalteNo.TeamServerMessages.Protect;
 using DalteNo.Logs;
 using LanlaTra.Utilities.AhoCorasick;
 using NLog;
-using DalteNo.Utilities.AhoCorasick;
 
 namespace LanlaTra.Product.Protect.Rules.Evaluators
 {

@@ -5,7 +5,6 @@ using DalteNo.Configurations;
 using DalteNo.Logs;
 
 using NLog;
-using DalteNo.IO;
 
 namespace LanlaTra.Product.Protect.Rules.Evaluators
 {

@@ -2,7 +2,6 @@ using System.Collections.Generic;
 using DalteNo.Configurations;
 using DalteNo.TeamServerMessages.Protect;
 using DalteNo.Wrappers;
-using DalteNo.IO;
 
 namespace LanlaTra.Product.Protect.Rules.Evaluators
 {

@@ -11,7 +11,6 @@ using LanlaTra.Product.Protect.Rules.PathTraversal;
 using LanlaTra.Product.Protect.Rules.SqlInjection;
 using LanlaTra.Product.Protect.Rules.UnsafeFileUpload;
 using LanlaTra.Product.Protect.Rules.Xss.Evaluator;
-using DalteNo.IO;
 
 namespace LanlaTra.Product.Protect.Rules.Evaluators
 {

@@ -6,7 +6,6 @@ using DalteNo.Logs;
 using DalteNo.Wrappers;
 
 using NLog;
-using DalteNo.IO;
 
 namespace LanlaTra.Product.Protect.Rules.Evaluators
 {

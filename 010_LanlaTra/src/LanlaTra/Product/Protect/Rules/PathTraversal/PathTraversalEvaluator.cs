@@ -3,7 +3,6 @@ using DalteNo.TeamServerMessages.AppCreate;
 using LanlaTra.Instrumentation;
 using LanlaTra.Product.Protect.Rules.Evaluators;
 using LanlaTra.Utilities;
-using DalteNo.IO;
 
 namespace LanlaTra.Product.Protect.Rules.PathTraversal
 {

@@ -1,7 +1,6 @@
 using System.Text.RegularExpressions;
 using DalteNo.Utilities;
 using LanlaTra.Utilities.AhoCorasick;
-using DalteNo.Utilities.AhoCorasick;
 using LanlaTra.Plugins.Rasp;
 
 // ReSharper disable StringLiteralTypo

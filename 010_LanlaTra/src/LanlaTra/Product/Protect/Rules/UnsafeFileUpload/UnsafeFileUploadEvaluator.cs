@@ -1,7 +1,6 @@
 using DalteNo.Configurations;
 using LanlaTra.Product.Protect.Rules.Evaluators;
 using NLog;
-using DalteNo.IO;
 
 namespace LanlaTra.Product.Protect.Rules.UnsafeFileUpload
 {

@@ -7,7 +7,6 @@ using DalteNo.TeamServerMessages.Protect;
 using LanlaTra.Product.Protect.Rules.Evaluators;
 using LanlaTra.Product.Shared;
 using NLog;
-using DalteNo.IO;
 using DalteNo.TeamServerMessages;
 using LanlaTra.Plugins.Rasp;
 

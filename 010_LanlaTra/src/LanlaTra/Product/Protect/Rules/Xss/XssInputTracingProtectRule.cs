@@ -13,7 +13,6 @@ using NLog;
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using DalteNo.IO;
 using DalteNo.TeamServerMessages;
 using LanlaTra.Plugins.Rasp;
 

@@ -1,6 +1,5 @@
 using DalteNo.Configurations;
 using LanlaTra.Product.Protect.Rules.Evaluators;
-using DalteNo.IO;
 
 namespace LanlaTra.Product.Protect.Rules.Xss.Evaluator
 {
