@@ -15,7 +15,6 @@ using Newtonsoft.Json.Linq;
 using static DalteNo.Logs.Logging;
 using LanlaTra.Product.Protect;
 using LanlaTra.Product.Protect.IpAddress;
-using LanlaTra.Product.Protect.Loggers;
 
 namespace LanlaTra.Protect.RequestLifecycleListeners
 {

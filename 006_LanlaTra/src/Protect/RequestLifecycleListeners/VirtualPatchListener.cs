@@ -9,7 +9,6 @@ using LanlaTra.Sensors.Loggers.Protect;
 using LanlaTra.Sensors.Model;
 using static DalteNo.Logs.Logging;
 using LanlaTra.Product.Protect;
-using LanlaTra.Product.Protect.Loggers;
 
 namespace LanlaTra.Protect.RequestLifecycleListeners
 {

@@ -11,7 +11,6 @@ using LanlaTra.Utilities;
 using System.Collections.Generic;
 using LanlaTra.Product.Protect;
 using LanlaTra.Product.Protect.Probes;
-using LanlaTra.Product.Protect.Loggers;
 
 namespace LanlaTra.Protect
 {

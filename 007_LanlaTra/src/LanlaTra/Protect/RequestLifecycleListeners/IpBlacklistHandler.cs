@@ -12,7 +12,6 @@ using LanlaTra.Sensors.Loggers.Protect;
 using Newtonsoft.Json.Linq;
 using LanlaTra.Product.Protect;
 using LanlaTra.Product.Protect.IpAddress;
-using LanlaTra.Product.Protect.Loggers;
 
 namespace LanlaTra.Protect.RequestLifecycleListeners
 {

@@ -8,7 +8,6 @@ using NLog;
 using System;
 using System.Collections.Generic;
 using LanlaTra.Product.Protect;
-using LanlaTra.Product.Protect.Loggers;
 
 namespace LanlaTra.Protect.VirtualPatches
 {

@@ -14,7 +14,6 @@ using LanlaTra.Sensors.Loggers.Protect;
 using LanlaTra.Sensors.Model;
 using Newtonsoft.Json.Linq;
 using LanlaTra.Product.Protect;
-using LanlaTra.Product.Protect.Loggers;
 
 namespace LanlaTra.Protect.RequestLifecycleListeners
 {
