@@ -3,7 +3,7 @@ using System.Collections.Generic;
 using System.Linq;
 using DalteNo.Configurations;
 using DalteNo.Logs;
-using DalteNo.TeamServerMessages.ServerStartup;
+using DalteNo.TeamServerMessages;
 using LanlaTra.Instrumentation.Policy.Dataflow;
 using LanlaTra.Instrumentation.Policy.Tech;
 using LanlaTra.Instrumentation.Policy.Protect;
