@@ -1,3 +1,4 @@
+using DalteNo;
 using System;
 using System.Collections.Concurrent;
 using System.Collections.Generic;

@@ -1,6 +1,7 @@
 using DalteNo.Policy.Dataflow;
 using LanlaTra.Model.Trace;
-using LanlaTra.Sensors.DataFlow;
+using LanlaTra.Instrumentation;
+using LanlaTra.Product.Assess.Dataflow.Source.Cancellation;
 
 namespace LanlaTra.Assess.DataFlow.Source.Cancellation
 {

@@ -3,9 +3,11 @@ using System.Collections.Concurrent;
 using System.Collections.Generic;
 using DalteNo.Logs;
 using DalteNo.Utilities;
-using LanlaTra.Assess.DataFlow.Tracking;
-using LanlaTra.Policy.Dataflow;
-using LanlaTra.Sensors.DataFlow;
+using LanlaTra.Product.Assess.Dataflow.Tracking;
+using LanlaTra.Product.Assess.Dataflow.Trigger;
+using LanlaTra.Instrumentation.Policy.Dataflow;
+using LanlaTra.Instrumentation;
+using LanlaTra.Product.Assess.Dataflow.Trigger.CryptoBadMac;
 
 namespace LanlaTra.Assess.DataFlow.Trigger.CryptoBadMac;
 

@@ -1,3 +1,4 @@
+using DalteNo;
 using System.Collections.Concurrent;
 
 namespace LanlaTra.Product.Assess.Findings

@@ -1,3 +1,5 @@
+using LanlaTra.Product.Assess.Dataflow.Propagation.LookupPreconditions;
+
 namespace LanlaTra.Assess.DataFlow.Propagation.LookupPreconditions
 {
     /// <summary>

@@ -1,5 +1,6 @@
 using System;
 using DalteNo.Policy.Dataflow;
+using LanlaTra.Product.Assess.Dataflow.Trigger.Ssrf;
 
 namespace LanlaTra.Assess.DataFlow.Trigger.Ssrf {
     /// <summary>

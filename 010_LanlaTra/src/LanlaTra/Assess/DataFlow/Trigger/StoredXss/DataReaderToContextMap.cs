@@ -1,3 +1,4 @@
+using LanlaTra.Product.Assess.Dataflow.Trigger.StoredXss;
 using System.Runtime.CompilerServices;
 
 namespace LanlaTra.Assess.DataFlow.Trigger.StoredXss

@@ -2,6 +2,7 @@ using LanlaTra.Instrumentation;
 using LanlaTra.Instrumentation.Policy.Dataflow;
 using LanlaTra.Product.Assess.Dataflow.Source.Cancellation;
 using LanlaTra.Product.Assess.Dataflow.Source.Creation.Strategies;
+using LanlaTra.Product.Assess.Dataflow.Source.Post;
 
 namespace LanlaTra.Product.Assess.Dataflow.Source
 {

@@ -1,3 +1,5 @@
+using LanlaTra.Instrumentation;
+using LanlaTra.Product.Assess.Dataflow.Trigger.StoredXss;
 using DalteNo.Logs;
 using DalteNo.Model;
 using DalteNo.TeamServerMessages.Finding.Event;

@@ -1,3 +1,4 @@
+using LanlaTra.Assess.DataFlow.Propagation.CreationPreconditions;
 using System;
 
 namespace LanlaTra.Product.Assess.Dataflow.Propagation.CreationPreconditions
