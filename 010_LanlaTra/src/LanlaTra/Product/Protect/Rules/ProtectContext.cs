@@ -177,6 +177,20 @@ namespace LanlaTra.Product.Protect.Rules
         /// <inheritdoc />
         public void AddOrUpdateMetadata(string key, object obj) => _metadata.AddOrUpdate(key, obj);
 
+        public bool TryGetMetadata(string key, out object result) => _metadata.TryGetValue(key, out result);
+
+        public bool TryGetMetadata<T>(string key, out T result)
+        {
+            if (_metadata.TryGetValue(key, out var value) && value is T typed)
+            {
+                result = typed;
+                return true;
+            }
+
+            result = default;
+            return false;
+        }
+
         /// <inheritdoc />
         public bool HasInput(string ruleId, UserInputType inputType, string inputValue)
         {

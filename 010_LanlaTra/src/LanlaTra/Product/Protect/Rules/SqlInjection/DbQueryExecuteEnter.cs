@@ -1,5 +1,6 @@
 using DalteNo.Logs;
 using LanlaTra.Instrumentation;
+using LanlaTra.Plugins.Rasp;
 using LanlaTra.Product.Protect.MethodEventHandlers;
 using LanlaTra.Product.Protect.Rules.SqlInjection.Semantic;
 using NLog;

@@ -1,4 +1,5 @@
 using DalteNo.TeamServerMessages.ApplicationActivity;
+using LanlaTra.Plugins.Rasp;
 
 namespace LanlaTra.Product.Protect.Rules.SqlInjection
 {

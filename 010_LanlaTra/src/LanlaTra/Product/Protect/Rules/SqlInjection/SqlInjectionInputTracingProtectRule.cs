@@ -17,6 +17,7 @@ using LanlaTra.Product.Shared;
 using Newtonsoft.Json.Linq;
 using NLog;
 using LanlaTra.Plugins.Rasp;
+using DatabaseType = LanlaTra.Plugins.Rasp.DatabaseType;
 
 namespace LanlaTra.Product.Protect.Rules.SqlInjection
 {
