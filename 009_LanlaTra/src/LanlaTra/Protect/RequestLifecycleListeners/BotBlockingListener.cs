@@ -13,6 +13,7 @@ using LanlaTra.Sensors;
 using LanlaTra.Sensors.Loggers.Protect;
 using LanlaTra.Sensors.Model;
 using Newtonsoft.Json.Linq;
+using LanlaTra.Product.Protect;
 
 namespace LanlaTra.Protect.RequestLifecycleListeners
 {

@@ -3,7 +3,7 @@ using System.Collections.Generic;
 using System.Linq;
 using DalteNo.Configurations;
 using DalteNo.Logs;
-using DalteNo.TeamServerMessages.ServerStartup;
+using DalteNo.TeamServerMessages;
 using LanlaTra.Instrumentation.Policy.Dataflow;
 using LanlaTra.Instrumentation.Policy.Tech;
 using LanlaTra.Instrumentation.Policy.Protect;
@@ -24,7 +24,7 @@ namespace LanlaTra.Instrumentation.Policy
         /// <summary>
         /// Configuration that is updated to include any new rules sent by TS on each assessment policy update.
         /// </summary>
-        private readonly Common.Configurations.IConfiguration _config;
+        private readonly DalteNo.Configurations.IConfiguration _config;
 
         /// <summary>
         /// Used to generate a ControlRule appropriate to the TS sanitizer and validator entries.
@@ -32,7 +32,7 @@ namespace LanlaTra.Instrumentation.Policy
         /// </summary>
         private readonly IControlRuleBuilder _controlRuleBuilder;
 
-        public TeamServerRulesHelper(Common.Configurations.IConfiguration config, IControlRuleBuilder controlRuleBuilder)
+        public TeamServerRulesHelper(DalteNo.Configurations.IConfiguration config, IControlRuleBuilder controlRuleBuilder)
         {
             _config = config;
             _controlRuleBuilder = controlRuleBuilder;

@@ -1,9 +1,10 @@
 using DalteNo.Logs;
-using LanlaTra.Protect.Rules.Evaluators;
+using LanlaTra.Product.Protect.Rules.Evaluators;
 using System;
 using System.Linq;
 using System.Text.RegularExpressions;
 using System.Threading;
+using LanlaTra.Product.Protect.Rules.Evaluators;
 
 namespace LanlaTra.Protect.Rules.Xss.Evaluator.Searchers
 {

@@ -1,5 +1,6 @@
 using System;
 using LanlaTra.Utilities.AhoCorasick;
+using LanlaTra.Plugins.Rasp;
 
 namespace LanlaTra.Product.Protect.Rules.CmdInjection
 {

@@ -4,6 +4,7 @@ using DalteNo.Configurations;
 using DalteNo.TeamServerMessages.ApplicationActivity;
 using DalteNo.TeamServerMessages.AppCreate;
 using LanlaTra.Telemetry.Performance;
+using DalteNo.TeamServerMessages;
 
 namespace LanlaTra.Product.Protect.Rules.CmdInjection
 {
