@@ -12,7 +12,7 @@ namespace LanlaTra.ResponseAnalysis.Rules
         /// </summary>
         private bool _reported;
         
-        public void CheckResponse(DalteNo.SensorsMessages.ResponseDefinition response,
+        public void CheckResponse(LanlaTra.Model.ResponseDefinition response,
                                   List<LanlaTra.Model.Trace.FindingSensors> findings)
         {
             // A response without headers does not change the reported state.

@@ -8,7 +8,7 @@ using DalteNo.Configurations;
 using DalteNo.Logs;
 using DalteNo.Processing;
 using DalteNo.Product.Protect;
-using DalteNo.TeamServerMessages.PossibleSecurityControls;
+using DalteNo.TeamServerMessages;
 using DalteNo.Utilities;
 using LanlaTra.Instrumentation.Profiler;
 using LanlaTra.Startup.Platform;

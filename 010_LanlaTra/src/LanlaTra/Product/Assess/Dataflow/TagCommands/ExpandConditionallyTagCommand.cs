@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using DalteNo.Generics;
 using DalteNo.Policy.Dataflow;
 using LanlaTra.Instrumentation;
 using LanlaTra.Instrumentation.Actions;

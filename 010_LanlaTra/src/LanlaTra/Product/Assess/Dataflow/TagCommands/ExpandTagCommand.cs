@@ -1,4 +1,3 @@
-using DalteNo.Generics;
 using LanlaTra.Instrumentation;
 using LanlaTra.Model.Trace;
 using LanlaTra.Product.Assess.Dataflow.Tracking;

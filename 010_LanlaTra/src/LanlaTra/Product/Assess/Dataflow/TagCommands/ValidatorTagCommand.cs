@@ -3,6 +3,7 @@ using System.Linq;
 using DalteNo.Policy;
 using DalteNo.Policy.Dataflow;
 using LanlaTra.Instrumentation;
+using DataPointer = LanlaTra.Instrumentation.DataPointer;
 using LanlaTra.Instrumentation.Actions;
 using LanlaTra.Instrumentation.Policy.Dataflow;
 using LanlaTra.Model.Trace;

@@ -1,4 +1,3 @@
-using LanlaTra.Assess.DataFlow.Propagation.CreationPreconditions;
 using System;
 
 namespace LanlaTra.Product.Assess.Dataflow.Propagation.CreationPreconditions

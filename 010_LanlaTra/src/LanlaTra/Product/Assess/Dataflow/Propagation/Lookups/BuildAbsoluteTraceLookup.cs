@@ -1,5 +1,4 @@
 using System;
-using Telrario.ConfigurationProvider;
 using LanlaTra.Instrumentation;
 using LanlaTra.Model.Trace;
 using LanlaTra.Product.Assess.Dataflow.Tracking;

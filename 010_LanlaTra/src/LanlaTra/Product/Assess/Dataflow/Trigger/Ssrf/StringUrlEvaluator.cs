@@ -7,8 +7,8 @@ namespace LanlaTra.Product.Assess.Dataflow.Trigger.Ssrf
 
     using NLog;
 
-    using Sensors.Model.Http;
-    using Sensors.Model.Trace;
+    using LanlaTra.Model.Http;
+    using LanlaTra.Model.Trace;
 
     using DalteNo.Policy.Dataflow;
     using ObjectPattern = LanlaTra.Instrumentation.Policy.Dataflow.ObjectPattern;

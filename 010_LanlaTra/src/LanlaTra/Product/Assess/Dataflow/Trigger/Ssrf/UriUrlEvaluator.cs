@@ -5,8 +5,8 @@ namespace LanlaTra.Product.Assess.Dataflow.Trigger.Ssrf
     using DalteNo.Logs;
     using LanlaTra.Instrumentation.Policy.Dataflow;
     using NLog;
-    using Sensors.Model.Http;
-    using Sensors.Model.Trace;
+    using LanlaTra.Model.Http;
+    using LanlaTra.Model.Trace;
 
     using DalteNo.Policy.Dataflow;
     using ObjectPattern = LanlaTra.Instrumentation.Policy.Dataflow.ObjectPattern;
