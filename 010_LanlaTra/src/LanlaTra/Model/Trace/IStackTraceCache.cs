@@ -4,7 +4,7 @@ using DalteNo.TeamServerMessages.ApplicationActivity;
 namespace LanlaTra.Model.Trace
 {
     /// <summary>
-    /// The stack trace of the current sensor event, taken once and shared by the rules that need it.
+    /// The resolved stack trace of the current call, cached by the stack's key.
     /// </summary>
     public interface IStackTraceCache
     {
