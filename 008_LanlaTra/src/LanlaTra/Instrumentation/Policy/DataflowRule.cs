@@ -41,7 +41,7 @@ namespace LanlaTra.Instrumentation.Policy
             // instance. With no target and no sources both flags stay false.
             if (Target != null)
             {
-                if (Target.Type == DataPointerType.This)
+                if (Target.Type == DataPointerType.ThisObject)
                 {
                     HasThisObjectSourceOrTarget = true;
                 }
@@ -53,7 +53,7 @@ namespace LanlaTra.Instrumentation.Policy
             {
                 foreach (var dataPointer in Sources)
                 {
-                    if (dataPointer.Type != DataPointerType.This)
+                    if (dataPointer.Type != DataPointerType.ThisObject)
                     {
                         continue;
                     }
@@ -94,7 +94,7 @@ namespace LanlaTra.Instrumentation.Policy
             }
 
             type = "";
-            if (sources.Length == 1 && sources[0].Type == DataPointerType.This)
+            if (sources.Length == 1 && sources[0].Type == DataPointerType.ThisObject)
             {
                 type += "O";
             }
@@ -112,7 +112,7 @@ namespace LanlaTra.Instrumentation.Policy
                 case DataPointerType.Return:
                     type += "R";
                     break;
-                case DataPointerType.This:
+                case DataPointerType.ThisObject:
                     type += "O";
                     break;
                 case DataPointerType.Parameter:
@@ -143,7 +143,7 @@ namespace LanlaTra.Instrumentation.Policy
                     }
 
                     break;
-                case DataPointerType.This:
+                case DataPointerType.ThisObject:
                     if (SigInfo?.ClassType == targetType)
                     {
                         return true;
@@ -177,7 +177,7 @@ namespace LanlaTra.Instrumentation.Policy
                 var sourceEntryType = sourceEntry.Type;
                 switch (sourceEntryType)
                 {
-                    case DataPointerType.This:
+                    case DataPointerType.ThisObject:
                         if (SigInfo?.ClassType == sourceType)
                         {
                             return true;

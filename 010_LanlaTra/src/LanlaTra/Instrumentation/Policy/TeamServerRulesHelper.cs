@@ -217,7 +217,7 @@ namespace LanlaTra.Instrumentation.Policy
                 {
                     // A null rule list is stored as an empty list, which makes the new entry apply
                     // to all rules.
-                    var newValidatorEntry = new ControlRuleEntry(ControlType.CustomValidator, tsValidator.Api, tsValidator.Rules ?? Array.Empty<string>().ToList());
+                    var newValidatorEntry = new ControlRuleEntry(ControlType.Validator, tsValidator.Api, tsValidator.Rules ?? Array.Empty<string>().ToList());
                     consolidatedValidators.Add(newValidatorEntry.ControlApi, newValidatorEntry);
                     Logger.Debug(() => $"AggregateValidators - Created ControlRuleEntry of sanitizer with API: '{newValidatorEntry.ControlApi}' rule: '{string.Join(",", newValidatorEntry.Rules)}'.");
                     continue;
@@ -287,7 +287,7 @@ namespace LanlaTra.Instrumentation.Policy
                 {
                     // A null rule list is stored as an empty list, which makes the new entry apply
                     // to all rules.
-                    var newSanitizerEntry = new ControlRuleEntry(ControlType.CustomSanitizer, tsSanitizer.Api, tsSanitizer.Rules ?? Array.Empty<string>().ToList());
+                    var newSanitizerEntry = new ControlRuleEntry(ControlType.Sanitizer, tsSanitizer.Api, tsSanitizer.Rules ?? Array.Empty<string>().ToList());
                     consolidatedSanitizers.Add(tsSanitizer.Api, newSanitizerEntry);
                     Logger.Debug(() => $"AggregateSanitizers - Created ControlRuleEntry with API: '{tsSanitizer.Api}' rule: '{string.Join(",", tsSanitizer.Rules ?? new List<string>())}'.");
                     continue;

@@ -1,5 +1,4 @@
 using System.Collections.Generic;
-using DalteNo.TeamServerMessages.ApplicationActivity;
 
 namespace LanlaTra.Model.Trace
 {
@@ -9,7 +8,5 @@ namespace LanlaTra.Model.Trace
     public interface IStackTraceCache
     {
         IReadOnlyList<string> GetStackTrace();
-
-        IReadOnlyList<ProtectionRuleSampleStackTraceElement> GetProtectStackTrace();
     }
 }

@@ -20,8 +20,8 @@ namespace LanlaTra.Instrumentation.Policy.Dataflow
             // Validators add a tag to the tracked value and sanitizers remove one; any type other
             // than Validator is treated as a sanitizer.
             TagCommand = ControlType == ControlType.Validator
-                             ? TagCommand.AddToTaintTrackedOperation
-                             : TagCommand.RemoveFromTaintTrackedOperation;
+                             ? TagCommand.CONTROL_VALIDATOR
+                             : TagCommand.CONTROL_SANITIZER;
             // RuleName is fixed by control type, so all validator rules share one name, as do all
             // sanitizer rules.
             RuleName = ControlType == ControlType.Validator ? "validator" : "sanitizer";

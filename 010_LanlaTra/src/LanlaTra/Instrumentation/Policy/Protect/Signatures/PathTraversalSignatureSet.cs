@@ -36,8 +36,8 @@ namespace LanlaTra.Instrumentation.Policy.Protect.Signatures
 			yield return new ProtectHookMethodRule("path-traversal", "void System.IO.FileInfo..ctor(System.String)");
 			// Resolution hooks use the return-code transform, so the rule works with the resolved
 			// path the method returns rather than only its input.
-			yield return new ProtectHookMethodRule("path-resolution", "System.String System.Web.UI.Page.MapPath(System.String)", transform: ProtectTransform.ProtectWithReturnCodeTransform);
-			yield return new ProtectHookMethodRule("path-resolution", "System.String System.Web.HttpRequest.MapPath(System.String,System.String,System.Boolean)", transform: ProtectTransform.ProtectWithReturnCodeTransform);
+			yield return new ProtectHookMethodRule("path-resolution", "System.String System.Web.UI.Page.MapPath(System.String)", protectTransform: ProtectTransform.ProtectWithReturnCodeTransform);
+			yield return new ProtectHookMethodRule("path-resolution", "System.String System.Web.HttpRequest.MapPath(System.String,System.String,System.Boolean)", protectTransform: ProtectTransform.ProtectWithReturnCodeTransform);
 
 			// This constructor gets a skip-analysis scope under its own name instead of a hook, so
 			// file operations made inside it are treated apart from the hooks above.
@@ -92,11 +92,11 @@ namespace LanlaTra.Instrumentation.Policy.Protect.Signatures
 			yield return new ProtectHookMethodRule("path-traversal-12", "void System.IO.File.Replace(System.String,System.String,System.String)");
 			yield return new ProtectHookMethodRule("path-traversal-12", "void System.IO.File.Replace(System.String,System.String,System.String,System.Boolean)");
 
-			yield return new ProtectHookMethodRule("path-resolution", "System.String System.IO.Path.GetFullPath(System.String)", transform: ProtectTransform.ProtectWithReturnCodeTransform);
+			yield return new ProtectHookMethodRule("path-resolution", "System.String System.IO.Path.GetFullPath(System.String)", protectTransform: ProtectTransform.ProtectWithReturnCodeTransform);
 
 			// Hooks the FullName getter, so a path resolved through a FileInfo is checked as well
 			// as one passed in directly.
-			yield return new ProtectHookMethodRule("file-info-path-resolution", "System.String System.IO.FileInfo.get_FullName()", transform: ProtectTransform.ProtectWithReturnCodeTransform);
+			yield return new ProtectHookMethodRule("file-info-path-resolution", "System.String System.IO.FileInfo.get_FullName()", protectTransform: ProtectTransform.ProtectWithReturnCodeTransform);
 		}
 	}
 }

@@ -13,7 +13,7 @@ namespace LanlaTra.Instrumentation.Policy.Protect.Signatures
 			yield return new ProtectHookMethodRule(
 				"telerik-upload",
 				"void Telerik.Web.UI.AsyncUploadHandler.HandleChunkUploadRequest(System.String)",
-				dataPointer: new DataPointer("source", DataPointerType.Parameter, 0));
+				target: new DataPointer("source", DataPointerType.Parameter, 0));
 		}
 	}
 }

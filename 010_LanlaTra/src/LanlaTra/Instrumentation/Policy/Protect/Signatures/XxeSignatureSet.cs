@@ -12,34 +12,34 @@ namespace LanlaTra.Instrumentation.Policy.Protect.Signatures
         {
             yield return new ProtectHookMethodRule(
                 name: "xxe-read",
-                signature:
+                sig:
                     "System.Boolean System.Xml.XmlTextReaderImpl.Read()",
-                transform: ProtectTransform.ProtectCodeTransform);
+                protectTransform: ProtectTransform.ProtectCodeTransform);
 
             yield return new ProtectHookMethodRule(
                 name: "xxe-dtd-start",
-                signature: "void System.Xml.XmlTextReaderImpl.PushExternalEntityOrSubset(System.String,System.String,System.Uri,System.String)",
-                transform: ProtectTransform.ProtectCodeTransform);
+                sig: "void System.Xml.XmlTextReaderImpl.PushExternalEntityOrSubset(System.String,System.String,System.Uri,System.String)",
+                protectTransform: ProtectTransform.ProtectCodeTransform);
 
             // Uses the return-aware transform because the end hook works with the value the method
             // returns, unlike the start hooks.
             yield return new ProtectHookMethodRule(
                 name: "xxe-dtd-end",
-                signature:
+                sig:
                     "System.Boolean System.Xml.XmlTextReaderImpl.PushExternalEntity(System.Xml.IDtdEntityInfo)",
-                transform: ProtectTransform.ProtectWithReturnCodeTransform);
+                protectTransform: ProtectTransform.ProtectWithReturnCodeTransform);
 
             // Shares the name "xxe-dtd-start" with the sync rule so both paths report under one
             // rule; the async end rule has a distinct name.
             yield return new ProtectHookMethodRule(
                 name: "xxe-dtd-start",
-                signature: "System.Threading.Tasks.Task System.Xml.XmlTextReaderImpl.PushExternalEntityOrSubsetAsync(System.String,System.String,System.Uri,System.String)",
-                transform: ProtectTransform.ProtectCodeTransform);
+                sig: "System.Threading.Tasks.Task System.Xml.XmlTextReaderImpl.PushExternalEntityOrSubsetAsync(System.String,System.String,System.Uri,System.String)",
+                protectTransform: ProtectTransform.ProtectCodeTransform);
 
             yield return new ProtectHookMethodRule(
                 name: "xxe-dtd-end-async",
-                signature: "System.Threading.Tasks.Task<System.Boolean> System.Xml.XmlTextReaderImpl.PushExternalEntityAsync(System.Xml.IDtdEntityInfo)",
-                transform: ProtectTransform.ProtectWithReturnCodeTransform);
+                sig: "System.Threading.Tasks.Task<System.Boolean> System.Xml.XmlTextReaderImpl.PushExternalEntityAsync(System.Xml.IDtdEntityInfo)",
+                protectTransform: ProtectTransform.ProtectWithReturnCodeTransform);
         }
     }
 }
