@@ -6,6 +6,5 @@ namespace LanlaTra.Product.Assess.ResponseAnalysis
     public interface IServerHeadersProvider
     {
         List<TelrarioHttpHeader> GetServerHeaders();
-        bool IsClickJackingDisabledByServerHeader { get; }
     }
 }
