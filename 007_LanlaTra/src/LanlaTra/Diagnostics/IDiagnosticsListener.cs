@@ -1,7 +1,5 @@
 namespace LanlaTra.Diagnostics
 {
-    using System.Data.SqlTypes;
-    using System.Web.Compilation;
 
     /// <summary>
     /// Start/Shutdown pair for the diagnostics listener, and Shutdown covers the case where no

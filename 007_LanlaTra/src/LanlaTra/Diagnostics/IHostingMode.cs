@@ -1,7 +1,5 @@
 namespace LanlaTra.Diagnostics
 {
-    using System.Web;
-    using Sensors.Hosting.Diagnostics;
 
     /// <summary>
     /// Returns a text description of how the application is hosted.

@@ -1,7 +1,6 @@
 namespace LanlaTra.Instrumentation.DiagnosticTimings
 {
 	using System;
-	using LanlaTra.Instrumentation.DiagnosticTimings.Interfaces;
 
 	/// <summary>
 	/// Steps are produced only when Assess timings are enabled and a profiler is current; otherwise

@@ -1,7 +1,6 @@
 namespace LanlaTra.Instrumentation.DiagnosticTimings
 {
 	using System;
-	using LanlaTra.Instrumentation.DiagnosticTimings.Interfaces;
 
 	/// <summary>
 	/// Same as the Assess factory but gated on ProtectEnabled.

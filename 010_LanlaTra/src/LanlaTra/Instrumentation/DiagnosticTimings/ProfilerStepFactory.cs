@@ -1,7 +1,6 @@
 namespace LanlaTra.Instrumentation.DiagnosticTimings
 {
 	using System;
-	using LanlaTra.Instrumentation.DiagnosticTimings.Interfaces;
 
 	/// <summary>
 	/// No feature flag here: a step is created whenever the provider reports a current profiler.

@@ -3,7 +3,6 @@ namespace LanlaTra.Instrumentation.DiagnosticTimings
 	using System;
 	using DalteNo.Logs;
 	using LanlaTra.Instrumentation.Actions;
-	using LanlaTra.Instrumentation.DiagnosticTimings.Interfaces;
 	using LanlaTra.Product.Protect.MethodEventHandlers;
 	using NLog;
 

@@ -1,7 +1,6 @@
 namespace LanlaTra.Instrumentation.DiagnosticTimings
 {
 	using DalteNo.Logs;
-	using LanlaTra.Instrumentation.DiagnosticTimings.Interfaces;
 	using NLog;
 	using System;
 	using System.Threading;

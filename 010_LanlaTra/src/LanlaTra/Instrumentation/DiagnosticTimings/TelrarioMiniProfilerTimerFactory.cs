@@ -1,6 +1,5 @@
 namespace LanlaTra.Instrumentation.DiagnosticTimings
 {
-	using LanlaTra.Instrumentation.DiagnosticTimings.Interfaces;
 
 	/// <summary>
 	/// Exists so callers get timers wired to the shared provider and config without passing them
