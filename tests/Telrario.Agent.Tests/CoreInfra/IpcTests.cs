@@ -1,5 +1,8 @@
 using System;
 using System.Threading.Tasks;
+using Autofac;
+using LanlaTra.Ipc.AutoFac;
+using LanlaTra.Ipc.Protocol.Server;
 using LanlaTra.Ipc.Protocol;
 using LanlaTra.Ipc.Protocol.Client;
 using LanlaTra.Ipc.Protocol.Messages;
@@ -46,6 +49,27 @@ namespace Telrario.Agent.Tests.CoreInfra
                     CreateClient().Send<V1PingRequestContent, V1PingResponseContent>(serverId, "v1/unknown", new V1PingRequestContent()));
 
                 Assert.Contains("404", ex.Message);
+            }
+        }
+
+        [Fact]
+        public async Task Container_built_from_IpcModule_gives_a_working_client_and_one_shared_listener()
+        {
+            var builder = new ContainerBuilder();
+            builder.RegisterModule(new IpcModule());
+            using (var container = builder.Build())
+            {
+                var listener = container.Resolve<IpcServerListener>();
+                Assert.Same(listener, container.Resolve<IpcServerListener>());
+
+                var client = container.Resolve<TypedIpcClient>();
+                Assert.Contains(listener.ServerId, await client.DiscoverServers());
+
+                var serverId = container.Resolve<IServerIdGenerator>().Generate();
+                using (new IpcPeer(serverId))
+                {
+                    Assert.Equal("Pong!", (await client.V1Ping(serverId)).Result);
+                }
             }
         }
     }
