@@ -1,0 +1,36 @@
+using DalteNo.TeamServerMessages.AppUpdate;
+using LanlaTra.Product.Inventory.Database.Parsers;
+using Xunit;
+
+namespace Telrario.Agent.Tests.CoreInfra
+{
+    /// <summary>
+    /// The database part of the application inventory: the parts of a connection the application
+    /// opened, read from its connection string by the parser and mapping for its database type.
+    /// </summary>
+    public class DatabaseInventoryTests
+    {
+        private static ParseResult Parse(DatabaseConnectionType type, string connectionString)
+        {
+            return new ParserFactory().GetParserForDatabaseType(type).Parse(connectionString, new MappingSelector().GetMapping(type));
+        }
+
+        [Fact]
+        public void Sql_server_connection_string_gives_protocol_host_port_and_database()
+        {
+            var result = Parse(DatabaseConnectionType.SqlServer, @"Data Source=tcp:db1,1433\inst;Initial Catalog=shop;User Id=app");
+
+            Assert.True(result.Success);
+            Assert.Equal("tcp", result.Protocol);
+            Assert.Equal("db1", result.Host);
+            Assert.Equal("1433", result.Port);
+            Assert.Equal("shop", result.Database);
+        }
+
+        [Fact]
+        public void Connection_string_without_a_host_is_not_reported()
+        {
+            Assert.False(Parse(DatabaseConnectionType.SqlServer, "Initial Catalog=shop").Success);
+        }
+    }
+}
