@@ -1,4 +1,5 @@
 using DalteNo.Model;
+using DalteNo.Policy;
 using DalteNo.TeamServerMessages.Finding.Event;
 using LanlaTra.Instrumentation.Policy;
 using LanlaTra.Instrumentation.Policy.Dataflow;
