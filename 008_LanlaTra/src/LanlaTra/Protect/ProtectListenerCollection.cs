@@ -3,12 +3,14 @@ using DalteNo.SensorsMessages;
 using DalteNo.TeamServerMessages.Protect;
 using LanlaTra.Exclusions;
 using LanlaTra.Model.Http;
-using LanlaTra.Protect.Probes;
+using LanlaTra.Product.Protect.Probes;
 using LanlaTra.Protect.RequestLifecycleListeners;
 using LanlaTra.Protect.StructuredDataParsing;
 using LanlaTra.Sensors.Loggers.Protect;
 using LanlaTra.Utilities;
 using System.Collections.Generic;
+using LanlaTra.Product.Protect;
+using LanlaTra.Product.Protect.Probes;
 
 namespace LanlaTra.Protect
 {
@@ -55,7 +57,7 @@ namespace LanlaTra.Protect
             }
         }
 
-        public void Configure(ProtectSettings protectSettings, Common.TeamServerMessages.AppProtectSettings appSettings)
+        public void Configure(ProtectSettings protectSettings, DalteNo.TeamServerMessages.AppProtectSettings appSettings)
         {
             for (int i = 0; i < listeners.Count; i++)
             {

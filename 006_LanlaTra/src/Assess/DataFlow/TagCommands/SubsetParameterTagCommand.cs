@@ -1,6 +1,7 @@
-using LanlaTra.Assess.DataFlow.Tracking;
+using LanlaTra.Product.Assess.Dataflow.TagCommands;
+using LanlaTra.Product.Assess.Dataflow.Tracking;
 using LanlaTra.Model.Trace;
-using LanlaTra.Sensors.DataFlow;
+using LanlaTra.Instrumentation;
 
 namespace LanlaTra.Assess.DataFlow.TagCommands
 {
@@ -10,7 +11,7 @@ namespace LanlaTra.Assess.DataFlow.TagCommands
     /// </summary>
     public class SubsetParameterTagCommand : ITagCommand
     {
-        public TagRanges Execute(ref DataFlowContext context, TrackingContext tracking)
+        public TagRanges Execute(ref DataflowContext context, TrackingContext tracking)
         {
             if (!tracking.IsParameterTracked(0))
             {

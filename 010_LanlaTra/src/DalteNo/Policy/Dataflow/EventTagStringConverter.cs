@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Reflection;
 using System.Text;
+using System.Xml;
 
 namespace DalteNo.Policy.Dataflow
 {
@@ -60,6 +61,54 @@ namespace DalteNo.Policy.Dataflow
             }
 
             throw new ArgumentException($"Unknown event tag '{name}'", nameof(name));
+        }
+
+        /// <summary>
+        /// The custom-encoded tag of a rule id (custom-encoded-&lt;rule id&gt;), or
+        /// <see cref="EventTag.Unknown"/> when there is none.
+        /// </summary>
+        public static EventTag GetSanitizerTagForRule(string ruleId)
+        {
+            return ruleId != null && Tags.TryGetValue(EventTags.CustomEncoded + "-" + ruleId, out var tag) ? tag : EventTag.Unknown;
+        }
+
+        /// <summary>
+        /// The custom-validated tag of a rule id (custom-validated-&lt;rule id&gt;), or
+        /// <see cref="EventTag.Unknown"/> when there is none.
+        /// </summary>
+        public static EventTag GetValidatorTagForRule(string ruleId)
+        {
+            return ruleId != null && Tags.TryGetValue(EventTags.CustomValidated + "-" + ruleId, out var tag) ? tag : EventTag.Unknown;
+        }
+
+        /// <summary>
+        /// Reads the comma-separated tag names of the first node, from this node up through its
+        /// ancestors, that has the attribute. Unknown names are dropped; no attribute anywhere
+        /// gives an empty array.
+        /// </summary>
+        public static EventTag[] CreateTagListFromXml(XmlNode node, string attrName = "tags")
+        {
+            for (; node != null; node = node.ParentNode)
+            {
+                var attribute = node.Attributes?[attrName];
+                if (attribute == null)
+                {
+                    continue;
+                }
+
+                var result = new List<EventTag>();
+                foreach (var name in attribute.Value.Split(new[] { ',' }, StringSplitOptions.RemoveEmptyEntries))
+                {
+                    if (Tags.TryGetValue(name.Trim(), out var tag) && tag != EventTag.Unknown)
+                    {
+                        result.Add(tag);
+                    }
+                }
+
+                return result.ToArray();
+            }
+
+            return Array.Empty<EventTag>();
         }
 
         private static string JoinWords(string name, char separator)

@@ -40,7 +40,7 @@ namespace LanlaTra.Product.Protect.RequestLifecycleListeners
             _protectLogs = protectLogs;
         }
 
-        public void Configure(ProtectSettings protectSettings, Common.TeamServerMessages.AppCreate.AppProtectSettings appSettings)
+        public void Configure(ProtectSettings protectSettings, DalteNo.TeamServerMessages.AppCreate.AppProtectSettings appSettings)
         {
             _ipDenylist = GetIpDenylist(protectSettings);
             // Cached so every request can skip the scan with one flag check instead of reading the
@@ -61,7 +61,7 @@ namespace LanlaTra.Product.Protect.RequestLifecycleListeners
             }
 
             List<IpBlocklistEntry> denylists = new List<IpBlocklistEntry>();
-            foreach (Common.TeamServerMessages.Protect.IPFilter ipFilter in protectSettings.IpDenylists)
+            foreach (DalteNo.TeamServerMessages.Protect.IPFilter ipFilter in protectSettings.IpDenylists)
             {
                 IpBlocklistEntry entry = IPUtil.ConvertToBlocklistEntry(ipFilter);
                 if (entry != null)
@@ -152,7 +152,7 @@ namespace LanlaTra.Product.Protect.RequestLifecycleListeners
 
                 // Details are serialized up front and wrapped in JRaw so the later sample
                 // serialization embeds them unchanged.
-                sampleDTM.Details = new JRaw(Common.Serialization.JsonUtil.SerializeObject(
+                sampleDTM.Details = new JRaw(DalteNo.Serialization.JsonUtil.SerializeObject(
                     new IPDenylistDetailsDTM()
                     {
                         Ip = remoteIp,

@@ -8,6 +8,7 @@ using DalteNo.Logs;
 using DalteNo.TeamServerMessages.Protect;
 using DalteNo.Serialization;
 using DalteNo.Configurations;
+using DalteNo.Protect.Resources;
 
 namespace LanlaTra.Product.Protect.Resources
 {

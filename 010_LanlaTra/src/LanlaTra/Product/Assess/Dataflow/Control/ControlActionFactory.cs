@@ -1,3 +1,5 @@
+using LanlaTra.Assess.DataFlow.Propagation.LookupPreconditions;
+using LanlaTra.Assess.DataFlow.Propagation.UpdatePreconditions;
 using LanlaTra.Instrumentation;
 using LanlaTra.Instrumentation.Actions;
 using LanlaTra.Instrumentation.Policy;

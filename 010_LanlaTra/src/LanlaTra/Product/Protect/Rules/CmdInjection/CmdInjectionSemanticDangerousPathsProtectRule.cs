@@ -12,6 +12,7 @@ using LanlaTra.Product.Protect.AgentLib;
 using LanlaTra.Utilities;
 using Newtonsoft.Json.Linq;
 using NLog;
+using DalteNo.TeamServerMessages;
 
 namespace LanlaTra.Product.Protect.Rules.CmdInjection
 {
