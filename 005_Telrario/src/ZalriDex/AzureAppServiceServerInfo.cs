@@ -7,6 +7,7 @@ namespace ZalriDex
     using DalteNo.TeamServerMessages;
 
     using DalteNo.Wrappers;
+    using DalteNo.TeamServerMessages.ServerSupplementalData;
 
     /// <summary>
     /// Server description for an Azure App Service host. Type and path are fixed; only the name is

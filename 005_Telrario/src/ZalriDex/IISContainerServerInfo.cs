@@ -7,6 +7,8 @@ namespace ZalriDex
     using DalteNo.TeamServerMessages;
     using DalteNo.Utilities;
     using DalteNo.Wrappers;
+    using DalteNo.TeamServerMessages.ServerSupplementalData;
+    using DalteNo.Logs;
 
     /// <summary>
     /// Server description for IIS or IIS Express, identified from the host executable path.

@@ -7,6 +7,7 @@ namespace ZalriDex
     using DalteNo.TeamServer;
     using DalteNo.TeamServerMessages;
     using DalteNo.Wrappers;
+    using DalteNo.TeamServerMessages.AppCreate;
 
     /// <summary>
     /// Application description built from config values, with the name resolved from config, Azure

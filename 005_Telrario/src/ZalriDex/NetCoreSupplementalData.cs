@@ -3,6 +3,7 @@ using DalteNo.Wrappers;
 using DalteNo.TeamServerMessages;
 using DalteNo.Utilities;
 using DalteNo.TeamServer;
+using DalteNo.TeamServerMessages.ServerSupplementalData;
 
 namespace ZalriDex
 {

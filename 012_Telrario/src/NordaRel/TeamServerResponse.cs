@@ -1,6 +1,6 @@
 using System.Net;
 
-using Telrario.ToolbarClient.Enums;
+
 
 namespace NordaRel
 {

@@ -36,7 +36,7 @@ namespace DalteNo.TeamServer
         /// </summary>
         [Obsolete(
             "Note that this member is used by both app activity and app create to store state - usage of values in this member may be undefined.")]
-        TeamServerMessages.AppCreationSettings CreationSettings { get; set; }
+        TeamServerMessages.AppCreate.AppCreationSettings CreationSettings { get; set; }
 
         /// <summary>
         /// Read-only here; IncrementConfigVersion is the only way this interface offers to change

@@ -15,7 +15,8 @@ using System.Net.Security;
 using DalteNo.Utilities;
 using NordaRel.Requests;
 using DalteNo.TeamServer;
-using NordaRel.ProtectResources;
+using ITeamServerRequestLog = Telrario.TeamServer.Logs.ITeamServerRequestLog;
+using DalteNo.Logs;
 
 namespace NordaRel.Http
 {

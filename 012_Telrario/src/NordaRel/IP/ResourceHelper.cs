@@ -1,6 +1,7 @@
 using DalteNo.Utilities;
 using System.IO;
 using System.Reflection;
+using DalteNo.Logs;
 
 namespace NordaRel.IP
 {

@@ -4,6 +4,7 @@ using System.Net.Http;
 using System.Text;
 using DalteNo.Utilities;
 using NordaRel.Requests;
+using Telrario.TeamServer.Logs;
 
 namespace NordaRel.Logs
 {

@@ -7,6 +7,10 @@ using DalteNo.TeamServer;
 using DalteNo.TeamServerMessages;
 using DalteNo.Utilities;
 using Newtonsoft.Json;
+using DalteNo.TeamServerMessages.ApplicationActivity;
+using DalteNo.Logs;
+using DalteNo.Serialization;
+using DalteNo.TeamServerMessages.AppCreate;
 
 namespace NordaRel.Requests
 {

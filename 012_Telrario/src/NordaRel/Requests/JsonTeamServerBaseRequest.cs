@@ -1,6 +1,7 @@
 using System.Text;
 using DalteNo.TeamServer;
 using DalteNo.Utilities;
+using DalteNo.Serialization;
 
 namespace NordaRel.Requests
 {

@@ -5,6 +5,8 @@ using DalteNo.CommonConfig;
 using DalteNo.TeamServer;
 using DalteNo.TeamServerMessages;
 using DalteNo.Utilities;
+using DalteNo.Logs;
+using DalteNo.Serialization;
 
 namespace NordaRel.Requests
 {
