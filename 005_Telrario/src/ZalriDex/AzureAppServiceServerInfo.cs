@@ -144,7 +144,7 @@ namespace ZalriDex
         private static string GetOsName(IEnvironment environment)
         {
             var osName = "";
-            switch (environment.OSVersion.Platform)
+            switch (environment.OsVersion.Platform)
             {
                 case PlatformID.Unix:
                     osName = "Azure Unix";
@@ -159,7 +159,7 @@ namespace ZalriDex
                     break;
             }
 
-            var verison = environment.OSVersion.Version.ToString();
+            var verison = environment.OsVersion.Version.ToString();
             if (! string.IsNullOrEmpty(verison))
             {
                 osName += " " + verison;

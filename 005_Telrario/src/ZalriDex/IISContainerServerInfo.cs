@@ -60,7 +60,7 @@ namespace ZalriDex
                 int majorVersion;
                 try
                 {
-                    majorVersion = Convert.ToInt32(registry.GetValue(@"HKEY_LOCAL_MACHINE\SOFTWARE\Microsoft\InetStp", "MajorVersion"));
+                    majorVersion = Convert.ToInt32(registry.GetValue(@"HKEY_LOCAL_MACHINE\SOFTWARE\Microsoft\InetStp", "MajorVersion", null));
                 }
                 catch (Exception ex)
                 {
@@ -124,7 +124,7 @@ namespace ZalriDex
             else if (System.Text.RegularExpressions.Regex.IsMatch(serverType, "^iis[\\d]+$"))
             {
                 serverData.ContainerName = "iis";
-                string iisVersion = registry.GetValue(@"HKEY_LOCAL_MACHINE\SOFTWARE\Microsoft\InetStp", "VersionString")?.ToString();
+                string iisVersion = registry.GetValue(@"HKEY_LOCAL_MACHINE\SOFTWARE\Microsoft\InetStp", "VersionString", null)?.ToString();
                 serverData.ContainerVersion = iisVersion?.Replace("Version ", string.Empty);
             }
         }
@@ -138,16 +138,16 @@ namespace ZalriDex
             string osName = null;
             try
             {
-                osName = registry.GetValue(@"HKEY_LOCAL_MACHINE\SOFTWARE\Microsoft\Windows NT\CurrentVersion", "ProductName")?.ToString();
+                osName = registry.GetValue(@"HKEY_LOCAL_MACHINE\SOFTWARE\Microsoft\Windows NT\CurrentVersion", "ProductName", null)?.ToString();
             }
             catch (Exception ex)
             {
                 Logging.LogWarning($"Could not get operating system version from the registry: {ex}");
             }
 
-            serverData.OSName = osName ?? environment.OSVersion.VersionString;
-            serverData.CustomProperties["os.version"] = environment.OSVersion.Version.ToString();
-            serverData.CustomProperties["os.servicepack"] = environment.OSVersion.ServicePack;
+            serverData.OSName = osName ?? environment.OsVersion.VersionString;
+            serverData.CustomProperties["os.version"] = environment.OsVersion.Version.ToString();
+            serverData.CustomProperties["os.servicepack"] = environment.OsVersion.ServicePack;
         }
     }
 }

@@ -90,10 +90,10 @@ namespace ZalriDex
         public ApplicationStatus Status { get; set; }
 
         /// <summary>
-        /// Only applications with ACTIVE status are analyzed; any other status, including the
+        /// Only applications with ShouldBeAnalyzed status are analyzed; any other status, including the
         /// default, disables analysis.
         /// </summary>
-        public bool ShouldBeAnalyzed => Status == ApplicationStatus.ACTIVE;
+        public bool ShouldBeAnalyzed => Status == ApplicationStatus.ShouldBeAnalyzed;
 
         public string SessionId { get; set; }
 

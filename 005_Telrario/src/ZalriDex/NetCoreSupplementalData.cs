@@ -31,10 +31,10 @@ namespace ZalriDex
 
         private static void SetOperatingSystemInfo(ServerSupplementalData serverData, IEnvironment environment)
         {
-            serverData.OSName = environment.OSVersion.VersionString;
+            serverData.OSName = environment.OsVersion.VersionString;
 
-            serverData.CustomProperties["os.version"] = environment.OSVersion.Version.ToString();
-            serverData.CustomProperties["os.servicepack"] = environment.OSVersion.ServicePack;
+            serverData.CustomProperties["os.version"] = environment.OsVersion.Version.ToString();
+            serverData.CustomProperties["os.servicepack"] = environment.OsVersion.ServicePack;
         }
     }
 }

@@ -79,6 +79,10 @@ namespace DalteNo.Utilities
 
         public static bool IsOsLinux() => RuntimeInformation.IsOSPlatform(OSPlatform.Linux);
 
+        public static bool IsAzureEnvironment() => DiscoverIsAzureEnvironment(new EnvironmentWrap());
+
+        public static string GetNetCoreVersion() => DiscoverNetCoreVersion(DiscoverIsNetCore());
+
         /// <summary>
         /// Checks Environment variables to see if Telrario is operating in an Azure environment
         /// </summary>
