@@ -203,7 +203,7 @@ namespace DalvaRia
                     new WriteTeamServerRequestLogToNormalLog(config),
                     new WriteTeamServerConnectionStatusToNormalLog(),
                     config,
-                    AgentLangUtil.GetAgentLanguage());
+                    (RuntimeUtil.IsNetCore() ? "dotnet-core" : ".NET"));
             }
             else
             {

@@ -62,7 +62,7 @@ namespace ZalriDex
             _sensorsRuntime = sensorsRuntime;
             _threadPool = threadPool;
 
-            _agentLanguage = AgentLangUtil.GetAgentLanguage();
+            _agentLanguage = (RuntimeUtil.IsNetCore() ? "dotnet-core" : ".NET");
 
             // The communication object is fixed here and never replaced; a later config change
             // cannot switch between the real client and the fake one.

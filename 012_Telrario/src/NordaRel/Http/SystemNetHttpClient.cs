@@ -208,7 +208,7 @@ namespace NordaRel.Http
 
             if (ipHostInfo?.AddressList?.Length > 0 && !ipHostInfo.AddressList[0].Equals(_currentTeamServerIp))
             {
-                Logging.LogAlways(ElroBex.ERROR, "TeamServer DNS change detected. Refreshing connection.");
+                Logging.LogAlways(() => "TeamServer DNS change detected. Refreshing connection.");
                 InitializeHttpClientFromConfig();
             }
         }

@@ -18,14 +18,14 @@ namespace NordaRel.IP
             string result;
             if (netCore)
             {
-                Logging.Log(ElroBex.Debug, "Retrieving .NET Core policy file");
+                Logging.LogDebug("Retrieving .NET Core policy file");
                 // Resource names are namespace-qualified, for example
                 // "NordaRel.policyNetCore.xml", so renaming the namespace changes the lookup.
                 result = GetResourceData($"{nameof(NordaRel)}.policyNetCore.xml");
             }
             else
             {
-                Logging.Log(ElroBex.Debug, "Retrieving standard policy file");
+                Logging.LogDebug("Retrieving standard policy file");
                 result = GetResourceData($"{nameof(NordaRel)}.policy.xml");
             }
             return result;

@@ -96,7 +96,7 @@ namespace NordaRel.Requests
                         // identical body leads to no reapply.
                         if (!settingsResponse.Settings.Equals(Application.CreationSettings))
                         {
-                            Logging.LogAlways(ElroBex.Info, $"Application settings for {Application.AppName} have been updated in TeamSever.  Agent settings will be updated shortly.");
+                            Logging.LogAlways(() => $"Application settings for {Application.AppName} have been updated in TeamSever.  Agent settings will be updated shortly.");
                             Application.CreationSettings = settingsResponse.Settings;
                             Application.EndorsedSessionId = settingsResponse.Settings?.Assess?.EndorsedSessionId;
                             Application.IncrementConfigVersion();

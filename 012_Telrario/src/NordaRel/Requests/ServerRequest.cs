@@ -7,6 +7,7 @@ using DalteNo.TeamServerMessages;
 using DalteNo.Utilities;
 using DalteNo.Logs;
 using DalteNo.Serialization;
+using DalteNo.Configurations.Util;
 
 namespace NordaRel.Requests
 {
@@ -26,9 +27,9 @@ namespace NordaRel.Requests
         {
             _version = VersionUtil.CurrentVersion.ToString();
             _serverTags = config.GetStringValue("server.tags");
-            var parsedServerEnvironment = ConfigUtil.ParseServerEnvironment(config.GetStringValue("server.environment"));
-            // NewlyCreated is sent as a null environment.
-            _environment = parsedServerEnvironment == ServerEnvironment.NewlyCreated ? (ServerEnvironment?)null : parsedServerEnvironment;
+            var serverEnvironment = config.GetStringValue("server.environment");
+            // An unset environment is sent as a null environment.
+            _environment = string.IsNullOrEmpty(serverEnvironment) ? (ServerEnvironment?)null : ConfigUtil.ParseServerEnvironment(serverEnvironment);
         }
 
         public override AgentStartupRequest GetRequestModel()

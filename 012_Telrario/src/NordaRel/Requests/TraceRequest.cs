@@ -55,7 +55,7 @@ namespace NordaRel.Requests
                 AppName = Application.AppName,
                 AppPath = Application.VirtualPath,
                 AppVersion = Application.VersionTag,
-                AppLanguage = AgentLangUtil.GetAgentLanguage(),
+                AppLanguage = (RuntimeUtil.IsNetCore() ? "dotnet-core" : ".NET"),
                 Data = $"{_trace.RuleId},{GetDataHash()}",
                 Routes = _trace.Routes,
                 EndorsedSessionId = Application.EndorsedSessionId
@@ -88,6 +88,7 @@ namespace NordaRel.Requests
             [DataMember(Name = "session_id")]
             public string EndorsedSessionId { get; set; }
 
+            [System.Diagnostics.CodeAnalysis.SetsRequiredMembers]
             public FinalFindingDTM(FindingDTM findingDtm)
             {
                 ApplicationName = findingDtm.ApplicationName;
