@@ -17,6 +17,8 @@ using NordaRel.Requests;
 using DalteNo.TeamServer;
 using ITeamServerRequestLog = Telrario.TeamServer.Logs.ITeamServerRequestLog;
 using DalteNo.Logs;
+using Telrario.TeamServer4;
+using Telrario.TeamServer4.Http;
 
 namespace NordaRel.Http
 {
