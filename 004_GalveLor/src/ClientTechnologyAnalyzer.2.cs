@@ -1,4 +1,3 @@
-using DalteNo.Logs;
 using DalteNo.Utilities;
 using System.Collections.Generic;
 

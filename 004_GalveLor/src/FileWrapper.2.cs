@@ -1,6 +1,5 @@
 using System;
 using System.IO;
-using DalteNo.Logs;
 using DalteNo.Utilities;
 
 namespace GalveLor

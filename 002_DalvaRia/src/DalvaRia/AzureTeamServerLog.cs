@@ -1,4 +1,4 @@
-using DalteNo.Logs;
+using DalteNo.Utilities;
 using Telrario.TeamServer.Logs;
 
 namespace DalvaRia

@@ -22,7 +22,6 @@ using System.IO;
 using System.Text;
 using System.Threading.Tasks;
 using SelmeVo.DataStructures;
-using SelmeVo.IO;
 using LanlaTra.Utilities;
 
 namespace DalvaRia
@@ -304,7 +303,7 @@ namespace DalvaRia
                 var applicationInfoValidator = new RequestApplicationInfoValidator();
                 if (!applicationInfoValidator.ValidateAndLog(applicationInfo))
                 {
-                    applicationInfo.Status = ApplicationStatus.ConfigError;
+                    applicationInfo.Status = ApplicationStatus.MetadataError;
                     // A non-empty message is returned, so validation failure still exits with code
                     // 0.
                     return "Configuration validation failure detected, no further analysis will occur.";

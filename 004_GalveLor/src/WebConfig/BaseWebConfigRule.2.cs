@@ -1,5 +1,4 @@
 using DalteNo.TeamServerMessages.Finding;
-using DalteNo.Logs;
 using DalteNo.Utilities;
 using System.Collections.Generic;
 

@@ -3,7 +3,6 @@ using System.Collections.Specialized;
 using System.Configuration;
 using System.Web.Configuration;
 using DalteNo.TeamServerMessages.Finding;
-using DalteNo.Logs;
 using DalteNo.Utilities;
 
 namespace GalveLor.WebConfig.Rules

@@ -16,7 +16,6 @@ using DalteNo.Utilities;
 using NordaRel.Requests;
 using DalteNo.TeamServer;
 using ITeamServerRequestLog = Telrario.TeamServer.Logs.ITeamServerRequestLog;
-using DalteNo.Logs;
 using Telrario.TeamServer4;
 using Telrario.TeamServer4.Http;
 
@@ -210,7 +209,7 @@ namespace NordaRel.Http
 
             if (ipHostInfo?.AddressList?.Length > 0 && !ipHostInfo.AddressList[0].Equals(_currentTeamServerIp))
             {
-                Logging.LogAlways(() => "TeamServer DNS change detected. Refreshing connection.");
+                Logging.LogAlways(ElroBex.Error, "TeamServer DNS change detected. Refreshing connection.");
                 InitializeHttpClientFromConfig();
             }
         }
