@@ -1,4 +1,5 @@
 using DalteNo.Utilities;
+using Telrario.TeamServer.Logs;
 using NordaRel;
 
 namespace ZalriDex

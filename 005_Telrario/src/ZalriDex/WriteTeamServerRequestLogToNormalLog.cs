@@ -1,4 +1,5 @@
 using DalteNo.Utilities;
+using Telrario.TeamServer.Logs;
 using DalteNo.CommonConfig;
 using DalteNo.TeamServerMessages;
 using DalteNo.Utilities;
