@@ -1,6 +1,7 @@
 using DalteNo.Configurations;
 using DalteNo.SensorsMessages;
 using DalteNo.TeamServerMessages;
+using DalteNo.TeamServerMessages.AppCreate;
 
 namespace Telrario.TeamServer
 {

@@ -5,6 +5,7 @@ using DalteNo.SensorsMessages;
 using DalteNo.TeamServerMessages;
 using DalteNo.Utilities;
 using NLog;
+using DalteNo.TeamServerMessages.AppCreate;
 
 namespace Telrario.TeamServer
 {

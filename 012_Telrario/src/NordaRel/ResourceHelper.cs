@@ -6,6 +6,7 @@ using DalteNo.CommonConfig;
 using DalteNo.TeamServerMessages;
 using DalteNo.Utilities;
 using Newtonsoft.Json;
+using DalteNo.TeamServerMessages.Protect;
 
 namespace NordaRel
 {

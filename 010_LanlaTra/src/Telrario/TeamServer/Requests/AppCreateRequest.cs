@@ -7,6 +7,7 @@ using DalteNo.TeamServerMessages.AppCreate;
 using Telrario.TeamServer.Interfaces;
 using Telrario.TeamServer.Utilities;
 using NLog;
+using DalteNo.TeamServerMessages;
 
 namespace Telrario.TeamServer.Requests {
     /// <summary>

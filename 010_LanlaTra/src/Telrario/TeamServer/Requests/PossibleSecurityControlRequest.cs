@@ -6,7 +6,7 @@ using System.Net;
 using System.Threading.Tasks;
 using DalteNo.Logs;
 using DalteNo.Policy;
-using DalteNo.TeamServerMessages.PossibleSecurityControls;
+using DalteNo.TeamServerMessages;
 using Telrario.TeamServer.Utilities;
 using NLog;
 

@@ -1,7 +1,7 @@
 namespace Telrario.TeamServer.Requests
 {
     using DalteNo.Serialization;
-    using DalteNo.TeamServerMessages.ServerActivity;
+    using DalteNo.TeamServerMessages;
     using Telrario.TeamServer.Interfaces;
     using Telrario.TeamServer.Utilities;
     using System;
