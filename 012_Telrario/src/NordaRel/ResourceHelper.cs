@@ -6,7 +6,7 @@ using DalteNo.CommonConfig;
 using DalteNo.TeamServerMessages;
 using DalteNo.Utilities;
 using Newtonsoft.Json;
-using DalteNo.TeamServerMessages.Protect;
+using BotBlockDefinition = DalteNo.TeamServerMessages.Protect.BotBlockDefinition;
 
 namespace NordaRel
 {
