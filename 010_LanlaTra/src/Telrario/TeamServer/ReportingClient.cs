@@ -18,6 +18,7 @@ using Telrario.TeamServer.Logs;
 using Telrario.TeamServer.Requests;
 using Telrario.TeamServer.ResponseProcessor;
 using Telrario.TeamServer.Utilities;
+using Telrario.TeamServer4.Utilities;
 
 namespace Telrario.TeamServer
 {

@@ -11,6 +11,7 @@ using System.Threading.Tasks;
 using DalteNo;
 using DalteNo.Logs;
 using NLog;
+using Telrario.TeamServer.Utilities;
 
 namespace Telrario.TeamServer.RestEase
 {

@@ -5,6 +5,7 @@ using Telrario.TeamServer.Handlers;
 using Telrario.TeamServer.Services;
 using System;
 using System.Net.Http;
+using Telrario.TeamServer.RestEase;
 
 namespace Telrario.TeamServer.Factories
 {

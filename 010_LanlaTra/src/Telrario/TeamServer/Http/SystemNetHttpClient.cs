@@ -11,6 +11,7 @@ using System.Net.Http;
 using System.Threading;
 using System.Threading.Tasks;
 using Telrario.TeamServer.Utilities;
+using HttpUtil = Telrario.TeamServer.Utilities.HttpUtil;
 
 namespace Telrario.TeamServer.Http
 {

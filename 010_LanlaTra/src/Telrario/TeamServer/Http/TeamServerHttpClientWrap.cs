@@ -16,6 +16,7 @@ using Telrario.TeamServer.Interfaces;
 using Telrario.TeamServer.Requests;
 using Telrario.TeamServer.Utilities;
 using NLog;
+using HttpUtil = Telrario.TeamServer.Utilities.HttpUtil;
 
 namespace Telrario.TeamServer.Http
 {

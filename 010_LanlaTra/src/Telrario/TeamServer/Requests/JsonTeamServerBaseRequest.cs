@@ -83,9 +83,9 @@ namespace Telrario.TeamServer.Requests
         {
             var manager = new RecyclableMemoryStreamManager();
             using (var stream = new RecyclableMemoryStream(manager))
-                JsonUtil.SerializeObject(new TeamServerMessages.ServerStartup.AgentStartupRequest(), stream);
+                JsonUtil.SerializeObject(new DalteNo.TeamServerMessages.AgentStartupRequest(), stream);
             using (var stream = new RecyclableMemoryStream(manager))
-                JsonUtil.SerializeObject(new TeamServerMessages.AppCreate.AppCreateRequestJson(), stream);
+                JsonUtil.SerializeObject(new DalteNo.TeamServerMessages.AppCreateRequestJson(), stream);
         }
     }
 }

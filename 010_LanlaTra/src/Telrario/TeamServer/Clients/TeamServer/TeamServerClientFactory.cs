@@ -6,6 +6,7 @@ using Telrario.TeamServer.Factories;
 using Telrario.TeamServer.RestEase;
 using Telrario.TeamServer.Utilities;
 using RestEase;
+using HttpUtil = Telrario.TeamServer.Utilities.HttpUtil;
 
 namespace Telrario.TeamServer.Clients.TeamServer
 {
