@@ -7,6 +7,7 @@ using DalteNo.TeamServerMessages;
 using DalteNo.Utilities;
 using Newtonsoft.Json;
 using BotBlockDefinition = DalteNo.TeamServerMessages.Protect.BotBlockDefinition;
+using DalteNo.Logs;
 
 namespace NordaRel
 {

@@ -148,7 +148,7 @@ namespace Telrario.TeamServer
 			}
 
 			// Start the "preflight" timer
-			queueScheduler.Start(requestInterval: MaxPreflightSize);
+			queueScheduler.Start(intervalMs: MaxPreflightSize);
 		}
 
 		/// <summary>
@@ -236,10 +236,10 @@ namespace Telrario.TeamServer
 				return true;
 			}
 			// Requests without an application always pass. With an application, only
-			// ShouldBeAnalyzed passes, except an AppCreateRequest for an Unregistered app, which
+			// ShouldBeAnalyzed passes, except an AppCreateRequest for an Unreported app, which
 			// is how registration gets through.
 			if ( request.Application != null &&
-				!( request is AppCreateRequest && request.Application.Status == ApplicationStatus.Unregistered ) &&
+				!( request is AppCreateRequest && request.Application.Status == ApplicationStatus.Unreported ) &&
 				request.Application.Status != ApplicationStatus.ShouldBeAnalyzed
 				) {
 				return true;

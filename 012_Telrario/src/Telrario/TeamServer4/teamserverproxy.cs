@@ -3,6 +3,7 @@ using System.Net;
 using System.Text.RegularExpressions;
 using DalteNo.CommonConfig;
 using DalteNo.Utilities;
+using DalteNo.Logs;
 
 namespace Telrario.TeamServer4
 {

@@ -13,6 +13,7 @@ using Telrario.TeamServer.ResponseProcessor;
 using Telrario.TeamServer.Utilities;
 using DalteNo.Configurations.Internals.ValueSources;
 using System.Threading.Tasks;
+using DalteNo.TeamServerMessages;
 
 namespace Telrario.TeamServer.Requests
 {

@@ -47,7 +47,7 @@ namespace Telrario.TeamServer.Requests
             _version = VersionUtil.CurrentVersion.ToString();
             _serverTags = config.GetStringValue("server.tags");
             var environment = config.GetServerEnvironmentValue("server.environment");
-            if (environment != ServerEnvironment.NotSet)
+            if (environment != ServerEnvironment.DEFAULT)
             {
                 _environment = environment;
             }

@@ -8,6 +8,7 @@ using NLog;
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using DalteNo.TeamServerMessages;
 
 namespace Telrario.TeamServer.ResponseProcessor
 {
