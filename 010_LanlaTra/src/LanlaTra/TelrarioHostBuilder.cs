@@ -3,10 +3,11 @@ using Autofac;
 using Autofac.Builder;
 using DalteNo.Autofac;
 using DalteNo.DiagnosticTimings;
-using DalteNo.Helpers;
+using DalteNo;
 using DalteNo.Logs;
 using LanlaTra.Utilities;
 using NLog;
+using StackExchange.Profiling;
 
 namespace LanlaTra
 {

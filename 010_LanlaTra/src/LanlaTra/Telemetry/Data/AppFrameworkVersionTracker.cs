@@ -3,7 +3,7 @@ namespace LanlaTra.Telemetry.Data
     using System;
     using System.Collections.Concurrent;
     using System.Collections.Generic;
-    using Common;
+    using DalteNo;
     using DalteNo.Logs;
     using DalteNo.Telemetry.StatusReports;
     using Sensors.Model;

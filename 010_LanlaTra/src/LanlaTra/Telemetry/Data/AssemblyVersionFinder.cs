@@ -2,7 +2,7 @@ namespace LanlaTra.Telemetry.Data
 {
     using System;
     using System.Linq;
-    using Common;
+    using DalteNo;
     using DalteNo.Logs;
     using NLog;
 

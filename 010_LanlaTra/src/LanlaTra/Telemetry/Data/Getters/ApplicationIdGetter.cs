@@ -3,7 +3,7 @@ namespace LanlaTra.Telemetry.Data.Getters
     using System;
     using System.Threading;
     using System.Threading.Tasks;
-    using Common;
+    using DalteNo;
     using DalteNo.Telemetry.Data.Getters;
     using DalteNo.Logs;
     using DalteNo.Telemetry.Data;
