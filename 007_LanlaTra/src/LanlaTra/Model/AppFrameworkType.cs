@@ -1,6 +1,5 @@
 namespace LanlaTra.Model
 {
-    using DalteNo.Observation;
 
     /// <summary>
     /// Keys under which detected framework versions are reported; they cannot be renamed.

@@ -1,5 +1,6 @@
 using System.Collections.Generic;
 using DalteNo.Logs;
+using DalteNo.TeamServerMessages;
 using DalteNo.TeamServerMessages.AppCreate;
 using DalteNo.TeamServerMessages.ApplicationActivity;
 using NLog;

@@ -1,6 +1,7 @@
 using System;
 using System.Text.RegularExpressions;
 using DalteNo.Logs;
+using DalteNo.TeamServerMessages;
 using DalteNo.TeamServerMessages.AppCreate;
 using NLog;
 

@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using DalteNo.Logs;
+using DalteNo.TeamServerMessages;
 using DalteNo.TeamServerMessages.AppCreate;
 using DalteNo.Text;
 using NLog;
