@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using System.ComponentModel.DataAnnotations;
 using System.Runtime.ExceptionServices;
 using System.Threading;
 using System.Threading.Tasks;
