@@ -10,6 +10,7 @@ using DalteNo.Logs;
 using NLog;
 using System;
 using System.Collections.Generic;
+using DalteNo.TeamServerMessages;
 
 namespace LanlaTra.Product.Protect
 {

@@ -21,7 +21,7 @@ namespace LanlaTra.Assess.DataFlow.Propagation.Creators
             _assessContext = assessContext;
         }
 
-        public override TraceUpdatePlan Create(ref DataFlowContext context, TrackingContext tracking, object target)
+        public override TraceUpdatePlan Create(ref DataflowContext context, TrackingContext tracking, object target)
         {
             var trace = TraceBuilder.Create(Rule, ref context, tracking, TagCommand);
             if (trace == null)
@@ -59,7 +59,7 @@ namespace LanlaTra.Assess.DataFlow.Propagation.Creators
 
             // Unlike the int-index creator, this comparison is ordinal and case-sensitive, so
             // "referer" loses CROSS_SITE.
-            if (event1.InputOriginSourceType == Common.TeamServerMessages.Finding.Event.InputOriginSourceType.HTTP_HEADER &&
+            if (event1.InputOriginSourceType == DalteNo.TeamServerMessages.Finding.Event.InputOriginSourceType.HTTP_HEADER &&
                 headerName != "Referer")
             {
                 top.TagRanges.TagRangeList.RemoveAll(tr => tr.Tag == "CROSS_SITE");

@@ -1,22 +1,20 @@
 using DalteNo;
 using DalteNo.Configurations;
-using DalteNo.Linq;
 using DalteNo.Logs;
 using DalteNo.Serialization;
 using DalteNo.TeamServerMessages.ApplicationActivity;
 using DalteNo.TeamServerMessages.AppCreate;
 using DalteNo.TeamServerMessages.Details;
 using LanlaTra.Model;
-using LanlaTra.Product.Protect.Herder;
 using LanlaTra.Product.Protect.Loggers;
 using LanlaTra.Product.Protect.VirtualPatches;
 using Newtonsoft.Json.Linq;
 using NLog;
-using Sensors.Product.Protect.Verification;
 using System;
 using System.Collections.Generic;
 using System.Diagnostics.CodeAnalysis;
 using System.Linq;
+using DalteNo.Config;
 
 namespace LanlaTra.Product.Protect.RequestLifecycleListeners
 {

@@ -1,6 +1,7 @@
 using System;
 using DalteNo.Configurations;
 using DalteNo.TeamServerMessages.AppCreate;
+using DalteNo.TeamServerMessages;
 
 namespace LanlaTra.Product.Protect.Rules
 {

@@ -3,10 +3,10 @@ namespace LanlaTra.Telemetry.Data.Getters
     using System;
     using System.Threading;
     using System.Threading.Tasks;
-    using Common;
-    using Common.Telemetry.Data.Getters;
-    using Common.Logs;
-    using Common.Telemetry.Data;
+    using DalteNo;
+    using DalteNo.Telemetry.Data.Getters;
+    using DalteNo.Logs;
+    using DalteNo.Telemetry.Data;
     using NLog;
 
     /// <summary>

@@ -10,6 +10,7 @@ using Newtonsoft.Json.Linq;
 using NLog;
 using System;
 using System.Collections.Generic;
+using DalteNo.TeamServerMessages;
 
 namespace LanlaTra.Product.Protect.Rules.CmdInjection
 {

@@ -16,6 +16,8 @@ using LanlaTra.Product.Protect.Rules.Evaluators;
 using LanlaTra.Product.Shared;
 using Newtonsoft.Json.Linq;
 using NLog;
+using LanlaTra.Plugins.Rasp;
+using DatabaseType = LanlaTra.Plugins.Rasp.DatabaseType;
 
 namespace LanlaTra.Product.Protect.Rules.SqlInjection
 {

@@ -1,5 +1,5 @@
+using LanlaTra.Assess.DataFlow.Source.Creation;
 using DalteNo.Policy.Dataflow;
-using LanlaTra.Common;
 using LanlaTra.Instrumentation;
 using LanlaTra.Instrumentation.Policy.Dataflow;
 using LanlaTra.Model.EventCapture;
