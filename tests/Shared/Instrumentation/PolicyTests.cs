@@ -31,7 +31,9 @@ namespace LanlaTra.Instrumentation.Tests
         {
             var policy = BuildAgentPolicy();
 
-            var source = policy.SigRules.OfType<SourceRule>().Single(r => r.MethodSignature.Contains("QueryCollection.get_Item"));
+            // PolicyResourceHelper picks PolicyNetCore.xml under .NET Core and Policy.xml under .NET Framework.
+            var querySource = Runtime.NetCore ? "Microsoft.AspNetCore.Http.QueryCollection.get_Item" : "System.Web.HttpRequest.get_QueryString";
+            var source = policy.SigRules.OfType<SourceRule>().Single(r => r.MethodSignature.Contains(querySource));
             Assert.Equal(DalteNo.TeamServerMessages.Finding.Event.InputOriginSourceType.QUERYSTRING, source.SourceType);
             Assert.Contains(DalteNo.Policy.Dataflow.EventTag.Untrusted, source.Tags);
 
