@@ -4,6 +4,9 @@ using DalteNo.TeamServerMessages;
 using DalteNo.TeamServerMessages.Protect;
 using LanlaTra.Sensors;
 using LanlaTra.Sensors.BodyParsing;
+using DalteNo.TeamServerMessages.AppCreate;
+using LanlaTra.Product.Shared.BodyParsing;
+using LanlaTraNetFramework.Sensors;
 
 namespace LanlaTra.Protect.RequestLifecycleListeners
 {

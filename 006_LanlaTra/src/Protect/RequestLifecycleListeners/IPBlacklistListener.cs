@@ -15,6 +15,9 @@ using Newtonsoft.Json.Linq;
 using static DalteNo.Logs.Logging;
 using LanlaTra.Product.Protect;
 using LanlaTra.Product.Protect.IpAddress;
+using DalteNo.TeamServerMessages.AppCreate;
+using LanlaTra.Product.Shared.BodyParsing;
+using LanlaTraNetFramework.Sensors;
 
 namespace LanlaTra.Protect.RequestLifecycleListeners
 {

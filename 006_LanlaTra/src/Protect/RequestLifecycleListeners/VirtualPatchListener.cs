@@ -9,6 +9,9 @@ using LanlaTra.Sensors.Loggers.Protect;
 using LanlaTra.Sensors.Model;
 using static DalteNo.Logs.Logging;
 using LanlaTra.Product.Protect;
+using DalteNo.TeamServerMessages.AppCreate;
+using LanlaTra.Product.Shared.BodyParsing;
+using LanlaTraNetFramework.Sensors;
 
 namespace LanlaTra.Protect.RequestLifecycleListeners
 {

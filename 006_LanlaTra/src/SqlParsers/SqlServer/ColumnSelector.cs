@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using LanlaTra.AspNet.Assess.DataFlow.PersistentXSS.SqlParsers;
 
 namespace LanlaTra.SqlParsers.SqlServer
 {

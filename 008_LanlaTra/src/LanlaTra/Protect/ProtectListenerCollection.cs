@@ -11,6 +11,8 @@ using LanlaTra.Utilities;
 using System.Collections.Generic;
 using LanlaTra.Product.Protect;
 using LanlaTra.Product.Protect.Probes;
+using LanlaTra.Product.Shared;
+using LanlaTra.Product.Shared.Exclusions;
 
 namespace LanlaTra.Protect
 {

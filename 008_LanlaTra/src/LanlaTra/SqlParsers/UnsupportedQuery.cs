@@ -1,3 +1,4 @@
+using LanlaTra.AspNet.Assess.DataFlow.PersistentXSS.SqlParsers;
 
 
 namespace LanlaTra.SqlParsers

@@ -9,6 +9,8 @@ using System;
 using NLog;
 using LanlaTra.Sensors.Loggers;
 using LanlaTra.Product.Protect;
+using LanlaTra.Product.Shared.DataMasking;
+using LanlaTraNetFramework.Sensors;
 
 namespace LanlaTra.Protect.Rules.Csrf
 {

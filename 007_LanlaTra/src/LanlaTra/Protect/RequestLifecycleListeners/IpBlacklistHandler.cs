@@ -12,6 +12,7 @@ using LanlaTra.Sensors.Loggers.Protect;
 using Newtonsoft.Json.Linq;
 using LanlaTra.Product.Protect;
 using LanlaTra.Product.Protect.IpAddress;
+using DalteNo.TeamServerMessages.AppCreate;
 
 namespace LanlaTra.Protect.RequestLifecycleListeners
 {

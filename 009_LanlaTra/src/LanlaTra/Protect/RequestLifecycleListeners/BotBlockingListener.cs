@@ -14,6 +14,8 @@ using LanlaTra.Sensors.Loggers.Protect;
 using LanlaTra.Sensors.Model;
 using Newtonsoft.Json.Linq;
 using LanlaTra.Product.Protect;
+using DalteNo.TeamServerMessages.AppCreate;
+using LanlaTraNetFramework.Sensors;
 
 namespace LanlaTra.Protect.RequestLifecycleListeners
 {

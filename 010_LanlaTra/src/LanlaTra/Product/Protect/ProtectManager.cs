@@ -17,6 +17,7 @@ using LanlaTra.Product.Protect.Rules;
 using LanlaTra.Product.Protect.StructuredDataParsing;
 using LanlaTra.Startup.Platform;
 using NLog;
+using DalteNo.Protect.Resources;
 
 namespace LanlaTra.Product.Protect
 {

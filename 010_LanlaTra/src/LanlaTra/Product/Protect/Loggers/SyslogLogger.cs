@@ -13,6 +13,7 @@ using NLog.Config;
 using NLog.Targets;
 using NLog.Layouts;
 using LogLevel = NLog.LogLevel;
+using LanlaTra.Sensors.Loggers.Protect;
 
 #endregion
 

@@ -9,6 +9,7 @@ using DalteNo.Logs;
 using DalteNo.TeamServerMessages.Protect.Syslog;
 using NLog;
 using NLog.Targets;
+using LanlaTra.Sensors.Loggers.Protect;
 
 namespace LanlaTra.Product.Protect.Loggers
 {

@@ -5,6 +5,7 @@ using DalteNo.Configurations;
 using DalteNo.Logs;
 using DalteNo.TeamServerMessages.Protect;
 using NLog;
+using DalteNo.Protect.Resources;
 
 namespace LanlaTra.Product.Protect.Resources
 {

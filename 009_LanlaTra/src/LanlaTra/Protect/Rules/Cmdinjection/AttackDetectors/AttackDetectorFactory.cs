@@ -1,5 +1,6 @@
 using System.Collections.Generic;
 using DalteNo.CommonConfig;
+using LanlaTra.Rasp.Rules.CmdInjection.AttackDetectors;
 
 namespace LanlaTra.Protect.Rules.Cmdinjection.AttackDetectors
 {

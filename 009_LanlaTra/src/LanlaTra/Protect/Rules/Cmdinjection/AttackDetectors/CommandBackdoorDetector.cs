@@ -5,6 +5,9 @@ using System.Text;
 using DalteNo.TeamServerMessages;
 using DalteNo.TeamServerMessages.Details;
 using LanlaTra.Sensors;
+using DalteNo.TeamServerMessages.ApplicationActivity;
+using LanlaTra.Rasp.Rules.CmdInjection.AttackDetectors;
+using LanlaTraNetFramework.Sensors;
 
 namespace LanlaTra.Protect.Rules.Cmdinjection.AttackDetectors
 {

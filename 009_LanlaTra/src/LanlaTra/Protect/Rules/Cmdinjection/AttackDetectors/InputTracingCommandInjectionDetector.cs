@@ -2,6 +2,9 @@ using System.Collections.Generic;
 using DalteNo.TeamServerMessages;
 using DalteNo.TeamServerMessages.Details;
 using LanlaTra.Sensors;
+using DalteNo.TeamServerMessages.ApplicationActivity;
+using LanlaTra.Rasp.Rules.CmdInjection.AttackDetectors;
+using LanlaTraNetFramework.Sensors;
 
 namespace LanlaTra.Protect.Rules.Cmdinjection.AttackDetectors
 {
