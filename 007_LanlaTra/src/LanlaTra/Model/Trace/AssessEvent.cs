@@ -1,5 +1,4 @@
 using DalteNo.Model;
-using DalteNo.Policy;
 using DalteNo.TeamServerMessages.Finding.Event;
 using LanlaTra.Instrumentation.Policy;
 using LanlaTra.Instrumentation.Policy.Dataflow;

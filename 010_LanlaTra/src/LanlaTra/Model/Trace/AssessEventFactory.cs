@@ -1,6 +1,5 @@
 using System.Collections.Generic;
 using DalteNo.Model;
-using DalteNo.Policy;
 using LanlaTra.Instrumentation.Policy;
 using LanlaTra.Model.EventCapture;
 using LanlaTra.Product.Assess;
