@@ -2,6 +2,7 @@ using DalteNo.Telemetry.Data.Counters.Implementations;
 using DalteNo.Utilities.Caching;
 using LanlaTra.Product.Protect.Rules.SqlInjection.Semantic.Models;
 using DalteNo.Telemetry.Metrics.Counters.Implementations;
+using LanlaTra.Plugins.Rasp;
 
 namespace LanlaTra.Product.Protect.Rules.SqlInjection.Semantic;
 

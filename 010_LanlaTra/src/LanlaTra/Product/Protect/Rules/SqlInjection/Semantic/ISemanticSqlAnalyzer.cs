@@ -1,5 +1,6 @@
 using System;
 using LanlaTra.Product.Protect.Rules.SqlInjection.Semantic.Models;
+using LanlaTra.Plugins.Rasp;
 
 namespace LanlaTra.Product.Protect.Rules.SqlInjection.Semantic
 {

@@ -1,3 +1,4 @@
+using LanlaTra.Plugins.Rasp;
 namespace LanlaTra.Product.Protect.Rules.SqlInjection.Semantic
 {
     /// <summary>

@@ -10,6 +10,7 @@ using LanlaTra.Product.Protect.Rules.SqlInjection.Semantic.Models;
 using LanlaTra.Product.Protect.Rules.SqlInjection.Semantic.Taggers;
 using LanlaTra.Product.Shared.Antlr;
 using NLog;
+using LanlaTra.Plugins.Rasp;
 
 namespace LanlaTra.Product.Protect.Rules.SqlInjection.Semantic
 {

@@ -11,6 +11,7 @@ using Newtonsoft.Json.Linq;
 using NLog;
 using DalteNo.Serialization;
 using DalteNo.TeamServerMessages;
+using LanlaTra.Plugins.Rasp;
 
 namespace LanlaTra.Product.Protect.Rules.SqlInjection.Semantic
 {

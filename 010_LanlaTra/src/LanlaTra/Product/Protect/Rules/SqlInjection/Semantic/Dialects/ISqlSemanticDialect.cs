@@ -1,5 +1,6 @@
 using System.Collections.Generic;
 using LanlaTra.Product.Shared.Antlr;
+using LanlaTra.Plugins.Rasp;
 
 namespace LanlaTra.Product.Protect.Rules.SqlInjection.Semantic.Dialects
 {
