@@ -7,6 +7,7 @@ using LanlaTra.Sensors.BodyParsing;
 using DalteNo.TeamServerMessages.AppCreate;
 using LanlaTra.Product.Shared.BodyParsing;
 using LanlaTraNetFramework.Sensors;
+using ProtectSearcherSettings = DalteNo.TeamServerMessages.Protect.ProtectSearcherSettings;
 
 namespace LanlaTra.Protect.RequestLifecycleListeners
 {

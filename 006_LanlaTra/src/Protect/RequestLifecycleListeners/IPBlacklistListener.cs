@@ -18,6 +18,7 @@ using LanlaTra.Product.Protect.IpAddress;
 using DalteNo.TeamServerMessages.AppCreate;
 using LanlaTra.Product.Shared.BodyParsing;
 using LanlaTraNetFramework.Sensors;
+using ProtectSearcherSettings = DalteNo.TeamServerMessages.Protect.ProtectSearcherSettings;
 
 namespace LanlaTra.Protect.RequestLifecycleListeners
 {

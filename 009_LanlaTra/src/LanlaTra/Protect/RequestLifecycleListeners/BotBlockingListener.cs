@@ -16,6 +16,7 @@ using Newtonsoft.Json.Linq;
 using LanlaTra.Product.Protect;
 using DalteNo.TeamServerMessages.AppCreate;
 using LanlaTraNetFramework.Sensors;
+using ProtectSearcherSettings = DalteNo.TeamServerMessages.Protect.ProtectSearcherSettings;
 
 namespace LanlaTra.Protect.RequestLifecycleListeners
 {

@@ -18,6 +18,7 @@ using LanlaTra.Product.Protect.StructuredDataParsing;
 using LanlaTra.Startup.Platform;
 using NLog;
 using DalteNo.Protect.Resources;
+using ProtectSearcherSettings = DalteNo.TeamServerMessages.Protect.ProtectSearcherSettings;
 
 namespace LanlaTra.Product.Protect
 {

@@ -21,6 +21,7 @@ using LanlaTra.Telemetry.Performance;
 using LanlaTra.Utilities;
 using NLog;
 using DalteNo.TeamServerMessages;
+using ProtectSearcherSettings = DalteNo.TeamServerMessages.Protect.ProtectSearcherSettings;
 
 namespace LanlaTra.Product.Protect.AgentLib
 {

@@ -16,6 +16,7 @@ using Newtonsoft.Json.Linq;
 using NLog;
 using DalteNo.TeamServerMessages;
 using LanlaTra.Plugins.Rasp;
+using ProtectSearcherSettings = DalteNo.TeamServerMessages.Protect.ProtectSearcherSettings;
 
 namespace LanlaTra.Product.Protect.Rules.PathTraversal
 {

@@ -15,6 +15,7 @@ using System.Text;
 using DalteNo.Logs;
 using DalteNo.TeamServerMessages;
 using LanlaTra.Plugins.Rasp;
+using ProtectSearcherSettings = DalteNo.TeamServerMessages.Protect.ProtectSearcherSettings;
 
 namespace LanlaTra.Product.Protect.Rules.CmdInjection
 {

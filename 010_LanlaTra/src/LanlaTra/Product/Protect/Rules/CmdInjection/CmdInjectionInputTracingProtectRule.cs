@@ -17,6 +17,7 @@ using Environment = System.Environment;
 using Newtonsoft.Json.Linq;
 using DalteNo.TeamServerMessages;
 using LanlaTra.Plugins.Rasp;
+using ProtectSearcherSettings = DalteNo.TeamServerMessages.Protect.ProtectSearcherSettings;
 
 namespace LanlaTra.Product.Protect.Rules.CmdInjection {
 	/// <summary>

@@ -18,6 +18,7 @@ using Newtonsoft.Json.Linq;
 using NLog;
 using LanlaTra.Plugins.Rasp;
 using DatabaseType = LanlaTra.Plugins.Rasp.DatabaseType;
+using ProtectSearcherSettings = DalteNo.TeamServerMessages.Protect.ProtectSearcherSettings;
 
 namespace LanlaTra.Product.Protect.Rules.SqlInjection
 {

@@ -9,6 +9,7 @@ using LanlaTra.Product.Shared;
 using NLog;
 using DalteNo.TeamServerMessages;
 using LanlaTra.Plugins.Rasp;
+using ProtectSearcherSettings = DalteNo.TeamServerMessages.Protect.ProtectSearcherSettings;
 
 namespace LanlaTra.Product.Protect.Rules.UnsafeFileUpload
 {

@@ -15,6 +15,7 @@ using System.Collections.Generic;
 using System.Linq;
 using DalteNo.TeamServerMessages;
 using LanlaTra.Plugins.Rasp;
+using ProtectSearcherSettings = DalteNo.TeamServerMessages.Protect.ProtectSearcherSettings;
 
 namespace LanlaTra.Product.Protect.Rules.Xss
 {
