@@ -4,7 +4,6 @@ using System.Net;
 using DalteNo.TeamServerMessages.ApplicationActivity;
 using DalteNo.TeamServerMessages.AppCreate;
 using LanlaTra.Product.Protect.Rules.Xxe;
-using LanlaTra.Product.Protect.VirtualPatches;
 using LanlaTra.Protect.VirtualPatches;
 
 
