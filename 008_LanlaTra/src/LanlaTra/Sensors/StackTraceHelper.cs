@@ -2,7 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Diagnostics;
 using System.Reflection;
-using DalteNo.TeamServerMessages;
+using DalteNo.TeamServerMessages.ApplicationActivity;
 
 namespace LanlaTra.Sensors
 {
