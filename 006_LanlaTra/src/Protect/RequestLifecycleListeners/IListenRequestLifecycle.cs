@@ -4,6 +4,10 @@ using DalteNo.TeamServerMessages;
 using DalteNo.TeamServerMessages.Protect;
 using LanlaTra.Sensors;
 using LanlaTra.Sensors.BodyParsing;
+using DalteNo.TeamServerMessages.AppCreate;
+using LanlaTra.Product.Shared.BodyParsing;
+using LanlaTraNetFramework.Sensors;
+using ProtectSearcherSettings = DalteNo.TeamServerMessages.Protect.ProtectSearcherSettings;
 
 namespace LanlaTra.Protect.RequestLifecycleListeners
 {
