@@ -17,7 +17,9 @@ namespace LanlaTra.Instrumentation.Policy.Dataflow
     {
         None,
         CollectionIndex,
-        StringBuilding
+        StringBuilding,
+        // Set-up calls (AssessEvent adds no "operation" property for them).
+        SETUP
     }
 
     /// <summary>
