@@ -436,7 +436,7 @@ namespace LanlaTra.Product.Protect.RequestLifecycleListeners
                         Timestamp = new ProtectRuleSampleTimestamp(input.Time)
                     };
 
-                    _sampleRecorder.RecordSample(protectInfo, rule.Id, sample, result, highPriority: true);
+                    _sampleRecorder.RecordSample(protectInfo, rule.Id, sample, result, true);
                 }
                 else if ((input.Type == UserInputType.PARAMETER_NAME || input.Type == UserInputType.PARAMETER_VALUE) && input.ConfirmedAttack)
                 {
@@ -455,7 +455,7 @@ namespace LanlaTra.Product.Protect.RequestLifecycleListeners
                     Timestamp = new ProtectRuleSampleTimestamp(querystringInput.Time)
                 };
 
-                _sampleRecorder.RecordSample(protectInfo, rule.Id, sample, RuleAttackResult.Ineffective, highPriority: true);
+                _sampleRecorder.RecordSample(protectInfo, rule.Id, sample, RuleAttackResult.Ineffective, true);
             }
         }
 

@@ -382,7 +382,7 @@ namespace LanlaTra.Product.Protect.Rules.PathTraversal
             RuleAttackResult result = shouldBlock ? RuleAttackResult.BLOCKED : RuleAttackResult.EXPLOITED;
             // A sample is recorded as BLOCKED only when shouldBlock is true. Otherwise it is
             // recorded as EXPLOITED.
-            _sampleRecorder.RecordSample(protectInfo, "path-traversal", sample, result, recordEvent: true);
+            _sampleRecorder.RecordSample(protectInfo, "path-traversal", sample, result, true);
         }
 
         // if input is traced we register this path to be instantly correlated on the file activation event

@@ -315,7 +315,7 @@ namespace LanlaTra.Product.Protect.Rules.PathTraversal
             // Blocking mode is reported as WOULD_BLOCK; monitor-only mode is reported as
             // SUSPICIOUS.
             var sampleResult = shouldBlock ? RuleAttackResult.WOULD_BLOCK : RuleAttackResult.SUSPICIOUS;
-            _sampleRecorder.RecordSample(protectInfo, Id, sample, sampleResult, asAttack: true);
+            _sampleRecorder.RecordSample(protectInfo, Id, sample, sampleResult, true);
         }
     }
 }

@@ -337,7 +337,7 @@ namespace LanlaTra.Product.Protect.Rules.SqlInjection
 
             var attackResult = shouldBlock ? RuleAttackResult.EXPLOITED : RuleAttackResult.ATTEMPTED;
 
-            _sampleRecorder.RecordSample(protectInfo, Id, sample, attackResult, infilteredSample: true);
+            _sampleRecorder.RecordSample(protectInfo, Id, sample, attackResult, true);
         }
 
         private static AbstractSqlScanner GetScanner(DatabaseType type)

@@ -1,0 +1,39 @@
+using System.Collections.Generic;
+using DalteNo.TeamServerMessages.ApplicationActivity;
+using LanlaTra.Product.Protect.Rules.SqlInjection;
+using Xunit;
+
+namespace LanlaTra.Product.Protect.Tests
+{
+    /// <summary>
+    /// The SQL injection rule's query scanner (used when the native rules library is off): an input
+    /// that leaves the token it starts in is an injection, one that stays inside is not.
+    /// </summary>
+    public class SqlScannerTests
+    {
+        [Fact]
+        public void InputLeavingItsTokenIsReported()
+        {
+            const string query = "SELECT * FROM users WHERE id = 1 OR 1=1";
+            var input = new UserInputDTM { Type = UserInputType.PARAMETER_VALUE, Name = "id", Value = "1 OR 1=1" };
+
+            var injection = Assert.Single(new SqlServerScanner().FindInjections(query, new List<UserInputDTM> { input }));
+
+            Assert.Equal(query.IndexOf("1 OR"), injection.Start);
+            Assert.Equal(query.Length, injection.End);
+            Assert.Same(input, injection.Input);
+            Assert.True(input.Effective);
+        }
+
+        [Fact]
+        public void HarmlessInputPasses()
+        {
+            var input = new UserInputDTM { Type = UserInputType.PARAMETER_VALUE, Name = "name", Value = "smith" };
+
+            var found = new SqlServerScanner().FindInjections("SELECT * FROM users WHERE name = 'smith'", new List<UserInputDTM> { input });
+
+            Assert.Empty(found);
+            Assert.False(input.Effective);
+        }
+    }
+}
