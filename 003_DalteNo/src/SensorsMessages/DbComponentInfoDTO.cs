@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using ProtoBuf;
 using DalteNo.CommonConfig;
+using DalteNo.CommonConfig.Serialization;
 using DalteNo.TeamServerMessages;
 using DalteNo.TeamServerMessages.AppCreate;
 
@@ -280,7 +281,7 @@ namespace DalteNo.SensorsMessages
         {
             try
             {
-                string fileExtension = DalteNo.Utilities.PathUtil.GetFileExtension(requestUrl); // <- can throw
+                string fileExtension = LanlaTra.Utilities.PathUtil.GetFileExtension(requestUrl); // <- can throw
 
                 return _safeFileExtensions.Contains(fileExtension);
             }

@@ -43,7 +43,7 @@ namespace DalteNo.Telemetry.Clients.RestEaseGeneratedTypes
 
 
         public string UserAgent { get; set; }
-        public Task<HttpResponseMessage> SubmitMeasurement(string path, IReadOnlyList<SubmitMeasurementPayLoad> measurements, CancellationToken cancellationToken = default(CancellationToken))
+        public Task<HttpResponseMessage> SubmitMeasurement(string path, IReadOnlyCollection<SubmitMeasurementPayLoad> measurements, CancellationToken cancellationToken = default(CancellationToken))
         {
             // Two threads can both see null on the first call; each then builds the same
             // MethodInfo, so the double write is harmless.
@@ -52,7 +52,7 @@ namespace DalteNo.Telemetry.Clients.RestEaseGeneratedTypes
                 ParameterExpression x = Expression.Parameter(typeof(ITelemetryClient), "x");
                 // The nulls and the default token are never passed anywhere; they exist only so
                 // the expression names the interface overload with these three parameter types.
-                methodInfo_SubmitMeasurement = ImplementationHelpers.GetInterfaceMethodInfo<ITelemetryClient, Task<HttpResponseMessage>>(Expression.Lambda<Func<ITelemetryClient, Task<HttpResponseMessage>>>(Expression.Call(x, typeof(ITelemetryClient).GetMethod("SubmitMeasurement", BindingFlags.NonPublic | BindingFlags.Public | BindingFlags.Instance, null, new Type[]{ typeof(string), typeof(IReadOnlyList<SubmitMeasurementPayLoad>), typeof(CancellationToken) }, null), Expression.Constant(null, typeof(string)), Expression.Constant(null, typeof(IReadOnlyList<SubmitMeasurementPayLoad>)), Expression.Constant(default(CancellationToken), typeof(CancellationToken))), new ParameterExpression[] { x }));
+                methodInfo_SubmitMeasurement = ImplementationHelpers.GetInterfaceMethodInfo<ITelemetryClient, Task<HttpResponseMessage>>(Expression.Lambda<Func<ITelemetryClient, Task<HttpResponseMessage>>>(Expression.Call(x, typeof(ITelemetryClient).GetMethod("SubmitMeasurement", BindingFlags.NonPublic | BindingFlags.Public | BindingFlags.Instance, null, new Type[]{ typeof(string), typeof(IReadOnlyCollection<SubmitMeasurementPayLoad>), typeof(CancellationToken) }, null), Expression.Constant(null, typeof(string)), Expression.Constant(null, typeof(IReadOnlyCollection<SubmitMeasurementPayLoad>)), Expression.Constant(default(CancellationToken), typeof(CancellationToken))), new ParameterExpression[] { x }));
             }
 
             // AllowAnyStatusCode means an error status comes back as a normal response message
@@ -69,17 +69,17 @@ namespace DalteNo.Telemetry.Clients.RestEaseGeneratedTypes
             // placeholder as one encoded segment, not two.
             requestInfo.AddPathParameter<string>(PathSerializationMethod.ToString, "path", path, null, false);
             // The list is serialized as the request body; an empty list still produces a request.
-            requestInfo.SetBodyParameterInfo<IReadOnlyList<SubmitMeasurementPayLoad>>(BodySerializationMethod.Serialized, measurements);
+            requestInfo.SetBodyParameterInfo<IReadOnlyCollection<SubmitMeasurementPayLoad>>(BodySerializationMethod.Serialized, measurements);
             requestInfo.CancellationToken = cancellationToken;
             return this.requester.RequestWithResponseMessageAsync(requestInfo);
         }
 
-        public Task<HttpResponseMessage> SubmitExceptionReports(string path, IReadOnlyList<SubmitExceptionReportPayLoad> reports, CancellationToken cancellationToken = default(CancellationToken))
+        public Task<HttpResponseMessage> SubmitExceptionReports(string path, IReadOnlyCollection<SubmitExceptionReportPayLoad> reports, CancellationToken cancellationToken = default(CancellationToken))
         {
             if (methodInfo_SubmitExceptionReports == null)
             {
                 ParameterExpression x = Expression.Parameter(typeof(ITelemetryClient), "x");
-                methodInfo_SubmitExceptionReports = ImplementationHelpers.GetInterfaceMethodInfo<ITelemetryClient, Task<HttpResponseMessage>>(Expression.Lambda<Func<ITelemetryClient, Task<HttpResponseMessage>>>(Expression.Call(x, typeof(ITelemetryClient).GetMethod("SubmitExceptionReports", BindingFlags.NonPublic | BindingFlags.Public | BindingFlags.Instance, null, new Type[]{ typeof(string), typeof(IReadOnlyList<SubmitExceptionReportPayLoad>), typeof(CancellationToken) }, null), Expression.Constant(null, typeof(string)), Expression.Constant(null, typeof(IReadOnlyList<SubmitExceptionReportPayLoad>)), Expression.Constant(default(CancellationToken), typeof(CancellationToken))), new ParameterExpression[] { x }));
+                methodInfo_SubmitExceptionReports = ImplementationHelpers.GetInterfaceMethodInfo<ITelemetryClient, Task<HttpResponseMessage>>(Expression.Lambda<Func<ITelemetryClient, Task<HttpResponseMessage>>>(Expression.Call(x, typeof(ITelemetryClient).GetMethod("SubmitExceptionReports", BindingFlags.NonPublic | BindingFlags.Public | BindingFlags.Instance, null, new Type[]{ typeof(string), typeof(IReadOnlyCollection<SubmitExceptionReportPayLoad>), typeof(CancellationToken) }, null), Expression.Constant(null, typeof(string)), Expression.Constant(null, typeof(IReadOnlyCollection<SubmitExceptionReportPayLoad>)), Expression.Constant(default(CancellationToken), typeof(CancellationToken))), new ParameterExpression[] { x }));
             }
 
             // Same request shape as SubmitMeasurement, sent to the exceptions endpoint instead of
@@ -91,7 +91,7 @@ namespace DalteNo.Telemetry.Clients.RestEaseGeneratedTypes
 
             requestInfo.AddPropertyHeader<string>("User-Agent", UserAgent, null, null);
             requestInfo.AddPathParameter<string>(PathSerializationMethod.ToString, "path", path, null, false);
-            requestInfo.SetBodyParameterInfo<IReadOnlyList<SubmitExceptionReportPayLoad>>(BodySerializationMethod.Serialized, reports);
+            requestInfo.SetBodyParameterInfo<IReadOnlyCollection<SubmitExceptionReportPayLoad>>(BodySerializationMethod.Serialized, reports);
             requestInfo.CancellationToken = cancellationToken;
             return this.requester.RequestWithResponseMessageAsync(requestInfo);
         }
