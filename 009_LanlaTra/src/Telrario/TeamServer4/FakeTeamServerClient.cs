@@ -7,6 +7,7 @@ using DalteNo.TeamServerMessages;
 using DalteNo.Utilities;
 using Telrario.TeamServer.Requests;
 using Telrario.TeamServer;
+using DalteNo.TeamServerMessages.AppCreate;
 
 namespace Telrario.TeamServer4
 {
@@ -29,7 +30,7 @@ namespace Telrario.TeamServer4
         {
             // Queued requests are only logged, never answered or stored, so anything waiting on a
             // reply to an enqueued request never gets one.
-            Common.Logs.Logging.LogDebug(() => $"Enqueing request of type {request.GetType()} to:{request.ServicePath}");
+            DalteNo.Logs.Logging.LogDebug(() => $"Enqueing request of type {request.GetType()} to:{request.ServicePath}");
         }
 
         // this is a very simple fake api for the purpose of isolating
