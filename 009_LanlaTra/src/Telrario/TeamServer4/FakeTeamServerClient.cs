@@ -8,6 +8,7 @@ using DalteNo.Utilities;
 using Telrario.TeamServer.Requests;
 using Telrario.TeamServer;
 using DalteNo.TeamServerMessages.AppCreate;
+using DalteNo.TeamServerMessages.ServerStartup;
 
 namespace Telrario.TeamServer4
 {
@@ -319,17 +320,17 @@ namespace Telrario.TeamServer4
                                 Exclusions = new AppExclusionSettings {
                                     CodeExclusions = new List<CodeExclusion>{
                                         new CodeExclusion {
-                                            // Blacklist entries name stack frames; a Modes array
+                                            // Denylist entries name stack frames; a Modes array
                                             // of defend or assess limits each exclusion to one
                                             // feature.
                                             Name = "Protect Code Exclusion",
                                             Modes = defend,
-                                            Blacklist = new[] { "QsUpdateCodeExclusion.SafeStackFrame" }
+                                            Denylist = new[] { "QsUpdateCodeExclusion.SafeStackFrame" }
                                         },
                                         new CodeExclusion {
                                             Name = "Assess Code Exclusion",
                                             Modes = assess,
-                                            Blacklist = new[] { "CorePolicy.exclusions.code.CodeExclusionStringCopy" }
+                                            Denylist = new[] { "CorePolicy.exclusions.code.CodeExclusionStringCopy" }
                                         }
                                     },
                                     InputExclusions = new List<InputExclusion>{
@@ -474,7 +475,7 @@ namespace Telrario.TeamServer4
                             {
                                 new Reaction()
                                 {
-                                    Level = LogLevel.ERROR,
+                                    Level = TeamServerLogLevel.ERROR,
                                     Message = "FAKE ERROR!",
                                     Operation = Operation.DISABLE
                                 }
