@@ -4,7 +4,7 @@ using System.Collections.Generic;
 
 namespace SelmeVo.DataStructures
 {
-	internal class DataStructureFactory : IDataStructureFactory
+	public class DataStructureFactory : IDataStructureFactory
 	{
 		/// <summary>
 		/// Each call returns a new, unshared instance; the factory itself holds no state.
