@@ -1,0 +1,105 @@
+using System;
+using System.Collections.Generic;
+using System.Diagnostics;
+using System.IO;
+using System.Linq;
+using System.Net;
+using System.Net.Sockets;
+using System.Threading;
+using DalteNo.CommonConfig;
+using DalteNo.CommonConfig.Providers;
+using DalteNo.TeamServerMessages;
+using DalteNo.Wrappers;
+using NordaRel;
+using NordaRel.Requests;
+using SelmeVo.DataStructures;
+using Xunit;
+using ZalriDex;
+
+namespace Telrario.Agent.NetFramework.Tests.DalvaRia
+{
+    /// <summary>
+    /// The server startup that DalvaRia's ServerStartup and FileAnalysis send, through the classes
+    /// the program joins (CommonConfig Config, ZalriDex server info and logs, NordaRel
+    /// TeamServerCommunication and ServerRequest), against the TeamServer stand-in run as a process.
+    /// </summary>
+    public class ServerStartupExchangeTests : IDisposable
+    {
+        private readonly string _messages = Path.Combine(Path.GetTempPath(), "dalvaria-ts-" + Guid.NewGuid().ToString("N"));
+        private readonly int _port;
+        private readonly Process _standIn;
+
+        public ServerStartupExchangeTests()
+        {
+            var listener = new TcpListener(IPAddress.Loopback, 0);
+            listener.Start();
+            _port = ((IPEndPoint)listener.LocalEndpoint).Port;
+            listener.Stop();
+
+            string root = AppDomain.CurrentDomain.BaseDirectory;
+            while (!File.Exists(Path.Combine(root, "Security.sln")))
+            {
+                root = Path.GetDirectoryName(root.TrimEnd(Path.DirectorySeparatorChar));
+            }
+            string dll = Directory.GetFiles(Path.Combine(root, "stubs", "TeamServer", "bin"), "TeamServer.StandIn.dll", SearchOption.AllDirectories).First();
+            _standIn = Process.Start(new ProcessStartInfo("dotnet", $"\"{dll}\" --port {_port} --messages \"{_messages}\"") { UseShellExecute = false });
+            for (int i = 0; i < 100 && !Listening(); i++)
+            {
+                Thread.Sleep(200);
+            }
+        }
+
+        public void Dispose()
+        {
+            _standIn.Kill();
+            _standIn.WaitForExit();
+            Directory.Delete(_messages, true);
+        }
+
+        [Fact]
+        public void ServerStartupReturnsTheServerFeatures()
+        {
+            var config = (Config)Config.Initialize(new CachingConfigProvider(new DataStructureFactory(), new PrioritizedConfigProvider(new List<IConfigProvider>
+            {
+                new InternalCodeConfigProvider(Path.GetTempPath(), new Dictionary<string, string>
+                {
+                    { "api.url", $"http://127.0.0.1:{_port}" },
+                    { "api.api_key", "key" },
+                    { "api.user_name", "user" },
+                    { "api.service_key", "service" },
+                    { "server.name", "dalvaria-test" }
+                }),
+                new DefaultConfigProvider()
+            })));
+            var serverInfo = new AzureAppServiceServerInfo(config, new EnvironmentWrap());
+
+            using (var communication = new TeamServerCommunication(new WriteTeamServerRequestLogToNormalLog(config), new WriteTeamServerConnectionStatusToNormalLog(), config, ".NET"))
+            {
+                var response = communication.SendRequestAndWaitForResponse(new ServerRequest(serverInfo, config));
+
+                Assert.Equal(ResponseStatus.Success, response.Status);
+                var features = Assert.IsType<ServerFeatureConfig>(response.TsObject);
+                Assert.True(features.Success);
+            }
+            var sent = Directory.GetFiles(_messages).Select(File.ReadAllText).Single();
+            Assert.Contains("/Telrario/api/ng/servers/", sent);
+            Assert.Contains("\"API-Key\":\"key\"", sent);
+        }
+
+        private bool Listening()
+        {
+            try
+            {
+                using (var client = new TcpClient())
+                {
+                    client.Connect(IPAddress.Loopback, _port);
+                    return true;
+                }
+            }
+            catch (SocketException)
+            {
+                return false;
+            }
+        }
+    }
+}
