@@ -8,10 +8,12 @@ using System.Net.Sockets;
 using System.Threading;
 using DalteNo.CommonConfig;
 using DalteNo.CommonConfig.Providers;
+using DalteNo.SensorsMessages;
 using DalteNo.TeamServerMessages;
 using DalteNo.Wrappers;
 using NordaRel;
 using NordaRel.Requests;
+using NordaRel.ResponseProcessor;
 using SelmeVo.DataStructures;
 using Xunit;
 using ZalriDex;
@@ -27,6 +29,7 @@ namespace Telrario.Agent.NetFramework.Tests.DalvaRia
     {
         private readonly string _messages = Path.Combine(Path.GetTempPath(), "dalvaria-ts-" + Guid.NewGuid().ToString("N"));
         private readonly int _port;
+        private readonly string _settings = Path.Combine(Path.GetTempPath(), "dalvaria-ts-" + Guid.NewGuid().ToString("N") + ".json");
         private readonly Process _standIn;
 
         public ServerStartupExchangeTests()
@@ -42,7 +45,9 @@ namespace Telrario.Agent.NetFramework.Tests.DalvaRia
                 root = Path.GetDirectoryName(root.TrimEnd(Path.DirectorySeparatorChar));
             }
             string dll = Directory.GetFiles(Path.Combine(root, "stubs", "TeamServer", "bin"), "TeamServer.StandIn.dll", SearchOption.AllDirectories).First();
-            _standIn = Process.Start(new ProcessStartInfo("dotnet", $"\"{dll}\" --port {_port} --messages \"{_messages}\"") { UseShellExecute = false });
+            // The stand-in answers 409 to an application named "archived".
+            File.WriteAllText(_settings, File.ReadAllText(Path.Combine(root, "stubs", "TeamServer", "settings.json")).Replace("\"archivedApplications\": []", "\"archivedApplications\": [\"archived\"]"));
+            _standIn = Process.Start(new ProcessStartInfo("dotnet", $"\"{dll}\" --port {_port} --messages \"{_messages}\" --settings \"{_settings}\"") { UseShellExecute = false });
             for (int i = 0; i < 100 && !Listening(); i++)
             {
                 Thread.Sleep(200);
@@ -54,12 +59,63 @@ namespace Telrario.Agent.NetFramework.Tests.DalvaRia
             _standIn.Kill();
             _standIn.WaitForExit();
             Directory.Delete(_messages, true);
+            File.Delete(_settings);
         }
 
         [Fact]
         public void ServerStartupReturnsTheServerFeatures()
         {
-            var config = (Config)Config.Initialize(new CachingConfigProvider(new DataStructureFactory(), new PrioritizedConfigProvider(new List<IConfigProvider>
+            var config = CreateConfig();
+            var serverInfo = new AzureAppServiceServerInfo(config, new EnvironmentWrap());
+
+            using (var communication = CreateCommunication(config))
+            {
+                var response = communication.SendRequestAndWaitForResponse(new ServerRequest(serverInfo, config));
+
+                Assert.Equal(ResponseStatus.Success, response.Status);
+                var features = Assert.IsType<ServerFeatureConfig>(response.TsObject);
+                Assert.True(features.Success);
+            }
+            var sent = Directory.GetFiles(_messages).Select(File.ReadAllText).Single();
+            Assert.Contains("/Telrario/api/ng/servers/", sent);
+            Assert.Contains("\"API-Key\":\"key\"", sent);
+        }
+
+        [Fact]
+        public void AcceptedApplicationCreateMarksTheApplicationForAnalysis()
+        {
+            var application = CreateApplication("orders", out var response);
+
+            Assert.True(AppCreateResponseProcessor.UpdateAppWithTeamServerResponse(application, response, out var message));
+            Assert.Equal(string.Empty, message);
+            Assert.Equal(ApplicationStatus.ShouldBeAnalyzed, application.Status);
+            Assert.NotNull(application.CreationSettings);
+        }
+
+        [Fact]
+        public void ArchivedApplicationIsNotAnalyzed()
+        {
+            var application = CreateApplication("archived", out var response);
+
+            Assert.False(AppCreateResponseProcessor.UpdateAppWithTeamServerResponse(application, response, out _));
+            Assert.Equal(ApplicationStatus.Archived, application.Status);
+        }
+
+        private LocalClientApplicationInfo CreateApplication(string name, out TeamServerResponse response)
+        {
+            var config = CreateConfig();
+            var serverInfo = new AzureAppServiceServerInfo(config, new EnvironmentWrap());
+            var application = new LocalClientApplicationInfo(config, new EnvironmentWrap(), new AppInfo(null, "/srv/w3wp.exe", "/" + name, "/srv/" + name, name, name), null);
+            using (var communication = CreateCommunication(config))
+            {
+                response = communication.SendRequestAndWaitForResponse(new AppCreateRequest(serverInfo, application));
+            }
+            return application;
+        }
+
+        private Config CreateConfig()
+        {
+            return (Config)Config.Initialize(new CachingConfigProvider(new DataStructureFactory(), new PrioritizedConfigProvider(new List<IConfigProvider>
             {
                 new InternalCodeConfigProvider(Path.GetTempPath(), new Dictionary<string, string>
                 {
@@ -71,19 +127,11 @@ namespace Telrario.Agent.NetFramework.Tests.DalvaRia
                 }),
                 new DefaultConfigProvider()
             })));
-            var serverInfo = new AzureAppServiceServerInfo(config, new EnvironmentWrap());
+        }
 
-            using (var communication = new TeamServerCommunication(new WriteTeamServerRequestLogToNormalLog(config), new WriteTeamServerConnectionStatusToNormalLog(), config, ".NET"))
-            {
-                var response = communication.SendRequestAndWaitForResponse(new ServerRequest(serverInfo, config));
-
-                Assert.Equal(ResponseStatus.Success, response.Status);
-                var features = Assert.IsType<ServerFeatureConfig>(response.TsObject);
-                Assert.True(features.Success);
-            }
-            var sent = Directory.GetFiles(_messages).Select(File.ReadAllText).Single();
-            Assert.Contains("/Telrario/api/ng/servers/", sent);
-            Assert.Contains("\"API-Key\":\"key\"", sent);
+        private static TeamServerCommunication CreateCommunication(Config config)
+        {
+            return new TeamServerCommunication(new WriteTeamServerRequestLogToNormalLog(config), new WriteTeamServerConnectionStatusToNormalLog(), config, ".NET");
         }
 
         private bool Listening()
