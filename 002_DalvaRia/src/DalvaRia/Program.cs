@@ -1,7 +1,9 @@
 using DalteNo.CommonConfig;
+using DalteNo.CommonConfig.Providers;
 using DalteNo.SensorsMessages;
 using DalteNo.TeamServer;
 using DalteNo.TeamServerMessages;
+using DalteNo.TeamServerMessages.ApplicationActivity;
 using DalteNo.Utilities;
 using ZalriDex;
 using NordaRel;
@@ -21,6 +23,7 @@ using System.Text;
 using System.Threading.Tasks;
 using SelmeVo.DataStructures;
 using SelmeVo.IO;
+using LanlaTra.Utilities;
 
 namespace DalvaRia
 {
@@ -120,9 +123,9 @@ namespace DalvaRia
             // CoreCLR.
             bool useIntPtr = !isDotnetCore;
 
-            var builder = new DalteNo.Policy.AgentPolicyBuilder(new FileWrap(), new LanlaTraRuntime(false, useIntPtr, isDotnetCore, CalroTix.GetDataDirectory(new EnvironmentWrap()), new Version(), "?"));
-            builder.AddIastRules_FromXml(policy, true);
-            builder.AddRaspRules();
+            var builder = new DalteNo.Policy.AgentPolicyBuilder(new FileWrap(), new LanlaTraRuntime(false, useIntPtr, isDotnetCore, new Version(), "?"));
+            builder.AddAssessRules_FromXml(policy, true);
+            builder.AddProtectRules();
             var azurePolicy = builder.Build();
             return azurePolicy;
         }
@@ -138,16 +141,16 @@ namespace DalvaRia
             var configProvider = new PrioritizedConfigProvider(new List<IConfigProvider>
             {
                 new EnvironmentConfigProvider(environmentWrap),
-                new FileConfigProvider(CalroTix.GetDataDirectory(environmentWrap), fileWrap, environmentWrap, fileWatcherWrap, new DebounceFactory(), 2000),
+                new FileConfigProvider(CalroTix.GetDataDirectoryForSensors(environmentWrap), fileWrap, environmentWrap, fileWatcherWrap, new DebounceFactory(), 2000),
                 new LegacyAzureEnvConfigProvider(environmentWrap),
                 new AppWebConfigProvider(new ConfigurationManagerWrap()),
-                new InternalCodeConfigProvider(CalroTix.GetInstallDirectory(true), null),
+                new InternalCodeConfigProvider(CalroTix.GetInstallDirectorySensors(), null),
                 new DefaultConfigProvider()
             });
             // Config.Initialize sets the shared instance; the returned Config.Instance is that
             // same object.
             Config.Initialize(new CachingConfigProvider(new DataStructureFactory(), configProvider));
-            return Config.Instance;
+            return (Config)Config.Instance;
         }
 
         private static IRequestServerInfo InitializeServerInfo(Config config, string serverPath, string clrVersion)
@@ -172,7 +175,7 @@ namespace DalvaRia
             }
             else if (config.GetBoolValue("agent.dotnet.container"))
             {
-                serverInfo = new IISContainerServerInfo(config, new EnvironmentWrap(), new RegistryWrap(), serverInfoExePath);
+                serverInfo = new IISContainerServerInfo(config, new EnvironmentWrap(), new DalteNo.Wrappers.RegistryWrap(), serverInfoExePath);
             }
             else
             {
@@ -224,7 +227,7 @@ namespace DalvaRia
             // the level when it differs.
             if (!Logging.IsInitialized)
             {
-                Logging.Initialize(logName, logLevel);
+                Logging.Initialize(logName, logLevel, CalroTix.DefaultLogDirectory, config);
                 Logging.LogAlways(ElroBex.Info, "AzureUtility called with command line - {0}", Environment.CommandLine);
             }
             else if(Logging.LogLevel != logLevel)
@@ -238,9 +241,9 @@ namespace DalvaRia
             ServerRequest serverRequest = new ServerRequest(serverInfo, config);
             TeamServerResponse serverResponse = teamServerComm.SendRequestAndWaitForResponse(serverRequest);
 
-            // Any response that does not carry a server object yields null, which callers turn
-            // into an empty result and exit code 500.
-            if (serverResponse.Status != ResponseStatus.DataFromTsObject)
+            // Any response that is not a success carrying a server object yields null, which callers
+            // turn into an empty result and exit code 500.
+            if (serverResponse.Status != ResponseStatus.Success)
             {
                 return null;
             }
@@ -282,7 +285,9 @@ namespace DalvaRia
                     return string.Empty;
                 }
                 Logging.SetLogLevel(config.GetStringValue("agent.logger.level", serverFeatureConfig.Features));
-                AppInfo appInfo = new AppInfo(config, serverPath, virtualPath,
+                // AppInfo reads application.name from the newer IConfiguration; LocalClientApplicationInfo
+                // reads the same key from this Config first, so none is passed here.
+                AppInfo appInfo = new AppInfo(null, serverPath, virtualPath,
                     physicalPath, appName, hashedAppName);
                 LocalClientApplicationInfo applicationInfo = new LocalClientApplicationInfo(config, new EnvironmentWrap(), appInfo, null);
                 // Blank or whitespace-only custom values leave the values derived from AppInfo in

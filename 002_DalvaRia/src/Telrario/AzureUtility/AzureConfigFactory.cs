@@ -3,6 +3,7 @@ using DalteNo;
 using DalteNo.Wrappers;
 using DalteNo;
 using DalteNo.CommonConfig;
+using DalteNo.CommonConfig.Providers;
 using DalteNo.CommonConfig.TeamServer;
 using DalteNo.Utilities;
 using SelmeVo.DataStructures;
@@ -25,7 +26,7 @@ namespace Telrario.AzureUtility
                 prioritizedProvider
             );
             // Create builds a fresh provider chain on each call.
-            return Config.Initialize(cachingProvider);
+            return (Config)Config.Initialize(cachingProvider);
         }
 
         public static List<IConfigProvider> CreateConfigProviders()
@@ -52,7 +53,7 @@ namespace Telrario.AzureUtility
                 new AppWebConfigProvider(new ConfigurationManagerWrap()),
                 new TeamServerConfigProvider(),
                 new InternalCodeConfigProvider(
-                    CalroTix.GetInstallDirectory(true),
+                    CalroTix.GetInstallDirectorySensors(),
                     null
                 ),
                 new DefaultConfigProvider()

@@ -14,6 +14,9 @@ using LanlaTra.Sensors.Loggers.Protect;
 using LanlaTra.Sensors.Model;
 using Newtonsoft.Json.Linq;
 using LanlaTra.Product.Protect;
+using DalteNo.TeamServerMessages.AppCreate;
+using LanlaTraNetFramework.Sensors;
+using ProtectSearcherSettings = DalteNo.TeamServerMessages.Protect.ProtectSearcherSettings;
 
 namespace LanlaTra.Protect.RequestLifecycleListeners
 {

@@ -21,6 +21,7 @@ using LanlaTra.Telemetry.Performance;
 using LanlaTra.Utilities;
 using NLog;
 using DalteNo.TeamServerMessages;
+using ProtectSearcherSettings = DalteNo.TeamServerMessages.Protect.ProtectSearcherSettings;
 
 namespace LanlaTra.Product.Protect.RequestLifecycleListeners
 {
@@ -435,7 +436,7 @@ namespace LanlaTra.Product.Protect.RequestLifecycleListeners
                         Timestamp = new ProtectRuleSampleTimestamp(input.Time)
                     };
 
-                    _sampleRecorder.RecordSample(protectInfo, rule.Id, sample, result, highPriority: true);
+                    _sampleRecorder.RecordSample(protectInfo, rule.Id, sample, result, true);
                 }
                 else if ((input.Type == UserInputType.PARAMETER_NAME || input.Type == UserInputType.PARAMETER_VALUE) && input.ConfirmedAttack)
                 {
@@ -454,7 +455,7 @@ namespace LanlaTra.Product.Protect.RequestLifecycleListeners
                     Timestamp = new ProtectRuleSampleTimestamp(querystringInput.Time)
                 };
 
-                _sampleRecorder.RecordSample(protectInfo, rule.Id, sample, RuleAttackResult.Ineffective, highPriority: true);
+                _sampleRecorder.RecordSample(protectInfo, rule.Id, sample, RuleAttackResult.Ineffective, true);
             }
         }
 
