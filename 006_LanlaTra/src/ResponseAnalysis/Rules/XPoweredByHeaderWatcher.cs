@@ -34,7 +34,7 @@ namespace LanlaTra.ResponseAnalysis.Rules
                     // most one finding ever.
                     _reported = true;
                     
-                    DalteNo.Utilities.Logging.Log(
+                    DalteNo.Logs.Logging.Log(
                         DalteNo.Utilities.ElroBex.EVENT,
                         () =>
                         {

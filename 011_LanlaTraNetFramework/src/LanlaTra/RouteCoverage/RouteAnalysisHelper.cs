@@ -1,3 +1,4 @@
+using LanlaTra.Product.Assess.RouteCoverage;
 using System.Collections.Generic;
 using DryIoc;
 using LanlaTra.RouteCoverage;
