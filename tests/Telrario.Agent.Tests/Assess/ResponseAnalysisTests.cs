@@ -1,0 +1,70 @@
+using System.Collections.Generic;
+using System.Linq;
+using LanlaTra.Model;
+using LanlaTra.Product.Assess.ResponseAnalysis;
+using LanlaTra.Product.Assess.ResponseAnalysis.Rules.BodyRules;
+using LanlaTra.Product.Assess.ResponseAnalysis.Rules.CookieRules;
+using LanlaTra.Product.Assess.ResponseAnalysis.Rules.HeaderRules;
+using Xunit;
+
+namespace LanlaTra.Product.Assess.Tests
+{
+    /// <summary>
+    /// The response analysis rules through the analyzers the agent builds from them.
+    /// </summary>
+    public class ResponseAnalysisTests
+    {
+        private sealed class AspNetSessionCookie : ISessionCookieDetector
+        {
+            public bool IsSessionCookie(string name) => name == "ASP.NET_SessionId";
+        }
+
+        private static ResponseDefinition Response(string body, params (string Name, string Value)[] headers)
+        {
+            return new ResponseDefinition
+            {
+                RequestUrl = "http://localhost/account/login",
+                ResponseBody = body,
+                ResponseHeaders = headers.Select(h => new TelrarioHttpHeader(h.Name, h.Value)).ToList()
+            };
+        }
+
+        [Fact]
+        public void SessionCookieWithoutSecureAndHttpOnlyIsFlagged()
+        {
+            var config = AssessTestConfig.Create();
+            var analyzer = new CookieAnalyzer(
+                new ISetCookieRule[] { new HttpOnlyCookieRule(config), new SecureSessionCookieRule(config), new SecureCookieRule(config) },
+                new CookieParser(new AspNetSessionCookie()));
+
+            var findings = analyzer.Analyze(Response("", ("Set-Cookie", "ASP.NET_SessionId=abc123; path=/"))).ToList();
+
+            Assert.Equal(new[] { "httponly", "secure-flag-missing" }, findings.Select(f => f.RuleId).OrderBy(r => r));
+        }
+
+        [Fact]
+        public void MissingAndWeakHeadersAreFlagged()
+        {
+            var config = AssessTestConfig.Create();
+            var analyzer = new HeadersAnalyzer(new IHeaderRule[] { new XContentTypeHeaderMissingRule(config), new XXssProtectionHeaderRule(config) });
+
+            var findings = analyzer.Analyze(Response("", ("Content-Type", "text/html"), ("X-XSS-Protection", "0"))).ToList();
+
+            Assert.Equal(new[] { "xcontenttype-header-missing", "xxssprotection-header-disabled" }, findings.Select(f => f.RuleId).OrderBy(r => r));
+        }
+
+        [Fact]
+        public void FormWithoutAutocompleteOffIsFlagged()
+        {
+            var analyzer = new BodyAnalyzer(new IBodyRule[] { new AutoCompleteMissingRule(AssessTestConfig.Create()) });
+            var body = "<html><form action=\"/login\"><input type=\"password\" name=\"p\"/></form>"
+                       + "<form autocomplete=\"off\"><input type=\"password\" name=\"q\"/></form></html>";
+
+            var findings = analyzer.Analyze(Response(body, ("Content-Type", "text/html"))).ToList();
+
+            var finding = Assert.Single(findings);
+            Assert.Equal("autocomplete-missing", finding.RuleId);
+            Assert.Contains("action=\"/login\"", finding.Properties["html"]);
+        }
+    }
+}
