@@ -5,6 +5,7 @@ using DalteNo.TeamServer;
 using DalteNo.TeamServerMessages;
 using DalteNo.TeamServerMessages.ServerSupplementalData;
 using DalteNo.Wrappers;
+using LanlaTra.Model;
 using LanlaTra.Sensors;
 
 namespace Telrario.LocalClient

@@ -3,6 +3,7 @@ using DalteNo.SensorsMessages;
 using DalteNo.TeamServerMessages;
 using DalteNo.Utilities;
 using DalteNo.Wrappers;
+using LanlaTra.Model;
 using LanlaTra.Sensors;
 using LanlaTra.Sensors.Utilities;
 
