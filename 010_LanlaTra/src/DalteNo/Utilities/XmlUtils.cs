@@ -1,13 +1,47 @@
 using System;
 using System.IO;
 using System.Runtime.Serialization;
+using System.Text;
 using System.Xml;
 using System.Xml.Linq;
+using System.Xml.Serialization;
 
 namespace DalteNo.Utilities
 {
     public static class XmlUtils
     {
+        /// <summary>
+        /// A single empty prefix and namespace stops the serializer from adding the default xsi and
+        /// xsd declarations.
+        /// </summary>
+        private static readonly XmlSerializerNamespaces s_emptyNamespaces = new XmlSerializerNamespaces(
+            new XmlQualifiedName[] {
+                new XmlQualifiedName("", "")
+            });
+
+        private static readonly XmlWriterSettings s_compactWriterSettings = new XmlWriterSettings
+        {
+            OmitXmlDeclaration = true,
+            Indent = false,
+            NewLineHandling = NewLineHandling.None,
+            CheckCharacters = false,
+        };
+
+        /// <summary>
+        /// The text is read after the writer is disposed, so nothing buffered in it is lost.
+        /// </summary>
+        public static string XmlSerializeToString(object objectInstance)
+        {
+            var serializer = new XmlSerializer(objectInstance.GetType());
+            var result = new StringBuilder();
+
+            using (var writer = XmlWriter.Create(result, s_compactWriterSettings))
+            {
+                serializer.Serialize(writer, objectInstance, s_emptyNamespaces);
+            }
+            return result.ToString();
+        }
+
         public static string GetStringXElementValue(XElement parent, string name)
         {
             // The loop body runs at most once, because the step sets child to null. A missing
