@@ -86,6 +86,28 @@ namespace Telrario.Agent.Tests.DalteNo
             Assert.Equal("http://127.0.0.1:5005/two", configuration.GetValue<string>("api.url"));
         }
 
+        [Fact]
+        public void Validator_accepts_the_keys_the_agent_reads_and_flags_unknown_keys_and_bad_values()
+        {
+            var converters = new ValueConvertersContainer(new IValueConverter[]
+            {
+                new StringValueConverter(), new BoolValueConverter(), new IntValueConverter(), new ArrayValueConverter()
+            });
+            var validator = new ConfigValidator(new ConfigKeySource(), converters, new CsvValidator(), new MetadataValidator(), new ChangedKeyMap(), new TelrarioUrlValidator());
+
+            var issues = validator.Validate(new System.Collections.Generic.List<ConfigSetting>
+            {
+                new ConfigSetting("protect.enable", "true"),
+                new ConfigSetting("agent.logger.backups", "10"),
+                new ConfigSetting("assess.enable", "perhaps"),
+                new ConfigSetting("agent.no_such_setting", "1")
+            }, "test");
+
+            Assert.Collection(issues,
+                issue => Assert.Equal(("assess.enable", ConfigErrorType.InvalidValue), (issue.Setting.Key, issue.IssueType)),
+                issue => Assert.Equal(("agent.no_such_setting", ConfigErrorType.UnrecognizedKey), (issue.Setting.Key, issue.IssueType)));
+        }
+
         private Configuration Build()
         {
             var keyMap = new ChangedKeyMap();
@@ -95,7 +117,8 @@ namespace Telrario.Agent.Tests.DalteNo
             });
             var converters = new ValueConvertersContainer(new IValueConverter[]
             {
-                new StringValueConverter(), new BoolValueConverter(), new IntValueConverter(), new ArrayValueConverter()
+                new StringValueConverter(), new BoolValueConverter(), new IntValueConverter(), new ArrayValueConverter(),
+                new global::DalteNo.Configurations.Internals.ValueConverters.Enums.ElroBexValueConverter()
             });
             var keys = new KeyGenerator();
             var validator = new ConfigValidator(new ConfigKeySource(), converters, new CsvValidator(), new MetadataValidator(), keyMap, new TelrarioUrlValidator());

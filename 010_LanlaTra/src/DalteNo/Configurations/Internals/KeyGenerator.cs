@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Reflection;
 using DalteNo.Configurations.Utilities;
-using DalteNo.CommonConfig;
 
 namespace DalteNo.Configurations.Internals
 {
