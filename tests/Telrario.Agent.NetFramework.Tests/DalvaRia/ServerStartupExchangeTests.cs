@@ -10,6 +10,8 @@ using DalteNo.CommonConfig;
 using DalteNo.CommonConfig.Providers;
 using DalteNo.SensorsMessages;
 using DalteNo.TeamServerMessages;
+using DalteNo.TeamServerMessages.ApplicationActivity;
+using DalteNo.TeamServerMessages.Finding;
 using DalteNo.Wrappers;
 using NordaRel;
 using NordaRel.Requests;
@@ -99,6 +101,26 @@ namespace Telrario.Agent.NetFramework.Tests.DalvaRia
 
             Assert.False(AppCreateResponseProcessor.UpdateAppWithTeamServerResponse(application, response, out _));
             Assert.Equal(ApplicationStatus.Archived, application.Status);
+        }
+
+        [Fact]
+        public void FindingAndTechnologiesReachTheServer()
+        {
+            var application = CreateApplication("orders", out _);
+            var config = (Config)Config.Instance;
+            var serverInfo = new AzureAppServiceServerInfo(config, new EnvironmentWrap());
+            var finding = new FindingDTM { RuleId = "compilation-debug", Hash = 42, ApplicationName = application.AppName };
+            var activity = new AppActivityRequestJson { Inventory = new InventoryActivity { Technologies = new List<string> { "ASP.NET" }, ActivityDurationMs = 1000 }, MillisecondsSinceLastUpdate = 1000 };
+
+            using (var communication = CreateCommunication(config))
+            {
+                System.Threading.Tasks.Task.WaitAll(
+                    communication.SendRequest(new TraceRequest(serverInfo, application, finding)),
+                    communication.SendRequest(new AppActivityRequest(serverInfo, application, activity)));
+            }
+            var sent = Directory.GetFiles(_messages).Select(File.ReadAllText).ToList();
+            Assert.Contains(sent, m => m.Contains("/Telrario/api/ng/traces") && m.Contains("compilation-debug"));
+            Assert.Contains(sent, m => m.Contains("/Telrario/api/ng/activity/application") && m.Contains("ASP.NET"));
         }
 
         private LocalClientApplicationInfo CreateApplication(string name, out TeamServerResponse response)
