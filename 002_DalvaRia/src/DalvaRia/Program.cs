@@ -206,7 +206,7 @@ namespace DalvaRia
             }
             else
             {
-                teamServer = new FakeTeamServerClient(null);
+                teamServer = new NordaRel.FakeTeamServerClient(null);
             }
             return teamServer;
         }
