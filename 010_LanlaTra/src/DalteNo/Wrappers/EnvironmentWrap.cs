@@ -3,7 +3,7 @@ using System.Collections;
 
 namespace DalteNo.Wrappers
 {
-    public class EnvironmentWrap : IEnvironmentWrap
+    public class EnvironmentWrap : IEnvironmentWrap, IEnvironment
     {
         /// <summary>
         /// Unknown %NAME% references are left unchanged in the result.

@@ -21,7 +21,7 @@ namespace DalteNo.Autofac.Conventions
             // may map to only one default implementation.
             _defaultImplementations = enumerable.ToDictionary(x => x.Key, x => x.Value);
         }
-        public IEnumerable<IComponentRegistration> RegistrationsFor(Service service, Func<Service, IEnumerable<IComponentRegistration>> registrationAccessor)
+        public IEnumerable<IComponentRegistration> RegistrationsFor(Service service, Func<Service, IEnumerable<ServiceRegistration>> registrationAccessor)
         {
             if (registrationAccessor == null)
                 throw new ArgumentNullException(nameof(registrationAccessor));
