@@ -4,6 +4,7 @@ using DalteNo.TeamServerMessages.Protect;
 using System;
 using DalteNo.TeamServerMessages.Protect.Syslog;
 using DalteNo.Configurations.Enums;
+using StackTraceConfiguration = DalteNo.CommonConfig.Enums.StackTraceConfiguration;
 
 namespace DalteNo.CommonConfig.Util
 {
@@ -87,7 +88,7 @@ namespace DalteNo.CommonConfig.Util
 			{
 				return ProtectionMode.OFF;
 			}
-			Utilities.Logging.LogError(() => string.Format("Did not recognize value for Protect rule mode: {0}.  Using default setting {1}", setting, defaultValue));
+			Logs.Logging.LogError(() => string.Format("Did not recognize value for Protect rule mode: {0}.  Using default setting {1}", setting, defaultValue));
 			return defaultValue;
 		}
 

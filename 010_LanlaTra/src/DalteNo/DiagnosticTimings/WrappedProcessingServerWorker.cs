@@ -1,6 +1,7 @@
 using System.Threading;
 using System.Threading.Tasks;
 using DalteNo.Processing;
+using StackExchange.Profiling;
 
 namespace DalteNo.DiagnosticTimings
 {

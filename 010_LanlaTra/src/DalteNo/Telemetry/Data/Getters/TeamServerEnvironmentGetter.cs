@@ -1,5 +1,6 @@
 using System;
 using System.Text.RegularExpressions;
+using DalteNo.Configurations;
 
 namespace DalteNo.Telemetry.Data.Getters
 {
