@@ -3,7 +3,7 @@ using System.Collections.Generic;
 using System.Linq;
 using DalteNo.Configurations;
 using DalteNo.Logs;
-using DalteNo.TeamServerMessages.ServerStartup;
+using DalteNo.TeamServerMessages;
 using LanlaTra.Instrumentation.Policy.Dataflow;
 using LanlaTra.Instrumentation.Policy.Tech;
 using LanlaTra.Instrumentation.Policy.Protect;
@@ -24,7 +24,7 @@ namespace LanlaTra.Instrumentation.Policy
         /// <summary>
         /// Configuration that is updated to include any new rules sent by TS on each assessment policy update.
         /// </summary>
-        private readonly Common.Configurations.IConfiguration _config;
+        private readonly DalteNo.Configurations.IConfiguration _config;
 
         /// <summary>
         /// Used to generate a ControlRule appropriate to the TS sanitizer and validator entries.
@@ -32,7 +32,7 @@ namespace LanlaTra.Instrumentation.Policy
         /// </summary>
         private readonly IControlRuleBuilder _controlRuleBuilder;
 
-        public TeamServerRulesHelper(Common.Configurations.IConfiguration config, IControlRuleBuilder controlRuleBuilder)
+        public TeamServerRulesHelper(DalteNo.Configurations.IConfiguration config, IControlRuleBuilder controlRuleBuilder)
         {
             _config = config;
             _controlRuleBuilder = controlRuleBuilder;
@@ -217,7 +217,7 @@ namespace LanlaTra.Instrumentation.Policy
                 {
                     // A null rule list is stored as an empty list, which makes the new entry apply
                     // to all rules.
-                    var newValidatorEntry = new ControlRuleEntry(ControlType.CustomValidator, tsValidator.Api, tsValidator.Rules ?? Array.Empty<string>().ToList());
+                    var newValidatorEntry = new ControlRuleEntry(ControlType.Validator, tsValidator.Api, tsValidator.Rules ?? Array.Empty<string>().ToList());
                     consolidatedValidators.Add(newValidatorEntry.ControlApi, newValidatorEntry);
                     Logger.Debug(() => $"AggregateValidators - Created ControlRuleEntry of sanitizer with API: '{newValidatorEntry.ControlApi}' rule: '{string.Join(",", newValidatorEntry.Rules)}'.");
                     continue;
@@ -287,7 +287,7 @@ namespace LanlaTra.Instrumentation.Policy
                 {
                     // A null rule list is stored as an empty list, which makes the new entry apply
                     // to all rules.
-                    var newSanitizerEntry = new ControlRuleEntry(ControlType.CustomSanitizer, tsSanitizer.Api, tsSanitizer.Rules ?? Array.Empty<string>().ToList());
+                    var newSanitizerEntry = new ControlRuleEntry(ControlType.Sanitizer, tsSanitizer.Api, tsSanitizer.Rules ?? Array.Empty<string>().ToList());
                     consolidatedSanitizers.Add(tsSanitizer.Api, newSanitizerEntry);
                     Logger.Debug(() => $"AggregateSanitizers - Created ControlRuleEntry with API: '{tsSanitizer.Api}' rule: '{string.Join(",", tsSanitizer.Rules ?? new List<string>())}'.");
                     continue;

@@ -1,6 +1,7 @@
 using DalteNo.Policy.Dataflow;
 using LanlaTra.Model.Trace;
-using LanlaTra.Sensors.DataFlow;
+using LanlaTra.Instrumentation;
+using LanlaTra.Product.Assess.Dataflow.Source.Cancellation;
 
 namespace LanlaTra.Assess.DataFlow.Source.Cancellation
 {
@@ -18,7 +19,7 @@ namespace LanlaTra.Assess.DataFlow.Source.Cancellation
             _stackTraceCache = stackTraceCache;
         }
 
-        public bool ShouldCancelSource(ref DataFlowContext context)
+        public bool ShouldCancelSource(ref DataflowContext context)
         {
             var stackTrace = context.GetStackTrace(_stackTraceCache);
 

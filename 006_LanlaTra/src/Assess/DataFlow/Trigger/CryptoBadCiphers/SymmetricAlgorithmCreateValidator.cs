@@ -3,9 +3,11 @@ using System.Collections.Concurrent;
 using System.Collections.Generic;
 using DalteNo.Logs;
 using DalteNo.Utilities;
-using LanlaTra.Assess.DataFlow.Tracking;
-using LanlaTra.Policy.Dataflow;
-using LanlaTra.Sensors.DataFlow;
+using LanlaTra.Product.Assess.Dataflow.Tracking;
+using LanlaTra.Product.Assess.Dataflow.Trigger;
+using LanlaTra.Instrumentation.Policy.Dataflow;
+using LanlaTra.Instrumentation;
+using LanlaTra.Product.Assess.Dataflow.Trigger.CryptoBadCiphers;
 
 namespace LanlaTra.Assess.DataFlow.Trigger.CryptoBadCiphers;
 
@@ -38,7 +40,7 @@ public class SymmetricAlgorithmCreateValidator : ISymmetricAlgorithmCreateValida
         _resultCache = new ConcurrentDictionary<string, bool>(StringComparer.Ordinal);
     }
 
-    public bool IsSatisfied(TriggerRule rule, ref DataFlowContext context, TrackingContext tracking)
+    public bool IsSatisfied(TriggerRule rule, ref DataflowContext context, TrackingContext tracking)
     {
         // One argument is the requested name, while no arguments means the parameterless overload,
         // cached under a fixed key. Any other argument count never matches.

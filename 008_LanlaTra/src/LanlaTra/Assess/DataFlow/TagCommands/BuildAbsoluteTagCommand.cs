@@ -1,8 +1,9 @@
 using System;
 using LanlaTra.Model.Trace;
-using LanlaTra.Policy.Dataflow;
-using LanlaTra.Sensors.DataFlow;
-using LanlaTra.Assess.DataFlow.Tracking;
+using LanlaTra.Instrumentation.Policy.Dataflow;
+using LanlaTra.Instrumentation;
+using LanlaTra.Product.Assess.Dataflow.TagCommands;
+using LanlaTra.Product.Assess.Dataflow.Tracking;
 namespace LanlaTra.Assess.DataFlow.TagCommands;
 
 public class BuildAbsoluteTagCommand : ITagCommand
@@ -14,7 +15,7 @@ public class BuildAbsoluteTagCommand : ITagCommand
         _sources = sources;
     }
 
-    public TagRanges? Execute(ref DataFlowContext context, TrackingContext tracking)
+    public TagRanges? Execute(ref DataflowContext context, TrackingContext tracking)
     {
         var returnData = context.ReturnObject as string;
         var returnString = returnData;

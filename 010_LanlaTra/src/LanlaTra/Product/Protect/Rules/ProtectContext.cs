@@ -1,5 +1,4 @@
 using DalteNo.TeamServerMessages.ApplicationActivity;
-using LanlaTra.Product.Protect.Agents;
 using LanlaTra.Product.Protect.Rules.Xxe;
 using LanlaTra.Product.Protect.VirtualPatches;
 using System.Collections.Concurrent;
@@ -7,6 +6,7 @@ using DalteNo.Utilities;
 using System.Collections.Generic;
 using System.Net;
 using DalteNo.TeamServerMessages.AppCreate;
+using LanlaTra.Protect.VirtualPatches;
 
 namespace LanlaTra.Product.Protect.Rules
 {
@@ -176,6 +176,20 @@ namespace LanlaTra.Product.Protect.Rules
 
         /// <inheritdoc />
         public void AddOrUpdateMetadata(string key, object obj) => _metadata.AddOrUpdate(key, obj);
+
+        public bool TryGetMetadata(string key, out object result) => _metadata.TryGetValue(key, out result);
+
+        public bool TryGetMetadata<T>(string key, out T result)
+        {
+            if (_metadata.TryGetValue(key, out var value) && value is T typed)
+            {
+                result = typed;
+                return true;
+            }
+
+            result = default;
+            return false;
+        }
 
         /// <inheritdoc />
         public bool HasInput(string ruleId, UserInputType inputType, string inputValue)

@@ -1,7 +1,8 @@
-using LanlaTra.Protect.Rules.Evaluators;
+using LanlaTra.Product.Protect.Rules.Evaluators;
 using System;
 using System.Text.RegularExpressions;
 using System.Threading;
+using LanlaTra.Product.Protect.Rules.Evaluators;
 
 namespace LanlaTra.Protect.Rules.Xss.Evaluator.Searchers
 {

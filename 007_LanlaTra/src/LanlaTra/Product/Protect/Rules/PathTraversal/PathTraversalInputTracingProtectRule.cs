@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using DalteNo.Configurations;
-using DalteNo.Exceptions;
 using DalteNo.Logs;
 using DalteNo.Serialization;
 using DalteNo.TeamServerMessages.ApplicationActivity;
@@ -15,6 +14,8 @@ using LanlaTra.Product.Shared;
 using LanlaTra.Utilities;
 using Newtonsoft.Json.Linq;
 using NLog;
+using DalteNo.TeamServerMessages;
+using LanlaTra.Plugins.Rasp;
 
 namespace LanlaTra.Product.Protect.Rules.PathTraversal
 {

@@ -3,11 +3,11 @@ using System.Linq;
 using DalteNo.Policy;
 using DalteNo.Policy.Dataflow;
 using LanlaTra.Instrumentation;
+using DataPointer = LanlaTra.Instrumentation.DataPointer;
 using LanlaTra.Instrumentation.Actions;
 using LanlaTra.Instrumentation.Policy.Dataflow;
 using LanlaTra.Model.Trace;
 using LanlaTra.Product.Assess.Dataflow.Propagation;
-using LanlaTra.Product.Assess.Dataflow.Tracing;
 using LanlaTra.Product.Assess.Dataflow.Tracking;
 
 namespace LanlaTra.Product.Assess.Dataflow.TagCommands

@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using DalteNo.Configurations;
-using DalteNo.Extensions;
 using DalteNo.Logs;
 using DalteNo.Serialization;
 using DalteNo.TeamServerMessages.ApplicationActivity;
@@ -14,6 +13,7 @@ using LanlaTra.Product.Shared;
 using LanlaTra.Utilities;
 using Newtonsoft.Json.Linq;
 using NLog;
+using DalteNo.TeamServerMessages;
 
 namespace LanlaTra.Product.Protect.Rules.PathTraversal
 {

@@ -2,15 +2,16 @@ namespace LanlaTra.Product.Assess.Dataflow.Trigger.Ssrf
 {
     using System.Linq;
     using System.Text.RegularExpressions;
-    using Common.Logs;
+    using DalteNo.Logs;
     using LanlaTra.Instrumentation.Policy.Dataflow;
 
     using NLog;
 
-    using Sensors.Model.Http;
-    using Sensors.Model.Trace;
+    using LanlaTra.Model.Http;
+    using LanlaTra.Model.Trace;
 
-    using Common.Policy.Dataflow;
+    using DalteNo.Policy.Dataflow;
+    using ObjectPattern = LanlaTra.Instrumentation.Policy.Dataflow.ObjectPattern;
 
     /// <inheritdoc />
     /// <summary>

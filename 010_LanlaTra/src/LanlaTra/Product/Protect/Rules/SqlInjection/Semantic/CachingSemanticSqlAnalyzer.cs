@@ -1,6 +1,7 @@
 using DalteNo.Telemetry.Data.Counters.Implementations;
 using DalteNo.Utilities.Caching;
 using LanlaTra.Product.Protect.Rules.SqlInjection.Semantic.Models;
+using DalteNo.Telemetry.Metrics.Counters.Implementations;
 
 namespace LanlaTra.Product.Protect.Rules.SqlInjection.Semantic;
 
@@ -8,7 +9,7 @@ public class CachingSemanticSqlAnalyzer : ISemanticSqlAnalyzer {
 
 	private const string Null = "<null>";
 
-	private static readonly NLog.ILogger Logger = Common.Logs.NLogManager.CreateLogger(nameof(CachingSemanticSqlAnalyzer));
+	private static readonly NLog.ILogger Logger = DalteNo.Logs.NLogManager.CreateLogger(nameof(CachingSemanticSqlAnalyzer));
 
 	private readonly ISemanticSqlAnalyzer _analyzer;
 	/// <summary>
