@@ -17,7 +17,7 @@ namespace DalteNo.IO
     /// <summary>
     /// Raises ScheduledEvent every interval on a PeriodicActionRunner until stopped or disposed.
     /// </summary>
-    public class PeriodicTimerEventScheduler : IEventScheduler
+    public class PeriodicTimerEventScheduler : IEventScheduler, IPeriodicTimerEventScheduler
     {
         /// <summary>
         /// One shared, field-less instance serves every raise, avoiding an allocation per tick.

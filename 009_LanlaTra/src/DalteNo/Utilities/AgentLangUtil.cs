@@ -10,5 +10,10 @@ namespace DalteNo.Utilities {
 			// Core.
 			return (runtimeUtil.NetCore ? "dotnet-core" : ".NET");
 		}
+
+		public string GetUserAgentProductName() {
+			// Product name of the User-Agent header the server clients send, by runtime.
+			return (runtimeUtil.NetCore ? "TelrarioNetCoreAgent" : "JalsaTixAgent");
+		}
 	}
 }
