@@ -1,4 +1,5 @@
 using Autofac;
+using DalteNo.Autofac;
 using DalteNo.Autofac.Conventions;
 using LanlaTra.Product.Protect.Rules.SqlInjection.Semantic;
 using LanlaTra.Product.Protect.Rules.SqlInjection.Semantic.Dialects;

@@ -1,4 +1,5 @@
 using Autofac;
+using DalteNo.Autofac;
 using DalteNo.Autofac.Conventions;
 using LanlaTra.Instrumentation;
 using LanlaTra.Instrumentation.DiagnosticTimings;
