@@ -72,5 +72,33 @@ namespace Telrario.Agent.Tests.CoreInfra
                 }
             }
         }
+
+        [Fact]
+        public async Task Agent_listener_receives_a_request_and_answers_on_the_same_connection()
+        {
+            var builder = new ContainerBuilder();
+            builder.RegisterModule(new IpcModule());
+            using (var container = builder.Build())
+            {
+                var listener = container.Resolve<IpcServerListener>();
+                var accepting = listener.Accept();
+
+                using (var client = await container.Resolve<IIpcClient>().Connect(listener.ServerId))
+                using (var server = await accepting)
+                {
+                    var request = new IpcRequestMessage(Guid.NewGuid(), "v1/ping", null, new byte[] { 1, 2 });
+                    await client.Write(request, default);
+
+                    var received = Assert.IsType<SuccessfulIpcServerReceiveResult>(await server.Receive());
+                    Assert.Equal("v1/ping", received.Message.Path);
+                    Assert.Equal(new byte[] { 1, 2 }, received.Message.Content);
+
+                    await server.Send(new IpcResponseMessage(received.Message.MessageId, 200, null, new byte[] { 3 }));
+                    var response = await client.Read(default);
+                    Assert.Equal(request.MessageId, response.MessageId);
+                    Assert.Equal(200, response.StatusCode);
+                }
+            }
+        }
     }
 }
