@@ -18,6 +18,7 @@ using Newtonsoft.Json.Linq;
 using NLog;
 using LanlaTra.Plugins.Rasp;
 using DatabaseType = LanlaTra.Plugins.Rasp.DatabaseType;
+using ProtectSearcherSettings = DalteNo.TeamServerMessages.Protect.ProtectSearcherSettings;
 
 namespace LanlaTra.Product.Protect.Rules.SqlInjection
 {
@@ -336,7 +337,7 @@ namespace LanlaTra.Product.Protect.Rules.SqlInjection
 
             var attackResult = shouldBlock ? RuleAttackResult.EXPLOITED : RuleAttackResult.ATTEMPTED;
 
-            _sampleRecorder.RecordSample(protectInfo, Id, sample, attackResult, infilteredSample: true);
+            _sampleRecorder.RecordSample(protectInfo, Id, sample, attackResult, true);
         }
 
         private static AbstractSqlScanner GetScanner(DatabaseType type)
