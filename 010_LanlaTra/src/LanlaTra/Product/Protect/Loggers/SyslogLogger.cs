@@ -332,8 +332,8 @@ namespace LanlaTra.Product.Protect.Loggers
 
         SyslogSeverity SyslogSeverityValueOrDefault(SyslogSeverity connectionType, SyslogSeverity defaultValue)
         {
-            // The parameter holds a severity despite its name. None means "not configured".
-            return connectionType != SyslogSeverity.None ? connectionType : defaultValue;
+            // The parameter holds a severity despite its name. Unknown means "not configured".
+            return connectionType != SyslogSeverity.Unknown ? connectionType : defaultValue;
         }
 
         public void Dispose()

@@ -60,7 +60,7 @@ namespace LanlaTra.Product.Protect.Loggers
 
             var severity = logEvent.Properties.ContainsKey("syslog-severity")
                 ? (SyslogSeverity)logEvent.Properties["syslog-severity"]
-                : SyslogSeverity.Informational;
+                : SyslogSeverity.Info;
             var facility =
                 logEvent.Properties.ContainsKey(
                     "syslog-facility")
