@@ -14,7 +14,7 @@ namespace LanlaTra.Product.Assess.Reporting.Conversion
     public class EventConverter
     {
         private readonly IConfiguration _config;
-        private AssessEventDetail _assessEventDetail;
+        private AssessEventDetail _assessEventDetail = AssessEventDetail.Undefined;
         private const string _at = "@";
         public EventConverter(IConfiguration config)
         {
@@ -41,8 +41,8 @@ namespace LanlaTra.Product.Assess.Reporting.Conversion
         private AssessEventDetail GetAssessEventDetail()
         {
             // The configured detail is read once and cached. If the configuration itself yields
-            // Unknown, it is read again on every call.
-            if (_assessEventDetail == AssessEventDetail.Unknown)
+            // Undefined, it is read again on every call.
+            if (_assessEventDetail == AssessEventDetail.Undefined)
             {
                 _assessEventDetail = _config.GetValue<AssessEventDetail>("assess.event_detail");
             }
@@ -145,7 +145,7 @@ namespace LanlaTra.Product.Assess.Reporting.Conversion
             // Only events whose type is the enum default carry input sources, and only when a
             // source type or a non-empty source name is known.
             if (se.EventType == default(SensorEventType) &&
-                (se.InputOriginSourceType != SourceType.UNKNOWN || !string.IsNullOrEmpty(se.InputOriginSourceName)))
+                (se.InputOriginSourceType != InputOriginSourceType.UNKNOWN || !string.IsNullOrEmpty(se.InputOriginSourceName)))
             {
                 newEvent.EventSources = new List<EventSourceDTM>()
                 {
