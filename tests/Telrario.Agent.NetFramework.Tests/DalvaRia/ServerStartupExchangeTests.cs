@@ -1,11 +1,7 @@
 using System;
 using System.Collections.Generic;
-using System.Diagnostics;
 using System.IO;
 using System.Linq;
-using System.Net;
-using System.Net.Sockets;
-using System.Threading;
 using DalteNo.CommonConfig;
 using DalteNo.CommonConfig.Providers;
 using DalteNo.SensorsMessages;
@@ -29,39 +25,11 @@ namespace Telrario.Agent.NetFramework.Tests.DalvaRia
     /// </summary>
     public class ServerStartupExchangeTests : IDisposable
     {
-        private readonly string _messages = Path.Combine(Path.GetTempPath(), "dalvaria-ts-" + Guid.NewGuid().ToString("N"));
-        private readonly int _port;
-        private readonly string _settings = Path.Combine(Path.GetTempPath(), "dalvaria-ts-" + Guid.NewGuid().ToString("N") + ".json");
-        private readonly Process _standIn;
-
-        public ServerStartupExchangeTests()
-        {
-            var listener = new TcpListener(IPAddress.Loopback, 0);
-            listener.Start();
-            _port = ((IPEndPoint)listener.LocalEndpoint).Port;
-            listener.Stop();
-
-            string root = AppDomain.CurrentDomain.BaseDirectory;
-            while (!File.Exists(Path.Combine(root, "Security.sln")))
-            {
-                root = Path.GetDirectoryName(root.TrimEnd(Path.DirectorySeparatorChar));
-            }
-            string dll = Directory.GetFiles(Path.Combine(root, "stubs", "TeamServer", "bin"), "TeamServer.StandIn.dll", SearchOption.AllDirectories).First();
-            // The stand-in answers 409 to an application named "archived".
-            File.WriteAllText(_settings, File.ReadAllText(Path.Combine(root, "stubs", "TeamServer", "settings.json")).Replace("\"archivedApplications\": []", "\"archivedApplications\": [\"archived\"]"));
-            _standIn = Process.Start(new ProcessStartInfo("dotnet", $"\"{dll}\" --port {_port} --messages \"{_messages}\" --settings \"{_settings}\"") { UseShellExecute = false });
-            for (int i = 0; i < 100 && !Listening(); i++)
-            {
-                Thread.Sleep(200);
-            }
-        }
+        private readonly StandIn _standIn = new StandIn();
 
         public void Dispose()
         {
-            _standIn.Kill();
-            _standIn.WaitForExit();
-            Directory.Delete(_messages, true);
-            File.Delete(_settings);
+            _standIn.Dispose();
         }
 
         [Fact]
@@ -78,7 +46,7 @@ namespace Telrario.Agent.NetFramework.Tests.DalvaRia
                 var features = Assert.IsType<ServerFeatureConfig>(response.TsObject);
                 Assert.True(features.Success);
             }
-            var sent = Directory.GetFiles(_messages).Select(File.ReadAllText).Single();
+            var sent = _standIn.Received.Single();
             Assert.Contains("/Telrario/api/ng/servers/", sent);
             Assert.Contains("\"API-Key\":\"key\"", sent);
         }
@@ -118,7 +86,7 @@ namespace Telrario.Agent.NetFramework.Tests.DalvaRia
                     communication.SendRequest(new TraceRequest(serverInfo, application, finding)),
                     communication.SendRequest(new AppActivityRequest(serverInfo, application, activity)));
             }
-            var sent = Directory.GetFiles(_messages).Select(File.ReadAllText).ToList();
+            var sent = _standIn.Received;
             Assert.Contains(sent, m => m.Contains("/Telrario/api/ng/traces") && m.Contains("compilation-debug"));
             Assert.Contains(sent, m => m.Contains("/Telrario/api/ng/activity/application") && m.Contains("ASP.NET"));
         }
@@ -141,7 +109,7 @@ namespace Telrario.Agent.NetFramework.Tests.DalvaRia
             {
                 new InternalCodeConfigProvider(Path.GetTempPath(), new Dictionary<string, string>
                 {
-                    { "api.url", $"http://127.0.0.1:{_port}" },
+                    { "api.url", _standIn.Url },
                     { "api.api_key", "key" },
                     { "api.user_name", "user" },
                     { "api.service_key", "service" },
@@ -154,22 +122,6 @@ namespace Telrario.Agent.NetFramework.Tests.DalvaRia
         private static TeamServerCommunication CreateCommunication(Config config)
         {
             return new TeamServerCommunication(new WriteTeamServerRequestLogToNormalLog(config), new WriteTeamServerConnectionStatusToNormalLog(), config, ".NET");
-        }
-
-        private bool Listening()
-        {
-            try
-            {
-                using (var client = new TcpClient())
-                {
-                    client.Connect(IPAddress.Loopback, _port);
-                    return true;
-                }
-            }
-            catch (SocketException)
-            {
-                return false;
-            }
         }
     }
 }
