@@ -1,11 +1,14 @@
 using System;
+using System.Collections.Generic;
 using System.IO;
+using System.Linq;
+using System.Text;
 using Xunit;
 
 namespace Telrario.Agent.NetFramework.Tests.DalvaRia
 {
     /// <summary>
-    /// DalvaRia's command-line paths that need no server: each run as its own process.
+    /// DalvaRia's commands, each run as its own process the way the hosting side runs it.
     /// </summary>
     public class ProgramTests : IDisposable
     {
@@ -27,6 +30,53 @@ namespace Telrario.Agent.NetFramework.Tests.DalvaRia
             Assert.Equal(500, DalvaRiaRunner.Run(_dir, null, "ProfilerStatus", "Running"));
             var status = File.ReadAllText(Path.Combine(_dir, "CurrentStatus.txt"));
             Assert.EndsWith(",Running", status);
+        }
+
+        [Fact]
+        public void ServerStartupWritesThePolicyAndServerConfigAsUtf16()
+        {
+            using (var standIn = new StandIn())
+            {
+                var outFile = Path.Combine(_dir, "out.txt");
+                Assert.Equal(0, DalvaRiaRunner.Run(_dir, ServerSettings(standIn), "ServerStartup", outFile, "/srv/w3wp.exe", "CLR4"));
+
+                var bytes = File.ReadAllBytes(outFile);
+                Assert.Equal(new byte[] { 0xFF, 0xFE }, bytes.Take(2).ToArray());
+                var text = Encoding.Unicode.GetString(bytes, 2, bytes.Length - 2);
+                Assert.StartsWith("<", text);
+                Assert.Contains(standIn.Received, m => m.Contains("/Telrario/api/ng/servers/"));
+            }
+        }
+
+        [Fact]
+        public void FileAnalysisSendsAFindingPerRuleHitAndTheTechnologies()
+        {
+            using (var standIn = new StandIn())
+            {
+                var app = Directory.CreateDirectory(Path.Combine(_dir, "site")).FullName;
+                File.WriteAllText(Path.Combine(app, "web.config"), "<configuration><system.web><compilation debug=\"true\" /></system.web></configuration>");
+                // On Linux the fixed path d:\local\Config\applicationHost.config is a file name in the working directory.
+                File.WriteAllText(Path.Combine(_dir, @"d:\local\Config\applicationHost.config"),
+                    "<configuration><system.applicationHost><sites><site name=\"s\"><application path=\"/\"><virtualDirectory path=\"/\" physicalPath=\"" + app + "\" /></application></site></sites></system.applicationHost></configuration>");
+
+                Assert.Equal(0, DalvaRiaRunner.Run(_dir, ServerSettings(standIn), "FileAnalysis", "/srv/w3wp.exe", "/", app, "site", "site", "", ""));
+
+                Assert.Contains(standIn.Received, m => m.Contains("/Telrario/api/ng/applications/create"));
+                Assert.Contains(standIn.Received, m => m.Contains("/Telrario/api/ng/traces") && m.Contains("compilation-debug"));
+                Assert.Contains(standIn.Received, m => m.Contains("/Telrario/api/ng/activity/application"));
+            }
+        }
+
+        private static Dictionary<string, string> ServerSettings(StandIn standIn)
+        {
+            return new Dictionary<string, string>
+            {
+                { "TELRARIO__API__URL", standIn.Url },
+                { "TELRARIO__API__API_KEY", "key" },
+                { "TELRARIO__API__USER_NAME", "user" },
+                { "TELRARIO__API__SERVICE_KEY", "service" },
+                { "TELRARIO__AGENT__DOTNET__SECRET__SHOULD_CONNECT", "true" }
+            };
         }
 
         [Fact]
