@@ -12,6 +12,12 @@ namespace Telrario.Agent.NetFramework.Tests.DalvaRia
     /// </summary>
     public class ProgramTests : IDisposable
     {
+        /// <summary>
+        /// The program exits with 500 when it has no result; POSIX keeps only the low 8 bits of an
+        /// exit code, so under Mono on Linux that arrives as 244.
+        /// </summary>
+        private static readonly int NoResult = Environment.OSVersion.Platform == PlatformID.Unix ? 500 & 0xFF : 500;
+
         private readonly string _dir = Path.Combine(Path.GetTempPath(), "dalvaria-" + Guid.NewGuid().ToString("N"));
 
         public ProgramTests()
@@ -27,7 +33,7 @@ namespace Telrario.Agent.NetFramework.Tests.DalvaRia
         [Fact]
         public void ProfilerStatusWritesCurrentStatusAndExits500()
         {
-            Assert.Equal(500, DalvaRiaRunner.Run(_dir, null, "ProfilerStatus", "Running"));
+            Assert.Equal(NoResult, DalvaRiaRunner.Run(_dir, null, "ProfilerStatus", "Running"));
             var status = File.ReadAllText(Path.Combine(_dir, "CurrentStatus.txt"));
             Assert.EndsWith(",Running", status);
         }
@@ -82,7 +88,7 @@ namespace Telrario.Agent.NetFramework.Tests.DalvaRia
         [Fact]
         public void UnknownCommandExits500()
         {
-            Assert.Equal(500, DalvaRiaRunner.Run(_dir, null, "Frobnicate"));
+            Assert.Equal(NoResult, DalvaRiaRunner.Run(_dir, null, "Frobnicate"));
         }
 
         [Fact]
