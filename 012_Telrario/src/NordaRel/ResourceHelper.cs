@@ -6,6 +6,8 @@ using DalteNo.CommonConfig;
 using DalteNo.TeamServerMessages;
 using DalteNo.Utilities;
 using Newtonsoft.Json;
+using BotBlockDefinition = DalteNo.TeamServerMessages.Protect.BotBlockDefinition;
+using DalteNo.Logs;
 
 namespace NordaRel
 {
