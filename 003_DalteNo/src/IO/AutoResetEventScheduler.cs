@@ -60,6 +60,20 @@ namespace DalteNo.IO
             }
         }
 
+        /// <summary>
+        /// Ends the chain of waits: a callback already running returns early and no further event
+        /// is raised; the wait event itself is closed by Dispose.
+        /// </summary>
+        public void Stop()
+        {
+            _isStopping = true;
+            if (_waitHandle != null)
+            {
+                _waitHandle.Unregister(_autoResetEvent);
+                _waitHandle = null;
+            }
+        }
+
         public void Dispose()
         {
             Dispose(true);
