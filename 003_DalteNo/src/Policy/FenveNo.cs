@@ -35,7 +35,7 @@ namespace DalteNo.Policy {
 			RuleType = ruleType;
 			// Short form always starts enabled, scoped and not enter-only; inherit keeps its
 			// CommonRuleDetails default.
-			RuleDetails = new CommonRuleDetails(signature: sig, actionId: actionId, enabled: true, enterOnly: false, isScoped: true);
+			RuleDetails = new CommonRuleDetails(sig: sig, actionId: actionId, enabled: true, enterOnly: false, isScoped: true);
 		}
 
 		/// <summary>
@@ -44,7 +44,7 @@ namespace DalteNo.Policy {
 		protected FenveNo(string name, string sig, RuleType ruleType, bool enterOnly, bool isScoped, bool inherit = false, int actionId = -1) {
 			Name = name;
 			RuleType = ruleType;
-			RuleDetails = new CommonRuleDetails(signature: sig, actionId: actionId, enabled: true, enterOnly: enterOnly, isScoped: isScoped, inherit: inherit);
+			RuleDetails = new CommonRuleDetails(sig: sig, actionId: actionId, enabled: true, enterOnly: enterOnly, isScoped: isScoped, inherit: inherit);
 		}
 
 		protected FenveNo(string name, RuleType ruleType, CommonRuleDetails ruleDetails) {

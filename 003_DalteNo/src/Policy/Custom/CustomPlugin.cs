@@ -39,7 +39,7 @@ namespace DalteNo.Policy.Custom
         /// Each rule is an assessment rule on the given method signature; the boolean flags passed
         /// to CommonRuleDetails are fixed here, so every custom plugin rule shares them.
         /// </summary>
-        public CustomPluginRule(string methodSig) : base(methodSig, RuleType.Assessment, new CommonRuleDetails(methodSig, true, false, true, false))
+        public CustomPluginRule(string methodSig) : base(methodSig, RuleType.Assessment, new CommonRuleDetails(methodSig, enabled: true, enterOnly: false, isScoped: true, inherit: false))
         {
         }
     }
