@@ -7,7 +7,8 @@
 //   activity with the "applicationSettings" of its settings file (settings.json); an application
 //   named in "archivedApplications" gets 409; an entry of "answers" ({"path", "status",
 //   "retryAfter"}) makes every request whose path starts with "path" get that status;
-// - preflight answers with the keys of the messages whose hash (data) it has not received yet, and
+// - preflight answers with the keys of the messages whose hash (the last comma-separated part of
+//   "data") it has not received as a trace's Report-Hash yet, and
 //   a '*' after a key when that message's application was not created yet;
 // - it keeps every message it received as one JSON file in its messages folder, and lists them at
 //   GET /stand-in/messages.
@@ -177,7 +178,7 @@ namespace TeamServer.StandIn
             var wanted = new List<string>();
             foreach (var entry in (body?["messages"] as JsonArray) ?? new JsonArray())
             {
-                string hash = entry?["data"]?.ToString();
+                string hash = entry?["data"]?.ToString()?.Split(',').Last();
                 if (hash != null && _reportHashes.Contains(hash))
                 {
                     continue;

@@ -3,16 +3,19 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Text.Json.Nodes;
+using DalteNo;
 using DalteNo.Configurations;
 using DalteNo.Configurations.Internals;
 using DalteNo.Configurations.Internals.Helpers;
 using DalteNo.Configurations.Internals.Translators;
 using DalteNo.Configurations.Internals.ValueConverters;
+using DalteNo.Configurations.Internals.ValueConverters.Enums;
 using DalteNo.Configurations.Internals.ValueOverriders;
 using DalteNo.Configurations.Internals.ValueProviders;
 using DalteNo.Configurations.Internals.ValueSources;
 using DalteNo.Configurations.Utilities;
 using DalteNo.Configurations.Validation;
+using PeriodicTimerEventScheduler = DalteNo.IO.PeriodicTimerEventScheduler;
 using DalteNo.Model;
 using DalteNo.TeamServerMessages;
 using DalteNo.Utilities;
@@ -55,7 +58,7 @@ namespace Telrario.Agent.Tests.TeamServer
             File.WriteAllText(Path.Combine(_directory, "telrario_security.yaml"),
                 "api:\n  url: " + url + "\n  api_key: test-key\n  user_name: agent\n  service_key: secret\n" + extraYaml);
             Configuration = BuildConfiguration();
-            AgentLangUtil = new AgentLangUtil(new RuntimeUtil(new ProcessWrap(), new EnvironmentWrap()));
+            AgentLangUtil = new DotNetLanguage();
             HttpClientFactory = new TeamServerHttpClientFactory(
                 Configuration,
                 new GlobalServicePointConfigurator(Configuration, new ServicePointManagerWrapper(), new TlsConfigHelper(Configuration)),
@@ -124,7 +127,8 @@ namespace Telrario.Agent.Tests.TeamServer
             });
             var converters = new ValueConvertersContainer(new IValueConverter[]
             {
-                new StringValueConverter(), new BoolValueConverter(), new IntValueConverter(), new ArrayValueConverter()
+                new StringValueConverter(), new BoolValueConverter(), new IntValueConverter(), new ArrayValueConverter(),
+                new ServerEnvironmentValueConverter(), new CertificateLocationValueConverter()
             });
             var keys = new KeyGenerator();
             var validator = new ConfigValidator(new ConfigKeySource(), converters, new CsvValidator(), new MetadataValidator(), keyMap, new TelrarioUrlValidator());
@@ -149,6 +153,17 @@ namespace Telrario.Agent.Tests.TeamServer
             public bool IsArchived { get; private set; }
 
             public void ArchiveApplication() => IsArchived = true;
+        }
+
+        /// <summary>
+        /// The agent's language as the .NET Framework agent names it (the runtime check lives in
+        /// DalteNo's RuntimeUtil).
+        /// </summary>
+        private sealed class DotNetLanguage : IAgentLangUtil
+        {
+            public string GetAgentLanguage() => ".NET";
+
+            public string GetUserAgentProductName() => "JalsaTixAgent";
         }
 
         private sealed class ServerInfo : IRequestServerInfo

@@ -117,7 +117,7 @@ namespace Telrario.TeamServer.RestEase
         {
             var wrapper = new SynchronousChainableStreamWriterWrapper(writer);
             wrapper.Append("Request (Start time: ").Append(startTime.ToString()).Append(", Correlation Id: ")
-                .Append(lastId.ToString()).Append(")")
+                .Append(lastId?.ToString()).Append(")")
             .AppendLine()
             .Append(requestMessage.Method.ToString()).Append(" ").Append(requestMessage.RequestUri.ToString())
                 .Append(" HTTP/").Append(requestMessage.Version.ToString())
