@@ -12,6 +12,7 @@ namespace LanlaTra.Product.Assess.Tests
     /// <summary>
     /// The response analysis rules through the analyzers the agent builds from them.
     /// </summary>
+    [Collection("environment")]
     public class ResponseAnalysisTests
     {
         private sealed class AspNetSessionCookie : ISessionCookieDetector

@@ -6,6 +6,7 @@ namespace LanlaTra.Product.Assess.Tests
     /// <summary>
     /// Routes as the route coverage keeps them: one per signature, handed out for reporting once.
     /// </summary>
+    [Collection("environment")]
     public class RouteCoverageTests
     {
         [Fact]
