@@ -16,6 +16,7 @@ using Telrario.TeamServer.Utilities;
 using DalteNo.Logs;
 using DalteNo.CommonConfig;
 using System.Diagnostics.CodeAnalysis;
+using HttpUtil = Telrario.TeamServer.Utilities.HttpUtil;
 
 namespace Telrario.TeamServer4
 {
@@ -250,7 +251,7 @@ namespace Telrario.TeamServer4
                 ObservedRoute = new ObservedRoute
                 {
                     SessionId = observedRoute.SessionId,
-                    Sources = observedRoute.Sources?.Select(s => new EventSource { Name = s.Name, Type = s.Type }).ToList() ?? new List<EventSource>(),
+                    Sources = observedRoute.Sources?.Select(s => new EventSource { Name = s.SourceName, Type = System.Text.RegularExpressions.Regex.Replace(s.SourceType.ToString(), "(?<=[a-z])(?=[A-Z])", "_").ToUpperInvariant() }).ToList() ?? new List<EventSource>(),
                     Signature = observedRoute.Signature,
                     Verb = observedRoute.Verb,
                     Url = observedRoute.Url

@@ -8,6 +8,7 @@ using Telrario.TeamServer.Http;
 using Telrario.TeamServer.Logs;
 using Telrario.TeamServer.Services;
 using DryIoc;
+using Telrario.TeamServer.Factories;
 
 namespace Telrario.TeamServer4.Registries
 {

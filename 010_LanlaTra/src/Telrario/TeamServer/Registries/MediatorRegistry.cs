@@ -1,4 +1,5 @@
 using Autofac;
+using DalteNo.Autofac;
 using DalteNo.Autofac.Conventions;
 using MediatR;
 
@@ -8,13 +9,9 @@ namespace Telrario.TeamServer.Registries
 	{
 		protected override void Load(ContainerBuilder builder)
 		{
-			// MediatR resolves handlers through this factory; resolving IComponentContext first
-			// gives a context that can still be used after registration returns.
-			builder.Register<ServiceFactory>(context =>
-			{
-				var ctx = context.Resolve<IComponentContext>();
-				return t => ctx.Resolve(t);
-			}).As<ServiceFactory>();
+			// MediatR (12) resolves handlers through an IServiceProvider; the resolving lifetime
+			// scope is one, and stays usable after registration returns.
+			builder.Register(context => (System.IServiceProvider)context.Resolve<ILifetimeScope>()).As<System.IServiceProvider>();
 
 			builder.RegisterType<Mediator>().As<IMediator>();
 
