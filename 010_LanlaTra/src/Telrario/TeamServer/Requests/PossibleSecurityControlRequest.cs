@@ -71,7 +71,7 @@ namespace Telrario.TeamServer.Requests
                     break;
                 }
 
-                string signature = methodSignature != null ? methodSignature.GetSignature(withNamespace: true) : null;
+                string signature = methodSignature != null ? methodSignature.GetSignature(forceRecalculation: true) : null;
                 return new PossibleSecurityControlDTM
                 {
                     ControlType = x.ControlType,
