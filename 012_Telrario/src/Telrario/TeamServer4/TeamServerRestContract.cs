@@ -3,7 +3,8 @@ using DalteNo.CommonConfig;
 using DalteNo.TeamServerMessages;
 using DalteNo.Utilities;
 using Telrario.TeamServer4.Http;
-using Telrario.TeamServer4.Logs;
+using Telrario.TeamServer;
+using Telrario.TeamServer.Logs;
 using Telrario.TeamServer.Clients.TeamServer.Models;
 using DalteNo.Logs;
 using Newtonsoft.Json;
@@ -54,21 +55,14 @@ namespace Telrario.TeamServer4
                                                         Encoding.UTF8,
                                                         "application/json");
 
-                RequestLogger requestLogger = new RequestLogger(mLog);
-                requestLogger.LogRequestInfo(httpRequest, httpClient, requestBody);
+                RequestLogger requestLogger = new RequestLogger(mLog, httpClient, false);
+                requestLogger.LogRequestInfo(httpRequest, Encoding.UTF8.GetBytes(requestBody));
 
                 // Send request to TeamServer as JSON
                 var response = await httpClient.SendAsync(httpRequest).ConfigureAwait(false);
 
-                string decodedAppName;
-                // The app name may arrive URL-safe base64 encoded; the log shows the decoded name
-                // when decoding succeeds and the raw value otherwise.
-                if (!TryBase64Decode(appName, out decodedAppName))
-                {
-                    decodedAppName = appName;
-                }
-
-                requestLogger.LogResponse(httpRequest, response, "ObservedRoute", decodedAppName);
+                requestLogger.LogResponse(null, httpRequest, Encoding.UTF8.GetBytes(requestBody), response,
+                    new TeamServerResponse { Status = response.IsSuccessStatusCode ? ResponseStatus.Success : ResponseStatus.Failure });
 
                 return response;
             }
