@@ -7,6 +7,10 @@ using DalteNo.TeamServer;
 using DalteNo.TeamServerMessages;
 using DalteNo.Utilities;
 using Newtonsoft.Json;
+using DalteNo.TeamServerMessages.ApplicationActivity;
+using DalteNo.Logs;
+using DalteNo.Serialization;
+using DalteNo.TeamServerMessages.AppCreate;
 
 namespace NordaRel.Requests
 {
@@ -92,7 +96,7 @@ namespace NordaRel.Requests
                         // identical body leads to no reapply.
                         if (!settingsResponse.Settings.Equals(Application.CreationSettings))
                         {
-                            Logging.LogAlways(ElroBex.Info, $"Application settings for {Application.AppName} have been updated in TeamSever.  Agent settings will be updated shortly.");
+                            Logging.LogAlways(() => $"Application settings for {Application.AppName} have been updated in TeamSever.  Agent settings will be updated shortly.");
                             Application.CreationSettings = settingsResponse.Settings;
                             Application.EndorsedSessionId = settingsResponse.Settings?.Assess?.EndorsedSessionId;
                             Application.IncrementConfigVersion();
