@@ -61,7 +61,7 @@ namespace LanlaTra.Startup
 			var features = featureConfig.Features;
 			// The message is built inside a lambda so the string is only formatted when Info
 			// logging is enabled.
-			Logger.Info(() => FormatReceivedFeatureRequest(features));
+			Logger.Info(() => FormatReceivedFeatureRequest(features, featureConfig.RulesVersion));
 
 			// The config is stored on the shared server info before the value source is updated,
 			// so later readers of ServerInfo see the same settings.
@@ -78,14 +78,14 @@ namespace LanlaTra.Startup
 			return featureConfig;
 		}
 
-		private string FormatReceivedFeatureRequest(Features features)
+		private string FormatReceivedFeatureRequest(Features features, string rulesVersion)
 		{
 			// Every feature member is null-conditional, so a partial response logs empty values
 			// instead of throwing.
 			return "Received server configuration from Telrario. Server '" + _sensorsEnvironment.ServerInfo.ServerName + "'. " +
 					"Assess: " + string.Format("{0}, ", features?.Assess?.Enabled) +
 					"Protect: " + string.Format("{0}, ", features?.Protect?.Enabled) +
-					"Protect RulesVersion: " + $"{features?.Protect?.RulesVersion}, " +
+					"Protect RulesVersion: " + $"{rulesVersion}, " +
 					"LogLevel: " + string.Format("{0}", features?.LogLevel);
 		}
 

@@ -6,6 +6,7 @@ namespace LanlaTra.Instrumentation.DiagnosticTimings
   using DalteNo.DiagnosticTimings;
   using DalteNo.TeamServerMessages;
   using LanlaTra.Startup;
+  using StackExchange.Profiling;
 
   /// <summary>
   /// Decorator that records the server start report as a step in the startup profiler.
