@@ -1,5 +1,6 @@
 using System;
 using DalteNo.DiagnosticTimings;
+using StackExchange.Profiling;
 
 namespace LanlaTra.Instrumentation.DiagnosticTimings
 {

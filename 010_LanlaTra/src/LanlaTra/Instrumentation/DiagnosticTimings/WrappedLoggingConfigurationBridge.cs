@@ -1,4 +1,5 @@
 using DalteNo.DiagnosticTimings;
+using StackExchange.Profiling;
 using DalteNo.Logs;
 
 namespace LanlaTra.Instrumentation.DiagnosticTimings

@@ -1,4 +1,5 @@
 using DalteNo.DiagnosticTimings;
+using StackExchange.Profiling;
 using LanlaTra.Instrumentation.Policy;
 using LanlaTra.Instrumentation.Profiler;
 

@@ -4,6 +4,7 @@ namespace LanlaTra.Instrumentation.DiagnosticTimings
 
   using global::DalteNo;
   using global::DalteNo.DiagnosticTimings;
+  using StackExchange.Profiling;
   /// <summary>
   /// Decorator that times startup of the wrapped processing server manager in the startup profiler;
   /// shutdown passes straight through with no step.

@@ -2,6 +2,7 @@ namespace LanlaTra.Instrumentation.DiagnosticTimings
 {
   using DalteNo;
   using DalteNo.DiagnosticTimings;
+  using StackExchange.Profiling;
   using LanlaTra.Startup;
 
   /// <summary>
