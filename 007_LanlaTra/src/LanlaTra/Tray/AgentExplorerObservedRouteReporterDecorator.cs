@@ -1,4 +1,5 @@
 using LanlaTra.Product.Assess.RouteCoverage;
+using LanlaTra.Diagnostics;
 using LanlaTra.Model;
 using System.Collections.Generic;
 

@@ -12,8 +12,6 @@ using DalteNo.SensorsMessages;
 using DalteNo.TeamServerMessages;
 using DalteNo.TeamServerMessages.AppCreate;
 using DalteNo.Utilities;
-using Telrario.Messaging;
-using LanlaTra.Configuration;
 using LanlaTra.Diagnostics;
 using LanlaTra.Instrumentation.Policy;
 using LanlaTra.Instrumentation.Profiler;
@@ -297,7 +295,7 @@ namespace LanlaTra.Startup
         /// Cancels all enqueued jobs for processing servers and asserts
         /// they have stopped processing before returning.
         /// </summary>
-        private void StopJobsWhenAgentIsDisabled(object sender, DisableAgentEventArgs e)
+        private void StopJobsWhenAgentIsDisabled(object sender, DalteNo.Processing.DisableAgentEventArgs e)
         {
             Logger.Info("Shutting down all processing servers because: " + e.Reason);
             _processingServerManager.Shutdown();

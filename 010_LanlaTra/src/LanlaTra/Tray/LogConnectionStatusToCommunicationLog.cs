@@ -1,5 +1,6 @@
 using DalteNo.Logs;
 using Telrario.TeamServer;
+using Telrario.TeamServer.Logs;
 using NLog;
 
 namespace LanlaTra.Tray

@@ -2,6 +2,7 @@ using System;
 using System.IO;
 using System.IO.Pipes;
 using DalteNo.Logs;
+using LanlaTra.Utilities;
 using NLog;
 
 namespace LanlaTra.Tray
