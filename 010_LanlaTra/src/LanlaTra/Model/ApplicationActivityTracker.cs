@@ -4,7 +4,7 @@ using DalteNo.Logs;
 using DalteNo.TeamServerMessages.AppUpdate;
 using DalteNo.TeamServerMessages.Protect;
 using DalteNo.Utilities;
-using LanlaTra.Common;
+using DalteNo.TeamServerMessages;
 using LanlaTra.Model.Http;
 using LanlaTra.Product.Assess.Findings;
 using LanlaTra.Product.Assess.RouteCoverage;

@@ -1,5 +1,4 @@
 using System;
-using LanlaTra.Product.Extensions;
 using DalteNo.TeamServerMessages.AppUpdate;
 using DalteNo.Utilities;
 using DalteNo.TeamServerMessages.ApplicationActivity;

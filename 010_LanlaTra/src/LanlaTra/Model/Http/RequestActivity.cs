@@ -1,8 +1,7 @@
 using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.Linq;
-using Telrario.AspNet.Shared.Extensions;
-using DalteNo.Agent.Providers;
+using DalteNo.TeamServerMessages;
 using DalteNo.TeamServerMessages.ApplicationActivity;
 using DalteNo.Utilities;
 using DalteNo.Wrappers;

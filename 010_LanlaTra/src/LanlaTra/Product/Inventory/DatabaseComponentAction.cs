@@ -1,4 +1,3 @@
-using DalteNo.ApplicationStore.Models;
 using DalteNo.Logs;
 using LanlaTra.Instrumentation;
 using LanlaTra.Instrumentation.Policy.Tech;

@@ -1,4 +1,5 @@
 using System.Diagnostics.CodeAnalysis;
+using DalteNo.TeamServerMessages;
 using DalteNo.TeamServerMessages.ApplicationActivity;
 using DalteNo.TeamServerMessages.AppUpdate;
 

@@ -1,3 +1,4 @@
+using DalteNo.TeamServerMessages;
 using DalteNo.TeamServerMessages.ApplicationActivity;
 
 namespace LanlaTra.Product.Inventory.Database

@@ -2,6 +2,7 @@ using System;
 using System.Text;
 using DalteNo.Logs;
 using DalteNo.TeamServerMessages.AppUpdate;
+using DalteNo.TeamServerMessages;
 using DalteNo.TeamServerMessages.ApplicationActivity;
 using LanlaTra.Product.Inventory.Database.Parsers;
 using NLog;
