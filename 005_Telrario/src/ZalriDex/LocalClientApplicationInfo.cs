@@ -7,6 +7,7 @@ namespace ZalriDex
     using DalteNo.TeamServer;
     using DalteNo.TeamServerMessages;
     using DalteNo.Wrappers;
+    using DalteNo.TeamServerMessages.AppCreate;
 
     /// <summary>
     /// Application description built from config values, with the name resolved from config, Azure
@@ -89,10 +90,10 @@ namespace ZalriDex
         public ApplicationStatus Status { get; set; }
 
         /// <summary>
-        /// Only applications with ACTIVE status are analyzed; any other status, including the
+        /// Only applications with ShouldBeAnalyzed status are analyzed; any other status, including the
         /// default, disables analysis.
         /// </summary>
-        public bool ShouldBeAnalyzed => Status == ApplicationStatus.ACTIVE;
+        public bool ShouldBeAnalyzed => Status == ApplicationStatus.ShouldBeAnalyzed;
 
         public string SessionId { get; set; }
 

@@ -15,7 +15,9 @@ using System.Net.Security;
 using DalteNo.Utilities;
 using NordaRel.Requests;
 using DalteNo.TeamServer;
-using NordaRel.ProtectResources;
+using ITeamServerRequestLog = Telrario.TeamServer.Logs.ITeamServerRequestLog;
+using Telrario.TeamServer4;
+using Telrario.TeamServer4.Http;
 
 namespace NordaRel.Http
 {
@@ -207,7 +209,7 @@ namespace NordaRel.Http
 
             if (ipHostInfo?.AddressList?.Length > 0 && !ipHostInfo.AddressList[0].Equals(_currentTeamServerIp))
             {
-                Logging.LogAlways(ElroBex.ERROR, "TeamServer DNS change detected. Refreshing connection.");
+                Logging.LogAlways(ElroBex.Error, "TeamServer DNS change detected. Refreshing connection.");
                 InitializeHttpClientFromConfig();
             }
         }
