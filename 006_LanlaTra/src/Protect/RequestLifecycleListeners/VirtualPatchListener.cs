@@ -9,6 +9,10 @@ using LanlaTra.Sensors.Loggers.Protect;
 using LanlaTra.Sensors.Model;
 using static DalteNo.Logs.Logging;
 using LanlaTra.Product.Protect;
+using DalteNo.TeamServerMessages.AppCreate;
+using LanlaTra.Product.Shared.BodyParsing;
+using LanlaTraNetFramework.Sensors;
+using ProtectSearcherSettings = DalteNo.TeamServerMessages.Protect.ProtectSearcherSettings;
 
 namespace LanlaTra.Protect.RequestLifecycleListeners
 {
