@@ -8,6 +8,7 @@ using DalteNo.Utilities;
 using Newtonsoft.Json;
 using BotBlockDefinition = DalteNo.TeamServerMessages.Protect.BotBlockDefinition;
 using DalteNo.Logs;
+using DalteNo.Serialization;
 
 namespace NordaRel
 {

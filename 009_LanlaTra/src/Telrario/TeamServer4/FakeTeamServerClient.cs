@@ -9,6 +9,7 @@ using Telrario.TeamServer.Requests;
 using Telrario.TeamServer;
 using DalteNo.TeamServerMessages.AppCreate;
 using DalteNo.TeamServerMessages.ServerStartup;
+using DalteNo.Serialization;
 
 namespace Telrario.TeamServer4
 {
