@@ -1,4 +1,5 @@
 using DalteNo.TeamServerMessages.AppUpdate;
+using LanlaTra.Product.Inventory.Database;
 using LanlaTra.Product.Inventory.Database.Parsers;
 using Xunit;
 
@@ -31,6 +32,16 @@ namespace Telrario.Agent.Tests.CoreInfra
         public void Connection_string_without_a_host_is_not_reported()
         {
             Assert.False(Parse(DatabaseConnectionType.SqlServer, "Initial Catalog=shop").Success);
+        }
+
+        [Fact]
+        public void Builder_reports_a_sql_server_component_with_vendor_and_url()
+        {
+            Assert.True(new DatabaseComponentBuilder().TryBuild(DatabaseConnectionType.SqlServer, @"Data Source=tcp:db1,1433\inst;Initial Catalog=shop", null, out var component));
+
+            Assert.Equal("MSSQL", component.Vendor);
+            Assert.Equal("db", component.Type);
+            Assert.Equal("tcp://db1:1433/shop", component.Url);
         }
     }
 }

@@ -1,5 +1,6 @@
 using System.Text;
 using DalteNo.Logs;
+using DalteNo.TeamServerMessages;
 using DalteNo.TeamServerMessages.ApplicationActivity;
 using DalteNo.TeamServerMessages.AppUpdate;
 using LanlaTra.Product.Inventory.Database.Parsers;
