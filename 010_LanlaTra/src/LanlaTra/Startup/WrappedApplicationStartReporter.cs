@@ -1,6 +1,7 @@
 using System.Threading.Tasks;
 using DalteNo.DiagnosticTimings;
 using DalteNo.TeamServerMessages.AppCreate;
+using StackExchange.Profiling;
 
 namespace LanlaTra.Startup
 {
