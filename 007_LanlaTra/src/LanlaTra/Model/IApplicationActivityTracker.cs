@@ -1,3 +1,4 @@
+using LanlaTra.ApplicationActivity;
 using LanlaTra.Model.Http;
 using System.Collections.Generic;
 

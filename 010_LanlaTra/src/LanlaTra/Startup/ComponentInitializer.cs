@@ -3,7 +3,7 @@ using DalteNo.TeamServerMessages;
 using DalteNo.TeamServerMessages.AppCreate;
 using DalteNo.TeamServerMessages.ServerStartup;
 using DalteNo.Wrappers;
-using DalteNo.Wrappers.AgentLifetimeServices;
+using LanlaTra.Assess;
 using LanlaTra.Instrumentation;
 using LanlaTra.Instrumentation.Policy;
 using LanlaTra.Model;

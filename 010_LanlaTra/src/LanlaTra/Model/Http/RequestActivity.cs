@@ -6,6 +6,7 @@ using DalteNo.TeamServerMessages.ApplicationActivity;
 using DalteNo.Utilities;
 using DalteNo.Wrappers;
 using LanlaTra.Product.Assess.Findings;
+using LanlaTra.Sensors.Model;
 using LanlaTra.Utilities;
 
 namespace LanlaTra.Model.Http

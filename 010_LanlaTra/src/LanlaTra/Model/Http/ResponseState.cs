@@ -1,4 +1,5 @@
 using System.Net.Http.Headers;
+using LanlaTra.AspNet.Framework.Pipeline.ResponseCapture;
 
 namespace LanlaTra.Model.Http
 {

@@ -2,7 +2,7 @@ using System.Collections.Generic;
 using DalteNo.Configurations;
 using DalteNo.TeamServerMessages.AppCreate;
 using LanlaTra.Model;
-using LanlaTra.Product.Protect.StructuredDataParsing;
+using LanlaTra.Protect.StructuredDataParsing;
 
 namespace LanlaTra.Product.Protect
 {

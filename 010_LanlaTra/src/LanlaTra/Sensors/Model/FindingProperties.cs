@@ -10,6 +10,7 @@ namespace LanlaTra.Sensors.Model {
         /// These fields are mutable statics, unlike Data, so any code can reassign them.
         /// </summary>
         public static string Platform = "platform";
+        public static string View = "view";
         public static string MvcController = "mvc-controller";
         public static string MvcRoute = "mvc-route";
         public static string MvcAction = "mvc-action";

@@ -1,4 +1,3 @@
-using DalteNo.TeamServerMessages.SensorConfig;
 
 namespace LanlaTra.Product.Shared.Reporting
 {
