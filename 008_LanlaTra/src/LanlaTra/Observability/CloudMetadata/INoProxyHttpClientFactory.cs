@@ -1,4 +1,5 @@
 using LanlaTra.Utilities;
+using Telrario.TeamServer.Http;
 
 namespace LanlaTra.Observability.CloudMetadata
 {

@@ -5,7 +5,9 @@ using System.Net.Http.Headers;
 using System.Threading;
 using System.Threading.Tasks;
 using DalteNo.Logs;
+using LanlaTra.Observability.CloudMetadata;
 using LanlaTra.Utilities;
+using Telrario.TeamServer.Http;
 using Newtonsoft.Json.Linq;
 using NLog;
 

@@ -3,7 +3,9 @@ using System.Net.Http;
 using System.Threading;
 using System.Threading.Tasks;
 using DalteNo.Logs;
+using LanlaTra.Observability.CloudMetadata;
 using LanlaTra.Utilities;
+using Telrario.TeamServer.Http;
 using NLog;
 
 namespace LanlaTra.Product.Observability.CloudMetadata

@@ -3,6 +3,7 @@ using System.Threading;
 using System.Threading.Tasks;
 using DalteNo.Logs;
 using DalteNo.Processing;
+using LanlaTra.Observability.CloudMetadata;
 using NLog;
 
 namespace LanlaTra.Product.Observability.CloudMetadata

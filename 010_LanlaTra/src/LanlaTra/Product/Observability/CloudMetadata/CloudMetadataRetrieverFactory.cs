@@ -1,4 +1,5 @@
 using DalteNo.Configurations;
+using LanlaTra.Observability.CloudMetadata;
 
 namespace LanlaTra.Product.Observability.CloudMetadata
 {

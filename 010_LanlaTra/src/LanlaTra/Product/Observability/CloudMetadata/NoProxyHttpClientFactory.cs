@@ -1,5 +1,7 @@
 using System.Net.Http;
+using LanlaTra.Observability.CloudMetadata;
 using LanlaTra.Utilities;
+using Telrario.TeamServer.Http;
 
 namespace LanlaTra.Product.Observability.CloudMetadata
 {
