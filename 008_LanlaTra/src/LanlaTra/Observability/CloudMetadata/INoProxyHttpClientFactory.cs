@@ -1,5 +1,4 @@
 using LanlaTra.Utilities;
-using Telrario.TeamServer.Http;
 
 namespace LanlaTra.Observability.CloudMetadata
 {

@@ -7,7 +7,6 @@ using System.Threading.Tasks;
 using DalteNo.Logs;
 using LanlaTra.Observability.CloudMetadata;
 using LanlaTra.Utilities;
-using Telrario.TeamServer.Http;
 using Newtonsoft.Json.Linq;
 using NLog;
 

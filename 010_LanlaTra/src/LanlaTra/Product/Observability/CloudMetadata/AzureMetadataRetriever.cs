@@ -5,7 +5,6 @@ using System.Threading.Tasks;
 using DalteNo.Logs;
 using LanlaTra.Observability.CloudMetadata;
 using LanlaTra.Utilities;
-using Telrario.TeamServer.Http;
 using NLog;
 
 namespace LanlaTra.Product.Observability.CloudMetadata

@@ -1,7 +1,6 @@
 using System.Net.Http;
 using LanlaTra.Observability.CloudMetadata;
 using LanlaTra.Utilities;
-using Telrario.TeamServer.Http;
 
 namespace LanlaTra.Product.Observability.CloudMetadata
 {
