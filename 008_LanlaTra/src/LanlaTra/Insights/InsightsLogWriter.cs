@@ -1,5 +1,6 @@
 using DalteNo;
 using DalteNo.Configurations;
+using DalteNo.Insights;
 using DalteNo.Logs;
 using DalteNo.Serialization;
 using DalteNo.TeamServerMessages.Finding;
