@@ -1,6 +1,7 @@
 using DalteNo;
 using DalteNo.Configurations;
 using DalteNo.Insights;
+using DalteNo.Insights.Models;
 using DalteNo.Logs;
 using DalteNo.Serialization;
 using DalteNo.TeamServerMessages.Finding;
