@@ -5,6 +5,7 @@ using System.Net.Http.Headers;
 using System.Threading;
 using System.Threading.Tasks;
 using DalteNo.Logs;
+using LanlaTra.Observability.CloudMetadata;
 using LanlaTra.Utilities;
 using Newtonsoft.Json.Linq;
 using NLog;

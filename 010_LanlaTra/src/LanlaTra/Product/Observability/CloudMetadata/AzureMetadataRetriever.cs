@@ -3,6 +3,7 @@ using System.Net.Http;
 using System.Threading;
 using System.Threading.Tasks;
 using DalteNo.Logs;
+using LanlaTra.Observability.CloudMetadata;
 using LanlaTra.Utilities;
 using NLog;
 

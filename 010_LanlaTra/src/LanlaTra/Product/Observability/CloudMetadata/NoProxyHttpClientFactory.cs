@@ -1,4 +1,5 @@
 using System.Net.Http;
+using LanlaTra.Observability.CloudMetadata;
 using LanlaTra.Utilities;
 
 namespace LanlaTra.Product.Observability.CloudMetadata
