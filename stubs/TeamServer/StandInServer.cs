@@ -1,17 +1,24 @@
-// Stand-in for the management server ("TeamServer") that the agent's clients report to. The real
-// server cannot be had; this small ASP.NET Core app, bound to 127.0.0.1, answers the endpoints the
-// clients call, for local runs and tests:
-// - it decodes what the clients send: gzip bodies (Content-Encoding: gzip), base64 headers
-//   (X-Telrario-Header-Encoding: Base64) and base64url path values (agents/v1.0/... routes);
-// - it answers server startup with the "serverFeatures" and application create / application
-//   activity with the "applicationSettings" of its settings file (settings.json); an application
-//   named in "archivedApplications" gets 409; an entry of "answers" ({"path", "status",
-//   "retryAfter"}) makes every request whose path starts with "path" get that status;
-// - preflight answers with the keys of the messages whose hash (data) it has not received yet, and
-//   a '*' after a key when that message's application was not created yet;
-// - it keeps every message it received as one JSON file in its messages folder, and lists them at
+// Stand-in for the management server ("TeamServer") that the agent's clients report to, for local
+// runs and tests: the real server cannot be had. A small ASP.NET Core app bound to 127.0.0.1.
+// - It decodes what the clients send: gzip bodies (Content-Encoding: gzip), base64 headers
+//   (X-Telrario-Header-Encoding: Base64) and base64url path values (agents/v1.0/... routes).
+// - It answers as the clients' requests read the answer: server startup and server activity with
+//   200 and the "serverFeatures" of its settings file (a ServerFeatureConfig), application create
+//   and application activity with 200 and the "applicationSettings" (an AppCreateResponse), traces,
+//   application update and server supplemental data with 204, preflight with the keys of the
+//   messages it has not received yet ("*" before a key whose application was not created yet),
+//   possible security controls, agents/v1.0 routes/inventory/library-usage/heartbeat/effective-config
+//   and telemetry with 200 {"success":true}, the version check with 304 (no newer version), the
+//   agent download with 404, any other path with 404.
+// - 401/409/429 come only where the settings ask: "apiKey" (a request under /Telrario with another
+//   API-Key header gets 401), "archivedApplications" (requests for these applications get 409 with
+//   success=false) and "answers" ([{"path", "method"?, "status", "retryAfter"?, "times"?}]: a request
+//   whose path starts with "path" gets that status, "times" times or always). The settings file is
+//   read again when it changes, so a run may flip these while the stand-in runs.
+// - Every message it received is kept as one JSON file in its messages folder and listed at
 //   GET /stand-in/messages.
-// Start: dotnet run --project stubs/TeamServer -- --port 5080 --messages /tmp/ts-messages
+// Start: dotnet run --project stubs/TeamServer -- --port 5080 --messages /tmp/ts-messages [--settings file]
+// In-process: StandInServer.Start(port, messagesDir, settingsPath) returns the started WebApplication.
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -38,16 +45,21 @@ namespace TeamServer.StandIn
         };
 
         private readonly string _messagesDir;
-        private readonly JsonObject _settings;
+        private readonly string _settingsPath;
+        private readonly object _lock = new object();
         private readonly HashSet<string> _createdApps = new HashSet<string>();
-        private readonly HashSet<string> _reportHashes = new HashSet<string>();
+        private readonly HashSet<string> _receivedData = new HashSet<string>();
+        private readonly Dictionary<int, int> _answersUsed = new Dictionary<int, int>();
+        private JsonObject _settings;
+        private DateTime _settingsTime;
         private int _sequence;
 
         public StandInServer(string messagesDir, string settingsPath)
         {
             _messagesDir = messagesDir;
+            _settingsPath = settingsPath;
             Directory.CreateDirectory(messagesDir);
-            _settings = JsonNode.Parse(File.ReadAllText(settingsPath)).AsObject();
+            ReloadSettings();
         }
 
         public static void Main(string[] args)
@@ -60,18 +72,23 @@ namespace TeamServer.StandIn
 
             int port = int.Parse(Arg("--port", Environment.GetEnvironmentVariable("TEAMSERVER_PORT") ?? "5080"));
             string messages = Arg("--messages", Path.Combine(Path.GetTempPath(), "ts-messages"));
-            string settings = Arg("--settings", Path.Combine(AppContext.BaseDirectory, "settings.json"));
-            Start(port, messages, settings).WaitForShutdown();
+            var app = Start(port, messages, Arg("--settings", null));
+            Console.WriteLine("TeamServer stand-in on " + string.Join(", ", app.Urls) + ", messages in " + Path.GetFullPath(messages));
+            app.WaitForShutdown();
         }
 
-        /// <summary>Builds and starts the stand-in on 127.0.0.1:port (0 picks a free port); the caller stops it.</summary>
-        public static WebApplication Start(int port, string messagesDir, string settingsPath)
+        /// <summary>
+        /// Builds and starts the stand-in on http://127.0.0.1:port (0 picks a free port, read it from
+        /// the result's Urls); settingsPath null takes the settings.json beside the assembly. The
+        /// caller stops it.
+        /// </summary>
+        public static WebApplication Start(int port, string messagesDir, string settingsPath = null)
         {
+            var server = new StandInServer(messagesDir, settingsPath ?? Path.Combine(AppContext.BaseDirectory, "settings.json"));
             var builder = WebApplication.CreateSlimBuilder();
             builder.Logging.SetMinimumLevel(LogLevel.Warning);
             builder.WebHost.UseUrls("http://127.0.0.1:" + port);
             var app = builder.Build();
-            var server = new StandInServer(messagesDir, settingsPath);
             app.Run(server.HandleAsync);
             app.StartAsync().GetAwaiter().GetResult();
             return app;
@@ -81,119 +98,157 @@ namespace TeamServer.StandIn
         {
             var request = context.Request;
             string path = request.Path.Value ?? "/";
-            if (request.Method == "GET" && path == "/stand-in/messages")
+            if (HttpMethods.IsGet(request.Method) && path.TrimEnd('/') == "/stand-in/messages")
             {
-                await WriteJson(context, 200, ListMessages());
+                await WriteAnswer(context.Response, 200, ListMessages());
                 return;
             }
 
-            string body = await ReadBody(request);
+            bool base64 = string.Equals(request.Headers["X-Telrario-Header-Encoding"], "Base64", StringComparison.OrdinalIgnoreCase);
             var headers = new JsonObject();
             foreach (var header in request.Headers)
             {
                 string value = header.Value.ToString();
-                if (Base64Headers.Contains(header.Key, StringComparer.OrdinalIgnoreCase)
-                    && string.Equals(request.Headers["X-Telrario-Header-Encoding"], "Base64", StringComparison.OrdinalIgnoreCase))
-                {
-                    value = Encoding.UTF8.GetString(Convert.FromBase64String(value));
-                }
-                headers[header.Key] = value;
+                headers[header.Key] = base64 && Base64Headers.Contains(header.Key, StringComparer.OrdinalIgnoreCase) ? Decode(value, false) : value;
             }
-
+            string[] pathValues = DecodePathValues(path);
             var message = new JsonObject
             {
+                ["received"] = DateTime.UtcNow.ToString("o"),
                 ["method"] = request.Method,
                 ["path"] = path,
                 ["query"] = request.QueryString.Value,
                 ["headers"] = headers,
-                ["pathValues"] = new JsonArray(DecodePathValues(path).Select(v => (JsonNode)v).ToArray()),
-                ["body"] = ParseBody(body),
+                ["pathValues"] = new JsonArray(pathValues.Select(v => (JsonNode)v).ToArray()),
+                ["body"] = ParseBody(await ReadBody(request)),
             };
-            string appName = headers["Application-Name"]?.GetValue<string>();
 
-            var (status, answer) = Answer(request.Method, path, appName, message);
+            int status;
+            object answer;
+            string retryAfter;
+            lock (_lock)
+            {
+                if (File.GetLastWriteTimeUtc(_settingsPath) != _settingsTime)
+                {
+                    ReloadSettings();
+                }
+                (status, answer, retryAfter) = Answer(request.Method, path, message, pathValues);
+            }
             message["status"] = status;
             Save(message);
 
-            var forced = (_settings["answers"] as JsonArray)?.FirstOrDefault(a => path.StartsWith(a["path"].GetValue<string>(), StringComparison.OrdinalIgnoreCase));
-            if (forced != null)
+            if (retryAfter != null)
             {
-                if (forced["retryAfter"] != null)
-                {
-                    context.Response.Headers["Retry-After"] = forced["retryAfter"].ToString();
-                }
-                context.Response.StatusCode = forced["status"].GetValue<int>();
-                return;
+                context.Response.Headers["Retry-After"] = retryAfter;
             }
-
-            if (answer is string text)
-            {
-                context.Response.StatusCode = status;
-                await context.Response.WriteAsync(text);
-                return;
-            }
-            await WriteJson(context, status, (JsonNode)answer);
+            await WriteAnswer(context.Response, status, answer);
         }
 
-        private (int, object) Answer(string method, string path, string appName, JsonObject message)
+        private (int, object, string) Answer(string method, string path, JsonObject message, string[] pathValues)
         {
             string lower = path.ToLowerInvariant().TrimEnd('/');
-            lock (_createdApps)
+            var headers = (JsonObject)message["headers"];
+            bool agentsApi = lower.Contains("/agents/v1.0/");
+            string appName = headers["Application-Name"]?.ToString() ?? (agentsApi && pathValues.Length >= 5 ? pathValues[4] : null);
+
+            var answers = _settings["answers"] as JsonArray ?? new JsonArray();
+            for (int i = 0; i < answers.Count; i++)
             {
-                if (lower.EndsWith("/api/ng/servers"))
+                var a = answers[i];
+                if (path.StartsWith(a["path"].ToString(), StringComparison.OrdinalIgnoreCase)
+                    && (a["method"] == null || string.Equals(a["method"].ToString(), method, StringComparison.OrdinalIgnoreCase))
+                    && (a["times"] == null || _answersUsed.GetValueOrDefault(i) < a["times"].GetValue<int>()))
                 {
-                    return (200, _settings["serverFeatures"].DeepClone());
+                    _answersUsed[i] = _answersUsed.GetValueOrDefault(i) + 1;
+                    int forced = a["status"].GetValue<int>();
+                    return (forced, BaseResponse(forced < 400, "stand-in answer from its settings"), a["retryAfter"]?.ToString());
                 }
-                if (lower.EndsWith("/api/ng/applications/create") || lower.EndsWith("/api/ng/activity/application"))
-                {
-                    if (appName != null && (_settings["archivedApplications"] as JsonArray)?.Any(a => a.GetValue<string>() == appName) == true)
-                    {
-                        return (409, new JsonObject { ["success"] = false, ["messages"] = new JsonArray("Application archived") });
-                    }
-                    if (appName != null)
-                    {
-                        _createdApps.Add(appName);
-                    }
-                    return (200, _settings["applicationSettings"].DeepClone());
-                }
-                if (lower.EndsWith("/api/ng/preflight"))
-                {
-                    return (200, Preflight(message["body"]));
-                }
-                if (lower.EndsWith("/api/ng/traces") && message["headers"]["Report-Hash"] != null)
-                {
-                    _reportHashes.Add(message["headers"]["Report-Hash"].GetValue<string>());
-                }
-                if (lower.Contains("/s/api/dotnet/newer/"))
-                {
-                    return (200, "false");
-                }
-                return (200, new JsonObject { ["success"] = true, ["messages"] = new JsonArray() });
             }
+
+            string apiKey = _settings["apiKey"]?.ToString();
+            if (apiKey != null && lower.StartsWith("/telrario/") && headers["API-Key"]?.ToString() != apiKey)
+            {
+                return (401, BaseResponse(false, "Unauthorized"), null);
+            }
+            if (appName != null && (_settings["archivedApplications"] as JsonArray)?.Any(a => a?.ToString() == appName) == true)
+            {
+                return (409, BaseResponse(false, "Application " + appName + " is archived"), null);
+            }
+
+            if (lower.EndsWith("/api/ng/servers") || lower.EndsWith("/api/ng/activity/server"))
+            {
+                return (200, _settings["serverFeatures"]?.DeepClone(), null);
+            }
+            if (lower.EndsWith("/api/ng/applications/create") || lower.EndsWith("/api/ng/activity/application"))
+            {
+                if (appName != null)
+                {
+                    _createdApps.Add(appName);
+                }
+                return (200, _settings["applicationSettings"]?.DeepClone(), null);
+            }
+            if (lower.EndsWith("/api/ng/preflight"))
+            {
+                return (200, Preflight(message["body"]), null);
+            }
+            if (lower.EndsWith("/api/ng/traces"))
+            {
+                var body = message["body"];
+                _receivedData.Add("TRACE|" + appName + "|" + body?["ruleId"] + "," + body?["hash"]);
+                return (204, null, null);
+            }
+            if (lower.EndsWith("/api/ng/update/application") || lower.EndsWith("/s/server"))
+            {
+                return (204, null, null);
+            }
+            if (lower.Contains("/s/api/dotnet/newer/"))
+            {
+                return (304, null, null);
+            }
+            if (lower.EndsWith("/api/ng/possiblesecuritycontrol") || agentsApi || lower.Contains("/api/v1/telemetry/"))
+            {
+                return (200, BaseResponse(true, null), null);
+            }
+            return (404, BaseResponse(false, "The stand-in does not serve " + path), null);
         }
 
+        // The keys of the messages not received yet, e.g. "0,*2": a TRACE's data is "ruleId,hash".
         private string Preflight(JsonNode body)
         {
             var wanted = new List<string>();
-            foreach (var entry in (body?["messages"] as JsonArray) ?? new JsonArray())
+            foreach (var entry in body?["messages"] as JsonArray ?? new JsonArray())
             {
-                string hash = entry?["data"]?.ToString();
-                if (hash != null && _reportHashes.Contains(hash))
+                string app = entry?["appName"]?.ToString();
+                if (_receivedData.Contains(entry?["code"] + "|" + app + "|" + entry?["data"]))
                 {
                     continue;
                 }
-                string app = entry?["appName"]?.ToString();
-                wanted.Add(entry?["key"]?.ToString() + (app != null && !_createdApps.Contains(app) ? "*" : ""));
+                wanted.Add((app != null && !_createdApps.Contains(app) ? "*" : "") + entry?["key"]);
             }
             return string.Join(",", wanted);
         }
 
+        private static JsonObject BaseResponse(bool success, string text)
+        {
+            return new JsonObject { ["success"] = success, ["messages"] = text == null ? new JsonArray() : new JsonArray(text) };
+        }
+
+        private void ReloadSettings()
+        {
+            _settingsTime = File.GetLastWriteTimeUtc(_settingsPath);
+            _settings = JsonNode.Parse(File.ReadAllText(_settingsPath)).AsObject();
+            _answersUsed.Clear();
+        }
+
         private static async Task<string> ReadBody(HttpRequest request)
         {
-            Stream stream = request.Body;
-            if (string.Equals(request.Headers.ContentEncoding, "gzip", StringComparison.OrdinalIgnoreCase))
+            var buffer = new MemoryStream();
+            await request.Body.CopyToAsync(buffer);
+            buffer.Position = 0;
+            Stream stream = buffer;
+            if (request.Headers.ContentEncoding.ToString().Contains("gzip", StringComparison.OrdinalIgnoreCase))
             {
-                stream = new GZipStream(stream, CompressionMode.Decompress);
+                stream = new GZipStream(buffer, CompressionMode.Decompress);
             }
             using var reader = new StreamReader(stream, Encoding.UTF8);
             return await reader.ReadToEndAsync();
@@ -215,37 +270,41 @@ namespace TeamServer.StandIn
             }
         }
 
-        // agents/v1.0/{kind}/{host}/{serverPath}/... carry base64url values without padding.
-        private static IEnumerable<string> DecodePathValues(string path)
+        // agents/v1.0/{routes|applications}/{host}/{serverPath}/{serverType}/{lang}/{appName}[/{appPath}]/{action}
+        // carry UTF-8 base64url values without padding.
+        private static string[] DecodePathValues(string path)
         {
             var segments = path.Split('/', StringSplitOptions.RemoveEmptyEntries);
             int start = Array.IndexOf(segments, "v1.0");
-            if (start < 0)
+            if (start < 0 || start > 0 && segments[start - 1] != "agents")
             {
-                yield break;
+                return Array.Empty<string>();
             }
-            for (int i = start + 2; i < segments.Length - 1; i++)
+            return segments.Skip(start + 2).Take(Math.Max(0, segments.Length - start - 3))
+                .Select(s => Decode(Uri.UnescapeDataString(s), true)).ToArray();
+        }
+
+        private static string Decode(string value, bool url)
+        {
+            string s = url ? value.Replace('-', '+').Replace('_', '/') : value;
+            s = s.PadRight(s.Length + (4 - s.Length % 4) % 4, '=');
+            try
             {
-                string s = segments[i].Replace('-', '+').Replace('_', '/');
-                s = s.PadRight(s.Length + (4 - s.Length % 4) % 4, '=');
-                string decoded;
-                try
-                {
-                    decoded = Encoding.UTF8.GetString(Convert.FromBase64String(s));
-                }
-                catch (FormatException)
-                {
-                    decoded = segments[i];
-                }
-                yield return decoded;
+                return Encoding.UTF8.GetString(Convert.FromBase64String(s));
+            }
+            catch (FormatException)
+            {
+                return value;
             }
         }
 
         private void Save(JsonObject message)
         {
             int n = Interlocked.Increment(ref _sequence);
-            string name = string.Join("-", message["path"].GetValue<string>().Split('/', StringSplitOptions.RemoveEmptyEntries).Take(5));
-            File.WriteAllText(Path.Combine(_messagesDir, $"{n:D5}-{message["method"]}-{name}.json"), message.ToJsonString());
+            var words = message["path"].ToString().Split('/', StringSplitOptions.RemoveEmptyEntries)
+                .Where(w => w.Length < 40).Take(6).Select(w => new string(w.Where(char.IsLetterOrDigit).ToArray()));
+            string name = $"{n:D5}-{message["method"]}-{string.Join("-", words)}.json";
+            File.WriteAllText(Path.Combine(_messagesDir, name), message.ToJsonString(new JsonSerializerOptions { WriteIndented = true }));
         }
 
         private JsonArray ListMessages()
@@ -253,16 +312,26 @@ namespace TeamServer.StandIn
             var list = new JsonArray();
             foreach (string file in Directory.GetFiles(_messagesDir, "*.json").OrderBy(f => f, StringComparer.Ordinal))
             {
-                list.Add(JsonNode.Parse(File.ReadAllText(file)));
+                var message = JsonNode.Parse(File.ReadAllText(file)).AsObject();
+                message["file"] = Path.GetFileName(file);
+                list.Add(message);
             }
             return list;
         }
 
-        private static async Task WriteJson(HttpContext context, int status, JsonNode node)
+        private static async Task WriteAnswer(HttpResponse response, int status, object answer)
         {
-            context.Response.StatusCode = status;
-            context.Response.ContentType = "application/json";
-            await context.Response.WriteAsync(node?.ToJsonString() ?? "{}");
+            response.StatusCode = status;
+            if (answer is JsonNode node)
+            {
+                response.ContentType = "application/json";
+                await response.WriteAsync(node.ToJsonString());
+            }
+            else if (answer is string text)
+            {
+                response.ContentType = "text/plain";
+                await response.WriteAsync(text);
+            }
         }
     }
 }
