@@ -41,7 +41,7 @@ public class BuildAbsoluteTagCommand : ITagCommand
 
     private void ProcessParameter(object parameter, RenvoTro? existingTrace, string returnData, TagRanges? tagRanges)
     {
-        MethodEvent? topMethodEvent;
+        AssessEvent? topMethodEvent;
 
         if (parameter == null ||
             existingTrace == null ||

@@ -10,6 +10,9 @@ using LanlaTra.Product.Assess.Dataflow.Propagation.TraceMapUpdates;
 using LanlaTra.Product.Assess.Dataflow.Propagation.Updates;
 using LanlaTra.Product.Assess.Dataflow.TagCommands;
 using LanlaTra.Product.Assess.Dataflow.Tracking;
+using DataPointerType = LanlaTra.Instrumentation.DataPointerType;
+using OperationType = LanlaTra.Instrumentation.Policy.Dataflow.OperationType;
+using TagCommand = LanlaTra.Instrumentation.Policy.Dataflow.TagCommand;
 
 namespace LanlaTra.Product.Assess.Dataflow.Control
 {

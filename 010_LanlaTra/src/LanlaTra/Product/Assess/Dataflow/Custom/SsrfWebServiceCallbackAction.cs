@@ -7,6 +7,8 @@ using LanlaTra.Instrumentation.Policy.Dataflow;
 using LanlaTra.Instrumentation.Policy.Tech;
 using LanlaTra.Product.Assess.Dataflow.Trigger;
 using LanlaTra.Product.Inventory;
+using ObjectPattern = LanlaTra.Instrumentation.Policy.Dataflow.ObjectPattern;
+using OperationType = LanlaTra.Instrumentation.Policy.Dataflow.OperationType;
 
 
 namespace LanlaTra.Product.Assess.Dataflow.Custom

@@ -19,6 +19,9 @@ using LanlaTra.Product.Assess.Dataflow.Trigger.Builders;
 using LanlaTra.Product.Assess.Dataflow.TagCommands;
 using LanlaTra.Product.Assess.Reporting;
 using System;
+using ObjectPattern = LanlaTra.Instrumentation.Policy.Dataflow.ObjectPattern;
+using OperationType = LanlaTra.Instrumentation.Policy.Dataflow.OperationType;
+using TagCommand = LanlaTra.Instrumentation.Policy.Dataflow.TagCommand;
 
 namespace LanlaTra.Product.Assess.Dataflow.Custom
 {

@@ -5,6 +5,7 @@ using LanlaTra.Instrumentation.Actions;
 using LanlaTra.Model.Trace;
 using LanlaTra.Product.Assess.Dataflow.Propagation;
 using LanlaTra.Product.Assess.Dataflow.Tracking;
+using DataPointerType = LanlaTra.Instrumentation.DataPointerType;
 
 namespace LanlaTra.Product.Assess.Dataflow.TagCommands
 {

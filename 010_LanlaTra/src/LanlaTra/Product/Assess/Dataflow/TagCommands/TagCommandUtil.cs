@@ -33,7 +33,7 @@ namespace LanlaTra.Product.Assess.Dataflow.TagCommands
                             return traceContext.TopEvent.TagRanges;
                         }
                         break;
-                    case DataPointerType.Object:
+                    case DataPointerType.ThisObject:
                         // Return the TagRanges of the tracked object
                         traceContext = tracking.GetTraceForThis();
                         if (traceContext != null)

@@ -8,6 +8,7 @@ using LanlaTra.Instrumentation;
 using LanlaTra.Instrumentation.Policy.Dataflow;
 using LanlaTra.Model.Trace;
 using LanlaTra.Product.Assess.Dataflow.Tracking;
+using PatternConnector = LanlaTra.Instrumentation.Policy.Dataflow.PatternConnector;
 
 namespace LanlaTra.Product.Assess.Dataflow.Trigger
 {
@@ -129,7 +130,7 @@ namespace LanlaTra.Product.Assess.Dataflow.Trigger
             if (paramArray == null)
                 return false;
 
-            if (rule.Connector == TriggerRule.ParamConnector.And)
+            if (rule.Connector == PatternConnector.AndConnector)
             {
                 return EvaluateParametersWithAndConnector(rule, paramArray, ref tracking);
             }

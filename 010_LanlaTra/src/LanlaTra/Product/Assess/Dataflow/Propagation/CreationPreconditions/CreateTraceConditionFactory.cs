@@ -26,7 +26,7 @@ namespace LanlaTra.Product.Assess.Dataflow.Propagation.CreationPreconditions
         {
             switch (rule.Command)
             {
-                case TagCommand.Propagate:
+                case TagCommand.REPLACE_STRING_SB:
                     return _alwaysPropagateCondition;
                 default:
                     // The event limit check is always first, so a rule with no other matching

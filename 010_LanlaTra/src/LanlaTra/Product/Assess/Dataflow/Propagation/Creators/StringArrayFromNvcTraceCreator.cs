@@ -143,7 +143,7 @@ namespace LanlaTra.Product.Assess.Dataflow.Propagation.Creators
             SensorClrObject thisObject,
             SensorClrObject[] args)
         {
-            var target = SnapshotCreator.CreateObject(s);
+            var target = SnapshotCreator.CreateObject(s, "System.String");
             return new MethodSnapshot(
                 thisObject,
                 args,

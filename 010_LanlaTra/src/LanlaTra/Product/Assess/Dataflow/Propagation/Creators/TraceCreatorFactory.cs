@@ -59,9 +59,9 @@ namespace LanlaTra.Product.Assess.Dataflow.Propagation.Creators {
 			// commands never reaches the URI, cookie or collection creators below.
 			if (command == TagCommand.STRING_SPLIT) {
 				return new StringSplitTraceCreator(rule, _threadDataContainer, _eventIdProvider, _config, _snapshotCreator, _stackTraceCache);
-			} else if (command == TagCommand.STRING_BUILDER_SET_LENGTH) {
+			} else if (command == TagCommand.SB_SET_LENGTH) {
 				return new StringBuilderSetLengthTraceCreator(rule, tagCommand, _threadDataContainer, _eventIdProvider, _config, _snapshotCreator);
-			} else if (command == TagCommand.STRING_BUILDER_REPLACE) {
+			} else if (command == TagCommand.REPLACE_STRING_SB) {
 				return new StringBuilderReplaceTraceCreator(rule, tagCommand, _threadDataContainer, _eventIdProvider, _config, _snapshotCreator);
 			}
 

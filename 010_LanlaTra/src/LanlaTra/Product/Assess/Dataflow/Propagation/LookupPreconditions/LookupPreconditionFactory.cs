@@ -145,7 +145,7 @@ namespace LanlaTra.Product.Assess.Dataflow.Propagation.LookupPreconditions
         {
             for (var i = 0; i < rule.Sources.Length; i++)
             {
-                if (rule.Sources[i].Type == DataPointerType.Target)
+                if (rule.Sources[i].Type == DataPointerType.ThisObject)
                 {
                     return true;
                 }
@@ -163,7 +163,7 @@ namespace LanlaTra.Product.Assess.Dataflow.Propagation.LookupPreconditions
             {
                 var source = rule.Sources[i];
                 // An instance source counts as a string only on System.String methods.
-                if (source.Type == DataPointerType.Target
+                if (source.Type == DataPointerType.ThisObject
                     && rule.SigInfo.ClassType != "System.String")
                 {
                     return false;

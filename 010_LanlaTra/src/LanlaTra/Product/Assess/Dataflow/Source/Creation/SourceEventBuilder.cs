@@ -4,6 +4,7 @@ using LanlaTra.Instrumentation;
 using LanlaTra.Instrumentation.Policy.Dataflow;
 using LanlaTra.Model.EventCapture;
 using LanlaTra.Model.Trace;
+using DataPointerType = LanlaTra.Instrumentation.DataPointerType;
 
 namespace LanlaTra.Product.Assess.Dataflow.Source.Creation
 {

@@ -7,7 +7,7 @@ namespace LanlaTra.Product.Assess.Dataflow.TagCommands.JoinCommands
     public class JoinTagCommand : BaseJoinTagCommand
     {
         public JoinTagCommand()
-            : base(parameterCount: 1)
+            : base(collectionParameterIndex: 1)
         { }
 
         public override TagRanges Execute(ref DataflowContext context, TrackingContext tracking)

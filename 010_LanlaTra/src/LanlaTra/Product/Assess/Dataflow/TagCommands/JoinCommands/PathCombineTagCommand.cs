@@ -11,7 +11,7 @@ namespace LanlaTra.Product.Assess.Dataflow.TagCommands.JoinCommands
         private static readonly string DirectorySeparatorString = Path.DirectorySeparatorChar.ToString();
 
         public PathCombineTagCommand()
-            : base(parameterCount: 0)
+            : base(collectionParameterIndex: 0)
         { }
 
         public override TagRanges Execute(ref DataflowContext context, TrackingContext tracking)
@@ -21,7 +21,7 @@ namespace LanlaTra.Product.Assess.Dataflow.TagCommands.JoinCommands
             {
                 // When a single string array is passed, the shared join logic is used with no
                 // separator value. Each gap is counted as the length of one directory separator.
-                return JoinWithSeparatorTagRanges(tracking, values, 0, values.Length, separatorValue: null, DirectorySeparatorString.Length);
+                return JoinWithSeparatorTagRanges(tracking, values, 0, values.Length, separatorTagRanges: null, DirectorySeparatorString.Length);
             }
 
             // Separate string arguments are handled here. Null arguments add no ranges and do not
