@@ -25,5 +25,12 @@ namespace LanlaTra.Sensors.Model {
         public static string WebApiAction = "webapi-action";
 
         public static string ObservedRouteSignature = "route-signature";
+        public static string ObservedRouteMethod = "route-method";
+
+        // Keys of the request activity's supplemental data.
+        public static string QueueName = "queue-name";
+        public static string ProcedureName = "procedure-name";
+        public static string DatabaseComponent = "database-component";
+        public static string WebServiceComponent = "webservice-component";
     }
 }

@@ -11,6 +11,8 @@ using NLog;
 using LanlaTra.Instrumentation.Policy;
 using LanlaTra.Instrumentation.Policy.Dataflow;
 using LanlaTra.Model.Trace;
+using DataPointerType = LanlaTra.Instrumentation.DataPointerType;
+using OperationType = LanlaTra.Instrumentation.Policy.Dataflow.OperationType;
 
 namespace LanlaTra.Product.Assess.Dataflow.Control
 {
@@ -45,13 +47,13 @@ namespace LanlaTra.Product.Assess.Dataflow.Control
 		/// Used only when the sanitizer has default allow-lists; it adds the HtmlEncoded tag to the
 		/// result.
 		/// </summary>
-		private readonly DataFlowRule _sanitizerRule = new ControlRule("html-sanitize", new CommonRuleDetails(MethodSignature, true, "", false, false, null, null, null), new[] { EventTag.HtmlEncoded }, Target, Sources, LanlaTra.Instrumentation.Policy.Dataflow.TagCommand.CONTROL_SANITIZER, new StackDenylist(null));
+		private readonly DataflowRule _sanitizerRule = new ControlRule("html-sanitize", new CommonRuleDetails(MethodSignature, true, "", false, false, null, null, null), new[] { EventTag.HtmlEncoded }, Target, Sources, LanlaTra.Instrumentation.Policy.Dataflow.TagCommand.CONTROL_SANITIZER, new StackDenylist(null));
 		
 		/// <summary>
 		/// Used for non-default configurations; the KEEP command carries the source tags to the
 		/// result without adding HtmlEncoded.
 		/// </summary>
-		private readonly DataFlowRule _propagationRule = new PropagatorRule(new CommonRuleDetails(MethodSignature, true, "", false, false, null, null, null), Sources, Target, LanlaTra.Instrumentation.Policy.Dataflow.TagCommand.KEEP, new StackDenylist(null), OperationType.None);
+		private readonly DataflowRule _propagationRule = new PropagatorRule(new CommonRuleDetails(MethodSignature, true, "", false, false, null, null, null), Sources, Target, LanlaTra.Instrumentation.Policy.Dataflow.TagCommand.KEEP, new StackDenylist(null), OperationType.None);
 
 		public HtmlSanitizerCallback(IHtmlSanitizerReflector sanitizerReflector, NormalTraceLookup traceLookup, IPropagationTraceBuilder traceBuilder, SanitizerTraceMapUpdater sanitizerTraceMapUpdater)
 		{

@@ -45,12 +45,12 @@ namespace LanlaTra.Product.Assess.Dataflow.Control
         /// </summary>
         private readonly SanitizerTagCommand _sanitizerTagCommand = new SanitizerTagCommand(Sources, new DataPointer("target", DataPointerType.Return), new[] { EventTag.HtmlEncoded });
         private readonly KeepTagCommand _keepTagCommand = new KeepTagCommand(Sources);
-        private readonly DataflowRule _sanitizerRule = new ControlRule("html-sanitize", new CommonRuleDetails(MethodSignature, ruleOnlyManaged: true), new[] { EventTag.HtmlEncoded }, Target, Sources, TagCommand.CONTROL_SANITIZER, new StackDenylist());
+        private readonly DataflowRule _sanitizerRule = new ControlRule("html-sanitize", new CommonRuleDetails(MethodSignature), new[] { EventTag.HtmlEncoded }, Target, Sources, TagCommand.CONTROL_SANITIZER, new StackDenylist());
         /// <summary>
         /// Fallback rule that only carries tags across unchanged when the configuration cannot be
         /// trusted as default.
         /// </summary>
-        private readonly DataflowRule _propagationRule = new PropagatorRule(new CommonRuleDetails(MethodSignature, ruleOnlyManaged: true), Sources, Target, command: TagCommand.KEEP, new StackDenylist(), OperationType.None);
+        private readonly DataflowRule _propagationRule = new PropagatorRule(new CommonRuleDetails(MethodSignature), Sources, Target, command: TagCommand.KEEP, new StackDenylist(), OperationType.None);
         private readonly NormalTraceLookup _traceLookup;
         private readonly IPropagationTraceBuilder _traceBuilder;
         private readonly SanitizerTraceMapUpdater _sanitizerTraceMapUpdater;

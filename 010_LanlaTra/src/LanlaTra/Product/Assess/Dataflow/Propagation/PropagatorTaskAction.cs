@@ -147,12 +147,12 @@ namespace LanlaTra.Product.Assess.Dataflow.Propagation
             return new PropagatorAction(
                 rule: propagatorRule,
                 selectTarget: selectTarget,
-                lookupPreconditions: lookupPrecondition,
-                lookup: lookup,
-                createPreconditions: beforeCreatePrecondition,
-                creator: traceCreator,
-                updatePrecondition: new AlwaysUpdatePrecondition(),
-                propagatorTraceMapUpdater: propagatorMapUpdater,
+                beforeCondition: lookupPrecondition,
+                traceLookup: lookup,
+                beforeCreateTrace: beforeCreatePrecondition,
+                traceCreator: traceCreator,
+                traceUpdatePrecondition: new AlwaysUpdatePrecondition(),
+                traceMapUpdater: propagatorMapUpdater,
                 threadDataContainer: threadDataContainer);
         }
 

@@ -3,6 +3,7 @@ using DalteNo.Logs;
 using DalteNo.TeamServerMessages.Finding;
 using LanlaTra.Model.Http;
 using LanlaTra.Product.Assess.Findings;
+using LanlaTra.Sensors.Model;
 using NLog;
 
 namespace LanlaTra.Product.Assess.Reporting.Mutators

@@ -22,7 +22,7 @@ namespace LanlaTra.Product.Assess.Reporting.Mutators
             {
                 switch (vulnerabilityEvent.Type)
                 {
-                    case Common.Model.SensorEventType.METHOD:
+                    case DalteNo.Model.SensorEventType.METHOD:
                         ChangeEventRenderedTagRange(vulnerabilityEvent, vulnerabilityEvent.Source);
                         continue;
                     default:

@@ -93,11 +93,11 @@ namespace LanlaTra.Product.Assess.Dataflow.Source.Creation.Strategies
 					if (keyEvent != null)
 					{
 						// Any rule type other than HEADER reaching here labels the key as
-						// SERVER_VARIABLE_KEY.
+						// SERVER_VARIABLE (the reported enum has no key variant for it).
 						keyEvent.InputOriginSourceType =
 							(rule.SourceType == InputOriginSourceType.HEADER)
 								? InputOriginSourceType.HEADER_KEY
-								: InputOriginSourceType.SERVER_VARIABLE_KEY;
+								: InputOriginSourceType.SERVER_VARIABLE;
 						keyEvent.InputOriginSourceName = key;
 						_assessContextInserter.AddSource(key, keyEvent);
 					}
