@@ -1,9 +1,4 @@
 using System.Collections.Concurrent;
-using Microsoft.AspNetCore.Http;
-using Microsoft.AspNetCore.Http.Features;
-using Microsoft.Extensions.DependencyInjection;
-using Telrario.Core.Ioc;
-using Telrario.Core;
 using LanlaTra.Model.Http;
 using LanlaTra.Product.Assess;
 using LanlaTra.Product.Protect.Rules;

@@ -1,10 +1,11 @@
 using System;
 using System.Collections.Generic;
-using Assess = DalteNo.TeamServerMessages.AppCreate;
-using AssessActivity = DalteNo.TeamServerMessages.ApplicationActivity;
 
 namespace LanlaTra.Product.Shared.Exclusions
 {
+	using Assess = DalteNo.TeamServerMessages.AppCreate;
+	using AssessActivity = DalteNo.TeamServerMessages.ApplicationActivity;
+
 	public static class ExclusionProcessor
 	{
 		public const string AssessMode = "assess";
@@ -28,7 +29,7 @@ namespace LanlaTra.Product.Shared.Exclusions
 		/// This is used for when we're applying priority policy to bootstrap policy
 		/// </remarks>
 		public static bool MatchesCodeStack(
-			Assess.CodeExclusion exclusion, 
+			this Assess.CodeExclusion exclusion, 
 			IReadOnlyList<AssessActivity.ProtectionRuleSampleStackTraceElement> stack)
 		{
 			// Stops at the first frame that holds any denylisted fragment. An empty stack or an
@@ -56,7 +57,7 @@ namespace LanlaTra.Product.Shared.Exclusions
 		/// Expects a modified frame style in  module!class.method format
 		/// </summary>
 		public static bool MatchesCodeStack(
-			Assess.CodeExclusion exclusion, IReadOnlyList<string> stack)
+			this Assess.CodeExclusion exclusion, IReadOnlyList<string> stack)
 		{
 			// Same matching rule as the frame overload, applied to strings that are already
 			// formatted.

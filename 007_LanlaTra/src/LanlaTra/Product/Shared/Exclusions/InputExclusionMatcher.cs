@@ -1,6 +1,7 @@
 using System;
 using System.Text.RegularExpressions;
 using DalteNo.Logs;
+using DalteNo.TeamServerMessages;
 using DalteNo.TeamServerMessages.AppCreate;
 using NLog;
 
@@ -26,8 +27,8 @@ namespace LanlaTra.Product.Shared.Exclusions
             // logged for them.
             switch (exclusion.InputType)
             {
-                case ExclusionInputType.Body:
-                case ExclusionInputType.QueryString:
+                case ExclusionInputType.BODY:
+                case ExclusionInputType.QUERYSTRING:
                     return;
                 default:
                     break;

@@ -5,6 +5,7 @@ using System.Collections.Generic;
 using System.Text.RegularExpressions;
 
 using DalteNo.Logs;
+using DalteNo.TeamServerMessages;
 using DalteNo.TeamServerMessages.AppCreate;
 using LanlaTra.Product.Shared.Exclusions;
 
@@ -34,7 +35,7 @@ namespace LanlaTra.Product.Shared.Exclusions
             _urlPatterns = new List<Regex>();
 
             // With no Urls the pattern list stays empty, which MatchesUri treats according to the
-            // strategy: true under ANY, false under ONLY.
+            // strategy: true under ALL, false under ONLY.
             if (exclusion.Urls == null)
             {
                 return;
@@ -62,7 +63,7 @@ namespace LanlaTra.Product.Shared.Exclusions
             // for ONLY with at least one cached pattern; every other strategy returns here.
             switch (UrlExclusion.MatchStrategy)
             {
-                case UrlMatchingStrategy.ANY:
+                case UrlMatchingStrategy.ALL:
                     {
                         if (_urlPatterns.Count == 0)
                         {

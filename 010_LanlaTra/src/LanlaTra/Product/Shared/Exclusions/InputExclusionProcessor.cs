@@ -4,7 +4,6 @@ using System.Linq;
 using DalteNo.Logs;
 using DalteNo.TeamServerMessages;
 using DalteNo.TeamServerMessages.AppCreate;
-using DalteNo.Text;
 using NLog;
 
 namespace LanlaTra.Product.Shared.Exclusions
