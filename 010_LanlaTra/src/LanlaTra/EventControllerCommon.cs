@@ -14,7 +14,6 @@ using LanlaTra.Instrumentation.Policy;
 using LanlaTra.Product.Assess;
 using LanlaTra.Product.Protect;
 using LanlaTra.Product.Protect.Rules;
-using DalteNo.Policy;
 using DalteNo.Utilities;
 
 namespace LanlaTra

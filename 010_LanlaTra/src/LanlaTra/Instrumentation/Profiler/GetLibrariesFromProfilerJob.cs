@@ -2,10 +2,13 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Runtime.InteropServices;
+using System.Threading;
+using System.Threading.Tasks;
 using System.Xml.Linq;
 using DalteNo.Configurations;
 using DalteNo.Logs;
 using DalteNo.Processing;
+using DalteNo.Product.Protect;
 using DalteNo.TeamServerMessages.AppUpdate;
 using DalteNo.Utilities;
 using LanlaTra.Product.SCA;
@@ -107,6 +110,35 @@ namespace LanlaTra.Instrumentation.Profiler
                     throw;
                 }
             }
+        }
+
+        public Task Process(CancellationToken cancellationToken, BackgroundJobContext jobContext)
+        {
+            if (_enabled)
+            {
+                // The profiler allocates the BSTR and the caller frees it; a zero pointer means no data.
+                string libraryData = null;
+                var libraryPtr = _getLibraryInfo.Invoke(AppDomain.CurrentDomain.FriendlyName);
+                if (libraryPtr != IntPtr.Zero)
+                {
+                    libraryData = Marshal.PtrToStringBSTR(libraryPtr);
+                    Marshal.FreeBSTR(libraryPtr);
+                }
+
+                if (!string.IsNullOrEmpty(libraryData))
+                {
+                    Logger.Trace(() => $"GetLibrariesFromProfilerJob: Got library data: {libraryData}");
+                    using (new ProtectScopeHelper())
+                    {
+                        foreach (var assembly in ParseLibraryData(libraryData))
+                        {
+                            _assemblyTracker.OnAssemblyUpdate(assembly);
+                        }
+                    }
+                }
+            }
+
+            return Task.CompletedTask;
         }
 
         /// <summary>
