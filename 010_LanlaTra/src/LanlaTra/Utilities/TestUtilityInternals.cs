@@ -15,8 +15,6 @@ using LanlaTra.Model;
 using LanlaTra.Model.EventCapture;
 using LanlaTra.Model.Trace;
 using LanlaTra.Product.Assess;
-using LanlaTra.Product.Assess.Context;
-using LanlaTra.Product.Assess.Context.Thread.Data;
 using LanlaTra.Product.Assess.Dataflow;
 using LanlaTra.Product.Assess.Dataflow.Source.Creation;
 using LanlaTra.Product.Assess.RouteCoverage;
@@ -48,20 +46,11 @@ namespace LanlaTra.Utilities
         /// </summary>
         private static readonly SourceRule QuerystringValueRule = new SourceRule(
             name: "TestUtility GetQueryStringValue",
-            ruleDetails: new CommonRuleDetails(
-                "System.String TestUtility.Http.GetQueryStringValue(System.String)",
-                isSupported: true,
-                errorMessage: "",
-                isCallerTarget: false,
-                ignoreStaticCall: false,
-                paramFilters: null,
-                dataflowDetails: null),
+            ruleDetails: new CommonRuleDetails("System.String TestUtility.Http.GetQueryStringValue(System.String)"),
             tags: SourceTags,
-            denylist: new StackDenylist(null),
+            stackDenylist: new StackDenylist(null),
             target: DataPointer.CreateTarget("R"),
-            optional: false,
-            originSourceType: InputOriginSourceType.PARAMETER,
-            returnHandler: null);
+            type: InputOriginSourceType.PARAMETER);
 
         private static AssessScopeHelper.ScopeHelper GetAssessScopeHelper()
         {
@@ -71,7 +60,7 @@ namespace LanlaTra.Utilities
             // Every public helper opens this scope for the whole call; dataflow components are
             // overridden so the helper's own work runs inside an assess scope. If no container was
             // set, the resolve yields null and this line throws.
-            return assessScopeHelper.StartScope(dataflowComponentsOverride: true);
+            return assessScopeHelper.StartScope(shouldScope: true);
         }
 
         /// <summary>
@@ -181,20 +170,11 @@ namespace LanlaTra.Utilities
                 // Create the rule, snapshot and call AddSource
                 SourceRule queryStringValueRule = new SourceRule(
                     name: "TestUtility GetQueryStringValue",
-                    ruleDetails: new CommonRuleDetails(
-                        "System.String TestUtility.Http.GetQueryStringValue(System.String)",
-                        isSupported: true,
-                        errorMessage: "",
-                        isCallerTarget: false,
-                        ignoreStaticCall: false,
-                        paramFilters: null,
-                        dataflowDetails: null),
+                    ruleDetails: new CommonRuleDetails("System.String TestUtility.Http.GetQueryStringValue(System.String)"),
                     tags: tags.ToArray(),
-                    denylist: new StackDenylist(null),
+                    stackDenylist: new StackDenylist(null),
                     target: DataPointer.CreateTarget("R"),
-                    optional: false,
-                    originSourceType: sourceType,
-                    returnHandler: null);
+                    type: sourceType);
 
                 // Passing zero as the length leaves the rule's ranges untouched, so the tags given
                 // here are the ones that end up on the event.
