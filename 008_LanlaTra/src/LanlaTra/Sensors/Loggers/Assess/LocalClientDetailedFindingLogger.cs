@@ -1,5 +1,6 @@
 using DalteNo.Configurations;
 using DalteNo.Logs;
+using DalteNo.Serialization;
 using DalteNo.TeamServerMessages.Finding;
 using DalteNo.TeamServerMessages.Finding.Event;
 using DalteNo.Utilities;
@@ -55,7 +56,7 @@ namespace LanlaTra.Sensors.Loggers.Assess
         {
             // The runtime part mirrors the profiler condition in SensorsInitializer: .NET Core,
             // Azure or a non-IIS host.
-            _enabled = _config.GetBoolValue(ConfigKeys.Lib.DISABLED) && _config.GetBoolValue(ConfigKeys.Assess.DISABLED) &&
+            _enabled = _config.GetBoolValue(telrario.agent_dotnet_secret_log_detailed_findings) && _config.GetBoolValue(telrario.assess_enable) &&
                        (_runtimeUtil.AzureEnvironment || _runtimeUtil.NetCore || !_runtimeUtil.IisOnly);
 
         }
@@ -63,7 +64,7 @@ namespace LanlaTra.Sensors.Loggers.Assess
         private void Config_ConfigChanged(object sender, ConfigValuesChangedEventArgs e)
         {
             // Only these two keys trigger a recompute.
-            if (e.ChangedValueKeys.Contains(ConfigKeys.Lib.DISABLED) || e.ChangedValueKeys.Contains(ConfigKeys.Assess.DISABLED))
+            if (e.ChangedValueKeys.Contains(telrario.agent_dotnet_secret_log_detailed_findings) || e.ChangedValueKeys.Contains(telrario.assess_enable))
             {
                 Configure();
             }
