@@ -77,14 +77,6 @@ namespace LanlaTra.Instrumentation.Tests
             public IDataflowAction MakeActionFromRule(FenveNo rule) => new RecordingAction(rule, _events, _scope);
         }
 
-        /// <summary>
-        /// The trace map of each request (TraceMapFactory is not built yet).
-        /// </summary>
-        private sealed class TraceMaps : ITraceMapFactory
-        {
-            public ITraceMap CreateTraceMap() => new TraceMap(new LoggingExtensions(new EventConverter(new TestConfiguration(new Dictionary<string, object>()))));
-        }
-
         private static readonly IRuntimeUtil Runtime = new RuntimeUtil(new TestProcessWrap(), new EnvironmentWrap());
 
         private readonly List<string> _events = new List<string>();
@@ -110,7 +102,8 @@ namespace LanlaTra.Instrumentation.Tests
         /// </summary>
         private void StartAnalyzedRequest()
         {
-            var assessContext = new AssessContext(new TraceMaps());
+            var config = new TestConfiguration(new Dictionary<string, object>());
+            var assessContext = new AssessContext(new TraceMapFactory(new LoggingExtensions(new EventConverter(config)), Runtime, config));
             assessContext.HandleRequestStart();
             _threadDataContainer.ThreadData = new ThreadData { ShouldThreadBeAnalyzed = true, AssessContext = assessContext };
         }
@@ -175,6 +168,22 @@ namespace LanlaTra.Instrumentation.Tests
             InstrumentedCall("SourceRule void Unknown.Method()", null, null);
 
             Assert.Empty(_events);
+        }
+
+        [Fact]
+        public void AContainerWithoutTheDelegateFields_LeavesTheApplicationUnanalyzed_WithoutFailingTheStart()
+        {
+            var config = new TestConfiguration(new Dictionary<string, object>
+            {
+                ["agent.dotnet.secret.instrumentation_container_class"] = typeof(DelegateHelperTests.EmptyContainer).AssemblyQualifiedName,
+            });
+            var controller = new EventControllerCommon(new SensorsInitState(), _scope, new AssessScopeHelper(_scope), _threadDataContainer,
+                new DelegateHelper(config), new TelrarioMiniProfilerSensorProvider(new WrappedTimingConfig(config)), Runtime);
+
+            controller.Initialize();
+
+            Assert.Null(controller.SensorCallbackDelegate);
+            Assert.False(_scope.IsInsideAsyncLocalScope);
         }
     }
 }
