@@ -1,6 +1,10 @@
 using Autofac;
+using DalteNo;
 using DalteNo.Autofac;
 using DalteNo.Autofac.Conventions;
+using LanlaTra.Assess;
+using LanlaTra.Assess.Findings;
+using LanlaTra.Assess.ResponseAnalysis.Rules.BodyRules;
 using LanlaTra.Instrumentation;
 using LanlaTra.Instrumentation.DiagnosticTimings;
 using LanlaTra.Model;

@@ -33,9 +33,9 @@ namespace LanlaTra.Instrumentation.Policy.Dataflow
         /// </summary>
         public bool MatchesAllRequiredTags(HashSet<EventTag> tags, bool requiresTracked)
         {
-            // && binds tighter than ||: fails when untracked data is required but the set is
-            // empty, or when nothing is required.
-            if (tags.Count == 0 && requiresTracked || RequiredTags.Length == 0)
+            // A value with no tags fails if any tag is required or it must be tracked; when
+            // nothing is required, any set passes.
+            if (tags.Count == 0 && (requiresTracked || RequiredTags.Length > 0))
             {
                 return false;
             }

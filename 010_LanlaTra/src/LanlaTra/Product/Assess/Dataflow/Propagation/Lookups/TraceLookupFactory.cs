@@ -1,4 +1,5 @@
 using LanlaTra.Instrumentation.Policy.Dataflow;
+using LanlaTra.Utilities.Reflection;
 
 namespace LanlaTra.Product.Assess.Dataflow.Propagation.Lookups
 {
@@ -29,7 +30,16 @@ namespace LanlaTra.Product.Assess.Dataflow.Propagation.Lookups
         /// Used to link the parameters to <code>Microsoft.AspNetCore.Http.Extensions.UriHelper.BuildAbsolute</code>.
         /// </summary>
         private readonly ITraceLookup _buildAbsoluteLookup;
-        
+
+        public TraceLookupFactory(IThreadDataContainer threadDataContainer, IPathStringAndQueryStringAccessorFactory pathStringAndQueryStringAccessorFactory)
+        {
+            _objectLookup = new NormalTraceLookup(threadDataContainer);
+            _stringArrayLookup = new StringArrayTraceLookup(threadDataContainer);
+            _sbLookup = new StringBuilderTraceLookup(threadDataContainer);
+            _xmlSerializerLookup = new XmlSerializerTraceLookup(threadDataContainer);
+            _buildAbsoluteLookup = new BuildAbsoluteTraceLookup(threadDataContainer, pathStringAndQueryStringAccessorFactory);
+        }
+
         /// <summary>
         /// Creates the appropriate <see cref="ITraceLookup"/> instance for the given method.
         /// </summary>

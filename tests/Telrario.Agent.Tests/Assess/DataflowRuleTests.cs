@@ -1,0 +1,215 @@
+using System.Collections.Concurrent;
+using System.Collections.Generic;
+using System.Linq;
+using System.Net;
+using System.Threading;
+using Autofac;
+using DalteNo.Autofac;
+using DalteNo.Configurations;
+using DalteNo.Policy.Dataflow;
+using DalteNo.TeamServerMessages;
+using DalteNo.TeamServerMessages.AppCreate;
+using DalteNo.Utilities;
+using DalteNo.Wrappers;
+using LanlaTra.Instrumentation;
+using LanlaTra.Instrumentation.Policy;
+using LanlaTra.Instrumentation.Policy.Dataflow;
+using LanlaTra.Instrumentation.Tests;
+using LanlaTra.Model;
+using LanlaTra.Model.Http;
+using LanlaTra.Model.EventCapture;
+using LanlaTra.Model.Trace;
+using LanlaTra.Product.Assess.Dataflow;
+using LanlaTra.Product.Assess.Dataflow.Control;
+using LanlaTra.Product.Assess.Dataflow.Propagation;
+using LanlaTra.Product.Assess.Dataflow.Propagation.Creators;
+using LanlaTra.Product.Assess.Dataflow.Propagation.Lookups;
+using LanlaTra.Product.Assess.Dataflow.Source;
+using LanlaTra.Product.Assess.Dataflow.Source.Creation;
+using LanlaTra.Product.Assess.Dataflow.Source.Creation.Strategies;
+using LanlaTra.Product.Assess.Dataflow.Trigger;
+using LanlaTra.Product.Assess.Dataflow.Trigger.Builders;
+using LanlaTra.Product.Assess.Dataflow.Trigger.Preconditions;
+using LanlaTra.Product.Assess.Reporting;
+using LanlaTra.Product.Shared.Exclusions;
+using LanlaTra.Startup.Platform;
+using LanlaTra.Utilities;
+using LanlaTra.Utilities.Reflection;
+using Xunit;
+
+namespace LanlaTra.Product.Assess.Tests
+{
+    /// <summary>
+    /// The embedded policy's rules turned into actions by the Assess factories (resolved the way the
+    /// agent's container resolves them), and called as the instrumented methods call them: a request
+    /// value is a source, string concatenation and encoders propagate it, and the trigger reports.
+    /// </summary>
+    [Collection("environment")]
+    public class DataflowRuleTests
+    {
+        private sealed class ReportedFindings : IVulnerabilityReporter
+        {
+            public readonly List<FindingSensors> Findings = new List<FindingSensors>();
+
+            public void SendFinding(FindingSensors finding, RequestData request, RequestActivity requestActivity, VulnerabilitySource source) => Findings.Add(finding);
+
+            public void SendFindings(IEnumerable<FindingSensors> findings, RequestData request, RequestActivity requestActivity, VulnerabilitySource source) => Findings.AddRange(findings);
+
+            public void SendFindingsWithoutRequest(IEnumerable<FindingSensors> findings) => Findings.AddRange(findings);
+        }
+
+        private const string Input = "1' OR '1'='1";
+        private const string Query = "SELECT * FROM users WHERE id=";
+
+        private static readonly IRuntimeUtil Runtime = new RuntimeUtil(new TestProcessWrap(), new EnvironmentWrap());
+
+        private readonly AgentPolicy _policy = new AgentPolicyBuilder(Runtime).AddAssessRulesFromXml(new PolicyResourceHelper(Runtime).GetPolicyContent()).Build();
+        private readonly ReportedFindings _reporter = new ReportedFindings();
+        private readonly ExclusionManager _exclusions = new ExclusionManager();
+        private readonly AsyncLocalThreadDataContainer _threadDataContainer = new AsyncLocalThreadDataContainer();
+        private readonly IContainer _container;
+
+        public DataflowRuleTests()
+        {
+            var builder = new ContainerBuilder().WithTelrarioConventions();
+            builder.RegisterInstance(new TestConfiguration(new Dictionary<string, object>())).As<IConfiguration>();
+            builder.RegisterInstance(Runtime).As<IRuntimeUtil>();
+            builder.RegisterInstance(_threadDataContainer).As<IThreadDataContainer>();
+            builder.RegisterInstance(_reporter).As<IVulnerabilityReporter>();
+            builder.RegisterInstance(_exclusions).As<IExclusionManager>();
+            builder.RegisterType<EventIdProvider>().As<IEventIdProvider>().SingleInstance();
+            builder.RegisterType<SnapshotCreator>().As<ISnapshotCreator>().SingleInstance();
+            builder.RegisterType<StackTraceCache>().As<IStackTraceCache>().SingleInstance();
+            builder.RegisterType<StackTraceKeyCreator>().As<IStackTraceKeyCreator>().SingleInstance();
+            builder.RegisterType<StackFrameResolver>().As<IStackFrameResolver>().SingleInstance();
+            builder.RegisterType<DefaultEvaluatorObjectFilter>().As<IEvaluatorObjectFilter>();
+            builder.RegisterType<DefaultTraceMapKeyAdapter>().As<IEvaluatorTraceMapKeyAdapter>();
+            // The platform parts add the xxe, deserialization, log-injection and crypto evaluators; the rules here use the default one.
+            builder.Register(c => new TriggerEvaluatorFactory(c.Resolve<DefaultTriggerEvaluator>(), null, null, null, null, null, null)).As<ITriggerEvaluatorFactory>();
+            builder.RegisterType<PathStringAndQueryStringAccessorFactory>().As<IPathStringAndQueryStringAccessorFactory>();
+            builder.RegisterType<BeforeTriggerEvaluationFactory>().As<IBeforeTriggerEvaluationFactory>();
+            builder.RegisterType<TriggerEventBuilder>().As<ITriggerEventBuilder>();
+            builder.RegisterType<VulnerabilityExclusionManager>().As<IVulnerabilityExclusionManager>();
+            builder.RegisterType<TraceLookupFactory>().As<ITraceLookupFactory>();
+            builder.RegisterType<TraceCreatorFactory>().As<ITraceCreatorFactory>();
+            builder.RegisterType<PropagationTraceBuilder>().As<IPropagationTraceBuilder>();
+            builder.RegisterType<NvcPropagationTagFilter>().As<INvcPropagationTagFilter>();
+            builder.RegisterType<StringInterningHeuristic>().As<IStringInterningHeuristic>();
+            builder.RegisterType<AssessContextInserter>().As<IAssessContextInserter>();
+            builder.RegisterType<TraceMapFactory>().As<ITraceMapFactory>();
+            builder.RegisterType<LoggingExtensions>().As<ILoggingExtensions>();
+            builder.RegisterInstance(new SensorsEnvironment(null, null, null)).As<ISensorsEnvironment>();
+            _container = builder.Build();
+        }
+
+        private T R<T>() => _container.Resolve<T>();
+
+        private T Rule<T>(string signature) where T : FenveNo =>
+            _policy.SigRules.OfType<T>().First(r => r.MethodSignature == signature);
+
+        private void StartRequest(string uri)
+        {
+            var assessContext = new AssessContext(R<ITraceMapFactory>());
+            assessContext.HandleRequestStart();
+            _threadDataContainer.ThreadData = new ThreadData
+            {
+                ShouldThreadBeAnalyzed = true,
+                AssessContext = assessContext,
+                Request = new RequestData("GET", 80, "http", "1.1", uri, "id=" + Input, new ConcurrentDictionary<string, List<string>>(), new ConcurrentDictionary<string, List<string>>()),
+                RequestActivity = new RequestActivity()
+            };
+        }
+
+        /// <summary>
+        /// The request's cookie value (built at run time, as a request's text is: interned strings
+        /// are never tainted), read through the policy's source rule.
+        /// </summary>
+        private string ReadCookie()
+        {
+            var value = new string(Input.ToCharArray());
+            var rule = Rule<SourceRule>("System.String Microsoft.AspNetCore.Http.RequestCookieCollection.get_Item(System.String)");
+            var action = new SourceAction(rule, null, R<StringSourceStrategy>(), null);
+            var context = new DataflowContext(value, null, new object[] { "id" }, null);
+            action.Execute(ref context);
+            return value;
+        }
+
+        private string Concat(string a, string b)
+        {
+            var action = R<PropagatorActionFactory>().Create(Rule<PropagatorRule>("System.String System.String.Concat(System.String,System.String)"));
+            var context = new DataflowContext(a + b, null, new object[] { a, b }, null);
+            action.Execute(ref context);
+            return (string)context.ReturnObject;
+        }
+
+        private void Call(string signature, params object[] args)
+        {
+            // Neither a cmd-injection nor a stored-xss rule is used here, so their factories are not given.
+            var factory = new TriggerActionFactory(_threadDataContainer, _reporter, R<IVulnerabilityExclusionManager>(), R<IStackTraceCache>(),
+                R<VulnerabilityBuilder>(), R<XssVulnerabilityBuilder>(), R<ITriggerEvaluatorFactory>(), null,
+                R<IBeforeTriggerEvaluationFactory>(), R<ITriggerEventBuilder>(), R<IEventIdProvider>(), R<ISnapshotCreator>(), null);
+            var action = factory.Create(Rule<TriggerRule>(signature));
+            var context = new DataflowContext(null, null, args, null);
+            action.Execute(ref context);
+        }
+
+        private const string SqlCommand = "void System.Data.SqlClient.SqlCommand..ctor(System.String)";
+
+        [Fact]
+        public void TaintedInputConcatenatedIntoASqlCommandGivesOneSqlInjectionFindingWithItsEvents()
+        {
+            StartRequest("/search");
+
+            Call(SqlCommand, Concat(Query, ReadCookie()));
+
+            var finding = Assert.Single(_reporter.Findings);
+            Assert.Equal("sql-injection", finding.RuleId);
+            Assert.Equal(3, finding.Events.Count);
+            // The SQL text is tainted from where the input starts in it.
+            Assert.Equal(new[] { (Query.Length, EventTag.Untrusted) }, finding.Events.Last().TagRanges.TagRangeList.Select(r => (r.Start, r.Tag)).Distinct());
+        }
+
+        private const string ResponseWrite = "System.Threading.Tasks.Task Microsoft.AspNetCore.Http.HttpResponseWritingExtensions.WriteAsync(Microsoft.AspNetCore.Http.HttpResponse,System.String,System.Threading.CancellationToken)";
+
+        /// <summary>
+        /// The policy's encoders are HTML and URL ones (its tag lists); the response-writing rule
+        /// disallows what they tag, so the encoded value reaches the response unreported while the
+        /// raw input is reported.
+        /// </summary>
+        [Fact]
+        public void InputAfterAnEncoderThePolicyNamesGivesNoFinding()
+        {
+            StartRequest("/search");
+            var encoder = _policy.SigRules.OfType<ControlRule>().First(r => r.MethodSignature == "System.String System.Net.WebUtility.HtmlEncode(System.String)");
+            var input = ReadCookie();
+            var encoded = WebUtility.HtmlEncode(input);
+            var context = new DataflowContext(encoded, null, new object[] { input }, null);
+            R<ControlActionFactory>().Create(encoder).Execute(ref context);
+
+            Call(ResponseWrite, null, encoded, CancellationToken.None);
+            Call(ResponseWrite, null, input, CancellationToken.None);
+
+            Assert.Equal(new[] { "reflected-xss" }, _reporter.Findings.Select(f => f.RuleId));
+        }
+
+        [Fact]
+        public void AUrlExclusionSwitchesTheRuleOffForThatUrlOnly()
+        {
+            _exclusions.Initialize(new AppExclusionSettings
+            {
+                UrlExclusions = new List<UrlExclusion>
+                {
+                    new UrlExclusion { Name = "search page", Modes = new List<string> { "assess" }, AssessmentRules = new List<string> { "sql-injection" }, Urls = new List<string> { "/search" }, MatchStrategy = UrlMatchingStrategy.ONLY }
+                }
+            });
+
+            StartRequest("/search");
+            Call(SqlCommand, Concat(Query, ReadCookie()));
+            Assert.Empty(_reporter.Findings);
+
+            StartRequest("/orders");
+            Call(SqlCommand, Concat(Query, ReadCookie()));
+            Assert.Single(_reporter.Findings);
+        }
+    }
+}
