@@ -2,7 +2,7 @@ using System.Collections.Generic;
 using System.Diagnostics.CodeAnalysis;
 using System.Runtime.CompilerServices;
 
-namespace LanlaTra.Product.Assess.DataFlow.Trigger.StoredXss
+namespace LanlaTra.Product.Assess.Dataflow.Trigger.StoredXss
 {
     /// <summary>
     /// Keys are compared by reference identity and held weakly, so entries vanish once a reader is
