@@ -73,8 +73,7 @@ namespace LanlaTra.Product.Assess.Dataflow.Custom
             // The rule targets only the three-argument overload taking XmlDeserializationEvents;
             // other Deserialize overloads are not matched by this signature.
             var details = new CommonRuleDetails("System.Object System.Xml.Serialization.XmlSerializer.Deserialize(System.Xml.XmlReader,System.String,System.Xml.Serialization.XmlDeserializationEvents)",
-                                                ruleOnlyManaged: true,
-                                                eventTransform: "EnterOnlySensorEventTransform");
+                                                transform: "EnterOnlySensorEventTransform");
 
             // A StackDenylist built from null carries no denied frames, so stack position never
             // suppresses this trigger.
@@ -88,24 +87,22 @@ namespace LanlaTra.Product.Assess.Dataflow.Custom
             rule.Parameters = new ObjectPattern[]
             {
                 TriggerRule.CreateObjectPattern("untrusted-deserialization",
-                                                argIndex: 1,
-                                                mustBeTracked: true,
-                                                requireTags: new EventTag[] { EventTag.LimitedChars },
-                                                mustNotHaveTags: null,
-                                                considerSubObjects: false)
+                                                parameterIndex: 1,
+                                                requiresTracked: true,
+                                                requiredTags: new EventTag[] { EventTag.LimitedChars },
+                                                disallowedTags: null)
             };
             // Index 0 is the reader the method is called on; it must be tracked and carry both
             // LimitedChars and Sourcing.
             rule.ThisObject = TriggerRule.CreateObjectPattern("untrusted-deserialization",
-                                                              argIndex: 0,
-                                                              mustBeTracked: true,
-                                                              requireTags: new EventTag[] { EventTag.LimitedChars, EventTag.Sourcing },
-                                                              mustNotHaveTags: null,
-                                                              considerSubObjects: false);
+                                                              parameterIndex: 0,
+                                                              requiresTracked: true,
+                                                              requiredTags: new EventTag[] { EventTag.LimitedChars, EventTag.Sourcing },
+                                                              disallowedTags: null);
 
-            // A null reportEquals leaves no equality filter on reported findings.
+            // No before-trigger condition: every call reaches the evaluator.
             return new ComposableTriggerAction(rule,
-                reportEquals: null,
+                null,
                 triggerEvaluator,
                 triggerEventBuilder,
                 threadDataContainer,
@@ -123,8 +120,7 @@ namespace LanlaTra.Product.Assess.Dataflow.Custom
             // Unlike the trigger, this rule also matches unmanaged calls and uses the unscoped
             // transform, so it fires even where the scoped trigger would not.
             var details = new CommonRuleDetails("System.Object System.Xml.Serialization.XmlSerializer.Deserialize(System.Xml.XmlReader,System.String,System.Xml.Serialization.XmlDeserializationEvents)",
-                                                ruleOnlyManaged: false,
-                                                eventTransform: "UnscopedEnterOnlySensorEventTransform");
+                                                transform: "UnscopedEnterOnlySensorEventTransform");
 
             var rule = new PropagatorRule(details,
                                           sources: DataPointer.CreateSourceList("O"),
