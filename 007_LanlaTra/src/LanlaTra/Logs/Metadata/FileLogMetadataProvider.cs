@@ -1,7 +1,8 @@
 using System;
 using System.IO;
 using DalteNo.Wrappers;
-using LanlaTra.Logs.Metadata.Parsers;
+using DalteNo.Logs.Metadata;
+using DalteNo.Logs.Metadata.Parsers;
 
 namespace LanlaTra.Logs.Metadata
 {
@@ -24,7 +25,7 @@ namespace LanlaTra.Logs.Metadata
         /// <summary>
         /// Parses and returns log metadata.
         /// </summary>
-        public ILogGroupCollection GetLogMetadata(string location)
+        public ILogGroupCollection GetLogMetadata(string location, System.Threading.CancellationToken cancellationToken = default)
         {
             var logGroupCollection = new LogGroupCollection();
 
@@ -32,6 +33,7 @@ namespace LanlaTra.Logs.Metadata
 
             for (var i = 0; i < filePaths.Length; i++)
             {
+                cancellationToken.ThrowIfCancellationRequested();
                 // The name without extension is split on underscores, e.g. "123_Security_abc.log"
                 // gives three parts: "123", "Security", "abc".
                 var fileNameParts = Path.GetFileNameWithoutExtension(filePaths[i]).Split('_');

@@ -1,5 +1,6 @@
 using System;
 using DalteNo.Logs;
+using DalteNo.Logs.Metadata;
 
 namespace LanlaTra.Logs.Metadata
 {

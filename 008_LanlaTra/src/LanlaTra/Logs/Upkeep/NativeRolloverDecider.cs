@@ -1,9 +1,9 @@
 using System.Collections.Generic;
-using DalteNo.Logs.Metadata;
 using DalteNo.Logs.Metadata.Filters;
 
 namespace LanlaTra.Logs.Upkeep
 {
+    using DalteNo.Logs.Metadata;
     public class NativeRolloverDecider : INativeRolloverDecider
     {
         private readonly ITypeLogMetadataFilter _typeLogMetadataFilter;

@@ -1,5 +1,7 @@
 using DalteNo.Configurations;
 using DalteNo.Logs;
+using DalteNo.Logs.Metadata;
+using DalteNo.Logs.Metadata.Filters;
 using DalteNo.Wrappers;
 using System;
 
