@@ -11,8 +11,8 @@ namespace Telrario.LocalClient
 	public class LocalClientApplicationInfo : IRequestApplicationInfo
 	{
 		/// <summary>
-		/// The features argument lets per-feature overrides apply to the settings read with it;
-		/// AppName and the session values ignore it.
+		/// The features argument is not read: the configuration already carries the server's
+		/// settings, so every value here comes from it.
 		/// </summary>
 		public LocalClientApplicationInfo(IConfiguration config, IEnvironment environment, AppInfo appInfo, Features features = null)
 		{
@@ -24,16 +24,16 @@ namespace Telrario.LocalClient
 			AppName = GetAppName(config, appInfo, environment);
 
 			// overrideable config settings below
-			VersionTag = config.GetStringValue("application.version", features);
-			Group = config.GetStringValue("application.group", features);
-			AppCode = config.GetStringValue("application.code", features);
+			VersionTag = config.GetStringValue("application.version");
+			Group = config.GetStringValue("application.group");
+			AppCode = config.GetStringValue("application.code");
 
 			// tags for both app, library, and finding
-			AppTags = config.GetStringValue("application.tags", features);
-			LibraryTags = config.GetStringValue("inventory.tags", features);
-			FindingTags = config.GetStringValue("assess.tags", features);
+			AppTags = config.GetStringValue("application.tags");
+			LibraryTags = config.GetStringValue("inventory.tags");
+			FindingTags = config.GetStringValue("assess.tags");
 
-			Metadata = config.GetStringValue("application.metadata", features);
+			Metadata = config.GetStringValue("application.metadata");
 
 
 			// config settings that are not user overrideable
@@ -87,9 +87,9 @@ namespace Telrario.LocalClient
 		public DateTime AppActivityLastSent { get; set; }
 		public ApplicationStatus Status { get; set; }
 		/// <summary>
-		/// Only an ONLINE status marks the app for analysis; every other status disables it.
+		/// Only a ShouldBeAnalyzed status marks the app for analysis; every other status disables it.
 		/// </summary>
-		public bool ShouldBeAnalyzed => this.Status == ApplicationStatus.ONLINE;
+		public bool ShouldBeAnalyzed => this.Status == ApplicationStatus.ShouldBeAnalyzed;
 
 		public string SessionId { get; set; }
 		public string SessionMetadata { get; set; }

@@ -7,8 +7,8 @@ using DalteNo.TeamServer;
 using DalteNo.TeamServerMessages;
 using DalteNo.Utilities;
 using LanlaTra.BackgroundJobs;
-using Telrario.TeamServer4;
-using Telrario.TeamServer4.Requests;
+using Telrario.TeamServer;
+using Telrario.TeamServer.Requests;
 
 namespace Telrario.LocalClient
 {

@@ -1,4 +1,4 @@
-using Telrario.TeamServer4;
+using Telrario.TeamServer.Logs;
 using NLog;
 
 using DalteNo.Logs;

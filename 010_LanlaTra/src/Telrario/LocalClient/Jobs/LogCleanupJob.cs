@@ -74,8 +74,8 @@ namespace Telrario.LocalClient.Jobs
 
 			// Snapshot taken once per run; a pid that ends or gets reused during the loop is
 			// judged by this snapshot.
-			var runningPids = _process.GetRunningProcesses()
-				.ToDictionary(p => p.Id, p => p);
+			var runningPids = _process.GetRunningProcessIds()
+				.ToDictionary(id => id, _ => true);
 
 			var maxAge = TimeSpan.FromMilliseconds(_maxLogFileAge);
 			var logFiles = _fileSystem.GetFiles(_directoryProvider.LogDirectory, "*.log");
