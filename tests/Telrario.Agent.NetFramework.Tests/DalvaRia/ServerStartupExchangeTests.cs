@@ -91,6 +91,29 @@ namespace Telrario.Agent.NetFramework.Tests.DalvaRia
             Assert.Contains(sent, m => m.Contains("/Telrario/api/ng/activity/application") && m.Contains("ASP.NET"));
         }
 
+        [Fact]
+        public void LocalClientServerActivityJobTakesTheFeaturesTheServerAnswers()
+        {
+            var config = CreateConfig();
+            var configuration = new LanlaTra.Instrumentation.Tests.TestConfiguration(new Dictionary<string, object> { { "server.name", "local-client" } });
+            var serverInfo = new Telrario.LocalClient.AzureAppServiceServerInfo(configuration, new EnvironmentWrap());
+            var environment = new Telrario.LocalClient.LocalClientEnvironment(serverInfo, null, configuration, new AppInfo(configuration, "/srv/w3wp.exe", "/orders", "/srv/orders", "orders", "orders"), new EnvironmentWrap(), null);
+
+            using (var communication = CreateCommunication(config))
+            {
+                serverInfo.FeatureConfig = (ServerFeatureConfig)communication.SendRequestAndWaitForResponse(new ServerRequest(serverInfo, config)).TsObject;
+                var job = new Telrario.LocalClient.SendServerActivityJob(environment, configuration, communication);
+                // The heartbeat goes out once 30 s of ticks have added up, not before.
+                job.DelegateMethod(29999);
+                Assert.Equal(0, serverInfo.ConfigVersion);
+                job.DelegateMethod(1);
+            }
+
+            Assert.Equal(1, serverInfo.ConfigVersion);
+            Assert.True(serverInfo.FeatureConfig.Success);
+            Assert.Single(_standIn.Received, m => m.Contains("/Telrario/api/ng/activity/server"));
+        }
+
         private LocalClientApplicationInfo CreateApplication(string name, out TeamServerResponse response)
         {
             var config = CreateConfig();

@@ -3,12 +3,13 @@ using System.Collections.Generic;
 using System.Linq;
 using DalteNo.Configurations;
 using DalteNo.Logs;
+using DalteNo.Serialization;
 using DalteNo.TeamServer;
 using DalteNo.TeamServerMessages;
 using DalteNo.Utilities;
 using LanlaTra.BackgroundJobs;
-using Telrario.TeamServer;
-using Telrario.TeamServer.Requests;
+using NordaRel;
+using NordaRel.Requests;
 
 namespace Telrario.LocalClient
 {
@@ -28,7 +29,7 @@ namespace Telrario.LocalClient
         private readonly ITeamServerCommunication _teamServerCommunication;
 
         public SendServerActivityJob(LocalClientEnvironment clientEnvironment, IConfiguration config, ITeamServerCommunication teamServerCommunication)
-            : base(SensorBackgroundJobType.ServerActivity)
+            : base(SensorBackgroundJobType.SendServerActivity)
         {
             int overrideTimeoutMs = config.GetIntValue("agent.polling.server_activity_ms");
             if (overrideTimeoutMs > 0)
