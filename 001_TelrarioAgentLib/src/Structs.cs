@@ -100,7 +100,10 @@ namespace Telrario.AgentLib
         SqlInjection = 0x8,
         CmdInjection = 0x10,
         NosqlInjectionMongo = 0x20,
-        BotBlocker = 0x40
+        BotBlocker = 0x40,
+        SsjsInjection = 0x80,
+        MethodTampering = 0x100,
+        PrototypePollution = 0x200
     };
 
     [Flags]

@@ -98,7 +98,7 @@ namespace LanlaTra.Product.Protect
         private string DetermineLibPath()
         {
             var assemblyFullDir = new FileInfo(Assembly.GetExecutingAssembly().Location).Directory;
-            if (_runtimeUtil.X64BitProcess)
+            if (_runtimeUtil.ProcessArchitectureString == "x64")
             {
                 return Path.Combine(assemblyFullDir.FullName, "runtimes\\win-x64\\native\\telrario_c.dll");
             }

@@ -2,7 +2,7 @@ using System.Collections.Generic;
 using DalteNo.Configurations;
 using DalteNo.TeamServerMessages.AppCreate;
 using LanlaTra.Model;
-using LanlaTra.Protect.StructuredDataParsing;
+using LanlaTra.Product.Protect.StructuredDataParsing;
 
 namespace LanlaTra.Product.Protect
 {

@@ -1,3 +1,4 @@
+using NLog;
 using System;
 using System.Collections.Concurrent;
 using System.Collections.Generic;
@@ -73,7 +74,7 @@ namespace LanlaTra.Product.Protect
 
             try
             {
-                _delegateHelper.CreateAndPopulateWrappedDataFlowDelegate("ProtectValueTaskEventDelegate", ProtectValueTaskDelegate_Callback, true);
+                _delegateHelper.CreateAndPopulateWrappedDataflowDelegate("ProtectValueTaskEventDelegate", ProtectValueTaskDelegate_Callback, true);
             }
             catch (Exception ex) when (ex is InvalidCastException || ex is DelegateHelperException)
             {

@@ -6,10 +6,10 @@ using DalteNo.TeamServerMessages.Protect;
 using LanlaTra.Utilities;
 using DalteNo.TeamServerMessages.AppCreate;
 using LanlaTra.Model.Http;
-using LanlaTra.Product.Protect.Input;
-using LanlaTra.Product.Protect.Signatures.CustomSearchers;
+using LanlaTra.Plugins.Rasp;
 using JetBrains.Annotations;
-using ProtectionMode = DalteNo.TeamServerMessages.AppCreate.ProtectionMode;
+using NotNullAttribute = JetBrains.Annotations.NotNullAttribute;
+using ProtectionMode = DalteNo.TeamServerMessages.ProtectionMode;
 
 namespace LanlaTra.Product.Protect.Rules
 {
@@ -25,12 +25,11 @@ namespace LanlaTra.Product.Protect.Rules
         /// </summary>
         public static bool IsInBlockingMode(this IConfigurableProtectRule rule)
         {
-            // Only the two blocking modes return true; OFF, NOT_APPLICABLE and any mode not listed
+            // Only the two blocking modes return true; OFF and any mode not listed
             // fall through to false.
             switch (rule.Mode)
             {
                 case ProtectionMode.OFF:
-                case ProtectionMode.NOT_APPLICABLE:
                     return false;
                 case ProtectionMode.BLOCK_AT_PERIMETER:
                 case ProtectionMode.BLOCKING:

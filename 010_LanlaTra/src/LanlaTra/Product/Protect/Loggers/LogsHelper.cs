@@ -1,3 +1,4 @@
+using DalteNo.Logs;
 using System;
 using System.Net;
 using System.Net.Sockets;
@@ -56,7 +57,7 @@ namespace LanlaTra.Product.Protect.Loggers
             Version buildVersion = Assembly.GetExecutingAssembly().GetName().Version;
             if (buildVersion == null)
             {
-                GlobalLogger.Error("Could not retrieve agent build version for security.log");
+                Logging.GlobalLogger.Error("Could not retrieve agent build version for security.log");
                 _agentVersion = "1.0.0.0";
                 return _agentVersion;
             }

@@ -68,7 +68,7 @@ namespace LanlaTra.Product.Protect.MethodEventHandlers
         {
             // The protect scope wraps the parameter addition so work done inside it is attributed
             // to protect.
-            using (var scopeHelper = _assessScopeHelper.StartScope(isProtect: true))
+            using (var scopeHelper = _assessScopeHelper.StartScope(true))
             {
                 var resolvedNames = protectInfo.RequestData?.AddParameters(name, value);
                 // Only a non-empty set of resolved names is reported.

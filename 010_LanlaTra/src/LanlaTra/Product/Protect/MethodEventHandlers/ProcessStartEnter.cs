@@ -1,5 +1,6 @@
 using System.Diagnostics;
 using System.Security;
+using DalteNo.TeamServerMessages;
 using DalteNo.TeamServerMessages.AppCreate;
 using DalteNo.Utilities;
 using LanlaTra.Instrumentation;

@@ -10,6 +10,8 @@ namespace LanlaTra.Product.Protect.Probes
     /// </summary>
     public interface IProbeAnalysisProtectRule
     {
+        string Id { get; }
+
         InputEvaluation ProbeAnalysisEvaluation(UserInputDTM input, HttpRequestDTM request, string contentType, IReadOnlyList<ProtectionRuleSampleStackTraceElement> stack);
     }
 }

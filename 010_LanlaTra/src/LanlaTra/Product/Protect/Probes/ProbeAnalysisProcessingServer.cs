@@ -1,3 +1,5 @@
+using DalteNo.TeamServerMessages;
+using LanlaTra.Plugins.Rasp;
 using Telrario.AgentLib;
 using DalteNo.Configurations;
 using DalteNo.Logs;
@@ -88,8 +90,8 @@ namespace LanlaTra.Product.Protect.Probes
 								var evalResult = AgentLibHelper.DecodeResult(result.Score);
 								switch (evalResult)
 								{
-									case EvaluationResult.Unsafe:
-									case EvaluationResult.Suspicious:
+									case EvaluationResult.MATCHED_ATTACK_SIGNATURE:
+									case EvaluationResult.WORTH_WATCHING:
 										shouldRecord = true;
 										break;
 								}
@@ -107,7 +109,7 @@ namespace LanlaTra.Product.Protect.Probes
 							var evalResult = result?.Result;
 							// A null result from the rule counts as neither unsafe nor suspicious,
 							// so nothing is recorded.
-							if (evalResult is EvaluationResult.Unsafe or EvaluationResult.Suspicious)
+							if (evalResult is EvaluationResult.MATCHED_ATTACK_SIGNATURE or EvaluationResult.WORTH_WATCHING)
 							{
 								RecordProbe(item);
 							}
@@ -132,7 +134,7 @@ namespace LanlaTra.Product.Protect.Probes
 				Timestamp = new ProtectRuleSampleTimestamp(item.Input.Time),
 			},
 				RuleAttackResult.Ineffective,
-				isProbe: true);
+				true);
 		}
 	}
 }

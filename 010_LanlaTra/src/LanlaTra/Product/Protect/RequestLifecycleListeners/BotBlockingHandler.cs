@@ -10,7 +10,7 @@ using DalteNo.TeamServerMessages.Protect;
 using LanlaTra.Model;
 using LanlaTra.Product.Protect.AgentLib;
 using LanlaTra.Product.Protect.Loggers;
-using LanlaTra.Utilities.AhoCorasick;
+using DalteNo.Utilities.AhoCorasick;
 using Newtonsoft.Json.Linq;
 using NLog;
 using System;

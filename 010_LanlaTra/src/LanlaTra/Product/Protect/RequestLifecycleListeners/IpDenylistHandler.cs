@@ -1,3 +1,4 @@
+using DalteNo.TeamServerMessages;
 using System;
 using System.Collections.Generic;
 using System.Net;

@@ -1,3 +1,4 @@
+using DalteNo.TeamServerMessages;
 using DalteNo;
 using DalteNo.Configurations;
 using DalteNo.Logs;

@@ -52,7 +52,7 @@ namespace LanlaTra.Product.Protect.Resources
         {
             // Bot-Blocker: bot-blockers.json
             var filepath = System.IO.Path.Combine(localFilepath, "bot-blocker", "bot-blockers.json");
-            var content = _resourceLoader.Load(filepath);
+            var content = _resourceLoader.Load(filepath, null);
             // Null and empty content are treated alike: logged and returned as an empty list
             // instead of an error.
             if (string.IsNullOrEmpty(content))

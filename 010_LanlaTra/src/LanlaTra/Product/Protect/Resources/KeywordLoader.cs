@@ -141,7 +141,7 @@ namespace LanlaTra.Product.Protect.Resources
         {
             // Looks like: {basePath}/{ruleId}/keywords.json
             var filepath = System.IO.Path.Combine(basePath, ruleId, "keywords.json");
-            var content = _resourceLoader.Load(filepath);
+            var content = _resourceLoader.Load(filepath, null);
             if (string.IsNullOrEmpty(content))
             {
                 Logger.Warn("No keywords data loaded for " + filepath);

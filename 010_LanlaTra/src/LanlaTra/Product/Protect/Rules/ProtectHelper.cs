@@ -1,4 +1,5 @@
 using DalteNo.Configurations;
+using DalteNo.TeamServerMessages;
 using DalteNo.TeamServerMessages.AppCreate;
 using DalteNo.TeamServerMessages.Protect;
 using LanlaTra.Plugins.Rasp;

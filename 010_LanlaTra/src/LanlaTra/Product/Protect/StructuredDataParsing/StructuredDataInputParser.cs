@@ -44,7 +44,7 @@ namespace LanlaTra.Product.Protect.StructuredDataParsing
             {
                 // An unspecified input type is inferred from the request content type; "xml" is
                 // tested first, so a type containing both maps to XML_VALUE.
-                if (inputType == UserInputType.UNSPECIFIED_INPUT_TYPE)
+                if (inputType == UserInputType.UNKNOWN)
                 {
                     var contentType = _threadDataContainer.ThreadData.Request?.ContentType;
                     if (!string.IsNullOrEmpty(contentType))

@@ -5,6 +5,7 @@ using System.Text;
 using Antlr4.Runtime;
 using Antlr4.Runtime.Misc;
 using JetBrains.Annotations;
+using NotNullAttribute = JetBrains.Annotations.NotNullAttribute;
 
 namespace LanlaTra.Product.Shared.Antlr
 {
@@ -62,7 +63,7 @@ namespace LanlaTra.Product.Shared.Antlr
 				{
 					// Matches the first name mapped to this token type; a type absent from the map
 					// makes First throw, which the catch below turns into an error marker.
-					var (text, _) = parser.TokenTypeMap.First( x => x.Value == token.Type );
+					var text = parser.TokenTypeMap.First( x => x.Value == token.Type ).Key;
 					if ( text.StartsWith( "'" ) )
 					{
 						if ( text.EndsWith( "'" ) )

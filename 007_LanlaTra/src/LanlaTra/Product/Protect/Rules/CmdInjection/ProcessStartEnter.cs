@@ -1,4 +1,5 @@
 using DalteNo;
+using DalteNo.TeamServerMessages;
 using DalteNo.TeamServerMessages.AppCreate;
 using DalteNo.Utilities;
 using LanlaTra.Instrumentation;

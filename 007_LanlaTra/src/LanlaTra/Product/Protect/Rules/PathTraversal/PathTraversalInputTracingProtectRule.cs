@@ -227,7 +227,7 @@ namespace LanlaTra.Product.Protect.Rules.PathTraversal
                 return false;
             }
 
-            return inputName.ContainsAnyOf(_passwordFields, StringComparison.OrdinalIgnoreCase);
+            return StringUtil.ContainsAnyOf(inputName, _passwordFields, StringComparison.OrdinalIgnoreCase);
         }
 
         public void OnFileOpened(string filePath, string trimmedPath)
@@ -379,7 +379,7 @@ namespace LanlaTra.Product.Protect.Rules.PathTraversal
                 Input = input,
                 Timestamp = new ProtectRuleSampleTimestamp(input?.Time ?? DateTime.UtcNow),
             };
-            RuleAttackResult result = shouldBlock ? RuleAttackResult.BLOCKED : RuleAttackResult.EXPLOITED;
+            RuleAttackResult result = shouldBlock ? RuleAttackResult.Blocked : RuleAttackResult.Exploited;
             // A sample is recorded as BLOCKED only when shouldBlock is true. Otherwise it is
             // recorded as EXPLOITED.
             _sampleRecorder.RecordSample(protectInfo, "path-traversal", sample, result, true);

@@ -119,7 +119,7 @@ namespace LanlaTra.Product.Protect.Rules.CmdInjection
 				return;
 			}
 
-			var attackResult = shouldBlock ? RuleAttackResult.ATTACK_BLOCKED : RuleAttackResult.ATTACK_PROBED;
+			var attackResult = shouldBlock ? RuleAttackResult.Blocked : RuleAttackResult.Exploited;
 
 			// Recording happens before the throw so a blocked attack is still reported.
 			_sampleRecorder.RecordSample(ProtectInfo.Create(threadData), Id, sampleReport, attackResult, true);

@@ -301,7 +301,7 @@ namespace LanlaTra.Product.Protect.Rules.CmdInjection {
 				protectInfo,
 				Id,
 				sample,
-				blockInBlockingMode ? RuleAttackResult.Blocked : RuleAttackResult.NotBlocked,
+				blockInBlockingMode ? RuleAttackResult.Blocked : RuleAttackResult.Exploited,
 				true );
 
 			if ( blockInBlockingMode ) {

@@ -156,7 +156,7 @@ namespace LanlaTra.Product.Protect.Rules.CmdInjection
             input.Time = DateTime.UtcNow;
             ProtectRuleSampleDTM sample = BuildReport(fullCommand, input, chainingIndex, shouldBlock, stack);
 
-            RuleAttackResult result = shouldBlock ? RuleAttackResult.ATTACK_BLOCKED : RuleAttackResult.ATTACK_SUCCEEDED;
+            RuleAttackResult result = shouldBlock ? RuleAttackResult.Blocked : RuleAttackResult.Exploited;
             // The sample is recorded before the exception is thrown, so blocked attacks are
             // reported as well.
             _sampleRecorder.RecordSample(protectInfo, Id, sample, result, true);

@@ -159,7 +159,7 @@ namespace LanlaTra.Product.Protect.Rules.CmdInjection
 			input.Time = DateTime.UtcNow;
 
 			var report = BuildReport(fullCommand, input, shouldBlock, stack);
-			result = shouldBlock ? RuleAttackResult.ATTACK_BLOCKED : RuleAttackResult.ATTACK_EFFECTIVE;
+			result = shouldBlock ? RuleAttackResult.Blocked : RuleAttackResult.Exploited;
 			// The sample is recorded before the exception is thrown, so blocked attempts are
 			// reported too.
 			_sampleRecorder.RecordSample(protectInfo, Id, report, result, true);

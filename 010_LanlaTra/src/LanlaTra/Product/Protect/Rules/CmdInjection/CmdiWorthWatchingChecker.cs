@@ -1,5 +1,5 @@
 using System;
-using LanlaTra.Utilities.AhoCorasick;
+using DalteNo.Utilities.AhoCorasick;
 using LanlaTra.Plugins.Rasp;
 
 namespace LanlaTra.Product.Protect.Rules.CmdInjection

@@ -176,9 +176,9 @@ namespace LanlaTra.Product.Protect.Rules.Deserialization
 
 		private void ReportAttack(string userInput, bool shouldBlock, string deserializerName, IReadOnlyList<ProtectionRuleSampleStackTraceElement> stack, bool isCommand)
 		{
-			// Not blocking means the attack is reported as AboveThreshold, so monitor mode still
+			// Not blocking means the attack is reported as Exploited, so monitor mode still
 			// records a sample.
-			RuleAttackResult attackResult = shouldBlock ? RuleAttackResult.Blocked : RuleAttackResult.AboveThreshold;
+			RuleAttackResult attackResult = shouldBlock ? RuleAttackResult.Blocked : RuleAttackResult.Exploited;
 			UserInputDTM userInputDTM = new UserInputDTM
 			{
 				Value = userInput,
@@ -202,6 +202,24 @@ namespace LanlaTra.Product.Protect.Rules.Deserialization
 			};
 
 			_sampleRecorder.RecordSample(ProtectInfo.Create(_threadDataContainer.ThreadData), Id, sample, attackResult, true);
+		}
+
+		private bool IsWithinDeserializationMethod(IReadOnlyList<ProtectionRuleSampleStackTraceElement> stack, out string deserializerName)
+		{
+			deserializerName = null;
+			foreach (var element in stack)
+			{
+				foreach (var classAndMethod in DeserializationMethods)
+				{
+					if (element.DeclaringClass == classAndMethod.ClassName && element.MethodName == classAndMethod.MethodName)
+					{
+						deserializerName = classAndMethod.ClassName;
+						return true;
+					}
+				}
+			}
+
+			return false;
 		}
 
 		private bool IsGadgetType(string typeName)

@@ -3,7 +3,7 @@ using System.Linq;
 using System.Threading;
 using DalteNo.TeamServerMessages.Protect;
 using DalteNo.Logs;
-using LanlaTra.Utilities.AhoCorasick;
+using DalteNo.Utilities.AhoCorasick;
 using NLog;
 
 namespace LanlaTra.Product.Protect.Rules.Evaluators
@@ -96,7 +96,7 @@ namespace LanlaTra.Product.Protect.Rules.Evaluators
                     continue;
                 }
                 result.AddKeywordFound(signature);
-                if (signature.Score >= KeywordScore.Critical)
+                if (signature.Score >= ImpactScore.CRITICAL)
                 {
                     result.MatchedHighConfidenceSignature = true;
                 }

@@ -85,7 +85,7 @@ namespace LanlaTra.Product.Protect.Rules.Evaluators
                 var regexLazy = _regexFactory.CreateLazy(
                     pattern.Pattern,
                     !pattern.IsCaseSensitive,
-                    isInputStringTrustworthy: true,
+                    singleLine: true,
                     isProbeAnalysis);
 
                 yield return new PatternSearcherWithPattern(pattern, regexLazy);

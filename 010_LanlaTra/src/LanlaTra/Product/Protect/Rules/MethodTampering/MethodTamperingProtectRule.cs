@@ -239,8 +239,8 @@ namespace LanlaTra.Product.Protect.Rules.MethodTampering
                 Timestamp = new ProtectRuleSampleTimestamp(userInput.Time)
             };
 
-            // Blocked samples count as BLOCKED; monitored ones as PROBED.
-            var attackResult = shouldBlock ? RuleAttackResult.BLOCKED : RuleAttackResult.PROBED;
+            // Blocked samples count as Blocked; monitored ones as Exploited.
+            var attackResult = shouldBlock ? RuleAttackResult.Blocked : RuleAttackResult.Exploited;
             _sampleRecorder.RecordSample(protectInfo, Id, attackSample, attackResult, true);
         }
 

@@ -1,4 +1,5 @@
 using DalteNo.Logs;
+using DalteNo.TeamServerMessages;
 using DalteNo.TeamServerMessages.AppCreate;
 using LanlaTra.Product.Protect.MethodEventHandlers;
 using NLog;

@@ -36,7 +36,7 @@ namespace LanlaTra.Product.Protect.Rules.PathTraversal
             if (context.ParamArray[0] is object op_0 && op_0 != null)
             {
                 op0 = op_0.ToString();
-                op0ws = op0.TrimWhiteSpaceAndSuperfluousCharacters();
+                op0ws = PathUtil.TrimWhiteSpaceAndSuperfluousCharacters(op0);
                 // Either form being non-empty is enough to report, since trimming can empty a raw
                 // value and the rules get both.
                 if (!string.IsNullOrEmpty(op0) || !string.IsNullOrEmpty(op0ws))
@@ -49,8 +49,8 @@ namespace LanlaTra.Product.Protect.Rules.PathTraversal
             {
                 // Unlike argument 0, the raw value passed on here is already cleaned once, so both
                 // values handed to the rules are cleaned forms.
-                var op1 = op_1.ToString().TrimWhiteSpaceAndSuperfluousCharacters();
-                op1ws = op1.TrimWhiteSpaceAndSuperfluousCharacters();
+                var op1 = PathUtil.TrimWhiteSpaceAndSuperfluousCharacters(op_1.ToString());
+                op1ws = PathUtil.TrimWhiteSpaceAndSuperfluousCharacters(op1);
 
                 if (!string.IsNullOrEmpty(op1) || !string.IsNullOrEmpty(op1ws))
                 {

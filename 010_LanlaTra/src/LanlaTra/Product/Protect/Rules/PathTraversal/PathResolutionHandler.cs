@@ -20,7 +20,7 @@ namespace LanlaTra.Product.Protect.Rules.PathTraversal
         {
             // Runs only while the rule is in MONITORING mode; in every other mode no resolved path
             // is reported.
-            if (_rule.Mode != DalteNo.TeamServerMessages.AppCreate.ProtectionMode.MONITORING) return;
+            if (_rule.Mode != DalteNo.TeamServerMessages.ProtectionMode.MONITORING) return;
             if (parameters.Length < 1) return;
             var inputPath = parameters[0] as string;
             // Both the requested path and the resolved result must be non-empty strings, otherwise

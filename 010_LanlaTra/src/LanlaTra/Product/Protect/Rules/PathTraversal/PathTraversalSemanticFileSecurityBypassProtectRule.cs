@@ -312,9 +312,9 @@ namespace LanlaTra.Product.Protect.Rules.PathTraversal
                              Input = input,
                              Timestamp = new ProtectRuleSampleTimestamp(DateTime.UtcNow)
                          };
-            // Blocking mode is reported as WOULD_BLOCK; monitor-only mode is reported as
-            // SUSPICIOUS.
-            var sampleResult = shouldBlock ? RuleAttackResult.WOULD_BLOCK : RuleAttackResult.SUSPICIOUS;
+            // Blocking mode is reported as Blocked; monitor-only mode is reported as
+            // Suspicious.
+            var sampleResult = shouldBlock ? RuleAttackResult.Blocked : RuleAttackResult.Suspicious;
             _sampleRecorder.RecordSample(protectInfo, Id, sample, sampleResult, true);
         }
     }

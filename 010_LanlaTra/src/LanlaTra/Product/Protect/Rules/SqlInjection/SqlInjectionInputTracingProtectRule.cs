@@ -335,7 +335,7 @@ namespace LanlaTra.Product.Protect.Rules.SqlInjection
                 Timestamp = new ProtectRuleSampleTimestamp(injection.Input?.Time ?? DateTime.UtcNow)
             };
 
-            var attackResult = shouldBlock ? RuleAttackResult.EXPLOITED : RuleAttackResult.ATTEMPTED;
+            var attackResult = shouldBlock ? RuleAttackResult.Blocked : RuleAttackResult.Exploited;
 
             _sampleRecorder.RecordSample(protectInfo, Id, sample, attackResult, true);
         }

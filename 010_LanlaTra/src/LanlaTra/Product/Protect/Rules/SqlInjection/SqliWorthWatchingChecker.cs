@@ -1,6 +1,7 @@
+using System;
 using System.Text.RegularExpressions;
 using DalteNo.Utilities;
-using LanlaTra.Utilities.AhoCorasick;
+using DalteNo.Utilities.AhoCorasick;
 using LanlaTra.Plugins.Rasp;
 
 // ReSharper disable StringLiteralTypo
@@ -39,7 +40,7 @@ public class SqliWorthWatchingChecker {
 			case 3:
 				// A three-character value is only flagged when it holds an opening comment marker,
 				// such as "1--".
-				return value.ContainsAnyOf(OpeningComments) ? EvaluationResult.WORTH_WATCHING : EvaluationResult.DONT_CARE;
+				return StringUtil.ContainsAnyOf(value, OpeningComments) ? EvaluationResult.WORTH_WATCHING : EvaluationResult.DONT_CARE;
 			// A seven-character value like "#a1b2c3" is a hex colour. Without this check its
 			// leading '#' would match the comment list.
 			case 7 when IsColorCode(value):
@@ -75,7 +76,7 @@ public class SqliWorthWatchingChecker {
 
 	private static bool HasSqlComments(string value) {
 		// Values under four characters were already handled by the length switch in Evaluate.
-		return value.Length >= 4 && value.ContainsAnyOf(SqlComments);
+		return value.Length >= 4 && StringUtil.ContainsAnyOf(value, SqlComments);
 	}
 
 	private static bool IsColorCode(string value) {

@@ -180,7 +180,7 @@ namespace LanlaTra.Product.Protect.Rules.UnsafeFileUpload
                 Timestamp = new ProtectRuleSampleTimestamp(userInput.Time)
             };
 
-            RuleAttackResult ruleAttackResult = blocked ? RuleAttackResult.RULE_ATTACK_BLOCKED : RuleAttackResult.RULE_ATTACK_EFFECTIVE;
+            RuleAttackResult ruleAttackResult = blocked ? RuleAttackResult.Blocked : RuleAttackResult.Exploited;
 
             // The sample is recorded before the exception below, so blocked attacks are still
             // reported.

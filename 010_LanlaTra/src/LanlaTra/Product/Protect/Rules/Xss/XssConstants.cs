@@ -28,7 +28,7 @@ namespace LanlaTra.Product.Protect.Rules.Xss
             "postMessage"
         };
 
-        private static readonly LanlaTra.Utilities.AhoCorasick.AhoCorasickStringSearcher _commonFunctionSearcher = new LanlaTra.Utilities.AhoCorasick.AhoCorasickStringSearcher(CommonFunctions);
+        private static readonly DalteNo.Utilities.AhoCorasick.AhoCorasickStringSearcher _commonFunctionSearcher = new DalteNo.Utilities.AhoCorasick.AhoCorasickStringSearcher(CommonFunctions);
 
         /// <summary>
         /// Removes every concatenation match so split strings rejoin. On a regex timeout the input

@@ -131,8 +131,8 @@ namespace LanlaTra.Product.Protect.Rules.Xss
         /// <summary>
         /// The match ignores case, so "ONLOAD" and "&lt;SCRIPT" count as short vectors.
         /// </summary>
-        private static readonly LanlaTra.Utilities.AhoCorasick.AhoCorasickStringSearcher ShortVectorsDict =
-            new LanlaTra.Utilities.AhoCorasick.AhoCorasickStringSearcher(LanlaTra.Utilities.AhoCorasick.CharComparer.OrdinalIgnoreCase, ShortVectors);
+        private static readonly DalteNo.Utilities.AhoCorasick.AhoCorasickStringSearcher ShortVectorsDict =
+            new DalteNo.Utilities.AhoCorasick.AhoCorasickStringSearcher(DalteNo.Utilities.AhoCorasick.CharComparer.OrdinalIgnoreCase, ShortVectors);
 
         private static readonly InputEvaluation HandledByRuleEvaluation = new InputEvaluation(EvaluationResult.HANDLED_BY_RULE);
 
@@ -165,7 +165,7 @@ namespace LanlaTra.Product.Protect.Rules.Xss
 
         public void ConfigureSearchers(ProtectSearcherSettings searcherSettings)
         {
-            _evaluator.Configure(searcherSettings, forceEnable: false);
+            _evaluator.Configure(searcherSettings, false);
         }
 
         public bool AppliesToInputType(UserInputType inputType)
@@ -226,7 +226,7 @@ namespace LanlaTra.Product.Protect.Rules.Xss
             vector = _decoder.Decode(vector);
 
             bool evalResult = DoesEvaluatorIndicateAttack(vector);
-            var evalOutcome = evalResult ? EvaluationResult.ATTACK : EvaluationResult.NO_ATTACK;
+            var evalOutcome = evalResult ? EvaluationResult.MATCHED_ATTACK_SIGNATURE : EvaluationResult.DONT_CARE;
 
             Logger.Trace(() => $"{Id} - evaluated {inputType} name: {inputName}, value: {vector}.  Result: {evalOutcome}");
 
@@ -305,7 +305,7 @@ namespace LanlaTra.Product.Protect.Rules.Xss
                 Timestamp = new ProtectRuleSampleTimestamp(userInput.Time)
             };
 
-            var analyzeResult = shouldBlock ? RuleAttackResult.BLOCKED : RuleAttackResult.EXPLOITED;
+            var analyzeResult = shouldBlock ? RuleAttackResult.Blocked : RuleAttackResult.Exploited;
 
             _sampleRecorder.RecordSample(protectInfo, Id, sample, analyzeResult, true);
         }

@@ -460,9 +460,9 @@ namespace LanlaTra.Product.Protect.Rules.Xxe
                     var userInput = CreateXxeInput(ProtectContext.XmlContext.EffectiveAttack);
                     var xxeReport = CreateXxeDetails(xmlBody, declaredEntities);
 
-                    // An effective attack is reported as Exploited and anything else as Probed.
+                    // An effective attack is reported as Exploited and anything else as Ineffective.
                     // Blocked is produced only by BlockXxeAttack.
-                    RuleAttackResult attackResult = userInput.Effective ? RuleAttackResult.Exploited : RuleAttackResult.Probed;
+                    RuleAttackResult attackResult = userInput.Effective ? RuleAttackResult.Exploited : RuleAttackResult.Ineffective;
                     ReportXxeAttack(userInput, xxeReport, attackStackTrace, attackResult);
                 }
             }

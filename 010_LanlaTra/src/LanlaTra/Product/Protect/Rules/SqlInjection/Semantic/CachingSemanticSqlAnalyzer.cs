@@ -1,3 +1,4 @@
+using System;
 using DalteNo.Telemetry.Data.Counters.Implementations;
 using DalteNo.Utilities.Caching;
 using LanlaTra.Product.Protect.Rules.SqlInjection.Semantic.Models;

@@ -1,3 +1,6 @@
+using System.Linq;
+using System;
+using System.Collections.Generic;
 using System.Collections.Concurrent;
 using LanlaTra.Instrumentation;
 using LanlaTra.Model.Trace;

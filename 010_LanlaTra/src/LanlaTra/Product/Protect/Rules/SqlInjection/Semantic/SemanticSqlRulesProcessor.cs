@@ -335,7 +335,7 @@ namespace LanlaTra.Product.Protect.Rules.SqlInjection.Semantic
             /*
              * Determine whether or not we need to block after beginning to process the request.
              */
-            var shouldBlock = mode == ProtectionMode.BLOCK || mode == ProtectionMode.BLOCK_AT_PERIMETER;
+            var shouldBlock = mode == ProtectionMode.BLOCKING || mode == ProtectionMode.BLOCK_AT_PERIMETER;
 
             /*
              * Set up the details object.
@@ -371,7 +371,7 @@ namespace LanlaTra.Product.Protect.Rules.SqlInjection.Semantic
                 Timestamp = new ProtectRuleSampleTimestamp(timestamp)
             };
 
-            var result = shouldBlock ? RuleAttackResult.SUCCESSFUL_BLOCKED : RuleAttackResult.SUCCESSFUL;
+            var result = shouldBlock ? RuleAttackResult.Blocked : RuleAttackResult.Exploited;
 
             // Recorded before the block flag is set, so a blocked finding is still reported even
             // though the query will not run.

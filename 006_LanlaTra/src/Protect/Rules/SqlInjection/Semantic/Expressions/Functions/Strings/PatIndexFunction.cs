@@ -1,3 +1,4 @@
+using LanlaTra.Product.Protect.Rules.SqlInjection.Semantic.Expressions.Constants;
 using LanlaTra.Product.Protect.Rules.SqlInjection.Semantic.Expressions;
 namespace LanlaTra.Protect.Rules.SqlInjection.Semantic.Expressions.Functions.Strings
 {

@@ -1,3 +1,4 @@
+using LanlaTra.Product.Protect.Rules.SqlInjection.Semantic.Expressions.Constants;
 using System;
 using System.Collections.Generic;
 using System.Linq;

@@ -1,3 +1,4 @@
+using LanlaTra.Protect.Rules.SqlInjection.Semantic.Expressions.Functions.Strings;
 using System;
 using System.Collections.Generic;
 using DalteNo.Wrappers;

@@ -60,7 +60,7 @@ namespace LanlaTra.Product.Protect.Rules.SqlInjection.Semantic.Dialects.TSql
         /// Containment, not prefix, is used for the fixed-size types, so "int" also matches names
         /// like "bigint", "smallint" and "tinyint".
         /// </summary>
-        public static bool IsNumeric(string dataType) => dataType.ContainsAnyOf(NumericConstantLengthTypes
+        public static bool IsNumeric(string dataType) => StringUtil.ContainsAnyOf(dataType, NumericConstantLengthTypes
                                                                               , StringComparison.OrdinalIgnoreCase)
                                                        || dataType.StartsWith(Decimal, StringComparison.OrdinalIgnoreCase)
                                                        || dataType.StartsWith(Numeric, StringComparison.OrdinalIgnoreCase)

@@ -1,3 +1,4 @@
+using LanlaTra.Protect.Rules.SqlInjection.Semantic.Expressions.Constants;
 using System;
 
 namespace LanlaTra.Product.Protect.Rules.SqlInjection.Semantic.Expressions.Functions.Date
@@ -19,14 +20,14 @@ namespace LanlaTra.Product.Protect.Rules.SqlInjection.Semantic.Expressions.Funct
                 // The fraction and precision are checked before the DateTime is built, so a bad
                 // pair falls back without constructing a date.
                 if (
-                    parameters.TryGetReduced<Constants.NumberConstantSqlExpression>(0, out var yearArgument) &&
-                    parameters.TryGetReduced<Constants.NumberConstantSqlExpression>(1, out var monthArgument) &&
-                    parameters.TryGetReduced<Constants.NumberConstantSqlExpression>(2, out var dayArgument) &&
-                    parameters.TryGetReduced<Constants.NumberConstantSqlExpression>(3, out var hourArgument) &&
-                    parameters.TryGetReduced<Constants.NumberConstantSqlExpression>(4, out var minuteArgument) &&
-                    parameters.TryGetReduced<Constants.NumberConstantSqlExpression>(5, out var secondArgument) &&
-                    parameters.TryGetReduced<Constants.NumberConstantSqlExpression>(6, out var fractionArgument) &&
-                    parameters.TryGetReduced<Constants.NumberConstantSqlExpression>(7, out var precisionArgument) &&
+                    parameters.TryGetReduced<NumberConstantSqlExpression>(0, out var yearArgument) &&
+                    parameters.TryGetReduced<NumberConstantSqlExpression>(1, out var monthArgument) &&
+                    parameters.TryGetReduced<NumberConstantSqlExpression>(2, out var dayArgument) &&
+                    parameters.TryGetReduced<NumberConstantSqlExpression>(3, out var hourArgument) &&
+                    parameters.TryGetReduced<NumberConstantSqlExpression>(4, out var minuteArgument) &&
+                    parameters.TryGetReduced<NumberConstantSqlExpression>(5, out var secondArgument) &&
+                    parameters.TryGetReduced<NumberConstantSqlExpression>(6, out var fractionArgument) &&
+                    parameters.TryGetReduced<NumberConstantSqlExpression>(7, out var precisionArgument) &&
                     Helpers.DateFunctionsHelper.TryGetFractionalPart((int)fractionArgument.CoerceToDecimal(), (int)precisionArgument.CoerceToDecimal(), out var millisecondString)
                 )
                 {

@@ -1,3 +1,4 @@
+using LanlaTra.Protect.Rules.SqlInjection.Semantic.Expressions.Constants;
 using System;
 
 namespace LanlaTra.Product.Protect.Rules.SqlInjection.Semantic.Expressions.Functions.Date
@@ -17,13 +18,13 @@ namespace LanlaTra.Product.Protect.Rules.SqlInjection.Semantic.Expressions.Funct
             try
             {
                 if (
-                    parameters.TryGetReduced<Constants.NumberConstantSqlExpression>(0, out var yearArgument) &&
-                    parameters.TryGetReduced<Constants.NumberConstantSqlExpression>(1, out var monthArgument) &&
-                    parameters.TryGetReduced<Constants.NumberConstantSqlExpression>(2, out var dayArgument) &&
-                    parameters.TryGetReduced<Constants.NumberConstantSqlExpression>(3, out var hourArgument) &&
-                    parameters.TryGetReduced<Constants.NumberConstantSqlExpression>(4, out var minuteArgument) &&
-                    parameters.TryGetReduced<Constants.NumberConstantSqlExpression>(5, out var secondArgument) &&
-                    parameters.TryGetReduced<Constants.NumberConstantSqlExpression>(6, out var millisecondArgument)
+                    parameters.TryGetReduced<NumberConstantSqlExpression>(0, out var yearArgument) &&
+                    parameters.TryGetReduced<NumberConstantSqlExpression>(1, out var monthArgument) &&
+                    parameters.TryGetReduced<NumberConstantSqlExpression>(2, out var dayArgument) &&
+                    parameters.TryGetReduced<NumberConstantSqlExpression>(3, out var hourArgument) &&
+                    parameters.TryGetReduced<NumberConstantSqlExpression>(4, out var minuteArgument) &&
+                    parameters.TryGetReduced<NumberConstantSqlExpression>(5, out var secondArgument) &&
+                    parameters.TryGetReduced<NumberConstantSqlExpression>(6, out var millisecondArgument)
                 )
                 {
                     // The seventh argument is passed as milliseconds, so values outside 0 to 999

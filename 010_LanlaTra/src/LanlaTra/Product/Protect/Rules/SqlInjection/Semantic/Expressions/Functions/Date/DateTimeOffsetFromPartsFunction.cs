@@ -1,3 +1,4 @@
+using LanlaTra.Protect.Rules.SqlInjection.Semantic.Expressions.Constants;
 using System;
 using System.Globalization;
 using LanlaTra.Product.Protect.Rules.SqlInjection.Semantic.Helpers;
@@ -19,16 +20,16 @@ namespace LanlaTra.Product.Protect.Rules.SqlInjection.Semantic.Expressions.Funct
             try
             {
                 if (
-                    parameters.TryGetReduced<Constants.NumberConstantSqlExpression>(0, out var yearArgument) &&
-                    parameters.TryGetReduced<Constants.NumberConstantSqlExpression>(1, out var monthArgument) &&
-                    parameters.TryGetReduced<Constants.NumberConstantSqlExpression>(2, out var dayArgument) &&
-                    parameters.TryGetReduced<Constants.NumberConstantSqlExpression>(3, out var hourArgument) &&
-                    parameters.TryGetReduced<Constants.NumberConstantSqlExpression>(4, out var minuteArgument) &&
-                    parameters.TryGetReduced<Constants.NumberConstantSqlExpression>(5, out var secondArgument) &&
-                    parameters.TryGetReduced<Constants.NumberConstantSqlExpression>(6, out var fractionArgument) &&
-                    parameters.TryGetReduced<Constants.NumberConstantSqlExpression>(7, out var timeZoneHourOffsetArgument) &&
-                    parameters.TryGetReduced<Constants.NumberConstantSqlExpression>(8, out var timeZoneMinuteOffsetArgument) &&
-                    parameters.TryGetReduced<Constants.NumberConstantSqlExpression>(9, out var precisionArgument)
+                    parameters.TryGetReduced<NumberConstantSqlExpression>(0, out var yearArgument) &&
+                    parameters.TryGetReduced<NumberConstantSqlExpression>(1, out var monthArgument) &&
+                    parameters.TryGetReduced<NumberConstantSqlExpression>(2, out var dayArgument) &&
+                    parameters.TryGetReduced<NumberConstantSqlExpression>(3, out var hourArgument) &&
+                    parameters.TryGetReduced<NumberConstantSqlExpression>(4, out var minuteArgument) &&
+                    parameters.TryGetReduced<NumberConstantSqlExpression>(5, out var secondArgument) &&
+                    parameters.TryGetReduced<NumberConstantSqlExpression>(6, out var fractionArgument) &&
+                    parameters.TryGetReduced<NumberConstantSqlExpression>(7, out var timeZoneHourOffsetArgument) &&
+                    parameters.TryGetReduced<NumberConstantSqlExpression>(8, out var timeZoneMinuteOffsetArgument) &&
+                    parameters.TryGetReduced<NumberConstantSqlExpression>(9, out var precisionArgument)
                 )
                 {
                     // Offsets are accepted only from -14 to +14 hours; anything outside falls

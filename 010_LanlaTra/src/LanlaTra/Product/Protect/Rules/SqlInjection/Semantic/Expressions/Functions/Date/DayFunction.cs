@@ -1,3 +1,4 @@
+using LanlaTra.Protect.Rules.SqlInjection.Semantic.Expressions.Constants;
 using System;
 
 namespace LanlaTra.Product.Protect.Rules.SqlInjection.Semantic.Expressions.Functions.Date
@@ -27,7 +28,7 @@ namespace LanlaTra.Product.Protect.Rules.SqlInjection.Semantic.Expressions.Funct
 
             // A number argument is turned into a date by the helper; if that fails the base
             // reduction is used.
-            if (parameters.TryGetReduced<Constants.NumberConstantSqlExpression>(0, out var intArgument) &&
+            if (parameters.TryGetReduced<NumberConstantSqlExpression>(0, out var intArgument) &&
                 Helpers.DateFunctionsHelper.TryConvertNumericToDateTime(intArgument.CoerceToDecimal(), out var numericDate))
             {
                 return new Constants.IntegerConstantSqlExpression

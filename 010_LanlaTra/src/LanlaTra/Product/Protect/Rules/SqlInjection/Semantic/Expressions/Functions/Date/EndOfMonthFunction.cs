@@ -1,3 +1,4 @@
+using LanlaTra.Protect.Rules.SqlInjection.Semantic.Expressions.Constants;
 using System;
 
 namespace LanlaTra.Product.Protect.Rules.SqlInjection.Semantic.Expressions.Functions.Date
@@ -23,7 +24,7 @@ namespace LanlaTra.Product.Protect.Rules.SqlInjection.Semantic.Expressions.Funct
 
             // If the second argument does not reduce to a number, the offset is silently ignored
             // and the unshifted month is used.
-            if (parameters.Count == 2 && parameters.TryGetReduced<Constants.NumberConstantSqlExpression>(1, out var numericArgument))
+            if (parameters.Count == 2 && parameters.TryGetReduced<NumberConstantSqlExpression>(1, out var numericArgument))
             {
                 int monthsToAdd = (int)numericArgument.CoerceToDecimal();
                 // AddMonths clamps the day, so Jan 31 plus 1 month becomes Feb 28 or 29; only the

@@ -1,3 +1,4 @@
+using LanlaTra.Protect.Rules.SqlInjection.Semantic.Expressions.Constants;
 using System;
 
 namespace LanlaTra.Product.Protect.Rules.SqlInjection.Semantic.Expressions.Functions.Date
@@ -19,7 +20,7 @@ namespace LanlaTra.Product.Protect.Rules.SqlInjection.Semantic.Expressions.Funct
                 };
             }
 
-            if (parameters.TryGetReduced<Constants.NumberConstantSqlExpression>(0, out var intArgument) &&
+            if (parameters.TryGetReduced<NumberConstantSqlExpression>(0, out var intArgument) &&
                 Helpers.DateFunctionsHelper.TryConvertNumericToDateTime(intArgument.CoerceToDecimal(), out var numericDate))
             {
                 return new Constants.IntegerConstantSqlExpression

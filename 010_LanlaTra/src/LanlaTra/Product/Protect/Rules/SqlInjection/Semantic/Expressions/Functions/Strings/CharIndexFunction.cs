@@ -1,3 +1,4 @@
+using LanlaTra.Protect.Rules.SqlInjection.Semantic.Expressions.Constants;
 using LanlaTra.Product.Protect.Rules.SqlInjection.Semantic.Expressions.Constants;
 using System;
 
