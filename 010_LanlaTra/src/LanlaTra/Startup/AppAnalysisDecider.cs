@@ -33,8 +33,8 @@ namespace LanlaTra.Startup
                 return ApplicationStatus.MetadataError;
             }
 	
-            // Any result other than Allow excludes the app and reports it as Archived.
-            if (_applicationNameFiltering.CheckName(_application.AppName) != FilterResult.Allow)
+            // Any result other than Passed excludes the app and reports it as Archived.
+            if (_applicationNameFiltering.CheckName(_application.AppName) != NameFilteringResult.Passed)
             {
                 Logger.Info(() => $"Application {_application.AppName} will not be analyzed because of allowlisting/denylisting.");
                 return ApplicationStatus.Archived;

@@ -2,6 +2,7 @@ using DalteNo.DiagnosticTimings;
 using DalteNo.TeamServerMessages;
 using DalteNo.TeamServerMessages.AppCreate;
 using LanlaTra.Instrumentation.Policy;
+using StackExchange.Profiling;
 
 namespace LanlaTra.Startup
 {

@@ -11,7 +11,7 @@ using DalteNo.Utilities;
 using LanlaTra.Product.Assess.RouteCoverage;
 using LanlaTra.Startup.Platform;
 using Telrario.TeamServer.Services;
-using Telrario.TeamServer.Services.Commands.SendApplicationInventory;
+using static Telrario.TeamServer.Services.Commands.SendApplicationInventory;
 
 namespace LanlaTra.Product.Inventory
 {

@@ -4,7 +4,7 @@ using DalteNo.Processing;
 using DalteNo.Utilities;
 using LanlaTra.Startup.Platform;
 using Telrario.TeamServer.Services;
-using Telrario.TeamServer.Services.Commands.SendObservedLibraryUsageReport;
+using static Telrario.TeamServer.Services.Commands.SendObservedLibraryUsageReport;
 using NLog;
 using System;
 using System.Linq;

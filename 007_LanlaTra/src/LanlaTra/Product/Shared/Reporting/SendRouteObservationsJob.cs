@@ -12,7 +12,7 @@ using LanlaTra.Startup.Platform;
 using Telrario.TeamServer;
 using Telrario.TeamServer.Interfaces;
 using Telrario.TeamServer.Services;
-using Telrario.TeamServer.Services.Commands.SendObservedRoute;
+using static Telrario.TeamServer.Services.Commands.SendObservedRoute;
 using NLog;
 
 namespace LanlaTra.Product.Shared.Reporting
@@ -95,7 +95,7 @@ namespace LanlaTra.Product.Shared.Reporting
             // A null or empty list is skipped, so an idle cache enqueues nothing.
             if (unreportedRoutes?.Count > 0)
             {
-                Logger.Debug(() => $"Sending route observations: {unreportedRoutes.SerializeObjectSafelyForLogging()}");
+                Logger.Debug(() => $"Sending route observations: {JsonUtil.SerializeObjectSafelyForLogging(unreportedRoutes)}");
 
                 foreach (ObservedRouteCacheItem routeCacheItem in unreportedRoutes)
                 {

@@ -9,7 +9,7 @@ using LanlaTra.Startup.Platform;
 using Telrario.TeamServer;
 using Telrario.TeamServer.Interfaces;
 using Telrario.TeamServer.Services;
-using Telrario.TeamServer.Services.Commands.SendHeartbeat;
+using static Telrario.TeamServer.Services.Commands.SendHeartbeat;
 
 namespace LanlaTra.Product.Shared.Reporting
 {

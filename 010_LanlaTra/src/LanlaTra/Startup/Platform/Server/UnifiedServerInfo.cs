@@ -2,7 +2,7 @@ namespace LanlaTra.Startup.Platform.Server
 {
     using System;
     using DalteNo.TeamServerMessages;
-    using TeamServer.Interfaces;
+    using Telrario.TeamServer.Interfaces;
 
     /// <inheritdoc />
     public class UnifiedServerInfo : IRequestServerInfo

@@ -1,7 +1,6 @@
 using DalteNo.Configurations;
 using DalteNo.Platform;
 using DalteNo.Wrappers;
-using DalteNo.Wrappers.Installers;
 using Telrario.TeamServer.Interfaces;
 using NLog;
 

@@ -2,7 +2,6 @@ using System;
 using DalteNo.TeamServerMessages.ServerSupplementalData;
 using DalteNo.Utilities;
 using DalteNo.Wrappers;
-using DalteNo.Wrappers.Installers;
 
 namespace LanlaTra.Startup.Platform.Server.AppServices
 {

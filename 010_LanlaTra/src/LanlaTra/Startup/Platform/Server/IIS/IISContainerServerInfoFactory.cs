@@ -7,7 +7,7 @@ namespace LanlaTra.Startup.Platform.Server.IIS
     using DalteNo.Logs;
     using DalteNo.Wrappers;
     using NLog;
-    using TeamServer.Interfaces;
+    using Telrario.TeamServer.Interfaces;
 
     /// <summary>
     /// Factory for creating IRequestServerInfo specifically for IIS container

@@ -3,7 +3,6 @@ using System.Text.RegularExpressions;
 using DalteNo.TeamServerMessages.ServerSupplementalData;
 using DalteNo.Utilities;
 using DalteNo.Wrappers;
-using DalteNo.Wrappers.Installers;
 using Telrario.TeamServer.Interfaces;
 using NLog;
 
@@ -76,7 +75,7 @@ namespace LanlaTra.Startup.Platform.Server.IIS
                 serverData.ContainerName = "iis";
                 // This registry read is not wrapped in try/catch, unlike the one in
                 // SetOperatingSystemInfo.
-                var value = registryWrap.GetValue(@"HKEY_LOCAL_MACHINE\SOFTWARE\Microsoft\InetStp", "VersionString");
+                var value = registryWrap.GetValue(@"HKEY_LOCAL_MACHINE\SOFTWARE\Microsoft\InetStp", "VersionString", null);
                 var versionString = value?.ToString();
                 // Strips the prefix, so "Version 10.0" becomes "10.0". A missing value gives a
                 // null version.

@@ -4,7 +4,7 @@ namespace LanlaTra.Startup.Platform.Server.NetCore
     using DalteNo.Platform;
     using DalteNo.Utilities;
     using DalteNo.Wrappers;
-    using TeamServer.Interfaces;
+    using Telrario.TeamServer.Interfaces;
 
     /// <summary>
     /// Factory which builds server info object for dotnet core platform.

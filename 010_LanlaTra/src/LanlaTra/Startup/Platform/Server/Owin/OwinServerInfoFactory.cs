@@ -2,7 +2,7 @@ namespace LanlaTra.Startup.Platform.Server.Owin
 {
     using DalteNo.Configurations;
     using DalteNo.Wrappers;
-    using TeamServer.Interfaces;
+    using Telrario.TeamServer.Interfaces;
 
     /// <summary>
     /// Factory used to create instance of IServerInfo for OWIN platforms.
