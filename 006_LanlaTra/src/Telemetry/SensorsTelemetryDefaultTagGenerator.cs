@@ -28,7 +28,7 @@ namespace LanlaTra.Telemetry
             _environmentWrap = environmentWrap;
         }
 
-        public async Task<Dictionary<string, string>> CreateTags(CancellationToken cancellationToken = default)
+        public async Task<IReadOnlyDictionary<string, string>> CreateTags(CancellationToken cancellationToken = default)
         {
             var tags = new Dictionary<string, string>
             {

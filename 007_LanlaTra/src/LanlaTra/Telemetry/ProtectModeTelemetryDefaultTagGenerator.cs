@@ -20,12 +20,12 @@ namespace LanlaTra.Telemetry
             _config = config;
         }
 
-        public Task<Dictionary<string, string>> CreateTags(CancellationToken cancellationToken = default)
+        public Task<IReadOnlyDictionary<string, string>> CreateTags(CancellationToken cancellationToken = default)
         {
             // Each key is the rule id with the "protect_" prefix, and the config key is
             // "protect.rules.<rule id>.mode"; adding a rule needs both spelled with the same id,
             // and a duplicate tag name would throw when the dictionary is built.
-            return Task.FromResult(new Dictionary<string, string>
+            return Task.FromResult<IReadOnlyDictionary<string, string>>(new Dictionary<string, string>
             {
                 { $"{Prefix}sql-injection", GetProtectModeString("protect.rules.sql-injection.mode") },
                 { $"{Prefix}sql-injection-semantic-chaining", GetProtectModeString("protect.rules.sql-injection-semantic-chaining.mode") },

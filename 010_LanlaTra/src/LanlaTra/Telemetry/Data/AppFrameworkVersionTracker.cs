@@ -5,8 +5,9 @@ namespace LanlaTra.Telemetry.Data
     using System.Collections.Generic;
     using DalteNo;
     using DalteNo.Logs;
+    using DalteNo.Telemetry;
     using DalteNo.Telemetry.StatusReports;
-    using Sensors.Model;
+    using LanlaTra.Model;
     using NLog;
 
     /// <summary>
@@ -30,7 +31,7 @@ namespace LanlaTra.Telemetry.Data
 
         public void AddFramework(AppFrameworkType frameworkType)
         {
-            if (frameworkType == AppFrameworkType.None)
+            if (frameworkType == AppFrameworkType.Unknown)
             {
                 return;
             }

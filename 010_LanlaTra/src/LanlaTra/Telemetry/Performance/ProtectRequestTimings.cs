@@ -59,7 +59,7 @@ namespace LanlaTra.Telemetry.Performance
             }
 
             sw.Stop();
-            _performanceTracker.Track(PerformanceAspect.REQUEST, sw.Elapsed.TotalMilliseconds);
+            _performanceTracker.Track(PerformanceAspect.REQUEST_HANDLING, sw.Elapsed.TotalMilliseconds);
 
             // Without a source analysis time, neither sink nor protect analysis is recorded, even
             // if a sink total exists.

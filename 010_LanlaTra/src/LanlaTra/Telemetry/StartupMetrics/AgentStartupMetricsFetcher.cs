@@ -96,12 +96,12 @@ namespace LanlaTra.Telemetry.StartupMetrics
                     // callers must check the flags.
                     var startupTimings = new AgentStartupTimings
                     {
-                        FirstRequestTime = xmlDoc.GetLongXElementValue("FirstRequestTime"),
-                        ProfilerStartupTime = xmlDoc.GetLongXElementValue("ProfilerStartupTime"),
-                        SensorInitializationTime = xmlDoc.GetLongXElementValue("SensorInitializationTime"),
-                        ValidFirstRequestTime = xmlDoc.GetBoolXElementValue("ValidFirstRequestTime"),
-                        ValidProfilerStartupTime = xmlDoc.GetBoolXElementValue("ValidProfilerStartupTime"),
-                        ValidSensorInitializationTime = xmlDoc.GetBoolXElementValue("ValidSensorInitializationTime")
+                        FirstRequestTime = XmlUtils.GetLongXElementValue(xmlDoc, "FirstRequestTime"),
+                        ProfilerStartupTime = XmlUtils.GetLongXElementValue(xmlDoc, "ProfilerStartupTime"),
+                        SensorInitializationTime = XmlUtils.GetLongXElementValue(xmlDoc, "SensorInitializationTime"),
+                        ValidFirstRequestTime = XmlUtils.GetBoolXElementValue(xmlDoc, "ValidFirstRequestTime"),
+                        ValidProfilerStartupTime = XmlUtils.GetBoolXElementValue(xmlDoc, "ValidProfilerStartupTime"),
+                        ValidSensorInitializationTime = XmlUtils.GetBoolXElementValue(xmlDoc, "ValidSensorInitializationTime")
                     };
 
                     if (startupTimings.ValidProfilerStartupTime)

@@ -1,6 +1,7 @@
 using DalteNo.Logs;
 using DalteNo.Processing;
 using DalteNo.Telemetry.Data.Counters.Implementations;
+using DalteNo.Telemetry.Metrics.Counters;
 using NLog;
 using System;
 using System.Threading;

@@ -5,6 +5,8 @@ namespace LanlaTra.Telemetry.Data.Getters
     using System.Threading.Tasks;
     using DalteNo;
     using DalteNo.Telemetry.Data.Getters;
+    using DalteNo.Telemetry.Getters;
+    using DalteNo.Telemetry;
     using DalteNo.Logs;
     using DalteNo.Telemetry.Data;
     using NLog;
