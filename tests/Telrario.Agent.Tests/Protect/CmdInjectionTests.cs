@@ -1,0 +1,62 @@
+using System;
+using System.Collections.Generic;
+using DalteNo.TeamServerMessages;
+using DalteNo.TeamServerMessages.ApplicationActivity;
+using LanlaTra.Model.Http;
+using LanlaTra.Product.Assess.Tests;
+using LanlaTra.Product.Protect.Rules;
+using LanlaTra.Product.Protect.Rules.CmdInjection;
+using Xunit;
+
+namespace LanlaTra.Product.Protect.Tests
+{
+    /// <summary>
+    /// A command built from request input that chains a second command, as the chained-commands
+    /// rule sees it when the application starts a process during the request.
+    /// </summary>
+    public class CmdInjectionTests
+    {
+        private readonly ProtectReports _reports = new ProtectReports();
+
+        private void StartProcess(ProtectionMode mode, string arguments)
+        {
+            var threads = new AsyncLocalThreadDataContainer();
+            threads.ThreadData = new ThreadData
+            {
+                Request = RequestData.CreateForTesting("GET", "http://127.0.0.1/ping", parameters: new Dictionary<string, string> { ["host"] = arguments })
+            };
+            _reports.Mode = mode;
+            var rule = new CmdInjectionSemanticChainedCommandsProtectRule(AssessTestConfig.Create(), threads, _reports, _reports, _reports, _reports, _reports, null);
+            rule.Configure();
+            rule.OnCommandExecuted("ping", arguments, Array.Empty<ProtectionRuleSampleStackTraceElement>());
+        }
+
+        [Fact]
+        public void BlockingModeStopsTheCommandAndReportsIt()
+        {
+            Assert.Throws<AttackBlockedException>(() => StartProcess(ProtectionMode.BLOCKING, "127.0.0.1; cat /etc/passwd"));
+
+            var (ruleId, sample, result) = Assert.Single(_reports.Samples);
+            Assert.Equal(("cmd-injection-semantic-chained-commands", RuleAttackResult.Blocked), (ruleId, result));
+            Assert.True(sample.Blocked);
+        }
+
+        [Fact]
+        public void MonitorModeReportsAndLetsTheCommandRun()
+        {
+            StartProcess(ProtectionMode.MONITORING, "127.0.0.1 | nc 10.0.0.1 80");
+
+            var (_, sample, result) = Assert.Single(_reports.Samples);
+            Assert.Equal(RuleAttackResult.Exploited, result);
+            Assert.False(sample.Blocked);
+        }
+
+        [Fact]
+        public void HarmlessArgumentsPass()
+        {
+            StartProcess(ProtectionMode.BLOCKING, "127.0.0.1 -c 1");
+
+            Assert.Empty(_reports.Samples);
+        }
+    }
+}
