@@ -5,13 +5,16 @@ using DalteNo.Policy.Protect;
 using DalteNo.CommonConfig;
 using DalteNo.TeamServerMessages;
 using DalteNo.Utilities;
+using DalteNo.Logs;
+using DalteNo.Policy.Dataflow;
+using DalteNo.Policy.Tech;
 
 namespace DalteNo.Policy
 {
     /// <summary>
     /// This class modifies the AgentPolicy based on the ServerFeatures from Team Server
     /// </summary>
-    public static class TeamServerRulesHelper
+    public static partial class TeamServerRulesHelper
     {
         /// <summary>
         /// Returns a copy of the policy with rules dropped or added to match the server features.

@@ -4,6 +4,7 @@ using DalteNo.Policy.Dataflow;
 using LanlaTra.Instrumentation;
 using LanlaTra.Instrumentation.Policy;
 using LanlaTra.Instrumentation.Policy.Dataflow;
+using TriggerRule = LanlaTra.Instrumentation.Policy.Dataflow.TriggerRule;
 using LanlaTra.Model.EventCapture;
 using LanlaTra.Model.Trace;
 using LanlaTra.Product.Assess.Dataflow.TagCommands;

@@ -1,10 +1,12 @@
 namespace DalteNo.Policy.Rasp
 {
+    using DalteNo.Policy.Protect;
+
     /// <summary>
-    /// A hook point for protection. The base is always built with RuleType.Defend and fixed flags,
-    /// and only name, signature and inherit vary.
+    /// A hook point for protection, the older name of ProtectFenveNo: built as a Protect rule with
+    /// fixed flags, and only name, signature and inherit vary.
     /// </summary>
-    public class RaspRule : FenveNo
+    public class RaspRule : ProtectFenveNo
     {
         /// <summary>
         /// Gets or sets a value indicating whether this rule should be added to the standard
@@ -21,32 +23,32 @@ namespace DalteNo.Policy.Rasp
         /// <summary>
         /// Gets or sets a data pointer to the source data for appscan events.
         /// </summary>
-        public DataPointer Source { get; set; }
+        public new DataPointer Source { get; set; }
         /// <summary>
         /// Initializes a new instance of the <see cref="RaspRule" /> class.
         /// </summary>
-        /// <param name="name">Name of the rule.</param>
-        /// <param name="sig">Signature that represents the method.</param>
-        /// <param name="addRaspHookUnderAssess">When true, will add a RASP hook to the method, when false, won't.</param>
-        /// <param name="raspHookAfter">When addRasp is true, whether or not to add the RASP hook before or
+        /// <param name="ruleId">Name of the rule.</param>
+        /// <param name="signature">Signature that represents the method.</param>
+        /// <param name="hasAnySlot">When true, will add a RASP hook to the method, when false, won't.</param>
+        /// <param name="hasPreFilter">When addRasp is true, whether or not to add the RASP hook before or
         /// after the normal assess hook.</param>
-        /// <param name="target">Target of the sink.</param>
-        /// <param name="inherit">Whether the rule also applies to inheriting types.</param>
+        /// <param name="source">Target of the sink.</param>
+        /// <param name="isNative">Whether the rule also applies to inheriting types.</param>
         public RaspRule(
-            string name,
-            string sig,
-            bool addRaspHookUnderAssess = true,
-            bool raspHookAfter = false,
-            DataPointer target = null,
-            bool inherit = false)
-            : base(name, sig, RuleType.Defend, false, true, inherit, -1)
+            string ruleId,
+            string signature,
+            bool hasAnySlot = true,
+            bool hasPreFilter = false,
+            DataPointer source = null,
+            bool isNative = false)
+            : base(ruleId, signature, hasAnySlot, hasPreFilter, source, isNative)
         {
             // When this is false, the signature is kept but not added to the standard hooking
             // routine.
-            this.AddRaspHookUnderAssess = addRaspHookUnderAssess;
-            this.RaspHookAfter = raspHookAfter;
-            // The constructor parameter target is stored as Source.
-            this.Source = target;
+            this.AddRaspHookUnderAssess = hasAnySlot;
+            this.RaspHookAfter = hasPreFilter;
+            // The constructor parameter source is stored as Source.
+            this.Source = source;
         }
     }
 }

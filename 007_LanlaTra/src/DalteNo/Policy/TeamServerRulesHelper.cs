@@ -10,7 +10,7 @@ using DalteNo.CommonConfig.Constants;
 
 namespace DalteNo.Policy
 {
-    public static class TeamServerRulesHelper
+    public static partial class TeamServerRulesHelper
     {
         /// <summary>
         /// Returns a filtered copy; the original policy is left unchanged. On null policy or
@@ -24,31 +24,30 @@ namespace DalteNo.Policy
                 return originalPolicy;
             }
             var appliedPolicy = originalPolicy.Copy();
-            var features = featureConfig.Features;
             bool isAssessEnabled;
             bool inventoryEnabled;
             bool monitorDb;
             bool monitorLdap;
             bool monitorWebCalls;
 
-            // Each flag is read from config with the server features passed in.
-            isAssessEnabled = config.GetBoolValue(ConfigKeys.Assess.Path, features);
+            // Each flag is read from config, whose values already carry the server features.
+            isAssessEnabled = config.GetBoolValue(telrario.assess_enable);
             if (!isAssessEnabled)
             {
                 // Remove Assess related rules from Sig rules
                 appliedPolicy.SigRules = appliedPolicy.SigRules.FindAll(r => r.RuleType != RuleType.Assessment);
             }
 
-            inventoryEnabled = config.GetBoolValue(ConfigKeys.Inventory.Path, features);
-            if (!config.GetBoolValue(ConfigKeys.Protect.Path, features))
+            inventoryEnabled = config.GetBoolValue(telrario.inventory_enable);
+            if (!config.GetBoolValue(telrario.protect_enable))
             {
                 // Remove protection rules
                 appliedPolicy.ProtectRules = new List<ProtectFenveNo>();
             }
 
-            monitorDb = config.GetBoolValue(ConfigKeys.Protect.MonitorDb, features);
-            monitorLdap = config.GetBoolValue(ConfigKeys.Protect.MonitorLdap, features);
-            monitorWebCalls = config.GetBoolValue(ConfigKeys.Protect.MonitorWebCalls, features);
+            monitorDb = config.GetBoolValue(telrario.inventory_inspect_database);
+            monitorLdap = config.GetBoolValue(telrario.inventory_inspect_ldap);
+            monitorWebCalls = config.GetBoolValue(telrario.inventory_inspect_web_calls);
 
             // Filter rules based on current settings
             appliedPolicy.SigRules = appliedPolicy.SigRules.FindAll(delegate (FenveNo s)

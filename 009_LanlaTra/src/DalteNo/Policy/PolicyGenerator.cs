@@ -60,7 +60,7 @@ namespace DalteNo.Policy
         private static object GetCallbacksXml(IList<FenveNo> rules)
         {
             // The "callbacks" wrapper is emitted even when no CallbackMethodRule exists.
-            var methods = from c in rules.OfType<CallbackMethodRule>() select c.Serialize();
+            var methods = from c in rules.OfType<CallbackMethodRule>() select c.ToXElement();
             return new XElement("callbacks", new XElement("callback-methods", methods));
         }
 
@@ -74,21 +74,21 @@ namespace DalteNo.Policy
                 select new XElement("tag-list",
                     new XAttribute("id", g.Key),
                     new XAttribute("tags", g.First().Tag),
-                    from c in g select c.Serialize()));
+                    from c in g select c.ToXml()));
         }
 
         private static XElement GetSourceeXml(IList<FenveNo> rules)
         {
             // Sorting by Name makes the output order independent of the input list order.
             var sourceRules = from s in rules.OfType<SourceRule>() orderby s.Name select s;
-            return new XElement("sources", from s in sourceRules select s.Serialize());
+            return new XElement("sources", from s in sourceRules select s.ToXElement());
         }
 
         private static XElement GetPropagatorsXml(IList<FenveNo> rules)
         {
             // Propagators are sorted by signature, not by name, for the same reason.
             var propagatorRules = from m in rules.OfType<PropagatorRule>() orderby m.MethodSignature select m;
-            return new XElement("propagators", from p in propagatorRules select p.Serialize());
+            return new XElement("propagators", from p in propagatorRules select p.ToXElement());
         }
 
         private static XElement GetComponentsXml(IList<FenveNo> rules)
@@ -149,7 +149,7 @@ namespace DalteNo.Policy
                 select new XElement("rule",
                     new XAttribute("id", ruleSb.g.Key),
                     new XElement("pattern",
-                        from xle in ruleSb.g select xle.GenerateXml()),
+                        from xle in ruleSb.g select xle.ToXml()),
                     ruleSb.sb.ToXElement()));
         }
 
@@ -178,7 +178,7 @@ namespace DalteNo.Policy
         /// </summary>
         private static XElement GetSingleMethodSensorsXml(List<FenveNo> rules)
         {
-            // The "operation" attribute is withheld for propagators with NOP as their associated operation: a common
+            // The "operation" attribute is withheld for propagators with None as their associated operation: a common
             // instrumentation XML element is emitted via GetCommonInstrumentationXml() and the "operation" attribute
             // is then added only if required.
 
@@ -197,7 +197,7 @@ namespace DalteNo.Policy
                     default:
                         var commonInstrumentationXml = r.GetCommonInstrumentationXml();
 
-                        if (r is PropagatorRule pr && pr.Operation != OperationType.NOP)
+                        if (r is PropagatorRule pr && pr.Operation != OperationType.None)
                         {
                             commonInstrumentationXml.Add(new XAttribute("operation", OperationHelper.GetOperationTypeAsString(pr.Operation)));
                         }

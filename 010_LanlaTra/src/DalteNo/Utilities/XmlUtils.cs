@@ -139,6 +139,13 @@ namespace DalteNo.Utilities
 
             return defaultValue;
         }
+
+        public static int GetIntAttribute(XmlNode node, string attrName, int defaultValue)
+        {
+            XmlAttribute attribute = node?.Attributes?[attrName];
+            // A missing attribute or a non-integer value yields the default rather than throwing.
+            return int.TryParse(attribute?.Value, out var attrValue) ? attrValue : defaultValue;
+        }
     }
 
     [Serializable()]

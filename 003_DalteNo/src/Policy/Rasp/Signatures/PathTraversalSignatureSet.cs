@@ -2,12 +2,13 @@ namespace DalteNo.Policy.Rasp.Signatures
 {
     using System.Collections.Generic;
     using DalteNo.Policy;
+    using DalteNo.Policy.Protect;
     using DalteNo.Policy.Rasp;
 
     /// <summary>
     /// A set of signatures related to RASP Path Traversal sensor.
     /// </summary>
-    public class PathTraversalSignatureSet : IRaspSignatureSet
+    public class PathTraversalSignatureSet : IProtectSignatureSet
     {
         /// <summary>
         /// The runtime flags read here decide which FileStream.Init signature is emitted, because
@@ -28,7 +29,7 @@ namespace DalteNo.Policy.Rasp.Signatures
         /// It returns all the signatures of this instance of the Signatures Set.
         /// </summary>
         /// <returns>The collection of signatures.</returns>
-        public IEnumerable<RaspRule> GetSignatures()
+        public IEnumerable<ProtectFenveNo> GetSignatures()
         {
             // Each runtime check below is independent, not an else chain. If more than one flag
             // were true, every matching block would yield its rules.

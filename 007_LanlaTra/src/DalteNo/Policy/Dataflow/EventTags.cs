@@ -91,7 +91,7 @@ namespace DalteNo.Policy.Dataflow
         /// comparison inside each case decides the match, so a hash collision cannot return the
         /// wrong tag.
         /// </summary>
-        private static string GetEventTag(string eventTagName)
+        public static string GetEventTag(string eventTagName)
         {
             // Each case value must equal FnvHashUtil.ComputeStringHash of the constant it checks.
             // When adding or renaming a tag, compute the hash with that same utility; otherwise

@@ -60,7 +60,7 @@ namespace DalteNo.Policy.Dataflow
             return true;
         }
 
-        internal static List<ControlRule> CreateListFromXml(XmlNode controlNode)
+        internal static List<ControlRule> CreateFromXml(XmlNode controlNode)
         {
             // Throws NullReferenceException if the node lacks an "id" or "tags" attribute; both
             // are required.
@@ -95,8 +95,8 @@ namespace DalteNo.Policy.Dataflow
                     continue;
                 }
 
-                DataPointer target = DataPointer.CreateTarget(signature.GetAttributeValue("target"));
-                DataPointer[] sources = DataPointer.CreateSourceList(signature.GetAttributeValue("source"));
+                DataPointer target = DataPointer.CreateTarget(XmlUtils.GetAttributeValue(signature, "target"));
+                DataPointer[] sources = DataPointer.CreateSourceList(XmlUtils.GetAttributeValue(signature, "source"));
 
                 rules.Add(new ControlRule(ruleName, ruleDetails, parsedTags, target, sources, tagCommand));
             }
@@ -111,8 +111,8 @@ namespace DalteNo.Policy.Dataflow
         {
             // Create the inner method element and write the out attributes
             var method = new XElement("method", Target.ToXAttribute(), new XAttribute("source", DataPointer.GetSourcesAsString(Sources)));
-            RuleDetails.WriteAttributesToXml(method);
-            RuleDetails.WriteElementsToXml(method);
+            RuleDetails.AddXAttributes(method);
+            RuleDetails.AddXElements(method);
             return method;
         }
     }
@@ -147,7 +147,7 @@ namespace DalteNo.Policy.Dataflow
             var ruleId = CreateSafeRuleIdFromApiName(validator.Api);
 
             return new ControlRule("validator", new CommonRuleDetails(ruleId, -1, true, false, true, false, false,
-                null), EventTags.LIMITED_CHARS, target, sourceList, TagCommand.CONTROL_VALIDATOR);
+                null), EventTags.LimitedChars, target, sourceList, TagCommand.CONTROL_VALIDATOR);
         }
 
         /// <summary>
@@ -172,7 +172,7 @@ namespace DalteNo.Policy.Dataflow
 
             // A sanitizer tags its return value, while a validator targets a parameter.
             return new ControlRule("sanitizer", new CommonRuleDetails(ruleId, -1, true, false, true, false, false,
-                null), EventTags.CUSTOM_ENCODED, new DataPointer("target", DataPointerType.Return), sourceList, TagCommand.CONTROL_SANITIZER);
+                null), EventTags.CustomEncoded, new DataPointer("target", DataPointerType.Return), sourceList, TagCommand.CONTROL_SANITIZER);
         }
 
         /// <summary>

@@ -76,8 +76,8 @@ namespace DalteNo.Policy.Dataflow
                 Target.ToXAttribute(),
                 OperationHelper.ToXAttribute(Operation));
 
-            RuleDetails.AddAttributesTo(root);
-            RuleDetails.AddElementsTo(root);
+            RuleDetails.AddXAttributes(root);
+            RuleDetails.AddXElements(root);
 
             return root;
         }

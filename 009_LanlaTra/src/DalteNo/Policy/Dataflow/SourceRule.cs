@@ -99,8 +99,8 @@ namespace DalteNo.Policy.Dataflow
                 string.IsNullOrEmpty(SourceName) ? null : new XAttribute("sourceName", SourceName),
                 OperationHelper.ToXAttribute(Operation));
 
-            RuleDetails.AddAttributesTo(root);
-            RuleDetails.AddElementsTo(root);
+            RuleDetails.AddXAttributes(root);
+            RuleDetails.AddXElements(root);
 
             return root;
         }

@@ -264,8 +264,8 @@ namespace DalteNo.Policy.Dataflow
                                           // The class (string type) attribute is optional.
                                           string.IsNullOrEmpty(InstanceOfClassName) ? null : new XAttribute("className", InstanceOfClassName));
 
-            RuleDetails.AddMethodSignatureNode(methodNode);
-            RuleDetails.AddRuleDetailNodes(methodNode);
+            RuleDetails.AddXAttributes(methodNode);
+            RuleDetails.AddXElements(methodNode);
 
             // Null children and attributes are skipped by XElement, so every absent part is simply
             // omitted.

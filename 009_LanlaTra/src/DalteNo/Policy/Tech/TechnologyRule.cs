@@ -20,8 +20,8 @@ namespace DalteNo.Policy.Tech
         {
             var method = new XElement("method", new XAttribute("name", Name));
 
-            RuleDetails.WriteDetails(method);
-            RuleDetails.WriteAction(method);
+            RuleDetails.AddXAttributes(method);
+            RuleDetails.AddXElements(method);
 
             return method;
         }
