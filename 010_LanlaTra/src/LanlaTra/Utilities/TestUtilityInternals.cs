@@ -11,6 +11,7 @@ using DalteNo.TeamServerMessages.Finding.Event;
 using LanlaTra.Instrumentation;
 using LanlaTra.Instrumentation.Policy;
 using LanlaTra.Instrumentation.Policy.Dataflow;
+using SourceRule = LanlaTra.Instrumentation.Policy.Dataflow.SourceRule;
 using LanlaTra.Model;
 using LanlaTra.Model.EventCapture;
 using LanlaTra.Model.Trace;

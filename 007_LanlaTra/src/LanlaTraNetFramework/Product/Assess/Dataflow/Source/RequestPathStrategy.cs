@@ -5,6 +5,7 @@ using DalteNo.Policy.Dataflow;
 using LanlaTra;
 using LanlaTra.Instrumentation;
 using LanlaTra.Instrumentation.Policy.Dataflow;
+using SourceRule = LanlaTra.Instrumentation.Policy.Dataflow.SourceRule;
 using LanlaTra.Model.Trace;
 using LanlaTra.Product.Assess.Dataflow.Source.Creation;
 using LanlaTra.Product.Assess.Dataflow.Source.Creation.Strategies;

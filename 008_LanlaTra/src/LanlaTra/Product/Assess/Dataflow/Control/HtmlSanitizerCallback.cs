@@ -10,6 +10,8 @@ using LanlaTra.Product.Assess.Dataflow.Tracking;
 using NLog;
 using LanlaTra.Instrumentation.Policy;
 using LanlaTra.Instrumentation.Policy.Dataflow;
+using PropagatorRule = LanlaTra.Instrumentation.Policy.Dataflow.PropagatorRule;
+using ControlRule = LanlaTra.Instrumentation.Policy.Dataflow.ControlRule;
 using LanlaTra.Model.Trace;
 using DataPointerType = LanlaTra.Instrumentation.DataPointerType;
 using OperationType = LanlaTra.Instrumentation.Policy.Dataflow.OperationType;

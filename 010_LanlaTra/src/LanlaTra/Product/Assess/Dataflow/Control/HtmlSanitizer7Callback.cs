@@ -3,6 +3,8 @@ using DalteNo.Policy.Dataflow;
 using LanlaTra.Instrumentation;
 using LanlaTra.Instrumentation.Policy;
 using LanlaTra.Instrumentation.Policy.Dataflow;
+using PropagatorRule = LanlaTra.Instrumentation.Policy.Dataflow.PropagatorRule;
+using ControlRule = LanlaTra.Instrumentation.Policy.Dataflow.ControlRule;
 using LanlaTra.Model.Trace;
 using LanlaTra.Product.Assess.Dataflow.Propagation.Creators;
 using LanlaTra.Product.Assess.Dataflow.Propagation.Lookups;

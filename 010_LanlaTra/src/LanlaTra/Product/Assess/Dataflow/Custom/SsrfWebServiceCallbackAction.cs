@@ -4,6 +4,7 @@ using DalteNo.TeamServerMessages.Finding.Event;
 using LanlaTra.Instrumentation;
 using LanlaTra.Instrumentation.Policy;
 using LanlaTra.Instrumentation.Policy.Dataflow;
+using TriggerRule = LanlaTra.Instrumentation.Policy.Dataflow.TriggerRule;
 using LanlaTra.Instrumentation.Policy.Tech;
 using LanlaTra.Product.Assess.Dataflow.Trigger;
 using LanlaTra.Product.Inventory;

@@ -6,6 +6,8 @@ using DalteNo.Policy.Dataflow;
 using ObjectPattern = LanlaTra.Instrumentation.Policy.Dataflow.ObjectPattern;
 using LanlaTra.Instrumentation;
 using LanlaTra.Instrumentation.Policy.Dataflow;
+using SourceRule = LanlaTra.Instrumentation.Policy.Dataflow.SourceRule;
+using TriggerRule = LanlaTra.Instrumentation.Policy.Dataflow.TriggerRule;
 using LanlaTra.Model.Trace;
 using LanlaTra.Product.Assess.Dataflow.Tracking;
 using PatternConnector = LanlaTra.Instrumentation.Policy.Dataflow.PatternConnector;

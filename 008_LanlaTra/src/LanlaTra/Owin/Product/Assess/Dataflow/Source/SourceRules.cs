@@ -4,6 +4,7 @@ using DalteNo.TeamServerMessages.Finding.Event;
 using LanlaTra.Instrumentation;
 using LanlaTra.Instrumentation.Policy;
 using LanlaTra.Instrumentation.Policy.Dataflow;
+using SourceRule = LanlaTra.Instrumentation.Policy.Dataflow.SourceRule;
 
 namespace LanlaTra.Owin.Product.Assess.Dataflow.Source
 {

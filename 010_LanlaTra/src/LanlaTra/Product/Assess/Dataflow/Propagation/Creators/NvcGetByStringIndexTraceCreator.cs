@@ -7,6 +7,7 @@ using DalteNo.Policy.Dataflow;
 using DalteNo.TeamServerMessages.Finding.Event;
 using LanlaTra.Instrumentation;
 using LanlaTra.Instrumentation.Policy.Dataflow;
+using PropagatorRule = LanlaTra.Instrumentation.Policy.Dataflow.PropagatorRule;
 using LanlaTra.Model;
 using LanlaTra.Model.Trace;
 using LanlaTra.Product.Assess.Dataflow.TagCommands;

@@ -2,6 +2,7 @@ using LanlaTra.Assess.DataFlow.Source.Creation;
 using DalteNo.Policy.Dataflow;
 using LanlaTra.Instrumentation;
 using LanlaTra.Instrumentation.Policy.Dataflow;
+using SourceRule = LanlaTra.Instrumentation.Policy.Dataflow.SourceRule;
 using LanlaTra.Model.EventCapture;
 using LanlaTra.Model.Trace;
 using DataPointerType = LanlaTra.Instrumentation.DataPointerType;

@@ -1,5 +1,6 @@
 using LanlaTra.Instrumentation;
 using LanlaTra.Instrumentation.Policy.Dataflow;
+using TriggerRule = LanlaTra.Instrumentation.Policy.Dataflow.TriggerRule;
 using LanlaTra.Model.EventCapture;
 using LanlaTra.Model.Trace;
 using DalteNo.Policy.Dataflow;
