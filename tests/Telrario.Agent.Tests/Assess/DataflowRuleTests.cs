@@ -14,6 +14,7 @@ using DalteNo.Wrappers;
 using LanlaTra.Instrumentation;
 using LanlaTra.Instrumentation.Policy;
 using LanlaTra.Instrumentation.Policy.Dataflow;
+using TriggerRule = LanlaTra.Instrumentation.Policy.Dataflow.TriggerRule;
 using LanlaTra.Instrumentation.Tests;
 using LanlaTra.Model;
 using LanlaTra.Model.Http;
