@@ -6,21 +6,21 @@ using DalteNo;
 using DalteNo.Configurations;
 using DalteNo.Logs;
 using DalteNo.Policy;
+using DalteNo.Policy.MessageHandling;
 using DalteNo.SensorsMessages;
 using DalteNo.TeamServer;
 using DalteNo.TeamServerMessages;
-using DalteNo.TeamServerMessages.AppCreate;
 using DalteNo.TeamServerMessages.AppUpdate;
 using DalteNo.TeamServerMessages.Finding;
 using DalteNo.Utilities;
 using DalteNo.Wrappers;
 using LanlaTra.Client;
 using LanlaTra.Sensors.Loggers.Assess;
-using Telrario.TeamServer;
-using Telrario.TeamServer.Utilities;
-using Telrario.TeamServer.Requests;
-using Telrario.TeamServer.ResponseProcessor;
-using Telrario.TeamServer.Services;
+using Telrario.TeamServer4;
+using Telrario.TeamServer4.IP;
+using Telrario.TeamServer4.Requests;
+using Telrario.TeamServer4.ResponseProcessor;
+using Telrario.TeamServer4.Services;
 using NLog;
 using SearchOption = System.IO.SearchOption;
 
@@ -128,7 +128,7 @@ namespace Telrario.LocalClient
         }
 
         /// <inheritdoc />
-        public ConfigPolicyDTO GetConfigurationAndPolicyForApp(AppInfo app, bool netCore)
+        public ConfigPolicyDTO GetConfigurationAndPolicyForApp(AppInfo app)
         {
             Logging.LogInfo(() => $"{nameof(LocalMessageClient)}: GetConfig for " +
                             $"virtual path: {app.VirtualPath}, serverPath: {app.ServerPath}, site: {app.SiteName}, domain: {app.AppDomainName}");
@@ -143,7 +143,7 @@ namespace Telrario.LocalClient
             if (serverFeatureConfig == null)
             {
                 Logging.LogError("Could not get server settings");
-                return new ConfigPolicyDTO { AppStatus = ApplicationStatus.ServerStartFailed };
+                return new ConfigPolicyDTO { AppStatus = ApplicationStatus.SeverSettingsNotFound };
             }
 
             // Security controls go into the base policy before the configuration merge, so the
@@ -157,7 +157,7 @@ namespace Telrario.LocalClient
             bool isAppInfoValid = validator.ValidateAndLog(_clientEnvironment.AppInfo);
             if (!isAppInfoValid)
             {
-                return new ConfigPolicyDTO { AppStatus = ApplicationStatus.MetadataError };
+                return new ConfigPolicyDTO { AppStatus = ApplicationStatus.AppInfoValidationError };
             }
 
             // Filtered apps return here, before AppCreate, so no application is created on the
@@ -165,7 +165,7 @@ namespace Telrario.LocalClient
             if (_applicationFilteringUtil.CheckName(app.AppName) != NameFilteringResult.AppProceed)
             {
                 Logging.LogInfo(() => $"{nameof(LocalMessageClient)}: App {app.AppName} will not be analyzed because of white/blacklisting.");
-                return new ConfigPolicyDTO { AppStatus = ApplicationStatus.Unreported };
+                return new ConfigPolicyDTO { AppStatus = ApplicationStatus.BlackWhiteListed };
             }
 
             // AppCreate is synchronous. On success it also writes the settings into the shared
@@ -174,7 +174,7 @@ namespace Telrario.LocalClient
             if (appCreationSettings == null)
             {
                 Logging.LogError("Could not get application settings");
-                return new ConfigPolicyDTO { AppStatus = ApplicationStatus.AppCreateFailed };
+                return new ConfigPolicyDTO { AppStatus = ApplicationStatus.AppSettingsNotFound };
             }
 
             SensorConfigDTO config = _sensorConfigHelper.GetSensorConfig(_config, serverFeatureConfig.Features, appCreationSettings);
@@ -188,7 +188,7 @@ namespace Telrario.LocalClient
                 AppCreationSettings = appCreationSettings,
                 Policy = mergedPolicy.GetXml(),
                 InstrumentationPolicy = mergedPolicy.GetInstrumentationXml(),
-                AppStatus = ApplicationStatus.ShouldBeAnalyzed,
+                AppStatus = ApplicationStatus.NoError,
                 Directories = GetDirectoriesForApp(app.PhysicalPath)
             };
 
@@ -394,7 +394,7 @@ namespace Telrario.LocalClient
             string policyFile = ResourceHelper.GetPolicyContent(_runtimeUtil.NetCore);
 
             // Build the policy objects.
-            AgentPolicyBuilder agentPolicyBuilder = new AgentPolicyBuilder(_file, _sensorsRuntime);
+            AgentPolicyBuilder agentPolicyBuilder = new AgentPolicyBuilder(_file, _sensorsRuntime, _runtimeUtil);
             // Assess rules from the XML must be added before Build. Protect rules are added
             // separately.
             agentPolicyBuilder.AddAssessRules_FromXml(policyFile, true);
