@@ -1,11 +1,13 @@
 using Autofac;
 using DalteNo.Autofac.Conventions;
-using LanlaTra.AspNet.Product.Assess.FileAnalysis;
-using LanlaTra.AspNet.Product.Assess.FileAnalysis.Builders;
-using LanlaTra.AspNet.Product.Assess.FileAnalysis.Rules.AspxRules;
-using LanlaTra.AspNet.Product.Assess.FileAnalysis.Rules.ConfigRules;
-using LanlaTra.AspNet.Product.Assess.FileAnalysis.Rules.ServerConfigRules;
-using LanlaTra.AspNet.Product.Assess.FileAnalysis.ServerFile;
+using LanlaTra.AspNet.Assess.FileAnalysis;
+using LanlaTra.AspNet.Assess.FileAnalysis.Builders;
+using LanlaTra.AspNet.Assess.FileAnalysis.ConfigFile;
+using LanlaTra.AspNet.Assess.FileAnalysis.Rules;
+using LanlaTra.AspNet.Assess.FileAnalysis.Rules.AspxRules;
+using LanlaTra.AspNet.Assess.FileAnalysis.Rules.ConfigRules;
+using LanlaTra.AspNet.Assess.FileAnalysis.Rules.ServerConfigRules;
+using LanlaTra.AspNet.Assess.FileAnalysis.ServerFile;
 
 namespace LanlaTra.AspNet.Registries
 {

@@ -18,7 +18,7 @@ using LanlaTra.AspNet.Instrumentation.DiagnosticTimings;
 using LanlaTra.AspNet.Obfuscation;
 using LanlaTra.AspNet.Product.Assess.Dataflow;
 using LanlaTra.AspNet.Product.Assess.Dataflow.Trigger;
-using LanlaTra.AspNet.Product.Assess.FileAnalysis;
+using LanlaTra.AspNet.Assess.FileAnalysis;
 using LanlaTra.AspNet.Product.Assess.ResponseAnalysis;
 using LanlaTra.AspNet.Product.Assess.RouteCoverage;
 using LanlaTra.AspNet.Product.Assess.RouteCoverage.FileBasedRoutes;

@@ -1,6 +1,7 @@
 using NLog;
 using System;
 using System.IO;
+using System.Linq;
 using System.Threading;
 using System.Threading.Tasks;
 using DalteNo.Configurations;
@@ -113,7 +114,7 @@ namespace LanlaTra.AspNet.Assess.FileAnalysis
             
             var childDirectories = _childDirectoryListProvider.GetChildDirectories(physicalAppRoot);
 
-            _fileAnalysisEngine.FindVulnerabilities(physicalAppRoot, childDirectories, cancellationToken);
+            _fileAnalysisEngine.FindVulnerabilities(physicalAppRoot, childDirectories?.ToList(), cancellationToken);
         }
     }
 }

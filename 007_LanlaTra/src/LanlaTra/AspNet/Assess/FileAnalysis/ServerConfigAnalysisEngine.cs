@@ -19,13 +19,13 @@ namespace LanlaTra.AspNet.Assess.FileAnalysis
     {
         private static readonly NLog.ILogger Logger = NLogManager.CreateLogger("ServerConfigAnalysisEngine");
 
-        private readonly Common.Configurations.IConfiguration _configuration;
+        private readonly IConfiguration _configuration;
         private readonly IApplicationHostConfigBuilder _serverConfigBuilder;
         private readonly IWebConfigFileProvider _webConfigFileProvider;
         private readonly List<IServerConfigRule> _rules;
 
         public ServerConfigAnalysisEngine(
-            Common.Configurations.IConfiguration configuration,
+            IConfiguration configuration,
             IApplicationHostConfigBuilder serverConfigBuilder,
             IWebConfigFileProvider webConfigFileProvider,
             IEnumerable<IServerConfigRule> rules)

@@ -1,7 +1,6 @@
 using System.Xml;
 using LanlaTra.AspNet.Assess.FileAnalysis.Builders;
 using LanlaTra.AspNet.Assess.FileAnalysis.Utils;
-using LanlaTra.AspNet.Assess.FileAnalysis.Utils.Extensions;
 
 namespace LanlaTra.AspNet.Assess.FileAnalysis.ConfigFile
 {
@@ -37,6 +36,10 @@ namespace LanlaTra.AspNet.Assess.FileAnalysis.ConfigFile
       /// Section XmlNode
       /// </summary>
       public XmlNode Node { get; }
+
+      public IConfigSection NextSection { get; set; }
+
+      public IConfigSection Parent { get; set; }
 
       /// <summary>
       /// A snippet of the section

@@ -1,5 +1,6 @@
 using System;
 using System.IO;
+using System.Runtime.InteropServices;
 using System.Xml;
 
 using DalteNo.Logs;
@@ -7,7 +8,7 @@ using DalteNo.Utilities;
 using DalteNo.Wrappers;
 using LanlaTra.AspNet.Assess.FileAnalysis.ConfigFile;
 using LanlaTra.AspNet.Assess.FileAnalysis.Utils;
-using LanlaTraNetFramework.Abstractions;
+using LanlaTraNetFramework.Framework;
 using NLog;
 
 namespace LanlaTra.AspNet.Assess.FileAnalysis.ServerConfig
@@ -36,7 +37,7 @@ namespace LanlaTra.AspNet.Assess.FileAnalysis.ServerConfig
 		{
 			// A 32-bit process on a 64-bit OS is redirected away from the real System32, so
 			// Sysnative is used to reach the 64-bit inetsrv folder.
-			var is32BitAppOn64BitOs = !_runtimeUtil.X64BitProcess && _runtimeUtil.X64BitOperatingSystem;
+			var is32BitAppOn64BitOs = _runtimeUtil.ProcessArchitecture != Architecture.X64 && _runtimeUtil.OsArchitecture == Architecture.X64;
 
 			var clientAccessibleHostConfigPath = Path.Combine(is32BitAppOn64BitOs
 				? Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.Windows, Environment.SpecialFolderOption.DoNotVerify), "Sysnative")

@@ -73,7 +73,7 @@ namespace LanlaTra.AspNet.Assess.FileAnalysis.ServerFile
 			// snippet with its original lines.
 			string snippet = configSnippetBuilder.Build(node.OuterXml, parser);
 
-			var vulnerability = new FindingSensors
+			var vulnerability = new FindingSensors("overly-permissive-cross-domain-policy")
 			{
 				RuleId = "overly-permissive-cross-domain-policy",
 				Properties = new Dictionary<string, string> { { "snippet", snippet } }

@@ -4,12 +4,13 @@ using System.Linq;
 using System.Threading;
 using DalteNo.Configurations;
 using DalteNo.Logs;
-using LanlaTra.AspNet.Product.Assess.FileAnalysis.Aspx;
-using LanlaTra.AspNet.Product.Assess.FileAnalysis.Rules.AspxRules;
+using LanlaTra.AspNet.Assess.FileAnalysis.Aspx;
+using LanlaTra.AspNet.Assess.FileAnalysis.Rules.AspxRules;
+using LanlaTra.AspNet.Assess.FileAnalysis.Rules;
 using LanlaTra.Model.Trace;
 using NLog;
 
-namespace LanlaTra.AspNet.Product.Assess.FileAnalysis {
+namespace LanlaTra.AspNet.Assess.FileAnalysis {
 
     /// <summary>
     /// Evaluates individual aspx files using enabled aspx file rules.

@@ -7,7 +7,7 @@ using DalteNo.Utilities;
 using DalteNo.Wrappers;
 using NLog;
 
-namespace LanlaTra.AspNet.Product.Assess.FileAnalysis {
+namespace LanlaTra.AspNet.Assess.FileAnalysis {
     public partial class ChildDirectoryListProvider : IChildDirectoryListProvider {
         private static readonly ILogger Logger = NLogManager.CreateLogger(nameof(ChildDirectoryListProvider));
 

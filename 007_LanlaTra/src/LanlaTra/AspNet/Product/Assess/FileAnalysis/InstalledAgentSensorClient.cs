@@ -6,7 +6,7 @@ using DalteNo.SensorsMessages;
 using LanlaTra.Utilities;
 using NLog;
 
-namespace LanlaTra.AspNet.Product.Assess.FileAnalysis
+namespace LanlaTra.AspNet.Assess.FileAnalysis
 {
 	/// <summary>
 	/// Fetches an application's child directories from a separate service through a named pipe.

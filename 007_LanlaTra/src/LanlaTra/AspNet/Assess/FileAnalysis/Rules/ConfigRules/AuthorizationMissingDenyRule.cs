@@ -4,7 +4,6 @@ using System.Linq;
 using System.Xml;
 using LanlaTra.AspNet.Assess.FileAnalysis.Builders;
 using LanlaTra.AspNet.Assess.FileAnalysis.ConfigFile;
-using LanlaTra.Common.Extensions;
 using LanlaTra.Model.Trace;
 
 namespace LanlaTra.AspNet.Assess.FileAnalysis.Rules.ConfigRules

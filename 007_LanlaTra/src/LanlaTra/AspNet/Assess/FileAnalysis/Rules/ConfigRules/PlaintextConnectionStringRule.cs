@@ -5,10 +5,6 @@ using System.Text.RegularExpressions;
 using LanlaTra.AspNet.Assess.FileAnalysis.Builders;
 using LanlaTra.AspNet.Assess.FileAnalysis.ConfigFile;
 using LanlaTra.Diagnostics;
-using LanlaTra.Diagnostics.Interfaces;
-using LanlaTra.Interfaces;
-using LanlaTra.Model.Common;
-using LanlaTra.Model.Helpers;
 using LanlaTra.Model.Trace;
 
 namespace LanlaTra.AspNet.Assess.FileAnalysis.Rules.ConfigRules

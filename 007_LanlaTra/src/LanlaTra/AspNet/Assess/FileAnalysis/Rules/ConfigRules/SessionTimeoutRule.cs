@@ -2,10 +2,6 @@ using System;
 using LanlaTra.AspNet.Assess.FileAnalysis.Builders;
 using LanlaTra.AspNet.Assess.FileAnalysis.ConfigFile;
 using LanlaTra.Diagnostics;
-using LanlaTra.Diagnostics.Interfaces;
-using LanlaTra.Interfaces;
-using LanlaTra.Model.Common;
-using LanlaTra.Model.Helpers;
 using LanlaTra.Model.Trace;
 using System.Collections.Generic;
 

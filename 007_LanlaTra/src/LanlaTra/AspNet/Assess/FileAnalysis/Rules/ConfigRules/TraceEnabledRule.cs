@@ -3,11 +3,7 @@ using System.Collections.Generic;
 using LanlaTra.AspNet.Assess.FileAnalysis.Builders;
 using LanlaTra.AspNet.Assess.FileAnalysis.ConfigFile;
 using LanlaTra.Diagnostics;
-using LanlaTra.Diagnostics.Interfaces;
-using LanlaTra.Interfaces;
 using LanlaTra.Model.Trace;
-using LanlaTra.Model.Helpers;
-using LanlaTra.Model.Common;
 
 namespace LanlaTra.AspNet.Assess.FileAnalysis.Rules.ConfigRules
 {

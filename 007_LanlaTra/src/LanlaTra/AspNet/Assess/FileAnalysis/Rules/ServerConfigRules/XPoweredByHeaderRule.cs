@@ -69,7 +69,7 @@ namespace LanlaTra.AspNet.Assess.FileAnalysis.Rules.ServerConfigRules
 
 		private LanlaTra.Model.Trace.FindingSensors CreateVulnerability(IConfigSection configSection, string filePath)
 		{
-			return new LanlaTra.Model.Trace.FindingSensors
+			return new LanlaTra.Model.Trace.FindingSensors(Id)
 			{
 				RuleId = Id,
 				Properties = new Dictionary<string, string>

@@ -5,7 +5,7 @@ using System.Xml;
 using NLog;
 using DalteNo.Logs;
 
-namespace LanlaTra.AspNet.Product.Assess.FileAnalysis.Utils
+namespace LanlaTra.AspNet.Assess.FileAnalysis.Utils
 {
     /// <summary>
     /// This class wraps an XmlReader and keeps track of equal elements in the matching node sequence.

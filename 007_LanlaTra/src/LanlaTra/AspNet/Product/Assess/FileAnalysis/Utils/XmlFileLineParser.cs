@@ -7,7 +7,7 @@ using NLog;
 
 using DalteNo.Logs;
 
-namespace LanlaTra.AspNet.Product.Assess.FileAnalysis.Utils
+namespace LanlaTra.AspNet.Assess.FileAnalysis.Utils
 {
     public class XmlFileLineParser : ITextFileLineParser
     {

@@ -2,10 +2,10 @@ using System;
 using System.Collections.Generic;
 using System.Xml;
 using LanlaTra.Model.Trace;
-using LanlaTra.AspNet.Product.Assess.FileAnalysis.ConfigFile;
-using LanlaTra.AspNet.Product.Assess.FileAnalysis.Builders;
+using LanlaTra.AspNet.Assess.FileAnalysis.ConfigFile;
+using LanlaTra.AspNet.Assess.FileAnalysis.Builders;
 
-namespace LanlaTra.AspNet.Product.Assess.FileAnalysis.Rules.ConfigRules
+namespace LanlaTra.AspNet.Assess.FileAnalysis.Rules.ConfigRules
 {
     /// <summary>
     /// Reports authorization rules that name HTTP verbs, since such rules apply only to the listed

@@ -1,11 +1,11 @@
 using System;
 using System.Collections.Generic;
 using System.Xml;
-using LanlaTra.AspNet.Product.Assess.FileAnalysis.Builders;
-using LanlaTra.AspNet.Product.Assess.FileAnalysis.ConfigFile;
+using LanlaTra.AspNet.Assess.FileAnalysis.Builders;
+using LanlaTra.AspNet.Assess.FileAnalysis.ConfigFile;
 using LanlaTra.Model.Trace;
 
-namespace LanlaTra.AspNet.Product.Assess.FileAnalysis.Rules.ConfigRules
+namespace LanlaTra.AspNet.Assess.FileAnalysis.Rules.ConfigRules
 {
     /// <summary>
     /// Checks to see if the viewstate is encrypted. The default is "Auto".

@@ -2,7 +2,7 @@ using System.Collections.Generic;
 using System.Linq;
 using DalteNo.Logs;
 using DalteNo.Wrappers;
-using LanlaTra.AspNet.Product.Assess.FileAnalysis;
+using LanlaTra.AspNet.Assess.FileAnalysis;
 using LanlaTra.Product.Assess.RouteCoverage;
 using LanlaTraNetFramework.Framework;
 using NLog;

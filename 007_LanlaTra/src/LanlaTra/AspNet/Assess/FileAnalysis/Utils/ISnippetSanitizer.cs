@@ -1,0 +1,7 @@
+namespace LanlaTra.AspNet.Assess.FileAnalysis.Utils
+{
+    public interface ISnippetSanitizer
+    {
+        string RemoveSensitiveData(string snippet);
+    }
+}

@@ -1,0 +1,112 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Threading;
+using DalteNo.Wrappers;
+using LanlaTra.AspNet.Assess.FileAnalysis;
+using LanlaTra.AspNet.Assess.FileAnalysis.Aspx;
+using LanlaTra.AspNet.Assess.FileAnalysis.Builders;
+using LanlaTra.AspNet.Assess.FileAnalysis.ConfigFile;
+using LanlaTra.AspNet.Assess.FileAnalysis.Rules;
+using LanlaTra.AspNet.Assess.FileAnalysis.Rules.AspxRules;
+using LanlaTra.AspNet.Assess.FileAnalysis.Rules.ConfigRules;
+using LanlaTra.Instrumentation.Tests;
+using Xunit;
+
+namespace Telrario.Agent.NetFramework.Tests.NetFx
+{
+    /// <summary>
+    /// The web.config and .aspx analysis engines with their rules, over files written to a temporary
+    /// application folder.
+    /// </summary>
+    public class FileAnalysisTests : IDisposable
+    {
+        private readonly string _app = Path.Combine(Path.GetTempPath(), "netfx-fa-" + Guid.NewGuid().ToString("N"));
+        private readonly IFileWrap _fileWrap = new FileWrap();
+
+        public FileAnalysisTests()
+        {
+            Directory.CreateDirectory(Path.Combine(_app, "safe"));
+        }
+
+        public void Dispose() => Directory.Delete(_app, true);
+
+        [Fact]
+        public void WebConfigRulesFlagTheUnsafeFileAndPassTheSafeOne()
+        {
+            File.WriteAllText(Path.Combine(_app, "web.config"),
+                "<configuration>\n" +
+                "  <connectionStrings>\n" +
+                "    <add name=\"db\" connectionString=\"Server=db;User Id=sa;Password=hunter2;\" />\n" +
+                "  </connectionStrings>\n" +
+                "  <system.web>\n" +
+                "    <compilation debug=\"true\" />\n" +
+                "    <customErrors mode=\"Off\" />\n" +
+                "    <trace enabled=\"true\" localOnly=\"false\" />\n" +
+                "  </system.web>\n" +
+                "</configuration>\n");
+            File.WriteAllText(Path.Combine(_app, "safe", "web.config"),
+                "<configuration>\n" +
+                "  <connectionStrings>\n" +
+                "    <add name=\"db\" connectionString=\"Server=db;Integrated Security=true;\" />\n" +
+                "  </connectionStrings>\n" +
+                "  <system.web>\n" +
+                "    <compilation debug=\"false\" />\n" +
+                "    <customErrors mode=\"RemoteOnly\" />\n" +
+                "    <trace enabled=\"true\" localOnly=\"true\" />\n" +
+                "  </system.web>\n" +
+                "</configuration>\n");
+
+            IConfigVulnerabilityBuilder builder = new ConfigEvidenceVulnerabilityBuilder(new ConfigVulnerabilityBuilder());
+            var engine = new WebConfigAnalysisEngine(
+                new TestConfiguration(new Dictionary<string, object>()),
+                new WebConfigFileProvider(_fileWrap, new ConfigSectionBuilder()),
+                new IConfigFileRule[]
+                {
+                    new DebugCompileRule(builder), new CustomErrorsRule(builder),
+                    new TraceEnabledRule(builder), new PlaintextConnectionStringRule(builder)
+                });
+
+            var findings = engine.FindVulnerabilities(_app, new List<string> { Path.Combine(_app, "safe") }, CancellationToken.None).ToList();
+
+            Assert.Equal(new[] { "compilation-debug", "custom-errors-off", "plaintext-conn-strings", "trace-enabled" },
+                findings.Select(f => f.RuleId).OrderBy(id => id));
+            Assert.All(findings, f => Assert.Equal("\\web.config", f.Properties["path"]));
+            var connectionStrings = findings.Single(f => f.RuleId == "plaintext-conn-strings");
+            Assert.Contains("<add name=\"db\"", connectionStrings.Properties["snippet"]);
+            Assert.DoesNotContain("hunter2", connectionStrings.Properties["snippet"]);
+        }
+
+        [Fact]
+        public void AspxRulesFlagPageDirectivesAndControls()
+        {
+            File.WriteAllText(Path.Combine(_app, "Unsafe.aspx"),
+                "<%@ Page Language=\"C#\" Debug=\"true\" Trace=\"true\" EnableEventValidation=\"false\" ValidateRequest=\"false\" EnableViewStateMac=\"false\" ViewStateEncryptionMode=\"Never\" %>\n" +
+                "<asp:TextBox ID=\"q\" runat=\"server\" ValidateRequestMode=\"Disabled\" />\n");
+            File.WriteAllText(Path.Combine(_app, "safe", "Safe.aspx"),
+                "<%@ Page Language=\"C#\" Debug=\"false\" %>\n<asp:TextBox ID=\"q\" runat=\"server\" />\n");
+
+            IAspxVulnerabilityBuilder builder = new AspxVulnerabilityBuilder();
+            var engine = new AspxAnalysisEngine(
+                new TestConfiguration(new Dictionary<string, object>()),
+                new AspxFileProvider(_fileWrap),
+                new IAspxFileRule[]
+                {
+                    new AspxDebugPageDirectiveRule(builder), new AspxEventValidationPageDirectiveRule(builder),
+                    new AspxRequestValidationModeControlsRule(builder), new AspxRequestValidationPageDirectiveRule(builder),
+                    new AspxTraceEnabledRule(builder), new AspxViewStateEncryptionRule(builder), new AspxViewStateMacRule(builder)
+                });
+
+            var findings = engine.FindVulnerabilities(_app, new[] { Path.Combine(_app, "safe") }, CancellationToken.None).ToList();
+
+            Assert.Equal(new[]
+                {
+                    "compilation-debug", "event-validation-disabled", "request-validation-control-disabled",
+                    "request-validation-disabled", "trace-enabled-aspx", "viewstate-encryption-disabled", "viewstate-mac-disabled"
+                },
+                findings.Select(f => f.RuleId).OrderBy(id => id));
+            Assert.All(findings, f => Assert.Equal("\\Unsafe.aspx", f.Properties["path"]));
+        }
+    }
+}
