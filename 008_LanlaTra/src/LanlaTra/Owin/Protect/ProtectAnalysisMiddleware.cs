@@ -85,7 +85,7 @@ namespace LanlaTra.Owin.Protect
                     // Response analysis is deferred to just before headers are sent, while the
                     // status code and headers can still be changed. That is why the blocked
                     // headers and the 500 status set below can take effect.
-                    httpResponse.OnSendingHeaders(() =>
+                    httpResponse.OnSendingHeaders(_ =>
                     {
                         // The response check runs inside its own scope, started with a new assess,
                         // and the scope is disposed when the callback ends.
@@ -110,7 +110,7 @@ namespace LanlaTra.Owin.Protect
                                 }
                             }
                         }
-                    });
+                    }, null);
                 }
             }
 

@@ -105,7 +105,7 @@ namespace LanlaTra.Owin.Product.Assess
                                 AnalyzeResponse(request, response);
                             }
                         }
-                    });
+                    }, null);
                 }
             }
 

@@ -93,7 +93,7 @@ namespace LanlaTra.Owin.Product.Protect
                 // headers are flushed, so the status and headers it sets still reach the client.
                 // If OnRequestStart blocks in testing mode, the method returns before this point,
                 // so no response check runs.
-                httpResponse.OnSendingHeaders(() =>
+                httpResponse.OnSendingHeaders(_ =>
                 {
                     using (_assessScopeHelper.StartScope(true))
                     {
@@ -119,7 +119,7 @@ namespace LanlaTra.Owin.Product.Protect
                             }
                         }
                     }
-                });
+                }, null);
             }
 
             // The downstream pipeline runs whether or not protect analysis ran. Blocks raised
