@@ -1,3 +1,4 @@
+using LanlaTra.Product.Protect.Rules;
 using System;
 using System.Linq;
 using System.Text.RegularExpressions;
@@ -39,7 +40,7 @@ namespace LanlaTra.Protect.Rules.SqlInjection
             // because the other checks need longer input.
             if (length == 3)
             {
-                if (value.ContainsAnyOf(OpeningComments, StringComparison.CurrentCulture))
+                if (StringUtil.ContainsAnyOf(value, OpeningComments, StringComparison.CurrentCulture))
                 {
                     return EvaluationResult.WORTH_WATCHING;
                 }
@@ -106,7 +107,7 @@ namespace LanlaTra.Protect.Rules.SqlInjection
                 return false;
             }
 
-            return value.ContainsAnyOf(SqlComments, StringComparison.CurrentCulture);
+            return StringUtil.ContainsAnyOf(value, SqlComments, StringComparison.CurrentCulture);
         }
 
         private static bool IsColorCode(string value)

@@ -1,3 +1,4 @@
+using LanlaTra.Product.Protect.Rules.Xss;
 using LanlaTra.Product.Protect.Rules.Evaluators;
 using System;
 using System.Text.RegularExpressions;

@@ -1,3 +1,4 @@
+using LanlaTra.Product.Protect.Rules.Xss;
 using DalteNo.Logs;
 using LanlaTra.Product.Protect.Rules.Evaluators;
 using System;
