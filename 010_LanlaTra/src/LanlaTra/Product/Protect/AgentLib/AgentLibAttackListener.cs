@@ -1,3 +1,5 @@
+using LanlaTra.Sensors.Model;
+using LanlaTra.Plugins.Rasp;
 using System;
 using System.Collections;
 using System.Collections.Generic;
@@ -134,8 +136,8 @@ namespace LanlaTra.Product.Protect.AgentLib
                     // A rule is enabled only if a settings entry has the same Id and a mode other
                     // than OFF; a rule with no settings entry stays disabled, and duplicate
                     // entries still yield the rule once.
-                    _enabledInputTracingRules = _ruleCollection.InputTracingRules.Where(r => appSettings.ProtectionRules.Any(pr => pr.Id == r.Id && pr.Mode != Mode.OFF)).ToList();
-                    _enabledRequestListeningRules = _ruleCollection.RequestListeningRules.Where(r => appSettings.ProtectionRules.Any(pr => pr.Id == r.Id && pr.Mode != Mode.OFF)).ToList();
+                    _enabledInputTracingRules = _ruleCollection.InputTracingRules.Where(r => appSettings.ProtectionRules.Any(pr => pr.Id == r.Id && pr.Mode != ProtectionMode.OFF)).ToList();
+                    _enabledRequestListeningRules = _ruleCollection.RequestListeningRules.Where(r => appSettings.ProtectionRules.Any(pr => pr.Id == r.Id && pr.Mode != ProtectionMode.OFF)).ToList();
                     break;
                 default:
                     Logger.Warn("Configure: Did not have protect settings. Rules will be disabled");

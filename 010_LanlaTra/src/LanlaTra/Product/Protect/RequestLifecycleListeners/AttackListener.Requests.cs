@@ -82,79 +82,15 @@ namespace LanlaTra.Product.Protect.RequestLifecycleListeners
             }
         }
 
-        /// <summary>
-        /// Samples the confirmed attacks that had no effect, queues the confirmed ones for probe analysis,
-        /// lets the request listening rules finish and clears the request's protect context.
-        /// </summary>
         public void OnRequestEnd(ProtectInfo protectInfo, ResponseDefinition response)
         {
-            var protectContext = protectInfo.ProtectContext;
-            if (!IsEnabled || protectContext == null)
+            if (!IsEnabled || protectInfo.ProtectContext == null)
             {
                 return;
             }
 
-            var request = protectInfo.RequestData;
-            try
-            {
-                IReadOnlyList<ProtectionRuleSampleStackTraceElement> stack = null;
-                for (var i = 0; i < _enabledInputTracingRules.Count; i++)
-                {
-                    var rule = _enabledInputTracingRules[i];
-                    var inputs = protectContext.GetInputs(rule.Id);
-                    SendIneffectiveConfirmedAttacks(protectInfo, rule, inputs);
-
-                    if (rule is not IProbeAnalysisProtectRule probeRule || request == null)
-                    {
-                        continue;
-                    }
-
-                    foreach (var input in inputs.Where(x => x.ConfirmedAttack))
-                    {
-                        stack ??= _stackTraceProvider.GenerateProtectStackTrace();
-                        _probeAnalysisQueue.Enqueue(new ProbeAnalysisInformation
-                        {
-                            Input = input,
-                            Rule = probeRule,
-                            Request = new HttpRequestDTM
-                            {
-                                Uri = request.Uri,
-                                Protocol = request.Protocol,
-                                Port = request.Port ?? 0,
-                                Method = request.Method,
-                                Version = request.Version,
-                                Querystring = request.QueryString,
-                                Headers = request.Headers.ToDictionary(h => h.Key, h => h.Value),
-                                Parameters = request.Parameters.ToDictionary(p => p.Key, p => p.Value),
-                                Body = request.Body
-                            },
-                            ContentType = request.ContentType,
-                            Stack = stack
-                        });
-                    }
-                }
-
-                for (var i = 0; i < _enabledRequestListeningRules.Count; i++)
-                {
-                    var rule = _enabledRequestListeningRules[i];
-                    if (!_exclusionManager.IsDisabledByUrl(ExclusionMode.Protect, rule.Id, request?.Uri, out _))
-                    {
-                        rule.OnRequestEnd(protectInfo, response);
-                    }
-                }
-            }
-            catch (AttackBlockedException)
-            {
-                throw;
-            }
-            catch (Exception e)
-            {
-                Logger.Error(e, "OnRequestEnd: Unexpected error on request end.");
-            }
-            finally
-            {
-                protectContext.Clear();
-            }
+            RequestEndProcessing.Run(protectInfo, response, _enabledInputTracingRules, _enabledRequestListeningRules,
+                _exclusionManager, _stackTraceProvider, _probeAnalysisQueue, SendIneffectiveConfirmedAttacks, Logger);
         }
     }
 }

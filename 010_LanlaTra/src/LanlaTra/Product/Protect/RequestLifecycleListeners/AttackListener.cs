@@ -1,3 +1,5 @@
+using LanlaTra.Sensors.Model;
+using LanlaTra.Plugins.Rasp;
 using System;
 using System.Collections.Generic;
 using System.Diagnostics.CodeAnalysis;
@@ -106,8 +108,8 @@ namespace LanlaTra.Product.Protect.RequestLifecycleListeners
                 // other than OFF. A rule missing from the settings counts as disabled, and a
                 // duplicate Id still adds the rule only once because the filter runs over the rule
                 // collection.
-                _enabledInputTracingRules = _ruleCollection.InputTracingRules.Where(r => appSettings.ProtectionRules.Any(pr => pr.Id == r.Id && pr.Mode != ProtectionRuleMode.OFF)).ToList();
-                _enabledRequestListeningRules = _ruleCollection.RequestListeningRules.Where(r => appSettings.ProtectionRules.Any(pr => pr.Id == r.Id && pr.Mode != ProtectionRuleMode.OFF)).ToList();
+                _enabledInputTracingRules = _ruleCollection.InputTracingRules.Where(r => appSettings.ProtectionRules.Any(pr => pr.Id == r.Id && pr.Mode != ProtectionMode.OFF)).ToList();
+                _enabledRequestListeningRules = _ruleCollection.RequestListeningRules.Where(r => appSettings.ProtectionRules.Any(pr => pr.Id == r.Id && pr.Mode != ProtectionMode.OFF)).ToList();
 
                 // The listener stays disabled when settings exist but no rule matches, so every
                 // request handler returns straight away.
