@@ -22,6 +22,8 @@ using System;
 using ObjectPattern = LanlaTra.Instrumentation.Policy.Dataflow.ObjectPattern;
 using OperationType = LanlaTra.Instrumentation.Policy.Dataflow.OperationType;
 using TagCommand = LanlaTra.Instrumentation.Policy.Dataflow.TagCommand;
+using TriggerRule = LanlaTra.Instrumentation.Policy.Dataflow.TriggerRule;
+using PropagatorRule = LanlaTra.Instrumentation.Policy.Dataflow.PropagatorRule;
 
 namespace LanlaTra.Product.Assess.Dataflow.Custom
 {
