@@ -2,6 +2,7 @@ using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.Linq;
 using System.Net;
+using System.Text;
 using System.Threading;
 using Autofac;
 using DalteNo.Autofac;
@@ -138,12 +139,18 @@ namespace LanlaTra.Product.Assess.Tests
             return value;
         }
 
+        private void Propagate(string signature, object returnObject, object thisObject, params object[] args)
+        {
+            var action = R<PropagatorActionFactory>().Create(Rule<PropagatorRule>(signature));
+            var context = new DataflowContext(returnObject, thisObject, args, null);
+            action.Execute(ref context);
+        }
+
         private string Concat(string a, string b)
         {
-            var action = R<PropagatorActionFactory>().Create(Rule<PropagatorRule>("System.String System.String.Concat(System.String,System.String)"));
-            var context = new DataflowContext(a + b, null, new object[] { a, b }, null);
-            action.Execute(ref context);
-            return (string)context.ReturnObject;
+            var result = a + b;
+            Propagate("System.String System.String.Concat(System.String,System.String)", result, null, a, b);
+            return result;
         }
 
         private void Call(string signature, params object[] args)
@@ -180,6 +187,23 @@ namespace LanlaTra.Product.Assess.Tests
         /// disallows what they tag, so the encoded value reaches the response unreported while the
         /// raw input is reported.
         /// </summary>
+        [Fact]
+        public void InputAppendedToAStringBuilderIsTaintedWhereItLandsInTheSqlText()
+        {
+            StartRequest("/search");
+            var input = ReadCookie();
+            var builder = new StringBuilder(Query);
+            builder.Append(input);
+            Propagate("System.Text.StringBuilder System.Text.StringBuilder.Append(System.String)", builder, builder, input);
+            var sql = builder.ToString();
+            Propagate("System.String System.Text.StringBuilder.ToString()", sql, builder);
+
+            Call(SqlCommand, sql);
+
+            var finding = Assert.Single(_reporter.Findings);
+            Assert.Equal(new[] { (Query.Length, Query.Length + Input.Length - 1) }, finding.Events.Last().TagRanges.TagRangeList.Select(r => (r.Start, r.Stop)).Distinct());
+        }
+
         [Fact]
         public void InputAfterAnEncoderThePolicyNamesGivesNoFinding()
         {
