@@ -30,7 +30,7 @@ namespace FlatSharp.Compiler.Generated
 	using System.Buffers.Binary;
 	using System.Collections.Generic;
 	using System.Runtime.CompilerServices;
-	using AgentLibFlatbuffers;
+	using AgentLibFlatbuffersBatch;
 	using FlatSharp;
 	using FlatSharp.Attributes;
 	using FlatSharp.Internal;
@@ -39,11 +39,11 @@ namespace FlatSharp.Compiler.Generated
     {
 
         [MethodImpl(MethodImplOptions.AggressiveInlining)]
-        public static global::AgentLibFlatbuffers.Finding Clone(global::AgentLibFlatbuffers.Finding item)
+        public static global::AgentLibFlatbuffersBatch.Finding Clone(global::AgentLibFlatbuffersBatch.Finding item)
         {
             // A null Finding returns null instead of throwing; otherwise the copy constructor
             // builds a new instance.
-            return item != null ? new global::AgentLibFlatbuffers.Finding(item) : null;
+            return item != null ? new global::AgentLibFlatbuffersBatch.Finding(item) : null;
         }
 
         [MethodImpl(MethodImplOptions.AggressiveInlining)]
@@ -81,9 +81,9 @@ namespace FlatSharp.Compiler.Generated
         }
 
         [MethodImpl(MethodImplOptions.AggressiveInlining)]
-        public static global::AgentLibFlatbuffers.Inputs Clone(global::AgentLibFlatbuffers.Inputs item)
+        public static global::AgentLibFlatbuffersBatch.Inputs Clone(global::AgentLibFlatbuffersBatch.Inputs item)
         {
-            return item != null ? new global::AgentLibFlatbuffers.Inputs(item) : null;
+            return item != null ? new global::AgentLibFlatbuffersBatch.Inputs(item) : null;
         }
 
         [MethodImpl(MethodImplOptions.AggressiveInlining)]
@@ -94,13 +94,13 @@ namespace FlatSharp.Compiler.Generated
         }
 
         [MethodImpl(MethodImplOptions.AggressiveInlining)]
-        public static global::AgentLibFlatbuffers.Results Clone(global::AgentLibFlatbuffers.Results item)
+        public static global::AgentLibFlatbuffersBatch.Results Clone(global::AgentLibFlatbuffersBatch.Results item)
         {
-            return item != null ? new global::AgentLibFlatbuffers.Results(item) : null;
+            return item != null ? new global::AgentLibFlatbuffersBatch.Results(item) : null;
         }
 
         [MethodImpl(MethodImplOptions.AggressiveInlining)]
-        public static global::System.Collections.Generic.IList<global::AgentLibFlatbuffers.Finding> Clone(global::System.Collections.Generic.IList<global::AgentLibFlatbuffers.Finding> item)
+        public static global::System.Collections.Generic.IList<global::AgentLibFlatbuffersBatch.Finding> Clone(global::System.Collections.Generic.IList<global::AgentLibFlatbuffersBatch.Finding> item)
         {
             // Each Finding is cloned through the Finding overload, so a null element stays null in
             // the copy.
