@@ -4,6 +4,7 @@ using DalteNo.Autofac.Conventions;
 using DalteNo.Processing;
 using Telrario.LocalClient.Jobs;
 using Telrario.TeamServer;
+using Telrario.TeamServer.Logs;
 
 namespace Telrario.LocalClient.Registries
 {
