@@ -49,7 +49,10 @@ namespace Telrario.Agent.NetFramework.Tests.DalvaRia
                 var bytes = File.ReadAllBytes(outFile);
                 Assert.Equal(new byte[] { 0xFF, 0xFE }, bytes.Take(2).ToArray());
                 var text = Encoding.Unicode.GetString(bytes, 2, bytes.Length - 2);
-                Assert.StartsWith("<", text);
+                // The instrumentation XML comes first, the server's settings right after it.
+                Assert.StartsWith("<instrumentation>", text);
+                Assert.Contains("</instrumentation><config>", text);
+                Assert.EndsWith("</config>", text);
                 Assert.Contains(standIn.Received, m => m.Contains("/Telrario/api/ng/servers/"));
             }
         }
