@@ -1,4 +1,5 @@
 using Autofac;
+using DalteNo.Autofac;
 
 namespace LanlaTra.Autofac
 {

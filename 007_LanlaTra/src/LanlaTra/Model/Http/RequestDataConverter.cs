@@ -6,6 +6,7 @@ using DalteNo.TeamServerMessages;
 using DalteNo.TeamServerMessages.ApplicationActivity;
 using LanlaTra.Product.Assess.Findings;
 using LanlaTra.Product.Shared.DataMasking;
+using LanlaTra.Sensors.Model;
 using LanlaTra.Startup.Platform;
 using LanlaTra.Utilities;
 using NLog;

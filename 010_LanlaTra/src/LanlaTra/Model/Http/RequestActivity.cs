@@ -56,6 +56,10 @@ namespace LanlaTra.Model.Http
         {
             return _supplementalData.TryRemove(key, out string? _);
         }
+        public bool TryGetSupplementalData(string key, out string value)
+        {
+            return _supplementalData.TryGetValue(key, out value);
+        }
 
         private readonly ConcurrentDictionary<ApplicationInventoryComponent, byte> _inventoryComponents = 
             new ConcurrentDictionary<ApplicationInventoryComponent, byte>();

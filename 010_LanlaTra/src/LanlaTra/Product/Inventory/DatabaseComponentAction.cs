@@ -2,6 +2,7 @@ using DalteNo.Logs;
 using LanlaTra.Instrumentation;
 using LanlaTra.Instrumentation.Policy.Tech;
 using LanlaTra.Model;
+using LanlaTra.Sensors.Model;
 using LanlaTra.Model.Http;
 using LanlaTra.Product.Assess.Findings;
 using LanlaTra.Product.Inventory.Database;

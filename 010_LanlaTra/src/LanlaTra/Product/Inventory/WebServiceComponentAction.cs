@@ -7,6 +7,7 @@ using DalteNo.Utilities;
 using LanlaTra.Instrumentation;
 using LanlaTra.Instrumentation.Policy.Tech;
 using LanlaTra.Model;
+using LanlaTra.Sensors.Model;
 using LanlaTra.Product.Assess.Findings;
 
 namespace LanlaTra.Product.Inventory
@@ -17,7 +18,7 @@ namespace LanlaTra.Product.Inventory
     /// </summary>
     public class WebServiceComponentAction : IDataflowAction
     {
-        private static readonly NLog.ILogger Logger = DalteNo.Logs.NLogManager.CreateLogger<WebServiceComponentAction>();
+        private static readonly NLog.ILogger Logger = DalteNo.Logs.NLogManager.CreateLogger(nameof(WebServiceComponentAction));
 
         private readonly ComponentWsRule _rule;
         private readonly IApplicationActivityTracker _activityTracker;

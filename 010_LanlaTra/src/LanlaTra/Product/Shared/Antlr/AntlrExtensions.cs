@@ -3,9 +3,9 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Text;
 using Antlr4.Runtime;
-using Antlr4.Runtime.Misc;
 using JetBrains.Annotations;
 using NotNullAttribute = JetBrains.Annotations.NotNullAttribute;
+using Interval = Antlr4.Runtime.Misc.Interval;
 
 namespace LanlaTra.Product.Shared.Antlr
 {

@@ -3,6 +3,7 @@ using DalteNo;
 using DalteNo.Configurations.Internals.ValueSources;
 using DalteNo.Logs;
 using DalteNo.Model;
+using DalteNo.Processing;
 using DalteNo.SensorsMessages;
 using DalteNo.TeamServerMessages;
 using DalteNo.TeamServerMessages.Protect;
@@ -61,7 +62,7 @@ namespace LanlaTra.Product.Shared.Reporting
 				noFeatureConfig.Features.Protect ??= new ProtectFeatures();
 				noFeatureConfig.Features.Protect.Enabled = false;
 				noFeatureConfig.Features.Protect.BotBlocker = false;
-				noFeatureConfig.Features.Inventory ??= new InventoryFeatures();
+				noFeatureConfig.Features.Inventory ??= new();
 				noFeatureConfig.Features.Inventory.Activity = false;
 				noFeatureConfig.Features.Inventory.MonitorWebCalls = false;
 				noFeatureConfig.Features.Inventory.MonitorDb = false;
