@@ -2,7 +2,7 @@ using System;
 using System.Net.Http;
 using System.Threading;
 using System.Threading.Tasks;
-using DalteNo.Telemetry.Data.Counters.Implementations;
+using DalteNo.Telemetry.Metrics.Counters;
 
 namespace Telrario.TeamServer.Handlers
 {

@@ -61,7 +61,7 @@ namespace DalteNo.Telemetry.Metrics.Counters
     /// </summary>
     public class CommunicationMetricTracker : ICommunicationMetricTracker
     {
-        private readonly IDateTimeWrap _dateTimeWrap;
+        private readonly IDateTime _dateTimeWrap;
         private readonly CommunicationRequestCounter _communicationRequestCounter;
         private readonly CommunicationRequestTotalTimeCounter _communicationRequestTotalTimeCounter;
         private readonly CommunicationServerErrorCounter _communicationServerErrorCounter;
@@ -71,7 +71,7 @@ namespace DalteNo.Telemetry.Metrics.Counters
         private readonly CommunicationResponseTimeGreaterThan10_000MsCounter _communicationResponseTimeGreaterThan10_000MsCounter;
         private readonly CommunicationExceptionCounter _communicationExceptionCounter;
 
-        public CommunicationMetricTracker(IDateTimeWrap dateTimeWrap,
+        public CommunicationMetricTracker(IDateTime dateTimeWrap,
             CommunicationRequestCounter communicationRequestCounter,
             CommunicationRequestTotalTimeCounter communicationRequestTotalTimeCounter,
             CommunicationServerErrorCounter communicationServerErrorCounter,
@@ -155,7 +155,7 @@ namespace DalteNo.Telemetry.Metrics.Counters
 
         public Exception Exception { get; private set; }
 
-        public RequestMetricContext(IDateTimeWrap dateTimeWrap)
+        public RequestMetricContext(IDateTime dateTimeWrap)
         {
             // The start time is captured on construction, so timing begins when StartRequest
             // creates the context.
