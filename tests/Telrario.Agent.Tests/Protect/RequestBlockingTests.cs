@@ -13,9 +13,9 @@ using ProtectSearcherSettings = DalteNo.TeamServerMessages.Protect.ProtectSearch
 namespace LanlaTra.Product.Protect.Tests
 {
     /// <summary>
-    /// The handlers that refuse a request at its start: a listed bot (BotBlockingHandler, with the
-    /// agent's real configuration) and a virtual patch from the application's settings
-    /// (VirtualPatchHandler with its VirtualPatchEvaluator).
+    /// The handlers that refuse a request at its start: a denied IP address (IpDenylistHandler), a
+    /// listed bot (BotBlockingHandler, with the agent's real configuration) and a virtual patch from the
+    /// application's settings (VirtualPatchHandler with its VirtualPatchEvaluator).
     /// </summary>
     [Collection("environment")]
     public class RequestBlockingTests : IDisposable
@@ -30,6 +30,25 @@ namespace LanlaTra.Product.Protect.Tests
         private static ProtectInfo Request(string uri, string userAgent = null) =>
             new ProtectInfo(RequestData.CreateForTesting("GET", uri, userAgent == null ? null : new Dictionary<string, string> { ["User-Agent"] = userAgent }),
                 null, new ProtectContext());
+
+        [Fact]
+        public void DeniedAddressIsRefusedAlsoBehindAProxy()
+        {
+            var handler = new IpDenylistHandler(_reports, _reports);
+            handler.Configure(new LanlaTra.Model.ProtectSettings(new ProtectFeatures
+            {
+                IpDenylists = new List<IPFilter> { new IPFilter { Id = 1, Uuid = "deny-1", IP = "203.0.113.0/24" } }
+            }), null);
+            ProtectInfo From(string remote, params string[] forwarded) =>
+                new ProtectInfo(RequestData.CreateForTesting("GET", "http://127.0.0.1/"), null, new ProtectContext(remote, forwarded));
+
+            handler.OnRequestStart(From("198.51.100.7"));
+            Assert.Throws<AttackBlockedException>(() => handler.OnRequestStart(From("203.0.113.9")));
+            Assert.Throws<AttackBlockedException>(() => handler.OnRequestStart(From("10.0.0.1", "198.51.100.7", "203.0.113.50")));
+
+            Assert.Equal(new[] { "203.0.113.9", "203.0.113.50" }, _reports.Samples.ConvertAll(s => s.Sample.Input.Value));
+            Assert.All(_reports.Samples, s => Assert.Equal(("ip-denylist", RuleAttackResult.BlockedOnEntry), (s.RuleId, s.Result)));
+        }
 
         [Fact]
         public void ListedBotIsRefusedAndReported()
