@@ -20,7 +20,7 @@ using ProtectSearcherSettings = DalteNo.TeamServerMessages.Protect.ProtectSearch
 
 namespace LanlaTra.Product.Protect.Rules.PathTraversal
 {
-    public class PathTraversalInputTracingProtectRule : IPathTraversalInputTracingProtectRule
+    public class PathTraversalInputTracingProtectRule : IPathTraversalInputTracingProtectRule, IInputTracingProtectRule
     {
         private static readonly ILogger Logger = NLogManager.CreateLogger(nameof(PathTraversalInputTracingProtectRule));
         /// <summary>
@@ -98,11 +98,11 @@ namespace LanlaTra.Product.Protect.Rules.PathTraversal
 
         public void ConfigureSearchers(ProtectSearcherSettings searcherSettings)
         {
-            _evaluator.Configure(searcherSettings, configureTestSearchers: false);
+            _evaluator.Configure(searcherSettings, false);
 
             // URI inputs are only searched for relative path and file extension signatures,
             // which keeps false positives on URIs low.
-            _uriEvaluator.Configure(searcherSettings, configureTestSearchers: false);
+            _uriEvaluator.Configure(searcherSettings, false);
             // The pattern ids are matched as strings. Any pattern not in this list is dropped from
             // the URI evaluator only.
             _uriEvaluator.RemoveAllPatternsExcept(new List<string>
