@@ -4,6 +4,7 @@ using System.IO;
 using System.Reflection;
 using DalteNo.CommonConfig;
 using DalteNo.TeamServerMessages;
+using DalteNo.TeamServerMessages.Protect;
 using DalteNo.Utilities;
 using Newtonsoft.Json;
 using BotBlockDefinition = DalteNo.TeamServerMessages.Protect.BotBlockDefinition;
