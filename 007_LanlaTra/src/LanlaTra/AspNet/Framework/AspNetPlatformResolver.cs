@@ -5,8 +5,8 @@ using System;
 using DalteNo.Configurations;
 using System.Collections.Generic;
 using NLog;
-using DalteNo.Configurations.Keys;
 using LanlaTra.Product.Assess.Findings;
+using LanlaTra.Sensors.Model;
 
 namespace LanlaTra.AspNet.Framework
 {

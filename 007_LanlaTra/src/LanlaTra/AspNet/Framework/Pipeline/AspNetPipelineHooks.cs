@@ -8,7 +8,8 @@ using LanlaTra.Product.Assess;
 using LanlaTra.Product.Protect;
 using NLog;
 using DalteNo;
-using DalteNo.Util;
+using DalteNo.Processing;
+using DisableAgentEventArgs = DalteNo.Processing.DisableAgentEventArgs;
 
 namespace LanlaTra.AspNet.Framework.Pipeline
 {

@@ -5,7 +5,6 @@ using System.Web;
 using LanlaTra.AspNet.Framework.Pipeline.Listeners;
 using LanlaTra.AspNet.Framework.Pipeline.ResponseCapture;
 using LanlaTra.AspNet.Framework.Threading;
-using LanlaTra.AspNet.Framework.Utils;
 using LanlaTra.AspNet.Model.Http;
 using LanlaTra.Model.Http;
 using LanlaTra.Product.Protect;
@@ -15,7 +14,7 @@ namespace LanlaTra.AspNet.Framework.Pipeline
 {
     public class PipelineHttpModule : IPipelineHttpModule
     {
-        private static readonly ILogger Logger = Common.Logs.NLogManager.CreateLogger(nameof(PipelineHttpModule));
+        private static readonly ILogger Logger = DalteNo.Logs.NLogManager.CreateLogger(nameof(PipelineHttpModule));
 
         private readonly IPipelineListenerCollection _listeners;
         private readonly IAspNetPlatformResolver _platformResolver;

@@ -3,6 +3,7 @@ using System.Web;
 using LanlaTra.Model;
 using LanlaTra.Product.Assess;
 using LanlaTra.Product.Assess.Reporting.Conversion;
+using LanlaTra.Assess.Reporting.Conversion;
 using LanlaTra.Product.Protect;
 using LanlaTra.Startup.Platform;
 

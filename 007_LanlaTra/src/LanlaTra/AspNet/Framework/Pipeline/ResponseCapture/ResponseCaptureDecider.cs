@@ -20,12 +20,12 @@ namespace LanlaTra.AspNet.Framework.Pipeline.ResponseCapture
         private static readonly NLog.ILogger Logger = NLogManager.CreateLogger(nameof(ResponseCaptureDecider));
 
         // pre-allocate these decisions, since we'll return them frequently
-        private static readonly ResponseCaptureDecision NoAnalysisDecision = new ResponseCaptureDecision(false, false, false);
+        private static readonly LanlaTra.Model.ResponseCaptureDecision NoAnalysisDecision = new LanlaTra.Model.ResponseCaptureDecision(false, false, false);
         /// <summary>
         /// Shared result for requests that are analysed but whose response is neither turned into a
         /// ResponseDef nor captured; also returned when the request object is missing.
         /// </summary>
-        private static readonly ResponseCaptureDecision NoCaptureDecision = new ResponseCaptureDecision(true, false, false);
+        private static readonly LanlaTra.Model.ResponseCaptureDecision NoCaptureDecision = new LanlaTra.Model.ResponseCaptureDecision(true, false, false);
 
         private readonly bool _usingIntegratedPipelineMode;
         private readonly IFileWrap _fileWrap;
@@ -108,7 +108,7 @@ namespace LanlaTra.AspNet.Framework.Pipeline.ResponseCapture
         }
 
         /// <inheritdoc />
-        public ResponseCaptureDecision Decide(HttpContextBase httpContext, bool shouldAnalyzeRequest)
+        public LanlaTra.Model.ResponseCaptureDecision Decide(HttpContextBase httpContext, bool shouldAnalyzeRequest)
         {
             // short circuit when the request is not analyzed
             if (!shouldAnalyzeRequest)
@@ -131,7 +131,7 @@ namespace LanlaTra.AspNet.Framework.Pipeline.ResponseCapture
                 DecideBasedOnContentType(httpContext.Request.ContentType) &&
                 DecideBasedOnFilePath(httpContext.Request)
                     // final success return
-                    ? new ResponseCaptureDecision(true, _shouldCreateResponseDef, _shouldCaptureResponseBody)
+                    ? new LanlaTra.Model.ResponseCaptureDecision(true, _shouldCreateResponseDef, _shouldCaptureResponseBody)
                     : NoCaptureDecision;
         }
 
