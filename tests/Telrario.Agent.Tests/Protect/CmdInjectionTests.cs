@@ -1,3 +1,4 @@
+using LanlaTra.Product.Shared.Exclusions;
 using System;
 using System.Collections.Generic;
 using DalteNo.TeamServerMessages;
@@ -26,7 +27,7 @@ namespace LanlaTra.Product.Protect.Tests
                 Request = RequestData.CreateForTesting("GET", "http://127.0.0.1/ping", parameters: new Dictionary<string, string> { ["host"] = arguments })
             };
             _reports.Mode = mode;
-            var rule = new CmdInjectionSemanticChainedCommandsProtectRule(AssessTestConfig.Create(), threads, _reports, _reports, _reports, _reports, _reports, null);
+            var rule = new CmdInjectionSemanticChainedCommandsProtectRule(AssessTestConfig.Create(), threads, _reports, new RuleExclusionManager(new ExclusionManager()), _reports, _reports, _reports, null);
             rule.Configure();
             rule.OnCommandExecuted("ping", arguments, Array.Empty<ProtectionRuleSampleStackTraceElement>());
         }

@@ -3,7 +3,6 @@ using System;
 using System.Collections.Generic;
 using DalteNo.TeamServerMessages;
 using DalteNo.TeamServerMessages.ApplicationActivity;
-using LanlaTra.Model.Http;
 using LanlaTra.Product.Protect.Loggers;
 using LanlaTra.Product.Protect.Rules;
 
@@ -14,7 +13,7 @@ namespace LanlaTra.Product.Protect.Tests
     /// tests to read; it stands where ProtectSampleRecorder and ProtectLogsManager are joined, and
     /// gives every rule the mode the test sets (and a request with no cookies).
     /// </summary>
-    internal class ProtectReports : IProtectSampleRecorder, IProtectLogsManager, IProtectDataSanitizer, IRuleExclusionManager, IProtectRuleModeEvaluator,
+    internal class ProtectReports : IProtectSampleRecorder, IProtectLogsManager, IProtectDataSanitizer, IProtectRuleModeEvaluator,
         IHttpUtility
     {
         public List<(string RuleId, ProtectRuleSampleDTM Sample, RuleAttackResult Result)> Samples { get; } = new();
@@ -44,7 +43,5 @@ namespace LanlaTra.Product.Protect.Tests
         public string UrlEncode(string value) => value;
         public IReadOnlyList<ParsedNameValue> ParseCookieHeader(string cookieHeader) => Array.Empty<ParsedNameValue>();
         public IReadOnlyList<ParsedNameValue> ParseQueryString(string queryString) => Array.Empty<ParsedNameValue>();
-
-        public bool IsExcluded(string ruleId, RequestData request, RequestActivity requestActivity, IReadOnlyList<ProtectionRuleSampleStackTraceElement> stack) => false;
     }
 }

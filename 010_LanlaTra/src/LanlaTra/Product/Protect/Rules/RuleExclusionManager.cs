@@ -1,3 +1,4 @@
+using LanlaTra.Sensors.Model;
 using System.Collections.Generic;
 using System.Diagnostics.Contracts;
 using DalteNo.Logs;
