@@ -56,7 +56,7 @@ namespace Telrario.Agent.Tests.TeamServer
             var url = _standIn.Urls.First();
 
             File.WriteAllText(Path.Combine(_directory, "telrario_security.yaml"),
-                "api:\n  url: " + url + "\n  api_key: test-key\n  user_name: agent\n  service_key: secret\n" + extraYaml);
+                "api:\n  url: " + url + "\n  api_key: test-key\n  user_name: agent\n  service_key: secret\n" + extraYaml.Replace("{url}", url));
             Configuration = BuildConfiguration();
             AgentLangUtil = new DotNetLanguage();
             HttpClientFactory = new TeamServerHttpClientFactory(

@@ -168,6 +168,8 @@ namespace DalteNo.Configurations
         public const string agent_dotnet_secret_remote_status_interval_ms = "agent.dotnet.secret.remote_status_interval_ms";
         [ConfigKey("agent.dotnet.secret.should_connect", typeof(bool))]
         public const string agent_dotnet_secret_should_connect = "agent.dotnet.secret.should_connect";
+        [ConfigKey("agent.dotnet.secret.telemetry_url", typeof(string))]
+        public const string agent_dotnet_secret_telemetry_url = "agent.dotnet.secret.telemetry_url";
         [ConfigKey("agent.dotnet.secret.testing_finding_results", typeof(bool))]
         public const string agent_dotnet_secret_testing_finding_results = "agent.dotnet.secret.testing_finding_results";
         [ConfigKey("agent.dotnet.skip_profiler_check", typeof(string))]

@@ -4,6 +4,7 @@ using System.Net.Http;
 using System.Threading;
 using System.Threading.Tasks;
 using Newtonsoft.Json;
+using DalteNo.Configurations;
 using DalteNo.Utilities;
 using RestEase;
 
@@ -39,16 +40,20 @@ namespace DalteNo.Telemetry.Clients
 		private const string FrameworkUserAgent = "JalsaTixAgent";
 		private const string CoreUserAgentName = "TelrarioNetCoreAgent";
 		private readonly IRuntimeUtil _runtimeUtil;
+		private readonly IConfiguration _configuration;
 
-		public TelemetryClientFactory(IRuntimeUtil runtimeUtil)
+		public TelemetryClientFactory(IRuntimeUtil runtimeUtil, IConfiguration configuration)
 		{
 			_runtimeUtil = runtimeUtil;
+			_configuration = configuration;
 		}
 
 		public ITelemetryClient Create()
 		{
-			// Every call builds a new client against the fixed base address.
-			var client = RestClient.For<ITelemetryClient>(TelemetryUri);
+			// Every call builds a new client against agent.dotnet.secret.telemetry_url (the defaults
+			// point it at this machine), or TelemetryUri where that setting is empty.
+			var url = _configuration.GetStringValue(telrario.agent_dotnet_secret_telemetry_url);
+			var client = RestClient.For<ITelemetryClient>(string.IsNullOrEmpty(url) ? TelemetryUri : url);
 			client.UserAgent = GetUserAgent();
 			return client;
 		}
