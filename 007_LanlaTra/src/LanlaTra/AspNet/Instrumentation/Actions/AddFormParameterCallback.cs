@@ -82,10 +82,10 @@ namespace LanlaTra.AspNet.Instrumentation.Actions
             }
         }
 
-        private static bool IsWithinFormFillingCollection(Sensors.Model.Http.RequestActivity activity)
+        private static bool IsWithinFormFillingCollection(LanlaTra.Model.Http.RequestActivity activity)
         {
             var isActivityBeingFilled =
-                activity.TryGetSupplementalData(Sensors.Model.Http.SupplementalDataConstants.FillingFormCollection, out var paramAdditionPairScore);
+                activity.TryGetSupplementalData(LanlaTra.Model.Http.SupplementalDataConstants.FillingFormCollection, out var paramAdditionPairScore);
 
             // Only the exact supplemental value "1" counts as filling; a missing entry or any
             // other value means the field is not recorded.

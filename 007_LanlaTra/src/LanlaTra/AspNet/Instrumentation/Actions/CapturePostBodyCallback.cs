@@ -5,7 +5,6 @@ using LanlaTra.Instrumentation;
 using System;
 using LanlaTra.Model;
 using System.Web;
-using DalteNo.Http;
 using DalteNo;
 using LanlaTra.Model.Http;
 

@@ -4,6 +4,7 @@ using LanlaTra.Instrumentation.DiagnosticTimings;
 using LanlaTra.Model;
 using LanlaTra.Model.Http;
 using System.Web;
+using ResponseState = LanlaTra.Model.Http.ResponseState;
 
 namespace LanlaTra.AspNet.Instrumentation.DiagnosticTimings
 {

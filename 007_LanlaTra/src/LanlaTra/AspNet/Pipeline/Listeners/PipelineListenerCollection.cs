@@ -1,5 +1,6 @@
 using System.Web;
-using LanlaTra.Model.Http;
+using LanlaTra.AspNet.Framework.Pipeline.Listeners;
+using LanlaTra.Product.Protect;
 
 namespace LanlaTra.AspNet.Pipeline.Listeners
 {
@@ -15,7 +16,7 @@ namespace LanlaTra.AspNet.Pipeline.Listeners
             _listeners = listeners;
         }
 
-        public void BeginRequest(HttpContextBase httpContext, RequestData request)
+        public void BeginRequest(HttpContextBase httpContext, ProtectInfo request)
         {
             // If a listener throws, the loop stops and later listeners miss that event. An empty
             // array makes both calls do nothing.
@@ -25,7 +26,7 @@ namespace LanlaTra.AspNet.Pipeline.Listeners
             }
         }
 
-        public void EndRequest(HttpContextBase httpContext, RequestData request, Model.ResponseDefinition response)
+        public void EndRequest(HttpContextBase httpContext, ProtectInfo request, LanlaTra.Model.ResponseDefinition response)
         {
             for (var i = 0; i < _listeners.Length; i++)
             {
