@@ -38,7 +38,7 @@ namespace LanlaTra.AspNet.Model.Http
             var url = request.Url;
             // Forces the lazy SERVER_PROTOCOL lookup right here, so a missing protocol only
             // affects how the version parses.
-            var version = request.ServerProtocol.Value.GetVersionFromServerProtocol();
+            var version = RequestDataExtensions.GetVersionFromServerProtocol(request.ServerProtocol.Value);
 
             // Since the RequestData is immutable, no need to pass copies of Headers and Parameters.
             var parameters = new ConcurrentDictionary<string, List<string>>(StringComparer.OrdinalIgnoreCase);
