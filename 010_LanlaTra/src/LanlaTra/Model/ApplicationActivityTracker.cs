@@ -11,6 +11,7 @@ using LanlaTra.Product.Assess.RouteCoverage;
 using LanlaTra.Product.Inventory.Database;
 using LanlaTra.Product.Protect;
 using LanlaTra.Product.SCA;
+using LanlaTra.Sensors.Model;
 using LanlaTra.Startup.Platform;
 using LanlaTra.Telemetry.Data;
 using Telrario.TeamServer;

@@ -1,7 +1,6 @@
 using System.IO;
 using System.Text;
 using DalteNo.Logs;
-using LanlaTra.Exceptions;
 using NLog;
 
 namespace LanlaTra.Utilities

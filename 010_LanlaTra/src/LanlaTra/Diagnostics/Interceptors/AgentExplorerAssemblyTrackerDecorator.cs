@@ -69,7 +69,7 @@ namespace LanlaTra.Diagnostics.Interceptors
                 // Modules cannot cause a null reference here.
                 _statistics.Composition.LibraryObserved(
                     id: assemblyUpdate.Id,
-                    name: assemblyUpdate.Name,
+                    friendlyName: assemblyUpdate.Name,
                     version: assemblyUpdate.Version,
                     usedClasses: assemblyUpdate.UsedClasses,
                     totalClasses: assemblyUpdate.TotalClasses,
