@@ -1,6 +1,7 @@
 using System;
 using DalteNo.Logs;
 using LanlaTra.Product.Assess.Findings;
+using LanlaTra.Sensors.Model;
 using LanlaTra.Product.Shared.Exclusions;
 using NLog;
 

@@ -1,6 +1,7 @@
 using System.Text;
 using LanlaTra.Model.Http;
 using LanlaTra.Product.Assess.Findings;
+using LanlaTra.Sensors.Model;
 
 namespace LanlaTra.Product.Assess.Reporting.HashStrategies
 {

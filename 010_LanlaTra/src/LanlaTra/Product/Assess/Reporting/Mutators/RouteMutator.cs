@@ -4,6 +4,7 @@ using DalteNo.TeamServerMessages.Finding;
 using LanlaTra.Model;
 using LanlaTra.Model.Http;
 using LanlaTra.Product.Assess.Findings;
+using LanlaTra.Sensors.Model;
 using LanlaTra.Product.Assess.RouteCoverage;
 using LanlaTra.Startup.Platform;
 using LanlaTra.Utilities;
