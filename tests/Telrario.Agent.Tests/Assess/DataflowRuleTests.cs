@@ -1,3 +1,4 @@
+using System;
 using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.Linq;
@@ -40,6 +41,12 @@ using LanlaTra.Product.Shared.Exclusions;
 using LanlaTra.Startup.Platform;
 using LanlaTra.Utilities;
 using LanlaTra.Utilities.Reflection;
+using LanlaTra.Assess.Findings;
+using LanlaTra.Product.Assess.Reporting.Conversion;
+using LanlaTra.Product.Assess.Reporting.Mutators;
+using Telrario.Agent.Tests.TeamServer;
+using Telrario.TeamServer.Requests;
+using Telrario.TeamServer.ResponseProcessor;
 using Xunit;
 
 namespace LanlaTra.Product.Assess.Tests
@@ -70,6 +77,7 @@ namespace LanlaTra.Product.Assess.Tests
 
         private readonly AgentPolicy _policy = new AgentPolicyBuilder(Runtime).AddAssessRulesFromXml(new PolicyResourceHelper(Runtime).GetPolicyContent()).Build();
         private readonly ReportedFindings _reporter = new ReportedFindings();
+        private IVulnerabilityReporter _sink;
         private readonly ExclusionManager _exclusions = new ExclusionManager();
         private readonly AsyncLocalThreadDataContainer _threadDataContainer = new AsyncLocalThreadDataContainer();
         private readonly IContainer _container;
@@ -105,6 +113,7 @@ namespace LanlaTra.Product.Assess.Tests
             builder.RegisterType<LoggingExtensions>().As<ILoggingExtensions>();
             builder.RegisterInstance(new SensorsEnvironment(null, null, null)).As<ISensorsEnvironment>();
             _container = builder.Build();
+            _sink = _reporter;
         }
 
         private T R<T>() => _container.Resolve<T>();
@@ -156,7 +165,7 @@ namespace LanlaTra.Product.Assess.Tests
         private void Call(string signature, params object[] args)
         {
             // Neither a cmd-injection nor a stored-xss rule is used here, so their factories are not given.
-            var factory = new TriggerActionFactory(_threadDataContainer, _reporter, R<IVulnerabilityExclusionManager>(), R<IStackTraceCache>(),
+            var factory = new TriggerActionFactory(_threadDataContainer, _sink, R<IVulnerabilityExclusionManager>(), R<IStackTraceCache>(),
                 R<VulnerabilityBuilder>(), R<XssVulnerabilityBuilder>(), R<ITriggerEvaluatorFactory>(), null,
                 R<IBeforeTriggerEvaluationFactory>(), R<ITriggerEventBuilder>(), R<IEventIdProvider>(), R<ISnapshotCreator>(), null);
             var action = factory.Create(Rule<TriggerRule>(signature));
@@ -178,6 +187,38 @@ namespace LanlaTra.Product.Assess.Tests
             Assert.Equal(3, finding.Events.Count);
             // The SQL text is tainted from where the input starts in it.
             Assert.Equal(new[] { (Query.Length, EventTag.Untrusted) }, finding.Events.Last().TagRanges.TagRangeList.Select(r => (r.Start, r.Tag)).Distinct());
+        }
+
+        /// <summary>
+        /// The agent's reporter hashes the finding, sends it to the server (the stand-in) and keeps
+        /// the hash, so the same flow on a later request is not sent again.
+        /// </summary>
+        [Fact]
+        public void TheReporterSendsTheFindingToTheServerOnceForAFlowThatRepeats()
+        {
+            using var harness = new TeamServerHarness();
+            using var client = harness.CreateReportingClient();
+            var app = TeamServerHarness.Application("Shop");
+            new AppCreateResponseProcessor().Process(app, client.Send(new AppCreateRequest(harness.Server, app, harness.Configuration)));
+            var cacheTimes = new TestConfiguration(new Dictionary<string, object>
+            {
+                ["assess.cache.vulnerability_cache_retain_ms"] = 300_000, ["assess.cache.vulnerability_cache_purge_ms"] = 30_000
+            });
+            _sink = new VulnerabilityReporter(Array.Empty<IVulnerabilityMutator>(), new FindingHashTable(cacheTimes), client,
+                new SensorsEnvironment(harness.Server, null, app), harness.AgentLangUtil, R<EventConverter>());
+
+            StartRequest("/search");
+            Call(SqlCommand, Concat(Query, ReadCookie()));
+            StartRequest("/search");
+            Call(SqlCommand, Concat(Query, ReadCookie()));
+
+            var until = DateTime.UtcNow.AddSeconds(20);
+            while ((harness.Messages("/api/ng/traces").Count == 0 || client.GetQueuedCount() > 0) && DateTime.UtcNow < until)
+            {
+                Thread.Sleep(100);
+            }
+            var trace = Assert.Single(harness.Messages("/api/ng/traces"));
+            Assert.Equal("sql-injection", trace["body"]["ruleId"]?.GetValue<string>());
         }
 
         private const string ResponseWrite = "System.Threading.Tasks.Task Microsoft.AspNetCore.Http.HttpResponseWritingExtensions.WriteAsync(Microsoft.AspNetCore.Http.HttpResponse,System.String,System.Threading.CancellationToken)";
