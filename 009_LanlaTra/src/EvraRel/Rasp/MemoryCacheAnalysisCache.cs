@@ -2,6 +2,7 @@ using LanlaTra.Plugins.Rasp;
 using System;
 using System.Collections.Specialized;
 using System.Runtime.Caching;
+using LanlaTra.Product.Protect;
 
 namespace EvraRel.Rasp
 {

@@ -9,6 +9,7 @@ using DalteNo.Logs;
 using DalteNo.Utilities;
 using NLog;
 using System.ServiceModel.Web;
+using LanlaTra.Product.Assess.RouteCoverage;
 
 namespace LanlaTra.AspNet.RouteCoverage
 {

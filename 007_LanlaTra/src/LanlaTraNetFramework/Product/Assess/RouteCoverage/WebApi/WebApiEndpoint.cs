@@ -1,4 +1,5 @@
 using System;
+using LanlaTraNetFramework.RouteCoverage.WebApi;
 
 namespace LanlaTraNetFramework.Product.Assess.RouteCoverage.WebApi
 {

@@ -1,4 +1,5 @@
 using System.Collections.Generic;
+using LanlaTra.SqlParsers;
 
 namespace LanlaTra.AspNet.Assess.DataFlow.PersistentXSS.SqlParsers
 {
