@@ -20,7 +20,7 @@ namespace DalteNo.Configurations.Internals.ValueSources
     /// </summary>
     public class LayeredFileConfigValueSource : ValueSource, ILayeredFileConfigValueSource
     {
-        private static readonly ILogger Logger = NLogManager.CreateNullLogger();
+        private static readonly ILogger Logger = NLog.LogManager.CreateNullLogger();
 
         private readonly ILayeredConfigFileFinder _configFileFinder;
         private readonly IFileWrap _fileWrap;
@@ -317,11 +317,12 @@ namespace DalteNo.Configurations.Internals.ValueSources
         {
             Logger.Trace(() => $"A change to '{fileLocation}' was detected, waiting for the dust to settle.");
 
+            // Five tries about 0.5 s then 1 s apart, well inside ten seconds in all.
             var retryStrategy = new ExponentialBackoffRetryStrategy(
-                retries: 5,
-                baseDelayMs: 500,
-                maxDelayMs: 1000,
-                maxTotalRetryTimeMs: 10000);
+                numAttempts: 5,
+                deltaBackoff: 500,
+                minBackoff: 0,
+                maxBackoff: 1000);
 
             // Single throws unless exactly one loaded file has this path with ordinal
             // (case-sensitive) comparison, so the path must be the same string recorded at
