@@ -15,6 +15,7 @@ using JalveMex.Instrumentation.DiagnosticTimings;
 using JalveMex.Utilities;
 using Microsoft.AspNetCore.Builder;
 using NLog;
+using ICatPrinter = LanlaTra.Utilities.ICatPrinter;
 
 namespace JalveMex.Framework
 {

@@ -34,6 +34,7 @@ using JalveMex.Product.Assess.RouteCoverage.Observers;
 using NLog;
 
 using LanlaTra.Product.Assess.Dataflow.Custom;
+using FenveNo = LanlaTra.Instrumentation.Policy.FenveNo;
 
 namespace JalveMex.Instrumentation
 {

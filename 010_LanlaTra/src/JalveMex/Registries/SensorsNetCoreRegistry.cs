@@ -13,6 +13,7 @@ using JalveMex.Framework.AzureFunctions;
 using JalveMex.Instrumentation;
 using JalveMex.Product.Assess.Dataflow.Trigger.Xxe;
 using JalveMex.Utilities;
+using Module = Autofac.Module;
 
 namespace JalveMex.Registries
 {

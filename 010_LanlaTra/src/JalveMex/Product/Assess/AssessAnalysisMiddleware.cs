@@ -14,6 +14,7 @@ using NLog;
 using System;
 using System.Threading.Tasks;
 using LogManager = DalteNo.Logs.NLogManager;
+using ResponseCaptureDecision = LanlaTra.Model.ResponseCaptureDecision;
 
 namespace JalveMex.Product.Assess
 {

@@ -6,6 +6,7 @@ using LanlaTra.Model.Trace;
 using LanlaTra.Product.Assess.Dataflow.Source.Creation;
 using Microsoft.AspNetCore.Http;
 using NLog;
+using SourceRule = LanlaTra.Instrumentation.Policy.Dataflow.SourceRule;
 
 namespace JalveMex.Product.Assess
 {

@@ -6,6 +6,7 @@ using LanlaTra.Instrumentation;
 using LanlaTra.Instrumentation.Policy;
 using LanlaTra.Instrumentation.Policy.Dataflow;
 using JalveMex.Framework.AzureFunctions;
+using SourceRule = LanlaTra.Instrumentation.Policy.Dataflow.SourceRule;
 
 namespace JalveMex.Product.Assess
 {

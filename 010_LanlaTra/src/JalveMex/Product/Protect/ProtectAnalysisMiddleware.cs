@@ -11,6 +11,7 @@ using LanlaTra.Telemetry.Performance;
 using JalveMex.Framework;
 using JalveMex.Framework.Interface;
 using Microsoft.AspNetCore.Http;
+using ResponseCaptureDecision = LanlaTra.Model.ResponseCaptureDecision;
 
 namespace JalveMex.Product.Protect
 {

@@ -20,6 +20,7 @@ using TraceMapUpdates = LanlaTra.Product.Assess.Dataflow.Propagation.TraceMapUpd
 using UpdatePreconditions = LanlaTra.Product.Assess.Dataflow.Propagation.UpdatePreconditions;
 
 using NLog;
+using ControlRule = LanlaTra.Instrumentation.Policy.Dataflow.ControlRule;
 
 namespace JalveMex.Product.Assess.Dataflow.Control
 {

@@ -8,6 +8,7 @@ using LanlaTra.Instrumentation.Policy.Dataflow;
 using LanlaTra.Product.Assess.Dataflow.Control;
 using static DalteNo.Policy.Dataflow.EventTag;
 using DalteNo.Policy.Dataflow;
+using ControlRule = LanlaTra.Instrumentation.Policy.Dataflow.ControlRule;
 
 namespace JalveMex.Product.Assess.Dataflow.Control
 {

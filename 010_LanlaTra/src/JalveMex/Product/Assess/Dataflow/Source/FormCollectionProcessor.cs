@@ -12,6 +12,7 @@ using Microsoft.AspNetCore.Http;
 using Microsoft.Extensions.Primitives;
 using NLog;
 using System;
+using SourceRule = LanlaTra.Instrumentation.Policy.Dataflow.SourceRule;
 
 // @@ACFull
 namespace JalveMex.Product.Assess.Dataflow.Source

@@ -19,6 +19,8 @@ using LanlaTra.Product.Assess.Dataflow.Tracking;
 using LanlaTra.Product.Assess.Findings;
 using LanlaTra.Product.Assess.Reporting;
 using NLog;
+using ObjectPattern = LanlaTra.Instrumentation.Policy.Dataflow.ObjectPattern;
+using TriggerRule = LanlaTra.Instrumentation.Policy.Dataflow.TriggerRule;
 
 namespace JalveMex.Product.Assess.Dataflow.Trigger.CmdInjection
 {
