@@ -47,7 +47,7 @@ namespace LanlaTra.Tray
 
                 // Only the URI and method are counted; the route signature, session and event
                 // sources are not passed to the statistics.
-                _agentExplorerStatistics.RouteObserved(validCoverageUri, method);
+                _agentExplorerStatistics.Assess.RouteObserved(validCoverageUri, method);
             }
 
         }
