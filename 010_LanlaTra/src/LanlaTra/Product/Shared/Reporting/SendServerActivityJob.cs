@@ -10,7 +10,6 @@ namespace LanlaTra.Product.Shared.Reporting
     using DalteNo.Processing;
     using DalteNo.Serialization;
     using DalteNo.TeamServerMessages;
-    using DalteNo.TeamServerMessages.ServerActivity;
     using DalteNo.TeamServerMessages.ServerStartup;
     using DalteNo.Utilities;
     using LanlaTra.Startup.Platform;
