@@ -8,8 +8,10 @@ namespace DalteNo.TeamServerMessages.Details
     /// of serialization.
     /// </summary>
     [DataContract]
-    public class CmdInjectionSemanticDTM : CmdInjectionDetailsDTM
+    public record CmdInjectionSemanticDTM : CmdInjectionDetailsDTM
     {
+        public CmdInjectionSemanticDTM(string command) : base(command) { }
+
         [DataMember(Name = "findings")]
         public List<Finding> Findings { get; set; }
     }
