@@ -115,7 +115,7 @@ namespace LanlaTra.Instrumentation.Tests
             }
         }
 
-        private sealed class FixedProfilerPath : IProfilerPathProvider
+        internal sealed class FixedProfilerPath : IProfilerPathProvider
         {
             public string ProfilerPath => "/opt/telrario/profiler.so";
         }
