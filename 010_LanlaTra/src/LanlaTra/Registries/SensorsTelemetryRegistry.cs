@@ -3,6 +3,7 @@ using DalteNo.Autofac;
 using DalteNo.Autofac.Conventions;
 using DalteNo.Telemetry;
 using DalteNo.Telemetry.Data.Counters;
+using DalteNo.Telemetry.Metrics.Counters;
 using DalteNo.Telemetry.Services.Metrics;
 using DalteNo.Telemetry.StatusReports.TagGenerators;
 using LanlaTra.Telemetry;
