@@ -1,5 +1,3 @@
-using System.ComponentModel.Composition;
-
 namespace DalteNo.Autofac
 {
     /// <summary>

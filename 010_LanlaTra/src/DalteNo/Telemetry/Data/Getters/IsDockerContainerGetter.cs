@@ -56,7 +56,7 @@ namespace DalteNo.Telemetry.Data.Getters
                         return IsDockerContainerResult.Unknown;
                     }
 
-                case OsPlatformGetterResult.Unix:
+                case OsPlatformGetterResult.Linux:
                     if (IsInContainerLinux())
                     {
                         return IsDockerContainerResult.True;
@@ -64,7 +64,7 @@ namespace DalteNo.Telemetry.Data.Getters
 
                     return IsDockerContainerResult.False;
 
-                // Platforms other than Windows and Unix are always reported as not a container.
+                // Platforms other than Windows and Linux are always reported as not a container.
                 default:
                     return IsDockerContainerResult.False;
             }
