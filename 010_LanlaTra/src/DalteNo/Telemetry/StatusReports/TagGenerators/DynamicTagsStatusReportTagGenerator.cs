@@ -18,9 +18,9 @@ namespace DalteNo.Telemetry.StatusReports.TagGenerators
         /// Waits up to 10 seconds for the first runtime tag; after that, whatever tags exist
         /// (possibly none) are reported.
         /// </summary>
-        public Task<IReadOnlyDictionary<string, string>> CreateTags
+        public async Task<IReadOnlyDictionary<string, string>> CreateTags
             (CancellationToken cancellationToken = default) =>
-            _statusReportDynamicTags.GetTags(cancellationToken,
-                TimeSpan.FromSeconds(10));
+            new Dictionary<string, string>(await _statusReportDynamicTags.GetTags(cancellationToken,
+                TimeSpan.FromSeconds(10)).ConfigureAwait(false));
     }
 }
