@@ -23,7 +23,7 @@ namespace LanlaTra.Instrumentation.DiagnosticTimings
         {
             // The step is disposed even when Execute throws, so the timing is always closed. The
             // context is passed by ref so the inner strategy's changes reach the caller.
-            using (_profilerStepFactory.CreateStepMinTiming("DeserializerSourceStrategy_Execute", isLeafAgentCode: true))
+            using (_profilerStepFactory.CreateStepMinTiming("DeserializerSourceStrategy_Execute", true))
             {
                 _deserializerSourceStrategy.Execute(rule, ref context, target);
             }

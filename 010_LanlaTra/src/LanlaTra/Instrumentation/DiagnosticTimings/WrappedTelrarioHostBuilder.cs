@@ -1,3 +1,4 @@
+using StackExchange.Profiling;
 using System;
 using Autofac;
 using DalteNo.DiagnosticTimings;
@@ -32,7 +33,7 @@ namespace LanlaTra.Instrumentation.DiagnosticTimings
             // is not logged.
             if (ret.InitializationAttempted)
             {
-                Logger.Info($"Startup took {stopwatch.DurationMilliseconds:N3} ms, {stopwatch.RenderPlainTextForStartupTimings()}");
+                Logger.Info($"Startup took {stopwatch.DurationMilliseconds:N3} ms, {stopwatch.RenderPlainText()}");
             }
 
             return ret;
