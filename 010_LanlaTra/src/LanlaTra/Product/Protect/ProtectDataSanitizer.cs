@@ -1,3 +1,4 @@
+using DalteNo.Utilities;
 using System;
 using System.Linq;
 using DalteNo.TeamServerMessages.ApplicationActivity;
