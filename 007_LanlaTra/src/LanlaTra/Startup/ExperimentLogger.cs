@@ -1,11 +1,7 @@
-using DalteNo.AppConfig;
 using DalteNo.Configurations;
-using DalteNo.FileUtils;
-using DalteNo.Interfaces;
 using DalteNo.Logs;
 using DalteNo.TeamServerMessages;
 using DalteNo.TeamServerMessages.AppCreate;
-using DalteNo.Utils;
 using DalteNo.Wrappers;
 using LanlaTra.Instrumentation.Policy;
 using LanlaTra.Model;

@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using LanlaTra.Model.TrackedData;
 using LanlaTra.Model.Trace;
 
 namespace LanlaTra.Model.Trace.SpanRoot
