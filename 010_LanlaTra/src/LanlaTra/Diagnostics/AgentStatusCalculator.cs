@@ -37,8 +37,7 @@ namespace LanlaTra.Diagnostics
                 appAnalysisDecider.ShouldApplicationBeAnalyzed());
         }
 
-        [ExcludeFromCodeCoverage(Justification = "Hard to guarantee coverage " +
-                                                 "given operating systems, platforms, and other runtime specifics")]
+        [ExcludeFromCodeCoverage] // Hard to guarantee coverage given operating systems, platforms, and other runtime specifics
         private record AgentStatusWithReason(
             MetadataAgentStatus Status, string? ErrorReason = null);
 
@@ -156,8 +155,7 @@ namespace LanlaTra.Diagnostics
     /// </summary>
     /// <param name="Status">Status of the agent/overall.</param>
     /// <param name="ConfigState">Configuration/issues.</param>
-    [ExcludeFromCodeCoverage(Justification = "Hard to guarantee coverage " +
-                                              "given operating systems, platforms, and other runtime specifics")]
+    [ExcludeFromCodeCoverage] // Hard to guarantee coverage given operating systems, platforms, and other runtime specifics
     public record AgentStatusReport(MetadataAgentStatus Status,
         MetadataResponseEffectiveConfigState ConfigState);
 }

@@ -14,6 +14,7 @@ using static LanlaTra.Diagnostics.Features.CompositionFeature;
 using static LanlaTra.Diagnostics.Features.ProtectFeature;
 using Sink = LanlaTra.Diagnostics.Features.ProtectFeature.Sink;
 using V1MetadataResponseContent = LanlaTra.Ipc.Sdk.Models.V1MetadataResponseContent;
+using V1Metadata = LanlaTra.Ipc.Sdk.Models.V1Metadata;
 
 namespace LanlaTra.Diagnostics
 {
