@@ -17,7 +17,7 @@ namespace LanlaTra.Product.Inventory.Mongo
 
     public class MongoClientWrapper : IMongoClientWrapper
     {
-        private static readonly NLog.ILogger Logger = NLogManager.CreateLogger<MongoClientWrapper>();
+        private static readonly NLog.ILogger Logger = NLogManager.CreateLogger(nameof(MongoClientWrapper));
 
         /// <summary>
         /// Never throws. On any mismatch or error, Settings stays null and the server addresses are
@@ -67,7 +67,7 @@ namespace LanlaTra.Product.Inventory.Mongo
 
     public class MongoClientSettingsWrapper : IMongoClientSettingsWrapper
     {
-        private static readonly NLog.ILogger Logger = NLogManager.CreateLogger<MongoClientSettingsWrapper>();
+        private static readonly NLog.ILogger Logger = NLogManager.CreateLogger(nameof(MongoClientSettingsWrapper));
         public MongoClientSettingsWrapper(object mongoClientSettings)
         {
             // This follows the same rules as the client wrapper: it never throws, and Servers
@@ -127,7 +127,7 @@ namespace LanlaTra.Product.Inventory.Mongo
 
     public class MongoServerAddressWrapper : IMongoServerAddressWrapper
     {
-        private static readonly NLog.ILogger Logger = NLogManager.CreateLogger<MongoServerAddressWrapper>();
+        private static readonly NLog.ILogger Logger = NLogManager.CreateLogger(nameof(MongoServerAddressWrapper));
         /// <summary>
         /// Unlike the other wrappers, this one takes no null argument; the settings wrapper passes
         /// it each element of the server list.

@@ -1,5 +1,6 @@
 using System.Collections.Generic;
 using DalteNo.Logs;
+using DalteNo.TeamServerMessages;
 using DalteNo.TeamServerMessages.ApplicationActivity;
 using LanlaTra.Instrumentation;
 using LanlaTra.Model.Http;
@@ -14,7 +15,7 @@ namespace LanlaTra.Product.Inventory.Mongo
     {
         public const string CallbackRuleName = "MongoDbComponent";
 
-        private static readonly NLog.ILogger Logger = NLogManager.CreateLogger<MongoDbComponentAction>();
+        private static readonly NLog.ILogger Logger = NLogManager.CreateLogger(nameof(MongoDbComponentAction));
 
         private readonly IThreadDataContainer _threadDataContainer;
         private readonly IMongoDbComponentBuilder _dbComponentBuilder;

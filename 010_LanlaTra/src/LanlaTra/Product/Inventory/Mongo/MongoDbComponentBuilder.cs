@@ -2,6 +2,7 @@ using System;
 using System.Collections.Concurrent;
 using System.Collections.Generic;
 using DalteNo.Logs;
+using DalteNo.TeamServerMessages;
 using DalteNo.TeamServerMessages.ApplicationActivity;
 
 namespace LanlaTra.Product.Inventory.Mongo

@@ -1,4 +1,5 @@
 using System.Collections.Generic;
+using DalteNo.TeamServerMessages;
 using DalteNo.TeamServerMessages.ApplicationActivity;
 
 namespace LanlaTra.Product.Inventory.Mongo
