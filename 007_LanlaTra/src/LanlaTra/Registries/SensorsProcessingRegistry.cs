@@ -1,7 +1,8 @@
 using Autofac;
 using DalteNo.Processing;
 using LanlaTra.BackgroundJobs;
-using LanlaTra.Jobs;
+using LanlaTra.Logs;
+using LanlaTra.Startup;
 
 namespace LanlaTra.Registries
 {
