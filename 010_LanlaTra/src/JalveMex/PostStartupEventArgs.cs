@@ -1,3 +1,5 @@
+using JalveMex.Framework;
+
 namespace JalveMex
 {
     /// <summary>

@@ -6,7 +6,6 @@ using LanlaTra;
 using LanlaTra.Model;
 using LanlaTra.Model.Http;
 using LanlaTra.Product.Assess;
-using LanlaTra.Product.Assess.DataFlowTracking;
 using LanlaTra.Product.Protect.Rules;
 using JalveMex.Product.Assess;
 using JalveMex.Product.Assess.RouteCoverage.Observers;
@@ -24,7 +23,7 @@ namespace JalveMex.Framework
         private static readonly ILogger Logger = NLogManager.CreateLogger("TelrarioMiddleware");
         private readonly IThreadDataContainer _threadDataContainer;
         private readonly RequestAnalysisScopeHelper _requestAnalysisScopeHelper;
-        private readonly Sensors.Instrumentation.DiagnosticTimings.IProfilerStepFactory _profilerStepFactory;
+        private readonly LanlaTra.Instrumentation.DiagnosticTimings.IProfilerStepFactory _profilerStepFactory;
         private readonly IPropagatorScope _propagatorScope;
         private readonly RequestContextHelpersNetCore _requestContextHelpersNetCore;
         private readonly ITraceMapFactory _traceMapFactory;
@@ -40,7 +39,7 @@ namespace JalveMex.Framework
             IAssessAnalysisMiddleware assessAnalysisMiddleware,
             IProtectAnalysisMiddleware protectAnalysisMiddleware,
             IRouteCoverageObserverMiddleware routeCoverageObserverMiddleware,
-            Sensors.Instrumentation.DiagnosticTimings.IProfilerStepFactory profilerStepFactory,
+            LanlaTra.Instrumentation.DiagnosticTimings.IProfilerStepFactory profilerStepFactory,
             IPropagatorScope propagatorScope,
             RequestContextHelpersNetCore requestContextHelpersNetCore,
             ITraceMapFactory traceMapFactory

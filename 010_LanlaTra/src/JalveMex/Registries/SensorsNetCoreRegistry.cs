@@ -7,7 +7,6 @@ using LanlaTra.Diagnostics;
 using LanlaTra.Instrumentation.Actions;
 using LanlaTra.Product.Assess.Dataflow.Trigger.Xxe.DtdAllowedDetectors;
 using LanlaTra.Utilities;
-using JalveMex.Diagnostics;
 using JalveMex.Framework;
 using JalveMex.Framework.AzureFunctions;
 using JalveMex.Instrumentation;

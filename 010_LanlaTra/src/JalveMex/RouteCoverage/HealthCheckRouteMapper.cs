@@ -8,6 +8,7 @@ using NLog;
 using LanlaTra.RouteCoverage;
 using Microsoft.AspNetCore.Routing;
 using Microsoft.Extensions.Options;
+using JalveMex.Framework;
 
 namespace JalveMex.RouteCoverage
 {

@@ -1,4 +1,5 @@
 using System.Threading.Tasks;
+using JalveMex.Framework;
 
 namespace JalveMex.RouteCoverage
 {

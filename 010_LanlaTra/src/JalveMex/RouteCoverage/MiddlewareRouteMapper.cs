@@ -9,6 +9,7 @@ using NLog;
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using JalveMex.Framework;
 
 namespace JalveMex.RouteCoverage
 {

@@ -1,6 +1,7 @@
 using DalteNo.Utilities;
 using Microsoft.AspNetCore.Builder;
 using System.Threading.Tasks;
+using JalveMex.Framework;
 
 namespace JalveMex.RouteCoverage
 {

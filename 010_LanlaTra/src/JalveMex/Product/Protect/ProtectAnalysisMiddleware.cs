@@ -9,7 +9,6 @@ using LanlaTra.Product.Assess;
 using LanlaTra.Product.Protect;
 using LanlaTra.Telemetry.Performance;
 using JalveMex.Framework;
-using JalveMex.Framework.Interface;
 using Microsoft.AspNetCore.Http;
 using ResponseCaptureDecision = LanlaTra.Model.ResponseCaptureDecision;
 

@@ -6,6 +6,7 @@ using JalveMex.Reflection;
 using Microsoft.AspNetCore.Http;
 using DalteNo.Logs;
 using NLog;
+using JalveMex.Framework;
 
 namespace JalveMex.RouteCoverage.GraphQL
 {
