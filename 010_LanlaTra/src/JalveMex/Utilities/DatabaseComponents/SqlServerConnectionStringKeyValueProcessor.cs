@@ -29,6 +29,17 @@ namespace JalveMex.Utilities.DatabaseComponents
         public SqlServerConnectionStringKeyValueProcessor():this("SqlServer","ado:sql"){}
 
         /// <summary>
+        /// Constructor for a vendor that writes its server as SQL Server does ("host,port\\instance")
+        /// </summary>
+        protected SqlServerConnectionStringKeyValueProcessor(string vendor, string urlScheme)
+        {
+            Vendor = new ConnectionStringKeyValue(value => vendor);
+            RemoteHost = new ConnectionStringKeyValue(GetRemoteHost, "data source", "server", "address", "addr", "network address");
+            RemotePort = new ConnectionStringKeyValue(GetRemotePort, "data source", "server", "address", "addr", "network address");
+            UrlScheme = new ConnectionStringKeyValue(value => urlScheme);
+        }
+
+        /// <summary>
         /// Gets the remote host from the connection string
         /// </summary>
         /// <param name="value">The database connection string</param>
