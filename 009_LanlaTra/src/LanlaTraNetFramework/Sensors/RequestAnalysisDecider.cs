@@ -2,7 +2,11 @@ using System;
 using DalteNo.Configurations;
 using DalteNo.Logs;
 using DalteNo.Utilities;
-using LanlaTra.Exclusions;
+using DalteNo;
+using LanlaTra.AspNet.Framework;
+using LanlaTra.AspNet.Model.Http;
+using LanlaTra.Product.Shared.Exclusions;
+using LanlaTra.Utilities;
 using LanlaTra.Model.Sampling;
 
 namespace LanlaTraNetFramework.Sensors
@@ -11,7 +15,7 @@ namespace LanlaTraNetFramework.Sensors
     /// Decides per request whether analysis runs, logging a metric with the reason for each
     /// outcome.
     /// </summary>
-    public class RequestAnalysisDecider
+    public class RequestAnalysisDecider : IRequestAnalysisDecider
     {
         private string _appName;
 		
@@ -53,9 +57,9 @@ namespace LanlaTraNetFramework.Sensors
 			".php"
 		};
 
-        public RequestAnalysisDecider(IConfiguration config, string appName, RequestSampling sampling, IExclusionManager exclusionManager)
+        public RequestAnalysisDecider(IConfiguration config, StartupContext startupContext, RequestSampling sampling, IExclusionManager exclusionManager)
         {
-            _appName = appName;
+            _appName = startupContext.ApplicationName;
             _requestSampling = sampling;
             _exclusionManager = exclusionManager;
             InitAttributes(config);
@@ -72,6 +76,8 @@ namespace LanlaTraNetFramework.Sensors
 			// passes the other checks is analysed.
 			_shouldSkimResponse = !InProtectMode && (InAssessMode || inventoryEnabled);
 		}
+
+		public bool Decide(RequestWrapper request) => Decide(request.HttpRequestBase);
 
 		public bool Decide(System.Web.HttpRequestBase httpRequest)
 		{
@@ -148,7 +154,7 @@ namespace LanlaTraNetFramework.Sensors
 			if (!_exclusionManager.HasUrlExclusionsForAllRules(mode)) {
 				return false;
 			}
-			return _exclusionManager.IsDisabledByUrl(mode, null, path);
+			return _exclusionManager.IsDisabledByUrl(mode, null, path, out _);
 		}
 
 		private static bool IsFrameworkPath(System.Web.HttpRequestBase httpRequest)

@@ -111,6 +111,8 @@ namespace LanlaTra.AspNet.Model.Http
 
         public string ContentType => _httpRequest.ContentType;
 
+        internal System.Web.HttpRequestBase HttpRequestBase => _httpRequest;
+
         /// <summary>
         /// The first argument may be something other than HttpRequest. In that case _request is
         /// null and server variables are read through HttpRequestBase.
