@@ -1,6 +1,7 @@
 namespace LanlaTra.Instrumentation.DiagnosticTimings
 {
   using DalteNo.TeamServerMessages.ApplicationActivity;
+  using DalteNo.TeamServerMessages;
   using LanlaTra.Product.Protect;
 
   using global::LanlaTra.Instrumentation.DiagnosticTimings;
