@@ -12,6 +12,7 @@ using DalteNo.Configurations.Internals.ValueOverriders;
 using DalteNo.Configurations.Internals.ValueProviders;
 using DalteNo.Configurations.Internals.ValueSources;
 using DalteNo.Configurations.Utilities;
+using DalteNo.Configurations.Validation;
 using DalteNo.Jobs;
 using DalteNo.Logs;
 using DalteNo.Logs.Internal.Rules;
@@ -32,6 +33,13 @@ using DalteNo.Utilities;
 using DalteNo.Utilities.Caching;
 using DalteNo.Wrappers;
 using Newtonsoft.Json.Serialization;
+using DalteNo.Autofac;
+using DalteNo.Telemetry.Getters;
+using DalteNo.Telemetry.Metrics;
+using DalteNo.Telemetry.Metrics.Counters;
+using DalteNo.Telemetry.Metrics.Counters.Implementations;
+using DetailedFindingsRuleConvention = DalteNo.Logs.Rules.DetailedFindingsRuleConvention;
+using IValueProvider = DalteNo.Configurations.Internals.ValueProviders.IValueProvider;
 
 namespace DalteNo
 {
@@ -107,6 +115,15 @@ namespace DalteNo
                 [typeof(IStopwatchWrap)]                         = typeof(StopwatchWrap),
                 [typeof(ITaskWrap)]                              = typeof(TaskWrap),
                 [typeof(IThreadPoolWrap)]                        = typeof(ThreadPoolWrap),
+                [typeof(IConfigValidator)]                       = typeof(ConfigValidator),
+                [typeof(IMovedKeyLogger)]                        = typeof(MovedKeyLogger),
+                [typeof(IConfigKeySource)]                       = typeof(ConfigKeySource),
+                [typeof(ICsvValidator)]                          = typeof(CsvValidator),
+                [typeof(IMetadataValidator)]                     = typeof(MetadataValidator),
+                [typeof(ITelrarioUrlValidator)]                  = typeof(TelrarioUrlValidator),
+                [typeof(IFileConfigValueSourceFactory)]          = typeof(FileConfigValueSourceFactory),
+                [typeof(IEnvironmentConfigPathResolver)]         = typeof(EnvironmentConfigPathResolver),
+                [typeof(IFileWatcherFactory)]                    = typeof(FileWatcherFactory),
             };
 
         /// <summary>

@@ -217,6 +217,27 @@ namespace DalteNo.Logs
         #region Helper methods
 
         /// <summary>
+        /// The NLog level named by a log level setting ("trace" to "fatal", "off"); "disabled", the
+        /// server's name for off, is off too, and a missing or unknown setting is Warn.
+        /// </summary>
+        public static LogLevel GetLogLevelFromSetting(string setting)
+        {
+            if (string.Equals(setting, "disabled", StringComparison.OrdinalIgnoreCase))
+            {
+                return LogLevel.Off;
+            }
+
+            try
+            {
+                return LogLevel.FromString(setting);
+            }
+            catch (ArgumentException)
+            {
+                return LogLevel.Warn;
+            }
+        }
+
+        /// <summary>
         /// Parses the log level received from the TeamServer Assess response.
         /// </summary>
         /// <param name="name">The name of the log level received from the TeamServer.</param>

@@ -17,7 +17,7 @@ namespace DalteNo.Utilities
     /// <remarks>This is not a singleton to allow for unit testing. The singleton methods
     /// are in <see cref="CalroTix"/>.
     /// </remarks>
-    public class TelrarioDirectoryProvider
+    public class TelrarioDirectoryProvider : ITelrarioDirectoryProvider
     {
         // This used to be COR_DIRECTORY_CONFIG however we distinctly need the config directory so that we don't
         // confuse the two.
@@ -62,6 +62,38 @@ namespace DalteNo.Utilities
             _isAzureEnvironment = isAzureEnvironment;
             _executingAssemblyPath = executingAssemblyPath;
         }
+
+        /// <summary>
+        /// The container's constructor: the process environment, the runtime's flavour and Azure
+        /// detection, and the path of this assembly.
+        /// </summary>
+        public TelrarioDirectoryProvider(EnvironmentWrap environment, IRuntimeUtil runtimeUtil)
+            : this(environment, runtimeUtil.NetCore, runtimeUtil.AzureEnvironment, typeof(TelrarioDirectoryProvider).Assembly.Location)
+        {
+        }
+
+        public string DataDirectory => GetDataDirectory();
+
+        public string LogDirectory => GetLogDirectory();
+
+        public string InstallDirectorySensors => GetInstallDirectorySensors();
+
+        public string InstallDirectoryService => GetInstallDirectoryService();
+
+        /// <summary>
+        /// The machine-wide telrario folder under the common application data folder; the
+        /// current user's one lies under the user's local application data folder.
+        /// </summary>
+        public string TelrarioDirectory =>
+            Path.Combine(_environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), TELRARIO_DIR_NAME);
+
+        public string CurrentUserTelrarioDirectory =>
+            Path.Combine(_environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), TELRARIO_DIR_NAME);
+
+        public string CurrentUserDataDirectory =>
+            Path.Combine(CurrentUserTelrarioDirectory, _isNetCore ? DATA_DIRECTORY_CORECLR_DEFAULT : DATA_DIRECTORY_DEFAULT);
+
+        public string AutoUpdateInstallerDirectory => Path.Combine(DataDirectory, "installers");
 
         /// <summary>
         /// A non-empty override variable wins; an empty string counts as unset. For example, with a

@@ -18,6 +18,10 @@ namespace DalteNo.Wrappers
 	public interface IProcessModuleWrap
 	{
 		string FileName { get; }
+
+		string ModuleName { get; }
+
+		IFileVersionInfoWrap FileVersionInfo { get; }
 	}
 
 	/// <summary>

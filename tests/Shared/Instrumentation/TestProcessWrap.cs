@@ -29,6 +29,8 @@ namespace LanlaTra.Instrumentation.Tests
             public string ProcessName => _process.ProcessName;
             public IProcessModuleWrap MainModule => this;
             public string FileName => _process.MainModule?.FileName;
+            public string ModuleName => _process.MainModule?.ModuleName;
+            public IFileVersionInfoWrap FileVersionInfo => new FileVersionInfoWrap(_process.MainModule?.FileVersionInfo);
             public void Dispose() => _process.Dispose();
         }
     }

@@ -1,8 +1,9 @@
+using System.Collections.Generic;
 using System.Diagnostics;
 using System.Linq;
 
 namespace DalteNo.Wrappers {
-	public class ProcessWrap : IProcess {
+	public class ProcessWrap : IProcess, IProcessWrap {
 
 		/// <summary>
 		/// Snapshot of id and name only, taken at the moment of the call.
@@ -10,9 +11,30 @@ namespace DalteNo.Wrappers {
 		public ProcessInfo[] GetProcesses() {
 			return Process.GetProcesses().Select(p => new ProcessInfo(p)).ToArray();
 		}
+
+		public IEnumerable<int> GetRunningProcessIds() {
+			return Process.GetProcesses().Select(p => {
+				using (p) {
+					return p.Id;
+				}
+			}).ToArray();
+		}
+
+		/// <summary>
+		/// Each result holds the process handle until it is disposed.
+		/// </summary>
+		public IProcessInfo GetCurrentProcess() {
+			return new ProcessInfo(Process.GetCurrentProcess());
+		}
+
+		public IProcessInfo GetProcessById(int pid) {
+			return new ProcessInfo(Process.GetProcessById(pid));
+		}
 	}
 
-	public class ProcessInfo {
+	public class ProcessInfo : IProcessInfo {
+		private readonly Process _process;
+
 		public int Id { get; set; }
 		public string ProcessName { get; set; }
 
@@ -21,6 +43,13 @@ namespace DalteNo.Wrappers {
 		public ProcessInfo(Process process) {
 			Id = process.Id;
 			ProcessName = process.ProcessName;
+			_process = process;
+		}
+
+		public IProcessModuleWrap MainModule => _process?.MainModule != null ? new ProcessModuleWrap(_process.MainModule) : null;
+
+		public void Dispose() {
+			_process?.Dispose();
 		}
 	}
 }

@@ -1,4 +1,5 @@
 using Autofac;
+using DalteNo.Autofac;
 using DalteNo.Autofac.Conventions;
 using DalteNo.Configurations.Internals.Translators;
 using DalteNo.Configurations.Internals.ValueConverters;
@@ -26,7 +27,7 @@ namespace DalteNo.Configurations
                 .SingleInstance();
             builder.RegisterTypesOf<IValueConverter>(TypeDiscoveryContainer.ServiceImplementations).As<IValueConverter>();
             builder.RegisterTypesOf<IValueOverrider>(TypeDiscoveryContainer.ServiceImplementations).As<IValueOverrider>();
-            builder.RegisterType<Internals.Helpers.ConfigFileFinder>().AsSelf().SingleInstance();
+            builder.RegisterType<Internals.Helpers.ConfigFileFinder>().AsSelf().As<Internals.Helpers.IConfigFileFinder>().SingleInstance();
             // One configuration instance serves the whole container.
             builder.RegisterType<Configuration>().As<IConfiguration>().SingleInstance();
         }

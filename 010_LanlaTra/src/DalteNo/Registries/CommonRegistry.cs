@@ -12,6 +12,10 @@ using DalteNo.Wrappers;
 
 namespace DalteNo.Registries
 {
+// Inside the namespace, so its RegisterFallbackDefaultImplementations is found before the same
+// method of DalteNo.Autofac.Conventions.
+using DalteNo.Autofac;
+
 /// <summary>
 ///  Common registry  which covers both .NET Framework and .NET Core
 /// </summary>

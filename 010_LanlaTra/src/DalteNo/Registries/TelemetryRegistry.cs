@@ -1,6 +1,11 @@
 // Telrario flow tracking component common registrations.
 
 using Autofac;
+using DalteNo.Autofac;
+using DalteNo.Telemetry;
+using DalteNo.Telemetry.Getters;
+using DalteNo.Telemetry.Metrics;
+using DalteNo.Telemetry.Metrics.Counters;
 using DalteNo.Autofac.Conventions;
 using DalteNo.Telemetry.Clients;
 using DalteNo.Telemetry.Data.Counters;

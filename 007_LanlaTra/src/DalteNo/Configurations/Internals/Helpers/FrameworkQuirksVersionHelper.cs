@@ -32,6 +32,6 @@ namespace DalteNo.Configurations.Internals.Helpers
         /// target framework, not the agent's own build.
         /// </summary>
         private static string GetTargetFrameworkName() =>
-            AppDomain.CurrentDomain.SetupInformation.TargetFrameworkName;
+            AppContext.TargetFrameworkName;
     }
 }
