@@ -38,7 +38,7 @@ namespace JalveMex.Reflection
         public DefaultActionDescriptorCollectionProviderAccessor(object instance)
         {
             Instance = instance;
-            _collectionField = Sensors.Utilities.Reflection.Reflect.OnInstance(Instance, "Microsoft.AspNetCore.Mvc.Infrastructure.DefaultActionDescriptorCollectionProvider")
+            _collectionField = LanlaTra.Utilities.Reflection.Reflect.OnInstance(Instance, "Microsoft.AspNetCore.Mvc.Infrastructure.DefaultActionDescriptorCollectionProvider")
                                        .ForField("_collection", BindingFlags.Instance | BindingFlags.NonPublic)
                                        .BuildGetValueDelegate<ActionDescriptorCollection>();
         }

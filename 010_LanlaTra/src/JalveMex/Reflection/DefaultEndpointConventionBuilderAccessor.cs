@@ -57,10 +57,10 @@ namespace JalveMex.Reflection
             Instance = instance;
             // EndpointBuilder is a non-public property here, so it is bound through ForProperty
             // rather than ForField.
-            _endpointBuilderProperty = Sensors.Utilities.Reflection.Reflect.OnInstance(Instance, "Microsoft.AspNetCore.Routing.DefaultEndpointConventionBuilder")
+            _endpointBuilderProperty = LanlaTra.Utilities.Reflection.Reflect.OnInstance(Instance, "Microsoft.AspNetCore.Routing.DefaultEndpointConventionBuilder")
                                                .ForProperty("EndpointBuilder", BindingFlags.Instance | BindingFlags.NonPublic)
                                                .BuildGetValueDelegate<EndpointBuilder>();
-            _conventionsField = Sensors.Utilities.Reflection.Reflect.OnInstance(Instance, "Microsoft.AspNetCore.Routing.DefaultEndpointConventionBuilder")
+            _conventionsField = LanlaTra.Utilities.Reflection.Reflect.OnInstance(Instance, "Microsoft.AspNetCore.Routing.DefaultEndpointConventionBuilder")
                                        .ForField("_conventions", BindingFlags.Instance | BindingFlags.NonPublic)
                                        .BuildGetValueDelegate<List<Action<EndpointBuilder>>>();
         }

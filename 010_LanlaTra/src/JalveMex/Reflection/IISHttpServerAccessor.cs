@@ -37,7 +37,7 @@ namespace JalveMex.Reflection
         public IISHttpServerAccessor(object instance)
         {
             Instance = instance;
-            _getVirtualPathDelegate = Sensors.Utilities.Reflection.Reflect
+            _getVirtualPathDelegate = LanlaTra.Utilities.Reflection.Reflect
                                       .OnInstance(instance, $"Microsoft.AspNetCore.Server.IIS.Core.IISHttpServer")
                                       .ForField($"_virtualPath", BindingFlags.Instance | BindingFlags.NonPublic)
                                       .BuildGetValueDelegate<string>();

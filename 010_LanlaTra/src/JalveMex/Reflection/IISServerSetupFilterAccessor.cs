@@ -35,7 +35,7 @@ namespace JalveMex.Reflection
         public IISServerSetupFilterAccessor(object instance)
         {
             Instance = instance;
-            _getVirtualPathDelegate = Sensors.Utilities.Reflection.Reflect
+            _getVirtualPathDelegate = LanlaTra.Utilities.Reflection.Reflect
                                       .OnInstance(instance, $"Microsoft.AspNetCore.Server.IIS.Core.IISServerSetupFilter")
                                       .ForField($"_virtualPath", BindingFlags.Instance | BindingFlags.NonPublic)
                                       .BuildGetValueDelegate<string>();

@@ -35,7 +35,7 @@ namespace JalveMex.Reflection
         public IISSetupFilterAccessor(object instance)
         {
             Instance = instance;
-            _getPathBaseDelegate = Sensors.Utilities.Reflection.Reflect
+            _getPathBaseDelegate = LanlaTra.Utilities.Reflection.Reflect
                                    .OnInstance(instance, $"Microsoft.AspNetCore.Server.IISIntegration.IISSetupFilter")
                                    .ForField($"_pathBase", BindingFlags.Instance | BindingFlags.NonPublic)
                                    .BuildGetValueDelegate<PathString>();

@@ -6,6 +6,7 @@ using LanlaTra.Product.Protect;
 using LanlaTra.Product.Protect.Probes;
 using LanlaTra.Product.Protect.StructuredDataParsing;
 using JalveMex.Product.Protect;
+using ProtectTaskEventController = JalveMex.Product.Protect.ProtectTaskEventController;
 
 namespace JalveMex.Registries
 {

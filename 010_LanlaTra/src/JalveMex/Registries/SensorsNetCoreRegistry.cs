@@ -25,7 +25,7 @@ namespace JalveMex.Registries
         protected override void Load(ContainerBuilder builder)
         {
             builder.RegisterType<NetFrameworkInProcessVersionProvider>().As<INetFrameworkVersionProvider>();
-            builder.RegisterType<AspNetCoreHttpUtility>().As<Sensors.Utilities.IHttpUtility>();
+            builder.RegisterType<AspNetCoreHttpUtility>().As<LanlaTra.Utilities.IHttpUtility>();
             // One build context is shared across the whole container, while line 31 gives each
             // lifetime scope its own build context.
             builder.RegisterType<GlobalApplicationBuildContext>().As<IGlobalApplicationBuildContext>().SingleInstance();
@@ -47,7 +47,7 @@ namespace JalveMex.Registries
             builder.RegisterType<AspNetCoreHostingMode>().As<IHostingMode>().SingleInstance();
             // The Azure Functions controller is registered as one sensor plugin instance for the
             // container.
-            builder.RegisterType<AzureFunctionsEventController>().As<Sensors.Instrumentation.ISensorPlugin>().SingleInstance();
+            builder.RegisterType<AzureFunctionsEventController>().As<LanlaTra.Instrumentation.ISensorPlugin>().SingleInstance();
         }
     }
 }

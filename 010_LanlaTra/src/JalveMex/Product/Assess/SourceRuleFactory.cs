@@ -7,6 +7,7 @@ using LanlaTra.Instrumentation.Policy;
 using LanlaTra.Instrumentation.Policy.Dataflow;
 using JalveMex.Framework.AzureFunctions;
 using SourceRule = LanlaTra.Instrumentation.Policy.Dataflow.SourceRule;
+using OperationType = LanlaTra.Instrumentation.Policy.Dataflow.OperationType;
 
 namespace JalveMex.Product.Assess
 {

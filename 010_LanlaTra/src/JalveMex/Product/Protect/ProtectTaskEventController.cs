@@ -15,6 +15,7 @@ using LanlaTra.Instrumentation.DiagnosticTimings;
 using LanlaTra.Model;
 using LanlaTra.Product.Assess;
 using LanlaTra.Product.Protect;
+using NLog;
 
 namespace JalveMex.Product.Protect
 {

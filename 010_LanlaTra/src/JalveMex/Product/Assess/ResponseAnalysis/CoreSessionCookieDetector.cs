@@ -16,7 +16,7 @@ namespace JalveMex.Product.Assess.ResponseAnalysis
     /// <summary>
     /// Detects whether a cookie is a session cookie or not.
     /// </summary>
-    public class CoreSessionCookieDetector : Sensors.Product.Assess.ResponseAnalysis.ISessionCookieDetector
+    public class CoreSessionCookieDetector : LanlaTra.Product.Assess.ResponseAnalysis.ISessionCookieDetector
     {
         private static readonly ILogger Logger = NLogManager.CreateLogger(nameof(CoreSessionCookieDetector));
 

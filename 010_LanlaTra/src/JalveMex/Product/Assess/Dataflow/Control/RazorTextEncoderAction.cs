@@ -9,6 +9,7 @@ using LanlaTra.Product.Assess.Dataflow.Control;
 using static DalteNo.Policy.Dataflow.EventTag;
 using DalteNo.Policy.Dataflow;
 using ControlRule = LanlaTra.Instrumentation.Policy.Dataflow.ControlRule;
+using TagCommand = LanlaTra.Instrumentation.Policy.Dataflow.TagCommand;
 
 namespace JalveMex.Product.Assess.Dataflow.Control
 {

@@ -13,6 +13,7 @@ using Microsoft.Extensions.Primitives;
 using NLog;
 using System;
 using SourceRule = LanlaTra.Instrumentation.Policy.Dataflow.SourceRule;
+using OperationType = LanlaTra.Instrumentation.Policy.Dataflow.OperationType;
 
 // @@ACFull
 namespace JalveMex.Product.Assess.Dataflow.Source

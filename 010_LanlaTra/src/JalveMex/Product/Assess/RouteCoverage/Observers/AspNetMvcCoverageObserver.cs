@@ -63,7 +63,7 @@ namespace JalveMex.Product.Assess.RouteCoverage.Observers
         {
             // Stays disabled for good if the private field was not found, whatever the
             // configuration says.
-            return _contextField != null && Sensors.Product.Assess.RouteCoverage.RouteCoverageUtils.IsEnabled(_config);
+            return _contextField != null && LanlaTra.Product.Assess.RouteCoverage.RouteCoverageUtils.IsEnabled(_config);
         }
 
         public void ObserveRoute(DataflowContext context)

@@ -19,7 +19,7 @@ namespace JalveMex.Product.Assess.RouteCoverage.Observers {
         private readonly FieldInfo _pageField;
         private readonly Type _pageActionInvokerType;
         private readonly IMvcNetCoreRouteMapper _mapper;
-        private readonly Sensors.IThreadDataContainer _threadDataContainer;
+        private readonly LanlaTra.IThreadDataContainer _threadDataContainer;
         private readonly IConfiguration _config;
 
         private static readonly ILogger Logger = NLogManager.CreateLogger("RazorPagesCoverageObserver");
@@ -31,7 +31,7 @@ namespace JalveMex.Product.Assess.RouteCoverage.Observers {
         [MemberNotNullWhen(true, nameof(_handlerField), nameof(_pageField))]
         private bool IsEnabled { get; set; }
 
-        public RazorPagesCoverageObserver(IConfiguration config, IMvcNetCoreRouteMapper mapper, Sensors.IThreadDataContainer threadDataContainer) {
+        public RazorPagesCoverageObserver(IConfiguration config, IMvcNetCoreRouteMapper mapper, LanlaTra.IThreadDataContainer threadDataContainer) {
             _config = config;
             _mapper = mapper;
             _handlerField = RouteCoverageReflectionHelper.GetPageActionInvokerHandlerField();
