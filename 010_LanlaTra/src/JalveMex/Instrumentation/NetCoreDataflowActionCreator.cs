@@ -34,6 +34,7 @@ using JalveMex.Product.Assess.RouteCoverage.Observers;
 using NLog;
 
 using LanlaTra.Product.Assess.Dataflow.Custom;
+using CallbackMethodRule = LanlaTra.Instrumentation.Policy.CallbackMethodRule;
 using FenveNo = LanlaTra.Instrumentation.Policy.FenveNo;
 
 namespace JalveMex.Instrumentation
@@ -280,7 +281,7 @@ namespace JalveMex.Instrumentation
             if (sourceRule.Name == "GraphQL Request System.Text.Json" || sourceRule.Name == "GraphQL Inputs System.Text.Json" || 
                 sourceRule.Name == "GraphQL Inputs Newtonsoft.Json" || sourceRule.Name == "GraphQL Request Newtonsoft.Json")
             {
-                return new SourceAction(sourceRule, _sourceCancelConditionFactory.Create(sourceRule), _deserializerSourceStrategy);
+                return new SourceAction(sourceRule, _sourceCancelConditionFactory.Create(sourceRule), _deserializerSourceStrategy, null);
             }
 
             // gRPC message sources add an after-source action on top of the deserializer strategy.
@@ -291,7 +292,7 @@ namespace JalveMex.Instrumentation
 
             // Every other source gets a cancel condition built from its rule and the object
             // strategy.
-            return new SourceAction(sourceRule, _sourceCancelConditionFactory.Create(sourceRule), _objectSourceStrategy);
+            return new SourceAction(sourceRule, _sourceCancelConditionFactory.Create(sourceRule), _objectSourceStrategy, null);
         }
     }
 }
