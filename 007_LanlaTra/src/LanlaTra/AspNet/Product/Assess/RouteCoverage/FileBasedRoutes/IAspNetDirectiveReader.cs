@@ -3,7 +3,6 @@ using LanlaTra.AspNet.Product.Assess.RouteCoverage.FileBasedRoutes.DirectivePars
 namespace LanlaTra.AspNet.Product.Assess.RouteCoverage.FileBasedRoutes
 {
     using System.Web;
-    using Common.Shims;
 
     /// <summary>
     /// Reads a single directive from a file on disk so routes can be found without going through

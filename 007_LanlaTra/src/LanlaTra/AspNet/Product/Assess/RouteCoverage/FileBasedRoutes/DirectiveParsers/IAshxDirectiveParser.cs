@@ -1,7 +1,6 @@
 namespace LanlaTra.AspNet.Product.Assess.RouteCoverage.FileBasedRoutes.DirectiveParsers
 {
     using System.ComponentModel.Design;
-    using Instrumentation.Policy;
 
     /// <summary>
     /// Returns the class name that an .ashx handler directive points to.

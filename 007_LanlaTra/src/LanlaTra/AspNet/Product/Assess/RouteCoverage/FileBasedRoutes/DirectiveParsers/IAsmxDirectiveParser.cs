@@ -1,9 +1,6 @@
 namespace LanlaTra.AspNet.Product.Assess.RouteCoverage.FileBasedRoutes.DirectiveParsers
 {
     using System.ComponentModel.Design;
-    using Common.Shims;
-    using Common.Conventions;
-    using Instrumentation.Policy;
 
     /// <summary>
     /// Returns the class name that an .asmx service directive points to.

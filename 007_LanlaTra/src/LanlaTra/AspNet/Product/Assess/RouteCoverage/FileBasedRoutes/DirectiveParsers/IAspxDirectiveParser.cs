@@ -3,9 +3,6 @@ using System.Web.Compilation;
 namespace LanlaTra.AspNet.Product.Assess.RouteCoverage.FileBasedRoutes.DirectiveParsers
 {
     using System.ComponentModel.Design;
-    using Common.Conventions;
-    using Common.Shims;
-    using Instrumentation.Policy;
 
     /// <summary>
     /// Resolves the code-behind class of an .aspx page, using the application path when it differs

@@ -11,13 +11,13 @@ namespace LanlaTra.AspNet.Product.Assess.RouteCoverage.FileBasedRoutes.Discovery
     {
         private static readonly ILogger Logger = NLogManager.CreateLogger("AspxRouteDiscoverer");
 
-        private readonly Common.Wrappers.IFileRepository _fileRepository;
+        private readonly DalteNo.Wrappers.IFileRepository _fileRepository;
         private readonly IAspNetDirectiveReader _directiveReader;
         private readonly IAspxDirectiveParser _directiveParser;
         private readonly IRouteUrlBuilder _routeUrlBuilder;
 
         public AspxRouteDiscoverer(
-            Common.Wrappers.IFileRepository fileRepository,
+            DalteNo.Wrappers.IFileRepository fileRepository,
             IAspNetDirectiveReader directiveReader,
             IAspxDirectiveParser directiveParser,
             IRouteUrlBuilder routeUrlBuilder)

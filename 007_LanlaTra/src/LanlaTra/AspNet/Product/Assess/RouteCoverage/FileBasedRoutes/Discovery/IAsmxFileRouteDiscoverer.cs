@@ -6,15 +6,6 @@ namespace LanlaTra.AspNet.Product.Assess.RouteCoverage.FileBasedRoutes.Discovery
     using System.Collections.Generic;
     using System.ComponentModel.Design;
     using System.Data.SqlTypes;
-    using Common;
-    using Common.Shims;
-    using Common.Conventions;
-    using Common.Logs.Metadata;
-    using Hosting;
-    using Sensors.Assess;
-    using Instrumentation.ConfigSources;
-    using Instrumentation.Policy;
-    using Product.Analysis.SpecialSource;
 
 
     /// <summary>

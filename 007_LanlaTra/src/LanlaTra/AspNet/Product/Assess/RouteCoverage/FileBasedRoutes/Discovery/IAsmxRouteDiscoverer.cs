@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Reflection;
 using System.Web;
 using System.Web.Services;
-using LanlaTra.AspNet.Product.Analysis.SpecialSource;
 using LanlaTra.AspNet.Product.Assess.RouteCoverage.WCF;
 using LanlaTra.Product.Assess.RouteCoverage;
 

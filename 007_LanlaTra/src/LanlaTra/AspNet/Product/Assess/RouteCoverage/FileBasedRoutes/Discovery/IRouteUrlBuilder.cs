@@ -2,11 +2,6 @@ namespace LanlaTra.AspNet.Product.Assess.RouteCoverage.FileBasedRoutes.Discovery
 {
     using System.Data.SqlTypes;
     using System.Web.Hosting;
-    using Common;
-    using Common.Conventions;
-    using Common.Logs.Metadata;
-    using Common.Shims;
-    using Hosting;
 
     /// <summary>
     /// Builds a route URL from a base path and a file name.
