@@ -1,5 +1,4 @@
 using DalteNo.Logs;
-using LanlaTra.Model.Application;
 using NLog;
 
 namespace LanlaTra.AspNet.Product.Assess.Dataflow
