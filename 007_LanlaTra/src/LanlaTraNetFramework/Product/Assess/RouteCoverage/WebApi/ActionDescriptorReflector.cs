@@ -5,6 +5,8 @@ using System.Text;
 using DalteNo.Logs;
 using LanlaTraNetFramework.Product.Assess.RouteCoverage;
 using NLog;
+using LanlaTraNetFramework.RouteCoverage.WebApi;
+
 namespace LanlaTraNetFramework.Product.Assess.RouteCoverage.WebApi
 {
     /// <summary>

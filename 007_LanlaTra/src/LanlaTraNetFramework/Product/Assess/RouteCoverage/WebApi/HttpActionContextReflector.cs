@@ -4,6 +4,8 @@ using System.Reflection;
 using DalteNo.Logs;
 using NLog;
 
+using LanlaTraNetFramework.RouteCoverage.WebApi;
+
 namespace LanlaTraNetFramework.Product.Assess.RouteCoverage.WebApi
 {
 	/// <summary>

@@ -3,6 +3,8 @@ using System;
 using System.Collections.Concurrent;
 using System.Net.Http;
 
+using LanlaTraNetFramework.RouteCoverage.WebApi;
+
 namespace LanlaTraNetFramework.Product.Assess.RouteCoverage.WebApi
 {
     /// <summary>

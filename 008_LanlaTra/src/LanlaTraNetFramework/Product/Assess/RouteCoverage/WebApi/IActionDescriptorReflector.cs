@@ -1,3 +1,5 @@
+using LanlaTraNetFramework.RouteCoverage.WebApi;
+
 namespace LanlaTraNetFramework.Product.Assess.RouteCoverage.WebApi
 {
 	/// <summary>
