@@ -1,5 +1,6 @@
 using DalteNo.Logs;
 using DalteNo.Utilities;
+using LanlaTra.Utilities;
 using System;
 using System.Diagnostics;
 using System.IO;
