@@ -74,7 +74,7 @@ namespace JalveMex.Product.Assess.RouteCoverage
                 method = RouteCoverageReflectionHelper.GetHttpMethodActionConstraintHttpMethods(actionDescriptor.ActionConstraints)?.FirstOrDefault();
             }
 
-            var id = RouteCoverageUtils.ConvertToValidCoverageUri(url);
+            var id = RouteCoverageUtils.ConvertToValidCoverageUri(url, null);
             // Below 3 lines is to make sure that no empty string values and just put null if no verbs found at all from the route.
             // Otherwise "" would get sent to backend and would get converted to "GET" through trace resolution.
             // Null would directly just convert to "GET" and shown in GET requests not some weird empty strings for verbs.
@@ -142,7 +142,7 @@ namespace JalveMex.Product.Assess.RouteCoverage
                     method = null;
                 }
 
-                var id = RouteCoverageUtils.ConvertToValidCoverageUri(url);
+                var id = RouteCoverageUtils.ConvertToValidCoverageUri(url, null);
                 response.Add(new DiscoveredRouteItem(signature, "ASP.NET Core MVC", method, id));
             }
 

@@ -9,7 +9,6 @@ using DalteNo.Utilities;
 using System.Linq;
 using JalveMex.Reflection;
 using NLog;
-using JalveMex.Instrumentation.AspNet.DataCollection;
 using LanlaTra.Product.Assess.RouteCoverage;
 namespace JalveMex.Product.Assess.RouteCoverage
 {

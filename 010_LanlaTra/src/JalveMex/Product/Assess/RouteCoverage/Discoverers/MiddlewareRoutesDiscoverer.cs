@@ -1,7 +1,6 @@
 using DalteNo.Logs;
 using LanlaTra.Product.Assess.RouteCoverage;
 using JalveMex.Framework;
-using JalveMex.Product.Assess.RouteCoverage.ExtensionMethods;
 using JalveMex.Reflection;
 using Microsoft.AspNetCore.Routing;
 using Microsoft.AspNetCore.Routing.Constraints;

@@ -7,7 +7,6 @@ using DalteNo.Logs;
 using DalteNo.Utilities;
 using LanlaTra.Product.Assess.RouteCoverage;
 using LanlaTra.Product.SCA;
-using JalveMex.Exceptions;
 using JalveMex.Framework;
 using JalveMex.Reflection;
 using Microsoft.AspNetCore.Mvc.ApiExplorer;

@@ -1,9 +1,9 @@
 using DalteNo.Configurations;
 using DalteNo.Logs;
-using JalveMex.Instrumentation.Globals;
 using LanlaTra;
 using LanlaTra.Product.Assess.Findings;
 using LanlaTra.Product.Assess.RouteCoverage;
+using LanlaTra.Sensors.Model;
 using Microsoft.AspNetCore.Http;
 using Microsoft.AspNetCore.Mvc;
 using Microsoft.AspNetCore.Routing;
