@@ -124,6 +124,7 @@ namespace DalteNo
                 [typeof(IFileConfigValueSourceFactory)]          = typeof(FileConfigValueSourceFactory),
                 [typeof(IEnvironmentConfigPathResolver)]         = typeof(EnvironmentConfigPathResolver),
                 [typeof(IFileWatcherFactory)]                    = typeof(FileWatcherFactory),
+                [typeof(ITelemetryHelper)]                       = typeof(TelemetryHelper),
             };
 
         /// <summary>

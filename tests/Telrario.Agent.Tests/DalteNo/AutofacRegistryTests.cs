@@ -2,6 +2,7 @@ using Autofac;
 using DalteNo.Autofac;
 using DalteNo.Configurations;
 using DalteNo.Logs;
+using DalteNo.Processing;
 using DalteNo.Registries;
 using DalteNo.Telemetry;
 using DalteNo.Wrappers;
@@ -25,6 +26,8 @@ namespace Telrario.Agent.Tests.DalteNo
                 Assert.IsType<TelemetryService>(container.Resolve<ITelemetryService>());
                 Assert.IsType<LoggingConfigurationBridge>(container.Resolve<ILoggingConfigurationBridge>());
                 Assert.IsType<DirectoryWrap>(container.Resolve<IDirectoryWrap>());
+                Assert.IsType<ProcessingServerManager>(container.Resolve<IProcessingServerManager>());
+                Assert.NotEmpty(container.Resolve<System.Collections.Generic.IEnumerable<IProcessingServer>>());
                 Assert.Same(container.Resolve<IConfiguration>(), container.Resolve<IConfiguration>());
             }
         }

@@ -26,6 +26,20 @@ namespace DalteNo.Telemetry.Data.Counters
         /// <inheritdoc />
         public string Name { get; }
 
+        /// <summary>
+        /// The counters are refreshed once a minute, and not at all while the configuration
+        /// suppresses them; the configuration is followed on change.
+        /// </summary>
+        public CounterRefreshJob(IMetricCounterCollection counterCollection, IConfiguration configuration)
+        {
+            _counterCollection = counterCollection;
+            _configuration = configuration;
+            Interval = TimeSpan.FromMinutes(1);
+            Name = nameof(CounterRefreshJob);
+            UpdateEnabledState();
+            _configuration.ConfigChanged += OnConfigChanged;
+        }
+
         private void OnConfigChanged(object sender, ConfigValuesChangedEventArgs e)
         {
             // Only changes to these keys recompute the suppression flag; other configuration
