@@ -1,9 +1,9 @@
 using DalteNo.Configurations;
 using DalteNo.Logs;
-using JalveMex.Instrumentation.Globals;
 using LanlaTra;
 using LanlaTra.Product.Assess.Findings;
 using LanlaTra.Product.Assess.RouteCoverage;
+using LanlaTra.Sensors.Model;
 using Microsoft.AspNetCore.Http;
 using Microsoft.AspNetCore.Mvc;
 using Microsoft.AspNetCore.Routing;
@@ -63,7 +63,7 @@ namespace JalveMex.Product.Assess.RouteCoverage.Observers
         {
             // Stays disabled for good if the private field was not found, whatever the
             // configuration says.
-            return _contextField != null && Sensors.Product.Assess.RouteCoverage.RouteCoverageUtils.IsEnabled(_config);
+            return _contextField != null && LanlaTra.Product.Assess.RouteCoverage.RouteCoverageUtils.IsEnabled(_config);
         }
 
         public void ObserveRoute(DataflowContext context)
