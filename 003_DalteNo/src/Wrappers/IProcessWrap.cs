@@ -13,6 +13,8 @@ namespace DalteNo.Wrappers
 		string ProcessName { get; }
 
 		IProcessModuleWrap MainModule { get; }
+
+		IEnumerable<IProcessModuleWrap> Modules { get; }
 	}
 
 	public interface IProcessModuleWrap

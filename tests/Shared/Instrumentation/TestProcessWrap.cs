@@ -28,6 +28,7 @@ namespace LanlaTra.Instrumentation.Tests
             public int Id => _process.Id;
             public string ProcessName => _process.ProcessName;
             public IProcessModuleWrap MainModule => this;
+            public IEnumerable<IProcessModuleWrap> Modules => new[] { this };
             public string FileName => _process.MainModule?.FileName;
             public string ModuleName => _process.MainModule?.ModuleName;
             public IFileVersionInfoWrap FileVersionInfo => new FileVersionInfoWrap(_process.MainModule?.FileVersionInfo);

@@ -48,6 +48,8 @@ namespace DalteNo.Wrappers {
 
 		public IProcessModuleWrap MainModule => _process?.MainModule != null ? new ProcessModuleWrap(_process.MainModule) : null;
 
+		public IEnumerable<IProcessModuleWrap> Modules => _process.Modules.Cast<ProcessModule>().Select(m => new ProcessModuleWrap(m));
+
 		public void Dispose() {
 			_process?.Dispose();
 		}
