@@ -125,6 +125,7 @@ namespace DalteNo
                 [typeof(IEnvironmentConfigPathResolver)]         = typeof(EnvironmentConfigPathResolver),
                 [typeof(IFileWatcherFactory)]                    = typeof(FileWatcherFactory),
                 [typeof(ITelemetryHelper)]                       = typeof(TelemetryHelper),
+                [typeof(IProfilerVersionProvider)]               = typeof(ProfilerVersionProvider),
             };
 
         /// <summary>

@@ -5,6 +5,7 @@ using DalteNo.Logs;
 using DalteNo.Processing;
 using DalteNo.Registries;
 using DalteNo.Telemetry;
+using DalteNo.Utilities;
 using DalteNo.Wrappers;
 using Xunit;
 
@@ -26,6 +27,7 @@ namespace Telrario.Agent.Tests.DalteNo
                 Assert.IsType<TelemetryService>(container.Resolve<ITelemetryService>());
                 Assert.IsType<LoggingConfigurationBridge>(container.Resolve<ILoggingConfigurationBridge>());
                 Assert.IsType<DirectoryWrap>(container.Resolve<IDirectoryWrap>());
+                Assert.IsType<ProfilerVersionProvider>(container.Resolve<IProfilerVersionProvider>());
                 Assert.IsType<ProcessingServerManager>(container.Resolve<IProcessingServerManager>());
                 Assert.NotEmpty(container.Resolve<System.Collections.Generic.IEnumerable<IProcessingServer>>());
                 Assert.Same(container.Resolve<IConfiguration>(), container.Resolve<IConfiguration>());
