@@ -8,9 +8,15 @@ namespace DalteNo.TeamServerMessages.Details
     /// Input is left out of JSON and XML output; only Path is sent.
     /// </summary>
     [DataContract()]
-    public class PathTraversalDetailsDTM
+    public record PathTraversalDetailsDTM
     {
         public PathTraversalDetailsDTM() { }
+
+        public PathTraversalDetailsDTM(string path, UserInputDTM input = null)
+        {
+            Path = path;
+            Input = input;
+        }
 
         [DataMember(Name = "path")]
         public string Path { get; set; }

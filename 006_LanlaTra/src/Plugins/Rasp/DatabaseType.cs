@@ -33,5 +33,6 @@ namespace LanlaTra.Plugins.Rasp
         /// SQLite
         /// </summary>
         Sqlite = 6,
+        DB2 = 7,
     }
 }

@@ -18,6 +18,7 @@ namespace LanlaTra.Plugins.Rasp
         /// <summary>
         /// The input is either a known attack or just looks mean
         /// </summary>
-        MATCHED_ATTACK_SIGNATURE = 2
+        MATCHED_ATTACK_SIGNATURE = 2,
+        HANDLED_BY_RULE = 3
     }
 }

@@ -29,6 +29,7 @@ namespace LanlaTra.Plugins.Rasp
         /// <summary>
         /// The input contains only upper and lower case English letters and numerals, along with spaces.
         /// </summary>
-        AlphanumericAndSpacesOnly = 0x0020
+        AlphanumericAndSpacesOnly = 0x0020,
+        MULTIPART = 0x0040
     }
 }

@@ -1,6 +1,4 @@
 using DalteNo.TeamServerMessages.ServerStartup;
-using LanlaTra.Product.Hooks.Analysis.Return.TagPropagation;
-using LanlaTra.Product.Protect.Interfaces;
 using LanlaTra.Product.Protect.MethodEventHandlers;
 using LanlaTra.Product.Protect.Rules;
 

@@ -6,6 +6,7 @@ using System.Net;
 using DalteNo.TeamServerMessages.AppCreate;
 using LanlaTra.Product.Protect.Rules;
 using LanlaTra.Product.Protect.VirtualPatches;
+using LanlaTra.Protect.VirtualPatches;
 
 namespace LanlaTra.Instrumentation.DiagnosticTimings
 {

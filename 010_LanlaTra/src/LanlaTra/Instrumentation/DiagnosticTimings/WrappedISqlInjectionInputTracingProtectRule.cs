@@ -3,6 +3,7 @@ using DalteNo.Configurations;
 using DalteNo.TeamServerMessages;
 using DalteNo.TeamServerMessages.AppCreate;
 using DalteNo.TeamServerMessages.ApplicationActivity;
+using LanlaTra.Plugins.Rasp;
 using LanlaTra.Product.Protect;
 using LanlaTra.Product.Protect.Rules;
 using LanlaTra.Product.Protect.Rules.SqlInjection;

@@ -5,6 +5,7 @@ using DalteNo.TeamServerMessages.AppCreate;
 using DalteNo.TeamServerMessages.ApplicationActivity;
 using DalteNo.TeamServerMessages.Protect;
 using DalteNo.Wrappers;
+using LanlaTra.Plugins.Rasp;
 using LanlaTra.Product.Protect;
 using LanlaTra.Product.Protect.Probes;
 using LanlaTra.Product.Protect.Rules;

@@ -39,7 +39,7 @@ namespace LanlaTra.Instrumentation.DiagnosticTimings
         private readonly bool _performanceTimingsEnabled;
 
         public string Id => _rule.Id;
-        public DalteNo.TeamServerMessages.AppCreate.ProtectionMode Mode => _rule.Mode;
+        public DalteNo.TeamServerMessages.ProtectionMode Mode => _rule.Mode;
         public void Configure()
         {
             _rule.Configure();

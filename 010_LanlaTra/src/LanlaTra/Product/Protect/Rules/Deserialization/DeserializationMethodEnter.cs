@@ -14,10 +14,10 @@ namespace LanlaTra.Product.Protect.Rules.Deserialization
         private readonly int _typeParameterIndex;
         private readonly System.Type _argumentType;
 
-        public DeserializationMethodEnter(IUntrustedDeserializationProtectRule untrustedDeserializationProtectRule, string serializerName, int typeParameterIndex, System.Type argType)
+        public DeserializationMethodEnter(IUntrustedDeserializationProtectRule untrustedDeserializationProtectRule, string deserializerName, int typeParameterIndex, System.Type argType)
         {
             _rule = untrustedDeserializationProtectRule;
-            _serializerName = serializerName;
+            _serializerName = deserializerName;
             _typeParameterIndex = typeParameterIndex;
             _argumentType = argType;
         }
