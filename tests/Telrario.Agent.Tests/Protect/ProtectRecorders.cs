@@ -14,7 +14,7 @@ namespace LanlaTra.Product.Protect.Tests
     /// gives every rule the mode the test sets (and a request with no cookies).
     /// </summary>
     internal class ProtectReports : IProtectSampleRecorder, IProtectLogsManager, IProtectDataSanitizer, IProtectRuleModeEvaluator,
-        IHttpUtility
+        IHttpUtility, LanlaTra.Instrumentation.DiagnosticTimings.IWrappedInputTracingProtectRuleFactory
     {
         public List<(string RuleId, ProtectRuleSampleDTM Sample, RuleAttackResult Result)> Samples { get; } = new();
         public List<string> SecurityLog { get; } = new();
@@ -43,5 +43,8 @@ namespace LanlaTra.Product.Protect.Tests
         public string UrlEncode(string value) => value;
         public IReadOnlyList<ParsedNameValue> ParseCookieHeader(string cookieHeader) => Array.Empty<ParsedNameValue>();
         public IReadOnlyList<ParsedNameValue> ParseQueryString(string queryString) => Array.Empty<ParsedNameValue>();
+
+        // The agent's timing wrapper (WrappedInputTracingProtectRuleFactory) does not build yet: rules go unwrapped.
+        public IInputTracingProtectRule Create(IInputTracingProtectRule inputTracingProtectRule) => inputTracingProtectRule;
     }
 }

@@ -1,0 +1,148 @@
+using System;
+using System.Collections.Generic;
+using System.Data.SqlClient;
+using Autofac;
+using DalteNo.Autofac;
+using DalteNo.Configurations;
+using DalteNo.TeamServerMessages;
+using DalteNo.TeamServerMessages.AppCreate;
+using DalteNo.TeamServerMessages.ApplicationActivity;
+using DalteNo.TeamServerMessages.Protect;
+using DalteNo.Wrappers;
+using DalteNo.Utilities;
+using LanlaTra.Instrumentation;
+using LanlaTra.Instrumentation.DiagnosticTimings;
+using LanlaTra.Instrumentation.Tests;
+using LanlaTra.Model;
+using LanlaTra.Model.Http;
+using LanlaTra.Model.Trace;
+using LanlaTra.Product.Assess.Tests;
+using LanlaTra.Product.Protect.AgentLib;
+using LanlaTra.Product.Protect.Probes;
+using LanlaTra.Product.Protect.RequestLifecycleListeners;
+using LanlaTra.Product.Protect.Rules;
+using LanlaTra.Product.Protect.Rules.SqlInjection;
+using LanlaTra.Product.Protect.Rules.SqlInjection.Semantic;
+using LanlaTra.Product.Protect.Rules.SqlInjection.Semantic.Dialects;
+using LanlaTra.Product.Protect.Rules.SqlInjection.Semantic.Taggers;
+using LanlaTra.Product.Protect.StructuredDataParsing;
+using LanlaTra.Product.Shared;
+using LanlaTra.Product.Shared.BodyParsing;
+using LanlaTra.Product.Shared.Exclusions;
+using LanlaTra.Startup.Platform;
+using LanlaTra.Telemetry.Performance;
+using LanlaTra.Utilities;
+using Telrario.TeamServer.Interfaces;
+using Xunit;
+
+namespace LanlaTra.Product.Protect.Tests
+{
+    /// <summary>
+    /// A request parameter carrying SQL injection goes through ProtectManager and its attack listener
+    /// (the SQL injection rule keeps it) and then reaches a SqlCommand through DbQueryExecuteEnter.
+    /// </summary>
+    [Collection("environment")]
+    public class SqlInjectionRequestTests : IDisposable
+    {
+        private const string ProtectKey = "TELRARIO__PROTECT__ENABLE";
+        private readonly ProtectReports _reports = new ProtectReports();
+        private readonly IContainer _container;
+
+        public SqlInjectionRequestTests()
+        {
+            Environment.SetEnvironmentVariable(ProtectKey, "true");
+            var builder = new ContainerBuilder().WithTelrarioConventions();
+            builder.RegisterInstance(AssessTestConfig.Create()).As<IConfiguration>();
+            builder.RegisterInstance(_reports).AsImplementedInterfaces();
+            builder.RegisterInstance(new SensorsEnvironment(new ServerInfo(), null, null)).As<ISensorsEnvironment>();
+            builder.RegisterType<AsyncLocalThreadDataContainer>().As<IThreadDataContainer>().SingleInstance();
+            builder.RegisterType<SqlInjectionInputTracingProtectRule>().As<IConfigurableProtectRule>().As<ISqlInjectionInputTracingProtectRule>().SingleInstance();
+            builder.RegisterType<SemanticSqlRulesProcessor>().As<ISemanticSqlRulesProcessor>().SingleInstance();
+            // The SQL Server dialect (generated T-SQL parser) stays out of the build: no dialects here.
+            builder.Register(c => new SemanticSqlAnalyzer(new List<ISqlSemanticDialect>(), null, new List<ISqlTagger>())).As<ISemanticSqlAnalyzer>();
+            builder.RegisterType<ExecuteSemanticAnalysisDecider>().As<IExecuteSemanticAnalysisDecider>();
+            builder.RegisterType<ProtectRuleCollection>().SingleInstance();
+            builder.RegisterType<ProtectManager>().SingleInstance();
+            builder.RegisterType<AttackListenerFactory>().As<IAttackListenerFactory>().SingleInstance();
+            builder.RegisterType<BotBlockingHandler>().As<IBotBlockingHandler>();
+            builder.RegisterType<IpDenylistHandler>().As<IIpDenylistHandler>();
+            builder.RegisterType<VirtualPatchHandler>().As<IVirtualPatchHandler>();
+            builder.RegisterType<StructuredDataInputParser>().As<IStructuredDataInputParser>();
+            builder.RegisterType<PropAndFieldInfoCache>().As<IPropAndFieldInfoCache>();
+            builder.RegisterType<LanlaTra.Product.Protect.Resources.SearcherSettingsLoader>().As<DalteNo.Protect.Resources.ISearcherSettingsLoader>();
+            builder.RegisterType<ProtectFeaturesEvaluator>().As<IProtectFeaturesEvaluator>();
+            builder.RegisterType<ProtectAgentLibWrapperFactory>().As<IProtectAgentLibWrapperFactory>();
+            builder.RegisterType<ProtectAgentLibWrapper>().As<IProtectAgentLib>();
+            builder.RegisterType<ProbeAnalysisQueue>().As<IProbeAnalysisQueue>();
+            builder.RegisterType<PerformanceTracker>().As<IPerformanceTracker>();
+            builder.RegisterType<TelrarioMiniProfilerSensorProvider>().As<ITelrarioMiniProfilerSensorProvider>();
+            builder.RegisterType<WrappedTimingConfig>().As<IWrappedTimingConfig>();
+            builder.RegisterType<ExclusionManager>().As<IExclusionManager>();
+            builder.RegisterType<RuleExclusionManager>().As<IRuleExclusionManager>();
+            builder.RegisterType<StackTraceProvider>().As<IStackTraceProvider>();
+            // The test configuration has no converter for the stack trace setting (an enum): the cache gets its default.
+            builder.Register(c => new StackTraceCache(c.Resolve<IStackTraceKeyCreator>(), c.Resolve<IStackFrameResolver>(), new TestConfiguration(new Dictionary<string, object>())))
+                .As<IStackTraceCache>().SingleInstance();
+            builder.RegisterInstance(new RuntimeUtil(new TestProcessWrap(), new EnvironmentWrap())).As<IRuntimeUtil>();
+            builder.RegisterType<StackTraceKeyCreator>().As<IStackTraceKeyCreator>();
+            builder.RegisterType<StackFrameResolver>().As<IStackFrameResolver>();
+            _container = builder.Build();
+        }
+
+        public void Dispose()
+        {
+            _container.Dispose();
+            Environment.SetEnvironmentVariable(ProtectKey, null);
+        }
+
+        private void RequestWithQuery(ProtectionMode mode, string id)
+        {
+            _reports.Mode = mode;
+            var manager = _container.Resolve<ProtectManager>();
+            manager.Initialize(new ProtectSettings(new ProtectFeatures { Enabled = true }), new AppProtectSettings { ProtectionRules = new List<ProtectionRule> { new ProtectionRule { Id = "sql-injection", Mode = mode } } });
+            var protectContext = new ProtectContext();
+            var threadData = new ThreadData
+            {
+                Request = RequestData.CreateForTesting("GET", "http://127.0.0.1/user?id=" + id, parameters: new Dictionary<string, string> { ["id"] = id }),
+                ProtectContext = protectContext
+            };
+            _container.Resolve<IThreadDataContainer>().ThreadData = threadData;
+            var protectInfo = ProtectInfo.Create(threadData);
+            manager.OnRequestStart(protectInfo);
+            manager.OnParametersResolved(protectInfo, new (string, IList<string>)[] { ("id", new[] { id }) });
+
+            var enter = new DbQueryExecuteEnter(_container.Resolve<ISqlInjectionInputTracingProtectRule>(),
+                _container.Resolve<ISemanticSqlRulesProcessor>(), _container.Resolve<IExecuteSemanticAnalysisDecider>());
+            var context = new DataflowContext { ThisObject = new SqlCommand(), ParamArray = new object[] { "SELECT * FROM users WHERE id = '" + id + "'" } };
+            enter.Enter(ref context);
+        }
+
+        [Fact]
+        public void BlockingModeStopsTheQueryAndReportsIt()
+        {
+            Assert.Throws<AttackBlockedException>(() => RequestWithQuery(ProtectionMode.BLOCKING, "1' OR '1'='1"));
+
+            var (ruleId, sample, result) = Assert.Single(_reports.Samples);
+            Assert.Equal(("sql-injection", RuleAttackResult.Blocked), (ruleId, result));
+            Assert.Equal("1' OR '1'='1", sample.Input.Value);
+        }
+
+        [Fact]
+        public void MonitorModeReportsAndLetsTheQueryRun()
+        {
+            RequestWithQuery(ProtectionMode.MONITORING, "1' OR '1'='1");
+
+            Assert.Equal(RuleAttackResult.Exploited, Assert.Single(_reports.Samples).Result);
+        }
+
+        private class ServerInfo : IRequestServerInfo
+        {
+            public event EventHandler<FeatureConfigUpdatedArgs> FeatureConfigUpdated { add { } remove { } }
+            public string ServerType => "test";
+            public string ServerPath => "/";
+            public string ServerName => "test";
+            public DateTime ServerActivityLastUpdate { get; set; }
+            public ServerFeatureConfig FeatureConfig { get; set; }
+        }
+    }
+}
