@@ -10,7 +10,7 @@ namespace JalveMex.Utilities
 {
         public class AspNetCoreHttpUtility : IHttpUtility
     {
-        private static readonly ILogger Logger = Common.Logs.NLogManager.CreateLogger("AspNetCoreHttpUtility");
+        private static readonly ILogger Logger = DalteNo.Logs.NLogManager.CreateLogger("AspNetCoreHttpUtility");
 
         private static readonly char[] CookieSplitChars = new[] { ';' };
 
@@ -56,8 +56,8 @@ namespace JalveMex.Utilities
                         {
                             // cookie is not '=cookievalue'
                             cookies.Add(new ParsedNameValue(
-                                    name: singleCookie.Substring(startIndex: 0, length: firstNameValueSeparator).Trim(),
-                                    value: singleCookie.Substring(startIndex: firstNameValueSeparator + 1).Trim()));
+                                    Name: singleCookie.Substring(startIndex: 0, length: firstNameValueSeparator).Trim(),
+                                    Value: singleCookie.Substring(startIndex: firstNameValueSeparator + 1).Trim()));
                         }
 
                         // else ignore if first parse is '='
@@ -65,7 +65,7 @@ namespace JalveMex.Utilities
                     else
                     {
                         // cookie name only
-                        cookies.Add(new ParsedNameValue(name: currentName, value: string.Empty));
+                        cookies.Add(new ParsedNameValue(Name: currentName, Value: string.Empty));
                     }
 
                     index++;

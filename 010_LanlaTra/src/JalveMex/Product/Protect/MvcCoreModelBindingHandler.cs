@@ -1,10 +1,12 @@
 using System.Threading.Tasks;
+using DalteNo.TeamServerMessages.ApplicationActivity;
 using LanlaTra.Model.Http;
 using LanlaTra.Product.Protect;
 using LanlaTra.Product.Protect.MethodEventHandlers;
 using LanlaTra.Product.Protect.StructuredDataParsing;
 using LanlaTra.Utilities.Reflection;
 using JalveMex.Reflection;
+using LanlaTra;
 
 namespace JalveMex.Product.Protect
 {
@@ -15,15 +17,15 @@ namespace JalveMex.Product.Protect
     public class MvcCoreModelBindingHandler : IProtectAfterEventHandler
     {
         private readonly IProtectManager _protectManager;
-        private readonly IRequestContext _requestContext;
+        private readonly IThreadDataContainer _threadDataContainer;
         private readonly IStructuredDataInputParser _protectDataInputParser;
 
 
-        public MvcCoreModelBindingHandler(IProtectManager protectManager, IRequestContext requestContext,
+        public MvcCoreModelBindingHandler(IProtectManager protectManager, IThreadDataContainer threadDataContainer,
             IStructuredDataInputParser protectDataInputParser)
         {
             _protectManager = protectManager;
-            _requestContext = requestContext;
+            _threadDataContainer = threadDataContainer;
             _protectDataInputParser = protectDataInputParser;
         }
 
@@ -73,8 +75,8 @@ namespace JalveMex.Product.Protect
                 return;
             }
 
-            var inputs = _protectDataInputParser.ParseModelObject(result.Model, true);
-            _protectManager.OnBodyInputsReceived(_requestContext.Current, inputs);
+            var inputs = _protectDataInputParser.ParseModelObject(result.Model, UserInputType.BODY, "input", true);
+            _protectManager.OnBodyInputsReceived(ProtectInfo.Create(_threadDataContainer.ThreadData), inputs);
         }
     }
 }
