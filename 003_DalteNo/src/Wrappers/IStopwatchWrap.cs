@@ -4,6 +4,8 @@ namespace DalteNo.Wrappers
 {
 	public interface IStopwatchWrap
 	{
+		void Stop();
+
 		long ElapsedMilliseconds { get; }
 
 		TimeSpan Elapsed { get; }

@@ -12,6 +12,8 @@ namespace DalteNo.Wrappers
 			_stopwatch = stopwatch;
 		}
 
+		public void Stop() => _stopwatch.Stop();
+
 		public long ElapsedMilliseconds => _stopwatch.ElapsedMilliseconds;
 
 		public TimeSpan Elapsed => _stopwatch.Elapsed;
