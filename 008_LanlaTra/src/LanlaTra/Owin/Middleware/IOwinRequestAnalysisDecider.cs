@@ -1,3 +1,5 @@
+using LanlaTra.Model;
+
 namespace LanlaTra.Owin.Middleware
 {
     using Microsoft.Owin;

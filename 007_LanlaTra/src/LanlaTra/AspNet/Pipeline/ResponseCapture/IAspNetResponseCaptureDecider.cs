@@ -1,4 +1,5 @@
 using System.Web;
+using LanlaTra.Model;
 using LanlaTra.Sensors;
 
 namespace LanlaTra.AspNet.Pipeline.ResponseCapture
