@@ -11,14 +11,6 @@ namespace DalteNo.Autofac
 {
     public static class SourceGeneratorRegistrationExtensions
     {
-        // Autofac-only since Microsoft's default dependency injection doesn't have fallback implementations.
-        public static void RegisterFallbackDefaultImplementations(this ContainerBuilder builder, IReadOnlyDictionary<Type, Type> dictionary)
-        {
-            var resolveDefaultImplementationSource = new ResolveDefaultImplementationsSource(dictionary);
-
-            builder.RegisterSource(resolveDefaultImplementationSource);
-        }
-
         // register by interface type from a ServiceLocator(Autofac implemenation) 
         public static IRegistrationBuilder<object, ScanningActivatorData, DynamicRegistrationStyle>
             RegisterOpenTypesOf(this ContainerBuilder builder, Type type, IReadOnlyDictionary<Type, IReadOnlyCollection<Type>> dictionary)

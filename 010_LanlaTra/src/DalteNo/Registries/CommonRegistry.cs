@@ -2,6 +2,7 @@
 
 using Autofac;
 using Autofac.Core;
+using DalteNo.Autofac;
 using DalteNo.Autofac.Conventions;
 using DalteNo.Logs;
 using DalteNo.Logs.Internal.Util;
@@ -12,10 +13,6 @@ using DalteNo.Wrappers;
 
 namespace DalteNo.Registries
 {
-// Inside the namespace, so its RegisterFallbackDefaultImplementations is found before the same
-// method of DalteNo.Autofac.Conventions.
-using DalteNo.Autofac;
-
 /// <summary>
 ///  Common registry  which covers both .NET Framework and .NET Core
 /// </summary>
