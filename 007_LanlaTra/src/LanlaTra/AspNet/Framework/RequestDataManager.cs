@@ -2,7 +2,6 @@ using DalteNo.Configurations;
 using DalteNo.Logs;
 using LanlaTra.AspNet.Framework.Threading;
 using LanlaTra.AspNet.Model.Http;
-using ResponseState = LanlaTra.Model.Http.ResponseState;
 using LanlaTra.Instrumentation.DiagnosticTimings;
 using LanlaTra.Model.Http;
 using LanlaTra.Product.Assess;

@@ -4,7 +4,6 @@ using LanlaTra.Instrumentation.DiagnosticTimings;
 using LanlaTra.Model;
 using LanlaTra.Model.Http;
 using System.Web;
-using ResponseState = LanlaTra.Model.Http.ResponseState;
 
 namespace LanlaTra.AspNet.Instrumentation.DiagnosticTimings
 {

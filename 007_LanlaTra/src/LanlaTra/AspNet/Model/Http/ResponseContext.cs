@@ -1,5 +1,6 @@
 using System.Threading;
 using LanlaTra.Model;
+using LanlaTra.Model.Http;
 using LanlaTra.AspNet.Framework.Pipeline.ResponseCapture;
 
 namespace LanlaTra.AspNet.Model.Http
@@ -25,26 +26,5 @@ namespace LanlaTra.AspNet.Model.Http
             get => _responseState.Value;
             set => _responseState.Value = value;
         }
-    }
-
-    /// <summary>
-    /// The object that should be stored per logical thread in the <see cref="AsyncLocal{T}"/> API.
-    /// </summary>
-    public class ResponseState
-    {
-        /// <summary>
-        /// Represents an empty <see cref="ResponseCaptureDecision"/>. Assigned to
-        /// <see cref="CaptureDecision"/> by default so a default constructed <see cref="ResponseState"/>
-        /// is guaranteed to be a valid <see cref="ResponseCaptureDecision"/> instance.
-        /// </summary>
-        private static readonly ResponseCaptureDecision _noAnalysisDecision = new ResponseCaptureDecision(false, false, false);
-
-        public ResponseDefinition Response { get; set; }
-
-        public bool IsBodyCapturedFromFilter { get; set; }
-
-        public IResponseCaptureFilter Filter { get; set; }
-
-        public ResponseCaptureDecision CaptureDecision { get; set; } = _noAnalysisDecision;
     }
 }

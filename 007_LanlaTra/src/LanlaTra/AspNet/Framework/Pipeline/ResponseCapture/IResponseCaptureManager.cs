@@ -2,7 +2,6 @@ using System.Web;
 using LanlaTra.AspNet.Model.Http;
 using LanlaTra.Model;
 using LanlaTra.Model.Http;
-using ResponseState = LanlaTra.Model.Http.ResponseState;
 
 namespace LanlaTra.AspNet.Framework.Pipeline.ResponseCapture
 {

@@ -1,7 +1,6 @@
 using DalteNo.Logs;
 using DalteNo.Utilities;
 using LanlaTra.AspNet.Model.Http;
-using ResponseState = LanlaTra.Model.Http.ResponseState;
 using LanlaTra.AspNet.Utilities;
 using LanlaTra.Model;
 using LanlaTra.Model.Http;
