@@ -135,9 +135,7 @@ namespace Telrario.Agent.Tests.TeamServer
             var movedKeyLogger = new MovedKeyLogger(keys, keyMap);
             var yamlParser = new YamlParser();
             var fileWrap = new FileWrap();
-            // The harness's own file comes first, as TELRARIO_CONFIG_PATH would name it, so that a
-            // telrario_security.yaml copied into the test's output folder does not win.
-            var fileFinder = new ConfigFileFinder(new HarnessConfigPath(Path.Combine(_directory, "telrario_security.yaml")), new DataDirectoryOnly(_directory));
+            var fileFinder = new ConfigFileFinder(new EnvironmentConfigPathResolver(new EnvironmentWrap(), fileWrap), new DataDirectoryOnly(_directory));
             var fileSources = new FileConfigValueSourceFactory(fileWrap, new FileWatcherFactory(), new DebounceFactory(), yamlParser, movedKeyLogger, validator);
             var providers = new ValueProvidersContainer(new IValueProvider[]
             {
@@ -181,16 +179,6 @@ namespace Telrario.Agent.Tests.TeamServer
             public DateTime ServerActivityLastUpdate { get; set; }
 
             public ServerFeatureConfig FeatureConfig { get; set; }
-        }
-
-        private sealed class HarnessConfigPath : IEnvironmentConfigPathResolver
-        {
-            public HarnessConfigPath(string path) => EnvironmentConfigPath = path;
-
-            public string EnvironmentConfigLocation => EnvironmentConfigPath;
-            public string EnvironmentConfigPath { get; }
-            public bool IsEnvironmentConfigPathSet => true;
-            public bool DoesEnvironmentConfigPathExist => File.Exists(EnvironmentConfigPath);
         }
 
         private sealed class DataDirectoryOnly : ITelrarioDirectoryProvider
