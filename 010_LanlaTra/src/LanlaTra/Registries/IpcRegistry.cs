@@ -8,6 +8,7 @@ using LanlaTra.Product.Assess.RouteCoverage;
 using LanlaTra.Product.Protect;
 using LanlaTra.Product.Protect.RequestLifecycleListeners;
 using LanlaTra.Product.SCA;
+using LanlaTra.Tray;
 
 namespace LanlaTra.Registries
 {
@@ -35,7 +36,7 @@ namespace LanlaTra.Registries
             builder.RegisterDecorator<AgentExplorerProtectHookBuilderDecorator     , IProtectHookBuilder           >();
             builder.RegisterDecorator<AgentExplorerAttackListenerDecorator         , IAttackListener               >();
             builder.RegisterDecorator<AgentExplorerDiscoveredRouteRepositoryDecorator, IDiscoveredRouteRepository  >();
-            builder.RegisterDecorator<AgentExplorerVulnerabilitySubmitterDecorator , IVulnerabilitySubmitter       >();
+            builder.RegisterDecorator<AgentExplorerVulnerabilitySubmitterDecorator , IVulnerabilityReporter        >();
         }
     }
 }

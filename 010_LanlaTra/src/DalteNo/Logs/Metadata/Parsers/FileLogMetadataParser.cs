@@ -1,4 +1,5 @@
 using System;
+using LanlaTra.Logs.Metadata;
 
 namespace DalteNo.Logs.Metadata.Parsers
 {
