@@ -65,7 +65,7 @@ namespace DalteNo
             string telrarioDirectory = null;
             try
             {
-                RuntimeUtil runtimeUtil = new RuntimeUtil();
+                RuntimeUtil runtimeUtil = new RuntimeUtil(new Wrappers.ProcessWrap(), new Wrappers.EnvironmentWrap());
 
                 telrarioDirectory = runtimeUtil.CommonAssemblyDirectory;
 

@@ -8,6 +8,8 @@ using DalteNo.TeamServerMessages.AppCreate;
 
 namespace DalteNo.Azure
 {
+    using Config = DalteNo.CommonConfig.Config;
+
     /// <summary>
     /// Application identity for an app hosted as a cloud web app; names come from configuration
     /// first, then from the platform's environment variables.
@@ -63,6 +65,8 @@ namespace DalteNo.Azure
 
         public string Group { get; private set; }
 
+        public string AppCode { get; private set; }
+
         public string AppTags { get; private set; }
 
         public string LibraryTags { get; private set; }
@@ -93,6 +97,12 @@ namespace DalteNo.Azure
         {
             return DateTime.MinValue;
         }
+
+        public string SessionId { get; set; }
+
+        public string SessionMetadata { get; set; }
+
+        public string EndorsedSessionId { get; set; }
 
         public int ConfigVersion { get; private set; }
 

@@ -6,6 +6,8 @@ using System;
 
 namespace DalteNo.Azure
 {
+    using Config = DalteNo.CommonConfig.Config;
+
     /// <summary>
     /// Server identity for a cloud web app, where the machine name alone doesn't tell deployments
     /// apart.

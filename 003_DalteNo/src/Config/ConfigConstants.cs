@@ -1,3 +1,5 @@
+using System.Collections.Generic;
+using System.Linq;
 using DalteNo.Utilities;
 
 namespace DalteNo.Config
@@ -53,6 +55,33 @@ namespace DalteNo.Config
                 public const string URL = "TeamServerUrl";
                 public const string PROXY_AUTH = "ProxyAuth";
             }
+
+            /// <summary>
+            /// The appSettings keys the sensor config reads; a change to one of them raises the
+            /// sensor config version.
+            /// </summary>
+            public static readonly HashSet<string> SensorSettingsThatCanBeUpdated = new HashSet<string>
+            {
+                "OverrideExistingProfiler", "Clr2Enabled", "RouteDiscoveryEnabled", "ForceAssessmentMode", "ForceDefendMode",
+                "ResponseUrlWhitelistRegex", "SamplingEnabled", "SamplingBaseline", "SamplingFrequency", "SamplingWindow",
+                "CacheStackTraces", "CollectPerformanceData", "ShouldLogMethodSignatures", "ShouldLogModifiedIL",
+                "ShouldLogTagRanges", "EnableInstrumentationOptimizations", "DetectPotentialSecurityControls",
+                "DisableJitInlining", "StackTraceConfig", "AssessEventDetail", "ThreadAnalysis"
+            };
+
+            /// <summary>
+            /// Every appSettings key the core, sensor, exclusion and TeamServer configs read.
+            /// </summary>
+            public static readonly string[] AllKeys = new[]
+            {
+                Logging.LOGLEVEL, TelrarioSvc.AUTOUPDATE_BEHAVIOR, TelrarioSvc.SERVERNAME, TelrarioSvc.SHOULD_ANALYZE_FILES,
+                "ServerTags", "ServerEnvironment", "FindingCachePurgeInterval", "FindingCacheRetainTime", "BenchmarkLog",
+                "LogDetailedFindings", "EncryptProtectedSettings", "LogDvnrReport", "MaxBufferPoolSize", "MaxBufferSize",
+                "ProfilerChainingEnabled", "RestartIISOnConfigChange", "Telrario.AppVersion", "Telrario.AppGroup",
+                Sensors.APP_POOL_WHITELIST, Sensors.APP_POOL_BLACKLIST,
+                TmServer.URL, TmServer.API_KEY, TmServer.SERVICE_KEY, TmServer.PROXY_AUTH, "ShouldConnectToTeamServer",
+                "TeamServerValidateCert", "TeamServerUserName", "ProxyAddress", "ProxyUser", "ProxyPass", "TlsVersion"
+            }.Concat(SensorSettingsThatCanBeUpdated).ToArray();
         }
         #endregion AppSettings
     }

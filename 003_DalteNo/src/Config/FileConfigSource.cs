@@ -181,7 +181,7 @@ namespace DalteNo.Config
 
 					if (BlankProtectedSettings)
 					{
-						Logging.Log(ElroBex.Debug, string.Format("ProtectConfigurationSection: Configuration section [{0}] only has blank entries. Skipping encryption.", "DotnetAgent.Protected"));
+						Logging.LogDebug(string.Format("ProtectConfigurationSection: Configuration section [{0}] only has blank entries. Skipping encryption.", "DotnetAgent.Protected"));
 					}
 					else
 					{
@@ -203,12 +203,12 @@ namespace DalteNo.Config
 			}
 			catch (ConfigurationErrorsException e)
 			{
-				Logging.Log(ElroBex.Error, "ProtectConfigurationSection: Exception encountered while opening the service configuration. Ensure the file is not open by another program. " + "\r\n" + "\r\n" + e.ToString());
+				Logging.LogError("ProtectConfigurationSection: Exception encountered while opening the service configuration. Ensure the file is not open by another program. " + "\r\n" + "\r\n" + e.ToString());
 			}
 
 			if (config == null)
 			{
-				Logging.Log(ElroBex.Warning, "ProtectConfigurationSection: Could not load configuration");
+				Logging.LogWarning("ProtectConfigurationSection: Could not load configuration");
 				return;
 			}
 
@@ -216,21 +216,21 @@ namespace DalteNo.Config
 
 			if (section == null)
 			{
-				Logging.Log(ElroBex.Warning, "ProtectConfigurationSection: Configuration section [" + configSectionName + "] is missing.");
+				Logging.LogWarning("ProtectConfigurationSection: Configuration section [" + configSectionName + "] is missing.");
 				return;
 			}
 			else if (section.SectionInformation.IsProtected)
 			{
-				Logging.Log(ElroBex.Verbose, "ProtectConfigurationSection: Configuration section [" + configSectionName + "] is already protected.");
+				Logging.LogVerbose("ProtectConfigurationSection: Configuration section [" + configSectionName + "] is already protected.");
 				return;
 			}
 			else if (section.ElementInformation.IsLocked)
 			{
-				Logging.Log(ElroBex.Error, "ProtectConfigurationSection: Configuration section [" + configSectionName + "] is locked.  The section cannot be protected.");
+				Logging.LogError("ProtectConfigurationSection: Configuration section [" + configSectionName + "] is locked.  The section cannot be protected.");
 				return;
 			}
 
-			Logging.Log(ElroBex.Debug, string.Format("ProtectConfigurationSection: {0} is not protected. The service will now encrypt this section of the configuration.", configSectionName));
+			Logging.LogDebug(string.Format("ProtectConfigurationSection: {0} is not protected. The service will now encrypt this section of the configuration.", configSectionName));
 
 			try
 			{
@@ -244,11 +244,11 @@ namespace DalteNo.Config
 				// and a reload.
 				config.Save(ConfigurationSaveMode.Full);
 
-				Logging.Log(ElroBex.Verbose, string.Format("ProtectConfigurationSection: The {0} section of the configuration is now protected.", configSectionName));
+				Logging.LogVerbose(string.Format("ProtectConfigurationSection: The {0} section of the configuration is now protected.", configSectionName));
 			}
 			catch (ConfigurationErrorsException e)
 			{
-				Logging.Log(ElroBex.Error, string.Format("ProtectConfigurationSection: Exception encountered while encrypting the {0} section of the service configuration: " + "\r\n" + "\r\n", configSectionName) + e.ToString());
+				Logging.LogError(string.Format("ProtectConfigurationSection: Exception encountered while encrypting the {0} section of the service configuration: " + "\r\n" + "\r\n", configSectionName) + e.ToString());
 			}
 		}
 

@@ -30,7 +30,7 @@ namespace DalteNo.Utilities
                 var securitySettings = new MutexSecurity();
                 securitySettings.AddAccessRule(accessRule);
                 // The mutex is created unowned; ownership is taken only by the WaitOne below.
-                mutex = new Mutex(false, mutexName, out isNewMutex, securitySettings);
+                mutex = MutexAcl.Create(false, mutexName, out isNewMutex, securitySettings);
             }
             catch (Exception ex)
             {

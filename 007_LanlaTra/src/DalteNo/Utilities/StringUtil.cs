@@ -6,6 +6,17 @@ namespace DalteNo.Utilities
 {
     public static class StringUtil
     {
+        private static readonly string[] YesStrings = new string[] { "yes", "YES", "true", "TRUE", "True", "on", "ON" };
+
+        /// <summary>
+        /// Returns true if the input equals something that the the confighandler deems to be affirmative
+        /// </summary>
+        public static bool IsAffirmative(string caseSensitiveStr)
+        {
+            // Null is not in the list, so it is neither affirmative nor negative.
+            return Array.IndexOf(YesStrings, caseSensitiveStr) >= 0;
+        }
+
         /// <summary>
         /// Gets a snippet of a string if the string is longer than the snippet length.
         /// The returned string is at most of length <paramref name="length"/> + 3, where

@@ -9,6 +9,17 @@ namespace DalteNo.Utilities
     /// </summary>
     public static class StringUtility
     {
+        private static readonly string[] s_emptyStringArray = new string[0];
+
+        /// <summary>
+        /// Returns the same shared instance each time; it has no elements, so sharing it is
+        /// harmless.
+        /// </summary>
+        public static string[] GetEmptyStringArray()
+        {
+            return s_emptyStringArray;
+        }
+
         /// <summary>
         /// 引数のオブジェクトが「文字列」の場合にその長さを返す
         /// 「文字列」以外の場合は 0 を返す

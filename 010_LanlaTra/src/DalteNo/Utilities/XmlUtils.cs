@@ -11,6 +11,32 @@ namespace DalteNo.Utilities
     public static class XmlUtils
     {
         /// <summary>
+        /// Drops the characters XML 1.0 cannot hold (control characters, lone surrogates); null
+        /// and empty text come back as they are.
+        /// </summary>
+        public static string RemoveInvalidXmlChars(string text)
+        {
+            if (string.IsNullOrEmpty(text))
+            {
+                return text;
+            }
+
+            var sb = new StringBuilder(text.Length);
+            for (int i = 0; i < text.Length; i++)
+            {
+                if (XmlConvert.IsXmlChar(text[i]))
+                {
+                    sb.Append(text[i]);
+                }
+                else if (i + 1 < text.Length && XmlConvert.IsXmlSurrogatePair(text[i + 1], text[i]))
+                {
+                    sb.Append(text[i]).Append(text[++i]);
+                }
+            }
+            return sb.ToString();
+        }
+
+        /// <summary>
         /// A single empty prefix and namespace stops the serializer from adding the default xsi and
         /// xsd declarations.
         /// </summary>
