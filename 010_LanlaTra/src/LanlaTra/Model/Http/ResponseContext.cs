@@ -2,6 +2,11 @@ using System.Threading;
 
 namespace LanlaTra.Model.Http
 {
+    public interface IResponseContext
+    {
+        ResponseState State { get; set; }
+    }
+
     public class ResponseContext : IResponseContext
     {
         /// <summary>
