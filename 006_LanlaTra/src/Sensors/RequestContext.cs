@@ -13,6 +13,11 @@ using LanlaTra.Protect.Rules;
 using LanlaTra.Protect.Rules.Csrf;
 using LanlaTra.Sensors.Loggers;
 using LanlaTra.Sensors.Model;
+using DalteNo.CommonConfig.Serialization;
+using DalteNo.TeamServerMessages.ApplicationActivity;
+using LanlaTra.Model.Http;
+using LanlaTra.Product.Protect.Rules;
+using LanlaTra.Product.Shared.DataMasking;
 
 namespace LanlaTra.Sensors
 {

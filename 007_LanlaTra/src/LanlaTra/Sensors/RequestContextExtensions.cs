@@ -8,6 +8,8 @@ namespace LanlaTra.Sensors
     using DalteNo.SensorsMessages;
     using DalteNo.TeamServerMessages;
     using LanlaTra.Sensors.Loggers;
+    using DalteNo.TeamServerMessages.ApplicationActivity;
+    using LanlaTra.Product.Shared.DataMasking;
 
     /// <summary>
     /// Extension helpers that read a RequestContext: static-content detection, body decoding,
