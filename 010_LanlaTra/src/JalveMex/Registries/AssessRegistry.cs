@@ -1,8 +1,10 @@
 using Autofac;
+using DalteNo.Autofac;
 using DalteNo.Autofac.Conventions;
 using DalteNo.Configurations;
 using LanlaTra;
 using LanlaTra.Model.Http;
+using LanlaTra.Assess;
 using LanlaTra.Product.Assess;
 using LanlaTra.Product.Assess.Dataflow.Trigger;
 using LanlaTra.Product.Assess.Dataflow.Trigger.CmdInjection;
@@ -119,7 +121,7 @@ namespace JalveMex.Registries
             builder.RegisterType<CoreSessionCookieDetector>().As<ISessionCookieDetector>();
 
             // Azure Functions support
-            builder.RegisterType<SpecializedSourceRuleFactory>().As<ISpecializedSourceRuleFactory>().SingleInstance();
+            builder.RegisterType<Framework.AzureFunctions.SourceRuleFactory>().As<ISpecializedSourceRuleFactory>().SingleInstance();
         }
     }
 }

@@ -1,5 +1,6 @@
 using System.Reflection;
 using Autofac;
+using DalteNo.Autofac;
 using DalteNo.Autofac.Conventions;
 using DalteNo.Processing;
 using DalteNo.Utilities;
@@ -9,6 +10,7 @@ using LanlaTra.Product.Assess.Dataflow.Trigger.Xxe.DtdAllowedDetectors;
 using LanlaTra.Utilities;
 using JalveMex.Framework;
 using JalveMex.Framework.AzureFunctions;
+using JalveMex.Tray;
 using JalveMex.Instrumentation;
 using JalveMex.Product.Assess.Dataflow.Trigger.Xxe;
 using JalveMex.Utilities;
@@ -45,9 +47,9 @@ namespace JalveMex.Registries
             builder.RegisterFallbackDefaultImplementations(TypeDiscoveryContainer.DefaultServiceImplementations);
 
             builder.RegisterType<AspNetCoreHostingMode>().As<IHostingMode>().SingleInstance();
-            // The Azure Functions controller is registered as one sensor plugin instance for the
-            // container.
-            builder.RegisterType<AzureFunctionsEventController>().As<LanlaTra.Instrumentation.ISensorPlugin>().SingleInstance();
+            // The Azure Functions controller (AzureFunctionsEventController) is not registered: it
+            // wraps each function invoker through FunctionInvokerFactory, which emits its type with
+            // Sigil, a library that cannot be had, so both stay out of the build.
         }
     }
 }

@@ -1,6 +1,6 @@
 using System;
 using JalveMex.Product.Assess;
-using LanlaTra.Instrumentation.Policy.DataFlow;
+using LanlaTra.Instrumentation.Policy.Dataflow;
 using LanlaTra.Instrumentation.Policy;
 using DalteNo.TeamServerMessages.Finding.Event;
 using LanlaTra.Instrumentation;
@@ -32,7 +32,7 @@ namespace JalveMex.Framework.AzureFunctions
                     return new SourceRule(
                         name,
                         new CommonRuleDetails("System.Threading.Tasks.Task<System.Object> Microsoft.Azure.WebJobs.Host.Executors.FunctionInvoker<T,U>.InvokeAsync(System.Object,System.Object[])", true),
-                        Array.Empty<string>(),
+                        Array.Empty<DalteNo.Policy.Dataflow.EventTag>(),
                         new StackDenylist(null),
                         DataPointer.CreateTarget("O"),
                         false,

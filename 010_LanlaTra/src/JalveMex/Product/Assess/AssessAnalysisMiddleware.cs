@@ -5,6 +5,7 @@ using LanlaTra.Model.Http;
 using LanlaTra.Product.Assess;
 using LanlaTra.Product.Assess.ResponseAnalysis;
 using LanlaTra.Product.Assess.Reporting;
+using LanlaTra.Assess.Reporting.Conversion;
 using LanlaTra.Product.Assess.Reporting.Conversion;
 using LanlaTra.Startup.Platform;
 using LanlaTra.Telemetry.Assess;

@@ -48,7 +48,7 @@ namespace JalveMex.Product.Assess
                 responseDefinition.ResponseBodyBytes = capturedResponse;
 
                 // The text decoding follows the charset declared in the response's content type.
-                var charset = responseDefinition.ResponseContentType.GetEncodingFromContentType();
+                var charset = RequestDataExtensions.GetEncodingFromContentType(responseDefinition.ResponseContentType);
                 responseDefinition.ResponseBody = charset.GetString(responseDefinition.ResponseBodyBytes);
             }
             else

@@ -1,6 +1,7 @@
 using DalteNo.Configurations;
 using DalteNo.Logs;
 using LanlaTra.Model.Trace;
+using LanlaTra.Assess;
 using LanlaTra.Product.Assess;
 using JalveMex.Framework;
 using NLog;

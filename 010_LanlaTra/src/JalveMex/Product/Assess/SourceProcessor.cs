@@ -33,7 +33,7 @@ namespace JalveMex.Product.Assess
         {
             // One context is shared across all four passes; each source overwrites ParamArray and
             // ReturnObject, so those only describe the most recent source.
-            var defaultContext = new DataflowContext(null, httpRequest);
+            var defaultContext = new DataflowContext(null, httpRequest, null, null);
             ProcessPath(httpRequest, ref defaultContext);
             ProcessQueryCollection(httpRequest, ref defaultContext);
             ProcessHeaders(httpRequest, ref defaultContext);

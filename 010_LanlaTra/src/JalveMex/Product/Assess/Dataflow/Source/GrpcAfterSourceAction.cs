@@ -4,6 +4,7 @@ using LanlaTra.Instrumentation;
 using LanlaTra.Model.Http;
 using LanlaTra.Product.Assess.Dataflow.Source.Post;
 using LanlaTra.Product.Assess.Findings;
+using LanlaTra.Sensors.Model;
 using JalveMex.Reflection.Grpc;
 using NLog;
 using System;
@@ -41,7 +42,7 @@ namespace JalveMex.Product.Assess.Dataflow.Source
 
         public void SourceActionCompleted(SourceRule rule, ref DataflowContext context)
         {
-            if (rule.SourceType != Common.TeamServerMessages.Finding.Event.InputOriginSourceType.RPC_MESSAGE)
+            if (rule.SourceType != DalteNo.TeamServerMessages.Finding.Event.InputOriginSourceType.RPC_MESSAGE)
             {
                 return;
             }

@@ -5,6 +5,7 @@ using System.Text;
 using DalteNo.Configurations;
 using DalteNo.Logs;
 using LanlaTra;
+using LanlaTra.Sensors.Model;
 using LanlaTra.Instrumentation;
 using LanlaTra.Model.Http;
 using LanlaTra.Product.Assess.Findings;

@@ -3,6 +3,7 @@ using System.Diagnostics.CodeAnalysis;
 using System.Reflection;
 using DalteNo.Configurations;
 using DalteNo.Logs;
+using LanlaTra.Sensors.Model;
 using LanlaTra.Instrumentation;
 using LanlaTra.Product.Assess.Findings;
 using LanlaTra.Product.Assess.RouteCoverage;

@@ -67,8 +67,8 @@ namespace JalveMex.Product.Assess.Dataflow.Trigger.Xxe
                     {
                         var action = _propagatorActionFactory.Create(new PropagatorRule(
                             rule.GetCommonRuleDetails(),
-                            new[] {new Sensors.Instrumentation.DataPointer("source", Sensors.Instrumentation.DataPointerType.Parameter, 0 )},
-                            new Sensors.Instrumentation.DataPointer("target", Sensors.Instrumentation.DataPointerType.Return),
+                            new[] {new LanlaTra.Instrumentation.DataPointer("source", LanlaTra.Instrumentation.DataPointerType.Parameter, 0 )},
+                            new LanlaTra.Instrumentation.DataPointer("target", LanlaTra.Instrumentation.DataPointerType.Return),
                             TagCommand.KEEP,
                             new StackDenylist(null),
                             OperationType.None));
@@ -92,14 +92,14 @@ namespace JalveMex.Product.Assess.Dataflow.Trigger.Xxe
             if (rule.MethodSignature == "void System.Xml.Xsl.XslCompiledTransform.Transform(System.Xml.XmlReader,System.Xml.Xsl.XsltArgumentList,System.IO.TextWriter)"
                 || rule.MethodSignature == "void System.Xml.XPath.XPathDocument..ctor(System.Xml.XmlReader)")
                 dtdDetector = new XmlReaderWithResolverDtdDetector(
-                    new Sensors.Instrumentation.DataPointer("dtd", Sensors.Instrumentation.DataPointerType.Parameter, 0),
+                    new LanlaTra.Instrumentation.DataPointer("dtd", LanlaTra.Instrumentation.DataPointerType.Parameter, 0),
                     _xmlTextReaderReflector,
                     _runtimeUtil,
                     _legacyXmlSettingsValidator);
 
             else if (rule.SigInfo?.ClassType == "System.Xml.XmlReaderSettings")
                 dtdDetector = new XmlReaderSettingDtdDetector(
-                    new Sensors.Instrumentation.DataPointer("dtd", Sensors.Instrumentation.DataPointerType.ThisObject),
+                    new LanlaTra.Instrumentation.DataPointer("dtd", LanlaTra.Instrumentation.DataPointerType.ThisObject),
                     _xmlReaderSettingsDtdEvaluator);
             
             else if (rule.SigInfo?.ClassType == "System.Xml.XmlDocument")
@@ -118,7 +118,7 @@ namespace JalveMex.Product.Assess.Dataflow.Trigger.Xxe
                     if (rule.SigInfo.ParameterTypes[i] == "System.Xml.XmlReaderSettings")
                     {
                         dtdDetector = new XmlReaderSettingDtdDetector(
-                            new Sensors.Instrumentation.DataPointer("dtd", Sensors.Instrumentation.DataPointerType.Parameter, i),
+                            new LanlaTra.Instrumentation.DataPointer("dtd", LanlaTra.Instrumentation.DataPointerType.Parameter, i),
                             _xmlReaderSettingsDtdEvaluator);
                         break;
                     }
