@@ -1,5 +1,11 @@
 using System.Collections.Generic;
 using System.Linq;
+using Autofac;
+using DalteNo.Autofac;
+using DalteNo.Configurations;
+using DalteNo.Registries;
+using LanlaTra.Instrumentation.DiagnosticTimings;
+using LanlaTra.Registries;
 using LanlaTra.Model;
 using LanlaTra.Product.Assess.ResponseAnalysis;
 using LanlaTra.Product.Assess.ResponseAnalysis.Rules.BodyRules;
@@ -41,6 +47,29 @@ namespace LanlaTra.Product.Assess.Tests
             var findings = analyzer.Analyze(Response("", ("Set-Cookie", "ASP.NET_SessionId=abc123; path=/"))).ToList();
 
             Assert.Equal(new[] { "httponly", "secure-flag-missing" }, findings.Select(f => f.RuleId).OrderBy(r => r));
+        }
+
+        /// <summary>
+        /// The analyzer the start's registries build: the rules found by the assembly scan, each
+        /// wrapped once by its exclusions decorator.
+        /// </summary>
+        [Fact]
+        public void TheStartsContainerFlagsTheSessionCookieAndMissingHeadersOncePerRule()
+        {
+            var builder = new ContainerBuilder().WithTelrarioConventions();
+            builder.AddRegistry<CommonRegistry>().AddRegistry<ConfigurationRegistry>().AddRegistry<SensorsRegistry>();
+            // The host's registry gives its platform's request state and session cookie names.
+            builder.RegisterType<AsyncLocalThreadDataContainer>().As<IThreadDataContainer>().SingleInstance();
+            builder.RegisterType<AspNetSessionCookie>().As<ISessionCookieDetector>();
+            // No registry of the start registers it yet.
+            builder.RegisterType<TelrarioMiniProfilerSensorProvider>().As<ITelrarioMiniProfilerSensorProvider>();
+            using var container = builder.Build();
+
+            var findings = container.Resolve<IResponseAnalyzer>().Analyze(Response("", ("Set-Cookie", "ASP.NET_SessionId=abc123; path=/")));
+
+            // The bare response also lacks the headers the header rules look for.
+            Assert.Equal(new[] { "clickjacking-control-missing", "csp-header-missing", "httponly", "secure-flag-missing", "xcontenttype-header-missing" },
+                findings.Select(f => f.RuleId).OrderBy(r => r));
         }
 
         [Fact]

@@ -1,3 +1,4 @@
+using System.Linq;
 using Autofac;
 using DalteNo;
 using DalteNo.Autofac;
@@ -19,6 +20,7 @@ using LanlaTra.Product.Assess.Reporting;
 using LanlaTra.Product.Assess.ResponseAnalysis.Rules.BodyRules;
 using LanlaTra.Product.Assess.ResponseAnalysis.Rules.CookieRules;
 using LanlaTra.Product.Assess.ResponseAnalysis.Rules.HeaderRules;
+using LanlaTra.Product.Assess.RouteCoverage;
 using LanlaTra.Product.SCA;
 using LanlaTra.Product.Shared.Exclusions;
 
@@ -44,6 +46,7 @@ namespace LanlaTra.Registries
             // the ISensorPlugin collection gets a new controller, unlike the shared
             // EventControllerCommon.
             builder.RegisterType<TaskEventController>().As<ISensorPlugin>();
+            builder.RegisterType<ObservedRouteCache>().As<IObservedRouteCache>().SingleInstance();
             builder.RegisterType<ApplicationActivityTracker>().As<IApplicationActivityTracker>().SingleInstance();
             builder.RegisterType<AssemblyTracker>().As<IAssemblyTracker>().SingleInstance();
             builder.RegisterType<SnapshotCreator>().As<ISnapshotCreator>().SingleInstance();
@@ -61,28 +64,37 @@ namespace LanlaTra.Registries
             // Autofac decorators wrap every IVulnerabilityReporter registration, so callers always
             // get WrappedVulnerabilityReporter around the singleton reporter.
             builder.RegisterDecorator<WrappedVulnerabilityReporter, IVulnerabilityReporter>();
-            builder.RegisterTypesOf<ISetCookieRule>(TypeDiscoveryContainer.ServiceImplementations)
+            builder.RegisterTypesOf<ISetCookieRule>(TypeDiscoveryContainer.ServiceImplementations, type => type != typeof(ExclusionsAwareSetCookieRule))
                 .As<ISetCookieRule>();
             // Each discovered cookie rule is wrapped separately, so exclusions apply per rule. A
             // rule registered directly without this decorator would ignore exclusions.
             builder.RegisterDecorator<ExclusionsAwareSetCookieRule, ISetCookieRule>();
-            builder.RegisterTypesOf<IHeaderRule>(TypeDiscoveryContainer.ServiceImplementations)
+            builder.RegisterTypesOf<IHeaderRule>(TypeDiscoveryContainer.ServiceImplementations, type => type != typeof(ExclusionsAwareHeaderRule))
                 .As<IHeaderRule>();
             builder.RegisterDecorator<ExclusionsAwareHeaderRule, IHeaderRule>();
-            builder.RegisterTypesOf<IBodyRule>(TypeDiscoveryContainer.ServiceImplementations)
+            builder.RegisterTypesOf<IBodyRule>(TypeDiscoveryContainer.ServiceImplementations, type => type != typeof(ExclusionAwareBodyRule))
                 .As<IBodyRule>();
             builder.RegisterDecorator<ExclusionAwareBodyRule, IBodyRule>();
-            // The stored-XSS analyzer is only decorated here, so some other module must register
-            // an IStoredXssSqlAnalyzer or resolving it fails. The caching wrapper then sits in
-            // front of every analysis.
+            // The stored-XSS analyzer itself comes from the fallback defaults at the end. The caching
+            // wrapper then sits in front of every analysis.
             builder.RegisterDecorator<CachingStoredXssSqlAnalyzer, IStoredXssSqlAnalyzer>();
-            builder.RegisterTypesOf<IStoredXssSqlDialect>(TypeDiscoveryContainer.ServiceImplementations)
-                .As<IStoredXssSqlDialect>();
+            // No dialect is built yet (the T-SQL one needs the generated T-SQL parser), and the scan
+            // gives no key to a contract nothing implements.
+            if (TypeDiscoveryContainer.ServiceImplementations.ContainsKey(typeof(IStoredXssSqlDialect)))
+                builder.RegisterTypesOf<IStoredXssSqlDialect>(TypeDiscoveryContainer.ServiceImplementations)
+                    .As<IStoredXssSqlDialect>();
             builder.RegisterType<StoredXssManager>().As<IStoredXssManager>().SingleInstance();
             // These two filters are also per-dependency, so holding state in them is not shared
             // between consumers.
             builder.RegisterType<DefaultEvaluatorObjectFilter>().As<IEvaluatorObjectFilter>();
             builder.RegisterType<DefaultTraceMapKeyAdapter>().As<IEvaluatorTraceMapKeyAdapter>();
+            // Every other Assess contract with one implementation (decorators aside) falls back to it,
+            // as the default map of the older TypeDiscoveryContainer listed them.
+            builder.RegisterFallbackDefaultImplementations(TypeDiscoveryContainer.ServiceImplementations
+                .Where(x => x.Key.Namespace != null && (x.Key.Namespace.StartsWith("LanlaTra.Assess") || x.Key.Namespace.StartsWith("LanlaTra.Product.Assess")))
+                .Select(x => (Service: x.Key, Types: x.Value.Where(t => !t.GetConstructors().SelectMany(c => c.GetParameters()).Any(p => x.Key.IsAssignableFrom(p.ParameterType))).ToList()))
+                .Where(x => x.Types.Count == 1)
+                .ToDictionary(x => x.Service, x => x.Types[0]));
         }
     }
 }
