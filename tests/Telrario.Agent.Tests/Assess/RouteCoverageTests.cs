@@ -1,4 +1,7 @@
+using System.Collections.Generic;
+using LanlaTra.Model;
 using LanlaTra.Product.Assess.RouteCoverage;
+using static Telrario.TeamServer.Services.Commands.SendObservedRoute;
 using Xunit;
 
 namespace LanlaTra.Product.Assess.Tests
@@ -22,16 +25,25 @@ namespace LanlaTra.Product.Assess.Tests
             Assert.Empty(repository.GetUnreportedRoutes());
         }
 
+        /// <summary>
+        /// The reporter the request end calls keeps each observed route once until the sending job
+        /// takes the period's routes.
+        /// </summary>
         [Fact]
         public void ObservedRouteIsCountedOncePerReportingPeriod()
         {
             var cache = new ObservedRouteCache();
+            var reporter = new ObservedRouteReporter(cache);
+            void Observe(string session) => reporter.RecordRouteCoverageEvent("/cart/add", "Shop.Cart.Add(System.Int32 id)", "POST", session,
+                new List<EventSourceDTO> { new EventSourceDTO { SourceType = EventSourceType.Querystring, SourceName = "id" }, null });
 
-            Assert.True(cache.AddRouteToCache(new ObservedRouteCacheItem("/cart/add", "Shop.Cart.Add(System.Int32 id)", "POST", null)));
-            Assert.False(cache.AddRouteToCache(new ObservedRouteCacheItem("/cart/add", "Shop.Cart.Add(System.Int32 id)", "POST", null)));
+            Observe("a");
+            Observe("b");
 
+            var route = Assert.Single(cache.GetCachedRoutes());
+            Assert.Equal(new[] { new Source("id", "QUERYSTRING") }, route.EventSources);
+            Observe("c");
             Assert.Single(cache.GetCachedRoutes());
-            Assert.True(cache.AddRouteToCache(new ObservedRouteCacheItem("/cart/add", "Shop.Cart.Add(System.Int32 id)", "POST", null)));
         }
     }
 }

@@ -46,6 +46,7 @@ namespace LanlaTra.Registries
             // the ISensorPlugin collection gets a new controller, unlike the shared
             // EventControllerCommon.
             builder.RegisterType<TaskEventController>().As<ISensorPlugin>();
+            // The route reporter fills and SendRouteObservationsJob empties this one cache.
             builder.RegisterType<ObservedRouteCache>().As<IObservedRouteCache>().SingleInstance();
             builder.RegisterType<ApplicationActivityTracker>().As<IApplicationActivityTracker>().SingleInstance();
             builder.RegisterType<AssemblyTracker>().As<IAssemblyTracker>().SingleInstance();

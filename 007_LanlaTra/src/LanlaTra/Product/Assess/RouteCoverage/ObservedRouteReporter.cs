@@ -4,7 +4,7 @@ using System.Linq;
 using LanlaTra.Model;
 using DalteNo.Logs;
 using DalteNo.Serialization;
-using Telrario.TeamServer.Services.Commands.SendObservedRoute;
+using static Telrario.TeamServer.Services.Commands.SendObservedRoute;
 using NLog;
 
 namespace LanlaTra.Product.Assess.RouteCoverage
