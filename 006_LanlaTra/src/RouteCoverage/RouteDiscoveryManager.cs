@@ -4,6 +4,7 @@ using System.Linq;
 using DalteNo;
 using DalteNo.Config;
 using DalteNo.Logs;
+using DalteNo.Serialization;
 using DalteNo.TeamServerMessages.Details;
 using DalteNo.Utilities;
 using DalteNo.Wrappers;
@@ -54,8 +55,9 @@ namespace LanlaTra.RouteCoverage
         {
             try
             {
-                // A failing discoverer is logged and skipped; the others keep running.
-                analyzer.Init(AddRoutes);
+                // A failing discoverer is logged and skipped; the others keep running. The built
+                // discoverers hand DiscoveredRouteCallbackItems, kept here as route DTOs.
+                analyzer.Init(items => AddRoutes(items.Select(i => new RouteBasedCoverageDTM(i.Signature, i.Framework, i.Verb, i.Url))));
             }
             catch (Exception e)
             {
