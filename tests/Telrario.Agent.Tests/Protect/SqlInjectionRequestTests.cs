@@ -135,7 +135,7 @@ namespace LanlaTra.Product.Protect.Tests
             Assert.Equal(RuleAttackResult.Exploited, Assert.Single(_reports.Samples).Result);
         }
 
-        private class ServerInfo : IRequestServerInfo
+        internal class ServerInfo : IRequestServerInfo
         {
             public event EventHandler<FeatureConfigUpdatedArgs> FeatureConfigUpdated { add { } remove { } }
             public string ServerType => "test";
