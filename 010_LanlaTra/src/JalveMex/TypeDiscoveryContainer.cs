@@ -24,14 +24,20 @@ namespace JalveMex
                     grouping => (IReadOnlyCollection<Type>)grouping.Select(x => x.type).ToList());
 
         /// <summary>
-        /// The agent's own interfaces (JalveMex, LanlaTra, DalteNo, Telrario) that exactly one
-        /// public class of this assembly implements, with that class: the fallback when nothing
-        /// registers the interface explicitly.
+        /// The fallback for an agent interface (JalveMex, LanlaTra, DalteNo, Telrario) that nothing
+        /// registers explicitly: its one public implementation in the .NET Core agent, that is in
+        /// Telrario.Agent or this assembly (decorators, which take the interface themselves, aside).
         /// </summary>
         public static IReadOnlyDictionary<Type, Type> DefaultServiceImplementations { get; } =
-            ServiceImplementations
-                .Where(pair => IsAgentNamespace(pair.Key.Namespace) && pair.Value.Count == 1 && pair.Value.First().IsPublic)
-                .ToDictionary(pair => pair.Key, pair => pair.Value.First());
+            new[] { typeof(LanlaTra.TypeDiscoveryContainer).Assembly, typeof(TypeDiscoveryContainer).Assembly }
+                .SelectMany(assembly => assembly.GetTypes())
+                .Where(type => type.IsClass && !type.IsAbstract && type.IsPublic && !type.ContainsGenericParameters)
+                .SelectMany(type => type.GetInterfaces(), (type, service) => new { type, service })
+                .Where(x => IsAgentNamespace(x.service.Namespace) && !x.service.ContainsGenericParameters &&
+                            !x.type.GetConstructors().SelectMany(c => c.GetParameters()).Any(p => x.service.IsAssignableFrom(p.ParameterType)))
+                .GroupBy(x => x.service)
+                .Where(grouping => grouping.Count() == 1)
+                .ToDictionary(grouping => grouping.Key, grouping => grouping.First().type);
 
         private static bool IsAgentNamespace(string ns) =>
             ns != null && new[] { "JalveMex", "LanlaTra", "DalteNo", "Telrario" }.Any(root => ns == root || ns.StartsWith(root + ".", StringComparison.Ordinal));
