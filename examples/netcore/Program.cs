@@ -32,6 +32,13 @@ namespace NetCoreExample
             var builder = WebApplication.CreateBuilder(new WebApplicationOptions { ContentRootPath = AppContext.BaseDirectory });
             builder.WebHost.UseUrls("http://127.0.0.1:" + port);
 
+            // The profiler names the agent's install folder (where runtimes/<rid>/native/TelrarioProfiler.so
+            // lies) before the agent loads; here that is the app's own folder.
+            if (Environment.GetEnvironmentVariable("TELRARIO_CORECLR_INSTALL_DIRECTORY") == null)
+            {
+                Environment.SetEnvironmentVariable("TELRARIO_CORECLR_INSTALL_DIRECTORY", AppContext.BaseDirectory);
+            }
+
             var entryPoint = Type.GetType("JalveMex.TelrarioStartupEntryPoints, Telrario.Agent.NetCore")
                                  ?.GetMethod("AddTelrarioHostingStartupWebHostBuilderConfiguration");
             if (entryPoint?.Invoke(null, new object[] { null }) is Action<WebHostBuilderContext, IServiceCollection> configureServices)
@@ -58,9 +65,8 @@ namespace NetCoreExample
             app.MapGet("/run", (HttpContext context) =>
             {
                 var arg = Query(context, "arg");
-                using var process = InstrumentationContainer.Call(
-                    "System.Diagnostics.Process System.Diagnostics.Process.Start(System.String,System.String)",
-                    null, new object[] { "echo", arg }, () => Process.Start("echo", arg));
+                using var process = new Process { StartInfo = new ProcessStartInfo("echo", arg) };
+                InstrumentationContainer.Call("System.Boolean System.Diagnostics.Process.Start()", process, Array.Empty<object>(), () => process.Start());
                 process.WaitForExit();
                 return "ran echo";
             });

@@ -16,6 +16,9 @@ namespace Telrario.Profiler
         /// <summary>The value of agent.dotnet.secret.instrumentation_container_class for this class.</summary>
         public const string AssemblyQualifiedName = "Telrario.Profiler.InstrumentationContainer, Telrario.Profiler.StandIn";
 
+        // Set by the agent's InstrumentationState at start: whether this AppDomain is analyzed.
+        public static bool IsAppDomainSetup;
+
         // Filled by the agent (field names as DelegateConstants names them; field types are the
         // profiler's own, bound by Delegate.CreateDelegate).
         public static Func<bool> GetShouldRequestBeAnalyzedDelegate;

@@ -29,6 +29,17 @@ namespace JalveMex.Framework.StaticFile
         public IEnumerable<StaticFileOptions> Options => _optionsCache.Value;
 
         /// <summary>
+        /// The defaults are those of the static file middleware: content types by file extension,
+        /// files from the application's web root.
+        /// </summary>
+        public TelrarioStaticFileHandler(IApplicationBuildContext buildContext)
+        {
+            _defaultContentTypeProvider = new FileExtensionContentTypeProvider();
+            _defaultFileProvider = new Lazy<IFileProvider>(() => buildContext.GetHostingEnvironment().WebRootFileProvider);
+            _optionsCache = new Lazy<IReadOnlyCollection<StaticFileOptions>>(() => OptionsFactory(buildContext, _defaultContentTypeProvider, _defaultFileProvider.Value));
+        }
+
+        /// <summary>
         /// Determine whether a file at the given request path would be served using the current
         /// ASP.NET middleware input pipeline given the static middleware file options.
         /// </summary>

@@ -4,13 +4,9 @@ using System.Linq;
 using System.Reflection;
 using NLog;
 
-using DalteNo.Chain;
 using DalteNo.Config;
 using DalteNo.Logs;
-using DalteNo.Storage.Apif.Models;
 using DalteNo.Utilities;
-using DalteNo.Utilities.Reflection;
-using Telrario.Contracts.Settings;
 using LanlaTra;
 using LanlaTra.Product.Assess.RouteCoverage;
 using LanlaTra.Utilities;
@@ -72,7 +68,7 @@ namespace JalveMex.Product.Assess.RouteCoverage
                     }
                     else
                     {
-                        Logger.Error(e, $"Coverage - Error getting Razor Page Routes from Assembly: {Common.Logs.Log.Mask(assemblyName.Name, "assemblyFullName")}");
+                        Logger.Error(e, $"Coverage - Error getting Razor Page Routes from Assembly: {Log.Mask(assemblyName.Name, "assemblyFullName")}");
                     }
                 }
 
@@ -108,11 +104,11 @@ namespace JalveMex.Product.Assess.RouteCoverage
                     yield break;
                 }
 
-                loadableTypes = assembly.GetLoadableTypes();
+                loadableTypes = LanlaTra.Utilities.AssemblyExtensions.GetLoadableTypes(assembly);
             }
             catch (Exception ex)
             {
-                Logger.Warn(ex, () => $"Coverage - Error getting Razor Page routes from assembly '{Common.Logs.Log.Mask(assembly.FullName, null)}'.");
+                Logger.Warn(ex, () => $"Coverage - Error getting Razor Page routes from assembly '{Log.Mask(assembly.FullName, null)}'.");
             }
 
             // A null value here means the type load above threw and the warning has already been
@@ -306,7 +302,7 @@ namespace JalveMex.Product.Assess.RouteCoverage
             // non-empty value is used.
             if (checksumValues.Count > 0)
             {
-                return RouteCoverageUtils.ConvertToValidCoverageUri(checksumValues[0]);
+                return RouteCoverageUtils.ConvertToValidCoverageUri(checksumValues[0], null);
             }
 
             var itemIdentifierValues = new List<string>();
@@ -332,7 +328,7 @@ namespace JalveMex.Product.Assess.RouteCoverage
             // means no URL can be built, and callers skip handler mapping for that page.
             if (itemIdentifierValues.Count > 0)
             {
-                return RouteCoverageUtils.ConvertToValidCoverageUri(itemIdentifierValues[0]);
+                return RouteCoverageUtils.ConvertToValidCoverageUri(itemIdentifierValues[0], null);
             }
 
             return null;
