@@ -7,6 +7,7 @@ using DalteNo.Registries;
 using DalteNo.Telemetry;
 using DalteNo.Utilities;
 using DalteNo.Wrappers;
+using System.Linq;
 using Xunit;
 
 namespace Telrario.Agent.Tests.DalteNo
@@ -32,6 +33,20 @@ namespace Telrario.Agent.Tests.DalteNo
                 Assert.NotEmpty(container.Resolve<System.Collections.Generic.IEnumerable<IProcessingServer>>());
                 Assert.Same(container.Resolve<IConfiguration>(), container.Resolve<IConfiguration>());
             }
+        }
+
+        [Theory]
+        [InlineData(typeof(IProcessingServer))]
+        [InlineData(typeof(IBackgroundJob))]
+        public void The_assembly_scan_finds_the_same_DalteNo_jobs_as_the_DalteNo_registry_list(System.Type contract)
+        {
+            // The sensor registries register what the scan finds; an older copy of a DalteNo
+            // job or server left in the build would run beside the one DalteNo lists.
+            var scanned = global::LanlaTra.TypeDiscoveryContainer.ServiceImplementations[contract]
+                .Where(type => type.Namespace.StartsWith("DalteNo"));
+
+            Assert.Equal(global::DalteNo.TypeDiscoveryContainer.ServiceImplementations[contract].OrderBy(type => type.FullName),
+                         scanned.OrderBy(type => type.FullName));
         }
     }
 }
