@@ -1,5 +1,5 @@
 using DalteNo.CommonConfig;
-using DalteNo.IO;
+using DalteNo.Wrappers;
 using DalteNo.TeamServer;
 using DalteNo.TeamServerMessages;
 using System;

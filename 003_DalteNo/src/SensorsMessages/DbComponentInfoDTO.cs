@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using ProtoBuf;
+using LanlaTra.Model;
 using DalteNo.CommonConfig;
 using DalteNo.CommonConfig.Serialization;
 using DalteNo.TeamServerMessages;

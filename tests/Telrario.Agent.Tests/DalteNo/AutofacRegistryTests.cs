@@ -30,6 +30,7 @@ namespace Telrario.Agent.Tests.DalteNo
                 Assert.IsType<DirectoryWrap>(container.Resolve<IDirectoryWrap>());
                 Assert.IsType<ProfilerVersionProvider>(container.Resolve<IProfilerVersionProvider>());
                 Assert.IsType<ProcessingServerManager>(container.Resolve<IProcessingServerManager>());
+                Assert.IsType<PeriodicTimerEventScheduler>(container.Resolve<IPeriodicTimerEventScheduler>());
                 Assert.NotEmpty(container.Resolve<System.Collections.Generic.IEnumerable<IProcessingServer>>());
                 Assert.Same(container.Resolve<IConfiguration>(), container.Resolve<IConfiguration>());
             }

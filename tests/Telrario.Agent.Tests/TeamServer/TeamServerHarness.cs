@@ -15,7 +15,7 @@ using DalteNo.Configurations.Internals.ValueProviders;
 using DalteNo.Configurations.Internals.ValueSources;
 using DalteNo.Configurations.Utilities;
 using DalteNo.Configurations.Validation;
-using PeriodicTimerEventScheduler = DalteNo.IO.PeriodicTimerEventScheduler;
+using PeriodicTimerEventScheduler = DalteNo.Wrappers.PeriodicTimerEventScheduler;
 using DalteNo.Model;
 using DalteNo.TeamServerMessages;
 using DalteNo.Utilities;

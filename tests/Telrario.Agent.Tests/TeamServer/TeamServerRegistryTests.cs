@@ -32,7 +32,7 @@ namespace Telrario.Agent.Tests.TeamServer
             builder.RegisterInstance(harness.AgentLangUtil).As<IAgentLangUtil>();
             builder.RegisterInstance(harness.Archived).As<IAppArchivedHandler>();
             // What DalteNo's registries add in the agent's start.
-            builder.RegisterType<global::DalteNo.IO.PeriodicTimerEventScheduler>().As<IPeriodicTimerEventScheduler>();
+            builder.RegisterType<global::DalteNo.Wrappers.PeriodicTimerEventScheduler>().As<IPeriodicTimerEventScheduler>();
             builder.RegisterModule<TeamServerRegistry>();
             builder.RegisterModule<MediatorRegistry>();
             using var container = builder.Build();

@@ -1,5 +1,6 @@
 using System.Collections.Generic;
 using ProtoBuf;
+using LanlaTra.Model;
 
 namespace DalteNo.SensorsMessages
 {

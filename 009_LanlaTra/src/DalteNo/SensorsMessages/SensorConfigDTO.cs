@@ -1,4 +1,5 @@
 using ProtoBuf;
+using LanlaTra.Model;
 using DalteNo.CommonConfig.Serialization;
 
 namespace DalteNo.SensorsMessages

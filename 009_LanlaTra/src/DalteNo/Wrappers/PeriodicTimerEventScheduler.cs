@@ -2,7 +2,7 @@ using DalteNo.Utilities;
 using System;
 
 namespace DalteNo.Wrappers {
-	public class PeriodicTimerEventScheduler : IEventScheduler, IDisposable {
+	public class PeriodicTimerEventScheduler : IEventScheduler, IPeriodicTimerEventScheduler {
 		private int _intervalMs;
 		private PeriodicActionRunner _periodicActionRunner;
 		private bool _cancelled;

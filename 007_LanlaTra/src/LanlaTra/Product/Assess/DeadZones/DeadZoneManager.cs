@@ -1,6 +1,5 @@
 using System;
 using DalteNo.Logs;
-using DalteNo.Reflection;
 using LanlaTra.Model.Http;
 using NLog;
 

@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Reflection;
 using DalteNo.Extensions;
-using DalteNo.Reflection;
 using DalteNo.Wrappers;
 
 namespace LanlaTra.Utilities.Reflection.AzureFunctions

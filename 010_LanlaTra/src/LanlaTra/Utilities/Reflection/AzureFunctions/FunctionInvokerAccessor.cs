@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Reflection;
 using System.Threading.Tasks;
-using DalteNo.Reflection;
 
 namespace LanlaTra.Utilities.Reflection.AzureFunctions
 {

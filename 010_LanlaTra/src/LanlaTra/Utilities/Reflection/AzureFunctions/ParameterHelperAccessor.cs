@@ -1,6 +1,5 @@
 using System;
 using System.Reflection;
-using DalteNo.Reflection;
 
 namespace LanlaTra.Utilities.Reflection.AzureFunctions
 {
