@@ -41,13 +41,13 @@ namespace Telrario.Agent.Tests.DalteNo
         [InlineData(typeof(IBackgroundJob))]
         public void The_assembly_scan_finds_the_same_DalteNo_jobs_as_the_DalteNo_registry_list(System.Type contract)
         {
-            // The sensor registries register what the scan finds; an older copy of a DalteNo
-            // job or server left in the build would run beside the one DalteNo lists.
+            // The sensor registries register what the scan finds; a DalteNo job or server found
+            // there would run beside the one DalteNo's list (CommonRegistry) registers.
             var scanned = global::LanlaTra.TypeDiscoveryContainer.ServiceImplementations[contract]
                 .Where(type => type.Namespace.StartsWith("DalteNo"));
 
-            Assert.Equal(global::DalteNo.TypeDiscoveryContainer.ServiceImplementations[contract].OrderBy(type => type.FullName),
-                         scanned.OrderBy(type => type.FullName));
+            Assert.NotEmpty(global::DalteNo.TypeDiscoveryContainer.ServiceImplementations[contract]);
+            Assert.Empty(scanned);
         }
     }
 }

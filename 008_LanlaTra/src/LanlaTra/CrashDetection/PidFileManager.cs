@@ -102,7 +102,7 @@ namespace LanlaTra.CrashDetection
             catch (Exception ex)
             {
                 // This isn't a terribly consequential exception, this should never stop the agent from continuing execution
-                Logging.LogWarning(ex, $"Failed to write PID file '{_pidFilePath}'");
+                Logging.GlobalLogger.Warn(ex, $"Failed to write PID file '{_pidFilePath}'");
             }
         }
         
@@ -136,7 +136,7 @@ namespace LanlaTra.CrashDetection
             catch (Exception ex)
             {
                 // This isn't a terribly consequential exception, this should never stop the agent from continuing execution
-                Logging.LogWarning(ex, $"Failed to delete PID file '{_pidFilePath}'");
+                Logging.GlobalLogger.Warn(ex, $"Failed to delete PID file '{_pidFilePath}'");
             }
         }
         
@@ -171,7 +171,7 @@ namespace LanlaTra.CrashDetection
                 catch (Exception ex)
                 {
                     // This isn't a terribly consequential exception, this should never stop the agent from continuing execution
-                    Logging.LogWarning(ex, $"Failed to read orphaned PID file '{pidFilePath}'");
+                    Logging.GlobalLogger.Warn(ex, $"Failed to read orphaned PID file '{pidFilePath}'");
                     continue;
                 }
 
@@ -184,7 +184,7 @@ namespace LanlaTra.CrashDetection
                 catch (Exception ex)
                 {
                     // Unparseable files are left on disk and not reported.
-                    Logging.LogWarning(ex, $"Failed to deserialize orphaned PID file '{pidFilePath}'");
+                    Logging.GlobalLogger.Warn(ex, $"Failed to deserialize orphaned PID file '{pidFilePath}'");
                     continue;
                 }
 
@@ -212,7 +212,7 @@ namespace LanlaTra.CrashDetection
                 catch (Exception ex)
                 {
                     // This isn't a terribly consequential exception, this should never stop the agent from continuing execution
-                    Logging.LogWarning(ex, $"Failed to delete orphaned PID file '{pidFilePath}'");
+                    Logging.GlobalLogger.Warn(ex, $"Failed to delete orphaned PID file '{pidFilePath}'");
                 }
 
                 orphanedPidFiles.Add(pidFileInfo);

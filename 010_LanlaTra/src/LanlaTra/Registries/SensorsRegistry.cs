@@ -224,6 +224,8 @@ namespace LanlaTra.Registries
             builder.Register<Func<IList<ISensorPlugin>>>(r => () => r.Resolve<IEnumerable<ISensorPlugin>>().ToList())
                 .As<Func<IList<ISensorPlugin>>>();
 
+            // No tray service by default; a host with one registers its client after this.
+            builder.RegisterType<LanlaTra.Tray.NoOpTrayMessageClient>().As<LanlaTra.Tray.ITrayMessageClient>();
             builder.RegisterType<SensorsConfigurationChangeTracker>()
                 .As<ISensorsConfigurationChangeTracker>()
                 .SingleInstance();

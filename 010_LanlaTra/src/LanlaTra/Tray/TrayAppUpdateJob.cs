@@ -26,7 +26,7 @@ namespace LanlaTra.Tray
         private TrayAppUpdate _lastUpdate;
 
         /// <summary>
-        /// Ten seconds unless the configured interval below is positive.
+        /// Ten seconds unless the configured interval below is longer.
         /// </summary>
         public TimeSpan Interval { get; } = TimeSpan.FromSeconds(10);
 
@@ -43,9 +43,10 @@ namespace LanlaTra.Tray
             _trayAppUpdateMessageFactory = trayAppUpdateMessageFactory;
             _applicationActivityTracker = applicationActivityTracker;
             _messageClient = messageClient;
-            // A value of zero or less keeps the default interval.
+            // A value under ten seconds (the least a background job may run at; the internal
+            // default is five) keeps the default interval.
             var interval = config.GetIntValue("agent.dotnet.secret.remote_status_interval_ms");
-            if (interval > 0)
+            if (interval >= Interval.TotalMilliseconds)
             {
                 Interval = TimeSpan.FromMilliseconds(interval);
             }

@@ -32,7 +32,22 @@ namespace LanlaTra.Product.Assess
 
         public TimeSpan Interval { get; }
 
-        public string Name { get; }
+        public string Name { get; } = "SendPotentialControlsJob";
+
+        /// <summary>
+        /// Runs every minute unless the interval setting gives another. No profiler export for the
+        /// controls is known here, so the delegate stays null and each run logs that and returns.
+        /// </summary>
+        public SendPotentialControlsJob(IConfiguration config, ISensorsEnvironment sensorsEnvironment, ITeamServerCommunication teamServerCommunication)
+        {
+            _config = config;
+            _sensorsEnvironment = sensorsEnvironment;
+            _teamServerCommunication = teamServerCommunication;
+            var interval = config.GetIntValue("agent.dotnet.secret.potential_controls_interval_ms");
+            Interval = interval > 0 ? TimeSpan.FromMilliseconds(interval) : TimeSpan.FromMinutes(1);
+            UpdateState();
+            _config.ConfigChanged += OnConfigChanged;
+        }
 
         private void UpdateState()
         {
