@@ -18,7 +18,7 @@ namespace DalteNo.Registries
 			Registrator.Register<IFileWatcher, FileWatcherWrap>(container, setup: Setup.With(allowDisposableTransient: true));
             Registrator.Register<IProcess, ProcessWrap>(container);
             Registrator.Register<IRegistry, RegistryWrap>(container, Reuse.Singleton);
-            Registrator.Register<IThreadPool, ThreadPoolWrap>(container, Reuse.Singleton);
+            Registrator.Register<IThreadPoolWrap, ThreadPoolWrap>(container, Reuse.Singleton);
         }
     }
 }

@@ -49,5 +49,16 @@ namespace Telrario.Agent.Tests.DalteNo
             Assert.Equal(global::DalteNo.TypeDiscoveryContainer.ServiceImplementations[contract].OrderBy(type => type.FullName),
                          scanned.OrderBy(type => type.FullName));
         }
+
+        [Fact]
+        public void Every_default_the_DalteNo_registries_fall_back_to_implements_its_service()
+        {
+            // CommonRegistry registers these pairs as fallbacks; a pair whose class does not
+            // implement the service fails only when something first resolves it.
+            foreach (var pair in global::DalteNo.TypeDiscoveryContainer.DefaultServiceImplementations)
+            {
+                Assert.True(pair.Key.IsAssignableFrom(pair.Value), pair.Value + " is no " + pair.Key);
+            }
+        }
     }
 }

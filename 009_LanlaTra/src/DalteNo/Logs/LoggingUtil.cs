@@ -6,7 +6,7 @@ namespace DalteNo.Logs {
     /// <summary>
     /// Helper class for logging
     /// </summary>
-    public static class LoggingUtil {
+    public class LoggingUtil : ILoggingUtil {
 
         /// <summary>
         /// Generate the log file name using the initial name passed to it
@@ -85,6 +85,10 @@ namespace DalteNo.Logs {
                 Logging.LogEvent(ElroBex.Error, "Error getting Asp.NET Log Name - " + e.ToString());
             }
             return retValue;
+        }
+
+        string ILoggingUtil.GetAspNetName() {
+            return GetAspNetName();
         }
 
         /// <summary>

@@ -2,7 +2,7 @@ using Microsoft.Win32;
 using System;
 
 namespace DalteNo.Wrappers {
-	public class RegistryKeyWrap : IRegistryKey, IDisposable {
+	public class RegistryKeyWrap : IRegistryKey, IRegistryKeyWrap, IDisposable {
 		private RegistryKey rKey;
 		private bool m_disposed = false;
 		public RegistryKeyWrap(RegistryKey registryKey) {
@@ -21,6 +21,10 @@ namespace DalteNo.Wrappers {
 		/// A missing subkey yields a wrapper around null, so later calls on it throw.
 		/// </summary>
 		public IRegistryKey OpenSubKey(string keyName) {
+			return new RegistryKeyWrap(rKey.OpenSubKey(keyName));
+		}
+
+		IRegistryKeyWrap IRegistryKeyWrap.OpenSubKey(string keyName) {
 			return new RegistryKeyWrap(rKey.OpenSubKey(keyName));
 		}
 

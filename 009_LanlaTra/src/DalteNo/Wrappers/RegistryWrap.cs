@@ -4,7 +4,7 @@ using System;
 using System.Runtime.InteropServices;
 
 namespace DalteNo.Wrappers {
-	public class RegistryWrap : IRegistry {
+	public class RegistryWrap : IRegistry, IRegistryWrap {
 		/// <summary>
 		/// The registry exists only on Windows.
 		/// </summary>
@@ -55,6 +55,10 @@ namespace DalteNo.Wrappers {
 		/// Always relative to HKEY_LOCAL_MACHINE in the process's own registry view.
 		/// </summary>
 		public IRegistryKey GetKey(string keyName) {
+			return new RegistryKeyWrap(Registry.LocalMachine.OpenSubKey(keyName));
+		}
+
+		IRegistryKeyWrap IRegistryWrap.GetKey(string keyName) {
 			return new RegistryKeyWrap(Registry.LocalMachine.OpenSubKey(keyName));
 		}
 	}

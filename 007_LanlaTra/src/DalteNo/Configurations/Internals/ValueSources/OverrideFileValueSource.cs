@@ -12,7 +12,7 @@ namespace DalteNo.Configurations.Internals.ValueSources
     /// When no file is found or it fails to parse, the source stays empty and still reports itself
     /// initialized.
     /// </summary>
-    public class OverrideFileValueSource : ValueSource
+    public class OverrideFileValueSource : ValueSource, IOverrideFileValueSource
     {
         private static readonly ILogger Logger = NLogManager.CreateLogger(nameof(OverrideFileValueSource));
         private const string TelrarioEnvFileName = "telrario.override";
