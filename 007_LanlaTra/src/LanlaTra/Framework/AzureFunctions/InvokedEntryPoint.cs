@@ -1,6 +1,8 @@
 using System;
 using System.Linq;
 
+using JalveMex.Framework.AzureFunctions;
+
 namespace LanlaTra.Framework.AzureFunctions
 {
     /// <summary>

@@ -1,6 +1,8 @@
 using System;
 using System.Collections.Generic;
 
+using JalveMex.Framework.AzureFunctions;
+
 namespace LanlaTra.Framework.AzureFunctions
 {
     /// <summary>
@@ -9,11 +11,11 @@ namespace LanlaTra.Framework.AzureFunctions
     /// </summary>
     public class TriggerInfo : ITriggerInfo
     {
-        public AzureFunctionsTriggerType TriggerType { get; }
+        public JalveMex.Framework.AzureFunctions.AzureFunctionsTriggerType TriggerType { get; }
         public Attribute Attribute { get; }
         public IDictionary<string, string> Parameters { get; }
 
-        public TriggerInfo(AzureFunctionsTriggerType triggerType, Attribute attribute, IDictionary<string, string> parameters)
+        public TriggerInfo(JalveMex.Framework.AzureFunctions.AzureFunctionsTriggerType triggerType, Attribute attribute, IDictionary<string, string> parameters)
         {
             TriggerType = triggerType;
             Attribute = attribute;

@@ -7,7 +7,7 @@ namespace LanlaTra.Product.Inventory
 
     using static DalteNo.Logs.NLogManager;
 
-    public class TechnologyAction : IDataFlowAction
+    public class TechnologyAction : IDataflowAction
     {
         private static readonly NLog.ILogger Logger = CreateLogger("TechnologyAction");
 
@@ -21,7 +21,7 @@ namespace LanlaTra.Product.Inventory
             _requestContext = requestContext;
         }
 
-        public void Execute(ref DataFlowContext context)
+        public void Execute(ref DataflowContext context)
         {
             // With no current request there is nothing to attach the technology to, so the event
             // is dropped rather than queued.
@@ -34,8 +34,7 @@ namespace LanlaTra.Product.Inventory
             var technology = _rule.Name;
             // The framework is overwritten on every match, so the last technology rule to fire
             // decides it.
-            requestData.Activity.Framework = AppFrameworkMapper.MapFrameworkNameToType(technology);
-            requestData.Activity.AddTechnology(technology);
+            _requestContext.RequestActivity.SetPlatform(technology);
             Logger.Trace(() => $"Adding Technology Event for {technology}");
         }
     }

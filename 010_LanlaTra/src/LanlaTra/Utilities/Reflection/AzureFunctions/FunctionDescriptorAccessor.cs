@@ -63,7 +63,6 @@ namespace LanlaTra.Utilities.Reflection.AzureFunctions
         /// <summary>
         ///     Gets the underlying function instance.
         /// </summary>
-        [System.Diagnostics.CodeAnalysis.MemberNotNullWhenAttribute2(true, nameof(IsFullyBound))]
         public object Instance
         {
             get { return _instance; }
