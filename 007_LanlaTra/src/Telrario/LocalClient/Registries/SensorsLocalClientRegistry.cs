@@ -16,11 +16,11 @@ namespace Telrario.LocalClient.Registries
 		protected override void Load(ContainerBuilder builder)
 		{
 			// IMPORTANT registration order here matters for overriding certain implementations
-			builder.Register<ITeamServerConnectionStatus, LogConnectionStatusToCommunicationLog>();
+			builder.RegisterType<LogConnectionStatusToCommunicationLog>().As<ITeamServerConnectionStatus>();
 			// As the note above says, registration order decides which implementation wins. These
 			// fallback defaults apply only when nothing else supplies the service.
 			builder.RegisterFallbackDefaultImplementations(TypeDiscoveryContainer.DefaultServiceImplementations);
-			builder.Register<IBackgroundJob, LogCleanupJob>();
+			builder.RegisterType<LogCleanupJob>().As<IBackgroundJob>();
 		}
 	}
 }
