@@ -7,6 +7,7 @@ using DalteNo.Registries;
 using DalteNo.Telemetry;
 using DalteNo.Utilities;
 using DalteNo.Wrappers;
+using System.Linq;
 using Xunit;
 
 namespace Telrario.Agent.Tests.DalteNo
@@ -29,8 +30,34 @@ namespace Telrario.Agent.Tests.DalteNo
                 Assert.IsType<DirectoryWrap>(container.Resolve<IDirectoryWrap>());
                 Assert.IsType<ProfilerVersionProvider>(container.Resolve<IProfilerVersionProvider>());
                 Assert.IsType<ProcessingServerManager>(container.Resolve<IProcessingServerManager>());
+                Assert.IsType<PeriodicTimerEventScheduler>(container.Resolve<IPeriodicTimerEventScheduler>());
                 Assert.NotEmpty(container.Resolve<System.Collections.Generic.IEnumerable<IProcessingServer>>());
                 Assert.Same(container.Resolve<IConfiguration>(), container.Resolve<IConfiguration>());
+            }
+        }
+
+        [Theory]
+        [InlineData(typeof(IProcessingServer))]
+        [InlineData(typeof(IBackgroundJob))]
+        public void The_assembly_scan_finds_the_same_DalteNo_jobs_as_the_DalteNo_registry_list(System.Type contract)
+        {
+            // The sensor registries register what the scan finds; an older copy of a DalteNo
+            // job or server left in the build would run beside the one DalteNo lists.
+            var scanned = global::LanlaTra.TypeDiscoveryContainer.ServiceImplementations[contract]
+                .Where(type => type.Namespace.StartsWith("DalteNo"));
+
+            Assert.Equal(global::DalteNo.TypeDiscoveryContainer.ServiceImplementations[contract].OrderBy(type => type.FullName),
+                         scanned.OrderBy(type => type.FullName));
+        }
+
+        [Fact]
+        public void Every_default_the_DalteNo_registries_fall_back_to_implements_its_service()
+        {
+            // CommonRegistry registers these pairs as fallbacks; a pair whose class does not
+            // implement the service fails only when something first resolves it.
+            foreach (var pair in global::DalteNo.TypeDiscoveryContainer.DefaultServiceImplementations)
+            {
+                Assert.True(pair.Key.IsAssignableFrom(pair.Value), pair.Value + " is no " + pair.Key);
             }
         }
     }
