@@ -422,25 +422,24 @@ namespace LanlaTra.Sensors
 		{
 			var httpRequestDTM = new HttpRequestDTM
 			{
-				Headers = GetValuesWithMaskingApplied(_headers, dataMaskingManager, userInput, UserInputType.HEADER_VALUE),
+				Headers = GetValuesWithMaskingApplied(_headers, dataMaskingManager, userInput, UserInputType.HEADER),
 				Body = GetBodyWithMaskingApplied(dataMaskingManager, userInput),
 				Method = Method,
 				Port = Port,
 				Protocol = Protocol,
 				Uri = Uri,
-				NormalizedUri = UrlUtil.NormalizeURI(Uri),
+				StandardNormalizedUri = UrlUtil.NormalizeURI(Uri),
 				Querystring = GetQueryStringWithMaskingApplied(dataMaskingManager, userInput),
 				Parameters = GetValuesWithMaskingApplied(
 					_parameters, dataMaskingManager, userInput, UserInputType.PARAMETER_VALUE),
 				Version = Version,
 				ServerVersionInfo = "",
-				ContextPath = application.VirtualPath,
-				Framework = Activity.Framework
+				ContextPath = application.VirtualPath
 			};
 
 			// Application the observed route signature supplemental data if we have it
 			// SEN-225
-			if (Activity.SupplementalData.TryGetValue(
+			if (Activity.TryGetSupplementalData(
 					FindingProperties.ObservedRouteSignature,
 					out var observedRouteSignature))
 			{
@@ -483,7 +482,7 @@ namespace LanlaTra.Sensors
 				{
 					// Cookie headers are masked per cookie inside the value, not by header name
 					// like other headers.
-					if (valueType == UserInputType.HEADER_VALUE && string.Equals("Cookie", key, StringComparison.OrdinalIgnoreCase))
+					if (valueType == UserInputType.HEADER && string.Equals("Cookie", key, StringComparison.OrdinalIgnoreCase))
 					{
 						dictionary[key] = values.Select(x => GetCookieHeaderWithMaskingApplied(x, dataMaskingManager, userInput)).ToList();
 					}
@@ -540,7 +539,7 @@ namespace LanlaTra.Sensors
 			}
 			var context = new RequestContext(method, uri.Port, uri.Scheme, "1.1", uri.LocalPath, query, parameterList,
 				headerList, new ConcurrentDictionary<string, object>(),
-				RequestActivity.CreateActivity(method, uri.LocalPath), new ProtectContext(), new CsrfContext());
+				new RequestActivity(), new ProtectContext(), new CsrfContext());
 			return context;
 		}
 
