@@ -16,7 +16,7 @@ namespace LanlaTra.RouteCoverage
         private readonly IEnumerable<IRouteDiscoverer>
             _routeDiscoverers;
 
-        private readonly IThreadPool _threadPool;
+        private readonly IThreadPoolWrap _threadPool;
 
         public DateTime LastDiscoveredRouteTime { get; private set; } = DateTime.MinValue;
 
@@ -26,7 +26,7 @@ namespace LanlaTra.RouteCoverage
 
         private bool _initialized;
 
-        public RouteDiscoveryManager(IEnumerable<IRouteDiscoverer> routeDiscoverers, IThreadPool threadPool)
+        public RouteDiscoveryManager(IEnumerable<IRouteDiscoverer> routeDiscoverers, IThreadPoolWrap threadPool)
         {
             _routeDiscoverers = routeDiscoverers ?? new List<IRouteDiscoverer>();
             _threadPool = threadPool;
