@@ -22,6 +22,7 @@ namespace LanlaTra.Instrumentation.Tests
     /// agent's start builds the rule action map from the policy (ActionMapCreator) and EventControllerCommon
     /// fills those fields. The calls below are the ones the rewritten methods make.
     /// </summary>
+    [Collection("SensorContainer")]
     public class EventControllerCommonTests
     {
         /// <summary>
@@ -63,7 +64,7 @@ namespace LanlaTra.Instrumentation.Tests
             }
         }
 
-        private sealed class RecordingActionCreator : IDataflowActionCreator
+        internal sealed class RecordingActionCreator : IDataflowActionCreator
         {
             private readonly List<string> _events;
             private readonly IPropagatorScope _scope;
