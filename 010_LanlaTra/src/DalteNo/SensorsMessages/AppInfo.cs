@@ -2,6 +2,7 @@ using DalteNo.Configurations;
 using DalteNo.Logs;
 using System;
 using System.IO;
+using LanlaTra.Model;
 
 namespace DalteNo.SensorsMessages
 {
