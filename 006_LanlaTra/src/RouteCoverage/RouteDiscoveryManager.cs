@@ -4,6 +4,7 @@ using System.Linq;
 using DalteNo;
 using DalteNo.Config;
 using DalteNo.Logs;
+using DalteNo.Serialization;
 using DalteNo.TeamServerMessages.Details;
 using DalteNo.Utilities;
 using DalteNo.Wrappers;
@@ -15,7 +16,7 @@ namespace LanlaTra.RouteCoverage
         private readonly IEnumerable<IRouteDiscoverer>
             _routeDiscoverers;
 
-        private readonly IThreadPool _threadPool;
+        private readonly IThreadPoolWrap _threadPool;
 
         public DateTime LastDiscoveredRouteTime { get; private set; } = DateTime.MinValue;
 
@@ -25,7 +26,7 @@ namespace LanlaTra.RouteCoverage
 
         private bool _initialized;
 
-        public RouteDiscoveryManager(IEnumerable<IRouteDiscoverer> routeDiscoverers, IThreadPool threadPool)
+        public RouteDiscoveryManager(IEnumerable<IRouteDiscoverer> routeDiscoverers, IThreadPoolWrap threadPool)
         {
             _routeDiscoverers = routeDiscoverers ?? new List<IRouteDiscoverer>();
             _threadPool = threadPool;
@@ -54,8 +55,9 @@ namespace LanlaTra.RouteCoverage
         {
             try
             {
-                // A failing discoverer is logged and skipped; the others keep running.
-                analyzer.Init(AddRoutes);
+                // A failing discoverer is logged and skipped; the others keep running. The built
+                // discoverers hand DiscoveredRouteCallbackItems, kept here as route DTOs.
+                analyzer.Init(items => AddRoutes(items.Select(i => new RouteBasedCoverageDTM(i.Signature, i.Framework, i.Verb, i.Url))));
             }
             catch (Exception e)
             {
