@@ -58,11 +58,10 @@ namespace LanlaTra.Product.Assess.Tests
         {
             var builder = new ContainerBuilder().WithTelrarioConventions();
             builder.AddRegistry<CommonRegistry>().AddRegistry<ConfigurationRegistry>().AddRegistry<SensorsRegistry>();
-            // The host's registry gives its platform's request state and session cookie names.
+            // The host's registry gives its platform's request state, session cookie names and server headers.
             builder.RegisterType<AsyncLocalThreadDataContainer>().As<IThreadDataContainer>().SingleInstance();
             builder.RegisterType<AspNetSessionCookie>().As<ISessionCookieDetector>();
-            // No registry of the start registers it yet.
-            builder.RegisterType<TelrarioMiniProfilerSensorProvider>().As<ITelrarioMiniProfilerSensorProvider>();
+            builder.RegisterType<DoNothingServerHeadersProvider>().As<IServerHeadersProvider>();
             using var container = builder.Build();
 
             var findings = container.Resolve<IResponseAnalyzer>().Analyze(Response("", ("Set-Cookie", "ASP.NET_SessionId=abc123; path=/")));

@@ -1,4 +1,3 @@
-using System.Linq;
 using Autofac;
 using DalteNo;
 using DalteNo.Autofac;
@@ -76,7 +75,7 @@ namespace LanlaTra.Registries
             builder.RegisterTypesOf<IBodyRule>(TypeDiscoveryContainer.ServiceImplementations, type => type != typeof(ExclusionAwareBodyRule))
                 .As<IBodyRule>();
             builder.RegisterDecorator<ExclusionAwareBodyRule, IBodyRule>();
-            // The stored-XSS analyzer itself comes from the fallback defaults at the end. The caching
+            // The stored-XSS analyzer itself comes from the fallback defaults. The caching
             // wrapper then sits in front of every analysis.
             builder.RegisterDecorator<CachingStoredXssSqlAnalyzer, IStoredXssSqlAnalyzer>();
             // No dialect is built yet (the T-SQL one needs the generated T-SQL parser), and the scan
@@ -89,13 +88,6 @@ namespace LanlaTra.Registries
             // between consumers.
             builder.RegisterType<DefaultEvaluatorObjectFilter>().As<IEvaluatorObjectFilter>();
             builder.RegisterType<DefaultTraceMapKeyAdapter>().As<IEvaluatorTraceMapKeyAdapter>();
-            // Every other Assess contract with one implementation (decorators aside) falls back to it,
-            // as the default map of the older TypeDiscoveryContainer listed them.
-            builder.RegisterFallbackDefaultImplementations(TypeDiscoveryContainer.ServiceImplementations
-                .Where(x => x.Key.Namespace != null && (x.Key.Namespace.StartsWith("LanlaTra.Assess") || x.Key.Namespace.StartsWith("LanlaTra.Product.Assess")))
-                .Select(x => (Service: x.Key, Types: x.Value.Where(t => !t.GetConstructors().SelectMany(c => c.GetParameters()).Any(p => x.Key.IsAssignableFrom(p.ParameterType))).ToList()))
-                .Where(x => x.Types.Count == 1)
-                .ToDictionary(x => x.Service, x => x.Types[0]));
         }
     }
 }

@@ -41,13 +41,6 @@ using LanlaTra.Product.Protect.Rules.Deserialization;
 using LanlaTra.Product.Protect.Rules.MethodTampering;
 using LanlaTra.Product.Protect.Rules.PathTraversal;
 using LanlaTra.Product.Protect.Rules.SqlInjection;
-using LanlaTra.Product.Protect.Rules.SqlInjection.Semantic;
-using LanlaTra.Product.Protect.MethodEventHandlers;
-using LanlaTra.Product.Shared.Antlr;
-using LanlaTra.Model.Http;
-using LanlaTra.Product.Inventory.Database;
-using LanlaTra.Telemetry.Data;
-using ISearcherSettingsLoader = DalteNo.Protect.Resources.ISearcherSettingsLoader;
 using LanlaTra.Product.Protect.Rules.UnsafeFileUpload;
 using LanlaTra.Product.Protect.Rules.Xss;
 using LanlaTra.Product.Protect.Rules.Xxe;
@@ -114,28 +107,6 @@ namespace LanlaTra.Registries
             builder.RegisterType<ProtectFeaturesEvaluator>()
                 .As<IProtectFeaturesEvaluator>()
                 .SingleInstance();
-            // The protect services with one implementation each, which nothing else registers
-            // (the fallback default map lists none of them); no lifetime set, as a fallback has none.
-            builder.RegisterType<ProtectSampleRecorder>().As<IProtectSampleRecorder>();
-            builder.RegisterType<ProtectDataSanitizer>().As<IProtectDataSanitizer>();
-            builder.RegisterType<RuleExclusionManager>().As<IRuleExclusionManager>();
-            builder.RegisterType<SearcherSettingsLoader>().As<ISearcherSettingsLoader>();
-            builder.RegisterType<BotBlockingHandler>().As<IBotBlockingHandler>();
-            builder.RegisterType<IpDenylistHandler>().As<IIpDenylistHandler>();
-            builder.RegisterType<VirtualPatchHandler>().As<IVirtualPatchHandler>();
-            builder.RegisterType<ProcessStartInfoHelper>().As<IProcessStartInfoHelper>();
-            builder.RegisterType<ExecuteSemanticAnalysisDecider>().As<IExecuteSemanticAnalysisDecider>();
-            builder.RegisterType<SemanticSqlAnalyzer>().As<ISemanticSqlAnalyzer>();
-            builder.RegisterType<WrappedInputTracingProtectRuleFactory>().As<IWrappedInputTracingProtectRuleFactory>();
-            // Services the protect manager, its rules and sample recorder reach, one implementation
-            // each, that nothing else registers.
-            builder.RegisterType<TelrarioMiniProfilerSensorProvider>().As<ITelrarioMiniProfilerSensorProvider>();
-            builder.RegisterType<ParseTreeWalkerMultiplexer>().As<IParseTreeWalkerMultiplexer>();
-            builder.RegisterType<RequestDataConverter>().As<IRequestDataConverter>();
-            builder.RegisterType<DatabaseComponentBuilder>().As<IDatabaseComponentBuilder>();
-            builder.RegisterType<AppFrameworkVersionTracker>().As<IAppFrameworkVersionTracker>();
-            builder.RegisterType<AssemblyVersionFinder>().As<IAssemblyVersionFinder>();
-            builder.RegisterType<ConvertBytesToString>().As<IConvertBytesToString>();
             builder.RegisterType<XmlTextReaderImplReflector>()
                 .As<IXmlTextReaderImplReflector>()
                 .SingleInstance();
