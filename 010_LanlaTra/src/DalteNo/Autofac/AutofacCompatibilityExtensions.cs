@@ -47,29 +47,4 @@ namespace DalteNo.Autofac
     {
         public DoNotAutoRegisterAttribute() { }
     }
-
-    public class ScopeFactory : IScopeFactory
-    {
-        private readonly global::Autofac.IContainer _container;
-        public ScopeFactory(global::Autofac.IContainer container) => _container = container;
-
-        /// <summary>
-        /// The key argument plays no part here. Every call begins a new child lifetime scope of the
-        /// root container.
-        /// </summary>
-        public IScope Create(object key = null) => new Scope(_container.BeginLifetimeScope());
-
-        private class Scope : IScope
-        {
-            private readonly global::Autofac.ILifetimeScope _lifetime;
-
-            public Scope(global::Autofac.ILifetimeScope lifetime) => _lifetime = lifetime;
-
-            /// <summary>
-            /// Instances resolved here follow the lifetime rules of this child scope, not those of
-            /// the root container.
-            /// </summary>
-            public T Resolve<T>() => _lifetime.Resolve<T>();
-        }
-    }
 }
