@@ -30,17 +30,16 @@ namespace LanlaTra
         /// <summary>
         /// Built once from every concrete LanlaTra class in this assembly (DalteNo, the server
         /// clients and the local client list their own). A class is listed under each interface it
-        /// implements, inherited ones included. A contract of this assembly with no concrete
-        /// implementation built (the T-SQL dialects stay out) gets an empty set.
+        /// implements, inherited ones included. Contracts with no concrete implementation get no
+        /// key.
         /// </summary>
         public static IReadOnlyDictionary<Type, IReadOnlyCollection<Type>> ServiceImplementations { get; } =
             typeof(TypeDiscoveryContainer).Assembly.GetTypes()
                 .Where(type => type.IsClass && !type.IsAbstract && type.Namespace != null && type.Namespace.StartsWith("LanlaTra"))
                 .SelectMany(type => type.GetInterfaces(), (type, service) => new { type, service })
-                .Concat(typeof(TypeDiscoveryContainer).Assembly.GetTypes().Where(type => type.IsInterface).Select(service => new { type = (Type)null, service }))
                 .GroupBy(types => types.service)
                 .ToDictionary(
                     grouping => grouping.Key,
-                    grouping => (IReadOnlyCollection<Type>)grouping.Where(x => x.type != null).Select(x => x.type).ToList());
+                    grouping => (IReadOnlyCollection<Type>)grouping.Select(x => x.type).ToList());
     }
 }
