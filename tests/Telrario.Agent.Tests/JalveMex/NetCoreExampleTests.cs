@@ -1,0 +1,110 @@
+using System;
+using System.IO;
+using System.Linq;
+using System.Net.Http;
+using System.Text.Json.Nodes;
+using System.Threading;
+using Microsoft.AspNetCore.Builder;
+using Telrario.Agent.Tests.TeamServer;
+using Telrario.Profiler;
+using Xunit;
+
+namespace JalveMex.Tests
+{
+    /// <summary>
+    /// The ASP.NET Core example (examples/netcore) started in-process as its Main starts it: its
+    /// host builder calls TelrarioStartupEntryPoints, the agent's settings (TELRARIO_CONFIG_PATH)
+    /// point at the TeamServer stand-in, and the profiler's part comes from stubs/Profiler.
+    /// The agent starts once per process, so the tests share one app.
+    /// </summary>
+    public sealed class NetCoreExampleFixture : IDisposable
+    {
+        public NetCoreExampleFixture()
+        {
+            // The application's protect rules come from the server: command injection in blocking mode.
+            Server = new TeamServerHarness(
+                s => s["applicationSettings"]["settings"]["defend"]["protectionRules"] = new JsonArray(new JsonObject { ["id"] = "cmd-injection", ["mode"] = "BLOCKING" }),
+                "application:\n  name: NetCoreExample\nserver:\n  name: example-server\n" +
+                "agent:\n  dotnet:\n    secret:\n      instrumentation_container_class: " + InstrumentationContainer.AssemblyQualifiedName + "\n" +
+                "assess:\n  enable: true\nprotect:\n  enable: true\n");
+            Environment.SetEnvironmentVariable("TELRARIO_CONFIG_PATH", Path.Combine(Path.GetDirectoryName(Server.MessagesDirectory), "telrario_security.yaml"));
+            App = NetCoreExample.Program.Build(0);
+            App.StartAsync().GetAwaiter().GetResult();
+            Client = new HttpClient { BaseAddress = new Uri(App.Urls.First()) };
+        }
+
+        public TeamServerHarness Server { get; }
+
+        public WebApplication App { get; }
+
+        public HttpClient Client { get; }
+
+        /// <summary>Waits until the stand-in has received a message whose path ends so.</summary>
+        public bool Received(string pathEnd, Func<System.Text.Json.Nodes.JsonObject, bool> match = null)
+        {
+            for (var i = 0; i < 100; i++)
+            {
+                if (Server.Messages(pathEnd).Any(m => match == null || match(m)))
+                {
+                    return true;
+                }
+
+                Thread.Sleep(200);
+            }
+
+            return false;
+        }
+
+        public void Dispose()
+        {
+            Client.Dispose();
+            App.StopAsync().GetAwaiter().GetResult();
+            Server.Dispose();
+            Environment.SetEnvironmentVariable("TELRARIO_CONFIG_PATH", null);
+        }
+    }
+
+    [Collection("environment")]
+    public class NetCoreExampleTests : IClassFixture<NetCoreExampleFixture>
+    {
+        private readonly NetCoreExampleFixture _app;
+
+        // The agent's start fails in ComponentInitializer until three small mends land in other
+        // areas; with them all three tests pass.
+        private const string WaitsOn = "waits on: assess - 006 HashAlgorithmCreateTriggerEvaluator to implement the Product-era IHashAlgorithmCreateTriggerEvaluator; " +
+            "instr - PathTraversalSignatureSet yields the FileInfo..ctor(String) hook twice on .NET Core (ProtectEventController throws on the duplicate); " +
+            "protect - SafeHeaderChecker has no constructor creating its validators";
+
+        public NetCoreExampleTests(NetCoreExampleFixture app) => _app = app;
+
+        [Fact(Skip = WaitsOn)]
+        public void The_application_reaches_the_stand_in()
+        {
+            Assert.Equal("x", _app.Client.GetStringAsync("/sql?name=x").Result.Split('\'')[1]);
+
+            Assert.True(_app.Received("/api/ng/servers"), "server startup");
+            Assert.True(_app.Received("/applications/create"), "application create");
+        }
+    
+        [Fact(Skip = WaitsOn)]
+        public void Tainted_input_reaching_the_sql_command_gives_a_finding()
+        {
+            _app.Client.GetStringAsync("/sql?name=tainted").Wait();
+
+            Assert.True(_app.Received("/traces", m => m.ToJsonString().Contains("sql-injection")), "sql-injection trace");
+        }
+    
+        [Fact(Skip = WaitsOn)]
+        public void An_attack_input_is_blocked_in_blocking_mode()
+        {
+            var safe = _app.Client.GetAsync("/run?arg=hello").Result;
+            var attack = _app.Client.GetAsync("/run?arg=" + Uri.EscapeDataString("hello; cat /etc/passwd")).Result;
+
+            // The protect hook throws AttackBlockedException before the process starts; the agent
+            // lets it end the request.
+            Assert.Equal("ran echo", safe.Content.ReadAsStringAsync().Result);
+            Assert.Equal(System.Net.HttpStatusCode.InternalServerError, attack.StatusCode);
+            Assert.DoesNotContain("ran echo", attack.Content.ReadAsStringAsync().Result);
+        }
+    }
+}
