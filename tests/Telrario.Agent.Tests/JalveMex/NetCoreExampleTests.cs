@@ -84,6 +84,8 @@ namespace JalveMex.Tests
 
             Assert.True(_app.Received("/api/ng/servers"), "server startup");
             Assert.True(_app.Received("/applications/create"), "application create");
+            Assert.True(_app.Received("/observed"), "observed routes");
+            Assert.True(_app.Received("/update/application", m => m.ToJsonString().Contains("libraries")), "libraries");
         }
     
         [Fact(Skip = WaitsOn)]

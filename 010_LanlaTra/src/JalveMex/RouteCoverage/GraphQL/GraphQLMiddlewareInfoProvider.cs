@@ -1,7 +1,7 @@
 using System;
 using System.Linq;
 using System.Collections.Generic;
-using Telrario.Assess.NET;
+using JalveMex.Product.Assess.RouteCoverage.GraphQL;
 using JalveMex.Reflection;
 using Microsoft.AspNetCore.Http;
 using DalteNo.Logs;
@@ -54,7 +54,7 @@ namespace JalveMex.RouteCoverage.GraphQL
 
             // Scanning before the first request is skipped; the null result lets the caller tell
             // "not ready" from "none found".
-            if (context.HasFirstRequest == false)
+            if (context.HasApplicationStarted == false)
             {
 
                 Logger.Debug("The IApplicationBuildContext has not had the first request.");
@@ -62,7 +62,7 @@ namespace JalveMex.RouteCoverage.GraphQL
             }
 
             var applicationBuilderAccessor =
-                this._middlewareComponentsAccessorFactory.Create(context.ApplicationBuilder);
+                context.GetMiddlewareComponentsAccessor();
 
             if (applicationBuilderAccessor.IsFullyBound == false)
             {

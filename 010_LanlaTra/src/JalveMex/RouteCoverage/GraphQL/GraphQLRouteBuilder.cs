@@ -1,7 +1,7 @@
 using System.Collections.Generic;
 using System.Linq;
 using System.Text;
-using Telrario.Assess.NET;
+using JalveMex.Product.Assess.RouteCoverage.GraphQL;
 using DalteNo.Logs;
 using JalveMex.Reflection.GraphQL;
 using NLog;

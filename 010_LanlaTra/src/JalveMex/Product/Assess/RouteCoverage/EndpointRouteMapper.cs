@@ -18,7 +18,7 @@ namespace JalveMex.Product.Assess.RouteCoverage
 {
     public class EndpointRouteMapper : IEndpointRouteMapper
     {
-        private static readonly ILogger Logger = Common.Logs.NLogManager.CreateLogger("EndpointRouteMapper");
+        private static readonly ILogger Logger = DalteNo.Logs.NLogManager.CreateLogger("EndpointRouteMapper");
         private readonly IRouteOptionsEndpointDataSourceAccessorFactory _routeOptionsEndpointDataSourceAccessorFactory;
         private readonly IMvcNetCoreRouteMapper _descriptionToRouteMapper;
         private readonly IMvcRouteTemplateNormalizer _mvcRouteTemplateNormalizer;

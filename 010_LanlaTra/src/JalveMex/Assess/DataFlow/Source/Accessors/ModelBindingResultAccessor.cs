@@ -2,7 +2,7 @@ using System;
 using System.Reflection;
 using LanlaTra;
 using LanlaTra.Model;
-using LanlaTra.Reflection;
+using LanlaTra.Utilities.Reflection;
 using Microsoft.AspNetCore.Mvc.Formatters;
 
 namespace JalveMex.Assess.DataFlow.Source.Accessors
