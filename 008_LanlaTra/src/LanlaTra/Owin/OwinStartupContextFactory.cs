@@ -3,7 +3,7 @@ using System.IO;
 using System.Linq;
 using System.Reflection;
 using DalteNo;
-using LanlaTra.Owin.Reflection;
+using EvraRel.Reflection;
 
 namespace LanlaTra.Owin
 {

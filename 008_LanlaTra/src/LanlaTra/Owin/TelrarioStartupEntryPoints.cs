@@ -1,18 +1,20 @@
-using DryIoc;
-using Telrario.TeamServer4.Registries;
+using Autofac;
+using Telrario.TeamServer.Registries;
 using System;
 using System.Collections.Generic;
-using LanlaTra.Owin.Factories;
-using LanlaTra.Owin.Hosting;
-using LanlaTra.Owin.Reflection;
+using LanlaTra.Owin.Framework;
+using LanlaTra.Owin.Framework.Factories;
+using LanlaTra.Owin.Instrumentation.DiagnosticTimings;
+using EvraRel.Reflection;
 using LanlaTra.Owin.Registries;
 using DalteNo;
-using LanlaTraNetFramework.Registries;
-using Telrario.LocalClient.Registries;
+using LanlaTraNetFramework.Logs;
+using LanlaTra.AspNet.Registries;
 using LanlaTra.Registries;
-using LanlaTra.Owin.Extensions;
+using DalteNo.Autofac;
+using DalteNo.Registries;
 using DalteNo.Configurations;
-using DalteNo.DryIoc.Extensions;
+using DalteNo.Logs;
 
 namespace LanlaTra.Owin
 {
@@ -54,12 +56,12 @@ namespace LanlaTra.Owin
 			BuildOutcome<TelrarioOwinHost> builderOutcome = TelrarioHostBuilder.InitializeOnce<TelrarioOwinHost>(
 				(container) =>
 				{
-					container.RegisterDelegate(resolverContext => context);
+					container.Register(resolverContext => context);
 
 					// A factory is registered rather than the accessor itself, so consumers read
 					// the static field when they invoke it instead of capturing its value at
 					// registration time.
-					container.RegisterDelegate(resolverContext =>
+					container.Register(resolverContext =>
 					{
 						return new Func<HttpConfigurationAccessor>(() =>
 						{
@@ -70,22 +72,21 @@ namespace LanlaTra.Owin
 					container.AddRegistry<CommonRegistry>()
 						.AddRegistry<ConfigurationRegistry>()
 						.AddRegistry<SensorsRegistry>()
-						.AddRegistry<SqlSemanticAnalysisRegistry>()
-						.AddRegistry<SensorsLocalClientRegistry>()
+						.AddRegistry<SemanticSqlAnalysisRegistry>()
 						.AddRegistry<MessageClientRegistry>()
-						.AddRegistry<SensorsTeamServerRegistry>()
-						.AddRegistry<SensorsNetFrameworkRegistry>()
+						.AddRegistry<TeamServerRegistry>()
 						.AddRegistry<OwinRegistry>()
 						.AddRegistry<OwinAssessRegistry>()
 						.AddRegistry<OwinProtectRegistry>()
-						.AddRegistry<MediatorRegistry>();
-				});
+						.AddRegistry<MediatorRegistry>()
+						.AddRegistry<TelemetryRegistry>();
+				}, LogCatastrophicError);
 
 			// On a failed build no middleware is inserted and the application runs without
 			// protection.
 			if (builderOutcome.Success)
 			{
-				TelrarioOwinMiddleware middleware = builderOutcome.Host.CreateMiddleware();
+				WrappedTelrarioOwinMiddleware middleware = builderOutcome.Host.CreateMiddleware(httpConfigurationInstance);
 				// OWIN middleware shape: given the next step, return a step that takes the
 				// environment dictionary; the single middleware instance is shared by every
 				// request.
@@ -102,6 +103,12 @@ namespace LanlaTra.Owin
 				// Make sure we run first in the chain to collect the timing for the request
 				appBuilderAccessor.Middleware.Insert(0, middlewareTuple);
 			}
+		}
+
+		private static void LogCatastrophicError(string errorMessage)
+		{
+			// Writes to the event log because this runs when normal logging may not be available.
+			new EventLogger().LogEvent(ElroBex.Error, errorMessage);
 		}
 	}
 }

@@ -1,5 +1,6 @@
 using System;
 using System.Reflection;
+using LanlaTra.Utilities.Reflection;
 
 namespace EvraRel.Reflection
 {

@@ -1,4 +1,4 @@
-using LanlaTra.Owin.Reflection;
+using EvraRel.Reflection;
 
 namespace LanlaTra.Owin.Framework
 {

@@ -37,7 +37,7 @@ namespace LanlaTra.Owin.Framework
         private bool _useSamplingSettings = false;
         private ResponseCaptureDecision _defaultCaptureDecision = NoAnalysisDecision;
 
-        public OwinRequestAnalysisDecider(IConfiguration config, RequestSampling sampling, Product.Shared.Exclusions.IExclusionManager exclusionManager)
+        public OwinRequestAnalysisDecider(IConfiguration config, RequestSampling sampling, LanlaTra.Product.Shared.Exclusions.IExclusionManager exclusionManager)
         {
             _config = config;
 
@@ -230,18 +230,18 @@ namespace LanlaTra.Owin.Framework
         {
             if (!string.IsNullOrEmpty(path))
             {
-                if (_assessEnabled && IsPathExcluded(path, Product.Shared.Exclusions.ExclusionMode.Assess))
+                if (_assessEnabled && IsPathExcluded(path, LanlaTra.Product.Shared.Exclusions.ExclusionMode.Assess))
                 {
-                    if (_protectEnabled == false || (_protectEnabled == true && IsPathExcluded(path, Product.Shared.Exclusions.ExclusionMode.Protect)))
+                    if (_protectEnabled == false || (_protectEnabled == true && IsPathExcluded(path, LanlaTra.Product.Shared.Exclusions.ExclusionMode.Protect)))
                     {
                         Logger.Trace(() => $"ResponseData will not be collected for:{path} (matched exclusion)");
                         return true;
                     }
                 }
 
-                if (_protectEnabled == true && IsPathExcluded(path, Product.Shared.Exclusions.ExclusionMode.Protect))
+                if (_protectEnabled == true && IsPathExcluded(path, LanlaTra.Product.Shared.Exclusions.ExclusionMode.Protect))
                 {
-                    if (_assessEnabled == false || IsPathExcluded(path, Product.Shared.Exclusions.ExclusionMode.Assess))
+                    if (_assessEnabled == false || IsPathExcluded(path, LanlaTra.Product.Shared.Exclusions.ExclusionMode.Assess))
                     {
                         Logger.Trace(() => $"ResponseData will not be collected for:{path} (matched exclusion)");
                         return true;
@@ -259,7 +259,7 @@ namespace LanlaTra.Owin.Framework
         /// <param name="path"> The path to check.</param>
         /// <param name="mode">The mode to check.</param>
         /// <returns>True, if the path is excluded for this mode. False, otherwise.</returns>
-        private bool IsPathExcluded(string path, Product.Shared.Exclusions.ExclusionMode mode)
+        private bool IsPathExcluded(string path, LanlaTra.Product.Shared.Exclusions.ExclusionMode mode)
         {
             if (_exclusionManager == null)
                 return false;

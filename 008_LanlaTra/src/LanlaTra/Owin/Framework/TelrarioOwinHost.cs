@@ -6,20 +6,17 @@ namespace LanlaTra.Owin.Framework
     using DalteNo.Configurations;
     using DalteNo.Configurations.Internals.Helpers;
     using DalteNo.Logs;
-    using DalteNo.Reporting.Events;
-    using DalteNo.Settings;
     using DalteNo.Utilities;
     using LanlaTra.Instrumentation.Profiler;
-    using LanlaTra.Instrumentation.Runtime;
     using LanlaTra.Model;
-    using LanlaTra.Owin.Framework.Guard;
     using LanlaTra.Owin.Instrumentation.DiagnosticTimings;
-    using LanlaTra.Owin.Reflection;
+    using EvraRel.Reflection;
     using LanlaTra.Startup;
     using LanlaTra.Startup.Platform.Server;
     using LanlaTra.Utilities;
     using System;
     using NLog;
+    using ICatPrinter = LanlaTra.Utilities.ICatPrinter;
 
     /// <summary>
     /// A specalization of TelrarioOverlord which controls the installation of overlord from the perspective of an
@@ -32,8 +29,6 @@ namespace LanlaTra.Owin.Framework
         /// One static logger is shared by every host instance.
         /// </summary>
         private static readonly ILogger Logger = NLogManager.CreateLogger("TelrarioOwinHost");
-
-        private readonly OwinExceptionHandlerInterceptor _exceptionHandlerInterceptor;
 
         private readonly IScopeFactory _scopeFactory;
 
@@ -51,7 +46,6 @@ namespace LanlaTra.Owin.Framework
         /// <param name="loggingUtil"></param>
         /// <param name="catPrinter"></param>
         /// <param name="scopeFactory"></param>
-        /// <param name="exceptionHandlerInterceptor"></param>
         /// <param name="sensorsInitializer"></param>
         /// <param name="runtimeUtil"></param>
         /// <param name="instrumentationState"></param>
@@ -69,7 +63,6 @@ namespace LanlaTra.Owin.Framework
                                 IRuntimeUtil runtimeUtil,
                                 INetFrameworkVersionProvider netFrameworkVersionProvider,
                                 IProfilerVersionProvider profilerVersionProvider,
-                                OwinExceptionHandlerInterceptor exceptionHandlerInterceptor,
                                 ICatPrinter catPrinter,
                                 IScopeFactory scopeFactory,
                                 Lazy<ISensorsInitializer> sensorsInitializer,
@@ -94,7 +87,6 @@ namespace LanlaTra.Owin.Framework
                     serverPathFactory,
                     configurationReporter)
         {
-            _exceptionHandlerInterceptor = exceptionHandlerInterceptor;
             _scopeFactory = scopeFactory;
             _frameworkVersionParser = frameworkVersionParser;
             _catPrinter = catPrinter;
@@ -162,15 +154,6 @@ namespace LanlaTra.Owin.Framework
             // its own scope, so each middleware gets its own build context.
             scope.Resolve<IApplicationBuildContext>().InitializeFromApplication(httpConfigurationAccessor);
             return scope.Resolve<WrappedTelrarioOwinMiddleware>();
-        }
-
-        /// <summary>
-        /// Applies the Exception Interceptor to the Request Handler
-        /// </summary>
-        /// <param name="httpConfigurationAccessor"></param>
-        public void ApplyExceptionInterception(HttpConfigurationAccessor httpConfigurationAccessor)
-        {
-            _exceptionHandlerInterceptor.ApplyInterceptor(httpConfigurationAccessor);
         }
 
         /// <summary>

@@ -6,10 +6,8 @@ using System.Linq;
 using System.Threading.Tasks;
 using DalteNo.Configurations;
 using DalteNo.Logs;
-using LanlaTra.Event;
 using LanlaTra.Instrumentation.DiagnosticTimings;
 using LanlaTra.Model;
-using LanlaTra.Model.Analysis;
 using LanlaTra.Model.Http;
 using LanlaTra.Owin.Product.Assess;
 using LanlaTra.Owin.Product.Protect;
@@ -243,7 +241,7 @@ namespace LanlaTra.Owin.Framework
             // Falls back to 0 when the server reports no local port.
             var port = httpRequest.LocalPort ?? 0;
             var scheme = httpRequest.Scheme;
-            var version = httpRequest.Protocol.GetVersionFromServerProtocol();
+            var version = RequestDataExtensions.GetVersionFromServerProtocol(httpRequest.Protocol);
 
             // Drops the leading "?". For example, "?a=1&b=2" is stored as "a=1&b=2", and a missing
             // query string is stored as "".

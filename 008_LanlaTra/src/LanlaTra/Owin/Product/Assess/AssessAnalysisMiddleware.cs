@@ -8,6 +8,7 @@ using LanlaTra.Owin.Framework.Factories;
 using LanlaTra.Owin.Product.Assess.Dataflow.Source;
 using LanlaTra.Product.Assess;
 using LanlaTra.Product.Assess.Reporting;
+using LanlaTra.Assess.Reporting.Conversion;
 using LanlaTra.Product.Assess.Reporting.Conversion;
 using LanlaTra.Product.Assess.ResponseAnalysis;
 using LanlaTra.Startup.Platform;

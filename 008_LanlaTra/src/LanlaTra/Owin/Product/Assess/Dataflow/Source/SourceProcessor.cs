@@ -5,6 +5,7 @@ using DalteNo.Policy.Dataflow;
 using LanlaTra.Instrumentation;
 using LanlaTra.Instrumentation.Policy.Dataflow;
 using LanlaTra.Model.Trace;
+using SourceRule = LanlaTra.Instrumentation.Policy.Dataflow.SourceRule;
 using LanlaTra.Product.Assess.Dataflow.Source.Creation;
 using Microsoft.Owin;
 using NLog;
@@ -43,7 +44,7 @@ namespace LanlaTra.Owin.Product.Assess.Dataflow.Source
 
 		private void ProcessPath(IOwinRequest httpRequest)
 		{
-			var dataflowContext = new DataflowContext(null, httpRequest);
+			var dataflowContext = new DataflowContext(null, httpRequest, null, null);
 
 			var pathBase = httpRequest.PathBase;
 			// Only PathBase and Path get the safe-redirect prefix tag. The query string below is
@@ -59,7 +60,7 @@ namespace LanlaTra.Owin.Product.Assess.Dataflow.Source
 
 		private void ProcessQueryCollection(IOwinRequest httpRequest)
 		{
-			var dataflowContext = new DataflowContext(null, httpRequest);
+			var dataflowContext = new DataflowContext(null, httpRequest, null, null);
 
 			var dict = httpRequest.Query;
 			if (dict == null)
@@ -85,7 +86,7 @@ namespace LanlaTra.Owin.Product.Assess.Dataflow.Source
 
 		private void ProcessHeaders(IOwinRequest httpRequest)
 		{
-			var dataflowContext = new DataflowContext(null, httpRequest);
+			var dataflowContext = new DataflowContext(null, httpRequest, null, null);
 
 			var headers = httpRequest.Headers;
 			if (headers == null)
@@ -136,7 +137,7 @@ namespace LanlaTra.Owin.Product.Assess.Dataflow.Source
 
 		private void ProcessCookies(IOwinRequest httpRequest)
 		{
-			var dataflowContext = new DataflowContext(null, httpRequest);
+			var dataflowContext = new DataflowContext(null, httpRequest, null, null);
 
 			var cookies = httpRequest.Cookies;
 			if (cookies == null)
@@ -162,7 +163,7 @@ namespace LanlaTra.Owin.Product.Assess.Dataflow.Source
 
 		private void ProcessBody(IOwinRequest httpRequest)
 		{
-			var dataflowContext = new DataflowContext(null, httpRequest);
+			var dataflowContext = new DataflowContext(null, httpRequest, null, null);
 
 			if (httpRequest.Body == null)
 			{
