@@ -1,6 +1,8 @@
 using Autofac;
 using LanlaTra.Owin.Product.Assess;
 using LanlaTra.Owin.Product.Assess.Dataflow.Source;
+using LanlaTra.Product.Assess.ResponseAnalysis;
+using LanlaTraNetFramework.Product.Assess.ResponseAnalysis;
 
 namespace LanlaTra.Owin.Registries
 {
@@ -14,6 +16,7 @@ namespace LanlaTra.Owin.Registries
         {
             builder.RegisterType<AssessAnalysisMiddleware>().As<IAssessAnalysisMiddleware>();
             builder.RegisterType<SourceProcessor>().As<ISourceProcessor>().SingleInstance();
+            builder.RegisterType<FrameworkSessionCookieDetector>().As<ISessionCookieDetector>();
         }
     }
 }

@@ -1,9 +1,13 @@
 using Autofac;
 using DalteNo.Autofac;
+using DalteNo.Logs;
 using DalteNo.Utilities;
+using LanlaTra.AspNet.Utilities;
 using LanlaTra.Diagnostics;
 using LanlaTra.Owin.Diagnostics;
 using LanlaTra.Owin.Framework;
+using LanlaTraNetFramework.Logs;
+using LanlaTraNetFramework.Utilities;
 using CatPrinter = LanlaTra.Utilities.CatPrinter;
 using ICatPrinter = LanlaTra.Utilities.ICatPrinter;
 
@@ -28,6 +32,9 @@ namespace LanlaTra.Owin.Registries
             builder.RegisterType<NetFrameworkInProcessVersionProvider>().As<INetFrameworkVersionProvider>();
             builder.RegisterType<ScopeFactory>().As<IScopeFactory>().SingleInstance();
             builder.RegisterType<CatPrinter>().As<ICatPrinter>();
+            builder.RegisterType<AspNetHttpUtility>().As<LanlaTra.Utilities.IHttpUtility>();
+            builder.RegisterType<EventLogger>().As<IEventLogger>();
+            builder.RegisterType<ConfigurationManagerWrap>().As<IConfigurationManagerWrap>();
             builder.RegisterType<OwinHostingMode>().As<IHostingMode>().SingleInstance();
         }
     }
