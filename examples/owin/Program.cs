@@ -1,0 +1,50 @@
+// Example OWIN app that loads the .NET Framework agent the way the native profiler does: a Web API
+// app self-hosted on 127.0.0.1 whose Startup.Configuration ends with the call the profiler adds to
+// it, LanlaTra.Owin.TelrarioStartupEntryPoints.OnAppBuilderBuild(app) (found by name, as the
+// profiler finds it). The agent then puts its middleware first in the app's pipeline.
+using System;
+using System.Collections.Generic;
+using System.Threading;
+using System.Web.Http;
+using Microsoft.Owin.Hosting;
+using Owin;
+
+namespace OwinExample
+{
+    public static class Program
+    {
+        public static void Main(string[] args)
+        {
+            var url = "http://127.0.0.1:" + (args.Length > 0 ? args[0] : "5090");
+            using (WebApp.Start<Startup>(url))
+            {
+                Console.WriteLine("Listening on " + url);
+                Thread.Sleep(Timeout.Infinite);
+            }
+        }
+    }
+
+    public class Startup
+    {
+        public void Configuration(IAppBuilder app)
+        {
+            var config = new HttpConfiguration();
+            config.Routes.MapHttpRoute("default", "api/{controller}");
+            app.UseWebApi(config);
+
+            // What the profiler adds at the end of the startup's Configuration method.
+            Type.GetType("LanlaTra.Owin.TelrarioStartupEntryPoints, Telrario.Agent.NetFramework", true)
+                .GetMethod("OnAppBuilderBuild")
+                .Invoke(null, new object[] { app });
+        }
+    }
+
+    public class ItemsController : ApiController
+    {
+        /// <summary>GET /api/items?name=... echoes the request input back.</summary>
+        public IEnumerable<string> Get(string name = "")
+        {
+            return new[] { "item", name };
+        }
+    }
+}
