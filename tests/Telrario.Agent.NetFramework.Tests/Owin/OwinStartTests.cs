@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.IO;
 using Autofac;
 using DalteNo;
@@ -6,11 +7,15 @@ using DalteNo.Autofac;
 using DalteNo.Configurations;
 using DalteNo.Registries;
 using LanlaTra.AspNet.Registries;
+using LanlaTra.Instrumentation.Actions;
 using LanlaTra.Owin.Framework;
+using LanlaTra.Owin.Product.Assess.Dataflow;
 using LanlaTra.Owin.Product.Assess;
 using LanlaTra.Owin.Product.Protect;
 using LanlaTra.Owin.Registries;
+using LanlaTra.Owin.RouteCoverage;
 using LanlaTra.Registries;
+using LanlaTra.RouteCoverage;
 using Telrario.TeamServer.Registries;
 using Xunit;
 
@@ -38,6 +43,9 @@ namespace Telrario.Agent.NetFramework.Tests.Owin
                 Assert.IsType<AssessAnalysisMiddleware>(container.Resolve<IAssessAnalysisMiddleware>());
                 Assert.IsType<ProtectAnalysisMiddleware>(container.Resolve<IProtectAnalysisMiddleware>());
                 Assert.IsType<OwinRequestAnalysisDecider>(container.Resolve<IOwinRequestAnalysisDecider>());
+                // The OWIN dataflow actions (XXE triggers, task propagators) join the action map's creators.
+                Assert.Contains(container.Resolve<IEnumerable<IDataflowActionCreator>>(), c => c is Clr4DataflowActionCreator);
+                Assert.Contains(container.Resolve<IEnumerable<IRouteDiscoverer>>(), d => d is WebApiRouteDiscoverer);
                 // One build context per middleware scope, all reported to the one global context.
                 Assert.Single(container.Resolve<IGlobalApplicationBuildContext>().GetBuildContexts());
             }

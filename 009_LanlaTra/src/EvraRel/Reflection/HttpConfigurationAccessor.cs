@@ -1,4 +1,7 @@
 using System;
+using System.Collections;
+using System.Collections.Generic;
+using System.Linq;
 using System.Reflection;
 using LanlaTra.Utilities.Reflection;
 
@@ -17,7 +20,13 @@ namespace EvraRel.Reflection
 
 		public string VirtualPath { get { return _virtualpath(); } }
 
+		/// <summary>
+		/// The configuration's route table (HttpConfiguration.Routes), each route wrapped.
+		/// </summary>
+		public IEnumerable<HttpRouteAccessor> Routes { get { return _routes().Cast<object>().Select(route => new HttpRouteAccessor(route)); } }
+
 		private readonly Func<string> _virtualpath;
+		private readonly Func<IEnumerable> _routes;
 		private object _instance;
 
 		public HttpConfigurationAccessor(object instance)
@@ -27,6 +36,10 @@ namespace EvraRel.Reflection
 			_virtualpath = Reflect.OnInstance(instance, "System.Web.Http.HttpConfiguration")
 				.ForProperty("VirtualPathRoot", BindingFlags.Instance | BindingFlags.Public)
 				.BuildGetValueDelegate<string>();
+
+			_routes = Reflect.OnInstance(instance, "System.Web.Http.HttpConfiguration")
+				.ForProperty("Routes", BindingFlags.Instance | BindingFlags.Public)
+				.BuildGetValueDelegate<IEnumerable>();
 		}
 	}
 }

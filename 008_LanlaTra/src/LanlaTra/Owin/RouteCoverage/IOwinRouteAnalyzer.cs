@@ -1,4 +1,5 @@
-using LanlaTra.Owin.Reflection;
+using EvraRel.Reflection;
+using LanlaTra.Product.Assess.RouteCoverage;
 using LanlaTra.RouteCoverage;
 using System.Collections.Generic;
 using System.Reflection;

@@ -4,10 +4,11 @@ using System.Linq;
 using System.Reflection;
 using DalteNo.Logs;
 using DalteNo.Utilities;
-using LanlaTra.Owin.Reflection;
+using EvraRel.Reflection;
+using LanlaTra.Product.Assess.RouteCoverage;
 using LanlaTra.RouteCoverage;
 using Newtonsoft.Json;
-using ReflectionMagic;
+using LanlaTra.Utilities.ReflectionMagic;
 
 namespace LanlaTra.Owin.RouteCoverage
 {
@@ -22,6 +23,21 @@ namespace LanlaTra.Owin.RouteCoverage
         public OwinRouteAnalyzer(IRouteSignatureBuilder routeSignatureBuilder)
         {
             _routeSignatureBuilder = routeSignatureBuilder;
+        }
+
+        private static RouteItemDictionary ToRouteItems(IDictionary<string, object> items)
+        {
+            if (items == null)
+            {
+                return null;
+            }
+
+            var routeItems = new RouteItemDictionary();
+            foreach (var y in items)
+            {
+                routeItems[y.Key] = new RouteItemDictionaryValue { Object = y, ObjectType = y.GetType().ToString() };
+            }
+            return routeItems;
         }
 
         public List<RoutePattern> GetRoutePatterns(HttpConfigurationAccessor httpConfigurationAccessor)
@@ -43,8 +59,8 @@ namespace LanlaTra.Owin.RouteCoverage
                         var routePattern = new RoutePattern
                         {
                             Url = route.RouteTemplate,
-                            Constraints = route.Constraints?.ToDictionary(x => x.Key, y => new RoutePatternDictItem { Object = y, ObjectType = y.GetType().ToString() }),
-                            Defaults = route.Defaults?.ToDictionary(x => x.Key, y => new RoutePatternDictItem { Object = y, ObjectType = y.GetType().ToString() })
+                            Constraints = ToRouteItems(route.Constraints),
+                            Defaults = ToRouteItems(route.Defaults)
                         };
                         list.Add(routePattern);
                         // Reference loops are ignored because constraint and default values are
@@ -135,7 +151,7 @@ namespace LanlaTra.Owin.RouteCoverage
                         || method.Name.StartsWith("set_")
                         || string.IsNullOrEmpty(method.ReturnType.FullName)
                         || (!TypeUtil.InheritsFrom(method.ReturnType, returnTypeBaseNames)
-                            && !TypeUtil.InheritsFrom(method.ReturnType, "System.Threading.Tasks.Task", baseTypeIsNameSpace: true)))
+                            && !TypeUtil.InheritsFrom(method.ReturnType, "System.Threading.Tasks.Task", startsWith: true)))
                     {
                         continue;
                     }

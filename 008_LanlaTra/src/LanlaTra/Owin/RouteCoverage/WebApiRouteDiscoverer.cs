@@ -3,7 +3,9 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Reflection;
 using DalteNo.Logs;
-using LanlaTra.Owin.Reflection;
+using EvraRel.Reflection;
+using LanlaTra.Product.Assess.RouteCoverage;
+using LanlaTra.Owin.Framework;
 using LanlaTra.RouteCoverage;
 using Microsoft.Owin;
 
