@@ -5,7 +5,9 @@ using DalteNo.Azure;
 using DalteNo.IO;
 using DalteNo.SensorsMessages;
 using DalteNo.TeamServer;
+using DalteNo.Logs;
 using DalteNo.Utilities;
+using DalteNo.Wrappers;
 
 namespace EvraRel.Azure
 {

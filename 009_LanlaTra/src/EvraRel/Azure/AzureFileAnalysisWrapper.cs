@@ -1,5 +1,6 @@
 namespace EvraRel.Azure
 {
+    using DalteNo.Logs;
     using DalteNo.Utilities;
     using System;
     using System.Diagnostics;
@@ -48,7 +49,7 @@ namespace EvraRel.Azure
             var arguments = string.Format("\"{0}\" \"{1}\" \"{2}\" \"{3}\" \"{4}\" \"{5}\" \"{6}\" \"{7}\"", FILE_ANALYSIS_ARG, serverPath.Replace("\\", "\\\\").Replace("\"", "\\"), virtualPath.Replace("\\", "\\\\").Replace("\"", "\\"),
                                           physicalPath.Replace("\\", "\\\\").Replace("\"", "\\"), siteName.Replace("\\", "\\\\").Replace("\"", "\\"), appDomainName.Replace("\\", "\\\\").Replace("\"", "\\"),
                                           appName.Replace("\\", "\\\\").Replace("\"", "\\"), findingTags.Replace("\\", "\\\\").Replace("\"", "\\"));
-            Logging.LogAlways(ElroBex.DEBUG, "Preparing file analysis:  [{0} {1}]", extracted, arguments);
+            Logging.LogAlways(() => string.Format("Preparing file analysis:  [{0} {1}]", extracted, arguments));
 
             var startInfo = new ProcessStartInfo
             {

@@ -1,5 +1,7 @@
+using DalteNo.Logs;
 using DalteNo.Utilities;
 using NordaRel;
+using Telrario.TeamServer.Logs;
 
 namespace EvraRel.Azure
 {

@@ -1,5 +1,7 @@
+using DalteNo.Logs;
 using DalteNo.Utilities;
 using NordaRel;
+using Telrario.TeamServer.Logs;
 
 namespace EvraRel.Azure
 {
@@ -11,7 +13,7 @@ namespace EvraRel.Azure
         /// </summary>
         public AzureTeamServerRequestLog()
         {
-            ShouldLogExpectedResponses = Logging.LogLevel >= Logging.DebugLogLevel;
+            ShouldLogExpectedResponses = Logging.LogLevel >= ElroBex.Debug;
             ShouldLogUnexpectedResponses = true;
         }
 
