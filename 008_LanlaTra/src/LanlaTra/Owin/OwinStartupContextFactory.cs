@@ -44,7 +44,7 @@ namespace LanlaTra.Owin
             return false;
         }
 
-        private static bool TryGetHttpConfigurationAccessor(AppBuilderAccessor appBuilderAccessor, out HttpConfigurationAccessor httpConfigurationAccessor)
+        internal static bool TryGetHttpConfigurationAccessor(AppBuilderAccessor appBuilderAccessor, out HttpConfigurationAccessor httpConfigurationAccessor)
         {
             var mw = appBuilderAccessor.Middleware;
             // Matches the options type by full name, so no compile-time reference to Web API is

@@ -3,7 +3,6 @@ using Telrario.TeamServer.Registries;
 using System;
 using System.Collections.Generic;
 using LanlaTra.Owin.Framework;
-using LanlaTra.Owin.Framework.Factories;
 using LanlaTra.Owin.Instrumentation.DiagnosticTimings;
 using EvraRel.Reflection;
 using LanlaTra.Owin.Registries;
@@ -39,7 +38,6 @@ namespace LanlaTra.Owin
 			AppBuilderAccessor appBuilderAccessor = new AppBuilderAccessor(appBuilderInstance);
 
 			OwinStartupContextFactory setupContextFactory = new OwinStartupContextFactory();
-			OwinHttpConfigurationFactory httpConfigurationFactory = new OwinHttpConfigurationFactory();
 
 			// Without a startup context the agent does no setup at all and adds no middleware,
 			// leaving the pipeline unchanged.
@@ -49,7 +47,7 @@ namespace LanlaTra.Owin
 			}
 
 			// Cache the accessor as a global
-			httpConfigurationInstance = httpConfigurationFactory.TryCreate(appBuilderAccessor, out HttpConfigurationAccessor httpConfigurationAccessor)
+			httpConfigurationInstance = OwinStartupContextFactory.TryGetHttpConfigurationAccessor(appBuilderAccessor, out HttpConfigurationAccessor httpConfigurationAccessor)
 				? httpConfigurationAccessor
 				: null;
 
