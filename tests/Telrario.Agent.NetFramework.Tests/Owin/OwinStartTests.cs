@@ -1,11 +1,15 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
+using System.Text;
+using System.Threading;
+using System.Threading.Tasks;
 using Autofac;
 using DalteNo;
 using DalteNo.Autofac;
 using DalteNo.Configurations;
 using DalteNo.Registries;
+using EvraRel.Reflection;
 using LanlaTra.AspNet.Registries;
 using LanlaTra.Instrumentation.Actions;
 using LanlaTra.Owin.Framework;
@@ -14,8 +18,13 @@ using LanlaTra.Owin.Product.Assess;
 using LanlaTra.Owin.Product.Protect;
 using LanlaTra.Owin.Registries;
 using LanlaTra.Owin.RouteCoverage;
+using LanlaTra.Model;
 using LanlaTra.Registries;
 using LanlaTra.RouteCoverage;
+using LanlaTra.Utilities;
+using Microsoft.Owin;
+using Microsoft.Owin.Builder;
+using Owin;
 using Telrario.TeamServer.Registries;
 using Xunit;
 
@@ -25,10 +34,15 @@ namespace Telrario.Agent.NetFramework.Tests.Owin
     /// The OWIN host and its middleware from the container TelrarioStartupEntryPoints has
     /// TelrarioHostBuilder build (its registries, the host, the startup context).
     /// </summary>
+    [Collection("owin-environment")]
     public class OwinStartTests
     {
-        [Fact]
-        public void HostCreatesItsMiddlewareFromTheStartRegistries()
+        [CollectionDefinition("owin-environment", DisableParallelization = true)]
+        public class EnvironmentCollection
+        {
+        }
+
+        private static IContainer BuildStartContainer(Action<ContainerBuilder> testRegistrations = null)
         {
             var builder = new ContainerBuilder().WithTelrarioConventions();
             builder.RegisterType<TelrarioOwinHost>().AsSelf().SingleInstance();
@@ -36,7 +50,14 @@ namespace Telrario.Agent.NetFramework.Tests.Owin
             builder.AddRegistry<CommonRegistry>().AddRegistry<ConfigurationRegistry>().AddRegistry<SensorsRegistry>().AddRegistry<SemanticSqlAnalysisRegistry>()
                 .AddRegistry<MessageClientRegistry>().AddRegistry<TeamServerRegistry>().AddRegistry<OwinRegistry>().AddRegistry<OwinAssessRegistry>()
                 .AddRegistry<OwinProtectRegistry>().AddRegistry<MediatorRegistry>().AddRegistry<TelemetryRegistry>();
-            using (var container = builder.Build())
+            testRegistrations?.Invoke(builder);
+            return builder.Build();
+        }
+
+        [Fact]
+        public void HostCreatesItsMiddlewareFromTheStartRegistries()
+        {
+            using (var container = BuildStartContainer())
             {
                 Assert.NotNull(container.Resolve<TelrarioOwinHost>().CreateMiddleware(null));
                 // The steps TelrarioOwinMiddleware chains, as the OWIN registries give them.
@@ -48,6 +69,70 @@ namespace Telrario.Agent.NetFramework.Tests.Owin
                 Assert.Contains(container.Resolve<IEnumerable<IRouteDiscoverer>>(), d => d is WebApiRouteDiscoverer);
                 // One build context per middleware scope, all reported to the one global context.
                 Assert.Single(container.Resolve<IGlobalApplicationBuildContext>().GetBuildContexts());
+            }
+        }
+
+        /// <summary>
+        /// Under `dotnet test` the test host's netstandard.dll forwards ValueTuple to its own
+        /// System.ValueTuple (Mono's and the .NET Framework's forward it to mscorlib), so
+        /// ProtectAnalysisMiddleware's call of IProtectManager.OnParametersResolved, whose
+        /// signature holds a tuple, does not bind here; this step stands in for it and goes on.
+        /// </summary>
+        private sealed class NextProtectStep : IProtectAnalysisMiddleware
+        {
+            public Task Process(NextAnalysisDelegate next, IOwinContext context, ResponseCaptureDecision responseCaptureDecision, Func<IDictionary<string, object>, Task> app)
+                => next(context, responseCaptureDecision, app);
+        }
+
+        [Fact]
+        public async Task MiddlewareSeesTheRequestAndItsResponse()
+        {
+            Environment.SetEnvironmentVariable("TELRARIO__API__URL", "http://127.0.0.1:9");
+            Environment.SetEnvironmentVariable("TELRARIO__ASSESS__ENABLE", "true");
+            Environment.SetEnvironmentVariable("TELRARIO__AGENT__DOTNET__SECRET__TESTING_FINDING_RESULTS", "true");
+            try
+            {
+                using (var container = BuildStartContainer(b => b.RegisterType<NextProtectStep>().As<IProtectAnalysisMiddleware>()))
+                {
+                    var seen = new List<IReadOnlyDictionary<string, string>>();
+                    container.Resolve<TestUtilityCallbackContainer>().RegisterCallback(seen.Add);
+                    var middleware = container.Resolve<TelrarioOwinHost>().CreateMiddleware(null);
+
+                    // The application, then the agent's middleware put first as the entry point puts it.
+                    var app = new AppBuilder();
+                    app.Run(context =>
+                    {
+                        context.Response.ContentType = "application/json";
+                        return context.Response.WriteAsync("[\"item\"]");
+                    });
+                    var accessor = new AppBuilderAccessor(app);
+                    Func<Func<IDictionary<string, object>, Task>, Func<IDictionary<string, object>, Task>> step = next => environment => middleware.Invoke(next, environment);
+                    accessor.Middleware.Insert(0, accessor.ToMiddlewareFactory(step, new object[0]));
+                    var pipeline = (Func<IDictionary<string, object>, Task>)app.Build(typeof(Func<IDictionary<string, object>, Task>));
+
+                    var body = new MemoryStream();
+                    await pipeline(new Dictionary<string, object>
+                    {
+                        ["owin.RequestMethod"] = "GET", ["owin.RequestScheme"] = "http", ["owin.RequestPathBase"] = "", ["owin.RequestPath"] = "/api/items",
+                        ["owin.RequestQueryString"] = "name=abc", ["owin.RequestProtocol"] = "HTTP/1.1", ["owin.RequestBody"] = Stream.Null,
+                        ["owin.RequestHeaders"] = new Dictionary<string, string[]>(StringComparer.OrdinalIgnoreCase) { ["Host"] = new[] { "127.0.0.1" } },
+                        ["owin.ResponseHeaders"] = new Dictionary<string, string[]>(StringComparer.OrdinalIgnoreCase), ["owin.ResponseBody"] = body,
+                        ["owin.CallCancelled"] = CancellationToken.None, ["server.OnSendingHeaders"] = new Action<Action<object>, object>((callback, state) => { }),
+                        ["server.LocalPort"] = "80", ["server.RemoteIpAddress"] = "127.0.0.1",
+                    });
+
+                    // The application answered, and the agent analysed that request and its JSON response.
+                    Assert.Equal("[\"item\"]", Encoding.UTF8.GetString(body.ToArray()));
+                    var request = Assert.Single(seen);
+                    Assert.Equal("/api/items", request["request-uri"]);
+                    Assert.Contains("json", request["technologies"], StringComparison.OrdinalIgnoreCase);
+                }
+            }
+            finally
+            {
+                Environment.SetEnvironmentVariable("TELRARIO__API__URL", null);
+                Environment.SetEnvironmentVariable("TELRARIO__ASSESS__ENABLE", null);
+                Environment.SetEnvironmentVariable("TELRARIO__AGENT__DOTNET__SECRET__TESTING_FINDING_RESULTS", null);
             }
         }
     }
