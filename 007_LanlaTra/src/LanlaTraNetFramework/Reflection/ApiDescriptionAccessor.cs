@@ -3,10 +3,11 @@ using System;
 using System.Collections;
 using System.Collections.ObjectModel;
 using System.Reflection;
+using LanlaTraNetFramework.Product.Assess.RouteCoverage.Reflection;
 
 namespace LanlaTraNetFramework.Reflection
 {
-    public class ApiDescriptionAccessor : IApiDescriptionAccessor, Sensors.Utilities.Reflection.IObjectAccessor
+    public class ApiDescriptionAccessor : IApiDescriptionAccessor, LanlaTra.Utilities.Reflection.IObjectAccessor
     {
         private static readonly string TypeName = "System.Web.Http.Description.ApiDescription";
         private static readonly string RelativePathPropertyName = "RelativePath";
@@ -14,7 +15,7 @@ namespace LanlaTraNetFramework.Reflection
         private static readonly string ActionDescriptorPropertyName = "ActionDescriptor";
         private static readonly string ParameterDescriptionsPropertyName = "ParameterDescriptions";
 
-        private readonly Sensors.Utilities.Reflection.IObjectAccessorFactory _factory;
+        private readonly LanlaTra.Utilities.Reflection.IObjectAccessorFactory _factory;
         private readonly Func<string> _getRelativePathDelegate;
         private readonly Func<System.Net.Http.HttpMethod> _getHttpMethodDelegate;
         private readonly Func<IReflectedHttpActionDescriptorAccessor> _getActionDescriptorDelegate;
@@ -43,11 +44,11 @@ namespace LanlaTraNetFramework.Reflection
         /// Each property yields null when its getter could not be bound, rather than throwing.
         /// </summary>
         public string RelativePath => _getRelativePathDelegate?.Invoke();
-        public System.Net.Http.HttpMethod HttpMethod => _getHttpMethodDelegate?.Invoke();
+        public IHttpMethodAccessor HttpMethod => new HttpMethodAccessor(_getHttpMethodDelegate?.Invoke());
         public IReflectedHttpActionDescriptorAccessor ActionDescriptor => _getActionDescriptorDelegate?.Invoke();
         public Collection<IApiParameterDescriptionAccessor> ParameterDescriptions => _getParameterDescriptionsDelegate?.Invoke();
 
-        public ApiDescriptionAccessor(Sensors.Utilities.Reflection.IObjectAccessorFactory factory, object instance)
+        public ApiDescriptionAccessor(LanlaTra.Utilities.Reflection.IObjectAccessorFactory factory, object instance)
         {
             _factory = factory;
             Instance = instance;
@@ -55,7 +56,7 @@ namespace LanlaTraNetFramework.Reflection
             // Getters are bound only when the instance is non-null and the reflection builder
             // reports it can bind to the ApiDescription type name.
             if (Instance is not null
-                && Sensors.Utilities.Reflection.Reflect.OnInstance(instance, TypeName) is { CanBind: true } builder)
+                && LanlaTra.Utilities.Reflection.Reflect.OnInstance(instance, TypeName) is { CanBind: true } builder)
             {
                 _getRelativePathDelegate = builder
                     .ForProperty(RelativePathPropertyName, BindingFlags.Public | BindingFlags.Instance)

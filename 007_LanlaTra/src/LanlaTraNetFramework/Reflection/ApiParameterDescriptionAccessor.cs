@@ -1,15 +1,16 @@
 #nullable disable
 using System;
 using System.Reflection;
+using LanlaTraNetFramework.Product.Assess.RouteCoverage.Reflection;
 
 namespace LanlaTraNetFramework.Reflection
 {
-    public class ApiParameterDescriptionAccessor : IApiParameterDescriptionAccessor, Sensors.Utilities.Reflection.IObjectAccessor
+    public class ApiParameterDescriptionAccessor : IApiParameterDescriptionAccessor, LanlaTra.Utilities.Reflection.IObjectAccessor
     {
         private static readonly string TypeName = "System.Web.Http.Description.ApiParameterDescription";
         private static readonly string ParameterDescriptorPropertyName = "ParameterDescriptor";
 
-        private readonly Sensors.Utilities.Reflection.IObjectAccessorFactory _factory;
+        private readonly LanlaTra.Utilities.Reflection.IObjectAccessorFactory _factory;
         private readonly Func<IReflectedHttpParameterDescriptorAccessor> _getParameterDescriptorDelegate;
 
         /// <summary>
@@ -25,12 +26,12 @@ namespace LanlaTraNetFramework.Reflection
         /// </summary>
         public IReflectedHttpParameterDescriptorAccessor ParameterDescriptor => _factory.Create<ReflectedHttpParameterDescriptorAccessor>(_getParameterDescriptorDelegate?.Invoke());
 
-        public ApiParameterDescriptionAccessor(Sensors.Utilities.Reflection.IObjectAccessorFactory factory, object instance)
+        public ApiParameterDescriptionAccessor(LanlaTra.Utilities.Reflection.IObjectAccessorFactory factory, object instance)
         {
             _factory = factory;
             Instance = instance;
             if (Instance is not null
-                && Sensors.Utilities.Reflection.Reflect.OnInstance(instance, TypeName) is { CanBind: true } builder)
+                && LanlaTra.Utilities.Reflection.Reflect.OnInstance(instance, TypeName) is { CanBind: true } builder)
             {
                 // The bound getter already wraps its value in an accessor, and the property above
                 // passes that result through the factory again.

@@ -1,6 +1,7 @@
 #nullable disable
 using System;
 using System.Reflection;
+using LanlaTraNetFramework.Product.Assess.RouteCoverage.Reflection;
 using LanlaTra.Utilities.Reflection;
 
 namespace LanlaTraNetFramework.Reflection
@@ -25,11 +26,11 @@ namespace LanlaTraNetFramework.Reflection
         /// <summary>
         /// The factory argument is not stored; this accessor creates no nested accessors.
         /// </summary>
-        public HttpControllerDescriptorAccessor(Sensors.Utilities.Reflection.IObjectAccessorFactory factory, object instance)
+        public HttpControllerDescriptorAccessor(LanlaTra.Utilities.Reflection.IObjectAccessorFactory factory, object instance)
         {
             Instance = instance;
             if (Instance is not null
-                && Sensors.Utilities.Reflection.Reflect.OnInstance(instance, TypeName) is { CanBind: true } builder)
+                && LanlaTra.Utilities.Reflection.Reflect.OnInstance(instance, TypeName) is { CanBind: true } builder)
             {
                 _getControllerTypeDelegate = builder
                                                     .ForProperty(ControllerTypePropertyName, BindingFlags.Public | BindingFlags.Instance)

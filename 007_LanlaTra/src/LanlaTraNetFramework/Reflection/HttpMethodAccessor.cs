@@ -2,6 +2,7 @@
 using System;
 using System.Net.Http;
 using System.Reflection;
+using LanlaTraNetFramework.Product.Assess.RouteCoverage.Reflection;
 
 namespace LanlaTraNetFramework.Reflection
 {
@@ -9,7 +10,7 @@ namespace LanlaTraNetFramework.Reflection
     /// Reads the Method string of a System.Net.Http.HttpMethod instance, which is null when the
     /// instance could not be bound.
     /// </summary>
-    public class HttpMethodAccessor : IHttpMethodAccessor, Sensors.Utilities.Reflection.IObjectAccessor
+    public class HttpMethodAccessor : IHttpMethodAccessor, LanlaTra.Utilities.Reflection.IObjectAccessor
     {
         private static readonly string TypeName = "System.Net.Http.HttpMethod";
         private static readonly string MethodPropertyName = "Method";
@@ -30,7 +31,7 @@ namespace LanlaTraNetFramework.Reflection
         {
             Instance = instance;
             if (Instance is not null
-                && Sensors.Utilities.Reflection.Reflect.OnInstance(Instance, TypeName) is { CanBind: true } builder)
+                && LanlaTra.Utilities.Reflection.Reflect.OnInstance(Instance, TypeName) is { CanBind: true } builder)
             {
                 _methodPropertyDelegate = builder.ForProperty(MethodPropertyName, BindingFlags.Instance | BindingFlags.Public)
                                                  .BuildGetValueDelegate<string>();

@@ -1,6 +1,7 @@
 #nullable disable
 using System;
 using System.Reflection;
+using LanlaTraNetFramework.Product.Assess.RouteCoverage.Reflection;
 
 namespace LanlaTraNetFramework.Reflection
 {
@@ -8,16 +9,16 @@ namespace LanlaTraNetFramework.Reflection
     /// Exposes the controller descriptor, method info and action name of a framework
     /// ReflectedHttpActionDescriptor.
     /// </summary>
-    public class ReflectedHttpActionDescriptorAccessor : IReflectedHttpActionDescriptorAccessor, Sensors.Utilities.Reflection.IObjectAccessor
+    public class ReflectedHttpActionDescriptorAccessor : IReflectedHttpActionDescriptorAccessor, LanlaTra.Utilities.Reflection.IObjectAccessor
     {
         private static readonly string TypeName = "System.Web.Http.Controllers.ReflectedHttpActionDescriptor";
         private static readonly string ControllerDescriptorPropertyName = "ControllerDescriptor";
         private static readonly string MethodInfoPropertyName = "MethodInfo";
         private static readonly string ActionNamePropertyName = "ActionName";
 
-        private readonly Sensors.Utilities.Reflection.IObjectAccessorFactory _factory;
+        private readonly LanlaTra.Utilities.Reflection.IObjectAccessorFactory _factory;
         private readonly Func<IHttpControllerDescriptorAccessor> _getControllerDescriptorDelegate;
-        private readonly Func<Sensors.Utilities.Reflection.IMethodInfoAccessor> _getMethodInfoDelegate;
+        private readonly Func<LanlaTra.Utilities.Reflection.IMethodInfoAccessor> _getMethodInfoDelegate;
         private readonly Func<string> _getActionNameDelegate;
 
         /// <summary>
@@ -39,18 +40,18 @@ namespace LanlaTraNetFramework.Reflection
 
         public IHttpControllerDescriptorAccessor ControllerDescriptor => _getControllerDescriptorDelegate?.Invoke();
 
-        public Sensors.Utilities.Reflection.IMethodInfoAccessor MethodInfo => _getMethodInfoDelegate?.Invoke();
+        public LanlaTra.Utilities.Reflection.IMethodInfoAccessor MethodInfo => _getMethodInfoDelegate?.Invoke();
 
         public string ActionName => _getActionNameDelegate?.Invoke();
 
-        public ReflectedHttpActionDescriptorAccessor(Sensors.Utilities.Reflection.IObjectAccessorFactory factory, object instance)
+        public ReflectedHttpActionDescriptorAccessor(LanlaTra.Utilities.Reflection.IObjectAccessorFactory factory, object instance)
         {
              _factory = factory;
              Instance = instance;
              // All three getters stay null unless the instance is non-null and the builder can
              // bind to the ReflectedHttpActionDescriptor type name.
              if (Instance is not null
-                 && Sensors.Utilities.Reflection.Reflect.OnInstance(instance, TypeName) is { CanBind: true } builder)
+                 && LanlaTra.Utilities.Reflection.Reflect.OnInstance(instance, TypeName) is { CanBind: true } builder)
              {
                 // The controller descriptor and method info are wrapped in accessors by the
                 // factory; the action name is returned as the raw string.
@@ -61,7 +62,7 @@ namespace LanlaTraNetFramework.Reflection
                 _getMethodInfoDelegate
                     = builder.ForProperty(MethodInfoPropertyName
                                         , BindingFlags.Instance | BindingFlags.Public)
-                             .BuildGetValueDelegate<Sensors.Utilities.Reflection.IMethodInfoAccessor>(o => _factory.Create<Sensors.Utilities.Reflection.MethodInfoAccessor>(o));
+                             .BuildGetValueDelegate<LanlaTra.Utilities.Reflection.IMethodInfoAccessor>(o => _factory.Create<LanlaTra.Utilities.Reflection.MethodInfoAccessor>(o));
                 _getActionNameDelegate
                     = builder.ForProperty(ActionNamePropertyName
                                         , BindingFlags.Instance | BindingFlags.Public)

@@ -4,10 +4,6 @@ namespace LanlaTraNetFramework.Remoting
     using System.Net.Http;
     using LanlaTraNetFramework.Remoting.Helpers;
     using LanlaTraNetFramework.Remoting.Messages;
-    using LanlaTraNetFramework.Remoting.Messages.ConfigureServicePointManager;
-    using LanlaTraNetFramework.Remoting.Messages.CreateHttpClient;
-    using LanlaTraNetFramework.Remoting.Messages.DestroyHttpClient;
-    using LanlaTraNetFramework.Remoting.Messages.SendHttpRequest;
     using Telrario.TeamServer.Utilities;
 
     public class RemoteHttpClientMediator : IRemoteHttpClientMediator

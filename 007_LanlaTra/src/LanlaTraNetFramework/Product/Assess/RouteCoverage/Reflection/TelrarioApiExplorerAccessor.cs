@@ -3,6 +3,7 @@ using System;
 using System.Collections;
 using System.Collections.ObjectModel;
 using System.Reflection;
+using LanlaTraNetFramework.Reflection;
 
 namespace LanlaTraNetFramework.Product.Assess.RouteCoverage.Reflection
 {
