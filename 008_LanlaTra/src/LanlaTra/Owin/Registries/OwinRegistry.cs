@@ -3,6 +3,7 @@ using DalteNo.Autofac;
 using DalteNo.Logs;
 using DalteNo.Utilities;
 using LanlaTra.AspNet.Utilities;
+using LanlaTra.Autofac;
 using LanlaTra.Diagnostics;
 using LanlaTra.Owin.Diagnostics;
 using LanlaTra.Owin.Framework;
