@@ -30,6 +30,7 @@ namespace LanlaTra.Owin.Registries
             // Subscribes to the application build contexts, so one instance sees every build.
             builder.RegisterType<WebApiRouteDiscoverer>().As<IRouteDiscoverer>().SingleInstance();
             builder.RegisterType<FrameworkSessionCookieDetector>().As<ISessionCookieDetector>();
+            builder.RegisterType<DoNothingServerHeadersProvider>().As<IServerHeadersProvider>();
         }
     }
 }
