@@ -25,6 +25,7 @@ using LanlaTra.Utilities;
 using Microsoft.Owin;
 using Microsoft.Owin.Builder;
 using Owin;
+using Telrario.LocalClient.Registries;
 using Telrario.TeamServer.Registries;
 using Xunit;
 
@@ -48,7 +49,7 @@ namespace Telrario.Agent.NetFramework.Tests.Owin
             builder.RegisterType<TelrarioOwinHost>().AsSelf().SingleInstance();
             builder.Register(_ => new StartupContext { ApplicationName = "OwinShop", ApplicationRootPath = Path.GetTempPath(), WebRootPath = Path.GetTempPath(), ServerExecutablePath = "mono", EnvironmentName = "production", VirtualRootPath = "/" });
             builder.AddRegistry<CommonRegistry>().AddRegistry<ConfigurationRegistry>().AddRegistry<SensorsRegistry>().AddRegistry<SemanticSqlAnalysisRegistry>()
-                .AddRegistry<MessageClientRegistry>().AddRegistry<TeamServerRegistry>().AddRegistry<OwinRegistry>().AddRegistry<OwinAssessRegistry>()
+                .AddRegistry<SensorsLocalClientRegistry>().AddRegistry<MessageClientRegistry>().AddRegistry<TeamServerRegistry>().AddRegistry<OwinRegistry>().AddRegistry<OwinAssessRegistry>()
                 .AddRegistry<OwinProtectRegistry>().AddRegistry<MediatorRegistry>().AddRegistry<TelemetryRegistry>();
             testRegistrations?.Invoke(builder);
             return builder.Build();

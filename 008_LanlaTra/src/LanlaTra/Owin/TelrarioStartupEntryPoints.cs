@@ -8,6 +8,7 @@ using EvraRel.Reflection;
 using LanlaTra.Owin.Registries;
 using DalteNo;
 using LanlaTraNetFramework.Logs;
+using Telrario.LocalClient.Registries;
 using LanlaTra.AspNet.Registries;
 using LanlaTra.Registries;
 using DalteNo.Autofac;
@@ -71,6 +72,7 @@ namespace LanlaTra.Owin
 						.AddRegistry<ConfigurationRegistry>()
 						.AddRegistry<SensorsRegistry>()
 						.AddRegistry<SemanticSqlAnalysisRegistry>()
+						.AddRegistry<SensorsLocalClientRegistry>()
 						.AddRegistry<MessageClientRegistry>()
 						.AddRegistry<TeamServerRegistry>()
 						.AddRegistry<OwinRegistry>()
