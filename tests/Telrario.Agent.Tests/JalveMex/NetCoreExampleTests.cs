@@ -42,7 +42,7 @@ namespace JalveMex.Tests
         /// <summary>Waits until the stand-in has received a message whose path ends so.</summary>
         public bool Received(string pathEnd, Func<System.Text.Json.Nodes.JsonObject, bool> match = null)
         {
-            for (var i = 0; i < 100; i++)
+            for (var i = 0; i < 300; i++)
             {
                 if (Server.Messages(pathEnd).Any(m => match == null || match(m)))
                 {

@@ -1,3 +1,4 @@
+using LanlaTra.Framework.AzureFunctions;
 using NLog;
 using System;
 using System.Collections.Generic;

@@ -156,8 +156,8 @@ namespace JalveMex.Product.Assess.RouteCoverage.Discoverers
                                 method => new DiscoveredRouteItem(
                                     $"Azure Functions: {path}",
                                     "Azure Functions",
-                                    method: method,
-                                    route: path));
+                                    verb: method,
+                                    url: path));
                             _discoveredRouteRepository.AddRoutes(httpMethodItems);
                             break;
                         case AzureFunctionsTriggerType.ServiceBus:
@@ -168,8 +168,8 @@ namespace JalveMex.Product.Assess.RouteCoverage.Discoverers
                                 method => new DiscoveredRouteItem(
                                     $"Azure Functions: {supportedFunctionData.Name}/{supportedFunctionData.Route}",
                                     "Azure Functions",
-                                    method: method,
-                                    route: $"{supportedFunctionData.Name}/{supportedFunctionData.Route}"));
+                                    verb: method,
+                                    url: $"{supportedFunctionData.Name}/{supportedFunctionData.Route}"));
                             _discoveredRouteRepository.AddRoutes(serviceBusItems);
                             break;
                         default:
