@@ -38,7 +38,7 @@ namespace JalveMex.Framework
             var port = httpRequest.HttpContext.Connection.LocalPort;
             var scheme = httpRequest.Scheme;
             var protocol = GetProtocol(httpRequest);
-            var version = LanlaTra.Model.Http.RequestDataExtensions.GetVersionFromServerProtocol(protocol);
+            var version = LanlaTra.Sensors.RequestContextExtensions.GetVersionFromServerProtocol(protocol);
             var queryString = httpRequest.QueryString;
             var query = queryString.HasValue ? httpRequest.QueryString.Value : "";
 
