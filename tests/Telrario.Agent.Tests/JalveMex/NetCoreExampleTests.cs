@@ -26,6 +26,7 @@ namespace JalveMex.Tests
                 s => s["applicationSettings"]["settings"]["defend"]["protectionRules"] = new JsonArray(new JsonObject { ["id"] = "cmd-injection", ["mode"] = "BLOCKING" }),
                 "application:\n  name: NetCoreExample\nserver:\n  name: example-server\n" +
                 "agent:\n  dotnet:\n    secret:\n      instrumentation_container_class: " + InstrumentationContainer.AssemblyQualifiedName + "\n" +
+                "  polling:\n    app_update_ms: 10000\n" +
                 "assess:\n  enable: true\nprotect:\n  enable: true\n");
             Environment.SetEnvironmentVariable("TELRARIO_CONFIG_PATH", Path.Combine(Path.GetDirectoryName(Server.MessagesDirectory), "telrario_security.yaml"));
             App = NetCoreExample.Program.Build(0);
@@ -69,15 +70,9 @@ namespace JalveMex.Tests
     {
         private readonly NetCoreExampleFixture _app;
 
-        // The agent's start fails in ComponentInitializer until three small mends land in other
-        // areas; with them all three tests pass.
-        private const string WaitsOn = "waits on: assess - 006 HashAlgorithmCreateTriggerEvaluator to implement the Product-era IHashAlgorithmCreateTriggerEvaluator; " +
-            "instr - PathTraversalSignatureSet yields the FileInfo..ctor(String) hook twice on .NET Core (ProtectEventController throws on the duplicate); " +
-            "protect - SafeHeaderChecker has no constructor creating its validators";
-
         public NetCoreExampleTests(NetCoreExampleFixture app) => _app = app;
 
-        [Fact(Skip = WaitsOn)]
+        [Fact]
         public void The_application_reaches_the_stand_in()
         {
             Assert.Equal("x", _app.Client.GetStringAsync("/sql?name=x").Result.Split('\'')[1]);
@@ -88,7 +83,7 @@ namespace JalveMex.Tests
             Assert.True(_app.Received("/update/application", m => m.ToJsonString().Contains("libraries")), "libraries");
         }
     
-        [Fact(Skip = WaitsOn)]
+        [Fact]
         public void Tainted_input_reaching_the_sql_command_gives_a_finding()
         {
             _app.Client.GetStringAsync("/sql?name=tainted").Wait();
@@ -96,7 +91,7 @@ namespace JalveMex.Tests
             Assert.True(_app.Received("/traces", m => m.ToJsonString().Contains("sql-injection")), "sql-injection trace");
         }
     
-        [Fact(Skip = WaitsOn)]
+        [Fact]
         public void An_attack_input_is_blocked_in_blocking_mode()
         {
             var safe = _app.Client.GetAsync("/run?arg=hello").Result;

@@ -11,12 +11,6 @@ using LanlaTra.Product.Assess.Dataflow.Trigger.CryptoBadMac;
 
 namespace LanlaTra.Assess.DataFlow.Trigger.CryptoBadMac;
 
-public interface IHashAlgorithmCreateTriggerEvaluator : ITriggerEvaluator
-{
-    bool IsSatisfied(object hashName, object hashAlgorithm);
-    bool IsCached(string hashName);
-}
-
 /// <summary>
 /// Flags a HashAlgorithm.Create result whose runtime type is, or derives from, MD5, SHA1 or
 /// RIPEMD160.

@@ -20,6 +20,21 @@ namespace LanlaTra.Product.Protect.RequestLifecycleListeners
         private readonly AcceptEncodingValidator _acceptEncodingValidator;
         private readonly AcceptLanguageValidator _acceptLanguageValidator;
 
+        public SafeHeaderChecker()
+        {
+            _connectionValidator = new ConnectionValidator();
+            _pragmaValidator = new PragmaValidator();
+            _ifNoneMatchValidator = new IfNoneMatchValidator();
+            _authorizationValidator = new AuthorizationValidator();
+            _acceptValidator = new AcceptValidator();
+            _hostValidator = new HostValidator();
+            _originValidator = new OriginValidator();
+            _contentLengthValidator = new ContentLengthValidator();
+            _ifModifiedSinceValidator = new IfModifiedSinceValidator();
+            _acceptEncodingValidator = new AcceptEncodingValidator();
+            _acceptLanguageValidator = new AcceptLanguageValidator();
+        }
+
         public bool IsSafeHeaderValue(string name, string value)
         {
             // Null or empty values carry no content and count as harmless for any header.

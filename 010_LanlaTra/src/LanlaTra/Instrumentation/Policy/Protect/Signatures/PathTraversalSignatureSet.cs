@@ -29,11 +29,11 @@ namespace LanlaTra.Instrumentation.Policy.Protect.Signatures
 				yield return new ProtectHookMethodRule(
 					"path-traversal",
 					"void System.IO.FileStream.Init(System.String,System.IO.FileMode,System.IO.FileAccess,System.Int32,System.Boolean,System.IO.FileShare,System.Int32,System.IO.FileOptions,Microsoft.Win32.Win32Native.SECURITY_ATTRIBUTES,System.String,System.Boolean,System.Boolean,System.Boolean)");
+
+				// On .NET Core the same signature is yielded in the block below.
+				yield return new ProtectHookMethodRule("path-traversal", "void System.IO.FileInfo..ctor(System.String)");
 			}
 
-			// Yielded on every runtime; on .NET Core the same signature is yielded a second time
-			// in the block below, so a consumer sees it twice.
-			yield return new ProtectHookMethodRule("path-traversal", "void System.IO.FileInfo..ctor(System.String)");
 			// Resolution hooks use the return-code transform, so the rule works with the resolved
 			// path the method returns rather than only its input.
 			yield return new ProtectHookMethodRule("path-resolution", "System.String System.Web.UI.Page.MapPath(System.String)", protectTransform: ProtectTransform.ProtectWithReturnCodeTransform);
