@@ -1,6 +1,5 @@
 using System;
-using LanlaTra.AspNet.Actions;
-using LanlaTra.AspNet.Pipeline;
+using LanlaTra.AspNet.Framework.Pipeline;
 using LanlaTra.Instrumentation;
 using LanlaTra.Instrumentation.Policy;
 using LanlaTra.Startup;
@@ -9,18 +8,12 @@ using DalteNo.Configurations.Internals;
 using DalteNo.Configurations.Internals.Helpers;
 using DalteNo.Logs;
 using DalteNo.Utilities;
-using DalteNo.Utilities.Grpc;
-using LanlaTra.Core.Reporting;
 using LanlaTra.Instrumentation.Profiler;
 using LanlaTra.Model;
-using LanlaTra.Product.Cleanse;
-using LanlaTra.Startup.Platform.Webservers;
-using LanlaTra.Storage;
-using LanlaTraNetFramework.Abstractions;
+using LanlaTraNetFramework.Framework;
 using NLog;
 using DalteNo.Configurations;
 using LanlaTra.Startup.Platform.Server;
-using Environment = LanlaTra.Core.Reporting.Environment;
 
 namespace LanlaTra.AspNet
 {

@@ -53,6 +53,13 @@ using LanlaTra.AspNet.Product.Assess.Dataflow.Trigger;
 using LanlaTra.AspNet.Product.Assess.Dataflow.Trigger.UnvalidatedRedirect;
 using LanlaTra.AspNet.Product.Assess.ResponseAnalysis;
 using LanlaTra.AspNet.Telemetry;
+using LanlaTra.AspNet.Pipeline.Listeners;
+using LanlaTra.AspNet.Tray;
+using LanlaTra.AspNet.RouteCoverage;
+using LanlaTra.AspNet.Product.Assess.RouteCoverage.Asmx;
+using LanlaTra.AspNet.Product.Assess.Dataflow.Custom;
+using LanlaTra.AspNet.Assess.FileAnalysis.Rules;
+using LanlaTraNetFramework.Sensors;
 
 namespace LanlaTra.AspNet
 {
@@ -139,16 +146,8 @@ namespace LanlaTra.AspNet
                 typeof(AspxFileProvider)
             },
             {
-                typeof(IAspxSnippetBuilder),
-                typeof(AspxSnippetBuilder)
-            },
-            {
                 typeof(IAspxVulnerabilityBuilder),
                 typeof(AspxVulnerabilityBuilder)
-            },
-            {
-                typeof(IConfigSnippetBuilder),
-                typeof(ConfigSnippetBuilder)
             },
             {
                 typeof(IConfigVulnerabilityBuilder),
@@ -239,10 +238,6 @@ namespace LanlaTra.AspNet
                 typeof(AsmxFileRouteDiscoverer)
             },
             {
-                typeof(IAsmxRouteDiscoverer),
-                typeof(AsmxRouteDiscoverer)
-            },
-            {
                 typeof(IAspxRouteDiscoverer),
                 typeof(AspxRouteDiscoverer)
             },
@@ -307,7 +302,7 @@ namespace LanlaTra.AspNet
         {
             {
                 typeof(ISensorPlugin),
-                new HashSet<Type> { typeof(AspnetSensorPlugin), typeof(ThreadingPlugin) }
+                new HashSet<Type> { typeof(ThreadingPlugin) }
             },
             {
                 typeof(IThreadDataContainer),
@@ -391,18 +386,12 @@ namespace LanlaTra.AspNet
                     typeof(AspNetAddHeaderCallbackAction),
                     typeof(AspNetAppendHeaderCallbackAction),
                     typeof(AspNetSetHeaderCallbackAction),
-                    typeof(AspNetSetLocationCallbackAction),
                     typeof(AsmxRestHandlerBindingCallbackAction),
                     typeof(AsmxServiceHandlerBindingCallbackAction),
-                    typeof(MvcControllerActionBindingCallbackAction),
                     typeof(DiscoverWcfRoutesInAspnetServiceHost),
                     typeof(ObserveAsyncWcfRouteCallback),
                     typeof(ObserveWcfRouteCallback)
                 }
-            },
-            {
-                typeof(IDataflowActionCreator),
-                new HashSet<Type> { typeof(AspNetDataflowActionCreator), typeof(Clr4DataflowActionCreator) }
             },
             {
                 typeof(IRequestDataFactory),
@@ -429,20 +418,12 @@ namespace LanlaTra.AspNet
                 new HashSet<Type> { typeof(AspxFileProvider) }
             },
             {
-                typeof(IAspxSnippetBuilder),
-                new HashSet<Type> { typeof(AspxSnippetBuilder) }
-            },
-            {
                 typeof(IAspxVulnerabilityBuilder),
                 new HashSet<Type> { typeof(AspxVulnerabilityBuilder) }
             },
             {
                 typeof(IConfigVulnerabilityBuilder),
                 new HashSet<Type> { typeof(ConfigEvidenceVulnerabilityBuilder), typeof(ConfigVulnerabilityBuilder) }
-            },
-            {
-                typeof(IConfigSnippetBuilder),
-                new HashSet<Type> { typeof(ConfigSnippetBuilder) }
             },
             {
                 typeof(IChildDirectoryListProvider),
@@ -599,10 +580,6 @@ namespace LanlaTra.AspNet
                 new HashSet<Type> { typeof(AsmxFileRouteDiscoverer) }
             },
             {
-                typeof(IAsmxRouteDiscoverer),
-                new HashSet<Type> { typeof(AsmxRouteDiscoverer) }
-            },
-            {
                 typeof(IAspxRouteDiscoverer),
                 new HashSet<Type> { typeof(AspxRouteDiscoverer) }
             },
@@ -645,10 +622,6 @@ namespace LanlaTra.AspNet
             {
                 typeof(IMvcControllerSelector),
                 new HashSet<Type> { typeof(SelectMvcControllersFromAssembly) }
-            },
-            {
-                typeof(IMvcRoutePatternParser),
-                new HashSet<Type> { typeof(SystemWebMvcRoutePatternParser) }
             },
             {
                 typeof(IWcfDataCollector),

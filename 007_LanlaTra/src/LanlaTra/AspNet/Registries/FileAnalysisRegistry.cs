@@ -1,4 +1,5 @@
 using Autofac;
+using DalteNo.Autofac;
 using DalteNo.Autofac.Conventions;
 using LanlaTra.AspNet.Assess.FileAnalysis;
 using LanlaTra.AspNet.Assess.FileAnalysis.Builders;

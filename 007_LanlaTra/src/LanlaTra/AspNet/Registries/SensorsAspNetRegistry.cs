@@ -2,7 +2,11 @@ using System;
 using System.Linq;
 using System.Web;
 using Autofac;
+using DalteNo.Autofac;
 using DalteNo.Autofac.Conventions;
+using LanlaTra.AspNet.Pipeline.Listeners;
+using LanlaTra.AspNet.RouteCoverage;
+using LanlaTra.AspNet.Tray;
 using DalteNo.Configurations;
 using DalteNo.Processing;
 using DalteNo.Telemetry;
@@ -75,12 +79,12 @@ namespace LanlaTra.AspNet.Registries
 			// So long as we only support .NET Standard 2.0 for ASP.NET Core (the earliest version that advertises thread-safety)
 			// or .NET 4.7.2 in-process ASP.NET, we can always use the ASP.NET thread data container safely.
 			// (Other containers require assumptions that we can't make safely with these stricter requirements.)
-			if (HttpRuntime.UsingIntegratedPipeline)
+			if (System.Web.HttpRuntime.UsingIntegratedPipeline)
 			{
 				// The feature flag is read on first resolve only; because of SingleInstance,
 				// changing it afterwards has no effect until the container is rebuilt.
 				builder.Register(context => context.Resolve<IConfiguration>().GetBoolValue("agent.dotnet.feature_flags.enable_thread_data_compatability_shims")
-					? new CompatibilityShimThreadDataContainer(context.Resolve<AspNetThreadDataContainer>(), context.Resolve<ThreadStaticRequestContext>(), context.Resolve<ResponseContext>(), context.Resolve<AsyncLocalAssessContext>())
+					? (IThreadDataContainer)new CompatibilityShimThreadDataContainer(context.Resolve<AspNetThreadDataContainer>(), context.Resolve<ThreadStaticRequestContext>(), context.Resolve<ResponseContext>(), context.Resolve<AsyncLocalAssessContext>())
 					: context.Resolve<AspNetThreadDataContainer>())
 					.As<IThreadDataContainer>()
 					.SingleInstance();
@@ -90,37 +94,14 @@ namespace LanlaTra.AspNet.Registries
 				// Outside the integrated pipeline the thread-static store is used instead of the
 				// ASP.NET one, with the same optional shim around it.
 				builder.Register(context => context.Resolve<IConfiguration>().GetBoolValue("agent.dotnet.feature_flags.enable_thread_data_compatability_shims")
-					? new CompatibilityShimThreadDataContainer(context.Resolve<ThreadStaticThreadDataContainer>(), context.Resolve<ThreadStaticRequestContext>(), context.Resolve<ResponseContext>(), context.Resolve<AsyncLocalAssessContext>())
+					? (IThreadDataContainer)new CompatibilityShimThreadDataContainer(context.Resolve<ThreadStaticThreadDataContainer>(), context.Resolve<ThreadStaticRequestContext>(), context.Resolve<ResponseContext>(), context.Resolve<AsyncLocalAssessContext>())
 					: context.Resolve<ThreadStaticThreadDataContainer>())
 					.As<IThreadDataContainer>()
 					.SingleInstance();
 			}
 
-
 			builder.RegisterType<ThreadContextMap>()
 				.As<IThreadContextMap>()
-				.SingleInstance();
-
-			// Three creators share the IDataflowActionCreator service; consumers resolving
-			// IEnumerable get all three, while a single resolve returns the last one registered.
-			builder
-				.RegisterType<AspNetDataflowActionCreator>()
-				.As<IDataflowActionCreator>()
-				.SingleInstance();
-
-			builder
-				.RegisterType<NetFrameworkDataflowActionCreator>()
-				.As<IDataflowActionCreator>()
-				.SingleInstance();
-
-			builder
-				.RegisterType<Clr4DataflowActionCreator>()
-				.As<IDataflowActionCreator>()
-				.SingleInstance();
-
-			builder
-				.RegisterType<AspnetSensorPlugin>()
-				.As<ISensorPlugin>()
 				.SingleInstance();
 
 			builder
@@ -224,10 +205,6 @@ namespace LanlaTra.AspNet.Registries
 			builder
 				.RegisterType<MvcUrlPredictor>()
 				.As<IMvcUrlPredictor>();
-
-			builder
-				.RegisterType<SystemWebMvcRoutePatternParser>()
-				.As<IMvcRoutePatternParser>();
 
 			builder
 				.RegisterType<MvcDiscoveredRouteParser>()

@@ -4,6 +4,7 @@ using System.Linq;
 using System.Reflection;
 using DalteNo.Logs;
 using LanlaTra.Product.Assess.RouteCoverage;
+using LanlaTra.AspNet.Product.Assess.RouteCoverage.Mvc;
 using NLog;
 
 namespace LanlaTra.AspNet.RouteCoverage

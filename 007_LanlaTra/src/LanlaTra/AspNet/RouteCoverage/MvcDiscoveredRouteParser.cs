@@ -1,5 +1,6 @@
 using DalteNo.Logs;
 using LanlaTra.Product.Assess.RouteCoverage;
+using LanlaTra.AspNet.Product.Assess.RouteCoverage.Mvc;
 using NLog;
 using System;
 using System.Collections.Generic;
@@ -77,11 +78,7 @@ namespace LanlaTra.AspNet.RouteCoverage
 
         private string GetConventionalRouteUrl(string actionName, string controllerName, List<RoutePattern> conventionalRoutePatterns)
         {
-            return _mvcUrlPredictor.PredictUrlForConventionalRoute(new PotentialRoute
-            {
-                Action = actionName,
-                Controller = controllerName
-            }, conventionalRoutePatterns);
+            return _mvcUrlPredictor.PredictUrlForConventionalRoute(new PotentialRoute(controllerName, actionName), conventionalRoutePatterns);
         }
 
         private string GetDirectRouteUrl(MethodInfo actionMethod, List<RoutePattern> routePatterns)

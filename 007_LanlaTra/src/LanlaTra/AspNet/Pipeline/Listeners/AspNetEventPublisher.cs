@@ -2,6 +2,8 @@ using System;
 using System.Web;
 using LanlaTra.Model.Http;
 using LanlaTra.Model;
+using LanlaTra.AspNet.Framework.Pipeline.Listeners;
+using LanlaTra.Product.Protect;
 
 namespace LanlaTra.AspNet.Pipeline.Listeners
 {
@@ -41,7 +43,7 @@ namespace LanlaTra.AspNet.Pipeline.Listeners
 		public event EventHandler<BeginRequestEventArgs> OnBeginRequest;
 		public event EventHandler<EndRequestEventArgs> OnEndRequest;
 
-		public void BeginRequest(HttpContextBase httpContext, RequestData request)
+		public void BeginRequest(HttpContextBase httpContext, ProtectInfo protectInfo)
 		{
 			// The handler is copied to a local first so an unsubscribe on another thread between
 			// the null check and the call cannot make the call throw.
@@ -53,10 +55,10 @@ namespace LanlaTra.AspNet.Pipeline.Listeners
 
 			// Handlers run in order on the caller's thread, and an exception from any of them
 			// propagates out of BeginRequest.
-			onBegin(this, new BeginRequestEventArgs(httpContext, request));
+			onBegin(this, new BeginRequestEventArgs(httpContext, protectInfo.RequestData));
 		}
 
-		public void EndRequest(HttpContextBase httpContext, RequestData request, ResponseDefinition response)
+		public void EndRequest(HttpContextBase httpContext, ProtectInfo protectInfo, ResponseDefinition response)
 		{
 			var onEnd = OnEndRequest;
 			if (onEnd == null)
@@ -66,7 +68,7 @@ namespace LanlaTra.AspNet.Pipeline.Listeners
 
 			// The response may be null when no definition was built for the request, so handlers
 			// have to allow for that.
-			onEnd(this, new EndRequestEventArgs(httpContext, request, response));
+			onEnd(this, new EndRequestEventArgs(httpContext, protectInfo.RequestData, response));
 		}
 	}
 }

@@ -1,6 +1,7 @@
 using DalteNo.Policy.Dataflow;
 using LanlaTra;
 using LanlaTra.Instrumentation.Policy.Dataflow;
+using SourceRule = LanlaTra.Instrumentation.Policy.Dataflow.SourceRule;
 using LanlaTra.Product.Assess.Dataflow.Source;
 using LanlaTra.Product.Assess.Dataflow.Source.Cancellation;
 using LanlaTra.Product.Assess.Dataflow.Source.Post;

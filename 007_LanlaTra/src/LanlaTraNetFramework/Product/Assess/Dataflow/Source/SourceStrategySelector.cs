@@ -1,6 +1,7 @@
 using DalteNo.Policy.Dataflow;
 using LanlaTra.Instrumentation.DiagnosticTimings;
 using LanlaTra.Instrumentation.Policy.Dataflow;
+using SourceRule = LanlaTra.Instrumentation.Policy.Dataflow.SourceRule;
 using LanlaTra.Product.Assess.Dataflow.Source.Creation;
 using LanlaTra.Product.Assess.Dataflow.Source.Creation.Strategies;
 

@@ -1,5 +1,8 @@
 using System;
 using DalteNo.Policy.Dataflow;
+using TriggerRule = LanlaTra.Instrumentation.Policy.Dataflow.TriggerRule;
+using OperationType = LanlaTra.Instrumentation.Policy.Dataflow.OperationType;
+using PatternConnector = LanlaTra.Instrumentation.Policy.Dataflow.PatternConnector;
 using LanlaTra.AspNet.Product.Assess.Dataflow.Trigger.UnvalidatedRedirect;
 using LanlaTra.Instrumentation;
 using LanlaTra.Instrumentation.Policy;
@@ -92,7 +95,7 @@ namespace LanlaTra.AspNet.Product.Assess.Dataflow.Custom
 			// default evaluator directly would report every tainted header value.
 			return new ComposableTriggerAction(
 				redirectRule,
-				nextAction: null,
+				null,
 				new LocationHeaderTriggerEvaluator(triggerEvaluator),
 				triggerEventBuilder,
 				threadDataContainer,
@@ -130,13 +133,13 @@ namespace LanlaTra.AspNet.Product.Assess.Dataflow.Custom
 			
 			headerInjectionRule.Parameters = new[]
 			{
-				TriggerRule.CreateObjectPattern("header-injection", 1, true, eventTags, Array.Empty<EventTag>(), excludePatternLocationTagMatches: false),
-				TriggerRule.CreateObjectPattern("header-injection", 2, true, eventTags, Array.Empty<EventTag>(), excludePatternLocationTagMatches: false),
+				TriggerRule.CreateObjectPattern("header-injection", 1, true, eventTags, Array.Empty<EventTag>()),
+				TriggerRule.CreateObjectPattern("header-injection", 2, true, eventTags, Array.Empty<EventTag>()),
 			};
 
 			var triggerAction = new ComposableTriggerAction(
 				headerInjectionRule,
-				nextAction: null,
+				null,
 				triggerEvaluator,
 				triggerEventBuilder,
 				threadDataContainer,

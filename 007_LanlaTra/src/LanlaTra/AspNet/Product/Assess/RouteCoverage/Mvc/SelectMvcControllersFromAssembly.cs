@@ -38,7 +38,7 @@ namespace LanlaTra.AspNet.Product.Assess.RouteCoverage.Mvc
 			if (!RouteCoverageUtils.ShouldAssemblyBeInspected(_assembly, "System.Web.Mvc")) return EmptyList;
 			// Only types that can be loaded are examined, so one unloadable type does not stop the
 			// scan.
-			var types = _assembly.GetLoadableTypes();
+			var types = LanlaTra.Utilities.AssemblyExtensions.GetLoadableTypes(_assembly);
 			// The name must end in "Controller" exactly (ordinal, case-sensitive), matching what
 			// the URL predictor strips; abstract or non-public types are never routable.
 			return types.Where(

@@ -1,3 +1,4 @@
+using LanlaTra.Sensors.Model;
 using System;
 using System.Reflection;
 

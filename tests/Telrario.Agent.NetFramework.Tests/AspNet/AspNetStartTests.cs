@@ -1,0 +1,28 @@
+using Autofac;
+using LanlaTra;
+using LanlaTra.AspNet;
+using Xunit;
+
+namespace Telrario.Agent.NetFramework.Tests.AspNet
+{
+    /// <summary>
+    /// The start TelrarioHttpModule.Init makes: TelrarioHostBuilder.InitializeOnce builds the
+    /// container from the module's own Configure (its registries) and resolves the JalsaTixHost.
+    /// </summary>
+    public class AspNetStartTests
+    {
+        private sealed class Module : TelrarioHttpModule
+        {
+            public void ConfigureContainer(ContainerBuilder builder) => Configure(builder);
+        }
+
+        [Fact]
+        public void ModuleStartBuildsTheHostThroughTheRealContainer()
+        {
+            var outcome = TelrarioHostBuilder.InitializeOnce<JalsaTixHost>(new Module().ConfigureContainer, _ => { });
+
+            Assert.True(outcome.InitializationAttempted);
+            Assert.IsType<JalsaTixHost>(outcome.Host);
+        }
+    }
+}
