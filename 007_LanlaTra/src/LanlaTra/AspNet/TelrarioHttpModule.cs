@@ -16,6 +16,7 @@ using LanlaTra.Registries;
 using LanlaTra.Startup.Platform.Server;
 using LanlaTraNetFramework.Framework;
 using LanlaTraNetFramework.Logs;
+using LanlaTraNetFramework.Registries;
 using Telrario.TeamServer.Registries;
 
 namespace LanlaTra.AspNet
@@ -90,6 +91,7 @@ namespace LanlaTra.AspNet
                    .AddRegistry<SemanticSqlAnalysisRegistry>()
                    .AddRegistry<MessageClientRegistry>()
                    .AddRegistry<TeamServerRegistry>()
+                   .AddRegistry<SensorsNetFrameworkRegistry>()
                    .AddRegistry<SensorsAspNetRegistry>()
                    .AddRegistry<MediatorRegistry>()
                    .AddRegistry<TelemetryRegistry>()
