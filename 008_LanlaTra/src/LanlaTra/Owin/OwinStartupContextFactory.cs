@@ -3,7 +3,7 @@ using System.IO;
 using System.Linq;
 using System.Reflection;
 using DalteNo;
-using LanlaTra.Owin.Reflection;
+using EvraRel.Reflection;
 
 namespace LanlaTra.Owin
 {
@@ -44,7 +44,7 @@ namespace LanlaTra.Owin
             return false;
         }
 
-        private static bool TryGetHttpConfigurationAccessor(AppBuilderAccessor appBuilderAccessor, out HttpConfigurationAccessor httpConfigurationAccessor)
+        internal static bool TryGetHttpConfigurationAccessor(AppBuilderAccessor appBuilderAccessor, out HttpConfigurationAccessor httpConfigurationAccessor)
         {
             var mw = appBuilderAccessor.Middleware;
             // Matches the options type by full name, so no compile-time reference to Web API is
