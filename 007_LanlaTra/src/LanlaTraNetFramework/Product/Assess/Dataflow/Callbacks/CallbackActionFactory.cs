@@ -33,8 +33,8 @@ namespace LanlaTraNetFramework.Product.Assess.Dataflow.Callbacks
         private readonly ITriggerEventBuilder _triggerEventBuilder;
         private readonly MongoDbComponentAction _mongoDbComponentAction;
         private readonly WebApiInvokeCallbackAction _webApiInvokeCallbackAction;
-        private readonly Sensors.Product.Assess.Dataflow.Control.HtmlSanitizer7Callback _htmlSanitizer7Action;
-        private readonly Sensors.Product.Assess.Dataflow.Control.HtmlSanitizer8Callback _htmlSanitizer8Action;
+        private readonly LanlaTra.Product.Assess.Dataflow.Control.HtmlSanitizer7Callback _htmlSanitizer7Action;
+        private readonly LanlaTra.Product.Assess.Dataflow.Control.HtmlSanitizer8Callback _htmlSanitizer8Action;
 
         public CallbackActionFactory(IConfiguration config,
             IAssessScopeHelper assessScopeHelper,
@@ -49,8 +49,8 @@ namespace LanlaTraNetFramework.Product.Assess.Dataflow.Callbacks
             ITriggerEventBuilder triggerEventBuilder,
             MongoDbComponentAction mongoDbComponentAction,
             WebApiInvokeCallbackAction webApiInvokeCallbackAction,
-            Sensors.Product.Assess.Dataflow.Control.HtmlSanitizer7Callback htmlSanitizer7Action,
-            Sensors.Product.Assess.Dataflow.Control.HtmlSanitizer8Callback htmlSanitizer8Action)
+            LanlaTra.Product.Assess.Dataflow.Control.HtmlSanitizer7Callback htmlSanitizer7Action,
+            LanlaTra.Product.Assess.Dataflow.Control.HtmlSanitizer8Callback htmlSanitizer8Action)
         {
             _config = config;
             _assessScopeHelper = assessScopeHelper;

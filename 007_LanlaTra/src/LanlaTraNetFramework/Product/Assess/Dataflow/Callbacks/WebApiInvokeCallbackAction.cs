@@ -6,6 +6,7 @@ using LanlaTra.Instrumentation;
 using LanlaTra.Model.Http;
 using LanlaTra.Product.Assess;
 using LanlaTra.Product.Assess.Findings;
+using LanlaTra.Sensors.Model;
 using LanlaTraNetFramework.Product.Assess.RouteCoverage;
 using LanlaTraNetFramework.Product.Assess.RouteCoverage.WebApi;
 using NLog;
@@ -19,7 +20,7 @@ namespace LanlaTraNetFramework.Product.Assess.Dataflow.Callbacks
     /// </summary>
     public class WebApiInvokeCallbackAction : IDataflowAction, IDisposable
     {
-        private static readonly ILogger Logger = Common.Logs.NLogManager.CreateLogger("WebApiInvokeCallbackAction");
+        private static readonly ILogger Logger = DalteNo.Logs.NLogManager.CreateLogger("WebApiInvokeCallbackAction");
         public const string CallbackRuleName = "WebApiInvokeAction";
         private readonly IConfiguration _config;
         private readonly IAssessScopeHelper _assessScopeHelper;
@@ -44,8 +45,8 @@ namespace LanlaTraNetFramework.Product.Assess.Dataflow.Callbacks
             //need these conditions when setting the _routeCoverageEnabled flag
             //if asess is enabled AND routecoverage is enabled then natuarally the routecoverage would not be disabled BUT
             //given the infrastructure later on we cant assume that order will be guaranteed so do proper checks here
-            _routeCoverageEnabled = _config.GetBoolValue(key: "assess.enable")
-                                    && _config.GetBoolValue(key: "agent.route_coverage.enable");
+            _routeCoverageEnabled = _config.GetBoolValue("assess.enable")
+                                    && _config.GetBoolValue("agent.route_coverage.enable");
             // This subscription keeps the instance reachable from the config until Dispose runs.
             _config.ConfigChanged += OnConfigChanged;
         }
@@ -79,7 +80,7 @@ namespace LanlaTraNetFramework.Product.Assess.Dataflow.Callbacks
         private void WebApiControllerInvokeAction (RequestActivity activity, object actionContext)
         {
             // Assessing scope for the whole step, disposed after the catch block.
-            using var scopeHelper = _assessScopeHelper.StartScope(isAssessing: true);
+            using var scopeHelper = _assessScopeHelper.StartScope(true);
 
             WebApiEndpoint webApiEndpoint = default; 
             // Any failure is logged and swallowed so the web call itself goes on.
@@ -134,8 +135,8 @@ namespace LanlaTraNetFramework.Product.Assess.Dataflow.Callbacks
         {
             if (e.ChangedContainsAny("assess.enable", "agent.route_coverage.enable"))
             {
-                _routeCoverageEnabled = _config.GetBoolValue(key: "assess.enable")
-                                        && _config.GetBoolValue(key: "agent.route_coverage.enable");
+                _routeCoverageEnabled = _config.GetBoolValue("assess.enable")
+                                        && _config.GetBoolValue("agent.route_coverage.enable");
             }
         }
 

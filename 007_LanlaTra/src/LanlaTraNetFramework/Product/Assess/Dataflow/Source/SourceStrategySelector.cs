@@ -1,4 +1,5 @@
 using DalteNo.Policy.Dataflow;
+using SourceRule = LanlaTra.Instrumentation.Policy.Dataflow.SourceRule;
 using LanlaTra.Instrumentation.DiagnosticTimings;
 using LanlaTra.Instrumentation.Policy.Dataflow;
 using LanlaTra.Product.Assess.Dataflow.Source.Creation;
