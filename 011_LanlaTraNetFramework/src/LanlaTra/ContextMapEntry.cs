@@ -1,4 +1,5 @@
 using LanlaTra.Model;
+using LanlaTra.Product.Assess;
 
 namespace LanlaTra
 {

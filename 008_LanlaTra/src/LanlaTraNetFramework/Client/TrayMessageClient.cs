@@ -1,5 +1,5 @@
 using System.Text;
-using DalteNo.Interop;
+using LanlaTra.Utilities;
 using DalteNo.SensorsMessages;
 using DalteNo.Serialization;
 using LanlaTra;
