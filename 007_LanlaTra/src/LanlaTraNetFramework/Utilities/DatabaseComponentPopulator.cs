@@ -3,14 +3,11 @@ using System.Data.Odbc;
 using System.Data.OleDb;
 using System.Data.OracleClient;
 using System.Data.SqlClient;
-using DalteNo.Agent.Events.Telemetry;
+using DalteNo.TeamServerMessages;
 using DalteNo.TeamServerMessages.ApplicationActivity;
 using DalteNo.TeamServerMessages.AppUpdate;
 using DalteNo.Utilities;
-using LanlaTra.Product.Extensions;
 using LanlaTra.Product.Inventory;
-using LanlaTra.Product.Protect.Analysis;
-using LanlaTra.Product.Telemetry;
 
 namespace LanlaTraNetFramework.Utilities
 {
