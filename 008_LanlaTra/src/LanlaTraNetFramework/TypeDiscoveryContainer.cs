@@ -39,6 +39,7 @@ using LanlaTraNetFramework.Product.Assess.RouteCoverage;
 using LanlaTraNetFramework.Product.Assess.RouteCoverage.Reflection;
 using LanlaTraNetFramework.Product.Assess.RouteCoverage.WebApi;
 using LanlaTraNetFramework.Product.Protect;
+using LanlaTraNetFramework.Reflection;
 using LanlaTraNetFramework.Registries;
 using LanlaTraNetFramework.Remoting;
 using LanlaTraNetFramework.Remoting.Messages;

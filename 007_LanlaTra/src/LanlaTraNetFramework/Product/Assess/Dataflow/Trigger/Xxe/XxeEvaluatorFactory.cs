@@ -10,6 +10,7 @@ using LanlaTra.Product.Assess.Dataflow.Trigger;
 using LanlaTra.Product.Assess.Dataflow.Trigger.Xxe;
 using LanlaTra.Product.Assess.Dataflow.Trigger.Xxe.DtdAllowedDetectors;
 using LanlaTra.Product.Assess.Dataflow.Tracking;
+using DataPointer = LanlaTra.Instrumentation.DataPointer;
 using NLog;
 using System;
 using System.Xml;
