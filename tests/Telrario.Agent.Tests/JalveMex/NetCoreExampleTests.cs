@@ -42,7 +42,7 @@ namespace JalveMex.Tests
         /// <summary>Waits until the stand-in has received a message whose path ends so.</summary>
         public bool Received(string pathEnd, Func<System.Text.Json.Nodes.JsonObject, bool> match = null)
         {
-            for (var i = 0; i < 100; i++)
+            for (var i = 0; i < 300; i++)
             {
                 if (Server.Messages(pathEnd).Any(m => match == null || match(m)))
                 {
@@ -84,6 +84,8 @@ namespace JalveMex.Tests
 
             Assert.True(_app.Received("/api/ng/servers"), "server startup");
             Assert.True(_app.Received("/applications/create"), "application create");
+            Assert.True(_app.Received("/observed"), "observed routes");
+            Assert.True(_app.Received("/update/application", m => m.ToJsonString().Contains("libraries")), "libraries");
         }
     
         [Fact(Skip = WaitsOn)]
