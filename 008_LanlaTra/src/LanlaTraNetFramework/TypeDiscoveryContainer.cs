@@ -21,9 +21,11 @@ using LanlaTra.Product.Assess.Dataflow.Trigger.Xxe.DtdAllowedDetectors;
 using LanlaTra.Product.Assess.ResponseAnalysis;
 using LanlaTra.Product.Protect;
 using LanlaTra.Utilities.Reflection;
+using LanlaTraNetFramework.Reflection;
 using LanlaTraNetFramework.Configurations;
 using LanlaTraNetFramework.Logs;
 using LanlaTraNetFramework.Product.Assess.Dataflow;
+using LanlaTraNetFramework.Product.Assess.Dataflow.Callbacks;
 using LanlaTraNetFramework.Product.Assess.Dataflow.Propagation.Creators;
 using LanlaTraNetFramework.Product.Assess.Dataflow.Propagation.Lookups;
 using LanlaTraNetFramework.Product.Assess.Dataflow.Source;
@@ -38,9 +40,10 @@ using LanlaTraNetFramework.Product.Assess.RouteCoverage;
 using LanlaTraNetFramework.Product.Assess.RouteCoverage.Reflection;
 using LanlaTraNetFramework.Product.Assess.RouteCoverage.WebApi;
 using LanlaTraNetFramework.Product.Protect;
-using LanlaTraNetFramework.Reflection;
 using LanlaTraNetFramework.Registries;
 using LanlaTraNetFramework.Remoting;
+using LanlaTraNetFramework.Remoting.Messages;
+using LanlaTraNetFramework.Remoting.Overrides;
 using LanlaTraNetFramework.Utilities;
 using Telrario.TeamServer.Clients;
 using Telrario.TeamServer.Factories;
@@ -69,6 +72,14 @@ namespace LanlaTraNetFramework
                 [typeof(IEventLogger)] = new HashSet<Type>
                 {
                     typeof(EventLogger)
+                },
+                [typeof(IDataflowAction)] = new HashSet<Type>
+                {
+                    typeof(DefaultNetFrameworkCallbackAction), typeof(WebApiInvokeCallbackAction)
+                },
+                [typeof(IDataflowActionCreator)] = new HashSet<Type>
+                {
+                    typeof(NetFrameworkDataflowActionCreator)
                 },
                 [typeof(ITraceCreatorFactory)] = new HashSet<Type>
                 {
@@ -115,12 +126,56 @@ namespace LanlaTraNetFramework
                 {
                     typeof(XmlReaderSettingsResolverProviderFramework)
                 },
+                [typeof(IXxeEvaluatorFactory)] = new HashSet<Type>
+                {
+                    typeof(XxeEvaluatorFactory)
+                },
                 [typeof(ISessionCookieDetector)] = new HashSet<Type>
                 {
                     typeof(FrameworkSessionCookieDetector)
                 },
-                // DiscoverWebApiRoutesJob, its one job, does not compile yet.
-                [typeof(IBackgroundJob)] = new HashSet<Type>(),
+                [typeof(IBackgroundJob)] = new HashSet<Type>
+                {
+                    typeof(DiscoverWebApiRoutesJob)
+                },
+                [typeof(IApiDescriptionAccessor)] = new HashSet<Type>
+                {
+                    typeof(ApiDescriptionAccessor)
+                },
+                [typeof(IObjectAccessor)] = new HashSet<Type>
+                {
+                    typeof(ApiDescriptionAccessor),
+                    typeof(ApiParameterDescriptionAccessor),
+                    typeof(TelrarioApiExplorerAccessor),
+                    typeof(HttpControllerDescriptorAccessor),
+                    typeof(HttpMethodAccessor),
+                    typeof(ReflectedHttpActionDescriptorAccessor),
+                    typeof(ReflectedHttpParameterDescriptorAccessor)
+                },
+                [typeof(IApiParameterDescriptionAccessor)] = new HashSet<Type>
+                {
+                    typeof(ApiParameterDescriptionAccessor)
+                },
+                [typeof(ITelrarioApiExplorerAccessor)] = new HashSet<Type>
+                {
+                    typeof(TelrarioApiExplorerAccessor)
+                },
+                [typeof(IHttpControllerDescriptorAccessor)] = new HashSet<Type>
+                {
+                    typeof(HttpControllerDescriptorAccessor)
+                },
+                [typeof(IHttpMethodAccessor)] = new HashSet<Type>
+                {
+                    typeof(HttpMethodAccessor)
+                },
+                [typeof(IReflectedHttpActionDescriptorAccessor)] = new HashSet<Type>
+                {
+                    typeof(ReflectedHttpActionDescriptorAccessor)
+                },
+                [typeof(IReflectedHttpParameterDescriptorAccessor)] = new HashSet<Type>
+                {
+                    typeof(ReflectedHttpParameterDescriptorAccessor)
+                },
                 [typeof(IWebApiConfigurationPublisher)] = new HashSet<Type>
                 {
                     typeof(WebApiConfigurationPublisher)
@@ -161,9 +216,57 @@ namespace LanlaTraNetFramework
                 {
                     typeof(SensorsNetFrameworkRegistry)
                 },
+                [typeof(IRemotingRequest<ConfigureServicePointManager.Response>)] = new HashSet<Type>
+                {
+                    typeof(ConfigureServicePointManager.Request)
+                },
+                [typeof(IRemotingHandler<ConfigureServicePointManager.Request, ConfigureServicePointManager.Response>)] = new HashSet<Type>
+                {
+                    typeof(ConfigureServicePointManager.Handler)
+                },
+                [typeof(IRemotingRequest<CreateHttpClient.Response>)] = new HashSet<Type>
+                {
+                    typeof(CreateHttpClient.Request)
+                },
+                [typeof(IRemotingHandler<CreateHttpClient.Request, CreateHttpClient.Response>)] = new HashSet<Type>
+                {
+                    typeof(CreateHttpClient.Handler)
+                },
+                [typeof(IRemotingRequest<DestroyHttpClient.Response>)] = new HashSet<Type>
+                {
+                    typeof(DestroyHttpClient.Request)
+                },
+                [typeof(IRemotingHandler<DestroyHttpClient.Request, DestroyHttpClient.Response>)] = new HashSet<Type>
+                {
+                    typeof(DestroyHttpClient.Handler)
+                },
+                [typeof(IRemotingRequest<SendHttpRequest.Response>)] = new HashSet<Type>
+                {
+                    typeof(SendHttpRequest.Request)
+                },
+                [typeof(IRemotingHandler<SendHttpRequest.Request, SendHttpRequest.Response>)] = new HashSet<Type>
+                {
+                    typeof(SendHttpRequest.Handler)
+                },
+                [typeof(IHttpHandlerFactory)] = new HashSet<Type>
+                {
+                    typeof(RemoteHttpHandlerFactory)
+                },
+                [typeof(IGlobalServicePointConfigurator)] = new HashSet<Type>
+                {
+                    typeof(RemoteServiceGlobalServicePointConfigurator)
+                },
                 [typeof(IRemoteHttpClientAppDomain)] = new HashSet<Type>
                 {
                     typeof(RemoteHttpClientAppDomain)
+                },
+                [typeof(IRemoteHttpClientMediator)] = new HashSet<Type>
+                {
+                    typeof(RemoteHttpClientMediator)
+                },
+                [typeof(IServicePointManagerWrapper)] = new HashSet<Type>
+                {
+                    typeof(RemoteServicePointManagerWrapperFacade)
                 },
                 [typeof(IConfigurationManagerWrap)] = new HashSet<Type>
                 {
@@ -186,6 +289,14 @@ namespace LanlaTraNetFramework
             {
                 [typeof(IEventLogger)] = typeof(EventLogger),
                 [typeof(IUntrustedDeserializationEvaluatorFactory)] = typeof(UntrustedDeserializationEvaluatorFactory),
+                [typeof(IXxeEvaluatorFactory)] = typeof(XxeEvaluatorFactory),
+                [typeof(IApiDescriptionAccessor)] = typeof(ApiDescriptionAccessor),
+                [typeof(IApiParameterDescriptionAccessor)] = typeof(ApiParameterDescriptionAccessor),
+                [typeof(ITelrarioApiExplorerAccessor)] = typeof(TelrarioApiExplorerAccessor),
+                [typeof(IHttpControllerDescriptorAccessor)] = typeof(HttpControllerDescriptorAccessor),
+                [typeof(IHttpMethodAccessor)] = typeof(HttpMethodAccessor),
+                [typeof(IReflectedHttpActionDescriptorAccessor)] = typeof(ReflectedHttpActionDescriptorAccessor),
+                [typeof(IReflectedHttpParameterDescriptorAccessor)] = typeof(ReflectedHttpParameterDescriptorAccessor),
                 [typeof(IWebApiConfigurationPublisher)] = typeof(WebApiConfigurationPublisher),
                 [typeof(IActionDescriptorReflector)] = typeof(ActionDescriptorReflector),
                 [typeof(IActionDescriptorReflectorFactory)] = typeof(ActionDescriptorReflectorFactory),
@@ -195,6 +306,7 @@ namespace LanlaTraNetFramework
                 [typeof(IHttpControllerContextReflectorFactory)] = typeof(HttpControllerContextReflectorFactory),
                 [typeof(IWebApiEndpointBuilder)] = typeof(WebApiEndpointBuilder),
                 [typeof(IRemoteHttpClientAppDomain)] = typeof(RemoteHttpClientAppDomain),
+                [typeof(IRemoteHttpClientMediator)] = typeof(RemoteHttpClientMediator),
                 [typeof(IConfigurationManagerWrap)] = typeof(ConfigurationManagerWrap),
             };
     }

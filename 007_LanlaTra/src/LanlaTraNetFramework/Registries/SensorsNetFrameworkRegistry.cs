@@ -31,6 +31,7 @@ namespace LanlaTraNetFramework.Registries
         /// </summary>
         protected override void Load(ContainerBuilder builder)
         {
+            builder.AddRegistry<RemotingRegistry>();
 
             builder.RegisterType<SystemConfigurationValueProvider>().As<IValueProvider>();
             // The value source is a singleton so configuration is read into one shared instance.

@@ -105,6 +105,11 @@ namespace LanlaTra.AspNet.Registries
 				.SingleInstance();
 
 			builder
+				.RegisterType<NetFrameworkDataflowActionCreator>()
+				.As<IDataflowActionCreator>()
+				.SingleInstance();
+
+			builder
 				.RegisterType<ThreadingPlugin>()
 				.As<ISensorPlugin>()
 				.SingleInstance();
