@@ -21,6 +21,7 @@ using LanlaTra.Product.Assess.Dataflow.Trigger.Xxe.DtdAllowedDetectors;
 using LanlaTra.Product.Assess.ResponseAnalysis;
 using LanlaTra.Product.Protect;
 using LanlaTra.Utilities.Reflection;
+using LanlaTraNetFramework.Reflection;
 using LanlaTraNetFramework.Configurations;
 using LanlaTraNetFramework.Logs;
 using LanlaTraNetFramework.Product.Assess.Dataflow;
