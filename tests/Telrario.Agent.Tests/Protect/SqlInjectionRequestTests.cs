@@ -21,10 +21,12 @@ using LanlaTra.Product.Protect.AgentLib;
 using LanlaTra.Product.Protect.Probes;
 using LanlaTra.Product.Protect.RequestLifecycleListeners;
 using LanlaTra.Product.Protect.Rules;
+using LanlaTra.Product.Protect.Rules.PathTraversal;
 using LanlaTra.Product.Protect.Rules.SqlInjection;
 using LanlaTra.Product.Protect.Rules.SqlInjection.Semantic;
 using LanlaTra.Product.Protect.Rules.SqlInjection.Semantic.Dialects;
 using LanlaTra.Product.Protect.Rules.SqlInjection.Semantic.Taggers;
+using LanlaTra.Product.Protect.Rules.Xss;
 using LanlaTra.Product.Protect.StructuredDataParsing;
 using LanlaTra.Product.Shared;
 using LanlaTra.Product.Shared.BodyParsing;
@@ -39,7 +41,8 @@ namespace LanlaTra.Product.Protect.Tests
 {
     /// <summary>
     /// A request parameter carrying SQL injection goes through ProtectManager and its attack listener
-    /// (the SQL injection rule keeps it) and then reaches a SqlCommand through DbQueryExecuteEnter.
+    /// (the SQL injection rule keeps it) and then reaches a SqlCommand through DbQueryExecuteEnter;
+    /// likewise path traversal reaching a file open, and reflected XSS.
     /// </summary>
     [Collection("environment")]
     public class SqlInjectionRequestTests : IDisposable
@@ -54,9 +57,13 @@ namespace LanlaTra.Product.Protect.Tests
             var builder = new ContainerBuilder().WithTelrarioConventions();
             builder.RegisterInstance(AssessTestConfig.Create()).As<IConfiguration>();
             builder.RegisterInstance(_reports).AsImplementedInterfaces();
-            builder.RegisterInstance(new SensorsEnvironment(new ServerInfo(), null, null)).As<ISensorsEnvironment>();
+            builder.RegisterInstance(new SensorsEnvironment(new ServerInfo { FeatureConfig = Signatures() }, null, null)).As<ISensorsEnvironment>();
             builder.RegisterType<AsyncLocalThreadDataContainer>().As<IThreadDataContainer>().SingleInstance();
             builder.RegisterType<SqlInjectionInputTracingProtectRule>().As<IConfigurableProtectRule>().As<ISqlInjectionInputTracingProtectRule>().SingleInstance();
+            builder.RegisterType<PathTraversalInputTracingProtectRule>().As<IConfigurableProtectRule>().As<IPathTraversalInputTracingProtectRule>().SingleInstance();
+            builder.RegisterType<PathTraversalSemanticFileSecurityBypassProtectRule>().As<IPathTraversalSemanticFileSecurityBypassProtectRule>().SingleInstance();
+            builder.RegisterType<XssInputTracingProtectRule>().As<IConfigurableProtectRule>().SingleInstance();
+            builder.RegisterType<TelrarioDirectoryProvider>().As<ITelrarioDirectoryProvider>();
             builder.RegisterType<SemanticSqlRulesProcessor>().As<ISemanticSqlRulesProcessor>().SingleInstance();
             // The SQL Server dialect (generated T-SQL parser) stays out of the build: no dialects here.
             builder.Register(c => new SemanticSqlAnalyzer(new List<ISqlSemanticDialect>(), null, new List<ISqlTagger>())).As<ISemanticSqlAnalyzer>();
@@ -89,27 +96,39 @@ namespace LanlaTra.Product.Protect.Tests
             _container = builder.Build();
         }
 
+        // The rule definitions Telrario sends with the server features: one signature each for path traversal and reflected XSS.
+        private static ServerFeatureConfig Signatures() => new ServerFeatureConfig { Features = new Features { Protect = new ProtectFeatures { RuleDefinitions = new List<ProtectRuleDefinition>
+        {
+            new ProtectRuleDefinition { Name = "path-traversal", Keywords = new List<KeywordSearcher>(), Patterns = new List<PatternSearcher> { new PatternSearcher { Id = "12", Pattern = @"\.\.[/\\]", Score = ImpactScore.HIGH } } },
+            new ProtectRuleDefinition { Name = "reflected-xss", Keywords = new List<KeywordSearcher>(), Patterns = new List<PatternSearcher> { new PatternSearcher { Id = "1", Pattern = "<script", Score = ImpactScore.CRITICAL } } }
+        } } } };
+
         public void Dispose()
         {
             _container.Dispose();
             Environment.SetEnvironmentVariable(ProtectKey, null);
         }
 
-        private void RequestWithQuery(ProtectionMode mode, string id)
+        private void Request(ProtectionMode mode, string ruleId, string name, string value)
         {
             _reports.Mode = mode;
             var manager = _container.Resolve<ProtectManager>();
-            manager.Initialize(new ProtectSettings(new ProtectFeatures { Enabled = true }), new AppProtectSettings { ProtectionRules = new List<ProtectionRule> { new ProtectionRule { Id = "sql-injection", Mode = mode } } });
+            manager.Initialize(new ProtectSettings(new ProtectFeatures { Enabled = true }), new AppProtectSettings { ProtectionRules = new List<ProtectionRule> { new ProtectionRule { Id = ruleId, Mode = mode } } });
             var protectContext = new ProtectContext();
             var threadData = new ThreadData
             {
-                Request = RequestData.CreateForTesting("GET", "http://127.0.0.1/user?id=" + id, parameters: new Dictionary<string, string> { ["id"] = id }),
+                Request = RequestData.CreateForTesting("GET", "http://127.0.0.1/user?" + name + "=" + value, parameters: new Dictionary<string, string> { [name] = value }),
                 ProtectContext = protectContext
             };
             _container.Resolve<IThreadDataContainer>().ThreadData = threadData;
             var protectInfo = ProtectInfo.Create(threadData);
             manager.OnRequestStart(protectInfo);
-            manager.OnParametersResolved(protectInfo, new (string, IList<string>)[] { ("id", new[] { id }) });
+            manager.OnParametersResolved(protectInfo, new (string, IList<string>)[] { (name, new[] { value }) });
+        }
+
+        private void RequestWithQuery(ProtectionMode mode, string id)
+        {
+            Request(mode, "sql-injection", "id", id);
 
             var enter = new DbQueryExecuteEnter(_container.Resolve<ISqlInjectionInputTracingProtectRule>(),
                 _container.Resolve<ISemanticSqlRulesProcessor>(), _container.Resolve<IExecuteSemanticAnalysisDecider>());
@@ -133,6 +152,32 @@ namespace LanlaTra.Product.Protect.Tests
             RequestWithQuery(ProtectionMode.MONITORING, "1' OR '1'='1");
 
             Assert.Equal(RuleAttackResult.Exploited, Assert.Single(_reports.Samples).Result);
+        }
+
+        [Fact]
+        public void BlockingModeStopsPathTraversalAtTheFileOpenAndReportsIt()
+        {
+            Request(ProtectionMode.BLOCKING, "path-traversal", "file", "../../etc/passwd");
+            var enter = new FileOpenEnter(_container.Resolve<IPathTraversalInputTracingProtectRule>(), _container.Resolve<IPathTraversalSemanticFileSecurityBypassProtectRule>());
+
+            Assert.Throws<AttackBlockedException>(() =>
+            {
+                var context = new DataflowContext { ParamArray = new object[] { "/var/www/files/../../etc/passwd" } };
+                enter.Enter(ref context);
+            });
+            var (ruleId, sample, result) = Assert.Single(_reports.Samples);
+            Assert.Equal(("path-traversal", RuleAttackResult.Blocked), (ruleId, result));
+            Assert.Equal("../../etc/passwd", sample.Input.Value);
+        }
+
+        [Fact]
+        public void BlockingModeStopsReflectedXssAndReportsIt()
+        {
+            Assert.Throws<AttackBlockedException>(() => Request(ProtectionMode.BLOCKING, "reflected-xss", "q", "<script>alert(1)</script>"));
+
+            var (ruleId, sample, result) = Assert.Single(_reports.Samples);
+            Assert.Equal(("reflected-xss", RuleAttackResult.Blocked), (ruleId, result));
+            Assert.Equal("<script>alert(1)</script>", sample.Input.Value);
         }
 
         internal class ServerInfo : IRequestServerInfo
