@@ -41,6 +41,9 @@ namespace DalteNo.Utilities
                 );
             }
 
+            // Mono loads no clr.dll; its runtime version stands in for the framework's.
+            if (_currentVersion == null && System.Type.GetType("Mono.Runtime") != null) _currentVersion = System.Environment.Version;
+
             if (_currentVersion == null)
             {
                 // Failure throws rather than returning null, and nothing is cached, so every later
