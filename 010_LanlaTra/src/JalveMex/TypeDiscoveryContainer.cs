@@ -24,22 +24,14 @@ namespace JalveMex
                     grouping => (IReadOnlyCollection<Type>)grouping.Select(x => x.type).ToList());
 
         /// <summary>
-        /// The fallback for an agent interface (JalveMex, LanlaTra, DalteNo, Telrario) that nothing
-        /// registers explicitly: its one public implementation in the .NET Core agent, that is in
-        /// Telrario.Agent or this assembly (decorators, which take the interface themselves, aside).
+        /// The fallback for an interface IFoo of this assembly that nothing registers explicitly: its
+        /// class Foo, the rule of LanlaTra.TypeDiscoveryContainer, which gives Telrario.Agent's.
         /// </summary>
         public static IReadOnlyDictionary<Type, Type> DefaultServiceImplementations { get; } =
-            new[] { typeof(LanlaTra.TypeDiscoveryContainer).Assembly, typeof(TypeDiscoveryContainer).Assembly }
-                .SelectMany(assembly => assembly.GetTypes())
-                .Where(type => type.IsClass && !type.IsAbstract && type.IsPublic && !type.ContainsGenericParameters)
-                .SelectMany(type => type.GetInterfaces(), (type, service) => new { type, service })
-                .Where(x => IsAgentNamespace(x.service.Namespace) && !x.service.ContainsGenericParameters &&
-                            !x.type.GetConstructors().SelectMany(c => c.GetParameters()).Any(p => x.service.IsAssignableFrom(p.ParameterType)))
+            typeof(TypeDiscoveryContainer).Assembly.GetTypes()
+                .Where(type => type.IsClass && !type.IsAbstract && !type.ContainsGenericParameters)
+                .SelectMany(type => type.GetInterfaces().Where(service => service.Name == "I" + type.Name), (type, service) => new { type, service })
                 .GroupBy(x => x.service)
-                .Where(grouping => grouping.Count() == 1)
                 .ToDictionary(grouping => grouping.Key, grouping => grouping.First().type);
-
-        private static bool IsAgentNamespace(string ns) =>
-            ns != null && new[] { "JalveMex", "LanlaTra", "DalteNo", "Telrario" }.Any(root => ns == root || ns.StartsWith(root + ".", StringComparison.Ordinal));
     }
 }
