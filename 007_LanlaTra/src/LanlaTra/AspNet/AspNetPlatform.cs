@@ -14,6 +14,17 @@ namespace LanlaTra.AspNet
 	/// </summary>
 	public static class AspNetPlatform
 	{
+		/// <summary>
+		/// Keeps the first value stored under the key.
+		/// </summary>
+		private static void GetOrAdd(RequestActivity requestActivity, string key, string value)
+		{
+			if (!requestActivity.TryGetSupplementalData(key, out _))
+			{
+				requestActivity.AddOrUpdateSupplementalData(key, value);
+			}
+		}
+
 		public static void SetBasedOnRequestHandler(
 			object handler,
 			IRequestContext requestContext,
@@ -30,7 +41,7 @@ namespace LanlaTra.AspNet
 				return;
 			}
 
-			var requestActivity = requestData.Activity;
+			var requestActivity = requestContext.RequestActivity;
 			if (requestActivity is null)
 			{
 				return;
@@ -48,51 +59,48 @@ namespace LanlaTra.AspNet
 			
 			if (handlerName == "System.Web.Mvc.MvcHandler")
 			{
-				TraceHelper.SetPlatform("ASP.NET MVC", requestContext);
+				requestActivity.SetPlatform("ASP.NET MVC");
 			}
 			else if (handlerName == "System.Web.Http.WebHost.HttpControllerHandler")
 			{
-				TraceHelper.SetPlatform("ASP.NET Web Api", requestContext);
+				requestActivity.SetPlatform("ASP.NET Web Api");
 			}
 			else if (handlerName.StartsWith("System.ServiceModel.Activation", StringComparison.Ordinal))
 			{
-				TraceHelper.SetPlatform("WCF Service", requestContext);
+				requestActivity.SetPlatform("WCF Service");
 			}
 			else if (handlerName.StartsWith("System.Web.Script.Services.ScriptHandlerFactory", StringComparison.Ordinal))
 			{
-				TraceHelper.SetPlatform("ASMX Web Service", requestContext);
+				requestActivity.SetPlatform("ASMX Web Service");
 			}
 			else if (handlerName == "System.Web.WebPages.WebPageHttpHandler")
 			{
-				TraceHelper.SetPlatform("ASP.NET Web Pages", requestContext);
+				requestActivity.SetPlatform("ASP.NET Web Pages");
 			}
 			else
 			{
-				TraceHelper.SetPlatform("ASP.NET Web Forms", requestContext);
+				requestActivity.SetPlatform("ASP.NET Web Forms");
 				if (handler is Page)
 				{
 					var webFormsPage = GetWebFormsPageName(handler);
 					// GetOrAdd keeps the first value, so a later call for the same request never
 					// overwrites the page.
-					requestActivity.SupplementalData.GetOrAdd(FindingProperties.WebFormsPage, _ => webFormsPage);
+					GetOrAdd(requestActivity, FindingProperties.WebFormsPage, webFormsPage);
 
 					// With route coverage on, the route signature is left for route coverage to
 					// fill in.
 					if (!routeCoverageEnabled)
 					{
-						requestActivity.SupplementalData.GetOrAdd(FindingProperties.ObservedRouteSignature,
-							_ => webFormsPage);
+						GetOrAdd(requestActivity, FindingProperties.ObservedRouteSignature, webFormsPage);
 					}
 				}
 				else
 				{
-					requestActivity.SupplementalData.GetOrAdd(FindingProperties.WebFormsPage,
-						_ => handlerName);
+					GetOrAdd(requestActivity, FindingProperties.WebFormsPage, handlerName);
 
 					if (!routeCoverageEnabled)
 					{
-						requestActivity.SupplementalData.GetOrAdd(FindingProperties.ObservedRouteSignature,
-							_ => handlerName);
+						GetOrAdd(requestActivity, FindingProperties.ObservedRouteSignature, handlerName);
 					}
 				}
 			}

@@ -1,5 +1,6 @@
 using System;
 using LanlaTra.AspNet.Framework.Pipeline;
+using LanlaTra.AspNet.WebModule;
 using LanlaTra.Instrumentation;
 using LanlaTra.Instrumentation.Policy;
 using LanlaTra.Startup;
@@ -26,6 +27,7 @@ namespace LanlaTra.AspNet
         private static readonly ILogger Logger = NLogManager.CreateLogger("JalsaTixHost");
         private readonly IHttpRuntime _httpRuntime;
         private readonly Func<IAspNetPipelineHooks> _aspNetPipelineHooksFactory;
+        private readonly Func<TelrarioModuleInstance> _moduleInstanceFactory;
         private readonly string _iisVersion;
         private readonly Version _targetFramework;
         private readonly Lazy<SensorsInitState> _sensorsInitState;
@@ -44,7 +46,8 @@ namespace LanlaTra.AspNet
             Func<IAspNetPipelineHooks> aspNetPipelineHooksFactory, 
             ILoggingConfigurationBridge loggingConfigurationBridge,
             IServerPathFactory serverPathFactory,
-            NonDefaultConfigurationReporter configurationReporter)
+            NonDefaultConfigurationReporter configurationReporter,
+            Func<TelrarioModuleInstance> moduleInstanceFactory)
             : base(config, 
                 startupContext,
                    loggingUtil,
@@ -60,6 +63,7 @@ namespace LanlaTra.AspNet
         {
             _httpRuntime = httpRuntime;
             _aspNetPipelineHooksFactory = aspNetPipelineHooksFactory;
+            _moduleInstanceFactory = moduleInstanceFactory;
             // IISVersion may be null when not hosted in IIS, and then it is logged as empty.
             _iisVersion = httpRuntime.IISVersion?.ToString();
             _targetFramework = httpRuntime.TargetFramework;
@@ -69,6 +73,14 @@ namespace LanlaTra.AspNet
         public IAspNetPipelineHooks CreateHooks()
         {
             return _aspNetPipelineHooksFactory();
+        }
+
+        /// <summary>
+        /// Each response module (TelrarioResponseModule4) gets its own instance from the host's container.
+        /// </summary>
+        public TelrarioModuleInstance CreateInstance()
+        {
+            return _moduleInstanceFactory();
         }
 
         public override bool Initialize()

@@ -1,7 +1,9 @@
 namespace LanlaTra.AspNet
 {
     using DalteNo.Configurations;
-    using LanlaTraNetFramework.Abstractions;
+    using LanlaTraNetFramework.Framework;
+    using LanlaTra.Instrumentation;
+    using LanlaTra.Instrumentation.Delegates;
     using LanlaTra.AspNet.Pipeline.Listeners;
     using LanlaTra.AspNet.Pipeline.ResponseCapture;
     using LanlaTra.Assess;
@@ -120,7 +122,7 @@ namespace LanlaTra.AspNet
                 && _requestContext.Current != null)
             {
                 DalteNo.Logs.Logging.GlobalLogger.Debug(() => "ASP.NET SignalR request identified - " + httpContext.Request.Path);
-                TraceHelper.SetPlatform("ASP.NET SignalR", _requestContext);
+                _requestContext.RequestActivity?.SetPlatform("ASP.NET SignalR");
             }
         }
 

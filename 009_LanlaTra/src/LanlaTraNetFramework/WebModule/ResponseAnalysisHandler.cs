@@ -4,16 +4,16 @@ using System.Linq;
 using System.Web;
 
 using DalteNo.Logs;
-using DalteNo.SensorsMessages;
 using DalteNo.Utilities;
 using LanlaTra;
-using LanlaTra.Assess.Reporting;
-using LanlaTra.Protect;
-using LanlaTra.Sensors.Model;
+using LanlaTra.Model;
+using LanlaTra.Product.Assess;
+using LanlaTra.Product.Assess.Reporting;
+using LanlaTra.Product.Protect;
 using LanlaTra.Sensors.Utilities;
-using LanlaTraNetFramework.Abstractions;
-using LanlaTraNetFramework.Sensors;
-using LanlaTraNetFramework.Sensors.Utilities;
+using LanlaTra.AspNet.Framework;
+using LanlaTra.AspNet.Model.Http;
+using LanlaTraNetFramework.Framework;
 
 #pragma warning disable CS1591
 namespace LanlaTraNetFramework.WebModule
@@ -31,8 +31,7 @@ namespace LanlaTraNetFramework.WebModule
     private readonly IProtectManager protectManager;
     private readonly IHttpRuntime _httpRuntime;
     private readonly ResponseAnalysisHandlerState _state;
-    private readonly ISignalRSensorPlugin signalRSensorPlugin;
-    private readonly IAspnetSensorPlugin aspnetSensorPlugin;
+    private readonly IRequestDataManager requestDataManager;
     private ResponseDefinition _responseDefinition;
 
     /// <summary>
@@ -44,36 +43,32 @@ namespace LanlaTraNetFramework.WebModule
     private bool common_captured;
     private bool analyzed;
 
-    public ResponseAnalysisHandler(IMeldeRix meldeRix,
+    public ResponseAnalysisHandler(IRequestContext requestContext,
                  IVulnerabilityReporter vulnerabilityReporter,
                  IProtectManager protectManager,
                  IHttpRuntime httpRuntime,
                  ResponseAnalysisHandlerState analysisHandlerState,
-                 ISignalRSensorPlugin signalRSensorPlugin,
-                 IAspnetSensorPlugin aspnetSensorPlugin)
+                 IRequestDataManager requestDataManager)
     {
-      this.requestContext = meldeRix.Request;
+      this.requestContext = requestContext;
       this.vulnerabilityReporter = vulnerabilityReporter;
       this.protectManager = protectManager;
       _httpRuntime = httpRuntime;
       _state = analysisHandlerState;
-      this.signalRSensorPlugin = signalRSensorPlugin;
-      this.aspnetSensorPlugin = aspnetSensorPlugin;
+      this.requestDataManager = requestDataManager;
     }
 
     /// <summary>
     /// Called from WebModule.BeginRequest
     /// </summary>
-    public ResponseCaptureDecision BeginRequest(HttpContext httpContext, string realAppName, IAssessContext contextAssess)
+    public ResponseCaptureDecision BeginRequest(HttpContext httpContext, string realAppName, IPropagatorScope contextAssess)
     {
       // The result of the request-start hook is passed to the capture decider, so a failed start
       // can change what gets captured.
-      bool success = this.aspnetSensorPlugin.AspnetRequestStart(httpContext);
-
-      signalRSensorPlugin.BeginRequest(httpContext);
+      bool success = this.requestDataManager.GetOrCreateRequestDataForThread(httpContext.Request, new RequestWrapper(httpContext.Request, new HttpRequestWrapper(httpContext.Request)), out _);
 
       _currentResponseCaptureDecision = _state.CaptureDecider.Decide(new System.Web.HttpContextWrapper(httpContext), success);
-      Common.Utilities.MetricsUtil.LogMetric("ResponseAnalysis", _currentResponseCaptureDecision.ToString(), realAppName, "url", httpContext.Request.Url.PathAndQuery);
+      MetricsUtil.LogMetric("ResponseAnalysis", _currentResponseCaptureDecision.ToString(), realAppName, "url", httpContext.Request.Url.PathAndQuery);
 
       // only capture the ResponseDefinition if the CaptureDecision allows it
       if (_currentResponseCaptureDecision.ShouldCreateResponseDef)
@@ -95,7 +90,7 @@ namespace LanlaTraNetFramework.WebModule
         httpContext.Response.Filter = _webModuleFilter;
       }
 
-      Logging.LogVerbose(() => $"{nameof(ResponseAnalysisHandler)}.RequestBegin. ProtectContext: {requestContext.Current?.ProtectContext?.RemoteIp}. will analyze:{_currentResponseCaptureDecision.ShouldAnalyzeRequest}, create responseDef:{_currentResponseCaptureDecision.ShouldCreateResponseDef}, capture response body:{_currentResponseCaptureDecision.ShouldCaptureResponseBody}");
+      Logging.LogVerbose(() => $"{nameof(ResponseAnalysisHandler)}.RequestBegin. ProtectContext: {requestContext.ProtectContext?.RemoteIpAddress}. will analyze:{_currentResponseCaptureDecision.ShouldAnalyzeRequest}, create responseDef:{_currentResponseCaptureDecision.ShouldCreateResponseDef}, capture response body:{_currentResponseCaptureDecision.ShouldCaptureResponseBody}");
       return _currentResponseCaptureDecision;
     }
 
@@ -141,7 +136,7 @@ namespace LanlaTraNetFramework.WebModule
 
       // Content types that are not analyzed stop here, before body capture and before Analyze. For
       // such responses the request-end hook never runs from this method.
-      if (!Common.SensorsMessages.ResponseDefinition.ShouldContentTypeBeAnalyzed(GetContentType(_responseDefinition)))
+      if (!ResponseDefinition.ShouldContentTypeBeAnalyzed(GetContentType(_responseDefinition)))
       {
         return;
       }
@@ -154,13 +149,13 @@ namespace LanlaTraNetFramework.WebModule
       {
         // We are capturing when the body is written, but the response is going to be written again by the Integrated Pipeline after BeginRequest() is finished.
         // So we will store the captured content as of now in the ResponseDefinition
-        _responseDefinition.ResponseBodyBytes = _webModuleFilter?.GetResponseBytes();
+        _responseDefinition.ResponseBodyBytes = _webModuleFilter?.GetResponse();
       }
 
       // this catch is for .net framework 3.5 and up scenario, which makes it complicated to figure out if IntegratedPipeline or not
       if (!analyzed && (_state.IntegratedPipeline || common_captured))
       {
-        Logging.LogVerbose(() => $"{nameof(ResponseAnalysisHandler)}.PreSendContent: {_responseDefinition.RequestUrl} - Analyze. Context: {requestContext.Current},  ProtectContext: {requestContext.Current?.ProtectContext?.RemoteIp}");
+        Logging.LogVerbose(() => $"{nameof(ResponseAnalysisHandler)}.PreSendContent: {_responseDefinition.RequestUrl} - Analyze. Context: {requestContext.Current},  ProtectContext: {requestContext.ProtectContext?.RemoteIpAddress}");
         Analyze(context);
         // this flag is used to check analyze is called or not.
         // when file is being download, analyze won't be called.
@@ -218,7 +213,7 @@ namespace LanlaTraNetFramework.WebModule
       }
 
       // The request-end hook runs even when neither protect nor assess mode is on.
-      aspnetSensorPlugin.AspnetRequestEnd(context);
+      requestDataManager.HandleRequestEnd(context.Request);
 
       // The definition is cleared so that later header or body callbacks for this request do
       // nothing.
@@ -335,16 +330,16 @@ namespace LanlaTraNetFramework.WebModule
     {
       if (_state.InProtectMode)
       {
-        protectManager.OnRequestEnd(this.requestContext.Current, _responseDefinition); //moving this to happen at the very end of request, after the rules finish executing and the response is set.
+        protectManager.OnRequestEnd(new ProtectInfo(requestContext.Current, requestContext.RequestActivity, requestContext.ProtectContext), _responseDefinition); //moving this to happen at the very end of request, after the rules finish executing and the response is set.
       }
       if (_state.InAssessMode)
       {
-        var findings = _state.Analyzer.Analyze(_responseDefinition, _httpRuntime.AppDomainAppVirtualPath);
+        var findings = _state.Analyzer.Analyze(_responseDefinition);
         if (findings != null && findings.Count > 0)
         {
           if (requestContext.Current != null)
           {
-            vulnerabilityReporter.SendFindings(requestContext.Current, findings);
+            vulnerabilityReporter.SendFindings(findings, requestContext.Current, requestContext.RequestActivity, VulnerabilitySource.ResponseAnalysis);
           }
         }
       }
@@ -353,43 +348,12 @@ namespace LanlaTraNetFramework.WebModule
     private string Description() => $"{nameof(ResponseAnalysisHandler)}.BodyCapturedComplete - {_responseDefinition?.RequestUrl}";
     private ResponseDefinition CreateResponseDef(System.Web.HttpRequest httpRequest)
     {
-      // A fresh id for every request, created when the definition is built at BeginRequest.
-      var requestId = Guid.NewGuid();
-
       var response = new ResponseDefinition()
       {
-        RequestId = requestId,
-
-        ServerPath = CmdUtil.ServerPath,
-
-        ApplicationPath = httpRequest.PhysicalApplicationPath,
-
         RequestUrl = httpRequest.Url.AbsoluteUri,
-
-        RequestMethod = httpRequest.HttpMethod,
-
-        RequestVersion = GetRequestVersion(CppDispatcher.GetServerVariable(httpRequest, "SERVER_PROTOCOL")),
-
-        RequestHeaders = new List<TelrarioHttpHeader>(),
 
         IsSecureConnection = httpRequest.IsSecureConnection
       };
-
-      // We only capture headers on the initial responseDefinition.
-      // In integrated pipeline, we'll capture the headers (and body if necessary) when it is ready to Flush or Txfilter
-      //  for code that calls response.TransmitFile, which refers to cIIS and native files,
-      // these will not be included
-      // TransmitFile(file) ALWAYS results in a special TEXTFilter being used for the native dll files, that allows the 
-      // native code to send only the expected file with no headers, cookies, or anything else
-      // This essentially makes the handling of these requests the same as static file downloads, in that
-      //  we can't capture anything except for headers (as the body doesn't have to touch any aspnet code - it goes right
-      //  to the native component to write)
-      for (int i = 0; i < httpRequest.Headers.Keys.Count; i++)
-      {
-        // Only request headers are captured here. Response headers start empty and are filled
-        // later, either by the header callbacks or by ProcessResponseDefinition.
-        response.RequestHeaders.Add(new TelrarioHttpHeader(httpRequest.Headers.Keys[i], httpRequest.Headers[i]));
-      }
 
       if (_state.ShouldCollectOnlyHeaders)
       {
@@ -401,25 +365,6 @@ namespace LanlaTraNetFramework.WebModule
 
       return response;
     }
-
-    /// <summary>
-    /// SAB: there is mapping between protocal vs version
-    /// HTTP/0.9 = 0.9 
-    /// HTTP/1.0 = 1.0
-    /// HTTP/1.1 = 1.1
-    /// HTTP/2 = 2.0
-    /// </summary>
-    /// <param name="serverProtocol"> SERVER_PROTOCOL value</param>
-    /// <returns></returns>
-    private static string GetRequestVersion(string serverProtocol) => serverProtocol switch
-    {
-      "HTTP/0.9" => "0.9",
-      "HTTP/1.0" => "1.0",
-      "HTTP/1.1" => "1.1",
-      "HTTP/2.0" => "2.0",
-      "HTTP/2" => "2.0",
-      _ => "1.1",
-    };
   }
 }
 #pragma warning restore CS1591

@@ -1,8 +1,7 @@
-using System.Web.Configuration;
 using DalteNo.Configurations;
-using DalteNo.Wrappers;
-using LanlaTraNetFramework.Assess.ResponseAnalysis;
-using LanlaTraNetFramework.Abstractions;
+using LanlaTra.AspNet.Framework.Pipeline.ResponseCapture;
+using LanlaTra.Product.Assess.ResponseAnalysis;
+using LanlaTraNetFramework.Framework;
 
 namespace LanlaTraNetFramework.WebModule
 {
@@ -12,15 +11,15 @@ namespace LanlaTraNetFramework.WebModule
     /// </summary>
     public class ResponseAnalysisHandlerState
     {
-        private readonly NetFrameworkResponseAnalyzer _analyzer;
-        private readonly ResponseCaptureDecider _captureDecider;
+        private readonly IResponseAnalyzer _analyzer;
+        private readonly IResponseCaptureDecider _captureDecider;
         private readonly bool _shouldCollectOnlyHeaders;
         private readonly bool _inProtectMode;
         private readonly bool _inAssessMode;
         private readonly bool _integratedPipeline;
 
-        public NetFrameworkResponseAnalyzer Analyzer => _analyzer;
-        public ResponseCaptureDecider CaptureDecider => _captureDecider;
+        public IResponseAnalyzer Analyzer => _analyzer;
+        public IResponseCaptureDecider CaptureDecider => _captureDecider;
         public bool ShouldCollectOnlyHeaders => _shouldCollectOnlyHeaders;
         public bool InProtectMode => _inProtectMode;
         public bool InAssessMode => _inAssessMode;
@@ -28,11 +27,9 @@ namespace LanlaTraNetFramework.WebModule
 
         public ResponseAnalysisHandlerState(
             IConfiguration config,
-            LanlaTra.Sensors.SensorsInitState state,
-            IConfigurationManager configurationManager,
-            IFile file,
             IHttpRuntime httpRuntime,
-            ResponseCaptureDecider responseCaptureDecider)
+            IResponseCaptureDecider responseCaptureDecider,
+            IResponseAnalyzer responseAnalyzer)
         {
             _integratedPipeline = httpRuntime.UsingIntegratedPipeline;
 
@@ -45,27 +42,9 @@ namespace LanlaTraNetFramework.WebModule
             _inProtectMode = config.GetBoolValue("protect.enable");
             _inAssessMode = config.GetBoolValue("assess.enable");
 
-            // The three names are the session, forms-authentication and federated-authentication
-            // cookie names handed to the analyzer's cookie rules.
-            var cookieUtil = new LanlaTra.Assess.ResponseAnalysis.Rules.AspnetCookieUtil(
-                GetAspnetSessionCookieName(configurationManager),
-                ".ASPXFORMSAUTH",
-                "FedAuth");
-
-            _analyzer = new NetFrameworkResponseAnalyzer(config, state.AppCreationSettings, cookieUtil, file);
-        }
-
-        /// <summary>
-        /// Reads the configured sessionState cookie name and falls back to the ASP.NET default when
-        /// the section is absent or its name is null or empty.
-        /// </summary>
-        private static string GetAspnetSessionCookieName(IConfigurationManager configurationManager)
-        {
-            SessionStateSection sessionStateSection =
-                configurationManager.GetSection("system.web/sessionState") as SessionStateSection;
-            return string.IsNullOrEmpty(sessionStateSection?.CookieName)
-                ? "ASP.NET_SessionId"
-                : sessionStateSection.CookieName;
+            // The assess response analyzer; its cookie rules take the session cookie name from
+            // the sessionState section (FrameworkSessionCookieDetector).
+            _analyzer = responseAnalyzer;
         }
     }
 }

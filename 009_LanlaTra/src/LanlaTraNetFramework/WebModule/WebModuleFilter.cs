@@ -1,7 +1,7 @@
 using System;
 using System.IO;
-using LanlaTra.Assess;
-using LanlaTra.Sensors.Model;
+using LanlaTra.AspNet.Framework.Pipeline.ResponseCapture;
+using LanlaTra.Product.Assess;
 
 namespace LanlaTraNetFramework.WebModule
 {
@@ -16,7 +16,7 @@ namespace LanlaTraNetFramework.WebModule
         /// </summary>
         private const int ResponseCacheSize = 78000;
         private readonly Action<byte[]> _setResponseBody;
-        private readonly IAssessContext _assessContext;
+        private readonly IPropagatorScope _assessContext;
         private Stream _filter;
         private MemoryStreamWrapper _responseWrapper;
         private bool _disposed;
@@ -41,7 +41,7 @@ namespace LanlaTraNetFramework.WebModule
             }
         }
 
-        public WebModuleFilter(Action<byte[]> setResponseBody, Stream currentFilter, IAssessContext assessContext)
+        public WebModuleFilter(Action<byte[]> setResponseBody, Stream currentFilter, IPropagatorScope assessContext)
         {
             _setResponseBody = setResponseBody;
             _filter = currentFilter;

@@ -1,6 +1,6 @@
 using System.Collections.Generic;
-using LanlaTra.Assess.ResponseAnalysis;
-using LanlaTra.DiagnosticTimings;
+using LanlaTra.Product.Assess.ResponseAnalysis;
+using LanlaTra.Instrumentation.DiagnosticTimings;
 using LanlaTra.Model;
 using LanlaTra.Model.Trace;
 

@@ -169,6 +169,11 @@ namespace LanlaTra.AspNet.Registries
 			builder.RegisterTypesOf<IBackgroundJob>(TypeDiscoveryContainer.ServiceImplementations)
 				.As<IBackgroundJob>();
 
+			// The response module's handler reads the request through IRequestContext (kept in step
+			// with the thread data by the compatibility shim).
+			builder.RegisterTypesOf<IRequestContext>(TypeDiscoveryContainer.ServiceImplementations)
+				.As<IRequestContext>();
+
 			// Fallback defaults only fill services that nothing above has registered; they must
 			// not replace the explicit registrations.
 			builder.RegisterFallbackDefaultImplementations(TypeDiscoveryContainer.DefaultServiceImplementations);

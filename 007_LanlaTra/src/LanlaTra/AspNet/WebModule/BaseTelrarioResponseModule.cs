@@ -2,17 +2,19 @@ using System;
 using System.Reflection;
 using System.Security.Permissions;
 using System.Web;
+using Autofac;
 using DalteNo.Configurations;
 using LanlaTra.Model.Http;
-using LanlaTra.Assess;
+using LanlaTra.Product.Assess;
 using DalteNo.Logs;
-using LanlaTra.Protect;
+using LanlaTra.Product.Protect;
+using LanlaTraNetFramework.Logs;
+using LanlaTraNetFramework.WebModule;
 using NLog;
 
 namespace LanlaTra.AspNet.WebModule
 {
 	using System.Collections;
-	using DryIoc;
 	
 	/// <summary>
 	/// HTTP module that wires the agent into the ASP.NET pipeline; subclasses supply container
@@ -32,13 +34,13 @@ namespace LanlaTra.AspNet.WebModule
 
 		private ResponseAnalysisHandler _responseAnalysisHandler;
 
-		protected abstract void Configure(IContainer container);
+		protected abstract void Configure(ContainerBuilder builder);
 
 		public void Init(HttpApplication context)
 		{
 			// Host setup runs once per process; each module instance still creates its own
 			// instance and hooks its own events.
-			var initResult = TelrarioHostBuilder.InitializeOnce<JalsaTixHost>(Configure);
+			var initResult = TelrarioHostBuilder.InitializeOnce<JalsaTixHost>(Configure, message => new EventLogger().LogEvent(ElroBex.Error, message));
 			if (initResult.Success)
 			{
 				_instance = initResult.Host.CreateInstance();
@@ -112,7 +114,7 @@ namespace LanlaTra.AspNet.WebModule
 				_responseAnalysisHandler = _instance.CreateResponseAnalysisHandler();
 				var assessSetupResult = _responseAnalysisHandler.BeginRequest(
 					tempContext,
-					_instance.SensorState.Application.RealAppName,
+					_instance.SensorsEnvironment.AppInfo.AppName,
 					_instance.AssessContext);
 				
 				if (assessSetupResult.ShouldAnalyzeRequest)
@@ -126,7 +128,7 @@ namespace LanlaTra.AspNet.WebModule
 
 					if (protectEnabled)
 					{
-						_instance.ProtectManager.OnRequestStart(_instance.RequestContext.Current);
+						_instance.ProtectManager.OnRequestStart(new ProtectInfo(_instance.RequestContext.Current, _instance.RequestContext.RequestActivity, _instance.RequestContext.ProtectContext));
 					}
 				}
 			}
@@ -154,17 +156,6 @@ namespace LanlaTra.AspNet.WebModule
 			AspNetPlatform.SetBasedOnRequestHandler(currentHandler, _instance.RequestContext, _routeCoverageEnabled);
 		}
 
-		private void Context_PreSendRequestContent(object sender, EventArgs evt)
-		{
-			var currentRequest = _instance.RequestContext.Current;
-			var pendingBlockException = currentRequest?.ProtectContext?.PendingBlockException;
-			if (pendingBlockException is not null)
-			{
-				Logging.LogVerbose(new LogMessageGenerator(() => $"Detected pending block exception in PreRequestHandlerExecute: {currentRequest.ProtectContext.PendingBlockException}"));
-				throw _instance.RequestContext.Current.ProtectContext.PendingBlockException;
-			}
-		}
-		
 		private void Context_RequestEnd(object sender, EventArgs evt)
 		{
 			try

@@ -1,14 +1,13 @@
 using System;
 using DalteNo.Configurations;
-using LanlaTra.Sensors;
-using LanlaTra.Sensors.Model;
-using LanlaTra.Model.Http;
-using LanlaTra.Protect;
+using LanlaTra.Model;
+using LanlaTra.Product.Assess;
+using LanlaTra.Product.Protect;
+using LanlaTra.Startup.Platform;
+using LanlaTraNetFramework.WebModule;
 
 namespace LanlaTra.AspNet.WebModule
 {
-
-	using ApplicationActivity;
 
 	/// <summary>
 	/// Per-module container for the agent services and settings that the web module uses.
@@ -17,13 +16,14 @@ namespace LanlaTra.AspNet.WebModule
 	{
 		private readonly Func<ResponseAnalysisHandler> _responseAnalysisHandlerFactory;
 		private bool _shouldReportVulnerabilitiesViaHeader;
-		public IAssessContext AssessContext { get; }
+		public IPropagatorScope AssessContext { get; }
 		public IRequestContext RequestContext { get; }
 
 		public SensorsInitState SensorState { get; set; }
 		public IConfiguration Config { get; set; }
 		public IProtectManager ProtectManager { get; }
 		public IApplicationActivityTracker ActivityTracker { get; }
+		public ISensorsEnvironment SensorsEnvironment { get; }
 
 		public bool ShouldReportVulnerabilitiesViaHeader
 		{
@@ -33,12 +33,13 @@ namespace LanlaTra.AspNet.WebModule
 
 		public TelrarioModuleInstance(
 			SensorsInitState sensorState,
-			IAssessContext assessContext,
+			IPropagatorScope assessContext,
 			IRequestContext requestContext,
 			IConfiguration config,
 			IProtectManager protectManager,
 			Func<ResponseAnalysisHandler> responseAnalysisHandlerFactory,
-			IApplicationActivityTracker applicationActivityTracker)
+			IApplicationActivityTracker applicationActivityTracker,
+			ISensorsEnvironment sensorsEnvironment)
 		{
 			_responseAnalysisHandlerFactory = responseAnalysisHandlerFactory;
 			SensorState = sensorState;
@@ -48,6 +49,7 @@ namespace LanlaTra.AspNet.WebModule
 			Config = config;
 			ProtectManager = protectManager;
 			ActivityTracker = applicationActivityTracker;
+			SensorsEnvironment = sensorsEnvironment;
 
 			// Read once here and refreshed only through ConfigChanged.
 			ShouldReportVulnerabilitiesViaHeader = Config.GetBoolValue("agent.dotnet.secret.finding_header");

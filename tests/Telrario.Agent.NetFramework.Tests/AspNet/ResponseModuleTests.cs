@@ -1,0 +1,84 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Web;
+using System.Web.Hosting;
+using Autofac;
+using DalteNo.Autofac;
+using LanlaTra;
+using LanlaTra.AspNet;
+using LanlaTra.Model;
+using LanlaTra.Model.Http;
+using LanlaTra.Model.Trace;
+using LanlaTra.Product.Assess.Reporting;
+using Xunit;
+
+namespace Telrario.Agent.NetFramework.Tests.AspNet
+{
+    /// <summary>
+    /// TelrarioResponseModule4's path: the host its Configure builds (TelrarioHttpModule's
+    /// registrations) hands the module its instance; the instance's response analysis handler
+    /// follows a request and hands the response to the assess response analyzer.
+    /// </summary>
+    [Collection("owin-environment")]
+    public class ResponseModuleTests
+    {
+        private sealed class Module : TelrarioResponseModule4
+        {
+            public void ConfigureContainer(ContainerBuilder builder) => Configure(builder);
+        }
+
+        private sealed class RecordingReporter : IVulnerabilityReporter
+        {
+            public readonly List<FindingSensors> Findings = new List<FindingSensors>();
+            public void SendFinding(FindingSensors finding, RequestData request, RequestActivity requestActivity, VulnerabilitySource source) => Findings.Add(finding);
+            public void SendFindings(IEnumerable<FindingSensors> findings, RequestData request, RequestActivity requestActivity, VulnerabilitySource source) => Findings.AddRange(findings);
+            public void SendFindingsWithoutRequest(IEnumerable<FindingSensors> findings) => Findings.AddRange(findings);
+        }
+
+        private const string Shims = "TELRARIO__AGENT__DOTNET__FEATURE_FLAGS__ENABLE_THREAD_DATA_COMPATABILITY_SHIMS";
+
+        [Fact]
+        public void ModuleInstanceAnalysesTheResponseOfARequest()
+        {
+            Environment.SetEnvironmentVariable("TELRARIO__API__URL", "http://127.0.0.1:9");
+            Environment.SetEnvironmentVariable("TELRARIO__ASSESS__ENABLE", "true");
+            // The module reads the request through IRequestContext, which this shim keeps in step.
+            Environment.SetEnvironmentVariable(Shims, "true");
+            try
+            {
+                var reporter = new RecordingReporter();
+                // The container TelrarioHostBuilder builds for the host, with the module's Configure.
+                var builder = new ContainerBuilder().WithTelrarioConventions();
+                builder.RegisterType<JalsaTixHost>().AsSelf().SingleInstance();
+                builder.Register(x => x.Resolve<JalsaTixHost>()).As<IBaseTelrarioHost>();
+                new Module().ConfigureContainer(builder);
+                builder.RegisterInstance(reporter).As<IVulnerabilityReporter>();
+                using (var container = builder.Build())
+                {
+                    var instance = container.Resolve<JalsaTixHost>().CreateInstance();
+                    var handler = instance.CreateResponseAnalysisHandler();
+                    var context = new HttpContext(new SimpleWorkerRequest("/", Path.GetTempPath(), "index.aspx", "", new StringWriter()));
+
+                    var decision = handler.BeginRequest(context, "WebShop", instance.AssessContext);
+                    // The page sets its headers; outside the integrated pipeline the handler analyses
+                    // once the header callback (GenerateResponseHeaders) reports them complete.
+                    context.Response.AppendHeader("Set-Cookie", "ASP.NET_SessionId=abc; path=/");
+                    context.Response.AppendHeader("X-Frame-Options", "DENY");
+                    handler.CpmHeaders_Complete();
+                    handler.PreSendContent(context);
+
+                    Assert.True(decision.ShouldAnalyzeRequest);
+                    Assert.Contains(reporter.Findings, f => f.RuleId == "httponly");
+                    Assert.Contains(reporter.Findings, f => f.RuleId == "xcontenttype-header-missing");
+                }
+            }
+            finally
+            {
+                Environment.SetEnvironmentVariable("TELRARIO__API__URL", null);
+                Environment.SetEnvironmentVariable("TELRARIO__ASSESS__ENABLE", null);
+                Environment.SetEnvironmentVariable(Shims, null);
+            }
+        }
+    }
+}
