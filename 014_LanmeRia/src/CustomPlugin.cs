@@ -1,3 +1,4 @@
+using DalteNo.Logs;
 using DalteNo.Utilities;
 using System;
 using System.Collections.Generic;
