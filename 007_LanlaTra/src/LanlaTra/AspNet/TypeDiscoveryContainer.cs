@@ -58,6 +58,7 @@ using LanlaTra.AspNet.Tray;
 using LanlaTra.AspNet.RouteCoverage;
 using LanlaTra.AspNet.Product.Assess.RouteCoverage.Asmx;
 using LanlaTra.AspNet.Product.Assess.Dataflow.Custom;
+using LanlaTra.AspNet.Platform.MVC;
 using LanlaTra.AspNet.Assess.FileAnalysis.Rules;
 using LanlaTraNetFramework.Sensors;
 
@@ -386,12 +387,18 @@ namespace LanlaTra.AspNet
                     typeof(AspNetAddHeaderCallbackAction),
                     typeof(AspNetAppendHeaderCallbackAction),
                     typeof(AspNetSetHeaderCallbackAction),
+                    typeof(AspNetSetLocationCallbackAction),
                     typeof(AsmxRestHandlerBindingCallbackAction),
                     typeof(AsmxServiceHandlerBindingCallbackAction),
+                    typeof(MvcControllerActionBindingCallbackAction),
                     typeof(DiscoverWcfRoutesInAspnetServiceHost),
                     typeof(ObserveAsyncWcfRouteCallback),
                     typeof(ObserveWcfRouteCallback)
                 }
+            },
+            {
+                typeof(IDataflowActionCreator),
+                new HashSet<Type> { typeof(AspNetDataflowActionCreator), typeof(Clr4DataflowActionCreator) }
             },
             {
                 typeof(IRequestDataFactory),

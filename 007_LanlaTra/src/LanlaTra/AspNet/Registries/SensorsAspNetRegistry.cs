@@ -104,8 +104,20 @@ namespace LanlaTra.AspNet.Registries
 				.As<IThreadContextMap>()
 				.SingleInstance();
 
+			// Three creators share the IDataflowActionCreator service; consumers resolving
+			// IEnumerable get all three, while a single resolve returns the last one registered.
+			builder
+				.RegisterType<AspNetDataflowActionCreator>()
+				.As<IDataflowActionCreator>()
+				.SingleInstance();
+
 			builder
 				.RegisterType<NetFrameworkDataflowActionCreator>()
+				.As<IDataflowActionCreator>()
+				.SingleInstance();
+
+			builder
+				.RegisterType<Clr4DataflowActionCreator>()
 				.As<IDataflowActionCreator>()
 				.SingleInstance();
 

@@ -2,6 +2,7 @@ using LanlaTra.AspNet.Product.Assess;
 using LanlaTra.AspNet.Product.Assess.RouteCoverage.Asmx;
 using LanlaTra.AspNet.Product.Assess.RouteCoverage.Mvc;
 using LanlaTra.AspNet.Product.Assess.RouteCoverage.WCF;
+using LanlaTra.AspNet.Platform.MVC;
 using LanlaTra.Instrumentation;
 using LanlaTra.Instrumentation.Actions;
 using LanlaTra.Instrumentation.Policy;

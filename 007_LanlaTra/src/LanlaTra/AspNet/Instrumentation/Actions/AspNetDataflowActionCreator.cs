@@ -1,4 +1,3 @@
-using LanlaTra.AspNet.Enums;
 using LanlaTra.Instrumentation;
 using LanlaTra.Instrumentation.Actions;
 using LanlaTra.Instrumentation.Policy;

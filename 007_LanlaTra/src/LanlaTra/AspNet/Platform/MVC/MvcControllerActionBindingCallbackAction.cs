@@ -3,9 +3,10 @@ using DalteNo.Configurations;
 using LanlaTra.Instrumentation;
 using LanlaTra.Model.Http;
 using LanlaTra.Product.Assess;
-using LanlaTraNetFramework.Sensors;
+using LanlaTraNetFramework.Product.Assess.RouteCoverage;
 using NLog;
 using LanlaTra.Product.Assess.Findings;
+using LanlaTra.Sensors.Model;
 using DalteNo.Logs;
 
 namespace LanlaTra.AspNet.Platform.MVC
@@ -13,14 +14,14 @@ namespace LanlaTra.AspNet.Platform.MVC
     /// <summary>
     /// Called when binding an MVC action context to an implementing class.
     /// </summary>
-    public class MvcControllerActionBindingCallbackAction : IDataFlowAction, IDisposable
+    public class MvcControllerActionBindingCallbackAction : IDataflowAction, IDisposable
     {
         public const string CallbackRuleName = "MvcControllerActionBinding";
         static readonly ILogger Logger = NLogManager.CreateLogger("MvcControllerActionBindingCallbackAction");
 
         private readonly IConfiguration _config;
         private readonly IAssessScopeHelper _assessScopeHelper;
-        private readonly IRequestContext _requestContext;
+        private readonly IThreadDataContainer _threadDataContainer;
 
         private MvcControllerPropertyGetter _mvcGetter;
         private bool _routeCoverageEnabled;
@@ -28,11 +29,11 @@ namespace LanlaTra.AspNet.Platform.MVC
         /// <summary>
         /// Constructor
         /// </summary>
-        public MvcControllerActionBindingCallbackAction(IConfiguration config, IAssessScopeHelper assessScopeHelper, IRequestContext requestContext)
+        public MvcControllerActionBindingCallbackAction(IConfiguration config, IAssessScopeHelper assessScopeHelper, IThreadDataContainer threadDataContainer)
         {
             _config = config;
             _assessScopeHelper = assessScopeHelper;
-            _requestContext = requestContext;
+            _threadDataContainer = threadDataContainer;
             _config.ConfigChanged += OnConfigChanged;
             // Route coverage needs both assess and route coverage switched on; this is the
             // starting value, and OnConfigChanged keeps it current after that.
@@ -42,17 +43,15 @@ namespace LanlaTra.AspNet.Platform.MVC
         /// <summary>
         /// Executes the codepath
         /// </summary>
-        public void Execute(ref DataFlowContext context)
+        public void Execute(ref DataflowContext context)
         {
             // Requests outside analysis return before any reflection, so they never get a getter
             // initialised and never get an activity written.
-            if (!_requestContext.ShouldRequestBeAnalyzed)
+            if (!_threadDataContainer.ThreadData.ShouldThreadBeAnalyzed)
             {
                 return;
             }
-            var current = _requestContext.Current;
-
-            var activity = current?.Activity;
+            var activity = _threadDataContainer.ThreadData.RequestActivity;
 
             if (activity == null)
             {
@@ -84,8 +83,8 @@ namespace LanlaTra.AspNet.Platform.MVC
         {
             Logger.Debug(() => $"{nameof(MvcControllerInvokeAction)} - objControllerContext: {objControllerContext}, objControllerDescriptor: {objControllerDescriptor}, objActionDescriptor: {objActionDescriptor}. Stack Trace: {Environment.StackTrace}");
 
-            // Reflection on the controller is done inside an assess scope with skipBody set.
-            using (var scopeHelper = _assessScopeHelper.StartScope(skipBody: true))
+            // Reflection on the controller is done inside an assess scope.
+            using (var scopeHelper = _assessScopeHelper.StartScope(shouldScope: true))
             {
                 try
                 {
@@ -93,8 +92,7 @@ namespace LanlaTra.AspNet.Platform.MVC
                     // Init fails, nothing is cached and the next request tries again.
                     if (_mvcGetter == null)
                     {
-                        var getter = new MvcControllerPropertyGetter();
-                        if (!getter.Init(objControllerContext))
+                        if (!new MvcControllerPropertyGetterFactory().TryCreate(objControllerContext, out var getter))
                         {
                             Logger.Debug(() => $"{nameof(MvcControllerInvokeAction)} - mvcGetter Init failed");
                             return;
@@ -105,7 +103,7 @@ namespace LanlaTra.AspNet.Platform.MVC
 
                     // The platform is set before the null action descriptor check, so a request
                     // with no resolved action is still marked as MVC.
-                    _requestContext.Current?.Activity.SetPlatform("ASP.NET MVC");
+                    _threadDataContainer.ThreadData.RequestActivity.SetPlatform("ASP.NET MVC");
 
                     if (objActionDescriptor == null)
                     {
@@ -123,9 +121,9 @@ namespace LanlaTra.AspNet.Platform.MVC
                         Logger.Debug(() => $"MvcControllerInvokeAction - mvc-controller: {controllerType}, mvc-action: {actionName}, mvc-route: {foundRoute}");
                         // GetOrAdd keeps the first value stored, so a later binding in the same
                         // request does not overwrite these.
-                        activity.SupplementalData.GetOrAdd(FindingProperties.MvcAction, k => actionName);
-                        activity.SupplementalData.GetOrAdd(FindingProperties.MvcController, k => controllerType);
-                        activity.SupplementalData.GetOrAdd(FindingProperties.MvcRoute, k => foundRoute);
+                        if (!activity.TryGetSupplementalData(FindingProperties.MvcAction, out _)) activity.AddOrUpdateSupplementalData(FindingProperties.MvcAction, actionName);
+                        if (!activity.TryGetSupplementalData(FindingProperties.MvcController, out _)) activity.AddOrUpdateSupplementalData(FindingProperties.MvcController, controllerType);
+                        if (!activity.TryGetSupplementalData(FindingProperties.MvcRoute, out _)) activity.AddOrUpdateSupplementalData(FindingProperties.MvcRoute, foundRoute);
                     }
                     else
                     {
@@ -139,7 +137,7 @@ namespace LanlaTra.AspNet.Platform.MVC
                     {
                         var parameters = _mvcGetter.GetParameters(objActionDescriptor);
                         var routeSignature = controllerType + "." + actionName + "(" + parameters + ")";
-                        activity.SupplementalData.GetOrAdd(FindingProperties.ObservedRouteSignature, k => routeSignature);
+                        if (!activity.TryGetSupplementalData(FindingProperties.ObservedRouteSignature, out _)) activity.AddOrUpdateSupplementalData(FindingProperties.ObservedRouteSignature, routeSignature);
                         Logger.Trace(() => "MvcControllerInvokeAction - coverage observed " + routeSignature);
                     }
                 }

@@ -1,9 +1,5 @@
-using DalteNo.Api;
-using LanlaTra.AspNet.Assess.DataFlow.Target;
-using LanlaTra.AspNet.Sensor;
-using LanlaTra.Assess.DataFlow.Trigger.Xxe.DtdAllowedDetectors;
-using LanlaTra.Policy.Dataflow;
-using LanlaTra.Sensors.DataFlow;
+using LanlaTra.Instrumentation;
+using LanlaTra.Product.Assess.Dataflow.Trigger.Xxe.DtdAllowedDetectors;
 using System.Collections.Concurrent;
 using System.Reflection;
 using System.Xml;
@@ -29,7 +25,7 @@ namespace LanlaTra.AspNet.Assess.DataFlow.Trigger
             _xmlResolverField = type.GetField("xmlResolver", flags);
         }
 
-        public bool IsXxeAllowed(ref DataFlowContext context)
+        public bool IsXxeAllowed(ref DataflowContext context)
         {
             var obj = context.GetSpecifiedObject(_target);
 

@@ -3,7 +3,6 @@ using LanlaTra.Instrumentation;
 using LanlaTra.Instrumentation.Actions;
 using LanlaTra.Instrumentation.Policy;
 using LanlaTra.Instrumentation.Policy.Dataflow;
-using LanlaTra.Model.Application;
 using LanlaTra.Model.EventCapture;
 using LanlaTra.Model.Trace;
 using LanlaTra.Product.Assess;
@@ -16,7 +15,7 @@ using LanlaTra.Product.Assess.Dataflow.Trigger.Xxe.DtdAllowedDetectors;
 using LanlaTra.Product.Assess.Reporting;
 using LanlaTra.AspNet.Product.Assess.Dataflow.Custom;
 using DalteNo.Configurations;
-using DalteNo.Policy;
+using FenveNo = LanlaTra.Instrumentation.Policy.FenveNo;
 
 namespace LanlaTra.AspNet.Product.Assess.Dataflow
 {

@@ -1,13 +1,13 @@
 namespace LanlaTra.AspNet.Product.Assess.Dataflow.Custom
 {
     using System;
-    using DalteNo.Policy;
     using DalteNo.Policy.Dataflow;
     using LanlaTra.Instrumentation;
     using LanlaTra.Instrumentation.Policy;
     using LanlaTra.Instrumentation.Policy.Dataflow;
+    using TriggerRule = LanlaTra.Instrumentation.Policy.Dataflow.TriggerRule;
+    using OperationType = LanlaTra.Instrumentation.Policy.Dataflow.OperationType;
     using LanlaTra.Model.Trace;
-    using LanlaTra.Product.Assess.Dataflow.Analysis.Contexts;
     using LanlaTra.Product.Assess.Dataflow.Trigger;
     using LanlaTra.Product.Assess.Dataflow.Trigger.Builders;
     using LanlaTra.Product.Assess.Reporting;
@@ -87,28 +87,22 @@ namespace LanlaTra.AspNet.Product.Assess.Dataflow.Custom
         {
 
             const string ruleName = "unvalidated-redirect";
-            // Index 1 selects the string passed to the setter. The value counts as safe only if it
-            // carries every listed tag, and reaching this call adds no tags of its own.
+            // Index 1 selects the string passed to the setter. The value counts as safe if it
+            // carries any listed tag, and no tag is required.
             var parameter = TriggerRule.CreateObjectPattern(
                 ruleName,
-                index: 1,
-                isTrackingTarget: true,
-                requiredTags: new[] { EventTag.LimitedChars, EventTag.SafeRedirect },
-                propagatedTags: Array.Empty<EventTag>(),
-                traceTarget: true
+                parameterIndex: 1,
+                requiresTracked: true,
+                disallowedTags: new[] { EventTag.LimitedChars, EventTag.SafeRedirect },
+                requiredTags: Array.Empty<EventTag>(),
+                startsWithTaint: true
             );
 
             var rule = new TriggerRule(
                 ruleName,
                 new CommonRuleDetails(
-                    methodSignature: "void System.Web.HttpResponse.set_RedirectLocation(System.String)",
-                    isLogOnly: true,
-                    message: string.Empty,
-                    stripDirectories: false,
-                    captureRequestMetadata: false,
-                    originalRuleName: null,
-                    preReportActions: null,
-                    resultAction: null
+                    sig: "void System.Web.HttpResponse.set_RedirectLocation(System.String)",
+                    isScoped: true
                 ),
                 new StackDenylist(null),
                 OperationType.None
@@ -119,7 +113,7 @@ namespace LanlaTra.AspNet.Product.Assess.Dataflow.Custom
 
             return new ComposableTriggerAction(
                 rule,
-                context: null,
+                beforeTriggerEvaluationCondition: null,
                 triggerEvaluator,
                 triggerEventBuilder,
                 threadDataContainer,
@@ -148,24 +142,18 @@ namespace LanlaTra.AspNet.Product.Assess.Dataflow.Custom
             // redirect-safe value can still hold characters that are unsafe in a header.
             var parameter = TriggerRule.CreateObjectPattern(
                 ruleName,
-                index: 1,
-                isTrackingTarget: true,
-                requiredTags: new[] { EventTag.UrlEncoded, EventTag.LimitedChars, EventTag.NoControlChars },
-                propagatedTags: Array.Empty<EventTag>(),
-                traceTarget: false
+                parameterIndex: 1,
+                requiresTracked: true,
+                disallowedTags: new[] { EventTag.UrlEncoded, EventTag.LimitedChars, EventTag.NoControlChars },
+                requiredTags: Array.Empty<EventTag>(),
+                startsWithTaint: false
             );
 
             var rule = new TriggerRule(
                 ruleName,
                 new CommonRuleDetails(
-                    methodSignature: "void System.Web.HttpResponse.set_RedirectLocation(System.String)",
-                    isLogOnly: true,
-                    message: string.Empty,
-                    stripDirectories: false,
-                    captureRequestMetadata: false,
-                    originalRuleName: null,
-                    preReportActions: null,
-                    resultAction: null
+                    sig: "void System.Web.HttpResponse.set_RedirectLocation(System.String)",
+                    isScoped: true
                 ),
                 new StackDenylist(null),
                 OperationType.None
@@ -176,7 +164,7 @@ namespace LanlaTra.AspNet.Product.Assess.Dataflow.Custom
 
             return new ComposableTriggerAction(
                 rule,
-                context: null,
+                beforeTriggerEvaluationCondition: null,
                 triggerEvaluator,
                 triggerEventBuilder,
                 threadDataContainer,
