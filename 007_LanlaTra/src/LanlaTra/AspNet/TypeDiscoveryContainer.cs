@@ -238,6 +238,10 @@ namespace LanlaTra.AspNet
                 typeof(AsmxFileRouteDiscoverer)
             },
             {
+                typeof(IAsmxRouteDiscoverer),
+                typeof(AsmxRouteDiscoverer)
+            },
+            {
                 typeof(IAspxRouteDiscoverer),
                 typeof(AspxRouteDiscoverer)
             },
@@ -580,6 +584,10 @@ namespace LanlaTra.AspNet
                 new HashSet<Type> { typeof(AsmxFileRouteDiscoverer) }
             },
             {
+                typeof(IAsmxRouteDiscoverer),
+                new HashSet<Type> { typeof(AsmxRouteDiscoverer) }
+            },
+            {
                 typeof(IAspxRouteDiscoverer),
                 new HashSet<Type> { typeof(AspxRouteDiscoverer) }
             },
@@ -622,6 +630,10 @@ namespace LanlaTra.AspNet
             {
                 typeof(IMvcControllerSelector),
                 new HashSet<Type> { typeof(SelectMvcControllersFromAssembly) }
+            },
+            {
+                typeof(IMvcRoutePatternParser),
+                new HashSet<Type> { typeof(SystemWebMvcRoutePatternParser) }
             },
             {
                 typeof(IWcfDataCollector),

@@ -212,6 +212,10 @@ namespace LanlaTra.AspNet.Registries
 				.As<IMvcUrlPredictor>();
 
 			builder
+				.RegisterType<SystemWebMvcRoutePatternParser>()
+				.As<IMvcRoutePatternParser>();
+
+			builder
 				.RegisterType<MvcDiscoveredRouteParser>()
 				.As<IDiscoveredRouteParser>();
 

@@ -69,7 +69,7 @@ namespace LanlaTra.AspNet.Utilities
             {
                 // A 64-bit process is never redirected, and the API exists only on Windows, so the
                 // call is skipped everywhere else.
-                if (_runtimeUtil.OsWindows && !_runtimeUtil.X64BitProcess)
+                if (_runtimeUtil.OsWindows && _runtimeUtil.ProcessArchitecture is Architecture.X86 or Architecture.Arm)
                 {
                     try
                     {
