@@ -1,10 +1,17 @@
 using System;
+using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using System.Web.Services;
+using Autofac;
+using DalteNo.Autofac;
 using DalteNo.Wrappers;
+using LanlaTra.AspNet;
 using LanlaTra.AspNet.Product.Assess.RouteCoverage.FileBasedRoutes;
 using LanlaTra.AspNet.Product.Assess.RouteCoverage.FileBasedRoutes.DirectiveParsers;
 using LanlaTra.AspNet.Product.Assess.RouteCoverage.FileBasedRoutes.Discovery;
+using LanlaTra.Product.Assess.RouteCoverage;
+using LanlaTraNetFramework.Framework;
 using Xunit;
 
 namespace Telrario.Agent.NetFramework.Tests.NetFx
@@ -36,6 +43,60 @@ namespace Telrario.Agent.NetFramework.Tests.NetFx
             Assert.Equal(new[] { "/Default.aspx", "/Other.aspx" }, routes.Select(r => r.Url));
             Assert.Equal(new[] { "Site.DefaultPage", "ASP.other_aspx" }, routes.Select(r => r.Signature));
             Assert.All(routes, r => Assert.Equal("GET", r.Verb));
+        }
+
+        private sealed class Module : TelrarioHttpModule
+        {
+            public void ConfigureContainer(ContainerBuilder builder) => Configure(builder);
+        }
+
+        /// <summary>The host's application folder, which System.Web gives only inside a hosted site.</summary>
+        private sealed class SiteRuntime : IHttpRuntime
+        {
+            public SiteRuntime(string path) => AppDomainAppPath = path;
+            public string AppDomainAppPath { get; }
+            public string AppDomainAppVirtualPath => "/";
+            public bool UsingIntegratedPipeline => true;
+            public Version TargetFramework => new Version(4, 8);
+            public Version IISVersion => null;
+        }
+
+        [Fact]
+        public void AsmxFileOfTheSiteYieldsARouteForEachWebMethodOfItsService()
+        {
+            File.WriteAllText(Path.Combine(_app, "Calc.asmx"), $"<%@ WebService Language=\"C#\" Class=\"{typeof(CalcService).FullName}\" %>");
+
+            // The container as TelrarioHostBuilder builds it for the module.
+            var builder = new ContainerBuilder().WithTelrarioConventions();
+            new Module().ConfigureContainer(builder);
+            builder.RegisterInstance<IHttpRuntime>(new SiteRuntime(_app));
+            using (var container = builder.Build())
+            {
+                container.Resolve<IEnumerable<IDiscoverRoutesTask>>().OfType<WebFormsDiscoverRoutesTask>().Single().Init();
+
+                // UnlistedService has no .asmx file and CalcService.Twice is no [WebMethod].
+                var route = Assert.Single(container.Resolve<IDiscoveredRouteRepository>().GetUnreportedRoutes());
+                Assert.Equal(typeof(CalcService).FullName + ".Add(System.Int32 a, System.Int32 b)", route.Signature);
+                Assert.Equal(("ASMX Web Service", "POST", "/Calc.asmx"), (route.Framework, route.Verb, route.Url));
+            }
+        }
+    }
+
+    [WebService]
+    public class CalcService : WebService
+    {
+        [WebMethod]
+        public int Add(int a, int b) => a + b;
+
+        public int Twice(int a) => 2 * a;
+    }
+
+    [WebService]
+    public class UnlistedService : WebService
+    {
+        [WebMethod]
+        public void Ping()
+        {
         }
     }
 }

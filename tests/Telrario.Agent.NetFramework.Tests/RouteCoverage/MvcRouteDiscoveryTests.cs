@@ -1,71 +1,22 @@
 using System;
 using System.Collections.Generic;
-using System.IO;
 using System.Linq;
 using System.Reflection;
 using System.Web.Routing;
-using System.Web.Services;
-using Autofac;
-using DalteNo.Autofac;
-using LanlaTra.AspNet;
-using LanlaTra.AspNet.Product.Assess.RouteCoverage.FileBasedRoutes;
 using LanlaTra.AspNet.Product.Assess.RouteCoverage.Mvc;
 using LanlaTra.AspNet.RouteCoverage;
 using LanlaTra.Instrumentation.Tests;
 using LanlaTra.Product.Assess.RouteCoverage;
-using LanlaTraNetFramework.Framework;
 using Xunit;
 
 namespace Telrario.Agent.NetFramework.Tests.RouteCoverage
 {
     /// <summary>
-    /// Route discovery of the ASP.NET agent: ASMX services named by the site's .asmx files, and
-    /// MVC actions through the System.Web route table.
+    /// MVC route discovery of the ASP.NET agent: the System.Web route table's templates become the
+    /// URLs of the controllers' actions.
     /// </summary>
-    public class RouteCoverageTests : IDisposable
+    public class MvcRouteDiscoveryTests
     {
-        private readonly string _app = Path.Combine(Path.GetTempPath(), "routes-" + Guid.NewGuid().ToString("N")) + Path.DirectorySeparatorChar;
-
-        public RouteCoverageTests() => Directory.CreateDirectory(_app);
-
-        public void Dispose() => Directory.Delete(_app, true);
-
-        private sealed class Module : TelrarioHttpModule
-        {
-            public void ConfigureContainer(ContainerBuilder builder) => Configure(builder);
-        }
-
-        /// <summary>The host's application folder, which System.Web gives only inside a hosted site.</summary>
-        private sealed class SiteRuntime : IHttpRuntime
-        {
-            public SiteRuntime(string path) => AppDomainAppPath = path;
-            public string AppDomainAppPath { get; }
-            public string AppDomainAppVirtualPath => "/";
-            public bool UsingIntegratedPipeline => true;
-            public Version TargetFramework => new Version(4, 8);
-            public Version IISVersion => null;
-        }
-
-        [Fact]
-        public void AsmxFileOfTheSiteYieldsARouteForEachWebMethodOfItsService()
-        {
-            File.WriteAllText(Path.Combine(_app, "Calc.asmx"), $"<%@ WebService Language=\"C#\" Class=\"{typeof(CalcService).FullName}\" %>");
-
-            // The container as TelrarioHostBuilder builds it for the module.
-            var builder = new ContainerBuilder().WithTelrarioConventions();
-            new Module().ConfigureContainer(builder);
-            builder.RegisterInstance<IHttpRuntime>(new SiteRuntime(_app));
-            using (var container = builder.Build())
-            {
-                container.Resolve<IEnumerable<IDiscoverRoutesTask>>().OfType<WebFormsDiscoverRoutesTask>().Single().Init();
-
-                // UnlistedService has no .asmx file and CalcService.Twice is no [WebMethod].
-                var route = Assert.Single(container.Resolve<IDiscoveredRouteRepository>().GetUnreportedRoutes());
-                Assert.Equal(typeof(CalcService).FullName + ".Add(System.Int32 a, System.Int32 b)", route.Signature);
-                Assert.Equal(("ASMX Web Service", "POST", "/Calc.asmx"), (route.Framework, route.Verb, route.Url));
-            }
-        }
-
         [Fact]
         public void MvcRouteTemplatesBecomeTheUrlsOfTheControllersActions()
         {
@@ -140,23 +91,5 @@ namespace Telrario.Agent.NetFramework.Tests.RouteCoverage
         public string Index() => "shop";
 
         public string Order(int id) => "order " + id;
-    }
-
-    [WebService]
-    public class CalcService : WebService
-    {
-        [WebMethod]
-        public int Add(int a, int b) => a + b;
-
-        public int Twice(int a) => 2 * a;
-    }
-
-    [WebService]
-    public class UnlistedService : WebService
-    {
-        [WebMethod]
-        public void Ping()
-        {
-        }
     }
 }
