@@ -239,6 +239,10 @@ namespace LanlaTra.AspNet
                 typeof(AsmxFileRouteDiscoverer)
             },
             {
+                typeof(IAsmxRouteDiscoverer),
+                typeof(AsmxRouteDiscoverer)
+            },
+            {
                 typeof(IAspxRouteDiscoverer),
                 typeof(AspxRouteDiscoverer)
             },
@@ -587,6 +591,10 @@ namespace LanlaTra.AspNet
                 new HashSet<Type> { typeof(AsmxFileRouteDiscoverer) }
             },
             {
+                typeof(IAsmxRouteDiscoverer),
+                new HashSet<Type> { typeof(AsmxRouteDiscoverer) }
+            },
+            {
                 typeof(IAspxRouteDiscoverer),
                 new HashSet<Type> { typeof(AspxRouteDiscoverer) }
             },
@@ -629,6 +637,10 @@ namespace LanlaTra.AspNet
             {
                 typeof(IMvcControllerSelector),
                 new HashSet<Type> { typeof(SelectMvcControllersFromAssembly) }
+            },
+            {
+                typeof(IMvcRoutePatternParser),
+                new HashSet<Type> { typeof(SystemWebMvcRoutePatternParser) }
             },
             {
                 typeof(IWcfDataCollector),
