@@ -29,7 +29,7 @@ namespace LanlaTraNetFramework
 
         static ResolveHelper()
         {
-            Logger = Common.Logs.NLogManager.CreateLogger(nameof(ResolveHelper));
+            Logger = DalteNo.Logs.NLogManager.CreateLogger(nameof(ResolveHelper));
             InitLock = new object();
             // Only the text "true", in any case, widens resolution to every name; any other value
             // or an unset variable limits it to "LanlaTra.AspNet".
@@ -151,7 +151,7 @@ namespace LanlaTraNetFramework
             return null;
         }
 
-        private static bool TryGetLoadedTelrarioAssembly(string assemblyName, [NotNullWhen5(true)] out Assembly? assembly)
+        private static bool TryGetLoadedTelrarioAssembly(string assemblyName, [NotNullWhen(true)] out Assembly? assembly)
         {
             var loadedAssemblies = AppDomain.CurrentDomain.GetAssemblies();
             for (var i = 0; i < loadedAssemblies.Length; i++)
@@ -171,7 +171,7 @@ namespace LanlaTraNetFramework
             return false;
         }
 
-        private static bool TryLoadTelrarioAssembly(string telrarioDirectory, string assemblyName, [NotNullWhen5(true)] out string? assemblyFilePath, [NotNullWhen5(true)] out Assembly? assembly)
+        private static bool TryLoadTelrarioAssembly(string telrarioDirectory, string assemblyName, [NotNullWhen(true)] out string? assemblyFilePath, [NotNullWhen(true)] out Assembly? assembly)
         {
             if (telrarioDirectory != null)
             {
