@@ -1,5 +1,4 @@
 using System;
-using System.Collections.Generic;
 using System.IO;
 using System.Web;
 using System.Web.Hosting;
@@ -7,9 +6,7 @@ using Autofac;
 using DalteNo.Autofac;
 using LanlaTra;
 using LanlaTra.AspNet;
-using LanlaTra.Model;
-using LanlaTra.Model.Http;
-using LanlaTra.Model.Trace;
+using LanlaTra.Assess.Tests;
 using LanlaTra.Product.Assess.Reporting;
 using Xunit;
 
@@ -28,14 +25,6 @@ namespace Telrario.Agent.NetFramework.Tests.AspNet
             public void ConfigureContainer(ContainerBuilder builder) => Configure(builder);
         }
 
-        private sealed class RecordingReporter : IVulnerabilityReporter
-        {
-            public readonly List<FindingSensors> Findings = new List<FindingSensors>();
-            public void SendFinding(FindingSensors finding, RequestData request, RequestActivity requestActivity, VulnerabilitySource source) => Findings.Add(finding);
-            public void SendFindings(IEnumerable<FindingSensors> findings, RequestData request, RequestActivity requestActivity, VulnerabilitySource source) => Findings.AddRange(findings);
-            public void SendFindingsWithoutRequest(IEnumerable<FindingSensors> findings) => Findings.AddRange(findings);
-        }
-
         private const string Shims = "TELRARIO__AGENT__DOTNET__FEATURE_FLAGS__ENABLE_THREAD_DATA_COMPATABILITY_SHIMS";
 
         [Fact]
@@ -47,7 +36,7 @@ namespace Telrario.Agent.NetFramework.Tests.AspNet
             Environment.SetEnvironmentVariable(Shims, "true");
             try
             {
-                var reporter = new RecordingReporter();
+                var reporter = new ReportedFindings();
                 // The container TelrarioHostBuilder builds for the host, with the module's Configure.
                 var builder = new ContainerBuilder().WithTelrarioConventions();
                 builder.RegisterType<JalsaTixHost>().AsSelf().SingleInstance();

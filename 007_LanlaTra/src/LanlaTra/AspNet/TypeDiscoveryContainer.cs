@@ -58,6 +58,7 @@ using LanlaTra.AspNet.Tray;
 using LanlaTra.AspNet.RouteCoverage;
 using LanlaTra.AspNet.Product.Assess.RouteCoverage.Asmx;
 using LanlaTra.AspNet.Product.Assess.Dataflow.Custom;
+using LanlaTra.AspNet.Platform.MVC;
 using LanlaTra.AspNet.Assess.FileAnalysis.Rules;
 using LanlaTraNetFramework.Sensors;
 
@@ -238,6 +239,10 @@ namespace LanlaTra.AspNet
                 typeof(AsmxFileRouteDiscoverer)
             },
             {
+                typeof(IAsmxRouteDiscoverer),
+                typeof(AsmxRouteDiscoverer)
+            },
+            {
                 typeof(IAspxRouteDiscoverer),
                 typeof(AspxRouteDiscoverer)
             },
@@ -386,12 +391,18 @@ namespace LanlaTra.AspNet
                     typeof(AspNetAddHeaderCallbackAction),
                     typeof(AspNetAppendHeaderCallbackAction),
                     typeof(AspNetSetHeaderCallbackAction),
+                    typeof(AspNetSetLocationCallbackAction),
                     typeof(AsmxRestHandlerBindingCallbackAction),
                     typeof(AsmxServiceHandlerBindingCallbackAction),
+                    typeof(MvcControllerActionBindingCallbackAction),
                     typeof(DiscoverWcfRoutesInAspnetServiceHost),
                     typeof(ObserveAsyncWcfRouteCallback),
                     typeof(ObserveWcfRouteCallback)
                 }
+            },
+            {
+                typeof(IDataflowActionCreator),
+                new HashSet<Type> { typeof(AspNetDataflowActionCreator), typeof(Clr4DataflowActionCreator) }
             },
             {
                 typeof(IRequestDataFactory),
@@ -580,6 +591,10 @@ namespace LanlaTra.AspNet
                 new HashSet<Type> { typeof(AsmxFileRouteDiscoverer) }
             },
             {
+                typeof(IAsmxRouteDiscoverer),
+                new HashSet<Type> { typeof(AsmxRouteDiscoverer) }
+            },
+            {
                 typeof(IAspxRouteDiscoverer),
                 new HashSet<Type> { typeof(AspxRouteDiscoverer) }
             },
@@ -622,6 +637,10 @@ namespace LanlaTra.AspNet
             {
                 typeof(IMvcControllerSelector),
                 new HashSet<Type> { typeof(SelectMvcControllersFromAssembly) }
+            },
+            {
+                typeof(IMvcRoutePatternParser),
+                new HashSet<Type> { typeof(SystemWebMvcRoutePatternParser) }
             },
             {
                 typeof(IWcfDataCollector),
