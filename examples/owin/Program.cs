@@ -16,6 +16,13 @@ namespace OwinExample
         public static void Main(string[] args)
         {
             var url = "http://127.0.0.1:" + (args.Length > 0 ? args[0] : "5090");
+            // The profiler names the agent's install folder (where runtimes/<rid>/native/TelrarioProfiler.so
+            // lies) before the agent loads; here that is the app's own folder.
+            if (Environment.GetEnvironmentVariable("TELRARIO_INSTALL_DIRECTORY") == null)
+            {
+                Environment.SetEnvironmentVariable("TELRARIO_INSTALL_DIRECTORY", AppDomain.CurrentDomain.BaseDirectory);
+            }
+
             using (WebApp.Start<Startup>(url))
             {
                 Console.WriteLine("Listening on " + url);

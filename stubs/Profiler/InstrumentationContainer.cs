@@ -40,6 +40,7 @@ namespace Telrario.Profiler
         [DllImport("TelrarioProfiler", EntryPoint = "CoreClrGetInstrumentationXml")]
         private static extern IntPtr GetInstrumentationXml();
 
+#if NETCOREAPP
         static InstrumentationContainer()
         {
             NativeLibrary.SetDllImportResolver(typeof(InstrumentationContainer).Assembly, (name, assembly, path) =>
@@ -47,6 +48,7 @@ namespace Telrario.Profiler
                     ? NativeLibrary.Load(System.IO.Path.Combine(AppContext.BaseDirectory, "runtimes", RuntimeInformation.OSArchitecture == Architecture.Arm64 ? "linux-arm64" : "linux-x64", "native", "TelrarioProfiler.so"))
                     : IntPtr.Zero);
         }
+#endif
 
         /// <summary>
         /// The actionIds the profiler gives a method, read from the instrumentation XML the agent

@@ -12,9 +12,9 @@
  * build/native/TelrarioProfiler.so and copied to runtimes/linux-<arch>/native/, where
  * ProfilerPathProvider looks for it.
  *
- * Contract (strings are UTF-16 as .NET marshals LPWStr; BSTRs are laid out as .NET on Unix reads
- * them: the byte length in the 4 bytes before the characters, in a pointer-sized header that
- * Marshal.FreeBSTR frees with the block)
+ * Contract (strings are UTF-16 as .NET marshals LPWStr; BSTRs are laid out as the runtime's
+ * Marshal.FreeBSTR frees them: the byte length in the 4 bytes before the characters, in a
+ * pointer-sized header under .NET on Unix and a 4-byte one under Mono, which frees bstr - 4)
  *   - [Core]ClrInitializeRejitProfiler(policyXml): keeps the instrumentation XML (and the config
  *     XML after it) it is handed, notes the time of the call (the sensors' initialization) and
  *     returns true for a text, false for an empty one.
@@ -28,6 +28,8 @@
  *     (ProfilerStartupTime is 0: the library is loaded when the agent starts); the first request
  *     is not seen here, so ValidFirstRequestTime is false.
  */
+#define _GNU_SOURCE
+#include <dlfcn.h>
 #include <stdint.h>
 #include <stdio.h>
 #include <stdlib.h>
@@ -42,6 +44,8 @@ static wchar16 *policy_xml = NULL;
 static size_t policy_len = 0;
 static long long load_ms = 0;
 static long long init_ms = -1;
+/* The BSTR header's size: Mono's own exports are in the process when Mono loads this library. */
+static size_t bstr_header = sizeof(void *);
 
 static long long now_ms(void)
 {
@@ -50,7 +54,11 @@ static long long now_ms(void)
     return (long long)ts.tv_sec * 1000 + ts.tv_nsec / 1000000;
 }
 
-__attribute__((constructor)) static void on_load(void) { load_ms = now_ms(); }
+__attribute__((constructor)) static void on_load(void)
+{
+    load_ms = now_ms();
+    if (dlsym(RTLD_DEFAULT, "mono_free_bstr")) bstr_header = 4;
+}
 
 static size_t wlen(const wchar16 *s)
 {
@@ -59,15 +67,15 @@ static size_t wlen(const wchar16 *s)
     return n;
 }
 
-/* A BSTR block: a pointer-sized header whose last 4 bytes hold the byte length, then the UTF-16
- * characters and a NUL; the BSTR points past the header (as .NET on Unix allocates and frees it). */
+/* A BSTR block: a header whose last 4 bytes hold the byte length, then the UTF-16 characters and
+ * a NUL; the BSTR points past the header (as the runtime allocates and frees it). */
 static wchar16 *alloc_bstr(size_t chars)
 {
     uint32_t bytes = (uint32_t)(chars * 2);
-    char *mem = malloc(sizeof(void *) + bytes + 2);
+    char *mem = malloc(bstr_header + bytes + 2);
     if (!mem) return NULL;
-    memcpy(mem + sizeof(void *) - 4, &bytes, 4);
-    return (wchar16 *)(mem + sizeof(void *));
+    memcpy(mem + bstr_header - 4, &bytes, 4);
+    return (wchar16 *)(mem + bstr_header);
 }
 
 /* A BSTR from ASCII text. */
