@@ -1,6 +1,10 @@
 using System;
 using System.Collections.Generic;
+using System.Diagnostics;
 using System.IO;
+using System.Linq;
+using System.Net;
+using System.Net.Sockets;
 using System.Text;
 using System.Threading;
 using System.Threading.Tasks;
@@ -25,6 +29,7 @@ using LanlaTra.Utilities;
 using Microsoft.Owin;
 using Microsoft.Owin.Builder;
 using Owin;
+using Telrario.Agent.NetFramework.Tests.DalvaRia;
 using Telrario.LocalClient.Registries;
 using Telrario.TeamServer.Registries;
 using Xunit;
@@ -53,6 +58,67 @@ namespace Telrario.Agent.NetFramework.Tests.Owin
                 .AddRegistry<OwinProtectRegistry>().AddRegistry<MediatorRegistry>().AddRegistry<TelemetryRegistry>();
             testRegistrations?.Invoke(builder);
             return builder.Build();
+        }
+
+        /// <summary>
+        /// The OWIN example (examples/owin, built with the solution) run under mono by the README's
+        /// command: its startup calls TelrarioStartupEntryPoints.OnAppBuilderBuild, the agent starts
+        /// with the profiler's part from stubs/Profiler, and its middleware, first in the pipeline,
+        /// sees the request (its User-Agent) and the response (JSON, without the security headers);
+        /// the agent reports both to the TeamServer stand-in.
+        /// </summary>
+        [Fact]
+        public void ExampleStartsTheAgentWhichReportsTheRequestAndItsResponse()
+        {
+            var root = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "..", "..", "..", "..", "..", "examples", "owin");
+            var exe = Directory.GetFiles(Path.Combine(root, "bin"), "OwinExample.exe", SearchOption.AllDirectories).First();
+            var listener = new TcpListener(IPAddress.Loopback, 0);
+            listener.Start();
+            var port = ((IPEndPoint)listener.LocalEndpoint).Port;
+            listener.Stop();
+            using (var standIn = new StandIn())
+            {
+                var startInfo = new ProcessStartInfo("mono", $"\"{exe}\" {port}") { UseShellExecute = false, RedirectStandardOutput = true };
+                startInfo.EnvironmentVariables["TELRARIO_CONFIG_PATH"] = Path.Combine(root, "telrario_security.yaml");
+                startInfo.EnvironmentVariables["TELRARIO__API__URL"] = standIn.Url;
+                startInfo.EnvironmentVariables["TELRARIO__AGENT__POLLING__APP_ACTIVITY_MS"] = "10000";
+                using (var app = Process.Start(startInfo))
+                {
+                    try
+                    {
+                        Assert.StartsWith("Listening", app.StandardOutput.ReadLine());
+                        using (var client = new WebClient())
+                        {
+                            client.Headers[HttpRequestHeader.UserAgent] = "owin-start-test";
+                            Assert.Equal("[\"item\",\"abc\"]", client.DownloadString($"http://127.0.0.1:{port}/api/items?name=abc"));
+                        }
+
+                        bool Received(string path, params string[] parts)
+                        {
+                            for (var i = 0; i < 150; i++)
+                            {
+                                if (standIn.Received.Any(m => m.Contains(path) && parts.All(m.Contains)))
+                                {
+                                    return true;
+                                }
+
+                                Thread.Sleep(200);
+                            }
+
+                            return false;
+                        }
+
+                        Assert.True(Received("/api/ng/applications/create", "OwinExample"), "application create");
+                        Assert.True(Received("/api/ng/activity/application", "owin-start-test", "JSON"), "the request and its JSON response in the activity");
+                        Assert.True(Received("/api/ng/traces", "xcontenttype-header-missing"), "the response's finding");
+                    }
+                    finally
+                    {
+                        app.Kill();
+                        app.WaitForExit();
+                    }
+                }
+            }
         }
 
         [Fact]
