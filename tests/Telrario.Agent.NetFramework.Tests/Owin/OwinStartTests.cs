@@ -86,7 +86,8 @@ namespace Telrario.Agent.NetFramework.Tests.Owin
                 {
                     try
                     {
-                        Assert.StartsWith("Listening", app.StandardOutput.ReadLine());
+                        var listening = app.StandardOutput.ReadLineAsync();
+                        Assert.True(listening.Wait(60000) && listening.Result.StartsWith("Listening"), "the example listens");
                         using (var client = new WebClient())
                         {
                             client.Headers[HttpRequestHeader.UserAgent] = "owin-start-test";
