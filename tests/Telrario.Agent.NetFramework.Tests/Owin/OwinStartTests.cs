@@ -26,6 +26,7 @@ using LanlaTra.Model;
 using LanlaTra.Registries;
 using LanlaTra.RouteCoverage;
 using LanlaTra.Utilities;
+using LanlaTraNetFramework.Registries;
 using Microsoft.Owin;
 using Microsoft.Owin.Builder;
 using Owin;
@@ -54,8 +55,8 @@ namespace Telrario.Agent.NetFramework.Tests.Owin
             builder.RegisterType<TelrarioOwinHost>().AsSelf().SingleInstance();
             builder.Register(_ => new StartupContext { ApplicationName = "OwinShop", ApplicationRootPath = Path.GetTempPath(), WebRootPath = Path.GetTempPath(), ServerExecutablePath = "mono", EnvironmentName = "production", VirtualRootPath = "/" });
             builder.AddRegistry<CommonRegistry>().AddRegistry<ConfigurationRegistry>().AddRegistry<SensorsRegistry>().AddRegistry<SemanticSqlAnalysisRegistry>()
-                .AddRegistry<SensorsLocalClientRegistry>().AddRegistry<MessageClientRegistry>().AddRegistry<TeamServerRegistry>().AddRegistry<OwinRegistry>().AddRegistry<OwinAssessRegistry>()
-                .AddRegistry<OwinProtectRegistry>().AddRegistry<MediatorRegistry>().AddRegistry<TelemetryRegistry>();
+                .AddRegistry<SensorsLocalClientRegistry>().AddRegistry<MessageClientRegistry>().AddRegistry<TeamServerRegistry>().AddRegistry<SensorsNetFrameworkRegistry>().AddRegistry<OwinRegistry>()
+                .AddRegistry<OwinAssessRegistry>().AddRegistry<OwinProtectRegistry>().AddRegistry<MediatorRegistry>().AddRegistry<TelemetryRegistry>();
             testRegistrations?.Invoke(builder);
             return builder.Build();
         }
@@ -112,6 +113,7 @@ namespace Telrario.Agent.NetFramework.Tests.Owin
                         Assert.True(Received("/api/ng/applications/create", "OwinExample"), "application create");
                         Assert.True(Received("/api/ng/activity/application", "owin-start-test", "JSON"), "the request and its JSON response in the activity");
                         Assert.True(Received("/api/ng/traces", "xcontenttype-header-missing"), "the response's finding");
+                        Assert.True(Received("/inventory", "/api/Items", "ItemsController.Get"), "the Web API route found in the app's configuration");
                     }
                     finally
                     {

@@ -8,6 +8,7 @@ using EvraRel.Reflection;
 using LanlaTra.Owin.Registries;
 using DalteNo;
 using LanlaTraNetFramework.Logs;
+using LanlaTraNetFramework.Registries;
 using Telrario.LocalClient.Registries;
 using LanlaTra.AspNet.Registries;
 using LanlaTra.Registries;
@@ -75,6 +76,7 @@ namespace LanlaTra.Owin
 						.AddRegistry<SensorsLocalClientRegistry>()
 						.AddRegistry<MessageClientRegistry>()
 						.AddRegistry<TeamServerRegistry>()
+						.AddRegistry<SensorsNetFrameworkRegistry>()
 						.AddRegistry<OwinRegistry>()
 						.AddRegistry<OwinAssessRegistry>()
 						.AddRegistry<OwinProtectRegistry>()

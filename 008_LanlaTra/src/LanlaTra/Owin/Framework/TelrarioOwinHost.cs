@@ -14,6 +14,7 @@ namespace LanlaTra.Owin.Framework
     using LanlaTra.Startup;
     using LanlaTra.Startup.Platform.Server;
     using LanlaTra.Utilities;
+    using LanlaTraNetFramework.Product.Assess.RouteCoverage;
     using System;
     using NLog;
     using ICatPrinter = LanlaTra.Utilities.ICatPrinter;
@@ -153,6 +154,12 @@ namespace LanlaTra.Owin.Framework
             // scope, so anything there that reads it already sees the accessor. Each call creates
             // its own scope, so each middleware gets its own build context.
             scope.Resolve<IApplicationBuildContext>().InitializeFromApplication(httpConfigurationAccessor);
+            // Web API route discovery (DiscoverWebApiRoutesJob) explores the application's Web API
+            // configuration once it is published; under OWIN the start has it before any request.
+            if (httpConfigurationAccessor != null)
+            {
+                scope.Resolve<IWebApiConfigurationPublisher>().OnHttpConfigurationReady(httpConfigurationAccessor.Instance);
+            }
             return scope.Resolve<WrappedTelrarioOwinMiddleware>();
         }
 
