@@ -4,8 +4,10 @@
 // which Mono.Security 4.0 no longer has, so its Main class, XSPWebSource and XSPWorker fail to load.
 // This launcher writes a copy of xsp4.exe beside itself whose references to those classes name this
 // assembly instead (MonoSecurityTls.cs: the same names, for plain HTTP; --https is not available),
-// and runs that copy's Main with the given options. Everything else is xsp's own code, unchanged.
-// Run: mono stubs/Xsp/bin/Debug/net48/Xsp.exe --address 127.0.0.1 --port 8080 --root <site> [--nonstop]
+// and that keeps xsp's server in the first AppDomain (see Retarget), then runs the copy's Main with the
+// given options. Everything else is xsp's own code, unchanged.
+// Run: mono stubs/Xsp/bin/Debug/net48/Xsp.exe --address 127.0.0.1 --port 8080 --applications /:<site dir>
+// (xsp4's options; the site's directory is taken as given or from the current directory).
 using System;
 using System.IO;
 using System.Linq;
@@ -16,14 +18,14 @@ namespace Xsp
 {
     public static class XspLauncher
     {
-        private const string Xsp4 = "/usr/lib/mono/4.5/xsp4.exe";
-
         public static int Main(string[] args)
         {
+            // Debian's mono-xsp4 installs xsp4.exe beside Mono's own 4.5 assemblies.
+            string xsp4 = Path.Combine(Path.GetDirectoryName(typeof(object).Assembly.Location), "xsp4.exe");
             string copy = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "xsp4.exe");
-            if (!File.Exists(copy) || File.GetLastWriteTimeUtc(copy) < File.GetLastWriteTimeUtc(Xsp4))
+            if (!File.Exists(copy) || File.GetLastWriteTimeUtc(copy) < File.GetLastWriteTimeUtc(xsp4))
             {
-                Retarget(Xsp4, copy);
+                Retarget(xsp4, copy);
             }
             return AppDomain.CurrentDomain.ExecuteAssembly(copy, args);
         }
