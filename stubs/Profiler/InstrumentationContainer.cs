@@ -36,6 +36,13 @@ namespace Telrario.Profiler
         public static Func<string, object, object, object[], object, object> ProtectValueTaskEventDelegate;
         public static Func<string, object, object, object[], object, object> GetWrappedTaskDelegate;
         public static Func<object, object> AzureFunctionsFunctionInvokerCreatedDelegate;
+        // .NET Framework (System.Web) hooks: the threading and ASP.NET sensor plugins fill these.
+        public static Action<object> HostThreadDelegate, ChildThreadDelegate;
+        public static Action<object> AspnetEnterFillingFormCollectionDelegate, AspnetLeaveFillingFormCollectionDelegate,
+            AspnetRenderControlEnterDelegate, AspnetRenderControlLeaveDelegate, AspnetAssociateWithCurrentThreadDelegate,
+            AspnetWcfProcessMessageDelegate;
+        public static Func<bool> StartAnalysisSkipDelegate;
+        public static Action StopAnalysisSkipDelegate;
 
         [DllImport("TelrarioProfiler", EntryPoint = "CoreClrGetInstrumentationXml")]
         private static extern IntPtr GetInstrumentationXml();

@@ -59,14 +59,15 @@ namespace Telrario.Agent.NetFramework.Tests.AspNet
                     string page = Get($"http://127.0.0.1:{port}/Default.aspx?name=x");
                     Assert.Contains("Hello, x", page);
 
-                    // The module's Init started the agent, which announced the server and created the
-                    // application on the stand-in.
-                    for (int i = 0; i < 150 && !standIn.Received.Any(m => m.Contains("/Telrario/api/ng/applications/create")); i++)
+                    // The module's Init started the agent, which announced the server, created the
+                    // application on the stand-in and reports the request's response findings.
+                    for (int i = 0; i < 150 && !standIn.Received.Any(m => m.Contains("\"ruleId\":\"xcontenttype-header-missing\"")); i++)
                     {
                         Thread.Sleep(200);
                     }
                     Assert.Contains(standIn.Received, m => m.Contains("\"path\":\"/Telrario/api/ng/servers/\""));
                     Assert.Contains(standIn.Received, m => m.Contains("/Telrario/api/ng/applications/create") && m.Contains("\"Application-Name\":\"AspNetExample\""));
+                    Assert.Contains(standIn.Received, m => m.Contains("\"ruleId\":\"xcontenttype-header-missing\""));
                 }
                 finally
                 {
