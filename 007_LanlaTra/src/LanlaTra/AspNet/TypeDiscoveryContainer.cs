@@ -307,7 +307,7 @@ namespace LanlaTra.AspNet
         {
             {
                 typeof(ISensorPlugin),
-                new HashSet<Type> { typeof(ThreadingPlugin) }
+                new HashSet<Type> { typeof(AspnetSensorPlugin), typeof(ThreadingPlugin) }
             },
             {
                 typeof(IThreadDataContainer),

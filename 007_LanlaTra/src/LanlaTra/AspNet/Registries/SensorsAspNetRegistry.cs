@@ -122,6 +122,11 @@ namespace LanlaTra.AspNet.Registries
 				.SingleInstance();
 
 			builder
+				.RegisterType<AspnetSensorPlugin>()
+				.As<ISensorPlugin>()
+				.SingleInstance();
+
+			builder
 				.RegisterType<ThreadingPlugin>()
 				.As<ISensorPlugin>()
 				.SingleInstance();
