@@ -144,8 +144,13 @@ namespace LanlaTra.CrashDetection
         public PidFileInfo[] DetectOrphanedPidFiles()
         {
             // This process's own file is excluded by path, but _pidFilePath is null until
-            // CreatPidFile runs, which is why detection has to come first. No matching files gives
-            // an empty array.
+            // CreatPidFile runs, which is why detection has to come first. No matching files, or no
+            // PID file folder yet (CreatPidFile creates it), gives an empty array.
+            if (!_fileWrap.DirectoryExists(_directoryProvider.PidFileDirectory))
+            {
+                return Array.Empty<PidFileInfo>();
+            }
+
             var foundPidFilePaths = _fileWrap
                 .GetFiles(_directoryProvider.PidFileDirectory, "*.pid")
                 .Where(i => i != _pidFilePath)
