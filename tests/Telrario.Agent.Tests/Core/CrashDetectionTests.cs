@@ -2,7 +2,6 @@ using System;
 using System.IO;
 using System.Threading;
 using System.Threading.Tasks;
-using DalteNo.Utilities;
 using DalteNo.Wrappers;
 using LanlaTra.CrashDetection;
 using Xunit;
@@ -15,7 +14,7 @@ namespace Telrario.Agent.Tests.Core
         public async Task First_run_on_a_fresh_data_folder_writes_and_removes_its_pid_file()
         {
             string data = Path.Combine(Path.GetTempPath(), "pids-" + Guid.NewGuid().ToString("N"));
-            var server = new CrashDetectionProcessingServer(new PidFileManager(new Directories(data), new ProcessWrap(), new FileWrap()));
+            var server = new CrashDetectionProcessingServer(new PidFileManager(new DataDirectoryOnly(data), new ProcessWrap(), new FileWrap()));
             using var cancel = new CancellationTokenSource();
             var run = server.Process(cancel.Token, null);
             string pidFile = Path.Combine(data, "pids", Environment.ProcessId + ".pid");
@@ -28,18 +27,6 @@ namespace Telrario.Agent.Tests.Core
             await Assert.ThrowsAnyAsync<OperationCanceledException>(() => run);
             Assert.False(File.Exists(pidFile));
             Directory.Delete(data, true);
-        }
-
-        private sealed class Directories(string data) : ITelrarioDirectoryProvider
-        {
-            public string DataDirectory => data;
-            public string LogDirectory => data;
-            public string InstallDirectorySensors => data;
-            public string InstallDirectoryService => data;
-            public string AutoUpdateInstallerDirectory => data;
-            public string CurrentUserDataDirectory => data;
-            public string CurrentUserTelrarioDirectory => data;
-            public string TelrarioDirectory => data;
         }
     }
 }

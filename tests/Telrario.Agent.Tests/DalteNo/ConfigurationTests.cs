@@ -137,18 +137,5 @@ namespace Telrario.Agent.Tests.DalteNo
             return new Configuration(providers, translations, converters, new ValueOverridersContainer(Array.Empty<IValueOverrider>()), keys);
         }
 
-        private class DataDirectoryOnly : ITelrarioDirectoryProvider
-        {
-            public DataDirectoryOnly(string directory) => DataDirectory = directory;
-
-            public string DataDirectory { get; }
-            public string CurrentUserDataDirectory => DataDirectory;
-            public string LogDirectory => DataDirectory;
-            public string InstallDirectorySensors => DataDirectory;
-            public string InstallDirectoryService => DataDirectory;
-            public string AutoUpdateInstallerDirectory => DataDirectory;
-            public string TelrarioDirectory => DataDirectory;
-            public string CurrentUserTelrarioDirectory => DataDirectory;
-        }
     }
 }

@@ -181,18 +181,5 @@ namespace Telrario.Agent.Tests.TeamServer
             public ServerFeatureConfig FeatureConfig { get; set; }
         }
 
-        private sealed class DataDirectoryOnly : ITelrarioDirectoryProvider
-        {
-            public DataDirectoryOnly(string directory) => DataDirectory = directory;
-
-            public string DataDirectory { get; }
-            public string CurrentUserDataDirectory => DataDirectory;
-            public string LogDirectory => DataDirectory;
-            public string InstallDirectorySensors => DataDirectory;
-            public string InstallDirectoryService => DataDirectory;
-            public string AutoUpdateInstallerDirectory => DataDirectory;
-            public string TelrarioDirectory => DataDirectory;
-            public string CurrentUserTelrarioDirectory => DataDirectory;
-        }
     }
 }
