@@ -6,6 +6,7 @@ using DalteNo.Autofac;
 using DalteNo.Utilities;
 using LanlaTra;
 using LanlaTra.AspNet;
+using LanlaTra.Assess.Tests;
 using LanlaTra.AspNet.Instrumentation.Actions;
 using LanlaTra.AspNet.Platform.MVC;
 using LanlaTra.AspNet.Product.Assess.Dataflow;
@@ -32,17 +33,6 @@ namespace Telrario.Agent.NetFramework.Tests.AspNetDataflow
         private sealed class Module : TelrarioHttpModule
         {
             public void ConfigureContainer(ContainerBuilder builder) => Configure(builder);
-        }
-
-        private sealed class ReportedFindings : IVulnerabilityReporter
-        {
-            public readonly List<FindingSensors> Findings = new List<FindingSensors>();
-
-            public void SendFinding(FindingSensors finding, RequestData request, RequestActivity requestActivity, VulnerabilitySource source) => Findings.Add(finding);
-
-            public void SendFindings(IEnumerable<FindingSensors> findings, RequestData request, RequestActivity requestActivity, VulnerabilitySource source) => Findings.AddRange(findings);
-
-            public void SendFindingsWithoutRequest(IEnumerable<FindingSensors> findings) => Findings.AddRange(findings);
         }
 
         private readonly ReportedFindings _reporter = new ReportedFindings();
@@ -102,6 +92,22 @@ namespace Telrario.Agent.NetFramework.Tests.AspNetDataflow
             Call(Assert.IsType<AspNetSetLocationCallbackAction>(action), value);
 
             Assert.Equal(new[] { "header-injection", "unvalidated-redirect" }, _reporter.Findings.Select(f => f.RuleId));
+        }
+
+        /// <summary>
+        /// A header callback reports a tainted Location header as an unvalidated redirect too, and
+        /// any other header as header injection only.
+        /// </summary>
+        [Fact]
+        public void LocationHeaderFromTheRequest_IsAlsoAnUnvalidatedRedirect()
+        {
+            var value = TaintedRequestValue();
+            var action = Creators.OfType<Clr4DataflowActionCreator>().Single().MakeActionFromRule(Callback(nameof(AspNetAddHeaderCallbackAction), "void System.Web.HttpResponse.AddHeader(System.String,System.String)"));
+
+            Call(action, "X-Next", value);
+            Call(action, "Location", value);
+
+            Assert.Equal(new[] { "header-injection", "header-injection", "unvalidated-redirect" }, _reporter.Findings.Select(f => f.RuleId));
         }
 
         /// <summary>

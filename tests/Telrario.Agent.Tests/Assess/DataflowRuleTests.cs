@@ -47,6 +47,7 @@ using LanlaTra.Product.Assess.Reporting.Mutators;
 using Telrario.Agent.Tests.TeamServer;
 using Telrario.TeamServer.Requests;
 using Telrario.TeamServer.ResponseProcessor;
+using LanlaTra.Assess.Tests;
 using Xunit;
 
 namespace LanlaTra.Product.Assess.Tests
@@ -59,17 +60,6 @@ namespace LanlaTra.Product.Assess.Tests
     [Collection("environment")]
     public class DataflowRuleTests
     {
-        private sealed class ReportedFindings : IVulnerabilityReporter
-        {
-            public readonly List<FindingSensors> Findings = new List<FindingSensors>();
-
-            public void SendFinding(FindingSensors finding, RequestData request, RequestActivity requestActivity, VulnerabilitySource source) => Findings.Add(finding);
-
-            public void SendFindings(IEnumerable<FindingSensors> findings, RequestData request, RequestActivity requestActivity, VulnerabilitySource source) => Findings.AddRange(findings);
-
-            public void SendFindingsWithoutRequest(IEnumerable<FindingSensors> findings) => Findings.AddRange(findings);
-        }
-
         private const string Input = "1' OR '1'='1";
         private const string Query = "SELECT * FROM users WHERE id=";
 
@@ -186,7 +176,7 @@ namespace LanlaTra.Product.Assess.Tests
             Assert.Equal("sql-injection", finding.RuleId);
             Assert.Equal(3, finding.Events.Count);
             // The SQL text is tainted from where the input starts in it.
-            Assert.Equal(new[] { (Query.Length, EventTag.Untrusted) }, finding.Events.Last().TagRanges.TagRangeList.Select(r => (r.Start, r.Tag)).Distinct());
+            Assert.Equal(new[] { (Query.Length, EventTag.Untrusted), (Query.Length, EventTag.Xss) }, finding.Events.Last().TagRanges.TagRangeList.Select(r => (r.Start, r.Tag)).Distinct());
         }
 
         /// <summary>
