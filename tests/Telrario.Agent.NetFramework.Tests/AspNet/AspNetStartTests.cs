@@ -13,15 +13,10 @@ namespace Telrario.Agent.NetFramework.Tests.AspNet
     /// </summary>
     public class AspNetStartTests
     {
-        private sealed class Module : TelrarioHttpModule
-        {
-            public void ConfigureContainer(ContainerBuilder builder) => Configure(builder);
-        }
-
         [Fact]
         public void ModuleStartBuildsTheHostThroughTheRealContainer()
         {
-            var outcome = TelrarioHostBuilder.InitializeOnce<JalsaTixHost>(new Module().ConfigureContainer, _ => { });
+            var outcome = TelrarioHostBuilder.InitializeOnce<JalsaTixHost>(new HttpModuleRegistrations().ConfigureContainer, _ => { });
 
             Assert.True(outcome.InitializationAttempted);
             Assert.IsType<JalsaTixHost>(outcome.Host);

@@ -35,11 +35,6 @@ namespace Telrario.Agent.NetFramework.Tests.AspNet
             public static Action StopAnalysisSkipDelegate;
         }
 
-        private sealed class Module : TelrarioHttpModule
-        {
-            public void ConfigureContainer(ContainerBuilder builder) => Configure(builder);
-        }
-
         private static readonly string[] Settings =
         {
             "TELRARIO__API__URL", "TELRARIO__ASSESS__ENABLE", "TELRARIO__AGENT__DOTNET__SECRET__INSTRUMENTATION_CONTAINER_CLASS"
@@ -53,7 +48,7 @@ namespace Telrario.Agent.NetFramework.Tests.AspNet
             try
             {
                 var builder = new ContainerBuilder().WithTelrarioConventions();
-                new Module().ConfigureContainer(builder);
+                new HttpModuleRegistrations().ConfigureContainer(builder);
                 using (var container = builder.Build())
                 {
                     var plugin = container.Resolve<System.Collections.Generic.IEnumerable<ISensorPlugin>>().OfType<AspnetSensorPlugin>().Single();

@@ -3,7 +3,6 @@ using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Net;
-using System.Net.Sockets;
 using System.Threading;
 using Telrario.Agent.NetFramework.Tests.DalvaRia;
 using Xunit;
@@ -20,7 +19,7 @@ namespace Telrario.Agent.NetFramework.Tests.AspNet
         [Fact]
         public void RequestThroughTheSiteStartsTheAgentWhichReportsToTheStandIn()
         {
-            string root = Root(AppDomain.CurrentDomain.BaseDirectory);
+            string root = StandIn.RepositoryRoot();
             string site = Path.Combine(Path.GetTempPath(), "xsp-site-" + Guid.NewGuid().ToString("N"));
             Directory.CreateDirectory(Path.Combine(site, "bin"));
             foreach (var name in new[] { "Default.aspx", "web.config" })
@@ -45,7 +44,7 @@ namespace Telrario.Agent.NetFramework.Tests.AspNet
             {
                 File.WriteAllText(Path.Combine(site, "telrario_security.yaml"),
                     File.ReadAllText(Path.Combine(root, "examples", "aspnet", "telrario_security.yaml")).Replace("http://127.0.0.1:5080", standIn.Url));
-                int port = FreePort();
+                int port = StandIn.FreePort();
                 var start = new ProcessStartInfo("mono", $"\"{Directory.GetFiles(Path.Combine(root, "stubs", "Xsp", "bin"), "Xsp.exe", SearchOption.AllDirectories).First()}\" --address 127.0.0.1 --port {port} --applications /:{site}")
                 {
                     UseShellExecute = false,
@@ -61,10 +60,7 @@ namespace Telrario.Agent.NetFramework.Tests.AspNet
 
                     // The module's Init started the agent, which announced the server, created the
                     // application on the stand-in and reports the request's response findings.
-                    for (int i = 0; i < 150 && !standIn.Received.Any(m => m.Contains("\"ruleId\":\"xcontenttype-header-missing\"")); i++)
-                    {
-                        Thread.Sleep(200);
-                    }
+                    standIn.WaitFor(m => m.Contains("\"ruleId\":\"xcontenttype-header-missing\""));
                     Assert.Contains(standIn.Received, m => m.Contains("\"path\":\"/Telrario/api/ng/servers/\""));
                     Assert.Contains(standIn.Received, m => m.Contains("/Telrario/api/ng/applications/create") && m.Contains("\"Application-Name\":\"AspNetExample\""));
                     Assert.Contains(standIn.Received, m => m.Contains("\"ruleId\":\"xcontenttype-header-missing\""));
@@ -95,24 +91,6 @@ namespace Telrario.Agent.NetFramework.Tests.AspNet
                     Thread.Sleep(200);
                 }
             }
-        }
-
-        private static int FreePort()
-        {
-            var listener = new TcpListener(IPAddress.Loopback, 0);
-            listener.Start();
-            int port = ((IPEndPoint)listener.LocalEndpoint).Port;
-            listener.Stop();
-            return port;
-        }
-
-        private static string Root(string directory)
-        {
-            while (!File.Exists(Path.Combine(directory, "Security.sln")))
-            {
-                directory = Path.GetDirectoryName(directory.TrimEnd(Path.DirectorySeparatorChar));
-            }
-            return directory;
         }
     }
 }

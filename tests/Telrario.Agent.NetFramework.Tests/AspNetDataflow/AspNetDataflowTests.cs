@@ -18,6 +18,7 @@ using LanlaTra.Model.Http;
 using LanlaTra.Model.Trace;
 using LanlaTra.Product.Assess;
 using LanlaTra.Product.Assess.Reporting;
+using Telrario.Agent.NetFramework.Tests.AspNet;
 using Xunit;
 using SourceRule = LanlaTra.Instrumentation.Policy.Dataflow.SourceRule;
 
@@ -30,11 +31,6 @@ namespace Telrario.Agent.NetFramework.Tests.AspNetDataflow
     /// </summary>
     public class AspNetDataflowTests
     {
-        private sealed class Module : TelrarioHttpModule
-        {
-            public void ConfigureContainer(ContainerBuilder builder) => Configure(builder);
-        }
-
         private readonly ReportedFindings _reporter = new ReportedFindings();
         private readonly AsyncLocalThreadDataContainer _threadDataContainer = new AsyncLocalThreadDataContainer();
         private readonly IContainer _container;
@@ -42,7 +38,7 @@ namespace Telrario.Agent.NetFramework.Tests.AspNetDataflow
         public AspNetDataflowTests()
         {
             var builder = new ContainerBuilder().WithTelrarioConventions();
-            new Module().ConfigureContainer(builder);
+            new HttpModuleRegistrations().ConfigureContainer(builder);
             builder.RegisterInstance(_threadDataContainer).As<IThreadDataContainer>();
             builder.RegisterInstance(_reporter).As<IVulnerabilityReporter>();
             _container = builder.Build();

@@ -20,16 +20,8 @@ namespace Telrario.Agent.NetFramework.Tests.DalvaRia
         internal StandIn()
         {
             Messages = Path.Combine(Path.GetTempPath(), "dalvaria-ts-" + Guid.NewGuid().ToString("N"));
-            var listener = new TcpListener(IPAddress.Loopback, 0);
-            listener.Start();
-            Port = ((IPEndPoint)listener.LocalEndpoint).Port;
-            listener.Stop();
-
-            string root = AppDomain.CurrentDomain.BaseDirectory;
-            while (!File.Exists(Path.Combine(root, "Security.sln")))
-            {
-                root = Path.GetDirectoryName(root.TrimEnd(Path.DirectorySeparatorChar));
-            }
+            Port = FreePort();
+            string root = RepositoryRoot();
             string dll = Directory.GetFiles(Path.Combine(root, "stubs", "TeamServer", "bin"), "TeamServer.StandIn.dll", SearchOption.AllDirectories).First();
             File.WriteAllText(_settings, File.ReadAllText(Path.Combine(root, "stubs", "TeamServer", "settings.json")).Replace("\"archivedApplications\": []", "\"archivedApplications\": [\"archived\"]"));
             _process = Process.Start(new ProcessStartInfo("dotnet", $"\"{dll}\" --port {Port} --messages \"{Messages}\" --settings \"{_settings}\"") { UseShellExecute = false });
@@ -46,6 +38,39 @@ namespace Telrario.Agent.NetFramework.Tests.DalvaRia
         internal string Messages { get; }
 
         internal string[] Received => Directory.GetFiles(Messages).OrderBy(f => f).Select(File.ReadAllText).ToArray();
+
+        /// <summary>Waits up to 30 s for a received message that matches.</summary>
+        internal bool WaitFor(Func<string, bool> match)
+        {
+            for (int i = 0; i < 150; i++)
+            {
+                if (Received.Any(match))
+                {
+                    return true;
+                }
+                Thread.Sleep(200);
+            }
+            return false;
+        }
+
+        internal static int FreePort()
+        {
+            var listener = new TcpListener(IPAddress.Loopback, 0);
+            listener.Start();
+            int port = ((IPEndPoint)listener.LocalEndpoint).Port;
+            listener.Stop();
+            return port;
+        }
+
+        internal static string RepositoryRoot()
+        {
+            string root = AppDomain.CurrentDomain.BaseDirectory;
+            while (!File.Exists(Path.Combine(root, "Security.sln")))
+            {
+                root = Path.GetDirectoryName(root.TrimEnd(Path.DirectorySeparatorChar));
+            }
+            return root;
+        }
 
         public void Dispose()
         {

@@ -12,6 +12,7 @@ using LanlaTra.AspNet.Product.Assess.RouteCoverage.FileBasedRoutes.DirectivePars
 using LanlaTra.AspNet.Product.Assess.RouteCoverage.FileBasedRoutes.Discovery;
 using LanlaTra.Product.Assess.RouteCoverage;
 using LanlaTraNetFramework.Framework;
+using Telrario.Agent.NetFramework.Tests.AspNet;
 using Xunit;
 
 namespace Telrario.Agent.NetFramework.Tests.NetFx
@@ -45,11 +46,6 @@ namespace Telrario.Agent.NetFramework.Tests.NetFx
             Assert.All(routes, r => Assert.Equal("GET", r.Verb));
         }
 
-        private sealed class Module : TelrarioHttpModule
-        {
-            public void ConfigureContainer(ContainerBuilder builder) => Configure(builder);
-        }
-
         /// <summary>The host's application folder, which System.Web gives only inside a hosted site.</summary>
         private sealed class SiteRuntime : IHttpRuntime
         {
@@ -68,7 +64,7 @@ namespace Telrario.Agent.NetFramework.Tests.NetFx
 
             // The container as TelrarioHostBuilder builds it for the module.
             var builder = new ContainerBuilder().WithTelrarioConventions();
-            new Module().ConfigureContainer(builder);
+            new HttpModuleRegistrations().ConfigureContainer(builder);
             builder.RegisterInstance<IHttpRuntime>(new SiteRuntime(_app));
             using (var container = builder.Build())
             {

@@ -4,7 +4,6 @@ using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Net;
-using System.Net.Sockets;
 using System.Text;
 using System.Threading;
 using System.Threading.Tasks;
@@ -71,12 +70,9 @@ namespace Telrario.Agent.NetFramework.Tests.Owin
         [Fact]
         public void ExampleStartsTheAgentWhichReportsTheRequestAndItsResponse()
         {
-            var root = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "..", "..", "..", "..", "..", "examples", "owin");
+            var root = Path.Combine(StandIn.RepositoryRoot(), "examples", "owin");
             var exe = Directory.GetFiles(Path.Combine(root, "bin"), "OwinExample.exe", SearchOption.AllDirectories).First();
-            var listener = new TcpListener(IPAddress.Loopback, 0);
-            listener.Start();
-            var port = ((IPEndPoint)listener.LocalEndpoint).Port;
-            listener.Stop();
+            var port = StandIn.FreePort();
             using (var standIn = new StandIn())
             {
                 var startInfo = new ProcessStartInfo("mono", $"\"{exe}\" {port}") { UseShellExecute = false, RedirectStandardOutput = true };
@@ -95,20 +91,7 @@ namespace Telrario.Agent.NetFramework.Tests.Owin
                             Assert.Equal("[\"item\",\"abc\"]", client.DownloadString($"http://127.0.0.1:{port}/api/items?name=abc"));
                         }
 
-                        bool Received(string path, params string[] parts)
-                        {
-                            for (var i = 0; i < 150; i++)
-                            {
-                                if (standIn.Received.Any(m => m.Contains(path) && parts.All(m.Contains)))
-                                {
-                                    return true;
-                                }
-
-                                Thread.Sleep(200);
-                            }
-
-                            return false;
-                        }
+                        bool Received(string path, params string[] parts) => standIn.WaitFor(m => m.Contains(path) && parts.All(m.Contains));
 
                         Assert.True(Received("/api/ng/applications/create", "OwinExample"), "application create");
                         Assert.True(Received("/api/ng/activity/application", "owin-start-test", "JSON"), "the request and its JSON response in the activity");

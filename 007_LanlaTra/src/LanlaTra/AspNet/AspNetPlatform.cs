@@ -17,7 +17,7 @@ namespace LanlaTra.AspNet
 		/// <summary>
 		/// Keeps the first value stored under the key.
 		/// </summary>
-		private static void GetOrAdd(RequestActivity requestActivity, string key, string value)
+		internal static void GetOrAdd(RequestActivity requestActivity, string key, string value)
 		{
 			if (!requestActivity.TryGetSupplementalData(key, out _))
 			{

@@ -186,8 +186,8 @@ namespace LanlaTra.AspNet.Registries
 			builder.RegisterTypesOf<IBackgroundJob>(TypeDiscoveryContainer.ServiceImplementations)
 				.As<IBackgroundJob>();
 
-			// The response module's handler reads the request through IRequestContext (kept in step
-			// with the thread data by the compatibility shim).
+			// The response module's handler reads the request through IRequestContext, which the
+			// compatibility shim keeps in step with the thread data when its feature flag is on.
 			builder.RegisterTypesOf<IRequestContext>(TypeDiscoveryContainer.ServiceImplementations)
 				.As<IRequestContext>();
 

@@ -10,6 +10,7 @@ namespace LanlaTra.Owin.Framework
     using LanlaTra.Instrumentation.Profiler;
     using LanlaTra.Model;
     using LanlaTra.Owin.Instrumentation.DiagnosticTimings;
+    using LanlaTra.Product.Assess.RouteCoverage;
     using EvraRel.Reflection;
     using LanlaTra.Startup;
     using LanlaTra.Startup.Platform.Server;
@@ -156,7 +157,8 @@ namespace LanlaTra.Owin.Framework
             scope.Resolve<IApplicationBuildContext>().InitializeFromApplication(httpConfigurationAccessor);
             // Web API route discovery (DiscoverWebApiRoutesJob) explores the application's Web API
             // configuration once it is published; under OWIN the start has it before any request.
-            if (httpConfigurationAccessor != null)
+            // As WebApiInvokeCallbackAction, it publishes only while route coverage is on.
+            if (httpConfigurationAccessor != null && RouteCoverageUtils.IsEnabled(scope.Resolve<IConfiguration>()))
             {
                 scope.Resolve<IWebApiConfigurationPublisher>().OnHttpConfigurationReady(httpConfigurationAccessor.Instance);
             }

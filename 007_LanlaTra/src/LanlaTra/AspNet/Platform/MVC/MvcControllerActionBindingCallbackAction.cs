@@ -121,9 +121,9 @@ namespace LanlaTra.AspNet.Platform.MVC
                         Logger.Debug(() => $"MvcControllerInvokeAction - mvc-controller: {controllerType}, mvc-action: {actionName}, mvc-route: {foundRoute}");
                         // GetOrAdd keeps the first value stored, so a later binding in the same
                         // request does not overwrite these.
-                        if (!activity.TryGetSupplementalData(FindingProperties.MvcAction, out _)) activity.AddOrUpdateSupplementalData(FindingProperties.MvcAction, actionName);
-                        if (!activity.TryGetSupplementalData(FindingProperties.MvcController, out _)) activity.AddOrUpdateSupplementalData(FindingProperties.MvcController, controllerType);
-                        if (!activity.TryGetSupplementalData(FindingProperties.MvcRoute, out _)) activity.AddOrUpdateSupplementalData(FindingProperties.MvcRoute, foundRoute);
+                        AspNetPlatform.GetOrAdd(activity, FindingProperties.MvcAction, actionName);
+                        AspNetPlatform.GetOrAdd(activity, FindingProperties.MvcController, controllerType);
+                        AspNetPlatform.GetOrAdd(activity, FindingProperties.MvcRoute, foundRoute);
                     }
                     else
                     {
@@ -137,7 +137,7 @@ namespace LanlaTra.AspNet.Platform.MVC
                     {
                         var parameters = _mvcGetter.GetParameters(objActionDescriptor);
                         var routeSignature = controllerType + "." + actionName + "(" + parameters + ")";
-                        if (!activity.TryGetSupplementalData(FindingProperties.ObservedRouteSignature, out _)) activity.AddOrUpdateSupplementalData(FindingProperties.ObservedRouteSignature, routeSignature);
+                        AspNetPlatform.GetOrAdd(activity, FindingProperties.ObservedRouteSignature, routeSignature);
                         Logger.Trace(() => "MvcControllerInvokeAction - coverage observed " + routeSignature);
                     }
                 }

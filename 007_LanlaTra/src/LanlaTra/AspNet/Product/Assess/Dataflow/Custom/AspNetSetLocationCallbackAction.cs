@@ -73,7 +73,7 @@ namespace LanlaTra.AspNet.Product.Assess.Dataflow.Custom
         }
 
         /// <summary>
-        /// Builds a log-only trigger that fires when an untrusted string reaches the
+        /// Builds a trigger that fires when an untrusted string reaches the
         /// RedirectLocation setter without the redirect-safety tags.
         /// </summary>
         private static IDataflowAction CreateUnvalidatedRedirectTriggerRule(
@@ -125,7 +125,7 @@ namespace LanlaTra.AspNet.Product.Assess.Dataflow.Custom
         }
 
         /// <summary>
-        /// Builds a log-only trigger on the same setter that flags values lacking the encoding or
+        /// Builds a trigger on the same setter that flags values lacking the encoding or
         /// control-character tags.
         /// </summary>
         private static IDataflowAction CreateHeaderInjectionTriggerRule(
