@@ -2,6 +2,7 @@ using LanlaTra.Owin;
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using System.Reflection;
 
 namespace LanlaTra
 {
@@ -16,16 +17,7 @@ namespace LanlaTra
             { typeof(IAgentMiddleWare), typeof(OwinAgentMiddleWare) },
             { typeof(IOwinAgentActivator), typeof(OwinAgentActivator) },
             { typeof(IOwinSensor), typeof(OwinSensor) }
-        }.Concat(NamedDefaults()).GroupBy(pair => pair.Key).ToDictionary(grouping => grouping.Key, grouping => grouping.First().Value);
-
-        /// <summary>
-        /// Where two classes Foo implement IFoo, the one in IFoo's namespace comes first.
-        /// </summary>
-        private static IEnumerable<KeyValuePair<Type, Type>> NamedDefaults() =>
-            typeof(TypeDiscoveryContainer).Assembly.GetTypes()
-                .Where(type => type.IsClass && !type.IsAbstract && !type.ContainsGenericParameters)
-                .SelectMany(type => type.GetInterfaces().Where(service => service.Name == "I" + type.Name), (type, service) => new KeyValuePair<Type, Type>(service, type))
-                .OrderBy(pair => pair.Key.Namespace == pair.Value.Namespace ? 0 : 1);
+        }.Concat(NamedDefaults(typeof(TypeDiscoveryContainer).Assembly)).GroupBy(pair => pair.Key).ToDictionary(grouping => grouping.Key, grouping => grouping.First().Value);
 
         /// <summary>
         /// Built once from every concrete LanlaTra class in this assembly (DalteNo, the server
@@ -34,8 +26,25 @@ namespace LanlaTra
         /// key.
         /// </summary>
         public static IReadOnlyDictionary<Type, IReadOnlyCollection<Type>> ServiceImplementations { get; } =
-            typeof(TypeDiscoveryContainer).Assembly.GetTypes()
-                .Where(type => type.IsClass && !type.IsAbstract && type.Namespace != null && type.Namespace.StartsWith("LanlaTra"))
+            ScanServiceImplementations(typeof(TypeDiscoveryContainer).Assembly, type => type.Namespace != null && type.Namespace.StartsWith("LanlaTra"));
+
+        /// <summary>
+        /// Every IFoo of the assembly paired with its class Foo; where two classes Foo implement
+        /// IFoo, the one in IFoo's namespace comes first.
+        /// </summary>
+        public static IEnumerable<KeyValuePair<Type, Type>> NamedDefaults(Assembly assembly) =>
+            assembly.GetTypes()
+                .Where(type => type.IsClass && !type.IsAbstract && !type.ContainsGenericParameters)
+                .SelectMany(type => type.GetInterfaces().Where(service => service.Name == "I" + type.Name), (type, service) => new KeyValuePair<Type, Type>(service, type))
+                .OrderBy(pair => pair.Key.Namespace == pair.Value.Namespace ? 0 : 1);
+
+        /// <summary>
+        /// Every concrete class of the assembly that the filter takes, listed under each interface
+        /// it implements.
+        /// </summary>
+        public static IReadOnlyDictionary<Type, IReadOnlyCollection<Type>> ScanServiceImplementations(Assembly assembly, Func<Type, bool> filter) =>
+            assembly.GetTypes()
+                .Where(type => type.IsClass && !type.IsAbstract && filter(type))
                 .SelectMany(type => type.GetInterfaces(), (type, service) => new { type, service })
                 .GroupBy(types => types.service)
                 .ToDictionary(

@@ -15,23 +15,15 @@ namespace JalveMex
         /// interface it implements, inherited ones included.
         /// </summary>
         public static IReadOnlyDictionary<Type, IReadOnlyCollection<Type>> ServiceImplementations { get; } =
-            typeof(TypeDiscoveryContainer).Assembly.GetTypes()
-                .Where(type => type.IsClass && !type.IsAbstract && !type.ContainsGenericParameters)
-                .SelectMany(type => type.GetInterfaces(), (type, service) => new { type, service })
-                .GroupBy(types => types.service)
-                .ToDictionary(
-                    grouping => grouping.Key,
-                    grouping => (IReadOnlyCollection<Type>)grouping.Select(x => x.type).ToList());
+            LanlaTra.TypeDiscoveryContainer.ScanServiceImplementations(typeof(TypeDiscoveryContainer).Assembly, type => !type.ContainsGenericParameters);
 
         /// <summary>
         /// The fallback for an interface IFoo of this assembly that nothing registers explicitly: its
         /// class Foo, the rule of LanlaTra.TypeDiscoveryContainer, which gives Telrario.Agent's.
         /// </summary>
         public static IReadOnlyDictionary<Type, Type> DefaultServiceImplementations { get; } =
-            typeof(TypeDiscoveryContainer).Assembly.GetTypes()
-                .Where(type => type.IsClass && !type.IsAbstract && !type.ContainsGenericParameters)
-                .SelectMany(type => type.GetInterfaces().Where(service => service.Name == "I" + type.Name), (type, service) => new { type, service })
-                .GroupBy(x => x.service)
-                .ToDictionary(grouping => grouping.Key, grouping => grouping.First().type);
+            LanlaTra.TypeDiscoveryContainer.NamedDefaults(typeof(TypeDiscoveryContainer).Assembly)
+                .GroupBy(pair => pair.Key)
+                .ToDictionary(grouping => grouping.Key, grouping => grouping.First().Value);
     }
 }
