@@ -22,8 +22,7 @@ namespace LanlaTra
         /// <summary>
         /// Built once from every concrete LanlaTra class in this assembly (DalteNo, the server
         /// clients and the local client list their own). A class is listed under each interface it
-        /// implements, inherited ones included. Contracts with no concrete implementation get no
-        /// key.
+        /// implements, inherited ones included.
         /// </summary>
         public static IReadOnlyDictionary<Type, IReadOnlyCollection<Type>> ServiceImplementations { get; } =
             ScanServiceImplementations(typeof(TypeDiscoveryContainer).Assembly, type => type.Namespace != null && type.Namespace.StartsWith("LanlaTra"));
@@ -40,15 +39,18 @@ namespace LanlaTra
 
         /// <summary>
         /// Every concrete class of the assembly that the filter takes, listed under each interface
-        /// it implements.
+        /// it implements. Each interface of the assembly that the filter takes is a key, as in a
+        /// generated map, with no classes where nothing implements it.
         /// </summary>
-        public static IReadOnlyDictionary<Type, IReadOnlyCollection<Type>> ScanServiceImplementations(Assembly assembly, Func<Type, bool> filter) =>
-            assembly.GetTypes()
-                .Where(type => type.IsClass && !type.IsAbstract && filter(type))
-                .SelectMany(type => type.GetInterfaces(), (type, service) => new { type, service })
-                .GroupBy(types => types.service)
+        public static IReadOnlyDictionary<Type, IReadOnlyCollection<Type>> ScanServiceImplementations(Assembly assembly, Func<Type, bool> filter)
+        {
+            var types = assembly.GetTypes().Where(filter).ToList();
+            return types.Where(type => type.IsInterface).Select(service => new { type = (Type)null, service })
+                .Concat(types.Where(type => type.IsClass && !type.IsAbstract).SelectMany(type => type.GetInterfaces(), (type, service) => new { type, service }))
+                .GroupBy(pair => pair.service)
                 .ToDictionary(
                     grouping => grouping.Key,
-                    grouping => (IReadOnlyCollection<Type>)grouping.Select(x => x.type).ToList());
+                    grouping => (IReadOnlyCollection<Type>)grouping.Where(x => x.type != null).Select(x => x.type).ToList());
+        }
     }
 }

@@ -17,11 +17,8 @@ namespace LanlaTra.Registries
         {
             // Every discovered implementation is registered, so consumers resolve them as a
             // collection; adding a dialect class is enough to include it.
-            // No dialect is built (the T-SQL one needs the generated T-SQL parser), and the scan
-            // gives no key to a contract nothing implements.
-            if (TypeDiscoveryContainer.ServiceImplementations.ContainsKey(typeof(ISqlSemanticDialect)))
-                builder.RegisterTypesOf<ISqlSemanticDialect>(TypeDiscoveryContainer.ServiceImplementations)
-                    .As<ISqlSemanticDialect>();
+            builder.RegisterTypesOf<ISqlSemanticDialect>(TypeDiscoveryContainer.ServiceImplementations)
+                .As<ISqlSemanticDialect>();
 
             builder.RegisterTypesOf<ISqlTagger>(TypeDiscoveryContainer.ServiceImplementations)
                 .As<ISqlTagger>();

@@ -78,11 +78,8 @@ namespace LanlaTra.Registries
             // The stored-XSS analyzer itself comes from the fallback defaults. The caching
             // wrapper then sits in front of every analysis.
             builder.RegisterDecorator<CachingStoredXssSqlAnalyzer, IStoredXssSqlAnalyzer>();
-            // No dialect is built yet (the T-SQL one needs the generated T-SQL parser), and the scan
-            // gives no key to a contract nothing implements.
-            if (TypeDiscoveryContainer.ServiceImplementations.ContainsKey(typeof(IStoredXssSqlDialect)))
-                builder.RegisterTypesOf<IStoredXssSqlDialect>(TypeDiscoveryContainer.ServiceImplementations)
-                    .As<IStoredXssSqlDialect>();
+            builder.RegisterTypesOf<IStoredXssSqlDialect>(TypeDiscoveryContainer.ServiceImplementations)
+                .As<IStoredXssSqlDialect>();
             builder.RegisterType<StoredXssManager>().As<IStoredXssManager>().SingleInstance();
             // These two filters are also per-dependency, so holding state in them is not shared
             // between consumers.
