@@ -60,10 +60,9 @@ namespace Telrario.Agent.NetFramework.Tests.AspNet
 
                     // The module's Init started the agent, which announced the server, created the
                     // application on the stand-in and reports the request's response findings.
-                    standIn.WaitFor(m => m.Contains("\"ruleId\":\"xcontenttype-header-missing\""));
+                    Assert.True(standIn.WaitFor(m => m.Contains("\"ruleId\":\"xcontenttype-header-missing\"")), "the response's finding");
                     Assert.Contains(standIn.Received, m => m.Contains("\"path\":\"/Telrario/api/ng/servers/\""));
                     Assert.Contains(standIn.Received, m => m.Contains("/Telrario/api/ng/applications/create") && m.Contains("\"Application-Name\":\"AspNetExample\""));
-                    Assert.Contains(standIn.Received, m => m.Contains("\"ruleId\":\"xcontenttype-header-missing\""));
                 }
                 finally
                 {
