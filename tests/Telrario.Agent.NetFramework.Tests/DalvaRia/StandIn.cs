@@ -20,15 +20,15 @@ namespace Telrario.Agent.NetFramework.Tests.DalvaRia
         internal StandIn()
         {
             Messages = Path.Combine(Path.GetTempPath(), "dalvaria-ts-" + Guid.NewGuid().ToString("N"));
-            Port = FreePort();
             string root = RepositoryRoot();
             string dll = Directory.GetFiles(Path.Combine(root, "stubs", "TeamServer", "bin"), "TeamServer.StandIn.dll", SearchOption.AllDirectories).First();
             File.WriteAllText(_settings, File.ReadAllText(Path.Combine(root, "stubs", "TeamServer", "settings.json")).Replace("\"archivedApplications\": []", "\"archivedApplications\": [\"archived\"]"));
-            _process = Process.Start(new ProcessStartInfo("dotnet", $"\"{dll}\" --port {Port} --messages \"{Messages}\" --settings \"{_settings}\"") { UseShellExecute = false });
-            for (int i = 0; i < 100 && !Listening(); i++)
-            {
-                Thread.Sleep(200);
-            }
+            // Port 0: the stand-in binds a free port itself and prints it ("TeamServer stand-in on http://127.0.0.1:N, ..."),
+            // so stand-ins started side by side by parallel tests never race for one port.
+            _process = Process.Start(new ProcessStartInfo("dotnet", $"\"{dll}\" --port 0 --messages \"{Messages}\" --settings \"{_settings}\"") { UseShellExecute = false, RedirectStandardOutput = true });
+            string line = _process.StandardOutput.ReadLine() ?? "";
+            Port = int.Parse(line.Split(',')[0].Split(':').Last());
+            _process.StandardOutput.BaseStream.CopyToAsync(Stream.Null);
         }
 
         internal int Port { get; }
@@ -78,22 +78,6 @@ namespace Telrario.Agent.NetFramework.Tests.DalvaRia
             _process.WaitForExit();
             Directory.Delete(Messages, true);
             File.Delete(_settings);
-        }
-
-        private bool Listening()
-        {
-            try
-            {
-                using (var client = new TcpClient())
-                {
-                    client.Connect(IPAddress.Loopback, Port);
-                    return true;
-                }
-            }
-            catch (SocketException)
-            {
-                return false;
-            }
         }
     }
 }
