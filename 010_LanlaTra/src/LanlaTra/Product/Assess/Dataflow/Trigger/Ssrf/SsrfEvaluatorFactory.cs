@@ -18,6 +18,17 @@ namespace LanlaTra.Product.Assess.Dataflow.Trigger.Ssrf
         private readonly ITriggerEvaluator _uriUrlSsrfEvaluator;
         private readonly ITriggerEvaluator _neverSatisfiedTriggerEvaluator;
 
+        public SsrfEvaluatorFactory(IThreadDataContainer threadDataContainer,
+                                    ObjectUrlEvaluator objectUrlEvaluator,
+                                    StringUrlEvaluator stringUrlEvaluator,
+                                    UriUrlEvaluator uriUrlEvaluator)
+        {
+            _objectUrlSsrfEvaluator = new SsrfTriggerEvaluator(threadDataContainer, objectUrlEvaluator);
+            _stringUrlSsrfEvaluator = new SsrfTriggerEvaluator(threadDataContainer, stringUrlEvaluator);
+            _uriUrlSsrfEvaluator = new SsrfTriggerEvaluator(threadDataContainer, uriUrlEvaluator);
+            _neverSatisfiedTriggerEvaluator = new NeverSatisfiedTriggerEvaluator();
+        }
+
         /// <summary>
         /// Exceptions are caught so that a bad rule turns off only that trigger and does not break
         /// setup.

@@ -1,0 +1,130 @@
+using System;
+using System.Diagnostics;
+using System.Linq;
+using System.Security.Cryptography;
+using System.Xml;
+using Autofac;
+using DalteNo;
+using DalteNo.Autofac;
+using DalteNo.Configurations;
+using DalteNo.Registries;
+using DalteNo.Utilities;
+using LanlaTra;
+using LanlaTra.Assess.Tests;
+using LanlaTra.Product.Assess;
+using LanlaTra.Product.Assess.Reporting;
+using LanlaTra.Registries;
+using LanlaTra.Startup;
+using LanlaTra.Startup.Platform;
+using JalveMex.Registries;
+using Microsoft.Extensions.Primitives;
+using Newtonsoft.Json;
+using Telrario.TeamServer.Registries;
+using Xunit;
+
+namespace JalveMex.Tests
+{
+    /// <summary>
+    /// The trigger rules of the embedded .NET Core policy, through the dataflow action creator of the
+    /// container the start builds (TelrarioStartupFilter's registries), called as the profiler
+    /// stand-in calls a watched method.
+    /// </summary>
+    [Collection("environment")]
+    public class TriggerRuleTests : IDisposable
+    {
+        private readonly ReportedFindings _reporter = new ReportedFindings();
+        private readonly IContainer _container;
+        private readonly ContainerRuleCalls _calls;
+
+        public TriggerRuleTests()
+        {
+            var threadData = new AsyncLocalThreadDataContainer();
+            var builder = new ContainerBuilder().WithTelrarioConventions();
+            builder.AddRegistry<CommonRegistry>().AddRegistry<ConfigurationRegistry>().AddRegistry<SensorsRegistry>()
+                .AddRegistry<SensorsNetCoreRegistry>().AddRegistry<SemanticSqlAnalysisRegistry>().AddRegistry<TeamServerRegistry>()
+                .AddRegistry<MediatorRegistry>().AddRegistry<AssessRegistry>().AddRegistry<TelemetryRegistry>();
+            builder.RegisterInstance(new StartupContext { ApplicationName = "shop", ApplicationRootPath = AppContext.BaseDirectory });
+            builder.Register(c => c.Resolve<SensorsEnvironmentFactory>().CreateNetCoreEnvironment()).SingleInstance();
+            builder.RegisterInstance(threadData).As<IThreadDataContainer>();
+            builder.RegisterInstance(_reporter).As<IVulnerabilityReporter>();
+            _container = builder.Build();
+            _calls = new ContainerRuleCalls(_container, threadData);
+        }
+
+        public void Dispose() => _container.Dispose();
+
+        private void Call(string signature, object returnObject, object thisObject, params object[] args) => _calls.Call(signature, returnObject, thisObject, args);
+
+        /// <summary>A new request whose query value, read through the policy's source and propagator, is returned tainted.</summary>
+        private string TaintedQueryValue(string value)
+        {
+            _calls.StartRequest();
+            var tainted = new string(value.ToCharArray());
+            object values = new StringValues(tainted);
+            Call("Microsoft.Extensions.Primitives.StringValues Microsoft.AspNetCore.Http.QueryCollection.get_Item(System.String)", values, null, "q");
+            Call("System.String Microsoft.Extensions.Primitives.StringValues.ToString()", tainted, values);
+            return tainted;
+        }
+
+        private static object LogMessageEntry(string message) =>
+            Activator.CreateInstance(Type.GetType("Microsoft.Extensions.Logging.Console.LogMessageEntry, Microsoft.Extensions.Logging.Console"), message, false);
+
+        [Theory]
+        [InlineData("xxe")]
+        [InlineData("untrusted-deserialization")]
+        [InlineData("log-injection")]
+        [InlineData("cmd-injection")]
+        public void RequestInputReachingTheRulesMethod_GivesItsFinding(string ruleId)
+        {
+            var input = TaintedQueryValue(ruleId == "untrusted-deserialization" ? "{\"$type\":\"System.Object\"}" : "<a>x</a>");
+            switch (ruleId)
+            {
+                case "xxe":
+                    var doc = new XmlDocument { XmlResolver = new XmlUrlResolver() };
+                    doc.LoadXml(input);
+                    Call("void System.Xml.XmlDocument.LoadXml(System.String)", null, doc, input);
+                    // A document without a resolver reads no external entity: no finding.
+                    Call("void System.Xml.XmlDocument.LoadXml(System.String)", null, new XmlDocument { XmlResolver = null }, input);
+                    break;
+                case "untrusted-deserialization":
+                    var settings = new JsonSerializerSettings { TypeNameHandling = TypeNameHandling.All };
+                    Call("System.Object Newtonsoft.Json.JsonConvert.DeserializeObject(System.String,System.Type,Newtonsoft.Json.JsonSerializerSettings)",
+                        JsonConvert.DeserializeObject(input, typeof(object), settings), null, input, typeof(object), settings);
+                    break;
+                case "log-injection":
+                    Call("void Microsoft.Extensions.Logging.Console.ConsoleLoggerProcessor.EnqueueMessage(Microsoft.Extensions.Logging.Console.LogMessageEntry)", null, null, LogMessageEntry(input));
+                    break;
+                case "cmd-injection":
+                    var startInfo = new ProcessStartInfo("echo") { ArgumentList = { input } };
+                    Call("System.Boolean System.Diagnostics.Process.StartCore(System.Diagnostics.ProcessStartInfo)", true, null, startInfo);
+                    break;
+            }
+
+            Assert.Equal(new[] { ruleId }, _reporter.Findings.Select(f => f.RuleId));
+        }
+
+        /// <summary>A weak algorithm is reported, a strong one is not; the weak-randomness rule reports a new Random.</summary>
+        [Theory]
+        [InlineData("crypto-bad-mac", "System.Security.Cryptography.HashAlgorithm System.Security.Cryptography.HashAlgorithm.Create(System.String)", "MD5", "SHA256")]
+        [InlineData("crypto-bad-ciphers", "System.Security.Cryptography.SymmetricAlgorithm System.Security.Cryptography.SymmetricAlgorithm.Create(System.String)", "DES", "AES")]
+        [InlineData("crypto-weak-randomness", "void System.Random..ctor()", null, null)]
+        public void AWeakAlgorithmCreated_GivesItsFinding(string ruleId, string signature, string weak, string strong)
+        {
+            TaintedQueryValue("x");
+#pragma warning disable SYSLIB0045
+            object Create(string name) => ruleId == "crypto-bad-mac" ? HashAlgorithm.Create(name) : SymmetricAlgorithm.Create(name);
+#pragma warning restore SYSLIB0045
+            if (weak == null)
+            {
+                Call(signature, null, new Random());
+            }
+            else
+            {
+                Call(signature, Create(weak), null, weak);
+                Call(signature, Create(strong), null, strong);
+            }
+
+            Assert.Equal(new[] { ruleId }, _reporter.Findings.Select(f => f.RuleId));
+        }
+    }
+}
