@@ -51,7 +51,7 @@ namespace NetCoreExample
             }
 
             var app = builder.Build();
-            app.MapGet("/", () => "routes: /sql?name=, /run?arg=, /file?name=, /cookie?value=");
+            app.MapGet("/", () => "routes: /sql?name=, /run?arg=, /file?name=, /cookie?value=, /xml?doc=");
             app.MapGet("/sql", (HttpContext context) =>
             {
                 var name = Query(context, "name");
@@ -89,6 +89,14 @@ namespace NetCoreExample
             {
                 context.Response.Cookies.Append("session", Query(context, "value"));
                 return "cookie set";
+            });
+            app.MapGet("/xml", (HttpContext context) =>
+            {
+                // A document with a resolver reads the DTD (and its external entities) of the request's XML.
+                var xml = Query(context, "doc");
+                var doc = new System.Xml.XmlDocument { XmlResolver = new System.Xml.XmlUrlResolver() };
+                Watched<object>("void System.Xml.XmlDocument.LoadXml(System.String)", doc, xml, () => { doc.LoadXml(xml); return null; });
+                return doc.DocumentElement?.InnerText;
             });
             return app;
         }

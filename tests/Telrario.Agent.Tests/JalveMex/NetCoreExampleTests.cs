@@ -103,5 +103,13 @@ namespace JalveMex.Tests
             Assert.Equal(System.Net.HttpStatusCode.InternalServerError, attack.StatusCode);
             Assert.DoesNotContain("ran echo", attack.Content.ReadAsStringAsync().Result);
         }
+
+        [Fact]
+        public void Request_xml_read_by_a_document_with_a_resolver_gives_an_xxe_finding()
+        {
+            Assert.Equal("hi", _app.Client.GetStringAsync("/xml?doc=" + Uri.EscapeDataString("<!DOCTYPE a [<!ENTITY e \"hi\">]><a>&e;</a>")).Result);
+
+            Assert.True(_app.Received("/traces", m => m.ToJsonString().Contains("\"xxe\"")), "xxe trace");
+        }
     }
 }

@@ -16,8 +16,9 @@ using LanlaTra.Product.Assess.Reporting;
 using LanlaTra.Registries;
 using LanlaTra.Startup;
 using LanlaTra.Startup.Platform;
+using JalveMex.Product.Assess;
 using JalveMex.Registries;
-using Microsoft.Extensions.Primitives;
+using Microsoft.AspNetCore.Http;
 using Newtonsoft.Json;
 using Telrario.TeamServer.Registries;
 using Xunit;
@@ -55,15 +56,14 @@ namespace JalveMex.Tests
 
         private void Call(string signature, object returnObject, object thisObject, params object[] args) => _calls.Call(signature, returnObject, thisObject, args);
 
-        /// <summary>A new request whose query value, read through the policy's source and propagator, is returned tainted.</summary>
+        /// <summary>A new request whose query value the middleware's source processor has tainted.</summary>
         private string TaintedQueryValue(string value)
         {
             _calls.StartRequest();
-            var tainted = new string(value.ToCharArray());
-            object values = new StringValues(tainted);
-            Call("Microsoft.Extensions.Primitives.StringValues Microsoft.AspNetCore.Http.QueryCollection.get_Item(System.String)", values, null, "q");
-            Call("System.String Microsoft.Extensions.Primitives.StringValues.ToString()", tainted, values);
-            return tainted;
+            var request = new DefaultHttpContext().Request;
+            request.QueryString = QueryString.Create("q", value);
+            _container.Resolve<ISourceProcessor>().AddSources(request);
+            return request.Query["q"].ToString();
         }
 
         private static object LogMessageEntry(string message) =>
@@ -72,11 +72,12 @@ namespace JalveMex.Tests
         [Theory]
         [InlineData("xxe")]
         [InlineData("untrusted-deserialization")]
+        [InlineData("ssrf")]
         [InlineData("log-injection")]
         [InlineData("cmd-injection")]
         public void RequestInputReachingTheRulesMethod_GivesItsFinding(string ruleId)
         {
-            var input = TaintedQueryValue(ruleId == "untrusted-deserialization" ? "{\"$type\":\"System.Object\"}" : "<a>x</a>");
+            var input = TaintedQueryValue(ruleId == "untrusted-deserialization" ? "{\"$type\":\"System.Object\"}" : ruleId == "ssrf" ? "http://internal.test/" : "<a>x</a>");
             switch (ruleId)
             {
                 case "xxe":
@@ -90,6 +91,11 @@ namespace JalveMex.Tests
                     var settings = new JsonSerializerSettings { TypeNameHandling = TypeNameHandling.All };
                     Call("System.Object Newtonsoft.Json.JsonConvert.DeserializeObject(System.String,System.Type,Newtonsoft.Json.JsonSerializerSettings)",
                         JsonConvert.DeserializeObject(input, typeof(object), settings), null, input, typeof(object), settings);
+                    break;
+                case "ssrf":
+#pragma warning disable SYSLIB0014
+                    Call("System.Net.WebRequest System.Net.WebRequest.Create(System.String)", System.Net.WebRequest.Create(input), null, input);
+#pragma warning restore SYSLIB0014
                     break;
                 case "log-injection":
                     Call("void Microsoft.Extensions.Logging.Console.ConsoleLoggerProcessor.EnqueueMessage(Microsoft.Extensions.Logging.Console.LogMessageEntry)", null, null, LogMessageEntry(input));
