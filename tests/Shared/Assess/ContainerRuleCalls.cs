@@ -4,6 +4,7 @@ using System.Linq;
 using Autofac;
 using LanlaTra.Instrumentation;
 using LanlaTra.Instrumentation.Actions;
+using LanlaTra.Model;
 using LanlaTra.Instrumentation.Policy;
 using LanlaTra.Model.Http;
 using LanlaTra.Product.Assess;
@@ -13,21 +14,25 @@ namespace LanlaTra.Assess.Tests
 {
     /// <summary>
     /// The policy a start's container provides (IPolicyProvider: the embedded resource through
-    /// PolicyParser), each rule turned into its action by that container's dataflow action creators,
-    /// and called as the profiler stand-in calls a watched method: after the body, with its return
-    /// value, instance and arguments, in a request under analysis.
+    /// PolicyParser) and the rule action map its ActionMapCreator builds from that container's
+    /// dataflow action creators; a rule's action is called as the event controller calls it when the
+    /// profiler stand-in sends a watched method's event: after the body, with its return value,
+    /// instance and arguments, in a request under analysis.
     /// </summary>
     internal sealed class ContainerRuleCalls
     {
         private readonly IContainer _container;
         private readonly AsyncLocalThreadDataContainer _threadData;
         private readonly AgentPolicy _policy;
+        private readonly RuleActionMap _map;
 
         public ContainerRuleCalls(IContainer container, AsyncLocalThreadDataContainer threadData)
         {
             _container = container;
             _threadData = threadData;
             _policy = container.Resolve<IPolicyProvider>().GetPolicy();
+            container.Resolve<IActionMapCreator>().SetupMap(_policy);
+            _map = container.Resolve<SensorsInitState>().RuleActionMap;
         }
 
         public void StartRequest()
@@ -45,10 +50,9 @@ namespace LanlaTra.Assess.Tests
 
         public void Call(string signature, object returnObject, object thisObject, params object[] args)
         {
-            var rule = _policy.SigRules.Single(r => r.MethodSignature == signature);
-            var action = _container.Resolve<IEnumerable<IDataflowActionCreator>>().Select(c => c.MakeActionFromRule(rule)).First(a => a != null);
-            var context = new DataflowContext(returnObject, thisObject, args, null);
-            action.Execute(ref context);
+            var actionId = _policy.SigRules.Single(r => r.MethodSignature == signature).ActionId;
+            var context = new DataflowContext(actionId, returnObject, thisObject, args, null);
+            _map.GetRuleActionForId(actionId).Action.Execute(ref context);
         }
     }
 }

@@ -8,14 +8,17 @@ using DalteNo.Autofac;
 using LanlaTra;
 using LanlaTra.Assess.Tests;
 using LanlaTra.Product.Assess.Reporting;
+using LanlaTra.Startup.Platform;
+using LanlaTra.Startup.Platform.Server;
+using Telrario.TeamServer;
 using Telrario.Agent.NetFramework.Tests.AspNet;
 using Xunit;
 
 namespace Telrario.Agent.NetFramework.Tests.AspNetDataflow
 {
     /// <summary>
-    /// The trigger rules of the embedded .NET Framework policy, through the dataflow action creators
-    /// of TelrarioHttpModule's container, called as the profiler stand-in calls a watched method.
+    /// The trigger rules of the embedded .NET Framework policy, through the rule action map built
+    /// from TelrarioHttpModule's container, called as the profiler stand-in calls a watched method.
     /// </summary>
     public class TriggerRuleTests
     {
@@ -29,6 +32,8 @@ namespace Telrario.Agent.NetFramework.Tests.AspNetDataflow
             new HttpModuleRegistrations().ConfigureContainer(builder);
             builder.RegisterInstance(threadData).As<IThreadDataContainer>();
             builder.RegisterInstance(_reporter).As<IVulnerabilityReporter>();
+            // The application the host names at start (the Uri propagators read its virtual path).
+            builder.RegisterInstance(new SensorsEnvironment(new UnifiedServerInfo("test", "/", "test"), null, new SensorsApplicationInfo("app", "/", "/srv/app", null, null, null, null, null, null, null, null, null))).As<ISensorsEnvironment>();
             _calls = new ContainerRuleCalls(builder.Build(), threadData);
         }
 

@@ -26,7 +26,7 @@ using Xunit;
 namespace JalveMex.Tests
 {
     /// <summary>
-    /// The trigger rules of the embedded .NET Core policy, through the dataflow action creator of the
+    /// The trigger rules of the embedded .NET Core policy, through the rule action map built from the
     /// container the start builds (TelrarioStartupFilter's registries), called as the profiler
     /// stand-in calls a watched method.
     /// </summary>
