@@ -24,6 +24,7 @@ namespace LanlaTra.Owin.Registries
             builder.RegisterType<AssessAnalysisMiddleware>().As<IAssessAnalysisMiddleware>();
             builder.RegisterType<SourceProcessor>().As<ISourceProcessor>().SingleInstance();
             builder.RegisterDecorator<WrappedSourceProcessor, ISourceProcessor>();
+            builder.RegisterType<LanlaTraNetFramework.Product.Assess.Dataflow.NetFrameworkDataflowActionCreator>().As<IDataflowActionCreator>().SingleInstance();
             builder.RegisterType<Clr4DataflowActionCreator>().As<IDataflowActionCreator>();
             builder.RegisterType<XmlReaderSettingsResolverProviderFramework>().As<IXmlReaderSettingsResolverProvider>();
             builder.RegisterType<OwinRouteAnalyzer>().As<IOwinRouteAnalyzer>();
