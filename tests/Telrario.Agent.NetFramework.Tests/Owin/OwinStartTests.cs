@@ -65,7 +65,7 @@ namespace Telrario.Agent.NetFramework.Tests.Owin
         /// command: its startup calls TelrarioStartupEntryPoints.OnAppBuilderBuild, the agent starts
         /// with the profiler's part from stubs/Profiler, and its middleware, first in the pipeline,
         /// sees the request (its User-Agent) and the response (JSON, without the security headers);
-        /// the agent reports both to the TeamServer stand-in.
+        /// the agent reports both, and the Web API route the request took, to the TeamServer stand-in.
         /// </summary>
         [Fact]
         public void ExampleStartsTheAgentWhichReportsTheRequestAndItsResponse()
@@ -97,6 +97,8 @@ namespace Telrario.Agent.NetFramework.Tests.Owin
                         Assert.True(Received("/api/ng/activity/application", "owin-start-test", "JSON"), "the request and its JSON response in the activity");
                         Assert.True(Received("/api/ng/traces", "xcontenttype-header-missing"), "the response's finding");
                         Assert.True(Received("/inventory", "/api/Items", "ItemsController.Get"), "the Web API route found in the app's configuration");
+                        // The policy's WebApiInvokeAction callback, reached through the example's watched action invoker.
+                        Assert.True(Received("/observed", "\"/api/items\"", "OwinExample.ItemsController.Get(System.String name)"), "the observed route");
                     }
                     finally
                     {

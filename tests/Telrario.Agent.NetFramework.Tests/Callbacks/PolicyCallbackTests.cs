@@ -1,0 +1,116 @@
+using System;
+using System.Collections.Concurrent;
+using System.Collections.Generic;
+using System.Collections.Specialized;
+using System.IO;
+using System.Linq;
+using System.ServiceModel;
+using System.Threading;
+using Autofac;
+using DalteNo.Autofac;
+using DalteNo.Utilities;
+using LanlaTra;
+using LanlaTra.Assess.Tests;
+using LanlaTra.Instrumentation;
+using LanlaTra.Instrumentation.Policy;
+using LanlaTra.Instrumentation.Profiler;
+using DalteNo;
+using LanlaTra.Model.Http;
+using LanlaTra.Product.Assess;
+using LanlaTra.Product.Assess.Reporting;
+using LanlaTra.Product.Assess.RouteCoverage;
+using LanlaTra.Startup;
+using Telrario.Agent.NetFramework.Tests.AspNet;
+using Telrario.Profiler;
+using Xunit;
+
+namespace Telrario.Agent.NetFramework.Tests.Callbacks
+{
+    /// <summary>
+    /// The callbacks the shipped Policy.xml names, as the ASP.NET start runs them: TelrarioHttpModule's
+    /// registrations, the embedded policy exported to the profiler stand-in, the action map built from it
+    /// and the sensor plugins filling the stand-in's delegate fields; each watched method is called
+    /// through InstrumentationContainer.Call, as its rewrite calls it.
+    /// </summary>
+    [Collection("owin-environment")]
+    public sealed class PolicyCallbackTests : IDisposable
+    {
+        private static readonly string[] Settings =
+        {
+            "TELRARIO__API__URL", "TELRARIO__ASSESS__ENABLE", "TELRARIO__AGENT__DOTNET__SECRET__INSTRUMENTATION_CONTAINER_CLASS", "TELRARIO_INSTALL_DIRECTORY",
+        };
+
+        private readonly ReportedFindings _reporter = new ReportedFindings();
+        private readonly AsyncLocalThreadDataContainer _threadData = new AsyncLocalThreadDataContainer();
+        private readonly IContainer _container;
+
+        public PolicyCallbackTests()
+        {
+            var values = new[] { "http://127.0.0.1:9", "true", InstrumentationContainer.AssemblyQualifiedName, AppDomain.CurrentDomain.BaseDirectory };
+            for (var i = 0; i < Settings.Length; i++)
+            {
+                Environment.SetEnvironmentVariable(Settings[i], values[i]);
+            }
+
+            var builder = new ContainerBuilder().WithTelrarioConventions();
+            new HttpModuleRegistrations().ConfigureContainer(builder);
+            // The site as xsp serves it at "/" (outside a host, HttpRuntime has no virtual path).
+            builder.Register(_ => new StartupContext { ApplicationName = "Site", ApplicationRootPath = Path.GetTempPath(), WebRootPath = Path.GetTempPath(), ServerExecutablePath = "mono", VirtualRootPath = "/" });
+            builder.RegisterInstance(_threadData).As<IThreadDataContainer>();
+            builder.RegisterInstance(_reporter).As<IVulnerabilityReporter>();
+            _container = builder.Build();
+
+            var runtime = _container.Resolve<IRuntimeUtil>();
+            var policy = new AgentPolicyBuilder(runtime).AddAssessRulesFromXml(new PolicyResourceHelper(runtime).GetPolicyContent()).Build();
+            _container.Resolve<IPolicyExporter>().ExportPolicyToProfiler(policy);
+            _container.Resolve<IActionMapCreator>().SetupMap(policy);
+            foreach (var plugin in _container.Resolve<IEnumerable<ISensorPlugin>>())
+            {
+                plugin.Initialize();
+            }
+        }
+
+        public void Dispose()
+        {
+            _container.Dispose();
+            foreach (var setting in Settings)
+            {
+                Environment.SetEnvironmentVariable(setting, null);
+            }
+        }
+
+        /// <summary>An analysed request to /login whose "next" parameter the policy's source rule taints.</summary>
+        private string RequestNext()
+        {
+            var assessContext = new AssessContext(_container.Resolve<ITraceMapFactory>());
+            assessContext.HandleRequestStart();
+            _threadData.ThreadData = new ThreadData
+            {
+                ShouldThreadBeAnalyzed = true, AssessContext = assessContext, RequestActivity = new RequestActivity(),
+                Request = new RequestData("POST", 80, "http", "1.1", "/login", "next=x", new ConcurrentDictionary<string, List<string>>(), new ConcurrentDictionary<string, List<string>>()),
+            };
+            var next = new string("/home\r\nX-A: b".ToCharArray());
+            return InstrumentationContainer.Call("System.String System.Web.HttpRequest.get_Item(System.String)", null, new object[] { "next" }, () => next);
+        }
+
+        /// <summary>
+        /// Clr4DataflowActionCreator: a request value written as the Location header, by each of the
+        /// four methods, is header injection and an unvalidated redirect.
+        /// </summary>
+        [Theory]
+        [InlineData("AspNetAddHeaderCallbackAction", "void System.Web.HttpResponse.AddHeader(System.String,System.String)")]
+        [InlineData("AspNetAppendHeaderCallbackAction", "void System.Web.HttpResponse.AppendHeader(System.String,System.String)")]
+        [InlineData("AspNetSetHeaderCallbackAction", "void System.Web.HttpHeaderCollection.SetHeader(System.String,System.String,System.Boolean)")]
+        [InlineData("AspNetSetLocationCallbackAction", "void System.Web.HttpResponse.set_RedirectLocation(System.String)")]
+        public void HeaderCallbacks_ReportARequestValueWrittenAsLocation(string callback, string signature)
+        {
+            var next = RequestNext();
+            var args = callback == "AspNetSetLocationCallbackAction" ? new object[] { next }
+                : new object[] { "Location", next, false }.Take(signature.Count(c => c == ',') + 1).ToArray();
+
+            InstrumentationContainer.Call(signature, null, args, () => true);
+
+            Assert.Equal(new[] { "header-injection", "unvalidated-redirect" }, _reporter.Findings.Select(f => f.RuleId));
+        }
+    }
+}
