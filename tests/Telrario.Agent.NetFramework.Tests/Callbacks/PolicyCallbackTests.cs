@@ -5,6 +5,8 @@ using System.Collections.Specialized;
 using System.IO;
 using System.Linq;
 using System.ServiceModel;
+using System.Web;
+using System.Web.Hosting;
 using System.Threading;
 using Autofac;
 using DalteNo.Autofac;
@@ -111,6 +113,55 @@ namespace Telrario.Agent.NetFramework.Tests.Callbacks
             InstrumentationContainer.Call(signature, null, args, () => true);
 
             Assert.Equal(new[] { "header-injection", "unvalidated-redirect" }, _reporter.Findings.Select(f => f.RuleId));
+        }
+        /// <summary>
+        /// AspNetCallbackActionFactory, request input: a field that HttpValueCollection adds while
+        /// the form collection is filled becomes a parameter of the request.
+        /// </summary>
+        [Fact]
+        public void FormFieldAddedWhileTheFormIsFilled_IsARequestParameter()
+        {
+            var request = new HttpContext(new SimpleWorkerRequest("/", Path.GetTempPath(), "login", "", new StringWriter())).Request;
+            InstrumentationContainer.AspnetEnterFillingFormCollectionDelegate(request);
+            var form = new NameValueCollection();
+
+            InstrumentationContainer.Call("void System.Collections.Specialized.NameValueCollection.Add(System.String,System.String)", form, new object[] { "user", "bob" }, () =>
+            {
+                form.Add("user", "bob");
+                return true;
+            });
+
+            Assert.Equal(new[] { "bob" }, _threadData.ThreadData.Request.GetParameterValues("user"));
+        }
+
+        [ServiceContract]
+        public interface IOrders
+        {
+            [OperationContract]
+            string Get(int id);
+        }
+
+        public class Orders : IOrders
+        {
+            public string Get(int id) => "order " + id;
+        }
+
+        /// <summary>
+        /// AspNetCallbackActionFactory, routes: the service host that ASP.NET hosting creates for an
+        /// .svc file, on the first request to it, gives its service's operations as discovered routes.
+        /// </summary>
+        [Fact]
+        public void ServiceHostCreatedForAnSvcFile_GivesItsOperationsAsRoutes()
+        {
+            _threadData.ThreadData = new ThreadData { ShouldThreadBeAnalyzed = true };
+            InstrumentationContainer.Call("System.ServiceModel.ServiceHostBase System.ServiceModel.Activation.ServiceHostFactory.CreateServiceHost(System.String,System.Uri[])",
+                null, new object[] { "~/Orders.svc", new Uri[0] }, () => new ServiceHost(typeof(Orders)));
+
+            var routes = _container.Resolve<IDiscoveredRouteRepository>();
+            Assert.True(SpinWait.SpinUntil(() => routes.GetRouteCount() > 0, 10000), "routes discovered");
+            var route = Assert.Single(routes.GetUnreportedRoutes());
+            Assert.Equal("/Orders.svc", route.Url);
+            Assert.Contains("Orders.Get(System.Int32 id)", route.Signature);
         }
     }
 }
