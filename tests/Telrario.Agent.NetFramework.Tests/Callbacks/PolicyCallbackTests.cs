@@ -10,6 +10,7 @@ using System.Web.Hosting;
 using System.Threading;
 using Autofac;
 using DalteNo.Autofac;
+using DalteNo.Policy.Dataflow;
 using DalteNo.Utilities;
 using LanlaTra;
 using LanlaTra.Assess.Tests;
@@ -22,6 +23,7 @@ using LanlaTra.Product.Assess;
 using LanlaTra.Product.Assess.Reporting;
 using LanlaTra.Product.Assess.RouteCoverage;
 using LanlaTra.Startup;
+using MongoDB.Driver;
 using Telrario.Agent.NetFramework.Tests.AspNet;
 using Telrario.Profiler;
 using Xunit;
@@ -81,8 +83,8 @@ namespace Telrario.Agent.NetFramework.Tests.Callbacks
             }
         }
 
-        /// <summary>An analysed request to /login whose "next" parameter the policy's source rule taints.</summary>
-        private string RequestNext()
+        /// <summary>An analysed request to /login whose parameter the policy's source rule taints.</summary>
+        private string RequestValue(string value)
         {
             var assessContext = new AssessContext(_container.Resolve<ITraceMapFactory>());
             assessContext.HandleRequestStart();
@@ -91,8 +93,7 @@ namespace Telrario.Agent.NetFramework.Tests.Callbacks
                 ShouldThreadBeAnalyzed = true, AssessContext = assessContext, RequestActivity = new RequestActivity(),
                 Request = new RequestData("POST", 80, "http", "1.1", "/login", "next=x", new ConcurrentDictionary<string, List<string>>(), new ConcurrentDictionary<string, List<string>>()),
             };
-            var next = new string("/home\r\nX-A: b".ToCharArray());
-            return InstrumentationContainer.Call("System.String System.Web.HttpRequest.get_Item(System.String)", null, new object[] { "next" }, () => next);
+            return InstrumentationContainer.Call("System.String System.Web.HttpRequest.get_Item(System.String)", null, new object[] { "next" }, () => new string(value.ToCharArray()));
         }
 
         /// <summary>
@@ -106,7 +107,7 @@ namespace Telrario.Agent.NetFramework.Tests.Callbacks
         [InlineData("AspNetSetLocationCallbackAction", "void System.Web.HttpResponse.set_RedirectLocation(System.String)")]
         public void HeaderCallbacks_ReportARequestValueWrittenAsLocation(string callback, string signature)
         {
-            var next = RequestNext();
+            var next = RequestValue("/home\r\nX-A: b");
             var args = callback == "AspNetSetLocationCallbackAction" ? new object[] { next }
                 : new object[] { "Location", next, false }.Take(signature.Count(c => c == ',') + 1).ToArray();
 
@@ -162,6 +163,41 @@ namespace Telrario.Agent.NetFramework.Tests.Callbacks
             var route = Assert.Single(routes.GetUnreportedRoutes());
             Assert.Equal("/Orders.svc", route.Url);
             Assert.Contains("Orders.Get(System.Int32 id)", route.Signature);
+        }
+        /// <summary>
+        /// CallbackActionFactory, control: HtmlSanitizer's result (default configuration) keeps the
+        /// input's trace, tagged HTML-encoded.
+        /// </summary>
+        [Fact]
+        public void SanitizedRequestValue_IsTaggedHtmlEncoded()
+        {
+            var input = RequestValue("<b>hi</b><script>alert(1)</script>");
+            var sanitizer = new Ganss.Xss.HtmlSanitizer();
+
+            var clean = InstrumentationContainer.Call("System.String Ganss.Xss.HtmlSanitizer.Sanitize(System.String,System.String,AngleSharp.IMarkupFormatter)",
+                sanitizer, new object[] { input, "", null }, () => sanitizer.Sanitize(input));
+
+            Assert.Equal("<b>hi</b>", clean);
+            Assert.True(_threadData.ThreadData.AssessContext.TraceMap.TryGetValue(clean, out var trace), "the result is tracked");
+            Assert.Contains(EventTag.HtmlEncoded, trace.TopEvent.TagRanges.GetTags());
+        }
+
+        /// <summary>
+        /// CallbackActionFactory, inventory: a MongoDB client made during a request adds its servers
+        /// to the request's architecture components.
+        /// </summary>
+        [Fact]
+        public void MongoClientMadeDuringARequest_IsAnArchitectureComponent()
+        {
+            RequestValue("x");
+            var settings = new MongoClientSettings { Server = new MongoServerAddress("127.0.0.1", 27017) };
+            // The constructor's rewrite calls the sensors at its end, with the new client as this.
+            var client = new MongoClient(settings);
+
+            InstrumentationContainer.Call("void MongoDB.Driver.MongoClient..ctor(MongoDB.Driver.MongoClientSettings)", client, new object[] { settings }, () => client);
+
+            var component = Assert.Single(_threadData.ThreadData.RequestActivity.InventoryComponents);
+            Assert.Equal(new[] { "db", "MongoDB", "127.0.0.1:27017" }, new[] { component.Type, component.Vendor, component.Url });
         }
     }
 }
