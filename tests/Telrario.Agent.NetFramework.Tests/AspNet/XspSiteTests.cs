@@ -37,7 +37,7 @@ namespace Telrario.Agent.NetFramework.Tests.AspNet
             {
                 string copy = Path.Combine(site, "bin", file.Substring(profiler.Length + 1));
                 Directory.CreateDirectory(Path.GetDirectoryName(copy));
-                File.Copy(file, copy);
+                File.Copy(file, copy, true);
             }
 
             using (var standIn = new StandIn())

@@ -199,5 +199,23 @@ namespace Telrario.Agent.NetFramework.Tests.Callbacks
             var component = Assert.Single(_threadData.ThreadData.RequestActivity.InventoryComponents);
             Assert.Equal(new[] { "db", "MongoDB", "127.0.0.1:27017" }, new[] { component.Type, component.Vendor, component.Url });
         }
+        /// <summary>
+        /// CallbackActionFactory, LoggerCallback: the agent's log (at DEBUG) gets the call with its
+        /// arguments.
+        /// </summary>
+        [Fact]
+        public void LoggedMethod_IsWrittenToTheAgentLog()
+        {
+            var logs = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), "callback-logs-" + Guid.NewGuid())).FullName;
+            DalteNo.Logs.NLogManager.ConfigureAndReload("Callbacks", logs);
+            DalteNo.Logs.NLogManager.ReconfigureLogLevelAndReload("DEBUG");
+            RequestValue("x");
+
+            InstrumentationContainer.Call("void System.Web.HttpServerUtility.Transfer(System.String)", null, new object[] { "/next.aspx" }, () => true);
+
+            string Log() => string.Concat(Directory.GetFiles(logs, "*", SearchOption.AllDirectories).Select(File.ReadAllText));
+            Assert.True(SpinWait.SpinUntil(() => Log().Contains("ParamArray: '[System.String]/next.aspx'"), 10000), Log());
+            Assert.Contains("MethodSignature: 'void System.Web.HttpServerUtility.Transfer(System.String)'", Log());
+        }
     }
 }
