@@ -25,6 +25,7 @@ using LanlaTra.Model;
 using LanlaTra.Registries;
 using LanlaTra.RouteCoverage;
 using LanlaTra.Utilities;
+using LanlaTraNetFramework.Product.Assess.Dataflow;
 using LanlaTraNetFramework.Registries;
 using Microsoft.Owin;
 using Microsoft.Owin.Builder;
@@ -119,8 +120,10 @@ namespace Telrario.Agent.NetFramework.Tests.Owin
                 Assert.IsType<AssessAnalysisMiddleware>(container.Resolve<IAssessAnalysisMiddleware>());
                 Assert.IsType<ProtectAnalysisMiddleware>(container.Resolve<IProtectAnalysisMiddleware>());
                 Assert.IsType<OwinRequestAnalysisDecider>(container.Resolve<IOwinRequestAnalysisDecider>());
-                // The OWIN dataflow actions (XXE triggers, task propagators) join the action map's creators.
-                Assert.Contains(container.Resolve<IEnumerable<IDataflowActionCreator>>(), c => c is Clr4DataflowActionCreator);
+                // The .NET Framework dataflow (the policy's rules and callbacks), then the OWIN one (XXE triggers,
+                // task propagators), as the action map's creators.
+                Assert.Equal(new[] { typeof(NetFrameworkDataflowActionCreator), typeof(Clr4DataflowActionCreator) },
+                    container.Resolve<IEnumerable<IDataflowActionCreator>>().Select(c => c.GetType()));
                 Assert.Contains(container.Resolve<IEnumerable<IRouteDiscoverer>>(), d => d is WebApiRouteDiscoverer);
                 // One build context per middleware scope, all reported to the one global context.
                 Assert.Single(container.Resolve<IGlobalApplicationBuildContext>().GetBuildContexts());
