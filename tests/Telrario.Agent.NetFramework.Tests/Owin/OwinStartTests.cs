@@ -25,6 +25,7 @@ using LanlaTra.Model;
 using LanlaTra.Registries;
 using LanlaTra.RouteCoverage;
 using LanlaTra.Utilities;
+using LanlaTraNetFramework.Product.Assess.Dataflow;
 using LanlaTraNetFramework.Registries;
 using Microsoft.Owin;
 using Microsoft.Owin.Builder;
@@ -65,7 +66,7 @@ namespace Telrario.Agent.NetFramework.Tests.Owin
         /// command: its startup calls TelrarioStartupEntryPoints.OnAppBuilderBuild, the agent starts
         /// with the profiler's part from stubs/Profiler, and its middleware, first in the pipeline,
         /// sees the request (its User-Agent) and the response (JSON, without the security headers);
-        /// the agent reports both to the TeamServer stand-in.
+        /// the agent reports both, and the Web API route the request took, to the TeamServer stand-in.
         /// </summary>
         [Fact]
         public void ExampleStartsTheAgentWhichReportsTheRequestAndItsResponse()
@@ -97,6 +98,8 @@ namespace Telrario.Agent.NetFramework.Tests.Owin
                         Assert.True(Received("/api/ng/activity/application", "owin-start-test", "JSON"), "the request and its JSON response in the activity");
                         Assert.True(Received("/api/ng/traces", "xcontenttype-header-missing"), "the response's finding");
                         Assert.True(Received("/inventory", "/api/Items", "ItemsController.Get"), "the Web API route found in the app's configuration");
+                        // The policy's WebApiInvokeAction callback, reached through the example's watched action invoker.
+                        Assert.True(Received("/observed", "\"/api/items\"", "OwinExample.ItemsController.Get(System.String name)"), "the observed route");
                     }
                     finally
                     {
@@ -117,8 +120,10 @@ namespace Telrario.Agent.NetFramework.Tests.Owin
                 Assert.IsType<AssessAnalysisMiddleware>(container.Resolve<IAssessAnalysisMiddleware>());
                 Assert.IsType<ProtectAnalysisMiddleware>(container.Resolve<IProtectAnalysisMiddleware>());
                 Assert.IsType<OwinRequestAnalysisDecider>(container.Resolve<IOwinRequestAnalysisDecider>());
-                // The OWIN dataflow actions (XXE triggers, task propagators) join the action map's creators.
-                Assert.Contains(container.Resolve<IEnumerable<IDataflowActionCreator>>(), c => c is Clr4DataflowActionCreator);
+                // The .NET Framework dataflow (the policy's rules and callbacks), then the OWIN one (XXE triggers,
+                // task propagators), as the action map's creators.
+                Assert.Equal(new[] { typeof(NetFrameworkDataflowActionCreator), typeof(Clr4DataflowActionCreator) },
+                    container.Resolve<IEnumerable<IDataflowActionCreator>>().Select(c => c.GetType()));
                 Assert.Contains(container.Resolve<IEnumerable<IRouteDiscoverer>>(), d => d is WebApiRouteDiscoverer);
                 // One build context per middleware scope, all reported to the one global context.
                 Assert.Single(container.Resolve<IGlobalApplicationBuildContext>().GetBuildContexts());
