@@ -47,9 +47,9 @@ namespace JalveMex.Registries
             builder.RegisterFallbackDefaultImplementations(TypeDiscoveryContainer.DefaultServiceImplementations);
 
             builder.RegisterType<AspNetCoreHostingMode>().As<IHostingMode>().SingleInstance();
-            // The Azure Functions controller (AzureFunctionsEventController) is not registered: it
-            // wraps each function invoker through FunctionInvokerFactory, which emits its type with
-            // Sigil, a library that cannot be had, so both stay out of the build.
+            // The Azure Functions controller is registered as one sensor plugin instance for the
+            // container.
+            builder.RegisterType<AzureFunctionsEventController>().As<LanlaTra.Instrumentation.ISensorPlugin>().SingleInstance();
         }
     }
 }

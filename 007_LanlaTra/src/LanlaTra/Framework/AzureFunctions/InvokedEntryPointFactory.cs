@@ -1,5 +1,7 @@
 using System;
+using System.Reflection;
 using LanlaTra.Utilities.Reflection.AzureFunctions;
+using JalveMex.Framework.AzureFunctions;
 
 namespace LanlaTra.Framework.AzureFunctions
 {
@@ -39,6 +41,16 @@ namespace LanlaTra.Framework.AzureFunctions
             object[] functionParameters = GetFunctionParameters(entryPoint, paramArray);
 
             return new InvokedEntryPoint(entryPoint, functionParameters);
+        }
+
+        /// <summary>
+        /// The entry point of the invoked method, with the values the invoker passed; null when the
+        /// method is no entry point.
+        /// </summary>
+        public IInvokedEntryPoint Create(MethodInfo methodInfo, object[] parameters)
+        {
+            IEntryPoint entryPoint = _entryPointProvider.GetEntryPoint(methodInfo);
+            return entryPoint == null ? null : new InvokedEntryPoint(entryPoint, parameters);
         }
 
         /// <summary>

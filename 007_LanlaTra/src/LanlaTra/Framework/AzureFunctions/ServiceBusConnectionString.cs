@@ -1,4 +1,5 @@
 using System;
+using JalveMex.Framework.AzureFunctions;
 
 namespace LanlaTra.Framework.AzureFunctions
 {
@@ -7,7 +8,7 @@ namespace LanlaTra.Framework.AzureFunctions
     /// </summary>
     public class ServiceBusConnectionString : IServiceBusConnectionString
     {
-        public string Endpoint { get; }
+        public IServiceBusConnectionStringEndpoint Endpoint { get; }
         public string EntityPath { get; }
 
         /// <summary>
@@ -27,7 +28,7 @@ namespace LanlaTra.Framework.AzureFunctions
                 throw new Exception($"ServiceBus connection string '{connectionString}' does not have an Endpoint value.");
             }
 
-            Endpoint = endpoint;
+            Endpoint = new ServiceBusConnectionStringEndpoint(endpoint);
             EntityPath = entityPath;
         }
 

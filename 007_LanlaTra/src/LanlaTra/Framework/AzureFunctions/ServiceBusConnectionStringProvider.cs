@@ -1,4 +1,5 @@
 using DalteNo.Wrappers;
+using JalveMex.Framework.AzureFunctions;
 
 namespace LanlaTra.Framework.AzureFunctions
 {

@@ -16,6 +16,8 @@ using LanlaTra.Product.Assess.Findings;
 using LanlaTra.Product.Assess.RouteCoverage;
 using LanlaTra.Product.Assess.Reporting;
 using LanlaTra.Product.Assess.Reporting.Conversion;
+using LanlaTra.Assess.Reporting.Conversion;
+using LanlaTra.Sensors.Model;
 using LanlaTra.Product.Protect;
 using LanlaTra.Product.Protect.Rules;
 using LanlaTra.Startup.Platform;
@@ -509,7 +511,7 @@ namespace JalveMex.Framework.AzureFunctions
 
             IAssessContext assessContext = threadData.AssessContext;
 
-            IRequestData requestData = threadData.Request;
+            RequestData requestData = threadData.Request;
             if (requestData is null)
             {
                 Logger.Warn($"{nameof(EndTriggeredRequest)} - ThreadData request context is null.");
