@@ -25,12 +25,26 @@ namespace JalveMex.Tests
             Server = new TeamServerHarness(
                 s => s["applicationSettings"]["settings"]["defend"]["protectionRules"] = new JsonArray(new JsonObject { ["id"] = "cmd-injection", ["mode"] = "BLOCKING" }),
                 "application:\n  name: NetCoreExample\nserver:\n  name: example-server\n" +
-                "agent:\n  dotnet:\n    secret:\n      instrumentation_container_class: " + InstrumentationContainer.AssemblyQualifiedName + "\n" +
+                "agent:\n  dotnet:\n    feature_flags:\n      enable_azure_functions_nonhttp_support: true\n    secret:\n      instrumentation_container_class: " + InstrumentationContainer.AssemblyQualifiedName + "\n" +
                 "  polling:\n    app_update_ms: 10000\n" +
                 "assess:\n  enable: true\nprotect:\n  enable: true\n");
             Environment.SetEnvironmentVariable("TELRARIO_CONFIG_PATH", Path.Combine(Path.GetDirectoryName(Server.MessagesDirectory), "telrario_security.yaml"));
-            App = NetCoreExample.Program.Build(0);
-            App.StartAsync().GetAwaiter().GetResult();
+            // The agent starts once per process, so it starts here as in an Azure Functions host
+            // (AzureFunctionsTests.cs); it reads these variables once, at its start.
+            var runtime = Environment.GetEnvironmentVariable("FUNCTIONS_WORKER_RUNTIME");
+            var version = Environment.GetEnvironmentVariable("FUNCTIONS_EXTENSION_VERSION");
+            Environment.SetEnvironmentVariable("FUNCTIONS_WORKER_RUNTIME", "dotnet");
+            Environment.SetEnvironmentVariable("FUNCTIONS_EXTENSION_VERSION", "~4");
+            try
+            {
+                App = NetCoreExample.Program.Build(0);
+                App.StartAsync().GetAwaiter().GetResult();
+            }
+            finally
+            {
+                Environment.SetEnvironmentVariable("FUNCTIONS_WORKER_RUNTIME", runtime);
+                Environment.SetEnvironmentVariable("FUNCTIONS_EXTENSION_VERSION", version);
+            }
             Client = new HttpClient { BaseAddress = new Uri(App.Urls.First()) };
         }
 
@@ -66,7 +80,7 @@ namespace JalveMex.Tests
     }
 
     [Collection("environment")]
-    public class NetCoreExampleTests : IClassFixture<NetCoreExampleFixture>
+    public partial class NetCoreExampleTests : IClassFixture<NetCoreExampleFixture>
     {
         private readonly NetCoreExampleFixture _app;
 

@@ -24,17 +24,17 @@ namespace JalveMex.Framework.AzureFunctions
             // must treat null as "no specialized rule for this name".
             switch (name)
             {
-                //Returns POSTed info as O
+                //Returns POSTed info as R
                 case SourceRules.FunctionInvoker_InvokeAsync:
                     // The signature string must match the instrumented method exactly, generic
-                    // parameters included. The rule taints the object marked "O" and tags it as
-                    // request body input.
+                    // parameters included. The rule taints the return object "R" (where the
+                    // controller puts the message) and tags it as request body input.
                     return new SourceRule(
                         name,
                         new CommonRuleDetails("System.Threading.Tasks.Task<System.Object> Microsoft.Azure.WebJobs.Host.Executors.FunctionInvoker<T,U>.InvokeAsync(System.Object,System.Object[])", true),
                         Array.Empty<DalteNo.Policy.Dataflow.EventTag>(),
                         new StackDenylist(null),
-                        DataPointer.CreateTarget("O"),
+                        DataPointer.CreateTarget("R"),
                         false,
                         InputOriginSourceType.BODY
                     );
