@@ -20,7 +20,21 @@ using LanlaTra.Sensors.Model;
 using LanlaTra.Registries;
 using LanlaTra.Startup;
 using Microsoft.AspNetCore.Mvc;
+using JalveMex.Framework;
+using JalveMex.Product.Assess.RouteCoverage.DelegateEndpoints;
+using Microsoft.AspNetCore.Builder;
+using Microsoft.AspNetCore.Http;
+using Microsoft.AspNetCore.Razor.TagHelpers;
+using Microsoft.AspNetCore.Routing;
 using Microsoft.AspNetCore.Mvc.Controllers;
+using Microsoft.AspNetCore.Mvc.RazorPages;
+using Microsoft.AspNetCore.Mvc.RazorPages.Infrastructure;
+using DalteNo.Policy.Dataflow;
+using LanlaTra.Assess.Tests;
+using LanlaTra.Product.Assess;
+using LanlaTra.Product.Assess.Reporting;
+using System.Net.Http;
+using System.Text.Encodings.Web;
 using Telrario.Profiler;
 using Telrario.TeamServer.Registries;
 using Xunit;
@@ -55,6 +69,8 @@ namespace JalveMex.Tests
                 .AddRegistry<TeamServerRegistry>().AddRegistry<MediatorRegistry>().AddRegistry<AssessRegistry>()
                 .AddRegistry<ProtectRegistry>().AddRegistry<TelemetryRegistry>();
             builder.RegisterInstance(new StartupContext { ApplicationName = "shop", ApplicationRootPath = AppContext.BaseDirectory });
+            // The findings stay here instead of going to the server.
+            builder.RegisterInstance(Findings).As<IVulnerabilityReporter>();
             Container = builder.Build();
 
             // ComponentInitializer's and SensorsInitializer's last steps.
@@ -71,6 +87,8 @@ namespace JalveMex.Tests
 
         public IContainer Container { get; }
 
+        internal ReportedFindings Findings { get; } = new ReportedFindings();
+
         public AgentPolicy Policy { get; }
 
         public IThreadDataContainer ThreadData { get; }
@@ -82,9 +100,23 @@ namespace JalveMex.Tests
         public RequestActivity StartRequest()
         {
             var activity = new RequestActivity();
-            ThreadData.ThreadData = new ThreadData { ShouldThreadBeAnalyzed = true, RequestActivity = activity };
+            var assess = new AssessContext(Container.Resolve<ITraceMapFactory>());
+            assess.HandleRequestStart();
+            ThreadData.ThreadData = new ThreadData { ShouldThreadBeAnalyzed = true, RequestActivity = activity, AssessContext = assess };
             return activity;
         }
+
+        /// <summary>A cookie's value read through the policy's source, as a rewritten get_Item returns it.</summary>
+        public string Tainted(string value)
+        {
+            var cookies = new DefaultHttpContext().Request.Cookies;
+            return InstrumentationContainer.Call("System.String Microsoft.AspNetCore.Http.RequestCookieCollection.get_Item(System.String)",
+                cookies, new object[] { "c" }, () => new string(value.ToCharArray()));
+        }
+
+        /// <summary>The tags the request's trace map holds for this object.</summary>
+        public HashSet<EventTag> Tags(object tracked) =>
+            ThreadData.ThreadData.AssessContext.TraceMap.TryGetValue(tracked, out var trace) ? trace.TopEvent.TagRanges.GetTags() : null;
 
         public void Dispose()
         {
@@ -108,21 +140,116 @@ namespace JalveMex.Tests
             public string Add(int id) => "added";
         }
 
-        [Fact]
-        public void The_mvc_action_invoker_gives_the_observed_route()
+        public class CartPage : PageModel
         {
-            var rule = _agent.Callback("RouteCoverage_NetCore_Mvc");
-            var invokerType = typeof(ControllerContext).Assembly.GetType(rule.SigInfo.ClassType);
+            public void OnPost(int id)
+            {
+            }
+        }
+
+        /// <summary>
+        /// Each name the factories switch on: the stand-in gives its method the rule's actionId, and
+        /// the start's action map hands that id the name's own action.
+        /// </summary>
+        [Theory]
+        [InlineData("RouteCoverage_NetCore_Mvc", "NetCoreCallbackAction")]
+        [InlineData("RouteCoverage_NetCore_RazorPages", "NetCoreCallbackAction")]
+        [InlineData("RouteCoverage_NetCore_GraphQL", "NetCoreCallbackAction")]
+        [InlineData("RazorTextEncoders", "RazorTextEncoderAction")]
+        [InlineData("RazorTextEncodeToWriters", "RazorTextEncodeToWriterAction")]
+        [InlineData("XmlSerializerCallbackAction", "XmlSerializerCallbackAction")]
+        [InlineData("MongoDbComponent", "MongoDbComponentAction")]
+        [InlineData("HtmlSanitizer7Callback", "HtmlSanitizer7Callback")]
+        [InlineData("HtmlSanitizer8Callback", "HtmlSanitizer8Callback")]
+        [InlineData("RouteDiscovery_NetCore_DelegateEndpoint", "DelegateEndpointsRouteDiscoveryAction")]
+        [InlineData("SsrfWebServiceCallbackAction", "SsrfWebServiceCallbackAction")]
+        public void Each_callback_reaches_its_own_action(string name, string action)
+        {
+            var rule = _agent.Callback(name);
+
+            var id = Assert.Single(InstrumentationContainer.ActionIds(rule.MethodSignature).Sensors);
+            Assert.Equal(rule.ActionId, id);
+            Assert.Equal(action, _agent.Container.Resolve<SensorsInitState>().RuleActionMap.GetRuleActionForId(id).Action.GetType().Name);
+        }
+
+        /// <summary>The MVC and Razor Pages invokers, called where the rewritten method calls the sensor, give the request its route.</summary>
+        [Theory]
+        [InlineData("RouteCoverage_NetCore_Mvc", "_controllerContext", "ShopController.Add(System.Int32 id)")]
+        [InlineData("RouteCoverage_NetCore_RazorPages", "_handler", "CartPage.OnPost(System.Int32 id)")]
+        public void The_action_invokers_give_the_observed_route(string name, string field, string route)
+        {
+            var rule = _agent.Callback(name);
+            var invokerType = (name.EndsWith("Mvc") ? typeof(ControllerContext) : typeof(PageContext)).Assembly.GetType(rule.SigInfo.ClassType);
             Assert.NotNull(invokerType.GetMethod(rule.SigInfo.MethodName, BindingFlags.Instance | BindingFlags.NonPublic));
             var invoker = RuntimeHelpers.GetUninitializedObject(invokerType);
-            var action = new ControllerActionDescriptor { MethodInfo = typeof(ShopController).GetMethod(nameof(ShopController.Add)), ControllerTypeInfo = typeof(ShopController).GetTypeInfo() };
-            invokerType.GetField("_controllerContext", BindingFlags.Instance | BindingFlags.NonPublic).SetValue(invoker, new ControllerContext { ActionDescriptor = action });
+            invokerType.GetField(field, BindingFlags.Instance | BindingFlags.NonPublic).SetValue(invoker, name.EndsWith("Mvc")
+                ? new ControllerContext { ActionDescriptor = new ControllerActionDescriptor { MethodInfo = typeof(ShopController).GetMethod(nameof(ShopController.Add)) } }
+                : new HandlerMethodDescriptor { MethodInfo = typeof(CartPage).GetMethod(nameof(CartPage.OnPost)) });
             var activity = _agent.StartRequest();
 
             InstrumentationContainer.Call(rule.MethodSignature, invoker, Array.Empty<object>(), () => Task.CompletedTask);
 
             Assert.True(activity.TryGetSupplementalData(FindingProperties.ObservedRouteSignature, out var signature));
-            Assert.Contains("ShopController.Add(System.Int32 id)", signature);
+            Assert.Contains(route, signature);
+        }
+
+        /// <summary>Razor's encoders tag what they encode by their own kind; a test encoder tags nothing.</summary>
+        [Fact]
+        public void The_razor_encoders_tag_the_encoded_text()
+        {
+            var encode = _agent.Callback("RazorTextEncoders").MethodSignature;
+            var encodeToWriter = _agent.Callback("RazorTextEncodeToWriters").MethodSignature;
+            _agent.StartRequest();
+            var input = _agent.Tainted("<b>x</b>");
+
+            var html = InstrumentationContainer.Call(encode, HtmlEncoder.Default, new object[] { input }, () => HtmlEncoder.Default.Encode(input));
+            var url = InstrumentationContainer.Call(encode, UrlEncoder.Default, new object[] { input }, () => UrlEncoder.Default.Encode(input));
+            var raw = InstrumentationContainer.Call(encode, NullHtmlEncoder.Default, new object[] { input }, () => NullHtmlEncoder.Default.Encode(input));
+            // The writer's text is replaced by the copy the sensor returns, as the rewritten method's entry does.
+            var id = Assert.Single(InstrumentationContainer.ActionIds(encodeToWriter).Sensors);
+            var written = InstrumentationContainer.SensorEventWithReturnDelegate(id, null, JavaScriptEncoder.Default, new object[] { new System.IO.StringWriter(), input }, null);
+
+            Assert.Contains(EventTag.HtmlEncoded, _agent.Tags(html));
+            Assert.Contains(EventTag.UrlEncoded, _agent.Tags(url));
+            Assert.DoesNotContain(EventTag.HtmlEncoded, _agent.Tags(raw));
+            Assert.Equal(input, written);
+            Assert.Contains(EventTag.JavascriptEncoded, _agent.Tags(written));
+        }
+
+        /// <summary>A request message's URL is a web service the application uses.</summary>
+        [Fact]
+        public void A_request_message_names_the_web_service_it_calls()
+        {
+            var ctor = _agent.Callback("SsrfWebServiceCallbackAction").MethodSignature;
+            var activity = _agent.StartRequest();
+            var url = _agent.Tainted("http://inventory.local/items");
+
+            InstrumentationContainer.Call(ctor, null, new object[] { HttpMethod.Get, url }, () => new HttpRequestMessage(HttpMethod.Get, url));
+
+            Assert.True(activity.TryGetSupplementalData(FindingProperties.WebServiceComponent, out var service));
+            Assert.Equal("http://inventory.local/items", service);
+        }
+
+        /// <summary>Building a minimal API's endpoints signals the started application's build context, where route discovery waits.</summary>
+        [Fact]
+        public void Building_the_delegate_endpoints_signals_the_application()
+        {
+            var rule = _agent.Callback("RouteDiscovery_NetCore_DelegateEndpoint");
+            var app = WebApplication.CreateBuilder().Build();
+            app.MapGet("/items", () => "items");
+            var source = ((IEndpointRouteBuilder)app).DataSources.Single();
+            Assert.Equal(rule.SigInfo.ClassType, source.GetType().FullName);
+            var buildContext = _agent.Container.Resolve<IApplicationBuildContext>();
+            buildContext.InitializeFromApplicationBuilder(app);
+            buildContext.OnApplicationStarted();
+            IApplicationBuildContext signalled = null;
+            _agent.Container.Resolve<IDelegateEndpointsBuildContext>().DelegateEndpointsBuilt += (_, e) => signalled = e.BuildContext;
+            // Routing builds the endpoints when it matches the first request.
+            _agent.StartRequest();
+
+            InstrumentationContainer.Call(rule.MethodSignature, source, Array.Empty<object>(), () => source.Endpoints);
+
+            Assert.Same(buildContext, signalled);
         }
     }
 }
