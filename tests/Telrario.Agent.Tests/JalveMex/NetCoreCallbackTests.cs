@@ -1,40 +1,43 @@
-using System;
 using System.Collections.Generic;
 using System.Linq;
+using System.Net.Http;
 using System.Reflection;
 using System.Runtime.CompilerServices;
+using System.Text.Encodings.Web;
 using System.Threading.Tasks;
+using System;
 using Autofac;
-using DalteNo;
 using DalteNo.Autofac;
 using DalteNo.Configurations;
+using DalteNo.Policy.Dataflow;
 using DalteNo.Registries;
-using JalveMex.Registries;
-using LanlaTra;
-using LanlaTra.Instrumentation;
-using LanlaTra.Instrumentation.Policy;
-using LanlaTra.Instrumentation.Profiler;
-using LanlaTra.Model;
-using LanlaTra.Model.Http;
-using LanlaTra.Sensors.Model;
-using LanlaTra.Registries;
-using LanlaTra.Startup;
-using Microsoft.AspNetCore.Mvc;
+using DalteNo;
 using JalveMex.Framework;
 using JalveMex.Product.Assess.RouteCoverage.DelegateEndpoints;
+using JalveMex.Registries;
+using LanlaTra.Assess.Tests;
+using LanlaTra.Instrumentation.Policy;
+using LanlaTra.Instrumentation.Profiler;
+using LanlaTra.Instrumentation;
+using LanlaTra.Model.Http;
+using LanlaTra.Model;
+using LanlaTra.Product.Assess.Reporting;
+using LanlaTra.Product.Assess;
+using LanlaTra.Registries;
+using LanlaTra.Sensors.Model;
+using LanlaTra.Startup;
+using LanlaTra;
 using Microsoft.AspNetCore.Builder;
+using Microsoft.AspNetCore.Http.Features;
 using Microsoft.AspNetCore.Http;
+using Microsoft.AspNetCore.Mvc.Controllers;
+using Microsoft.AspNetCore.Mvc.Formatters;
+using Microsoft.AspNetCore.Mvc.RazorPages.Infrastructure;
+using Microsoft.AspNetCore.Mvc.RazorPages;
+using Microsoft.AspNetCore.Mvc;
 using Microsoft.AspNetCore.Razor.TagHelpers;
 using Microsoft.AspNetCore.Routing;
-using Microsoft.AspNetCore.Mvc.Controllers;
-using Microsoft.AspNetCore.Mvc.RazorPages;
-using Microsoft.AspNetCore.Mvc.RazorPages.Infrastructure;
-using DalteNo.Policy.Dataflow;
-using LanlaTra.Assess.Tests;
-using LanlaTra.Product.Assess;
-using LanlaTra.Product.Assess.Reporting;
-using System.Net.Http;
-using System.Text.Encodings.Web;
+using Microsoft.Extensions.Primitives;
 using Telrario.Profiler;
 using Telrario.TeamServer.Registries;
 using Xunit;
@@ -52,7 +55,10 @@ namespace JalveMex.Tests
         private static readonly string[] Settings =
         {
             "TELRARIO__AGENT__DOTNET__SECRET__INSTRUMENTATION_CONTAINER_CLASS=" + InstrumentationContainer.AssemblyQualifiedName,
-            "TELRARIO__ASSESS__ENABLE=true", "TELRARIO__AGENT__ROUTE_COVERAGE__ENABLE=true",
+            "TELRARIO__ASSESS__ENABLE=true",
+            // The model walk's limits have no default.
+            "TELRARIO__AGENT__DOTNET__MODEL_BINDING__MAX_TREE_DEPTH=8", "TELRARIO__AGENT__DOTNET__MODEL_BINDING__MAX_SOURCE_COUNT=100",
+            "TELRARIO__AGENT__DOTNET__MODEL_BINDING__MAX_ERROR_COUNT=10",
             "TELRARIO_CORECLR_INSTALL_DIRECTORY=" + AppContext.BaseDirectory,
         };
 
@@ -138,6 +144,11 @@ namespace JalveMex.Tests
         public class ShopController : Controller
         {
             public string Add(int id) => "added";
+        }
+
+        public class Order
+        {
+            public string Note { get; set; }
         }
 
         public class CartPage : PageModel
@@ -228,6 +239,25 @@ namespace JalveMex.Tests
 
             Assert.True(activity.TryGetSupplementalData(FindingProperties.WebServiceComponent, out var service));
             Assert.Equal("http://inventory.local/items", service);
+        }
+
+        /// <summary>The creator's named sources: a form the request's body gives, and a model an MVC input formatter reads.</summary>
+        [Fact]
+        public void The_read_form_and_the_formatted_model_are_sources()
+        {
+            var setForm = _agent.Policy.SigRules.Single(r => r.Name == "SetRequestForm").MethodSignature;
+            var readBody = _agent.Policy.SigRules.Single(r => r.Name == "MVC Input Formatters").MethodSignature;
+            _agent.StartRequest();
+            var form = new FormCollection(new Dictionary<string, StringValues> { ["note"] = new string("leave at door".ToCharArray()) });
+            var feature = new FormFeature(new DefaultHttpContext().Request);
+            var order = new Order { Note = new string("ring twice".ToCharArray()) };
+
+            InstrumentationContainer.Call(setForm, feature, new object[] { form }, () => feature.Form = form);
+            // The task's result, as the agent's task wrapper hands it to the sensor.
+            InstrumentationContainer.Call(readBody, new SystemTextJsonInputFormatter(new JsonOptions(), null), new object[] { null }, () => InputFormatterResult.Success(order));
+
+            Assert.Contains(EventTag.Untrusted, _agent.Tags((string)form["note"]));
+            Assert.Contains(EventTag.Untrusted, _agent.Tags(order.Note));
         }
 
         /// <summary>Building a minimal API's endpoints signals the started application's build context, where route discovery waits.</summary>
