@@ -13,6 +13,7 @@ using DalteNo.Configurations;
 using DalteNo.Policy.Dataflow;
 using DalteNo.Registries;
 using JalveMex.Framework;
+using JalveMex.Product.Assess;
 using JalveMex.Product.Assess.RouteCoverage.DelegateEndpoints;
 using JalveMex.Registries;
 using LanlaTra;
@@ -75,21 +76,25 @@ namespace JalveMex.Tests
                 .AddRegistry<TeamServerRegistry>().AddRegistry<MediatorRegistry>().AddRegistry<AssessRegistry>()
                 .AddRegistry<ProtectRegistry>().AddRegistry<TelemetryRegistry>();
             builder.RegisterInstance(new StartupContext { ApplicationName = "shop", ApplicationRootPath = AppContext.BaseDirectory });
+            builder.RegisterInstance(_threadData).As<IThreadDataContainer>();
             // The findings stay here instead of going to the server.
             builder.RegisterInstance(Findings).As<IVulnerabilityReporter>();
             Container = builder.Build();
 
-            // ComponentInitializer's and SensorsInitializer's last steps.
-            Policy = Container.Resolve<IPolicyProvider>().GetPolicy();
-            Container.Resolve<IActionMapCreator>().SetupMap(Policy);
+            // ComponentInitializer's and SensorsInitializer's last steps: the action map, the sensor plugins, the export.
+            _calls = new ContainerRuleCalls(Container, _threadData);
             foreach (var plugin in Container.Resolve<IEnumerable<ISensorPlugin>>())
             {
                 plugin.Initialize();
             }
 
+            Policy = Container.Resolve<IPolicyProvider>().GetPolicy();
             Container.Resolve<IPolicyExporter>().ExportPolicyToProfiler(Policy);
-            ThreadData = Container.Resolve<IThreadDataContainer>();
         }
+
+        private readonly AsyncLocalThreadDataContainer _threadData = new AsyncLocalThreadDataContainer();
+
+        private readonly ContainerRuleCalls _calls;
 
         public IContainer Container { get; }
 
@@ -97,32 +102,28 @@ namespace JalveMex.Tests
 
         public AgentPolicy Policy { get; }
 
-        public IThreadDataContainer ThreadData { get; }
-
         /// <summary>The method the policy's callback of this name watches.</summary>
         public CallbackMethodRule Callback(string name) => Policy.SigRules.OfType<CallbackMethodRule>().Single(r => r.Name == name);
 
         /// <summary>A request under analysis on this thread, as TelrarioMiddleware starts one.</summary>
         public RequestActivity StartRequest()
         {
-            var activity = new RequestActivity();
-            var assess = new AssessContext(Container.Resolve<ITraceMapFactory>());
-            assess.HandleRequestStart();
-            ThreadData.ThreadData = new ThreadData { ShouldThreadBeAnalyzed = true, RequestActivity = activity, AssessContext = assess };
-            return activity;
+            _calls.StartRequest();
+            return _threadData.ThreadData.RequestActivity;
         }
 
-        /// <summary>A cookie's value read through the policy's source, as a rewritten get_Item returns it.</summary>
+        /// <summary>A query value of the request, tainted by the middleware's source processor.</summary>
         public string Tainted(string value)
         {
-            var cookies = new DefaultHttpContext().Request.Cookies;
-            return InstrumentationContainer.Call("System.String Microsoft.AspNetCore.Http.RequestCookieCollection.get_Item(System.String)",
-                cookies, new object[] { "c" }, () => new string(value.ToCharArray()));
+            var request = new DefaultHttpContext().Request;
+            request.QueryString = QueryString.Create("q", value);
+            Container.Resolve<ISourceProcessor>().AddSources(request);
+            return request.Query["q"].ToString();
         }
 
         /// <summary>The tags the request's trace map holds for this object.</summary>
         public HashSet<EventTag> Tags(object tracked) =>
-            ThreadData.ThreadData.AssessContext.TraceMap.TryGetValue(tracked, out var trace) ? trace.TopEvent.TagRanges.GetTags() : null;
+            _threadData.ThreadData.AssessContext.TraceMap.TryGetValue(tracked, out var trace) ? trace.TopEvent.TagRanges.GetTags() : null;
 
         public void Dispose()
         {
@@ -204,7 +205,7 @@ namespace JalveMex.Tests
             Assert.Contains(route, signature);
         }
 
-        /// <summary>Razor's encoders tag what they encode by their own kind; a test encoder tags nothing.</summary>
+        /// <summary>Razor's encoders tag what they encode by their own kind; the null encoder tags nothing.</summary>
         [Fact]
         public void The_razor_encoders_tag_the_encoded_text()
         {
@@ -227,9 +228,9 @@ namespace JalveMex.Tests
             Assert.Contains(EventTag.JavascriptEncoded, _agent.Tags(written));
         }
 
-        /// <summary>A request message's URL is a web service the application uses.</summary>
+        /// <summary>A request message to a URL from the request is an ssrf finding and a web service the application uses.</summary>
         [Fact]
-        public void A_request_message_names_the_web_service_it_calls()
+        public void A_request_message_to_a_tainted_url_is_an_ssrf_finding_and_a_web_service()
         {
             var ctor = _agent.Callback("SsrfWebServiceCallbackAction").MethodSignature;
             var activity = _agent.StartRequest();
@@ -239,6 +240,7 @@ namespace JalveMex.Tests
 
             Assert.True(activity.TryGetSupplementalData(FindingProperties.WebServiceComponent, out var service));
             Assert.Equal("http://inventory.local/items", service);
+            Assert.Contains(_agent.Findings.Findings, f => f.RuleId == "ssrf");
         }
 
         /// <summary>The creator's named sources: a form the request's body gives, and a model an MVC input formatter reads.</summary>
