@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Data.SqlClient;
+using System.Linq;
 using Autofac;
 using DalteNo.Autofac;
 using DalteNo.Configurations;
@@ -21,6 +22,7 @@ using LanlaTra.Product.Protect.AgentLib;
 using LanlaTra.Product.Protect.Probes;
 using LanlaTra.Product.Protect.RequestLifecycleListeners;
 using LanlaTra.Product.Protect.Rules;
+using LanlaTra.Product.Protect.Rules.CmdInjection;
 using LanlaTra.Product.Protect.Rules.PathTraversal;
 using LanlaTra.Product.Protect.Rules.SqlInjection;
 using LanlaTra.Product.Protect.Rules.SqlInjection.Semantic;
@@ -42,12 +44,14 @@ namespace LanlaTra.Product.Protect.Tests
     /// <summary>
     /// A request parameter carrying SQL injection goes through ProtectManager and its attack listener
     /// (the SQL injection rule keeps it) and then reaches a SqlCommand through DbQueryExecuteEnter;
-    /// likewise path traversal reaching a file open, and reflected XSS.
+    /// likewise path traversal reaching a file open, and reflected XSS; and, with the native rules library
+    /// switched on, a request through the AgentLib listener.
     /// </summary>
     [Collection("environment")]
     public class SqlInjectionRequestTests : IDisposable
     {
         private const string ProtectKey = "TELRARIO__PROTECT__ENABLE";
+        private const string AgentLibKey = "TELRARIO__AGENT__DOTNET__FEATURE_FLAGS__ENABLE_AGENT_LIB";
         private readonly ProtectReports _reports = new ProtectReports();
         private readonly IContainer _container;
 
@@ -63,6 +67,7 @@ namespace LanlaTra.Product.Protect.Tests
             builder.RegisterType<PathTraversalInputTracingProtectRule>().As<IConfigurableProtectRule>().As<IPathTraversalInputTracingProtectRule>().SingleInstance();
             builder.RegisterType<PathTraversalSemanticFileSecurityBypassProtectRule>().As<IPathTraversalSemanticFileSecurityBypassProtectRule>().SingleInstance();
             builder.RegisterType<XssInputTracingProtectRule>().As<IConfigurableProtectRule>().SingleInstance();
+            builder.RegisterType<CmdInjectionInputTracingProtectRule>().AsSelf().As<IConfigurableProtectRule>().SingleInstance();
             builder.RegisterType<TelrarioDirectoryProvider>().As<ITelrarioDirectoryProvider>();
             builder.RegisterType<SemanticSqlRulesProcessor>().As<ISemanticSqlRulesProcessor>().SingleInstance();
             // The SQL Server dialect (generated T-SQL parser) stays out of the build: no dialects here.
@@ -107,23 +112,25 @@ namespace LanlaTra.Product.Protect.Tests
         {
             _container.Dispose();
             Environment.SetEnvironmentVariable(ProtectKey, null);
+            Environment.SetEnvironmentVariable(AgentLibKey, null);
         }
 
-        private void Request(ProtectionMode mode, string ruleId, string name, string value)
+        private ProtectContext Request(ProtectionMode mode, string ruleIds, string name, string value, Dictionary<string, string> headers = null)
         {
             _reports.Mode = mode;
             var manager = _container.Resolve<ProtectManager>();
-            manager.Initialize(new ProtectSettings(new ProtectFeatures { Enabled = true }), new AppProtectSettings { ProtectionRules = new List<ProtectionRule> { new ProtectionRule { Id = ruleId, Mode = mode } } });
+            manager.Initialize(new ProtectSettings(new ProtectFeatures { Enabled = true }), new AppProtectSettings { ProtectionRules = ruleIds.Split(',').Select(id => new ProtectionRule { Id = id, Mode = mode }).ToList() });
             var protectContext = new ProtectContext();
             var threadData = new ThreadData
             {
-                Request = RequestData.CreateForTesting("GET", "http://127.0.0.1/user?" + name + "=" + value, parameters: new Dictionary<string, string> { [name] = value }),
+                Request = RequestData.CreateForTesting("GET", "http://127.0.0.1/user?" + name + "=" + value, headers, new Dictionary<string, string> { [name] = value }),
                 ProtectContext = protectContext
             };
             _container.Resolve<IThreadDataContainer>().ThreadData = threadData;
             var protectInfo = ProtectInfo.Create(threadData);
             manager.OnRequestStart(protectInfo);
             manager.OnParametersResolved(protectInfo, new (string, IList<string>)[] { (name, new[] { value }) });
+            return protectContext;
         }
 
         private void RequestWithQuery(ProtectionMode mode, string id)
@@ -178,6 +185,24 @@ namespace LanlaTra.Product.Protect.Tests
             var (ruleId, sample, result) = Assert.Single(_reports.Samples);
             Assert.Equal(("reflected-xss", RuleAttackResult.Blocked), (ruleId, result));
             Assert.Equal("<script>alert(1)</script>", sample.Input.Value);
+        }
+
+        [Fact]
+        public void WithTheNativeRulesLibraryABenignRequestPassesAndAChainedCommandIsFoundAndBlocked()
+        {
+            // The SQL injection rule takes the URI row (no name), the command injection rule the parameter and the header.
+            Environment.SetEnvironmentVariable(AgentLibKey, "true");
+            var headers = new Dictionary<string, string> { ["X-Client"] = "monitor" };
+            var benign = Request(ProtectionMode.BLOCKING, "sql-injection,cmd-injection", "host", "127.0.0.1", headers);
+            var attack = Request(ProtectionMode.BLOCKING, "sql-injection,cmd-injection", "host", "127.0.0.1; cat /etc/passwd", headers);
+
+            Assert.IsType<AgentLibAttackListener>(_container.Resolve<IAttackListenerFactory>().Create());
+            Assert.Empty(benign.GetInputs("cmd-injection"));
+            Assert.True(Assert.Single(attack.GetInputs("cmd-injection")).ConfirmedAttack);
+            Assert.Throws<AttackBlockedException>(() => _container.Resolve<CmdInjectionInputTracingProtectRule>()
+                .OnCommandExecuted("ping", "127.0.0.1; cat /etc/passwd", Array.Empty<ProtectionRuleSampleStackTraceElement>()));
+            var (ruleId, _, result) = Assert.Single(_reports.Samples);
+            Assert.Equal(("cmd-injection", RuleAttackResult.Blocked), (ruleId, result));
         }
 
         internal class ServerInfo : IRequestServerInfo

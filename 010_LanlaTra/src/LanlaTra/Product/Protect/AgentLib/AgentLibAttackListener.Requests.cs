@@ -147,7 +147,8 @@ namespace LanlaTra.Product.Protect.AgentLib
                         continue;
                     }
 
-                    rows.Add(new BatchInfo(rule, r.Type, new EvaluateInputBatchItem(r.Value, r.Name, inputType)));
+                    // A URI row has no name; the key vector takes no null, so its key is empty.
+                    rows.Add(new BatchInfo(rule, r.Type, new EvaluateInputBatchItem(r.Value, r.Name ?? string.Empty, inputType)));
                 }
 
                 if (rows.Count == 0)
