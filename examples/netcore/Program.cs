@@ -60,6 +60,8 @@ namespace NetCoreExample
                 sql.Append("'");
                 var text = Watched("System.String System.Text.StringBuilder.ToString()", sql, null, () => sql.ToString());
                 var command = Watched("void System.Data.SqlClient.SqlCommand..ctor(System.String)", null, text, () => new SqlCommand(text));
+                // The command text's setter is the method the SQL injection protect hook watches.
+                Watched("void System.Data.Common.DbCommand.set_CommandText(System.String)", command, text, () => command.CommandText = text);
                 return command.CommandText;
             });
             app.MapGet("/run", (HttpContext context) =>
@@ -72,13 +74,12 @@ namespace NetCoreExample
             });
             app.MapGet("/file", (HttpContext context) =>
             {
-                var path = Path.Combine(AppContext.BaseDirectory, Query(context, "name"));
+                var path = Query(context, "name");
                 try
                 {
-                    using var stream = InstrumentationContainer.Call(
-                        "void System.IO.FileStream..ctor(System.String,System.IO.FileMode)",
-                        null, new object[] { path, FileMode.Open }, () => new FileStream(path, FileMode.Open));
-                    return "opened " + stream.Length + " bytes";
+                    // File.ReadAllText is watched by both the Assess path-traversal rule and the protect hook.
+                    var text = Watched("System.String System.IO.File.ReadAllText(System.String)", null, path, () => File.ReadAllText(path));
+                    return "read " + text.Length + " characters";
                 }
                 catch (IOException e)
                 {

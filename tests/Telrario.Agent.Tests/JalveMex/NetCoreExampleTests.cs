@@ -21,9 +21,16 @@ namespace JalveMex.Tests
     {
         public NetCoreExampleFixture()
         {
-            // The application's protect rules come from the server: command injection in blocking mode.
+            // The application's protect rules come from the server: command injection, SQL injection and
+            // path traversal in blocking mode, with the rule definition path traversal's input check needs.
             Server = new TeamServerHarness(
-                s => s["applicationSettings"]["settings"]["defend"]["protectionRules"] = new JsonArray(new JsonObject { ["id"] = "cmd-injection", ["mode"] = "BLOCKING" }),
+                s =>
+                {
+                    s["applicationSettings"]["settings"]["defend"]["protectionRules"] = new JsonArray(new[] { "cmd-injection", "sql-injection", "path-traversal" }
+                        .Select(id => (JsonNode)new JsonObject { ["id"] = id, ["mode"] = "BLOCKING" }).ToArray());
+                    s["serverFeatures"]["features"]["defend"]["ruleDefinitionList"] = new JsonArray(new JsonObject { ["name"] = "path-traversal", ["keywords"] = new JsonArray(),
+                        ["patterns"] = new JsonArray(new JsonObject { ["id"] = "dot-dot-slash", ["value"] = @"\.\.[/\\]", ["score"] = "HIGH" }) });
+                },
                 "application:\n  name: NetCoreExample\nserver:\n  name: example-server\n" +
                 "agent:\n  dotnet:\n    secret:\n      instrumentation_container_class: " + InstrumentationContainer.AssemblyQualifiedName + "\n" +
                 "  polling:\n    app_update_ms: 10000\n" +
@@ -102,6 +109,15 @@ namespace JalveMex.Tests
             Assert.Equal("ran echo", safe.Content.ReadAsStringAsync().Result);
             Assert.Equal(System.Net.HttpStatusCode.InternalServerError, attack.StatusCode);
             Assert.DoesNotContain("ran echo", attack.Content.ReadAsStringAsync().Result);
+        }
+
+        [Theory]
+        [InlineData("/sql?name=", "x' OR '1'='1")]
+        [InlineData("/file?name=", "../../../../etc/passwd")]
+        public void Sql_injection_and_path_traversal_are_blocked_in_blocking_mode(string route, string attack)
+        {
+            // The routes answer 200 on their own, also where the file is missing.
+            Assert.Equal(System.Net.HttpStatusCode.InternalServerError, _app.Client.GetAsync(route + Uri.EscapeDataString(attack)).Result.StatusCode);
         }
     }
 }
