@@ -119,5 +119,13 @@ namespace JalveMex.Tests
             // The routes answer 200 on their own, also where the file is missing.
             Assert.Equal(System.Net.HttpStatusCode.InternalServerError, _app.Client.GetAsync(route + Uri.EscapeDataString(attack)).Result.StatusCode);
         }
+
+        [Fact]
+        public void Request_xml_read_by_a_document_with_a_resolver_gives_an_xxe_finding()
+        {
+            Assert.Equal("hi", _app.Client.GetStringAsync("/xml?doc=" + Uri.EscapeDataString("<!DOCTYPE a [<!ENTITY e \"hi\">]><a>&e;</a>")).Result);
+
+            Assert.True(_app.Received("/traces", m => m.ToJsonString().Contains("\"xxe\"")), "xxe trace");
+        }
     }
 }
