@@ -153,10 +153,15 @@ namespace LanlaTra.Product.Protect.Tests
             Assert.Equal("1' OR '1'='1", sample.Input.Value);
         }
 
-        [Fact]
-        public void MonitorModeReportsAndLetsTheQueryRun()
+        /// <summary>The injection that reached the query is reported once, exploited, also at the request's end; with or without the native rules library.</summary>
+        [Theory]
+        [InlineData(false)]
+        [InlineData(true)]
+        public void MonitorModeReportsAndLetsTheQueryRun(bool agentLib)
         {
+            Environment.SetEnvironmentVariable(AgentLibKey, agentLib ? "true" : null);
             RequestWithQuery(ProtectionMode.MONITORING, "1' OR '1'='1");
+            _container.Resolve<ProtectManager>().OnRequestEnd(ProtectInfo.Create(_container.Resolve<IThreadDataContainer>().ThreadData), null);
 
             Assert.Equal(RuleAttackResult.Exploited, Assert.Single(_reports.Samples).Result);
         }

@@ -282,6 +282,7 @@ namespace LanlaTra.Product.Protect.Rules.SqlInjection
                                     injections = new List<SqlInjectionDetailsDTM>();
                                 }
                                 injections.Add(injectionDetail);
+                                input.Effective = true;
                             }
                         }
                     }
