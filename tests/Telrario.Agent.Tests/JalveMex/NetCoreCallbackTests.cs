@@ -57,9 +57,6 @@ namespace JalveMex.Tests
         {
             "TELRARIO__AGENT__DOTNET__SECRET__INSTRUMENTATION_CONTAINER_CLASS=" + InstrumentationContainer.AssemblyQualifiedName,
             "TELRARIO__ASSESS__ENABLE=true",
-            // The model walk's limits have no default.
-            "TELRARIO__AGENT__DOTNET__MODEL_BINDING__MAX_TREE_DEPTH=8", "TELRARIO__AGENT__DOTNET__MODEL_BINDING__MAX_SOURCE_COUNT=100",
-            "TELRARIO__AGENT__DOTNET__MODEL_BINDING__MAX_ERROR_COUNT=10",
             "TELRARIO_CORECLR_INSTALL_DIRECTORY=" + AppContext.BaseDirectory,
         };
 
