@@ -79,7 +79,7 @@ namespace JalveMex.Tests
             Container = builder.Build();
 
             // ComponentInitializer's and SensorsInitializer's last steps: the action map, the sensor plugins, the export.
-            _calls = new ContainerRuleCalls(Container, _threadData);
+            Calls = new ContainerRuleCalls(Container, _threadData);
             foreach (var plugin in Container.Resolve<IEnumerable<ISensorPlugin>>())
             {
                 plugin.Initialize();
@@ -91,7 +91,8 @@ namespace JalveMex.Tests
 
         private readonly AsyncLocalThreadDataContainer _threadData = new AsyncLocalThreadDataContainer();
 
-        private readonly ContainerRuleCalls _calls;
+        /// <summary>The rule actions of the start's action map, called as the event controller calls them.</summary>
+        internal ContainerRuleCalls Calls { get; }
 
         public IContainer Container { get; }
 
@@ -105,7 +106,7 @@ namespace JalveMex.Tests
         /// <summary>A request under analysis on this thread, as TelrarioMiddleware starts one.</summary>
         public RequestActivity StartRequest()
         {
-            _calls.StartRequest();
+            Calls.StartRequest();
             return _threadData.ThreadData.RequestActivity;
         }
 

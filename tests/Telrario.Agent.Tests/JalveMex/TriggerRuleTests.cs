@@ -3,24 +3,7 @@ using System.Diagnostics;
 using System.Linq;
 using System.Security.Cryptography;
 using System.Xml;
-using Autofac;
-using DalteNo;
-using DalteNo.Autofac;
-using DalteNo.Configurations;
-using DalteNo.Registries;
-using DalteNo.Utilities;
-using LanlaTra;
-using LanlaTra.Assess.Tests;
-using LanlaTra.Product.Assess;
-using LanlaTra.Product.Assess.Reporting;
-using LanlaTra.Registries;
-using LanlaTra.Startup;
-using LanlaTra.Startup.Platform;
-using JalveMex.Product.Assess;
-using JalveMex.Registries;
-using Microsoft.AspNetCore.Http;
 using Newtonsoft.Json;
-using Telrario.TeamServer.Registries;
 using Xunit;
 
 namespace JalveMex.Tests
@@ -31,39 +14,23 @@ namespace JalveMex.Tests
     /// stand-in calls a watched method.
     /// </summary>
     [Collection("environment")]
-    public class TriggerRuleTests : IDisposable
+    public class TriggerRuleTests : IClassFixture<NetCoreCallbackFixture>
     {
-        private readonly ReportedFindings _reporter = new ReportedFindings();
-        private readonly IContainer _container;
-        private readonly ContainerRuleCalls _calls;
+        private readonly NetCoreCallbackFixture _agent;
 
-        public TriggerRuleTests()
+        public TriggerRuleTests(NetCoreCallbackFixture agent)
         {
-            var threadData = new AsyncLocalThreadDataContainer();
-            var builder = new ContainerBuilder().WithTelrarioConventions();
-            builder.AddRegistry<CommonRegistry>().AddRegistry<ConfigurationRegistry>().AddRegistry<SensorsRegistry>()
-                .AddRegistry<SensorsNetCoreRegistry>().AddRegistry<SemanticSqlAnalysisRegistry>().AddRegistry<TeamServerRegistry>()
-                .AddRegistry<MediatorRegistry>().AddRegistry<AssessRegistry>().AddRegistry<TelemetryRegistry>();
-            builder.RegisterInstance(new StartupContext { ApplicationName = "shop", ApplicationRootPath = AppContext.BaseDirectory });
-            builder.Register(c => c.Resolve<SensorsEnvironmentFactory>().CreateNetCoreEnvironment()).SingleInstance();
-            builder.RegisterInstance(threadData).As<IThreadDataContainer>();
-            builder.RegisterInstance(_reporter).As<IVulnerabilityReporter>();
-            _container = builder.Build();
-            _calls = new ContainerRuleCalls(_container, threadData);
+            _agent = agent;
+            _agent.Findings.Findings.Clear();
         }
 
-        public void Dispose() => _container.Dispose();
-
-        private void Call(string signature, object returnObject, object thisObject, params object[] args) => _calls.Call(signature, returnObject, thisObject, args);
+        private void Call(string signature, object returnObject, object thisObject, params object[] args) => _agent.Calls.Call(signature, returnObject, thisObject, args);
 
         /// <summary>A new request whose query value the middleware's source processor has tainted.</summary>
         private string TaintedQueryValue(string value)
         {
-            _calls.StartRequest();
-            var request = new DefaultHttpContext().Request;
-            request.QueryString = QueryString.Create("q", value);
-            _container.Resolve<ISourceProcessor>().AddSources(request);
-            return request.Query["q"].ToString();
+            _agent.StartRequest();
+            return _agent.Tainted(value);
         }
 
         private static object LogMessageEntry(string message) =>
@@ -106,7 +73,7 @@ namespace JalveMex.Tests
                     break;
             }
 
-            Assert.Equal(new[] { ruleId }, _reporter.Findings.Select(f => f.RuleId));
+            Assert.Equal(new[] { ruleId }, _agent.Findings.Findings.Select(f => f.RuleId));
         }
 
         /// <summary>A weak algorithm is reported, a strong one is not; the weak-randomness rule reports a new Random.</summary>
@@ -130,7 +97,7 @@ namespace JalveMex.Tests
                 Call(signature, Create(strong), null, strong);
             }
 
-            Assert.Equal(new[] { ruleId }, _reporter.Findings.Select(f => f.RuleId));
+            Assert.Equal(new[] { ruleId }, _agent.Findings.Findings.Select(f => f.RuleId));
         }
     }
 }
