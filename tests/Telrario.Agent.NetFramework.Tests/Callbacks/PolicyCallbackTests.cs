@@ -213,7 +213,16 @@ namespace Telrario.Agent.NetFramework.Tests.Callbacks
 
             InstrumentationContainer.Call("void System.Web.HttpServerUtility.Transfer(System.String)", null, new object[] { "/next.aspx" }, () => true);
 
-            string Log() => string.Concat(Directory.GetFiles(logs, "*", SearchOption.AllDirectories).Select(File.ReadAllText));
+            // The agent's file target writes asynchronously; the reads share the file for writing, since under
+            // Mono a read that denies it makes the writer's open fail, and NLog drops that line.
+            string Read(string file)
+            {
+                using (var reader = new StreamReader(new FileStream(file, FileMode.Open, FileAccess.Read, FileShare.ReadWrite | FileShare.Delete)))
+                {
+                    return reader.ReadToEnd();
+                }
+            }
+            string Log() => string.Concat(Directory.GetFiles(logs, "*", SearchOption.AllDirectories).Select(Read));
             Assert.True(SpinWait.SpinUntil(() => Log().Contains("ParamArray: '[System.String]/next.aspx'"), 10000), Log());
             Assert.Contains("MethodSignature: 'void System.Web.HttpServerUtility.Transfer(System.String)'", Log());
         }
