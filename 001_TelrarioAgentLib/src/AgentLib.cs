@@ -282,7 +282,7 @@ namespace Telrario.AgentLib
         /// </summary>
         public static int InitWithOptions(bool enableLogging, string logDir, string logLevel = "WARN")
         {
-            IntPtr logDirPtr = NativeUtf8FromString(logDir);
+            IntPtr logDirPtr = logDir == null ? IntPtr.Zero : NativeUtf8FromString(logDir);
             IntPtr logLevelPtr = NativeUtf8FromString(logLevel);
 
             try
