@@ -82,7 +82,7 @@ namespace DalteNo.CommonConfig
                 // log them in alpha order to make it easier to find something
                 foreach (var logValue in logValues.OrderBy(kv => kv.Key))
                 {
-                    Logging.LogVerbose(logValue.Key + ": " + logValue.Value);
+                    Logging.LogVerbose(logValue.Key);
                 }
             }
 
