@@ -134,8 +134,8 @@ namespace DalteNo.CommonConfig
 
             // Next loop through the current config from file and compare to see if any settings were changed
             List<string> changedKeys = new List<string>();
-            // Only keys that were present before the refresh are compared; keys newly added to the
-            // file raise no change event.
+            // Keys present before the refresh are compared here; keys newly added to the file are
+            // picked up by the loop after this one.
             foreach (string key in currentSettingsCopy.Keys)
             {
                 // Get value in current in-memory dictionary for the key, before update
@@ -145,6 +145,13 @@ namespace DalteNo.CommonConfig
 
                 // If values in dictionary differ from new settings, add to list of changed keys array for later
                 if (currentValue != newValue)
+                {
+                    changedKeys.Add(key);
+                }
+            }
+            foreach (string key in _configManager.AppSettings.AllKeys)
+            {
+                if (key != null && !currentSettingsCopy.ContainsKey(key))
                 {
                     changedKeys.Add(key);
                 }
@@ -228,15 +235,16 @@ namespace DalteNo.CommonConfig
         }
 
         /// <summary>
-        /// Looks up appSettings keys directly in the map, whose keys are unified names, so only
-        /// appSettings keys that already match a unified name are added.
+        /// Reverse-looks up each appSettings key in the map and adds the unified name that maps
+        /// to it.
         /// </summary>
         public void AddConfigKeysToSet(HashSet<string> configKeys)
         {
             var settings = _configManager.AppSettings;
             foreach (var key in settings.AllKeys)
             {
-                if (DalteNo.CommonConfig.Constants.LegacyKeyMapping.Map.TryGetValue(key, out var translatedKey))
+                string translatedKey = GetNewNameForLegacyKey(key);
+                if (!string.IsNullOrEmpty(translatedKey))
                 {
                     configKeys.Add(translatedKey);
                 }
