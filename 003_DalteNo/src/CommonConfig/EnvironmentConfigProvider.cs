@@ -62,7 +62,7 @@ namespace DalteNo.CommonConfig
         /// </summary>
         public static string CreateEnvKey(string name)
         {
-            return "TELRARIO__" + name.Replace(".", "__").ToUpper();
+            return "TELRARIO__" + name.Replace(".", "__").ToUpperInvariant();
         }
 
         public void AddConfigKeysToSet(HashSet<string> configKeys)

@@ -66,7 +66,7 @@ namespace DalteNo.CommonConfig.Providers
         {
             // Dots become double underscores and the result is upper-cased, so environment names
             // never contain dots.
-            var envKey = "TELRARIO__" + name.Replace(".", "__").ToUpper();
+            var envKey = "TELRARIO__" + name.Replace(".", "__").ToUpperInvariant();
             return envKey;
         }
 

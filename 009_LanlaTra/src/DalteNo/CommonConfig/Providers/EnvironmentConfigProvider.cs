@@ -55,7 +55,7 @@ namespace DalteNo.CommonConfig.Providers
         /// </summary>
         public static string CreateEnvKey(string name)
         {
-            return $"TELRARIO__{name.Replace(".", "__").ToUpper()}";
+            return $"TELRARIO__{name.Replace(".", "__").ToUpperInvariant()}";
         }
 
         public void AddConfigKeysToSet(HashSet<string> configKeys)
