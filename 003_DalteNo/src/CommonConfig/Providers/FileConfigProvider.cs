@@ -188,7 +188,7 @@ namespace DalteNo.CommonConfig.Providers
         {
             // Without a file _values is null, so this early return keeps the lookup below from
             // throwing.
-            if (ConfigOrigin == ConfigOrigin.NotFound)
+            if (ConfigOrigin == ConfigOrigin.NotFound || _values == null)
             {
                 value = null;
                 return false;
@@ -291,9 +291,12 @@ namespace DalteNo.CommonConfig.Providers
             // Temporary hack to get changed keys
             var existing = new Dictionary<string, string>();
             // Snapshot taken before reparsing, so old and new values can be compared afterwards.
-            foreach (var key in _values.Keys)
+            if (_values != null)
             {
-                existing.Add(key, _values[key]);
+                foreach (var key in _values.Keys)
+                {
+                    existing.Add(key, _values[key]);
+                }
             }
 
             // A failed parse throws here and the retry helper calls this method again.
@@ -301,8 +304,8 @@ namespace DalteNo.CommonConfig.Providers
 
             // emit changed keys
             var changedKeys = new List<string>();
-            // Only keys present before the reload are compared; a key newly added to the file is
-            // not reported as changed, while a removed key is, since its new value is null.
+            // Keys present before the reload are compared, a removed key being reported since its
+            // new value is null; keys newly added to the file are reported afterwards.
             foreach (var key in existing.Keys)
             {
                 if (!existing.TryGetValue(key, out var val))
@@ -312,6 +315,14 @@ namespace DalteNo.CommonConfig.Providers
 
                 _values.TryGetValue(key, out var newVal);
                 if (val != newVal)
+                {
+                    changedKeys.Add(key);
+                }
+            }
+
+            foreach (var key in _values.Keys)
+            {
+                if (!existing.ContainsKey(key))
                 {
                     changedKeys.Add(key);
                 }
