@@ -146,13 +146,20 @@ namespace DalteNo.CommonConfig.Providers
 
             // Raise event for the effected keys
             var keysToUpdate = new List<string>();
-            // Only keys present before the refresh are compared, so a key newly added to the file
-            // is never reported, and a removed key reads back as null and counts as changed.
+            // Keys present before the refresh are compared, and a removed key reads back as null
+            // and counts as changed; keys newly added to the file are also reported.
             foreach (var key in before.Keys)
             {
                 before.TryGetValue(key, out string currentValue);
                 string newSetting = configManager.AppSettings[key];
                 if (currentValue != newSetting)
+                {
+                    keysToUpdate.Add(key);
+                }
+            }
+            foreach (string key in configManager.AppSettings)
+            {
+                if (!before.ContainsKey(key))
                 {
                     keysToUpdate.Add(key);
                 }
