@@ -51,9 +51,8 @@ namespace DalteNo.CommonConfig
             var changedKeys = new List<string>();
             foreach (var key in values.Keys)
             {
-                // Indexing the stored values throws KeyNotFoundException for a key absent from the
-                // current config, so updates may only carry keys that are already known.
-                if (values[key] != _sensorConfig.Values[key])
+                // A key absent from the current config is added and reported as changed.
+                if (!_sensorConfig.Values.TryGetValue(key, out string currentValue) || values[key] != currentValue)
                 {
                     _sensorConfig.Values[key] = values[key];
                     changedKeys.Add(key);

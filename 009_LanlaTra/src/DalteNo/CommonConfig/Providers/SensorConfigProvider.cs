@@ -58,9 +58,7 @@ namespace DalteNo.CommonConfig.Providers
         }
 
         /// <summary>
-        /// Every incoming key must already exist in the initial values. The indexer throws
-        /// KeyNotFoundException for an unknown key, and any keys changed before that point stay
-        /// applied with no event raised.
+        /// A key absent from the initial values is added and reported as changed.
         /// </summary>
         public void UpdateConfig(SerializableDictionary<string,string> values)
         {
@@ -68,7 +66,7 @@ namespace DalteNo.CommonConfig.Providers
 
             foreach (string key in values.Keys)
             {
-                if (values[key] != _initial.Values[key])
+                if (!_initial.Values.TryGetValue(key, out string currentValue) || values[key] != currentValue)
                 {
                     _initial.Values[key] = values[key];
                     changedKeys.Add(key);
