@@ -26,9 +26,9 @@ namespace DalteNo.Configurations.Translators
 
         private static string ToEnvironmentalVar(string namespacedKey)
         {
-            // Dots become double underscores and the result is upper-cased with the current
+            // Dots become double underscores and the result is upper-cased with the invariant
             // culture, e.g. "agent.logger.level" gives "TELRARIO__AGENT__LOGGER__LEVEL".
-            return "TELRARIO__" + namespacedKey.Replace(".", "__").ToUpper();
+            return "TELRARIO__" + namespacedKey.Replace(".", "__").ToUpperInvariant();
         }
     }
 }

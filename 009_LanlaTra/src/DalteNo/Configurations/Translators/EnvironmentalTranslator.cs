@@ -26,7 +26,7 @@ namespace DalteNo.Configurations.Translators
         {
             // Dots become double underscores and the result is upper-cased, e.g. "api.url" becomes
             // "TELRARIO__API__URL".
-            return "TELRARIO__" + commonConfigKey.Replace(".", "__").ToUpper();
+            return "TELRARIO__" + commonConfigKey.Replace(".", "__").ToUpperInvariant();
         }
     }
 }
