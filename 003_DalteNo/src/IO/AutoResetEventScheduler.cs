@@ -21,6 +21,7 @@ namespace DalteNo.IO
         private AutoResetEvent _autoResetEvent;
         private RegisteredWaitHandle _waitHandle;
         private bool _disposed;
+        private readonly object _sync = new object();
 
         /// <summary>
         /// start the scheduler with a wait period of intervalMs.
@@ -55,9 +56,12 @@ namespace DalteNo.IO
             }
             // Re-arms only while both handles exist; Dispose nulls them, which ends the chain of
             // one-shot waits.
-            if (_autoResetEvent != null && _waitHandle != null)
+            lock (_sync)
             {
-                _waitHandle = ThreadPool.RegisterWaitForSingleObject(_autoResetEvent, TimeElapsed, null, _intervalMs, true);
+                if (_autoResetEvent != null && _waitHandle != null)
+                {
+                    _waitHandle = ThreadPool.RegisterWaitForSingleObject(_autoResetEvent, TimeElapsed, null, _intervalMs, true);
+                }
             }
         }
 
@@ -92,16 +96,19 @@ namespace DalteNo.IO
                 // Set before unregistering so a callback already running returns early instead of
                 // raising the event or re-arming.
                 _isStopping = true;
-                if (_waitHandle != null)
+                lock (_sync)
                 {
-                    _waitHandle.Unregister(_autoResetEvent);
-                    _waitHandle = null;
-                }
-                if (_autoResetEvent != null)
-                {
-                    _autoResetEvent.Set();
-                    _autoResetEvent.Close();
-                    _autoResetEvent = null;
+                    if (_waitHandle != null)
+                    {
+                        _waitHandle.Unregister(_autoResetEvent);
+                        _waitHandle = null;
+                    }
+                    if (_autoResetEvent != null)
+                    {
+                        _autoResetEvent.Set();
+                        _autoResetEvent.Close();
+                        _autoResetEvent = null;
+                    }
                 }
             }
             _disposed = true;
