@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Linq;
 using System.Threading;
 
 using NLog;
@@ -50,11 +51,10 @@ namespace DalteNo.Logs
         {
             var correlationStack = CurrentCorrelationStack.Value;
             // The stack is created lazily so flows that never open a scope carry no allocation.
-            if (correlationStack == null)
-            {
-                correlationStack = new Stack<string>();
-                CurrentCorrelationStack.Value = correlationStack;
-            }
+            correlationStack = correlationStack == null
+                ? new Stack<string>()
+                : new Stack<string>(correlationStack.Reverse());
+            CurrentCorrelationStack.Value = correlationStack;
 
             correlationStack.Push(correlationId);
 
@@ -80,6 +80,8 @@ namespace DalteNo.Logs
                 return;
             }
 
+            correlationStack = new Stack<string>(correlationStack.Reverse());
+            CurrentCorrelationStack.Value = correlationStack;
             correlationStack.Pop();
 
             if (correlationStack.Count > 0)

@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Linq;
 using System.Threading;
 
 namespace DalteNo.Logs
@@ -22,11 +23,10 @@ namespace DalteNo.Logs
         {
             var correlationStack = CurrentCorrelationStack.Value;
 
-            if (correlationStack == null)
-            {
-                correlationStack = new Stack<CorrelationId>(1);
-                CurrentCorrelationStack.Value = correlationStack;
-            }
+            correlationStack = correlationStack == null
+                ? new Stack<CorrelationId>(1)
+                : new Stack<CorrelationId>(correlationStack.Reverse());
+            CurrentCorrelationStack.Value = correlationStack;
 
             correlationStack.Push(correlationId);
             CorrelationIdContext.Current = correlationId;
@@ -46,6 +46,8 @@ namespace DalteNo.Logs
             {
                 if (correlationStack.Count > 0)
                 {
+                    correlationStack = new Stack<CorrelationId>(correlationStack.Reverse());
+                    CurrentCorrelationStack.Value = correlationStack;
                     correlationStack.Pop();
 
                     if (correlationStack.Count > 0)
