@@ -113,6 +113,7 @@ namespace DalteNo.Policy
             xml.Add(new XAttribute("enterOnly", EnterOnly.ToString()));
             xml.Add(new XAttribute("inherit", Inherit.ToString()));
             xml.Add(new XAttribute("scoped", IsScoped.ToString()));
+            xml.Add(new XAttribute("enabled", Enabled.ToString()));
         }
 
         internal void AddXElements(XElement xml)
