@@ -107,12 +107,11 @@ namespace DalteNo.Policy
             }
             
             var sourceList = new List<DataPointer>();
-            // Entries are not trimmed. "P0, P1" gives " P1", which falls back to P0 with a warning
-            // and is then dropped as a duplicate, leaving [P0].
+            // Entries are trimmed, so "P0, P1" gives [P0, P1].
             string[] arguments = sourceString.Split(_commaSep);
             for(int i=0; i<arguments.Length; i++)
             {
-                var source = Create("source", arguments[i]);
+                var source = Create("source", arguments[i].Trim());
                 // don't add duplicates, keep the first one found
                 if (source != null && !sourceList.Exists(dp => dp.Type == source.Type && dp.ParameterIndex == source.ParameterIndex))
                 {
