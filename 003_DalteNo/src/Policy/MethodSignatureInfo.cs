@@ -34,8 +34,11 @@ namespace DalteNo.Policy {
 
                 if (ParameterTypes != null) {
                     for (int i = 0; i < ParameterTypes.Length; i++) {
-                        // Parameter types are appended with no separator, e.g. "string", "int"
-                        // become "(stringint)".
+                        // Parameter types are separated by commas, e.g. "string", "int"
+                        // become "(string,int)".
+                        if (i > 0) {
+                            strBuilder.Append(",");
+                        }
                         strBuilder.Append(ParameterTypes[i]);
                     }
                 }
