@@ -25,8 +25,8 @@ namespace DalteNo.Policy
         /// <summary>
         /// Each object initializer here assigns into the instances the new constructor has already
         /// created, rather than replacing them. Only the listed flags are copied.
-        /// XContentTypeHeaderMissing and HstsHeaderMissing keep their default of true whatever the
-        /// source holds. A null group or toggle on the source throws NullReferenceException.
+        /// XContentTypeHeaderMissing and HstsHeaderMissing are copied like the other header
+        /// toggles. A null group or toggle on the source throws NullReferenceException.
         /// </summary>
         internal ResponseBasedRulesPolicy Copy()
         {
@@ -49,6 +49,8 @@ namespace DalteNo.Policy
                     CspHeaderMissing = {Enabled = this.HeaderAnalysis.CspHeaderMissing.Enabled},
                     CspHeaderInsecure = {Enabled = this.HeaderAnalysis.CspHeaderInsecure.Enabled},
                     XssProtectionHeaderDisabled = {Enabled = this.HeaderAnalysis.XssProtectionHeaderDisabled.Enabled},
+                    XContentTypeHeaderMissing = {Enabled = this.HeaderAnalysis.XContentTypeHeaderMissing.Enabled},
+                    HstsHeaderMissing = {Enabled = this.HeaderAnalysis.HstsHeaderMissing.Enabled},
                 }
             };
         }
