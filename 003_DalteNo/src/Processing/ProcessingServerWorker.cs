@@ -34,8 +34,8 @@ namespace DalteNo.Processing
 
             IsProcessing = true;
             // StartNew with an async lambda returns the outer task, which completes at the first
-            // await. Waiting on _task therefore does not wait for the whole loop.
-            _task = Task.Factory.StartNew(() => ProcessingLoop(cancellationToken), cancellationToken, TaskCreationOptions.LongRunning, TaskScheduler.Default);
+            // await. Unwrap gives a task that completes only when the whole loop has finished.
+            _task = Task.Factory.StartNew(() => ProcessingLoop(cancellationToken), cancellationToken, TaskCreationOptions.LongRunning, TaskScheduler.Default).Unwrap();
             _logger.Debug(new LogMessageGenerator(() => $"Processing server has started with Task '{_task.Id}'."));
         }
 
