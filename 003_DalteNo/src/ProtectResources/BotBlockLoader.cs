@@ -37,7 +37,7 @@ namespace DalteNo.ProtectResources
         public List<BotBlockDefinition> LoadFromLocalFilePath(string localFilepath)
         {
             string resourcePath = Path.Combine(localFilepath, "bot-blocker", "bot-blockers.json");
-            string botData = _resourceLoader.Load(resourcePath);
+            string botData = _resourceLoader.Load(resourcePath, null);
 
             if (string.IsNullOrEmpty(botData))
             {

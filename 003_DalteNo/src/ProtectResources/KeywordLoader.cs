@@ -84,7 +84,7 @@ namespace DalteNo.ProtectResources
         {
             // Each rule reads localFilepath/<ruleId>/keywords.json.
             string resourcePath = Path.Combine(basePath, ruleId, "keywords.json");
-            string jsonText = _resourceLoader.Load(resourcePath);
+            string jsonText = _resourceLoader.Load(resourcePath, null);
 
             if (string.IsNullOrEmpty(jsonText))
             {
