@@ -33,7 +33,7 @@ namespace DalteNo.SensorsMessages
 
         public override int GetHashCode()
         {
-            return CombineHashcodes(this.ConnectionString.GetHashCode(), this.DbType.GetHashCode());
+            return CombineHashcodes(this.ConnectionString == null ? 0 : this.ConnectionString.GetHashCode(), this.DbType == null ? 0 : this.DbType.GetHashCode());
         }
 
         /// <summary>
