@@ -46,8 +46,8 @@ namespace DalteNo.TeamServerMessages
 			}
 
 			var that = (AppCreateResponse)obj;
-			// Throws NullReferenceException when Settings is null on this instance.
-			return Success == that.Success && CollectionUtil.IsSameList(Messages, that.Messages) && Settings.Equals(that.Settings);
+			// Settings may be null on either instance.
+			return Success == that.Success && CollectionUtil.IsSameList(Messages, that.Messages) && object.Equals(Settings, that.Settings);
 		}
 
 		public override int GetHashCode()
