@@ -9,12 +9,12 @@ namespace DalteNo.TeamServerMessages
     public enum SyslogConnectionType
     {
         /// <summary>
-        /// The DataMember names give the upper-case text that each member takes in serialized form.
+        /// The EnumMember values give the upper-case text that each member takes in serialized form.
         /// </summary>
-        [DataMember(Name = "UNENCRYPTED")]
+        [EnumMember(Value = "UNENCRYPTED")]
         Unencrypted,
 
-        [DataMember(Name = "ENCRYPTED")]
+        [EnumMember(Value = "ENCRYPTED")]
         Encrypted
     }
 }
