@@ -9,28 +9,28 @@ namespace DalteNo.TeamServerMessages
     [DataContract(Name = "syslogSeverity")]
     public enum SyslogSeverity
     {
-        [DataMember(Name = "EMERGENCY")]
+        [EnumMember(Value = "EMERGENCY")]
         Emergency,
 
-        [DataMember(Name = "ALERT")]
+        [EnumMember(Value = "ALERT")]
         Alert,
 
-        [DataMember(Name = "CRITICAL")]
+        [EnumMember(Value = "CRITICAL")]
         Critical,
 
-        [DataMember(Name = "ERROR")]
+        [EnumMember(Value = "ERROR")]
         Error,
 
-        [DataMember(Name = "WARNING")]
+        [EnumMember(Value = "WARNING")]
         Warning,
 
-        [DataMember(Name = "NOTICE")]
+        [EnumMember(Value = "NOTICE")]
         Notice,
 
-        [DataMember(Name = "INFORMATIONAL")]
+        [EnumMember(Value = "INFORMATIONAL")]
         Informational,
 
-        [DataMember(Name = "DEBUG")]
+        [EnumMember(Value = "DEBUG")]
         Debug
     }
 }
