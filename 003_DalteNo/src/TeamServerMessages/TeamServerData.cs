@@ -219,13 +219,27 @@ namespace DalteNo.TeamServerMessages
 
         public void ReadXml(System.Xml.XmlReader reader)
         {
-            while (reader.Read())
+            if (reader.IsEmptyElement)
+            {
+                reader.Read();
+                return;
+            }
+
+            reader.ReadStartElement();
+            reader.MoveToContent();
+            while (reader.NodeType != XmlNodeType.EndElement && reader.NodeType != XmlNodeType.None)
             {
                 if (reader.NodeType == XmlNodeType.Element)
                 {
                     this.AddProperty(reader.Name, reader.ReadElementContentAsString());
                 }
+                else
+                {
+                    reader.Read();
+                }
+                reader.MoveToContent();
             }
+            reader.ReadEndElement();
         }
 
         /// <summary>
