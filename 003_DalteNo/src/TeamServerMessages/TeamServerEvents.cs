@@ -279,9 +279,15 @@ namespace DalteNo.TeamServerMessages
         public void ReadXml(System.Xml.XmlReader reader)
         {
             Properties = new Dictionary<string, string>();
+            bool isEmpty = reader.IsEmptyElement;
+            reader.ReadStartElement();
+            if (isEmpty)
+            {
+                return;
+            }
             // Each pass reads one <p><k>key</k><v>value</v></p> group into the dictionary. A key
             // that repeats makes Dictionary.Add throw, so the input must hold unique keys.
-            while (reader.Read())
+            while (reader.IsStartElement("p"))
             {
                 reader.ReadStartElement("p");
 
@@ -297,6 +303,7 @@ namespace DalteNo.TeamServerMessages
 
                 reader.ReadEndElement();
             }
+            reader.ReadEndElement();
         }
 
         public void WriteXml(System.Xml.XmlWriter writer)
