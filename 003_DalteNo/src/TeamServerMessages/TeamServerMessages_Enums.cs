@@ -41,9 +41,9 @@ namespace DalteNo.TeamServerMessages.Protect
 	[DataContract(Name = "syslogConnectionType")]
 	public enum SyslogConnectionType
 	{
-		[DataMember(Name = "UNENCRYPTED")]
+		[EnumMember(Value = "UNENCRYPTED")]
 		Unencrypted,
-		[DataMember(Name = "ENCRYPTED")]
+		[EnumMember(Value = "ENCRYPTED")]
 		Encrypted
 	}
 }
