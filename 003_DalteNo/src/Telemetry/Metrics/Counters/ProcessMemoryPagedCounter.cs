@@ -16,6 +16,13 @@ namespace DalteNo.Telemetry.Metrics.Counters
 		/// </summary>
 		private static readonly Lazy<Process> CurrentProcess = new Lazy<Process>(Process.GetCurrentProcess);
 
+		private static Process RefreshedProcess()
+		{
+			var process = CurrentProcess.Value;
+			process.Refresh();
+			return process;
+		}
+
 		#region Overrides of BaseMetricCounter
 
 		/// <summary>
@@ -24,10 +31,10 @@ namespace DalteNo.Telemetry.Metrics.Counters
 		public override string Name => "Process.Memory.Paged.Bytes";
 
 		public override Task<MetricResult> GetCurrentValue(CancellationToken cancellationToken = default) =>
-			Task.FromResult(MetricResult.Success(CurrentProcess.Value.PagedMemorySize64));
+			Task.FromResult(MetricResult.Success(RefreshedProcess().PagedMemorySize64));
 
 		public override Task<MetricResult> GetMaximumValue(CancellationToken cancellationToken = default) =>
-			Task.FromResult(MetricResult.Success(CurrentProcess.Value.PeakPagedMemorySize64));
+			Task.FromResult(MetricResult.Success(RefreshedProcess().PeakPagedMemorySize64));
 
 		#endregion Overrides of BaseMetricCounter
 	}

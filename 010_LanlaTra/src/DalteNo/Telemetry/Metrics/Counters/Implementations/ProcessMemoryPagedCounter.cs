@@ -9,8 +9,7 @@ namespace DalteNo.Telemetry.Metrics.Counters.Implementations
     public class ProcessMemoryPagedCounter : BaseMetricCounter
     {
         /// <summary>
-        /// The Process object is created once per class; it is not refreshed here, so the values
-        /// read depend on the cached snapshot.
+        /// The Process object is created once per class and refreshed before each read.
         /// </summary>
         private static readonly Lazy<Process> CurrentProcess = new Lazy<Process>(Process.GetCurrentProcess);
 
@@ -19,11 +18,13 @@ namespace DalteNo.Telemetry.Metrics.Counters.Implementations
         public override Task<MetricResult> GetCurrentValue(CancellationToken cancellationToken = default)
         {
             // Paged memory in bytes; the maximum value reports the peak seen by the process.
+            CurrentProcess.Value.Refresh();
             return Task.FromResult(MetricResult.Success(CurrentProcess.Value.PagedMemorySize64));
         }
         
         public override Task<MetricResult> GetMaximumValue(CancellationToken cancellationToken = default)
         {
+            CurrentProcess.Value.Refresh();
             return Task.FromResult(MetricResult.Success(CurrentProcess.Value.PeakPagedMemorySize64));
         }
     }
