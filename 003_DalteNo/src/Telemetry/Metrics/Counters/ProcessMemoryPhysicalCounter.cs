@@ -17,15 +17,22 @@ namespace DalteNo.Telemetry.Metrics.Counters
 		/// </summary>
 		private static readonly Lazy<Process> CurrentProcess = new Lazy<Process>(Process.GetCurrentProcess);
 
+		private static Process RefreshedProcess()
+		{
+			var process = CurrentProcess.Value;
+			process.Refresh();
+			return process;
+		}
+
 		#region Overrides of BaseMetricCounter
 
 		public override string Name => "Process.Memory.Physical.Bytes";
 
 		public override Task<MetricResult> GetCurrentValue(CancellationToken cancellationToken = default) =>
-			Task.FromResult(MetricResult.Success(CurrentProcess.Value.WorkingSet64));
+			Task.FromResult(MetricResult.Success(RefreshedProcess().WorkingSet64));
 
 		public override Task<MetricResult> GetMaximumValue(CancellationToken cancellationToken = default) =>
-			Task.FromResult(MetricResult.Success(CurrentProcess.Value.PeakWorkingSet64));
+			Task.FromResult(MetricResult.Success(RefreshedProcess().PeakWorkingSet64));
 
 		#endregion Overrides of BaseMetricCounter
 	}

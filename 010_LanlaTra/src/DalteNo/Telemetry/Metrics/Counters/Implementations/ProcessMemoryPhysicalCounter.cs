@@ -18,11 +18,13 @@ namespace DalteNo.Telemetry.Metrics.Counters.Implementations
         public override Task<MetricResult> GetCurrentValue(CancellationToken cancellationToken = default)
         {
             // Working set in bytes; the maximum value reports the peak working set.
+            CurrentProcess.Value.Refresh();
             return Task.FromResult(MetricResult.Success(CurrentProcess.Value.WorkingSet64));
         }
         
         public override Task<MetricResult> GetMaximumValue(CancellationToken cancellationToken = default)
         {
+            CurrentProcess.Value.Refresh();
             return Task.FromResult(MetricResult.Success(CurrentProcess.Value.PeakWorkingSet64));
         }
     }
