@@ -116,7 +116,8 @@ namespace DalteNo.Utilities.AhoCorasick
 			var word = node.Word;
 			// Tries the node's proper suffixes from longest to shortest and keeps the first that
 			// is a path from the root. Example: for "abc" it tries "bc", then "c". A link that is
-			// already set is never replaced.
+			// already set is recomputed on each call.
+			node.Fail = null;
 			for (var i = 1; i < word.Length && node.Fail == null; i++)
 				node.Fail = Trie.ExploreFailLink(word.Substring(i));
 			foreach (var child in node.Next.Values)
