@@ -264,7 +264,7 @@ namespace DalteNo.Utilities
             var start = 0;
             var startNext = 0;
             var matches = new List<int>();
-            while (start != -1)
+            while (start != -1 && searchString != string.Empty)
             {
                 start = toBeSearched.IndexOf(searchString, startNext);
                 if (start != -1)

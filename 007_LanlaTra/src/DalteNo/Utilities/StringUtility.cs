@@ -93,7 +93,7 @@ namespace DalteNo.Utilities
             // Matches do not overlap: the next search starts after the found text, e.g. "aa" in
             // "aaaa" gives 0 and 2.
             for (int nextIndex, searchStartIndex = startIndex;
-                 searchStartIndex <= maxIndex;
+                 searchStartIndex <= maxIndex && searchString != string.Empty;
                  searchStartIndex = nextIndex + searchString.Length)
             {
                 // Matches may start at or before maxIndex and extend beyond it; the ordinal search
