@@ -12,9 +12,9 @@ namespace DalteNo.Utilities
     private static Regex guidRegex = new Regex(GUID_PATTERN, RegexOptions.Compiled);
     private static Regex guidRegex2 = new Regex(GUID_PATTERN2, RegexOptions.Compiled);
 
-    // /(\d+)/
-    private const string REST_PATTERN = @"/(\d+)/";
-    private const string ID_TOKEN = "/{n}/";
+    // /(\d+)(?=/)
+    private const string REST_PATTERN = @"/(\d+)(?=/)";
+    private const string ID_TOKEN = "/{n}";
 
     // /(\d+)(\z)
     private const string REST_PATTERN_END = @"/(\d+)(\z)";

@@ -5,11 +5,11 @@ namespace DalteNo.Utilities
     public static class UrlUtil
     {
         /// <summary>
-        /// The trailing slash is consumed by a match, so in "/1/2/" only "1" is replaced here; the
-        /// "2" is then left for the terminal pattern only if it ends the string.
+        /// The trailing slash is only looked ahead at, not consumed, so in "/1/2/" both "1" and
+        /// "2" are replaced here.
         /// </summary>
-        private const string NumericSegmentPattern = @"/(\d+)/";
-        private const string NumericSegmentReplacement = "/{n}/";
+        private const string NumericSegmentPattern = @"/(\d+)(?=/)";
+        private const string NumericSegmentReplacement = "/{n}";
         private const string NumericTerminalPattern = @"/(\d+)(\z)";
         private const string NumericTerminalReplacement = "/{n}";
         private const string SessionIdPattern = @"(s|S)\([a-z0-9]{24}\)";
