@@ -9,15 +9,15 @@ namespace GalveLor
         /// replaced.
         /// </summary>
         private static Regex _connStringRegex = new Regex("connectionString(\\s?)+=(\\s?)+(\"?).+?\"", RegexOptions.IgnoreCase | RegexOptions.Compiled);
-        public static Regex _passwordRegex = new Regex("(password|pwd)(\\s?)+=(\\s?)+(\"?).+?(\"|\\W|;)", RegexOptions.IgnoreCase | RegexOptions.Compiled);
+        public static Regex _passwordRegex = new Regex("(password|pwd)(\\s?)+=(\\s?)+(\"?).+?(\"|;|(?=\\r|\\n)|$)", RegexOptions.IgnoreCase | RegexOptions.Compiled);
 
         /// <summary>
         /// Used to prevent leakage of the Connection String and password to the TeamServer
         /// </summary>
         public static string RemoveSensitiveData(string snippet) {
             snippet = _connStringRegex.Replace(snippet, "connectionString=\"******\"");
-            // Both "password" and "pwd" are rewritten as "password=", and the ending quote,
-            // non-word character or semicolon is consumed.
+            // Both "password" and "pwd" are rewritten as "password=", and the ending quote or
+            // semicolon is consumed; without one the match runs to the line end.
             snippet = _passwordRegex.Replace(snippet, "password=\"******\"");
             return snippet;
         }

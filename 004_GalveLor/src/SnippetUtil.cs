@@ -6,10 +6,10 @@ namespace GalveLor
     public static class SnippetUtil
     {
         /// <summary>
-        /// Public so other code can mask passwords too; the match ends at the first quote, non-word
-        /// character or semicolon after at least one value character.
+        /// Public so other code can mask passwords too; the match ends at the first quote,
+        /// semicolon or line end after at least one value character.
         /// </summary>
-        public static Regex PasswordRegex = new Regex(@"(password|pwd)(\s?)+=(\s?)+(""?).+?(""|\W|;)", RegexOptions.IgnoreCase | RegexOptions.Compiled);
+        public static Regex PasswordRegex = new Regex(@"(password|pwd)(\s?)+=(\s?)+(""?).+?(""|;|(?=\r|\n)|$)", RegexOptions.IgnoreCase | RegexOptions.Compiled);
 
         private static readonly Regex connectionStringRegex = new Regex(@"connectionString(\s?)+=(\s?)+(""?).+?""", RegexOptions.IgnoreCase | RegexOptions.Compiled);
         private static readonly char[] snippetDelimeterChars = { '\n' };

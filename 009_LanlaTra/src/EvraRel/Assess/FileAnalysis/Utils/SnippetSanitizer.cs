@@ -7,9 +7,9 @@ namespace EvraRel.Assess.FileAnalysis.Utils
     {
         /// <summary>
         /// Matches password or pwd, optional spaces, '=', an optional quote, and then the shortest
-        /// text up to a quote, a non-word character or ';'.
+        /// text up to a quote, ';' or the line end.
         /// </summary>
-        public static readonly Regex PasswordRegex = new Regex(@"(password|pwd)(\s?)+=(\s?)+(""?).+?(""|\W|;)",
+        public static readonly Regex PasswordRegex = new Regex(@"(password|pwd)(\s?)+=(\s?)+(""?).+?(""|;|(?=\r|\n)|$)",
             RegexOptions.IgnoreCase | RegexOptions.Compiled);
 
         private static readonly Regex connectionStringRegex = new Regex(@"connectionString(\s?)+=(\s?)+(""?).+?""",

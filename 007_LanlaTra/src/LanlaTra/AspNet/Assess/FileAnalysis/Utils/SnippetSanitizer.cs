@@ -7,10 +7,10 @@ namespace LanlaTra.AspNet.Assess.FileAnalysis.Utils
 		#region Members
 
 		/// <summary>
-		/// The lazy value ends at the first quote, non-word character or semicolon, so pwd = "abc"
+		/// The lazy value ends at the first quote, semicolon or line end, so pwd = "abc"
 		/// becomes password="******".
 		/// </summary>
-		public static readonly Regex PasswordRegex = new Regex(@"(password|pwd)(\s?)+=(\s?)+(""?).+?(""|\W|;)", RegexOptions.Compiled | RegexOptions.IgnoreCase);
+		public static readonly Regex PasswordRegex = new Regex(@"(password|pwd)(\s?)+=(\s?)+(""?).+?(""|;|(?=\r|\n)|$)", RegexOptions.Compiled | RegexOptions.IgnoreCase);
 
 		private static readonly Regex ConnStringRegex = new Regex(@"connectionString(\s?)+=(\s?)+(""?).+?""", RegexOptions.Compiled | RegexOptions.IgnoreCase);
 

@@ -5,7 +5,7 @@ namespace LanlaTra.AspNet.Product.Assess.FileAnalysis.Utils
     public class SnippetSanitizer : ISnippetSanitizer
     {
         public static readonly Regex PasswordRegex =
-            new Regex(@"(password|pwd)(\s?)+=(\s?)+(""?).+?(""|\W|;)",
+            new Regex(@"(password|pwd)(\s?)+=(\s?)+(""?).+?(""|;|(?=\r|\n)|$)",
                 RegexOptions.IgnoreCase | RegexOptions.Compiled);
 
         private static readonly Regex ConnStringRegex =
