@@ -37,6 +37,10 @@ namespace GalveLor.WebConfig.Rules
         public override void EvaluateWithOnlyXml(WebConfigWrapper webConfigWrapper, List<FindingDTM> result)
         {
             var httpRuntimeNode = webConfigWrapper.GetNodeForSection(SectionName.HttpRuntime);
+            if (httpRuntimeNode == null)
+            {
+                return;
+            }
             var sendCacheControlHeaderAttr = httpRuntimeNode.Attributes["sendCacheControlHeader"];
             // An attribute that is absent leaves the default in force, so only an explicit "false"
             // is flagged.

@@ -37,6 +37,10 @@ namespace GalveLor.WebConfig.Rules
         public override void EvaluateWithOnlyXml(WebConfigWrapper webConfigWrapper, List<FindingDTM> result)
         {
             var httpRuntimeNode = webConfigWrapper.GetNodeForSection(SectionName.HttpRuntime);
+            if (httpRuntimeNode == null)
+            {
+                return;
+            }
             var enableHeaderCheckingAttributeNode = httpRuntimeNode.Attributes["enableHeaderChecking"];
             // An absent attribute leaves the default in force, so there is nothing to report.
             if (enableHeaderCheckingAttributeNode != null)

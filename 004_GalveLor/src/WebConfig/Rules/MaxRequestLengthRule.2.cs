@@ -37,6 +37,10 @@ namespace GalveLor.WebConfig.Rules
         public override void EvaluateWithOnlyXml(WebConfigWrapper webConfigWrapper, List<FindingDTM> result)
         {
             var httpRuntimeNode = webConfigWrapper.GetNodeForSection(SectionName.HttpRuntime);
+            if (httpRuntimeNode == null)
+            {
+                return;
+            }
             var maxRequestLengthAttr = httpRuntimeNode.Attributes["maxRequestLength"];
             int intValue;
             if (maxRequestLengthAttr != null)

@@ -62,6 +62,10 @@ namespace GalveLor.WebConfig.Rules
             if (webConfigWrapper.FrameworkVersion.Major >= 4)
             {
                 var httpRuntimeNode = webConfigWrapper.GetNodeForSection(SectionName.HttpRuntime);
+                if (httpRuntimeNode == null)
+                {
+                    return;
+                }
                 var requestValidationModeAttr = httpRuntimeNode.Attributes["requestValidationMode"];
                 // Here the mode must appear explicitly as the exact text "2.0". An absent
                 // attribute skips the check on framework 4 and later.

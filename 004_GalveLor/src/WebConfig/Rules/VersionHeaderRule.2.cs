@@ -35,6 +35,10 @@ namespace GalveLor.WebConfig.Rules
         public override void EvaluateWithOnlyXml(WebConfigWrapper webConfigWrapper, List<FindingDTM> result)
         {
             XmlNode httpRuntimeNode = webConfigWrapper.GetNodeForSection(SectionName.HttpRuntime);
+            if (httpRuntimeNode == null)
+            {
+                return;
+            }
 
             XmlAttribute enableVersionHeader = httpRuntimeNode.Attributes["enableVersionHeader"];
             // Only an explicit lowercase "true" is reported; an absent attribute raises nothing.
