@@ -37,6 +37,10 @@ namespace GalveLor.WebConfig.Rules
         public override void EvaluateWithOnlyXml(WebConfigWrapper webConfigWrapper, List<FindingDTM> result)
         {
             var pagesNode = webConfigWrapper.GetNodeForSection(SectionName.Pages);
+            if (pagesNode == null)
+            {
+                return;
+            }
             var enableEventValidationAttr = pagesNode.Attributes["enableEventValidation"];
             // The comparison is case-sensitive; only the exact text "false" raises a finding.
             if (enableEventValidationAttr != null && enableEventValidationAttr.Value == "false")

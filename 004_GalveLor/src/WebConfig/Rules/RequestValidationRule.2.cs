@@ -78,6 +78,10 @@ namespace GalveLor.WebConfig.Rules
             if (shouldCheckRequestValidation)
             {
                 var pagesNode = webConfigWrapper.GetNodeForSection(SectionName.Pages);
+                if (pagesNode == null)
+                {
+                    return;
+                }
                 var validateRequestAttr = pagesNode.Attributes["validateRequest"];
                 if (validateRequestAttr != null && validateRequestAttr.Value == "false")
                 {
