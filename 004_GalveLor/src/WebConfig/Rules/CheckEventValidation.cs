@@ -34,6 +34,10 @@ namespace GalveLor.WebConfig.Rules
         public override void EvaluateWithOnlyXml(WebConfigWrapper webConfigWrapper, List<FindingDTM> result)
         {
             var node = webConfigWrapper.GetNodeForSection(SectionName.Pages);
+            if (node == null)
+            {
+                return;
+            }
             var attrNode = node.Attributes["enableEventValidation"];
             if (attrNode != null)
             {
