@@ -25,10 +25,8 @@ namespace GalveLor.WebConfig.Rules
                 return;
             }
 
-            // Only the first matching binding element is examined; later custom bindings are not
-            // checked.
-            XmlNode customBinding = webConfigWrapper.SelectNodeForPath(CustomBindingXPath);
-            if (customBinding != null)
+            // Every binding element alongside the first matching one is examined.
+            foreach (XmlNode customBinding in GetCustomBindings(webConfigWrapper))
             {
                 // The service and client checks are independent, so one binding can yield two
                 // findings.
@@ -86,10 +84,24 @@ namespace GalveLor.WebConfig.Rules
             return !isDetectReplays;
         }
 
+        private static List<XmlNode> GetCustomBindings(WebConfigWrapper webConfigWrapper)
+        {
+            var bindings = new List<XmlNode>();
+            XmlNode first = webConfigWrapper.SelectNodeForPath(CustomBindingXPath);
+            for (XmlNode node = first; node != null; node = node.NextSibling)
+            {
+                if (node.NodeType == XmlNodeType.Element && node.Name == first.Name)
+                {
+                    bindings.Add(node);
+                }
+            }
+
+            return bindings;
+        }
+
         public override void EvaluateWithOnlyXml(WebConfigWrapper webConfigWrapper, List<FindingDTM> result)
         {
-            XmlNode customBinding = webConfigWrapper.SelectNodeForPath(CustomBindingXPath);
-            if (customBinding != null)
+            foreach (XmlNode customBinding in GetCustomBindings(webConfigWrapper))
             {
                 if (CheckServiceCustomBindingForReplayDetection(customBinding))
                 {
