@@ -62,19 +62,22 @@ namespace GalveLor.WebConfig.Rules
                 return;
             }
 
-            if (IsServerVulnerable(bindingNode))
+            foreach (XmlNode customBinding in bindingNode.ParentNode.SelectNodes("binding"))
             {
-                var snippetLocal = webConfigWrapper.CreateSnippet(serviceModel.Bindings.SectionInformation.GetRawXml());
-                var rootFindingLocal = CreateFinding("wcf-detect-replays", webConfigWrapper, snippetLocal);
-                result.Add(rootFindingLocal);
-            }
+                if (IsServerVulnerable(customBinding))
+                {
+                    var snippetLocal = webConfigWrapper.CreateSnippet(serviceModel.Bindings.SectionInformation.GetRawXml());
+                    var rootFindingLocal = CreateFinding("wcf-detect-replays", webConfigWrapper, snippetLocal);
+                    result.Add(rootFindingLocal);
+                }
 
-            if (IsClientVulnerable(bindingNode))
-            {
-                var originalSnippetClient = webConfigWrapper.CreateSnippet(serviceModel.Bindings.SectionInformation.GetRawXml());
-                var rootFindingClient = CreateFinding("wcf-detect-replays", webConfigWrapper, originalSnippetClient);
+                if (IsClientVulnerable(customBinding))
+                {
+                    var originalSnippetClient = webConfigWrapper.CreateSnippet(serviceModel.Bindings.SectionInformation.GetRawXml());
+                    var rootFindingClient = CreateFinding("wcf-detect-replays", webConfigWrapper, originalSnippetClient);
 
-                result.Add(rootFindingClient);
+                    result.Add(rootFindingClient);
+                }
             }
         }
 
@@ -127,19 +130,22 @@ namespace GalveLor.WebConfig.Rules
                 return;
             }
 
-            if (IsServerVulnerable(bindingNode))
+            foreach (XmlNode customBinding in bindingNode.ParentNode.SelectNodes("binding"))
             {
-                var snippetLocal = webConfigWrapper.CreateSnippet(bindingNode.InnerXml);
-                var rootFinding = CreateFinding("wcf-detect-replays", webConfigWrapper, snippetLocal);
-                result.Add(rootFinding);
-            }
+                if (IsServerVulnerable(customBinding))
+                {
+                    var snippetLocal = webConfigWrapper.CreateSnippet(customBinding.InnerXml);
+                    var rootFinding = CreateFinding("wcf-detect-replays", webConfigWrapper, snippetLocal);
+                    result.Add(rootFinding);
+                }
 
-            if (IsClientVulnerable(bindingNode))
-            {
-                var originalSnippetClient = webConfigWrapper.CreateSnippet(bindingNode.InnerXml);
-                var rootFindingClient = CreateFinding("wcf-detect-replays", webConfigWrapper, originalSnippetClient);
+                if (IsClientVulnerable(customBinding))
+                {
+                    var originalSnippetClient = webConfigWrapper.CreateSnippet(customBinding.InnerXml);
+                    var rootFindingClient = CreateFinding("wcf-detect-replays", webConfigWrapper, originalSnippetClient);
 
-                result.Add(rootFindingClient);
+                    result.Add(rootFindingClient);
+                }
             }
         }
         #endregion Methods
