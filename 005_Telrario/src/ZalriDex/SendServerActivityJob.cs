@@ -75,8 +75,8 @@ namespace ZalriDex
                 var newConfig = JsonUtil.DeserializeObject<ServerFeatureConfig>(response.ResponseBody);
 
                 // Compares with the previous feature config before replacing it; a null one from
-                // failed startup would throw here.
-                if (ServerFeaturesHelper.DoesServerChangeRequireAppRestart(serverInfo.FeatureConfig.Features, newConfig.Features))
+                // failed startup skips the comparison.
+                if (serverInfo.FeatureConfig != null && ServerFeaturesHelper.DoesServerChangeRequireAppRestart(serverInfo.FeatureConfig.Features, newConfig.Features))
                 {
                     Logging.LogWarning("Received new settings from server that require application restart.  Please restart your Azure App Service Web App to use the new settings.");
                 }

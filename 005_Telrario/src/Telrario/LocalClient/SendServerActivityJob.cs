@@ -76,7 +76,7 @@ namespace Telrario.LocalClient
                 ServerFeatureConfig newFeatureConfig = JsonUtil.DeserializeObject<ServerFeatureConfig>(response.ResponseBody);
 
                 // if enabled status changed, log a WARN so that we notice it in the console logs.
-                if (ServerFeaturesHelper.DoesServerChangeRequireAppRestart(serverInfo.FeatureConfig.Features, newFeatureConfig.Features))
+                if (serverInfo.FeatureConfig != null && ServerFeaturesHelper.DoesServerChangeRequireAppRestart(serverInfo.FeatureConfig.Features, newFeatureConfig.Features))
                 {
                     Logging.LogWarning("Received new settings from server that require application restart.  Please restart your Azure App Service Web App to use the new settings.");
                 }
