@@ -73,7 +73,6 @@ namespace LanlaTra.ApplicationActivity
             if (_enabled == false)
             {
                 // if disabled dont execute this job
-                jobContext.SuppressFurtherExecution();
                 return Task.CompletedTask;
             }
 

@@ -67,12 +67,11 @@ namespace LanlaTra.Product.SCA
 		/// <inheritdoc />
 		public Task Process(CancellationToken cancellationToken, BackgroundJobContext jobContext)
 		{
-			// If this product is not enabled, suppress and return.
+			// If this product is not enabled, skip this run.
 			if (!_enabled)
 			{
-				// Once disabled at run time, the job stops being scheduled; a later config change
-				// flips the flag but does not bring the job back.
-				jobContext.SuppressFurtherExecution();
+				// While disabled the job keeps running and skips; a later config change flips the
+				// flag and the next run reports.
 				return Task.CompletedTask;
 			}
 

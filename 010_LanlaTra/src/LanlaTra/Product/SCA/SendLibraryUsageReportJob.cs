@@ -73,9 +73,8 @@ namespace LanlaTra.Product.SCA
         {
             if (!_enabled)
             {
-                // Once disabled the job stops running, so re-enabling via config only sets the
-                // flag and does not restart it here.
-                jobContext.SuppressFurtherExecution();
+                // While disabled the job keeps running and skips; re-enabling via config sets the
+                // flag and the next run reports.
                 return Task.CompletedTask;
             }
             var timeSinceLastReport = System.DateTime.Now - _timeLastReportSent;
