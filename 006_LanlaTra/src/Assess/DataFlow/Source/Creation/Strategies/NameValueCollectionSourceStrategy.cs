@@ -61,7 +61,7 @@ namespace LanlaTra.Assess.DataFlow.Source.Creation.Strategies
                 // A cookie key equal to its interned instance is treated as a shared literal and
                 // skipped, so the tag is not attached to a string every other user of that literal
                 // holds.
-                if (rule.SourceType == InputOriginSourceType.CookieValue && string.IsInterned(key) == key)
+                if (rule.SourceType == InputOriginSourceType.CookieValue && ReferenceEquals(string.IsInterned(key), key))
                 {
                     continue;
                 }

@@ -118,10 +118,9 @@ namespace LanlaTra.Product.Assess.DataFlow.Source.Creation.Strategies
                     continue;
                 }
 
-                // For headers, a key equal to its interned copy is skipped, so keys whose string
-                // is already interned are not sourced; this is tested by reference to the intern
-                // pool entry.
-                if (rule.SourceType == InputOriginSourceType.HEADER && string.IsInterned(key) == key)
+                // For headers, a key that is itself the interned instance is skipped; this is
+                // tested by reference to the intern pool entry.
+                if (rule.SourceType == InputOriginSourceType.HEADER && ReferenceEquals(string.IsInterned(key), key))
                 {
                     continue;
                 }

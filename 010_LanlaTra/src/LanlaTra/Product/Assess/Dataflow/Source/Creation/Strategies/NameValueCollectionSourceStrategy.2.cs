@@ -100,7 +100,7 @@ namespace LanlaTra.Product.Assess.DataFlow.Source.Creation.Strategies
                 // instance of their text, and, when the flag is set, keys the SafeServerKeys
                 // pattern matches exactly.
                 if (string.IsNullOrEmpty(key) ||
-                    rule.SourceType == InputOriginSourceType.HEADER && string.IsInterned(key) == key ||
+                    rule.SourceType == InputOriginSourceType.HEADER && ReferenceEquals(string.IsInterned(key), key) ||
                     _ignoreSafeServerKeys && SafeServerKeys.IsMatch(key)
                     ) continue;
                 AssessEvent s = _eventBuilder.BuildForStringTarget(rule, key, ref context);

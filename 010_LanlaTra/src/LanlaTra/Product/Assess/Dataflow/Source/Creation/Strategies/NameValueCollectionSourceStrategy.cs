@@ -86,7 +86,7 @@ namespace LanlaTra.Product.Assess.Dataflow.Source.Creation.Strategies
 				// For header rules, interned keys are skipped: string.IsInterned returns the same
 				// reference only when this key object is the interned instance.
 				if (!string.IsNullOrEmpty(key)
-					&& ((rule.SourceType != InputOriginSourceType.HEADER) || string.IsInterned(key) != key)
+					&& ((rule.SourceType != InputOriginSourceType.HEADER) || !ReferenceEquals(string.IsInterned(key), key))
 					&& (!_ignoreSafeServerKeys || !SafeServerKeys.IsMatch(key)))
 				{
 					var keyEvent = _eventBuilder.BuildForStringTarget(rule, key, ref context);
