@@ -73,7 +73,7 @@ public class RangeSubsetTagCommand : ITagCommand
             case ArraySegment<char> acs:
                 return acs.Count;
             case ArraySegment<byte> abs:
-                return Encoding.UTF8.GetString(abs.Array!).Length;
+                return Encoding.UTF8.GetString(abs.Array!, abs.Offset, abs.Count).Length;
         }
 
         return 0;
