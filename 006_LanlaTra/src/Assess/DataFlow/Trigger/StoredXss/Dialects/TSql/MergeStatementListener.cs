@@ -51,8 +51,8 @@ namespace LanlaTra.Assess.DataFlow.Trigger.StoredXss.Dialects.TSql
 		public override void EnterMerge_statement(TSqlParser.Merge_statementContext context)
 		{
 			var fullTableName = context.ddl_object().full_table_name();
-			var tableName = TSqlNormalizationHelper.GetIdText(fullTableName.table);
-			var tableSchema = TSqlNormalizationHelper.GetIdText(fullTableName.schema);
+			var tableName = fullTableName is null ? null : TSqlNormalizationHelper.GetIdText(fullTableName.table);
+			var tableSchema = fullTableName is null ? null : TSqlNormalizationHelper.GetIdText(fullTableName.schema);
 
 			// With no target table name nothing is pushed, so this MERGE yields no construct.
 			if (tableName is not null)

@@ -56,8 +56,8 @@ public class MergeStatementListener : TSqlParserBaseListener, IStoredXssSqlListe
     public override void EnterMerge_statement(TSqlParser.Merge_statementContext context)
     {
         var tbl = context.ddl_object().full_table_name();
-        var tableName = TSqlNormalizationHelper.GetIdText(tbl.table);
-        var tableSchema = TSqlNormalizationHelper.GetIdText(tbl.schema);
+        var tableName = TSqlNormalizationHelper.GetIdText(tbl?.table);
+        var tableSchema = TSqlNormalizationHelper.GetIdText(tbl?.schema);
         if (tableName is not null)
             _context.Push(new MergeStatementContext(tableName, tableSchema));
 

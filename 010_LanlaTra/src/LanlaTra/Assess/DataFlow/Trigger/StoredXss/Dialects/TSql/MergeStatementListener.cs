@@ -25,8 +25,8 @@ namespace LanlaTra.Assess.DataFlow.Trigger.StoredXss.Dialects.TSql
             // statement yields no construct.
             var target = context.ddl_object().full_table_name();
 
-            var targetTable = target.table.GetIdText();
-            var targetSchema = target.schema.GetIdText();
+            var targetTable = target?.table.GetIdText();
+            var targetSchema = target?.schema.GetIdText();
             if (targetTable != null)
             {
                 _context.Push(new MergeStatementContext(targetTable, targetSchema));

@@ -11,8 +11,8 @@ public class MergeStatementListener : TSqlParserBaseListener, IStoredXssSqlListe
     public override void EnterMerge_statement(TSqlParser.Merge_statementContext context)
     {
         var mergeIdentifierCtx = context.ddl_object().full_table_name();
-        var targetTableName = TSqlNormalizationHelper.GetIdText(mergeIdentifierCtx.table);
-        var targetTableSchema = TSqlNormalizationHelper.GetIdText(mergeIdentifierCtx.schema);
+        var targetTableName = TSqlNormalizationHelper.GetIdText(mergeIdentifierCtx?.table);
+        var targetTableSchema = TSqlNormalizationHelper.GetIdText(mergeIdentifierCtx?.schema);
 
         if (targetTableName != null)
         {

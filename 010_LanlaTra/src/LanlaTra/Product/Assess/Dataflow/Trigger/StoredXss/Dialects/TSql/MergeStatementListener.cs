@@ -31,8 +31,8 @@ namespace LanlaTra.Product.Assess.Dataflow.Trigger.StoredXss.Dialects.TSql
             var idContext = context.ddl_object().full_table_name();
             // No frame is pushed when the table name cannot be read, so every handler below does
             // nothing for that statement.
-            var targetTableName = idContext.table.GetIdText();
-            var targetTableSchema = idContext.schema.GetIdText();
+            var targetTableName = idContext?.table.GetIdText();
+            var targetTableSchema = idContext?.schema.GetIdText();
             if (targetTableName != null)
             {
                 _context.Push(new MergeStatementContext(targetTableName, targetTableSchema));
