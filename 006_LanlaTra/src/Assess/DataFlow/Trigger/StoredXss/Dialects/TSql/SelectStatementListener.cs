@@ -128,6 +128,28 @@ namespace LanlaTra.Assess.DataFlow.Trigger.StoredXss.Dialects.TSql
             base.ExitDerived_table(context);
         }
 
+        public override void EnterSubquery(TSqlParser.SubqueryContext context)
+        {
+            // A subquery outside a derived table gets its own select context, so its columns and
+            // tables stay apart from the enclosing statement.
+            if (context.Parent is not TSqlParser.Derived_tableContext)
+            {
+                _context.Push(new SelectStatementContext());
+            }
+
+            base.EnterSubquery(context);
+        }
+
+        public override void ExitSubquery(TSqlParser.SubqueryContext context)
+        {
+            if (context.Parent is not TSqlParser.Derived_tableContext)
+            {
+                _context.TryPopFor(out SelectStatementContext? _);
+            }
+
+            base.ExitSubquery(context);
+        }
+
         public override void ExitTable_name_with_hint(TSqlParser.Table_name_with_hintContext context)
         {
             if (_context.TryPeakFor(out SelectStatementContext? selectStatementContext))
@@ -331,7 +353,8 @@ namespace LanlaTra.Assess.DataFlow.Trigger.StoredXss.Dialects.TSql
                     var derivedTableSource = derivedTableSources.FirstOrDefault(x => 
                         x.Item2 != null 
                         && x.Item2 == tableSourceReference.ColumnName
-                        && x.Item1 == tableSourceReference.TableSourceName);
+                        && (x.Item1 == tableSourceReference.TableSourceName
+                            || (tableSourceReference.TableSourceName == null && context.TableSources.Count == 1)));
                     if (derivedTableSource.Item1 != null || derivedTableSource.Item2 != null || derivedTableSource.Item3 != null
                         || derivedTableSource.Item4 != null || derivedTableSource.Item5 != null)
                     {

@@ -102,6 +102,30 @@ public class SelectStatementListener : Telrario.Antlr.Grammars.TSql.TSqlParserBa
 		base.ExitDerived_table(context);
 	}
 
+	/// <inheritdoc />
+	public override void EnterSubquery(Telrario.Antlr.Grammars.TSql.TSqlParser.SubqueryContext context)
+	{
+		// A subquery outside a derived table gets its own select context, so its columns and
+		// tables stay apart from the enclosing statement.
+		if (context.Parent is not Telrario.Antlr.Grammars.TSql.TSqlParser.Derived_tableContext)
+		{
+			_context.Push(new SelectStatementContext());
+		}
+
+		base.EnterSubquery(context);
+	}
+
+	/// <inheritdoc />
+	public override void ExitSubquery(Telrario.Antlr.Grammars.TSql.TSqlParser.SubqueryContext context)
+	{
+		if (context.Parent is not Telrario.Antlr.Grammars.TSql.TSqlParser.Derived_tableContext)
+		{
+			_context.TryPopFor<SelectStatementContext>(out _);
+		}
+
+		base.ExitSubquery(context);
+	}
+
 #endregion
 
 #region Table Reference Parsing

@@ -82,6 +82,30 @@ namespace LanlaTra.Product.Assess.Dataflow.Trigger.StoredXss.Dialects.TSql
 		}
 
 		/// <inheritdoc/>
+		public override void EnterSubquery(SubqueryContext context)
+		{
+			// A subquery outside a derived table gets its own select context, so its columns and
+			// tables stay apart from the enclosing statement.
+			if (context.Parent is not Derived_tableContext)
+			{
+				_context.Push(new SelectStatementContext());
+			}
+
+			base.EnterSubquery(context);
+		}
+
+		/// <inheritdoc/>
+		public override void ExitSubquery(SubqueryContext context)
+		{
+			if (context.Parent is not Derived_tableContext)
+			{
+				_context.TryPopFor(out SelectStatementContext _);
+			}
+
+			base.ExitSubquery(context);
+		}
+
+		/// <inheritdoc/>
 		public override void ExitTable_name_with_hint(Table_name_with_hintContext context)
 		{
 			// Table names are recorded on exit, after any nested nodes have popped their contexts,
