@@ -37,9 +37,9 @@ namespace LanlaTra.Assess.DataFlow.Trigger.StoredXss.Dialects.TSql
 
         public override void EnterInsert_statement(TSqlParser.Insert_statementContext context)
         {
-            TSqlParser.Full_table_nameContext table = context.ddl_object().full_table_name();
-            var tableName = TSqlNormalizationHelper.GetIdText(table.table);
-            var tableSchema = TSqlNormalizationHelper.GetIdText(table.schema);
+            TSqlParser.Full_table_nameContext table = context.ddl_object()?.full_table_name();
+            var tableName = TSqlNormalizationHelper.GetIdText(table?.table);
+            var tableSchema = TSqlNormalizationHelper.GetIdText(table?.schema);
             // An insert without a resolvable table name gets no context, so its columns and values
             // are never recorded.
             if (tableName != null)

@@ -18,9 +18,9 @@ namespace LanlaTra.Assess.DataFlow.Trigger.StoredXss.Dialects.TSql
 
         public override void EnterInsert_statement(TSqlParser.Insert_statementContext context)
         {
-            var fullTableName = context.ddl_object().full_table_name();
-            var tableName = fullTableName.table.GetIdText();
-            var tableSchema = fullTableName.schema?.GetIdText();
+            var fullTableName = context.ddl_object()?.full_table_name();
+            var tableName = fullTableName?.table.GetIdText();
+            var tableSchema = fullTableName?.schema?.GetIdText();
 
             if (tableName != null)
             {
