@@ -38,9 +38,9 @@ namespace LanlaTra.Assess.DataFlow.Trigger.StoredXss.Dialects.TSql
         {
             // Reset per statement so positions start at zero for each UPDATE.
             _columnIndex = 0;
-            TSqlParser.Full_table_nameContext table = context.ddl_object().full_table_name();
-            var tableName = TSqlNormalizationHelper.GetIdText(table.table);
-            var tableSchema = TSqlNormalizationHelper.GetIdText(table.schema);
+            TSqlParser.Full_table_nameContext table = context.ddl_object()?.full_table_name();
+            var tableName = TSqlNormalizationHelper.GetIdText(table?.table);
+            var tableSchema = TSqlNormalizationHelper.GetIdText(table?.schema);
             if (tableName != null)
             {
                 _context.Push(new UpdateStatementContext(tableName, tableSchema));

@@ -22,10 +22,10 @@ namespace LanlaTra.Assess.DataFlow.Trigger.StoredXss.Dialects.TSql {
       _columnIndex = 0;
 
       var ddlToken = context.ddl_object();
-      var fqTableName = ddlToken.full_table_name();
+      var fqTableName = ddlToken?.full_table_name();
 
-      var targetTable = TSqlNormalizationHelper.GetIdText(fqTableName.table);
-      var targetSchema = TSqlNormalizationHelper.GetIdText(fqTableName.schema);
+      var targetTable = TSqlNormalizationHelper.GetIdText(fqTableName?.table);
+      var targetSchema = TSqlNormalizationHelper.GetIdText(fqTableName?.schema);
 
       // A statement whose table name cannot be resolved pushes nothing, so it yields no write
       // construct.
