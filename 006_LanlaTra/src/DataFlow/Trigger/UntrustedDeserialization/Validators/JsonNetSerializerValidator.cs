@@ -80,14 +80,11 @@ namespace LanlaTra.DataFlow.Trigger.UntrustedDeserialization.Validators
         /// </summary>
         private bool IsSafeInternal(JsonSerializerAccessor jsonSerializerAccessor, Type targetType)
         {
-            // A null target type is delayed to later downstream: the most common case is a base type is provided
-            // in the outer method (Deserialize(Byte[])) and an inner Type (and protection value) is provided later.
-            // Deserialize(...) can make use of a SerializationBinder which will be used later for the resolution.
+            // With no target type there is no graph to walk, so the call is judged by the
+            // serializer-wide type-name handling and the binder alone.
             if (targetType == null)
             {
-                // Reporting safe here defers the decision to a later call that carries the
-                // concrete type.
-                return true;
+                return jsonSerializerAccessor.GetTypeNameHandling() == TypeNameHandlingNone || !JsonSerializerUsesDefaultBinder(jsonSerializerAccessor);
             }
 
             try

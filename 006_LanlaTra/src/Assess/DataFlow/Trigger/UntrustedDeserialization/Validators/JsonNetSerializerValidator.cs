@@ -82,11 +82,13 @@ namespace LanlaTra.Assess.DataFlow.Trigger.UntrustedDeserialization.Validators
             JsonSerializerAccessor jsonSerializerAccessor,
             Type targetType)
         {
-            // With no target type there is no contract graph to walk, so the call is treated as
-            // safe.
+            // With no target type there is no contract graph to walk, so the call is judged by the
+            // serializer-wide type-name handling and the binder alone.
             if (targetType == default)
             {
-                return true;
+                var serializerTypeNameHandling = jsonSerializerAccessor.GetTypeNameHandling();
+                return (serializerTypeNameHandling.HasValue && serializerTypeNameHandling.Value == TypeNameHandlingNone)
+                       || !JsonSerializerUsesDefaultBinder(jsonSerializerAccessor);
             }
 
             try

@@ -99,10 +99,11 @@ namespace LanlaTra.Assess.DataFlow.Trigger.UntrustedDeserialization.Validators
 
 		private bool IsSafeInternal(JsonSerializerAccessor jsonSerializerAccessor, Type targetType)
 		{
-			// A null target type has no contract graph to walk, so it is treated as safe.
+			// A null target type has no contract graph to walk, so it is judged by the
+			// serializer-wide type-name handling and the binder alone.
 			if (targetType is null)
 			{
-				return true;
+				return jsonSerializerAccessor.GetTypeNameHandling() == TypeNameHandlingNone || !JsonSerializerUsesDefaultBinder(jsonSerializerAccessor);
 			}
 
 			try

@@ -56,8 +56,9 @@ namespace LanlaTra.Assess.DataFlow.Trigger.UntrustedDeserialization.Validators
 
         private bool AnalyzeObjectGraph(JsonSerializerAccessor jsonSerializerAccessor, Type targetType)
         {
-            // With no target type there is no graph to walk, so the call is treated as safe.
-            if (targetType == null) return true;
+            // With no target type there is no graph to walk, so the call is judged by the
+            // serializer-wide type-name handling and the binder alone.
+            if (targetType == null) return jsonSerializerAccessor.GetTypeNameHandling() == _defaultTypeNameHandling || AnalyzeSerializerBinding(jsonSerializerAccessor);
             try
             {
                 var res1 = AnalyzeTypeNameHandling(jsonSerializerAccessor, targetType);

@@ -68,11 +68,11 @@ namespace LanlaTra.Product.Assess.DataFlow.Trigger.UntrustedDeserialization.Vali
 
         private bool IsSafeInternal(JsonSerializerAccessor jsonSerializerAccessor, Type targetType)
         {
-            // With no target type there is no contract graph to check, so the call is treated as
-            // safe.
+            // With no target type there is no contract graph to check, so the call is judged by
+            // the serializer-wide type-name handling and the binder alone.
             if (targetType == null)
             {
-                return true;
+                return jsonSerializerAccessor.GetTypeNameHandling() == TypeNameHandlingNone || !JsonSerializerUsesDefaultBinder(jsonSerializerAccessor);
             }
 
             var isSafe = false;

@@ -99,10 +99,11 @@ namespace LanlaTra.Product.Assess.Dataflow.Trigger.UntrustedDeserialization.Vali
 
     private bool IsSafeInternal(JsonSerializerAccessor jsonSerializerAccessor, Type? targetType)
     {
-      // Without a known target type there is no graph to inspect, so the call is treated as safe.
+      // Without a known target type there is no graph to inspect, so the call is judged by the
+      // serializer-wide type-name handling and the binder alone.
       if (targetType is null)
       {
-        return true;
+        return jsonSerializerAccessor.GetTypeNameHandling() == TypeNameHandlingNone || !JsonSerializerUsesDefaultBinder(jsonSerializerAccessor);
       }
 
       try

@@ -75,11 +75,13 @@ namespace LanlaTra.Product.Assess.Dataflow.Trigger.UntrustedDeserialization.Vali
 
         private bool IsSafeInternal(JsonSerializerAccessor jsonSerializerAccessor, Type targetType)
         {
-            // With no target type there is nothing to walk, so the call is accepted.
+            // With no target type there is nothing to walk, so the call is judged by the
+            // serializer-wide type-name handling and the binder alone.
             if (targetType == null)
             {
-                // Can't do any analysis. However, Deserialize(string json, Type type) should work.
-                return true;
+                var serializerTypeNameHandling = jsonSerializerAccessor.GetTypeNameHandling();
+                return (serializerTypeNameHandling.HasValue && serializerTypeNameHandling.Value == TypeNameHandlingNone)
+                       || !JsonSerializerUsesDefaultBinder(jsonSerializerAccessor);
             }
 
             try
