@@ -140,7 +140,7 @@ namespace LanlaTra.ResponseAnalysis.Rules
                     cookieList.Add(partialCookieBuilder);
                     partialCookieBuilder = string.Empty;
                 }
-                else if (part.Contains("expires="))
+                else if (part.IndexOf("expires=", System.StringComparison.OrdinalIgnoreCase) >= 0)
                 { //if the split token contains expires, then the other half is in the rest of the string
                     partialCookieBuilder = part;
                 }

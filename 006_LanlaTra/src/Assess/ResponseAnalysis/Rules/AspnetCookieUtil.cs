@@ -98,7 +98,7 @@ namespace LanlaTra.Assess.ResponseAnalysis.Rules {
                     cookie += cookieStr;
                     cookies.Add(cookie);
                     cookie = string.Empty;
-                } else if (cookieStr.Contains("expires=")) {
+                } else if (cookieStr.IndexOf("expires=", System.StringComparison.OrdinalIgnoreCase) >= 0) {
                     cookie = cookieStr;
                 } else {
                     cookies.Add(cookieStr);

@@ -139,7 +139,7 @@ namespace LanlaTra.Sensors.ResponseAnalysis.Rules
                     cookies.Add(concatValue);
                     concatValue = string.Empty;
                 }
-                else if (splitCookie.Contains("expires="))
+                else if (splitCookie.IndexOf("expires=", System.StringComparison.OrdinalIgnoreCase) >= 0)
                 {
                     // mark concat value to rejoin with next comma
                     concatValue = splitCookie;

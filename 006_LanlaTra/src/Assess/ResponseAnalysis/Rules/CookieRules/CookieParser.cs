@@ -69,7 +69,7 @@ namespace LanlaTra.Assess.ResponseAnalysis.Rules.CookieRules
                 }
 
                 // Parse the value (which is before the first ';'):
-                var nameValueSplitParts = cookieValueAfter.Split(_semicolon, StringSplitOptions.RemoveEmptyEntries);
+                var nameValueSplitParts = cookieValueAfter.Split(_semicolon, StringSplitOptions.None);
 
                 var valuePart = nameValueSplitParts[0];
 
@@ -119,7 +119,7 @@ namespace LanlaTra.Assess.ResponseAnalysis.Rules.CookieRules
                     yield return temp;
                     temp = string.Empty;
                 }
-                else if (cookieValue.Contains("expires="))
+                else if (cookieValue.IndexOf("expires=", StringComparison.OrdinalIgnoreCase) >= 0)
                 {
                     temp = cookieValue;
                 }

@@ -124,7 +124,7 @@ namespace LanlaTra.Assess.ResponseAnalysis.Rules
 
                 // Case-sensitive, so "Expires=" is not treated as a date fragment and its date
                 // stays split.
-                if (!str.Contains("expires="))
+                if (str.IndexOf("expires=", StringComparison.OrdinalIgnoreCase) < 0)
                 {
                     cookies.Add(str);
                 }

@@ -94,7 +94,7 @@ namespace LanlaTra.Sensors.ResponseAnalysis.Rules
 			{
 				if (string.IsNullOrEmpty(expiresBroken))
 				{
-					if (!item.Contains("expires="))
+					if (item.IndexOf("expires=", System.StringComparison.OrdinalIgnoreCase) < 0)
 					{
 						list.Add(item);
 					}

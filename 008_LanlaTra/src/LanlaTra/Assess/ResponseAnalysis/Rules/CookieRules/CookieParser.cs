@@ -63,9 +63,8 @@ namespace LanlaTra.Assess.ResponseAnalysis.Rules.CookieRules
 					continue;
 				}
 
-				// The first segment is taken as the value, so "a=;secure" would record "secure" as
-				// the value after empty entries are removed.
-				string[] cookieData = valueAndFlags.Split(_semicolon, StringSplitOptions.RemoveEmptyEntries);
+				// The first segment is the value, empty as in "a=;secure" or "a=;".
+				string[] cookieData = valueAndFlags.Split(_semicolon, StringSplitOptions.None);
 
 				//create the cookie and set it's name, value, and if it's a session cookie
 				//presumes that the value of a cookie isn't flags

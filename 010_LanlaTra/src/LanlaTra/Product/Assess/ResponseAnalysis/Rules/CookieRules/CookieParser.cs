@@ -107,7 +107,7 @@ namespace LanlaTra.Product.Assess.ResponseAnalysis.Rules.CookieRules {
                     continue;
                 }
 
-                if (part.Contains("expires=")) {
+                if (part.IndexOf("expires=", System.StringComparison.OrdinalIgnoreCase) >= 0) {
                     result = part;
                     continue;
                 }
