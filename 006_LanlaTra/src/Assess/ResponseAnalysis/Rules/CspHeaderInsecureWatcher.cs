@@ -159,9 +159,9 @@ namespace LanlaTra.Assess.ResponseAnalysis.Rules
 			if (!instruction.PluginTypesSecure)
 			{
 				cspSetting = ProcessSetting(CspInstruction.PLUGIN_TYPES, cspContent);
-				// Plugin types are checked only for the unsafe keywords, not for a wildcard of
-				// their own; a "*" anywhere in the header still fails this through isSubstarSafe.
-				instruction.PluginTypesSecure = !string.IsNullOrEmpty(cspSetting) && (isSubstarSafe || IsContentSafe(cspSetting));
+				// Plugin types must also avoid 'unsafe-inline' and 'unsafe-eval', on top of the
+				// wildcard test.
+				instruction.PluginTypesSecure = !string.IsNullOrEmpty(cspSetting) && (isSubstarSafe || IsContentSecure(cspSetting)) && IsContentSafe(cspSetting);
 				instruction.PluginTypesValue = cspSetting;
 			}
 

@@ -136,9 +136,9 @@ namespace LanlaTra.Sensors.ResponseAnalysis.Rules
             if (!settings.PluginTypesSecure)
             {
                 var pluginTypes = ProcessSetting(CspInstruction.PLUGIN_TYPES, lower);
-                // Plugin types are judged by the inline/eval keywords rather than by wildcards,
-                // unless the whole policy already holds no wildcard.
-                settings.PluginTypesSecure = !string.IsNullOrEmpty(pluginTypes) && (thorough || IsContentSafe(pluginTypes));
+                // Plugin types must also avoid the inline/eval keywords, on top of the wildcard
+                // test.
+                settings.PluginTypesSecure = !string.IsNullOrEmpty(pluginTypes) && (thorough || IsContentSecure(pluginTypes)) && IsContentSafe(pluginTypes);
                 settings.PluginTypesValue = pluginTypes;
             }
 

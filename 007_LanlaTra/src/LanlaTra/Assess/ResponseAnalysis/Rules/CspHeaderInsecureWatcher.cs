@@ -143,9 +143,9 @@ namespace LanlaTra.Assess.ResponseAnalysis.Rules
             if (!instruction.PluginTypesSecure)
             {
                 value = ProcessSetting("plugin-types", content);
-                // Unlike the others, plugin-types is judged by the unsafe-keyword check rather
-                // than the asterisk check.
-                instruction.PluginTypesSecure = (string.IsNullOrEmpty(value) == false) && (safeUrl || IsContentSafe(value));
+                // Like script and style sources, plugin-types gets both the asterisk check and
+                // the unsafe-keyword check.
+                instruction.PluginTypesSecure = (string.IsNullOrEmpty(value) == false) && (safeUrl || IsContentSecure(value)) && IsContentSafe(value);
                 instruction.PluginTypesValue = value;
             }
 

@@ -139,7 +139,7 @@ namespace LanlaTra.Assess.ResponseAnalysis.Rules
 			if (!cspInstruction.PluginTypesSecure)
 			{
 				var value = Get("plugin-types", lowerCaseCspHeader);
-				cspInstruction.PluginTypesSecure = !string.IsNullOrEmpty(value) && (headerWellConfigured || WellConfiguredScript(value));
+				cspInstruction.PluginTypesSecure = !string.IsNullOrEmpty(value) && (headerWellConfigured || WellConfiguredSrc(value)) && WellConfiguredScript(value);
 				cspInstruction.PluginTypesValue = value;
 			}
 
