@@ -189,7 +189,7 @@ namespace LanlaTra.Assess.ResponseAnalysis.Rules
 		{
 			// Determine the index of the CSP modifier within the CSP
 			// header and if found, then extract out the setting.
-			int settingIndex = content.IndexOf(setting, System.StringComparison.Ordinal);
+			int settingIndex = IndexOfDirective(content, setting);
 			// Null means the directive was not found at all; an empty string means it was found
 			// with nothing after it.
 			string settingValue = null;
@@ -197,7 +197,7 @@ namespace LanlaTra.Assess.ResponseAnalysis.Rules
 			if (settingIndex != NOT_FOUND_INDEX)
 			{
 				// Get to the beginning of the settings value past the " " seperator.
-				settingIndex = settingIndex + setting.Length + 1;
+				settingIndex = System.Math.Min(settingIndex + setting.Length + 1, content.Length);
 				// Searching from the value start, not from the directive start, keeps the name
 				// itself out of the value.
 				int semiIndex = content.IndexOf(SEMI_COLON, settingIndex);
@@ -216,6 +216,25 @@ namespace LanlaTra.Assess.ResponseAnalysis.Rules
 			}
 
 			return settingValue;
+		}
+
+		private static int IndexOfDirective(string content, string settingName)
+		{
+			int index = content.IndexOf(settingName, System.StringComparison.Ordinal);
+			while (index != -1)
+			{
+				int end = index + settingName.Length;
+				bool startOk = index == 0 || content[index - 1] == ';' || char.IsWhiteSpace(content[index - 1]);
+				bool endOk = end == content.Length || content[end] == ';' || char.IsWhiteSpace(content[end]);
+				if (startOk && endOk)
+				{
+					return index;
+				}
+
+				index = content.IndexOf(settingName, index + 1, System.StringComparison.Ordinal);
+			}
+
+			return -1;
 		}
 
 		/// <summary>

@@ -168,7 +168,7 @@ namespace LanlaTra.Sensors.ResponseAnalysis.Rules
         private static string ProcessSetting(string setting, string content)
         {
             // find the property
-            var index = content.IndexOf(setting, System.StringComparison.Ordinal);
+            var index = IndexOfDirective(content, setting);
 
             // the value will be set to null if we don't find it
             string value = null;
@@ -177,7 +177,7 @@ namespace LanlaTra.Sensors.ResponseAnalysis.Rules
             if (index != -1)
             {
                 // now get past the property name and the space
-                index += setting.Length + 1;
+                index = System.Math.Min(index + setting.Length + 1, content.Length);
 
                 // now find the semicolon which represents the end of the value
                 var end = content.IndexOf(';', index);
@@ -201,6 +201,25 @@ namespace LanlaTra.Sensors.ResponseAnalysis.Rules
             // Null when the directive is absent; the value keeps any trailing spaces before the
             // semicolon.
             return value;
+        }
+
+        private static int IndexOfDirective(string content, string settingName)
+        {
+            var index = content.IndexOf(settingName, System.StringComparison.Ordinal);
+            while (index != -1)
+            {
+                var end = index + settingName.Length;
+                var startOk = index == 0 || content[index - 1] == ';' || char.IsWhiteSpace(content[index - 1]);
+                var endOk = end == content.Length || content[end] == ';' || char.IsWhiteSpace(content[end]);
+                if (startOk && endOk)
+                {
+                    return index;
+                }
+
+                index = content.IndexOf(settingName, index + 1, System.StringComparison.Ordinal);
+            }
+
+            return -1;
         }
 
         /// <summary>

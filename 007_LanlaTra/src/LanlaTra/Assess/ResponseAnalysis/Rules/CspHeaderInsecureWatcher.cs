@@ -171,20 +171,37 @@ namespace LanlaTra.Assess.ResponseAnalysis.Rules
         private static string ProcessSetting(string setting, string content)
         {
             var value = (string)null;
-            // A plain substring search, so "src" names can match inside longer names: "frame-src"
-            // also matches within "child-frame-src"-style text, and the first occurrence wins.
-            var index = content.IndexOf(setting, StringComparison.Ordinal);
+            // Only a whole directive name counts, not one inside a longer name or a value.
+            var index = IndexOfDirective(content, setting);
             if (index != -1)
             {
                 // Skips the name plus one separator character; for "default-src 'self'; ..." the
-                // value becomes "'self'". A directive at the very end with no value makes the
-                // index run past the end and Substring throws.
-                index = index + setting.Length + 1;
+                // value becomes "'self'". A directive at the very end gives an empty value.
+                index = Math.Min(index + setting.Length + 1, content.Length);
                 var next = content.IndexOf(';', index);
                 value = next == -1 ? content.Substring(index) : content.Substring(index, next - index);
             }
 
             return value;
+        }
+
+        private static int IndexOfDirective(string content, string settingName)
+        {
+            var index = content.IndexOf(settingName, StringComparison.Ordinal);
+            while (index != -1)
+            {
+                var end = index + settingName.Length;
+                var startOk = index == 0 || content[index - 1] == ';' || char.IsWhiteSpace(content[index - 1]);
+                var endOk = end == content.Length || content[end] == ';' || char.IsWhiteSpace(content[end]);
+                if (startOk && endOk)
+                {
+                    return index;
+                }
+
+                index = content.IndexOf(settingName, index + 1, StringComparison.Ordinal);
+            }
+
+            return -1;
         }
 
         /// <summary>

@@ -155,24 +155,42 @@ namespace LanlaTra.Assess.ResponseAnalysis.Rules
 		}
 
 		/// <summary>
-		/// Finds the first substring match of the name, so "src" inside "default-src" could be
-		/// picked up for a shorter name. It skips the name plus one separator char and returns text
-		/// up to the next ';' or end, untrimmed. For example, "default-src 'self'; x" gives
-		/// "'self'". A name at the very end with nothing after it throws.
+		/// Finds the first match of the name as a whole directive. It skips the name plus one
+		/// separator char and returns text up to the next ';' or end, untrimmed. For example,
+		/// "default-src 'self'; x" gives "'self'". A name at the very end gives an empty value.
 		/// </summary>
 		private static string Get(string name, string header)
 		{
-			var valueIndex = header.IndexOf(name, StringComparison.Ordinal);
+			var valueIndex = IndexOfDirective(header, name);
 			string value;
 			if (valueIndex == -1) value = null;
 			else
 			{
-				valueIndex = valueIndex + name.Length + 1;
+				valueIndex = Math.Min(valueIndex + name.Length + 1, header.Length);
 				var endOfvalue = header.IndexOf(';', valueIndex);
 				if (endOfvalue == -1) value = header.Substring(valueIndex);
 				else value = header.Substring(valueIndex, endOfvalue - valueIndex);
 			}
 			return value;
+		}
+
+		private static int IndexOfDirective(string content, string settingName)
+		{
+			var index = content.IndexOf(settingName, StringComparison.Ordinal);
+			while (index != -1)
+			{
+				var end = index + settingName.Length;
+				var startOk = index == 0 || content[index - 1] == ';' || char.IsWhiteSpace(content[index - 1]);
+				var endOk = end == content.Length || content[end] == ';' || char.IsWhiteSpace(content[end]);
+				if (startOk && endOk)
+				{
+					return index;
+				}
+
+				index = content.IndexOf(settingName, index + 1, StringComparison.Ordinal);
+			}
+
+			return -1;
 		}
 
 		private static bool ShouldCreateFinding(CspInstruction cspInstruction)
