@@ -37,7 +37,7 @@ namespace LanlaTra.Assess
         /// <param name="elapsedMs"></param>
         private void SendFindings(int elapsedMs)
         {
-            if (_backgroundFindingsManager.Findings == null)
+            if (_backgroundFindingsManager.Findings == null || _sensorState.Application == null)
             {
                 return;
             }

@@ -44,7 +44,7 @@ namespace LanlaTra.Assess
 		private void SendFindings(int elapsedMilliseconds)
 		{
 			ConcurrentQueue<FindingSensors> findings = backgroundFindingsManager.Findings;
-			if (findings == null)
+			if (findings == null || sensorState.Application == null)
 				return;
 
 			var convertedTraces = new List<FindingDTM>();
