@@ -119,9 +119,10 @@ namespace LanlaTra.Client.NamedPipe
                     // read.
                     int len = BitConverter.ToInt32(bytes, 0) * sizeof(char);
                     var rdbuf = new byte[len];
-                    // A single Read may return fewer bytes than requested, and its return value is
-                    // not checked.
-                    pipeClient.Read(rdbuf, 0, len);
+                    // A single Read may return fewer bytes than requested, so reading continues
+                    // until the buffer is full or the stream ends.
+                    int read = 0, n;
+                    while (read < len && (n = pipeClient.Read(rdbuf, read, len - read)) > 0) read += n;
                     response = Encoding.Unicode.GetString(rdbuf);
                 }
                 else
@@ -150,7 +151,8 @@ namespace LanlaTra.Client.NamedPipe
                     // GetResponseFromService.
                     int len = BitConverter.ToInt32(bytes, 0);
                     var rdbuf = new byte[len];
-                    pipeClient.Read(rdbuf, 0, len);
+                    int read = 0, n;
+                    while (read < len && (n = pipeClient.Read(rdbuf, read, len - read)) > 0) read += n;
                     ret = rdbuf;
                 }
                 else

@@ -145,7 +145,8 @@ namespace LanlaTra.Client
 
 						//read the response from the service and return it.
 						var responseBytes = new byte[responseSize];
-						client.Read(responseBytes, 0, responseSize);
+						int read = 0, n;
+						while (read < responseSize && (n = client.Read(responseBytes, read, responseSize - read)) > 0) read += n;
 						return responseBytes;
 					}
 				}

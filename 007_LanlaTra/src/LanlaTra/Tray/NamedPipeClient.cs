@@ -152,9 +152,10 @@ namespace LanlaTra.Tray
                         return null;
                     }
                     var newBuffer = new byte[responseLength];
-                    // A single Read may return fewer bytes than asked for, and its count is not
-                    // checked.
-                    client.Read(newBuffer, 0, responseLength);
+                    // A single Read may return fewer bytes than asked for, so reading continues
+                    // until the buffer is full or the stream ends.
+                    int read = 0, n;
+                    while (read < responseLength && (n = client.Read(newBuffer, read, responseLength - read)) > 0) read += n;
                     buffer = newBuffer;
                 }
                 else

@@ -138,7 +138,8 @@ namespace LanlaTra.Utilities
                     if (messageLength > 0)
                     {
                         var contentBytes = new byte[messageLength];
-                        client.Read(contentBytes, 0, messageLength);
+                        int read = 0, n;
+                        while (read < messageLength && (n = client.Read(contentBytes, read, messageLength - read)) > 0) read += n;
                         responseBytes = contentBytes;
                     }
                     else

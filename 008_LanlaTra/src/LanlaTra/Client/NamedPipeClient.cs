@@ -141,8 +141,10 @@ namespace LanlaTra.Client
                     if (responseLength > 0)
                     {
                         var bodyBuffer = new byte[responseLength];
-                        // A single Read may fill only part of the body, leaving the rest zeroed.
-                        client.Read(bodyBuffer, 0, responseLength);
+                        // A single Read may fill only part of the body, so reading continues
+                        // until the body is full or the stream ends.
+                        int read = 0, n;
+                        while (read < responseLength && (n = client.Read(bodyBuffer, read, responseLength - read)) > 0) read += n;
                         retValue = bodyBuffer;
                     }
                     else

@@ -128,7 +128,9 @@ namespace LanlaTra.Tray
                     if (length > 0)
                     {
                         byte[] responseBytes = new byte[length];
-                        client.Read(responseBytes, 0, length);
+                        // A single Read may return fewer bytes than asked for, so read until full.
+                        int done = 0, n;
+                        while (done < length && (n = client.Read(responseBytes, done, length - done)) > 0) done += n;
                         response = responseBytes;
                     }
                     else
