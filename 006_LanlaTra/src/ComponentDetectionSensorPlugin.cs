@@ -224,9 +224,8 @@ namespace LanlaTra
             var context = new DataFlowContext(state);
             if (ShouldAnalyzeMethodCall(context.RuleId))
             {
-                // Current is dereferenced here with no null check; only the activity gets a null
-                // check inside DatabaseEvent.
-                DatabaseEvent(ref context, _requestContext.Current.Activity);
+                // A null Current yields a null activity, which DatabaseEvent checks for null.
+                DatabaseEvent(ref context, _requestContext.Current?.Activity);
             }
         }
 
@@ -241,7 +240,7 @@ namespace LanlaTra
             var context = new DataFlowContext(state);
             if (ShouldAnalyzeMethodCall(context.RuleId))
             {
-                LdapEvent(ref context, _requestContext.Current.Activity);
+                LdapEvent(ref context, _requestContext.Current?.Activity);
             }
         }
 
@@ -257,7 +256,7 @@ namespace LanlaTra
 
             if (ShouldAnalyzeMethodCall(context.RuleId))
             {
-                WsEvent(ref context, _requestContext.Current.Activity);
+                WsEvent(ref context, _requestContext.Current?.Activity);
             }
         }
 
