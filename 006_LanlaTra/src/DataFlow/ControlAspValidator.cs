@@ -187,7 +187,13 @@ namespace LanlaTra.DataFlow
                     return;
                 }
 
-                Assembly assembly = context.ThisObject?.GetType()?.Assembly;
+                Type validatorType = context.ThisObject?.GetType();
+                while (validatorType != null && validatorType.FullName != "System.Web.UI.WebControls.BaseValidator")
+                {
+                    validatorType = validatorType.BaseType;
+                }
+
+                Assembly assembly = validatorType?.Assembly;
                 if (assembly == null)
                 {
                     Logging.LogError("Failed to get assembly for RangeValidator ThisObject.GetType()");

@@ -117,9 +117,15 @@ namespace LanlaTra.Assess.DataFlow.Control.AspNet
                     return _initialized;
                 }
 
-                // Types are resolved from the validator's own assembly, so the live object's
-                // System.Web version is used rather than a compile-time reference.
-                var assembly = context.ThisObject?.GetType().Assembly;
+                // Types are resolved from the assembly that defines BaseValidator, so the live
+                // object's System.Web version is used rather than a compile-time reference.
+                var definingType = context.ThisObject?.GetType();
+                while (definingType != null && definingType.FullName != "System.Web.UI.WebControls.BaseValidator")
+                {
+                    definingType = definingType.BaseType;
+                }
+
+                var assembly = definingType?.Assembly;
                 if (assembly == null)
                 {
                     Logging.LogError("Failed to get assembly for RangeValidator ThisObject.GetType()");

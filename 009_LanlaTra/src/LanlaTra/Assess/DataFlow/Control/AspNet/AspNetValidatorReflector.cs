@@ -81,9 +81,15 @@ namespace LanlaTra.Assess.DataFlow.Control.AspNet
                     return true;
                 }
 
-                // The types are resolved from the assembly of the current validator so they match
-                // the loaded System.Web.
-                var assembly = context.ThisObject?.GetType().Assembly;
+                // The types are resolved from the assembly that defines BaseValidator, so they
+                // match the loaded System.Web also for a validator subclass.
+                var definingType = context.ThisObject?.GetType();
+                while (definingType != null && definingType.FullName != "System.Web.UI.WebControls.BaseValidator")
+                {
+                    definingType = definingType.BaseType;
+                }
+
+                var assembly = definingType?.Assembly;
                 if (assembly == null)
                 {
                     Logging.LogError("Failed to get assembly for RangeValidator ThisObject.GetType()");

@@ -111,9 +111,15 @@ namespace LanlaTra.Product.Assess.DataFlow.Control.AspNet
                 if (_initialized)
                     return _initialized;
 
-                // The WebControls types are resolved from the validator's own assembly, so no
-                // reference to System.Web has to be compiled in.
-                var gadgetAssembly = context.ThisObject?.GetType().Assembly;
+                // The WebControls types are resolved from the assembly that defines BaseValidator,
+                // so no reference to System.Web has to be compiled in.
+                var definingType = context.ThisObject?.GetType();
+                while (definingType != null && definingType.FullName != "System.Web.UI.WebControls.BaseValidator")
+                {
+                    definingType = definingType.BaseType;
+                }
+
+                var gadgetAssembly = definingType?.Assembly;
 
                 if (gadgetAssembly == null)
                 {

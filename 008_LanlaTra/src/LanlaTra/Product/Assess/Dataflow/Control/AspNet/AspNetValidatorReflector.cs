@@ -105,9 +105,15 @@ namespace LanlaTra.Product.Assess.Dataflow.Control.AspNet
                 }
                 
 
-                // All types are resolved from the assembly of ThisObject's type. A null ThisObject
-                // counts as a failure.
-                var thisObjAssembly = context.ThisObject?.GetType().Assembly;
+                // All types are resolved from the assembly that defines BaseValidator. A null
+                // ThisObject counts as a failure.
+                var definingType = context.ThisObject?.GetType();
+                while (definingType != null && definingType.FullName != "System.Web.UI.WebControls.BaseValidator")
+                {
+                    definingType = definingType.BaseType;
+                }
+
+                var thisObjAssembly = definingType?.Assembly;
                 if (thisObjAssembly == null)
                 {
                     Logger.Error("Failed to get assembly for RangeValidator ThisObject.GetType()");

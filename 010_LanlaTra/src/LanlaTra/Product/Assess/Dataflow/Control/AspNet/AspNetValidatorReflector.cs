@@ -96,8 +96,13 @@ namespace LanlaTra.Product.Assess.Dataflow.Control.AspNet
                     return _initialized;
                 }
 
-                var contextThisObject = context.ThisObject;
-                var assembly = contextThisObject?.GetType().Assembly;
+                var baseValidator = context.ThisObject?.GetType();
+                while (baseValidator != null && baseValidator.FullName != "System.Web.UI.WebControls.BaseValidator")
+                {
+                    baseValidator = baseValidator.BaseType;
+                }
+
+                var assembly = baseValidator?.Assembly;
                 if (assembly == null)
                 {
                     Logger.Error("Failed to get assembly for RangeValidator ThisObject.GetType()");
@@ -105,8 +110,8 @@ namespace LanlaTra.Product.Assess.Dataflow.Control.AspNet
                     return false;
                 }
 
-                // Both base types are looked up in the validator's own assembly, so this works
-                // only when ThisObject comes from the assembly that defines them.
+                // Both base types are looked up in the assembly that defines BaseValidator, so a
+                // validator subclass from another assembly works too.
                 var validatorType = assembly.GetType("System.Web.UI.WebControls.BaseValidator");
                 if (validatorType == null)
                 {
