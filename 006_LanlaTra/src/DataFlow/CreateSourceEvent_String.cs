@@ -25,7 +25,7 @@ namespace LanlaTra.DataFlow
 			{
 				// For the CookieState name getter the returned string is also used as the source
 				// name.
-				_sourceNamePointer = new DataPointer("sourceName", DataPointerType.ReturnValue);
+				_sourceNamePointer = rule.Target;
 			}
 		}
 
