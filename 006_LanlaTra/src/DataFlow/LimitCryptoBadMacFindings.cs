@@ -46,7 +46,7 @@ namespace LanlaTra.DataFlow {
                 // if we don't get the method name, generation of the trace event fails
                 context.StackTrace = stackTrace;
             }
-            return false;
+            return !isNewFinding;
         }
     }
 }
