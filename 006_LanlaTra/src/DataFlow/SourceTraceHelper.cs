@@ -112,9 +112,9 @@ namespace LanlaTra.DataFlow
                 startIndex = -1;
                 endIndex = -1;
             }
-            // UNTRUSTED always starts at 0; with endIndex 10 every tag spans 0 to 10, and with
-            // endIndex -5 UNTRUSTED spans 0 to -1 while the rule tags span -1 to -1.
-            tagRanges.AddTagRange(0, endIndex, "UNTRUSTED");
+            // UNTRUSTED uses the same range as the rule tags; with endIndex 10 every tag spans 0 to 10, and with
+            // endIndex -5 every tag spans -1 to -1.
+            tagRanges.AddTagRange(startIndex, endIndex, "UNTRUSTED");
 
             // add all of the rule tags as "positive" focuses
             for (int i = 0; i < tags?.Length; i++)

@@ -113,8 +113,8 @@ namespace LanlaTra.Sensors.DataFlow.Source
                 endIndex = -1;
             }
 
-            // UNTRUSTED always starts at 0, even when the rule tags are switched to -1.
-            tagRanges.AddTagRange(0, endIndex, "UNTRUSTED");
+            // UNTRUSTED uses the same range as the rule tags.
+            tagRanges.AddTagRange(startIndex, endIndex, "UNTRUSTED");
 
             for (int i = 0; i < (tags != null ? tags.Length : 0); i++)
             {
