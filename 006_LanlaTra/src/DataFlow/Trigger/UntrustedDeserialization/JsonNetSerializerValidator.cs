@@ -26,13 +26,13 @@ namespace LanlaTra.DataFlow.Trigger.UntrustedDeserialization
         /// <summary>
         /// Returns true when no type in the target's property graph resolves to a TypeNameHandling
         /// other than None, or when the serializer's binder is not the default one. A null target
-        /// type counts as confirmed.
+        /// type is judged by the serializer-wide setting and binder alone.
         /// </summary>
         public bool AreValidationsConfirmed(JsonSerializer serializer, Type targetType)
         {
             if (targetType == null)
             {
-                return true;
+                return serializer.TypeNameHandling == TypeNameHandling.None || !JsonSerializerUsesDefaultBinder(serializer);
             }
 
             try
