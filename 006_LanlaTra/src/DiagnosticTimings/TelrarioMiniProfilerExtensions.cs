@@ -316,7 +316,7 @@ namespace LanlaTra.DiagnosticTimings
 				{
 					// we know how long the "User Code" portion took, so subtract that
 					// from the middleware timing to get the sensor overhead for middleware
-					totalSensorOverhead = telrarioMiddlewareTiming.Value - timing.DurationMilliseconds.Value;
+					totalSensorOverhead += telrarioMiddlewareTiming.Value - timing.DurationMilliseconds.Value;
 				}
 
 				if (timing.HasChildren)

@@ -362,10 +362,9 @@ public static class TelrarioMiniProfilerExtensions
             {
                 if (current.Name.StartsWith("User Code "))
                 {
-                    // This assignment replaces the total instead of adding to it, so any pipeline
-                    // time summed before is dropped and the last user code timing wins; for
-                    // example 40.000 ms of middleware minus 35.500 ms of user code gives 4.500 ms.
-                    totalSensorDuration = middlewareTimerDuration.Value - current.DurationMilliseconds.Value;
+                    // The difference is added to the pipeline time summed before; for example
+                    // 40.000 ms of middleware minus 35.500 ms of user code adds 4.500 ms.
+                    totalSensorDuration += middlewareTimerDuration.Value - current.DurationMilliseconds.Value;
                 }
             }
 

@@ -340,10 +340,10 @@ namespace LanlaTra.Instrumentation.DiagnosticTimings
                     {
                         // The overhead is the depth-one middleware duration minus the time spent
                         // in user code beneath it, floored at zero. For example, 12.500 ms of
-                        // middleware around 10.000 ms of user code gives 2.500 ms. This assigns
-                        // rather than adds, so the last "User Code " timing seen sets the result.
-                        totalSensorOverheadTime = Math.Max(runningLayerMiddlewareTotalTime.Value - current.DurationMilliseconds.Value,
-                                                           0.0m);
+                        // middleware around 10.000 ms of user code adds 2.500 ms to the pipeline
+                        // time summed so far.
+                        totalSensorOverheadTime += Math.Max(runningLayerMiddlewareTotalTime.Value - current.DurationMilliseconds.Value,
+                                                            0.0m);
                     }
                 }
 
