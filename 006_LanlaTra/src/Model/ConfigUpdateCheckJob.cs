@@ -113,8 +113,10 @@ namespace LanlaTra.Model
                 }
             }
 
-            // The indexer is used without a key check, so this key is expected in every update.
-            var cachingEnabled = sensorUpdateSettings.Values["assess.cache.enable_stacktrace_cache"];
+            // The key may be absent from an update, in which case the caching setting is left as is.
+            var cachingEnabled = sensorUpdateSettings.Values.ContainsKey("assess.cache.enable_stacktrace_cache")
+                ? sensorUpdateSettings.Values["assess.cache.enable_stacktrace_cache"]
+                : null;
 
             if (!string.IsNullOrEmpty(cachingEnabled))
             {
