@@ -277,7 +277,7 @@ namespace LanlaTra.Model.TagCommands
                                 if (concatString != null)
                                 {
                                     AddTagRangeIfClrObjectIsTracked(traceMap, concatString, tagRanges, shiftLength);
-                                    shiftLength += (concatString as string).Length;
+                                    shiftLength += concatString.ToString().Length;
                                 }
                             }
                         }
@@ -558,7 +558,7 @@ namespace LanlaTra.Model.TagCommands
                             tagRanges.Subset(sourceTagRanges, 0, startAt);
 
                             var tagRangesFromThis = new TagRanges();
-                            tagRangesFromThis.Subset(sourceTagRanges, startAt, startAt + endAt);
+                            tagRangesFromThis.Subset(sourceTagRanges, startAt, endAt);
 
                             var newTagRangesForThis = new TagRanges();
                             newTagRangesForThis.ReplaceChar(tagRangesFromThis, thisObject.ToString().Substring(startAt, endAt), original_sb.Substring(startAt, endAt));
@@ -583,8 +583,8 @@ namespace LanlaTra.Model.TagCommands
                         var insertLength = (int)paramArray[3];
 
                         var tagRangesCopySrc = new TagRanges();
-                        tagRangesCopySrc.Subset(sourceTagRanges, insertAt, insertLength);
-                        tagRanges.AddAndShiftTagRangeRight(tagRangesCopySrc, insertFrom);
+                        tagRangesCopySrc.Subset(sourceTagRanges, insertFrom, insertLength);
+                        tagRanges.AddAndShiftTagRangeRight(tagRangesCopySrc, insertAt);
 
                         break;
                     }
@@ -704,7 +704,7 @@ namespace LanlaTra.Model.TagCommands
                 else
                 {
                     // Tag ranges left of the replace.
-                    replaceTagRanges.Subset(thisObjectTagRanges, 0, begin - 1);
+                    replaceTagRanges.Subset(thisObjectTagRanges, 0, begin);
 
                     // Replace the tags inside the replaced range.
                     var tagRangesBeforeReplace = new TagRanges();
