@@ -16,6 +16,7 @@ namespace LanlaTra.Model.Trace
 
         private bool _shouldLookUpFileInfo;
         private bool _shouldCacheStackTraces;
+        private bool _stackTraceKeyCreatorReady;
 
         public StackTraceCache(IStackTraceKeyCreator stackTraceKeyCreator, IStackTraceDictionary stackFrameCache, IStackFrameResolver stackFrameResolver, IConfiguration config)
         {
@@ -39,7 +40,7 @@ namespace LanlaTra.Model.Trace
             {
                 // If the key creator fails to start, caching stays off until a later config change
                 // turns it back on.
-                _shouldCacheStackTraces = SetupStackTraceKeyCreator();
+                _shouldCacheStackTraces = _stackTraceKeyCreatorReady = SetupStackTraceKeyCreator();
             }
         }
 
@@ -81,9 +82,13 @@ namespace LanlaTra.Model.Trace
 
             if (e.ChangedValueKeys.Contains("assess.cache.enable_stacktrace_cache"))
             {
-                // Re-enabling here does not call Init again; if the key creator never started,
-                // keys come back as 0, so every stack shares one cache entry.
+                // Re-enabling here starts the key creator if it has not started yet; if it fails,
+                // caching stays off.
                 ConfigureShouldCache();
+                if (_shouldCacheStackTraces && !_stackTraceKeyCreatorReady)
+                {
+                    _shouldCacheStackTraces = _stackTraceKeyCreatorReady = SetupStackTraceKeyCreator();
+                }
                 Logging.LogVerbose(()=> $"StackTraceCache ShouldCacheStackTraces changed to '{_shouldCacheStackTraces}' from config update ");
             }
 

@@ -16,6 +16,7 @@ namespace LanlaTra.Model.Trace
         private readonly Common.Configurations.IConfiguration _config;
         private bool _shouldLookUpFileInfo;
         private bool _shouldCacheStackTraces;
+        private bool _stackTraceKeyCreatorReady;
 
         public StackTraceCache(IStackTraceKeyCreator stackTraceKeyCreator, IStackTraceDictionary stackFrameCache,
             IStackFrameResolver stackFrameResolver, Common.Configurations.IConfiguration config)
@@ -36,7 +37,7 @@ namespace LanlaTra.Model.Trace
                 return;
 
             // failure to init will turn off all stack trace stuff
-            _shouldCacheStackTraces = InitStackTraceKeyCreator();
+            _shouldCacheStackTraces = _stackTraceKeyCreatorReady = InitStackTraceKeyCreator();
         }
 
         private bool InitStackTraceKeyCreator()
@@ -75,6 +76,9 @@ namespace LanlaTra.Model.Trace
             if (e.ChangedValueKeys.Contains("assess.cache.enable_stacktrace_cache"))
             {
                 SetCacheResolutionConfigValue();
+                // the key creator is started on the first enable if it has not started yet
+                if (_shouldCacheStackTraces && !_stackTraceKeyCreatorReady)
+                    _shouldCacheStackTraces = _stackTraceKeyCreatorReady = InitStackTraceKeyCreator();
                 Common.Logs.Logging.LogVerbose(StackTraceCacheChangedString);
             }
 

@@ -38,6 +38,7 @@ namespace LanlaTra.Model.Trace
 		/// </summary>
 		private bool _shouldLookUpFileInfo;
 		private bool _shouldCacheStackTraces;
+		private bool _stackTraceKeyCreatorReady;
 
 		private long _cacheHit = 0;
 		private long _cacheMiss = 0;
@@ -81,7 +82,7 @@ namespace LanlaTra.Model.Trace
 			}
 
 			// Caching stays off if the key creator fails to start, whatever the setting says.
-			_shouldCacheStackTraces = SetupStackTraceKeyCreator();
+			_shouldCacheStackTraces = _stackTraceKeyCreatorReady = SetupStackTraceKeyCreator();
 		}
 
 		public IReadOnlyList<string> GetStackTrace()
@@ -158,7 +159,13 @@ namespace LanlaTra.Model.Trace
 
 			if (e.ChangedValueKeys.Contains("assess.cache.enable_stacktrace_cache"))
 			{
+				// Re-enabling here starts the key creator if it has not started yet; if it fails,
+				// caching stays off.
 				ConfigureShouldCache();
+				if (_shouldCacheStackTraces && !_stackTraceKeyCreatorReady)
+				{
+					_shouldCacheStackTraces = _stackTraceKeyCreatorReady = SetupStackTraceKeyCreator();
+				}
 				Logger.Trace(() =>
 					$"StackTraceCache ShouldCacheStackTraces changed to '{_shouldCacheStackTraces}' from config update ");
 			}
