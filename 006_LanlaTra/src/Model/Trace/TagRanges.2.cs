@@ -253,6 +253,10 @@ namespace LanlaTra.Model.Trace {
                     case TagRangeRelationship.RANGE_ABOVE:
                         include = false;
                         break;
+                    case TagRangeRelationship.RANGE_EQUAL:
+                        newStart = 0;
+                        newStop = length - 1;
+                        break;
                     }
                 }
 
