@@ -307,6 +307,9 @@ namespace LanlaTra.Model.Trace {
                         AddTagRange(newStart, index - 1, tagRange.Tag);
                         newStart = index + 1;
                     }
+                    else if (newStop == index && newStart < index) {
+                        newStop--;
+                    }
                 }
 
                 if (addStandardRange) {

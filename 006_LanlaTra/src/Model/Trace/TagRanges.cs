@@ -246,6 +246,8 @@ namespace LanlaTra.Model.Trace
                     switch (tagRange.CompareRange(start, stop))
                     {
                         case TagRangeRelationship.RANGE_EQUAL:
+                            adjustedStart = 0;
+                            adjustedStop = length - 1;
                             break;
                         case TagRangeRelationship.RANGE_BELOW:
                             addRange = false;
@@ -324,6 +326,11 @@ namespace LanlaTra.Model.Trace
                     {
                         AddTagRange(start, difference - 1, tagRange.Tag);
                         start = difference + 1;
+                    }
+                    // stop index is different, adjust the stop
+                    else if (stop == difference && start < difference)
+                    {
+                        stop -= 1;
                     }
                     // otherwise do nothing
                 }

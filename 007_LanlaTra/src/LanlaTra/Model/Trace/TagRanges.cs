@@ -294,6 +294,8 @@ namespace LanlaTra.Model.Trace
                     } else if (startPosition < position && endPosition > position) {
                         AddTagRange(startPosition, position - 1, existingTagRange.Tag);
                         startPosition = position + 1;
+                    } else if (endPosition == position && startPosition < position) {
+                        endPosition -= 1;
                     }
                 }
 
@@ -343,6 +345,9 @@ namespace LanlaTra.Model.Trace
                     else if (startPosition < position && endPosition > position) {
                         AddTagRange(startPosition, position - 1, existingTagRange.Tag);
                         startPosition = position + 1;
+                    }
+                    else if (endPosition == position && startPosition < position) {
+                        endPosition -= 1;
                     }
                 }
                 

@@ -300,6 +300,10 @@ public class TagRanges
                     AddTagRange(range1Start, charIndex - 1, originalTagRange.Tag);
                     range1Start = charIndex + 1;
                 }
+                else if (range1Stop == charIndex && range1Start < charIndex)
+                {
+                    range1Stop--;
+                }
             }
 
             if (addRemainder)
@@ -345,6 +349,10 @@ public class TagRanges
                 {
                     AddTagRange(range1Start, charIndex - 1, originalTagRange.Tag);
                     range1Start = charIndex + 1;
+                }
+                else if (range1Stop == charIndex && range1Start < charIndex)
+                {
+                    range1Stop--;
                 }
             }
 

@@ -477,6 +477,10 @@ namespace LanlaTra.Model.Trace
                         AddTagRange(newStart, match - 1, tagRange.Tag);
                         newStart = match + 1;
                     }
+                    else if (newStop == match && newStart < match)
+                    {
+                        newStop -= 1;
+                    }
                 }
 
                 if (!matched)

@@ -351,6 +351,10 @@ namespace LanlaTra.Model.Trace
                         AddTagRange(start, current - 1, existingTag.Tag);
                         start = current + 1;
                     }
+                    else if (stop == current && start < current)
+                    {
+                        stop--;
+                    }
                 }
 
                 if (addRemainder)
@@ -405,6 +409,10 @@ namespace LanlaTra.Model.Trace
                     {
                         AddTagRange(start, current - 1, existingTag.Tag);
                         start = current + 1;
+                    }
+                    else if (stop == current && start < current)
+                    {
+                        stop--;
                     }
                 }
 
