@@ -73,7 +73,7 @@ namespace LanlaTra.Model
         public bool IsTracked(object key) // n.b.: key may be null
         {
             RenvoTro trace;
-            return _traceMap.TryGetValue(key, out trace);
+            return TryGetValue(key, out trace);
         }
     }
 }

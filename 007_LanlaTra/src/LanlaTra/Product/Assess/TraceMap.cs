@@ -74,7 +74,7 @@ namespace LanlaTra.Product.Assess
             return _traceMap.Remove(key);
         }
 
-        public bool IsTracked(object key) => _traceMap.TryGetValue(key, out var _);
+        public bool IsTracked(object key) => TryGetValue(key, out var _);
 
         /// <summary>
         /// Nothing to release: the weak table needs no explicit cleanup.

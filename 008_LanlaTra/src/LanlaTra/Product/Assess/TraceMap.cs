@@ -74,7 +74,7 @@ public class TraceMap: ITraceMap
 
     public bool IsTracked(object key)
     {
-        return _traceMap.TryGetValue(key, out _);
+        return TryGetValue(key, out _);
     }
 
     public void ClearResources()

@@ -72,7 +72,7 @@ namespace LanlaTra.Product.Assess
 
         public bool IsTracked(object key)
         {
-            return _traceMap.TryGetValue(key, out _);
+            return TryGetValue(key, out _);
         }
 
         /// <summary>
