@@ -328,9 +328,9 @@ namespace LanlaTra.Plugins.Rasp.RequestLifecycleListeners
             continue;
           }
 
-          var anyParameterExclusions = exclusionManager.HasParameterExclusions(ExclusionMode.Defend);
+          var anyParameterExclusions = exclusionManager?.HasParameterExclusions(ExclusionMode.Defend) == true;
           // Check for URL-based exclusions
-          if (exclusionManager.IsDisabledByUrl(ExclusionMode.Defend, rule.Id, request.Uri))
+          if (exclusionManager?.IsDisabledByUrl(ExclusionMode.Defend, rule.Id, request.Uri) == true)
           {
             Logging.LogDebug("Ignoring parameter input scanning for rule " + rule.Id
                              + " on " + request.Uri + " due to URL exclusion");
@@ -419,7 +419,7 @@ namespace LanlaTra.Plugins.Rasp.RequestLifecycleListeners
           if (rule.AppliesToInputType(UserInputType.MultipartName))
           {
             // Check for URL-based exclusions
-            if (exclusionManager.IsDisabledByUrl(ExclusionMode.Defend, rule.Id, request.Uri))
+            if (exclusionManager?.IsDisabledByUrl(ExclusionMode.Defend, rule.Id, request.Uri) == true)
             {
               Logging.LogDebug("Ignoring file upload name scanning for rule " + rule.Id + " on " + request.Uri
                 + " due to URL exclusion");
