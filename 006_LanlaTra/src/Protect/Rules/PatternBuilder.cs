@@ -14,7 +14,7 @@ namespace LanlaTra.Protect.Rules
         /// Used both for literal text and inside a character class in AnythingExcept, so '^', '-'
         /// and ']' are included.
         /// </summary>
-        private static readonly char[] EscapeChars = {'\\', '[', ']', '^', '(', ')', '-', '.', '?', '|', '{', '}', '+' };
+        private static readonly char[] EscapeChars = {'\\', '[', ']', '^', '(', ')', '-', '.', '?', '|', '{', '}', '+', '*', '$' };
 
         // for multi language quotes
         private const string QuotePattern = "('|\"|`|‘)";
@@ -198,8 +198,7 @@ namespace LanlaTra.Protect.Rules
             var builder = new StringBuilder(str.Length * 2);
             foreach (var c in str.ToCharArray())
             {
-                // Only characters in EscapeChars are escaped; '*', '$' and '/' pass through
-                // unchanged, so a literal containing them keeps its regex meaning.
+                // Only characters in EscapeChars are escaped; '/' passes through unchanged.
                 if (PatternBuilder.RequiresEscape(c))
                     builder.Append('\\');
 

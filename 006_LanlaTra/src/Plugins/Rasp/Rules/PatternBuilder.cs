@@ -187,12 +187,12 @@ namespace LanlaTra.Plugins.Rasp.Rules
 		}
 
 		/// <summary>
-		/// '*', '$' and '/' are not in this set, so Literally passes them through unescaped.
+		/// '/' is not in this set, so Literally passes it through unescaped.
 		/// </summary>
-		private static readonly char[] EscapeChars = new char[13]
+		private static readonly char[] EscapeChars = new char[15]
 		{
 			'\\', '[', ']', '^', '(', ')', '-', '.', '?', '|',
-			'{', '}', '+'
+			'{', '}', '+', '*', '$'
 		};
 
 		private static string Escape(string str)
