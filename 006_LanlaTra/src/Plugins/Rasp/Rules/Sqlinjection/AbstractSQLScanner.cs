@@ -156,8 +156,8 @@ namespace LanlaTra.Plugins.Rasp.Rules.Sqlinjection {
             // means that we're only showing one of the boundaries in the match
             int lastTokenBoundary = 0;
             // Walks the ascending boundaries until the first one past the match start. The
-            // comparison then uses the previous boundary rather than index, so with boundaries
-            // [0,7,12], index 8 and a 5-char vector the check is 12 < 7+5, which is false.
+            // comparison then uses index, so with boundaries [0,7,12], index 8 and a 5-char
+            // vector the check is 12 < 8+5, which is true.
             for (int i = 0; i < TokenBoundaries.Count; i++) {
                 int tokenBoundary = TokenBoundaries[i];
 
@@ -166,7 +166,7 @@ namespace LanlaTra.Plugins.Rasp.Rules.Sqlinjection {
                                              // because we've passed the region that we are interested in
 
                     // Check find we find a boundary crossing
-                    if (tokenBoundary < (lastTokenBoundary + targetStr.Length)) {
+                    if (tokenBoundary < (index + targetStr.Length)) {
                         // if we find a token boundary between index and (index + target.length())
                         // then we have a problem, because the user is controlling something that
                         // should not be under their control
