@@ -10,7 +10,7 @@ namespace LanlaTra.Plugins.Rasp.Rules.Sqlinjection {
         /// </summary>
         private static readonly Regex hashCommentPattern = new Regex("(?:\"\\s*#)", RegexOptions.Compiled);
         private static readonly Regex lineCommentPattern = new Regex("(?:\"\\s*--)", RegexOptions.Compiled);
-        private static readonly Regex colorCodePattern = new Regex("^\"#[a-fA-F0-9]{3,6}\"", RegexOptions.Compiled);
+        private static readonly Regex colorCodePattern = new Regex("\\G\"#[a-fA-F0-9]{3,6}\"", RegexOptions.Compiled);
 
         private const string SearcherId = "CS-HCS-1";
 

@@ -33,7 +33,7 @@ namespace LanlaTra.Protect.Rules.SqlInjection
         /// Holds a regular expression the payload will be validated against.
         /// .Net Format color after a #
         /// </summary>
-        private static readonly Regex _dotNetColorRegEx = new(@"^\""#[a-fA-F0-9]{3,6}\""", RegexOptions.Compiled);
+        private static readonly Regex _dotNetColorRegEx = new(@"\G\""#[a-fA-F0-9]{3,6}\""", RegexOptions.Compiled);
 
         #endregion
 
