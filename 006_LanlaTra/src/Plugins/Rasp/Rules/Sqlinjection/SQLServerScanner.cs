@@ -1,7 +1,7 @@
 namespace LanlaTra.Plugins.Rasp.Rules.Sqlinjection
 {
     /// <summary>
-    /// SQL Server rules: a doubled quote of either kind escapes itself, backslash is an escape
+    /// SQL Server rules: a doubled quote of either kind escapes itself, backslash is not an escape
     /// character, and square brackets delimit escape sequences.
     /// </summary>
     public class SQLServerScanner : AbstractSQLScanner
@@ -18,7 +18,7 @@ namespace LanlaTra.Plugins.Rasp.Rules.Sqlinjection
 
         protected override bool IsEscapeCharacter(char c)
         {
-            return c == '\\';
+            return false;
         }
 
         protected override bool DoesSupportStringEscapeSequences()
