@@ -28,7 +28,7 @@ namespace LanlaTra.Plugins.Rasp.Rules.Xss.Evaluator.Searchers
             int highestBehaviorIssueVector = lowerCased.IndexOf("behavior", StringComparison.Ordinal);
             // "url" must start at least nine characters into the text after "behavior"'s start,
             // i.e. past "behavior:".
-            if (highestBehaviorIssueVector != -1 && lowerCased.IndexOf("url", highestBehaviorIssueVector + 9, StringComparison.Ordinal) != -1)
+            if (highestBehaviorIssueVector != -1 && highestBehaviorIssueVector + 9 <= lowerCased.Length && lowerCased.IndexOf("url", highestBehaviorIssueVector + 9, StringComparison.Ordinal) != -1)
             {
                 // The pattern is matched on the original value, so it is case-sensitive even
                 // though the pre-check above used lowercase.
