@@ -34,7 +34,7 @@ namespace LanlaTra.Protect.Rules.Xxe
             EntityWrapper entity = null;
 
             // On failure this returns null, and callers must handle a null entity.
-            if (!_initialized)
+            if (!_initialized || schemaEntity == null)
             {
                 return entity;
             }

@@ -31,7 +31,7 @@ namespace LanlaTra.Plugins.Rasp.Rules.Xxe
 			}
 
 			EntityWrapper entityWrapper = null;
-			if (this._initialized == true)
+			if (this._initialized == true && schemaEntity != null)
 			{
 				var systemId = this._urlField.GetValue(schemaEntity);
 				// Returns null when the entity carries no url, which callers treat as nothing to

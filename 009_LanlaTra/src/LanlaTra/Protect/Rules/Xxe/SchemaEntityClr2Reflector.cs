@@ -33,7 +33,7 @@ namespace LanlaTra.Protect.Rules.Xxe
             }
 
             EntityWrapper? entity = null;
-            if ( !_init )
+            if ( !_init || schemaEntity == null )
             {
                 return entity;
             }
