@@ -31,7 +31,7 @@ namespace LanlaTra.Plugins.Rasp.Rules.Xxe
 		/// lazy .*? stops at the first '&gt;'.
 		/// </summary>
 		private static Regex EXTERNAL_ENTITY_PATTERN = new Regex(
-			"(?:(<!ENTITY(\\s+)[a-zA-Z0-f]+(\\s+)(SYSTEM|PUBLIC)(\\s+)(.*?)>))",
+			"(?:(<!ENTITY(\\s+)(?:%\\s+)?[a-zA-Z0-f.-]+(\\s+)(SYSTEM|PUBLIC)(\\s+)(.*?)>))",
 			RegexOptions.Compiled);
 		private static string[] PATH_STRS = new string[] { "/", "." };
 		private static string[] PATH_UP_STRS = new string[] { "../", "..\\" };

@@ -33,7 +33,7 @@ namespace LanlaTra.Product.Protect.Rules.Xxe
         /// declaration.
         /// </summary>
         private static readonly Regex ExternalEntityPattern =
-            new Regex(@"(?:(<!ENTITY(\s+)[a-zA-Z0-f]+(\s+)(SYSTEM|PUBLIC)(\s+)(.*?)>))", RegexOptions.Compiled);
+            new Regex(@"(?:(<!ENTITY(\s+)(?:%\s+)?[a-zA-Z0-f.-]+(\s+)(SYSTEM|PUBLIC)(\s+)(.*?)>))", RegexOptions.Compiled);
 
         private readonly IThreadDataContainer _threadDataContainer;
         private readonly IProtectSampleRecorder _sampleRecorder;
