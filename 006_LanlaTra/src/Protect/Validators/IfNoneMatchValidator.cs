@@ -19,11 +19,11 @@ namespace LanlaTra.Protect.Validators
 
         private static bool IsAllowedChars(string value)
         {
-            // chars allowed after W/" are [0-9] [-] ["]
+            // chars allowed after W/" are [0-9] [a-zA-Z] [-] ["]
             for (int i = 3; i < value.Length; i++)
             {
                 char ch = value[i];
-                if (!IsASCIINumber(ch) && ch != '-' && ch != '"')
+                if (!IsASCIINumber(ch) && !IsASCIILetter(ch) && ch != '-' && ch != '"')
                 {
                     return false;
                 }

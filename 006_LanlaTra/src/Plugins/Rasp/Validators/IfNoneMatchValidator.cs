@@ -21,12 +21,13 @@ namespace LanlaTra.Plugins.Rasp.Validators
 
         private static bool IsAllowedChars(string value)
         {
-            // Scanning starts at index 3 to skip the W/" prefix. After that, only digits, '-' and
-            // '"' are allowed, so hex letters such as "ab" fail.
+            // Scanning starts at index 3 to skip the W/" prefix. After that, only digits, ASCII
+            // letters, '-' and '"' are allowed.
             for (int i = 3; i < value.Length; i++)
             {
                 char c = value[i];
                 if (IsASCIINumber(c)) { continue; }
+                if (IsASCIILetter(c)) { continue; }
                 switch (c)
                 {
                     case '-':

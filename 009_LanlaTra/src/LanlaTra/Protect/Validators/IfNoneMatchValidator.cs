@@ -35,7 +35,7 @@ namespace LanlaTra.Protect.Validators
         }
 
         /// <summary>
-        /// validates "0-9", '-' and '"' after the W/" prefix
+        /// validates "0-9", "a-zA-Z", '-' and '"' after the W/" prefix
         /// </summary>
         /// <param name="iterator">string iterator</param>
         /// <returns>true is it parses as such, else false</returns>
@@ -46,7 +46,7 @@ namespace LanlaTra.Protect.Validators
             {
                 // "0-9-W"
                 var c = iterator[i];
-                if (!IsASCIINumber(c) && c != '-' && c != '"')
+                if (!IsASCIINumber(c) && !IsASCIILetter(c) && c != '-' && c != '"')
                 {
                     return false;
                 }
