@@ -122,7 +122,7 @@ namespace LanlaTra.Policy.Dataflow
             string[] sources = sourceString.Split( _commaSep );
             for( int i=0; i<sources.Length; i++ )
             {
-                var source = Create( "source", sources[i] );
+                var source = Create( "source", sources[i].Trim() );
                 if( source != null && !dataPointers.Exists( dp => dp.Type == source.Type && dp.ParameterIndex == source.ParameterIndex ) )
                 {
                     dataPointers.Add( source );

@@ -185,14 +185,14 @@ namespace LanlaTra.Instrumentation
             }
 
             var sources = new List<DataPointer>();
-            // Empty parts, as in "P0,,R", produce null from Create and are skipped. Whitespace is
-            // not trimmed, so " R" starts with a space, matches no type and becomes P0.
+            // Empty parts, as in "P0,,R", produce null from Create and are skipped. Parts are
+            // trimmed, so "P0, R" gives P0 and R.
             foreach (var sourcePart in sourceString.Split(CommaSeparator))
             {
                 // Note that we've reached a state where we are tracking dataflows that include duplicates
                 // in the sources list. This is incorrectly reported as a duplicate dataflow which
                 // misrepresents app performance and increments the unique dataflows metric
-                var source = Create("source", sourcePart);
+                var source = Create("source", sourcePart.Trim());
                 // Duplicates are matched on Type and ParameterIndex, the same fields as Equals.
                 // For example, "P1,p1,R" yields P1 and R, in first-seen order. An input like
                 // "X,P0" also yields one P0, because the unrecognized "X" defaults to P0.
