@@ -90,12 +90,11 @@ namespace DalteNo.Policy.Rasp.Signatures
                     source: null,
                     isNative: false
                 );
-                // The generic angle brackets are written as the escapes &lt; and &gt; here. Every
-                // signature with a generic type uses the same escaped form, and a new one should
-                // follow it so that it compares equal to the stored entries.
+                // The generic angle brackets are written as plain < and > here, as the signatures
+                // are compared as text.
                 yield return new RaspRule(
                     ruleId: "path-traversal",
-                    signature: "System.Collections.Generic.IEnumerable&lt;System.String&gt; System.IO.File.ReadLines(System.String)",
+                    signature: "System.Collections.Generic.IEnumerable<System.String> System.IO.File.ReadLines(System.String)",
                     hasAnySlot: true,
                     hasPreFilter: false,
                     source: null,
@@ -103,7 +102,7 @@ namespace DalteNo.Policy.Rasp.Signatures
                 );
                 yield return new RaspRule(
                     ruleId: "path-traversal",
-                    signature: "System.Collections.Generic.IEnumerable&lt;System.String&gt; System.IO.File.ReadLines(System.String,System.Text.Encoding)",
+                    signature: "System.Collections.Generic.IEnumerable<System.String> System.IO.File.ReadLines(System.String,System.Text.Encoding)",
                     hasAnySlot: true,
                     hasPreFilter: false,
                     source: null,
@@ -127,7 +126,7 @@ namespace DalteNo.Policy.Rasp.Signatures
                 );
                 yield return new RaspRule(
                     ruleId: "path-traversal",
-                    signature: "System.Threading.Tasks.Task&lt;System.String[]&gt; System.IO.File.ReadAllLinesAsync(System.String,System.Text.Encoding,System.Threading.CancellationToken)",
+                    signature: "System.Threading.Tasks.Task<System.String[]> System.IO.File.ReadAllLinesAsync(System.String,System.Text.Encoding,System.Threading.CancellationToken)",
                     hasAnySlot: true,
                     hasPreFilter: false,
                     source: null,
@@ -151,7 +150,7 @@ namespace DalteNo.Policy.Rasp.Signatures
                 );
                 yield return new RaspRule(
                     ruleId: "path-traversal",
-                    signature: "System.Threading.Tasks.Task&lt;System.String&gt; System.IO.File.ReadAllTextAsync(System.String,System.Text.Encoding,System.Threading.CancellationToken)",
+                    signature: "System.Threading.Tasks.Task<System.String> System.IO.File.ReadAllTextAsync(System.String,System.Text.Encoding,System.Threading.CancellationToken)",
                     hasAnySlot: true,
                     hasPreFilter: false,
                     source: null,
@@ -159,7 +158,7 @@ namespace DalteNo.Policy.Rasp.Signatures
                 );
                 yield return new RaspRule(
                     ruleId: "path-traversal",
-                    signature: "void System.IO.File.WriteAllLines(System.String,System.Collections.Generic.IEnumerable&lt;System.String&gt;)",
+                    signature: "void System.IO.File.WriteAllLines(System.String,System.Collections.Generic.IEnumerable<System.String>)",
                     hasAnySlot: true,
                     hasPreFilter: false,
                     source: null,
@@ -167,7 +166,7 @@ namespace DalteNo.Policy.Rasp.Signatures
                 );
                 yield return new RaspRule(
                     ruleId: "path-traversal",
-                    signature: "void System.IO.File.WriteAllLines(System.String,System.Collections.Generic.IEnumerable&lt;System.String&gt;,System.Text.Encoding)",
+                    signature: "void System.IO.File.WriteAllLines(System.String,System.Collections.Generic.IEnumerable<System.String>,System.Text.Encoding)",
                     hasAnySlot: true,
                     hasPreFilter: false,
                     source: null,
@@ -175,7 +174,7 @@ namespace DalteNo.Policy.Rasp.Signatures
                 );
                 yield return new RaspRule(
                     ruleId: "path-traversal",
-                    signature: "System.Threading.Tasks.Task System.IO.File.WriteAllLinesAsync(System.String,System.Collections.Generic.IEnumerable&lt;System.String&gt;,System.Text.Encoding,System.Threading.CancellationToken)",
+                    signature: "System.Threading.Tasks.Task System.IO.File.WriteAllLinesAsync(System.String,System.Collections.Generic.IEnumerable<System.String>,System.Text.Encoding,System.Threading.CancellationToken)",
                     hasAnySlot: true,
                     hasPreFilter: false,
                     source: null,

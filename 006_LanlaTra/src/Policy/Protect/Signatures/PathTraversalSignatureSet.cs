@@ -58,15 +58,15 @@ namespace LanlaTra.Policy.Protect.Signatures
                     name: "path-traversal",
                     sig: "void System.IO.File.AppendAllText(System.String,System.String,System.Text.Encoding)");
 
-                // The generic brackets are written as XML entities; the target text must match
-                // these characters exactly, so a plain '<' here is a different signature.
+                // The generic brackets are written as plain characters; the target text must match
+                // these characters exactly, so an escaped bracket here is a different signature.
                 yield return new ProtectHookMethodRule(
                     name: "path-traversal",
-                    sig: "System.Collections.Generic.IEnumerable&lt;System.String&gt; System.IO.File.ReadLines(System.String)");
+                    sig: "System.Collections.Generic.IEnumerable<System.String> System.IO.File.ReadLines(System.String)");
 
                 yield return new ProtectHookMethodRule(
                     name: "path-traversal",
-                    sig: "System.Collections.Generic.IEnumerable&lt;System.String&gt; System.IO.File.ReadLines(System.String,System.Text.Encoding)");
+                    sig: "System.Collections.Generic.IEnumerable<System.String> System.IO.File.ReadLines(System.String,System.Text.Encoding)");
 
                 yield return new ProtectHookMethodRule(
                     name: "path-traversal",
@@ -78,7 +78,7 @@ namespace LanlaTra.Policy.Protect.Signatures
 
                 yield return new ProtectHookMethodRule(
                     name: "path-traversal",
-                    sig: "System.Threading.Tasks.Task&lt;System.String[]&gt; System.IO.File.ReadAllLinesAsync(System.String,System.Text.Encoding,System.Threading.CancellationToken)");
+                    sig: "System.Threading.Tasks.Task<System.String[]> System.IO.File.ReadAllLinesAsync(System.String,System.Text.Encoding,System.Threading.CancellationToken)");
 
                 yield return new ProtectHookMethodRule(
                     name: "path-traversal",
@@ -90,19 +90,19 @@ namespace LanlaTra.Policy.Protect.Signatures
 
                 yield return new ProtectHookMethodRule(
                     name: "path-traversal",
-                    sig: "System.Threading.Tasks.Task&lt;System.String&gt; System.IO.File.ReadAllTextAsync(System.String,System.Text.Encoding,System.Threading.CancellationToken)");
+                    sig: "System.Threading.Tasks.Task<System.String> System.IO.File.ReadAllTextAsync(System.String,System.Text.Encoding,System.Threading.CancellationToken)");
 
                 yield return new ProtectHookMethodRule(
                     name: "path-traversal",
-                    sig: "void System.IO.File.WriteAllLines(System.String,System.Collections.Generic.IEnumerable&lt;System.String&gt;)");
+                    sig: "void System.IO.File.WriteAllLines(System.String,System.Collections.Generic.IEnumerable<System.String>)");
 
                 yield return new ProtectHookMethodRule(
                     name: "path-traversal",
-                    sig: "void System.IO.File.WriteAllLines(System.String,System.Collections.Generic.IEnumerable&lt;System.String&gt;,System.Text.Encoding)");
+                    sig: "void System.IO.File.WriteAllLines(System.String,System.Collections.Generic.IEnumerable<System.String>,System.Text.Encoding)");
 
                 yield return new ProtectHookMethodRule(
                     name: "path-traversal",
-                    sig: "System.Threading.Tasks.Task System.IO.File.WriteAllLinesAsync(System.String,System.Collections.Generic.IEnumerable&lt;System.String&gt;,System.Text.Encoding,System.Threading.CancellationToken)");
+                    sig: "System.Threading.Tasks.Task System.IO.File.WriteAllLinesAsync(System.String,System.Collections.Generic.IEnumerable<System.String>,System.Text.Encoding,System.Threading.CancellationToken)");
 
                 yield return new ProtectHookMethodRule(
                     name: "path-traversal",

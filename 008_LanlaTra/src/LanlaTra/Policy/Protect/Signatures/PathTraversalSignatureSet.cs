@@ -64,17 +64,16 @@ namespace LanlaTra.Policy.Protect.Signatures
                     "System.Threading.Tasks.Task System.IO.File.AppendAllTextAsync(System.String,System.String,System.Text.Encoding,System.Threading.CancellationToken)",
                     false);
 
-                // The generic angle brackets are written as XML entities here, unlike the plain
-                // brackets in the ASP.NET Core source set; a change in form may change whether the
-                // signature matches.
+                // The generic angle brackets are written as plain characters, like the ASP.NET
+                // Core source set, so the signature matches as text.
                 yield return new ProtectHookMethodRule(
                     "path-traversal",
-                    "System.Collections.Generic.IEnumerable&lt;System.String&gt; System.IO.File.ReadLines(System.String)",
+                    "System.Collections.Generic.IEnumerable<System.String> System.IO.File.ReadLines(System.String)",
                     false);
 
                 yield return new ProtectHookMethodRule(
                     "path-traversal",
-                    "System.Collections.Generic.IEnumerable&lt;System.String&gt; System.IO.File.ReadLines(System.String,System.Text.Encoding)",
+                    "System.Collections.Generic.IEnumerable<System.String> System.IO.File.ReadLines(System.String,System.Text.Encoding)",
                     false);
 
                 yield return new ProtectHookMethodRule(
@@ -89,7 +88,7 @@ namespace LanlaTra.Policy.Protect.Signatures
 
                 yield return new ProtectHookMethodRule(
                     "path-traversal",
-                    "System.Threading.Tasks.Task&lt;System.String[]&gt; System.IO.File.ReadAllLinesAsync(System.String,System.Text.Encoding,System.Threading.CancellationToken)",
+                    "System.Threading.Tasks.Task<System.String[]> System.IO.File.ReadAllLinesAsync(System.String,System.Text.Encoding,System.Threading.CancellationToken)",
                     false);
 
                 yield return new ProtectHookMethodRule(
@@ -104,22 +103,22 @@ namespace LanlaTra.Policy.Protect.Signatures
 
                 yield return new ProtectHookMethodRule(
                     "path-traversal",
-                    "System.Threading.Tasks.Task&lt;System.String&gt; System.IO.File.ReadAllTextAsync(System.String,System.Text.Encoding,System.Threading.CancellationToken)",
+                    "System.Threading.Tasks.Task<System.String> System.IO.File.ReadAllTextAsync(System.String,System.Text.Encoding,System.Threading.CancellationToken)",
                     false);
 
                 yield return new ProtectHookMethodRule(
                     "path-traversal",
-                    "void System.IO.File.WriteAllLines(System.String,System.Collections.Generic.IEnumerable&lt;System.String&gt;)",
+                    "void System.IO.File.WriteAllLines(System.String,System.Collections.Generic.IEnumerable<System.String>)",
                     false);
 
                 yield return new ProtectHookMethodRule(
                     "path-traversal",
-                    "void System.IO.File.WriteAllLines(System.String,System.Collections.Generic.IEnumerable&lt;System.String&gt;,System.Text.Encoding)",
+                    "void System.IO.File.WriteAllLines(System.String,System.Collections.Generic.IEnumerable<System.String>,System.Text.Encoding)",
                     false);
 
                 yield return new ProtectHookMethodRule(
                     "path-traversal",
-                    "System.Threading.Tasks.Task System.IO.File.WriteAllLinesAsync(System.String,System.Collections.Generic.IEnumerable&lt;System.String&gt;,System.Text.Encoding,System.Threading.CancellationToken)",
+                    "System.Threading.Tasks.Task System.IO.File.WriteAllLinesAsync(System.String,System.Collections.Generic.IEnumerable<System.String>,System.Text.Encoding,System.Threading.CancellationToken)",
                     false);
 
                 yield return new ProtectHookMethodRule(

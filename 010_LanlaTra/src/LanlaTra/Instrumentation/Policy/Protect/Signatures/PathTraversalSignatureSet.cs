@@ -47,23 +47,22 @@ namespace LanlaTra.Instrumentation.Policy.Protect.Signatures
 			// signature, so each overload that takes a path string is listed on its own.
 			if (_runtimeUtil.NetCore)
 			{
-				// Signatures are matched as text, so the escaped generic brackets in some entries
-				// below must stay as written.
+				// Signatures are matched as text, so generic brackets are written as plain characters.
 				yield return new ProtectHookMethodRule("path-traversal", "void System.IO.File.AppendAllText(System.String,System.String)");
 
 				yield return new ProtectHookMethodRule("path-traversal", "void System.IO.File.AppendAllText(System.String,System.String,System.Text.Encoding)");
 				yield return new ProtectHookMethodRule("path-traversal", "System.Threading.Tasks.Task System.IO.File.AppendAllTextAsync(System.String,System.String,System.Text.Encoding,System.Threading.CancellationToken)");
-				yield return new ProtectHookMethodRule("path-traversal", "System.Collections.Generic.IEnumerable&lt;System.String&gt; System.IO.File.ReadLines(System.String)");
-				yield return new ProtectHookMethodRule("path-traversal", "System.Collections.Generic.IEnumerable&lt;System.String&gt; System.IO.File.ReadLines(System.String,System.Text.Encoding)");
+				yield return new ProtectHookMethodRule("path-traversal", "System.Collections.Generic.IEnumerable<System.String> System.IO.File.ReadLines(System.String)");
+				yield return new ProtectHookMethodRule("path-traversal", "System.Collections.Generic.IEnumerable<System.String> System.IO.File.ReadLines(System.String,System.Text.Encoding)");
 				yield return new ProtectHookMethodRule("path-traversal", "System.String[] System.IO.File.ReadAllLines(System.String)");
 				yield return new ProtectHookMethodRule("path-traversal", "System.String[] System.IO.File.ReadAllLines(System.String,System.Text.Encoding)");
-				yield return new ProtectHookMethodRule("path-traversal", "System.Threading.Tasks.Task&lt;System.String[]&gt; System.IO.File.ReadAllLinesAsync(System.String,System.Text.Encoding,System.Threading.CancellationToken)");
+				yield return new ProtectHookMethodRule("path-traversal", "System.Threading.Tasks.Task<System.String[]> System.IO.File.ReadAllLinesAsync(System.String,System.Text.Encoding,System.Threading.CancellationToken)");
 				yield return new ProtectHookMethodRule("path-traversal", "System.String System.IO.File.ReadAllText(System.String)");
 				yield return new ProtectHookMethodRule("path-traversal", "System.String System.IO.File.ReadAllText(System.String,System.Text.Encoding)");
-				yield return new ProtectHookMethodRule("path-traversal", "System.Threading.Tasks.Task&lt;System.String&gt; System.IO.File.ReadAllTextAsync(System.String,System.Text.Encoding,System.Threading.CancellationToken)");
-				yield return new ProtectHookMethodRule("path-traversal", "void System.IO.File.WriteAllLines(System.String,System.Collections.Generic.IEnumerable&lt;System.String&gt;)");
-				yield return new ProtectHookMethodRule("path-traversal", "void System.IO.File.WriteAllLines(System.String,System.Collections.Generic.IEnumerable&lt;System.String&gt;,System.Text.Encoding)");
-				yield return new ProtectHookMethodRule("path-traversal", "System.Threading.Tasks.Task System.IO.File.WriteAllLinesAsync(System.String,System.Collections.Generic.IEnumerable&lt;System.String&gt;,System.Text.Encoding,System.Threading.CancellationToken)");
+				yield return new ProtectHookMethodRule("path-traversal", "System.Threading.Tasks.Task<System.String> System.IO.File.ReadAllTextAsync(System.String,System.Text.Encoding,System.Threading.CancellationToken)");
+				yield return new ProtectHookMethodRule("path-traversal", "void System.IO.File.WriteAllLines(System.String,System.Collections.Generic.IEnumerable<System.String>)");
+				yield return new ProtectHookMethodRule("path-traversal", "void System.IO.File.WriteAllLines(System.String,System.Collections.Generic.IEnumerable<System.String>,System.Text.Encoding)");
+				yield return new ProtectHookMethodRule("path-traversal", "System.Threading.Tasks.Task System.IO.File.WriteAllLinesAsync(System.String,System.Collections.Generic.IEnumerable<System.String>,System.Text.Encoding,System.Threading.CancellationToken)");
 				yield return new ProtectHookMethodRule("path-traversal", "void System.IO.File.WriteAllText(System.String,System.String)");
 				yield return new ProtectHookMethodRule("path-traversal", "void System.IO.File.WriteAllText(System.String,System.String,System.Text.Encoding)");
 				yield return new ProtectHookMethodRule("path-traversal", "System.Threading.Tasks.Task System.IO.File.WriteAllTextAsync(System.String,System.String,System.Text.Encoding,System.Threading.CancellationToken)");
