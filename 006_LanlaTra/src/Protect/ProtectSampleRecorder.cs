@@ -130,14 +130,14 @@ namespace LanlaTra.Protect
             {
                 case RuleAttackResult.ExploitBlocked:
 
-                    // The total is incremented before the limit check, so with a limit of 3 only
-                    // the first two attacks keep samples (totals 1 and 2 are below 3). A limit of
-                    // 0 or 1 keeps none.
+                    // The total is incremented before the limit check, so the check includes the
+                    // current attack: with a limit of 3 the first three attacks keep samples
+                    // (totals 1 to 3 do not exceed 3). A limit of 0 keeps none.
                     AddAttack(protectionRuleActivity.Blocked);
 
                     // The check and the increment are not under the lock, so concurrent callers
                     // can read the same total.
-                    if (protectionRuleActivity.Blocked.Total < _blockedSamplesPerPeriod)
+                    if (protectionRuleActivity.Blocked.Total <= _blockedSamplesPerPeriod)
                     {
                         // Each result has its own lock object, so additions to different sample
                         // lists do not wait on each other.
@@ -151,7 +151,7 @@ namespace LanlaTra.Protect
 
                     AddAttack(protectionRuleActivity.BlockedAtPerimeter);
 
-                    if (protectionRuleActivity.BlockedAtPerimeter.Total < _blockedAtPerimeterSamplesPerPeriod)
+                    if (protectionRuleActivity.BlockedAtPerimeter.Total <= _blockedAtPerimeterSamplesPerPeriod)
                     {
                         lock (_sampleSyncBlockedEntry)
                         {
@@ -163,7 +163,7 @@ namespace LanlaTra.Protect
 
                     AddAttack(protectionRuleActivity.Exploited);
 
-                    if (protectionRuleActivity.Exploited.Total < _exploitedSamplesPerPeriod)
+                    if (protectionRuleActivity.Exploited.Total <= _exploitedSamplesPerPeriod)
                     {
                         lock (_sampleSyncExploited)
                         {
@@ -175,7 +175,7 @@ namespace LanlaTra.Protect
 
                     AddAttack(protectionRuleActivity.Suspicious);
 
-                    if (protectionRuleActivity.Suspicious.Total < _suspiciousSamplesPerPeriod)
+                    if (protectionRuleActivity.Suspicious.Total <= _suspiciousSamplesPerPeriod)
                     {
                         lock (_sampleSyncSuspicious)
                         {
@@ -187,7 +187,7 @@ namespace LanlaTra.Protect
 
                     AddAttack(protectionRuleActivity.Ineffective);
 
-                    if (protectionRuleActivity.Ineffective.Total < _ineffectiveSamplesPerPeriod)
+                    if (protectionRuleActivity.Ineffective.Total <= _ineffectiveSamplesPerPeriod)
                     {
                         lock (_sampleSyncIneffective)
                         {

@@ -228,7 +228,7 @@ namespace LanlaTra.Protect
                     // Total already counts this attack, so the limit is compared against the
                     // running total including it; a limit of zero or less stores no samples while
                     // the counts still grow.
-                    if (ruleActivity.Ineffective.Total < _ineffectiveSamplesPerPeriod)
+                    if (ruleActivity.Ineffective.Total <= _ineffectiveSamplesPerPeriod)
                     {
                         // One lock per result kind, shared by every rule and source, because
                         // Samples is a plain List that concurrent requests may add to.
@@ -241,7 +241,7 @@ namespace LanlaTra.Protect
 
                 case RuleAttackResult.Exploited:
                     AddAttack(ruleActivity.Exploited);
-                    if (ruleActivity.Exploited.Total < _exploitedSamplesPerPeriod)
+                    if (ruleActivity.Exploited.Total <= _exploitedSamplesPerPeriod)
                     {
                         lock (_sampleSyncExploited)
                         {
@@ -252,7 +252,7 @@ namespace LanlaTra.Protect
 
                 case RuleAttackResult.Blocked:
                     AddAttack(ruleActivity.Blocked);
-                    if (ruleActivity.Blocked.Total < _blockedSamplesPerPeriod)
+                    if (ruleActivity.Blocked.Total <= _blockedSamplesPerPeriod)
                     {
                         lock (_sampleSyncBlocked)
                         {
@@ -263,7 +263,7 @@ namespace LanlaTra.Protect
 
                 case RuleAttackResult.BlockedOnEntry:
                     AddAttack(ruleActivity.BlockedAtPerimeter);
-                    if (ruleActivity.BlockedAtPerimeter.Total < _blockedAtPerimeterSamplesPerPeriod)
+                    if (ruleActivity.BlockedAtPerimeter.Total <= _blockedAtPerimeterSamplesPerPeriod)
                     {
                         lock (_sampleSyncBlockedEntry)
                         {
@@ -273,7 +273,7 @@ namespace LanlaTra.Protect
                     break;
                 case RuleAttackResult.Suspicious:
                     AddAttack(ruleActivity.Suspicious);
-                    if (ruleActivity.Suspicious.Total < _suspiciousSamplesPerPeriod)
+                    if (ruleActivity.Suspicious.Total <= _suspiciousSamplesPerPeriod)
                     {
                         lock (_sampleSyncSuspicious)
                         {

@@ -137,12 +137,12 @@ namespace LanlaTra.Protect
         case RuleAttackResult.Blocked:
           // Every attack is counted even once the sample list is full, so Total keeps growing past
           // the limit. Total is incremented before the check, so with a limit of 3 the third
-          // attack makes Total 3 and is not stored; only two samples are kept. A limit of zero or
-          // one stores none.
+          // attack makes Total 3 and is still stored; three samples are kept. A limit of zero
+          // stores none.
           RecordHappeningAtSecond(ruleActivity.Blocked);
           // The limit check happens outside the lock, so concurrent callers may each pass it
           // together.
-          if (ruleActivity.Blocked.Total < maxBlockedSamples)
+          if (ruleActivity.Blocked.Total <= maxBlockedSamples)
           {
             lock (blockedObjectLock)
             {
@@ -153,7 +153,7 @@ namespace LanlaTra.Protect
           break;
         case RuleAttackResult.BlockedOnEntry:
           RecordHappeningAtSecond(ruleActivity.BlockedAtPerimeter);
-          if (ruleActivity.BlockedAtPerimeter.Total < maxBlockedAtPerimeterSamples)
+          if (ruleActivity.BlockedAtPerimeter.Total <= maxBlockedAtPerimeterSamples)
           {
             lock (blockedAtPerimeterObjectLock)
             {
@@ -164,7 +164,7 @@ namespace LanlaTra.Protect
           break;
         case RuleAttackResult.Exploited:
           RecordHappeningAtSecond(ruleActivity.Exploited);
-          if (ruleActivity.Exploited.Total < maxExploitedSamples)
+          if (ruleActivity.Exploited.Total <= maxExploitedSamples)
           {
             lock (exploitedObjectLock)
             {
@@ -175,7 +175,7 @@ namespace LanlaTra.Protect
           break;
         case RuleAttackResult.Suspicious:
           RecordHappeningAtSecond(ruleActivity.Suspicious);
-          if (ruleActivity.Suspicious.Total < maxSuspiciousSamples)
+          if (ruleActivity.Suspicious.Total <= maxSuspiciousSamples)
           {
             lock (suspiciousObjectLock)
             {
@@ -187,7 +187,7 @@ namespace LanlaTra.Protect
         case RuleAttackResult.Ineffective:
           RecordHappeningAtSecond(ruleActivity.Ineffective);
           // Same rule as the other buckets, written as an early exit.
-          if (ruleActivity.Ineffective.Total >= maxIneffectiveSamples)
+          if (ruleActivity.Ineffective.Total > maxIneffectiveSamples)
           {
             break;
           }

@@ -131,11 +131,10 @@ namespace LanlaTra.Product.Protect
             {
                 case RuleAttackResult.Blocked:
                     ruleActivity.Blocked.Total++;
-                    // Total is incremented before the strict comparison, so a cap of N keeps at
-                    // most N-1 samples. With a cap of 5, samples are kept for totals 1 to 4, which
-                    // is four samples. A cap of 0 or 1 keeps none, but every attack is still
-                    // counted.
-                    if (ruleActivity.Blocked.Total < _blockedSamplesPerPeriod)
+                    // Total is incremented before the comparison, which includes it, so a cap of N
+                    // keeps at most N samples. With a cap of 5, samples are kept for totals 1 to 5.
+                    // A cap of 0 keeps none, but every attack is still counted.
+                    if (ruleActivity.Blocked.Total <= _blockedSamplesPerPeriod)
                     {
                         // Each outcome has one lock shared by every rule and source. It serializes
                         // Add on the samples list, which List<T> does not synchronize itself.
@@ -148,7 +147,7 @@ namespace LanlaTra.Product.Protect
 
                 case RuleAttackResult.BlockedOnEntry:
                     ruleActivity.BlockedAtPerimeter.Total++;
-                    if (ruleActivity.BlockedAtPerimeter.Total < _blockedAtPerimeterSamplesPerPeriod)
+                    if (ruleActivity.BlockedAtPerimeter.Total <= _blockedAtPerimeterSamplesPerPeriod)
                     {
                         lock (_sampleSyncBlockedEntry)
                         {
@@ -159,7 +158,7 @@ namespace LanlaTra.Product.Protect
 
                 case RuleAttackResult.Exploited:
                     ruleActivity.Exploited.Total++;
-                    if (ruleActivity.Exploited.Total < _exploitedSamplesPerPeriod)
+                    if (ruleActivity.Exploited.Total <= _exploitedSamplesPerPeriod)
                     {
                         lock (_sampleSyncExploited)
                         {
@@ -170,7 +169,7 @@ namespace LanlaTra.Product.Protect
 
                 case RuleAttackResult.Suspicious:
                     ruleActivity.Suspicious.Total++;
-                    if (ruleActivity.Suspicious.Total < _suspiciousSamplesPerPeriod)
+                    if (ruleActivity.Suspicious.Total <= _suspiciousSamplesPerPeriod)
                     {
                         lock (_sampleSyncSuspicious)
                         {
@@ -181,7 +180,7 @@ namespace LanlaTra.Product.Protect
 
                 case RuleAttackResult.Ineffective:
                     ruleActivity.Ineffective.Total++;
-                    if (ruleActivity.Ineffective.Total < _ineffectiveSamplesPerPeriod)
+                    if (ruleActivity.Ineffective.Total <= _ineffectiveSamplesPerPeriod)
                     {
                         lock (_sampleSyncIneffective)
                         {

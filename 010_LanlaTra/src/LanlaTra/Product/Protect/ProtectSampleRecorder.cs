@@ -149,14 +149,14 @@ namespace LanlaTra.Product.Protect
             var ruleActivity = GetProtectionRuleActivity(protectInfo.ProtectContext, ruleId);
 
             // Total counts every attack, even past the limit, but a sample is stored only while
-            // the new total is below the limit. For example, with a limit of 3, totals 1 and 2
-            // store samples, and the third and later attacks are only counted. Each outcome has
+            // the new total does not exceed the limit. For example, with a limit of 3, totals 1 to
+            // 3 store samples, and the fourth and later attacks are only counted. Each outcome has
             // its own lock, which guards only the Samples.Add for that outcome.
             switch (attackResult)
             {
                 case RuleAttackResult.Blocked:
                     ruleActivity.Blocked.Total += 1;
-                    if (ruleActivity.Blocked.Total >= _blockedSamplesPerPeriod)
+                    if (ruleActivity.Blocked.Total > _blockedSamplesPerPeriod)
                     {
                         break;
                     }
@@ -169,7 +169,7 @@ namespace LanlaTra.Product.Protect
                     break;
                 case RuleAttackResult.BlockedOnEntry:
                     ruleActivity.BlockedAtPerimeter.Total += 1;
-                    if (ruleActivity.BlockedAtPerimeter.Total >= _blockedAtPerimeterSamplesPerPeriod)
+                    if (ruleActivity.BlockedAtPerimeter.Total > _blockedAtPerimeterSamplesPerPeriod)
                     {
                         break;
                     }
@@ -182,7 +182,7 @@ namespace LanlaTra.Product.Protect
                     break;
                 case RuleAttackResult.Exploited:
                     ruleActivity.Exploited.Total += 1;
-                    if (ruleActivity.Exploited.Total >= _exploitedSamplesPerPeriod)
+                    if (ruleActivity.Exploited.Total > _exploitedSamplesPerPeriod)
                     {
                         break;
                     }
@@ -195,7 +195,7 @@ namespace LanlaTra.Product.Protect
                     break;
                 case RuleAttackResult.Suspicious:
                     ruleActivity.Suspicious.Total += 1;
-                    if (ruleActivity.Suspicious.Total >= _suspiciousSamplesPerPeriod)
+                    if (ruleActivity.Suspicious.Total > _suspiciousSamplesPerPeriod)
                     {
                         break;
                     }
@@ -209,7 +209,7 @@ namespace LanlaTra.Product.Protect
 
                 case RuleAttackResult.Ineffective:
                     ruleActivity.Ineffective.Total += 1;
-                    if (ruleActivity.Ineffective.Total >= _ineffectiveSamplesPerPeriod)
+                    if (ruleActivity.Ineffective.Total > _ineffectiveSamplesPerPeriod)
                     {
                         break;
                     }
