@@ -338,10 +338,9 @@ namespace LanlaTra.Protect.RequestLifecycleListeners
                     }
 
                     var hasParameterNameExclusions = _exclusionManager.HasParameterExclusions(ExclusionMode.Protect);
-                    // An empty or null parameter name counts as excluded, so values without a name
-                    // are never scanned here, even though the documentation says body parameters
-                    // arrive with a null name.
-                    parameterExcluded = string.IsNullOrEmpty(parameterName) || (hasParameterNameExclusions &&
+                    // An empty or null parameter name is not looked up in the exclusions, so body
+                    // parameters, which arrive with a null name, are still scanned here.
+                    parameterExcluded = !string.IsNullOrEmpty(parameterName) && (hasParameterNameExclusions &&
                                         _exclusionManager.IsInputExclusion(ExclusionMode.Protect, rule.Id, request.Uri, ExclusionInputType.PARAMETER_VALUE, parameterName));
 
                     LogVerbose(()=>$"{nameof(AttackListener)}.{nameof(OnParameterResolved)}: {rule.Id} - RaspRuleParameterListener.{nameof(OnParameterResolved)}: Excluded: {parameterExcluded}, Uri: {request.Uri}, parameter: {parameterName}");
@@ -512,10 +511,10 @@ namespace LanlaTra.Protect.RequestLifecycleListeners
                 LogVerbose(()=>$"{ruleId} - cached result for {type} name: {name}, value: {value}.  Result: {eval?.Result.ToString()}");
             }
 
-            // Only BLOCK_AT_EXIT mode raises here, at the moment of input analysis, so the request
+            // Only BLOCK_AT_ENTRY mode raises here, at the moment of input analysis, so the request
             // stops before the application handles it. Other modes only return the result, and the
             // caller saves the input for handling at request end.
-            if (eval.Result == EvaluationResult.MATCHED_ATTACK_SIGNATURE && rule.Mode == ProtectionMode.BLOCK_AT_EXIT)
+            if (eval.Result == EvaluationResult.MATCHED_ATTACK_SIGNATURE && rule.Mode == ProtectionMode.BLOCK_AT_ENTRY)
             {
                 var rc = _requestContext.Current;
                 // At most one perimeter block sample is recorded per request, even when several
