@@ -158,7 +158,7 @@ namespace LanlaTra.Protect.Rules.Cmdinjection
 
             var ruleSample = BuildReport(fullCommand, input, shouldBlock, stack);
 
-            var attackResult = shouldBlock ? RuleAttackResult.EXPLOITED : RuleAttackResult.PROBING;
+            var attackResult = shouldBlock ? RuleAttackResult.BLOCKED : RuleAttackResult.EXPLOITED;
             // The sample is recorded before the throw, so blocked attacks are reported too.
             _sampleRecorder.RecordSample(requestContext, Id, ruleSample, attackResult, true);
 
