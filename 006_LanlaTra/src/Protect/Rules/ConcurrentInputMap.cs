@@ -43,18 +43,12 @@ namespace LanlaTra.Protect.Rules
         // internal to avoid surface area confusion on the API for this input map
         internal void AddInputForRule(string ruleId, UserInputDTM input)
         {
-            // When the rule already has a list the input is appended, then TryAdd fails and the
-            // new one-item list is discarded.
-            if (_inputs.TryGetValue(ruleId, out var futureInputs))
+            // The rule's list is created when missing, then the input is appended under the lock.
+            var futureInputs = _inputs.GetOrAdd(ruleId, _ => new List<UserInputDTM>());
+            lock (_listLock)
             {
-                lock (_listLock)
-                {
-                    futureInputs.Add(input);
-                }
+                futureInputs.Add(input);
             }
-
-            futureInputs = new List<UserInputDTM>() { input };
-            _ = _inputs.TryAdd(ruleId, futureInputs);
         }
     }
 }

@@ -49,23 +49,15 @@ namespace LanlaTra.Product.Protect.Rules
         }
 
         /// <summary>
-        /// A single lock guards every rule's list. TryAdd does nothing when the key already exists.
+        /// A single lock guards every rule's list. The rule's list is created when missing.
         /// </summary>
         internal void AddInputForRule(string ruleId, UserInputDTM input)
         {
-            List<UserInputDTM> list;
-            if (_inputs.TryGetValue(ruleId, out list))
+            List<UserInputDTM> list = _inputs.GetOrAdd(ruleId, _ => new List<UserInputDTM>());
+            lock (_listLock)
             {
-                lock (_listLock)
-                {
-                    list.Add(input);
-                }
+                list.Add(input);
             }
-
-            list = new List<UserInputDTM> { input };
-
-            // The race condition here is acceptable
-            _inputs.TryAdd(ruleId, list);
         }
 
         private readonly ConcurrentDictionary<string, List<UserInputDTM>> _inputs = new ConcurrentDictionary<string, List<UserInputDTM>>();
