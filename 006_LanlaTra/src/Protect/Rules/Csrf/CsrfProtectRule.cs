@@ -131,7 +131,7 @@ namespace LanlaTra.Protect.Rules.Csrf
 
                 sample.Timestamp = new ProtectRuleSampleTimestamp(sample.Input.Time);
 
-                RuleAttackResult result = blocked ? RuleAttackResult.EXPLOITED : RuleAttackResult.PROBED;
+                RuleAttackResult result = blocked ? RuleAttackResult.BLOCKED : RuleAttackResult.EXPLOITED;
 
                 _sampleRecorder.RecordSample(requestContext, RuleId, sample, result, true);
             }
