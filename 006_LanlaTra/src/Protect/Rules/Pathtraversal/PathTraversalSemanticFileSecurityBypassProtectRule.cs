@@ -26,7 +26,7 @@ namespace LanlaTra.Protect.Rules.Pathtraversal
 		public ProtectionMode Mode { get; private set; }
 
 		/// <summary>
-		/// Markers are compared case-sensitively through string.Contains; "\0" catches any embedded
+		/// Markers are compared case-insensitively through string.IndexOf; "\0" catches any embedded
 		/// NUL.
 		/// </summary>
 		private static readonly string[] KnownAttackMarkers = { "::$DATA", "::$Index", "\0" };
@@ -176,7 +176,7 @@ namespace LanlaTra.Protect.Rules.Pathtraversal
 
 			for (var i = 0; i < KnownAttackMarkers.Length; i++)
 			{
-				if (path.Contains(KnownAttackMarkers[i]))
+				if (path.IndexOf(KnownAttackMarkers[i], StringComparison.OrdinalIgnoreCase) >= 0)
 					return true;
 			}
 			return false;

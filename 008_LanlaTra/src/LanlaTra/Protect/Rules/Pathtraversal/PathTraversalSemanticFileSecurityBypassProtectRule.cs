@@ -37,8 +37,8 @@ public class PathTraversalSemanticFileSecurityBypassProtectRule : IConfigurableP
 
     private const string RuleId = "path-traversal-semantic-file-security-bypass";
     /// <summary>
-    /// Markers are matched with ordinal, case-sensitive Contains, so "::$data" does not match
-    /// "::$DATA"; "\0" matches an embedded null character anywhere in the string.
+    /// Markers are matched ordinally, ignoring case, so "::$data" matches "::$DATA"; "\0" matches
+    /// an embedded null character anywhere in the string.
     /// </summary>
     private static readonly string[] KnownAttackMarkers = new string[] { "::$DATA", "::$Index", "\0" };
 
@@ -224,7 +224,7 @@ public class PathTraversalSemanticFileSecurityBypassProtectRule : IConfigurableP
 
         foreach (string marker in KnownAttackMarkers)
         {
-            if (path.Contains(marker))
+            if (path.IndexOf(marker, StringComparison.OrdinalIgnoreCase) >= 0)
             {
                 return true;
             }

@@ -46,7 +46,7 @@ namespace LanlaTra.Protect.Rules.Pathtraversal
         }
 
         /// <summary>
-        /// Matched ordinally and case-sensitively, so "::$index" in lower case is not a marker.
+        /// Matched ordinally, ignoring case, so "::$index" in lower case is a marker too.
         /// </summary>
         private static readonly String[] SpecialDataStreams = { "::$DATA", "::$Index", "\0" };
 
@@ -216,7 +216,7 @@ namespace LanlaTra.Protect.Rules.Pathtraversal
 
             for (var i = 0; i < SpecialDataStreams.Length; i++)
             {
-                if (filePath.Contains(SpecialDataStreams[i]))
+                if (filePath.IndexOf(SpecialDataStreams[i], StringComparison.OrdinalIgnoreCase) >= 0)
                 {
                     return true;
                 }

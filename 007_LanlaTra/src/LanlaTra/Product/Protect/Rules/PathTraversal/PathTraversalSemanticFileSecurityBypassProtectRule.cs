@@ -23,7 +23,7 @@ namespace LanlaTra.Product.Protect.Rules.PathTraversal
         private static readonly ILogger Logger = Common.Logs.NLogManager.CreateLogger(nameof(PathTraversalSemanticFileSecurityBypassProtectRule));
         /// <summary>
         /// Any of these substrings marks the path as dangerous whatever code opened it. The match
-        /// is ordinal and case-sensitive, so "::$data" in lower case does not match here.
+        /// is ordinal and ignores case, so "::$data" in lower case matches here too.
         /// </summary>
         private static readonly string[] KnownAttackMarkers = new[] { "::$DATA", "::$Index", "\0" };
         /// <summary>
@@ -280,9 +280,9 @@ namespace LanlaTra.Product.Protect.Rules.PathTraversal
             }
             for (var i = 0; i < KnownAttackMarkers.Length; i++)
             {
-                // This is an ordinal, case-sensitive search, so the embedded "\0" entry matches a
+                // This is an ordinal search ignoring case, so the embedded "\0" entry matches a
                 // literal null character inside the path.
-                if (path.Contains(KnownAttackMarkers[i]))
+                if (path.IndexOf(KnownAttackMarkers[i], StringComparison.OrdinalIgnoreCase) >= 0)
                 {
                     return true;
                 }

@@ -290,9 +290,8 @@ namespace LanlaTra.Product.Protect.Rules.PathTraversal
 
             for (int markerIndex = 0; markerIndex < KnownAttackMarkers.Length; markerIndex++)
             {
-                // string.Contains is ordinal and case-sensitive, so each marker must appear with
-                // exactly this casing.
-                if (path.Contains(KnownAttackMarkers[markerIndex]))
+                // The search is ordinal and ignores case, so a marker matches in any casing.
+                if (path.IndexOf(KnownAttackMarkers[markerIndex], StringComparison.OrdinalIgnoreCase) >= 0)
                 {
                     return true;
                 }

@@ -283,9 +283,9 @@ namespace LanlaTra.Product.Protect.Rules.PathTraversal
 
             for (var index = 0; index < KnownAttackMarkers.Length; index++)
             {
-                // Marker matching is ordinal and case-sensitive, so "::$DATA" matches but
-                // "::$data" does not; the null character matches anywhere in the path.
-                if (path.Contains(KnownAttackMarkers[index]))
+                // Marker matching is ordinal and ignores case, so "::$DATA" and "::$data" both
+                // match; the null character matches anywhere in the path.
+                if (path.IndexOf(KnownAttackMarkers[index], StringComparison.OrdinalIgnoreCase) >= 0)
                 {
                     return true;
                 }
