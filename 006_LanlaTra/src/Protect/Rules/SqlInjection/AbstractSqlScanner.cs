@@ -81,7 +81,7 @@ namespace LanlaTra.Protect.Rules.SqlInjection
             var inputIndex = 0;
             var vector = input.GetVector();
             // Matching ignores case, so an input of "or 1=1" also matches "OR 1=1" in the query.
-            var matchIndex = query.IndexOf(vector, System.StringComparison.OrdinalIgnoreCase);
+            var matchIndex = vector.Length == 0 ? -1 : query.IndexOf(vector, System.StringComparison.OrdinalIgnoreCase);
             while (matchIndex != -1)
             {
                 var injection = CheckIfCrossesBoundary(query, matchIndex, input);
@@ -100,7 +100,7 @@ namespace LanlaTra.Protect.Rules.SqlInjection
 
         /// <summary>
         /// Finds the first boundary after the match start. The match counts as an injection when
-        /// that boundary falls before previousBoundary plus the input length. For example, with
+        /// that boundary falls before the match start plus the input length. For example, with
         /// boundaries [0,7,9], a match at 7 and a length of 5 gives 9 &lt; 7+5, which is reported.
         /// </summary>
         private SQLInjectionDetailsDTM CheckIfCrossesBoundary(string query, int index, UserInputDTM input)
@@ -117,7 +117,7 @@ namespace LanlaTra.Protect.Rules.SqlInjection
                 var boundary = TokenBoundaries[i];
                 if (boundary > index)
                 {
-                    if (boundary < (previousBoundary + vector.Length))
+                    if (boundary < (index + vector.Length))
                     {
                         return new SQLInjectionDetailsDTM
                         {

@@ -116,7 +116,7 @@ namespace LanlaTra.Plugins.Rasp.Rules.Sqlinjection {
 
             int lastIndex = 0;
             // The match ignores case, so input "DROP" also matches "drop" in the query.
-            int index = query.IndexOf(targetStr, StringComparison.OrdinalIgnoreCase);
+            int index = targetStr.Length == 0 ? -1 : query.IndexOf(targetStr, StringComparison.OrdinalIgnoreCase);
             while (index > -1) {
                 // At each index that the input is found in the query
                 // check if the input leaks into the language context

@@ -80,7 +80,7 @@ namespace LanlaTra.Protect.Rules.SqlInjection
             string attackString = input.GetVector();
             var startIndex = 0;
             // Matching ignores case, so an input of "or" is also found as "OR" in the query.
-            var matchIndex = query.IndexOf(attackString, System.StringComparison.OrdinalIgnoreCase);
+            var matchIndex = attackString.Length == 0 ? -1 : query.IndexOf(attackString, System.StringComparison.OrdinalIgnoreCase);
             while(matchIndex != -1){
                 var injection = CheckIfCrossesBoundary(query, matchIndex, input);
                 if (injection != null)
@@ -113,10 +113,9 @@ namespace LanlaTra.Protect.Rules.SqlInjection
                 // The first boundary past the match start closes the token the match begins in;
                 // only that boundary is tested.
                 if(currentBoundaryOverrun > index){
-                    // Measured from the previous boundary rather than from the match start.
-                    // Example: boundaries 5 and 12, match at 7 of length 4: 12 is not below 5 + 4
-                    // = 9, so nothing is reported.
-                    if(currentBoundaryOverrun < prevBoundaryIndex + attackString.Length){
+                    // Measured from the match start. Example: boundaries 5 and 12, match at 7 of
+                    // length 4: 12 is not below 7 + 4 = 11, so nothing is reported.
+                    if(currentBoundaryOverrun < index + attackString.Length){
                         return new SqlInjectionDetailsDTM(query) { 
                             Start = index, 
                             Input = input, 

@@ -83,8 +83,8 @@ namespace LanlaTra.Protect.Rules.SqlInjection
             string vector = input.GetVector();
             int fromIndex = 0;
             // The search is case-insensitive to match SQL keywords regardless of case. An empty
-            // vector matches at every offset.
-            int index = query.IndexOf(vector, StringComparison.OrdinalIgnoreCase);
+            // vector is not searched.
+            int index = vector.Length == 0 ? -1 : query.IndexOf(vector, StringComparison.OrdinalIgnoreCase);
             while (index != -1)
             {
                 SQLInjectionDetailsDTM details = GetInfo(query, index, input);
@@ -118,13 +118,11 @@ namespace LanlaTra.Protect.Rules.SqlInjection
                 int boundary = TokenBoundaries[i];
                 // Only the first boundary past the match start is checked. For query "a = 'x' OR
                 // 1=1", a match of "x' OR 1=1" at 5 has previous boundary 4 and next boundary 6.
-                // Since 6 < 4 + 9, it is reported.
+                // Since 6 < 5 + 9, it is reported.
                 if (boundary > index) // did we overrun the index?
                 {
-                    // The limit is the previous boundary plus the vector length, not index plus
-                    // the length. A match that starts inside a token may therefore be reported
-                    // even when it ends before index + length crosses nothing.
-                    if (boundary < inputBoundaryIndex + matchVector.Length)
+                    // The limit is the match start plus the vector length.
+                    if (boundary < index + matchVector.Length)
                     {
                         // the input crosses a token boundary - return it
                         SQLInjectionDetailsDTM detailsDTM = new SQLInjectionDetailsDTM

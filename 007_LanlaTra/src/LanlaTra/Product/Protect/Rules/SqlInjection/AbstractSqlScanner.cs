@@ -100,7 +100,7 @@ namespace LanlaTra.Product.Protect.Rules.SqlInjection
             // query.
             var match = input.GetVector();
             var start = 0;
-            var index = query.IndexOf(match, StringComparison.OrdinalIgnoreCase);
+            var index = match.Length == 0 ? -1 : query.IndexOf(match, StringComparison.OrdinalIgnoreCase);
             while (index != -1)
             {
                 var injection = CheckIfCrossesBoundary(query, index, input);
@@ -149,11 +149,10 @@ namespace LanlaTra.Product.Protect.Rules.SqlInjection
                     continue;
                 }
 
-                // Compares against the token start plus the input length, not the match start plus
-                // the length. For example, with a token starting at 10, a match at 12 of length 5
-                // and the next boundary at 16, 16 >= 15 gives no injection here even though 16
-                // falls inside the match.
-                if (boundary >= (inputBoundary + value.Length))
+                // Compares against the match start plus the input length. For example, with a token
+                // starting at 10, a match at 12 of length 5 and the next boundary at 16, 16 < 17
+                // gives an injection.
+                if (boundary >= (index + value.Length))
                 {
                     // Only the first boundary after the match start is checked.
                     return null;

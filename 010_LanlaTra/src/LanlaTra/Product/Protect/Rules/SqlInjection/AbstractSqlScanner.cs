@@ -80,7 +80,7 @@ namespace LanlaTra.Product.Protect.Rules.SqlInjection
             List<SqlInjectionDetailsDTM> match = null;
             // Matching ignores case, so the input still matches when the query text differs from
             // it only in letter case.
-            int firstEqual = query.IndexOf(value, System.StringComparison.OrdinalIgnoreCase);
+            int firstEqual = value.Length == 0 ? -1 : query.IndexOf(value, System.StringComparison.OrdinalIgnoreCase);
             int nextEqual = firstEqual;
             while (nextEqual != -1)
             {
@@ -112,10 +112,9 @@ namespace LanlaTra.Product.Protect.Rules.SqlInjection
                 ScanTokenBoundaries(query);
             }
 
-            // boundaryStart is the boundary before the match, not the match offset. The test below
-            // asks whether a whole token starting there could hold the input's length. For
-            // example, with boundaries [0,4,10], input length 5 at index 2: 4 > 2, and 4 < 0 + 5,
-            // so it is reported.
+            // The first boundary past the match start is reported when it falls before the match
+            // start plus the input's length. For example, with boundaries [0,4,10], input length 5
+            // at index 2: 4 > 2, and 4 < 2 + 5, so it is reported.
             int boundaryStart = 0;
             int boundaryEnd, current = 0;
 
@@ -124,7 +123,7 @@ namespace LanlaTra.Product.Protect.Rules.SqlInjection
                 boundaryEnd = TokenBoundaries[current];
                 if (boundaryEnd > index)
                 {
-                    if (boundaryEnd >= (boundaryStart + vector.Length))
+                    if (boundaryEnd >= (index + vector.Length))
                     {
                         // Field IS string-continuous
                         return null;
