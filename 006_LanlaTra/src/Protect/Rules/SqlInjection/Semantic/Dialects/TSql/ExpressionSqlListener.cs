@@ -1,6 +1,7 @@
 using System;
 using System.IO;
 using System.Linq;
+using System.Globalization;
 using System.Collections.Generic;
 using Antlr4.Runtime.Tree;
 using Antlr4.Runtime.Misc;
@@ -566,7 +567,7 @@ namespace LanlaTra.Protect.Rules.SqlInjection.Semantic.Dialects.TSql
                     var num = ctx.REAL()?.GetText() ?? ctx.FLOAT()?.GetText();
                     // REAL and FLOAT text are parsed as decimal. A value outside decimal's range
                     // becomes UnknownSqlExpression.
-                    if (Decimal.TryParse(num, out var temp))
+                    if (Decimal.TryParse(num, NumberStyles.Float, CultureInfo.InvariantCulture, out var temp))
                     {
                         var sign = ctx.sign()?.GetText() == "-" ? -1 : 1;
                         expr = new FloatingConstantSqlExpression() { Value = temp * sign };

@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.Linq;
 using Antlr4.Runtime;
 using Antlr4.Runtime.Tree;
@@ -672,7 +673,7 @@ namespace LanlaTra.Protect.Rules.SqlInjection.Semantic.Dialects.TSql
                     };
                 }
                 else if ((constant.REAL() != null || constant.FLOAT() != null)
-                && decimal.TryParse(constant.REAL()?.GetText() ?? constant.FLOAT()?.GetText(), out decimal floatValue))
+                && decimal.TryParse(constant.REAL()?.GetText() ?? constant.FLOAT()?.GetText(), NumberStyles.Float, CultureInfo.InvariantCulture, out decimal floatValue))
                 {
                     var sign = constant.sign()?.GetText() == "-" ? -1 : 1;
                     expression = new FloatingConstantSqlExpression

@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.Linq;
 using Antlr4.Runtime;
 using Antlr4.Runtime.Misc;
@@ -684,9 +685,7 @@ namespace LanlaTra.Product.Protect.Rules.SqlInjection.Semantic.Dialects.TSql
                         = context.constant().REAL()?.GetText()
                           ?? context.constant().FLOAT()?.GetText();
 
-                    // decimal.TryParse uses the current culture, and exponent text such as "1E5"
-                    // fails under the default number style, so it becomes an unknown expression.
-                    if (decimal.TryParse(text, out var realValue))
+                    if (decimal.TryParse(text, NumberStyles.Float, CultureInfo.InvariantCulture, out var realValue))
                     {
                         int mult = context.constant().sign()?.GetText() == "-" ? -1 : 1;
                         expression = new FloatingConstantSqlExpression
