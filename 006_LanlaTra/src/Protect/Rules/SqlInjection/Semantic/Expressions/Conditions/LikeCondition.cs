@@ -153,11 +153,11 @@ namespace LanlaTra.Protect.Rules.SqlInjection.Semantic.Expressions.Conditions
                 {
                     tokenType = TokenType.Range;
                 }
-                else if (!inEscape && c.Equals('_'))
+                else if (!inEscape && !inSet && c.Equals('_'))
                 {
                     tokenType = TokenType.SingleCharacter;
                 }
-                else if (!inEscape && c.Equals('%'))
+                else if (!inEscape && !inSet && c.Equals('%'))
                 {
                     tokenType = TokenType.ZeroOrMoreCharacters;
                 }

@@ -241,11 +241,13 @@ namespace LanlaTra.Protect.Rules.SqlInjection.Semantic.Expressions.Conditions
                     type = ValueType.Hyphen;
                 }
                 else if (!isEscaped
+                    && !inBrace
                     && c.Equals('_'))
                 {
                     type = ValueType.Single;
                 }
                 else if (!isEscaped
+                    && !inBrace
                     && c.Equals('%'))
                 {
                     type = ValueType.Any;

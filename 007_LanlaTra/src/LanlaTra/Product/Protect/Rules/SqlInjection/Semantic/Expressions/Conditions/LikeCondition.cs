@@ -229,7 +229,7 @@ namespace LanlaTra.Product.Protect.Rules.SqlInjection.Semantic.Expressions.Condi
 							break;
 						}
 
-					if (!escapeNext)
+					if (!escapeNext && !inSet)
 					{
 						// Microsoft's single match
 						if (c.Equals('_'))

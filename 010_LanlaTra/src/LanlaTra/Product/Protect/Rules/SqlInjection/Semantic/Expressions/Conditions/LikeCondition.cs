@@ -190,11 +190,11 @@ namespace LanlaTra.Product.Protect.Rules.SqlInjection.Semantic.Expressions.Condi
                 {
                     tokenType = TokenType.Range;
                 }
-                else if (!escaped && c == '_')
+                else if (!escaped && !inSet && c == '_')
                 {
                     tokenType = TokenType.SingleCharacter;
                 }
-                else if (!escaped && c == '%')
+                else if (!escaped && !inSet && c == '%')
                 {
                     tokenType = TokenType.ZeroOrMoreCharacters;
                 }
