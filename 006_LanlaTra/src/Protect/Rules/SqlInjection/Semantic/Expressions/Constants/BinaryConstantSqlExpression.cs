@@ -16,7 +16,7 @@ namespace LanlaTra.Protect.Rules.SqlInjection.Semantic.Expressions.Constants
         /// <summary>
         /// Converted value, using <see cref="Convert"/> 
         /// </summary>
-        public long BinaryValue => Convert.ToInt32(this.Value, 16);
+        public long BinaryValue => Convert.ToInt64(this.Value, 16);
 
         /// <summary>
         /// The value is parsed from Value as base 16, so Value must be valid hex text or the
