@@ -15,7 +15,7 @@ namespace LanlaTra.Protect.Rules.SqlInjection.Semantic.Expressions.Constants
         
         public override ConstantSqlExpression CloneWithoutContext()
         {
-            return new StringConstantSqlExpression
+            return new IdentifierConstantSqlExpression
             {
                 Value = Value
             };

@@ -14,8 +14,7 @@ namespace LanlaTra.Protect.Rules.SqlInjection.Semantic.Expressions.Constants
 
         public override ConstantSqlExpression CloneWithoutContext()
         {
-            // The clone is a string constant holding the same text, not another identifier.
-            return new StringConstantSqlExpression
+            return new IdentifierConstantSqlExpression
             {
                 Value = Value
             };

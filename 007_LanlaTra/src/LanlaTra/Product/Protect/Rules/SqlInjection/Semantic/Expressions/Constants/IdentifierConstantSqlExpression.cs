@@ -14,9 +14,7 @@ namespace LanlaTra.Product.Protect.Rules.SqlInjection.Semantic.Expressions.Const
 
         public override ConstantSqlExpression CloneWithoutContext()
         {
-            // The clone is a StringConstantSqlExpression holding the same text, so the copy is no
-            // longer an identifier type.
-            return new StringConstantSqlExpression {Value = Value};
+            return new IdentifierConstantSqlExpression {Value = Value};
         }
     }
 }
