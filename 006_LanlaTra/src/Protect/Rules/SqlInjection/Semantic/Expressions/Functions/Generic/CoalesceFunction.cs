@@ -17,7 +17,11 @@ namespace LanlaTra.Protect.Rules.SqlInjection.Semantic.Expressions.Functions.Gen
                 // Arguments are checked in order. COALESCE(NULL, 'x', 'y') gives 'x'.
                 for(int index  = 0; index < parameters.Count; index++)
                 {
-                    if (parameters.TryGetReduced(index, out ConstantSqlExpression inputExpression) && !(inputExpression is NullConstantSqlExpression))
+                    if (!parameters.TryGetReduced(index, out ConstantSqlExpression inputExpression))
+                    {
+                        return base.Reduce(parameters);
+                    }
+                    if (!(inputExpression is NullConstantSqlExpression))
                     {
                         return inputExpression;
                     }

@@ -27,9 +27,11 @@ namespace LanlaTra.Protect.Rules.SqlInjection.Semantic.Expressions.Functions.Gen
 
                         return argument;
                     }
+
+                    return base.Reduce(parameters);
                 }
 
-                // Reached when no argument reduces to a non-null constant, so the result is NULL.
+                // Reached when every argument is NULL, so the result is NULL.
                 return new NullConstantSqlExpression();
             }
 

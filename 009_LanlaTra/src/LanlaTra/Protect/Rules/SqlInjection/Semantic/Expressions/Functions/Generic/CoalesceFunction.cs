@@ -4,7 +4,7 @@ namespace LanlaTra.Protect.Rules.SqlInjection.Semantic.Expressions.Functions.Gen
 {
     /// <summary>
     /// Reduces COALESCE to the first argument that reduces to a non-null constant, scanning left to
-    /// right; arguments that do not reduce to a constant are skipped.
+    /// right; an argument that does not reduce to a constant stops the scan.
     /// </summary>
     public class CoalesceFunction : FunctionSqlExpression
     {
@@ -24,10 +24,8 @@ namespace LanlaTra.Protect.Rules.SqlInjection.Semantic.Expressions.Functions.Gen
                 for (int i = 0; i < parameters.Count; i++)
                 {
                     ConstantSqlExpression arg;
-                    // A non-constant argument is passed over rather than stopping the scan, so a
-                    // later constant can still be returned.
                     if (!parameters.TryGetReduced<ConstantSqlExpression>(i, out arg)) {
-                        continue;
+                        return base.Reduce(parameters);
                     }
 
                     if (!(arg is Expressions.Constants.NullConstantSqlExpression))
@@ -39,7 +37,7 @@ namespace LanlaTra.Protect.Rules.SqlInjection.Semantic.Expressions.Functions.Gen
                 // No non-null constant was found
                 if (parameters.Count > 0)
                 {
-                    // Reached when every argument was null or non-constant; a call with no
+                    // Reached when every argument was null; a call with no
                     // arguments falls through to the base reduction instead.
                     return new NullConstantSqlExpression();
                 }

@@ -12,8 +12,9 @@ namespace LanlaTra.Product.Protect.Rules.SqlInjection.Semantic.Expressions.Funct
 
         /// <summary>
         /// Scans arguments left to right and returns the first one that reduces to a non-null
-        /// constant. If no argument qualifies, the result is a NULL constant. With no arguments,
-        /// the base class handles the call.
+        /// constant. An argument before it that does not reduce to a constant leaves the call to
+        /// the base class. If every argument is NULL, the result is a NULL constant. With no
+        /// arguments, the base class handles the call.
         /// </summary>
         protected override SqlExpression Reduce(FunctionParameters parameters)
         {
@@ -21,14 +22,18 @@ namespace LanlaTra.Product.Protect.Rules.SqlInjection.Semantic.Expressions.Funct
             {
                 for (var i = 0; i < parameters.Count; i++)
                 {
-                    if (parameters.TryGetReduced(i, out ConstantSqlExpression value)
-                        && !(value is NullConstantSqlExpression))
+                    if (!parameters.TryGetReduced(i, out ConstantSqlExpression value))
+                    {
+                        return base.Reduce(parameters);
+                    }
+
+                    if (!(value is NullConstantSqlExpression))
                     {
                         return value;
                     }
                 }
 
-                // Every argument was either NULL or did not reduce to a constant.
+                // Every argument was NULL.
                 return new NullConstantSqlExpression();
             }
 
