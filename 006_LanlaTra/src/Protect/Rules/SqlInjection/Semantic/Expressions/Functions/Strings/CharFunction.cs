@@ -16,7 +16,7 @@ namespace LanlaTra.Protect.Rules.SqlInjection.Semantic.Expressions.Functions.Str
                 parameters.TryGetReduced<NumberConstantSqlExpression>(0, out NumberConstantSqlExpression number))
             {
                 // Fractions are truncated, so 65.9 becomes 65 and gives 'A'.
-                int coerced = (int)Math.Truncate(number.CoerceToDecimal());
+                decimal coerced = Math.Truncate(number.CoerceToDecimal());
                 // Codes outside 0 to 255 fold to NULL instead of staying unknown.
                 if (coerced >= 0 && coerced <= 255)
                 {

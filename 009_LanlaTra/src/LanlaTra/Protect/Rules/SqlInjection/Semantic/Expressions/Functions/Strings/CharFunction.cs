@@ -27,7 +27,7 @@ namespace LanlaTra.Protect.Rules.SqlInjection.Semantic.Expressions.Functions.Str
                 if (parameters.TryGetReduced(0, out NumberConstantSqlExpression numberParam) == true)
                 {
                     // The fraction is dropped before the range check, so 65.9 gives 'A'.
-                    int num = (int)Math.Truncate(numberParam.CoerceToDecimal());
+                    decimal num = Math.Truncate(numberParam.CoerceToDecimal());
                     // Codes 0 to 255 give a one-character string; any other code reduces to a null
                     // constant instead of a character.
                     if ((num >= 0) && (num <= 255))

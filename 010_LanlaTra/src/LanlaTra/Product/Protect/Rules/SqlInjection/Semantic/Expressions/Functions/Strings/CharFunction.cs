@@ -13,10 +13,9 @@ namespace LanlaTra.Product.Protect.Rules.SqlInjection.Semantic.Expressions.Funct
             if (parameters.Count == 1 && parameters.TryGetReduced(0, out NumberConstantSqlExpression numberConstant))
             {
                 // The argument is truncated toward zero, so 65.9 gives 65 and "A".
-                var value = (int)Math.Truncate(numberConstant.CoerceToDecimal());
+                var value = Math.Truncate(numberConstant.CoerceToDecimal());
 
-                // Values outside 0..255 fold to a null constant instead of a character. A decimal
-                // too large for int makes the cast throw OverflowException.
+                // Values outside 0..255 fold to a null constant instead of a character.
                 if (value < 0)
                 {
                     return new NullConstantSqlExpression();
