@@ -24,19 +24,19 @@ namespace LanlaTra.Protect.Rules.SqlInjection.Semantic.Expressions.Functions.Str
 
                 if (parameters.TryGetReduced<NumberConstantSqlExpression>(2, out NumberConstantSqlExpression offsetInput))
                 {
-                    int coerced = (int)Math.Truncate(offsetInput.CoerceToDecimal());
+                    var coerced = Math.Truncate(offsetInput.CoerceToDecimal());
                     // A start outside the searched string leaves the call unknown.
-                    if (coerced >= searchStr.Length  || coerced < 0)
+                    if (coerced > searchStr.Length  || coerced < 0)
                     {
                         return new UnknownSqlExpression();
                     }
 
-                    offset = coerced;
+                    offset = Math.Max((int)coerced - 1, 0);
                 }
 
-                // The match is counted from the offset, not from the string start; 'b' in 'abcb'
-                // from offset 2 gives 2.
-                int ret = 1 + searchStr.Substring(offset).IndexOf(findStr, StringComparison.OrdinalIgnoreCase);
+                // The match is counted from the string start, not from the offset; 'b' in 'abcb'
+                // from start 3 gives 4.
+                int ret = 1 + searchStr.IndexOf(findStr, offset, StringComparison.OrdinalIgnoreCase);
                 
                 return new IntegerConstantSqlExpression
                 {

@@ -37,17 +37,16 @@ namespace LanlaTra.Protect.Rules.SqlInjection.Semantic.Expressions.Functions.Str
                             // the search starts at the beginning.
                             if (parameters.TryGetReduced(2, out NumberConstantSqlExpression startIndexParam) == true)
                             {
-                                // The start value is truncated and used as a zero-based offset
-                                // into the target without converting from the SQL one-based
-                                // position.
-                                int intStartIndex = (int)Math.Truncate(startIndexParam.CoerceToDecimal());
-                                // A start at or past the end of the target, or below zero, is left
+                                // The start value is truncated and converted from the SQL one-based
+                                // position; 0 also starts at the beginning.
+                                decimal intStartIndex = Math.Truncate(startIndexParam.CoerceToDecimal());
+                                // A start past the end of the target, or below zero, is left
                                 // unknown rather than reduced.
-                                if (intStartIndex < targetStr.Length)
+                                if (intStartIndex <= targetStr.Length)
                                 {
                                     if (intStartIndex >= 0)
                                     {
-                                        startIndex = intStartIndex;
+                                        startIndex = Math.Max((int)intStartIndex - 1, 0);
                                     }
                                     else
                                     {
@@ -65,9 +64,9 @@ namespace LanlaTra.Protect.Rules.SqlInjection.Semantic.Expressions.Functions.Str
 
                             // The search ignores case, and IndexOf's -1 for no match becomes 0,
                             // while a match at offset 0 becomes 1. Searching 'b' in 'abc' gives 2.
-                            // A match found after a start offset is counted from that offset, not
-                            // from the start of the target.
-                            int res = 1 + targetStr.Substring(startIndex).IndexOf(wantedStr, StringComparison.OrdinalIgnoreCase);
+                            // A match found after a start offset is counted from the start of the
+                            // target.
+                            int res = 1 + targetStr.IndexOf(wantedStr, startIndex, StringComparison.OrdinalIgnoreCase);
 
                             return new IntegerConstantSqlExpression()
                             {

@@ -26,18 +26,17 @@ namespace LanlaTra.Product.Protect.Rules.SqlInjection.Semantic.Expressions.Funct
                     // starts at offset 0.
                     if (parameters.TryGetReduced(2, out NumberConstantSqlExpression startAt))
                     {
-                        // The start value is used directly as a zero-based offset. A start at or
-                        // past the target length gives an unknown expression, so an empty target
-                        // with a start of 0 is also unknown.
-                        var startAtValue = (int)Math.Truncate(startAt.CoerceToDecimal());
+                        // The start value is a one-based position; 0 also starts at the beginning. A
+                        // start past the target length gives an unknown expression.
+                        var startAtValue = Math.Truncate(startAt.CoerceToDecimal());
 
                         if (startAtValue < 0)
                         {
                             return new UnknownSqlExpression();
                         }
-                        else if (startAtValue < targetValue.Length)
+                        else if (startAtValue <= targetValue.Length)
                         {
-                            position = startAtValue;
+                            position = Math.Max((int)startAtValue - 1, 0);
                         }
                         else
                         {
@@ -45,9 +44,9 @@ namespace LanlaTra.Product.Protect.Rules.SqlInjection.Semantic.Expressions.Funct
                         }
                     }
 
-                    // The index is relative to the substring and made 1-based, and a miss gives 0.
-                    // For example, "b" in "abc" gives 2. An empty search string matches at once.
-                    var index = 1 + targetValue.Substring(position).IndexOf(searchValue, StringComparison.OrdinalIgnoreCase);
+                    // The index is counted from the target start and made 1-based, and a miss gives
+                    // 0. For example, "b" in "abc" gives 2. An empty search string matches at once.
+                    var index = 1 + targetValue.IndexOf(searchValue, position, StringComparison.OrdinalIgnoreCase);
 
                     return new IntegerConstantSqlExpression { Value = index };
                 }
