@@ -18,12 +18,16 @@ namespace LanlaTra.Protect.Rules.SqlInjection.Semantic.Expressions.Functions.Str
                 var sb = new StringBuilder();
                 for (int i = 0; i < parameters.Count; i++)
                 {
-                    // Non-constant arguments are skipped, so the result is only a partial join of
-                    // the constant arguments.
+                    // A non-constant argument leaves the call unreduced, since the joined
+                    // result cannot be known.
                     if (parameters.TryGetReduced<ConstantSqlExpression>(i,
                         out ConstantSqlExpression constant))
                     {
                         sb.Append(constant.GetStringValue());
+                    }
+                    else
+                    {
+                        return base.Reduce(parameters);
                     }
                 }
 

@@ -26,11 +26,15 @@ namespace LanlaTra.Protect.Rules.SqlInjection.Semantic.Expressions.Functions.Str
                 StringBuilder builder = new StringBuilder();
                 for (int k = 0; k < parameters.Count; k++)
                 {
-                    // Arguments that are not constants are skipped, not treated as unknown, so the
-                    // result joins only the constant parts; CONCAT('a', 1) gives "a1".
+                    // An argument that is not a constant leaves the call to the base reduction;
+                    // CONCAT('a', 1) gives "a1".
                     if (parameters.TryGetReduced(k, out ConstantSqlExpression constantParam) == true)
                     {
                         builder.Append(constantParam.GetStringValue());
+                    }
+                    else
+                    {
+                        return base.Reduce(parameters);
                     }
                 }
 

@@ -9,19 +9,19 @@ namespace LanlaTra.Product.Protect.Rules.SqlInjection.Semantic.Expressions.Funct
 
         protected override SqlExpression Reduce(FunctionParameters parameters)
         {
-            // With two or more arguments the call is always folded to a string. Fewer arguments go
-            // to the base reduction.
+            // With two or more constant arguments the call is folded to a string. Fewer arguments
+            // go to the base reduction.
             if (parameters.Count >= 2)
             {
                 var concatenation = new StringBuilder();
 
                 for (var index = 0; index < parameters.Count; index++)
                 {
-                    // Arguments that do not reduce to a constant are skipped. For example,
-                    // CONCAT('a', col, 'b') folds to "ab".
+                    // An argument that does not reduce to a constant leaves the call to the base
+                    // reduction, since the joined result cannot be known.
                     if (!parameters.TryGetReduced(index, out ConstantSqlExpression constantSqlExpression))
                     {
-                        continue;
+                        return base.Reduce(parameters);
                     }
 
                     concatenation.Append(constantSqlExpression.GetStringValue());
