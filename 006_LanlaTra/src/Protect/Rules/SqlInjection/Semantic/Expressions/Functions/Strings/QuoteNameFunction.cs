@@ -16,15 +16,15 @@ namespace LanlaTra.Protect.Rules.SqlInjection.Semantic.Expressions.Functions.Str
 
         private static readonly Dictionary<string, Func<string, string>> Quoters = new Dictionary<string, Func<string, string>>()
         {
-            {  "[",  (s) => Quote(s, "[", "]", "[") },
+            {  "[",  (s) => Quote(s, "[", "]", "]") },
             {  "]",  (s) => Quote(s, "[", "]", "]") },
             {  "'",  (s) => Quote(s, "'", "'", "'") },
             {  "\"", (s) => Quote(s, "\"", "\"", "\"") },
-            {  "(",  (s) => Quote(s, "(", ")", "(") },
+            {  "(",  (s) => Quote(s, "(", ")", ")") },
             {  ")",  (s) => Quote(s, "(", ")", ")") },
-            {  "<",  (s) => Quote(s, "<", ">", "<") },
+            {  "<",  (s) => Quote(s, "<", ">", ">") },
             {  ">",  (s) => Quote(s, "<", ">", ">") },
-            {  "{",  (s) => Quote(s, "{", "}", "{") },
+            {  "{",  (s) => Quote(s, "{", "}", "}") },
             {  "}",  (s) => Quote(s, "{", "}", "}") },
             {  "`",  (s) => Quote(s, "`", "`", "`") },
         };

@@ -64,15 +64,15 @@ namespace LanlaTra.Protect.Rules.SqlInjection.Semantic.Expressions.Functions.Str
         /// </summary>
         private static readonly Dictionary<string, Func<string, string>> Delimiters = new Dictionary<string, Func<string, string>>()
         {
-            { "[", (v) => QuoteNameFunction.Surround(v, "[", "]", "[") },
+            { "[", (v) => QuoteNameFunction.Surround(v, "[", "]", "]") },
             { "]", (v) => QuoteNameFunction.Surround(v, "[", "]", "]") },
             { "'", (v) => QuoteNameFunction.Surround(v, "'", "'", "'") },
             { "\"", (v) => QuoteNameFunction.Surround(v, "\"", "\"", "\"") },
-            { "(", (v) => QuoteNameFunction.Surround(v, "(", ")", "(") },
+            { "(", (v) => QuoteNameFunction.Surround(v, "(", ")", ")") },
             { ")", (v) => QuoteNameFunction.Surround(v, "(", ")", ")") },
-            { "<", (v) => QuoteNameFunction.Surround(v, "<", ">", "<") },
+            { "<", (v) => QuoteNameFunction.Surround(v, "<", ">", ">") },
             { ">", (v) => QuoteNameFunction.Surround(v, "<", ">", ">") },
-            { "{", (v) => QuoteNameFunction.Surround(v, "{", "}", "{") },
+            { "{", (v) => QuoteNameFunction.Surround(v, "{", "}", "}") },
             { "}", (v) => QuoteNameFunction.Surround(v, "{", "}", "}") },
             { "`", (v) => QuoteNameFunction.Surround(v, "`", "`", "`") },
         };
