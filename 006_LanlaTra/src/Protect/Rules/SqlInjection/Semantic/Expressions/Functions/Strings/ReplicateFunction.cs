@@ -25,7 +25,12 @@ namespace LanlaTra.Protect.Rules.SqlInjection.Semantic.Expressions.Functions.Str
                 string inputValue = input.Value;
                 // The fractional part is dropped, so REPLICATE('ab', 2.9) repeats twice and gives
                 // "abab".
-                int numberValue = (int)Math.Truncate(numberExpression.CoerceToDecimal());
+                decimal truncatedValue = Math.Truncate(numberExpression.CoerceToDecimal());
+                if (truncatedValue > int.MaxValue || truncatedValue < int.MinValue)
+                {
+                    return base.Reduce(parameters);
+                }
+                int numberValue = (int)truncatedValue;
                 if (numberValue >= 0)
                 {
                     // The product is computed as long so that a large length times a large count

@@ -28,7 +28,13 @@ namespace LanlaTra.Protect.Rules.SqlInjection.Semantic.Expressions.Functions.Str
             {
                 var stringValue = reducedValue.Value;
                 // Fractional counts are truncated toward zero, so 2.9 repeats twice.
-                var numberValue = (int)Math.Truncate(reducedNumber.CoerceToDecimal());
+                var truncatedValue = Math.Truncate(reducedNumber.CoerceToDecimal());
+                if (truncatedValue > int.MaxValue || truncatedValue < int.MinValue)
+                {
+                    return base.Reduce(parameters);
+                }
+
+                var numberValue = (int)truncatedValue;
                 if (numberValue >= 0)
                 {
                     // Dividing instead of multiplying avoids overflow. Example: a 3-character
