@@ -20,7 +20,8 @@ namespace LanlaTra.Protect.Rules.SqlInjection.Semantic.Expressions.Functions.Str
             if (parameters.Count == 1 && parameters.TryGetReduced(0, out NumberConstantSqlExpression numberExpression))
             {
                 // The fraction is truncated, so SPACE(3.7) gives three spaces.
-                int numberValue = (int)Math.Truncate(numberExpression.CoerceToDecimal());
+                decimal truncatedValue = Math.Truncate(numberExpression.CoerceToDecimal());
+                int numberValue = truncatedValue > MaxReducedLength ? MaxReducedLength + 1 : truncatedValue < 0 ? -1 : (int)truncatedValue;
                 if (numberValue >= 0)
                 {
                     if (numberValue > MaxReducedLength)

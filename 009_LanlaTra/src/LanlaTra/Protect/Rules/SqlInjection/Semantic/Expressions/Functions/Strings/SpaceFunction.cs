@@ -24,7 +24,8 @@ namespace LanlaTra.Protect.Rules.SqlInjection.Semantic.Expressions.Functions.Str
             {
                 // The count is truncated toward zero and capped at the maximum, so larger requests
                 // give 8000 spaces.
-                var value = (int)Math.Min(Math.Truncate(reducedValue.CoerceToDecimal()), MaximumLength);
+                var truncatedValue = Math.Truncate(reducedValue.CoerceToDecimal());
+                var value = truncatedValue < 0 ? -1 : (int)Math.Min(truncatedValue, MaximumLength);
                 if (value >= 0)
                 {
                     return new StringConstantSqlExpression() { Value = new string(' ', value) };
