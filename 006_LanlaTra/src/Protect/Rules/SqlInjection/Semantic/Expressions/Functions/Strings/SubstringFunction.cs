@@ -22,8 +22,14 @@ namespace LanlaTra.Protect.Rules.SqlInjection.Semantic.Expressions.Functions.Str
                 string input = charExpression.Value;
                 // SQL positions start at 1 and .NET indexes start at 0. So SUBSTRING('hello', 2,
                 // 3) uses start 1 and length 3 and gives "ell".
-                int start = (int)Math.Truncate(startExpression.CoerceToDecimal()) - 1;
-                int length = (int)Math.Truncate(lengthExpression.CoerceToDecimal());
+                decimal startValue = Math.Truncate(startExpression.CoerceToDecimal());
+                decimal lengthValue = Math.Truncate(lengthExpression.CoerceToDecimal());
+                if (startValue < 1 || startValue > int.MaxValue || lengthValue < 0 || lengthValue > int.MaxValue)
+                {
+                    return base.Reduce(parameters);
+                }
+                int start = (int)startValue - 1;
+                int length = (int)lengthValue;
                 // Only a range that lies fully inside the input is folded. A start of zero or
                 // below, or a range running past the end, is left unreduced.
                 if( start >= 0 && start < input.Length && length >= 0 && (length + start) >= 0 && (length + start) <= input.Length)

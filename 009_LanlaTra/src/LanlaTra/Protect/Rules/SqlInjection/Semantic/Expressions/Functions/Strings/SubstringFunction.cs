@@ -44,8 +44,15 @@ namespace LanlaTra.Protect.Rules.SqlInjection.Semantic.Expressions.Functions.Str
             // SQL positions start at 1, so subtract one for a zero-based index. Fractions are
             // truncated: SUBSTRING('abcdef', 2.9, 3) gives startIndex 1 and takeCount 3, which
             // yields "bcd".
-            var startIndex = (int) Math.Truncate(start.CoerceToDecimal()) - 1;
-            var takeCount = (int) Math.Truncate(length.CoerceToDecimal());
+            var startValue = Math.Truncate(start.CoerceToDecimal());
+            var lengthValue = Math.Truncate(length.CoerceToDecimal());
+            if (startValue < 1 || startValue > int.MaxValue || lengthValue < 0 || lengthValue > int.MaxValue)
+            {
+                return base.Reduce(parameters);
+            }
+
+            var startIndex = (int) startValue - 1;
+            var takeCount = (int) lengthValue;
             // The range checks below ensure String.Substring never throws. An out-of-range start
             // or length is left unfolded rather than clamped.
             if (startIndex < 0)

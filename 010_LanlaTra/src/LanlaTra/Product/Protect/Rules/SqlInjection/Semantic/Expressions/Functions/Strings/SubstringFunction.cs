@@ -23,8 +23,15 @@ namespace LanlaTra.Product.Protect.Rules.SqlInjection.Semantic.Expressions.Funct
                 var inputString = inputStringConstantExpression.Value;
                 // SQL positions are 1-based, so one is subtracted to get a .NET index.
                 // SUBSTRING('hello', 2, 3) gives index 1, length 3, result "ell".
-                var inputPosition = (int)Math.Truncate(inputPositionExpression.CoerceToDecimal()) - 1;
-                var inputLength = (int)Math.Truncate(inputLengthExpression.CoerceToDecimal());
+                var positionValue = Math.Truncate(inputPositionExpression.CoerceToDecimal());
+                var lengthValue = Math.Truncate(inputLengthExpression.CoerceToDecimal());
+                if (positionValue < 1 || positionValue > int.MaxValue || lengthValue < 0 || lengthValue > int.MaxValue)
+                {
+                    return base.Reduce(parameters);
+                }
+
+                var inputPosition = (int)positionValue - 1;
+                var inputLength = (int)lengthValue;
 
                 // Only ranges that lie wholly inside the string are folded, so Substring cannot
                 // throw; out-of-range calls fall through unreduced.
