@@ -25,10 +25,19 @@ namespace LanlaTra.Protect.Rules.SqlInjection.Semantic.Expressions.Operators.Ari
                 decimal l = left.CoerceToDecimal();
                 decimal r = right.CoerceToDecimal();
                 // Decimal arithmetic can throw OverflowException on very large products, and
-                // nothing here catches it.
+                // such a product is treated as unknown.
+                decimal product;
+                try
+                {
+                    product = l * r;
+                }
+                catch (System.OverflowException)
+                {
+                    return null;
+                }
                 return new FloatingConstantSqlExpression
                 {
-                    Value = l * r
+                    Value = product
                 };
             }
 

@@ -42,9 +42,18 @@ namespace LanlaTra.Protect.Rules.SqlInjection.Semantic.Expressions.Operators.Ari
             {
                 decimal leftDecimal = leftNumber.CoerceToDecimal();
                 decimal rightDecimal = rightNumber.CoerceToDecimal();
+                decimal product;
+                try
+                {
+                    product = leftDecimal * rightDecimal;
+                }
+                catch (System.OverflowException)
+                {
+                    return null;
+                }
                 return new FloatingConstantSqlExpression()
                 {
-                    Value = leftDecimal * rightDecimal,
+                    Value = product,
                 };
             }
             return null;

@@ -39,8 +39,18 @@ namespace LanlaTra.Product.Protect.Rules.SqlInjection.Semantic.Expressions.Opera
             var rightValue = right.CoerceToDecimal();
 
             // Decimal multiplication throws OverflowException if the product exceeds the decimal
-            // range. Nothing here catches it.
-            return new FloatingConstantSqlExpression { Value = leftValue * rightValue };
+            // range; such a product is treated as unknown.
+            decimal product;
+            try
+            {
+                product = leftValue * rightValue;
+            }
+            catch (System.OverflowException)
+            {
+                return null;
+            }
+
+            return new FloatingConstantSqlExpression { Value = product };
         }
     }
 }
