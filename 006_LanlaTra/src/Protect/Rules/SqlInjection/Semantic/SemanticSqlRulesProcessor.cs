@@ -130,6 +130,11 @@ namespace LanlaTra.Protect.Rules.SqlInjection.Semantic
                 var tuple = _ruleModes[finding.Type];
                 var ruleId = tuple.RuleId;
 
+                if (tuple.Mode == ProtectionMode.OFF)
+                {
+                    continue;
+                }
+
                 Logging.LogDebug(() => $"{nameof(SemanticSqlRulesProcessor)}.{nameof(OnDatabaseQueryIssued)}: Finding detected with type {finding.Type} " +
                                        $"and interval [{finding.Contexts.Interval.Start},{finding.Contexts.Interval.End}] ({finding.Contexts.Text})");
 

@@ -206,6 +206,11 @@ namespace LanlaTra.Protect.Rules.SqlInjection.Semantic
                 Condition conditionMapping = conditions[finding.Type];
                 string ruleName = conditionMapping.Rule;
 
+                if (conditionMapping.Mode == ProtectionMode.OFF)
+                {
+                    continue;
+                }
+
                 Logging.LogDebug(() => $"{nameof(SemanticSqlRulesProcessor)}.{nameof(OnDatabaseQueryIssued)}: Finding detected with type {finding.Type} " +
                                        $"and interval [{finding.Contexts.Interval.Start},{finding.Contexts.Interval.End}] ({finding.Contexts.Text})");
 
