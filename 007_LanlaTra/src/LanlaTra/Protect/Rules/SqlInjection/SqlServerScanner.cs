@@ -18,7 +18,7 @@ namespace LanlaTra.Protect.Rules.SqlInjection
 
         protected override bool IsEscapeCharacter(char c)
         {
-            return c == '\\';
+            return false;
         }
 
         protected override bool DoesSupportStringEscapeSequences()

@@ -1,7 +1,7 @@
 namespace LanlaTra.Protect.Rules.SqlInjection
 {
     /// <summary>
-    /// Here both quote kinds escape by doubling, a backslash counts as an escape character, and a
+    /// Here both quote kinds escape by doubling, a backslash is not an escape character, and a
     /// '[' ... ']' pair forms a string escape sequence.
     /// </summary>
     public class SqlServerScanner : AbstractSqlScanner
@@ -18,7 +18,7 @@ namespace LanlaTra.Protect.Rules.SqlInjection
 
         protected override bool IsEscapeCharacter(char c)
         {
-            return c == '\\';
+            return false;
         }
 
         protected override bool DoesSupportStringEscapeSequences()

@@ -12,7 +12,7 @@ namespace LanlaTra.Protect.Rules.SqlInjection
         protected override bool DoesDoubleQuoteEscapeInsideDoubleQuotes() => true;
 
         /// <inheritdoc />
-        protected override bool IsEscapeCharacter(char c) => c == '\\';
+        protected override bool IsEscapeCharacter(char c) => false;
 
         /// <inheritdoc />
         protected override bool DoesSupportStringEscapeSequences() => true;

@@ -11,7 +11,7 @@ public class SqlServerScanner : AbstractSqlScanner {
 	}
 
 	protected override bool IsEscapeCharacter(char c) {
-		return c == '\\';
+		return false;
 	}
 
 	protected override bool DoesSupportStringEscapeSequences() {
