@@ -41,6 +41,8 @@ namespace LanlaTra.Protect.Rules.Xss.Decoding
 				return value;
 			}
 
+			ampersandIndex = value.LastIndexOf('&', semicolonIndex);
+
 			var sb = new StringBuilder(value.Length);
 			for (int i = 0; i < ampersandIndex; i++)
 			{
@@ -83,6 +85,8 @@ namespace LanlaTra.Protect.Rules.Xss.Decoding
 				{
 					break;
 				}
+
+				ampersandIndex = value.LastIndexOf('&', semicolonIndex);
 
 				//copy the text between the previous entity and the next one
 				if (ampersandIndex != afterEntity && afterEntity < value.Length)

@@ -41,6 +41,8 @@ namespace LanlaTra.Protect.Rules.Xss.Decoding
                 return value;
             }
 
+            startIndex = value.LastIndexOf('&', endIndex);
+
             var outStr = new StringBuilder(value.Length);
 
             // Text before the first '&' is copied unchanged.
@@ -98,6 +100,8 @@ namespace LanlaTra.Protect.Rules.Xss.Decoding
                 {
                     break;
                 }
+
+                startIndex = value.LastIndexOf('&', endIndex);
 
                 for (int p = n; p < startIndex; p++)
                 {

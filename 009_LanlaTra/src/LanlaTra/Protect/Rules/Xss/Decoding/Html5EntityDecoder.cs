@@ -35,6 +35,7 @@ namespace LanlaTra.Protect.Rules.Xss.Decoding
             {
                 return value;
             }
+            i = value.LastIndexOf('&', semi);
 
             var builder = new StringBuilder(value.Length);
             // Text before the first '&' is copied verbatim.
@@ -75,6 +76,7 @@ namespace LanlaTra.Protect.Rules.Xss.Decoding
                 {
                     break;
                 }
+                i = value.LastIndexOf('&', semi);
                 // Adjacent entities, e.g. "&lt;&gt;", leave nothing in between.
                 if (i == skippedEnd)
                 {

@@ -28,6 +28,7 @@ public class Html5EntityDecoder
         int length = value.IndexOf(';', i);
         if (length == -1)
             return value;
+        i = value.LastIndexOf('&', length);
 
         StringBuilder sb = new StringBuilder(value.Length);
         for (int k = 0; k < i; k++)
@@ -69,6 +70,7 @@ public class Html5EntityDecoder
             length = value.IndexOf(';', i);
             if (length == -1)
                 break;
+            i = value.LastIndexOf('&', length);
             // When the next '&' directly follows the previous ';' there is no gap text to copy.
             if (i == last || last >= value.Length)
                 continue;

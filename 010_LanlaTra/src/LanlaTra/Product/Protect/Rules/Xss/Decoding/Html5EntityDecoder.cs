@@ -37,6 +37,8 @@ namespace LanlaTra.Product.Protect.Rules.Xss.Decoding
                     return value;
                 }
 
+                index = value.LastIndexOf('&', macro_end);
+
                 var decodedOutput = new StringBuilder(value.Length);
                 int i = 0;
 
@@ -52,8 +54,8 @@ namespace LanlaTra.Product.Protect.Rules.Xss.Decoding
 
                 // then do do our checks
                 i = index;
-                // Each pass handles one '&'...';' span. index is the current '&' and macro_end is
-                // the next ';' at or after it.
+                // Each pass handles one '&'...';' span. macro_end is the next ';' and index is the
+                // last '&' before it.
                 while (index + 1 <= value.Length)
                 {
                     i = index + 1;
@@ -93,6 +95,8 @@ namespace LanlaTra.Product.Protect.Rules.Xss.Decoding
                     {
                         break;
                     }
+
+                    index = value.LastIndexOf('&', macro_end);
 
                     // Skipped when the next '&' comes straight after the previous ';', since there
                     // is then nothing to copy.
