@@ -42,7 +42,7 @@ namespace LanlaTra.Protect.Rules.Xss.Evaluator.Searchers
 
             // This is a cheap pre-check before the regex. "url" must begin at least one character
             // past the 8-letter "behavior".
-            if (lower.IndexOf("url", index + 9, StringComparison.OrdinalIgnoreCase) == -1)
+            if (index + 9 > lower.Length || lower.IndexOf("url", index + 9, StringComparison.OrdinalIgnoreCase) == -1)
             {
                 return 0;
             }

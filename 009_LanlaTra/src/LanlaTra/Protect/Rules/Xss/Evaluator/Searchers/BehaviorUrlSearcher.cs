@@ -25,7 +25,7 @@ namespace LanlaTra.Protect.Rules.Xss.Evaluator.Searchers
             {
                 // 9 is the length of "behavior" plus 1 for this search.
                 // Check for performance the index of "url" then run overhead regex.
-                if (lowerValue.IndexOf("url", index + 9, StringComparison.Ordinal) == -1)
+                if (index + 9 > lowerValue.Length || lowerValue.IndexOf("url", index + 9, StringComparison.Ordinal) == -1)
                 {
                     return 0;
                 }
