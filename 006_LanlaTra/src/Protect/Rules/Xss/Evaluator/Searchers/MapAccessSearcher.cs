@@ -99,7 +99,9 @@ namespace LanlaTra.Protect.Rules.Xss.Evaluator.Searchers
             try
             {
                 // This returns null on timeout, which the caller treats as no match.
-                return _pattern.Matches(value, idx);
+                MatchCollection matches = _pattern.Matches(value, idx);
+                int count = matches.Count;
+                return matches;
             }
             catch (RegexMatchTimeoutException)
             {

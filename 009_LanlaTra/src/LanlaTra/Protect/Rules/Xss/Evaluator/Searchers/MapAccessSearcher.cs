@@ -85,7 +85,9 @@ namespace LanlaTra.Protect.Rules.Xss.Evaluator.Searchers
         {
             try
             {
-                return xssMapAccessRegex.Matches(value, indexStart);
+                var matches = xssMapAccessRegex.Matches(value, indexStart);
+                _ = matches.Count;
+                return matches;
             }
             catch (RegexMatchTimeoutException)
             {
