@@ -74,7 +74,10 @@ namespace LanlaTra.Protect.Rules.Xss.Evaluator.Searchers
             try
             {
                 // This returns null on timeout, which ImpactOf treats as no match.
-                return _pattern.Matches(value);
+                MatchCollection matches = _pattern.Matches(value);
+                // Reading Count runs the whole match here, so a timeout is caught below.
+                _ = matches.Count;
+                return matches;
             }
             catch (RegexMatchTimeoutException)
             {

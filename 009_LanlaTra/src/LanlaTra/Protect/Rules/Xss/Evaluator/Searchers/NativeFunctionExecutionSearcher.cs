@@ -62,7 +62,10 @@ namespace LanlaTra.Protect.Rules.Xss.Evaluator.Searchers
         {
             try
             {
-                return functionCallRegex.Matches(value);
+                var matches = functionCallRegex.Matches(value);
+                // Reading Count runs the whole match here, so a timeout is caught below.
+                _ = matches.Count;
+                return matches;
             }
             catch (RegexMatchTimeoutException)
             {
