@@ -172,8 +172,11 @@ namespace LanlaTra.Protect.Rules.Xxe
 		public int GetParsingFunction(object xmlTextReaderImpl)
 		{
 			InitializeIfNeeded(xmlTextReaderImpl);
-			// Unlike GetXmlBody, this does not check _initialized; a failed initialization leaves
-			// the field null and GetValue throws.
+			// Like GetXmlBody, this returns a default value when initialization failed.
+			if (!_initialized)
+			{
+				return default(int);
+			}
 			var val = _parsingFunctionField.GetValue(xmlTextReaderImpl);
 
 			// The value is an internal enum, so it is unboxed as int
@@ -183,6 +186,10 @@ namespace LanlaTra.Protect.Rules.Xxe
 		public int GetNextParsingFunction(object xmlTextReaderImpl)
 		{
 			InitializeIfNeeded(xmlTextReaderImpl);
+			if (!_initialized)
+			{
+				return default(int);
+			}
 			var val = _nextParsingFunctionField.GetValue(xmlTextReaderImpl);
 			return (int)val;
 		}
@@ -190,6 +197,10 @@ namespace LanlaTra.Protect.Rules.Xxe
 		public int GetNextNextParsingFunction(object xmlTextReaderImpl)
 		{
 			InitializeIfNeeded(xmlTextReaderImpl);
+			if (!_initialized)
+			{
+				return default(int);
+			}
 			var val = _nextNextParsingFunctionField.GetValue(xmlTextReaderImpl);
 			return (int)val;
 		}
@@ -197,6 +208,10 @@ namespace LanlaTra.Protect.Rules.Xxe
 		public bool IsResolverNull(object xmlTextReaderImpl)
 		{
 			InitializeIfNeeded(xmlTextReaderImpl);
+			if (!_initialized)
+			{
+				return default(bool);
+			}
 			return (bool) _isResolverNullProp.GetValue(xmlTextReaderImpl, null);
 		}
 

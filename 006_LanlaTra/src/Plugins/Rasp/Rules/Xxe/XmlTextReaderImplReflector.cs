@@ -159,34 +159,45 @@ namespace LanlaTra.Plugins.Rasp.Rules.Xxe
 		}
 
 		/// <summary>
-		/// Unlike GetXmlBody, these getters do not check the flag. If setup failed they throw on
-		/// the null field.
+		/// Like GetXmlBody, these getters return a default value when setup failed.
 		/// </summary>
 		public int GetParsingFunction(object xmlTextReaderImpl)
 		{
 			this.InitializeIfNeeded(xmlTextReaderImpl);
-
+			if (this._initialized == false)
+			{
+				return default(int);
+			}
 			return (int)this._parsingFunctionField.GetValue(xmlTextReaderImpl);
 		}
 
 		public int GetNextParsingFunction(object xmlTextReaderImpl)
 		{
 			this.InitializeIfNeeded(xmlTextReaderImpl);
-
+			if (this._initialized == false)
+			{
+				return default(int);
+			}
 			return (int)this._nextParsingFunctionField.GetValue(xmlTextReaderImpl);
 		}
 
 		public int GetNextNextParsingFunction(object xmlTextReaderImpl)
 		{
 			this.InitializeIfNeeded(xmlTextReaderImpl);
-
+			if (this._initialized == false)
+			{
+				return default(int);
+			}
 			return (int)this._nextNextParsingFunctionField.GetValue(xmlTextReaderImpl);
 		}
 
 		public bool IsResolverNull(object xmlTextReaderImpl)
 		{
 			this.InitializeIfNeeded(xmlTextReaderImpl);
-
+			if (this._initialized == false)
+			{
+				return default(bool);
+			}
 			return (bool)this._isResolverNullProp.GetValue(xmlTextReaderImpl, null);
 		}
 

@@ -198,8 +198,11 @@ namespace LanlaTra.Protect.Rules.Xxe
         public int GetParsingFunction(object xmlTextReaderImpl)
         {
             this.Initialize(xmlTextReaderImpl);
-            // Unlike GetXmlBody, this does not check initializedCorrectly; if initialization
-            // failed the cached field may be null and this call throws.
+            // Like GetXmlBody, this returns a default value when initialization failed.
+            if (!this.initializedCorrectly)
+            {
+                return default(int);
+            }
             return (int)this.parsingFunctionField.GetValue(xmlTextReaderImpl);
         }
 
@@ -211,6 +214,10 @@ namespace LanlaTra.Protect.Rules.Xxe
         public int GetNextParsingFunction(object xmlTextReaderImpl)
         {
             this.Initialize(xmlTextReaderImpl);
+            if (!this.initializedCorrectly)
+            {
+                return default(int);
+            }
             return (int)this.nextParsingFunctionField.GetValue(xmlTextReaderImpl);
         }
 
@@ -222,6 +229,10 @@ namespace LanlaTra.Protect.Rules.Xxe
         public int GetNextNextParsingFunction(object xmlTextReaderImpl)
         {
             this.Initialize(xmlTextReaderImpl);
+            if (!this.initializedCorrectly)
+            {
+                return default(int);
+            }
             return (int)this.nextNextParsingFunctionField.GetValue(xmlTextReaderImpl);
         }
 
@@ -233,8 +244,10 @@ namespace LanlaTra.Protect.Rules.Xxe
         public bool IsResolverNull(object xmlTextReaderImpl)
         {
             this.Initialize(xmlTextReaderImpl);
-            // Same unchecked access as the parsing-function getters; a null property after failed
-            // initialization throws here.
+            if (!this.initializedCorrectly)
+            {
+                return default(bool);
+            }
             return (bool)this.isResolverNullProperty.GetValue(xmlTextReaderImpl, null);
         }
 

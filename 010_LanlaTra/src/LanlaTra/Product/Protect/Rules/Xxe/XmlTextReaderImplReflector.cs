@@ -163,29 +163,42 @@ namespace LanlaTra.Product.Protect.Rules.Xxe
         public int GetParsingFunction(object xmlTextReaderImpl)
         {
             this.InitializeIfNeeded(xmlTextReaderImpl);
-            // Unlike GetXmlBody, this does not check _initialized, so a failed initialization
-            // leaves the field null and throws NullReferenceException. The boxed value is cast to
-            // int, so the field must hold an int-based value.
+            // Like GetXmlBody, this returns a default value when initialization failed. The boxed
+            // value is cast to int, so the field must hold an int-based value.
+            if (!_initialized)
+            {
+                return default(int);
+            }
             return (int)this._parsingFunctionField.GetValue(xmlTextReaderImpl);
         }
 
         public int GetNextParsingFunction(object xmlTextReaderImpl)
         {
             this.InitializeIfNeeded(xmlTextReaderImpl);
+            if (!_initialized)
+            {
+                return default(int);
+            }
             return (int)this._nextParsingFunctionField.GetValue(xmlTextReaderImpl);
         }
 
         public int GetNextNextParsingFunction(object xmlTextReaderImpl)
         {
             this.InitializeIfNeeded(xmlTextReaderImpl);
+            if (!_initialized)
+            {
+                return default(int);
+            }
             return (int)this._nextNextParsingFunctionField.GetValue(xmlTextReaderImpl);
         }
 
         public bool IsResolverNull(object xmlTextReaderImpl)
         {
             this.InitializeIfNeeded(xmlTextReaderImpl);
-            // Same precondition as above: initialization must have succeeded, or the null property
-            // throws.
+            if (!_initialized)
+            {
+                return default(bool);
+            }
             return (bool)this._isResolverNullProp.GetValue(xmlTextReaderImpl, null);
         }
 
