@@ -141,9 +141,10 @@ public class XmlDataParser
 
                         break;
                     case XmlNodeType.Text:
-                        // ReadContentAsString already advances the reader, so the next Read may
-                        // skip one node.
-                        var content = reader.ReadContentAsString();
+                    case XmlNodeType.CDATA:
+                        // Value leaves the reader in place, so the next Read moves to the
+                        // following node.
+                        var content = reader.Value;
                         parsedInputs.Add(new StructuredDataInputPart(curName, content, UserInputType.XML));
                         break;
                     default:

@@ -212,10 +212,10 @@ namespace LanlaTra.Product.Protect.StructuredDataParsing
 
                             // For text within a node, add it's text.
                             case XmlNodeType.Text:
-                                // ReadContentAsString advances the reader past the text. The
-                                // following Read() may therefore step over the node that came
-                                // right after the text.
-                                var nodeText = reader.ReadContentAsString();
+                            case XmlNodeType.CDATA:
+                                // Value leaves the reader in place, so the following Read() moves
+                                // to the node that comes right after the text.
+                                var nodeText = reader.Value;
                                 nodes.Add(new StructuredDataInputPart(nodeName, nodeText, UserInputType.XML_VALUE));
                                 break;
 
