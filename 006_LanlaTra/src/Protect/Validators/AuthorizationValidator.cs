@@ -14,12 +14,12 @@ namespace LanlaTra.Protect.Validators
         }
 
         /// <summary>
-        /// Only ASCII letters, digits, '=', space and '/' are allowed, so a Basic token containing
-        /// '+' is rejected. An empty value passes.
+        /// Only ASCII letters, digits, '=', space, '/' and '+' are allowed, so a Basic token passes.
+        /// An empty value passes.
         /// </summary>
         private static bool IsAllowedCharacters(string value)
         {
-            // HTTP Auth Headers with Numbers/Letters/=/blank/forward slash
+            // HTTP Auth Headers with Numbers/Letters/=/blank/forward slash/+
 
             for (int i = 0; i < value.Length; i++)
             {
@@ -30,7 +30,8 @@ namespace LanlaTra.Protect.Validators
                     && !IsASCIINumber(ch)
                     && ch != '='
                     && ch != ' '
-                    && ch != '/')
+                    && ch != '/'
+                    && ch != '+')
                 {
                     return false;
                 }

@@ -12,7 +12,7 @@ namespace LanlaTra.Plugins.Rasp.Validators
     public class AuthorizationValidator : HeaderValidator
     {
         /// <summary>
-        /// Accepts only ASCII letters, digits, '=', space and '/'. An empty value passes because no
+        /// Accepts only ASCII letters, digits, '=', space, '/' and '+'. An empty value passes because no
         /// character fails the check.
         /// </summary>
         public override bool IsSafe(string value)
@@ -26,7 +26,7 @@ namespace LanlaTra.Plugins.Rasp.Validators
             {
                 char c = value[i];
                 // Letters and digits are tested first. The switch only runs for the remaining
-                // characters, and any character other than the three listed rejects the whole
+                // characters, and any character other than the four listed rejects the whole
                 // value.
                 if (!IsASCIILetter(c) && !IsASCIINumber(c))
                 {
@@ -35,6 +35,7 @@ namespace LanlaTra.Plugins.Rasp.Validators
                         case '=':
                         case ' ':
                         case '/':
+                        case '+':
                             break;
                         default:
                             return false;

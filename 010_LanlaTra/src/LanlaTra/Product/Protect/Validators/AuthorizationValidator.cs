@@ -26,14 +26,14 @@ namespace LanlaTra.Product.Protect.Validators
             for (var i = 0; i < value.Length; i++)
             {
                 currentByte = value[i];
-                // Only letters, digits, '=', space and '/' are allowed; '+', '-', '.' and ':'
-                // fail, so "Basic dXNlcjpwYXNz" passes but values containing those characters do
-                // not.
+                // Only letters, digits, '=', space, '/' and '+' are allowed, so a Basic token passes;
+                // '-', '.' and ':' fail.
                 if (IsASCIILetter(currentByte) ||
                     IsASCIINumber(currentByte) ||
                     currentByte == '=' ||
                     currentByte == ' ' ||
-                    currentByte == '/')
+                    currentByte == '/' ||
+                    currentByte == '+')
                 {
                     continue;
                 }
