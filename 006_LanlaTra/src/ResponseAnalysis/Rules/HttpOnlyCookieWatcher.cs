@@ -58,8 +58,8 @@ namespace LanlaTra.ResponseAnalysis.Rules
             if (_aspnetCookieUtil.IsSessionCookie(cookieName))
             {
                 // The regex runs against the cookie value parsed from the header, which still
-                // carries the attributes after the first equals sign.
-                if (!_regexHttpOnlyFlag.Match(sessionCookieValue).Success)
+                // carries the attributes but not the leading equals sign, so it is prefixed here.
+                if (!_regexHttpOnlyFlag.Match("=" + sessionCookieValue).Success)
                 {
                     var finding = ResponseAnalyzer.CreateFinding("httponly", response);
                     finding.Properties.Add(FINDING_PROPERTY_HEADER_NAME, cookieName);

@@ -17,7 +17,7 @@ namespace LanlaTra.Assess.ResponseAnalysis.Rules
 	{
 		private const string FINDING_PROPERTY_HEADER_NAME = "cookieName";
 		// The final "(;|$|\s)" is so we don't match on something like "securene" because of its similarity to "secure".
-		private static readonly Regex _regexHttpOnlyFlag = new Regex("=.+;.+(httponly)(;|$|\\s)", RegexOptions.Compiled | RegexOptions.IgnoreCase);
+		private static readonly Regex _regexHttpOnlyFlag = new Regex(";.*(httponly)(;|$|\\s)", RegexOptions.Compiled | RegexOptions.IgnoreCase);
 		private readonly AspnetCookieUtil _aspnetCookieUtil;
 
 		public HttpOnlyCookieWatcher(AspnetCookieUtil aspnetCookieUtil)

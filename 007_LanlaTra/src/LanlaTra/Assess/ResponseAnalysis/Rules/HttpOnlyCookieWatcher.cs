@@ -10,12 +10,12 @@ namespace LanlaTra.Assess.ResponseAnalysis.Rules
     public class HttpOnlyCookieWatcher
     {
         /// <summary>
-        /// The flag only counts when it follows a value and a semicolon and is itself followed by a
-        /// semicolon, whitespace or the end, so "id=a; HttpOnly" matches but "id=a" or "httponly=1"
-        /// alone do not.
+        /// The flag only counts when it follows a semicolon and is itself followed by a semicolon,
+        /// whitespace or the end; it is matched against the value part, so "a; HttpOnly" matches but
+        /// "a" or "httponly=1" alone do not.
         /// </summary>
         private static readonly Regex RegexHttpOnlyFlag = new Regex(
-            "=.+;.+(httponly)(;|$|\\s)",
+            ";.*(httponly)(;|$|\\s)",
             RegexOptions.Compiled | RegexOptions.IgnoreCase
         );
         private const string FindingPropertyHeaderName = "cookieName";

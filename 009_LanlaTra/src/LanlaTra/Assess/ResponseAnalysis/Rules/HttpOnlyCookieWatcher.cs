@@ -19,7 +19,7 @@ namespace LanlaTra.Assess.ResponseAnalysis.Rules
         private readonly AspnetCookieUtil _aspnetCookieUtil;
 
         // Regex to determine if flag HttpOnly is set or not
-        private static readonly Regex HttpOnlyRegex = new Regex(@"=.+;.+(httponly)(;|$|\s)",
+        private static readonly Regex HttpOnlyRegex = new Regex(@";.*(httponly)(;|$|\s)",
             RegexOptions.IgnoreCase | RegexOptions.Compiled);
 
         public HttpOnlyCookieWatcher(AspnetCookieUtil aspnetCookieUtil)

@@ -17,11 +17,10 @@ namespace LanlaTra.Assess.ResponseAnalysis.Rules
         private const string FindingPropertyHeaderName = "cookieName";
 
         /// <summary>
-        /// The pattern needs text after "=", then a ";", then more text before "httponly", so a
-        /// bare "a=b; httponly" still matches but "a=b;httponly" does not, because ".+" needs at
-        /// least one character after the semicolon.
+        /// The pattern needs a ";" before "httponly" in the value part, so both "b; httponly" and
+        /// "b;httponly" match.
         /// </summary>
-        private static readonly Regex RegexHttpOnlyFlag = new Regex("=.+;.+(httponly)(;|$|\\s)",
+        private static readonly Regex RegexHttpOnlyFlag = new Regex(";.*(httponly)(;|$|\\s)",
             RegexOptions.IgnoreCase | RegexOptions.Compiled);
 
         private readonly AspnetCookieUtil _aspnetCookieUtil;
