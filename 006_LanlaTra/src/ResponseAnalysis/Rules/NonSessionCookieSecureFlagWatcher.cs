@@ -15,11 +15,10 @@ namespace LanlaTra.ResponseAnalysis.Rules
     public class NonSessionCookieSecureFlagWatcher
     {
         /// <summary>
-        /// The match is case-insensitive and unanchored, so any attribute ending in "secure" also
-        /// satisfies it. The "=.+;.+" prefix means the flag must come after another attribute's
-        /// text.
+        /// The flag must appear as an attribute name directly after a semicolon, in any position
+        /// among the attributes; the match is case-insensitive.
         /// </summary>
-        private static readonly Regex _regexSecureFlag = new Regex(@"=.+;.+(secure)(;|$|\s)", RegexOptions.IgnoreCase | RegexOptions.Compiled);
+        private static readonly Regex _regexSecureFlag = new Regex(@";\s*(secure)(;|$|\s)", RegexOptions.IgnoreCase | RegexOptions.Compiled);
         private const string FINDING_PROPERTY_HEADER_NAME = "cookieName";
 
         private readonly AspnetCookieUtil _aspnetCookieUtil;

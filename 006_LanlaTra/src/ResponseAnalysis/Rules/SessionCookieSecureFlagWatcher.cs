@@ -15,10 +15,10 @@ namespace LanlaTra.ResponseAnalysis.Rules
     public class SessionCookieSecureFlagWatcher
     {
         /// <summary>
-        /// This uses the same pattern as the non-session watcher: the flag must follow "=value;"
-        /// plus at least one more character.
+        /// The flag must appear as an attribute name directly after a semicolon, in any position
+        /// among the attributes.
         /// </summary>
-        private static readonly Regex _regexSecureFlag = new Regex(@"=.+;.+(secure)(;|$|\s)", RegexOptions.IgnoreCase | RegexOptions.Compiled);
+        private static readonly Regex _regexSecureFlag = new Regex(@";\s*(secure)(;|$|\s)", RegexOptions.IgnoreCase | RegexOptions.Compiled);
         private const string FINDING_PROPERTY_HEADER_NAME = "cookieName";
 
         private readonly AspnetCookieUtil _aspnetCookieUtil;

@@ -19,7 +19,7 @@ namespace LanlaTra.Assess.ResponseAnalysis.Rules
 	{
 		private const string FINDING_PROPERTY_HEADER_NAME = "cookieName";
 		// The final "(;|$|\s)" is so we don't match on something like "securene" because of its similarity to "secure".
-		private static readonly Regex _regexSecureFlag = new Regex("=.+;.+(secure)(;|$|\\s)", RegexOptions.Compiled | RegexOptions.IgnoreCase);
+		private static readonly Regex _regexSecureFlag = new Regex(";\\s*(secure)(;|$|\\s)", RegexOptions.Compiled | RegexOptions.IgnoreCase);
 		private readonly AspnetCookieUtil _aspnetCookieUtil;
 
 		public NonSessionCookieSecureFlagWatcher(AspnetCookieUtil aspnetCookieUtil)

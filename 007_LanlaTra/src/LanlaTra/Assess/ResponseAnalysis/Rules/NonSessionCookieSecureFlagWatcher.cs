@@ -13,11 +13,11 @@ namespace LanlaTra.Assess.ResponseAnalysis.Rules
         private readonly AspnetCookieUtil _aspnetCookieUtil;
 
         /// <summary>
-        /// Matches "secure" only after "=", some text and a semicolon, ending at a semicolon,
-        /// whitespace or the end; "id=a; Secure" passes, "id=a" fails.
+        /// Matches "secure" only right after a semicolon, ending at a semicolon, whitespace or the
+        /// end, in the value part; "a; Secure" passes, "a" fails.
         /// </summary>
         private static readonly Regex RegexSecureFlag = new Regex(
-            "=.+;.+(secure)(;|$|\\s)",
+            ";\\s*(secure)(;|$|\\s)",
             RegexOptions.Compiled | RegexOptions.IgnoreCase
         );
 

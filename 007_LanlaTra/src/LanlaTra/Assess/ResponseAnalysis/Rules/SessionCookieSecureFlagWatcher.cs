@@ -13,11 +13,11 @@ namespace LanlaTra.Assess.ResponseAnalysis.Rules
         private readonly AspnetCookieUtil _aspnetCookieUtil;
 
         /// <summary>
-        /// Requires a value, a semicolon, then "secure" ending at a semicolon, whitespace or the
-        /// end; "sid=x; Secure" passes, "sid=x" fails.
+        /// Requires a semicolon, then "secure" ending at a semicolon, whitespace or the end, in the
+        /// value part; "x; Secure" passes, "x" fails.
         /// </summary>
         private static readonly Regex RegexSecureFlag = new Regex(
-            "=.+;.+(secure)(;|$|\\s)",
+            ";\\s*(secure)(;|$|\\s)",
             RegexOptions.Compiled | RegexOptions.IgnoreCase
         );
 

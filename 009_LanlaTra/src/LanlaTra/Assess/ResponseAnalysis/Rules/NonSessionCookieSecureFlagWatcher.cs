@@ -17,10 +17,10 @@ namespace LanlaTra.Assess.ResponseAnalysis.Rules
 
         private const string cookieName = "cookieName";
         /// <summary>
-        /// Matches "secure" after a "=", a ";" and at least one more character, followed by ";",
-        /// whitespace or the end. "a=1; Secure" matches, while "a=1" does not.
+        /// Matches "secure" right after a ";", followed by ";", whitespace or the end, in the value
+        /// part. "1; Secure" matches, while "1" does not.
         /// </summary>
-        private readonly static Regex SecureRegex = new Regex(@"=.+;.+(secure)(;|$|\s)", RegexOptions.IgnoreCase | RegexOptions.Compiled);
+        private readonly static Regex SecureRegex = new Regex(@";\s*(secure)(;|$|\s)", RegexOptions.IgnoreCase | RegexOptions.Compiled);
         private readonly AspnetCookieUtil _aspnetCookieUtil;
         
         #endregion

@@ -17,7 +17,7 @@ namespace LanlaTra.Assess.ResponseAnalysis.Rules
         private const string cookieName = "cookieName";
         
         // Regex to determine if flag Secure is set or not
-        private readonly static Regex SecureRegex = new Regex(@"=.+;.+(secure)(;|$|\s)", RegexOptions.IgnoreCase | RegexOptions.Compiled);
+        private readonly static Regex SecureRegex = new Regex(@";\s*(secure)(;|$|\s)", RegexOptions.IgnoreCase | RegexOptions.Compiled);
         private readonly AspnetCookieUtil _aspnetCookieUtil;
         #endregion
         public SessionCookieSecureFlagWatcher(AspnetCookieUtil aspnetCookieUtil)

@@ -17,10 +17,10 @@ namespace LanlaTra.Assess.ResponseAnalysis.Rules
         private const string FindingPropertyHeaderName = "cookieName";
 
         /// <summary>
-        /// Matches "secure" anywhere after the first ";" and ending at ";", whitespace or end of
-        /// text, so a longer word ending in "secure" before a delimiter also counts as the flag.
+        /// Matches "secure" as an attribute right after a ";" (spaces allowed), ending at ";",
+        /// whitespace or end of text.
         /// </summary>
-        private static readonly Regex RegexSecureFlag = new Regex("=.+;.+(secure)(;|$|\\s)",
+        private static readonly Regex RegexSecureFlag = new Regex(";\\s*(secure)(;|$|\\s)",
             RegexOptions.IgnoreCase | RegexOptions.Compiled);
 
         private readonly AspnetCookieUtil _aspnetCookieUtil;

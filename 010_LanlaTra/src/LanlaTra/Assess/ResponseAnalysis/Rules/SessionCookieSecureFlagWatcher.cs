@@ -17,10 +17,10 @@ namespace LanlaTra.Assess.ResponseAnalysis.Rules
         private const string FindingPropertyHeaderName = "cookieName";
 
         /// <summary>
-        /// Same pattern as the non-session rule: the flag must follow a ";" with at least one
-        /// character between them.
+        /// Same pattern as the non-session rule: the flag must directly follow a ";", spaces
+        /// allowed.
         /// </summary>
-        private static readonly Regex RegexSecureFlag = new Regex("=.+;.+(secure)(;|$|\\s)",
+        private static readonly Regex RegexSecureFlag = new Regex(";\\s*(secure)(;|$|\\s)",
             RegexOptions.IgnoreCase | RegexOptions.Compiled);
 
         private readonly AspnetCookieUtil _aspnetCookieUtil;
