@@ -281,12 +281,12 @@ namespace LanlaTra.Sensors.BodyParsing
 			{
 				string propName = GetJPropertyName(token);
 				
-				// Property names that are strings are also interned in the CLR, and thus will be a static address
-				if (string.IsInterned(propName) != null)
+				// Property names parsed from the body are not interned, so every non-empty name is reported
+				if (!string.IsNullOrEmpty(propName))
 				{
 					var graphPath = objectGraph != null ? String.Join("/", objectGraph.Reverse().ToArray()) : null;
 
-					// If this property value is an interned string, add it to the result
+					// Add the property name to the result
 					var bpi = new BodyParsingInput(BodyParsingInputType.String, "Property", graphPath)
 					{
 						Value = propName

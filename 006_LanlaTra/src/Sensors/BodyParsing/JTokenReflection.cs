@@ -249,10 +249,9 @@ namespace LanlaTra.Sensors.BodyParsing
             if (IsJProperty(token))
             {
                 var propertyName = GetJPropertyName(token);
-                // Only property names that are already in the runtime intern pool are reported, so
-                // names built freshly from the request body are not added as inputs through this
-                // check.
-                if (string.IsInterned(propertyName) != null)
+                // Every non-empty property name is reported, including names built freshly from
+                // the request body.
+                if (!String.IsNullOrEmpty(propertyName))
                 {
                     // The stack enumerates newest first; reversing gives a root-to-leaf path. For
                     // example, pushing "JObject" then "name" produces "JObject/name".

@@ -200,9 +200,8 @@ namespace LanlaTra.Sensors.BodyParsing
             if (IsJProperty(token))
             {
                 string jPropertyName = GetJPropertyName(token);
-                // A property name is recorded only if an equal string is already interned. Its
-                // value is traversed either way.
-                if (string.IsInterned(jPropertyName) != null)
+                // Every non-empty property name is recorded. Its value is traversed either way.
+                if (!string.IsNullOrEmpty(jPropertyName))
                 {
                     // A Stack enumerates top first, so it is reversed to give a root-first path.
                     // For "b" in {"a":[{"b":"x"}]} this is "JObject/a/JArray/JObject". The name's

@@ -227,9 +227,9 @@ namespace LanlaTra.Sensors.BodyParsing
             {
                 string propertyName = GetPropertyNameFromObject(node);
 
-                // Only names already in the runtime intern pool are recorded as Property inputs;
-                // the name is still pushed on the path below either way.
-                if (string.IsInterned(propertyName) != null)
+                // Every non-empty name is recorded as a Property input; the name is pushed on the
+                // path below either way.
+                if (!string.IsNullOrEmpty(propertyName))
                 {
                     // get the property name with parent prepended
                     var parentPropertyNameWithProperty = propertyNameBuilder != null ? string.Join("/", propertyNameBuilder.Reverse().ToArray()) : null;

@@ -226,10 +226,9 @@ namespace LanlaTra.Product.Shared.BodyParsing
             if (IsJProperty(token))
             {
                 string propName = GetJPropertyName(token);
-                // A property name is reported only if it already appears in the runtime intern
-                // pool. Names with no interned match are not added as inputs, but their values are
-                // still walked.
-                if (propName != null && string.IsInterned(propName) != null)
+                // Every non-empty property name is reported, including names built freshly from
+                // the request body; their values are walked either way.
+                if (!string.IsNullOrEmpty(propName))
                 {
                     // The stack enumerates from the top down, so it is reversed to build a
                     // root-first path, e.g. "JObject/user/JObject/name".

@@ -229,9 +229,9 @@ namespace LanlaTra.Product.Shared.BodyParsing
             if (IsJProperty(token))
             {
                 string key = GetJPropertyName(token);
-                // Only names that already exist in the runtime intern pool are reported. Names the
-                // runtime has not interned are skipped, but their values are still walked.
-                if (key != null && string.IsInterned(key) != null)
+                // Every non-empty name is reported, including names built freshly from the request
+                // body.
+                if (!string.IsNullOrEmpty(key))
                 {
                     // The stack enumerates from the top down, so it is reversed to read from the
                     // root. Example: a stack holding JObject then "a" gives the path "JObject/a".
