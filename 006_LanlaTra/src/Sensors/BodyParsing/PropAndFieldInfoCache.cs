@@ -17,6 +17,11 @@ namespace LanlaTra.Sensors.BodyParsing
 		//
 		private static IConcurrentDictionary<Type, PropAndFieldInfo> _cache = null;
 
+		//
+		// Cache of reflected properties and fields per object graph path and type
+		//
+		private static IConcurrentDictionary<Tuple<string, Type>, PropAndFieldInfo> _pathCache = null;
+
 		private static BindingFlags _fieldBindingFlags = BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic;
 		/// <summary>
 		/// The field flags include non-public members, so private state is reflected as well.
@@ -27,7 +32,10 @@ namespace LanlaTra.Sensors.BodyParsing
 		{
 			// Only the first Initialize call creates the cache. The check is not locked.
 			if (_cache == null)
+			{
+				_pathCache = dataStructureFactory.BuildConcurrentDictionary<Tuple<string, Type>, PropAndFieldInfo>();
 				_cache = dataStructureFactory.BuildConcurrentDictionary<Type, PropAndFieldInfo>();
+			}
 		}
 
 
@@ -41,14 +49,13 @@ namespace LanlaTra.Sensors.BodyParsing
 		{
 			// Types from dynamic (emitted) assemblies are never cached, so collectible types are
 			// not kept alive by the cache.
-			if (_cache == null || type.Assembly.ManifestModule is ModuleBuilder)
+			if (_cache == null || _pathCache == null || type.Assembly.ManifestModule is ModuleBuilder)
 			{
 				return BuildPropAndFieldInfoForType(objectGraphPath, type);
 			}
 
-			// The cache key is the type alone, so the path captured on first use is reused for
-			// later callers with other paths.
-			return _cache.GetOrAdd(type, (value) =>
+			// The cache key is the path together with the type, so each path gets its own infos.
+			return _pathCache.GetOrAdd(Tuple.Create(objectGraphPath, type), (value) =>
 			{
 				return BuildPropAndFieldInfoForType(objectGraphPath, type);
 			});

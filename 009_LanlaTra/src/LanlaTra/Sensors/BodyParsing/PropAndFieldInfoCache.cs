@@ -25,7 +25,7 @@ namespace LanlaTra.Sensors.BodyParsing
         /// Stays null until Initialize runs; until then every lookup rebuilds the info without
         /// caching.
         /// </summary>
-        private static ConcurrentDictionary<Type, PropAndFieldInfo> propAndFieldInfoCache;
+        private static ConcurrentDictionary<Tuple<string, Type>, PropAndFieldInfo> propAndFieldInfoCache;
 
         public static void Initialize()
         {
@@ -33,7 +33,7 @@ namespace LanlaTra.Sensors.BodyParsing
             // entries cached in the one that is replaced are lost.
             if (propAndFieldInfoCache == null)
             {
-                propAndFieldInfoCache = new ConcurrentDictionary<Type, PropAndFieldInfo>();
+                propAndFieldInfoCache = new ConcurrentDictionary<Tuple<string, Type>, PropAndFieldInfo>();
             }
         }
 
@@ -46,10 +46,9 @@ namespace LanlaTra.Sensors.BodyParsing
                 return GetPropAndFieldInfo(objectGraphPath, type);
             }
 
-            // The cache key is only the type, so the objectGraphPath from the first call stays
-            // inside the cached infos for every later path. Under a race the factory may run more
-            // than once.
-            return propAndFieldInfoCache.GetOrAdd(type, t => GetPropAndFieldInfo(objectGraphPath, t));
+            // The cache key is the path together with the type, so each path keeps its own infos.
+            // Under a race the factory may run more than once.
+            return propAndFieldInfoCache.GetOrAdd(Tuple.Create(objectGraphPath, type), k => GetPropAndFieldInfo(objectGraphPath, type));
         }
         
         private static PropAndFieldInfo GetPropAndFieldInfo(string objectGraphPath, Type type)
