@@ -34,7 +34,7 @@ namespace LanlaTra.Sensors.BodyParsing
         /// <summary>
         /// Gets or sets the cache of property and field info shared among all TypeReflection instances.
         /// </summary>
-        private static ConcurrentDictionary<Type, PropAndFieldInfo> _cache;
+        private static ConcurrentDictionary<Tuple<string, Type>, PropAndFieldInfo> _cache;
 
         private static BindingFlags _fieldBindingFlags = BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic;
         /// <summary>
@@ -54,7 +54,7 @@ namespace LanlaTra.Sensors.BodyParsing
             // caching.
             if(_cache is null)
             {
-                _cache = new ConcurrentDictionary<Type, PropAndFieldInfo>();
+                _cache = new ConcurrentDictionary<Tuple<string, Type>, PropAndFieldInfo>();
             }
         }
 
@@ -68,10 +68,9 @@ namespace LanlaTra.Sensors.BodyParsing
                 return BuildPropAndFieldInfoForType(objectGraphPath, type);
             }
 
-            // The factory can run more than once under contention and its result is keyed only by
-            // type, so the path saved in the cached entries is whichever path first reached that
-            // type.
-            return _cache.GetOrAdd(type, (value) => BuildPropAndFieldInfoForType(objectGraphPath, type));
+            // The factory can run more than once under contention; its result is keyed by path and
+            // type, so each path reaching a type keeps its own cached entries.
+            return _cache.GetOrAdd(Tuple.Create(objectGraphPath, type), (value) => BuildPropAndFieldInfoForType(objectGraphPath, type));
         }
 
 
