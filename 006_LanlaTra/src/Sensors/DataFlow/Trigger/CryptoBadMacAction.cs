@@ -25,9 +25,12 @@ namespace LanlaTra.Sensors.DataFlow.Trigger
         public override void Execute(ref LanlaTra.DataFlow.DataFlowContext context)
         {
             // Bail if we have hit the cap
-            if (_findingHashSet.Count >= MAX_BAD_HASH_ALGORITHM_COUNT)
+            lock (_findingHashSet)
             {
-                return;
+                if (_findingHashSet.Count >= MAX_BAD_HASH_ALGORITHM_COUNT)
+                {
+                    return;
+                }
             }
 
             // A zero key means no stack hash, so the call goes through normal evaluation without
@@ -44,7 +47,12 @@ namespace LanlaTra.Sensors.DataFlow.Trigger
             string fullyIdentifyingStackTraceKey = _sensorState.Application.PhysicalPath + "_" + stackTraceKey;
             // The key is stored before the blacklist check, so a blacklisted stack is also never
             // evaluated again.
-            if (_findingHashSet.Add(fullyIdentifyingStackTraceKey))
+            bool added;
+            lock (_findingHashSet)
+            {
+                added = _findingHashSet.Count < MAX_BAD_HASH_ALGORITHM_COUNT && _findingHashSet.Add(fullyIdentifyingStackTraceKey);
+            }
+            if (added)
             {                
                 // The key didn't already exist, so check the stack trace.
                 var stackTrace = StackTraceCache.GetStackTraceWithCacheKey(stackTraceKey);
