@@ -109,9 +109,8 @@ namespace LanlaTra.Exclusions
                 UpdateExclusionMap(_protectDict, ExclusionProcessor.AllRulesKey, codeEx);
             }
 
-            // Rule lists are indexed regardless of Modes, so a listed assess rule is registered
-            // even when "assess" is not among the modes.
-            if (codeEx.AssessmentRules != null)
+            // Rule lists are indexed only for a mode the exclusion lists.
+            if (codeEx.AssessmentRules != null && codeEx.Modes.Contains(ExclusionProcessor.AssessMode))
             {
                 foreach (string rule in codeEx.AssessmentRules)
                 {
@@ -119,7 +118,7 @@ namespace LanlaTra.Exclusions
                 }
             }
 
-            if (codeEx.Rules != null)
+            if (codeEx.Rules != null && codeEx.Modes.Contains(ExclusionProcessor.ProtectMode))
             {
                 foreach (string rule in codeEx.Rules)
                 {

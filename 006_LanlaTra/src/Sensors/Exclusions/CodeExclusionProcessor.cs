@@ -85,15 +85,14 @@ namespace LanlaTra.Sensors.Exclusions {
                 UpdateExclusionMap(_protectDict, ExclusionProcessor.AllRulesKey, codeEx);
             }
 
-            // Rule ids are added whether or not the matching mode is listed, so an id list alone
-            // registers the exclusion for that mode.
-            if (codeEx.AssessmentRules != null) {
+            // Rule ids are added only for a mode the exclusion lists.
+            if (codeEx.AssessmentRules != null && codeEx.Modes.Contains(ExclusionProcessor.AssessMode)) {
                 foreach (String ruleId in codeEx.AssessmentRules) {
                     UpdateExclusionMap(_assessDict, ruleId, codeEx);
                 }
             }
 
-            if (codeEx.Rules != null) {
+            if (codeEx.Rules != null && codeEx.Modes.Contains(ExclusionProcessor.ProtectMode)) {
                 foreach (String ruleId in codeEx.Rules) {
                     UpdateExclusionMap(_protectDict, ruleId, codeEx);
                 }

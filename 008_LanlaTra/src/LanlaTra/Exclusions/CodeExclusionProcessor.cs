@@ -174,7 +174,7 @@ namespace LanlaTra.Exclusions
             }
 
             // apply to specific assess rules
-            if (codeEx.AssessmentRules != null)
+            if (codeEx.AssessmentRules != null && isAssessMode)
             {
                 foreach (string ruleId in codeEx.AssessmentRules)
                 {
@@ -183,7 +183,7 @@ namespace LanlaTra.Exclusions
             }
 
             // apply to specific protect rules
-            if (codeEx.Rules != null)
+            if (codeEx.Rules != null && isDefendMode)
             {
                 // A rule id repeated in the list adds the same exclusion twice. Exists still
                 // returns the same result.

@@ -99,16 +99,16 @@ namespace LanlaTra.Exclusions
 			{
 				Add(_protectExclusions, "all-rules", exclusion);
 			}
-			// Assessment rule ids are indexed even when "assess" is not in Modes, and protect rule
-			// ids even when "defend" is not.
-			if (exclusion.AssessmentRules != null)
+			// Assessment rule ids are indexed only when "assess" is in Modes, and protect rule ids
+			// only when "defend" is.
+			if (exclusion.AssessmentRules != null && isAssess)
 			{
 				foreach (string text in exclusion.AssessmentRules)
 				{
 					Add(_assessExclusions, text, exclusion);
 				}
 			}
-			if (exclusion.Rules != null)
+			if (exclusion.Rules != null && exclusion.Modes.Contains("defend"))
 			{
 				foreach (string arg in exclusion.Rules)
 				{

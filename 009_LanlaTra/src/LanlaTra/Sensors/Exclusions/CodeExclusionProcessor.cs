@@ -158,7 +158,7 @@ namespace LanlaTra.Sensors.Exclusions
             }
 
             // If  assessment
-            if (codeExclusion.AssessmentRules != null)
+            if (codeExclusion.AssessmentRules != null && inAssessment)
             {
                 foreach (var rule in codeExclusion.AssessmentRules)
                 {
@@ -167,7 +167,7 @@ namespace LanlaTra.Sensors.Exclusions
             }
 
             // If attack
-            if (codeExclusion.Rules != null)
+            if (codeExclusion.Rules != null && inAttack)
             {
                 foreach (var rule in codeExclusion.Rules)
                 {

@@ -209,8 +209,8 @@ namespace LanlaTra.Product.Shared.Exclusions
                 UpdateExclusionMap(_protectDict, "all-rules", codeEx);
             }
 
-            // Handle any specific rule exclusions.
-            if (codeEx.AssessmentRules != null)
+            // Handle any specific rule exclusions, only for a mode the exclusion lists.
+            if (codeEx.AssessmentRules != null && codeEx.Modes.Contains("assess"))
             {
                 foreach (var rule in codeEx.AssessmentRules)
                 {
@@ -218,7 +218,7 @@ namespace LanlaTra.Product.Shared.Exclusions
                 }
             }
 
-            if (codeEx.Rules != null)
+            if (codeEx.Rules != null && codeEx.Modes.Contains("defend"))
             {
                 foreach (var rule in codeEx.Rules)
                 {
