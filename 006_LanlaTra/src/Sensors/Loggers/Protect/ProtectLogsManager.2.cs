@@ -174,9 +174,9 @@ namespace LanlaTra.Sensors.Loggers.Protect
 					message.Append(ruleId);
 				}
 
-				// _securityFileLogger is dereferenced here with no null check, so syslog-only use
-				// still requires a file logger instance.
-				var fullMessage = BuildLogBase(LogType.PROTECTION, LogLevel.WARN, message.ToString(), CefProtectionRuleId, ruleId, _securityFileLogger.Application);
+				// _securityFileLogger may be null for syslog-only use, in which case no application
+				// name is logged.
+				var fullMessage = BuildLogBase(LogType.PROTECTION, LogLevel.WARN, message.ToString(), CefProtectionRuleId, ruleId, _securityFileLogger?.Application);
 				fullMessage.Append(' ');
 				fullMessage.Append(CefOutcome);
 				fullMessage.Append(Ineffective);
@@ -440,7 +440,15 @@ namespace LanlaTra.Sensors.Loggers.Protect
 		{
 			if (string.IsNullOrEmpty(hostAddress))
 			{
-				var host = Dns.GetHostEntry(Dns.GetHostName()); 
+				IPHostEntry host;
+				try
+				{
+					host = Dns.GetHostEntry(Dns.GetHostName());
+				}
+				catch (SocketException)
+				{
+					host = new IPHostEntry { AddressList = new IPAddress[0] };
+				}
 				// No break: when there are several IPv4 addresses, the last one in AddressList
 				// wins.
 				foreach (IPAddress ip in host.AddressList) 

@@ -23,9 +23,17 @@ namespace LanlaTra.Product.Protect.Loggers
                 return _hostAddress;
             }
 
-            // Resolving the host name can throw, which during static initialisation makes the
-            // whole type unusable.
-            IPAddress[] hostAddress = Dns.GetHostEntry(Dns.GetHostName()).AddressList;
+            // Resolving the host name can throw; that is treated as no IPv4 address, so static
+            // initialisation does not fail.
+            IPAddress[] hostAddress;
+            try
+            {
+                hostAddress = Dns.GetHostEntry(Dns.GetHostName()).AddressList;
+            }
+            catch (SocketException)
+            {
+                return null;
+            }
 
             for (int i = 0; i < hostAddress.Length; i++)
             {
