@@ -193,7 +193,7 @@ namespace LanlaTra.Sensors.Loggers.Protect
                     messageBuilder.Append(ruleId);
                 }
 
-                StringBuilder logBuilder = BuildLogBase(LogType.PROTECT, LogLevel.WARN, messageBuilder.ToString(), CefProtectionRuleId, ruleId, _securityFileLogger.Application);
+                StringBuilder logBuilder = BuildLogBase(LogType.PROTECT, LogLevel.WARN, messageBuilder.ToString(), CefProtectionRuleId, ruleId, _securityFileLogger?.Application);
 
                 logBuilder.Append(' ');
                 logBuilder.Append(CefOutcome);
@@ -254,7 +254,7 @@ namespace LanlaTra.Sensors.Loggers.Protect
                     messageBuilder.Append(ruleId);
                 }
 
-                StringBuilder logBuilder = BuildLogBase(LogType.PROTECT, LogLevel.WARN, messageBuilder.ToString(), CefProtectionRuleId, ruleId, _securityFileLogger.Application);
+                StringBuilder logBuilder = BuildLogBase(LogType.PROTECT, LogLevel.WARN, messageBuilder.ToString(), CefProtectionRuleId, ruleId, _securityFileLogger?.Application);
 
                 logBuilder.Append(' ');
                 logBuilder.Append(CefOutcome);
@@ -334,7 +334,7 @@ namespace LanlaTra.Sensors.Loggers.Protect
                     messageBuilder.Append(ruleId);
                 }
 
-                StringBuilder logBuilder = BuildLogBase(LogType.PROTECT, LogLevel.WARN, messageBuilder.ToString(), CefProtectionRuleId, ruleId, _securityFileLogger.Application);
+                StringBuilder logBuilder = BuildLogBase(LogType.PROTECT, LogLevel.WARN, messageBuilder.ToString(), CefProtectionRuleId, ruleId, _securityFileLogger?.Application);
 
                 logBuilder.Append(' ');
                 logBuilder.Append(CefOutcome);
