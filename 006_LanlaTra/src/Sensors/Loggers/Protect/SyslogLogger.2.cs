@@ -18,6 +18,7 @@ namespace LanlaTra.Sensors.Loggers.Protect
 		public SyslogTarget SyslogTarget { get; private set; }
 		
 		private NLog.Logger _sysLogger;
+		private NLog.Config.LoggingRule _syslogRule;
 
 		public SyslogLogger(IConfig config)
 		{
@@ -100,10 +101,15 @@ namespace LanlaTra.Sensors.Loggers.Protect
 			SyslogTarget.Layout = "${message}";
 			
 			var config = CommonLoggersHelper.GetNLogConfiguration();
+			if (_syslogRule != null)
+			{
+				config.LoggingRules.Remove(_syslogRule);
+			}
 			config.AddTarget("syslog", SyslogTarget);
 
-			var rule = new NLog.Config.LoggingRule("*", NLog.LogLevel.Trace, SyslogTarget);
+			var rule = new NLog.Config.LoggingRule("syslog", NLog.LogLevel.Trace, SyslogTarget);
 			config.LoggingRules.Add(rule);
+			_syslogRule = rule;
 
 			// Existing NLog loggers cache their targets, so they must be reconfigured before the
 			// new rule reaches them.
