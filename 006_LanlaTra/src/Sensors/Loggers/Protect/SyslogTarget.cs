@@ -89,24 +89,29 @@ namespace LanlaTra.Sensors.Loggers.Protect {
         private void SendMessage(byte[] msg) {
             switch (this.Protocol) {
                 case ProtocolType.Tcp:
-                    this.TcpClient.Connect(this.IpAddress, this.Port);
-                    Stream stream;
-                    if (this.UseSsl) {
-                        var sslStream = new SslStream(this.TcpClient.GetStream());
-                        // The server certificate is validated against the IP address text as the
-                        // target host name.
-                        sslStream.AuthenticateAsClient(this.IpAddress.ToString());
-                        stream = sslStream;
-                    } else {
-                        stream = this.TcpClient.GetStream();
-                    }
+                    Stream stream = null;
+                    try {
+                        this.TcpClient.Connect(this.IpAddress, this.Port);
+                        if (this.UseSsl) {
+                            var sslStream = new SslStream(this.TcpClient.GetStream());
+                            // The server certificate is validated against the IP address text as the
+                            // target host name.
+                            sslStream.AuthenticateAsClient(this.IpAddress.ToString());
+                            stream = sslStream;
+                        } else {
+                            stream = this.TcpClient.GetStream();
+                        }
 
-                    stream.Write(msg, 0, msg.Length);
-                    stream.Close();
-                    this.TcpClient.Close();
-                    // Replaced only after a successful write; an exception earlier leaves the
-                    // current client in place for the next call.
-                    this.TcpClient = new TcpClient();
+                        stream.Write(msg, 0, msg.Length);
+                    } finally {
+                        if (stream != null) {
+                            stream.Close();
+                        }
+                        this.TcpClient.Close();
+                        // Replaced after every attempt, so the next call always starts with a
+                        // fresh client.
+                        this.TcpClient = new TcpClient();
+                    }
                     break;
                 case ProtocolType.Udp:
                     // UDP is connectionless: each frame is one datagram to the fixed endpoint.

@@ -92,28 +92,34 @@ namespace LanlaTra.Product.Protect.Loggers
 
 		private void SendMessage(byte[] msg)
 		{
-			Stream clientStream;
+			Stream clientStream = null;
 			switch (Protocol)
 			{
 				case ProtocolType.Udp:
 					UdpClient.Send(msg, msg.Length, IpEndPoint);
 					break;
 				case ProtocolType.Tcp:
-					TcpClient.Connect(IpAddress, Port);
-					if (UseSsl)
+					try
 					{
-						var sslStream = new SslStream(TcpClient.GetStream());
-						sslStream.AuthenticateAsClient(IpAddress.ToString());
-						clientStream = sslStream;
+						TcpClient.Connect(IpAddress, Port);
+						if (UseSsl)
+						{
+							var sslStream = new SslStream(TcpClient.GetStream());
+							sslStream.AuthenticateAsClient(IpAddress.ToString());
+							clientStream = sslStream;
+						}
+						else
+						{
+							clientStream = TcpClient.GetStream();
+						}
+						clientStream.Write(msg, 0, msg.Length);
 					}
-					else
+					finally
 					{
-						clientStream = TcpClient.GetStream();
+						clientStream?.Close();
+						TcpClient.Close();
+						TcpClient = new TcpClient();
 					}
-					clientStream.Write(msg, 0, msg.Length);
-					clientStream.Close();
-					TcpClient.Close();
-					TcpClient = new TcpClient();
 					break;
 				default:
 					Logging.GlobalLogger.Error("Protocol '{0}' is not supported.", Protocol);

@@ -80,14 +80,21 @@ namespace LanlaTra.Sensors.Loggers.Protect
                     break;
                 case System.Net.Sockets.ProtocolType.Tcp:
                     // Each TCP write opens a new connection, sends one message, then closes it.
-                    TcpClient.Connect(IpAddress, Port);
-                    Stream stream = UseSsl ? (Stream)new SslStream(TcpClient.GetStream()) : TcpClient.GetStream();
-                    stream.Write(msg, 0, msg.Length);
-                    stream.Close();
-                    TcpClient.Close();
-                    // A closed TcpClient cannot connect again, so a new one is prepared for the
-                    // next write.
-                    TcpClient = new TcpClient();
+                    Stream stream = null;
+                    try
+                    {
+                        TcpClient.Connect(IpAddress, Port);
+                        stream = UseSsl ? (Stream)new SslStream(TcpClient.GetStream()) : TcpClient.GetStream();
+                        stream.Write(msg, 0, msg.Length);
+                    }
+                    finally
+                    {
+                        stream?.Close();
+                        TcpClient.Close();
+                        // A closed TcpClient cannot connect again, so a new one is prepared for the
+                        // next write, also after a failed one.
+                        TcpClient = new TcpClient();
+                    }
                     break;
                 default:
                     GlobalLogger.Error("Protocol '{0}' is not supported.", Protocol);

@@ -127,13 +127,20 @@ namespace LanlaTra.Sensors.Loggers.Protect
                 case ProtocolType.Tcp:
                     // Each TCP message opens its own connection. A closed TcpClient cannot connect
                     // again, so a new one is created for the next call.
-                    TcpClient.Connect(IpAddress, Port);
-                    var tcpStream = UseSsl is false ? TcpClient.GetStream() : (Stream)new SslStream(TcpClient.GetStream());
-                    (tcpStream as SslStream)?.AuthenticateAsClient(IpAddress.ToString());
-                    tcpStream.Write(msg, 0, msg.Length);
-                    tcpStream.Close();
-                    TcpClient.Close();
-                    TcpClient = new TcpClient();
+                    Stream tcpStream = null;
+                    try
+                    {
+                        TcpClient.Connect(IpAddress, Port);
+                        tcpStream = UseSsl is false ? TcpClient.GetStream() : (Stream)new SslStream(TcpClient.GetStream());
+                        (tcpStream as SslStream)?.AuthenticateAsClient(IpAddress.ToString());
+                        tcpStream.Write(msg, 0, msg.Length);
+                    }
+                    finally
+                    {
+                        tcpStream?.Close();
+                        TcpClient.Close();
+                        TcpClient = new TcpClient();
+                    }
                     break;
                 case ProtocolType.Udp:
                     var bytes = UdpClient.Send(msg, msg.Length, IpEndPoint);

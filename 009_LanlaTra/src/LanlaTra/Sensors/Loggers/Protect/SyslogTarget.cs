@@ -128,27 +128,33 @@ namespace LanlaTra.Sensors.Loggers.Protect
                 case ProtocolType.Tcp:
                     // Each TCP message opens its own connection, writes once and closes it.
                     // Nothing is kept open between log events.
-                    TcpClient.Connect(IpAddress, Port);
-                    Stream stream;
-                    if (UseSsl)
+                    Stream stream = null;
+                    try
                     {
-                        var sslStream = new SslStream(
-                            TcpClient.GetStream());
-                        // The IP address string is passed as the target host name for the TLS
-                        // handshake.
-                        sslStream.AuthenticateAsClient(IpAddress.ToString());
-                        stream = sslStream;
+                        TcpClient.Connect(IpAddress, Port);
+                        if (UseSsl)
+                        {
+                            var sslStream = new SslStream(
+                                TcpClient.GetStream());
+                            // The IP address string is passed as the target host name for the TLS
+                            // handshake.
+                            sslStream.AuthenticateAsClient(IpAddress.ToString());
+                            stream = sslStream;
+                        }
+                        else
+                        {
+                            stream = TcpClient.GetStream();
+                        }
+                        stream.Write(datagram, 0, datagram.Length);
                     }
-                    else
+                    finally
                     {
-                        stream = TcpClient.GetStream();
+                        stream?.Close();
+                        TcpClient.Close();
+                        // A closed TcpClient cannot connect again, so a new one is made ready for
+                        // the next message, also after a failed one.
+                        TcpClient = new TcpClient();
                     }
-                    stream.Write(datagram, 0, datagram.Length);
-                    stream.Close();
-                    TcpClient.Close();
-                    // A closed TcpClient cannot connect again, so a new one is made ready for the
-                    // next message.
-                    TcpClient = new TcpClient();
                     break;
                 default:
                     Logging.LogError("Protocol '{0}' is not supported.", Protocol);

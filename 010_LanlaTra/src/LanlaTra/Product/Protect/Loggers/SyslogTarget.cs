@@ -84,17 +84,23 @@ namespace LanlaTra.Product.Protect.Loggers
                     break;
                 case ProtocolType.Tcp:
 
-                    TcpClient.Connect(IpAddress, Port);
-                    var stream = UseSsl ? (Stream) new SslStream(TcpClient.GetStream()) : TcpClient.GetStream();
-                    if (stream is SslStream sslStream)
+                    Stream stream = null;
+                    try
                     {
-                        sslStream.AuthenticateAsClient(IpAddress.ToString());
+                        TcpClient.Connect(IpAddress, Port);
+                        stream = UseSsl ? (Stream) new SslStream(TcpClient.GetStream()) : TcpClient.GetStream();
+                        if (stream is SslStream sslStream)
+                        {
+                            sslStream.AuthenticateAsClient(IpAddress.ToString());
+                        }
+                        stream.Write(msg, 0, msg.Length);
                     }
-                    stream.Write(msg, 0, msg.Length);
-
-                    stream.Close();
-                    TcpClient.Close();
-                    TcpClient = new TcpClient();
+                    finally
+                    {
+                        stream?.Close();
+                        TcpClient.Close();
+                        TcpClient = new TcpClient();
+                    }
                     break;
                 default:
 
