@@ -109,6 +109,6 @@ namespace LanlaTra.Sensors.Model
         /// </summary>
         /// <param name="key">The object to find.</param>
         /// <returns><c>true</c> if the object has a row in the map; otherwise, <c>false</c>.</returns>
-        public bool IsTracked(object key) => _traceMap.TryGetValue(key, out _);
+        public bool IsTracked(object key) => TryGetValue(key, out _);
     }
 }

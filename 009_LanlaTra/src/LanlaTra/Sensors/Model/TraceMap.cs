@@ -100,8 +100,7 @@ namespace LanlaTra.Sensors.Model
         /// <returns></returns>
         public bool IsTracked(object key)
         {
-            // Unlike TryGetValue, this method does not check for null, so a null key throws here.
-            return this.traceMap.TryGetValue(key, out _);
+            return TryGetValue(key, out _);
         }
     }
 }
