@@ -6,11 +6,11 @@ namespace LanlaTra.Protect.Rules.Xss.Evaluator.Searchers
 	public class LinkAndSrcTargetSearcher : CustomSearcher
 	{
 		/// <summary>
-		/// The greedy .+ runs to the last '&gt;' on the line, so the captured target can include
-		/// closing quotes and later markup. Each pattern therefore finds at most one tag per line.
+		/// The lazy prefix and target stop at the first href or src and the first '&gt;' after it,
+		/// so every tag's target is matched and scored, not only the last one.
 		/// </summary>
-		private static readonly Regex LinkTargetPattern = new Regex("<a.*href\\s*=\"?(?<target>.+)\"?\\s*>", RegexOptions.Compiled | RegexOptions.IgnoreCase);
-		private static readonly Regex ImgSrcPattern = new Regex("<img.*src\\s*=\"?(?<target>.+)\"?\\s*>", RegexOptions.Compiled | RegexOptions.IgnoreCase);
+		private static readonly Regex LinkTargetPattern = new Regex("<a.*?href\\s*=\"?(?<target>.+?)\"?\\s*>", RegexOptions.Compiled | RegexOptions.IgnoreCase);
+		private static readonly Regex ImgSrcPattern = new Regex("<img.*?src\\s*=\"?(?<target>.+?)\"?\\s*>", RegexOptions.Compiled | RegexOptions.IgnoreCase);
 		/// <summary>
 		/// Counts percent escapes in 0x60 to 0x7F, the range holding most lowercase letters. Only
 		/// the hex letters A to F are uppercase in this pattern because it has no IgnoreCase.
@@ -112,9 +112,9 @@ namespace LanlaTra.Protect.Rules.Xss.Evaluator.Searchers
 			{
 				return 0;
 			}
-			// Whitespace is stripped first, so "java script:" or a tab inside the scheme still
-			// matches the prefix checks.
-			target = _whitespace.Replace(target, String.Empty);
+			// Whitespace and a leading single quote are stripped first, so "java script:" or a
+			// tab inside the scheme still matches the prefix checks.
+			target = _whitespace.Replace(target, String.Empty).TrimStart('\'');
 			if (target.StartsWith("data:", StringComparison.OrdinalIgnoreCase) ||
 				 target.StartsWith("javascript", StringComparison.OrdinalIgnoreCase) ||
 				 target.StartsWith("livescript", StringComparison.OrdinalIgnoreCase))

@@ -6,8 +6,8 @@ namespace LanlaTra.Sensors.Rasp.Rules.Xss.Evaluator.Searchers
 {
     public class LinkAndSrcTargetSearcher : CustomSearcher
     {
-        private Regex _linkTargetPattern = new Regex("<a.*href\\s*=\"?(?<target>.+)\"?\\s*>", RegexOptions.IgnoreCase | RegexOptions.Compiled);
-        private Regex _imgSrcPattern = new Regex("<img.*src\\s*=\"?(?<target>.+)\"?\\s*>", RegexOptions.IgnoreCase | RegexOptions.Compiled);
+        private Regex _linkTargetPattern = new Regex("<a.*?href\\s*=\"?(?<target>.+?)\"?\\s*>", RegexOptions.IgnoreCase | RegexOptions.Compiled);
+        private Regex _imgSrcPattern = new Regex("<img.*?src\\s*=\"?(?<target>.+?)\"?\\s*>", RegexOptions.IgnoreCase | RegexOptions.Compiled);
 
         static Regex _urlEncodedPattern = new Regex("%(6|7)(\\d|(A|B|C|D|E|F))", RegexOptions.Compiled);
         static Regex _htmlEncodedPattern = new Regex("&#\\d{2,4};?", RegexOptions.Compiled);
@@ -123,7 +123,7 @@ namespace LanlaTra.Sensors.Rasp.Rules.Xss.Evaluator.Searchers
             }
 
             // Remove any whitespace before checking the scheme.
-            target = _whitespace.Replace(target, string.Empty);
+            target = _whitespace.Replace(target, string.Empty).TrimStart('\'');
             if (target.StartsWith("data:", StringComparison.OrdinalIgnoreCase) || target.StartsWith("javascript", StringComparison.OrdinalIgnoreCase) || target.StartsWith("livescript", StringComparison.OrdinalIgnoreCase))
             {
                 return 3;
