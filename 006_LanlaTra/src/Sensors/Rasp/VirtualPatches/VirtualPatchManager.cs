@@ -119,7 +119,7 @@ namespace LanlaTra.Sensors.Rasp.VirtualPatches
                 ConditionMatchingProgress progress = request.DefendContext.GetProgressForVirtualPatch(patch.Name);
                 if (progress != null)
                 {
-                    for (int j = 0; j < patch.Parameters.Count; j++)
+                    for (int j = 0; j < patch.Parameters.Count && progress != null; j++)
                     {
                         VirtualPatchCondition condition = patch.Parameters[j];
                         if (condition.Name == parameterName)
@@ -133,6 +133,12 @@ namespace LanlaTra.Sensors.Rasp.VirtualPatches
                                 string value = parameterValues[k];
                                 bool matched = condition.Evaluate(value);
                                 this.UpdateProgressState(progress, request, patch, condition, value, matched);
+
+                                if (!matched)
+                                {
+                                    progress = null;
+                                    break;
+                                }
                             }
                         }
                     }
