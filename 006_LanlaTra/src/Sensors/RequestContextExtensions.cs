@@ -157,7 +157,7 @@ namespace LanlaTra.Sensors
 
 					encodedPostBody.Append('=');
 
-					if (manager.TryGetMaskedValue(value, null, UserInputType.PARAMETER_VALUE, out string maskedValue))
+					if (manager.TryGetMaskedValue(item.Key, null, UserInputType.PARAMETER_VALUE, out string maskedValue))
 					{
 						encodedPostBody.Append(Uri.EscapeDataString(maskedValue));
 					}

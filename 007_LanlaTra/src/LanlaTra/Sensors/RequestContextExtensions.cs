@@ -146,7 +146,7 @@ namespace LanlaTra.Sensors
                     }
 
                     sb.Append('=');
-                    if (manager.TryGetMaskedValue(value, null, UserInputType.PARAMETER_VALUE, out var maskedValue))
+                    if (manager.TryGetMaskedValue(param.Key, null, UserInputType.PARAMETER_VALUE, out var maskedValue))
                     {
                         sb.Append(Uri.EscapeDataString(maskedValue!));
                     }

@@ -141,7 +141,7 @@ namespace LanlaTra.Sensors
 
                     encoded.Append('=');
 
-                    if (manager.TryGetMaskedValue(value, null, UserInputType.PARAMETER_VALUE, out string paramValue))
+                    if (manager.TryGetMaskedValue(parameter.Key, null, UserInputType.PARAMETER_VALUE, out string paramValue))
                     {
                         encoded.Append(Uri.EscapeDataString(paramValue));
                     }
