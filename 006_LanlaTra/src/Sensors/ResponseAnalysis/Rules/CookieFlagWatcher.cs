@@ -54,7 +54,7 @@ namespace LanlaTra.Sensors.ResponseAnalysis.Rules
                             cookies.Add(aggregateCookieValue);
                             aggregateCookieValue = string.Empty;
                         }
-                        else if (value.Contains("expires="))
+                        else if (value.IndexOf("expires=", System.StringComparison.OrdinalIgnoreCase) >= 0)
                             aggregateCookieValue = value;
                         else
                             cookies.Add(value);
@@ -66,7 +66,7 @@ namespace LanlaTra.Sensors.ResponseAnalysis.Rules
                         // equalIndex > 0 skips cookies that are nameless or have no "=".
                         if (equalIndex > 0 && equalIndex < cookie.Length)
                         {
-                            var headerName = cookie.Substring(0, equalIndex);
+                            var headerName = cookie.Substring(0, equalIndex).Trim();
                             var headerValueStart = equalIndex + 1;
                             var headerValue = cookie.Substring(headerValueStart, cookie.Length - headerValueStart);
                             // Only known session and auth cookie names are checked; each one can
