@@ -14,8 +14,8 @@ namespace LanlaTra.Sensors.ResponseAnalysis.Rules
     public static class HttpAuthWatcher
     {
         /// <summary>
-        /// Header names are matched exactly and with case sensitivity, so "authorization" in
-        /// lowercase is not caught.
+        /// Header names are matched without case sensitivity, so "authorization" in
+        /// lowercase is also caught.
         /// </summary>
         private static string AUTH_HEADER = "Authorization";
         private static string AUTH_BASIC = "Basic";
@@ -32,7 +32,7 @@ namespace LanlaTra.Sensors.ResponseAnalysis.Rules
             // the credentials.
             foreach (TelrarioHttpHeader header in response.RequestHeaders)
             {
-                if (header.Name == AUTH_HEADER)
+                if (string.Equals(header.Name, AUTH_HEADER, StringComparison.OrdinalIgnoreCase))
                 {
                     // The scheme must appear at the start of the value, with an ordinal match that
                     // is case sensitive, so "basic xyz" in lowercase raises no finding.
