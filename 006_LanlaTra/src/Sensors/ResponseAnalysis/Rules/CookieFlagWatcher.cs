@@ -15,10 +15,10 @@ namespace LanlaTra.Sensors.ResponseAnalysis.Rules
         /// </summary>
         private static readonly Regex _regexSessionCookie = new Regex(@"^(ASP.NET_SessionId|.ASPXFORMSAUTH|FedAuth|__RequestVerificationToken_?)", RegexOptions.Compiled);
         /// <summary>
-        /// Needs a "=" then a ";" before the flag, so a bare value or a flag with no attribute
-        /// before it does not match; case is ignored.
+        /// Needs a ";" before the flag, so a bare value does not match; case is ignored. Applied
+        /// to the value part only, as in "abc; path=/; HttpOnly".
         /// </summary>
-        private static readonly Regex _regexHttpOnlyFlag = new Regex(@"=.+;.+(httponly)(;|$|\s)", RegexOptions.Compiled | RegexOptions.IgnoreCase);
+        private static readonly Regex _regexHttpOnlyFlag = new Regex(@";.*(httponly)(;|$|\s)", RegexOptions.Compiled | RegexOptions.IgnoreCase);
         /// <summary>
         /// Also matches "secure" at the end of a longer attribute name or value, as long as it is
         /// followed by ";", whitespace or the end.

@@ -10,12 +10,12 @@ namespace LanlaTra.Sensors.ResponseAnalysis.Rules
     public static class HttpOnlyCookieRule
     {
         /// <summary>
-        /// Needs a '=', then a ';' before the flag, so the flag must follow at least one attribute
+        /// Needs a ';' before the flag, so the flag must follow at least one attribute
         /// separator; the match is case-insensitive. Applied to the value part only, as in "abc;
         /// path=/; HttpOnly".
         /// </summary>
         private static readonly Regex _regexHttpOnlyFlag =
-            new Regex("=.+;.+(httponly)(;|$|\\s)",
+            new Regex(";.*(httponly)(;|$|\\s)",
                       RegexOptions.IgnoreCase | RegexOptions.Compiled);
 
         /// <summary>
