@@ -20,10 +20,10 @@ namespace LanlaTra.Sensors.ResponseAnalysis.Rules
         /// </summary>
         private static readonly Regex _regexHttpOnlyFlag = new Regex(@";.*(httponly)(;|$|\s)", RegexOptions.Compiled | RegexOptions.IgnoreCase);
         /// <summary>
-        /// Also matches "secure" at the end of a longer attribute name or value, as long as it is
-        /// followed by ";", whitespace or the end.
+        /// A ';' must come before the "secure" attribute, which may sit anywhere among the
+        /// attributes, matched case-insensitively.
         /// </summary>
-        private static readonly Regex _regexSecureFlag = new Regex(@"=.+;.+(secure)(;|$|\s)", RegexOptions.Compiled | RegexOptions.IgnoreCase);
+        private static readonly Regex _regexSecureFlag = new Regex(@";\s*(secure)\s*(;|$)", RegexOptions.Compiled | RegexOptions.IgnoreCase);
         private static readonly char[] _comma = new[] { ',' };
         private const string FINDING_PROPERTY_HEADER_NAME = "cookieName";
         private const string FINDING_PROPERTY_FULL_HEADER = "setCookieHeader";

@@ -10,11 +10,11 @@ namespace LanlaTra.Sensors.ResponseAnalysis.Rules
     public static class SecureCookieFlagRule
     {
         /// <summary>
-        /// Same shape as the HttpOnly pattern: a '=' and a ';' must come before "secure", matched
-        /// case-insensitively.
+        /// A ';' must come before the "secure" attribute, which may sit anywhere among the
+        /// attributes, matched case-insensitively.
         /// </summary>
         private static readonly Regex _regexSecureFlag =
-            new Regex("=.+;.+(secure)(;|$|\\s)",
+            new Regex(";\\s*(secure)\\s*(;|$)",
                       RegexOptions.IgnoreCase | RegexOptions.Compiled);
 
         /// <summary>
