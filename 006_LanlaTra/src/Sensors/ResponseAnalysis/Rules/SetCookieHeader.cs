@@ -73,7 +73,7 @@ namespace LanlaTra.Sensors.ResponseAnalysis.Rules
                             int separatorIndex = cookie.IndexOf('=');
                             if (separatorIndex > 0 && separatorIndex < cookie.Length)
                             {
-                                string cookieName  = cookie.Substring(0, separatorIndex);
+                                string cookieName  = cookie.Substring(0, separatorIndex).TrimStart();
                                 int valueStart = separatorIndex + 1;
                                 // The value keeps everything after the first '=', attributes
                                 // included, e.g. "ASP.NET_SessionId=abc; path=/; HttpOnly" gives
