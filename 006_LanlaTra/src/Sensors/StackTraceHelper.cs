@@ -70,7 +70,9 @@ namespace LanlaTra.Sensors
 		public static bool IsTelrarioType(string typeName)
 		{
 			// Ordinal prefix test: case-sensitive and independent of culture.
-			return typeName.StartsWith("Telrario", System.StringComparison.Ordinal); // No alloc
+			return typeName.StartsWith("Telrario", System.StringComparison.Ordinal) // No alloc
+				|| typeName.StartsWith("LanlaTra", System.StringComparison.Ordinal)
+				|| typeName.StartsWith("DalteNo", System.StringComparison.Ordinal);
 		}
 	}
 }

@@ -70,7 +70,9 @@ namespace LanlaTra.Sensors
 
         public static bool IsTelrarioType(string typeName)
         {
-            return typeName.StartsWith("Telrario", StringComparison.Ordinal);
+            return typeName.StartsWith("Telrario", StringComparison.Ordinal)
+                || typeName.StartsWith("LanlaTra", StringComparison.Ordinal)
+                || typeName.StartsWith("DalteNo", StringComparison.Ordinal);
         }
     }
 }

@@ -72,6 +72,8 @@ namespace LanlaTra.Sensors
         public static bool IsTelrarioType(string typeName)
         {
             return typeName.StartsWith("Telrario", StringComparison.Ordinal)
+                || typeName.StartsWith("LanlaTra", StringComparison.Ordinal)
+                || typeName.StartsWith("DalteNo", StringComparison.Ordinal)
                 || typeName.StartsWith("System.CannotUnloadAppDomainException", StringComparison.Ordinal);
         }
     }
