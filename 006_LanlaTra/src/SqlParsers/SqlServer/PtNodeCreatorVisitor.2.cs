@@ -31,8 +31,8 @@ namespace LanlaTra.SqlParsers.SqlServer
             {
                 string query = context.GetText();
                 // Keyed by the statement text with whitespace removed by GetText; two identical
-                // SELECTs in one batch make Add throw a duplicate key exception.
-                parsedStatements.Add(query, ns);
+                // SELECTs in one batch share one entry.
+                parsedStatements[query] = ns;
             }
             return true;
         }
@@ -153,10 +153,10 @@ namespace LanlaTra.SqlParsers.SqlServer
                         TableColumn thisColumn = proj as TableColumn;
                         if (thisColumn != null)
                         {
-                            // Find returns null when no source has a matching alias, for example
-                            // an unaliased table referenced by its name; that null is stored and
+                            // Find returns null when no source matches by alias or, for an
+                            // unaliased table, by its name; that null is stored and
                             // later skipped by ColumnSelector.
-                            ptCol.Sources[thisColumn.ColumnName] = sources.Find(s => s.Alias == thisColumn.TableName);
+                            ptCol.Sources[thisColumn.ColumnName] = sources.Find(s => s.Alias == thisColumn.TableName || (string.IsNullOrEmpty(s.Alias) && s is TableNodeSource && ((TableNodeSource)s).TableName == thisColumn.TableName));
                         }
 
                         // in a query with derived columns (i.e. subqueries instead of given table names)
@@ -415,7 +415,7 @@ namespace LanlaTra.SqlParsers.SqlServer
                 if (scalarFuncName != null)
                 {
                     string funcName = scalarFuncName.func_proc_name().procedure.GetText().ToUpper();
-                    SqlServerParser.ExpressionContext[] exprs = functionCall.expression_list().expression();
+                    SqlServerParser.ExpressionContext[] exprs = functionCall.expression_list()?.expression() ?? new SqlServerParser.ExpressionContext[0];
 
                     switch (funcName)
                     {

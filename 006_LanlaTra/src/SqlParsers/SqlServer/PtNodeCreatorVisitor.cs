@@ -59,9 +59,9 @@ namespace LanlaTra.SqlParsers.SqlServer
             if (source != null)
             {
                 string statementText = context.GetText();
-                // Keyed by the statement text, so two identical SELECTs in one batch make Add
-                // throw; GetReadQuery turns that into a parse exception.
-                parsedStatements.Add(statementText, source);
+                // Keyed by the statement text, so two identical SELECTs in one batch share one
+                // entry.
+                parsedStatements[statementText] = source;
             }
             return true;
         }

@@ -26,9 +26,9 @@ namespace LanlaTra.SqlParsers.SqlServer
             if (source != null)
             {
                 var ctxStr = context.GetText();
-                // The statement's text is used as the key. Dictionary.Add throws if the same text
-                // is recorded twice within one tree.
-                _outSources.Add(ctxStr, source);
+                // The statement's text is used as the key. The same text recorded twice within one
+                // tree shares one entry.
+                _outSources[ctxStr] = source;
             }
 
             return true;
@@ -155,9 +155,12 @@ namespace LanlaTra.SqlParsers.SqlServer
                         {
                             // Columns without a table prefix have an empty TableName, and tables
                             // without an alias have an empty Alias. An unqualified column
-                            // therefore matches the first unaliased table. When nothing matches,
-                            // Find returns null and that null is stored as the column's source.
-                            outCol.Sources[srcCol.Name] = tables.Find(t => t.Alias == srcCol.TableName);
+                            // therefore matches the first unaliased table; a column prefixed with
+                            // the name of an unaliased table matches that table. When nothing
+                            // matches, Find returns null and that null is stored as the column's
+                            // source.
+                            outCol.Sources[srcCol.Name] = tables.Find(t => t.Alias == srcCol.TableName) ??
+                                tables.Find(t => string.IsNullOrEmpty(t.Alias) && t is TableNodeSource tn && tn.TableName == srcCol.TableName);
                         }
 
                         // A scalar sub-select contributes every source of every one of its
@@ -419,7 +422,7 @@ namespace LanlaTra.SqlParsers.SqlServer
                     // The name is upper-cased so that lower-case or mixed-case calls match the
                     // cases below.
                     var name = fnc.func_proc_name().procedure.GetText().ToUpper();
-                    var expressions = func.expression_list().expression();
+                    var expressions = func.expression_list()?.expression() ?? new ExpressionContext[0];
                     if (name != null)
                     {
                         switch (name)
