@@ -358,7 +358,7 @@ namespace LanlaTra.SqlParsers.SqlServer
                     {
                         // Assumes each visited index holds a terminal keyword; a non-terminal
                         // there makes the cast null and throws, which the analyzer catches.
-                        string keyword = (ce.children[i] as ITerminalNode).Symbol.Text;
+                        string keyword = (ce.children[i] as ITerminalNode).Symbol.Text.ToUpperInvariant();
                         if (keyword == "CASE") i += 4;
                         else if (keyword == "WHEN") i += 2;
                         else if (keyword == "THEN" || keyword == "ELSE")
@@ -397,7 +397,7 @@ namespace LanlaTra.SqlParsers.SqlServer
 
                 if (firstKeywordToken != null)
                 {
-                    string firstKeyword = firstKeywordToken.Symbol.Text;
+                    string firstKeyword = firstKeywordToken.Symbol.Text.ToUpperInvariant();
                     // For these only the first argument carries the value through; the type or the
                     // second NULLIF value is ignored.
                     if (firstKeyword == "CAST" || firstKeyword == "CONVERT" || firstKeyword == "NULLIF")

@@ -179,7 +179,8 @@ namespace LanlaTra.SqlParsers.SqlServer
                             // column name leave just the last one. An unqualified column looks for
                             // a source with an empty alias, which matches only an unaliased table;
                             // otherwise Find returns null.
-                            colInfo.Sources[tableCol.ColumnName] = sources.Find(s => s.Alias == tableCol.TableName);
+                            colInfo.Sources[tableCol.ColumnName] = sources.Find(s => s.Alias == tableCol.TableName) ??
+                                sources.Find(s => string.IsNullOrEmpty(s.Alias) && s is TableNodeSource t && t.TableName == tableCol.TableName);
                         }
 
                         if (columnProjection is DerivedColumn derivedColumn)
@@ -370,7 +371,7 @@ namespace LanlaTra.SqlParsers.SqlServer
                     // because they do not reach the output.
                     for (int i = 0; i < caseExpressionContext.children.Count - 1;)
                     {
-                        string currText = ((ITerminalNode)caseExpressionContext.children[i]).Symbol.Text;
+                        string currText = ((ITerminalNode)caseExpressionContext.children[i]).Symbol.Text.ToUpperInvariant();
                         if (currText == "CASE") { i += 4; }
                         else if (currText == "WHEN") { i += 2; }
                         else if (currText == "THEN" || currText == "ELSE")
@@ -402,7 +403,7 @@ namespace LanlaTra.SqlParsers.SqlServer
                 Function_callContext functionCallContext = fceExp.function_call();
                 if (functionCallContext.children[0] is ITerminalNode terminalNode)
                 {
-                    string term = terminalNode.Symbol.Text;
+                    string term = terminalNode.Symbol.Text.ToUpperInvariant();
                     if (term == "CAST" || term == "CONVERT" || term == "NULLIF")
                     {
                         // Only the first argument carries data through these functions; for
@@ -427,7 +428,7 @@ namespace LanlaTra.SqlParsers.SqlServer
                     // e.g. STUFF(s, start, len, insert) uses arguments 0 and 3, REPLACE uses 0 and
                     // 2.
                     string funcName = scalarFunc.func_proc_name().procedure.GetText().ToUpper();
-                    ExpressionContext[] expressions = functionCallContext.expression_list().expression();
+                    ExpressionContext[] expressions = functionCallContext.expression_list()?.expression() ?? new ExpressionContext[0];
 
                     switch (funcName)
                     {

@@ -350,7 +350,7 @@ namespace LanlaTra.SqlParsers.SqlServer
                     {
                         // Every index visited here must land on a keyword token. The cast depends
                         // on the fixed child layout described above.
-                        var err_txt = ((Antlr4.Runtime.Tree.ITerminalNode) caseExpr.children[n]).Symbol.Text;
+                        var err_txt = ((Antlr4.Runtime.Tree.ITerminalNode) caseExpr.children[n]).Symbol.Text.ToUpperInvariant();
                         if (err_txt == "CASE")
                         {
                             // starting from 'case' id (jump over)
@@ -399,7 +399,7 @@ namespace LanlaTra.SqlParsers.SqlServer
                 var func = exprC.function_call();
                 while (func.children[0] is Antlr4.Runtime.Tree.ITerminalNode ccc)
                 {
-                    var cctxt = ccc.Symbol.Text;
+                    var cctxt = ccc.Symbol.Text.ToUpperInvariant();
                     if (cctxt == "CAST" || cctxt == "CONVERT" || cctxt == "NULLIF")
                     {
                         // For CAST, CONVERT and NULLIF, only the first argument supplies the value
