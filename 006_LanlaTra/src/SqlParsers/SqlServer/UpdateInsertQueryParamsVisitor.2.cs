@@ -125,17 +125,17 @@ namespace LanlaTra.SqlParsers.SqlServer
             var columns = new List<ModifiedColumn>();
             string tableName = StripEscapeCharsFromIds(insertObject.full_table_name().table.GetText());
 
+            for (int row = 0; row < valueElements.Length; row++)
             for (int i = 0; i < columnNamesList.column_name().Length; i++)
             {
                 var columnName = StripEscapeCharsFromIds(columnNamesList.column_name()[i].GetText());
 
-                // In SQL Server, inserting multiple sets of values will have all but the first
-                // set ignored, so it's safe to read the first array of values only
-                // VALUES (...), (...)
+                // Every set of values is read, VALUES (...), (...), since SQL Server inserts
+                // a row for each.
                 // To correlate the value with the parameter of the insert statement,
                 // we can match the index of the list with the result
                 // ie: INSERT INTO Table (Col1, Col2, Col3) VALUES (Val1, Val2, Val3)
-                var value = valueElements[0].expression()[i].GetText();
+                var value = valueElements[row].expression()[i].GetText();
 
                 // if it's a param, then save it to ModifiedColumn
                 if (value.StartsWith("@"))

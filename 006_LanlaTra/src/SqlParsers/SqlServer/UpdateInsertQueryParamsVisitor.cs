@@ -135,12 +135,13 @@ namespace LanlaTra.SqlParsers.SqlServer
             var columnModificationState = new List<ModifiedColumn>();
             var tableName = StripEscapeCharsFromIds(tableObject.full_table_name().table.GetText());
 
+            for (var row = 0; row < valuesLists.Length; row++)
             for (var i = 0; i < columnNameList.column_name().Length; i++)
             {
                 var currentColumn = StripEscapeCharsFromIds(columnNameList.column_name()[i].GetText());
-                // Only the first row is read, and it is indexed by column position, so a row
+                // Every row is read, and each is indexed by column position, so a row
                 // shorter than the column list would throw here.
-                var parameter = valuesLists[0].expression()[i].GetText(); // '@p0'
+                var parameter = valuesLists[row].expression()[i].GetText(); // '@p0'
                 var parameterIndex = -1;
 
                 if (parameter.StartsWith("@"))

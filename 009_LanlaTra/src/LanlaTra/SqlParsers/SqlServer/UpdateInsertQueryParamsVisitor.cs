@@ -105,12 +105,13 @@ namespace LanlaTra.SqlParsers.SqlServer
 
             string tableName = RemoveIdBrackets(table.full_table_name().table.GetText());
 
+            for (int row = 0; row < values.Length; row++)
             for (int i = 0; i < cols.column_name().Length; i++)
             {
                 string columnName = RemoveIdBrackets(cols.column_name()[i].GetText());
-                // Assumes the row has at least as many values as listed columns; a shorter row
+                // Assumes each row has at least as many values as listed columns; a shorter row
                 // throws out of range.
-                string expr = values[0].expression()[i].GetText();
+                string expr = values[row].expression()[i].GetText();
 
                 int index = -1;
                 if (!expr.StartsWith("@") || !int.TryParse(expr.Substring(1), out index) || index < 0)
