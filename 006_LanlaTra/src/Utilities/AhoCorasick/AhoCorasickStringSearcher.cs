@@ -78,13 +78,13 @@ namespace LanlaTra.Utilities.AhoCorasick
         /// <param name="node"></param>
         public void BuildFail(Trie node = null)
         {
-            // Fail is only set where it is null, so links already built survive a later rebuild.
-            // Words added later may not be reflected in them.
+            // Fail is recomputed on every rebuild, so words added later are reflected in it.
             node = node ?? Trie;
             var word = node.Word;
 
             // Tries ever-shorter suffixes of the node's word. The first suffix that exists as a
             // trie path becomes its Fail. Root-level nodes keep a null Fail.
+            node.Fail = null;
             for (int i = 1; i < word.Length && node.Fail == null; i++)
             {
                 node.Fail = Trie.ExploreFailLink(word.Substring(i));
