@@ -86,9 +86,9 @@ namespace LanlaTra.Utilities
                 int extensionIndex;
                 if (hasQueryString)
                 {
-                    // Passes -1 so the search starts at 0. This finds the last period before the
+                    // Starts after the host if there is one, else at 0. This finds the last period before the
                     // '?', or the first period after it if none comes before.
-                    extensionIndex = FindLastPeriodBeforeEndIndex(path, -1, queryStringIndex);
+                    extensionIndex = FindLastPeriodBeforeEndIndex(path, hostIndex > 0 ? hostIndex : -1, queryStringIndex);
                 }
                 else if (hostIndex == 0)
                 {

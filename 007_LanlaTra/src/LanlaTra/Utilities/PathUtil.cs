@@ -94,9 +94,9 @@ namespace LanlaTra.Utilities
 				int startIndex;
 				if (pathContainsQueryString)
 				{
-					// Searching starts from index 0 here, not after the host, so a period in the
-					// host can be picked up when it is the last one before the query.
-					startIndex = FindLastPeriodBeforeEndIndex(path, -1, indexOfQueryString);
+					// Searching starts after the host if there is one, else at index 0, so a period
+					// in the host is not picked up.
+					startIndex = FindLastPeriodBeforeEndIndex(path, indexOfHostEnd > 0 ? indexOfHostEnd : -1, indexOfQueryString);
 				}
 				else if (indexOfHostEnd != 0)
 				{

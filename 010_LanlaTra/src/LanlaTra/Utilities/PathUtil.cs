@@ -128,7 +128,7 @@ namespace LanlaTra.Utilities
                 // endIndex is the position of the period that starts the extension, or -1 when
                 // none is found.
                 int endIndex = hasQuery // the starting point for examining the extension within the raw path
-                    ? FindLastPeriodBeforeEndIndex(path, -1, indexOfQuestionMark) // if the url has a querystring, look for the extension before the questionmark
+                    ? FindLastPeriodBeforeEndIndex(path, startIndex > 0 ? startIndex : -1, indexOfQuestionMark) // if the url has a querystring, look for the extension before the questionmark
                     : (startIndex == 0 // if startIndex is 0
                         ? path.LastIndexOf('.') // we haven't broken the url into pieces yet
                         : FindLastPeriodBeforeEndIndex(path, startIndex, path.Length)); // find the first period after the host and look forward from there
