@@ -324,10 +324,10 @@ private sealed partial class GeneratedSerializer : global::FlatSharp.Internal.IG
         unchecked
         {
             var count = value.Count;
-            // The vector starts from a fixed allowance for its length prefix and offset alignment.
-            // Each string then adds its own worst case, so an empty list still costs this base
-            // amount.
-            var maxSize = 14;
+            // The vector starts from a fixed allowance for its length prefix and offset alignment,
+            // plus one 4-byte offset slot per element. Each string then adds its own worst case, so
+            // an empty list still costs this base amount.
+            var maxSize = checked(14 + 4 * count);
             // The array and List cases do the same work as the default case through faster typed
             // indexing. All three branches must stay in step, or sizing and writing disagree for
             // some collection types.

@@ -204,7 +204,7 @@ namespace AgentLibFlatbuffersGroupedBatch
             private static int GetMaxSizeOf_b3bcfaef3a4040ad98577348852560f8(IList<string> value)
             {
                 int count = value.Count;
-                int maxSize = 14;
+                int maxSize = checked(14 + 4 * count);
 
                 // Array and List get direct indexing. Any other IList falls through to the
                 // interface loop.

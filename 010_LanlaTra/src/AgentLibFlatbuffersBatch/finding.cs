@@ -175,9 +175,9 @@ namespace AgentLibFlatbuffersBatch
             {
                 int count = value.Count;
                 // 14 covers the list's length prefix, the padding needed to align it, and slack,
-                // before any strings are counted. Each string then adds its own worst case. An
-                // empty list costs exactly 14.
-                int runningSum = 14;
+                // plus one 4-byte offset slot per string, before any strings are counted. Each
+                // string then adds its own worst case. An empty list costs exactly 14.
+                int runningSum = checked(14 + 4 * count);
 
                 // The array and List<string> branches do the same work as the general IList
                 // branch. They only avoid interface dispatch on the two most common list types, so

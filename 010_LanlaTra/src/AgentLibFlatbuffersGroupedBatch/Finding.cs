@@ -458,7 +458,7 @@ namespace AgentLibFlatbuffersGroupedBatch
                     
             private static int GetMaxSizeOf_8f528bcce51a4003b22b163e693d0360(global::System.Collections.Generic.IList<string> value)
             {
-                int size = 14;
+                int size = checked(14 + 4 * value.Count);
                     
                 if (value is string[] array8f528bcce51a4003b22b163e693d0360)
                 {
