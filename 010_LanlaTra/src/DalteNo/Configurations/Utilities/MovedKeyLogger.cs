@@ -54,7 +54,7 @@ namespace DalteNo.Configurations.Utilities
 			if (source == "environment")
 			{
 				// Example: "api.agent_logs.enable" becomes "TELRARIO__API__AGENT_LOGS__ENABLE".
-				return "TELRARIO__" + newKey.Replace(".", "__").ToUpper();
+				return "TELRARIO__" + newKey.Replace(".", "__").ToUpperInvariant();
 			}
 
 			if (source == "netframework-system-configuration")

@@ -28,7 +28,7 @@ namespace DalteNo.Configurations.Internals.Translators
         {
             // Dots become double underscores and the name is upper-cased, so "a.b" becomes
             // "TELRARIO__A__B".
-            return "TELRARIO__" + name.Replace(".", "__").ToUpper();
+            return "TELRARIO__" + name.Replace(".", "__").ToUpperInvariant();
         }
     }
 }

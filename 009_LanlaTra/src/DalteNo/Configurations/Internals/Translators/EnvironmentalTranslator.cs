@@ -19,8 +19,8 @@ namespace DalteNo.Configurations.Internals.Translators
 
         /// <summary>
         /// Example: "api.proxy.url" becomes "TELRARIO__API__PROXY__URL". Upper-casing uses the
-        /// current culture.
+        /// invariant culture.
         /// </summary>
-        private static string GetEnvName(string originalKey) => "TELRARIO__" + originalKey.Replace(".", "__").ToUpper();
+        private static string GetEnvName(string originalKey) => "TELRARIO__" + originalKey.Replace(".", "__").ToUpperInvariant();
     }
 }

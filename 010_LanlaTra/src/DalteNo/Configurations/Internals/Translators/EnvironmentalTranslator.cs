@@ -32,8 +32,8 @@ namespace DalteNo.Configurations.Internals.Translators
         {
             // Example: "agent.dotnet.app_pool_denylist" becomes
             // "TELRARIO__AGENT__DOTNET__APP_POOL_DENYLIST". Dots become double underscores while
-            // single underscores are kept. ToUpper uses the current culture.
-            return "TELRARIO__" + name.Replace(".", "__").ToUpper();
+            // single underscores are kept. ToUpperInvariant ignores the current culture.
+            return "TELRARIO__" + name.Replace(".", "__").ToUpperInvariant();
         }
     }
 }
