@@ -132,7 +132,7 @@ namespace DalteNo.Configurations.Internals.ValueProviders
             {
                 foreach (var configSource in Sources)
                 {
-                    if (configSource.TryGetValue(key, out value, out source))
+                    if (configSource.TryGetValue(key, out value, out source) && !string.IsNullOrEmpty(value))
                     {
                         return true;
                     }
