@@ -15,5 +15,7 @@ namespace DalteNo.Wrappers
         string Path { get; set; }
 
         event FileSystemEventHandler Changed;
+        event FileSystemEventHandler Created;
+        event RenamedEventHandler Renamed;
     }
 }

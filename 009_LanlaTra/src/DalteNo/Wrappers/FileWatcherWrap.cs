@@ -3,7 +3,7 @@ using System.IO;
 
 namespace DalteNo.Wrappers {
 	/// <summary>
-	/// Only the Changed event is forwarded; other watcher events are not exposed.
+	/// Forwards the Changed, Created and Renamed events; other watcher events are not exposed.
 	/// </summary>
 	public class FileWatcherWrap : IFileWatcher, IFileWatcherWrap, IDisposable {
 		private FileSystemWatcher _fileWatcher;
@@ -35,6 +35,16 @@ namespace DalteNo.Wrappers {
 		public event FileSystemEventHandler Changed {
 			add { _fileWatcher.Changed += value; }
 			remove { _fileWatcher.Changed -= value; }
+		}
+
+		public event FileSystemEventHandler Created {
+			add { _fileWatcher.Created += value; }
+			remove { _fileWatcher.Created -= value; }
+		}
+
+		public event RenamedEventHandler Renamed {
+			add { _fileWatcher.Renamed += value; }
+			remove { _fileWatcher.Renamed -= value; }
 		}
 
 		/// <summary>

@@ -304,6 +304,8 @@ namespace DalteNo.Configurations.Internals.ValueSources
                 // the file also trigger a reload.
                 fileWatcherWrap.NotifyFilter = NotifyFilters.FileName | NotifyFilters.LastWrite | NotifyFilters.CreationTime;
                 fileWatcherWrap.Changed += (_, _) => fileEventThrottler.Invoke();
+                fileWatcherWrap.Created += (_, _) => fileEventThrottler.Invoke();
+                fileWatcherWrap.Renamed += (_, _) => fileEventThrottler.Invoke();
                 fileWatcherWrap.EnableRaisingEvents = true;
                 Logger.Trace(() => $"Watching '{fileLocation}' for changes.");
             }
@@ -340,7 +342,10 @@ namespace DalteNo.Configurations.Internals.ValueSources
                     // Only the values are swapped, so the file keeps its place in the precedence
                     // order when the cache is rebuilt.
                     toEdit.Values = keyValuePairs;
-                    _fileIssues.Remove(fileLocation);
+                    lock (_updateLock)
+                    {
+                        _fileIssues.Remove(fileLocation);
+                    }
                     UpdateFileCache();
                     return;
                 }
@@ -348,6 +353,8 @@ namespace DalteNo.Configurations.Internals.ValueSources
                 // A missing file is treated as a delete or rename in progress and clears its
                 // syntax issue, while an existing but unparsable file records one; neither changes
                 // the values in use.
+                lock (_updateLock)
+                {
                 if (fileExists)
                 {
                     _fileIssues[fileLocation] = new List<ConfigIssue>(
@@ -363,6 +370,7 @@ namespace DalteNo.Configurations.Internals.ValueSources
                 else
                 {
                     _fileIssues.Remove(fileLocation);
+                }
                 }
 
                 // Sleeps on the calling thread, so with 5 retries capped at 1000 ms each, a

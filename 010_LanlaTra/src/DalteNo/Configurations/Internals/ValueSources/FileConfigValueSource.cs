@@ -102,6 +102,8 @@ namespace DalteNo.Configurations.Internals.ValueSources
             _fileWatcher.Filter = Path.GetFileName(ConfigFilePath);
             _fileWatcher.NotifyFilter = NotifyFilters.FileName | NotifyFilters.LastWrite | NotifyFilters.CreationTime;
             _fileWatcher.Changed += (_, _) => debounce.Invoke();
+            _fileWatcher.Created += (_, _) => debounce.Invoke();
+            _fileWatcher.Renamed += (_, _) => debounce.Invoke();
             _fileWatcher.EnableRaisingEvents = true;
             Logger.Trace(() => $"Watching '{ConfigFilePath}' for changes.");
         }
