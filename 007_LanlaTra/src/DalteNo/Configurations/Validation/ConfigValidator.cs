@@ -107,16 +107,16 @@ namespace DalteNo.Configurations.Validation
 			if (checkGlobalSettings)
 			{
 				/*
-				 * if session ID is specified, session metadata also needs to be
-				 * specified. They cannot be specified individually
+				 * if session ID is specified, session metadata must not also be
+				 * specified. They cannot be specified together
 				 */
 
 				//does session ID exist?
 				ConfigSetting sessionIDConfig = settings.FirstOrDefault(s => s.Key.ToLowerInvariant() == "application.session_id");
 
-				//if session ID exists, check we have some session metadata setting we can check
+				//if session ID exists, check whether a session metadata setting also exists
 				if(sessionIDConfig != null
-			      && !settings.Exists(s => s.Key.ToLowerInvariant() == "application.session_metadata"))
+			      && settings.Exists(s => s.Key.ToLowerInvariant() == "application.session_metadata"))
 				{
 					// This indexer throws if the key source has no "application.session_id" entry,
 					// so that key must stay defined in the key source.
