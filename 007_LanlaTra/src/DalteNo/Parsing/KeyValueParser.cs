@@ -69,8 +69,8 @@ namespace DalteNo.Parsing
                     continue;
                 }
 
-                // Delimiters and either quote inside a quoted value are kept as literal text, but
-                // the other quote character still opens or closes its own quote.
+                // Delimiters and the other quote character inside a quoted value are kept as
+                // literal text; only the quote that opened the value closes it.
                 var isQuoted = currentState == State.SingleQuotedValue || currentState == State.DoubleQuotedValue;
 
                 if (pairDelimiters.Contains(c) && !isQuoted)
@@ -101,7 +101,7 @@ namespace DalteNo.Parsing
                     continue;
                 }
 
-                if (c == '\'')
+                if (c == '\'' && currentState != State.DoubleQuotedValue)
                 {
                     if (currentState != State.AfterKeyValueDelimiter && currentState != State.SingleQuotedValue)
                     {
@@ -115,7 +115,7 @@ namespace DalteNo.Parsing
                     continue;
                 }
 
-                if (c == '"')
+                if (c == '"' && currentState != State.SingleQuotedValue)
                 {
                     if (currentState != State.AfterKeyValueDelimiter && currentState != State.DoubleQuotedValue)
                     {

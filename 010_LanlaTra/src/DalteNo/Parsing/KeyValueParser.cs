@@ -98,7 +98,7 @@ namespace DalteNo.Parsing
                             state = State.AfterKeyValueDelimiter;
                         }
                     }
-                    else if (c == '\'')
+                    else if (c == '\'' && state != State.DoubleQuotedValue)
                     {
                         if (state != State.AfterKeyValueDelimiter && state != State.SingleQuotedValue)
                         {
@@ -109,7 +109,7 @@ namespace DalteNo.Parsing
                         // same value: "a='x'y" gives "xy".
                         state = state == State.SingleQuotedValue ? State.Value : State.SingleQuotedValue;
                     }
-                    else if (c == '"')
+                    else if (c == '"' && state != State.SingleQuotedValue)
                     {
                         if (state != State.AfterKeyValueDelimiter && state != State.DoubleQuotedValue)
                         {

@@ -193,7 +193,8 @@ namespace LanlaTra.AspNet.RouteCoverage.FileBasedRoutes
 
 						// The quote character falls through to capture, so the key-value parser
 						// receives the values with their quotes.
-						singleQuoted = !singleQuoted;
+						if (!doubleQuoted)
+							singleQuoted = !singleQuoted;
 					}
 
 					//
@@ -207,7 +208,8 @@ namespace LanlaTra.AspNet.RouteCoverage.FileBasedRoutes
 				                string.Format("Unexpected '\"' at position '{0}' in file '{1}'", position, filePath));
 						}
 
-						doubleQuoted = !doubleQuoted;
+						if (!singleQuoted)
+							doubleQuoted = !doubleQuoted;
 					}
 					//
 					// equals sign directly after a name turns the name into an attribute

@@ -204,7 +204,8 @@ namespace LanlaTra.AspNet.Product.Assess.RouteCoverage.FileBasedRoutes
                                     throw new InvalidOperationException(
                                         $"Unexpected ''' at position '{position}' in file '{filePath}'");
 
-                                singleQuotationMark = !singleQuotationMark;
+                                if (!doubleQuotationMark)
+                                    singleQuotationMark = !singleQuotationMark;
                                 break;
 
                             case '"':
@@ -212,7 +213,8 @@ namespace LanlaTra.AspNet.Product.Assess.RouteCoverage.FileBasedRoutes
                                     throw new InvalidOperationException(
                                         $"Unexpected '\"' at position '{position}' in file '{filePath}'");
 
-                                doubleQuotationMark = !doubleQuotationMark;
+                                if (!singleQuotationMark)
+                                    doubleQuotationMark = !doubleQuotationMark;
                                 break;
 
                             case '=':

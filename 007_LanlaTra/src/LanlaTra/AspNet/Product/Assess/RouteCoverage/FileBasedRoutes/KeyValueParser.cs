@@ -86,7 +86,7 @@ namespace LanlaTra.AspNet.Product.Assess.RouteCoverage.FileBasedRoutes
 
                 // A quote opens a value only straight after the '='; a quote in the middle of an
                 // unquoted value throws.
-                if (character == '\'')
+                if (character == '\'' && state != State.DoubleQuotedValue)
                 {
                     if (state != State.AfterKeyValueDelimiter && state != State.SingleQuotedValue)
                         throw new ArgumentException($"Illegal single quote at position {cursorIndex} in '{text}'");
@@ -106,7 +106,7 @@ namespace LanlaTra.AspNet.Product.Assess.RouteCoverage.FileBasedRoutes
                     continue;
                 }
 
-                if (character == '"')
+                if (character == '"' && state != State.SingleQuotedValue)
                 {
                     if (state != State.AfterKeyValueDelimiter && state != State.DoubleQuotedValue)
                         throw new ArgumentException($"Illegal double quote at position {cursorIndex} in '{text}'");
