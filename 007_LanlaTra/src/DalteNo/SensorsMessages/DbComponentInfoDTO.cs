@@ -22,9 +22,9 @@ namespace DalteNo.SensorsMessages
 
         public override int GetHashCode()
         {
-            // Throws when either field is null, while Equals treats two nulls as equal.
-            return CombineHashcodes(ConnectionString.GetHashCode(),
-                                    DbType.GetHashCode());
+            // A null field hashes as zero, consistent with Equals treating two nulls as equal.
+            return CombineHashcodes(ConnectionString?.GetHashCode() ?? 0,
+                                    DbType?.GetHashCode() ?? 0);
         }
 
         static int CombineHashcodes(int h1, int h2)
