@@ -77,6 +77,54 @@ namespace DalteNo.Serialization
             base.WriteValue(value);
         }
 
+        public override void WriteValue(int value)
+        {
+            EnforceLimits();
+            base.WriteValue(value);
+        }
+
+        public override void WriteValue(long value)
+        {
+            EnforceLimits();
+            base.WriteValue(value);
+        }
+
+        public override void WriteValue(double value)
+        {
+            EnforceLimits();
+            base.WriteValue(value);
+        }
+
+        public override void WriteValue(decimal value)
+        {
+            EnforceLimits();
+            base.WriteValue(value);
+        }
+
+        public override void WriteValue(bool value)
+        {
+            EnforceLimits();
+            base.WriteValue(value);
+        }
+
+        public override void WriteValue(DateTime value)
+        {
+            EnforceLimits();
+            base.WriteValue(value);
+        }
+
+        public override void WriteValue(DateTimeOffset value)
+        {
+            EnforceLimits();
+            base.WriteValue(value);
+        }
+
+        public override void WriteValue(byte[] value)
+        {
+            EnforceLimits();
+            base.WriteValue(value);
+        }
+
         public override void WriteStartArray()
         {
             base.WriteStartArray();

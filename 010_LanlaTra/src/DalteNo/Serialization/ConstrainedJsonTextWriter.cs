@@ -55,6 +55,54 @@ public class ConstrainedJsonTextWriter : JsonTextWriter
 		base.WriteValue(value);
 	}
 
+	public override void WriteValue(int value)
+	{
+		EnforceLimits();
+		base.WriteValue(value);
+	}
+
+	public override void WriteValue(long value)
+	{
+		EnforceLimits();
+		base.WriteValue(value);
+	}
+
+	public override void WriteValue(double value)
+	{
+		EnforceLimits();
+		base.WriteValue(value);
+	}
+
+	public override void WriteValue(decimal value)
+	{
+		EnforceLimits();
+		base.WriteValue(value);
+	}
+
+	public override void WriteValue(bool value)
+	{
+		EnforceLimits();
+		base.WriteValue(value);
+	}
+
+	public override void WriteValue(DateTime value)
+	{
+		EnforceLimits();
+		base.WriteValue(value);
+	}
+
+	public override void WriteValue(DateTimeOffset value)
+	{
+		EnforceLimits();
+		base.WriteValue(value);
+	}
+
+	public override void WriteValue(byte[] value)
+	{
+		EnforceLimits();
+		base.WriteValue(value);
+	}
+
 	/// <summary>
 	/// Start and end tokens are written before checking, so a new level is counted in Top before
 	/// the depth test.
