@@ -43,6 +43,11 @@ namespace DalteNo.Serialization
             switch (reader.TokenType)
             {
                 case JsonToken.Null:
+                    if (objectType == typeof(EventTag?))
+                    {
+                        return null;
+                    }
+
                     throw new JsonSerializationException($"Cannot convert null value to {typeof(EventTag)}");
 
                 case JsonToken.String:

@@ -24,9 +24,13 @@ public partial class EventTagJsonConverter : JsonConverter
 	{
 		switch (reader.TokenType)
 		{
-			// Null goes to exception for EventTag..
+			// Null goes to exception for EventTag; EventTag? reads it as null.
 			case JsonToken.Null:
-				// A JSON null is rejected even when the target type is EventTag?.
+				if (objectType == typeof(EventTag?))
+				{
+					return null;
+				}
+
 				throw new JsonSerializationException($"Cannot convert null value to {typeof(EventTag)}");
 		
 			// Strings are mapped to their event tag.
