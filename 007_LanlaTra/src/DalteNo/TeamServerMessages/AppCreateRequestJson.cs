@@ -55,11 +55,11 @@ namespace DalteNo.TeamServerMessages
     /// <summary>
     /// Explicit override to enable/disable an agent via REST during app create.
     /// </summary>
+    [DataContract]
     public class AppCreateInstrumentationSettings
     {
         /// <summary>
-        /// This type has no DataContract attribute, so its DataMember attribute is not applied and
-        /// the serializer uses the public property name instead of "protect".
+        /// The protect override settings, serialized under the name "protect".
         /// </summary>
         [DataMember(Name = "protect")]
         public AppCreateInstrumentationProtectSettings Protect { get; set; }
@@ -68,6 +68,7 @@ namespace DalteNo.TeamServerMessages
     /// <summary>
     /// The explicit override toggle.
     /// </summary>
+    [DataContract]
     public class AppCreateInstrumentationProtectSettings
     {
         /// <summary>
