@@ -38,12 +38,12 @@ namespace DalteNo.TeamServerMessages
             }
 
             Features other = (Features)obj;
-            // Sub-settings match only when both sides hold the same instances, or both are null.
-            // Separate objects with equal contents compare unequal.
+            // Sub-settings go through object.Equals, so two nulls match and each sub-setting's own
+            // Equals is used otherwise.
             return LogLevel == other.LogLevel &&
-                (object)Inventory == (object)other.Inventory &&
-                (object)Assess == (object)other.Assess &&
-                (object)Protect == (object)other.Protect;
+                object.Equals(Inventory, other.Inventory) &&
+                object.Equals(Assess, other.Assess) &&
+                object.Equals(Protect, other.Protect);
         }
 
         public override int GetHashCode()

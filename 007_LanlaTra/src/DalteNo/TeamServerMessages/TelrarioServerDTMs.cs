@@ -415,12 +415,12 @@ namespace DalteNo.TeamServerMessages
             }
 
             Features other = (Features)obj;
-            // Sections are compared with ==, which for these classes is reference equality, so two
-            // separately deserialized but identical sections still count as different.
+            // Sections go through object.Equals, so two null values match and each section's own
+            // Equals is used otherwise.
             return (LogLevel == other.LogLevel && 
-                    Inventory == other.Inventory && 
-                    Assess == other.Assess && 
-                    Protect == other.Protect);
+                    object.Equals(Inventory, other.Inventory) && 
+                    object.Equals(Assess, other.Assess) && 
+                    object.Equals(Protect, other.Protect));
         }
         
         public override int GetHashCode()

@@ -48,8 +48,8 @@ namespace DalteNo.TeamServerMessages
 		{
 			return (obj != null) && (GetType() == obj.GetType()) &&
 				((this == obj) || (LogLevel == ((Features)obj).LogLevel) &&
-				(Inventory == ((Features)obj).Inventory) && (Assess == ((Features)obj).Assess) &&
-				(Protect == ((Features)obj).Protect));
+				object.Equals(Inventory, ((Features)obj).Inventory) && object.Equals(Assess, ((Features)obj).Assess) &&
+				object.Equals(Protect, ((Features)obj).Protect));
 		}
 		
 		public override int GetHashCode() => base.GetHashCode();

@@ -278,10 +278,10 @@ namespace DalteNo.TeamServerMessages
             if (this.GetType() != obj.GetType())
                 return false;
             Features features = (Features) obj;
-            // Sub-features are compared by reference, not with their Equals overrides, so two
-            // separately deserialized Features with identical content compare unequal.
-            if ((object) this.Inventory == (object) features.Inventory && (object) this.Assess == (object) features.Assess && this.LogLevel == features.LogLevel)
-                return (object) this.Protect == (object) features.Protect;
+            // Sub-features go through object.Equals, so their Equals overrides decide and two
+            // separately deserialized Features with identical content compare equal.
+            if (object.Equals(this.Inventory, features.Inventory) && object.Equals(this.Assess, features.Assess) && this.LogLevel == features.LogLevel)
+                return object.Equals(this.Protect, features.Protect);
             return false;
         }
 

@@ -29,9 +29,9 @@ namespace DalteNo.TeamServerMessages.ServerStartup {
             }
             var fts = (Features)obj;
             return LogLevel == fts.LogLevel
-                && Inventory == fts.Inventory
-                && Assess == fts.Assess
-                && Protect == fts.Protect;
+                && Equals(Inventory, fts.Inventory)
+                && Equals(Assess, fts.Assess)
+                && Equals(Protect, fts.Protect);
         }
 
         /// <summary>
