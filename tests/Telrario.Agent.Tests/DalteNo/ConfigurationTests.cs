@@ -137,5 +137,35 @@ namespace Telrario.Agent.Tests.DalteNo
             return new Configuration(providers, translations, converters, new ValueOverridersContainer(Array.Empty<IValueOverrider>()), keys);
         }
 
+        [Fact]
+        public void Sensor_config_update_adds_a_key_it_did_not_hold_and_reports_it()
+        {
+            var values = new global::DalteNo.CommonConfig.Serialization.SerializableDictionary<string, string> { ["agent.a"] = "1" };
+            var provider = new global::DalteNo.CommonConfig.Providers.SensorConfigProvider(new global::DalteNo.SensorsMessages.SensorConfigDTO { Values = values });
+            System.Collections.Generic.List<string> changed = null;
+            provider.ConfigChanged += (_, e) => changed = e.ChangedValueKeys;
+
+            provider.UpdateConfig(new global::DalteNo.CommonConfig.Serialization.SerializableDictionary<string, string> { ["agent.a"] = "2", ["agent.b"] = "3" });
+
+            Assert.Equal(new[] { "agent.a", "agent.b" }, changed);
+            Assert.True(provider.GetValue("agent.b", out var value));
+            Assert.Equal("3", value);
+        }
+
+        [Fact]
+        public void Environment_key_of_a_dotted_name_does_not_follow_the_current_culture()
+        {
+            var culture = System.Globalization.CultureInfo.CurrentCulture;
+            try
+            {
+                System.Globalization.CultureInfo.CurrentCulture = new System.Globalization.CultureInfo("tr-TR");
+                Assert.Equal("TELRARIO__API__URI", global::DalteNo.CommonConfig.Providers.EnvironmentConfigProvider.CreateEnvKey("api.uri"));
+            }
+            finally
+            {
+                System.Globalization.CultureInfo.CurrentCulture = culture;
+            }
+        }
+
     }
 }

@@ -21,5 +21,31 @@ namespace Telrario.Agent.Tests.DalteNo
             Assert.True(logger.IsDebugEnabled);
             Assert.False(logger.IsTraceEnabled);
         }
+
+        [Fact]
+        public async System.Threading.Tasks.Task Closing_a_scope_ignores_a_scope_a_child_flow_still_holds_open()
+        {
+            var before = CorrelationIdContext.Current;
+            var childOpened = new System.Threading.ManualResetEventSlim();
+            var parentClosed = new System.Threading.ManualResetEventSlim();
+            System.Threading.Tasks.Task child;
+            using (LoggingContext.CreateCorrelationScopeWithId(new CorrelationId(1)))
+            {
+                child = System.Threading.Tasks.Task.Run(() =>
+                {
+                    using (LoggingContext.CreateCorrelationScopeWithId(new CorrelationId(2)))
+                    {
+                        childOpened.Set();
+                        parentClosed.Wait(5000);
+                    }
+                });
+                Assert.True(childOpened.Wait(5000));
+            }
+
+            var after = CorrelationIdContext.Current;
+            parentClosed.Set();
+            await child;
+            Assert.Equal(before, after);
+        }
     }
 }

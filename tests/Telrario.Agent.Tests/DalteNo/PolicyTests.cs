@@ -84,5 +84,12 @@ namespace Telrario.Agent.Tests.DalteNo
             Assert.Contains(policy.SigRules, r => r.RuleType == RuleType.Assessment);
             Assert.NotEmpty(policy.ProtectRules);
         }
+
+        [Fact]
+        public void Source_lists_with_a_space_after_the_comma_keep_every_entry()
+        {
+            Assert.Equal(new[] { "P0", "P1", "R" }, global::DalteNo.Policy.DataPointer.CreateSourceList("P0, P1, R").Select(d => d.ToString()));
+            Assert.Equal(new[] { "P0", "P1", "R" }, global::LanlaTra.Instrumentation.DataPointer.CreateSourceList("P0, P1, R").Select(d => d.ToString()));
+        }
     }
 }

@@ -1,0 +1,47 @@
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Xml.Serialization;
+using DalteNo.TeamServerMessages;
+using DalteNo.Utilities;
+using DalteNo.Utilities.AhoCorasick;
+using Xunit;
+
+namespace Telrario.Agent.Tests.DalteNo
+{
+    public class DalteNoMendTests
+    {
+        [Fact]
+        public void Event_properties_read_back_from_xml_with_the_elements_after_them()
+        {
+            var serializer = new XmlSerializer(typeof(MethodEvent));
+            var written = new StringWriter();
+            serializer.Serialize(written, new MethodEvent
+            {
+                signature = "S",
+                Properties = new EventBaseProperties(new Dictionary<string, string> { ["a"] = "1", ["b"] = "2" }),
+                InputOriginSources = new[] { new InputOriginSource { Name = "q" } }
+            });
+
+            var read = (MethodEvent)serializer.Deserialize(new StringReader(written.ToString()));
+
+            Assert.Equal(new Dictionary<string, string> { ["a"] = "1", ["b"] = "2" }, read.Properties.Properties);
+            Assert.Equal("q", Assert.Single(read.InputOriginSources).Name);
+        }
+
+        [Fact]
+        public void Searcher_finds_a_word_added_later_that_is_a_longer_suffix_of_another()
+        {
+            var searcher = new AhoCorasickStringSearcher("abc", "c");
+            searcher.Add(new[] { "bc" });
+
+            Assert.Equal(new[] { "abc", "bc", "c" }, searcher.Search("abc").Select(m => m.Word).OrderBy(w => w));
+        }
+
+        [Fact]
+        public void Adjacent_numeric_segments_are_all_normalized()
+        {
+            Assert.Equal("/a/{n}/{n}/b", UrlUtil.NormalizeURI("/a/1/2/b"));
+        }
+    }
+}
