@@ -178,5 +178,16 @@ namespace Telrario.AgentLib.Tests
             Assert.Equal("InitWithOptions returned an error: unknown log level '7' (expected ERROR, WARN, INFO, DEBUG or TRACE)", error.Message);
             Assert.Contains("telrario_c::init_with_options", error.StackTrace);
         }
+
+        [Fact]
+        public void BatchFindingSerializer_MaxSizeHoldsEveryIdOffset()
+        {
+            var finding = new AgentLibFlatbuffersBatch.Finding { matched_ids = Enumerable.Repeat(string.Empty, 100).ToList() };
+            var buffer = new byte[AgentLibFlatbuffersBatch.Finding.Serializer.GetMaxSize(finding)];
+
+            AgentLibFlatbuffersBatch.Finding.Serializer.Write(buffer, finding);
+
+            Assert.Equal(100, AgentLibFlatbuffersBatch.Finding.Serializer.Parse(buffer).matched_ids.Count);
+        }
     }
 }
