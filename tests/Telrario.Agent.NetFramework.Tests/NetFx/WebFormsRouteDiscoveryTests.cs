@@ -76,6 +76,18 @@ namespace Telrario.Agent.NetFramework.Tests.NetFx
                 Assert.Equal(("ASMX Web Service", "POST", "/Calc.asmx"), (route.Framework, route.Verb, route.Url));
             }
         }
+
+        [Fact]
+        public void AspxPageWhoseTitleHoldsAnApostropheKeepsItsClass()
+        {
+            File.WriteAllText(Path.Combine(_app, "Default.aspx"), "<%@ Page Language=\"C#\" Title=\"Bob's page\" Inherits=\"Site.DefaultPage\" %>\n<html></html>");
+
+            var fileWrap = new FileWrap();
+            var discoverer = new AspxRouteDiscoverer(new FileRepository(fileWrap, null), new AspNetDirectiveReader(fileWrap, new KeyValueParser()),
+                new AspxDirectiveParser(new KeyValueParser()), new RouteUrlBuilder());
+
+            Assert.Equal("Site.DefaultPage", Assert.Single(discoverer.Find(_app, null)).Signature);
+        }
     }
 
     [WebService]
