@@ -167,5 +167,24 @@ namespace Telrario.Agent.Tests.DalteNo
             }
         }
 
+        [Fact]
+        public void Validator_flags_session_id_only_together_with_session_metadata()
+        {
+            var converters = new ValueConvertersContainer(new IValueConverter[]
+            {
+                new StringValueConverter(), new BoolValueConverter(), new IntValueConverter(), new ArrayValueConverter()
+            });
+            var validator = new ConfigValidator(new ConfigKeySource(), converters, new CsvValidator(), new MetadataValidator(), new ChangedKeyMap(), new TelrarioUrlValidator());
+            var sessionId = new ConfigSetting("application.session_id", "run-1");
+
+            var alone = validator.Validate(new System.Collections.Generic.List<ConfigSetting> { sessionId }, "test", true);
+            var both = validator.Validate(new System.Collections.Generic.List<ConfigSetting>
+            {
+                sessionId, new ConfigSetting("application.session_metadata", "branchName=main")
+            }, "test", true);
+
+            Assert.DoesNotContain(alone, issue => issue.IssueType == ConfigErrorType.MutuallyExclusiveSessionKeys);
+            Assert.Contains(both, issue => issue.IssueType == ConfigErrorType.MutuallyExclusiveSessionKeys);
+        }
     }
 }
