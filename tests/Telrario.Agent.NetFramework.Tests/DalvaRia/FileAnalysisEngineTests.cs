@@ -82,5 +82,11 @@ namespace Telrario.Agent.NetFramework.Tests.DalvaRia
         {
             Assert.Empty(Analyze(SafeWebConfig).Findings.Select(f => f.RuleId).Intersect(Flagged));
         }
+
+        [Fact]
+        public void PasswordWithAHyphenIsMaskedWhole()
+        {
+            Assert.Equal("1: <user password=\"******\" />", SnippetUtil.RemoveSensitiveData("1: <user password=\"ab-cd\" />"));
+        }
     }
 }
