@@ -270,5 +270,37 @@ namespace LanlaTra.Product.Assess.Tests
             Call(SqlCommand, Concat(Query, ReadCookie()));
             Assert.Single(_reporter.Findings);
         }
+
+        [Fact]
+        public void ANullObjectIsNotTracked()
+        {
+            StartRequest("/search");
+
+            Assert.False(_threadDataContainer.ThreadData.AssessContext.TraceMap.IsTracked(null));
+        }
+
+        [Fact]
+        public void AChangedLastCharacterLosesItsTagLikeAChangedFirstOne()
+        {
+            var tags = new TagRanges();
+            tags.AddTagRange(0, 2, EventTag.Untrusted);
+
+            var last = new TagRanges();
+            last.ReplaceChar(tags, "abc", "abd", 0, 3);
+            var first = new TagRanges();
+            first.ReplaceChar(tags, "abc", "dbc", 0, 3);
+
+            Assert.Equal(new[] { (0, 1) }, last.TagRangeList.Select(r => (r.Start, r.Stop)));
+            Assert.Equal(new[] { (1, 2) }, first.TagRangeList.Select(r => (r.Start, r.Stop)));
+        }
+
+        [Fact]
+        public void AJsonSerializerWithoutATargetTypeIsJudgedByItsTypeNameHandling()
+        {
+            var validator = new LanlaTra.Product.Assess.Dataflow.Trigger.UntrustedDeserialization.Validators.JsonNetSerializerValidator();
+
+            Assert.True(validator.IsSafe(new Newtonsoft.Json.JsonSerializer(), null));
+            Assert.False(validator.IsSafe(new Newtonsoft.Json.JsonSerializer { TypeNameHandling = Newtonsoft.Json.TypeNameHandling.All }, null));
+        }
     }
 }
