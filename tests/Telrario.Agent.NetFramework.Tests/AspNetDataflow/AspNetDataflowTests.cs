@@ -1,5 +1,6 @@
 using System.Collections.Concurrent;
 using System.Collections.Generic;
+using System.Collections.Specialized;
 using System.Linq;
 using Autofac;
 using DalteNo.Autofac;
@@ -116,6 +117,25 @@ namespace Telrario.Agent.NetFramework.Tests.AspNetDataflow
 
             Assert.IsType<MvcControllerActionBindingCallbackAction>(creator.MakeActionFromRule(Callback("MvcControllerActionBinding", "System.Web.Mvc.ActionDescriptor System.Web.Mvc.ControllerActionInvoker.FindAction(System.Web.Mvc.ControllerContext,System.Web.Mvc.ControllerDescriptor,System.String)")));
             Assert.Null(creator.MakeActionFromRule(Callback("Unknown", "void X.Y()")));
+        }
+
+        /// <summary>
+        /// A header name the request built at run time is tracked, though a string with its text
+        /// is interned elsewhere.
+        /// </summary>
+        [Fact]
+        public void HeaderNameFromTheRequest_IsTrackedThoughItsTextIsInterned()
+        {
+            TaintedRequestValue();
+            var runtime = _container.Resolve<IRuntimeUtil>();
+            var policy = new AgentPolicyBuilder(runtime).AddAssessRulesFromXml(new PolicyResourceHelper(runtime).GetPolicyContent()).Build();
+            var rule = policy.SigRules.OfType<SourceRule>().First(r => r.MethodSignature == "System.Collections.Specialized.NameValueCollection System.Web.HttpRequest.get_Headers()");
+            var name = new string("Host".ToCharArray());
+            var context = new DataflowContext(new NameValueCollection { { name, "shop" } }, null, new object[0], null);
+
+            Creators.Select(c => c.MakeActionFromRule(rule)).First(a => a != null).Execute(ref context);
+
+            Assert.True(_threadDataContainer.ThreadData.AssessContext.TraceMap.IsTracked(name));
         }
     }
 }
