@@ -137,5 +137,21 @@ namespace Telrario.Agent.NetFramework.Tests.AspNetDataflow
 
             Assert.True(_threadDataContainer.ThreadData.AssessContext.TraceMap.IsTracked(name));
         }
+
+        /// <summary>
+        /// The validator reflector finds BaseValidator's members from an application's own
+        /// RangeValidator subclass.
+        /// </summary>
+        [Fact]
+        public void ValidatorReflector_InitializesFromAnApplicationsValidatorSubclass()
+        {
+            var context = new DataflowContext(null, new ShopRangeValidator(), new object[0], null);
+
+            Assert.True(new LanlaTra.Product.Assess.Dataflow.Control.AspNet.AspNetValidatorReflector().Initialize(ref context));
+        }
+
+        private sealed class ShopRangeValidator : System.Web.UI.WebControls.RangeValidator
+        {
+        }
     }
 }
