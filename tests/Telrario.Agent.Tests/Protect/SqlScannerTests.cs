@@ -35,5 +35,37 @@ namespace LanlaTra.Product.Protect.Tests
             Assert.Empty(found);
             Assert.False(input.Effective);
         }
+
+        [Fact]
+        public void InputStartingInsideALongTokenIsReported()
+        {
+            const string query = "SELECT * FROM users WHERE id = 100000000 OR 1=1";
+            var input = new UserInputDTM { Type = UserInputType.PARAMETER_VALUE, Name = "id", Value = "0 OR 1=1" };
+
+            var injection = Assert.Single(new SqlServerScanner().FindInjections(query, new List<UserInputDTM> { input }));
+
+            Assert.Equal(query.IndexOf("0 OR"), injection.Start);
+        }
+
+        [Fact]
+        public void EmptyInputPasses()
+        {
+            var input = new UserInputDTM { Type = UserInputType.PARAMETER_VALUE, Name = "name", Value = "" };
+
+            var found = new SqlServerScanner().FindInjections("SELECT * FROM users WHERE name = ''", new List<UserInputDTM> { input });
+
+            Assert.Empty(found);
+        }
+
+        [Fact]
+        public void BackslashBeforeAQuoteDoesNotHideAnInjection()
+        {
+            const string query = "SELECT * FROM files WHERE dir = 'C:\\' AND id = 1 OR 1=1";
+            var input = new UserInputDTM { Type = UserInputType.PARAMETER_VALUE, Name = "id", Value = "1 OR 1=1" };
+
+            var injection = Assert.Single(new SqlServerScanner().FindInjections(query, new List<UserInputDTM> { input }));
+
+            Assert.Equal(query.IndexOf("1 OR"), injection.Start);
+        }
     }
 }
