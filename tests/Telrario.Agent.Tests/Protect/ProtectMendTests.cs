@@ -1,0 +1,42 @@
+using System.Linq;
+using System.Threading;
+using LanlaTra.Product.Assess.Tests;
+using LanlaTra.Product.Protect.Rules.Evaluators;
+using LanlaTra.Product.Protect.Rules.Xss.Decoding;
+using LanlaTra.Product.Protect.StructuredDataParsing;
+using LanlaTra.Protect.Rules.Xss.Evaluator.Searchers;
+using Xunit;
+
+namespace LanlaTra.Product.Protect.Tests
+{
+    /// <summary>
+    /// Protect's input decoding, XML body parsing and XSS searchers on plain input.
+    /// </summary>
+    public class ProtectMendTests
+    {
+        [Fact]
+        public void EntityAfterALoneAmpersandIsDecoded()
+        {
+            var text = new Html5EntityDecoder().Decode("fish & chips &amp; peas", out bool decoded);
+
+            Assert.True(decoded);
+            Assert.Equal("fish & chips & peas", text);
+        }
+
+        [Fact]
+        public void AttributesOfTheElementAfterTextAreParsed()
+        {
+            Assert.True(XmlDataParser.TryParseXmlInputs("<order>note<item color=\"green\"/></order>", out var parts));
+
+            Assert.Contains(parts, p => p.Name == "item" && p.Value == "green");
+        }
+
+        [Fact]
+        public void TextEndingWithBehaviorScoresNothing()
+        {
+            var searcher = new BehaviorUrlSearcher(new RegexFactory(AssessTestConfig.Create()));
+
+            Assert.Equal(0, searcher.ImpactOf("odd behavior", CancellationToken.None));
+        }
+    }
+}
