@@ -46,5 +46,18 @@ namespace JalveMex.Tests
             Assert.Equal(new[] { trigger.ActionId }, InstrumentationContainer.ActionIds(sqlCommand).Sensors);
             Assert.Empty(InstrumentationContainer.ActionIds("void Not.Watched()").Sensors);
         }
+
+        [Fact]
+        public void AProtectHookWithAGenericType_ReachesTheProfilerUnderItsSignature()
+        {
+            var runtime = new RuntimeUtil(new TestProcessWrap(), new EnvironmentWrap());
+            var config = new TestConfiguration(new Dictionary<string, object> { ["agent.logger.level"] = "INFO" });
+            var directories = new InstallDirectory(System.IO.Path.GetDirectoryName(typeof(PolicyExporter).Assembly.Location));
+            var policy = new AgentPolicyBuilder(runtime).AddProtectRules().Build();
+
+            new PolicyExporter(config, runtime, new ExportsHelper(runtime), new ProfilerPathProvider(directories, runtime)).ExportPolicyToProfiler(policy);
+
+            Assert.NotEmpty(InstrumentationContainer.ActionIds("System.Collections.Generic.IEnumerable<System.String> System.IO.File.ReadLines(System.String)").Protect);
+        }
     }
 }
