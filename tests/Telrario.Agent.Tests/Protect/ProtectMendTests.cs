@@ -3,6 +3,7 @@ using System.Threading;
 using LanlaTra.Product.Assess.Tests;
 using LanlaTra.Product.Protect.Rules.Evaluators;
 using LanlaTra.Product.Protect.Rules.Xss.Decoding;
+using LanlaTra.Product.Protect.Rules.Xxe;
 using LanlaTra.Product.Protect.StructuredDataParsing;
 using LanlaTra.Protect.Rules.Xss.Evaluator.Searchers;
 using Xunit;
@@ -37,6 +38,14 @@ namespace LanlaTra.Product.Protect.Tests
             var searcher = new BehaviorUrlSearcher(new RegexFactory(AssessTestConfig.Create()));
 
             Assert.Equal(0, searcher.ImpactOf("odd behavior", CancellationToken.None));
+        }
+
+        [Fact]
+        public void AParameterEntityDeclarationIsFound()
+        {
+            var rule = new XXEProtectRule(null, null, null, null, null, null, null, null, null);
+
+            Assert.Single(rule.ScanXmlForDeclaredEntities("<!DOCTYPE book [<!ENTITY % shared-terms SYSTEM \"terms.dtd\">]><book/>"));
         }
     }
 }
