@@ -95,5 +95,18 @@ namespace LanlaTra.Product.Assess.Tests
             Assert.Equal("autocomplete-missing", finding.RuleId);
             Assert.Contains("action=\"/login\"", finding.Properties["html"]);
         }
+
+        [Fact]
+        public void FlagsAfterAnExpiresDateAreRead()
+        {
+            var config = AssessTestConfig.Create();
+            var analyzer = new CookieAnalyzer(
+                new ISetCookieRule[] { new HttpOnlyCookieRule(config), new SecureSessionCookieRule(config), new SecureCookieRule(config) },
+                new CookieParser(new AspNetSessionCookie()));
+
+            var findings = analyzer.Analyze(Response("", ("Set-Cookie", "ASP.NET_SessionId=abc123; Expires=Wed, 09 Jun 2021 10:18:14 GMT; path=/; Secure; HttpOnly"))).ToList();
+
+            Assert.Empty(findings);
+        }
     }
 }
