@@ -108,5 +108,18 @@ namespace LanlaTra.Product.Assess.Tests
 
             Assert.Empty(findings);
         }
+
+        [Fact]
+        public void CspDirectivesAreFoundByTheirWholeName()
+        {
+            var factory = new LanlaTra.Product.Assess.ResponseAnalysis.Rules.HeaderRules.Csp.CspInstructionFactory(
+                new LanlaTra.Product.Assess.ResponseAnalysis.Rules.HeaderRules.Csp.CspSettingValueFinder());
+
+            var instruction = factory.Create("script-src-elem 'self'; script-src 'unsafe-inline'; base-uri");
+
+            Assert.Equal("'unsafe-inline'", instruction.ScriptSrcValue);
+            Assert.False(instruction.ScriptSrcSecure);
+            Assert.Equal("", instruction.BaseUriValue);
+        }
     }
 }
