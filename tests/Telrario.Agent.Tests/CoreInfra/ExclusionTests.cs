@@ -118,5 +118,20 @@ namespace Telrario.Agent.Tests.CoreInfra
             Assert.False(manager.IsQueueExclusion(ExclusionMode.Assess, "sql-injection", "orders", out _));
             Assert.False(manager.IsQueueExclusion(ExclusionMode.Protect, "sql-injection", "jobs-nightly", out _));
         }
+
+        [Fact]
+        public void Code_exclusion_rules_apply_only_in_a_listed_mode()
+        {
+            var manager = Initialized(new AppExclusionSettings
+            {
+                CodeExclusions = new List<CodeExclusion>
+                {
+                    new CodeExclusion { Name = "vendor", Modes = new List<string> { "assess" }, Rules = new List<string> { "sql-injection" }, Denylist = new List<string> { "Vendor.Lib" } }
+                }
+            });
+
+            var stack = new[] { "App.Controllers.Home.Index", "Vendor.Lib.Query.Run" };
+            Assert.False(manager.IsCodeExclusion(ExclusionMode.Protect, "sql-injection", stack, out _));
+        }
     }
 }
