@@ -81,5 +81,18 @@ namespace Telrario.Agent.Tests.CoreInfra
                 await Assert.ThrowsAnyAsync<OperationCanceledException>(() => processing);
             }
         }
+
+        [Fact]
+        public void Library_usage_job_keeps_its_schedule_while_reporting_is_off()
+        {
+            var config = LanlaTra.Product.Assess.Tests.AssessTestConfig.Create();
+            using var job = new LanlaTra.Product.SCA.SendLibraryUsageReportJob(null, null, null, null, config);
+            var context = new BackgroundJobContext();
+
+            job.Process(CancellationToken.None, context);
+
+            // A later config change that turns reporting on must find the job still scheduled.
+            Assert.False(context.IsFurtherExecutionSuppressed);
+        }
     }
 }
