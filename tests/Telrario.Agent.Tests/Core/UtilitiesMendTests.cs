@@ -1,0 +1,14 @@
+using LanlaTra.Utilities;
+using Xunit;
+
+namespace Telrario.Agent.Tests.Core
+{
+    public class UtilitiesMendTests
+    {
+        [Fact]
+        public void File_extension_of_a_url_with_a_query_is_taken_after_the_host()
+        {
+            Assert.Equal(".aspx", PathUtil.GetFileExtension("http://www.example.com/page.aspx?id=1"));
+        }
+    }
+}
