@@ -1,0 +1,30 @@
+using System.Collections.Concurrent;
+using System.Collections.Generic;
+using DalteNo.TeamServerMessages.AppCreate;
+using LanlaTra.Product.Shared.DataMasking;
+using LanlaTra.Sensors;
+using Xunit;
+
+namespace LanlaTra.Product.Protect.Tests
+{
+    public class DataMaskingMendTests
+    {
+        [Fact]
+        public void Encoded_post_body_masks_the_value_of_a_sensitive_parameter()
+        {
+            var parameters = new ConcurrentDictionary<string, List<string>>();
+            parameters["password"] = new List<string> { "hunter2" };
+            var context = new RequestContext("POST", 80, "http", "1.1", "/login", "", parameters,
+                new ConcurrentDictionary<string, List<string>>(), null, null, null, null);
+            var manager = new DataMaskingManager(null);
+            manager.Initialize(new DataMaskingSettings
+            {
+                Rules = new List<DataMaskingRule> { new DataMaskingRule { Name = "Password", Keywords = new List<string> { "password" } } }
+            });
+
+            var body = context.GetEncodedPostBody(manager);
+
+            Assert.DoesNotContain("hunter2", body);
+        }
+    }
+}
