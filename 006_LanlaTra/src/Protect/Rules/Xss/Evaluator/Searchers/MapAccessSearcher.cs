@@ -100,7 +100,8 @@ namespace LanlaTra.Protect.Rules.Xss.Evaluator.Searchers
             {
                 // This returns null on timeout, which the caller treats as no match.
                 MatchCollection matches = _pattern.Matches(value, idx);
-                int count = matches.Count;
+                // Reading Count runs the whole match here, so a timeout is caught below.
+                _ = matches.Count;
                 return matches;
             }
             catch (RegexMatchTimeoutException)
