@@ -53,6 +53,15 @@ namespace DalteNo.TeamServerMessages
         }
 
         /// <inheritdoc/>
-        public override int GetHashCode() => base.GetHashCode();
+        public override int GetHashCode()
+        {
+            unchecked
+            {
+                int hash = 17;
+                hash = hash * 31 + (Name?.GetHashCode() ?? 0);
+                hash = hash * 31 + (Uuid?.GetHashCode() ?? 0);
+                return hash;
+            }
+        }
     }
 }

@@ -88,12 +88,17 @@ namespace DalteNo.TeamServerMessages
         }
 
         /// <summary>
-        /// Hash is identity-based while Equals is value-based, so equal patches may land in
-        /// different hash buckets.
+        /// Hash is built from name and uuid, so equal patches land in the same hash bucket.
         /// </summary>
         public override int GetHashCode()
         {
-            return base.GetHashCode();
+            unchecked
+            {
+                int hash = 17;
+                hash = hash * 31 + (Name?.GetHashCode() ?? 0);
+                hash = hash * 31 + (Uuid?.GetHashCode() ?? 0);
+                return hash;
+            }
         }
     }
 }

@@ -39,7 +39,13 @@ namespace DalteNo.TeamServerMessages.AppCreate
 
         public override int GetHashCode()
         {
-            return base.GetHashCode();
+            unchecked
+            {
+                int hash = 17;
+                hash = hash * 31 + (Name?.GetHashCode() ?? 0);
+                hash = hash * 31 + (Uuid?.GetHashCode() ?? 0);
+                return hash;
+            }
         }
     }
 }

@@ -66,11 +66,17 @@ namespace DalteNo.TeamServerMessages.AppCreate
         }
 
         /// <summary>
-        /// Uses reference hashing like the other message types.
+        /// Hash is built from name and uuid, so equal patches hash alike.
         /// </summary>
         public override int GetHashCode()
         {
-            return base.GetHashCode();
+            unchecked
+            {
+                int hash = 17;
+                hash = hash * 31 + (Name?.GetHashCode() ?? 0);
+                hash = hash * 31 + (Uuid?.GetHashCode() ?? 0);
+                return hash;
+            }
         }
 
 
