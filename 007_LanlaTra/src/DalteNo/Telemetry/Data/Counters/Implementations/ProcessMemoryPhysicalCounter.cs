@@ -11,10 +11,17 @@ namespace DalteNo.Telemetry.Data.Counters.Implementations
 
         private static readonly Lazy<Process> CurrentProcess = new Lazy<Process>(Process.GetCurrentProcess);
 
+        private static Process RefreshedProcess()
+        {
+            var process = CurrentProcess.Value;
+            process.Refresh();
+            return process;
+        }
+
         public override Task<MetricResult> GetCurrentValue(CancellationToken cancellationToken = default) =>
-            Task.FromResult(MetricResult.Success(CurrentProcess.Value.WorkingSet64));
+            Task.FromResult(MetricResult.Success(RefreshedProcess().WorkingSet64));
 
         public override Task<MetricResult> GetMaximumValue(CancellationToken cancellationToken = default) =>
-            Task.FromResult(MetricResult.Success(CurrentProcess.Value.PeakWorkingSet64));
+            Task.FromResult(MetricResult.Success(RefreshedProcess().PeakWorkingSet64));
     }
 }

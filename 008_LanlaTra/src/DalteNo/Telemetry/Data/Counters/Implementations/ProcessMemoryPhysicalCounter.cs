@@ -18,12 +18,14 @@ namespace DalteNo.Telemetry.Data.Counters.Implementations
         /// <inheritdoc />
         public override Task<MetricResult> GetCurrentValue(CancellationToken cancellationToken = default)
         {
+            CurrentProcess.Value.Refresh();
             return Task.FromResult(MetricResult.Success(CurrentProcess.Value.WorkingSet64));
         }
 
         /// <inheritdoc />
         public override Task<MetricResult> GetMaximumValue(CancellationToken cancellationToken = default)
         {
+            CurrentProcess.Value.Refresh();
             return Task.FromResult(MetricResult.Success(CurrentProcess.Value.PeakWorkingSet64));
         }
     }
