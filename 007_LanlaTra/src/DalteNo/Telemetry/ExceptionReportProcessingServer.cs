@@ -78,6 +78,8 @@ namespace DalteNo.Telemetry
                     await _taskWrap.Delay(_initialWait);
 
                     var errorReports = GetQueuedExceptionReports(commonTags, cancellationToken);
+                    foreach (var tag in commonTags)
+                        ((ICollection<KeyValuePair<string, string>>)errorReport.ExtraTags).Add(tag);
                     errorReports.Insert(0, errorReport);
 
                     _exceptionReportCollector.ClearDuplicateCache();

@@ -81,8 +81,8 @@ namespace DalteNo.Telemetry
             try
             {
                 // Blocks with no timeout until a first report is queued, so an agent that never
-                // hits an error sends nothing. This report is taken before common tags are applied
-                // and does not get them.
+                // hits an error sends nothing. This report is taken before common tags are applied,
+                // so they are added to it below.
                 if (_exceptionReportCollector.TryTake(out ExceptionReport? mostRecentReport, int.MaxValue, cancellationToken))
                 {
                     // Inital wait.
@@ -94,6 +94,10 @@ namespace DalteNo.Telemetry
                     _exceptionReportCollector.ClearDuplicateCache();
                     // The first taken report goes back in front, so it is sent ahead of those
                     // queued during the wait.
+                    foreach (var item in commonTags)
+                    {
+                        ((ICollection<KeyValuePair<string, string>>)mostRecentReport.ExtraTags).Add(item);
+                    }
                     reports.Insert(0, mostRecentReport);
 
                     await SendExceptionReports(reports, cancellationToken, false);
