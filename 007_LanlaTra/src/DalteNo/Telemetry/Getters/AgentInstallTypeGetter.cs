@@ -67,9 +67,9 @@ namespace DalteNo.Telemetry.Getters
                 if (_environment.GetEnvironmentVariable("TELRARIO_INSTALL_DIRECTORY") is { } variable &&
                     !string.IsNullOrEmpty(variable))
                 {
-                    // The prefix match is case-sensitive, so only this exact casing of the path
-                    // counts.
-                    if (variable.StartsWith("D:\\Home\\siteextensions"))
+                    // The prefix match ignores case, since the file system does not distinguish
+                    // casing of the path.
+                    if (variable.StartsWith("D:\\Home\\siteextensions", StringComparison.OrdinalIgnoreCase))
                     {
                         return true;
                     }

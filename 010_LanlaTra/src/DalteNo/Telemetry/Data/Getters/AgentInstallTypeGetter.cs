@@ -65,12 +65,12 @@ namespace DalteNo.Telemetry.Data.Getters
 
         private bool IsAzureSiteExtension()
         {
-            // All conditions must hold; the prefix comparison is case-sensitive, so a path
-            // differing only in letter case is not treated as a site extension.
+            // All conditions must hold; the prefix comparison ignores case, since the file system
+            // does not distinguish casing of the path.
             if (_runtimeUtil.AzureEnvironment &&
                 _environment.GetEnvironmentVariable("TELRARIO_INSTALL_DIRECTORY") is string telrarioInstallDirectory &&
                 !string.IsNullOrEmpty(telrarioInstallDirectory) &&
-                telrarioInstallDirectory.StartsWith(@"D:\Home\siteextensions")
+                telrarioInstallDirectory.StartsWith(@"D:\Home\siteextensions", System.StringComparison.OrdinalIgnoreCase)
             )
             {
                 return true;
