@@ -84,9 +84,9 @@ namespace DalteNo.Telemetry.Jobs
             {
                 var processors = Environment.ProcessorCount;
                 // Processor milliseconds become seconds, then are divided by uptime and processor
-                // count. For example, 7,200,000ms over 3,600s on 4 processors gives 0.5.
+                // count and multiplied by 100. For example, 7,200,000ms over 3,600s on 4 processors gives 50.
                 var averageProcessorUsagePercent = Math.Round((processorTime / 1000) / 
-                    uptime / Environment.ProcessorCount, 2);
+                    uptime / Environment.ProcessorCount * 100, 2);
                 
                 Logger.Info(() => "Self-introspection cpu report: " + 
                     $"Across {processors} processing units, " + 
