@@ -81,8 +81,11 @@ namespace DalteNo.Telemetry
 					reports = GetQueuedExceptionReports(commonTags, cancellationToken);
 					// Cleared only after draining so duplicates within one batch stay suppressed.
 					_exceptionReportCollector.ClearDuplicateCache();
-					// The first report is added without the common tags, unlike the rest of the
-					// batch.
+					// The first report gets the same common tags as the rest of the batch.
+					foreach (var pair in commonTags)
+					{
+						firstReport.ExtraTags.Add(pair);
+					}
 					reports.Insert(0, firstReport);
 					await SendExceptionReports(reports, cancellationToken, false);
 				}
