@@ -66,8 +66,8 @@ namespace DalteNo.Utilities.AhoCorasick
 
 		/// <summary>
 		/// Adds one character per level and recurses on the rest. The word must be non-empty,
-		/// because word[0] throws on an empty string. Metadata is set only when a node is first
-		/// created, so a shared prefix keeps the first word's metadata.
+		/// because word[0] throws on an empty string. The last node of the word takes the given
+		/// metadata, even where an earlier word created it.
 		/// </summary>
 		public virtual Trie Add(string word, object metadata)
 		{
@@ -88,6 +88,7 @@ namespace DalteNo.Utilities.AhoCorasick
 			// Only the last node of the word is marked. Prefix nodes stay unmarked unless another
 			// word ends there.
 			node.IsWord = true;
+			node.Metadata = metadata;
 			return node;
 		}
 

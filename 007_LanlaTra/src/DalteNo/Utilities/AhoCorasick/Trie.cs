@@ -57,15 +57,17 @@ namespace DalteNo.Utilities.AhoCorasick
                 {
                     Parent = this,
                     Word = this.Word + c,
-                    Metadata = metadata
+                    Metadata = word.Length == 1 ? metadata : null
                 };
             }
             // Recurses once per character, so the call depth equals the word length.
             if (word.Length > 1) return next.Add(word.Substring(1), metadata);
             else
             {
-                // Adding the same word twice just marks the same node again and returns it.
+                // Adding the same word twice marks the same node again, gives it the new
+                // metadata and returns it.
                 next.IsWord = true;
+                next.Metadata = metadata;
                 return next;
             }
         }

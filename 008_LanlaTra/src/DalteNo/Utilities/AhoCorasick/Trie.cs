@@ -41,9 +41,8 @@ namespace DalteNo.Utilities.AhoCorasick
             char c = word[0];
             if (!Next.TryGetValue(c, out Trie node))
             {
-                // Children share this comparer, so the case rules apply at every depth. Metadata
-                // is set only when a node is created: after adding "ab" then "ac", node "a" keeps
-                // the metadata of "ab".
+                // Children share this comparer, so the case rules apply at every depth. The last
+                // node of a word takes that word's metadata below.
                 Next[c] = node = new Trie(Next.Comparer)
                 {
                     Parent = this,
@@ -59,6 +58,7 @@ namespace DalteNo.Utilities.AhoCorasick
             else
             {
                 node.IsWord = true;
+                node.Metadata = metadata;
             }
 
             return node;

@@ -42,8 +42,8 @@ namespace DalteNo.Utilities.AhoCorasick
         {
             char firstLetter = word[0];
             Trie next = null;
-            // An existing node is reused as is, so metadata passed for a longer word does not
-            // overwrite metadata already on a shared prefix node.
+            // An existing node is reused; the last node of the word takes the given metadata
+            // below.
             if (!Next.TryGetValue(firstLetter, out next))
             {
                 // Children reuse this node's comparer so the whole tree matches with one case or
@@ -60,6 +60,7 @@ namespace DalteNo.Utilities.AhoCorasick
             else
             {
                 next.IsWord = true;
+                next.Metadata = metadata;
             }
             return next;
         }
