@@ -63,9 +63,10 @@ namespace DalteNo.Utilities
             }
             catch (AbandonedMutexException abandonedEx)
             {
-                // An abandoned mutex is still treated as not acquired here, even though WaitOne
-                // grants ownership in that case.
+                // WaitOne grants ownership of an abandoned mutex, so it is released here before
+                // the attempt is reported as not acquired.
                 Logger.Warn($"Error acquiring global mutex '{mutexName}' - {abandonedEx.Message}. This mutex is still in held by another process, but won't be released until that process exits.");
+                mutex.ReleaseMutex();
                 mutex.Dispose();
                 acquiredMutex = null;
                 isNewMutex = false;
