@@ -145,6 +145,11 @@ namespace DalteNo.Utilities
         {
             // Throws for an empty oldString, because IndexOf would match at 0 forever otherwise
             // the loop could not advance.
+            if (oldString != null && oldString.Length == 0)
+            {
+                throw new ArgumentException("String cannot be of zero length.", "oldString");
+            }
+
             int index = source.IndexOf(oldString, comparison);
             while (index > -1)
             {
