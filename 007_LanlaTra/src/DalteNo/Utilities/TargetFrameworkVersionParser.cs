@@ -23,9 +23,9 @@ namespace DalteNo.Utilities
                 return true;
             }
 
-            // Each component matches a single digit only, so "Version=v4.7.2" gives 4.7.2 but
-            // "v10.0" fails the match and returns false.
-            var match = Regex.Match(targetFrameworkName, @"^.+Version ?= ?v(?<major>\d)(\.(?<minor>\d)(\.(?<build>\d)(\.(?<revision>\d))?)?)?$", RegexOptions.IgnoreCase);
+            // Each component matches one or more digits, so "Version=v4.7.2" gives 4.7.2 and
+            // "v10.0" gives 10.0.
+            var match = Regex.Match(targetFrameworkName, @"^.+Version ?= ?v(?<major>\d+)(\.(?<minor>\d+)(\.(?<build>\d+)(\.(?<revision>\d+))?)?)?$", RegexOptions.IgnoreCase);
 
             // On a failed match every group reports Success as false, so the major check below
             // covers the no-match case.

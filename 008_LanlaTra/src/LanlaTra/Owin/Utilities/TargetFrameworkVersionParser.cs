@@ -14,11 +14,10 @@ namespace LanlaTra.Owin.Utilities
                 return false;
             }
 
-            // Each version part is a single digit, so ".NETFramework,Version=v4.7.1" yields 4.7.1,
-            // but "v4.10" fails the whole match. Case is ignored and spaces around "=" are
-            // optional.
+            // Each version part is one or more digits, so ".NETFramework,Version=v4.7.1" yields
+            // 4.7.1 and "v4.10" yields 4.10. Case is ignored and spaces around "=" are optional.
             var match = Regex.Match(targetFrameworkName,
-                @"^.+Version ?= ?v(?<major>\d)(\.(?<minor>\d)(\.(?<build>\d)(\.(?<revision>\d))?)?)?$",
+                @"^.+Version ?= ?v(?<major>\d+)(\.(?<minor>\d+)(\.(?<build>\d+)(\.(?<revision>\d+))?)?)?$",
                 RegexOptions.IgnoreCase);
 
             var majorGroup = match.Groups["major"];
