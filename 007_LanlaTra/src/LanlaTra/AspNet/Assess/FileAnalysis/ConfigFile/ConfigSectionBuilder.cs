@@ -35,8 +35,8 @@ namespace LanlaTra.AspNet.Assess.FileAnalysis.ConfigFile
                 return null;
             }
 
-            // A full file starts at <configuration>; a location holds what sits under it, and the
-            // locations collected under system.web hold what sits under system.web.
+            // A full file starts at <configuration>; a location holds what sits under it, and a
+            // location whose content starts below system.web is searched without that step.
             var nodes = xmlDoc.SelectNodes((isLocation ? "/" : "/configuration/") + path);
             if (isLocation && nodes.Count == 0 && path.StartsWith("system.web/"))
             {

@@ -183,9 +183,8 @@ namespace LanlaTra.AspNet.Assess.FileAnalysis.ConfigFile
                 return;
             }
 
-            // Only location elements under system.web are collected; ones placed directly under
-            // configuration are not picked up here.
-            XmlNodeList locations = doc.SelectNodes($"/configuration/system.web/location");
+            // Location elements placed directly under configuration are collected.
+            XmlNodeList locations = doc.SelectNodes($"/configuration/location");
 
             if (locations == null)
             {
