@@ -41,11 +41,11 @@ namespace EvraRel.Assess.FileAnalysis.Rules.ConfigRules
 
                 var attributes = cs.Node.Attributes;
                 var attr = attributes != default ? attributes["sendCacheControlHeader"] : default;
-                // A section that leaves the attribute unset also ends the scan instead of moving
-                // to the next section.
+                // A section that leaves the attribute unset is skipped, so a later section that
+                // sets it to false is still reported.
                 if (attr == default)
                 {
-                    return default;
+                    continue;
                 }
 
                 var val = attr.Value;

@@ -40,11 +40,12 @@ namespace LanlaTra.AspNet.Assess.FileAnalysis.Rules.ConfigRules
                
                var sendCacheControlHeader = configNode.Attributes?["sendCacheControlHeader"];
 
-               // A section without the attribute also ends the scan, so a later section that sets
-               // it to false goes unreported.
+               // A section without the attribute is skipped, so a later section that sets
+               // it to false is still reported.
                if (sendCacheControlHeader is null)
                {
-                   return null;
+                   httpRuntime = httpRuntime.NextSection;
+                   continue;
                }
 
                var node = sendCacheControlHeader.Value;
