@@ -31,11 +31,12 @@ namespace LanlaTra.AspNet.Assess.FileAnalysis.Rules.ConfigRules
             {
                 var headerCheckingEnableAttribute = runtimeSections.Node.Attributes?["enableHeaderChecking"];
 
-                // The first section lacking the attribute ends the scan, so later sections are
-                // never looked at.
+                // A section lacking the attribute is skipped, so later sections are still
+                // looked at.
                 if (headerCheckingEnableAttribute is null)
                 {
-                    return null;
+                    runtimeSections = runtimeSections.NextSection;
+                    continue;
                 }
                 
                 string attributeValue = headerCheckingEnableAttribute.Value;
