@@ -70,19 +70,21 @@ namespace EvraRel.Assess.FileAnalysis.Utils
 
 			foreach (var lineText in FileLines)
 			{
-				// Line lengths are summed without the two CRLF characters, so offsets drift by 2
-				// per line. For example, with lines of 5 and 5 and text at index 7, the sum
-				// reaches 10 on line 2.
+				// Line lengths are summed with the two CRLF characters, so offsets follow the
+				// true positions in content.
 				sum = sum + lineText.Length;
 				lineNumber = lineNumber + 1;
-
-				if (sum > endIndex)
-					break;
 
 				if (sum >= startIndex)
 				{
 					textLines.Add(new TextFileLine(lineText, lineNumber));
 				}
+
+				sum = sum + 2;
+
+				// Stop once the next line starts at or past the end of the matched text.
+				if (sum >= endIndex)
+					break;
 			}
 
 			return textLines.ToArray();

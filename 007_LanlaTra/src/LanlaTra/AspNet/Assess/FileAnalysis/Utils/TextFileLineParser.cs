@@ -60,8 +60,7 @@ namespace LanlaTra.AspNet.Assess.FileAnalysis.Utils
 					break;
 				}
 
-				// Offsets leave out the two-character line breaks, so on CRLF files they drift
-				// below the real positions in _content.
+				// Offsets follow the real positions in _content, counting the two-character line breaks.
 				currentIndex += currentLine.Length;
 				currentLineNumber++;
 
@@ -71,6 +70,7 @@ namespace LanlaTra.AspNet.Assess.FileAnalysis.Utils
 					matchLine.Add(new TextFileLine(currentLine, currentLineNumber));
 				}
 
+				currentIndex += "\r\n".Length;
 				matchIndex++;
 			}
 
