@@ -74,6 +74,7 @@ namespace LanlaTra.AspNet.Assess.FileAnalysis.Utils
 							{
 								if (!matchNodeXml.DoesMatch(reader.NodeType, reader.Name, reader.Value))
 								{
+									count = -1;
 									break;
 								}
 							}

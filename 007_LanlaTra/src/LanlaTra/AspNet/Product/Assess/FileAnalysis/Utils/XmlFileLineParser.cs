@@ -85,6 +85,7 @@ namespace LanlaTra.AspNet.Assess.FileAnalysis.Utils
                             {
                                 if (!searcher.DoesMatch(reader.NodeType, reader.Name, reader.Value))
                                 {
+                                    firstMatchLineNumber = -1;
                                     break;
                                 }
                             }
