@@ -27,7 +27,7 @@ namespace LanlaTra.AspNet.Assess.ResponseAnalysis
 
         private readonly object _lock = new object();
 
-        private bool _initialized;
+        private volatile bool _initialized;
         private List<TelrarioHttpHeader> _headers = new List<TelrarioHttpHeader>();
         private bool _isClickJackingDisabled;
         /// <summary>
@@ -73,20 +73,25 @@ namespace LanlaTra.AspNet.Assess.ResponseAnalysis
                     return;
                 }
 
-                // Set before reading so a failed read is never retried; later calls get the empty
+                // Set once reading ends, even on failure, so a failed read is never retried; later calls get the empty
                 // list and false.
-                _initialized = true;
-
-                // Get the path to the web.config
-                var configFileName = AppDomain.CurrentDomain.SetupInformation.ConfigurationFile;
-                var contents = ReadWebConfig(configFileName);
-
-                // A missing or unreadable file leaves the empty list and false in place.
-                if (!string.IsNullOrEmpty(contents))
+                try
                 {
-                    // web.config XML contents
-                    _headers = GetServerHeaders(contents);
-                    _isClickJackingDisabled = _inspector.DoHeadersPreventClickJacking(_headers);
+                    // Get the path to the web.config
+                    var configFileName = AppDomain.CurrentDomain.SetupInformation.ConfigurationFile;
+                    var contents = ReadWebConfig(configFileName);
+
+                    // A missing or unreadable file leaves the empty list and false in place.
+                    if (!string.IsNullOrEmpty(contents))
+                    {
+                        // web.config XML contents
+                        _headers = GetServerHeaders(contents);
+                        _isClickJackingDisabled = _inspector.DoHeadersPreventClickJacking(_headers);
+                    }
+                }
+                finally
+                {
+                    _initialized = true;
                 }
             }
         }
