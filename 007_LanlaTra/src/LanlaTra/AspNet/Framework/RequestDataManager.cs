@@ -167,6 +167,7 @@ namespace LanlaTra.AspNet.Framework
                 return false;
             }
 
+            ClearContextMembers();
             threadContext = CreateNewThreadContext(request);
 
             SetContextMembersFromThreadContext(threadContext, existingThreadContext: false);
