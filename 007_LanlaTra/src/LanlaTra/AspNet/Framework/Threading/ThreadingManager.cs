@@ -54,6 +54,16 @@ namespace LanlaTra.AspNet.Framework.Threading
             if (!threadData.ShouldThreadBeAnalyzed)
             {
                 Logger.Trace(() => $"Host thread: request should NOT be analyzed.");
+                // A context marked as not analyzed is stored, so a child thread clears its flag.
+                _threadContextMap.AddOrReplace(key, new SoltaTra(
+                    shouldRequestBeAnalyzed: false,
+                    request: null,
+                    requestActivity: null,
+                    responseState: null,
+                    assessContext: null,
+                    protectContext: null,
+                    correlationId: CorrelationIdContext.Current,
+                    parentThreadId: Thread.CurrentThread.ManagedThreadId));
                 return;
             }
 
@@ -79,7 +89,10 @@ namespace LanlaTra.AspNet.Framework.Threading
                 protectContext: threadData.ProtectContext,
                 correlationId:CorrelationIdContext.Current,
                 parentThreadId: Thread.CurrentThread.ManagedThreadId
-            );
+            )
+            {
+                CurrentProfiler = _telrarioMiniProfilerSensorProvider.Current
+            };
 
             // Replacing an existing entry logs a warning in the map, since this is expected once
             // per key.
@@ -113,20 +126,20 @@ namespace LanlaTra.AspNet.Framework.Threading
                 return;
             }
 
-            // Checked before the analysis flag, so a negative context with a null request returns
-            // here without clearing the child's flag.
-            if(threadContext.Request == null)
-            {
-                Logger.Trace(() => $"Child thread: thread context's request is null (host thread:{threadContext.ParentThreadId}).");
-                return;
-            }
-
+            // Checked before the request, so a negative context with a null request clears the
+            // child's flag.
             if (!threadContext.ShouldRequestBeAnalyzed)
             {
                 Logger.Trace(() => $"Child thread: request should NOT be analyzed (host thread:{threadContext.ParentThreadId}).");
                 // Only the flag is changed; the rest of the child's existing thread data stays as
                 // it was.
                 _threadDataContainer.ThreadData.ShouldThreadBeAnalyzed = false;
+                return;
+            }
+
+            if(threadContext.Request == null)
+            {
+                Logger.Trace(() => $"Child thread: thread context's request is null (host thread:{threadContext.ParentThreadId}).");
                 return;
             }
 
