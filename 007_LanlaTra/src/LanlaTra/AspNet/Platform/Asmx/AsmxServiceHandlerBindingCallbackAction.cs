@@ -60,9 +60,8 @@ namespace LanlaTra.AspNet.Platform.Asmx
 
     public void Execute(ref DataFlowContext context)
     {
-      // The assess flag gates the whole action, so with assess off nothing is recorded, route
-      // coverage included.
-      if (!_assessEnable)
+      // The action runs while assess or route coverage is on; with both off nothing is recorded.
+      if (!_assessEnable && !_routeCoverageEnabled)
       {
         return;
       }
