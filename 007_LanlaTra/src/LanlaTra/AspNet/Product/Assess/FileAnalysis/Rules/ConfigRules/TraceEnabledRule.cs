@@ -30,12 +30,12 @@ namespace LanlaTra.AspNet.Product.Assess.FileAnalysis.Rules.ConfigRules
             while (setting != null)
             {
                 var enabledAttribute = setting.Node.Attributes?["enabled"];
-                // A level without the enabled attribute ends the whole search and parent sections
-                // are never read.
+                // A level without the enabled attribute defers to the parent section.
                 if (enabledAttribute == null)
                 {
-                    // no enabled setting, cannot be vulnerable.
-                    return null;
+                    // no enabled setting at this level, check the parent.
+                    setting = webConfig.GetParentConfigSection(setting);
+                    continue;
                 }
 
                 // The indexer is used without the null check here because reaching this line means
