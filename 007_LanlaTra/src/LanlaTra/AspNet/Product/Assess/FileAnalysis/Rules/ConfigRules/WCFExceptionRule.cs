@@ -29,7 +29,7 @@ namespace LanlaTra.AspNet.Assess.FileAnalysis.Rules.ConfigRules
             IConfigSection current = webConfig.GetConfigSection(SectionName.ServiceBehaviors);
             // Only the nearest serviceBehaviors section is read; parents are not walked. If the
             // section or its node is missing, the rule returns null rather than an empty list.
-            XmlNodeList behaviors = current?.Node.SelectNodes("behavior");
+            XmlNodeList behaviors = current?.Node?.SelectNodes("behavior");
             if (behaviors == null)
             {
                 return null;
