@@ -45,21 +45,23 @@ namespace LanlaTra.AspNet.Product.Assess.FileAnalysis.Utils
 
             foreach (var fileLine in FileLines)
             {
-                // The running length leaves out the removed CRLF pairs, so on later lines the
-                // offsets drift from the true positions in _content.
+                // The running length counts each line and its removed CRLF pair, so the
+                // offsets follow the true positions in _content.
                 contentLength += fileLine.Length;
                 lineNumber++;
-
-                // Stop once a line ends past the matched text, because no later line can overlap
-                // it.
-                if (contentLength > lineEndIndex)
-                {
-                    break;
-                }
 
                 if (contentLength >= index)
                 {
                     matchingLines.Add(new TextFileLine(fileLine, lineNumber));
+                }
+
+                contentLength += 2;
+
+                // Stop once the next line starts at or past the end of the matched text, because
+                // no later line can overlap it.
+                if (contentLength >= lineEndIndex)
+                {
+                    break;
                 }
             }
 
