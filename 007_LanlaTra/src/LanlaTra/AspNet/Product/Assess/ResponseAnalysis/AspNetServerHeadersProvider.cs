@@ -18,7 +18,7 @@ namespace LanlaTra.AspNet.Product.Assess.ResponseAnalysis
     {
         private static readonly NLog.ILogger Logger = NLogManager.CreateLogger(nameof(AspNetServerHeadersProvider));
 
-        private bool _initialized;
+        private volatile bool _initialized;
         private bool _isClickJackingDisabled;
         
         private readonly IFileWrap _file;
@@ -71,10 +71,6 @@ namespace LanlaTra.AspNet.Product.Assess.ResponseAnalysis
                     return;
                 }
 
-                // Set before reading the file, so a missing, unreadable or empty file is never
-                // retried and both results keep their defaults: an empty list and false.
-                _initialized = true;
-
                 // For a web application this is normally the site's web.config.
                 string fileName = AppDomain.CurrentDomain.SetupInformation.ConfigurationFile;
                 var webConfigXml = ReadWebConfig(fileName);
@@ -83,6 +79,11 @@ namespace LanlaTra.AspNet.Product.Assess.ResponseAnalysis
                     _headers = GetServerHeaders(webConfigXml);
                     _isClickJackingDisabled = _inspector.DoHeadersPreventClickJacking(_headers);
                 }
+
+                // Set after reading the file, so the results are ready before other threads see the
+                // flag; a missing, unreadable or empty file is never retried and both results keep
+                // their defaults: an empty list and false.
+                _initialized = true;
             }
         }
 
