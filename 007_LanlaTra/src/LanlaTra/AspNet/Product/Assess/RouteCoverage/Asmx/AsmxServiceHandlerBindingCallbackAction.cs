@@ -59,9 +59,8 @@ namespace LanlaTra.AspNet.Product.Assess.RouteCoverage.Asmx
 
         public void Execute(ref DataflowContext context)
         {
-            // Returns early while assess is off, so with the flags as computed the coverage branch
-            // further down is reached only when coverage is false.
-            if (!_assessEnable)
+            // Returns early only while both assess and route coverage are off.
+            if (!_assessEnable && !_routeCoverageEnabled)
             {
                 return;
             }
