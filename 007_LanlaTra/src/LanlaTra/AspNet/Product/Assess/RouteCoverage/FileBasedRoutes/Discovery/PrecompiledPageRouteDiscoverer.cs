@@ -65,8 +65,9 @@ namespace LanlaTra.AspNet.Product.Assess.RouteCoverage.FileBasedRoutes.Discovery
 				if (virtualPath == null)
 				{
 					// Without a virtualPath attribute, the single filedep name is used;
-					// SingleOrDefault throws if a manifest lists more than one filedep name.
-					virtualPath = compiled.Descendants("filedep").SelectMany(f => f.Attributes("name")).SingleOrDefault()?.Value;
+					// a manifest that lists more than one filedep name is skipped.
+					var fileDepNames = compiled.Descendants("filedep").SelectMany(f => f.Attributes("name")).Take(2).ToList();
+					virtualPath = fileDepNames.Count == 1 ? fileDepNames[0].Value : null;
 				}
 
 				if (type == null
