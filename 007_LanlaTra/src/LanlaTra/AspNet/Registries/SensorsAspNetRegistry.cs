@@ -65,11 +65,9 @@ namespace LanlaTra.AspNet.Registries
 			builder.RegisterType<WrappedAssessPipelineListener>().As<IAspNetPipelineListener>();
 			builder.RegisterType<WrappedProtectPipelineListener>().As<IAspNetPipelineListener>();
 			builder.RegisterType<WrappedInventoryPipelineListener>().As<IAspNetPipelineListener>();
-			// Registered twice with SingleInstance per registration, so the listener and the
-			// publisher service resolve to two separate AspNetEventPublisher instances, not one
-			// shared object.
-			builder.RegisterType<AspNetEventPublisher>().As<IAspNetPipelineListener>().SingleInstance();
-			builder.RegisterType<AspNetEventPublisher>().As<IAspNetEventPublisher>().SingleInstance();
+			// Registered once with SingleInstance for both services, so the listener and the
+			// publisher service resolve to one shared AspNetEventPublisher instance.
+			builder.RegisterType<AspNetEventPublisher>().As<IAspNetPipelineListener>().As<IAspNetEventPublisher>().SingleInstance();
 
 			// Decorators wrap whatever implementation of the interface is registered elsewhere;
 			// resolving the interface yields the wrapper.
