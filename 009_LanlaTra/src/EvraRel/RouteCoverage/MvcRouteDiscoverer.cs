@@ -67,9 +67,17 @@ namespace EvraRel.RouteCoverage
             if (routePatterns != null
                 && routePatterns.Any())
             {
-                // Unlike the initial scan, this call has no try/catch, so an exception here
-                // propagates out of the AssemblyLoad handler.
-                RouteAnalyzerUtils.GetRoutes(args.LoadedAssembly, discoveredRoutesCallback, "ASP.NET MVC", routePatterns);
+                // As in the initial scan, an exception here is logged rather than propagated out
+                // of the AssemblyLoad handler.
+                try
+                {
+                    RouteAnalyzerUtils.GetRoutes(args.LoadedAssembly, discoveredRoutesCallback, "ASP.NET MVC", routePatterns);
+                }
+                catch (Exception e)
+                {
+                    Logging.LogWarning(() =>
+                        $"Coverage - {nameof(MvcRouteDiscoverer)}.{nameof(CurrentDomainAssemblyLoad)} - Error getting routes from {args.LoadedAssembly.FullName}. Error: {e}");
+                }
             }
         }
         #endregion

@@ -89,10 +89,17 @@ namespace LanlaTra.AspNet.RouteCoverage
 
             if (_routePatterns != null && _routePatterns.Any())
             {
-                // Unlike Init, there is no try/catch here, so an exception from the parser or the
-                // callback propagates into the assembly-load event raised by the runtime.
-                var discoveredRoutes = _routeParser.GetRoutes(args.LoadedAssembly, _routePatterns);
-                _discoveredRoutesCallback.Invoke(discoveredRoutes);
+                // As in Init, an exception from the parser or the callback is logged rather than
+                // propagated into the assembly-load event raised by the runtime.
+                try
+                {
+                    var discoveredRoutes = _routeParser.GetRoutes(args.LoadedAssembly, _routePatterns);
+                    _discoveredRoutesCallback.Invoke(discoveredRoutes);
+                }
+                catch(Exception ex)
+                {
+                    Logger.Warn(() => $"Coverage - {nameof(CurrentDomainAssemblyLoad)} - Error getting routes from {args.LoadedAssembly.FullName}. Error: {ex}");
+                }
             }
         }
 
