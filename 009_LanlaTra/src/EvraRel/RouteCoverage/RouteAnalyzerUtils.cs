@@ -326,12 +326,12 @@ namespace EvraRel.RouteCoverage
                 if (route.Defaults != null)
                 {
                     // Each default and constraint is stored together with its runtime type name; a
-                    // null value would throw from GetType and be caught by the caller's handler.
+                    // null value is stored with a null type name.
                     foreach (var defaultPair in route.Defaults)
                     {
                         routePattern.Defaults.Add(defaultPair.Key, new RoutePatternDictItem
                         {
-                            ObjectType = defaultPair.Value.GetType().ToString(),
+                            ObjectType = defaultPair.Value?.GetType().ToString(),
                             Object = defaultPair.Value
                         });
                     }
@@ -342,7 +342,7 @@ namespace EvraRel.RouteCoverage
                     {
                         routePattern.Constraints.Add(constrainPair.Key, new RoutePatternDictItem
                         {
-                            ObjectType = constrainPair.Value.GetType().ToString(),
+                            ObjectType = constrainPair.Value?.GetType().ToString(),
                             Object = constrainPair.Value
                         });
                     }

@@ -222,7 +222,7 @@ namespace LanlaTra.AspNet.RouteCoverage
                     {
                         RoutePatternDictItem def = new RoutePatternDictItem
                         {
-                            ObjectType = defaultParam.Value.GetType().ToString(),
+                            ObjectType = defaultParam.Value?.GetType().ToString(),
                             Object = defaultParam.Value
                         };
                         // Each Route's dictionary keys are unique, so Add cannot collide within
@@ -237,7 +237,7 @@ namespace LanlaTra.AspNet.RouteCoverage
                     {
                         RoutePatternDictItem con = new RoutePatternDictItem
                         {
-                            ObjectType = constraintParam.Value.GetType().ToString(),
+                            ObjectType = constraintParam.Value?.GetType().ToString(),
                             Object = constraintParam.Value
                         };
                         rp.Constraints.Add(constraintParam.Key, con);

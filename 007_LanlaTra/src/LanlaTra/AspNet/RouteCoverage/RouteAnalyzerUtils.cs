@@ -255,7 +255,7 @@ namespace LanlaTra.AspNet.RouteCoverage
                     {
                         RoutePatternDictItem createdDictItem = new RoutePatternDictItem
                         {
-                            ObjectType = itemInDefaults.Value.GetType().ToString(),
+                            ObjectType = itemInDefaults.Value?.GetType().ToString(),
                             Object = itemInDefaults.Value
                         };
                         currentRoutePattern.Defaults.Add(itemInDefaults.Key, createdDictItem);
@@ -267,7 +267,7 @@ namespace LanlaTra.AspNet.RouteCoverage
                     {
                         RoutePatternDictItem createdDictItem = new RoutePatternDictItem
                         {
-                            ObjectType = thisConstraint.Value.GetType().ToString(),
+                            ObjectType = thisConstraint.Value?.GetType().ToString(),
                             Object = thisConstraint.Value
                         };
                         currentRoutePattern.Constraints.Add(thisConstraint.Key, createdDictItem);

@@ -153,7 +153,7 @@ namespace LanlaTra.AspNet.RouteCoverage
                     {
                         var itemInfo = new RouteItemDictionaryValue()
                         {
-                            ObjectType = routeDefault.Value.GetType().ToString(),
+                            ObjectType = routeDefault.Value?.GetType().ToString(),
                             Object = routeDefault.Value
                         };
                         routePattern.Defaults.Add(routeDefault.Key, itemInfo);
@@ -166,7 +166,7 @@ namespace LanlaTra.AspNet.RouteCoverage
                     {
                         var itemInfo = new RouteItemDictionaryValue()
                         {
-                            ObjectType = routeConstraint.Value.GetType().ToString(),
+                            ObjectType = routeConstraint.Value?.GetType().ToString(),
                             Object = routeConstraint.Value
                         };
                         routePattern.Constraints.Add(routeConstraint.Key, itemInfo);
