@@ -74,10 +74,21 @@ namespace EvraRel.RouteCoverage
             LogMessageGenerator getAssemblyMessage = () => "Coverage - WebApiRouteDiscoverer.CurrentDomainAssemblyLoad - assembly: " + args.LoadedAssembly.FullName;
             Logging.LogVerbose(getAssemblyMessage);
 
-            // Exceptions here are not caught and surface inside the runtime's assembly load event.
+            // As in Init, a failure here is logged rather than surfacing inside the runtime's
+            // assembly load event.
             if (routePatterns != null && routePatterns.Any())
             {
-                RouteAnalyzerUtils.GetRoutes(args.LoadedAssembly, discoveredRoutesCallback, FrameworkName, routePatterns);
+                try
+                {
+                    RouteAnalyzerUtils.GetRoutes(args.LoadedAssembly, discoveredRoutesCallback, FrameworkName, routePatterns);
+                }
+                catch (Exception e)
+                {
+                    Logging.LogWarning(
+                        new LogMessageGenerator(
+                            () => $"Coverage - {nameof(WebApiRouteDiscoverer)}.{nameof(CurrentDomainAssemblyLoad)} - Error getting Web API routes "+
+                            $"from {args.LoadedAssembly.FullName}. Error: {e}"));
+                }
             }
         }
 

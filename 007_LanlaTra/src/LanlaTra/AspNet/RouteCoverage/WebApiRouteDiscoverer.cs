@@ -59,11 +59,18 @@ namespace LanlaTra.AspNet.RouteCoverage
 		private void CurrentDomainAssemblyLoad(object sender, AssemblyLoadEventArgs args)
 		{
 			Logging.LogVerbose(new LogMessageGenerator(() => "Coverage - WebApiRouteDiscoverer.CurrentDomainAssemblyLoad - assembly: " + args.LoadedAssembly.FullName));
-			// Unlike Init, a failure here is not caught and propagates out of the AssemblyLoad
+			// As in Init, a failure here is logged rather than propagated out of the AssemblyLoad
 			// handler.
 			if (_routePatterns != null && _routePatterns.Any())
 			{
-				_aspNetRouteAnalyzer.GetRoutes(args.LoadedAssembly, _discoveredRoutesCallback, "ASP.NET Web Api");
+				try
+				{
+					_aspNetRouteAnalyzer.GetRoutes(args.LoadedAssembly, _discoveredRoutesCallback, "ASP.NET Web Api");
+				}
+				catch (Exception ex)
+				{
+					Logging.LogWarning(new LogMessageGenerator(() => $"Coverage - {"WebApiRouteDiscoverer"}.{"CurrentDomainAssemblyLoad"} - Error getting Web API routes from {args.LoadedAssembly.FullName}. Error: {ex}"));
+				}
 			}
 		}
 
