@@ -93,8 +93,12 @@ namespace LanlaTra.AspNet
 
             DalteNo.Logs.Logging.GlobalLogger.Debug(() => "SignalR detected - AppPath [" + _httpRuntime.AppDomainAppVirtualPath + "] SignalRPath [" + path + "]");
             // The hub path is joined to the application's virtual path, e.g. "/app" + "/signalr"
-            // gives "/app/signalr". The string is joined as is, so the slashes must already fit.
-            SignalRPath = _httpRuntime.AppDomainAppVirtualPath + path;
+            // gives "/app/signalr". A trailing slash on the application path is dropped when the
+            // hub path already starts with one, so a root application gives "/signalr".
+            var appPath = _httpRuntime.AppDomainAppVirtualPath;
+            SignalRPath = appPath != null && appPath.EndsWith("/", StringComparison.Ordinal) && path.StartsWith("/", StringComparison.Ordinal)
+                ? appPath.Substring(0, appPath.Length - 1) + path
+                : appPath + path;
             _responseCaptureDecider.AddIgnorePathUrl(SignalRPath);
 
             DalteNo.Logs.Logging.GlobalLogger.Debug(() => "SignalR responses matching " + SignalRPath + " will not be analyzed.");

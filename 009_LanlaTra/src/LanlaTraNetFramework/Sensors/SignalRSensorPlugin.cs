@@ -68,8 +68,8 @@ namespace LanlaTraNetFramework.Sensors
             }
 
             // The mapped path is relative to the application, so the virtual root is prefixed,
-            // e.g. "/app" + "/signalr" gives "/app/signalr".
-            signalRPath = _httpRuntime.AppDomainAppVirtualPath + path;
+            // e.g. "/app" + "/signalr" gives "/app/signalr", and a root app "/" gives "/signalr".
+            signalRPath = (path.StartsWith("/", StringComparison.Ordinal) ? _httpRuntime.AppDomainAppVirtualPath?.TrimEnd('/') : _httpRuntime.AppDomainAppVirtualPath) + path;
             Logging.LogDebug(() => $"SignalR detected - AppPath [{_httpRuntime.AppDomainAppVirtualPath}] SignalRPath [{path}]");
 
             ResponseCaptureDecider.AddIgnorePathUrl(signalRPath);

@@ -83,8 +83,9 @@ namespace LanlaTra.Sensors
             {
                 Logging.Log(ElroBex.Debug, () => $"SignalR detected - AppPath [{HttpRuntime.AppDomainAppVirtualPath}] SignalRPath [{path}]");
                 // For example, an app path of "/app" and a SignalR path of "/signalr" give
-                // "/app/signalr". Responses under that path are excluded from capture.
-                SignalRPath = HttpRuntime.AppDomainAppVirtualPath + path;
+                // "/app/signalr", and a root app "/" gives "/signalr". Responses under that path
+                // are excluded from capture.
+                SignalRPath = (path.StartsWith("/", StringComparison.Ordinal) ? HttpRuntime.AppDomainAppVirtualPath?.TrimEnd('/') : HttpRuntime.AppDomainAppVirtualPath) + path;
                 ResponseCaptureDecider.AddIgnorePathUrl(SignalRPath);
                 Logging.Log(ElroBex.Debug, () => $"SignalR responses matching {SignalRPath} will not be analyzed.");
                 Initialized = true;

@@ -108,8 +108,8 @@ namespace LanlaTraNetFramework.Sensors
 			{
 				Logging.LogDebug(() => $"SignalR detected - AppPath [{HttpRuntime.AppDomainAppVirtualPath}] SignalRPath [{path}]");
 				// The path is prefixed with the application's virtual path, e.g. app "/shop" and
-				// path "/signalr" give "/shop/signalr".
-				SignalRPath = HttpRuntime.AppDomainAppVirtualPath + path;
+				// path "/signalr" give "/shop/signalr", and a root app "/" gives "/signalr".
+				SignalRPath = (path.StartsWith("/", StringComparison.Ordinal) ? HttpRuntime.AppDomainAppVirtualPath?.TrimEnd('/') : HttpRuntime.AppDomainAppVirtualPath) + path;
 				WebModule.ResponseCaptureDecider.AddIgnorePathUrl(SignalRPath);
 			}
 			else
