@@ -53,13 +53,23 @@ namespace LanlaTra.AspNet.Threading
                 return;
             }
 
-            // Only analyzed requests are handed to other threads; otherwise any existing entry for
-            // the key is left as it is.
+            // Only analyzed requests are handed to other threads; otherwise a placeholder marked as
+            // not analyzed is stored so child threads clear their analysis flag.
             bool shouldRequestBeAnalyzed = this._requestContext.ShouldRequestBeAnalyzed;
 
             if (!shouldRequestBeAnalyzed)
             {
                 Logger.Trace(() => $"Host thread: request should NOT be analyzed.");
+
+                this._threadContextMap.AddOrReplace(key, new SoltaTra(
+                    false,
+                    this._requestContext.Current,
+                    null,
+                    null,
+                    null,
+                    this._responseContext.State,
+                    CorrelationIdContext.Current,
+                    System.Threading.Thread.CurrentThread.ManagedThreadId));
 
                 return;
             }
