@@ -484,7 +484,7 @@ namespace LanlaTra
                // exception are logged together, and the detailed warning is skipped.
                AggregateException ae = new(aggregatedException, e);
 
-               string uriInner = _threadDataContainer.ThreadData.Request is not null ? _threadDataContainer.ThreadData.Request.Uri : string.Empty;
+               string uriInner = string.Empty;
 
                Logger.Error(ae, $"Error logging exception. (RuleID: '{ruleId}', URI: '{Log.Mask(uriInner)}')");
 
