@@ -261,6 +261,7 @@ namespace LanlaTra.Framework.AzureFunctions
             // running.
             if (!requestStarted) return;
             _assessContext.HandleRequestEnd();
+            _requestContext.SetCurrent(null);
         }
 
         /// <summary>
