@@ -9,7 +9,7 @@ namespace LanlaTra.Framework.AzureFunctions
         public string FunctionName { get; }
 
         /// <summary>
-        /// Never set by the constructor, so it is always null.
+        /// The type that declares the entry point method.
         /// </summary>
         public Type Type { get; }
 
@@ -40,6 +40,7 @@ namespace LanlaTra.Framework.AzureFunctions
             bool isInProcess)
         {
             FunctionName = functionName;
+            Type = type;
             // Interpolating a null type gives an empty string, so Id starts with ".".
             TypeFullName = $"{type}";
             MethodName = methodName;
