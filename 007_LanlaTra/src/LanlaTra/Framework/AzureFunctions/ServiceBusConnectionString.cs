@@ -25,7 +25,7 @@ namespace LanlaTra.Framework.AzureFunctions
 
             if (string.IsNullOrEmpty(endpoint))
             {
-                throw new Exception($"ServiceBus connection string '{connectionString}' does not have an Endpoint value.");
+                throw new Exception("ServiceBus connection string does not have an Endpoint value.");
             }
 
             Endpoint = new ServiceBusConnectionStringEndpoint(endpoint);
