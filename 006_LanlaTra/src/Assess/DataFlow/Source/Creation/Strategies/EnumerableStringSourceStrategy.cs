@@ -24,14 +24,12 @@ namespace LanlaTra.Assess.DataFlow.Source.Creation.Strategies
         public void Execute(SourceRule rule, ref DataFlowContext context, object target)
         {
 
-            // Both branches are reached for a string[], because a string[] is also an
-            // IEnumerable<string>. Duplicate sources are stopped by the TraceMap check.
+            // A string[] is also an IEnumerable<string>, so it is handled by the first branch only.
             if (target is string[] stringArray)
             {
                 HandleStringArraySource(rule, ref context, stringArray);
             }
-
-            if (target is IEnumerable<string> stringList)
+            else if (target is IEnumerable<string> stringList)
             {
                 HandleIEnumerableStringSource(rule, ref context, stringList);
             }

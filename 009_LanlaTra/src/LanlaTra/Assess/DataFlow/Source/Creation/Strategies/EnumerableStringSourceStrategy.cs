@@ -41,14 +41,12 @@ namespace LanlaTra.Assess.DataFlow.Source.Creation.Strategies
         /// <param name="target">The target of the strategy.</param>
         public void Execute(SourceRule rule, ref DataFlowContext context, object target)
         {
-            // These two checks are independent, not else-if, so a target that passes both is
-            // handled by both.
+            // A string[] also passes the second check, so it is handled by the first only.
             if (target is string[] arrayOfStrings)
             {
                 this.HandleStringArray(rule, ref context, arrayOfStrings);
             }
-
-            if (target is IEnumerable<string> traversible)
+            else if (target is IEnumerable<string> traversible)
             {
                 this.HandleEnumerableString(rule, ref context, traversible);
             }

@@ -38,13 +38,14 @@ namespace LanlaTra.Product.Assess.DataFlow.Source.Creation.Strategies
         /// <inheritdoc />
         public void Execute(SourceRule rule, ref DataFlowContext context, object target)
         {
-            // A string[] also implements IEnumerable<string>, so both branches run for arrays and
-            // each element gets two source events; a target that is neither is ignored.
+            // A string[] also implements IEnumerable<string>, so arrays return after the first branch
+            // and each element gets one source event; a target that is neither is ignored.
             string[] stringArray = target as string[];
 
             if (stringArray != null)
             {
                 HandleStringArraySource(rule, ref context, stringArray);
+                return;
             }
 
             IEnumerable<string> stringList = target as IEnumerable<string>;

@@ -29,10 +29,11 @@ namespace LanlaTra.Product.Assess.Dataflow.Source.Creation.Strategies
 			if (target is string[] stringArray)
 			{
 				HandleStringArraySource(rule, ref context, stringArray);
+				return;
 			}
 
-			// A string[] also matches IEnumerable<string>, so arrays go through both handlers and
-			// every element is registered twice.
+			// A string[] also matches IEnumerable<string>, so arrays return above and each element
+			// is registered once.
 			if (target is IEnumerable<string> stringList)
 			{
 				HandleIEnumerableStringSource(rule, ref context, stringList);
