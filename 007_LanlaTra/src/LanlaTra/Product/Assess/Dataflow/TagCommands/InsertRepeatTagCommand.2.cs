@@ -16,7 +16,7 @@ namespace LanlaTra.Product.Assess.DataFlow.TagCommands
                 return null;
             }
 
-            var textToInsert = context.ParamArray[1].ToString();
+            var textToInsert = context.ParamArray[1]?.ToString();
             if (string.IsNullOrEmpty(textToInsert))
             {
                 return null;
