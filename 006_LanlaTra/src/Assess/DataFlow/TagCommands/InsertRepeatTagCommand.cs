@@ -19,7 +19,7 @@ namespace LanlaTra.Assess.DataFlow.TagCommands
                 return null;
             }
 
-            var valueString = context.ParamArray[1].ToString();
+            var valueString = context.ParamArray[1]?.ToString();
             if (string.IsNullOrEmpty(valueString))
             {
                 return null;

@@ -21,7 +21,7 @@ namespace LanlaTra.Assess.DataFlow.TagCommands
                 return null;
             }
 
-            string text = context.ParamArray[1].ToString();
+            string text = context.ParamArray[1]?.ToString();
 
             if (string.IsNullOrEmpty(text))
             {

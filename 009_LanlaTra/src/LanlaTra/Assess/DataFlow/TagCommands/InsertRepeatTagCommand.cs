@@ -17,7 +17,7 @@ namespace LanlaTra.Assess.DataFlow.TagCommands
             if (count <= 0)
                 return null;
 
-            var str = context.ParamArray[1].ToString();
+            var str = context.ParamArray[1]?.ToString();
             if (string.IsNullOrEmpty(str))
                 return null;
 

@@ -17,7 +17,7 @@ namespace LanlaTra.Product.Assess.Dataflow.TagCommands
             }
 
             // A null or empty inserted value shifts nothing and adds no tags.
-            if (!(context.ParamArray[1].ToString() is string value) || string.IsNullOrEmpty(value))
+            if (!(context.ParamArray[1]?.ToString() is string value) || string.IsNullOrEmpty(value))
             {
                 return null;
             }

@@ -24,7 +24,7 @@ namespace LanlaTra.Product.Assess.DataFlow.TagCommands
             {
                 return null;
             }
-            string text = context.ParamArray[1].ToString();
+            string text = context.ParamArray[1]?.ToString();
             if (string.IsNullOrEmpty(text))
             {
                 return null;

@@ -22,7 +22,7 @@ namespace LanlaTra.Product.Assess.Dataflow.TagCommands
             if (index <= 0) return null;
 
             // An empty source adds no characters, so there is nothing to shift or tag.
-            if (context.ParamArray[1].ToString() is not { } source || string.IsNullOrEmpty(source)) return null;
+            if (context.ParamArray[1]?.ToString() is not { } source || string.IsNullOrEmpty(source)) return null;
 
             var thisIndex = (int)context.ParamArray[0];
 
