@@ -96,6 +96,8 @@ namespace LanlaTra.Assess.DataFlow.Trigger
                         return new StoredXssReaderReadAction(rule, _assessContext, _snapshotCreator, _storedXssManager);
                     case "System.String System.Data.Common.DbDataReader.GetName(System.Int32)":
                         return new StoredXssReaderGetColumnNameAction(_storedXssManager);
+                    case "void System.Data.Common.DbCommand.set_CommandText(System.String)":
+                        return new StoredXssCommandSetAction(CreateDefaultAction(rule), _storedXssManager);
                     default:
                         throw new ArgumentOutOfRangeException("MethodSignature", "The method signature '"+rule.MethodSignature+"' is unknown.");
                 }
@@ -105,8 +107,8 @@ namespace LanlaTra.Assess.DataFlow.Trigger
             if (rule.MethodSignature == "void System.Data.Common.DbCommand.set_CommandText(System.String)")
             {
                 // This check runs after the stored-xss block and before any other name check. The
-                // command text setter therefore gets wrapped for every rule except stored-xss, and
-                // the wrapped default action still runs that rule's normal evaluation.
+                // command text setter therefore gets wrapped for every other rule too, and the
+                // wrapped default action still runs that rule's normal evaluation.
                 return new StoredXssCommandSetAction(CreateDefaultAction(rule), _storedXssManager);
             }
 

@@ -106,6 +106,9 @@ namespace LanlaTra.Assess.DataFlow.Trigger
                     case "System.String System.Data.Common.DbDataReader.GetName(System.Int32)":
                         return new StoredXssReaderGetColumnNameAction(_storedXssManager);
 
+                    case "void System.Data.Common.DbCommand.set_CommandText(System.String)":
+                        return new StoredXssCommandSetAction(CreateDefaultAction(rule), _storedXssManager);
+
                     // shouldn't get here; every supported stored xss signature has returned already.
                     default:
                         // A stored-xss rule with an unlisted signature throws here instead of

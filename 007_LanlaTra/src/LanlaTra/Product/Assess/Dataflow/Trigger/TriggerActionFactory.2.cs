@@ -89,6 +89,10 @@ namespace LanlaTra.Product.Assess.DataFlow.Trigger
                             _snapshotCreator, _storedXssManager);
                     case "System.String System.Data.Common.DbDataReader.GetName(System.Int32)": // reading the row names
                         return new StoredXssReaderGetColumnNameAction(_storedXssManager);
+                    case "void System.Data.Common.DbCommand.set_CommandText(System.String)": // setting the read query up
+                        return new StoredXssCommandSetAction(
+                            CreateDefaultAction(rule),
+                            _storedXssManager);
                     default:
                         // Throwing here surfaces a stored-xss rule whose signature has no handler,
                         // rather than letting it report nothing silently.
