@@ -195,8 +195,10 @@ namespace LanlaTra.Product.Assess.DataFlow.Trigger.UntrustedDeserialization.Vali
 
             // Precedence is property TypeNameHandling, then the container's item handling, then
             // the property's item handling, and finally the serializer-wide value. A
-            // property-level setting therefore overrides everything beneath it.
-            var typeNameHandling = sourceJsonPropertyAccessor?.GetTypeNameHandling() ?? jsonContainerContractAccessor?.GetItemTypeNameHandling() ?? sourceJsonPropertyAccessor?.GetItemTypeNameHandling() ?? defaultTypeNameHandling;
+            // property-level setting therefore overrides everything beneath it, except for
+            // collection and dictionary items, where the owning property's own setting is skipped.
+            var isContainerItem = parentType != null && jsonContractResolverAccessor.ResolveContract(parentType) is JsonArrayContractAccessor or JsonDictionaryContractAccessor;
+            var typeNameHandling = (isContainerItem ? null : sourceJsonPropertyAccessor?.GetTypeNameHandling()) ?? jsonContainerContractAccessor?.GetItemTypeNameHandling() ?? sourceJsonPropertyAccessor?.GetItemTypeNameHandling() ?? defaultTypeNameHandling;
 
             // The vertex is yielded before the visited check. A type reached again through another
             // property still reports the handling that applies at that property; only its children

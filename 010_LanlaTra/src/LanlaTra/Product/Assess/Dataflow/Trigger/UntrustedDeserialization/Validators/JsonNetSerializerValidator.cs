@@ -199,12 +199,14 @@ namespace LanlaTra.Product.Assess.Dataflow.Trigger.UntrustedDeserialization.Vali
 
             var containerContract = targetJsonTypeContract as JsonContainerContractAccessor;
 
-            var sourceTypeNameHandling = sourceJsonPropertyAccessor?.GetTypeNameHandling();
+            // Collection and dictionary items skip the owning property's own setting, as
+            // Json.NET does.
+            var isContainerItem = parentType != null && jsonContractResolverAccessor.ResolveContract(parentType) is JsonArrayContractAccessor or JsonDictionaryContractAccessor;
+            var sourceTypeNameHandling = isContainerItem ? null : sourceJsonPropertyAccessor?.GetTypeNameHandling();
 
             // Handling settings are resolved in a fixed order: the property's own setting, then
             // the container's item setting, then the property's item setting, then the
-            // serializer-wide value. For example, a property set to 0 whose list contract has item
-            // handling 3 resolves to 0, because the first non-null value wins.
+            // serializer-wide value; the first non-null value wins.
             var itemTypeNameHandling =
                     sourceTypeNameHandling
                     ?? containerContract?.GetItemTypeNameHandling()
