@@ -116,9 +116,20 @@ namespace LanlaTra.Product.Assess
                     oldValueIndex = 0;
                     if (overlappingIndex >= 0)
                     {
+                        int restartIndex = overlappingIndex + 1;
+                        count += chunkIndex + cm.ChunkOffset - restartIndex;
                         overlappingIndex = -1;
-                        // On a mismatch after a partial match, the same character is retried as a
-                        // possible first character without advancing or using count. Example:
+                        foreach (ChunkMetadata item in chunkCache.Values)
+                        {
+                            if (item.ChunkOffset <= restartIndex && restartIndex < item.ChunkOffset + item.ChunkLength)
+                            {
+                                cm = item;
+                                break;
+                            }
+                        }
+                        chunkIndex = restartIndex - cm.ChunkOffset;
+                        // On a mismatch after a partial match, the search restarts at the character
+                        // after the partial match's start, with count restored to match. Example:
                         // "aab" searching "ab" fails at the second 'a' and then matches from it.
                         continue;
                     }

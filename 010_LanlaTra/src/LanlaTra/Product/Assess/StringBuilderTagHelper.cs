@@ -129,9 +129,8 @@ namespace LanlaTra.Product.Assess
 			// Set the indices in that chunk which need to be replaced.
 			while (count > 0)
 			{
-				// A mismatch after a partial match only retries the current character as a new
-				// start. For "aab" in "aaab" no match is yielded, because the partial match from
-				// index 0 is dropped at index 2 and "ab" is left.
+				// A mismatch after a partial match restarts at the character after that match's
+				// start, so "aab" in "aaab" is found at index 1.
 				if (oldValue[patternPosition] == chunkMetadata.ChunkChars[nextChunkIndex])
 				{
 					if (foundPatternMatchAtIndex < 0)
@@ -152,10 +151,12 @@ namespace LanlaTra.Product.Assess
 					patternPosition = 0;
 					if (foundPatternMatchAtIndex >= 0)
 					{
-						// examine the current character again as a possible start of the pattern
+						// go back to the character after the partial match's start, restoring count
+						var restartIndex = foundPatternMatchAtIndex + 1;
+						count += nextChunkIndex + chunkMetadata.ChunkOffset - restartIndex;
+						chunkMetadata = chunkCache.ContainsKey(restartIndex) ? chunkCache[restartIndex] : FindChunkForIndex(chunkCache, restartIndex);
+						nextChunkIndex = restartIndex - chunkMetadata.ChunkOffset;
 						foundPatternMatchAtIndex = -1;
-						// Skipping the counter and index updates means this character is compared
-						// again with pattern position 0.
 						continue;
 					}
 				}
