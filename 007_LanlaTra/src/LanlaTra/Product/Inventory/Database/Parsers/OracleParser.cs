@@ -115,7 +115,7 @@ namespace LanlaTra.Product.Inventory.Database.Parsers
                     var values = host.Split('/');
                     var middlePart = values[1];
                     var lastParameter = values.Length - 1;
-                    var lastPart = values[lastParameter];
+                    var lastPart = values.Skip(2).FirstOrDefault(v => v.Length > 0) ?? string.Empty;
 
                     // now values are like this: host:1521/db
                     var hostAndRest = middlePart.Substring(middlePart.IndexOf('@') + 1);
@@ -125,10 +125,10 @@ namespace LanlaTra.Product.Inventory.Database.Parsers
                         parsedHost = indexOfPort == -1 ? hostAndRest : hostAndRest.Substring(0, indexOfPort);
                     }
 
-                    // The last '/'-separated segment, cut at ':', overrides the host taken from
-                    // after '@' whenever it is non-empty. Example: "u/p@h:1521/db" gives "db".
+                    // When nothing follows '@', the first non-empty '/'-separated segment after it, cut at ':',
+                    // gives the host. Example: "u/p@//h:1521/db" gives "h"; "u/p@h:1521/db" keeps "h".
                     hostAndRest = lastPart.IndexOf(':') > -1 ? lastPart.Substring(0, lastPart.IndexOf(':')) : lastPart;
-                    if (!string.IsNullOrEmpty(hostAndRest))
+                    if (string.IsNullOrEmpty(parsedHost) && !string.IsNullOrEmpty(hostAndRest))
                     {
                         parsedHost = hostAndRest;
                     }

@@ -2,6 +2,7 @@ using DalteNo.Logs;
 using LanlaTra.Product.Inventory.Database.Parsers.Mappings;
 using System;
 using System.Data.Common;
+using System.Linq;
 using System.Text.RegularExpressions;
 
 namespace LanlaTra.Product.Inventory.Database.Parsers
@@ -90,8 +91,7 @@ namespace LanlaTra.Product.Inventory.Database.Parsers
                     // catch returns an empty result.
                     var loc = dataSource.Split('/');
                     var authBlob = loc[1];
-                    var lastLocIndex = loc.Length - 1;
-                    var slugBlob = loc[lastLocIndex];
+                    var slugBlob = loc.Skip(2).FirstOrDefault(s => s.Length > 0) ?? string.Empty;
 
                     var hostBlob = authBlob.Substring(authBlob.IndexOf('@') + 1);
 
@@ -101,13 +101,13 @@ namespace LanlaTra.Product.Inventory.Database.Parsers
                         host = portSeparator == -1 ? hostBlob : hostBlob.Substring(0, portSeparator);
                     }
 
-                    // The last '/' segment is taken before any ':'. When it is non-empty it
-                    // overrides the host found after '@'.
+                    // When nothing follows '@', the first non-empty '/' segment after it, taken
+                    // before any ':', gives the host. "u/p@//h:1521/db" gives "h".
                     hostBlob = slugBlob.IndexOf(':') > -1
                         ? slugBlob.Substring(0, slugBlob.IndexOf(':'))
                         : slugBlob;
 
-                    if (!string.IsNullOrEmpty(hostBlob))
+                    if (string.IsNullOrEmpty(host) && !string.IsNullOrEmpty(hostBlob))
                     {
                         host = hostBlob;
                     }
