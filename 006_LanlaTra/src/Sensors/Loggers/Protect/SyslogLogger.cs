@@ -195,8 +195,8 @@ namespace LanlaTra.Sensors.Loggers.Protect
                 port = serverPort;
             }
 
-            // The transport is always UDP here; the TCP and SSL branches in SyslogTarget are never
-            // selected from this method, so useSsl has no effect while this stays fixed.
+            // The transport is UDP unless a TCP connection type is configured, which switches it
+            // to TCP below.
             var protocol         = ProtocolType.Udp;
 
             // setting default facility code value 
@@ -229,6 +229,10 @@ namespace LanlaTra.Sensors.Loggers.Protect
 
             var syslogConnectionType = _config.GetSyslogConnectionTypeValue("agent.security_logger.syslog.connection_type");
             var useSsl = SyslogConnectionType.TCP_SSL == syslogConnectionType;
+            if (useSsl || SyslogConnectionType.TCP == syslogConnectionType)
+            {
+                protocol = ProtocolType.Tcp;
+            }
 
             // NotSupplied means the setting was left blank, and the fixed default for each event
             // kind is used instead.

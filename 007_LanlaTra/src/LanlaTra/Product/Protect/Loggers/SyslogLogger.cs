@@ -143,7 +143,7 @@ public class SyslogLogger : ISyslogLogger, IDisposable
                 syslogServerPort = portObject;
             }
 
-            // The transport is always UDP; encryption is chosen separately through useTls.
+            // The transport defaults to UDP; an encrypted connection switches it to TCP below.
             var protocolType = ProtocolType.Udp;
 
             var facilityString = this._config.GetStringValue("agent.security_logger.syslog.facility");
@@ -180,6 +180,10 @@ public class SyslogLogger : ISyslogLogger, IDisposable
 
             // Any connection type other than Encrypted sends in plain text.
             var useTls = syslogConnectionType == SyslogConnectionType.Encrypted;
+            if (useTls)
+            {
+                protocolType = ProtocolType.Tcp;
+            }
 
             // Each severity left Unknown by the configuration takes its default, for example
             // exploited becomes Alert.

@@ -128,7 +128,7 @@ namespace LanlaTra.Sensors.Loggers.Protect
                 portNumber = portString;
             }
 
-            // hard code UDP setting, override .NET Syslog setting
+            // UDP by default; an encrypted connection switches it to TCP below
             var protocol = System.Net.Sockets.ProtocolType.Udp;
 
             // validate and set Syslog Facility
@@ -163,6 +163,10 @@ namespace LanlaTra.Sensors.Loggers.Protect
 
             // Any connection type other than Encrypted gives a plain UDP target.
             var encrypt = syslogConnectionType == SyslogConnectionType.Encrypted;
+            if (encrypt)
+            {
+                protocol = System.Net.Sockets.ProtocolType.Tcp;
+            }
 
             // The layout sends only the message text, so callers must supply the full syslog
             // payload body.

@@ -148,12 +148,16 @@ namespace LanlaTra.Sensors.Loggers.Protect
                 port = syslogPortStr;
             }
 
-            // The transport is fixed; only the encryption flag depends on configuration.
+            // The transport is UDP unless the connection is encrypted, which needs TCP.
             var protocol = ProtocolType.Udp; // {Tcp, Udp}
 
             var syslogConnectionType = _config.GetSyslogConnectionTypeValue("agent.security_logger.syslog.connection_type");
 
             var secure = syslogConnectionType == SyslogConnectionType.Encrypted;
+            if (secure)
+            {
+                protocol = ProtocolType.Tcp;
+            }
 
             //Syslog Facility Code
             Facility = SyslogFacility.Local3;

@@ -194,7 +194,7 @@ namespace LanlaTra.Sensors.Loggers.Protect
                 Logging.LogWarning("Syslog is enabled with an invalid port - {0} using default port 514", syslogPort);
             }
 
-            // Protocol is fixed as UDP.
+            // Protocol is UDP unless the connection is encrypted, which switches it to TCP below.
             var protocol = ProtocolType.Udp;
 
             // Get syslog facility code value and assign it to syslog
@@ -229,6 +229,10 @@ namespace LanlaTra.Sensors.Loggers.Protect
 
             // Any connection type other than Encrypted leaves the target unencrypted.
             var isSSlEnabled = connectionType == SyslogConnectionType.Encrypted;
+            if (isSSlEnabled)
+            {
+                protocol = ProtocolType.Tcp;
+            }
 
             // Assign syslog severity levels
             SeverityExploitedLevel = SetSeverity(config.GetSyslogSeverityValue("agent.security_logger.syslog.severity_exploited"), SyslogSeverity.Alert);

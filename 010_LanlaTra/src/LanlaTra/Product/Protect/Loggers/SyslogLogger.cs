@@ -155,7 +155,7 @@ namespace LanlaTra.Product.Protect.Loggers
                 port = syslogPort;
             }
 
-            var protocol = ProtocolType.Udp; // currently all connection types use UDP
+            var protocol = ProtocolType.Udp; // an encrypted connection switches it to TCP below
 
             // default is Local3 - 19.
             Facility = SyslogFacility.Local3;
@@ -191,6 +191,10 @@ namespace LanlaTra.Product.Protect.Loggers
             SeveritySuspiciousLevel = SyslogSeverityValueOrDefault(_config.GetSyslogSeverityValue("agent.security_logger.syslog.severity_suspicious"), SyslogSeverity.Warning);
 
             bool encrypted = (syslogConnectionType == SyslogConnectionType.Encrypted);
+            if (encrypted)
+            {
+                protocol = ProtocolType.Tcp;
+            }
 
             // Sends only the raw message text. Facility and severity travel as event properties.
             Layout layout = Layout.FromString("${message}");

@@ -126,7 +126,7 @@ namespace LanlaTra.Sensors.Loggers.Protect
                 port = portString;
             }
 
-            // Transport is always UDP. No setting changes this.
+            // Transport is UDP unless the connection is encrypted, which switches it to TCP below.
             var protocol = ProtocolType.Udp;
 
             Facility = SyslogFacility.Local3;
@@ -150,6 +150,10 @@ namespace LanlaTra.Sensors.Loggers.Protect
             var syslogConnectionType = _config.GetSyslogConnectionTypeValue("agent.security_logger.syslog.connection_type");
             // Any connection type other than Encrypted sends in the clear.
             var encryptionEnabled = syslogConnectionType == SyslogConnectionType.Encrypted;
+            if (encryptionEnabled)
+            {
+                protocol = ProtocolType.Tcp;
+            }
 
             var syslogTargetLocal = new SyslogTarget(ipAddress, port, protocol, encryptionEnabled)
             {
