@@ -214,10 +214,10 @@ namespace LanlaTra.Product.Protect.Rules.Cmdinjection
                     continue;
                 }
 
-                // A token ending at or past tokenStart plus the input length means the input did
+                // A token ending at or past startIndex plus the input length means the input did
                 // not straddle that boundary. Example: tokens ending at 3 and 8, input of length 4
-                // at index 4: tokenStart becomes 3, and 8 >= 3+4 returns false.
-                if (endIndex >= tokenStart + inputValue.Length)
+                // at index 4: 8 >= 4+4 returns false.
+                if (endIndex >= startIndex + inputValue.Length)
                 {
                     return false;
                 }

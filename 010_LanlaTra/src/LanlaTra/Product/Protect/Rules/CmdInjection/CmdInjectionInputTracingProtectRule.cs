@@ -239,8 +239,8 @@ namespace LanlaTra.Product.Protect.Rules.CmdInjection {
 				var commandTokenization = _commandTokenizerCreator( fullCommand );
 				var tokenIndices = commandTokenization.Tokenize();
 
-				// Holds the last token start at or before the input's start; the input's allowed
-				// extent is measured from here, not from startIndex.
+				// Holds the last token start at or before the input's start; the input's extent is
+				// measured from startIndex.
 				var stringDelimitersStartAt = 0;
 				for ( var i = 0; i < tokenIndices.Count; i++ ) {
 					var tokenIndex = tokenIndices[i];
@@ -248,7 +248,7 @@ namespace LanlaTra.Product.Protect.Rules.CmdInjection {
 						stringDelimitersStartAt = tokenIndex;
 						continue;
 					}
-					else if ( tokenIndex >= stringDelimitersStartAt + inputValue.Length ) {
+					else if ( tokenIndex >= startIndex + inputValue.Length ) {
 						return false; // If we get to here without violating the boundary, the attack is not in this command
 					}
 					else {
