@@ -135,9 +135,9 @@ namespace LanlaTra.Product.Protect.Rules.Cmdinjection
 			{
                 // Look for a preceding path separator
                 dataEnd = m.Index - 1;
-                // This also skips a match whose separator would sit at index 0, so "/etc" at the
-                // very start is not counted, while "x /etc" is.
-                if (dataEnd <= 0)
+                // A match at index 0 has nothing before it; a separator at index 0 counts, so
+                // "/etc" at the very start is counted, as is "x /etc".
+                if (dataEnd < 0)
                 {
                     continue;
                 }

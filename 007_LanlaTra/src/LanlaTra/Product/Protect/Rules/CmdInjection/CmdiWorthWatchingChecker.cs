@@ -215,7 +215,7 @@ namespace LanlaTra.Product.Protect.Rules.CmdInjection
             {
                 // check path prefix
                 int last = match.Index - 1;
-                if (last > 0)
+                if (last >= 0)
                 {
                     char c = value[last];
 

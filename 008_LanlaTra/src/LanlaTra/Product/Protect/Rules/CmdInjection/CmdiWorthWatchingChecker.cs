@@ -119,9 +119,9 @@ namespace LanlaTra.Product.Protect.Rules.Cmdinjection
             foreach (var wordMatch in _pathsDict.Search(value))
             {
                 var startIndex = wordMatch.Index - 1;
-                // Zero is skipped along with negatives, so a separator at index 0 never qualifies:
-                // "/etc" is ignored while "x/etc" or "a /etc" matches.
-                if (startIndex <= 0)
+                // Negatives are skipped, so a separator at index 0 qualifies: "/etc", "x/etc" and
+                // "a /etc" all match.
+                if (startIndex < 0)
                 {
                     continue;
                 }

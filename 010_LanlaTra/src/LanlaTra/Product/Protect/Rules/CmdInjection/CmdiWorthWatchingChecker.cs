@@ -111,9 +111,9 @@ namespace LanlaTra.Product.Protect.Rules.CmdInjection
             {
                 var wordBefore = match.Index - 1;
 
-                // A match at index 0 or 1 is skipped, so a separator must sit at index 1 or later;
-                // "/etc" at the very start does not count.
-                if (wordBefore <= 0)
+                // A match at index 0 is skipped, as nothing sits before it; "/etc" at the very
+                // start counts.
+                if (wordBefore < 0)
                 {
                     continue;
                 }
