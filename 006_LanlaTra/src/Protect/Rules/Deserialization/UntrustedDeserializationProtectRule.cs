@@ -53,7 +53,7 @@ namespace LanlaTra.Protect.Rules.Deserialization
             "System.Management.Automation.PSObject",
             "System.DelegateSerializationHolder",
             "Microsoft.IdentityModel.Claims.WindowsClaimsIdentity",
-            "System.Windows.Forms.AxHost.State",
+            "System.Windows.Forms.AxHost+State",
             "System.Data.DataSet",
             "System.Web.Security.RolePrincipal",
             "System.IdentityModel.Tokens.SessionSecurityToken",
@@ -196,14 +196,18 @@ namespace LanlaTra.Protect.Rules.Deserialization
         }
 
         /// <summary>
-        /// Unlike OnDeserializing, this does not check Mode, so it runs even when the rule is not
-        /// configured.
+        /// Like OnDeserializing, this returns at once when the rule is not configured.
         /// </summary>
         public void OnCommandExecuted(
             string fileName,
             string arguments,
             List<ProtectionRuleSampleStackTraceElement> stack)
         {
+            if (Mode == ProtectionMode.NOT_CONFIGURED)
+            {
+                return;
+            }
+
             if (_exclusionManager.HasCodeExclusions(ExclusionMode.Protect) &&
                 _exclusionManager.IsCodeExclusion(ExclusionMode.Protect, Id, stack))
             {

@@ -34,7 +34,7 @@ namespace LanlaTra.Protect.Rules.Deserialization
             "System.Management.Automation.PSObject",
             "System.DelegateSerializationHolder",
             "Microsoft.IdentityModel.Claims.WindowsClaimsIdentity",
-            "System.Windows.Forms.AxHost.State",
+            "System.Windows.Forms.AxHost+State",
             "System.Data.DataSet",
             "System.Web.Security.RolePrincipal",
             "System.IdentityModel.Tokens.SessionSecurityToken",
@@ -191,6 +191,11 @@ namespace LanlaTra.Protect.Rules.Deserialization
 
         public void OnCommandExecuted(string fileName, string arguments, IReadOnlyList<ProtectionRuleSampleStackTraceElement> stack)
         {
+            if (Mode == ProtectionMode.OFF)
+            {
+                return;
+            }
+
             if (_exclusionManager.HasCodeExclusions(ExclusionMode.Protect) && _exclusionManager.IsCodeExclusion(ExclusionMode.Protect, Id, stack))
             {
                 return;

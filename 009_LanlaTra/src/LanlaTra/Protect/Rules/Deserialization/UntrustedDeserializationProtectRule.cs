@@ -146,6 +146,11 @@ namespace LanlaTra.Protect.Rules.Deserialization
         /// <param name="stack">The stack trace at the point of execution.</param>
         public void OnCommandExecuted(string fileName, string arguments, List<ProtectionRuleSampleStackTraceElement> stack)
         {
+            if (this.Mode == ProtectionMode.OFF)
+            {
+                return;
+            }
+
             // exclusions
             if (this.exclusionManager.HasCodeExclusions(ExclusionMode.Protect) &&
                 this.exclusionManager.IsCodeExclusion(ExclusionMode.Protect, this.Id, stack))

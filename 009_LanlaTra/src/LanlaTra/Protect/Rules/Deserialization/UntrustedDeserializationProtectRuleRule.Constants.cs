@@ -17,7 +17,7 @@ namespace LanlaTra.Protect.Rules.Deserialization
             "System.Management.Automation.PSObject",
             "System.DelegateSerializationHolder",
             "Microsoft.IdentityModel.Claims.WindowsClaimsIdentity",
-            "System.Windows.Forms.AxHost.State",
+            "System.Windows.Forms.AxHost+State",
             "System.Data.DataSet",
             "System.Web.Security.RolePrincipal",
             "System.IdentityModel.Tokens.SessionSecurityToken",

@@ -38,7 +38,7 @@ namespace LanlaTra.Product.Protect.Rules.Deserialization
             "System.Management.Automation.PSObject",
             "System.DelegateSerializationHolder",
             "Microsoft.IdentityModel.Claims.WindowsClaimsIdentity",
-            "System.Windows.Forms.AxHost.State",
+            "System.Windows.Forms.AxHost+State",
             "System.Web.Security.RolePrincipal",
             "System.IdentityModel.Tokens.SessionSecurityToken",
             "System.Web.UI.MobileControls.SessionViewState+SessionViewStateHistoryItem",
@@ -154,9 +154,11 @@ namespace LanlaTra.Product.Protect.Rules.Deserialization
 
 		public void OnCommandExecuted(string fileName, string arguments, IReadOnlyList<ProtectionRuleSampleStackTraceElement> stack)
 		{
-			// Unlike OnDeserializing, this path checks neither Mode nor the context exclusions
-			// before the rule exclusions. Only the blocking decision depends on the configured
-			// mode.
+			// Like OnDeserializing, a disabled rule returns at once. Unlike it, this path does not
+			// check the context exclusions before the rule exclusions.
+			if (Mode == ProtectionMode.OFF)
+				return;
+
 			IThreadData threadData = _threadDataContainer.ThreadData;
 			if (_ruleExclusionManager.IsExcluded(Id, threadData.Request, threadData.RequestActivity, stack))
 				return;

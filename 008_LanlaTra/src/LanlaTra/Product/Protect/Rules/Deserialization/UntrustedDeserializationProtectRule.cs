@@ -36,7 +36,7 @@ namespace LanlaTra.Product.Protect.Rules.Deserialization
             "System.Management.Automation.PSObject",
             "System.DelegateSerializationHolder",
             "Microsoft.IdentityModel.Claims.WindowsClaimsIdentity",
-            "System.Windows.Forms.AxHost.State",
+            "System.Windows.Forms.AxHost+State",
             "System.Web.Security.RolePrincipal",
             "System.IdentityModel.Tokens.SessionSecurityToken",
             "System.Web.UI.MobileControls.SessionViewState+SessionViewStateHistoryItem",

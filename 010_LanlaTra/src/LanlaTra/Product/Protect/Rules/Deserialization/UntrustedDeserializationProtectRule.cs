@@ -35,7 +35,7 @@ namespace LanlaTra.Product.Protect.Rules.Deserialization
 			"System.Management.Automation.PSObject",
 			"System.DelegateSerializationHolder",
 			"Microsoft.IdentityModel.Claims.WindowsClaimsIdentity",
-			"System.Windows.Forms.AxHost.State",
+			"System.Windows.Forms.AxHost+State",
 			"System.Web.Security.RolePrincipal",
 			"System.IdentityModel.Tokens.SessionSecurityToken",
 			"System.Web.UI.MobileControls.SessionViewState+SessionViewStateHistoryItem",
@@ -144,8 +144,12 @@ namespace LanlaTra.Product.Protect.Rules.Deserialization
 
 		public void OnCommandExecuted(string fileName, string arguments, IReadOnlyList<ProtectionRuleSampleStackTraceElement> stack)
 		{
-			// Unlike OnDeserializing, this path does not check Mode itself and relies on the
-			// caller or the blocking-mode helper to honor OFF.
+			// Like OnDeserializing, a disabled rule returns before any other work.
+			if (Mode == ProtectionMode.OFF)
+			{
+				return;
+			}
+
 			IThreadData threadData = _threadDataContainer.ThreadData;
 
 			if (_ruleExclusionManager.IsExcluded(Id, threadData.Request, threadData.RequestActivity, stack))
