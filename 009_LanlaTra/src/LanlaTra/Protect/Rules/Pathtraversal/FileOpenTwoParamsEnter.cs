@@ -32,9 +32,8 @@ namespace LanlaTra.Protect.Rules.Pathtraversal
                     string trimmedPathname = PathUtil.TrimWhiteSpaceAndSuperfluousCharacters(pathname);
                     _pathTraversalRule.OnFileOpened(pathname, trimmedPathname);
                     _fileSecurityBypassRule.OnFileOpened(pathname, trimmedPathname);
-                    // The second argument is trimmed before the rules see it, so the two values
-                    // passed for it match unless trimming a second time changes them.
-                    string basename = PathUtil.TrimWhiteSpaceAndSuperfluousCharacters(context.ParamArray[1].ToString());
+                    // Like the first argument, the second is passed as given beside its trimmed form.
+                    string basename = context.ParamArray[1].ToString();
                     string trimmedBasename = PathUtil.TrimWhiteSpaceAndSuperfluousCharacters(basename);
                     _pathTraversalRule.OnFileOpened(basename, trimmedBasename);
                     _fileSecurityBypassRule.OnFileOpened(basename, trimmedBasename);

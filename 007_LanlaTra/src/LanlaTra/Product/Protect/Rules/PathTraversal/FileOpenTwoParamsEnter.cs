@@ -51,10 +51,9 @@ namespace LanlaTra.Product.Protect.Rules.Pathtraversal
                 return;
             }
 
-            // Unlike the first argument, the second is trimmed before being reported as the
-            // original, and trimmed again for the resolved path, so both values the rules receive
-            // are trimmed.
-            var secondPath = PathUtil.TrimWhiteSpaceAndSuperfluousCharacters(secondParam.ToString());
+            // Like the first argument, the second is reported as given for the original, and
+            // trimmed for the resolved path.
+            var secondPath = secondParam.ToString();
 
             var secondResolvedPath = PathUtil.TrimWhiteSpaceAndSuperfluousCharacters(secondPath);
 

@@ -47,9 +47,8 @@ namespace LanlaTra.Product.Protect.Rules.PathTraversal
             }
             if (context.ParamArray[1] is object op_1 && op_1 != null)
             {
-                // Unlike argument 0, the raw value passed on here is already cleaned once, so both
-                // values handed to the rules are cleaned forms.
-                var op1 = PathUtil.TrimWhiteSpaceAndSuperfluousCharacters(op_1.ToString());
+                // Like argument 0, the raw value is passed on as given beside its cleaned form.
+                var op1 = op_1.ToString();
                 op1ws = PathUtil.TrimWhiteSpaceAndSuperfluousCharacters(op1);
 
                 if (!string.IsNullOrEmpty(op1) || !string.IsNullOrEmpty(op1ws))
