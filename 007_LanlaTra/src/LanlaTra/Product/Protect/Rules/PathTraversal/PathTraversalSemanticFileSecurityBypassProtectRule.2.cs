@@ -24,7 +24,7 @@ namespace LanlaTra.Product.Protect.Rules.Pathtraversal
         private static readonly ILogger Logger = NLogManager.CreateLogger(nameof(PathTraversalSemanticFileSecurityBypassProtectRule));
         private const string RuleId = "path-traversal-semantic-file-security-bypass";
         /// <summary>
-        /// Matched case-sensitively with Contains, so "::$data" in lower case does not match here.
+        /// Matched case-insensitively, so "::$data" in lower case also matches here.
         /// </summary>
         private static readonly string[] KnownAttackMarkers = { "::$DATA", "::$Index", "\0" };
         /// <summary>
@@ -210,7 +210,7 @@ namespace LanlaTra.Product.Protect.Rules.Pathtraversal
 
             for (int i = 0; i < KnownAttackMarkers.Length; i++)
             {
-                if (path.Contains(KnownAttackMarkers[i]))
+                if (path.IndexOf(KnownAttackMarkers[i], StringComparison.OrdinalIgnoreCase) >= 0)
                 {
                     return true;
                 }
