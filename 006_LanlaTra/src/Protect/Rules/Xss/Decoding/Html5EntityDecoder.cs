@@ -63,7 +63,8 @@ namespace LanlaTra.Protect.Rules.Xss.Decoding
 				}
 				else
 				{
-					//not a known entity, so keep its text up to and including the semicolon
+					//not a known entity, so keep its text from the ampersand up to and including the semicolon
+					position = ampersandIndex;
 					while (position <= semicolonIndex)
 					{
 						sb.Append(value[position]);

@@ -71,8 +71,9 @@ namespace LanlaTra.Protect.Rules.Xss.Decoding
                 }
                 else
                 {
-                    // If the name is unrecognised, the characters after the '&' through the ';'
+                    // If the name is unrecognised, the characters from the '&' through the ';'
                     // are copied.
+                    j = startIndex;
                     while (j < endIndex + 1)
                     {
                         outStr.Append(value[j]);

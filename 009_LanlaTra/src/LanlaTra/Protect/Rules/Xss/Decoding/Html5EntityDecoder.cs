@@ -57,8 +57,9 @@ namespace LanlaTra.Protect.Rules.Xss.Decoding
                 }
                 else
                 {
-                    // An unmatched entity is copied without its '&' but with its name and ';',
-                    // e.g. "&foo;" becomes "foo;".
+                    // An unmatched entity is copied with its '&', name and ';', e.g. "&foo;"
+                    // stays "&foo;".
+                    begin = i;
                     while (begin < semi + 1)
                     {
                         builder.Append(value[begin++]);

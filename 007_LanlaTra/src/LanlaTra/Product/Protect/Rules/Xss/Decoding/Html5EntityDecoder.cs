@@ -54,6 +54,7 @@ public class Html5EntityDecoder
             }
             else
             {
+                j = i;
                 while (j < length + 1)
                 {
                     sb.Append(value[j]);

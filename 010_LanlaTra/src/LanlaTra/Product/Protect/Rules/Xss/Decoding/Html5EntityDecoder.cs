@@ -66,13 +66,13 @@ namespace LanlaTra.Product.Protect.Rules.Xss.Decoding
                     if (entityLength > 0 && entityLength < 8 && ReplaceEntity(value, i, entityLength, decodedOutput))
                     {
                         decoded = true;
-                        // A hit moves past the ';'. A miss copies the name and its ';', and the
-                        // '&' is never appended.
+                        // A hit moves past the ';'. A miss copies the '&', the name and its ';'.
                         i = macro_end + 1;
                     }
                     else
                     {
                         // If no match, copy the entity as it is
+                        i = index;
                         while (i < macro_end + 1)
                         {
                             decodedOutput.Append(value[i]);
