@@ -171,8 +171,8 @@ namespace LanlaTra.Protect.Rules.Xss.Decoding
                             escape = JSEscapeParseState.UnicodeSevenFound;
                             continue;
                         default:
-                            // An unexpected character leaves the state unchanged, so scanning
-                            // continues in this state rather than returning to None.
+                            // An unexpected character returns the scan to None.
+                            escape = JSEscapeParseState.None;
                             break;
                     }
                 }

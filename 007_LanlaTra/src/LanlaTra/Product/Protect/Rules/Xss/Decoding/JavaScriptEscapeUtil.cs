@@ -231,6 +231,12 @@ namespace LanlaTra.Product.Protect.Rules.Xss.Decoding
                                     parseState = JSEscapeParseState.UnicodeSevenFound;
                                     break;
                                 }
+
+                                default:
+                                {
+                                    parseState = JSEscapeParseState.None;
+                                    break;
+                                }
                             }
 
                             break;

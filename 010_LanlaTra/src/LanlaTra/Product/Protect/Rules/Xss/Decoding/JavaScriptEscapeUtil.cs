@@ -195,6 +195,7 @@ namespace LanlaTra.Product.Protect.Rules.Xss.Decoding
                                 state = JSEscapeParseState.UnicodeSevenFound;
                                 break;
                             default:
+                                state = JSEscapeParseState.None;
                                 break;
                         }
 
