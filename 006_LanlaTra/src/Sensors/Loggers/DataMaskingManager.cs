@@ -94,14 +94,14 @@ namespace LanlaTra.Sensors.Loggers
 
         public bool TryGetMaskedRequestBody(string originalBody, string contentType, UserInputDTM userInput, out string maskedBody)
         {
-            if (string.IsNullOrEmpty(originalBody) || (userInput != null && userInput.Type == UserInputType.BODY))
+            if (string.IsNullOrEmpty(originalBody) || (userInput != null && userInput.Type == UserInputType.BODY
+                && (_dataMaskingSettings == null || !_dataMaskingSettings.ShouldMaskHttpBody)))
             {
                 maskedBody = null;
                 return false;
             }
 
-            // Whole-body masking comes after the check for a flagged body input, so a flagged body
-            // is never redacted.
+            // Whole-body masking also redacts a body that is itself the flagged input.
             if (_dataMaskingSettings != null && _dataMaskingSettings.ShouldMaskHttpBody)
             {
                 maskedBody = "telrario-redacted-body";

@@ -128,9 +128,10 @@ namespace LanlaTra.Product.Shared.DataMasking
         public bool TryGetMaskedRequestBody(string? originalBody, string? contentType, UserInputDTM? userInput,
             [NotNullWhen(returnValue: true)] out string? maskedBody)
         {
-            // A body that is itself the attack vector returns here, so the vector branch below is
-            // never reached with such input.
-            if (string.IsNullOrEmpty(originalBody) || userInput is { Type: UserInputType.BODY })
+            // A body that is itself the attack vector returns here unless vector or whole-body
+            // masking is enabled.
+            if (string.IsNullOrEmpty(originalBody) || (userInput is { Type: UserInputType.BODY }
+                && _dataMaskingSettings?.ShouldMaskAttackVector != true && _dataMaskingSettings?.ShouldMaskHttpBody != true))
             {
                 maskedBody = null;
                 return false;
