@@ -99,7 +99,7 @@ namespace LanlaTra.Protect.Rules.Cmdinjection
 				// "/etc" or "\windows". Nothing is checked after the word, so "/etcetera" also
 				// matches.
 				int before = match.Index - 1;
-				if (before > 0)
+				if (before >= 0)
 				{
 					char c = value[before];
 					if (c == '/' || c == '\\')
