@@ -24,7 +24,7 @@ namespace LanlaTra.Protect.Rules.SqlInjection.Semantic.Helpers
             }
             catch (ArgumentOutOfRangeException) // safety check
             {
-                dateTime = DateTime.MinValue;
+                dateTime = DateTimeOffset.MinValue;
                 return false;
             }
         }

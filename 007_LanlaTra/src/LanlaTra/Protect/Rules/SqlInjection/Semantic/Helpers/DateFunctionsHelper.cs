@@ -36,7 +36,7 @@ namespace LanlaTra.Protect.Rules.SqlInjection.Semantic.Helpers
             {
                 // The out value must be set on failure, so it is set to the minimum date, and
                 // callers should use it only when true is returned.
-                dateTime = DateTime.MinValue;
+                dateTime = DateTimeOffset.MinValue;
                 return false;
             }
         }
