@@ -22,7 +22,7 @@ namespace LanlaTra.Protect.Rules.Xss.Evaluator.Searchers
                     {
                         return 0;
                     }
-                    if (value.IndexOf(Signatures[i], markerBegin + MarkerBeginning.Length, StringComparison.Ordinal) != -1)
+                    if (value.IndexOf(Signatures[i], markerBegin + MarkerBeginning.Length - 1, StringComparison.Ordinal) != -1)
                     {
                         return 4;
                     }
