@@ -81,8 +81,8 @@ namespace LanlaTra.Protect.Rules.Xss.Evaluator.Searchers
         }
 
         /// <summary>
-        /// This returns true if an '=' appears anywhere at or after the index; false if there is
-        /// none.
+        /// This returns true if the first non-whitespace character at or after the index is '=';
+        /// false otherwise.
         /// </summary>
         private bool FollowedByEquals(string lower, int index)
         {
@@ -96,6 +96,7 @@ namespace LanlaTra.Protect.Rules.Xss.Evaluator.Searchers
                 {
                     return true;
                 }
+                return false;
             }
             return false;
         }

@@ -24,7 +24,7 @@ namespace LanlaTra.Protect.Rules.Xss.Evaluator.Searchers
                 return 0;
             }
 
-            var indexOfValue = firstIdx + 5;
+            var indexOfValue = firstIdx + "position:".Length;
             if (!FollowedByEquals(lower, indexOfValue))
             {
                 return 0;
@@ -78,6 +78,7 @@ namespace LanlaTra.Protect.Rules.Xss.Evaluator.Searchers
                     {
                         return true;
                     }
+                    return false;
                 }
             }
             return false;

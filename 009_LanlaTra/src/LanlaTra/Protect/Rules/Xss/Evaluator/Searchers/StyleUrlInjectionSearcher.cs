@@ -31,7 +31,7 @@ namespace LanlaTra.Protect.Rules.Xss.Evaluator.Searchers
 
             // 5 is the length of "style"; everything after it is the attribute text.
             var pos = index + 5;
-            // Any '=' later in the value counts, not only one right after the keyword.
+            // Only an '=' right after the keyword, past any whitespace, counts.
             if (!FoundEqualsSign(local, pos))
             {
                 return (int)BinaryMatchImpact.NoMatch;
@@ -84,6 +84,10 @@ namespace LanlaTra.Protect.Rules.Xss.Evaluator.Searchers
                 if (value[i] == '=')
                 {
                     return true;
+                }
+                if (!char.IsWhiteSpace(value[i]))
+                {
+                    return false;
                 }
             }
             return false;
