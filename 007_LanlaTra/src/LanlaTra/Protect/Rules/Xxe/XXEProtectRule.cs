@@ -362,8 +362,8 @@ namespace LanlaTra.Protect.Rules.Xxe
                 return;
             }
 
-            // Outside blocking mode the context is discarded without reporting.
-            if (!ProtectHelper.IsInBlockingMode(this))
+            // When the rule is off the context is discarded without reporting.
+            if (Mode == ProtectionMode.OFF)
             {
                 _contextAccessor.Current = null;
                 return;

@@ -438,10 +438,10 @@ namespace LanlaTra.Product.Protect.Rules.Xxe
                 return;
             }
 
-            // The body is scanned and reported here only when no external entity was flagged
-            // during resolution. Reporting also requires at least one declared SYSTEM/PUBLIC
-            // entity in the body.
-            if (!ProtectContext.XmlContext.Attacked)
+            // The body is scanned and reported here when an external entity was flagged during
+            // resolution. Reporting also requires at least one declared SYSTEM/PUBLIC entity in
+            // the body.
+            if (ProtectContext.XmlContext.Attacked)
             {
                 string xmlBody = _xmlTextReaderImplReflector.GetXmlBody(thisObject);
 
