@@ -266,7 +266,7 @@ public class SensorsRegistry : Module
             .RegisterType<DiscoveredRouteRepository>()
             .As<IDiscoveredRouteRepository>()
             .SingleInstance();
-        builder.Register<Func<IList<ISensorPlugin>>>(ctx => () => ctx.Resolve<IEnumerable<ISensorPlugin>>().ToList()).As<Func<IList<ISensorPlugin>>>();
+        builder.Register<Func<IList<ISensorPlugin>>>(ctx => { var context = ctx.Resolve<IComponentContext>(); return () => context.Resolve<IEnumerable<ISensorPlugin>>().ToList(); }).As<Func<IList<ISensorPlugin>>>();
         builder
             .RegisterType<SensorsConfigurationChangeTracker>()
             .As<ISensorsConfigurationChangeTracker>()

@@ -221,7 +221,7 @@ namespace LanlaTra.Registries
             // Each call of the delegate resolves the plugin set again, so a caller gets a new list
             // built from the current scope instead of one list captured when the delegate was
             // created.
-            builder.Register<Func<IList<ISensorPlugin>>>(r => () => r.Resolve<IEnumerable<ISensorPlugin>>().ToList())
+            builder.Register<Func<IList<ISensorPlugin>>>(r => { var context = r.Resolve<IComponentContext>(); return () => context.Resolve<IEnumerable<ISensorPlugin>>().ToList(); })
                 .As<Func<IList<ISensorPlugin>>>();
 
             // No tray service by default; a host with one registers its client after this.
