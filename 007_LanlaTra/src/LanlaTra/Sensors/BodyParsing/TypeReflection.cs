@@ -514,7 +514,8 @@ namespace LanlaTra.Sensors.BodyParsing
 
                     data.Name = fieldName;
                     data.ObjectGraphPath = GetNewObjectGraphPath(currentObjectGraph, type.Name, fieldName);
-                    ProcessModelObject(fieldValue, field.FieldType, data);
+                    var fieldModelType = field.FieldType == ObjectType || field.FieldType.IsInterface ? fieldValue.GetType() : field.FieldType;
+                    ProcessModelObject(fieldValue, fieldModelType, data);
                 }
                 catch (Exception ex)
                 {

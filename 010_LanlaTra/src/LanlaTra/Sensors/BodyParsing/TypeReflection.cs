@@ -426,10 +426,9 @@ namespace LanlaTra.Sensors.BodyParsing
                             data.ObjectGraphPath = GetNewObjectGraphPath(currentObjectGraph, type.Name, name);
                             data.Name = name;
 
-                            // The declared field type drives the dispatch, not the runtime type. A
-                            // field declared as object therefore hits the safe-type list and is
-                            // skipped.
-                            ProcessModelObject(value, field.FieldType, data);
+                            // The declared field type drives the dispatch, except that a field
+                            // declared as object or as an interface uses the runtime type.
+                            ProcessModelObject(value, field.FieldType == ObjectType || field.FieldType.IsInterface ? value.GetType() : field.FieldType, data);
                         }
                     }
                     catch (Exception ex)

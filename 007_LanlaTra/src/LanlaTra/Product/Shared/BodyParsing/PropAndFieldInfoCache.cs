@@ -61,7 +61,7 @@ namespace LanlaTra.Product.Shared.BodyParsing
                     continue;
                 }
 
-                if (!TypeReflection.ShouldTypeBeAnalyzed(propInfo.PropertyType))
+                if (propInfo.PropertyType != typeof(object) && !TypeReflection.ShouldTypeBeAnalyzed(propInfo.PropertyType))
                 {
                     continue;
                 }
@@ -81,7 +81,7 @@ namespace LanlaTra.Product.Shared.BodyParsing
             for (int i = 0; i < fieldInfos.Length; i++)
             {
                 var fieldInfo = fieldInfos[i];
-                if (!TypeReflection.ShouldTypeBeAnalyzed(fieldInfo.FieldType))
+                if (fieldInfo.FieldType != typeof(object) && !TypeReflection.ShouldTypeBeAnalyzed(fieldInfo.FieldType))
                 {
                     continue;
                 }

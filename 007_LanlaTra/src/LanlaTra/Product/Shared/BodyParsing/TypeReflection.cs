@@ -338,7 +338,7 @@ namespace LanlaTra.Product.Shared.BodyParsing {
                             if (shouldContinue) {
                                 data.Name = propName;
                                 data.ObjectGraphPath = GetNewObjectGraphPath(currentObjectGraph, type.Name, propName);
-                                ProcessModelObject(value, field.FieldType, data);
+                                ProcessModelObject(value, field.FieldType == ObjectType || field.FieldType.IsInterface ? value.GetType() : field.FieldType, data);
                             }
                         } catch (Exception ex) {
                             data.Errors++;

@@ -40,7 +40,8 @@ namespace LanlaTra.Product.Shared.BodyParsing
                 var p = typeProperties[i];
 
                 // Filter out any props that we cannot read or will cause large hierarchies of props to get moved to the trace.
-                if (p.CanRead && TypeReflection.ShouldTypeBeAnalyzed(p.PropertyType))
+                // Members declared as object are kept; their values are walked by runtime type.
+                if (p.CanRead && (p.PropertyType == typeof(object) || TypeReflection.ShouldTypeBeAnalyzed(p.PropertyType)))
                 {
                     properties.Add(new TelrarioPropInfo(p));
                 }
@@ -62,7 +63,7 @@ namespace LanlaTra.Product.Shared.BodyParsing
                 var f = allTypeFields[i];
 
                 // Filter out any fields that will cause large hierarchies of props to get moved to the trace.
-                if (TypeReflection.ShouldTypeBeAnalyzed(f.FieldType))
+                if (f.FieldType == typeof(object) || TypeReflection.ShouldTypeBeAnalyzed(f.FieldType))
                 {
                     fields.Add(new TelrarioFieldInfo(f));
                 }

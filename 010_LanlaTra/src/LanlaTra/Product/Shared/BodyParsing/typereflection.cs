@@ -439,9 +439,10 @@ namespace LanlaTra.Product.Shared.BodyParsing
                             // the path becomes "User/Address", then "User/Address/Street".
                             data.ObjectGraphPath = GetNewObjectGraphPath(currentObjectGraph, type.Name, fieldName);
 
-                            // The declared field type is passed, not the runtime type, so a field
-                            // declared as object reaches SafeTypes and is not walked further.
-                            ProcessModelObject(value, field.FieldType, data);
+                            // A field declared as object or as an interface is walked by the
+                            // runtime type of its value; otherwise the declared type is passed.
+                            var fieldType = field.FieldType == ObjectType || field.FieldType.IsInterface ? value.GetType() : field.FieldType;
+                            ProcessModelObject(value, fieldType, data);
                         }
                     }
                     catch (Exception ex)
