@@ -102,9 +102,8 @@ namespace LanlaTra.Sensors.Loggers.Protect
             else
             {
                 // Pads the index to _rolloverMax digits, e.g. _rolloverMax 3 and index 7 give
-                // "_007"; an index with more digits than _rolloverMax makes the count negative and
-                // this constructor throws.
-                var fileIndexPadding = new string('0', _rolloverMax - _currentFileIndex.ToString().Length);
+                // "_007"; an index with more digits than _rolloverMax gets no padding.
+                var fileIndexPadding = new string('0', Math.Max(0, _rolloverMax - _currentFileIndex.ToString().Length));
                 _currentFileName = $"{_initialFileName}_{fileIndexPadding}{_currentFileIndex}.log";
             }
 

@@ -126,11 +126,10 @@ namespace LanlaTra.Product.Protect.Loggers
             {
                 // else this is not the first file
                 // it SHOULD have a rolling number attached
-                var zeroPad = new string('0', _rolloverMax - _currentFileIndex.ToString().Length);
+                var zeroPad = new string('0', Math.Max(0, _rolloverMax - _currentFileIndex.ToString().Length));
                 // Rolled files are numbered from 1 and padded to _rolloverMax digits. For example,
                 // with 3 backups and index 12 the name is "<name>_012.log". Once the index has
-                // more digits than _rolloverMax, the pad count goes negative and the string
-                // constructor throws. The flush catch block then disables logging.
+                // more digits than _rolloverMax, it gets no padding.
                 _currentFileName = $"{_initialFileName}_{zeroPad}{_currentFileIndex}.log";
             }
 

@@ -114,7 +114,7 @@ namespace LanlaTra.Sensors.Loggers.Protect
         {
             _currentFileName = _currentFileIndex == 0
                 ? _initialFileName + ".log"
-                : $"{_initialFileName}_{new string('0', _rolloverMax - _currentFileIndex.ToString().Length)}{_currentFileIndex}.log";
+                : $"{_initialFileName}_{new string('0', Math.Max(0, _rolloverMax - _currentFileIndex.ToString().Length))}{_currentFileIndex}.log";
 
             // UTF8 with BOM might be a problem :-/
             var utf8ThatWillNotWriteTheFreakingBOM = new UTF8Encoding(false);
