@@ -142,20 +142,17 @@ namespace LanlaTra.Utilities
         /// </summary>
         private static int FindLastPeriodBeforeEndIndex(string path, int index, int endIndex)
         {
-            var searchIndex = index > 0 ? index : 0;
+            // A period already held at index is kept and the search moves past it.
+            var heldPeriod = index >= 0 && index < path.Length && path[index] == '.' ? index : -1;
+            var searchIndex = heldPeriod >= 0 ? index + 1 : index > 0 ? index : 0;
             var tempIndex = path.IndexOf('.', searchIndex);
 
-            if (tempIndex > searchIndex)
+            if (tempIndex >= searchIndex && tempIndex < endIndex)
             {
-                if (tempIndex < endIndex)
-                {
-                    return FindLastPeriodBeforeEndIndex(path, tempIndex, endIndex);
-                }
-
-                return tempIndex;
+                return FindLastPeriodBeforeEndIndex(path, tempIndex, endIndex);
             }
 
-            return index;
+            return heldPeriod;
         }
 
         private static string DetermineExtension(string path, int indexOfPeriod, int indexOfQueryString)
@@ -354,8 +351,15 @@ namespace LanlaTra.Utilities
                 }
             }
 
-            // Periods pending at the end with no trailing separator are dropped, so "a/.." gives
-            // "a/".
+            // A trailing "." is dropped, and a trailing ".." is resolved as though a separator
+            // followed it.
+            if (period >= 2)
+            {
+                var withSeparator = path + directorySeparator;
+                var resolved = ResolveCurrentAndParentComponents(withSeparator, directorySeparator);
+                return resolved == withSeparator ? path : resolved;
+            }
+
             return sb.ToString();
         }
     }

@@ -143,27 +143,28 @@ namespace LanlaTra.Utilities
 
 		private static int FindLastPeriodBeforeEndIndex(string path, int index, int endIndex)
 		{
-			// A negative start index is clamped to 0 for the search, yet the unclamped value is
-			// what gets returned when no later period exists.
-			int startIndex = index > 0 ? index : 0;
+			// A negative start index is clamped to 0 for the search. A held period is skipped, and
+			// it is what gets returned when no later period exists; with none held, -1 is.
+			int startIndex = index < 0 ? 0 : index < path.Length && path[index] == '.' ? index + 1 : index;
+			int heldPeriod = index >= 0 && startIndex > index ? index : -1;
 
 			int indexOfPeriod = path.IndexOf('.', startIndex);
 
-			// When the search comes back with -1, or with the start index itself, the period
-			// already held is the last one, so that one is returned.
-			if (indexOfPeriod <= startIndex)
+			// When the search comes back with -1, the period already held is the last one, so
+			// that one is returned.
+			if (indexOfPeriod < startIndex)
 			{
-				return index;
+				return heldPeriod;
 			}
 
-			// Each recursion moves one period further on; the first period that lies at or past
-			// endIndex is returned rather than the previous one.
+			// Each recursion moves one period further on; a period that lies at or past
+			// endIndex is not taken and the previous one is returned.
 			if (indexOfPeriod < endIndex)
 			{
 				return FindLastPeriodBeforeEndIndex(path, indexOfPeriod, endIndex);
 			}
 
-			return indexOfPeriod;
+			return heldPeriod;
 		}
 
 		private static string DetermineExtension(string path, int indexOfPeriod, int indexOfQueryString)
@@ -390,6 +391,14 @@ namespace LanlaTra.Utilities
 
 						break;
 				}
+			}
+
+			if (charCount >= 2)
+			{
+				// A trailing parent marker is resolved as though a separator followed it.
+				string withSeparator = path + directorySeparator;
+				string resolved = ResolveCurrentAndParentComponents(withSeparator, directorySeparator);
+				return resolved == withSeparator ? path : resolved;
 			}
 
 			return resolvedPath.ToString();

@@ -171,28 +171,22 @@ namespace LanlaTra.Utilities
 
         /// <summary>
         /// Walks forward from period to period and returns the position of the last period found
-        /// before endIndex. If the next period lies at or beyond endIndex, that later position is
-        /// returned rather than the earlier one. Example: "/a.b.c?x" with index -1 and endIndex 6
-        /// returns 4.
+        /// before endIndex, or -1 when there is none. A period at or beyond endIndex is not taken.
+        /// Example: "/a.b.c?x" with index -1 and endIndex 6 returns 4.
         /// </summary>
         private static int FindLastPeriodBeforeEndIndex(string path, int index, int endIndex)
         {
-            int start = (index > 0) ? index : 0;
+            // A period already held at index is kept and the search moves past it.
+            int heldPeriod = (index >= 0 && index < path.Length && path[index] == '.') ? index : -1;
+            int start = (heldPeriod >= 0) ? index + 1 : (index > 0) ? index : 0;
 
             int firstPeriodAfterFileRoot = path.IndexOf('.', start);
-            // A period exactly at start is treated as none found; the caller's index is returned,
-            // which may be -1.
-            if (firstPeriodAfterFileRoot <= start)
+            if (firstPeriodAfterFileRoot == -1 || firstPeriodAfterFileRoot >= endIndex)
             {
-                return index;
+                return heldPeriod;
             }
 
-            if (firstPeriodAfterFileRoot < endIndex)
-            {
-                return FindLastPeriodBeforeEndIndex(path, firstPeriodAfterFileRoot, endIndex);
-            }
-
-            return firstPeriodAfterFileRoot;
+            return FindLastPeriodBeforeEndIndex(path, firstPeriodAfterFileRoot, endIndex);
         }
 
         /// <summary>
@@ -458,8 +452,15 @@ namespace LanlaTra.Utilities
                 dotCount = 0;
             }
 
-            // Dots pending at the end of the input are dropped, so a trailing "/.." or "/." is
-            // neither resolved nor kept.
+            // A trailing "/." is dropped, and a trailing "/.." is resolved as though a separator
+            // followed it.
+            if (dotCount >= 2)
+            {
+                string withSeparator = path + directorySeparator;
+                string resolved = ResolveCurrentAndParentComponents(withSeparator, directorySeparator);
+                return resolved == withSeparator ? path : resolved;
+            }
+
             string fullPath = accumulator.ToString();
 
             return fullPath;
