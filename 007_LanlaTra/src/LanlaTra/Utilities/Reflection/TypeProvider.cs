@@ -121,15 +121,14 @@ namespace LanlaTra.Utilities.Reflection
                     var typeName = assemblyTypes[j].ToString();
                     for (int k = 0; k < typeNames.Length; k++)
                     {
-                        if (typeNames[k] == typeName)
+                        if (typeNames[k] == typeName && result[k] is null)
                         {
                             result[k] = assemblyTypes[j];
                             // TryAdd keeps the first cached type for a name; later matches in
                             // other assemblies never replace it.
                             _cachedTypes.TryAdd(typeName, assemblyTypes[j]);
-                            // Every match counts, so a type present in two assemblies or a name
-                            // requested twice can reach the total while another slot is still
-                            // null.
+                            // Only a slot filled for the first time counts, so the total is
+                            // reached only when every slot holds a type.
                             typesFound++;
 
                             // The search stops at the first time the count is reached, so for a

@@ -174,11 +174,10 @@ namespace LanlaTra.Utilities.Reflection
                     {
                         // Names compare ordinally and case-sensitively against ToString(), e.g.
                         // "System.Collections.Generic.List`1[System.String]" for a closed generic.
-                        if (typeNames[j] == nm)
+                        if (typeNames[j] == nm && buffer[j] == null)
                         {
-                            // If several assemblies hold the same name, a later match overwrites
-                            // the slot and adds to seen again, so duplicates can end the search
-                            // before every slot is filled.
+                            // Only a slot filled for the first time counts, so the search ends
+                            // only when every slot holds a type.
                             buffer[j] = tt[k];
 
                             // go ahead and cache result for next time
