@@ -56,7 +56,7 @@ namespace LanlaTraNetFramework.Product.Assess.DataFlow.Source
 
             // The rule decides whether the Message is the instrumented instance or its first
             // argument.
-            var thisMessage = _messageTarget == MessageTypeLocation.Target
+            var thisMessage = _messageTarget == MessageTypeLocation.This
                 ? context.ThisObject as Message
                 : context.ParamArray[0] as Message;
 
