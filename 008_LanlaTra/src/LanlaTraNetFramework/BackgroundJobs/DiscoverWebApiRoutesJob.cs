@@ -104,7 +104,7 @@ namespace LanlaTraNetFramework.BackgroundJobs
             // RunAndCollect lets the runtime unload the emitted assembly once nothing refers to it
             // any more.
             var assemblyBuilder = AppDomain.CurrentDomain.DefineDynamicAssembly(assemblyName, AssemblyBuilderAccess.RunAndCollect);
-            var moduleBuilder = assemblyBuilder.DefineDynamicModule(assemblyName.Name, $"{assemblyName.Name}.dll");
+            var moduleBuilder = assemblyBuilder.DefineDynamicModule(assemblyName.Name);
 
             Type apiExplorerBaseType = systemWebHttpAsm.GetType("System.Web.Http.Description.ApiExplorer");
             if (apiExplorerBaseType == null)

@@ -232,7 +232,7 @@ namespace LanlaTraNetFramework.Product.Assess.RouteCoverage
 
             // RunAndCollect lets the dynamic assembly be unloaded once no longer referenced.
             var assembly = AppDomain.CurrentDomain.DefineDynamicAssembly(assemblyName, AssemblyBuilderAccess.RunAndCollect);
-            var module = assembly.DefineDynamicModule(assemblyName.Name, assemblyName.Name + ".dll");
+            var module = assembly.DefineDynamicModule(assemblyName.Name);
 
             var baseType = systemWebHttpAsm.GetType("System.Web.Http.Description.ApiExplorer", false);
 
