@@ -21,10 +21,10 @@ namespace LanlaTraNetFramework.Reflection
         public object Instance { get; set; }
 
         /// <summary>
-        /// The factory is always called, even when the getter is unbound, so it receives null in
+        /// When the getter is unbound, the factory is called and receives null in
         /// that case.
         /// </summary>
-        public IReflectedHttpParameterDescriptorAccessor ParameterDescriptor => _factory.Create<ReflectedHttpParameterDescriptorAccessor>(_getParameterDescriptorDelegate?.Invoke());
+        public IReflectedHttpParameterDescriptorAccessor ParameterDescriptor => _getParameterDescriptorDelegate is not null ? _getParameterDescriptorDelegate.Invoke() : _factory.Create<ReflectedHttpParameterDescriptorAccessor>(default(IReflectedHttpParameterDescriptorAccessor));
 
         public ApiParameterDescriptionAccessor(LanlaTra.Utilities.Reflection.IObjectAccessorFactory factory, object instance)
         {
@@ -34,7 +34,7 @@ namespace LanlaTraNetFramework.Reflection
                 && LanlaTra.Utilities.Reflection.Reflect.OnInstance(instance, TypeName) is { CanBind: true } builder)
             {
                 // The bound getter already wraps its value in an accessor, and the property above
-                // passes that result through the factory again.
+                // returns that result as it is.
                 _getParameterDescriptorDelegate = builder
                     .ForProperty(ParameterDescriptorPropertyName, BindingFlags.Instance | BindingFlags.Public)
                     .BuildGetValueDelegate<IReflectedHttpParameterDescriptorAccessor>(o => _factory.Create<ReflectedHttpParameterDescriptorAccessor>(o));
