@@ -112,9 +112,9 @@ namespace LanlaTraNetFramework
 
             Logger.Trace(() => $"Attempting to load assembly '{assemblyName}' for requesting assembly '{args.RequestingAssembly?.FullName ?? "<null>"}'.");
 
-            // The whole requested name is compared, so only a bare simple name matches; a display
-            // name with version or culture counts as not allowlisted.
-            var isTelrarioAssembly = assemblyName.Equals("LanlaTra.AspNet", StringComparison.OrdinalIgnoreCase);
+            // Only the simple name part of the requested name is compared, so a display name with
+            // version or culture still matches the allowlist.
+            var isTelrarioAssembly = assemblyName.Split(',')[0].Trim().Equals("LanlaTra.AspNet", StringComparison.OrdinalIgnoreCase);
             if (!TryBindingInstallDirectory && !isTelrarioAssembly)
             {
                 Logger.Trace(() => $"Skipped assembly '{assemblyName}' as assembly name is not on the allowlist.");

@@ -106,9 +106,9 @@ namespace LanlaTraNetFramework
                 return null;
             }
 
-            // Only this one simple name is handled; full display names with version or key do not
-            // match and go to other resolvers.
-            if (!name.Equals("EvraRel", StringComparison.OrdinalIgnoreCase))
+            // Only this one simple name is handled; a full display name with version or key is
+            // matched by its simple name part.
+            if (!name.Split(',')[0].Trim().Equals("EvraRel", StringComparison.OrdinalIgnoreCase))
             {
                 return null;
             }
