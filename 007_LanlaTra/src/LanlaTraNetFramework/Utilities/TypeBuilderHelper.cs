@@ -71,7 +71,7 @@ namespace LanlaTraNetFramework.Utilities
                 // 'this'.
                 for (int i = 1; i <= parameters.Length; i++)
                 {
-                    constructorILGenerator.Emit(OpCodes.Ldarg, i); //load constructor parameters
+                    constructorILGenerator.Emit(OpCodes.Ldarg, (short)i); //load constructor parameters
                 }
 
                 // Call and not Callvirt, since a base constructor runs on the object being built
@@ -92,19 +92,33 @@ namespace LanlaTraNetFramework.Utilities
                     continue;
                 }
 
-                var constructorArgs = attribute.ConstructorArguments.Select(a => a.Value).ToArray();
+                var constructorArgs = attribute.ConstructorArguments.Select(GetArgumentValue).ToArray();
 
                 // Property and field names are split into separate arrays; the values are filtered
                 // by the same test in the same order, so each value stays matched to its member.
                 var namedProperties = attribute.NamedArguments.Select(a => a.MemberInfo).OfType<PropertyInfo>().ToArray();
-                var propertyValues = attribute.NamedArguments.Where(a => a.MemberInfo is PropertyInfo).Select(a => a.TypedValue.Value).ToArray();
+                var propertyValues = attribute.NamedArguments.Where(a => a.MemberInfo is PropertyInfo).Select(a => GetArgumentValue(a.TypedValue)).ToArray();
 
                 var namedFields = attribute.NamedArguments.Select(a => a.MemberInfo).OfType<FieldInfo>().ToArray();
-                var fieldValues = attribute.NamedArguments.Where(a => a.MemberInfo is FieldInfo).Select(a => a.TypedValue.Value).ToArray();
+                var fieldValues = attribute.NamedArguments.Where(a => a.MemberInfo is FieldInfo).Select(a => GetArgumentValue(a.TypedValue)).ToArray();
 
                 yield return new CustomAttributeBuilder(attribute.Constructor, constructorArgs,
                     namedProperties, propertyValues, namedFields, fieldValues);
             }
+        }
+
+        private static object GetArgumentValue(CustomAttributeTypedArgument argument)
+        {
+            if (argument.Value is IList<CustomAttributeTypedArgument> elements)
+            {
+                Array array = Array.CreateInstance(argument.ArgumentType.GetElementType(), elements.Count);
+                for (int i = 0; i < elements.Count; i++)
+                {
+                    array.SetValue(GetArgumentValue(elements[i]), i);
+                }
+                return array;
+            }
+            return argument.Value;
         }
     }
 }
