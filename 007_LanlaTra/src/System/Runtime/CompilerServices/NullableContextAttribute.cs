@@ -3,14 +3,12 @@ namespace System.Runtime.CompilerServices
     using System.Diagnostics.CodeAnalysis;
 
     [AttributeUsage(AttributeTargets.Class | AttributeTargets.Struct | AttributeTargets.Method | AttributeTargets.Interface | AttributeTargets.Delegate, AllowMultiple = false, Inherited = false)]
-    sealed class NullableContextAttribute : Attribute
+    sealed partial class NullableContextAttribute : Attribute
     {
         /// <summary>
         /// Default nullability for every reference type inside the annotated member or type, unless
         /// a NullableAttribute overrides it.
         /// </summary>
         public readonly byte Flag;
-
-        public NullableContextAttribute(byte flag) => Flag = flag;
     }
 }
