@@ -196,14 +196,14 @@ namespace Telrario.AgentLib
                 throw new AgentLibException("EvaluateInputBatch called before AgentLib Bindings were successfully initialized.");
             }
 
-            // The native call and its retry loop run on a pool thread, but Wait blocks the caller
+            // The native call and its retry loop run on a pool thread, but GetResult blocks the caller
             // until it finishes, so the method stays synchronous. An AgentLibException thrown
-            // inside surfaces here wrapped in an AggregateException.
+            // inside surfaces here unwrapped.
             var task = new System.Threading.Tasks.Task(() => EnqueueInputBatch());
             task.Start();
-            task.Wait();
+            task.GetAwaiter().GetResult();
 
-            // Only valid after Wait returns, which guarantees the task has written both captured
+            // Only valid after GetResult returns, which guarantees the task has written both captured
             // values.
             resultSize = batchResultSize;
             result = batchResult;
@@ -250,11 +250,11 @@ namespace Telrario.AgentLib
                 throw new AgentLibException("EvaluateGroupedBatch called before AgentLib Bindings were successfully initialized.");
             }
 
-            // Runs on a pool thread and is awaited synchronously; errors arrive wrapped in an
-            // AggregateException.
+            // Runs on a pool thread and is awaited synchronously; errors arrive unwrapped as
+            // thrown.
             var task = new System.Threading.Tasks.Task(() => EvaluateGroupedBatch());
             task.Start();
-            task.Wait();
+            task.GetAwaiter().GetResult();
             resultSize = batchResultSize;
             result = batchResult;
             return 0;
