@@ -115,7 +115,7 @@ namespace Telrario.TeamServer.Http
         {
             // Blocks the calling thread on the async send; failures are not rethrown, they arrive
             // as FailedResponse.
-            return SendAsync(request).Result;
+            return Task.Run(() => SendAsync(request)).Result;
         }
 
         public async Task<TeamServerResponse> SendAsync(TeamServerBaseRequest request)

@@ -139,9 +139,10 @@ namespace Telrario.TeamServer.Http
         /// <param name="request"></param>
         public TeamServerResponse Send(TeamServerBaseRequest request)
         {
-            // Blocks the calling thread until the send finishes. Failures surface wrapped in an
+            // Blocks the calling thread until the send finishes; the send runs on a pool thread so
+            // it never needs the blocked thread to continue. Failures surface wrapped in an
             // AggregateException from Task.Result.
-            return SendAsync(request).Result;
+            return Task.Run(() => SendAsync(request)).Result;
         }
 
         /// <summary>
