@@ -125,7 +125,7 @@ namespace Telrario.TeamServer.Requests
             }
             else if (statusCode == HttpStatusCode.OK)
             {
-                ProcessAppActivityWithNewSettings(toReturn, response);
+                await ProcessAppActivityWithNewSettings(toReturn, response).ConfigureAwait(false);
             }
             else if (statusCode == HttpStatusCode.InternalServerError)
             {
@@ -146,7 +146,7 @@ namespace Telrario.TeamServer.Requests
         /// Tries to process the results from the app /activity endpoint and
         /// applies the application settings in the response when they changed.
         /// </summary>
-        private async void ProcessAppActivityWithNewSettings(TeamServerResponse result, TelrarioHttpResponseMessage response)
+        private async Task ProcessAppActivityWithNewSettings(TeamServerResponse result, TelrarioHttpResponseMessage response)
         {
             // Success and both timestamps are set before the body is read, so a body that fails to
             // parse still leaves the send counted as successful.

@@ -92,14 +92,14 @@ namespace Telrario.TeamServer4.Requests
         /// </summary>
         /// <param name="response"></param>
         /// <returns></returns>
-        public override Task<TeamServerResponse> ProcessHttpResponseAsync(TelrarioHttpResponseMessage response)
+        public override async Task<TeamServerResponse> ProcessHttpResponseAsync(TelrarioHttpResponseMessage response)
         {
             // Any status not handled below keeps the default status of the response object.
             var teamServerResponse = new TeamServerResponse(response.StatusCode, response.ReasonPhrase, response.RequestUri);
             switch (response.StatusCode)
             {
                 case HttpStatusCode.OK:
-                    LookForAppUpdates(teamServerResponse, response);
+                    await LookForAppUpdates(teamServerResponse, response).ConfigureAwait(false);
                     break;
                 case HttpStatusCode.NoContent:
                     teamServerResponse.Status = ResponseStatus.Success;
@@ -128,7 +128,7 @@ namespace Telrario.TeamServer4.Requests
                 teamServerResponse.Status = ResponseStatus.AuthenticationError;
             }
 
-            return Task.FromResult(teamServerResponse);
+            return teamServerResponse;
         }
 
         /// <summary>
@@ -136,11 +136,10 @@ namespace Telrario.TeamServer4.Requests
         /// </summary>
         /// <param name="teamServerResponse"></param>
         /// <param name="httpResponse"></param>
-        private async void LookForAppUpdates(TeamServerResponse teamServerResponse, TelrarioHttpResponseMessage httpResponse)
+        private async Task LookForAppUpdates(TeamServerResponse teamServerResponse, TelrarioHttpResponseMessage httpResponse)
         {
-            // Status and both timestamps are set before the first await. They are therefore
-            // already in place when the caller's switch returns, while the body read and settings
-            // comparison finish afterwards.
+            // Status and both timestamps are set before the first await; the caller awaits the
+            // body read and settings comparison before it returns.
             teamServerResponse.Status = ResponseStatus.Success;
 
             // Keep track of the last time an app update was sent

@@ -64,7 +64,7 @@ namespace Telrario.TeamServer4.Requests
             return ProcessHttpResponseAsync(response).GetAwaiter().GetResult();
         }
 
-        public override Task<TeamServerResponse> ProcessHttpResponseAsync(TelrarioHttpResponseMessage response)
+        public override async Task<TeamServerResponse> ProcessHttpResponseAsync(TelrarioHttpResponseMessage response)
         {
             var result = new TeamServerResponse(response.StatusCode, response.ReasonPhrase, response.RequestUri);
 
@@ -78,7 +78,7 @@ namespace Telrario.TeamServer4.Requests
                     break;
                 case HttpStatusCode.OK:
                     //check for updates in the settings
-                    ProcessAppActivityWithNewSettings(result, response);
+                    await ProcessAppActivityWithNewSettings(result, response).ConfigureAwait(false);
                     break;
                 // Both codes mark the application archived; nothing in this class clears that
                 // status again.
@@ -98,14 +98,14 @@ namespace Telrario.TeamServer4.Requests
             {
                 result.Status = ResponseStatus.AuthenticationError;
             }
-            return Task.FromResult(result);
+            return result;
         }
 
         /// <summary>
-        /// Runs as fire-and-forget: the caller's result is returned before the body is read, so
-        /// ResponseBody and the settings may be set later.
+        /// Awaited by the caller, so ResponseBody and the settings are set before the result is
+        /// returned.
         /// </summary>
-        private async void ProcessAppActivityWithNewSettings(TeamServerResponse result, TelrarioHttpResponseMessage response)
+        private async Task ProcessAppActivityWithNewSettings(TeamServerResponse result, TelrarioHttpResponseMessage response)
         {
             // Status and timestamps are set before the first await, so they are already in place
             // when the caller gets the result.
