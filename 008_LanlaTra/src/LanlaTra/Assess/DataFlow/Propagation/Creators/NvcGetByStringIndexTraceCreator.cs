@@ -82,7 +82,7 @@ namespace LanlaTra.Assess.DataFlow.Propagation.Creators
 			{
 				case InputOriginSourceType.HEADER:
 					{
-						if (keyName != "Referer")
+						if (!string.Equals(keyName, "Referer", StringComparison.OrdinalIgnoreCase))
 						{
 							// for now, if we are not referrer, we must be trusted, and remove the CROSS_SITE tag if present
 							trace.TopEvent.TagRanges.TagRangeList.RemoveAll(tr => tr.Tag == "CROSS_SITE");
@@ -121,7 +121,7 @@ namespace LanlaTra.Assess.DataFlow.Propagation.Creators
 
 			AddInputSourcesToContext(nvcGetEvent, keyName);
 
-			// Case-insensitive here, unlike the exact "Referer" match on a header collection's own
+			// Case-insensitive here, like the "Referer" match on a header collection's own
 			// key in Create.
 			if (!string.Equals(keyName, "Referer", StringComparison.OrdinalIgnoreCase))
 			{
