@@ -15,7 +15,7 @@ namespace LanlaTra.Assess.DataFlow.TagCommands
         private readonly IObjectAccessorFactory _accessorFactory = new ObjectAccessorFactory();
 
         /// <summary>
-        /// Tags the indexed element with the source's tags from offset 0 through the resolved
+        /// Tags the indexed element with the source's tags at the resolved
         /// index.
         /// </summary>
         public Model.Trace.TagRanges Execute(ref Sensors.DataFlow.DataFlowContext context, TrackingContext tracking)
@@ -54,9 +54,15 @@ namespace LanlaTra.Assess.DataFlow.TagCommands
                         if (index >= 0 && index < dataLength)
                         {
                             result = new Model.Trace.TagRanges();
-                            // The end bound is exclusive. For example, index 4 keeps tags over
-                            // positions 0 to 4.
-                            result.Subset(trace.TopEvent.TagRanges, 0, index + 1);
+                            // Only ranges covering the indexed position tag the element. For
+                            // example, index 4 keeps the tags over position 4 only.
+                            foreach (var tagRange in trace.TopEvent.TagRanges.TagRangeList)
+                            {
+                                if (tagRange.Start <= index && index <= tagRange.Stop)
+                                {
+                                    result.AddTagRange(0, 0, tagRange.Tag);
+                                }
+                            }
                         }
                     }
                 }

@@ -67,9 +67,15 @@ namespace LanlaTra.Product.Assess.Dataflow.TagCommands
 
             // The index is within the index of the source string, subset the trace query tags.
             var tr = new TagRanges();
-            // The length is index + 1 so the subset covers positions 0 through index inclusive; an
-            // index of 4 keeps tags on the first five characters.
-            tr.Subset(trace.TopEvent.TagRanges, 0, index + 1);
+            // Only ranges covering the element at index tag it; an index of 4 keeps the tags on
+            // position 4.
+            foreach (var tagRange in trace.TopEvent.TagRanges.TagRangeList)
+            {
+                if (tagRange.Start <= index && index <= tagRange.Stop)
+                {
+                    tr.AddTagRange(0, 0, tagRange.Tag);
+                }
+            }
             return tr;
         }
 
