@@ -45,7 +45,7 @@ namespace LanlaTra.Assess.DataFlow.TagCommands
                 if (context.Metadata is string oldValueString)
                 {
                     TagRanges returnRange = new TagRanges();
-                    returnRange.ReplaceChar(strBld.TopEvent.TagRanges,context.ThisObject.ToString(), oldValueString );
+                    returnRange.ReplaceChar(strBld.TopEvent.TagRanges, oldValueString, context.ThisObject.ToString());
                     return returnRange;
                 }
             }

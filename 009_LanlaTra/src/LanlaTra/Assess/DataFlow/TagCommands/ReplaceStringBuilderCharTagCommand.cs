@@ -32,9 +32,9 @@ namespace LanlaTra.Assess.DataFlow.TagCommands
 
             TagRanges newTagRanges = new TagRanges();
 
-            // The new text is passed before the old one here, the reverse of the order used for
+            // The old text is passed before the new one, the same order as for
             // string.Replace(char, char).
-            newTagRanges.ReplaceChar(oldTagRanges, stringBuilderNew, stringBuilderOld);
+            newTagRanges.ReplaceChar(oldTagRanges, stringBuilderOld, stringBuilderNew);
 
             return newTagRanges;
         }
