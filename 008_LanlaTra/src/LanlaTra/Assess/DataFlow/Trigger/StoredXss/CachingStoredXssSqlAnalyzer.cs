@@ -43,6 +43,7 @@ public class CachingStoredXssSqlAnalyzer : IStoredXssSqlAnalyzer
     public StoredXssSqlAnalysisOutcome Walk(string? input, Type type)
     {
         var key = new CacheKey(input, type);
+        Stopwatch? stopwatch = null;
 
         if (_cache.TryGet(key, out var outcome))
         {
@@ -53,7 +54,7 @@ public class CachingStoredXssSqlAnalyzer : IStoredXssSqlAnalyzer
         }
         else
         {
-            var stopwatch = Stopwatch.StartNew();
+            stopwatch = Stopwatch.StartNew();
             outcome = _analyzer.Walk(input, type);
             stopwatch.Stop();
 
@@ -71,7 +72,7 @@ public class CachingStoredXssSqlAnalyzer : IStoredXssSqlAnalyzer
             $"(Hit rate: {GetCacheHitRate()}, Outcome: {outcome.GetType().Name}).";
 
         string GenerateCacheMissMessage() =>
-            $"Input of length {input?.Length ?? -1} missed cache after {stopwatch.ElapsedMilliseconds}ms " +
+            $"Input of length {input?.Length ?? -1} missed cache after {stopwatch?.ElapsedMilliseconds}ms " +
             $"(Hit rate: {GetCacheHitRate()}, Outcome: {outcome.GetType().Name}).";
     }
 
