@@ -86,7 +86,10 @@ namespace LanlaTra.Owin.RouteCoverage
 
                 var httpConfig = buildContext.GetHttpConfiguration();
                 var routes = _owinRouteAnalyzer.GetRoutePatterns(httpConfig);
-                _routePatterns.AddRange(routes);
+                if (routes != null)
+                {
+                    _routePatterns.AddRange(routes);
+                }
 
                 Logging.LogDebug(() =>
                     $"Coverage found a total of {_routePatterns.Count} url patterns.");
