@@ -119,7 +119,11 @@ public static partial class StringBuilderTagHelper
                 stringOffset = 0;
                 if (searchOffset >= 0)
                 {
-                    // A partial match failed, so compare the current char again
+                    // A partial match failed, so resume comparing from the char after its start
+                    var restartIndex = searchOffset + 1;
+                    count += chunkOffset + chunk.ChunkOffset - restartIndex;
+                    chunk = chunkCache.ContainsKey(restartIndex) ? chunkCache[restartIndex] : FindChunkForIndex(chunkCache, restartIndex);
+                    chunkOffset = restartIndex - chunk.ChunkOffset;
                     searchOffset = -1;
                     continue;
                 }
