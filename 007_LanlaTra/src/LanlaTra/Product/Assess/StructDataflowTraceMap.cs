@@ -69,8 +69,11 @@ namespace LanlaTra.Product.Assess
             {
                 var backingArrayPointer = GCHandle.ToIntPtr(handle);
                 // TryAdd keeps the first registration for a pin id; a later call for the same id
-                // adds nothing and leaves its new handle allocated.
-                _spanRootBackingArrayMap.TryAdd(intPinKey, (backingArrayPointer, startIndex, length));
+                // adds nothing and frees its new handle.
+                if (!_spanRootBackingArrayMap.TryAdd(intPinKey, (backingArrayPointer, startIndex, length)))
+                {
+                    handle.Free();
+                }
             }
         }
 

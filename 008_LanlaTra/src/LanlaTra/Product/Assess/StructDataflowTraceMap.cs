@@ -60,7 +60,10 @@ public partial class StructDataflowTraceMap : ITraceMap
         if (GCHandle.Alloc(backingArray, GCHandleType.Weak) is { IsAllocated: true } weakHandle)
         {
             var pointer = GCHandle.ToIntPtr(weakHandle);
-            _ = _spanRootBackingArrayMap.TryAdd(intPinKey, new(pointer, startIndex, length));
+            if (!_spanRootBackingArrayMap.TryAdd(intPinKey, new(pointer, startIndex, length)))
+            {
+                weakHandle.Free();
+            }
         }
     }
 

@@ -54,8 +54,11 @@ namespace LanlaTra.Product.Assess
             }
             var arrayPtr = GCHandle.ToIntPtr(arrayHandle);
             // If the key is already present, TryAdd keeps the first entry and the new handle is
-            // never stored, so it is never freed.
-            _spanRootBackingArrayMap.TryAdd(intPinKey, (arrayPtr, startIndex, length));
+            // freed here, as it is never stored.
+            if (!_spanRootBackingArrayMap.TryAdd(intPinKey, (arrayPtr, startIndex, length)))
+            {
+                arrayHandle.Free();
+            }
         }
 
         public void ClearResources()
