@@ -65,7 +65,7 @@ namespace LanlaTra.Product.Inventory.Database.Parsers
                     var postCommaIndex = sqlPortSpecifierIndex + 1;
 
                     // check for named instance (and port concurrently!): ex: Data Source=myServerAddress,1433\myInstanceName
-                    var sqlPortAndInstanceSpecifierIndex = host.IndexOf('\\');
+                    var sqlPortAndInstanceSpecifierIndex = host.IndexOf('\\', postCommaIndex);
                     // No backslash means the port runs to the end of the host string, e.g.
                     // "myServer,1433" gives port "1433".
                     if (sqlPortAndInstanceSpecifierIndex == -1)
@@ -73,8 +73,8 @@ namespace LanlaTra.Product.Inventory.Database.Parsers
                         sqlPortAndInstanceSpecifierIndex = host.Length;
                     }
 
-                    // Guards against a backslash before the comma or right after it, which would
-                    // give a negative or empty port length.
+                    // Guards against a backslash right after the comma, which would give an empty
+                    // port length. A backslash before the comma does not end the port.
                     if (sqlPortAndInstanceSpecifierIndex > postCommaIndex)
                     {
                         // For "myServer,1433\inst" the comma is at 8 and the backslash at 13, so
@@ -84,8 +84,9 @@ namespace LanlaTra.Product.Inventory.Database.Parsers
                     }
 
                     // The host is cut at the comma even when no port was taken, so the instance
-                    // name after the comma is dropped too.
-                    host = host.Substring(0, sqlPortSpecifierIndex);
+                    // name after the comma is dropped too, and so is one before the comma.
+                    var instanceIndex = host.IndexOf('\\');
+                    host = host.Substring(0, instanceIndex > 0 && instanceIndex < sqlPortSpecifierIndex ? instanceIndex : sqlPortSpecifierIndex);
                 }
             }
 

@@ -62,8 +62,8 @@ namespace LanlaTra.Product.Inventory.Database.Parsers
                 {
                     startOfSqlInstance = lastIndexOfPortDeliniator + 1;
                     // For "db1,1433\SQLEXPRESS", the comma is at 3 and the backslash at 8, so the
-                    // port is "1433". If the backslash comes before the comma, no port is taken.
-                    var instanceMarkerIndex2 = host.IndexOf('\\');
+                    // port is "1433". A backslash before the comma does not end the port.
+                    var instanceMarkerIndex2 = host.IndexOf('\\', startOfSqlInstance);
                     if (instanceMarkerIndex2 == -1)
                     {
                         instanceMarkerIndex2 = host.Length;
@@ -74,8 +74,9 @@ namespace LanlaTra.Product.Inventory.Database.Parsers
                         port = host.Substring(startOfSqlInstance, portLength);
                     }
                     // Everything from the comma onward is dropped from the host, including any
-                    // instance name after the port.
-                    host = host.Substring(0, lastIndexOfPortDeliniator);
+                    // instance name after the port, and so is an instance name before the comma.
+                    var instanceStart = host.IndexOf('\\');
+                    host = host.Substring(0, instanceStart > 0 && instanceStart < lastIndexOfPortDeliniator ? instanceStart : lastIndexOfPortDeliniator);
                 }
             }
 

@@ -43,26 +43,27 @@ namespace LanlaTra.Product.Inventory.Database.Parsers
             if (string.IsNullOrEmpty(port))
             {
                 // The SQL Server host form is "server,port\instance". For example, "db1,1433\inst"
-                // gives port "1433" and host "db1". The instance part is dropped along with the
-                // port.
+                // gives port "1433" and host "db1", and so does "db1\inst,1433". The instance part
+                // is dropped along with the port.
                 var portSeparator = host.IndexOf(',');
                 if (portSeparator > 0)
                 {
                     var start = portSeparator + 1;
-                    var length = host.IndexOf('\\');
+                    var length = host.IndexOf('\\', start);
                     if (length == -1)
                     {
                         length = host.Length;
                     }
 
-                    // A '\' before the comma makes the length no greater than start, so no port is
-                    // taken and the host is still cut at the comma.
+                    // A '\' before the comma does not end the port; the host is cut there
+                    // instead of at the comma.
                     if (length > start)
                     {
                         var number = length - start;
                         port = host.Substring(start, number);
                     }
-                    host = host.Substring(0, portSeparator);
+                    var instance = host.IndexOf('\\');
+                    host = host.Substring(0, instance > 0 && instance < portSeparator ? instance : portSeparator);
                 }
             }
 
