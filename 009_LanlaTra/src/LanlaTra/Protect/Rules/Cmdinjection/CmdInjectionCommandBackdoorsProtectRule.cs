@@ -222,10 +222,13 @@ namespace LanlaTra.Protect.Rules.Cmdinjection
                 // is recorded per command at most.
                 foreach (var input in GetUserInput(requestContext))
                 {
-                    // An input that is all whitespace strips to empty, and an empty string is a
-                    // prefix of every command; the length filters only drop values of two
-                    // characters or fewer before stripping.
+                    // An input that is all whitespace strips to empty and is skipped; the length
+                    // filters only drop values of two characters or fewer before stripping.
                     var trimmed = StripWhiteSpace(input.Value);
+                    if (string.IsNullOrEmpty(trimmed))
+                    {
+                        continue;
+                    }
                     // Both sides are whitespace-stripped, so input "rm -rf" matches a command "rm
                     // -rf /tmp" (both compare as "rm-rf..."). The suffix test applies only to
                     // shell calls, where the tail is the script handed to the shell.

@@ -124,6 +124,10 @@ namespace LanlaTra.Product.Protect.Rules.Cmdinjection {
 			foreach (var origInput in EnumerateBackdoorSources(requestData))
             {
 				var normalizedInput = NormalizeCommand(origInput.Value);
+				if (string.IsNullOrEmpty(normalizedInput))
+				{
+					continue;
+				}
                 // Whitespace is stripped from both sides before comparing, so input "cat /etc/x"
                 // matches the command "cat  /etc/x". A command that starts with the input counts
                 // as a match, even when arguments follow it.

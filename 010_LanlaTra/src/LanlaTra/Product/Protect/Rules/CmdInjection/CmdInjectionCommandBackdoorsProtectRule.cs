@@ -157,6 +157,10 @@ namespace LanlaTra.Product.Protect.Rules.CmdInjection
 			foreach (var inputSource in EnumerateBackdoorSources(protectInfo))
 			{
 				var normalizedValue = NormalizeCommand(inputSource.Value);
+				if (string.IsNullOrEmpty(normalizedValue))
+				{
+					continue;
+				}
 				// Input values are whitespace-stripped like the command, so "ls -la" in a
 				// parameter matches "ls  -la" run as "ls-la". Comparison ignores case, so "LS"
 				// matches "ls".
