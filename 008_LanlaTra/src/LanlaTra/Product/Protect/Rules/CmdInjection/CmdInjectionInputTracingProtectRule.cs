@@ -247,9 +247,9 @@ namespace LanlaTra.Product.Protect.Rules.Cmdinjection
                 }
 
                 // Worked example, assuming token starts 0, 3 and 10 and a 6-character input found
-                // at index 3: previousTokenIndex is 3 and 10 >= 3 + 6, so there is no crossing. If
+                // at index 3: the match ends at 3 + 6 and 10 >= 9, so there is no crossing. If
                 // a token also started at 6, then 6 < 9 and the input is reported.
-                if (workingTokenIndex >= previousTokenIndex + inputValue.Length)
+                if (workingTokenIndex >= index + inputValue.Length)
                 {
                     return false;
                 }
