@@ -153,6 +153,11 @@ namespace LanlaTra.Product.Protect.Rules.Deserialization
 
         public void OnCommandExecuted(string fileName, string arguments, IReadOnlyList<ProtectionRuleSampleStackTraceElement> stack)
         {
+            if (Mode == ProtectionMode.OFF)
+            {
+                return;
+            }
+
             IThreadData threadData = _threadDataContainer.ThreadData;
             if (_ruleExclusionManager.IsExcluded(Id, threadData.Request, threadData.RequestActivity, stack))
             {
