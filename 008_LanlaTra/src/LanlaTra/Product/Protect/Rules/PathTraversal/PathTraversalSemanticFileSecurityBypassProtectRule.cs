@@ -320,8 +320,8 @@ namespace LanlaTra.Product.Protect.Rules.PathTraversal
                 Timestamp = new ProtectRuleSampleTimestamp(DateTime.UtcNow)
             };
 
-            // When not blocking, the attack is recorded as PROBED rather than BLOCKED.
-            RuleAttackResult result = shouldBlock ? RuleAttackResult.BLOCKED : RuleAttackResult.PROBED;
+            // When not blocking, the attack is recorded as EXPLOITED rather than BLOCKED.
+            RuleAttackResult result = shouldBlock ? RuleAttackResult.BLOCKED : RuleAttackResult.EXPLOITED;
             _sampleRecorder.RecordSample(protectInfo, this.Id, sample, result, valid: true);
         }
     }
