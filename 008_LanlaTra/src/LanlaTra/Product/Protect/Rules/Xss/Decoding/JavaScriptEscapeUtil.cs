@@ -173,6 +173,10 @@ namespace LanlaTra.Product.Protect.Rules.Xss.Decoding
                         {
                             state = JSEscapeParseState.UnicodeSevenFound;
                         }
+                        else
+                        {
+                            state = JSEscapeParseState.None;
+                        }
 
                         break;
 
