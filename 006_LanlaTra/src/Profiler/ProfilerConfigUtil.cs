@@ -42,7 +42,7 @@ namespace LanlaTra.Profiler
             }
 
             var xElements = profilerConfig.Settings.Select(setting =>
-                new XElement("setting", new XAttribute("name", setting.Name), new XAttribute("value", setting.Value)));
+                new XElement("setting", new XAttribute("name", setting.Name), setting.Value == null ? null : new XAttribute("value", setting.Value)));
                 
             var xDocument = new XDocument(
                 new XElement("config",

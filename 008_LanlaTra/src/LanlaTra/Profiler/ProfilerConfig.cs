@@ -52,7 +52,7 @@ namespace LanlaTra.Profiler
 						from setting in xmlDocument.Settings
 						select new XElement("setting",
 							new XAttribute("name", setting.Name),
-							new XAttribute("value", setting.Value)
+							setting.Value == null ? null : new XAttribute("value", setting.Value)
 						)
 					)
 				)
