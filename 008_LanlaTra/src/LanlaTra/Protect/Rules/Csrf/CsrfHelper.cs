@@ -369,7 +369,8 @@ namespace LanlaTra.Protect.Rules.Csrf
 				{
 					origin = TrimOrigin(origin);
 					Uri refererUri = new Uri(referer);
-					isSame = refererUri.Host == origin;
+					string host = TrimOrigin(request.GetHeaderValue("Host"));
+					isSame = refererUri.Host == origin && string.Equals(origin, host, StringComparison.OrdinalIgnoreCase);
 				}
 				catch (Exception e)
 				{
