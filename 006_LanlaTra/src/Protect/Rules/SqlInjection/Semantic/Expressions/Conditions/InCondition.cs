@@ -50,8 +50,7 @@ namespace LanlaTra.Protect.Rules.SqlInjection.Semantic.Expressions.Conditions
                     {
                         // Numbers compare as decimals, so 1 and 1.0 count as equal.
                         case NumberConstantSqlExpression lNumExpr when rightParameters.TryGetReduced(i, out NumberConstantSqlExpression rNumExpr):
-                            // A match sets true but a later unmatched entry can reset it to null,
-                            // so only a match after the last unknown survives.
+                            // A match sets true and stays true whatever entries follow.
                             resultCondition = lNumExpr.CoerceToDecimal() == rNumExpr.CoerceToDecimal() ? true : resultCondition;
                             continue;
                         case StringConstantSqlExpression lStrExpr when rightParameters.TryGetReduced(i, out StringConstantSqlExpression rStrExpr):
@@ -59,8 +58,8 @@ namespace LanlaTra.Protect.Rules.SqlInjection.Semantic.Expressions.Conditions
                                 ? true : resultCondition;
                             continue;
                         default:
-                            // partial reduction - the value of the condition now depends on the "unknown" parameter
-                            resultCondition = null;
+                            // an "unknown" parameter, combined as OR: a match already found stays true
+                            resultCondition = resultCondition | (bool?) null;
                             break;
                     }
                 }

@@ -45,10 +45,10 @@ namespace LanlaTra.Protect.Rules.SqlInjection.Semantic.Expressions.Conditions
                         var rightParameters = GetRightParameters(rightExpr);
                         for (int i = 0; i < rightParameters.Count; i++)
                         {
-                            // An item that is not a number constant sets the state back to null.
-                            // Only a later match brings true back.
+                            // An item that is not a number constant is unknown, combined as OR.
+                            // A match already found stays true.
                             if (!rightParameters.TryGetReduced<NumberConstantSqlExpression>(i, out NumberConstantSqlExpression rightNumExpr))
-                                anyMatch = null;
+                                anyMatch = anyMatch | (bool?)null;
                             else
                             {
                                 // Values are compared as decimals, so 1 and 1.0 match.
@@ -63,7 +63,7 @@ namespace LanlaTra.Protect.Rules.SqlInjection.Semantic.Expressions.Conditions
                         for (int i = 0; i < rightParameters.Count; i++)
                         {
                             if (!rightParameters.TryGetReduced<StringConstantSqlExpression>(i, out StringConstantSqlExpression rightStrExpr))
-                                anyMatch = null;
+                                anyMatch = anyMatch | (bool?)null;
                             else
                             {
                                 // Strings match ordinally and ignore case, so 'abc' matches 'ABC'.

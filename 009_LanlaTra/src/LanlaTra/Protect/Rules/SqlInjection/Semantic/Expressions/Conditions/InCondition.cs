@@ -49,8 +49,7 @@ namespace LanlaTra.Protect.Rules.SqlInjection.Semantic.Expressions.Conditions
                 if (parameters.TryGetReduced(0, out SqlExpression left))
                 {
                     // Stays null unless some list item equals the left constant. Every branch
-                    // either sets it to true, leaves it, or resets it to null, so it is never
-                    // false.
+                    // either sets it to true or leaves it, so it is never false.
                     bool? result = null;
 
                     if (parameters.TryGetReduced(1, out SqlExpression right))
@@ -78,10 +77,10 @@ namespace LanlaTra.Protect.Rules.SqlInjection.Semantic.Expressions.Conditions
                                         ? true
                                         : result;
                                     break;
-                                // Any pairing other than number-number or string-string makes the
-                                // outcome undecidable at that point.
+                                // Any pairing other than number-number or string-string is unknown,
+                                // combined as OR, so a match already found stays true.
                                 default:
-                                    result = null;
+                                    result = result | (bool?)null;
                                     break;
                             }
                         }

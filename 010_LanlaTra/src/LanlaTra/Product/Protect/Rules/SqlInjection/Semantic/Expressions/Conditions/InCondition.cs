@@ -63,9 +63,9 @@ namespace LanlaTra.Product.Protect.Rules.SqlInjection.Semantic.Expressions.Condi
                             // IN ('ABC') reduces to true.
                             found = string.Equals(leftString.Value, rightString.Value, StringComparison.OrdinalIgnoreCase) ? true : found;
                         } else {
-                            // An item that cannot be compared resets found to unknown, even after
-                            // an earlier match. A later match can set it back to true.
-                            found = default(bool?);
+                            // An item that cannot be compared is unknown, combined as OR. A
+                            // match already found stays true.
+                            found = found | default(bool?);
                         }
                     }
 
