@@ -78,19 +78,18 @@ namespace LanlaTra.Protect.Rules.SqlInjection.Semantic.Expressions.Functions.Dat
                     numberOfDatePartDiff = (long)onlyDatesDiff.TotalDays;
                     break;
                 case DateFunctionsDatePart.Week:
-                    // Week boundaries follow the current culture's first day of week, and fall
-                    // back to Sunday when no culture info is available.
-                    var currentCultureFirstDayOfWeek = DateTimeFormatInfo.CurrentInfo?.FirstDayOfWeek ?? DayOfWeek.Sunday;
+                    // Week boundaries always start on Sunday, whatever the current culture.
+                    var firstDayOfWeek = DayOfWeek.Sunday;
                     DateTimeOffset adjustedStartDate = startDate;
                     DateTimeOffset adjustedEndDate = endDate;
 
                     // Adjust inputs to compute differences in first day of week bounds
-                    while (adjustedStartDate.DayOfWeek != currentCultureFirstDayOfWeek)
+                    while (adjustedStartDate.DayOfWeek != firstDayOfWeek)
                     {
                         adjustedStartDate = adjustedStartDate.AddDays(-1);
                     }
 
-                    while (adjustedEndDate.DayOfWeek != currentCultureFirstDayOfWeek)
+                    while (adjustedEndDate.DayOfWeek != firstDayOfWeek)
                     {
                         adjustedEndDate = adjustedEndDate.AddDays(-1);
                     }

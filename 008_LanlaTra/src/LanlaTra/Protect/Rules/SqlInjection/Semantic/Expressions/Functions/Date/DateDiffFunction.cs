@@ -82,10 +82,8 @@ namespace LanlaTra.Protect.Rules.SqlInjection.Semantic.Expressions.Functions.Dat
                     var eDate = startDate;
                     var sDate = endDate;
 
-                    // The week start follows the current culture, falling back to Sunday if no
-                    // culture info is available.
-                    var firstDayOfWeek = DateTimeFormatInfo.CurrentInfo?.FirstDayOfWeek;
-                    var firstDay = firstDayOfWeek.GetValueOrDefault(DayOfWeek.Sunday);
+                    // The week always starts on Sunday, whatever the current culture.
+                    var firstDay = DayOfWeek.Sunday;
 
                     // Both dates are moved back to the first day of their week, so the day count
                     // is an exact multiple of 7.

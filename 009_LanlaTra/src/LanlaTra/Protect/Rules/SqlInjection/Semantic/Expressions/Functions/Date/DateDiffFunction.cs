@@ -108,9 +108,8 @@ namespace LanlaTra.Protect.Rules.SqlInjection.Semantic.Expressions.Functions.Dat
                     DateTimeOffset startDateA = start;
                     DateTimeOffset endDateB = end;
 
-                    // The first day of the week comes from the current culture, falling back to
-                    // Sunday.
-                    DayOfWeek weekStart = System.Globalization.DateTimeFormatInfo.CurrentInfo?.FirstDayOfWeek ?? DayOfWeek.Sunday;
+                    // The week always starts on Sunday, whatever the current culture.
+                    DayOfWeek weekStart = DayOfWeek.Sunday;
                     // Both dates move back to the start of their week, so the day difference is a
                     // multiple of 7 and divides exactly.
                     while (endDateB.DayOfWeek != weekStart)

@@ -99,10 +99,8 @@ namespace LanlaTra.Product.Protect.Rules.SqlInjection.Semantic.Expressions.Funct
                     var startWeekDate = startDate;
                     var endWeekDate = endDate;
 
-                    // The week start comes from the current culture, not from the query, so the
-                    // result depends on host settings. Sunday is used only when no culture info is
-                    // available.
-                    var firstDayOfWeek = System.Globalization.DateTimeFormatInfo.CurrentInfo?.FirstDayOfWeek ?? DayOfWeek.Sunday;
+                    // The week always starts on Sunday, whatever the current culture.
+                    var firstDayOfWeek = DayOfWeek.Sunday;
 
                     // Each date is moved back to its week's first day, so the day difference is an
                     // exact multiple of 7.
