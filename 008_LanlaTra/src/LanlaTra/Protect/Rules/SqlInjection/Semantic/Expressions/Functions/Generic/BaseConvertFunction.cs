@@ -225,6 +225,7 @@ namespace LanlaTra.Protect.Rules.SqlInjection.Semantic.Expressions.Functions.Gen
                 result = new IntegerConstantSqlExpression {Value = longValue};
             }
             else if (TSqlDataTypes.IsNumeric(dataType) && decimal.TryParse(stringInputExpression.Value, 
+                         System.Globalization.NumberStyles.Number, System.Globalization.CultureInfo.InvariantCulture,
                          out var decimalValue))
             {
                 result = new FloatingConstantSqlExpression {Value = decimalValue};

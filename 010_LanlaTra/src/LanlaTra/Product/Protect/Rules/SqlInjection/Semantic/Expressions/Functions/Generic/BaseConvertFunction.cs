@@ -215,7 +215,8 @@ namespace LanlaTra.Product.Protect.Rules.SqlInjection.Semantic.Expressions.Funct
                 };
             }
             else if (TSqlDataTypes.IsNumeric(dataType)
-                     && decimal.TryParse(stringInputExpression.Value, out decimal parsedFloat))
+                     && decimal.TryParse(stringInputExpression.Value, System.Globalization.NumberStyles.Number,
+                         System.Globalization.CultureInfo.InvariantCulture, out decimal parsedFloat))
             {
                 reducedExpression = new FloatingConstantSqlExpression
                 {
