@@ -21,15 +21,20 @@ namespace LanlaTra.Protect.Rules.SqlInjection.Semantic.Expressions.Functions.Gen
             {
                 if (evaluationParameter is NullConstantSqlExpression)
                 {
-                    // When the first argument is NULL and the replacement is not a constant, the
-                    // call still folds, to the integer 1.
+                    // When the first argument is NULL and there is no replacement, the call
+                    // folds to the integer 1.
                     if (parameters.TryGetReduced(1, out ConstantSqlExpression replacementParameter))
                     {
                         return replacementParameter.CloneWithoutContext();
                     }
 
-                    return new IntegerConstantSqlExpression
-                                {Value = 1};
+                    if (parameters.Count == 1)
+                    {
+                        return new IntegerConstantSqlExpression
+                                    {Value = 1};
+                    }
+
+                    return base.Reduce(parameters);
                 }
 
                 // A non-null first argument is returned as is, without looking at the replacement.

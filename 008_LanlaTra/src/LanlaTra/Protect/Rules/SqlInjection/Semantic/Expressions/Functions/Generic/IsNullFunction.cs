@@ -28,9 +28,9 @@ namespace LanlaTra.Protect.Rules.SqlInjection.Semantic.Expressions.Functions.Gen
                         {
                             return second.CloneWithoutContext();
                         }
-                        else
+                        else if (parameters.Count == 1)
                         {
-                            // With a NULL first argument and no constant second argument, the
+                            // With a NULL first argument and no second argument, the
                             // result is the integer 1.
                             return new IntegerConstantSqlExpression {Value = 1};
                         }

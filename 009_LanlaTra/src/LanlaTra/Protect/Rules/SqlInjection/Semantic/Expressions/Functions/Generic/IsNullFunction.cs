@@ -38,9 +38,14 @@ namespace LanlaTra.Protect.Rules.SqlInjection.Semantic.Expressions.Functions.Gen
                             return valueArg.CloneWithoutContext();
                         }
 
-                        // With a null first argument and no constant second argument the result is
-                        // the integer 1.
-                        return new IntegerConstantSqlExpression() { Value = 1 };
+                        // With a null first argument and no second argument the result is the
+                        // integer 1.
+                        if (parameters.Count == 1)
+                        {
+                            return new IntegerConstantSqlExpression() { Value = 1 };
+                        }
+
+                        return base.Reduce(parameters);
                     }
 
                     // A non-null first argument is returned as is, whatever the second argument

@@ -31,9 +31,11 @@ namespace LanlaTra.Product.Protect.Rules.SqlInjection.Semantic.Expressions.Funct
                     return secondValue.CloneWithoutContext();
                 }
 
-                // Reached when the first argument is NULL and the second did not reduce to a
-                // constant.
-                return new IntegerConstantSqlExpression { Value = 1 };
+                // Reached when the first argument is NULL and there is no second argument.
+                if (parameters.Count == 1)
+                {
+                    return new IntegerConstantSqlExpression { Value = 1 };
+                }
             }
 
             return base.Reduce(parameters);
