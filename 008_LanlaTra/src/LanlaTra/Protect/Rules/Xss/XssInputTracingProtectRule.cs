@@ -321,8 +321,8 @@ namespace LanlaTra.Protect.Rules.Xss
                 Timestamp = new ProtectRuleSampleTimestamp(userInput.Time)
             };
 
-            // Blocked samples are recorded as EVADED and the rest as ATTACKED.
-            var attackResult = shouldBlock ? RuleAttackResult.EVADED : RuleAttackResult.ATTACKED;
+            // Blocked samples are recorded as BLOCKED and the rest as ATTACKED.
+            var attackResult = shouldBlock ? RuleAttackResult.BLOCKED : RuleAttackResult.ATTACKED;
             _sampleRecorder.RecordSample(data, Id, sample, attackResult, true);
         }
     }
