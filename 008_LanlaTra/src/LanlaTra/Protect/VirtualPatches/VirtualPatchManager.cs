@@ -248,9 +248,9 @@ namespace LanlaTra.Protect.VirtualPatches
         {
             if (conditionHit)
             {
-                progress.RemoveCondition(condition);
+                progress.SatisfyCondition(condition);
 
-                if (!progress.HasMoreConditions)
+                if (!progress.HasUnsatisfiedConditions)
                 {
                     Logging.LogDebug(() =>
                     {
