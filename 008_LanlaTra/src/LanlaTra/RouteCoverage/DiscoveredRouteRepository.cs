@@ -125,9 +125,8 @@ namespace LanlaTra.RouteCoverage
         {
             lock (_routeListLock)
             { 
-                // The Where is lazy, so the lock is released before enumeration. The list is
-                // actually read later, outside the lock.
-                return this.Routes.Where(r => r.Signature == routeSignature).Select( r => new DiscoveredRouteItem(r.Signature, r.Framework, r.Verb, r.Url));
+                // The matches are copied into a new list while the lock is held.
+                return this.Routes.Where(r => r.Signature == routeSignature).Select( r => new DiscoveredRouteItem(r.Signature, r.Framework, r.Verb, r.Url)).ToList();
             }
         }
 
