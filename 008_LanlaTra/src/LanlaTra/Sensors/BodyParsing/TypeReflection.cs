@@ -625,9 +625,10 @@ namespace LanlaTra.Sensors.BodyParsing
                                 data.Name            = fieldName;
                                 data.ObjectGraphPath = GetNewObjectGraphPath(currentObjectGraph, type.Name,
                                                                              data.Name);
-                                // The declared field type is passed, not the runtime type of the
-                                // value.
-                                ProcessModelObject(value, field.FieldType, data);
+                                // The declared field type is passed unless it is object, in which
+                                // case the runtime type of the value is used.
+                                var fieldType = field.FieldType == ObjectType ? value.GetType() : field.FieldType;
+                                ProcessModelObject(value, fieldType, data);
                             }
                         }
                         catch (Exception ex)
