@@ -188,11 +188,13 @@ namespace LanlaTra.Sensors.Loggers
         /// <returns></returns>
         public bool TryGetMaskedRequestBody(string originalBody, string contentType, UserInputDTM userInput, out string maskedBody)
 		{
-			// When the body itself is the attack input, no masked body is returned. This check
-			// runs before the whole-body setting.
+			// When the body itself is the attack input, no masked body is returned unless
+			// attack-vector or whole-body masking is on.
 			if (string.IsNullOrEmpty(originalBody)
 				|| userInput != null
-				&& userInput.Type == UserInputType.BODY)
+				&& userInput.Type == UserInputType.BODY
+				&& _dataMaskingSettings?.ShouldMaskAttackVector != true
+				&& _dataMaskingSettings?.ShouldMaskHttpBody != true)
 			{
 				maskedBody = null;
 				return false;
