@@ -117,7 +117,7 @@ namespace LanlaTra.Sensors.Loggers.Protect
             else
             {
                 // if rolling over, append numbers
-                var paddingZeros = new string('0', _rolloverMax - _currentFileIndex.ToString().Length);
+                var paddingZeros = new string('0', Math.Max(0, _rolloverMax - _currentFileIndex.ToString().Length));
                 // The suffix is padded to _rolloverMax digits, e.g. backups 3 and index 2 give
                 // "name_002.log".
                 _currentFileName = $"{_initialFileName}_{paddingZeros}{_currentFileIndex}.log";
