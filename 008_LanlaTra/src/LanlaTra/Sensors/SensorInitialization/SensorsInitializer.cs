@@ -286,7 +286,7 @@ namespace LanlaTra.Sensors.SensorInitialization
                 processingJobs.Add(SensorBackgroundJobType.SendServerActivity);
             }
 
-            if (_config.GetBoolValue(ConfigKeys.Inventory.AUTO_LIBRARY_USAGE_TELEMETRY_DISABLED))
+            if (!_config.GetBoolValue(ConfigKeys.Inventory.AUTO_LIBRARY_USAGE_TELEMETRY_DISABLED))
             {
                 processingJobs.Add(SensorBackgroundJobType.SendLibraryUsageReport);
             }
