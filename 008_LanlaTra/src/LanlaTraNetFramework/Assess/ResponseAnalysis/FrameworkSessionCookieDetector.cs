@@ -22,7 +22,7 @@ namespace LanlaTraNetFramework.Assess.ResponseAnalysis
         public FrameworkSessionCookieDetector(IConfigurationManagerWrap configurationManager)
         {
             string sessionCookieName = GetSessionCookieName(configurationManager);
-            StringBuilder pattern = new StringBuilder($"^");
+            StringBuilder pattern = new StringBuilder($"^(?:");
 
             if (!string.IsNullOrEmpty(sessionCookieName))
             {
@@ -42,7 +42,7 @@ namespace LanlaTraNetFramework.Assess.ResponseAnalysis
             pattern.Append("(__RequestVerificationToken_.*)");
             // Because '^' and '$' wrap the whole alternation, every name must match in full, e.g.
             // "FedAuth2" does not match.
-            pattern.Append("$");
+            pattern.Append(")$");
 
             _regexSessionCookie = new Regex(pattern.ToString(), RegexOptions.Compiled);
         }

@@ -43,7 +43,7 @@ namespace JalveMex.Assess.ResponseAnalysis
         private static Regex ValueFactory(IApplicationBuildContext buildContext)
         {
             var sessionCookieName = GetSessionCookieName(buildContext);
-            var regexString = new StringBuilder("^");
+            var regexString = new StringBuilder("^(?:");
 
             // .net core current session = CookieName + "_" + "Id", example: .AspNetCore.Session_Id
             if (!string.IsNullOrEmpty(sessionCookieName))
@@ -60,9 +60,8 @@ namespace JalveMex.Assess.ResponseAnalysis
 
             // MVC token
             regexString.Append("(__RequestVerificationToken_.*)");
-            // The anchors apply only to the first and last alternatives, so "FedAuth" in the
-            // middle is unanchored and matches any name containing it.
-            regexString.Append("$");
+            // The anchors wrap the whole alternation, so every name must match in full.
+            regexString.Append(")$");
             
             // Compiled costs more up front but is built once per detector and then reused for
             // every cookie.

@@ -46,7 +46,7 @@ namespace JalveMex.Product.Assess.ResponseAnalysis
         {
             var sessionCookieName = GetSessionCookieName(buildContext);
 
-            var sb = new System.Text.StringBuilder("^");
+            var sb = new System.Text.StringBuilder("^(?:");
 
             // An empty name adds no alternative, which avoids an empty branch that would match an
             // empty cookie name.
@@ -63,7 +63,7 @@ namespace JalveMex.Product.Assess.ResponseAnalysis
             // follows.
             sb.Append("(__RequestVerificationToken_.*)");
 
-            sb.Append("$");
+            sb.Append(")$");
 
             return new Regex(sb.ToString(), RegexOptions.Compiled);
         }
