@@ -26,10 +26,10 @@ namespace LanlaTraNetFramework.Reflection
         {
             get
             {
-                // Unlike the other properties, this always goes through the factory, passing null
-                // when the getter was not bound; the result then depends on how the factory treats
+                // Unlike the other properties, this goes through the factory even when the getter was
+                // not bound, passing null; the result then depends on how the factory treats
                 // null.
-                return _factory.Create<ReflectedHttpParameterDescriptorAccessor>(_getParameterDescriptorDelegate?.Invoke());
+                return _getParameterDescriptorDelegate != null ? _getParameterDescriptorDelegate() : _factory.Create<ReflectedHttpParameterDescriptorAccessor>((object)null);
             }
         }
 
