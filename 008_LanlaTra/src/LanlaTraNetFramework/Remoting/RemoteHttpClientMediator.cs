@@ -140,9 +140,8 @@ namespace LanlaTraNetFramework.Remoting
                         var sendRequest = (Messages.SendHttpRequest.Request)request;
                         var sendHandler = new Messages.SendHttpRequest.Handler(ClientContainer);
                         // Blocks until the handler finishes on a pool thread. Exceptions from
-                        // .Result arrive wrapped in AggregateException, so they reach the general
-                        // catch in Send.
-                        return System.Threading.Tasks.Task.Run(() => sendHandler.Invoke(sendRequest)).Result;
+                        // GetResult arrive unwrapped, so each reaches its matching catch in Send.
+                        return System.Threading.Tasks.Task.Run(() => sendHandler.Invoke(sendRequest)).GetAwaiter().GetResult();
                     case Messages.DestroyHttpClient.Request:
                         var destroyRequest = (Messages.DestroyHttpClient.Request)request;
                         var destroyHandler = new Messages.DestroyHttpClient.Handler(ClientContainer);
