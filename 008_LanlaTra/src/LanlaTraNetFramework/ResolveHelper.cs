@@ -101,7 +101,7 @@ namespace LanlaTraNetFramework
             Logger.Trace(() => $"Attempting to load assembly '{assemblyName}' for requesting assembly '{args.RequestingAssembly?.FullName ?? "<null>"}'.");
 
             // Only allow loading LanlaTra.AspNet unless binding from the install directory is enabled.
-            bool isTelrarioSensor = assemblyName.Equals("LanlaTra.AspNet", System.StringComparison.OrdinalIgnoreCase);
+            bool isTelrarioSensor = assemblyName.Split(',')[0].Trim().Equals("LanlaTra.AspNet", System.StringComparison.OrdinalIgnoreCase);
             // The install-directory setting is read once, at type initialization, and only the
             // text "true" in any case turns it on.
             if (!TryBindingInstallDirectory && !isTelrarioSensor)
