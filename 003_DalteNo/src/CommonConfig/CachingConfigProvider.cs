@@ -197,9 +197,9 @@ namespace DalteNo.CommonConfig
                     }
                     else
                     {
-                        // Unboxing only succeeds for a boxed int. A long or any other type throws
+                        // Any boxed number type converts here. A value past int range throws
                         // and the result falls back to 0.
-                        returnValue = (int)value;
+                        returnValue = Convert.ToInt32(value);
                     }
                 }
                 catch

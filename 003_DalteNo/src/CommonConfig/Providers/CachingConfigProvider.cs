@@ -198,9 +198,9 @@ namespace DalteNo.CommonConfig.Providers
                     }
                     else
                     {
-                        // Only a boxed int unboxes here; a boxed long or other number type throws
+                        // Any boxed number type converts here; a value past int range throws
                         // and falls back to 0.
-                        value = (int)valueObject;
+                        value = Convert.ToInt32(valueObject);
                     }
                 }
                 catch

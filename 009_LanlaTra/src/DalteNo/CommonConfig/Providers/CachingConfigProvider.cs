@@ -277,7 +277,7 @@ namespace DalteNo.CommonConfig.Providers
                     else
                     {
                         // DAT-46884 IConfigProvider could return any number type.
-                        result = (int)value;
+                        result = Convert.ToInt32(value);
                     }
                 }
                 catch //yeah, yeah, we're using exceptions as cpu-wasting control flow
