@@ -74,10 +74,16 @@ namespace DalteNo.CommonConfig.Providers
         {
             using (var stream = this.file.OpenRead(this.filePath))
             {
-                // If the stream is null, fileContents keeps its previous contents.
+                // If the stream is null, fileContents keeps its previous contents, or starts empty
+                // when nothing was read yet.
                 if (stream == null)
                 {
                     Logging.LogError("Invalid stream from file at:{0}", this.filePath);
+                    if (this.fileContents == null)
+                    {
+                        this.fileContents = new Dictionary<string, string>();
+                    }
+
                     return;
                 }
 
@@ -253,13 +259,21 @@ namespace DalteNo.CommonConfig.Providers
 
             var keysToUpdate = new List<string>();
 
-            // Only keys already present before the read are compared. A removed key reads as null
-            // and counts as changed, while a newly added key is not reported.
+            // Keys present before the read are compared. A removed key reads as null and counts as
+            // changed, and a newly added key is reported as well.
             foreach (string key in tempDict.Keys)
             {
                 tempDict.TryGetValue(key, out string oldValue);
                 this.fileContents.TryGetValue(key, out string newValue);
                 if (oldValue != newValue)
+                {
+                    keysToUpdate.Add(key);
+                }
+            }
+
+            foreach (string key in this.fileContents.Keys)
+            {
+                if (!tempDict.ContainsKey(key))
                 {
                     keysToUpdate.Add(key);
                 }
