@@ -74,7 +74,7 @@ namespace DalteNo.Configurations
             Features features = null,
             AppCreationSettings appSettings = null)
         {
-            return this.configuration.GetStringArrayValue(name, features: features, appSettings: appSettings);
+            return this.configuration.GetValue<string[]>(name, features: features, appSettings: appSettings);
         }
 
         public override void StartMonitoringForChanges()
