@@ -59,12 +59,11 @@ namespace DalteNo.Configurations.ValueProviders
                 }
             }
 
-            // The lookup uses the original key rather than the translated key, so each pass
-            // through this loop performs the same lookup.
+            // The lookup uses each translated key in turn.
             foreach (var translated in request.GetDialect(KeyDialect.Common))
             {
                 // Check to see if the sensor source has a value at the required configurations key
-                if (_source.TryGetValue(request.OriginalKey, out string value))
+                if (_source.TryGetValue(translated.Key, out string value))
                 {
                     // A blank cached value is treated as absent.
                     if (!string.IsNullOrEmpty(value))

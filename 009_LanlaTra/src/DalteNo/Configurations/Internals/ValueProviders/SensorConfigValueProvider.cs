@@ -47,10 +47,9 @@ namespace DalteNo.Configurations.Internals.ValueProviders
             /* check cache */
             foreach (var reqKey in request.GetDialect(KeyDialect.Common))
             {
-                // The lookup uses OriginalKey rather than reqKey.Key, so every pass of this loop
-                // checks the same entry. reqKey only supplies the dialect reported in the
-                // response.
-                if (source.TryGetValue(request.OriginalKey, out var value))
+                // Each pass of this loop looks up the translated key, and reqKey supplies
+                // the dialect reported in the response.
+                if (source.TryGetValue(reqKey.Key, out var value))
                 {
                     if (!string.IsNullOrEmpty(value))
                     {
