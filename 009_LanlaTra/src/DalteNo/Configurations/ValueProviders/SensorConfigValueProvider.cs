@@ -49,9 +49,8 @@ namespace DalteNo.Configurations.ValueProviders
 
             foreach (var translatedDialect in request.GetDialect(KeyDialect.Common))
             {
-                // The lookup uses the original key on every pass, so the loop repeats the same
-                // lookup once per translated spelling.
-                if (_source.TryGetValue(request.OriginalKey, out var value))
+                // The lookup uses each translated spelling of the key in turn.
+                if (_source.TryGetValue(translatedDialect.Key, out var value))
                 {
                     // An empty cached value counts as missing, so lower-priority providers are
                     // consulted.
