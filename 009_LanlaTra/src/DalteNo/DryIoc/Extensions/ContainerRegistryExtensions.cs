@@ -44,10 +44,10 @@ namespace DalteNo.DryIoc.Extensions
         /// <returns></returns>
         public static IEnumerable<Type> GetAppliedRegistries(this IContainer container)
         {
-            // Returns one entry per registration, so it is empty when no registry has been added.
+            // Returns one entry per applied registry, so it is empty when no registry has been added.
             return container
                 .GetServiceRegistrations()
-                .Where(mr => typeof(IContainerRegistry).IsAssignableFrom(mr.ServiceType))
+                .Where(mr => mr.ServiceType == typeof(IContainerRegistry))
                 .Select(ms => ms.ImplementationType);
         }
     }
