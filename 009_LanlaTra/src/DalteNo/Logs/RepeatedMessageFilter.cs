@@ -52,9 +52,9 @@ namespace DalteNo.Logs {
             var lockTaken = false;
             try {
                 repeatFilterLock.Enter(ref lockTaken);
-                // A repeat means the same raw message, logger and level as the last event that was
+                // A repeat means the same formatted message, logger and level as the last event that was
                 // let through.
-                if(string.Equals(this.previousEvent.Message, currentEvent.Message, StringComparison.Ordinal) &&
+                if(string.Equals(this.previousEvent.FormattedMessage, currentEvent.FormattedMessage, StringComparison.Ordinal) &&
                     string.Equals(this.previousEvent.LoggerName, currentEvent.LoggerName, StringComparison.Ordinal) &&
                     this.previousEvent.Level == currentEvent.Level) {
                     suppressedMessages++;

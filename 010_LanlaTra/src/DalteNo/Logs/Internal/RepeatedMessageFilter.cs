@@ -38,7 +38,7 @@ namespace DalteNo.Logs.Internal {
                         : false;
 
                 var exceptionAndMessageAreEquivalent =
-                    string.Equals(_lastEvent.Message, currentEvent.Message, StringComparison.Ordinal)
+                    string.Equals(_lastEvent.FormattedMessage, currentEvent.FormattedMessage, StringComparison.Ordinal)
                     && string.Equals(_lastEvent.LoggerName, currentEvent.LoggerName, StringComparison.Ordinal)
                     && _lastEvent.Level == currentEvent.Level
                     && isExceptionEquivalent;

@@ -41,7 +41,7 @@ namespace DalteNo.Logs.Internal.Filters
                             : true;
 
         if (eventsAreSame
-            && string.Equals(_lastEvent.Message, currentEvent.Message, StringComparison.Ordinal)
+            && string.Equals(_lastEvent.FormattedMessage, currentEvent.FormattedMessage, StringComparison.Ordinal)
             && string.Equals(_lastEvent.LoggerName, currentEvent.LoggerName, StringComparison.Ordinal)
             && _lastEvent.Level == currentEvent.Level)
         {
