@@ -44,10 +44,14 @@ namespace DalteNo.Policy
 
                             if (ParameterTypes != null)
                             {
-                                // Parameter types are appended with no separator between them, so
-                                // the built text differs from a comma-separated input signature.
+                                // Parameter types are appended separated by commas, matching a
+                                // comma-separated input signature.
                                 for (var i = 0; i < ParameterTypes.Length; i++)
                                 {
+                                    if (i > 0)
+                                    {
+                                        sb.Append(",");
+                                    }
                                     sb.Append(ParameterTypes[i]);
                                 }
                             }
