@@ -79,6 +79,32 @@ namespace Telrario.Agent.NetFramework.Tests.NetFx
         }
 
         [Fact]
+        public void WebConfigRulesAlsoReadLocationElementsUnderConfiguration()
+        {
+            File.WriteAllText(Path.Combine(_app, "web.config"),
+                "<configuration>\n" +
+                "  <system.web>\n" +
+                "    <customErrors mode=\"RemoteOnly\" />\n" +
+                "  </system.web>\n" +
+                "  <location path=\"admin\">\n" +
+                "    <system.web>\n" +
+                "      <customErrors mode=\"Off\" />\n" +
+                "    </system.web>\n" +
+                "  </location>\n" +
+                "</configuration>\n");
+
+            var engine = new WebConfigAnalysisEngine(
+                new TestConfiguration(new Dictionary<string, object>()),
+                new WebConfigFileProvider(_fileWrap, new ConfigSectionBuilder()),
+                new IConfigFileRule[] { new CustomErrorsRule(new ConfigVulnerabilityBuilder()) });
+
+            var finding = Assert.Single(engine.FindVulnerabilities(_app, new List<string>(), CancellationToken.None));
+
+            Assert.Equal("custom-errors-off", finding.RuleId);
+            Assert.Equal("admin", finding.Properties["locationPath"]);
+        }
+
+        [Fact]
         public void AspxRulesFlagPageDirectivesAndControls()
         {
             File.WriteAllText(Path.Combine(_app, "Unsafe.aspx"),
