@@ -7,7 +7,9 @@ using Autofac;
 using DalteNo.Autofac;
 using LanlaTra;
 using LanlaTra.AspNet;
+using LanlaTra.AspNet.Framework.Pipeline.Listeners;
 using LanlaTra.AspNet.Framework.Threading;
+using LanlaTra.AspNet.Pipeline.Listeners;
 using LanlaTra.Instrumentation;
 using LanlaTra.Model;
 using Xunit;
@@ -89,6 +91,22 @@ namespace Telrario.Agent.NetFramework.Tests.AspNet
                 // Mono's System.Web has no System.Web.ThreadContext: that hook is bound and does nothing.
                 Container.AspnetAssociateWithCurrentThreadDelegate(new object());
                 threadDataContainer.ClearThreadData();
+            });
+        }
+
+        [Fact]
+        public void PipelineEventsReachTheEventPublishersSubscribers()
+        {
+            WithPlugin((container, plugin) =>
+            {
+                var begun = 0;
+                container.Resolve<IAspNetEventPublisher>().OnBeginRequest += (sender, e) => begun++;
+
+                // As the pipeline raises it on its listeners.
+                container.Resolve<System.Collections.Generic.IEnumerable<IAspNetPipelineListener>>().OfType<AspNetEventPublisher>().Single()
+                    .BeginRequest(new HttpContextWrapper(NewContext()), default);
+
+                Assert.Equal(1, begun);
             });
         }
 
