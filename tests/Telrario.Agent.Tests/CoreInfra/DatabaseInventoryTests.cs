@@ -29,6 +29,15 @@ namespace Telrario.Agent.Tests.CoreInfra
         }
 
         [Fact]
+        public void Sql_server_named_instance_with_a_port_gives_host_and_port()
+        {
+            var result = Parse(DatabaseConnectionType.SqlServer, @"Data Source=db1\inst,1433;Initial Catalog=shop");
+
+            Assert.Equal("db1", result.Host);
+            Assert.Equal("1433", result.Port);
+        }
+
+        [Fact]
         public void Connection_string_without_a_host_is_not_reported()
         {
             Assert.False(Parse(DatabaseConnectionType.SqlServer, "Initial Catalog=shop").Success);
