@@ -1,6 +1,8 @@
 using System.Collections.Generic;
 using System.Linq;
 using Autofac;
+using JalveMex.Framework;
+using JalveMex.Product.Assess.ResponseAnalysis;
 using DalteNo.Autofac;
 using DalteNo.Configurations;
 using DalteNo.Registries;
@@ -11,6 +13,7 @@ using LanlaTra.Product.Assess.ResponseAnalysis;
 using LanlaTra.Product.Assess.ResponseAnalysis.Rules.BodyRules;
 using LanlaTra.Product.Assess.ResponseAnalysis.Rules.CookieRules;
 using LanlaTra.Product.Assess.ResponseAnalysis.Rules.HeaderRules;
+using Microsoft.AspNetCore.Builder;
 using Xunit;
 
 namespace LanlaTra.Product.Assess.Tests
@@ -69,6 +72,18 @@ namespace LanlaTra.Product.Assess.Tests
             // The bare response also lacks the headers the header rules look for.
             Assert.Equal(new[] { "clickjacking-control-missing", "csp-header-missing", "httponly", "secure-flag-missing", "xcontenttype-header-missing" },
                 findings.Select(f => f.RuleId).OrderBy(r => r));
+        }
+
+        [Fact]
+        public void CoreSessionCookieNamesMatchOnlyInFull()
+        {
+            var buildContext = new ApplicationBuildContext(new GlobalApplicationBuildContext(), null, null);
+            buildContext.InitializeFromApplicationBuilder(WebApplication.CreateBuilder().Build());
+            var detector = new CoreSessionCookieDetector(buildContext);
+
+            Assert.True(detector.IsSessionCookie(".AspNetCore.Session"));
+            Assert.True(detector.IsSessionCookie("FedAuth"));
+            Assert.False(detector.IsSessionCookie("FedAuth1"));
         }
 
         [Fact]
