@@ -21,5 +21,16 @@ namespace LanlaTra.Product.Assess.Tests
 
             Assert.Equal(new[] { 1, 43, 45 }, indexes);
         }
+
+        [Fact]
+        public void AMatchStartingInsideAFailedPartialMatchIsFound()
+        {
+            var sb = new StringBuilder("aa", 2);
+            sb.Append("ab");
+
+            var indexes = StringBuilderTagHelper.ReplaceStringIndexes(sb, "aab", 0, sb.Length).ToList();
+
+            Assert.Equal(new[] { 1 }, indexes);
+        }
     }
 }
