@@ -18,5 +18,20 @@ namespace LanlaTra.Product.Protect.Tests
 
             Assert.Contains(result, i => i.Name == "Property" && i.Value == "nickNameOfUser");
         }
+
+        public class Comment
+        {
+            public object Text { get; set; }
+        }
+
+        [Fact]
+        public void A_string_held_by_a_property_declared_as_object_is_an_input()
+        {
+            using var reflection = new TypeReflection(new PropAndFieldInfoCache(), LanlaTra.Product.Assess.Tests.AssessTestConfig.Create(), false);
+
+            var result = reflection.ProcessModelObject(new Comment { Text = "hello" }, false, "comment");
+
+            Assert.Contains(result, i => i.Name == "Text" && i.Value == "hello");
+        }
     }
 }
