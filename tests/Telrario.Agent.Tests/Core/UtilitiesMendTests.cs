@@ -10,5 +10,11 @@ namespace Telrario.Agent.Tests.Core
         {
             Assert.Equal(".aspx", PathUtil.GetFileExtension("http://www.example.com/page.aspx?id=1"));
         }
+
+        [Fact]
+        public void File_extension_with_a_query_is_taken_from_the_last_period_of_the_path()
+        {
+            Assert.Equal(".js", PathUtil.GetFileExtension("/lib.v1/app.js?v=2"));
+        }
     }
 }
