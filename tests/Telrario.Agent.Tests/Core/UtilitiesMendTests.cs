@@ -16,5 +16,11 @@ namespace Telrario.Agent.Tests.Core
         {
             Assert.Equal(".js", PathUtil.GetFileExtension("/lib.v1/app.js?v=2"));
         }
+
+        [Fact]
+        public void A_trailing_parent_component_is_resolved()
+        {
+            Assert.Equal("/var/www/", PathUtil.ResolveCurrentAndParentComponents("/var/www/app/..", '/'));
+        }
     }
 }
