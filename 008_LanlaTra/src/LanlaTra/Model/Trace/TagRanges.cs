@@ -186,10 +186,17 @@ public class TagRanges
                     TagRangeList[i] = new TagRange(start, tmpTagRange.Stop - (shiftLength), tmpTagRange.Tag);
                     break;
                 case TagRangeRelationship.Container:
-                    TagRangeList[i] = new TagRange(tmpTagRange.Start - (shiftLength), tmpTagRange.Stop - (shiftLength), tmpTagRange.Tag);
+                    TagRangeList[i] = new TagRange(tmpTagRange.Start, tmpTagRange.Stop - (shiftLength), tmpTagRange.Tag);
                     break;
                 case TagRangeRelationship.Contained:
                     removeList.Add(i);
+                    break;
+                case TagRangeRelationship.RangeBelow:
+                case TagRangeRelationship.RangeAbove:
+                    if (tmpTagRange.Start > stop)
+                    {
+                        TagRangeList[i] = new TagRange(tmpTagRange.Start - (shiftLength), tmpTagRange.Stop - (shiftLength), tmpTagRange.Tag);
+                    }
                     break;
             }
         }
