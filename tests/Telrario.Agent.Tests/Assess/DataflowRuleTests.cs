@@ -295,6 +295,21 @@ namespace LanlaTra.Product.Assess.Tests
         }
 
         [Fact]
+        public void AnIndexedCharacterKeepsOnlyItsOwnTags()
+        {
+            var source = new AssessEvent { TagRanges = new TagRanges() };
+            source.TagRanges.AddTagRange(0, 2, EventTag.Untrusted);
+            var tracking = new LanlaTra.Product.Assess.Dataflow.Tracking.TrackingContext();
+            tracking.AddTraceForParameter(new RenvoTro(source), 0);
+            var command = new LanlaTra.Product.Assess.Dataflow.TagCommands.IndexTagCommand();
+            var tagged = new DataflowContext(null, null, new object[] { "abcdef", new Index(1) }, null);
+            var untagged = new DataflowContext(null, null, new object[] { "abcdef", new Index(4) }, null);
+
+            Assert.Equal(new[] { (0, 0) }, command.Execute(ref tagged, tracking).TagRangeList.Select(r => (r.Start, r.Stop)));
+            Assert.Empty(command.Execute(ref untagged, tracking).TagRangeList);
+        }
+
+        [Fact]
         public void AJsonSerializerWithoutATargetTypeIsJudgedByItsTypeNameHandling()
         {
             var validator = new LanlaTra.Product.Assess.Dataflow.Trigger.UntrustedDeserialization.Validators.JsonNetSerializerValidator();
