@@ -3,10 +3,14 @@ using System;
 using System.Collections.Generic;
 using DalteNo.TeamServerMessages;
 using DalteNo.TeamServerMessages.ApplicationActivity;
+using DalteNo.Utilities;
+using DalteNo.Wrappers;
+using LanlaTra.Instrumentation.Tests;
 using LanlaTra.Model.Http;
 using LanlaTra.Product.Assess.Tests;
 using LanlaTra.Product.Protect.Rules;
 using LanlaTra.Product.Protect.Rules.CmdInjection;
+using LanlaTra.Product.Protect.Rules.Evaluators;
 using Xunit;
 
 namespace LanlaTra.Product.Protect.Tests
@@ -50,6 +54,23 @@ namespace LanlaTra.Product.Protect.Tests
             var (_, sample, result) = Assert.Single(_reports.Samples);
             Assert.Equal(RuleAttackResult.Exploited, result);
             Assert.False(sample.Blocked);
+        }
+
+        [Fact]
+        public void InputSpanningTwoWordsOfTheCommandIsReported()
+        {
+            var context = new ProtectContext();
+            context.SaveInput("cmd-injection", new UserInputDTM { Type = UserInputType.PARAMETER_VALUE, Name = "name", Value = "lo wo" }, new List<string>());
+            var threads = new AsyncLocalThreadDataContainer();
+            threads.ThreadData = new ThreadData { Request = RequestData.CreateForTesting("GET", "http://127.0.0.1/greet"), ProtectContext = context };
+            _reports.Mode = ProtectionMode.MONITORING;
+            var rule = new CmdInjectionInputTracingProtectRule(AssessTestConfig.Create(), new RuntimeUtil(new TestProcessWrap(), new EnvironmentWrap()), threads, _reports,
+                new RuleExclusionManager(new ExclusionManager()), _reports, null, new RegexFactory(AssessTestConfig.Create()), _reports, null);
+            rule.Configure();
+
+            rule.OnCommandExecuted("echo", "hello world", Array.Empty<ProtectionRuleSampleStackTraceElement>());
+
+            Assert.Equal("cmd-injection", Assert.Single(_reports.Samples).RuleId);
         }
 
         [Fact]
