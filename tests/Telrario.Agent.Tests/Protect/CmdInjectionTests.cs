@@ -74,6 +74,24 @@ namespace LanlaTra.Product.Protect.Tests
         }
 
         [Fact]
+        public void ABlankParameterIsNotTakenForTheCommand()
+        {
+            var threads = new AsyncLocalThreadDataContainer();
+            threads.ThreadData = new ThreadData
+            {
+                Request = RequestData.CreateForTesting("POST", "http://127.0.0.1/ping", parameters: new Dictionary<string, string> { ["note"] = "   " }),
+                ProtectContext = new ProtectContext()
+            };
+            _reports.Mode = ProtectionMode.MONITORING;
+            var rule = new CmdInjectionCommandBackdoorsProtectRule(threads, _reports, new ExclusionManager(), new RuleExclusionManager(new ExclusionManager()), _reports, _reports);
+            rule.Configure();
+
+            rule.OnCommandExecuted("ping", "-c 1 127.0.0.1", Array.Empty<ProtectionRuleSampleStackTraceElement>());
+
+            Assert.Empty(_reports.Samples);
+        }
+
+        [Fact]
         public void HarmlessArgumentsPass()
         {
             StartProcess(ProtectionMode.BLOCKING, "127.0.0.1 -c 1");
