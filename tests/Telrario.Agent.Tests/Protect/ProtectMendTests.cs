@@ -25,6 +25,15 @@ namespace LanlaTra.Product.Protect.Tests
         }
 
         [Fact]
+        public void AnUnknownEntityKeepsItsAmpersand()
+        {
+            var text = new Html5EntityDecoder().Decode("a &lt; b &nbspx; c", out bool decoded);
+
+            Assert.True(decoded);
+            Assert.Equal("a < b &nbspx; c", text);
+        }
+
+        [Fact]
         public void AttributesOfTheElementAfterTextAreParsed()
         {
             Assert.True(XmlDataParser.TryParseXmlInputs("<order>note<item color=\"green\"/></order>", out var parts));
