@@ -34,6 +34,15 @@ namespace LanlaTra.Product.Protect.Tests
         }
 
         [Fact]
+        public void ALetterEscapeAfterABrokenBracedEscapeIsDecoded()
+        {
+            var text = JavaScriptEscapeUtil.ReplaceJavaScriptEscapes(@"\u{0z \x61", out bool replaced);
+
+            Assert.True(replaced);
+            Assert.Equal(@"\u{0z a", text);
+        }
+
+        [Fact]
         public void AttributesOfTheElementAfterTextAreParsed()
         {
             Assert.True(XmlDataParser.TryParseXmlInputs("<order>note<item color=\"green\"/></order>", out var parts));
