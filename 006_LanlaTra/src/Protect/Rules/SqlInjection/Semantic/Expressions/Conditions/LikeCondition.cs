@@ -99,7 +99,7 @@ namespace LanlaTra.Protect.Rules.SqlInjection.Semantic.Expressions.Conditions
             {
                 // Case-insensitive and culture-invariant to approximate the case-insensitive
                 // collations common in SQL databases.
-                regex = new Regex(regexStr, RegexOptions.IgnoreCase | RegexOptions.ExplicitCapture | RegexOptions.CultureInvariant);
+                regex = new Regex(regexStr, RegexOptions.IgnoreCase | RegexOptions.ExplicitCapture | RegexOptions.CultureInvariant | RegexOptions.Singleline);
             }
             catch (ArgumentException e)
             {

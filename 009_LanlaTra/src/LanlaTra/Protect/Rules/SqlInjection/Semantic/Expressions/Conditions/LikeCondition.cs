@@ -97,7 +97,7 @@ namespace LanlaTra.Protect.Rules.SqlInjection.Semantic.Expressions.Conditions
             {
                 // A pattern such as an unclosed "[" yields an invalid regex. That lands in the
                 // catch below instead of failing the analysis.
-                regex = new Regex(re, RegexOptions.IgnoreCase | RegexOptions.ExplicitCapture | RegexOptions.CultureInvariant);
+                regex = new Regex(re, RegexOptions.IgnoreCase | RegexOptions.ExplicitCapture | RegexOptions.CultureInvariant | RegexOptions.Singleline);
             }
             catch (ArgumentException exception)
             {

@@ -111,7 +111,7 @@ namespace LanlaTra.Product.Protect.Rules.SqlInjection.Semantic.Expressions.Condi
 			{
 				// IgnoreCase with CultureInvariant gives case-insensitive matching that does not
 				// depend on the current culture.
-				regex = new Regex(regexStr, RegexOptions.IgnoreCase | RegexOptions.ExplicitCapture | RegexOptions.CultureInvariant);
+				regex = new Regex(regexStr, RegexOptions.IgnoreCase | RegexOptions.ExplicitCapture | RegexOptions.CultureInvariant | RegexOptions.Singleline);
 			}
 			catch (ArgumentException e)
 			{

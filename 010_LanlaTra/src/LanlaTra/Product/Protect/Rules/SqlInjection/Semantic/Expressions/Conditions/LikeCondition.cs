@@ -116,9 +116,9 @@ namespace LanlaTra.Product.Protect.Rules.SqlInjection.Semantic.Expressions.Condi
             try
             {
                 // IgnoreCase makes matching case-insensitive, and CultureInvariant keeps that case
-                // folding independent of the current culture. Without Singleline, "." does not
-                // match '\n', so % and _ never match a newline.
-                regex = new Regex(regexStr, RegexOptions.CultureInvariant | RegexOptions.ExplicitCapture | RegexOptions.IgnoreCase);
+                // folding independent of the current culture. Singleline lets "." match '\n', so
+                // % and _ match a newline too.
+                regex = new Regex(regexStr, RegexOptions.CultureInvariant | RegexOptions.ExplicitCapture | RegexOptions.IgnoreCase | RegexOptions.Singleline);
             }
             catch (ArgumentException ex)
             {
