@@ -532,23 +532,32 @@ namespace LanlaTra.Sensors.Loggers.Protect
             {
                 case ProtocolType.Tcp:
                     // One connection is made per message and closed right after the write.
-                    TcpClient.Connect(IpAddress, Port);
-                    Stream stream;
-                    if (UseSsl)
+                    Stream stream = null;
+                    try
                     {
-                        var sslStream = new SslStream(TcpClient.GetStream());
-                        // The certificate is checked against the IP address text, because the host
-                        // name was resolved to an IP before the target was built.
-                        sslStream.AuthenticateAsClient(IpAddress.ToString());
-                        stream = sslStream;
+                        TcpClient.Connect(IpAddress, Port);
+                        if (UseSsl)
+                        {
+                            var sslStream = new SslStream(TcpClient.GetStream());
+                            stream = sslStream;
+                            // The certificate is checked against the IP address text, because the host
+                            // name was resolved to an IP before the target was built.
+                            sslStream.AuthenticateAsClient(IpAddress.ToString());
+                        }
+                        else
+                        {
+                            stream = TcpClient.GetStream();
+                        }
+                        stream.Write(msg, 0, msg.Length);
                     }
-                    else
+                    finally
                     {
-                        stream = TcpClient.GetStream();
+                        stream?.Close();
+                        TcpClient.Close();
+                        // A closed TcpClient cannot connect again, so a new one is prepared for the
+                        // next write.
+                        TcpClient = new TcpClient();
                     }
-                    stream.Write(msg, 0, msg.Length);
-                    stream.Close();
-                    TcpClient.Close();
                     break;
                 case ProtocolType.Udp:
                     // One datagram per message and no connection; send failures surface as

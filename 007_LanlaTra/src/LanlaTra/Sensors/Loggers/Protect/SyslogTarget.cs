@@ -85,6 +85,7 @@ namespace LanlaTra.Sensors.Loggers.Protect
                     {
                         TcpClient.Connect(IpAddress, Port);
                         stream = UseSsl ? (Stream)new SslStream(TcpClient.GetStream()) : TcpClient.GetStream();
+                        (stream as SslStream)?.AuthenticateAsClient(IpAddress.ToString());
                         stream.Write(msg, 0, msg.Length);
                     }
                     finally
