@@ -1,6 +1,7 @@
 using System.Collections.Concurrent;
 using System.Collections.Generic;
 using DalteNo.TeamServerMessages.AppCreate;
+using DalteNo.TeamServerMessages.ApplicationActivity;
 using LanlaTra.Product.Shared.DataMasking;
 using LanlaTra.Sensors;
 using Xunit;
@@ -25,6 +26,17 @@ namespace LanlaTra.Product.Protect.Tests
             var body = context.GetEncodedPostBody(manager);
 
             Assert.DoesNotContain("hunter2", body);
+        }
+
+        [Fact]
+        public void Whole_body_masking_also_masks_a_body_that_is_the_reported_input()
+        {
+            var manager = new DataMaskingManager(null);
+            manager.Initialize(new DataMaskingSettings { ShouldMaskHttpBody = true });
+            var input = new UserInputDTM { Type = UserInputType.BODY, Value = "card=4111" };
+
+            Assert.True(manager.TryGetMaskedRequestBody("card=4111", "text/plain", input, out var masked));
+            Assert.DoesNotContain("4111", masked);
         }
     }
 }
