@@ -1,6 +1,9 @@
 using System.Collections.Generic;
 using DalteNo.TeamServerMessages.ApplicationActivity;
 using LanlaTra.Product.Protect.Rules.SqlInjection;
+using LanlaTra.Product.Protect.Rules.SqlInjection.Semantic.Expressions;
+using LanlaTra.Product.Protect.Rules.SqlInjection.Semantic.Expressions.Conditions;
+using LanlaTra.Product.Protect.Rules.SqlInjection.Semantic.Expressions.Constants;
 using Xunit;
 
 namespace LanlaTra.Product.Protect.Tests
@@ -66,6 +69,19 @@ namespace LanlaTra.Product.Protect.Tests
             var injection = Assert.Single(new SqlServerScanner().FindInjections(query, new List<UserInputDTM> { input }));
 
             Assert.Equal(query.IndexOf("1 OR"), injection.Start);
+        }
+
+        [Fact]
+        public void InListWithAMatchBeforeAColumnIsTrue()
+        {
+            var list = new ContainerSqlExpression();
+            list.AddExpression(new IntegerConstantSqlExpression { Value = 1 });
+            list.AddExpression(new UnknownSqlExpression());
+            var condition = new InCondition();
+            condition.AddExpression(new IntegerConstantSqlExpression { Value = 1 });
+            condition.AddExpression(list);
+
+            Assert.True(Assert.IsType<BooleanConstantSqlExpression>(condition.Reduce()).Value);
         }
     }
 }
