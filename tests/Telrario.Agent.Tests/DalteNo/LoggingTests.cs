@@ -47,5 +47,18 @@ namespace Telrario.Agent.Tests.DalteNo
             await child;
             Assert.Equal(before, after);
         }
+
+        [Fact]
+        public void Repeated_message_filter_lets_through_lines_of_one_template_with_other_values()
+        {
+            var filter = new global::DalteNo.Logs.Internal.RepeatedMessageFilter();
+            NLog.Filters.FilterResult Check(int value) =>
+                filter.CheckImplementation(new NLog.LogEventInfo(NLog.LogLevel.Info, "L", null, "Item {0}", new object[] { value }));
+
+            Check(1);
+            Check(2);
+
+            Assert.Equal(NLog.Filters.FilterResult.Neutral, Check(3));
+        }
     }
 }
