@@ -43,5 +43,12 @@ namespace Telrario.Agent.Tests.DalteNo
         {
             Assert.Equal("/a/{n}/{n}/b", UrlUtil.NormalizeURI("/a/1/2/b"));
         }
+
+        [Fact]
+        public void Target_framework_with_a_two_digit_major_version_is_parsed()
+        {
+            Assert.True(new TargetFrameworkVersionParser().TryParse(".NETCoreApp,Version=v10.0", out var version));
+            Assert.Equal(new System.Version(10, 0), version);
+        }
     }
 }
