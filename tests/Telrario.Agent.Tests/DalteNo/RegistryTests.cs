@@ -44,5 +44,15 @@ namespace Telrario.Agent.Tests.DalteNo
                 }
             }
         }
+
+        [Fact]
+        public void An_added_registry_is_listed_once_among_the_applied_registries()
+        {
+            var container = new Container();
+
+            container.AddRegistry<CommonJobsRegistry>();
+
+            Assert.Equal(new[] { typeof(CommonJobsRegistry) }, container.GetAppliedRegistries());
+        }
     }
 }
