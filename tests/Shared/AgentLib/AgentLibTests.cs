@@ -189,5 +189,21 @@ namespace Telrario.AgentLib.Tests
 
             Assert.Equal(100, AgentLibFlatbuffersBatch.Finding.Serializer.Parse(buffer).matched_ids.Count);
         }
+
+        [Fact]
+        public void EvaluateInputBatch_ReportsANativeErrorAsAgentLibException()
+        {
+            var bindings = new Bindings();
+            Assert.Equal(0, bindings.Init(new AgentLibSearcher().ResolveLibraryPath()));
+            var buffer = System.Runtime.InteropServices.Marshal.AllocHGlobal(4);
+            try
+            {
+                Assert.Throws<AgentLibException>(() => bindings.EvaluateInputBatch(buffer, 4, out _, out _));
+            }
+            finally
+            {
+                System.Runtime.InteropServices.Marshal.FreeHGlobal(buffer);
+            }
+        }
     }
 }
