@@ -56,11 +56,12 @@ namespace LanlaTra.Assess.DataFlow.TagCommands
                             result = new Model.Trace.TagRanges();
                             // Only ranges covering the indexed position tag the element. For
                             // example, index 4 keeps the tags over position 4 only.
-                            foreach (var tagRange in trace.TopEvent.TagRanges.TagRangeList)
+                            var tags = trace.TopEvent.TagRanges.GetTagsAtBoundary(index);
+                            if (tags != null)
                             {
-                                if (tagRange.Start <= index && index <= tagRange.Stop)
+                                foreach (var tag in tags)
                                 {
-                                    result.AddTagRange(0, 0, tagRange.Tag);
+                                    result.AddTagRange(0, 0, tag);
                                 }
                             }
                         }

@@ -69,11 +69,12 @@ namespace LanlaTra.Product.Assess.Dataflow.TagCommands
             var tr = new TagRanges();
             // Only ranges covering the element at index tag it; an index of 4 keeps the tags on
             // position 4.
-            foreach (var tagRange in trace.TopEvent.TagRanges.TagRangeList)
+            var tags = trace.TopEvent.TagRanges.GetTagsAtBoundary(index);
+            if (tags != null)
             {
-                if (tagRange.Start <= index && index <= tagRange.Stop)
+                foreach (var tag in tags)
                 {
-                    tr.AddTagRange(0, 0, tagRange.Tag);
+                    tr.AddTagRange(0, 0, tag);
                 }
             }
             return tr;
