@@ -12,7 +12,7 @@ namespace LanlaTra.Policy.Protect.Signatures
         public IEnumerable<ProtectFenveNo> GetSignatures()
         {
             //This is needed because we patch the set_CommandText method of the DbCommand object in order to see the query string before execution.
-            yield return new ProtectHookMethodRule("sql-injection", "void System.Data.Common.DbCommand.set_CommandText(System.String)", sourceCanBeWrapped: true);            
+            yield return new ProtectHookMethodRule("sql-injection", "void System.Data.Common.DbCommand.set_CommandText(System.String)", sourceCanBeWrapped: true, inherit: true);            
             
             // Entity Framework raw-SQL entry points share one rule name, so every overload below
             // is handled by the same method-enter logic.

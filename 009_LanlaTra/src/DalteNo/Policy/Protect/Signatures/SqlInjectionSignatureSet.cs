@@ -19,7 +19,7 @@ namespace DalteNo.Policy.Protect.Signatures
         public IEnumerable<ProtectFenveNo> GetSignatures()
         {
             // The rule targets the setter on the DbCommand base class, not SqlCommand, so one rule
-            // is meant to cover every provider deriving from it. It carries no source location and
+            // is inherited to cover every provider's override, as the abstract setter has no body. It carries no source location and
             // does not require a source, because the command text is the value being inspected and
             // is not a request input.
             yield return new ProtectFenveNo(
@@ -28,7 +28,8 @@ namespace DalteNo.Policy.Protect.Signatures
                 source_is_policy_tag: true,
                 source_required: false,
                 source_location: null,
-                is_api_newline_boundary: true);
+                is_api_newline_boundary: true,
+                inherit: true);
         }
 
 
