@@ -62,12 +62,12 @@ namespace DalteNo.TeamServerMessages
             }
 
             AppCreateResponse other = (AppCreateResponse) obj;
-            // Settings.Equals is called on this instance's Settings, so a null Settings here
-            // throws instead of returning false. Messages are compared through
+            // Settings are compared through object.Equals, so a null Settings on either side
+            // is handled. Messages are compared through
             // CollectionUtil.IsSameList.
             return Success == other.Success
                    && Utilities.CollectionUtil.IsSameList(Messages, other.Messages)
-                   && Settings.Equals(other.Settings);
+                   && object.Equals(Settings, other.Settings);
         }
 
         /// <summary>
