@@ -438,7 +438,14 @@ namespace DalteNo.TeamServerMessages
 
 		public override int GetHashCode()
 		{
-			return base.GetHashCode();
+			unchecked
+			{
+				var hash = Id != null ? Id.GetHashCode() : 0;
+				hash = (hash * 397) ^ (Name != null ? Name.GetHashCode() : 0);
+				hash = (hash * 397) ^ Mode.GetHashCode();
+				hash = (hash * 397) ^ BlockAtEntry.GetHashCode();
+				return hash;
+			}
 		}
 	}
 
@@ -603,7 +610,7 @@ namespace DalteNo.TeamServerMessages
 
 		public override int GetHashCode()
 		{
-			return base.GetHashCode();
+			return Name != null ? Name.GetHashCode() : 0;
 		}
 	}
 }

@@ -72,7 +72,14 @@ namespace DalteNo.TeamServerMessages
         /// <returns>An integer built from the object's properties.</returns>
         public override int GetHashCode()
         {
-            return base.GetHashCode();
+            unchecked
+            {
+                var hash = Id != null ? Id.GetHashCode() : 0;
+                hash = (hash * 397) ^ (Name != null ? Name.GetHashCode() : 0);
+                hash = (hash * 397) ^ Mode.GetHashCode();
+                hash = (hash * 397) ^ BlockAtEntry.GetHashCode();
+                return hash;
+            }
         }
     }
 
@@ -251,7 +258,7 @@ namespace DalteNo.TeamServerMessages
         /// <returns>An integer built from the object's properties.</returns>
         public override int GetHashCode()
         {
-            return base.GetHashCode();
+            return Name != null ? Name.GetHashCode() : 0;
         }
     }
 

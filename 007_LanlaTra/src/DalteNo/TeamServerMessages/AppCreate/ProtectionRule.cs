@@ -33,7 +33,14 @@ namespace DalteNo.TeamServerMessages.AppCreate
 
         public override int GetHashCode()
         {
-            return base.GetHashCode();
+            unchecked
+            {
+                var hash = Id != null ? Id.GetHashCode() : 0;
+                hash = (hash * 397) ^ (Name != null ? Name.GetHashCode() : 0);
+                hash = (hash * 397) ^ Mode.GetHashCode();
+                hash = (hash * 397) ^ BlockAtEntry.GetHashCode();
+                return hash;
+            }
         }
     }
 }

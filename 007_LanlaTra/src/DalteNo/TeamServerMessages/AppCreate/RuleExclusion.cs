@@ -39,7 +39,7 @@ namespace DalteNo.TeamServerMessages.AppCreate
 
         public override int GetHashCode()
         {
-            return base.GetHashCode();
+            return Name != null ? Name.GetHashCode() : 0;
         }
 
         public override string ToString()

@@ -64,11 +64,18 @@ namespace DalteNo.TeamServerMessages.AppCreate
         }
 
         /// <summary>
-        /// Falls back to reference hashing, so equal rules can land in different hash buckets.
+        /// Built from the same four fields Equals compares, so equal rules hash alike.
         /// </summary>
         public override int GetHashCode()
         {
-            return base.GetHashCode();
+            unchecked
+            {
+                var hash = Id != null ? Id.GetHashCode() : 0;
+                hash = (hash * 397) ^ (Name != null ? Name.GetHashCode() : 0);
+                hash = (hash * 397) ^ Mode.GetHashCode();
+                hash = (hash * 397) ^ BlockAtEntry.GetHashCode();
+                return hash;
+            }
         }
     }
 }
