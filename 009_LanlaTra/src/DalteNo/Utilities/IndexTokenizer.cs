@@ -41,7 +41,7 @@ namespace DalteNo.Utilities
 
 			// The next search starts after the whole delimiter, so matches never overlap, e.g.
 			// "a,,b" with "," gives 1, then 2.
-			this.m_savePos = tokenPos + this.m_delim.Length;
+			this.m_savePos = tokenPos == -1 ? -1 : tokenPos + this.m_delim.Length;
 
 			return tokenPos;
 		}
