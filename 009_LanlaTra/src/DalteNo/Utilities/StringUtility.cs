@@ -53,7 +53,7 @@ namespace DalteNo.Utilities
 
             var indexes = new List<int>();
 
-            while (match != -1 && index <= maxIndex)
+            while (match != -1 && index <= maxIndex && searchString != string.Empty)
             {
                 match = toBeSearched.IndexOf(searchString, index, StringComparison.Ordinal);
                 if (match != -1)
