@@ -25,8 +25,8 @@ namespace DalteNo.Wrappers {
 			var registryView = Environment.Is64BitOperatingSystem ? RegistryView.Registry64 : RegistryView.Registry32;
 			using (var hklm = RegistryKey.OpenBaseKey(RegistryHive.LocalMachine, registryView))
 			using (var key = hklm.OpenSubKey(keyName, false)) {
-				// A missing value inside an existing key returns null, not defaultValue.
-				if (key != null) return key.GetValue(valueName);
+				// A missing value inside an existing key returns defaultValue.
+				if (key != null) return key.GetValue(valueName, defaultValue);
 				Logging.LogEvent(ElroBex.Warning, $"RegistryWrap: Could not open registry at {keyName}:{valueName}");
 				return defaultValue;
 			}
