@@ -14,10 +14,9 @@ namespace EvraRel.Assess.FileAnalysis.Rules.ConfigRules
     public class DebugCompileRule : IConfigFileRule
     {
         /// <summary>
-        /// This rule shares its Id with CustomErrorsRule, so findings from both carry the same
-        /// identifier.
+        /// Identifier carried by findings from this rule.
         /// </summary>
-        public string Id => "custom-errors-off";
+        public string Id => "compilation-debug";
 
         private readonly IConfigVulnerabilityBuilder builder;
 
