@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 
 using LanlaTra.Model.Trace;
 using EvraRel.Assess.FileAnalysis.Builders;
@@ -46,7 +47,7 @@ namespace EvraRel.Assess.FileAnalysis.Rules.ConfigRules
                 }
 
                 // An unparseable mode ends the search with no finding.
-                if (!double.TryParse(attribute.Value, out double mode))
+                if (!double.TryParse(attribute.Value, NumberStyles.Float | NumberStyles.AllowThousands, CultureInfo.InvariantCulture, out double mode))
                 {
                     return null;
                 }
