@@ -6,7 +6,7 @@ using System.Collections.Generic;
 namespace EvraRel.Assess.FileAnalysis.Rules.ConfigRules
 {
     /// <summary>
-    /// Reports when the innermost sessionState section sets regenerateExpiredSessionId to false.
+    /// Reports when the nearest sessionState section that sets regenerateExpiredSessionId sets it to false.
     /// </summary>
     public class SessionRegenRule : IConfigFileRule
     {
@@ -34,9 +34,12 @@ namespace EvraRel.Assess.FileAnalysis.Rules.ConfigRules
                     };
                 }
 
-                // Only the innermost section is examined. The method returns on the first pass, so
-                // parents are never consulted.
-                return null;
+                // The nearest section that sets the attribute decides; when it is absent, the
+                // parent is consulted.
+                if (attribute != null)
+                {
+                    return null;
+                }
             }
             return null;
         }
