@@ -26,6 +26,7 @@ namespace EvraRel.Azure
         private AutoResetEvent _stop = new AutoResetEvent(false);
 
         private RegisteredWaitHandle _waitHandle;
+        private readonly object _sync = new object();
         private string _logDirectory;
         private IFile _fileSystem;
         private bool _disposed;
@@ -69,7 +70,7 @@ namespace EvraRel.Azure
             // one cleanup chain is scheduled at a time.
             if (_waitHandle != null)
             {
-                _waitHandle.Unregister(_stop);
+                _waitHandle.Unregister(null);
                 _waitHandle = null;
             }
 
@@ -98,10 +99,13 @@ namespace EvraRel.Azure
 
                 // Dispose sets _stop to null, so a run already in progress does not schedule
                 // another wait once the object is disposed.
-                if (_stop != null)
+                lock (_sync)
                 {
-                    // register DeleteOldLogEntries again to be fired after _directoryCheckInterval ms
-                    _waitHandle = ThreadPool.RegisterWaitForSingleObject(_stop, DeleteOldLogEntries, null, _directoryCheckInterval, true);
+                    if (_stop != null)
+                    {
+                        // register DeleteOldLogEntries again to be fired after _directoryCheckInterval ms
+                        _waitHandle = ThreadPool.RegisterWaitForSingleObject(_stop, DeleteOldLogEntries, null, _directoryCheckInterval, true);
+                    }
                 }
             }
         }
@@ -124,17 +128,20 @@ namespace EvraRel.Azure
             {
                 // The pending wait is unregistered before _stop is set and disposed, so the signal
                 // does not start a cleanup run against a disposed handle.
-                if (_waitHandle != null)
+                lock (_sync)
                 {
-                    _waitHandle.Unregister(_stop);
-                    _waitHandle = null;
-                }
+                    if (_waitHandle != null)
+                    {
+                        _waitHandle.Unregister(_stop);
+                        _waitHandle = null;
+                    }
 
-                if (_stop != null)
-                {
-                    _stop.Set();
-                    _stop.Dispose();
-                    _stop = null;
+                    if (_stop != null)
+                    {
+                        _stop.Set();
+                        _stop.Dispose();
+                        _stop = null;
+                    }
                 }
             }
             _disposed = true;

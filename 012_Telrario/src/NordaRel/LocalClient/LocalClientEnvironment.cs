@@ -22,6 +22,7 @@ namespace NordaRel.LocalClient {
         private readonly int _directoryCheckInterval = (int) TimeSpan.FromMinutes(1).TotalMilliseconds;
         private RegisteredWaitHandle _waitHandle;
         private AutoResetEvent _stop = new AutoResetEvent(false);
+        private readonly object _sync = new object();
         private int _numLogsToKeep =  5;
         private string _logDirectory;
         private IFile _fileSystem;
@@ -51,7 +52,7 @@ namespace NordaRel.LocalClient {
             // Cancels an earlier registration so repeated calls keep only one cleanup chain
             // running.
             if (_waitHandle != null) {
-                _waitHandle.Unregister(_stop);
+                _waitHandle.Unregister(null);
                 _waitHandle = null;
             }
             _logDirectory = logDirectory;
@@ -74,14 +75,16 @@ namespace NordaRel.LocalClient {
                 // Keeps the newest five log files in the directory.
                 LogMaintenanceUtil.DeleteOldLogs(_fileSystem, _logDirectory, _numLogsToKeep);
                 // Skips re-registering once disposal has cleared the stop event.
-                if (_stop != null) {
-                    _waitHandle = ThreadPool.RegisterWaitForSingleObject(
-                        _stop,
-                        DeleteOldLogEntries,
-                        null,
-                        _directoryCheckInterval,
-                        true
-                    );
+                lock (_sync) {
+                    if (_stop != null) {
+                        _waitHandle = ThreadPool.RegisterWaitForSingleObject(
+                            _stop,
+                            DeleteOldLogEntries,
+                            null,
+                            _directoryCheckInterval,
+                            true
+                        );
+                    }
                 }
             }
         }
@@ -101,14 +104,16 @@ namespace NordaRel.LocalClient {
             // Unregisters before signalling so the stop signal ends any pending wait rather than
             // starting another cleanup.
             if (disposing) {
-                if (_waitHandle != null) {
-                    _waitHandle.Unregister(_stop);
-                    _waitHandle = null;
-                }
-                if (_stop != null) {
-                    _stop.Set();
-                    _stop.Dispose();
-                    _stop = null;
+                lock (_sync) {
+                    if (_waitHandle != null) {
+                        _waitHandle.Unregister(_stop);
+                        _waitHandle = null;
+                    }
+                    if (_stop != null) {
+                        _stop.Set();
+                        _stop.Dispose();
+                        _stop = null;
+                    }
                 }
             }
             _disposed = true;
