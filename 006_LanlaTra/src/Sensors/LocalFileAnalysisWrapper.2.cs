@@ -92,8 +92,9 @@ namespace LanlaTra.Sensors {
                 try {
                     Logging.LogDebug("Starting file analysis:  [{0} {1}]", startInfo.FileName, startInfo.Arguments);
                     using (Process p = Process.Start(startInfo)) {
-                        // Output is redirected but never read, so a utility that writes a lot
-                        // could fill the pipe and block, leaving this wait hanging.
+                        // Redirected output is read to the end first, so a utility that writes a
+                        // lot cannot fill the pipe and block.
+                        p.StandardOutput.ReadToEnd();
                         p.WaitForExit();
 
                         var returnCode = p.ExitCode;

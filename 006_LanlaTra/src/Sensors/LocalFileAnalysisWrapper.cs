@@ -130,6 +130,7 @@ namespace LanlaTra.Sensors
                     using (Process shell = Process.Start(psi))
                     {
 
+                        shell.StandardOutput.ReadToEnd();
                         shell.WaitForExit();
                         if (shell.ExitCode != 0)
                         {

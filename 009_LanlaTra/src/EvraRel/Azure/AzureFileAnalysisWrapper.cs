@@ -83,6 +83,7 @@ namespace EvraRel.Azure
                     {
                         // Waits with no timeout; a utility that hangs ties up this thread for
                         // good.
+                        process.StandardOutput.ReadToEnd();
                         process.WaitForExit();
                         if (process.ExitCode != 0)
                         {

@@ -84,6 +84,7 @@ namespace NordaRel.LocalClient
                     {
                         // Blocks only this worker thread until the utility finishes, so its exit
                         // code can be checked.
+                        p.StandardOutput.ReadToEnd();
                         p.WaitForExit();
 
                         if (p.ExitCode != 0)
