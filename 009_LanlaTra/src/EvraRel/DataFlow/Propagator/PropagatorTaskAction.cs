@@ -70,7 +70,7 @@ namespace EvraRel.DataFlow.Propagator
             else if (propagatorRule.SigInfo.ReturnType == "System.Threading.Tasks.Task")
             {
                 // Not currently instrumented, but this handles copyToAsyncStream
-                if (propagatorRule.Target.Type == DataPointerType.Parameter && propagatorRule.Target.ParameterIndex != 0)
+                if (propagatorRule.Target.Type == DataPointerType.Parameter && propagatorRule.Target.ParameterIndex == 0)
                 {
                     evaluator = TaskSelectTarget;
                 }
