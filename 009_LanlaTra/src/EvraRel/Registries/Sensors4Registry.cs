@@ -20,7 +20,7 @@ namespace EvraRel.Registries
     /// Registers the agent's services for this runtime; singletons share one instance per
     /// container, while the others get a new instance on each resolve.
     /// </summary>
-    public class Sensors4Registry : IContainerRegistry
+    public partial class Sensors4Registry : IContainerRegistry
     {
         public void Register(DryIoc.IRegistrator container)
         {
