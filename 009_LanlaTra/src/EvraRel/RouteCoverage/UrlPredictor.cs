@@ -59,9 +59,9 @@ namespace EvraRel.RouteCoverage
                 AddRouteUrlIfItsControllerActionWasDetected(url, controller, action);
                 url = ReplaceControllerActionPlaceholders(url, controller, action);
 
-                // Receives the URL after placeholder replacement, so a route that defaults to this
-                // controller and action is listed in its filled-in form.
-                AddRouteUrlWithDefaultParamsViaSlashRoot(url, controller, action, potentialRoutePattern.Defaults);
+                // A route that defaults to this controller and action is also reachable at the
+                // root, so "/" is listed for it.
+                AddRouteUrlWithDefaultParamsViaSlashRoot(string.Empty, controller, action, potentialRoutePattern.Defaults);
             }
         }
 
@@ -107,12 +107,11 @@ namespace EvraRel.RouteCoverage
             var controllerMatches = false;
             var actionMatches = false;
 
-            // Defaults compare against the lower-cased controller and action, so a default stored
-            // with capitals never matches here.
+            // Defaults are lower-cased before comparing against the lower-cased controller and action.
             if (defaults.ContainsKey("controller") && defaults["controller"].ObjectType == "System.String")
             {
                 var defaultController = (string)defaults["controller"].Object;
-                if (controller == defaultController)
+                if (controller == defaultController.ToLower())
                 {
                     controllerMatches = true;
                 }
@@ -121,7 +120,7 @@ namespace EvraRel.RouteCoverage
             if (defaults.ContainsKey("action") && defaults["action"].ObjectType == "System.String")
             {
                 var defaultAction = (string)defaults["action"].Object;
-                if (action == defaultAction)
+                if (action == defaultAction.ToLower())
                 {
                     actionMatches = true;
                 }
