@@ -54,7 +54,7 @@ namespace LanlaTra.Antlr
 			var start = context.Start.StartIndex;
 			// Uses character indexes of the first and last token, so hidden-channel text between
 			// them is included.
-			var stop = context.Stop.StopIndex;
+			var stop = context.Stop?.StopIndex ?? -2;
 
 			return new Interval(start, stop);
 		}

@@ -33,7 +33,7 @@ namespace LanlaTra.Antlr
 		public static Interval GetNodeInterval(this ParserRuleContext context)
 		{
 			int startToken = context.Start.StartIndex;
-			int stopToken = context.Stop.StopIndex;
+			int stopToken = context.Stop?.StopIndex ?? -2;
 			return new Interval(startToken, stopToken);
 		}
 	}
