@@ -28,9 +28,8 @@ namespace LanlaTra.Assess.DataFlow.Propagation.Creators
             {
                 return null;
             }
-            // Only zero events is rejected, so a single-event trace makes index Count - 2 equal -1
-            // below.
-            if (trace.Events.Count == 0)
+            // The event before the top one is read below, so fewer than two events is rejected.
+            if (trace.Events.Count < 2)
             {
                 return null;
             }

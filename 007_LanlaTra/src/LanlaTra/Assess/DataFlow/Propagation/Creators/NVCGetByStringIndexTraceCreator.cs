@@ -25,13 +25,12 @@ namespace LanlaTra.Assess.DataFlow.Propagation.Creators
 		public override TraceUpdatePlan Create(ref DataFlowContext context, TrackingContext tracking, object target)
 		{
 			var trace = TraceBuilder.Create(Rule, ref context, tracking, TagCommand);
-			if (trace == null || trace.Events.Count <= 0)
+			if (trace == null || trace.Events.Count < 2)
 			{
 				return null;
 			}
 
-			// This reads the event before the top one, so the trace needs at least two events; a
-			// trace with exactly one passes the check above and fails here.
+			// This reads the event before the top one, so the trace needs at least two events.
 			AssessEvent lastEvent = trace.Events[trace.Events.Count - 2];
 			AssessEvent currEvent = trace.TopEvent;
 			// The first argument is the key passed to the string indexer, and it becomes the

@@ -60,7 +60,7 @@ namespace LanlaTra.Assess.DataFlow.Propagation.Creators
                 return null;
             }
 
-            if (trace.Events.Count == 0)
+            if (trace.Events.Count < 2)
             {
                 return null;
             }
