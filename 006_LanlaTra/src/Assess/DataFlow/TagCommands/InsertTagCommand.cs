@@ -12,7 +12,7 @@ namespace LanlaTra.Assess.DataFlow.TagCommands
     {
         public TagRanges Execute(ref DataFlowContext context, TrackingContext tracking)
         {
-            var valueString = context.ParamArray[1].ToString();
+            var valueString = context.ParamArray[1]?.ToString();
             // An empty value changes no positions, so null leaves the tags as they were.
             if (string.IsNullOrEmpty(valueString))
             {

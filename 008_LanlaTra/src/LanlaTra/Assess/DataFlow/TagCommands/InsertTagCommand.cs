@@ -17,7 +17,7 @@ namespace LanlaTra.Assess.DataFlow.TagCommands
         public TagRanges Execute(ref DataFlowContext context, TrackingContext tracking)
         {
             TagRanges returnRange = null;
-            String stringToAdd = context.ParamArray[1].ToString();
+            String stringToAdd = context.ParamArray[1]?.ToString();
             if (!String.IsNullOrEmpty(stringToAdd))
             {
                 int Idx = (int)context.ParamArray[0];

@@ -14,7 +14,7 @@ namespace LanlaTra.Assess.DataFlow.TagCommands
         {
             // Parameter 1 is turned to text with ToString, so its length is the length of that
             // text.
-            var str = context.ParamArray[1].ToString();
+            var str = context.ParamArray[1]?.ToString();
 
             if (string.IsNullOrEmpty(str))
                 return null;

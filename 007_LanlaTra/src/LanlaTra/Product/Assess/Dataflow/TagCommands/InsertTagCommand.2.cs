@@ -8,7 +8,7 @@ namespace LanlaTra.Product.Assess.DataFlow.TagCommands
     {
         public TagRanges Execute(ref DataFlowContext context, TrackingContext tracking)
         {
-            var textToInsert = context.ParamArray[1].ToString();
+            var textToInsert = context.ParamArray[1]?.ToString();
             if (string.IsNullOrEmpty(textToInsert))
             {
                 return null;

@@ -13,9 +13,8 @@ namespace LanlaTra.Product.Assess.Dataflow.TagCommands
     {
         public TagRanges Execute(ref DataflowContext context, TrackingContext tracking)
         {
-            // ToString is called before the null check, so a null value parameter throws rather
-            // than returning null.
-            if (!(context.ParamArray[1].ToString() is string value) || string.IsNullOrEmpty(value))
+            // A null or empty value parameter returns null.
+            if (!(context.ParamArray[1]?.ToString() is string value) || string.IsNullOrEmpty(value))
             {
                 return null;
             }

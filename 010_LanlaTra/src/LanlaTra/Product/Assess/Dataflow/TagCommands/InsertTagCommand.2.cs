@@ -17,7 +17,7 @@ namespace LanlaTra.Product.Assess.DataFlow.TagCommands
         {
             TagRanges result = null;
             RenvoTro renvoTro = null;
-            string text = context.ParamArray[1].ToString();
+            string text = context.ParamArray[1]?.ToString();
             bool isEmpty = string.IsNullOrEmpty(text);
             if (!isEmpty)
             {

@@ -18,7 +18,7 @@ namespace LanlaTra.Product.Assess.Dataflow.TagCommands
         /// <returns>A TagRanges object.</returns>
         public TagRanges Execute(ref DataflowContext context, TrackingContext tracking)
         {
-            if (context.ParamArray[1].ToString() is not { } source || string.IsNullOrEmpty(source)) return null;
+            if (context.ParamArray[1]?.ToString() is not { } source || string.IsNullOrEmpty(source)) return null;
 
             var index = (int)context.ParamArray[0];
 
