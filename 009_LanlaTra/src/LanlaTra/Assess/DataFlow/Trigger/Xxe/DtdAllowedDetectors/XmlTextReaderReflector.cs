@@ -19,7 +19,7 @@ namespace LanlaTra.Assess.DataFlow.Trigger.Xxe.DtdAllowedDetectors
         {
             var readerType = typeof(XmlTextReader);
 
-            impl = readerType.GetField("impl", BindingFlags.Instance | BindingFlags.NonPublic);
+            impl = readerType.GetField(isNetCore ? "_impl" : "impl", BindingFlags.Instance | BindingFlags.NonPublic);
 
             var implType = readerType.Assembly.GetType("System.Xml.XmlTextReaderImpl");
             var typeExists = !(implType == null);

@@ -23,7 +23,7 @@ namespace LanlaTra.Product.Assess.Dataflow.Trigger.Xxe.DtdAllowedDetectors
             var xmlTextReaderImpl = xmlTextReader.Assembly.GetType("System.Xml.XmlTextReaderImpl");
             // This lookup runs before the impl type check, so _xmlImplField may be set even when
             // the resolver field stays null.
-            _xmlImplField = xmlTextReader.GetField("impl", BindingFlags.Instance | BindingFlags.NonPublic);
+            _xmlImplField = xmlTextReader.GetField(runtimeUtil.NetCore ? "_impl" : "impl", BindingFlags.Instance | BindingFlags.NonPublic);
 
             if (xmlTextReaderImpl == null)
             {

@@ -18,8 +18,8 @@ namespace LanlaTra.Product.Assess.Dataflow.Trigger.Xxe.DtdAllowedDetectors
       {
          Type t = typeof(XmlTextReader);
          // The resolver lives on an internal implementation object reached through the reader's
-         // "impl" field, so it is read in two steps.
-         _xmlImplField = t.GetField("impl", BindingFlags.NonPublic | BindingFlags.Instance);
+         // impl field ("_impl" on .NET Core), so it is read in two steps.
+         _xmlImplField = t.GetField(runtimeUtil.NetCore ? "_impl" : "impl", BindingFlags.NonPublic | BindingFlags.Instance);
 
          var readerImplType = t.Assembly.GetType("System.Xml.XmlTextReaderImpl");
          if (readerImplType == null)
