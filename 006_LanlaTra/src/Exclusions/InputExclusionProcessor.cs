@@ -183,7 +183,7 @@ namespace LanlaTra.Exclusions
                 UpdateExclusionMap(_defendDict, ExclusionProcessor.AllRulesKey, urlEx);
             }
 
-            if (urlEx.AssessmentRules != null)
+            if (urlEx.AssessmentRules != null && urlEx.Modes.Contains(ExclusionProcessor.AssessMode))
             {
                 foreach (string rule in urlEx.AssessmentRules)
                 {
@@ -191,7 +191,7 @@ namespace LanlaTra.Exclusions
                 }
             }
 
-            if (urlEx.Rules != null)
+            if (urlEx.Rules != null && urlEx.Modes.Contains(ExclusionProcessor.ProtectMode))
             {
                 foreach (string rule in urlEx.Rules)
                 {

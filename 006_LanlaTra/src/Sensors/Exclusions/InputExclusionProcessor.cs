@@ -136,13 +136,13 @@ namespace LanlaTra.Sensors.Exclusions {
                 UpdateExclusionMap(_defendDict, ExclusionProcessor.AllRulesKey, urlEx);
             }
 
-            if (urlEx.AssessmentRules != null) {
+            if (urlEx.AssessmentRules != null && urlEx.Modes.Contains(ExclusionProcessor.AssessMode)) {
                 foreach (var ruleId in urlEx.AssessmentRules) {
                     UpdateExclusionMap(_assessDict, ruleId, urlEx);
                 }
             }
 
-            if (urlEx.Rules != null) {
+            if (urlEx.Rules != null && urlEx.Modes.Contains(ExclusionProcessor.ProtectMode)) {
                 foreach (var ruleId in urlEx.Rules) {
                     UpdateExclusionMap(_defendDict, ruleId, urlEx);
                 }

@@ -230,7 +230,7 @@ namespace LanlaTra.Exclusions
 
             // Each listed rule id gets its own entry, so an exclusion naming three rules is stored
             // three times.
-            if (urlEx.AssessmentRules != null)
+            if (hasAssessmentMode && urlEx.AssessmentRules != null)
             {
                 foreach (var ruleId in urlEx.AssessmentRules)
                 {
@@ -238,7 +238,7 @@ namespace LanlaTra.Exclusions
                 }
             }
 
-            if (urlEx.Rules != null)
+            if (hasDefendMode && urlEx.Rules != null)
             {
                 foreach (var ruleId in urlEx.Rules)
                 {

@@ -204,10 +204,9 @@ namespace LanlaTra.Exclusions
                 Init(_defendInputExclusions, "all-rules", inputExclusion);
             }
 
-            // Rule lists are read even when Modes lacks "assess" or "defend", so an exclusion
-            // naming rules is filed under those rules regardless of its modes; only the
-            // "all-rules" entries above depend on Modes.
-            if (inputExclusion.AssessmentRules != null)
+            // Rule lists are read only when Modes contains the matching "assess" or "defend",
+            // so an exclusion naming rules is filed under those rules only for enabled modes.
+            if (applyAssessment && inputExclusion.AssessmentRules != null)
             {
                 foreach (var rule in inputExclusion.AssessmentRules)
                 {
@@ -215,7 +214,7 @@ namespace LanlaTra.Exclusions
                 }
             }
 
-            if (inputExclusion.Rules != null)
+            if (applyDefend && inputExclusion.Rules != null)
             {
                 foreach (var rule in inputExclusion.Rules)
                 {

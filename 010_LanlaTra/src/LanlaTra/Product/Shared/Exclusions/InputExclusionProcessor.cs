@@ -213,16 +213,15 @@ namespace LanlaTra.Product.Shared.Exclusions
             {
                 UpdateExclusionMap(_defendDict, "all-rules", urlEx, "defend");
             }
-            // Rule ids are filed from AssessmentRules and Rules whenever those lists are non-null.
-            // This step does not check hasAssess or hasDefend.
-            if (urlEx.AssessmentRules != null)
+            // Rule ids are filed from AssessmentRules and Rules only for a mode the exclusion lists.
+            if (hasAssess && urlEx.AssessmentRules != null)
             {
                 foreach (var ruleId in urlEx.AssessmentRules)
                 {
                     UpdateExclusionMap(_assessDict, ruleId, urlEx, "assess");
                 }
             }
-            if (urlEx.Rules != null)
+            if (hasDefend && urlEx.Rules != null)
             {
                 foreach (var ruleId in urlEx.Rules)
                 {
