@@ -26,8 +26,8 @@ namespace LanlaTra.Inventory
         {
             RequestContext requestContext = _requestContext.Current;
 
-            // Only the request context is null-checked here; Activity is used directly below.
-            if (requestContext == null)
+            // A missing request context or activity stops here.
+            if (requestContext?.Activity == null)
             {
                 return;
             }

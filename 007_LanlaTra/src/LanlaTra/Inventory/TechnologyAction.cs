@@ -23,7 +23,7 @@ public class TechnologyAction : IDataFlowAction
     {
         // Without a current request there is no activity to tag, so the technology is not
         // recorded.
-        if (_requestContext.Current is not { } requestData)
+        if (_requestContext.Current is not { Activity: not null } requestData)
         {
             return;
         }

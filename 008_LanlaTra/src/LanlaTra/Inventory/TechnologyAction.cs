@@ -25,8 +25,8 @@ namespace LanlaTra.Inventory
         {
             var requestData = _requestContext.Current;
 
-            // Without a current request there is no activity to update.
-            if (requestData == null)
+            // Without a current request or its activity there is nothing to update.
+            if (requestData?.Activity == null)
                 return;
 
             // The rule name is used twice: as the lookup key for the framework and as the

@@ -25,9 +25,8 @@ namespace LanlaTra.Inventory
 		{
 			var current = _requestContext.Current;
 
-			// Only the request is null-checked here; Activity is dereferenced below without a
-			// check.
-			if (current == null)
+			// Both the request and its Activity are null-checked here before use.
+			if (current == null || current.Activity == null)
 			{
 				return;
 			}

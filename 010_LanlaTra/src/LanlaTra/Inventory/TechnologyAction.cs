@@ -24,8 +24,8 @@ namespace LanlaTra.Inventory
         public void Execute(ref DataFlowContext context)
         {
             var requestData = _requestContext.Current;
-            // Only a missing request is checked. Activity is used without a null check.
-            if (requestData == null)
+            // A missing request or activity stops here.
+            if (requestData?.Activity == null)
             {
                 return;
             }

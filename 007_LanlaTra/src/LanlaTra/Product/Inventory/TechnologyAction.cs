@@ -34,7 +34,7 @@ namespace LanlaTra.Product.Inventory
             var technology = _rule.Name;
             // The framework is overwritten on every match, so the last technology rule to fire
             // decides it.
-            _requestContext.RequestActivity.SetPlatform(technology);
+            _requestContext.RequestActivity?.SetPlatform(technology);
             Logger.Trace(() => $"Adding Technology Event for {technology}");
         }
     }
