@@ -47,7 +47,7 @@ namespace LanlaTra.Inventory
             }
 
             RequestContext requestContext = _requestContext.Current;
-            if (requestContext == null)
+            if (requestContext?.Activity == null)
             {
                 return;
             }

@@ -41,7 +41,7 @@ public class WebServiceComponentAction : IDataFlowAction
             return;
         }
 
-        if (_requestContext.Current is not { } requestData)
+        if (_requestContext.Current is not { Activity: not null } requestData)
         {
             return;
         }

@@ -43,7 +43,7 @@ namespace LanlaTra.Inventory
                 return;
 
             var requestData = _requestContext.Current;
-            if (requestData == null)
+            if (requestData?.Activity == null)
                 return;
 
             // The activity stores the normalized URL, while the trace below shows the raw one.

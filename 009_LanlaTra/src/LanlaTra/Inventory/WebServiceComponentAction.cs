@@ -45,7 +45,7 @@ namespace LanlaTra.Inventory
 			}
 			// Calls made outside a tracked request have no current context and are not recorded.
 			RequestContext current = _requestContext.Current;
-			if (current == null)
+			if (current == null || current.Activity == null)
 			{
 				return;
 			}

@@ -49,7 +49,7 @@ namespace LanlaTra.Inventory
             }
 
             var requestData = _requestContext.Current;
-            if (requestData == null)
+            if (requestData?.Activity == null)
             {
                 return;
             }
