@@ -176,9 +176,10 @@ namespace LanlaTra.Model.EventCapture
             // So we get deduplicating instances of these commonly used objects (perhaps emitting an optimized compare bytecode).
             if (o.GetType() == typeof(bool))
             {
-                // Both true and false map to shared instances, so no hash code is ever taken for
-                // bools.
-                return (bool) o ? _trueBool : _falseBool;
+                // Both true and false are copied from shared templates, so no hash code is ever
+                // taken for bools and tracking set on one argument stays with that snapshot.
+                var template = (bool) o ? _trueBool : _falseBool;
+                return new SensorClrObject { HashCode = template.HashCode, Tracked = template.Tracked, Value = template.Value, NeedsHashCodeAppended = template.NeedsHashCodeAppended };
             }
 
             // We determine if the object is a simpler type, so that we don't need to grab its hashcode

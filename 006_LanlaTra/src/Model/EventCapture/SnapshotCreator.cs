@@ -160,15 +160,11 @@ namespace LanlaTra.Model.EventCapture
                 return null;
             }
 
-            // optimize memory by avoiding duplication
+            // bools are copied from two shared templates, so tracking stays with one snapshot
             if (o.GetType() == typeof(bool))
             {
-                if (!(bool)o)
-                {
-                    return _falseBool;
-                }
-
-                return _trueBool;
+                var template = (bool)o ? _trueBool : _falseBool;
+                return new SensorClrObject { HashCode = template.HashCode, Tracked = template.Tracked, Value = template.Value, NeedsHashCodeAppended = template.NeedsHashCodeAppended };
             }
 
             bool isValueType = IsValueType(o.GetType());

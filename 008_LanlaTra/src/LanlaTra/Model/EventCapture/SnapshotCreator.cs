@@ -145,7 +145,8 @@ public class SnapshotCreator : ISnapshotCreator, IDisposable
         // changes it for all snapshots.
         if (o.GetType() == typeof(bool))
         {
-            return (bool)o ? TrueBool : FalseBool;
+            var template = (bool)o ? TrueBool : FalseBool;
+            return new SensorClrObject { HashCode = template.HashCode, Tracked = template.Tracked, Value = template.Value, NeedsHashCodeAppended = template.NeedsHashCodeAppended };
         }
 
         //If sensor does event detail mode or if the code wants full detail regardless of config

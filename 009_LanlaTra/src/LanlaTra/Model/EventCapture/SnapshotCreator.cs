@@ -107,9 +107,16 @@ namespace LanlaTra.Model.EventCapture
 			//Boolean is a special case where we allow the tracking of both possible values.
 			if (o.GetType() == typeof(bool))
 			{
-				// Returns shared static instances, so UpdateTracked setting Tracked on a boolean
-				// argument changes it for every snapshot that shares the object.
-				return (bool)o ? trueObject : falseObject;
+				// Returns a new instance copied from the shared templates, so tracking state
+				// set on one boolean argument stays with that snapshot.
+				var template = (bool)o ? trueObject : falseObject;
+				return new SensorClrObject
+				{
+					HashCode = template.HashCode,
+					Tracked = template.Tracked,
+					Value = template.Value,
+					NeedsHashCodeAppended = template.NeedsHashCodeAppended
+				};
 			}
 
 			return CreateObject(o, IsPrimitiveOrSimpleEnum(o.GetType()), typeName, forceFullEventDetail);

@@ -140,9 +140,10 @@ namespace LanlaTra.Model.EventCapture
 			// An exact type check on a boxed value matches only bool and never a subclass.
 			if (o.GetType() == typeof(bool))
 			{
-				// Booleans share two cached instances with hash code 0 and no hash suffix, so
-				// every true or false argument yields the same snapshot object.
-				return (bool)o ? TrueBool : FalseBool;
+				// Booleans are copied from two cached templates with hash code 0 and no hash
+				// suffix, so tracking set on one argument stays with that snapshot.
+				var template = (bool)o ? TrueBool : FalseBool;
+				return new SensorClrObject { HashCode = template.HashCode, Tracked = template.Tracked, Value = template.Value, NeedsHashCodeAppended = template.NeedsHashCodeAppended };
 			}
 
 			return CreateSnapshotForDetailLevel(o, IsValueType(o.GetType()), typeName, forceFullEventDetail);
