@@ -182,9 +182,9 @@ namespace LanlaTra.Model.Sampling
                 return true;
             }
 
-            // Only every Frequency-th request past the baseline is skipped; all others are
-            // analyzed.
-            return entry.CurrentCount % Frequency != 0;
+            // Only every Frequency-th request past the baseline is analyzed; all others are
+            // skipped.
+            return entry.CurrentCount % Frequency == 0;
         }
     }
 }
