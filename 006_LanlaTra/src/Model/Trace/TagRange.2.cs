@@ -50,19 +50,18 @@ namespace LanlaTra.Model.Trace
         /// </summary>
         public TagRangeRelationship CompareRange(int start, int stop)
         {
-            // Stop is exclusive here: a range that ends exactly at start counts as below, not as
-            // overlapping.
-            if (Start < start && Stop <= start)
+            // Stop is inclusive here: a range that ends exactly at start overlaps it.
+            if (Start < start && Stop < start)
             {
                 return TagRangeRelationship.RANGE_BELOW;
             }
 
-            if (Start < start && Stop > start && Stop <= stop)
+            if (Start < start && Stop >= start && Stop <= stop)
             {
                 return TagRangeRelationship.RANGE_LOWSPAN;
             }
 
-            if (Start >= start && Start < stop && Stop <= stop)
+            if (Start >= start && Start <= stop && Stop <= stop)
             {
                 return TagRangeRelationship.RANGE_WITHIN;
             }

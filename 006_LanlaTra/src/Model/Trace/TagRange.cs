@@ -40,21 +40,21 @@ namespace LanlaTra.Model.Trace
         public TagRangeRelationship CompareRange(int start, int stop)
         {
             // Parent   Below   (  )
-            if (Start < start && Stop <= start)
+            if (Start < start && Stop < start)
             {
                 return TagRangeRelationship.RANGE_BELOW;
             }
 
             // Parent
             //      (   )
-            if ((Start < start && Stop > start) && (Stop <= stop))
+            if ((Start < start && Stop >= start) && (Stop <= stop))
             {
                 return TagRangeRelationship.RANGE_LOWSPAN;
             }
 
             // Parent  Within
             //          ( )
-            if (Start >= start && Start < stop && Stop <= stop)
+            if (Start >= start && Start <= stop && Stop <= stop)
             {
                 return TagRangeRelationship.RANGE_WITHIN;
             }

@@ -95,13 +95,12 @@ namespace LanlaTra.Model.Trace
         }
 
         /// <summary>
-        /// stop is inclusive, and the checks run in order, first match wins. Because RangeBelow
-        /// catches Stop &lt;= start first, a tag ending exactly at start counts as below.
+        /// stop is inclusive, and the checks run in order, first match wins.
         /// </summary>
         public TagRangeRelationship CompareRange(int start, int stop)
         {
             // anything less than the current range
-            if (Start < start && Stop <= start)
+            if (Start < start && Stop < start)
                 return TagRangeRelationship.RangeBelow;
 
             // partial overlap at the low end
@@ -109,7 +108,7 @@ namespace LanlaTra.Model.Trace
                 return TagRangeRelationship.RangeLowspan;
 
             // fully within our range
-            if (Start >= start && Start < stop && Stop <= stop)
+            if (Start >= start && Start <= stop && Stop <= stop)
                 return TagRangeRelationship.RangeWithin;
 
             // test complete overlap

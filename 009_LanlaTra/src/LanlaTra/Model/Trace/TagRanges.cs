@@ -36,15 +36,15 @@ namespace LanlaTra.Model.Trace
         /// </summary>
         public TagRangeRelationship CompareRange(int start, int stop)
         {
-            if ((Start < start) && (Stop <= start))
+            if ((Start < start) && (Stop < start))
             {
                 return TagRangeRelationship.RANGE_BELOW;
             }
-            else if ((Start < start) && (Stop > start) && (Stop <= stop))
+            else if ((Start < start) && (Stop >= start) && (Stop <= stop))
             {
                 return TagRangeRelationship.RANGE_LOWSPAN;
             }
-            else if ((Start >= start) && (Start < stop) && (Stop <= stop))
+            else if ((Start >= start) && (Start <= stop) && (Stop <= stop))
             {
                 return TagRangeRelationship.RANGE_WITHIN;
             }
