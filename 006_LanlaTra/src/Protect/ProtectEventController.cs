@@ -144,8 +144,11 @@ namespace LanlaTra.Protect
 				return;
 			}
 
-			// The leave callback checks re-entry but opens no scope of its own and does not
-			// consult ShouldIgnoreApplication.
+			if (_sensorInitState.ShouldIgnoreApplication)
+			{
+				return;
+			}
+
 			if (ProtectScopeHelper.IsInsideProtectEvent)
 			{
 				return;
@@ -158,17 +161,20 @@ namespace LanlaTra.Protect
 
 			var context = new DataFlowContext(state);
 
-			try
+			using (new ProtectScopeHelper())
 			{
-				MethodLeave(ref context);
-			}
-			catch (AttackBlockedException)
-			{
-				throw;
-			}
-			catch (Exception e)
-			{
-				Logging.LogError($"Unhandled error in RaspAfterEvent. Error:{e}.");
+				try
+				{
+					MethodLeave(ref context);
+				}
+				catch (AttackBlockedException)
+				{
+					throw;
+				}
+				catch (Exception e)
+				{
+					Logging.LogError($"Unhandled error in RaspAfterEvent. Error:{e}.");
+				}
 			}
 		}
 

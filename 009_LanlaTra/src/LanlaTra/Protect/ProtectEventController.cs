@@ -177,9 +177,10 @@ namespace LanlaTra.Protect
         /// <param name="state">Holds data about the event. <see cref="DataFlowContext"/></param>
         public void ProtectAfterDelegate_Callback(object state)
         {
-            // Unlike the enter callback, this one neither checks ShouldIgnoreApplication nor opens
+            // Like the enter callback, this one checks ShouldIgnoreApplication and opens
             // a ProtectScopeHelper scope.
             if (state == null ||
+                SensorInitState.ShouldIgnoreApplication ||
                 ProtectScopeHelper.IsInsideProtectEvent ||
                 ProtectManager.ShouldIgnoreEvent())
             {
@@ -187,17 +188,20 @@ namespace LanlaTra.Protect
             }
 
             var context = new DataFlowContext(state);
-            try
+            using (var scopeHelper = new ProtectScopeHelper())
             {
-                MethodLeave(ref context);
-            }
-            catch (AttackBlockedException)
-            {
-                throw;
-            }
-            catch (Exception ex)
-            {
-                Logging.LogError($"Unhandled error in RaspAfterEvent. Error:{ex}.");
+                try
+                {
+                    MethodLeave(ref context);
+                }
+                catch (AttackBlockedException)
+                {
+                    throw;
+                }
+                catch (Exception ex)
+                {
+                    Logging.LogError($"Unhandled error in RaspAfterEvent. Error:{ex}.");
+                }
             }
         }
 
