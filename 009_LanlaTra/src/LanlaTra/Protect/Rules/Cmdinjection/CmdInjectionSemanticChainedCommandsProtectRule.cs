@@ -85,8 +85,8 @@ namespace LanlaTra.Protect.Rules.Cmdinjection
 
             Logging.LogVerbose(() => $"CmdInjectionSemanticChainedCommandsProtectRule.OnCommandExecuted: {Id} evaluating cmd '{fileName}' with arguments '{arguments}'");
 
-            // This throws when arguments is null, which is possible when only fileName was given.
-            var spacing = arguments.StartsWith(" ", StringComparison.Ordinal) ? string.Empty : " ";
+            // Arguments may be null when only fileName was given, so no spacing is added then.
+            var spacing = arguments == null || arguments.StartsWith(" ", StringComparison.Ordinal) ? string.Empty : " ";
             var fullCommand = fileName + spacing + arguments;
 
             EvaluateCmd(context, fullCommand, stack);
