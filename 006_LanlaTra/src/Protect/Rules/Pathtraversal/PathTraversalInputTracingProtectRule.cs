@@ -98,6 +98,7 @@ namespace LanlaTra.Protect.Rules.Pathtraversal
 			switch (inputType)
 			{
 				case UserInputType.BODY:
+				case UserInputType.URI:
 				case UserInputType.COOKIE_NAME:
 				case UserInputType.COOKIE_VALUE:
 				case UserInputType.PARAMETER_NAME:
@@ -131,8 +132,7 @@ namespace LanlaTra.Protect.Rules.Pathtraversal
 
 			string trimmedPath = PathUtil.TrimWhiteSpaceAndSuperfluousCharacters(value);
 			InputEvaluation evaluation = null;
-			// Only URI input goes through the trimmed-down evaluator. URI is not in
-			// AppliesToInputType, so this branch depends on callers passing it anyway.
+			// Only URI input goes through the trimmed-down evaluator.
 			var evaluationResult = inputType == UserInputType.URI ? _uriEvaluator.Evaluate(trimmedPath) : _evaluator.Evaluate(trimmedPath);
 			if (evaluationResult != null)
 			{

@@ -111,6 +111,7 @@ namespace LanlaTra.Protect.Rules.Pathtraversal
 			switch (inputType)
 			{
 				case UserInputType.BODY:
+				case UserInputType.URI:
 				case UserInputType.COOKIE_NAME:
 				case UserInputType.COOKIE_VALUE:
 				case UserInputType.PARAMETER_NAME:
