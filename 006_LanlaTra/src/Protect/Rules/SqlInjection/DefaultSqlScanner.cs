@@ -3,11 +3,11 @@ namespace LanlaTra.Protect.Rules.SqlInjection
     public class DefaultSqlScanner : AbstractSqlScanner
     {
         /// <summary>
-        /// Backslash escapes the next character inside both kinds of quote.
+        /// ANSI SQL has no backslash escape; a backslash is an ordinary character inside strings.
         /// </summary>
         protected override bool IsEscapeCharacter(char c)
         {
-            return c == '\\';
+            return false;
         }
 
         /// <summary>

@@ -5,6 +5,14 @@ namespace LanlaTra.Protect.Rules.SqlInjection
     /// </summary>
     public class MySqlScanner : DefaultSqlScanner
     {
+        /// <summary>
+        /// MySQL, unlike ANSI SQL, reads a backslash inside quotes as escaping the next character.
+        /// </summary>
+        protected override bool IsEscapeCharacter(char c)
+        {
+            return c == '\\';
+        }
+
         protected override bool DoesDoubleQuoteEscapeInsideDoubleQuotes()
         {
             return true;

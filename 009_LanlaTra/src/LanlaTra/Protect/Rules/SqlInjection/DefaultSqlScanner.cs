@@ -7,8 +7,8 @@ namespace LanlaTra.Protect.Rules.SqlInjection
     {
         protected override bool IsEscapeCharacter(char c)
         {
-            // Backslash is treated as an escape character outside of dedicated escape sequences.
-            return c == '\\';
+            // ANSI SQL has no backslash escape; a backslash is an ordinary character inside strings.
+            return false;
         }
 
         protected override bool DoesSingleQuoteEscapeInsideSingleQuotes()

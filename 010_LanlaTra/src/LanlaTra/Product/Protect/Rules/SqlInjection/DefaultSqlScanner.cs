@@ -10,9 +10,9 @@ namespace LanlaTra.Product.Protect.Rules.SqlInjection
         /// </summary>
         protected override bool IsEscapeCharacter(char c)
         {
-            // Backslash is the only escape character for this scanner and for the dialects that
-            // derive from it.
-            return c == '\\';
+            // ANSI SQL has no backslash escape; a backslash is an ordinary character inside strings.
+            // MySqlScanner overrides this.
+            return false;
         }
 
         /// <summary>
