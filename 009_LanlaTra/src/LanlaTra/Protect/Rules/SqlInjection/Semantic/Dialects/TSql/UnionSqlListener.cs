@@ -50,7 +50,10 @@ namespace LanlaTra.Protect.Rules.SqlInjection.Semantic.Dialects.TSql
         {
             // Pops the clause and attaches it to the union that becomes the new top of the stack.
             if (_context.Any() && _context.Peek() is UnionSelectClause node)
-                ((UnionConstruct)_context.Peek()).SelectClauses.Add((UnionSelectClause)_context.Pop());
+            {
+                _context.Pop();
+                ((UnionConstruct)_context.Peek()).SelectClauses.Add(node);
+            }
             
             base.ExitQuery_specification(context);
         }
