@@ -1,4 +1,5 @@
 using System;
+using System.Globalization;
 using System.Collections.Concurrent;
 using LanlaTra.Product.Protect.Rules.SqlInjection.Semantic.Expressions.Constants;
 
@@ -15,14 +16,14 @@ namespace LanlaTra.Protect.Rules.SqlInjection.Semantic.Expressions.Constants
         public static StringConstantSqlExpression CreateExpressionWithDefaultDateTimeFormat(DateTimeOffset dateTime, string inferredDataType)
             => new StringConstantSqlExpression
             {
-                Value = dateTime.ToString(GetDefaultDateTimeFormat(inferredDataType)),
+                Value = dateTime.ToString(GetDefaultDateTimeFormat(inferredDataType), CultureInfo.InvariantCulture),
                 InferredDataType = inferredDataType
             };
 
         public static StringConstantSqlExpression CreateExpressionWithDefaultDateTimeFormat(DateTime dateTime, string inferredDataType)
             => new StringConstantSqlExpression
             {
-                Value = dateTime.ToString(GetDefaultDateTimeFormat(inferredDataType)),
+                Value = dateTime.ToString(GetDefaultDateTimeFormat(inferredDataType), CultureInfo.InvariantCulture),
                 InferredDataType = inferredDataType
             };
 

@@ -1,4 +1,5 @@
 using System;
+using System.Globalization;
 
 namespace LanlaTra.Protect.Rules.SqlInjection.Semantic.Expressions.Constants
 {
@@ -11,7 +12,7 @@ namespace LanlaTra.Protect.Rules.SqlInjection.Semantic.Expressions.Constants
         {
             return new StringConstantSqlExpression
             {
-                Value = dateTime.ToString( GetDefaultDateTimeFormat( inferredDataType ) ),
+                Value = dateTime.ToString( GetDefaultDateTimeFormat( inferredDataType ), CultureInfo.InvariantCulture ),
                 InferredDataType = inferredDataType
             };
         }
@@ -20,7 +21,7 @@ namespace LanlaTra.Protect.Rules.SqlInjection.Semantic.Expressions.Constants
         {
             return new StringConstantSqlExpression
             {
-                Value = dateTime.ToString( GetDefaultDateTimeFormat( inferredDataType ) ),
+                Value = dateTime.ToString( GetDefaultDateTimeFormat( inferredDataType ), CultureInfo.InvariantCulture ),
                 InferredDataType = inferredDataType
             };
         }

@@ -1,4 +1,5 @@
 using System;
+using System.Globalization;
 
 namespace LanlaTra.Product.Protect.Rules.SqlInjection.Semantic.Expressions.Constants {
     /// <summary>
@@ -48,7 +49,7 @@ namespace LanlaTra.Product.Protect.Rules.SqlInjection.Semantic.Expressions.Const
             // The Value string is formatted from the column type. For example, 2020-01-02
             // 03:04:05.678 with "datetime" gives "2020-01-02 03:04:05.678".
             return new StringConstantSqlExpression {
-                Value = dateTime.ToString(StringConstantSqlExpressionHelper.GetDefaultDateTimeFormat(inferredDataType)),
+                Value = dateTime.ToString(StringConstantSqlExpressionHelper.GetDefaultDateTimeFormat(inferredDataType), CultureInfo.InvariantCulture),
                 InferredDataType = inferredDataType
             };
         }
@@ -64,7 +65,7 @@ namespace LanlaTra.Product.Protect.Rules.SqlInjection.Semantic.Expressions.Const
             // This is the same as the DateTimeOffset overload. With "datetimeoffset", the "zzz"
             // part takes the DateTime's Kind into account when writing the offset.
             return new StringConstantSqlExpression {
-                Value = dateTime.ToString(StringConstantSqlExpressionHelper.GetDefaultDateTimeFormat(inferredDataType)),
+                Value = dateTime.ToString(StringConstantSqlExpressionHelper.GetDefaultDateTimeFormat(inferredDataType), CultureInfo.InvariantCulture),
                 InferredDataType = inferredDataType
             };
         }
