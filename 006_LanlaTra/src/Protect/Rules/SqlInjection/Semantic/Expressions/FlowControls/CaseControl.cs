@@ -66,7 +66,14 @@ namespace LanlaTra.Protect.Rules.SqlInjection.Semantic.Expressions.FlowControls
                     return defaultExpression;
                 }
 
-                // No WHEN matched and there is no constant ELSE, so the CASE yields NULL.
+                // An ELSE value that is not constant makes the whole case expression unknown.
+                if (parameters.Count >= 3
+                    && !parameters.TryGetReduced(parameters.Count - 1, out WhenControl _))
+                {
+                    return base.Reduce(parameters);
+                }
+
+                // No WHEN matched and there is no ELSE, so the CASE yields NULL.
                 return new NullConstantSqlExpression();
             }
 

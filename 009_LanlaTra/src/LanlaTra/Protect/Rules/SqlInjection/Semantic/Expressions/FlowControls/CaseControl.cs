@@ -52,6 +52,8 @@ namespace LanlaTra.Protect.Rules.SqlInjection.Semantic.Expressions.FlowControls
                         // With only input and one WHEN there is no room for an ELSE, hence the
                         // count of at least three.
                         if (parameters.TryGetReduced(parameters.Count - 1, out ConstantSqlExpression constant)) return constant;
+                        // An ELSE value that is not constant makes the whole case expression unknown
+                        if (!parameters.TryGetReduced(parameters.Count - 1, out WhenControl _)) return base.Reduce(parameters);
                     }
                     // Otherwise, we return null
                     return new NullConstantSqlExpression();

@@ -50,6 +50,9 @@ namespace LanlaTra.Product.Protect.Rules.SqlInjection.Semantic.Expressions.FlowC
                 // find a else success
                 if (parameters.Count >= 3 && parameters.TryGetReduced(parameters.Count - 1, out ConstantSqlExpression case1Else))
                     return case1Else;
+                // An ELSE value that is not constant makes the whole case expression unknown
+                else if (parameters.Count >= 3 && !parameters.TryGetReduced(parameters.Count - 1, out WhenControl _))
+                    return base.Reduce(parameters);
                 else
                     return new NullConstantSqlExpression();
             }
