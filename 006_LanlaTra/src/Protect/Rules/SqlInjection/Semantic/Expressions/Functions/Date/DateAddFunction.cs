@@ -26,7 +26,12 @@ namespace LanlaTra.Protect.Rules.SqlInjection.Semantic.Expressions.Functions.Dat
             {
                 // The casting truncates toward zero, so an increment of 2.9 adds 2 units and -1.5
                 // adds -1.
-                int increment = (int)incrementParameter.CoerceToDecimal();
+                decimal incrementValue = incrementParameter.CoerceToDecimal();
+                if (incrementValue > int.MaxValue || incrementValue < int.MinValue)
+                {
+                    return new UnknownSqlExpression();
+                }
+                int increment = (int)incrementValue;
                 var datePart = DateFunctionsHelper.ParseDatePart(datePartParameter.Value);
                 // A non-empty default format means the literal has a known SQL data type, which is
                 // checked against the datepart before use.
@@ -49,6 +54,8 @@ namespace LanlaTra.Protect.Rules.SqlInjection.Semantic.Expressions.Functions.Dat
                     outputFormat = _literalStringAddFormat;
                 }
 
+                try
+                {
                 switch (datePart)
                 {
                     // Each branch keeps the input's inferred data type so later steps format and
@@ -131,6 +138,11 @@ namespace LanlaTra.Protect.Rules.SqlInjection.Semantic.Expressions.Functions.Dat
                     // A datepart with no case here, such as TZoffset, reduces to unknown.
                     default:
                         return new UnknownSqlExpression();
+                }
+                }
+                catch (ArgumentOutOfRangeException)
+                {
+                    return new UnknownSqlExpression();
                 }
             }
 

@@ -26,8 +26,13 @@ namespace LanlaTra.Protect.Rules.SqlInjection.Semantic.Expressions.Functions.Dat
                     DateTimeOffset.TryParse(dateExpression.Value, out DateTimeOffset date))
                 {
                     // A fractional count is truncated toward zero, so 2.9 adds 2 units. A count
-                    // outside the int range throws on this cast.
-                    var dateValue = (int)dateValueExpression.CoerceToDecimal();
+                    // outside the int range gives an unknown value.
+                    var decimalValue = dateValueExpression.CoerceToDecimal();
+                    if (decimalValue > int.MaxValue || decimalValue < int.MinValue)
+                    {
+                        return new UnknownSqlExpression();
+                    }
+                    var dateValue = (int)decimalValue;
                     var datePartOutput = DateFunctionsHelper.ParseDatePart(datePartExpression.Value);
                     string dateFormat = StringConstantSqlExpressionHelper.GetDefaultDataFormat(dateExpression);
 
@@ -44,6 +49,8 @@ namespace LanlaTra.Protect.Rules.SqlInjection.Semantic.Expressions.Functions.Dat
                         return new UnknownSqlExpression();
                     }
 
+                    try
+                    {
                     switch (datePartOutput)
                     {
                         case DateFunctionsDatePart.Year:
@@ -133,6 +140,11 @@ namespace LanlaTra.Protect.Rules.SqlInjection.Semantic.Expressions.Functions.Dat
                         case DateFunctionsDatePart.Default:
                         default:
                             return new UnknownSqlExpression();
+                    }
+                    }
+                    catch (ArgumentOutOfRangeException)
+                    {
+                        return new UnknownSqlExpression();
                     }
                 }
             }

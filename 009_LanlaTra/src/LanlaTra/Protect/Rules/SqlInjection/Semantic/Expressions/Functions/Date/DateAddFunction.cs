@@ -38,7 +38,12 @@ namespace LanlaTra.Protect.Rules.SqlInjection.Semantic.Expressions.Functions.Dat
                             if (DateTimeOffset.TryParse(dateExpr.Value, out date))
                             {
                                 // The number is cast straight to int, so 2.9 adds 2.
-                                int n = (int)(number.CoerceToDecimal());
+                                decimal numberValue = number.CoerceToDecimal();
+                                if (numberValue > int.MaxValue || numberValue < int.MinValue)
+                                {
+                                    return new UnknownSqlExpression();
+                                }
+                                int n = (int)numberValue;
                                 // The date part name is resolved by the helper; unrecognised names
                                 // reach the default case.
                                 DateFunctionsDatePart interval = DateFunctionsHelper.ParseDatePart(datePart.Value);
@@ -59,6 +64,8 @@ namespace LanlaTra.Protect.Rules.SqlInjection.Semantic.Expressions.Functions.Dat
                                     ? dataFormat
                                     : OutputDataFormat;
                                     
+                                try
+                                {
                                 switch (interval)
                                 {
                                     case DateFunctionsDatePart.Year:
@@ -107,6 +114,11 @@ namespace LanlaTra.Protect.Rules.SqlInjection.Semantic.Expressions.Functions.Dat
                                     default:
                                         // Date parts without a case make the result unknown.
                                         return new UnknownSqlExpression();
+                                }
+                                }
+                                catch (ArgumentOutOfRangeException)
+                                {
+                                    return new UnknownSqlExpression();
                                 }
                                 
                             }

@@ -29,8 +29,14 @@ namespace LanlaTra.Product.Protect.Rules.SqlInjection.Semantic.Expressions.Funct
                 && DateTimeOffset.TryParse(date.Value, out var dateHolder))
             {
                 var datePartValue = DateFunctionsHelper.ParseDatePart(datePart.Value);
-                // The cast truncates fractional units, so 2.9 adds 2 units.
-                var numberOfUnits = (int)number.CoerceToDecimal();
+                // The cast truncates fractional units, so 2.9 adds 2 units. A number outside the
+                // int range gives an unknown result.
+                var numberValue = number.CoerceToDecimal();
+                if (numberValue > int.MaxValue || numberValue < int.MinValue)
+                {
+                    return new UnknownSqlExpression();
+                }
+                var numberOfUnits = (int)numberValue;
 
                 // Output keeps the input string's own format where one is known, so the result
                 // looks like the input.
@@ -46,6 +52,8 @@ namespace LanlaTra.Product.Protect.Rules.SqlInjection.Semantic.Expressions.Funct
                     return new UnknownSqlExpression();
                 }
 
+                try
+                {
                 switch (datePartValue)
                 {
                     case DateFunctionsDatePart.Year:
@@ -80,6 +88,12 @@ namespace LanlaTra.Product.Protect.Rules.SqlInjection.Semantic.Expressions.Funct
                         return new StringConstantSqlExpression { Value = dateHolder.AddTicks(numberOfUnits / 100).ToString(dateFormat), InferredDataType = date.InferredDataType };
                     default:
                         return new UnknownSqlExpression();
+                }
+                }
+                catch (ArgumentOutOfRangeException)
+                {
+                    // A result outside the DateTimeOffset range gives an unknown result.
+                    return new UnknownSqlExpression();
                 }
             }
 
