@@ -25,11 +25,18 @@ namespace LanlaTra.Protect.Rules.SqlInjection.Semantic.Expressions.Functions.Dat
                 {
                     // A fractional offset is truncated toward zero by the cast, so 1.9 shifts one
                     // month.
-                    int dateOffset = (int) offset.CoerceToDecimal();
-                    // The month shift happens before taking the month start, so a date of January
-                    // 31 with offset 1 still lands in February, and the result is February's last
-                    // day.
-                    date = date.AddMonths(dateOffset);
+                    try
+                    {
+                        int dateOffset = (int) offset.CoerceToDecimal();
+                        // The month shift happens before taking the month start, so a date of January
+                        // 31 with offset 1 still lands in February, and the result is February's last
+                        // day.
+                        date = date.AddMonths(dateOffset);
+                    }
+                    catch (Exception e) when (e is OverflowException || e is ArgumentOutOfRangeException)
+                    {
+                        return base.Reduce(parameters);
+                    }
                 }
 
                 // Create a representation for the first day of the month

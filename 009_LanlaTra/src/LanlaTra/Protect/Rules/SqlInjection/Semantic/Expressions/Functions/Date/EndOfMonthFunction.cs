@@ -36,9 +36,16 @@ namespace LanlaTra.Protect.Rules.SqlInjection.Semantic.Expressions.Functions.Dat
                     {
                         // The cast truncates toward zero, so 1.9 adds one month and -1.9 subtracts
                         // one.
-                        int months = (int)monthToAdd.CoerceToDecimal();
+                        try
+                        {
+                            int months = (int)monthToAdd.CoerceToDecimal();
 
-                        dt = dt.AddMonths(months);
+                            dt = dt.AddMonths(months);
+                        }
+                        catch (Exception e) when (e is OverflowException || e is ArgumentOutOfRangeException)
+                        {
+                            return base.Reduce(parameters);
+                        }
                     }
 
                     // Going to the first of the month, adding one month and stepping back a day

@@ -26,10 +26,17 @@ namespace LanlaTra.Product.Protect.Rules.SqlInjection.Semantic.Expressions.Funct
             // and the unshifted month is used.
             if (parameters.Count == 2 && parameters.TryGetReduced<NumberConstantSqlExpression>(1, out var numericArgument))
             {
-                int monthsToAdd = (int)numericArgument.CoerceToDecimal();
-                // AddMonths clamps the day, so Jan 31 plus 1 month becomes Feb 28 or 29; only the
-                // year and month are used below anyway.
-                dateValue = dateValue.AddMonths(monthsToAdd);
+                try
+                {
+                    int monthsToAdd = (int)numericArgument.CoerceToDecimal();
+                    // AddMonths clamps the day, so Jan 31 plus 1 month becomes Feb 28 or 29; only the
+                    // year and month are used below anyway.
+                    dateValue = dateValue.AddMonths(monthsToAdd);
+                }
+                catch (Exception e) when (e is OverflowException || e is ArgumentOutOfRangeException)
+                {
+                    return base.Reduce(parameters);
+                }
             }
 
             // Stepping to the first of the next month and back one day gives the month end, for
