@@ -83,10 +83,14 @@ namespace LanlaTra.Protect.Rules.SqlInjection.Semantic.Expressions.Functions.Gen
                    
                 case NumberConstantSqlExpression numericConstant when dataType == "VARBINARY" || dataType == "BINARY":
                 {
-                    reducedExpression = new BinaryConstantSqlExpression()
+                    var truncated = Math.Truncate(numericConstant.CoerceToDecimal());
+                    if (truncated >= int.MinValue && truncated <= int.MaxValue)
                     {
-                        Value = IntegerToHexString((int)Math.Truncate(numericConstant.CoerceToDecimal()))
-                    };
+                        reducedExpression = new BinaryConstantSqlExpression()
+                        {
+                            Value = IntegerToHexString((int)truncated)
+                        };
+                    }
                     break;
                 }
             }

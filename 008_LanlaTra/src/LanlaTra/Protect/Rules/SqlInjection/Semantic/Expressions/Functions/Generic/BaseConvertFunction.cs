@@ -94,12 +94,15 @@ namespace LanlaTra.Protect.Rules.SqlInjection.Semantic.Expressions.Functions.Gen
                 if (style == 0)
                 {
                     // The fraction is dropped, e.g. 255.9 becomes 0XFF and -1 becomes 0XFFFFFFFF;
-                    // a value outside the int range makes the cast throw OverflowException.
-                    result = new BinaryConstantSqlExpression()
+                    // a value outside the int range is left unreduced.
+                    var truncated = Math.Truncate(numberConstantSqlExpression.CoerceToDecimal());
+                    if (truncated >= int.MinValue && truncated <= int.MaxValue)
                     {
-                        Value = IntegerToHexString((int) 
-                            Math.Truncate(numberConstantSqlExpression.CoerceToDecimal()))
-                    };
+                        result = new BinaryConstantSqlExpression()
+                        {
+                            Value = IntegerToHexString((int)truncated)
+                        };
+                    }
                 }
                 else
                 {

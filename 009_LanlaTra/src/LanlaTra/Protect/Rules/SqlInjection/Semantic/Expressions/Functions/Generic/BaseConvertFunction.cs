@@ -149,10 +149,14 @@ namespace LanlaTra.Protect.Rules.SqlInjection.Semantic.Expressions.Functions.Gen
                         {
                             // The number is truncated to int before hex formatting: 255.7 becomes
                             // "0XFF".
-                            reducedExpression = new BinaryConstantSqlExpression
+                            var truncated = Math.Truncate(constantSqlExpression.CoerceToDecimal());
+                            if (truncated >= int.MinValue && truncated <= int.MaxValue)
                             {
-                                Value = ToBinaryLiteral((int) Math.Truncate(constantSqlExpression.CoerceToDecimal()))
-                            };
+                                reducedExpression = new BinaryConstantSqlExpression
+                                {
+                                    Value = ToBinaryLiteral((int) truncated)
+                                };
+                            }
                             break;
                         }
                     }

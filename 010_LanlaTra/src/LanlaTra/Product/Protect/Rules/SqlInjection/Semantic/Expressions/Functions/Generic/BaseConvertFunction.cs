@@ -94,10 +94,15 @@ namespace LanlaTra.Product.Protect.Rules.SqlInjection.Semantic.Expressions.Funct
                 // Any non-zero style leaves the number as it is instead of converting it to hex.
                 if (style == 0)
                 {
-                    reducedExpression = new BinaryConstantSqlExpression
+                    // A number outside the int range is left unreduced.
+                    var truncated = Math.Truncate(numberConstantSqlExpression.CoerceToDecimal());
+                    if (truncated >= int.MinValue && truncated <= int.MaxValue)
                     {
-                        Value = IntegerToHexString((int)Math.Truncate(numberConstantSqlExpression.CoerceToDecimal()))
-                    };
+                        reducedExpression = new BinaryConstantSqlExpression
+                        {
+                            Value = IntegerToHexString((int)truncated)
+                        };
+                    }
                 }
                 else
                 {
