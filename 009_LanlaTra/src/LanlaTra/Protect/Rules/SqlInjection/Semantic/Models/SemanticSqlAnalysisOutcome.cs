@@ -37,7 +37,7 @@ namespace LanlaTra.Protect.Rules.SqlInjection.Semantic.Models
 
         public static SemanticSqlAnalysisOutcome ErrorWhileWalking()
         {
-            return new SemanticSqlAnalysisOutcome { Result = SemanticSqlAnalysisResult.DialectUnknown };
+            return new SemanticSqlAnalysisOutcome { Result = SemanticSqlAnalysisResult.ErrorWhileWalking };
         }
     }
 }
