@@ -481,13 +481,9 @@ namespace LanlaTra.Protect.Rules.Xxe
 
         private static bool IsHttpWithDtdDeclartion(string systemId)
         {
-            // Plain HTTP(S) ids are treated as external only when they end in ".dtd"; other web
-            // URLs fall through to the later checks.
-            if ((
-                    systemId.StartsWith("http:", StringComparison.OrdinalIgnoreCase) ||
-                    systemId.StartsWith("https:", StringComparison.OrdinalIgnoreCase)
-                )
-            && systemId.EndsWith(".dtd", StringComparison.OrdinalIgnoreCase))
+            // Any HTTP(S) id counts as external, whatever it ends in.
+            if (systemId.StartsWith("http:", StringComparison.OrdinalIgnoreCase) ||
+                systemId.StartsWith("https:", StringComparison.OrdinalIgnoreCase))
             {
                 return true;
             }

@@ -464,11 +464,10 @@ namespace LanlaTra.Protect.Rules.Xxe
 
         private static bool IsExternalSystemId(string systemId)
         {
-            // http and https count here only when the id ends in ".dtd". Other URLs are left to
-            // the checks that follow.
-            return (systemId.StartsWith("http:", StringComparison.OrdinalIgnoreCase) ||
-                    systemId.StartsWith("https:", StringComparison.OrdinalIgnoreCase)) &&
-                   (systemId.EndsWith(".dtd", StringComparison.OrdinalIgnoreCase));
+            // Any http or https id counts as external here. Other schemes are left to the checks
+            // that follow.
+            return systemId.StartsWith("http:", StringComparison.OrdinalIgnoreCase) ||
+                   systemId.StartsWith("https:", StringComparison.OrdinalIgnoreCase);
         }
 
         private void ReportAttack(XxeDetailsDTM details, List<ProtectionRuleSampleStackTraceElement> stackTrace, RuleAttackResult result)
