@@ -145,7 +145,8 @@ namespace LanlaTra.Protect.VirtualPatches
                 var progress = request.ProtectContext.GetProgressForVirtualPatch(patch.Name);
                 if (progress != null)
                 {
-                    for (int j = 0; j < patch.Parameters.Count; j++)
+                    bool ruledOut = false;
+                    for (int j = 0; j < patch.Parameters.Count && !ruledOut; j++)
                     {
                         var condition = patch.Parameters[j];
                         // Only conditions named after this parameter are checked; the others stay
@@ -155,14 +156,18 @@ namespace LanlaTra.Protect.VirtualPatches
                             continue;
                         }
     
-                        // Every value is tested with no break: one value that fails drops the
-                        // patch's progress, and later matches then apply to progress no longer
-                        // held on the context.
+                        // One value that fails drops the patch's progress, so no later value is
+                        // tested.
                         for (int k = 0; k < parameterValues.Count; k++)
                         {
                             var parameterValue = parameterValues[k];
                             var matched = condition.Evaluate(parameterValue);
                             UpdateProgressState(progress, request, patch, condition, parameterValue, matched);
+                            if (!matched)
+                            {
+                                ruledOut = true;
+                                break;
+                            }
                         }
                     }
                 }

@@ -214,7 +214,8 @@ namespace LanlaTra.Protect.VirtualPatches
                 {
                     continue;
                 }
-                for (int i = 0; i < patch.Parameters.Count; i++)
+                bool ruledOut = false;
+                for (int i = 0; i < patch.Parameters.Count && !ruledOut; i++)
                 {
                     var condition = patch.Parameters[i];
 
@@ -224,8 +225,7 @@ namespace LanlaTra.Protect.VirtualPatches
                     {
                         continue;
                     }
-                    // Each value is tested and there is no break on a miss, so a later value of
-                    // the same parameter still gets checked after an earlier value missed.
+                    // A miss on any value drops the patch, so no later value is tested.
                     for (int vi = 0; vi < parameterValues.Count; vi++)
                     {
                         var val = parameterValues[vi];
@@ -233,6 +233,12 @@ namespace LanlaTra.Protect.VirtualPatches
                         bool conditionHit = condition.Evaluate(val);
 
                         LogConditionEvaluation(progress, request, patch, condition, val, conditionHit);
+
+                        if (conditionHit == false)
+                        {
+                            ruledOut = true;
+                            break;
+                        }
                     }
                 }
             }

@@ -158,7 +158,8 @@ namespace LanlaTra.Protect.VirtualPatches
                     continue;
                 }
 
-                for (var i = 0; i < virtualPatch.Parameters.Count; i++)
+                bool ruledOut = false;
+                for (var i = 0; i < virtualPatch.Parameters.Count && !ruledOut; i++)
                 {
                     VirtualPatchCondition patchParameter = virtualPatch.Parameters[i];
 
@@ -178,6 +179,11 @@ namespace LanlaTra.Protect.VirtualPatches
 
                         MarkVirtualPatchConditionMet(parameterProgress, request, virtualPatch, patchParameter, parameterValue, isMatched);
 
+                        if (isMatched == false)
+                        {
+                            ruledOut = true;
+                            break;
+                        }
                     }
                 }
             }
