@@ -87,9 +87,9 @@ namespace LanlaTra.Sensors.ApplicationActivity
 
         public List<ApplicationInventoryLibrary> GetRecordsWithClassCountUpdates(DateTime fromDate)
         {
-            // Only items not yet flagged as sent whose class counts changed after fromDate are
+            // Only items already flagged as sent whose class counts changed after fromDate are
             // returned, each as hash plus used class count.
-            return _assemblies.Values.Where(item => !item.AppUpdateSent && item.LastClassCountUpdateTime > fromDate)
+            return _assemblies.Values.Where(item => item.AppUpdateSent && item.LastClassCountUpdateTime > fromDate)
                 .Select(item => new ApplicationInventoryLibrary { Sha1 = item.AppUpdateLibraryRecord.Hash, Count = item.AppUpdateLibraryRecord.UsedClassCount }).ToList();
         }
     }
