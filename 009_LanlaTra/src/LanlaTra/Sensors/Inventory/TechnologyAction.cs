@@ -25,9 +25,8 @@ namespace LanlaTra.Sensors.Inventory
         public void Execute(ref DataFlowContext context)
         {
             RequestContext current = requestContext.Current;
-            // Only a missing request stops here. Activity is not checked before use, unlike the
-            // component actions.
-            if (current == null)
+            // A missing request or activity stops here, as in the component actions.
+            if (current == null || current.Activity == null)
             {
                 return;
             }
