@@ -42,7 +42,7 @@ namespace LanlaTra.Sensors.Inventory
                 return;
 
             RequestContext current = requestContext.Current;
-            if (current == null)
+            if (current == null || current.Activity == null)
             {
                 return;
             }
