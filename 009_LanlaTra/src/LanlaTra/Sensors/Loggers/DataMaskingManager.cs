@@ -102,10 +102,9 @@ namespace LanlaTra.Sensors.Loggers
 
         public bool TryGetMaskedRequestBody(string originalBody, string contentType, UserInputDTM userInput, out string maskedBody)
         {
-            // A form body that carries the reported parameter is left unmasked, even when
-            // ShouldMaskHttpBody is set.
-            if (string.IsNullOrEmpty(originalBody) ||
-                userInput != null && userInput.Type == UserInputType.PARAMETER_VALUE && string.Equals(contentType, "application/x-www-form-urlencoded", StringComparison.Ordinal))
+            // A form body that carries the reported parameter is still masked; per-field masking
+            // leaves the reported parameter itself unmasked.
+            if (string.IsNullOrEmpty(originalBody))
             {
                 maskedBody = null;
                 return false;
