@@ -254,7 +254,7 @@ namespace LanlaTra.Sensors.Loggers.Protect
                         body.ToString(),
                         EXTENSION_EFFECTIVE,
                         ruleId,
-                        _fileLogger.Application);
+                        _fileLogger?.Application);
 
                 // Add final portion of message
                 builder.Append(' ');
@@ -327,7 +327,7 @@ namespace LanlaTra.Sensors.Loggers.Protect
                         body.ToString(),
                         EXTENSION_EFFECTIVE,
                         ruleId,
-                        _fileLogger.Application);
+                        _fileLogger?.Application);
 
                 // Add final portion of message
                 builder.Append(' ');
@@ -420,7 +420,7 @@ namespace LanlaTra.Sensors.Loggers.Protect
                         body.ToString(),
                         EXTENSION_EFFECTIVE,
                         ruleId,
-                        _fileLogger.Application);
+                        _fileLogger?.Application);
 
                 // Add final portion of message
                 builder.Append(' ');
