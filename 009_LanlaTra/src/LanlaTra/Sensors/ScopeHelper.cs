@@ -25,9 +25,9 @@ namespace LanlaTra.Sensors
             this.assessmentEnabled = assessmentEnabled;
             this.assessContext = assessContext;
 
-            // The propagator scope is only entered when assessment is disabled, and only claimed
+            // The propagator scope is only entered when assessment is enabled, and only claimed
             // if not already set, so nested helpers do not take ownership.
-            if (!assessmentEnabled)
+            if (assessmentEnabled)
             {
                 if (!assessContext.IsInsidePropagatorScope)
                 {
@@ -45,9 +45,9 @@ namespace LanlaTra.Sensors
                 return;
             }
 
-            // Clearing requires both assessmentEnabled and performsClean, but performsClean is
-            // only set when assessmentEnabled is false.
-            if (isFinally && assessmentEnabled && performsClean)
+            // Clearing requires performsClean, which is only set when assessmentEnabled is true
+            // and this helper claimed the scope.
+            if (isFinally && performsClean)
             {
                 assessContext.IsInsidePropagatorScope = false;
             }
