@@ -22,6 +22,7 @@ namespace LanlaTra.Sensors
 			foreach (StackFrame frame in stackFrames)
 			{
 				MethodBase method = frame.GetMethod();
+				if (method == null) continue;
 				string methodName = method.Name;
 				string typeName = GetTypeNameFromMethodBase(method);
 				if (IsTelrarioType(typeName))

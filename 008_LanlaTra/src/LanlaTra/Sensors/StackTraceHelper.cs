@@ -23,6 +23,7 @@ namespace LanlaTra.Sensors
             foreach (var frame in frames)
             {
                 var method = frame.GetMethod();
+                if (method == null) continue;
                 var methodName = method.Name;
                 var typeName = GetTypeNameFromMethodBase(method);
 

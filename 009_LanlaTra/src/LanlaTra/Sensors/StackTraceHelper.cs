@@ -27,6 +27,7 @@ namespace LanlaTra.Sensors
             {
                 var sf = frames[i];
                 var frame = sf.GetMethod();
+                if (frame == null) continue;
                 var methodName = frame.Name;
                 var typeName = GetTypeNameFromMethodBase(frame);
 
