@@ -256,8 +256,9 @@ namespace LanlaTraNetFramework.RouteCoverage
                         }
                     }
 
-                    // Blank lines inside the directive are skipped so they add no extra spaces.
-                    if (line.IsNullOrWhiteSpace())
+                    // Lines before the directive, and blank lines inside it, are skipped so they add
+                    // no extra text or spaces.
+                    if (!inspecting || line.IsNullOrWhiteSpace())
                     {
                         continue;
                     }

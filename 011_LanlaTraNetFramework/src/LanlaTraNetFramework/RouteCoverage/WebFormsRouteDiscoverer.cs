@@ -217,8 +217,8 @@ namespace LanlaTraNetFramework.RouteCoverage
                         }
                     }
 
-                    // Ignore blank lines
-                    if (s.IsNullOrWhiteSpace())
+                    // Ignore lines before the block and blank lines
+                    if (!pageBlockBeginDetected || s.IsNullOrWhiteSpace())
                     {
                         continue;
                     }

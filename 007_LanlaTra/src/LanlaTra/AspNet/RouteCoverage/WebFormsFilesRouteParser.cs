@@ -343,12 +343,10 @@ namespace LanlaTra.AspNet.RouteCoverage
                             }
                         }
                         
-                        // Blank lines are skipped and each kept line is joined with a single
-                        // space, so a directive split over several lines becomes one line the
-                        // single-line patterns can match. Lines before the directive that are not
-                        // blank are appended too, which makes the "^<%@" anchor fail for such
-                        // files.
-                        if (!String.IsNullOrWhiteSpace(line))
+                        // Lines before the directive and blank lines are skipped and each kept
+                        // line is joined with a single space, so a directive split over several
+                        // lines becomes one line the single-line patterns can match.
+                        if (processingAspnetDirective && !String.IsNullOrWhiteSpace(line))
                         {
                             pageDirective.Append(line);
                             if (processingAspnetDirectiveEnd)
