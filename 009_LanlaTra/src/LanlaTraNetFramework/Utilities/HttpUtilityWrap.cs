@@ -93,9 +93,9 @@ namespace LanlaTraNetFramework.Utilities
             for (int i = 0; i < collection.Count; i++)
             {
                 string key = collection.AllKeys[i];
-                // NameValueCollection joins repeated keys with commas, so "a=1&a=2" becomes two
-                // pairs; a value that itself contains a comma is also split.
-                var values = collection[key].Split(',');
+                // GetValues returns each value of a repeated key separately, so "a=1&a=2" becomes two
+                // pairs; a value that itself contains a comma stays whole.
+                var values = collection.GetValues(i);
                 for (int j = 0; j < values.Length; j++)
                 {
                     nameValues.Add(new NameValuePair(key, values[j]));

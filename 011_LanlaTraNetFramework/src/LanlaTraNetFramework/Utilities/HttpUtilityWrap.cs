@@ -111,11 +111,10 @@ namespace LanlaTraNetFramework.Utilities
             var parameterList = new List<NameValuePair>();
             for (var i = 0; i < collection.Count; i++)
             {
-                // NameValueCollection joins repeated keys with commas, so splitting on ','
-                // restores them: "a=1&a=2" becomes (a,1) and (a,2). A value that itself holds a
-                // comma is split as well.
+                // GetValues returns each value of a repeated key separately: "a=1&a=2" becomes
+                // (a,1) and (a,2). A value that itself holds a comma stays whole.
                 var name = collection.AllKeys[i];
-                var values = collection[name].Split(',');
+                var values = collection.GetValues(i);
                 for (var index = 0; index < values.Length; index++)
                 {
                     parameterList.Add(new NameValuePair(name, values[index]));

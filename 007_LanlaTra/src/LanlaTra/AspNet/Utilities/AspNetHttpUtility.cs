@@ -87,10 +87,9 @@ namespace LanlaTra.AspNet.Utilities
 			for (var i = 0; i < queryParams.Count; i++)
 			{
 				var name = queryParams.AllKeys[i];
-				var valuesAsString = queryParams[name];
-				// The collection joins repeated keys with commas, so "a=1&a=2" yields two pairs; a
-				// single value that holds a comma is split as well.
-				var values = valuesAsString.Split(',');
+				// GetValues returns each value of a repeated key separately, so "a=1&a=2" yields two
+				// pairs; a single value that holds a comma stays whole.
+				var values = queryParams.GetValues(i);
 				for (var j = 0; j < values.Length; j++)
 				{
 					// A parameter without '=' has a null key here and is stored under an empty

@@ -120,10 +120,10 @@ namespace LanlaTra.AspNet.Utilities
 				for (var i = 0; i < queryNameValues.Count; i++)
 				{
 					var key = queryNameValues.AllKeys[i];
-					// The collection joins repeated keys with commas, so splitting restores one
-					// pair per value. For "a=1&a=2" the result is (a,1) and (a,2). A value that
-					// itself contained a comma after decoding is split as well.
-					var values = queryNameValues[key].Split(',');
+					// GetValues returns each value of a repeated key separately, one pair per
+					// value. For "a=1&a=2" the result is (a,1) and (a,2). A value that itself
+					// contained a comma after decoding stays whole.
+					var values = queryNameValues.GetValues(i);
 					foreach (var value in values)
 					{
 						queryPairList.Add(new NameValuePair(key, value));
