@@ -56,11 +56,11 @@ namespace LanlaTraNetFramework.WebModule
             {
                 // If the encoding cannot be found, _encoding stays null and Write never injects
                 // anything.
-                _encoding = RequestContextExtensions.GetEncodingFromContentType(requestContext.ContentType);
+                _encoding = RequestContextExtensions.GetEncodingFromContentType(_contentType);
             }
             catch (Exception e)
             {
-                LogVerbose(() => $"{nameof(CsrfFilter)} - Error getting encoding from the request's content type: {e}");
+                LogVerbose(() => $"{nameof(CsrfFilter)} - Error getting encoding from the response's content type: {e}");
             }
         }
 

@@ -75,11 +75,11 @@ namespace LanlaTraNetFramework.WebModule.Filters
 			{
 				// On failure the encoding stays null, and Write then passes everything through
 				// without injecting.
-				_responseEncoding = RequestContextExtensions.GetEncodingFromContentType(requestContext.ContentType);
+				_responseEncoding = RequestContextExtensions.GetEncodingFromContentType(_contentType);
 			}
 			catch (Exception ex)
 			{
-				Logging.LogVerbose(() => $"{TAG} - Error getting encoding from the request's content type: {ex}");
+				Logging.LogVerbose(() => $"{TAG} - Error getting encoding from the response's content type: {ex}");
 			}
 		}
 
@@ -107,9 +107,15 @@ namespace LanlaTraNetFramework.WebModule.Filters
 
 			// Several byte forms of the body tag may exist for one encoding; the first one found
 			// in this buffer wins. A tag split across two Write calls is not found.
+			var segment = buffer;
+			if (offset != 0 || count != buffer.Length)
+			{
+				segment = new byte[count];
+				Buffer.BlockCopy(buffer, offset, segment, 0, count);
+			}
 			foreach (var bodyTagBytes in bodyTagBytesForEncoding)
 			{
-				var index = ByteArrayUtil.Locate(buffer, bodyTagBytes);
+				var index = ByteArrayUtil.Locate(segment, bodyTagBytes);
 				if (index == -1)
 				{
 					continue;
@@ -123,7 +129,7 @@ namespace LanlaTraNetFramework.WebModule.Filters
 
 				// Once the script is inserted, the buffer has been written in full and must not be
 				// written again.
-				InsertTextSegments(_wrappedStream, index, buffer, script);
+				InsertTextSegments(_wrappedStream, index, segment, script);
 				return;
 			}
 			_wrappedStream.Write(buffer, offset, count);
@@ -144,7 +150,7 @@ namespace LanlaTraNetFramework.WebModule.Filters
 		}
 		private static void InsertTextSegments(Stream baseStream, int index, byte[] bytes, byte[] csrfScript)
 		{
-			// The offset and count parameters are ignored here: the whole array is written from
+			// Write passes only the bytes of the current call, so the whole array is written from
 			// index 0. For example, index 10 on a 50-byte buffer writes bytes 0–9, then the
 			// script, then bytes 10–49.
 			baseStream.Write(bytes, 0, index);
