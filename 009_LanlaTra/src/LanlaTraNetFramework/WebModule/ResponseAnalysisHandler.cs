@@ -172,7 +172,8 @@ namespace LanlaTraNetFramework.WebModule
     {
       // Headers are ignored unless both flags allow capture. If BeginRequest declined to create a
       // definition, this returns before touching the null definition.
-      if (!_currentResponseCaptureDecision.ShouldAnalyzeRequest ||
+      if (_responseDefinition == null ||
+          !_currentResponseCaptureDecision.ShouldAnalyzeRequest ||
           !_currentResponseCaptureDecision.ShouldCreateResponseDef)
       {
         return;

@@ -189,7 +189,7 @@ namespace LanlaTra.WebModule
         /// </summary>
         public void CpmHeaders_Add(string headerName, string headerValue)
         {
-            if (!_captureDecision.ShouldAnalyzeRequest || !_captureDecision.ShouldCreateResponseDef)
+            if (_currentResponse == null || !_captureDecision.ShouldAnalyzeRequest || !_captureDecision.ShouldCreateResponseDef)
             {
                 return;
             }

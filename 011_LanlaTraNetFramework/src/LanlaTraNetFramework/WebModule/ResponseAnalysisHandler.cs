@@ -224,8 +224,8 @@ namespace LanlaTraNetFramework.WebModule
         public void CpmHeaders_Add(string headerName, string headerValue)
         {
             // BeginRequest must have run first, since currentDecision is read without a null
-            // check.
-            if (!currentDecision.ShouldAnalyzeRequest || !currentDecision.ShouldCreateResponseDef)
+            // check. A header arriving after Analyze cleared the response is ignored.
+            if (this.currentResponse == null || !currentDecision.ShouldAnalyzeRequest || !currentDecision.ShouldCreateResponseDef)
             {
                 return;
             }
