@@ -41,8 +41,8 @@ namespace SelmeVo.IO
 		/// <returns></returns>
 		public object GetValue(string keyName, string valueName, object defaultValue, bool useNativeRegistryHive)
 		{
-			// Registry.GetValue returns null when the key exists but the value does not, and
-			// defaultValue only when the key itself is missing.
+			// Registry.GetValue returns defaultValue when the key exists but the value does not, and
+			// null when the key itself is missing.
 			if (!useNativeRegistryHive)
 			{
 				return Microsoft.Win32.Registry.GetValue(keyName, valueName, defaultValue);
@@ -59,9 +59,8 @@ namespace SelmeVo.IO
 					{
 						if (configKey != null)
 						{
-							// A missing value yields null here, not defaultValue, so callers must
-							// handle both.
-							return configKey.GetValue(valueName);
+							// A missing value yields defaultValue here, as on the non-native path.
+							return configKey.GetValue(valueName, defaultValue);
 						}
 						Logging.LogEvent(ElroBex.Log, "RegistryWrap: Could not open registry at " + keyName + ":" + valueName);
 					}
