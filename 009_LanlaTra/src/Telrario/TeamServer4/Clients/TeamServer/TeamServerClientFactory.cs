@@ -40,6 +40,7 @@ namespace Telrario.TeamServer4.Clients.TeamServer
             // Subscribing here keeps this factory referenced by the configuration for as long as
             // that object lives.
             _config.ConfigChanged += OnConfigChanged;
+            _httpClientFactory.HttpClientUpdated += (sender, args) => OnTeamServerClientUpdated();
         }
 
         public ITeamServerClient Create()
@@ -77,7 +78,7 @@ namespace Telrario.TeamServer4.Clients.TeamServer
         private void OnConfigChanged(object sender, ConfigValuesChangedEventArgs args)
         {
             // Only the three keys that feed ApiKey and Authorization raise the event; api.url and
-            // certificate changes are signalled by the HTTP client factory instead.
+            // certificate changes are signalled by the HTTP client factory and passed on above.
             if (args.ChangedValueKeys.Any(key => key == "api.api_key"
                 || key == "api.user_name"
                 || key == "api.service_key"))

@@ -13,7 +13,7 @@ namespace Telrario.TeamServer4.Clients.TeamServer
 {
     /// <summary>
     /// Builds HttpClients rooted at the configured server URL, and raises HttpClientUpdated when
-    /// any api.certificate.* setting changes.
+    /// api.url or any api.certificate.* setting changes.
     /// </summary>
     public class TeamServerHttpClientFactory : ITeamServerHttpClientFactory
     {
@@ -83,8 +83,8 @@ namespace Telrario.TeamServer4.Clients.TeamServer
 
         private void OnConfigChanged(object sender, ConfigValuesChangedEventArgs args)
         {
-            // The match is by prefix, so any key under api.certificate. raises the event.
-            if (args.ChangedValueKeys.Any(key => key.StartsWith("api.certificate.")))
+            // api.url, or by prefix any key under api.certificate., raises the event.
+            if (args.ChangedValueKeys.Any(key => key == "api.url" || key.StartsWith("api.certificate.")))
             {
                 OnHttpClientUpdated();
             }

@@ -84,6 +84,7 @@ namespace Telrario.TeamServer.Clients.TeamServer
         private void OnConfigChanged(object sender, ConfigValuesChangedEventArgs e)
         {
             if (e.ChangedValueKeys.Any(x => x == "api.api_key"
+                || x == "api.url"
                 || x == "api.user_name"
                 || x == "api.service_key"
                 || x.StartsWith("api.certificate.")))
