@@ -66,7 +66,7 @@ namespace NordaRel.ProtectResources
             {
                 // The count is only for the log; a rule missing from the server data reports 0 and
                 // is not added.
-                var count = keywords.TryGetValue(ruleId, out var defaultKeywords) ? defaultKeywords.Count : 0;
+                var count = keywords.TryGetValue(ruleId, out var defaultKeywords) ? defaultKeywords?.Count ?? 0 : 0;
                 Logging.LogDebug($"Using '{count}' keywords from Telrario for rule:{ruleId} (local keywords were invalid or not found).");
                 return;
             }
@@ -78,7 +78,7 @@ namespace NordaRel.ProtectResources
             {
                 // An override with no entries for this language counts the same as no override, so
                 // the server list is kept rather than emptied.
-                var count = keywords.TryGetValue(ruleId, out var defaultKeywords) ? defaultKeywords.Count : 0;
+                var count = keywords.TryGetValue(ruleId, out var defaultKeywords) ? defaultKeywords?.Count ?? 0 : 0;
                 Logging.LogDebug($"Using '{count}' keywords from Telrario for rule:{ruleId} (0 local keywords found).");
                 return;
             }

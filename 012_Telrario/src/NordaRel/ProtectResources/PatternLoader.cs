@@ -58,7 +58,7 @@ namespace NordaRel.ProtectResources
             // TS based one
             if (localPatterns == null)
             {
-                var count = patterns.TryGetValue(ruleId, out var defaultPatterns) ? defaultPatterns.Count : 0;
+                var count = patterns.TryGetValue(ruleId, out var defaultPatterns) ? defaultPatterns?.Count ?? 0 : 0;
                 Logging.LogDebug($"Using '{count}' patterns from Telrario for rule:{ruleId} (local patterns were invalid or not found).");
                 return;
             }
@@ -66,7 +66,7 @@ namespace NordaRel.ProtectResources
             // If we got a non-null value, but the language didn't match, just message, and use the TS based setting
             if (localPatterns.Count == 0)
             {
-                var count = patterns.TryGetValue(ruleId, out var defaultPatterns) ? defaultPatterns.Count : 0;
+                var count = patterns.TryGetValue(ruleId, out var defaultPatterns) ? defaultPatterns?.Count ?? 0 : 0;
                 Logging.LogDebug($"Using '{count}' patterns from Telrario for rule:{ruleId} (0 local patterns found).");
                 return;
             }

@@ -56,7 +56,7 @@ namespace Telrario.TeamServer4.ProtectResources
             // clearing it.
             if (ruleKeywords == null)
             {
-                var count = keywords.TryGetValue(ruleId, out var keywordsToAdd) ? keywordsToAdd.Count : 0;
+                var count = keywords.TryGetValue(ruleId, out var keywordsToAdd) ? keywordsToAdd?.Count ?? 0 : 0;
                 Logging.LogDebug(() => $"Using {count} keywords from Telrario for '{ruleId}' (local keywords were invalid or not found).");
 
                 return;
@@ -68,7 +68,7 @@ namespace Telrario.TeamServer4.ProtectResources
             // override cannot empty a rule.
             if (ruleKeywords.Count == 0)
             {
-                var count = keywords.TryGetValue(ruleId, out var keywordsToAdd) ? keywordsToAdd.Count : 0;
+                var count = keywords.TryGetValue(ruleId, out var keywordsToAdd) ? keywordsToAdd?.Count ?? 0 : 0;
                 Logging.LogDebug(() => $"Using {count} keywords from Telrario for '{ruleId}' (0 local keywords found).");
 
                 return;

@@ -55,7 +55,7 @@ namespace Telrario.TeamServer4.ProtectResources
             // By default, use teamserver values
             if (rulePatterns == null)
             {
-                var count = patterns.TryGetValue(ruleId, out var patternsToAdd) ? patternsToAdd.Count : 0;
+                var count = patterns.TryGetValue(ruleId, out var patternsToAdd) ? patternsToAdd?.Count ?? 0 : 0;
                 Logging.LogDebug(() => $"Using {count} patterns from Telrario for '{ruleId}' (local patterns were invalid or not found).");
 
                 return;
@@ -67,7 +67,7 @@ namespace Telrario.TeamServer4.ProtectResources
             // clearing the rule.
             if (rulePatterns.Count == 0)
             {
-                var count = patterns.TryGetValue(ruleId, out var patternsToAdd) ? patternsToAdd.Count : 0;
+                var count = patterns.TryGetValue(ruleId, out var patternsToAdd) ? patternsToAdd?.Count ?? 0 : 0;
                 Logging.LogDebug(() => $"Using {count} patterns from Telrario for '{ruleId}' (0 local patterns found).");
 
                 return;

@@ -63,7 +63,7 @@ namespace Telrario.TeamServer4.ProtectResources
             {
                 int count;
                 // Count is only for logging; a rule absent from the server data reports 0.
-                count = keywords.TryGetValue(ruleId, out var list) ? list.Count : 0;
+                count = keywords.TryGetValue(ruleId, out var list) ? list?.Count ?? 0 : 0;
                 Logging.LogDebug($"Using '{count}' keywords from Telrario for rule:{ruleId} (local keywords were invalid or not found).");
                 return;
             }
@@ -73,7 +73,7 @@ namespace Telrario.TeamServer4.ProtectResources
             if (localKeywords.Count == 0)
             {
                 int count;
-                count = keywords.TryGetValue(ruleId, out var list) ? list.Count : 0;
+                count = keywords.TryGetValue(ruleId, out var list) ? list?.Count ?? 0 : 0;
                 Logging.LogDebug($"Using '{count}' keywords from Telrario for rule:{ruleId} (0 local keywords found).");
                 return;
             }

@@ -58,7 +58,7 @@ namespace Telrario.TeamServer4.ProtectResources
             if (localPatterns == null)
             {
                 int count;
-                count = patterns.TryGetValue(ruleId, out var list) ? list.Count : 0;
+                count = patterns.TryGetValue(ruleId, out var list) ? list?.Count ?? 0 : 0;
                 Logging.LogDebug($"Using '{count}' patterns from Telrario for rule:{ruleId} (local patterns were invalid or not found).");
                 return;
             }
@@ -68,7 +68,7 @@ namespace Telrario.TeamServer4.ProtectResources
             if (localPatterns.Count == 0)
             {
                 int count;
-                count = patterns.TryGetValue(ruleId, out var list) ? list.Count : 0;
+                count = patterns.TryGetValue(ruleId, out var list) ? list?.Count ?? 0 : 0;
                 Logging.LogDebug($"Using '{count}' patterns from Telrario for rule:{ruleId} (0 local patterns found).");
                 return;
             }
