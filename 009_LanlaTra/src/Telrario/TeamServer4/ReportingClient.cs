@@ -182,7 +182,7 @@ namespace Telrario.TeamServer4
 
             // Queued requests are dropped rather than held, so nothing queued before the pause is
             // sent once it ends.
-            messageQueue.ClearByDequeuing();
+            messageQueue?.ClearByDequeuing();
         }
 
         /// <summary>

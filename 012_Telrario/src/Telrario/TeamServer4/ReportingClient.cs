@@ -165,7 +165,7 @@ namespace Telrario.TeamServer4
       }
 
       // drop all the queued preflight requests
-      _preflightQueue.ClearByDequeuing();
+      _preflightQueue?.ClearByDequeuing();
     }
 
     /// <summary>
