@@ -168,9 +168,8 @@ namespace NordaRel.Request
                         // A 200 body carries the application's current settings; a change is
                         // adopted and the config version bumped so the agent reloads them.
                         AppCreateResponse appResponseDTM = JsonUtil.DeserializeObject<AppCreateResponse>(tsResponse.ResponseBody);
-                        // Settings from the body is dereferenced without a null check, and only
-                        // JsonException is caught here.
-                        if(!appResponseDTM.Settings.Equals(Application.CreationSettings))
+                        // Only JsonException is caught here; a body without settings changes nothing.
+                        if(appResponseDTM?.Settings != null && !appResponseDTM.Settings.Equals(Application.CreationSettings))
                         {
                             Logging.LogAlways(ElroBex.Warn, $"Application settings for {Application.AppName} have been updated in TeamSever.  Agent settings will be updated shortly.");
                             Application.CreationSettings = appResponseDTM.Settings;

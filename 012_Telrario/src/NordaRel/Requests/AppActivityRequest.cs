@@ -94,7 +94,7 @@ namespace NordaRel.Requests
                         AppCreateResponse settingsResponse = JsonUtil.DeserializeObject<AppCreateResponse>(teamServerResponse.ResponseBody);
                         // Only changed settings are stored and bump the config version, so an
                         // identical body leads to no reapply.
-                        if (!settingsResponse.Settings.Equals(Application.CreationSettings))
+                        if (settingsResponse?.Settings != null && !settingsResponse.Settings.Equals(Application.CreationSettings))
                         {
                             Logging.LogAlways(() => $"Application settings for {Application.AppName} have been updated in TeamSever.  Agent settings will be updated shortly.");
                             Application.CreationSettings = settingsResponse.Settings;

@@ -146,7 +146,15 @@ namespace Telrario.TeamServer4.Requests
             this.Application.AppActivityLastUpdate = DateTime.Now;
             this.Application.AppActivityLastSent = DateTime.Now;
 
-            teamServerResponse.ResponseBody = await httpResponse.Content.ReadAsStringAsync().ConfigureAwait(false);
+            try
+            {
+                teamServerResponse.ResponseBody = await httpResponse.Content.ReadAsStringAsync().ConfigureAwait(false);
+            }
+            catch (Exception ex)
+            {
+                Common.Logs.Logging.LogError($"Could not read AppActivity response for {this.Application.AppName}. Error: {ex}");
+                return;
+            }
             
             if (!string.IsNullOrEmpty(teamServerResponse.ResponseBody))
             {
@@ -155,7 +163,7 @@ namespace Telrario.TeamServer4.Requests
                     var response = Common.Utilities.JsonUtil.DeserializeObject<AppCreateResponse>(teamServerResponse.ResponseBody);
                     // Settings are replaced only when they differ from the current creation
                     // settings. An identical payload does not bump the config version.
-                    if (!response.Settings.Equals( this.Application.CreationSettings))
+                    if (response?.Settings != null && !response.Settings.Equals( this.Application.CreationSettings))
                     {
                         Common.Logs.Logging.LogInfo($"Application settings for {Application.AppName} have been updated in TeamSever.  Agent settings will be updated shortly.");  
                         // The local endorsed session id is copied into the new settings so that

@@ -121,7 +121,7 @@ namespace Telrario.TeamServer4.Requests
                     var createResponse = JsonUtil.DeserializeObject<AppCreateResponse>(result.ResponseBody);
                     // Settings are replaced and the config version bumped only when they differ,
                     // so an unchanged reply does not trigger a settings reload.
-                    if (!createResponse.Settings.Equals(Application.CreationSettings))
+                    if (createResponse?.Settings != null && !createResponse.Settings.Equals(Application.CreationSettings))
                     {
                         Logging.LogInfo("Application settings for " + Application.AppName + " have been updated in TeamSever.  Agent settings will be updated shortly.");
                         // The server reply does not carry the endorsed session id, so it is copied
