@@ -80,9 +80,11 @@ namespace Telrario.TeamServer4.Requests
                     break;
             }
 
-            // The return value is discarded, so an authentication failure is not recorded on the
-            // result, unlike in TraceRequest.
-            HttpResponseHelper.IsAuthenticationError(response.StatusCode);
+            // An authentication failure is recorded on the result, as in TraceRequest.
+            if (HttpResponseHelper.IsAuthenticationError(response.StatusCode))
+            {
+                retval.Status = ResponseStatus.AuthenticationError;
+            }
 
             return retval;
         }

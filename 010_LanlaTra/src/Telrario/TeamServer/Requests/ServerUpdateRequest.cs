@@ -26,8 +26,8 @@ namespace Telrario.TeamServer.Requests
         }
 
         /// <summary>
-        /// Only 204 is recognised; every other code, including 200 and authentication errors,
-        /// leaves Status at its default.
+        /// Only 204 counts as success and authentication errors are flagged; every other code,
+        /// including 200, leaves Status at its default.
         /// </summary>
         public override Task<TeamServerResponse> ProcessHttpResponse(TelrarioHttpResponseMessage response)
         {
@@ -40,9 +40,10 @@ namespace Telrario.TeamServer.Requests
                     break;
             }
 
-            // The result is discarded, so authentication errors are not reported as
-            // AuthenticationError here.
-            _ = Telrario.TeamServer.Utilities.HttpResponseHelper.IsAuthenticationError(response.StatusCode);
+            if (Telrario.TeamServer.Utilities.HttpResponseHelper.IsAuthenticationError(response.StatusCode))
+            {
+                responseObject.Status = ResponseStatus.AuthenticationError;
+            }
 
             return Task.FromResult(responseObject);
         }
