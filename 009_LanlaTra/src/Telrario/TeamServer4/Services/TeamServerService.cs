@@ -124,12 +124,18 @@ namespace Telrario.TeamServer4.Services
             {
                 try
                 {
+                    // While sending is paused, wait out the pause before taking a command, so
+                    // queued commands stay in the queue.
+                    var pauseRemaining = allowCommandsDequeueingFrom - DateTime.UtcNow;
+                    if (pauseRemaining > TimeSpan.Zero)
+                    {
+                        await Task.Delay(pauseRemaining, cts.Token).ConfigureAwait(false);
+                        continue;
+                    }
                     // TryDequeue here is an overload taking the cancellation token, which lets the
                     // loop exit on Dispose.
                     var nextCommand = requestsQueue.TryDequeue(cts.Token);
-                    // A command dequeued while sending is paused is discarded, not put back, so a
-                    // pause loses whatever workers pull during it.
-                    if (!CanDequeueCommands || nextCommand == null)
+                    if (nextCommand == null)
                     {
                         continue;
                     }
