@@ -146,6 +146,7 @@ namespace AgentLibFlatbuffers
                 // padding; each string then adds its own bound. For example, an empty list gives
                 // 14.
                 int size = 14;
+                size = checked(size + 4 * value.Count);
                 // The array and List branches do the same work as the IList fallback; they only
                 // avoid interface dispatch on the common concrete types.
                 if (value is string[] array)

@@ -213,6 +213,7 @@ namespace AgentLibFlatbuffersBatch
             {
                 int count = value.Count;
                 int __result = 14;
+                __result = checked(__result + 4 * count);
                 {
                     if (value is string[] __localSpan)
                     {

@@ -176,6 +176,7 @@ public partial class Inputs : global::FlatSharp.IFlatBufferSerializable<AgentLib
                     // for the vector.
                     int sum = 14;
                     int count = value.Count;
+                    sum += 4 * count;
 					string[] array___;
 					// Arrays and List<string> are special-cased so element access avoids interface
 					// dispatch; any other IList falls through to indexer calls, with the same
