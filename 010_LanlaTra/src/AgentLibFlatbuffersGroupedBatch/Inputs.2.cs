@@ -105,6 +105,7 @@ namespace AgentLibFlatbuffersGroupedBatch
             // Bound for the count prefix and alignment before any element; an empty list still
             // costs this much.
             int maxSize = 14;
+            maxSize += count * 4;
 
             // The array and List branches only avoid interface indexing; all three loops must keep
             // the same null checks and per-item sizing.
