@@ -37,8 +37,11 @@ namespace DalteNo.Configurations.Internals
                     continue;
                 }
 
-                // Only the immediate parent is added, so "a.b.c" yields "a.b" but not "a".
-                parentNodes.Add(String.Join(".", parts.Take(parts.Length - 1)));
+                // Every ancestor is added, so "a.b.c" yields both "a.b" and "a".
+                for (var i = 1; i < parts.Length; i++)
+                {
+                    parentNodes.Add(String.Join(".", parts.Take(i)));
+                }
             }
 
             _parentNodes = parentNodes;
