@@ -31,7 +31,7 @@ namespace DalteNo.Logs.Internal.Util
             // is at most one day.
             var onTheDate = new DateTimeOffset(startUpTime.Year, startUpTime.Month, startUpTime.Day, 0, 0, 0, startUpTime.Offset);
             var logTypeString = new SimpleLayout(logType.ToString()).FixedText;
-            var processId = new SimpleLayout("${processid}").FixedText;
+            var processId = System.Diagnostics.Process.GetCurrentProcess().Id;
             // Milliseconds since that midnight, e.g. 01:00:00 gives 3600000, which encodes to
             // "257S0".
             var encodedTimeFromBeginningOfDay = _logFileUniqueId.Encode((long)(startUpTime - onTheDate).TotalMilliseconds);
