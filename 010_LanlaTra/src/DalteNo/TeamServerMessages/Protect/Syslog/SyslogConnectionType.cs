@@ -3,14 +3,14 @@ using System.Runtime.Serialization;
 namespace DalteNo.TeamServerMessages.Protect.Syslog
 {
     /// <summary>
-    /// Members use DataMember names, so the text goes upper case.
+    /// Members use EnumMember values, so the text goes upper case.
     /// </summary>
     [DataContract(Name = "syslogConnectionType")]
     public enum SyslogConnectionType
     {
-        [DataMember(Name = "UNENCRYPTED")]
+        [EnumMember(Value = "UNENCRYPTED")]
         Unencrypted = 0,
-        [DataMember(Name = "ENCRYPTED")]
+        [EnumMember(Value = "ENCRYPTED")]
         Encrypted = 1
     }
 }
