@@ -9,21 +9,21 @@ namespace DalteNo.TeamServerMessages.Protect.Syslog
         /// Unknown and Emergency both equal 0, so a value of 0 cannot tell them apart.
         /// </summary>
         Unknown = 0,
-        [DataMember(Name = "EMERGENCY")]
+        [EnumMember(Value = "EMERGENCY")]
         Emergency = 0,
-        [DataMember(Name = "ALERT")]
+        [EnumMember(Value = "ALERT")]
         Alert = 1,
-        [DataMember(Name = "CRITICAL")]
+        [EnumMember(Value = "CRITICAL")]
         Critical = 2,
-        [DataMember(Name = "ERROR")]
+        [EnumMember(Value = "ERROR")]
         Error = 3,
-        [DataMember(Name = "WARNING")]
+        [EnumMember(Value = "WARNING")]
         Warning = 4,
-        [DataMember(Name = "NOTICE")]
+        [EnumMember(Value = "NOTICE")]
         Notice = 5,
-        [DataMember(Name = "INFO")]
+        [EnumMember(Value = "INFO")]
         Info = 6,
-        [DataMember(Name = "DEBUG")]
+        [EnumMember(Value = "DEBUG")]
         Debug = 7
     }
 }
