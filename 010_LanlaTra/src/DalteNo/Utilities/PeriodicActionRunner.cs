@@ -57,6 +57,7 @@ namespace DalteNo.Utilities
             lock (timer)
             {
                 // Stopping before starting restarts the countdown from the full interval.
+                _stopped = false;
                 _timer.Stop();
                 _timer.Start();
             }
@@ -69,6 +70,7 @@ namespace DalteNo.Utilities
         {
             // The check outside the lock skips locking in the common case. The check is repeated
             // inside because the timer can re-arm between the two checks.
+            _stopped = true;
             if (!_timer.Enabled)
             {
                 return;
@@ -77,6 +79,7 @@ namespace DalteNo.Utilities
             var timer = _timer;
             lock (timer)
             {
+                _stopped = true;
                 if (_timer.Enabled)
                 {
                     _timer.Stop();
@@ -99,7 +102,7 @@ namespace DalteNo.Utilities
             var timer = _timer;
             lock (timer)
             {
-                if (!_timer.Enabled)
+                if (!_timer.Enabled && !_stopped)
                 {
                     _timer.Start();
                 }
@@ -116,5 +119,6 @@ namespace DalteNo.Utilities
 
         private readonly System.Timers.Timer _timer;
         private readonly Action _action;
+        private volatile bool _stopped;
     }
 }
