@@ -38,6 +38,7 @@ namespace DalteNo.Utilities
                        } => true,
 
                 { Inventory: { } f } when !f.Equals(newConfig.Inventory) => true,
+                { Inventory: null } when newConfig.Inventory != null => true,
                 _ => false
             };
     }

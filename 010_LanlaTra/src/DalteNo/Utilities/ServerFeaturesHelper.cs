@@ -34,7 +34,7 @@ namespace DalteNo.Utilities
                 }
                 else if (featureConfig.Inventory == null)
                 {
-                    doesRestartRequired = false;
+                    doesRestartRequired = newConfig.Inventory != null;
                 }
                 else
                 {
