@@ -232,7 +232,11 @@ namespace JalveMex.Assess
 		public override IAsyncResult BeginWrite(byte[] buffer, int offset, int count, AsyncCallback callback, object state)
 		{
 			// This path writes to the capture before starting the write on the original stream.
-			_capturedResponse.Write(buffer, offset, count);
+			if (_capturedResponse.CanRead && _capturedResponse.CanWrite && _capturedResponse.Position < MaxCapturedResponseLength)
+			{
+				var remainingCapture = Math.Min((MaxCapturedResponseLength - (int)_capturedResponse.Position), count);
+				_capturedResponse.Write(buffer, offset, remainingCapture);
+			}
 			return _originalResponseStream.BeginWrite(buffer, offset, count, callback, state);
 		}
 

@@ -68,9 +68,11 @@ namespace JalveMex.Product.Assess
 
 		public override IAsyncResult BeginWrite(byte[] buffer, int offset, int count, AsyncCallback callback, object state)
 		{
-			// Unlike the other write paths, this copies the whole buffer with no cap, so the
-			// captured body can grow past MaxCapturedResponseLength.
-			_capturedResponse.Write(buffer, offset, count);
+			if (_capturedResponse.CanRead && _capturedResponse.CanWrite && _capturedResponse.Position < MaxCapturedResponseLength)
+			{
+				int remainingBytes = Math.Min(MaxCapturedResponseLength - (int)_capturedResponse.Position, count);
+				_capturedResponse.Write(buffer, offset, remainingBytes);
+			}
 			return _originalResponseStream.BeginWrite(buffer, offset, count, callback, state);
 		}
 
