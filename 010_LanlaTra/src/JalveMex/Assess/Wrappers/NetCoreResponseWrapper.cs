@@ -1,5 +1,6 @@
 using LanlaTra.Product.Assess.Wrappers;
 using Microsoft.AspNetCore.Http;
+using Microsoft.Extensions.Primitives;
 
 namespace JalveMex.Assess.Wrappers
 {
@@ -25,12 +26,10 @@ namespace JalveMex.Assess.Wrappers
         /// <inheritdoc />
         public void AddHeader(string name, string value)
         {
-            // An existing header has the new value concatenated onto its current value with no
-            // separator, for example "a" then "b" becomes "ab", instead of being replaced or added
-            // as a second value.
+            // An existing header gets the new value added as a further value alongside its current values.
             if (_httpResponse.Headers.ContainsKey(name))
             {
-                _httpResponse.Headers[name] += value;
+                _httpResponse.Headers[name] = StringValues.Concat(_httpResponse.Headers[name], value);
                 return;
             }
 
