@@ -2,6 +2,7 @@ using System;
 using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.Reflection;
+using System.Threading;
 using System.Threading.Tasks;
 using DalteNo.Configurations;
 using DalteNo.Logs;
@@ -52,12 +53,8 @@ namespace JalveMex.Framework.AzureFunctions
         private readonly IProtectContextFactory _protectContextFactory;
         private readonly ITraceMapFactory _traceMapFactory;
 
-        /// <summary>
-        /// One field shared by every invocation. RequestStart sets it and RequestEnd disposes it,
-        /// so invocations that overlap on one controller can overwrite or dispose each other's
-        /// scope.
-        /// </summary>
-        private IDisposable _requestScope;
+        private readonly AsyncLocal<IDisposable> _invocationRequestScope = new AsyncLocal<IDisposable>();
+        private readonly AsyncLocal<object> _invocationThreadData = new AsyncLocal<object>();
         private bool _shouldAnalyze;
         private bool _protectEnabled;
         private bool _routeCoverageEnabled;
@@ -134,9 +131,11 @@ namespace JalveMex.Framework.AzureFunctions
 
             if (e.ChangedValueKeys.Contains("assess.enable"))
             {
-                // Setting assess.enable turns analysis off here, and clearing it turns analysis
-                // on. This also undoes the version 1 check made in the constructor.
-                _shouldAnalyze = !_configuration.GetBoolValue("assess.enable");
+                // Analysis follows assess.enable, while still respecting the version 1 and
+                // feature flag checks made in the constructor.
+                _shouldAnalyze = _azureFunctionsEnvironment.AzureFunctionsMajorVersion != 1
+                    && _configuration.GetBoolValue("agent.dotnet.feature_flags.enable_azure_functions_nonhttp_support")
+                    && _configuration.GetBoolValue("assess.enable");
             }
             if (e.ChangedValueKeys.Contains("protect.enable"))
             {
@@ -275,6 +274,7 @@ namespace JalveMex.Framework.AzureFunctions
                     return Task.CompletedTask;
                 }
 
+                _invocationThreadData.Value = null;
                 IInvokedEntryPoint invokedEntryPoint = _invokedEntryPointFactory.Create(method, parameters);
 
                 if (invokedEntryPoint == null || invokedEntryPoint.EntryPoint == null)
@@ -301,7 +301,7 @@ namespace JalveMex.Framework.AzureFunctions
                 // Start the assess scope last, after thread data and sources are set. If any
                 // earlier step throws, no scope is opened, and the catch below disposes any stale
                 // one.
-                _requestScope = _requestAnalysisScopeHelper.StartAssessRequestScope(new ResponseCaptureDecision(true, false, false));
+                _invocationRequestScope.Value = _requestAnalysisScopeHelper.StartAssessRequestScope(new ResponseCaptureDecision(true, false, false));
             }
             catch (AttackBlockedException e)
             {
@@ -318,8 +318,8 @@ namespace JalveMex.Framework.AzureFunctions
             catch (Exception e)
             {
                 Logger.Error(e, $"{nameof(RequestStart)} - Error while processing Azure Functions.");
-                _requestScope?.Dispose();
-                _requestScope = null;
+                _invocationRequestScope.Value?.Dispose();
+                _invocationRequestScope.Value = null;
             }
 
             return Task.CompletedTask;
@@ -350,9 +350,9 @@ namespace JalveMex.Framework.AzureFunctions
             }
             finally
             {
-                // _requestScope is not set to null, so a later RequestEnd whose RequestStart
-                // failed early may dispose the same scope again.
-                _requestScope?.Dispose();
+                // The scope is cleared after disposal so it is not disposed again.
+                _invocationRequestScope.Value?.Dispose();
+                _invocationRequestScope.Value = null;
                 _loggingScopeManager.DisposeOf(CorrelationIdContext.Current);
             }
 
@@ -416,6 +416,7 @@ namespace JalveMex.Framework.AzureFunctions
             // ThreadData must be set before SetRequestSource and OnRequestStart, which read the
             // current request through the container.
             _threadDataContainer.ThreadData = threadData;
+            _invocationThreadData.Value = threadData;
 
             SetRequestSource(requestData, instance, invokedEntryPoint.FunctionParameterValues);
             _protectManager.OnRequestStart(new ProtectInfo(requestData, requestActivity, protectCtx));
@@ -504,6 +505,11 @@ namespace JalveMex.Framework.AzureFunctions
         private void EndTriggeredRequest()
         {
             IThreadData threadData = _threadDataContainer.ThreadData;
+            if (threadData == null || !ReferenceEquals(threadData, _invocationThreadData.Value))
+            {
+                Logger.Warn($"{nameof(EndTriggeredRequest)} - ThreadData was not set for this invocation.");
+                return;
+            }
 
             // Protect sees the request end first, with an empty response, because there is no HTTP
             // response for a queue message.
