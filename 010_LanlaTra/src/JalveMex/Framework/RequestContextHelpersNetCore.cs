@@ -110,9 +110,17 @@ namespace JalveMex.Framework
                     async destination =>
                     {
                         // A single ReadAsync may return fewer bytes than the destination length,
-                        // and its count is not checked, so the tail of the buffer can stay
-                        // unfilled.
-                        await httpRequest.Body.ReadAsync(destination, offset: 0, destination.Length);
+                        // so reads repeat until the buffer is full or the stream ends.
+                        var total = 0;
+                        while (total < destination.Length)
+                        {
+                            var read = await httpRequest.Body.ReadAsync(destination, offset: total, destination.Length - total);
+                            if (read == 0)
+                            {
+                                break;
+                            }
+                            total += read;
+                        }
                     });
             }
             catch (IOException)
