@@ -340,9 +340,9 @@ namespace JalveMex
             }
 
 
-            // A mode whose URL exclusions cover all rules is reported as not excluded here,
+            // A mode without URL exclusions covering all rules is reported as not excluded here,
             // keeping the request analyzable.
-            if (_exclusionManager.HasUrlExclusionsForAllRules(mode))
+            if (!_exclusionManager.HasUrlExclusionsForAllRules(mode))
             {
                 return false;
             }
