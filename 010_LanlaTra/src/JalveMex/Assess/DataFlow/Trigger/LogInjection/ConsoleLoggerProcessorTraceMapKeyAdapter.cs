@@ -74,7 +74,7 @@ namespace JalveMex.Assess.DataFlow.Trigger.LogInjection
                 || methodSignature == "void NLog.Targets.ConsoleTarget.WriteBufferToOutput(System.IO.TextWriter,System.Char[],System.Int32)"
                 || methodSignature == "void NLog.Targets.ConsoleTarget.WriteLineToOutput(System.IO.TextWriter,System.String)"
                 || methodSignature == "void NLog.Targets.FileTarget.ProcessLogEvent(NLog.LogEventInfo,System.String,System.ArraySegment" +
-                "&lt;System.Byte&gt;)")
+                "<System.Byte>)")
             {
                 return new DefaultTriggerEvaluator(
                     _assessContext,

@@ -37,7 +37,7 @@ namespace JalveMex.Product.Assess.Dataflow.Trigger.LogInjection
                 case "void NLog.Targets.ColoredConsoleTarget.WriteToOutput(NLog.LogEventInfo,System.String)":
                 case "void NLog.Targets.ConsoleTarget.WriteBufferToOutput(System.IO.TextWriter,System.Char[],System.Int32)":
                 case "void NLog.Targets.ConsoleTarget.WriteLineToOutput(System.IO.TextWriter,System.String)":
-                case "void NLog.Targets.FileTarget.ProcessLogEvent(NLog.LogEventInfo,System.String,System.ArraySegment&lt;System.Byte&gt;)":
+                case "void NLog.Targets.FileTarget.ProcessLogEvent(NLog.LogEventInfo,System.String,System.ArraySegment<System.Byte>)":
                     return new DefaultTriggerEvaluator(
                         _threadDataContainer,
                         new NLogTargetObjectFilter(),
