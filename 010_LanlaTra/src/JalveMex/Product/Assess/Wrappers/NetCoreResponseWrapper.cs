@@ -16,9 +16,9 @@ namespace JalveMex.Product.Assess.Wrappers
         {
             if (_httpResponse.Headers.ContainsKey(name))
             {
-                // An existing header gets the value joined onto its last value as a plain string,
-                // with no separator, so "a" then "b" yields "ab".
-                _httpResponse.Headers[name] += value;
+                // An existing header gets the value added as a separate value,
+                // so "a" then "b" yields both "a" and "b".
+                _httpResponse.Headers.Append(name, value);
             }
             else
             {
