@@ -53,9 +53,8 @@ namespace JalveMex.Product.Protect
             _responseDefinitionFactory = responseDefinitionFactory;
             _protectRequestTimings = protectRequestTimings;
             _shouldReportAttacksViaHeader = config.GetBoolValue("agent.dotnet.secret.testing_finding_results");
-            // Timings are only collected when protect is disabled, so with protect on,
-            // BeginRequest and EndRequest are never called even if the metrics flag is set.
-            _performanceTimingsEnabled = !_protectEnabled &&
+            // Timings are only collected when protect is enabled and the metrics flag is set.
+            _performanceTimingsEnabled = _protectEnabled &&
                                          config.GetBoolValue("agent.dotnet.feature_flags.enable_performance_metrics");
         }
 
