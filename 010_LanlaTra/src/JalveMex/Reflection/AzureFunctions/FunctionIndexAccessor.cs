@@ -57,10 +57,9 @@ namespace JalveMex.Reflection.AzureFunctions
                         // can be diagnosed.
                         logger.Debug("FunctionIndexAccessor - o.GetType().FullName: " + o.GetType().FullName);
 
-                        // Only results whose runtime type name starts with an ICollection of
-                        // MethodInfo are accepted; any other shape returns null rather than being
-                        // cast.
-                        if (o.GetType().FullName?.StartsWith("System.Collections.Generic.ICollection`1[[System.Reflection.MethodInfo") != true)
+                        // Only results that implement an ICollection of MethodInfo are accepted;
+                        // any other shape returns null rather than being cast.
+                        if (!(o is ICollection<MethodInfo>))
                             return null;
 
                         // The items are still cast to MethodInfo one by one, so this check only
