@@ -74,9 +74,9 @@ namespace JalveMex.Utilities.DatabaseComponents
                 // or
                 // [userid]/[password]@[host]/[SID]
                 var tokens = value.Split('/');
-                // For the "user/pass@host:port/SID" form, the second '/' token holds
+                // For the "user/pass@host:port/SID" form, the '/' token holding '@' is
                 // "pass@host:port", and the text after '@' gives the host.
-                var userPassword = tokens[1];
+                var userPassword = Array.Find(tokens, t => t.Contains('@'));
                 var hostPortSid = tokens[tokens.Length - 1];
                 var hostPort = userPassword.Substring(userPassword.IndexOf('@') + 1);
                 if (!string.IsNullOrEmpty(hostPort))
@@ -164,12 +164,12 @@ namespace JalveMex.Utilities.DatabaseComponents
             {
                 return null;
             }
-            // Without '@' the whole data source is returned as the user name; with '@', the user
+            // Without '@' there is no user name; with '@', the user
             // is the text before the first '/'.
             int indexOfUserNameStopChar = value.IndexOf('@');
             if (indexOfUserNameStopChar < 0)
             {
-                return value;
+                return null;
             }
             int indexOfSlash = value.IndexOf('/');
             if (indexOfSlash >= 0)
