@@ -21,7 +21,7 @@ namespace JalveMex.Utilities.DatabaseComponents
 
         /// <inheritdoc />
         public IConnectionStringKeyValue DatabaseName { get; } =
-            new ConnectionStringKeyValue();
+            new ConnectionStringKeyValue("database");
 
         /// <inheritdoc />
         public IConnectionStringKeyValue UserName { get; } =
