@@ -149,7 +149,7 @@ namespace LanlaTra.Policy.Protect.Signatures
                     false);
 
                 yield return new ProtectHookMethodRule(
-                    "path-traversal",
+                    "path-traversal-12",
                     "void System.IO.File.Move(System.String,System.String,System.Boolean)",
                     false);
 

@@ -68,7 +68,7 @@ namespace LanlaTra.Instrumentation.Policy.Protect.Signatures
 				yield return new ProtectHookMethodRule("path-traversal", "System.Threading.Tasks.Task System.IO.File.WriteAllTextAsync(System.String,System.String,System.Text.Encoding,System.Threading.CancellationToken)");
 				yield return new ProtectHookMethodRule("path-traversal", "Microsoft.Win32.SafeHandles.SafeFileHandle System.IO.File.OpenHandle(System.String,System.IO.FileMode,System.IO.FileAccess,System.IO.FileShare,System.IO.FileOptions,System.Int64)");
 				yield return new ProtectHookMethodRule("path-traversal", "void System.IO.File.Delete(System.String)");
-				yield return new ProtectHookMethodRule("path-traversal", "void System.IO.File.Move(System.String,System.String,System.Boolean)");
+				yield return new ProtectHookMethodRule("path-traversal-12", "void System.IO.File.Move(System.String,System.String,System.Boolean)");
 				yield return new ProtectHookMethodRule("path-traversal", "System.IO.FileStream System.IO.File.Open(System.String,System.IO.FileStreamOptions)");
 				yield return new ProtectHookMethodRule("path-traversal", "void System.IO.FileInfo..ctor(System.String)");
 				yield return new ProtectHookMethodRule("path-traversal", "System.IO.FileInfo System.IO.FileInfo.CopyTo(System.String,System.Boolean)");
