@@ -61,11 +61,11 @@ namespace LanlaTra.Model.Trace
                     }
                     break;
 
-                // The tag is clamped to the full length of the sub-range: 0 to length-1.
+                // Both ends are shifted by start, so the tag keeps its own bounds inside the sub-range.
                 case TagRangeRelationship.RangeWithin:
                     {
-                        int newStart = 0;
-                        int newStop = length - 1;
+                        int newStart = Start - start;
+                        int newStop = Stop - start;
 
                         subsetTagRange = new TagRange(newStart, newStop, Tag);
                     }

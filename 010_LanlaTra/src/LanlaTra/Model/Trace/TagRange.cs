@@ -73,7 +73,7 @@ namespace LanlaTra.Model.Trace
 
                 case TagRangeRelationship.RangeHighspan:
                     {
-                        var newRangeStart = 0;
+                        var newRangeStart = Start - start;
                         // A range that runs past the sub-string's end is clipped to the last index
                         // of the sub-string.
                         var newRangeStop = length - 1;
@@ -84,10 +84,9 @@ namespace LanlaTra.Model.Trace
                 case TagRangeRelationship.RangeWithin:
                     {
                         var newRangeStart = Start - start;
-                        // The stop is set to the sub-string's last index rather than being
-                        // shifted, so a range that ends early inside the sub-string still comes
-                        // out running to the end.
-                        var newRangeStop = length - 1;
+                        // The stop is shifted by start, so a range that ends early inside the
+                        // sub-string keeps its end.
+                        var newRangeStop = Stop - start;
                         subsetTagRange = new TagRange(newRangeStart, newRangeStop, Tag);
                         return true;
                     }
@@ -99,7 +98,13 @@ namespace LanlaTra.Model.Trace
                         subsetTagRange = default;
                         return false;
                     }
-                // RangeWithout and RangeUnknown land here and return false.
+                // Range covers the whole sub-string
+                case TagRangeRelationship.RangeWithout:
+                    {
+                        subsetTagRange = new TagRange(0, length - 1, Tag);
+                        return true;
+                    }
+                // RangeUnknown lands here and returns false.
                 default:
                     {
                         subsetTagRange = default;
@@ -121,17 +126,17 @@ namespace LanlaTra.Model.Trace
         {
             // Checks run in order, and the first match wins; an exact match with Start < stop is
             // classified as RangeWithin before the RangeEqual check is reached.
-            if (Start < start && Stop <= start)
+            if (Start < start && Stop < start)
             {
                 return TagRangeRelationship.RangeBelow;
             }
 
-            if (Start < start && (Stop > start && Stop <= stop))
+            if (Start < start && (Stop >= start && Stop <= stop))
             {
                 return TagRangeRelationship.RangeLowspan;
             }
 
-            if (Start >= start && (Start < stop && Stop <= stop))
+            if (Start >= start && (Start <= stop && Stop <= stop))
             {
                 return TagRangeRelationship.RangeWithin;
             }
@@ -151,8 +156,7 @@ namespace LanlaTra.Model.Trace
                 return TagRangeRelationship.RangeAbove;
             }
 
-            // This is reached only for a single-index sub-string (start == stop) that the range
-            // covers exactly.
+            // An exact match is classified as RangeWithin above, so this is not reached for it.
             if (Start == start && Stop == stop)
             {
                 return TagRangeRelationship.RangeEqual;
