@@ -63,7 +63,7 @@ namespace LanlaTra.Product.Assess.Dataflow.TagCommands.JoinCommands
 
 				// If the next string is not the last in the array, add the separators
 				// Outer loop index is not the last index in array
-				if (separatorTagRanges != null && j < lastIndex)
+				if (separatorTagRanges != null && i < lastIndex)
 				{
 					// Copy from separator's tags ranges and shift them to account for position
 					// of current string in value
