@@ -51,9 +51,9 @@ namespace LanlaTra.Product.Assess.Dataflow.TagCommands
             var endIndex = (int) context.ParamArray[2];
             // Remove top bit since it indicates whether index indicates that it does not point to value.
             var subsetIndex = startIndex & IndexBitMask;
-            // The length uses the unmasked start, so it subtracts the flagged value while the
-            // offset does not.
-            var subsetLength = endIndex - startIndex;
+            // The length uses the masked start, so it subtracts the same value as the
+            // offset.
+            var subsetLength = endIndex - subsetIndex;
             newTagRanges.Subset(startTrace.TopEvent.TagRanges, subsetIndex, subsetLength);
 
             return newTagRanges;
