@@ -96,8 +96,8 @@ namespace LanlaTra.Assess.DataFlow.Trigger.Ssrf
             }
 
             start = secondGroup.Index;
-            // The host range likewise takes one extra position: "a.com" at index 7 gives [7, 13).
-            end = start + secondGroup.Length + 1;
+            // The host range takes no extra position: "a.com" at index 7 gives [7, 12).
+            end = start + secondGroup.Length;
 
             // then try the host alone
             if (EvaluateTagRangeRequirementsForRange(pattern, tagRanges, start, end))

@@ -83,9 +83,8 @@ namespace LanlaTra.Assess.DataFlow.Trigger.Ssrf {
             }
 
             startIndex = hostGroup.Index;
-            // For a host "a.com" at index 7 the range is 7 through 12, one past the end of the
-            // host.
-            endIndex = startIndex + hostGroup.Length + 1;
+            // For a host "a.com" at index 7 the range is 7 through 11, the host alone.
+            endIndex = startIndex + hostGroup.Length;
             if (MatchesQuerySchemeAndHost(pattern, tagRanges, startIndex, endIndex)) {
                 return true;
             }

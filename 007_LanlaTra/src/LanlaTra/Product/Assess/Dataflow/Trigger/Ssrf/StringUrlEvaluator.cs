@@ -101,9 +101,9 @@ namespace LanlaTra.Product.Assess.Dataflow.Trigger.Ssrf
 
             // Check for tainted host.
             start = hostGroup.Index;
-            // Stop runs one past the host, so a boundary on the character right after the host
-            // also counts.
-            stop = start + hostGroup.Length + 1;
+            // Stop ends at the host, so a boundary on the '/' or '?' after it (an untrusted path
+            // or query) does not count.
+            stop = start + hostGroup.Length;
 
             return EvaluateTagRangeRequirementsForRange(pattern, tagRanges, start, stop);
         }

@@ -158,7 +158,7 @@ namespace LanlaTra.Product.Assess.Dataflow.Trigger.Ssrf
             }
 
             start = hostGroup.Index;
-            stop = start + hostGroup.Length + 1;
+            stop = start + hostGroup.Length;
 
             if (EvaluateTagRangeRequirementsForRange(pattern, tagRanges, start, stop))
             {
