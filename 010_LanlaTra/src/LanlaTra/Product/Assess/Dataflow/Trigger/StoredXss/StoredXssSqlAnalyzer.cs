@@ -30,7 +30,7 @@ namespace LanlaTra.Product.Assess.Dataflow.Trigger.StoredXss
             // resolved syntax, not as a failure.
             if (string.IsNullOrEmpty(input))
             {
-                return new SuccessfulStoredXssSqlAnalysisOutcome(resultSet: Array.Empty<StoredValue>(), accessedValues: Array.Empty<AccessedValue>(), resolvedSyntax: null);
+                return new SuccessfulStoredXssSqlAnalysisOutcome(Array.Empty<StoredValue>(), Array.Empty<AccessedValue>(), null);
             }
 
             // A type with no matching dialect fails as DialectUnknown without attempting a parse.
