@@ -69,6 +69,8 @@ namespace LanlaTra.Product.Assess.DataFlow.Trigger
                 {
                     Build.MethodSignatures.DataReader.RecordsAffectedGetter => new StoredXssCommandSetAction(CreateDefaultAction(rule),
                                                                                                              _storedXssManager),
+                    Build.MethodSignatures.DbCommand.CommandTextSetter => new StoredXssCommandSetAction(CreateDefaultAction(rule),
+                                                                                                        _storedXssManager),
                     Build.MethodSignatures.DataReader.ExecuteReader => new StoredXssReaderCreatedAction(_storedXssManager,
                                                                                                         _threadDataContainer),
 
