@@ -79,9 +79,10 @@ namespace LanlaTra.Product.Assess
             if (handle.IsAllocated)
             {
                 var handleValue = GCHandle.ToIntPtr(handle);
-                // TryAdd keeps the first entry for a key; a duplicate key leaves the new handle
-                // allocated but unrecorded, so it is never freed by FreeBackingArrayMap.
-                _spanRootBackingArrayMap.TryAdd(intPinKey, (handleValue, startIndex, length));
+                // TryAdd keeps the first entry for a key; on a duplicate key the new handle is
+                // never recorded, so it is freed here.
+                if (!_spanRootBackingArrayMap.TryAdd(intPinKey, (handleValue, startIndex, length)))
+                    handle.Free();
             }
         }
 

@@ -59,8 +59,9 @@ namespace LanlaTra.Product.Assess
 
             var backingArrayPointer = System.Runtime.InteropServices.GCHandle.ToIntPtr(gcHandle);
             // If the key is already present, TryAdd keeps the existing entry and the new handle is
-            // never stored, so nothing here frees it.
-            _spanRootBackingArrayMap.TryAdd(intPinKey, (backingArrayPointer, startIndex, length));
+            // never stored, so it is freed here.
+            if (!_spanRootBackingArrayMap.TryAdd(intPinKey, (backingArrayPointer, startIndex, length)))
+                gcHandle.Free();
         }
 
         public void ClearResources()
