@@ -63,7 +63,7 @@ namespace DalteNo.Configurations.Utilities
             {
                 // Dots become double underscores and the name is upper-cased, e.g. "logger.path"
                 // gives "TELRARIO__LOGGER__PATH".
-                return $"TELRARIO__{newKey.Replace(".", "__").ToUpper()}";
+                return $"TELRARIO__{newKey.Replace(".", "__").ToUpperInvariant()}";
             }
             if (source == "netframework-system-configuration")
             {
