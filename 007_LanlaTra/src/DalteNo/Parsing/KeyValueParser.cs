@@ -62,9 +62,9 @@ namespace DalteNo.Parsing
                     }
                 }
 
-                // Skips whitespace before a value, so "a= 1" yields "1". Whitespace inside or
+                // Skips whitespace before a key or value, so "a= 1" yields "1". Whitespace inside or
                 // after a value is kept.
-                if (currentState == State.AfterKeyValueDelimiter && char.IsWhiteSpace(c))
+                if ((currentState == State.AfterKeyValueDelimiter || currentState == State.PairTransition) && char.IsWhiteSpace(c))
                 {
                     continue;
                 }

@@ -68,7 +68,7 @@ namespace DalteNo.Parsing
                         continue;
                     }
                 }
-                else if (state == State.AfterKeyValueDelimiter && char.IsWhiteSpace(c))
+                else if ((state == State.AfterKeyValueDelimiter || state == State.PairTransition) && char.IsWhiteSpace(c))
                 {
                     index++;
                     continue;

@@ -41,7 +41,7 @@ namespace LanlaTra.AspNet.Product.Assess.RouteCoverage.FileBasedRoutes
                     continue;
                 }
 
-                if (state == State.AfterKeyValueDelimiter && char.IsWhiteSpace(character))
+                if ((state == State.AfterKeyValueDelimiter || state == State.PairTransition) && char.IsWhiteSpace(character))
                     continue;
 
                 // When a pair delimiter is hit insert the key/value pair.
