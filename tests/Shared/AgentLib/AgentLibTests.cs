@@ -191,6 +191,21 @@ namespace Telrario.AgentLib.Tests
         }
 
         [Fact]
+        public void InputsSerializers_MaxSizeHoldsEveryStringOffset()
+        {
+            var batch = new AgentLibFlatbuffersBatch.Inputs { input_keys = Enumerable.Repeat(string.Empty, 100).ToList(), input_values = Enumerable.Repeat(string.Empty, 100).ToList() };
+            var batchBuffer = new byte[AgentLibFlatbuffersBatch.Inputs.Serializer.GetMaxSize(batch)];
+            var grouped = new AgentLibFlatbuffersGroupedBatch.Inputs { inputs = Enumerable.Repeat(string.Empty, 100).ToList() };
+            var groupedBuffer = new byte[AgentLibFlatbuffersGroupedBatch.Inputs.Serializer.GetMaxSize(grouped)];
+
+            AgentLibFlatbuffersBatch.Inputs.Serializer.Write(batchBuffer, batch);
+            AgentLibFlatbuffersGroupedBatch.Inputs.Serializer.Write(groupedBuffer, grouped);
+
+            Assert.Equal(100, AgentLibFlatbuffersBatch.Inputs.Serializer.Parse(batchBuffer).input_values.Count);
+            Assert.Equal(100, AgentLibFlatbuffersGroupedBatch.Inputs.Serializer.Parse(groupedBuffer).inputs.Count);
+        }
+
+        [Fact]
         public void EvaluateInputBatch_ReportsANativeErrorAsAgentLibException()
         {
             var bindings = new Bindings();
