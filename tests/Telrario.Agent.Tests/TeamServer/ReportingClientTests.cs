@@ -79,6 +79,18 @@ namespace Telrario.Agent.Tests.TeamServer
         }
 
         [Fact]
+        public void Unauthorized_answer_to_server_update_is_an_authentication_error()
+        {
+            using var harness = new TeamServerHarness(s =>
+                s["answers"] = new JsonArray(new JsonObject { ["path"] = "/", ["status"] = 401 }));
+            using var client = harness.CreateReportingClient();
+
+            var response = client.Send(new ServerUpdateRequest(harness.Server, new global::DalteNo.TeamServerMessages.ServerSupplementalData.ServerSupplementalData()));
+
+            Assert.Equal(ResponseStatus.AuthenticationError, response.Status);
+        }
+
+        [Fact]
         public void Body_over_3000_bytes_goes_gzipped()
         {
             var tags = new string('t', 5000);
