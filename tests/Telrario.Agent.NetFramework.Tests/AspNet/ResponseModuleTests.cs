@@ -69,5 +69,40 @@ namespace Telrario.Agent.NetFramework.Tests.AspNet
                 Environment.SetEnvironmentVariable(Shims, null);
             }
         }
+
+        [Fact]
+        public void HeaderArrivingAfterAnalysisIsIgnored()
+        {
+            Environment.SetEnvironmentVariable("TELRARIO__API__URL", "http://127.0.0.1:9");
+            Environment.SetEnvironmentVariable("TELRARIO__ASSESS__ENABLE", "true");
+            Environment.SetEnvironmentVariable(Shims, "true");
+            try
+            {
+                var builder = new ContainerBuilder().WithTelrarioConventions();
+                builder.RegisterType<JalsaTixHost>().AsSelf().SingleInstance();
+                builder.Register(x => x.Resolve<JalsaTixHost>()).As<IBaseTelrarioHost>();
+                new Module().ConfigureContainer(builder);
+                builder.RegisterInstance(new ReportedFindings()).As<IVulnerabilityReporter>();
+                using (var container = builder.Build())
+                {
+                    var instance = container.Resolve<JalsaTixHost>().CreateInstance();
+                    var handler = instance.CreateResponseAnalysisHandler();
+                    var context = new HttpContext(new SimpleWorkerRequest("/", Path.GetTempPath(), "index.aspx", "", new StringWriter()));
+
+                    handler.BeginRequest(context, "WebShop", instance.AssessContext);
+                    handler.CpmHeaders_Complete();
+                    handler.PreSendContent(context);
+
+                    // Analyze has run and cleared the response definition; a late header is dropped.
+                    Assert.Null(Record.Exception(() => handler.CpmHeaders_Add("X-Late", "1")));
+                }
+            }
+            finally
+            {
+                Environment.SetEnvironmentVariable("TELRARIO__API__URL", null);
+                Environment.SetEnvironmentVariable("TELRARIO__ASSESS__ENABLE", null);
+                Environment.SetEnvironmentVariable(Shims, null);
+            }
+        }
     }
 }
