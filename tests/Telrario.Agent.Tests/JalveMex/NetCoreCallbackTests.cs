@@ -260,6 +260,33 @@ namespace JalveMex.Tests
             Assert.Contains(EventTag.Untrusted, _agent.Tags(order.Note));
         }
 
+        /// <summary>A request body the network hands over a few bytes per read.</summary>
+        private sealed class TrickleStream : System.IO.MemoryStream
+        {
+            public TrickleStream(byte[] data) : base(data) { }
+
+            public override Task<int> ReadAsync(byte[] buffer, int offset, int count, System.Threading.CancellationToken cancellationToken) =>
+                base.ReadAsync(buffer, offset, Math.Min(count, 3), cancellationToken);
+
+            public override ValueTask<int> ReadAsync(Memory<byte> buffer, System.Threading.CancellationToken cancellationToken = default) =>
+                base.ReadAsync(buffer.Slice(0, Math.Min(buffer.Length, 3)), cancellationToken);
+        }
+
+        /// <summary>A body that arrives in pieces is captured whole.</summary>
+        [Fact]
+        public void A_request_body_read_in_pieces_is_captured_whole()
+        {
+            var body = System.Text.Encoding.UTF8.GetBytes("note=leave at door");
+            var context = new DefaultHttpContext();
+            context.Request.Method = "POST";
+            context.Request.ContentLength = body.Length;
+            context.Request.Body = new TrickleStream(body);
+
+            var request = new RequestContextHelpersNetCore(null).CreateFromHttpRequest(context.Request, true).Result;
+
+            Assert.Equal(body, request.BodyBytes);
+        }
+
         /// <summary>Building a minimal API's endpoints signals the started application's build context, where route discovery waits.</summary>
         [Fact]
         public void Building_the_delegate_endpoints_signals_the_application()
