@@ -87,6 +87,17 @@ namespace LanlaTra.Product.Assess.Tests
         }
 
         [Fact]
+        public void AResponseWrittenThroughBeginWriteIsCapturedUpToTheCap()
+        {
+            var stream = new JalveMex.Product.Assess.ResponseBufferStream(_ => { }, null, new System.IO.MemoryStream());
+            var body = new byte[100_000];
+
+            stream.EndWrite(stream.BeginWrite(body, 0, body.Length, null, null));
+
+            Assert.Equal(78_000, stream.GetCapturedBody().Length);
+        }
+
+        [Fact]
         public void MissingAndWeakHeadersAreFlagged()
         {
             var config = AssessTestConfig.Create();
