@@ -133,5 +133,23 @@ namespace Telrario.Agent.Tests.CoreInfra
             var stack = new[] { "App.Controllers.Home.Index", "Vendor.Lib.Query.Run" };
             Assert.False(manager.IsCodeExclusion(ExclusionMode.Protect, "sql-injection", stack, out _));
         }
+
+        [Fact]
+        public void Input_exclusion_rules_apply_only_in_a_listed_mode()
+        {
+            var manager = Initialized(new AppExclusionSettings
+            {
+                InputExclusions = new List<InputExclusion>
+                {
+                    new InputExclusion
+                    {
+                        Name = "id", Modes = new List<string> { "assess" }, Rules = new List<string> { "sql-injection" }, InputType = ExclusionInputType.PARAMETER,
+                        InputName = "id", MatchStrategy = UrlMatchingStrategy.ALL
+                    }
+                }
+            });
+
+            Assert.False(manager.IsInputExclusion(ExclusionMode.Protect, "sql-injection", "/x", ExclusionInputType.PARAMETER, "id", out _));
+        }
     }
 }
