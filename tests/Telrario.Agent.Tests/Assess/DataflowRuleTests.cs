@@ -310,6 +310,15 @@ namespace LanlaTra.Product.Assess.Tests
         }
 
         [Fact]
+        public void AnXmlTextReadersResolverIsFoundOnThisRuntime()
+        {
+            var resolver = new System.Xml.XmlUrlResolver();
+            var reader = new System.Xml.XmlTextReader(new System.IO.StringReader("<a/>")) { XmlResolver = resolver };
+
+            Assert.Same(resolver, new LanlaTra.Product.Assess.Dataflow.Trigger.Xxe.DtdAllowedDetectors.XmlTextReaderReflector(Runtime).GetResolver(reader));
+        }
+
+        [Fact]
         public void AJsonSerializerWithoutATargetTypeIsJudgedByItsTypeNameHandling()
         {
             var validator = new LanlaTra.Product.Assess.Dataflow.Trigger.UntrustedDeserialization.Validators.JsonNetSerializerValidator();
