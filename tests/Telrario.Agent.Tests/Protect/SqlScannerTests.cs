@@ -72,6 +72,17 @@ namespace LanlaTra.Product.Protect.Tests
         }
 
         [Fact]
+        public void BackslashDoesNotEscapeAQuoteForPostgres()
+        {
+            const string query = "SELECT * FROM files WHERE dir = 'C:\\' AND id = 1 OR 2";
+            var input = new UserInputDTM { Type = UserInputType.PARAMETER_VALUE, Name = "id", Value = "1 OR 2" };
+
+            var injection = Assert.Single(new PostgresScanner().FindInjections(query, new List<UserInputDTM> { input }));
+
+            Assert.Equal(query.IndexOf("1 OR"), injection.Start);
+        }
+
+        [Fact]
         public void InListWithAMatchBeforeAColumnIsTrue()
         {
             var list = new ContainerSqlExpression();
