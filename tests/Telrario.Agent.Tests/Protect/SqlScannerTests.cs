@@ -4,6 +4,7 @@ using LanlaTra.Product.Protect.Rules.SqlInjection;
 using LanlaTra.Product.Protect.Rules.SqlInjection.Semantic.Expressions;
 using LanlaTra.Product.Protect.Rules.SqlInjection.Semantic.Expressions.Conditions;
 using LanlaTra.Product.Protect.Rules.SqlInjection.Semantic.Expressions.Constants;
+using LanlaTra.Product.Protect.Rules.SqlInjection.Semantic.Expressions.Functions.Date;
 using Xunit;
 
 namespace LanlaTra.Product.Protect.Tests
@@ -93,6 +94,17 @@ namespace LanlaTra.Product.Protect.Tests
             condition.AddExpression(list);
 
             Assert.True(Assert.IsType<BooleanConstantSqlExpression>(condition.Reduce()).Value);
+        }
+
+        [Fact]
+        public void DateAddPastTheLastYearIsUnknown()
+        {
+            var dateAdd = new DateAddFunction();
+            dateAdd.AddExpression(new IdentifierConstantSqlExpression { Value = "year" });
+            dateAdd.AddExpression(new IntegerConstantSqlExpression { Value = 9000 });
+            dateAdd.AddExpression(new StringConstantSqlExpression { Value = "2020-01-01" });
+
+            Assert.IsType<UnknownSqlExpression>(dateAdd.Reduce());
         }
     }
 }
