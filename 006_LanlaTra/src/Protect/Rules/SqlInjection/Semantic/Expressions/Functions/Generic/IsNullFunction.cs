@@ -21,17 +21,11 @@ namespace LanlaTra.Protect.Rules.SqlInjection.Semantic.Expressions.Functions.Gen
             {
                 if (evaluationParameter is NullConstantSqlExpression)
                 {
-                    // When the first argument is NULL and there is no replacement, the call
-                    // folds to the integer 1.
+                    // When the first argument is NULL and the replacement is not a constant, the
+                    // call is left to the base reduction.
                     if (parameters.TryGetReduced(1, out ConstantSqlExpression replacementParameter))
                     {
                         return replacementParameter.CloneWithoutContext();
-                    }
-
-                    if (parameters.Count == 1)
-                    {
-                        return new IntegerConstantSqlExpression
-                                    {Value = 1};
                     }
 
                     return base.Reduce(parameters);

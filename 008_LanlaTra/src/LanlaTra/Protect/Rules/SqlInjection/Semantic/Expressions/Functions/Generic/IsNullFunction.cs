@@ -28,12 +28,6 @@ namespace LanlaTra.Protect.Rules.SqlInjection.Semantic.Expressions.Functions.Gen
                         {
                             return second.CloneWithoutContext();
                         }
-                        else if (parameters.Count == 1)
-                        {
-                            // With a NULL first argument and no second argument, the
-                            // result is the integer 1.
-                            return new IntegerConstantSqlExpression {Value = 1};
-                        }
                     }
                 }
             }

@@ -38,13 +38,8 @@ namespace LanlaTra.Protect.Rules.SqlInjection.Semantic.Expressions.Functions.Gen
                             return valueArg.CloneWithoutContext();
                         }
 
-                        // With a null first argument and no second argument the result is the
-                        // integer 1.
-                        if (parameters.Count == 1)
-                        {
-                            return new IntegerConstantSqlExpression() { Value = 1 };
-                        }
-
+                        // With a null first argument and no constant second argument the call is
+                        // left to the base reduction.
                         return base.Reduce(parameters);
                     }
 

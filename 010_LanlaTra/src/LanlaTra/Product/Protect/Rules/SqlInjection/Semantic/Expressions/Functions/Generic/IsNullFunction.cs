@@ -30,12 +30,6 @@ namespace LanlaTra.Product.Protect.Rules.SqlInjection.Semantic.Expressions.Funct
                 {
                     return secondValue.CloneWithoutContext();
                 }
-
-                // Reached when the first argument is NULL and there is no second argument.
-                if (parameters.Count == 1)
-                {
-                    return new IntegerConstantSqlExpression { Value = 1 };
-                }
             }
 
             return base.Reduce(parameters);
