@@ -5,6 +5,8 @@ using LanlaTra.Product.Protect.Rules.SqlInjection.Semantic.Expressions;
 using LanlaTra.Product.Protect.Rules.SqlInjection.Semantic.Expressions.Conditions;
 using LanlaTra.Product.Protect.Rules.SqlInjection.Semantic.Expressions.Constants;
 using LanlaTra.Product.Protect.Rules.SqlInjection.Semantic.Expressions.Functions.Date;
+using LanlaTra.Product.Protect.Rules.SqlInjection.Semantic.Expressions.Functions.Generic;
+using LanlaTra.Protect.Rules.SqlInjection.Semantic.Expressions.Constants;
 using Xunit;
 
 namespace LanlaTra.Product.Protect.Tests
@@ -105,6 +107,15 @@ namespace LanlaTra.Product.Protect.Tests
             dateAdd.AddExpression(new StringConstantSqlExpression { Value = "2020-01-01" });
 
             Assert.IsType<UnknownSqlExpression>(dateAdd.Reduce());
+        }
+
+        [Fact]
+        public void IsNullOfASingleNullIsUnknown()
+        {
+            var function = new IsNullFunction();
+            function.AddExpression(new NullConstantSqlExpression());
+
+            Assert.IsType<UnknownSqlExpression>(function.Reduce());
         }
     }
 }
