@@ -295,6 +295,23 @@ namespace LanlaTra.Product.Assess.Tests
         }
 
         [Fact]
+        public void ASubsetKeepsOnlyTheTaggedPartOfTheSection()
+        {
+            var inside = new TagRanges();
+            inside.AddTagRange(3, 4, EventTag.Untrusted);
+            var across = new TagRanges();
+            across.AddTagRange(0, 9, EventTag.Untrusted);
+
+            var fromInside = new TagRanges();
+            fromInside.Subset(inside, 2, 6);
+            var fromAcross = new TagRanges();
+            fromAcross.Subset(across, 2, 3);
+
+            Assert.Equal(new[] { (1, 2) }, fromInside.TagRangeList.Select(r => (r.Start, r.Stop)));
+            Assert.Equal(new[] { (0, 2) }, fromAcross.TagRangeList.Select(r => (r.Start, r.Stop)));
+        }
+
+        [Fact]
         public void AnIndexedCharacterKeepsOnlyItsOwnTags()
         {
             var source = new AssessEvent { TagRanges = new TagRanges() };
