@@ -336,6 +336,19 @@ namespace LanlaTra.Product.Assess.Tests
         }
 
         [Fact]
+        public void AJoinFromAStartIndexTagsEverySeparatorBetweenItsElements()
+        {
+            var separator = new AssessEvent { TagRanges = new TagRanges() };
+            separator.TagRanges.AddTagRange(0, 0, EventTag.Untrusted);
+            var tracking = new LanlaTra.Product.Assess.Dataflow.Tracking.TrackingContext();
+            tracking.AddTraceForParameter(new RenvoTro(separator), 0);
+            var command = new LanlaTra.Product.Assess.Dataflow.TagCommands.JoinCommands.JoinSubsetTagCommand();
+            var context = new DataflowContext(null, null, new object[] { ",", new[] { "a", "b", "c", "d" }, 1, 3 }, null);
+
+            Assert.Equal(new[] { (1, 1), (3, 3) }, command.Execute(ref context, tracking).TagRangeList.Select(r => (r.Start, r.Stop)));
+        }
+
+        [Fact]
         public void AJsonSerializerWithoutATargetTypeIsJudgedByItsTypeNameHandling()
         {
             var validator = new LanlaTra.Product.Assess.Dataflow.Trigger.UntrustedDeserialization.Validators.JsonNetSerializerValidator();
