@@ -185,7 +185,7 @@ namespace LanlaTra.Sensors.Loggers.Protect
                     messageBuilder.Append(ProtRuleAttemptedAttackMsg);
                     messageBuilder.Append(ruleId);
                     messageBuilder.Append(ProtRuleDivider);
-                    messageBuilder.Append(SanitizeForLog(input.Value));
+                    messageBuilder.Append(GetValueWithDataMaskingApplied(input.Name, input.Value, input, input.Type));
                 }
                 else
                 {
@@ -246,7 +246,7 @@ namespace LanlaTra.Sensors.Loggers.Protect
                     messageBuilder.Append(ProtRuleConfirmedAttackMsg);
                     messageBuilder.Append(ruleId);
                     messageBuilder.Append(ProtRuleDivider);
-                    messageBuilder.Append(SanitizeForLog(input.Value));
+                    messageBuilder.Append(GetValueWithDataMaskingApplied(input.Name, input.Value, input, input.Type));
                 }
                 else
                 {
@@ -326,7 +326,7 @@ namespace LanlaTra.Sensors.Loggers.Protect
 
                     messageBuilder.Append(ruleId);
                     messageBuilder.Append(ProtRuleDivider);
-                    messageBuilder.Append(SanitizeForLog(input.Value));
+                    messageBuilder.Append(GetValueWithDataMaskingApplied(input.Name, input.Value, input, input.Type));
                 }
                 else
                 {

@@ -170,7 +170,7 @@ namespace LanlaTra.Product.Protect.Loggers
                 messageBuilder.Append(ProtRuleAttemptedAttackMsg);
                 messageBuilder.Append(ruleId);
                 messageBuilder.Append(ProtRuleDivider);
-                messageBuilder.Append(SanitizeForLog(input.Value));
+                messageBuilder.Append(GetValueWithDataMaskingApplied(input.Name, input.Value, input, input.Type));
             }
 
 
@@ -301,7 +301,7 @@ namespace LanlaTra.Product.Protect.Loggers
                 messageBuilder.Append(ProtRuleConfirmedAttackMsg);
                 messageBuilder.Append(ruleId);
                 messageBuilder.Append(ProtRuleDivider);
-                messageBuilder.Append(SanitizeForLog(input.Value));
+                messageBuilder.Append(GetValueWithDataMaskingApplied(input.Name, input.Value, input, input.Type));
             }
 
             var conwfLogBuilder = BuildLogBase(
@@ -396,7 +396,7 @@ namespace LanlaTra.Product.Protect.Loggers
 
                 messageBuilder.Append(ruleId);
                 messageBuilder.Append(ProtRuleDivider);
-                messageBuilder.Append(SanitizeForLog(input.Value));
+                messageBuilder.Append(GetValueWithDataMaskingApplied(input.Name, input.Value, input, input.Type));
             }
 
             var conwfLogBuilder = BuildLogBase(

@@ -400,7 +400,7 @@ namespace LanlaTra.Sensors.Loggers.Protect
                 builder.Append(ProtRuleAttemptedAttackMsg);
                 builder.Append(ruleId);
                 builder.Append(ProtRuleDivider);
-                builder.Append(SanitizeForLog(input.Value));
+                builder.Append(GetValueWithDataMaskingApplied(input.Name, input.Value, input, input.Type));
             }
             else
             {
@@ -463,7 +463,7 @@ namespace LanlaTra.Sensors.Loggers.Protect
                 builder.Append(ProtRuleConfirmedAttackMsg);
                 builder.Append(ruleId);
                 builder.Append(ProtRuleDivider);
-                builder.Append(SanitizeForLog(input.Value));
+                builder.Append(GetValueWithDataMaskingApplied(input.Name, input.Value, input, input.Type));
             }
             else
             {
@@ -549,7 +549,7 @@ namespace LanlaTra.Sensors.Loggers.Protect
 
                 builder.Append(ruleId);
                 builder.Append(ProtRuleDivider);
-                builder.Append(SanitizeForLog(input.Value));
+                builder.Append(GetValueWithDataMaskingApplied(input.Name, input.Value, input, input.Type));
             }
             else
             {

@@ -136,8 +136,8 @@ namespace LanlaTra.Sensors.Loggers.Protect
         /// </summary>
         public void LogNoAttackSignatureMatch(string ruleId, UserInputType inputType, string name, string value)
         {
-            // Only this message goes through EncodeInput, so only it can carry a masked value; the
-            // other messages only truncate.
+            // This message and the attack messages go through EncodeInput; the other signature
+            // messages only truncate.
             if (IsFileTraceEnabled)
             {
                 // Create Message
@@ -239,7 +239,7 @@ namespace LanlaTra.Sensors.Loggers.Protect
                     body.Append(ATTEMPTED_ATTACK_SIGNATURE);
                     body.Append(ruleId);
                     body.Append(MESSAGE_DELIMITER);
-                    body.Append(Truncate(input.Value));
+                    body.Append(EncodeInput(input.Name, input.Value, input, input.Type));
                 }
                 else
                 {
@@ -312,7 +312,7 @@ namespace LanlaTra.Sensors.Loggers.Protect
                     body.Append(ATTEMPTED_ATTACK_SUCCESS);
                     body.Append(ruleId);
                     body.Append(MESSAGE_DELIMITER);
-                    body.Append(Truncate(input.Value));
+                    body.Append(EncodeInput(input.Name, input.Value, input, input.Type));
                 }
                 else
                 {
@@ -405,7 +405,7 @@ namespace LanlaTra.Sensors.Loggers.Protect
                     }
                     body.Append(ruleId);
                     body.Append(MESSAGE_DELIMITER);
-                    body.Append(Truncate(input.Value));
+                    body.Append(EncodeInput(input.Name, input.Value, input, input.Type));
                 }
                 else
                 {

@@ -186,8 +186,8 @@ namespace LanlaTra.Product.Protect.Loggers
 			if (IsTraceEnabled)
 			{
 				var input = LogsHelper.GetFriendlyNameForInputType(inputType);
-				// Of these methods, only this trace path runs the value through data masking. The
-				// other paths write the sanitized raw value.
+				// This trace path runs the value through data masking, as do the attack paths.
+				// The debug signature paths write the sanitized raw value.
 				var message = $"{input} {SanitizeForLog(name)}{ProtRuleSafeSignatureMsg}{ruleId}{ProtRuleDivider}{GetValueWithDataMaskingApplied(name, value, null, inputType)}"; 
 				var messageBuilder = BuildLogBase(LogType.SECURITY, TeamServerLogLevel.TRACE, message, CefProtectionRuleId, ruleId, protectInfo);
 				// Only the file log is written here, so the timestamp is prepended and never
@@ -253,7 +253,7 @@ namespace LanlaTra.Product.Protect.Loggers
 					message.Append(ProtRuleAttemptedAttackMsg);
 					message.Append(ruleId);
 					message.Append(ProtRuleDivider);
-					message.Append(SanitizeForLog(input.Value));
+					message.Append(GetValueWithDataMaskingApplied(input.Name, input.Value, input, input.Type));
 				}
 				else
 				{
@@ -315,7 +315,7 @@ namespace LanlaTra.Product.Protect.Loggers
 					message.Append(ProtRuleConfirmedAttackMsg);
 					message.Append(ruleId);
 					message.Append(ProtRuleDivider);
-					message.Append(SanitizeForLog(input.Value));
+					message.Append(GetValueWithDataMaskingApplied(input.Name, input.Value, input, input.Type));
 				}
 				else
 				{
@@ -392,7 +392,7 @@ namespace LanlaTra.Product.Protect.Loggers
 
 					message.Append(ruleId);
 					message.Append(ProtRuleDivider);
-					message.Append(SanitizeForLog(input.Value));
+					message.Append(GetValueWithDataMaskingApplied(input.Name, input.Value, input, input.Type));
 				}
 				else
 				{
