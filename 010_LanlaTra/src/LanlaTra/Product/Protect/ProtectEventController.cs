@@ -67,7 +67,7 @@ namespace LanlaTra.Product.Protect
             SetContainerDelegates();
 
             var policy = _policyProvider.GetPolicy();
-            var protectRules = policy == null ? Enumerable.Empty<ProtectHookMethodRule>() : policy.ProtectRules.OfType<ProtectHookMethodRule>();
+            var protectRules = policy == null ? Enumerable.Empty<ProtectHookMethodRule>() : policy.ProtectRules?.OfType<ProtectHookMethodRule>();
             // Covers a policy whose ProtectRules is null.
             protectRules ??= Enumerable.Empty<ProtectHookMethodRule>();
 
