@@ -97,7 +97,7 @@ namespace LanlaTra.Product.Protect.Rules.Cmdinjection
             // A space is inserted only when the arguments don't already start with one, so "ls"
             // and "-la" become "ls -la", while "ls" and " -la" stay "ls -la" without a double
             // space.
-            var separator = arguments.StartsWith(" ", StringComparison.Ordinal) ? string.Empty : " ";
+            var separator = arguments != null && arguments.StartsWith(" ", StringComparison.Ordinal) ? string.Empty : " ";
             var fullCommand = $"{fileName}{separator}{arguments}";
 
             FindInjection(requestContext, fullCommand, stack);

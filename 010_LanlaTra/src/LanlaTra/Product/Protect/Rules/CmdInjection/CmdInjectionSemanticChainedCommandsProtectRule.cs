@@ -101,7 +101,7 @@ namespace LanlaTra.Product.Protect.Rules.CmdInjection
             // A single space is inserted only when the arguments do not already begin with one.
             // For example, "sh" and "-c x" give "sh -c x", and "sh" and " -c x" also give "sh -c
             // x".
-            string whitespace = arguments.StartsWith(" ", StringComparison.Ordinal) ? string.Empty : " ";
+            string whitespace = arguments != null && arguments.StartsWith(" ", StringComparison.Ordinal) ? string.Empty : " ";
             string fullCommand = $"{fileName}{whitespace}{arguments}";
             FindInjection(ProtectInfo.Create(threadData), fullCommand, stack);
         }
