@@ -179,15 +179,15 @@ namespace LanlaTra.Protect.Rules.Cmdinjection
             if (_stringState.Peek(_threeCharChainingChars))
             {
                 _stringState.IncrementOffsetAndAddBoundary(3);
-                // After a two- or three-char operator the next step runs at once, so a caret right
-                // after it is handled as an escape; the single-char branch does not do this.
-                return ProcessExpectingToken(); // pipe can be followed by a caret immediately. no chaining count
+                // After a two- or three-char operator a caret right after it is handled at once, as
+                // an escape; the single-char branch does not do this.
+                return _stringState.Peek('^') ? ProcessExpectingToken() : State.ExpectingToken; // pipe can be followed by a caret immediately. no chaining count
             }
 
             if (_stringState.Peek(_twoCharChainingChars))
             {
                 _stringState.IncrementOffsetAndAddBoundary(2);
-                return ProcessExpectingToken();
+                return _stringState.Peek('^') ? ProcessExpectingToken() : State.ExpectingToken;
             }
 
             if (_stringState.Peek(_oneCharChainingChars))

@@ -248,22 +248,22 @@ namespace LanlaTra.Product.Protect.Rules.CmdInjection
         }
 
         /// <summary>
-        /// Returns null when no operator starts at the current offset. After a two- or three-char
-        /// operator it goes straight on to the next character, which may then be a quote, escape or
-        /// another operator.
+        /// Returns null when no operator starts at the current offset. A caret right after a two- or
+        /// three-char operator is handled at once, before the chaining flag is set; any other next
+        /// character is left to ExpectingToken.
         /// </summary>
         private State? ProcessChaining()
         {
             if (_stringState.Peek(_threeCharChainingChars))
             {
                 _stringState.IncrementOffsetAndAddBoundary(3);
-                return ProcessExpectingToken();
+                return _stringState.Peek('^') ? ProcessExpectingToken() : State.ExpectingToken;
             }
 
             if (_stringState.Peek(_twoCharChainingChars))
             {
                 _stringState.IncrementOffsetAndAddBoundary(2);
-                return ProcessExpectingToken();
+                return _stringState.Peek('^') ? ProcessExpectingToken() : State.ExpectingToken;
             }
 
             if (_stringState.Peek(_oneCharChainingChars))
