@@ -8,9 +8,9 @@ namespace LanlaTra.Antlr
 	public class UppercaseStringReader: StringReader
 	{
 		/// <summary>
-		/// Uses current-culture ToUpper, so results can depend on the thread culture.
+		/// Uses ToUpperInvariant, so results do not depend on the thread culture.
 		/// </summary>
-		public UppercaseStringReader(string s) : base(s.ToUpper())
+		public UppercaseStringReader(string s) : base(s.ToUpperInvariant())
 		{}
 	}
 }

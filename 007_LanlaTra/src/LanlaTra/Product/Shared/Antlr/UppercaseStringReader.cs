@@ -6,9 +6,9 @@ namespace LanlaTra.Product.Shared.Antlr
     public class UppercaseStringReader : StringReader
     {
         /// <summary>
-        /// ToUpper uses the current culture, so the uppercased text can depend on the locale.
+        /// ToUpperInvariant ignores the current culture, so the uppercased text does not depend on the locale.
         /// </summary>
-        public UppercaseStringReader(string s) : base(s.ToUpper())
+        public UppercaseStringReader(string s) : base(s.ToUpperInvariant())
         {
         }
     }

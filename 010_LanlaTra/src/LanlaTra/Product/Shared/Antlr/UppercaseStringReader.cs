@@ -6,10 +6,10 @@ namespace LanlaTra.Product.Shared.Antlr
 	public class UppercaseStringReader : StringReader
 	{
 		/// <summary>
-		/// ToUpper follows the current culture, so the mapping of some letters depends on the
+		/// ToUpperInvariant ignores the current culture, so the mapping of letters does not depend on the
 		/// machine locale.
 		/// </summary>
-		public UppercaseStringReader( [NotNull] string s ) : base( s.ToUpper() )
+		public UppercaseStringReader( [NotNull] string s ) : base( s.ToUpperInvariant() )
 		{
 		}
 	}
