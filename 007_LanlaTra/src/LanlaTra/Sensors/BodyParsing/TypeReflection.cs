@@ -9,6 +9,7 @@ using System.Collections;
 using System.Collections.Generic;
 using System.Collections.ObjectModel;
 using System.Linq;
+using System.Runtime.CompilerServices;
 
 namespace LanlaTra.Sensors.BodyParsing
 {
@@ -145,8 +146,8 @@ namespace LanlaTra.Sensors.BodyParsing
                     return;
                 }
 
-                // Strings are let through when already seen, because equal string values count as
-                // the same set entry and repeated values must still be collected. Any other object
+                // Strings are let through when already seen, because one string instance can stand
+                // in several fields and repeated values must still be collected. Any other object
                 // seen again is treated as a cycle and not walked a second time.
                 if (data.ObjectsProcessed.Contains(modelObject))
                 {
@@ -577,7 +578,7 @@ namespace LanlaTra.Sensors.BodyParsing
             {
                 Name = string.Empty;
                 Results = results;
-                ObjectsProcessed = new HashSet<object>();
+                ObjectsProcessed = new HashSet<object>(new ObjectReferenceComparer());
                 ObjectGraphPath = string.Empty;
                 Depth = 0;
                 ApproachingLimitWarningLogged = false;
@@ -593,6 +594,13 @@ namespace LanlaTra.Sensors.BodyParsing
             public HashSet<object> ObjectsProcessed { get; }
             public bool AssessEnabled { get; }
             public bool ApproachingLimitWarningLogged { get; set; }
+        }
+
+        private sealed class ObjectReferenceComparer : IEqualityComparer<object>
+        {
+            bool IEqualityComparer<object>.Equals(object x, object y) => ReferenceEquals(x, y);
+
+            public int GetHashCode(object obj) => RuntimeHelpers.GetHashCode(obj);
         }
 
         static TypeReflection()

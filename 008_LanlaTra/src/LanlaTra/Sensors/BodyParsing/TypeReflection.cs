@@ -6,6 +6,7 @@ using System.Collections;
 using System.Collections.Generic;
 using System.Collections.ObjectModel;
 using System.Linq;
+using System.Runtime.CompilerServices;
 
 namespace LanlaTra.Sensors.BodyParsing
 {
@@ -25,8 +26,8 @@ namespace LanlaTra.Sensors.BodyParsing
             public List<BodyParsingInput> Results { get; }
             /// <summary>
             /// This set lives for the whole walk and entries are never removed. An object reached
-            /// by two different paths is walked only once, not just on cycles. It uses the objects'
-            /// own Equals and GetHashCode.
+            /// by two different paths is walked only once, not just on cycles. It compares by
+            /// reference, not by the objects' own Equals and GetHashCode.
             /// </summary>
             public HashSet<Object> ObjectsProcessed { get; }
             public bool AssessEnabled { get; }
@@ -38,7 +39,7 @@ namespace LanlaTra.Sensors.BodyParsing
             public ProcessingData(List<BodyParsingInput> results, bool assessEnabled)
             {
                 Name             = String.Empty;
-                ObjectsProcessed = new HashSet<Object>();
+                ObjectsProcessed = new HashSet<Object>(new ObjectReferenceComparer());
                 Results          = results;
                 AssessEnabled    = assessEnabled;
                 ObjectGraphPath  = String.Empty;
@@ -46,6 +47,13 @@ namespace LanlaTra.Sensors.BodyParsing
                 Depth            = 0;
                 ApproachingLimitWarningLogged = false;
             }
+        }
+
+        private sealed class ObjectReferenceComparer : IEqualityComparer<object>
+        {
+            bool IEqualityComparer<object>.Equals(object x, object y) => ReferenceEquals(x, y);
+
+            public int GetHashCode(object obj) => RuntimeHelpers.GetHashCode(obj);
         }
 
         private static readonly ILogger Logger = NLogManager.CreateLogger("TypeReflection");

@@ -5,6 +5,7 @@ using System.Collections.Generic;
 using System.Collections.ObjectModel;
 using System.Linq;
 using System.Reflection;
+using System.Runtime.CompilerServices;
 using DalteNo.Configurations;
 using DalteNo.Logs;
 using JetBrains.Annotations;
@@ -42,10 +43,17 @@ namespace LanlaTra.Sensors.BodyParsing
                 Depth = 0;
                 Errors = 0;
                 Results = results;
-                ObjectsProcessed = new HashSet<object>();
+                ObjectsProcessed = new HashSet<object>(new ObjectReferenceComparer());
                 AssessEnabled = assessEnabled;
                 ApproachingLimitWarningLogged = false;
             }
+        }
+
+        private sealed class ObjectReferenceComparer : IEqualityComparer<object>
+        {
+            bool IEqualityComparer<object>.Equals(object x, object y) => ReferenceEquals(x, y);
+
+            public int GetHashCode(object obj) => RuntimeHelpers.GetHashCode(obj);
         }
 
         private static readonly ILogger Logger = NLogManager.CreateLogger("TypeReflection");
@@ -193,8 +201,8 @@ namespace LanlaTra.Sensors.BodyParsing
                 // Circular Reference Checks
                 if (data.ObjectsProcessed.Contains(modelObject))
                 {
-                    // Strings are exempt because the set compares by equality, so two fields
-                    // holding equal text would otherwise count as one object and the second would
+                    // Strings are exempt because two fields can hold the same string instance,
+                    // which would otherwise count as one object and the second would
                     // be lost. Other repeated objects stop here, which also ends reference cycles.
                     if (type != StringType)
                     {

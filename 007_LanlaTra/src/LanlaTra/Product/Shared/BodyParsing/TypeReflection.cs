@@ -7,6 +7,7 @@ using System.Collections;
 using System.Collections.Generic;
 using System.Collections.ObjectModel;
 using System.Linq;
+using System.Runtime.CompilerServices;
 
 namespace LanlaTra.Product.Shared.BodyParsing {
     /// <summary>
@@ -158,8 +159,8 @@ namespace LanlaTra.Product.Shared.BodyParsing {
                     return;
                 }
 
-                // ObjectsProcessed uses default equality, so equal strings and boxed values count
-                // as already seen; strings are let through anyway so repeated text still reaches
+                // ObjectsProcessed compares by reference, so only the very same object counts as
+                // already seen; strings are let through anyway so repeated text still reaches
                 // the result check below, while any other repeat stops here to break reference
                 // cycles.
                 if (data.ObjectsProcessed.Contains(modelObject)) {
@@ -539,9 +540,15 @@ namespace LanlaTra.Product.Shared.BodyParsing {
                 Errors = 0;
                 // One set per top-level call, so objects seen in earlier requests do not block
                 // later ones.
-                ObjectsProcessed = new HashSet<object>();
+                ObjectsProcessed = new HashSet<object>(new ObjectReferenceComparer());
                 ApproachingLimitWarningLogged = false;
             }
+        }
+
+        private sealed class ObjectReferenceComparer : IEqualityComparer<object> {
+            bool IEqualityComparer<object>.Equals(object x, object y) => ReferenceEquals(x, y);
+
+            public int GetHashCode(object obj) => RuntimeHelpers.GetHashCode(obj);
         }
     }
 }

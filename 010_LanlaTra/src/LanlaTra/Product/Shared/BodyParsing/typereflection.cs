@@ -5,6 +5,7 @@ using System.Collections;
 using System.Collections.Generic;
 using System.Collections.ObjectModel;
 using System.Linq;
+using System.Runtime.CompilerServices;
 using NLog;
 using DalteNo.Logs;
 
@@ -33,8 +34,15 @@ namespace LanlaTra.Product.Shared.BodyParsing
 
                 AssessEnabled = assessEnabled;
                 Results = results;
-                ObjectsProcessed = new HashSet<object>();
+                ObjectsProcessed = new HashSet<object>(new ObjectReferenceComparer());
             }
+        }
+
+        private sealed class ObjectReferenceComparer : IEqualityComparer<object>
+        {
+            bool IEqualityComparer<object>.Equals(object x, object y) => ReferenceEquals(x, y);
+
+            public int GetHashCode(object obj) => RuntimeHelpers.GetHashCode(obj);
         }
 
         private static readonly ILogger Logger = NLogManager.CreateLogger(nameof(TypeReflection));
