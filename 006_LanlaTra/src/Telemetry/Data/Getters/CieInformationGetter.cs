@@ -13,7 +13,7 @@ namespace LanlaTra.Telemetry.Data.Getters
         /// The version is taken from the install folder name, e.g. "1.0.26" or
         /// "1.0.26-build123_Debug", not from the file's version resource.
         /// </summary>
-        public readonly Regex CieVersionRegex = new Regex(@"^.*Microsoft CLR Instrumentation Engine\\(?<version>\d+\.\d+\.\d+(-build\d+)?(_Debug)?)\\Instrumentation(64|32)\\MicrosoftInstrumentationEngine_(x64|x86)\.dll$", RegexOptions.IgnoreCase);
+        public readonly Regex CieVersionRegex = new Regex(@"^.*Microsoft CLR Instrumentation Engine\\(?<version>\d+\.\d+\.\d+(\.\d+)?(-build\d+(-\d+)?)?(_Debug)?)\\Instrumentation(64|32)\\MicrosoftInstrumentationEngine_(x64|x86)\.dll$", RegexOptions.IgnoreCase);
 
         public bool IsCieLoaded()
         {

@@ -11,7 +11,7 @@ namespace LanlaTra.Telemetry.Getters
 		/// "1.0.36-build4_Debug".
 		/// </summary>
 		public readonly Regex CieVersionRegex = new Regex(
-			@"^.*Microsoft CLR Instrumentation Engine\\(?<version>\d+\.\d+\.\d+(-build\d+)?(_Debug)?)\\Instrumentation(64|32)\\MicrosoftInstrumentationEngine_(x64|x86)\.dll$",
+			@"^.*Microsoft CLR Instrumentation Engine\\(?<version>\d+\.\d+\.\d+(\.\d+)?(-build\d+(-\d+)?)?(_Debug)?)\\Instrumentation(64|32)\\MicrosoftInstrumentationEngine_(x64|x86)\.dll$",
 			RegexOptions.IgnoreCase);
 
 		public bool IsCieLoaded() => GetCieProcessModule() != null;

@@ -18,7 +18,7 @@ namespace LanlaTra.Telemetry.Data.Getters
             new(
                 // CIE Install dirs:
                 // C:\Program Files\Microsoft CLR Instrumentation Engine\4.7.2612.3-build120-20228082147_Debug\Instrumentation32\MicrosoftInstrumentationEngine_x86.dll
-                @"^.*Microsoft CLR Instrumentation Engine\\(?<version>\d+\.\d+\.\d+(-build\d+)?(_Debug)?)\\Instrumentation(64|32)\\MicrosoftInstrumentationEngine_(x64|x86)\.dll$",
+                @"^.*Microsoft CLR Instrumentation Engine\\(?<version>\d+\.\d+\.\d+(\.\d+)?(-build\d+(-\d+)?)?(_Debug)?)\\Instrumentation(64|32)\\MicrosoftInstrumentationEngine_(x64|x86)\.dll$",
                 RegexOptions.IgnoreCase);
 
         public bool IsCieLoaded() => GetCieProcessModule() != null;
