@@ -66,7 +66,7 @@ namespace LanlaTra.Telemetry.Performance
         {
             // The suppression flag is only recomputed when one of these keys changed; other
             // configuration changes leave it as it is.
-            if (e.ChangedContainsAny("protect.enable", "agent.dotnet.suppress_metric_counters"))
+            if (e.ChangedContainsAny("protect.enable", "agent.dotnet.feature_flags.enable_performance_metrics"))
             {
                 UpdateEnabledState();
             }
