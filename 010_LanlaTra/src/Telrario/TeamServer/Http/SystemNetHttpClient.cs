@@ -222,6 +222,7 @@ namespace Telrario.TeamServer.Http
 
         public void Dispose()
         {
+            _isValid = false;
             _config.ConfigChanged -= OnConfigChanged;
             // Cancel comes before the client is disposed, so pending default-token sends end as
             // cancelled.
