@@ -136,18 +136,20 @@ namespace LanlaTra.DataFlow
 
         private void SetServiceModelFields()
         {
-            _messageType = typeof(Message);
-            var assembly = _messageType.Assembly;
+            var messageType = typeof(Message);
+            var assembly = messageType.Assembly;
             _bmType = assembly.GetType("System.ServiceModel.Channels.BufferedMessage", false, false);
             _bmMessageDataProp = _bmType.GetProperty("MessageData", BindingFlags.NonPublic | BindingFlags.Instance);
+            System.Threading.Volatile.Write(ref _messageType, messageType);
         }
 
         private void SetServiceModelWebFields(object messageData)
         {
             var messageDataAssembly = messageData.GetType().Assembly;
-            _jsonMessageDataType = messageDataAssembly.GetType("System.ServiceModel.Channels.JsonMessageEncoderFactory+JsonMessageEncoder+JsonBufferedMessageData", false, false);
-            _jsonMessageBufferProp = _jsonMessageDataType.GetProperty("Buffer", BindingFlags.Instance | BindingFlags.Public);
-            _jsonMessageEncoderProp = _jsonMessageDataType.GetProperty("MessageEncoder", BindingFlags.Instance | BindingFlags.Public);
+            var jsonMessageDataType = messageDataAssembly.GetType("System.ServiceModel.Channels.JsonMessageEncoderFactory+JsonMessageEncoder+JsonBufferedMessageData", false, false);
+            _jsonMessageBufferProp = jsonMessageDataType.GetProperty("Buffer", BindingFlags.Instance | BindingFlags.Public);
+            _jsonMessageEncoderProp = jsonMessageDataType.GetProperty("MessageEncoder", BindingFlags.Instance | BindingFlags.Public);
+            System.Threading.Volatile.Write(ref _jsonMessageDataType, jsonMessageDataType);
         }
 
         /// <summary>

@@ -113,17 +113,19 @@ public class WcfSetRequestBody : IAfterSourceAction
 
 	private void InitializeMessageTypes()
 	{
-		_messageType = typeof(Message);
-		_bufferedMessageType = _messageType.Assembly.GetType("System.ServiceModel.Channels.BufferedMessage");
+		var messageType = typeof(Message);
+		_bufferedMessageType = messageType.Assembly.GetType("System.ServiceModel.Channels.BufferedMessage");
 		_messageDataProperty = _bufferedMessageType.GetProperty("MessageData", (BindingFlags.Instance | BindingFlags.NonPublic));
+		System.Threading.Volatile.Write(ref _messageType, messageType);
 	}
 
 	private void InitializeJsonTypes(object messageData)
 	{
 		Assembly assembly = messageData.GetType().Assembly;
 		// The nested type is looked up in the assembly that holds the message data instance.
-		_jsonBufferedMessageDataType = assembly.GetType("System.ServiceModel.Channels.JsonMessageEncoderFactory+JsonMessageEncoder+JsonBufferedMessageData");
-		_bufferProperty = _jsonBufferedMessageDataType.GetProperty("Buffer", (BindingFlags.Instance | BindingFlags.Public));
-		_messageEncoderProperty = _jsonBufferedMessageDataType.GetProperty("MessageEncoder", (BindingFlags.Instance | BindingFlags.Public));
+		var jsonBufferedMessageDataType = assembly.GetType("System.ServiceModel.Channels.JsonMessageEncoderFactory+JsonMessageEncoder+JsonBufferedMessageData");
+		_bufferProperty = jsonBufferedMessageDataType.GetProperty("Buffer", (BindingFlags.Instance | BindingFlags.Public));
+		_messageEncoderProperty = jsonBufferedMessageDataType.GetProperty("MessageEncoder", (BindingFlags.Instance | BindingFlags.Public));
+		System.Threading.Volatile.Write(ref _jsonBufferedMessageDataType, jsonBufferedMessageDataType);
 	}
 }

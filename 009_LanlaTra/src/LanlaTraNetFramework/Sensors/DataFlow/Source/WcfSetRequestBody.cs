@@ -134,25 +134,27 @@ namespace LanlaTraNetFramework.Sensors.DataFlow.Source
 
         private void InitType()
         {
-            this.messageType = typeof(Message);
-            this.bufferedType = this.messageType.Assembly.GetType("System.ServiceModel.Channels.BufferedMessage");
+            var messageType = typeof(Message);
+            this.bufferedType = messageType.Assembly.GetType("System.ServiceModel.Channels.BufferedMessage");
 
             // find the non-public member named "MessageData"
             this.messageDataProperty = this.bufferedType.GetProperty(
                 "MessageData",
                 BindingFlags.NonPublic | BindingFlags.Instance);
+            System.Threading.Volatile.Write(ref this.messageType, messageType);
         }
 
         private void InitType(object messageDataInstance)
         {
             Assembly loadedAssembly = messageDataInstance.GetType().Assembly;
 
-            this.jsonBufferedType = loadedAssembly
+            var jsonBufferedType = loadedAssembly
                 .GetType("System.ServiceModel.Channels.JsonMessageEncoderFactory+JsonMessageEncoder+JsonBufferedMessageData");
 
-            this.bufferProperty = this.jsonBufferedType.GetProperty("Buffer", BindingFlags.Public | BindingFlags.Instance);
+            this.bufferProperty = jsonBufferedType.GetProperty("Buffer", BindingFlags.Public | BindingFlags.Instance);
 
-            this.messageEncoderProperty = this.jsonBufferedType.GetProperty("MessageEncoder", BindingFlags.Public | BindingFlags.Instance);
+            this.messageEncoderProperty = jsonBufferedType.GetProperty("MessageEncoder", BindingFlags.Public | BindingFlags.Instance);
+            System.Threading.Volatile.Write(ref this.jsonBufferedType, jsonBufferedType);
         }
 
         private static string GetCharset(string contentType)

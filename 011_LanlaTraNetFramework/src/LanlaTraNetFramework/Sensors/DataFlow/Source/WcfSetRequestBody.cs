@@ -137,12 +137,12 @@ namespace LanlaTraNetFramework.Sensors.DataFlow.Source
         private void SetupTypes()
         {
             // setup stuff for BufferedMessage
-            wcfType = typeof(Message);
-            Assembly wcfAssembly = wcfType.Assembly;
+            Assembly wcfAssembly = typeof(Message).Assembly;
             // BufferedMessage and its MessageData property are not public, so they are looked up
             // by name with non-public binding flags.
             buffMessageType = wcfAssembly.GetType("System.ServiceModel.Channels.BufferedMessage");
             messageDataProp = buffMessageType.GetProperty("MessageData", BindingFlags.Instance | BindingFlags.NonPublic);
+            System.Threading.Volatile.Write(ref wcfType, typeof(Message));
         }
 
         private void SetupJsonMessageType(object buffData)
@@ -151,9 +151,10 @@ namespace LanlaTraNetFramework.Sensors.DataFlow.Source
             Assembly jsonAssembly = buffData.GetType().Assembly;
             // The plus signs separate nested type names, so this resolves a class nested two
             // levels deep.
-            jsonDataType = jsonAssembly.GetType("System.ServiceModel.Channels.JsonMessageEncoderFactory+JsonMessageEncoder+JsonBufferedMessageData");
-            buffProp = jsonDataType.GetProperty("Buffer", BindingFlags.Instance | BindingFlags.Public);
-            encoderProp = jsonDataType.GetProperty("MessageEncoder", BindingFlags.Instance | BindingFlags.Public);
+            var jsonType = jsonAssembly.GetType("System.ServiceModel.Channels.JsonMessageEncoderFactory+JsonMessageEncoder+JsonBufferedMessageData");
+            buffProp = jsonType.GetProperty("Buffer", BindingFlags.Instance | BindingFlags.Public);
+            encoderProp = jsonType.GetProperty("MessageEncoder", BindingFlags.Instance | BindingFlags.Public);
+            System.Threading.Volatile.Write(ref jsonDataType, jsonType);
         }
 
         /// <summary>
