@@ -48,8 +48,16 @@ namespace LanlaTra.RouteCoverage
             Logging.Log(ElroBex.Debug, () => "Coverage - AsmxRouteDiscoverer.GetRoutes - assembly: " + assembly.FullName);
 
             // GetTypes throws ReflectionTypeLoadException if any type in the assembly cannot be
-            // loaded, and nothing here catches it.
-            var allTypes = assembly.GetTypes();
+            // loaded; in that case only the types that did load are scanned.
+            Type[] allTypes;
+            try
+            {
+                allTypes = assembly.GetTypes();
+            }
+            catch (ReflectionTypeLoadException ex)
+            {
+                allTypes = ex.Types.Where(t => t != null).ToArray();
+            }
 
             var webServiceAttributeType = typeof(WebServiceAttribute);
             var webServiceType = typeof(WebService);
