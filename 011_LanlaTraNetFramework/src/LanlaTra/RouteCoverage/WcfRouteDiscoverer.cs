@@ -41,7 +41,15 @@ namespace LanlaTra.RouteCoverage
         {
             Logging.Log(ElroBex.Debug, () => "Coverage - WcfRouteDiscoverer.GetRoutes - Analyzing " + assembly.FullName);
 
-            var allTypes = assembly.GetTypes();
+            Type[] allTypes;
+            try
+            {
+                allTypes = assembly.GetTypes();
+            }
+            catch (ReflectionTypeLoadException ex)
+            {
+                allTypes = ex.Types.Where(t => t != null).ToArray();
+            }
             var serviceModelAttribute = typeof(ServiceContractAttribute);
             var operationContractAttribute = typeof(OperationContractAttribute);
             var generatedCodeAttribute = typeof(System.CodeDom.Compiler.GeneratedCodeAttribute);
