@@ -83,10 +83,10 @@ namespace LanlaTraNetFramework.RouteCoverage
             var routes = new List<RouteBasedCoverageDTM>();
             foreach (Type serviceType in serviceTypesList)
             {
-                // An implementation counts only if it is a concrete class other than the contract
-                // itself; contracts with no such class in this same assembly yield no routes, and
+                // An implementation counts only if it is a concrete class, the contract itself when
+                // it is one; contracts with no such class in this same assembly yield no routes, and
                 // each implementing class gets its own copy of every operation.
-                var services = loadableTypes.Where(type => serviceType.IsAssignableFrom(type) && type != serviceType && type.IsClass && !type.IsAbstract).ToList();
+                var services = loadableTypes.Where(type => serviceType.IsAssignableFrom(type) && type.IsClass && !type.IsAbstract).ToList();
                 if (services.Count != 0)
                 {
                     // Operations are read from the contract type, not the implementation, so only

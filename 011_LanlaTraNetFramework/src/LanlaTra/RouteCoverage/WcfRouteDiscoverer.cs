@@ -79,7 +79,7 @@ namespace LanlaTra.RouteCoverage
             {
                 // Implementations are looked for only in the same assembly as the contract. A
                 // contract whose implementations live elsewhere yields no routes.
-                var serviceTypesList = allTypes.Where(t => operationType.IsAssignableFrom(t) && t != operationType && t.IsClass && !t.IsAbstract).ToList();
+                var serviceTypesList = allTypes.Where(t => operationType.IsAssignableFrom(t) && t.IsClass && !t.IsAbstract).ToList();
 
                 if (serviceTypesList.Count == 0)
                 {

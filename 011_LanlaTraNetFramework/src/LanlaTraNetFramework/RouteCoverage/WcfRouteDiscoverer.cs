@@ -89,7 +89,7 @@ namespace LanlaTraNetFramework.RouteCoverage
                     .Where(
                         t =>
                             serviceType.IsAssignableFrom(t) &&
-                            t != serviceType && t.IsClass && !t.IsAbstract)
+                            t.IsClass && !t.IsAbstract)
                     .ToList();
 
                 // If there are no subtypes, then there can't be any route handling methods!

@@ -83,9 +83,9 @@ namespace LanlaTra.AspNet.RouteCoverage
 			{
 				// Copied into a local so the lambda below captures this iteration's contract type.
 				Type operationType2 = operationType;
-				// Only concrete classes other than the contract itself count as implementations; a
-				// contract with no implementation in this same assembly yields nothing.
-				List<Type> list2 = loadableTypes.Where((Type t) => operationType2.IsAssignableFrom(t) && t != operationType2 && t.IsClass && !t.IsAbstract).ToList();
+				// Only concrete classes count as implementations, the contract itself when it is one;
+				// a contract with no implementation in this same assembly yields nothing.
+				List<Type> list2 = loadableTypes.Where((Type t) => operationType2.IsAssignableFrom(t) && t.IsClass && !t.IsAbstract).ToList();
 				if (list2.Count != 0)
 				{
 					// Only public instance methods declared on the contract type are checked for
