@@ -123,7 +123,7 @@ namespace LanlaTraNetFramework.Sensors
 
             // It's important this stays at Verbose so verbose log plugins log it on every
             // AppStart.
-            Logging.LogVerbose(() => InitializingMessage); // It's important this log statement remain at Verbose so log plugins that are verbose don't skip logging every AppStart
+            Logging.LogVerbose(() => InitializingMessage()); // It's important this log statement remain at Verbose so log plugins that are verbose don't skip logging every AppStart
 
             analysisDecider = new RequestAnalysisDecider(
                                                          config,
