@@ -215,10 +215,10 @@ namespace LanlaTra.Sensors.DataFlow {
             }
 
             if (rule.SigInfo.ReturnType == "System.String[]" &&
-                rule.SigInfo.ClassType == "System.Collections.Specialized.NameValueCollection"
+                rule.SigInfo.ClassType == "System.Collections.Specialized.NameValueCollection" &&
+                rule.SigInfo.ParameterTypes.Length != 0
             ) {
-                // Reads ParameterTypes[0], so a string-array NameValueCollection rule with no
-                // parameters throws.
+                // Reads ParameterTypes[0]; parameterless members fall through to the later creators.
                 return new StringArrayFromNvcTraceCreator(rule.SigInfo.ParameterTypes[0]);
             }
 

@@ -256,9 +256,9 @@ namespace LanlaTraNetFramework.Sensors.DataFlow
                 return new StringSplitTraceCreator(_config, _snapshotCreator, _stackTraceCache);
             }
 
-            // Indexes ParameterTypes[0] without a length check, so this branch expects a rule with
-            // at least one parameter.
-            if (rule.SigInfo.ReturnType == "System.String[]" && rule.SigInfo.ClassType == "System.Collections.Specialized.NameValueCollection")
+            // Indexes ParameterTypes[0], so this branch takes only rules with at least one
+            // parameter; parameterless members fall through to the later creators.
+            if (rule.SigInfo.ReturnType == "System.String[]" && rule.SigInfo.ClassType == "System.Collections.Specialized.NameValueCollection" && rule.SigInfo.ParameterTypes.Length != 0)
             {
                 return new StringArrayFromNvcTraceCreator(
                     _config,

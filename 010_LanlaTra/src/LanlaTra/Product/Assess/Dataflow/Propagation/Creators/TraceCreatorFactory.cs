@@ -102,8 +102,8 @@ namespace LanlaTra.Product.Assess.Dataflow.Propagation.Creators {
 			}
 
 			// Collection methods returning string arrays; the first parameter type is passed on,
-			// so these rules must declare at least one parameter.
-			if ((rule.SigInfo.ReturnType == "System.String[]") && rule.SigInfo.ClassType == "System.Collections.Specialized.NameValueCollection") {
+			// so parameterless ones such as get_AllKeys take the fallback.
+			if ((rule.SigInfo.ReturnType == "System.String[]") && rule.SigInfo.ClassType == "System.Collections.Specialized.NameValueCollection" && rule.SigInfo.ParameterTypes.Length != 0) {
 				return new StringArrayFromNvcTraceCreator(
 					rule,
 					_threadDataContainer,
