@@ -82,6 +82,7 @@ namespace NordaRel.Http
                 return;
             }
 
+            _isValid = true;
             var handler = CreateHttpClientHandler(_config);
 
             _httpClient = new HttpClient(handler, false) { BaseAddress = new Uri(url) };
