@@ -27,7 +27,7 @@ namespace NordaRel.Logs
         {
             // Requests are logged only in expected-response mode; there is no error-only path for
             // requests.
-            if (!_logAdapter.ShouldLogExpectedResponses)
+            if (_logAdapter == null || !_logAdapter.ShouldLogExpectedResponses)
             {
                 return;
             }
