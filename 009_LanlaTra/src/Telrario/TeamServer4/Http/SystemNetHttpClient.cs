@@ -102,6 +102,7 @@ namespace Telrario.TeamServer4.Http
             }
 
             client = httpClient;
+            isValid = true;
 
             try
             {

@@ -75,13 +75,14 @@ namespace Telrario.TeamServer4.Http
                 return;
             }
 
+            var httpClientHandler = CreateHttpClientHandler();
             if (_config.GetBoolValue("api.certificate.ignore_cert_errors"))
             {
-                ServicePointManager.ServerCertificateValidationCallback = delegate { return true; };
+                httpClientHandler.ServerCertificateCustomValidationCallback = delegate { return true; };
             }
 
             //We are creating this new httpClient with a new handler so we can set the proxy there instead of the static method.
-            var newHttpClient = new HttpClient(CreateHttpClientHandler(), false){ BaseAddress = new Uri(baseUrl) };
+            var newHttpClient = new HttpClient(httpClientHandler, false){ BaseAddress = new Uri(baseUrl) };
             
             //clear any old values.  
             newHttpClient.DefaultRequestHeaders.Clear();
@@ -100,6 +101,7 @@ namespace Telrario.TeamServer4.Http
             
             // only update the client if everything else worked
             _httpClient = newHttpClient;
+            _isValid = true;
 
             // This is here to monitor when the team server dns changes.
             try
