@@ -23,7 +23,9 @@ namespace NordaRel
 		{
 		    // Combining the base address with the request URI gives the full URL that was actually
 		    // sent. If the request URI is already absolute, it wins over the base address.
-		    var recreatedRequestPath = new System.Uri(httpClient.BaseAddress, httpRequest.RequestUri).ToString();
+		    var recreatedRequestPath = (httpRequest.RequestUri?.IsAbsoluteUri == true
+		        ? httpRequest.RequestUri
+		        : new System.Uri(httpClient.BaseAddress, httpRequest.RequestUri)).ToString();
 			sb.AppendLine($"{httpRequest.Method} {recreatedRequestPath} HTTP/{httpRequest.Version} ");
 			// Client default headers are listed first and per-request headers after them. The same
 			// name can appear twice if it is set in both places.

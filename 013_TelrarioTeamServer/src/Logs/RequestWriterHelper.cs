@@ -13,7 +13,9 @@ namespace Telrario.TeamServer.Logs
         {
             // A relative request URI is resolved against the client base address; an absolute one
             // replaces it.
-            var fullUri = new Uri(httpClient.BaseAddress, httpRequest.RequestUri).ToString();
+            var fullUri = (httpRequest.RequestUri?.IsAbsoluteUri == true
+                ? httpRequest.RequestUri
+                : new Uri(httpClient.BaseAddress, httpRequest.RequestUri)).ToString();
 
             sb.AppendLine(string.Format("{0} {1} HTTP/{2} ", httpRequest.Method, fullUri, httpRequest.Version));
 

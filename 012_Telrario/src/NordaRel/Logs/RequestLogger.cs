@@ -101,7 +101,9 @@ namespace NordaRel.Logs
         {
             // A relative request URI is resolved against the client base address. An absolute one
             // replaces it.
-            var destination = new Uri(httpClient.BaseAddress, httpRequest.RequestUri).ToString();
+            var destination = (httpRequest.RequestUri?.IsAbsoluteUri == true
+                ? httpRequest.RequestUri
+                : new Uri(httpClient.BaseAddress, httpRequest.RequestUri)).ToString();
 
             sb.AppendLine($"{httpRequest.Method} {destination} HTTP/{httpRequest.Version} ");
 

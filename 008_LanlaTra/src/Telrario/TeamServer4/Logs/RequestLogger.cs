@@ -223,7 +223,9 @@ namespace Telrario.TeamServer4.Logs
         {
             // Relative request URIs are resolved against the client's base address; an absolute
             // URI is used as it is.
-            var rawUrl = new Uri(httpClient.BaseAddress, httpRequest.RequestUri).ToString();
+            var rawUrl = (httpRequest.RequestUri?.IsAbsoluteUri == true
+                ? httpRequest.RequestUri
+                : new Uri(httpClient.BaseAddress, httpRequest.RequestUri)).ToString();
 
             sb.AppendLine($"{httpRequest.Method} {rawUrl} HTTP/{httpRequest.Version} ");
             // Default, request and content headers are all listed; content headers are skipped

@@ -14,7 +14,9 @@ namespace Telrario.TeamServer4.Logs
         {
             // A relative RequestUri is resolved against the client's BaseAddress so that the full
             // URL is logged.
-            var fullUrl = new Uri(httpClient.BaseAddress, httpRequest.RequestUri).ToString();
+            var fullUrl = (httpRequest.RequestUri?.IsAbsoluteUri == true
+                ? httpRequest.RequestUri
+                : new Uri(httpClient.BaseAddress, httpRequest.RequestUri)).ToString();
             var pars = $"{httpRequest.Method} {fullUrl} HTTP/{httpRequest.Version} ";
 
             sb.AppendLine(pars);

@@ -23,7 +23,9 @@ namespace Telrario.TeamServer4.Logs
         {
             // RequestUri may be relative, so it is resolved against the client base address; the
             // Uri constructor throws if neither is absolute.
-            var fullUri = new Uri(httpClient.BaseAddress, httpRequest.RequestUri).ToString();
+            var fullUri = (httpRequest.RequestUri?.IsAbsoluteUri == true
+                ? httpRequest.RequestUri
+                : new Uri(httpClient.BaseAddress, httpRequest.RequestUri)).ToString();
             sb.AppendLine($"{httpRequest.Method} {fullUri} HTTP/{httpRequest.Version} ");
 
             // Default client headers come first, then request headers, then content headers, so
