@@ -45,6 +45,7 @@ namespace Telrario.TeamServer.Http
         private bool _isValid = true;
         private readonly CancellationTokenSource _defaultCancellationTokenSource;
         private IDnsWatcher _watcher;
+        private RemoteCertificateValidationCallback _ignoreCertCallback;
 
         public SystemNetHttpClient(
             IConfiguration config,
@@ -121,11 +122,17 @@ namespace Telrario.TeamServer.Http
                 // The callback is process-wide, so only requests to the configured server have their TLS errors
                 // bypassed; every other request keeps the platform's default validation result.
                 var teamServerHost = new Uri(teamServerUrl).Host;
-                ServicePointManager.ServerCertificateValidationCallback = (obj, certificate, chain, errors) =>
+                _ignoreCertCallback = (obj, certificate, chain, errors) =>
                     errors == SslPolicyErrors.None ||
                     (obj is HttpWebRequest webRequest &&
                      webRequest.RequestUri != null &&
                      string.Equals(webRequest.RequestUri.Host, teamServerHost, StringComparison.OrdinalIgnoreCase));
+                ServicePointManager.ServerCertificateValidationCallback = _ignoreCertCallback;
+            }
+            else if (_ignoreCertCallback != null)
+            {
+                ServicePointManager.ServerCertificateValidationCallback -= _ignoreCertCallback;
+                _ignoreCertCallback = null;
             }
 
             var httpClient = new HttpClient(CreateHttpClientHandler(), disposeHandler: false) // disposeHandler=false so we can recreate the client later
@@ -419,9 +426,12 @@ namespace Telrario.TeamServer.Http
         {
             _config.ConfigChanged -= ConfigChanged;
             _defaultCancellationTokenSource.Cancel();
-            _watcher.Changed -= WatcherOnChanged;
-            _watcher.Dispose();
-            _httpClient.Dispose();
+            if (_watcher != null)
+            {
+                _watcher.Changed -= WatcherOnChanged;
+                _watcher.Dispose();
+            }
+            _httpClient?.Dispose();
         }
     }
 }
