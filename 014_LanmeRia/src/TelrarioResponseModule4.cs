@@ -219,7 +219,7 @@ namespace LanmeRia
 
                         // With Assessment and Defend both off but activity reporting on, a lighter
                         // activity-only event controller is used; every other mix uses profiling.
-                        if(!config.Assessment.Enabled && !config.Defend.Enabled && config.Inventory.ReportActivity)
+                        if(!config.Assessment.Enabled && !(config.Defend?.Enabled ?? false) && config.Inventory.ReportActivity)
                         {
                             EvraRel.EventController.InitializeForActivity(new DataStructureFactory(), config);
                         }
@@ -241,7 +241,7 @@ namespace LanmeRia
 
                         // Background jobs are queued only when some feature will report; with none
                         // enabled, the thread starts with no jobs.
-                        if (config.Assessment.Enabled || config.Inventory.ReportActivity || config.Defend.Enabled)
+                        if (config.Assessment.Enabled || config.Inventory.ReportActivity || (config.Defend?.Enabled ?? false))
                         {
                             SensorBackgroundThread.AddJob(MessageQueue.GetSendMessageJob());
                             SensorBackgroundThread.AddJob(SendApplicationActivityJob.CreateSendActivityJob(config.CustomProperties));
@@ -385,7 +385,7 @@ namespace LanmeRia
             var config = configAndPolicy.Config;
 
             var isAssessmentEnabled = config.Assessment.Enabled;
-            var isMonitorEnabled = config.Defend.Enabled;
+            var isMonitorEnabled = config.Defend?.Enabled ?? false;
 
             try
             {
@@ -463,6 +463,7 @@ namespace LanmeRia
         private void CurrentDomain_DomainUnload(object sender, EventArgs e)
         {
             SensorBackgroundThread.StopThread();
+            EventControllerCommon.FindingCache?.Dispose();
         }
 
         private void Dispose(bool disposing)
@@ -474,8 +475,7 @@ namespace LanmeRia
             // _disposed is still set.
             if (disposing)
             {
-                // cleanup managed objects by calling their Dispose()
-                EventControllerCommon.FindingCache?.Dispose();
+                // the shared finding cache is process-wide and is released when the AppDomain unloads
             }
 
             _disposed = true;

@@ -180,6 +180,7 @@ namespace LanlaTra.WebModule
             // Stops the background worker when the AppDomain unloads, since IIS recycles do not go
             // through request events.
             SensorBackgroundThread.StopThread();
+            Instance.SensorState?.FindingCache?.Dispose();
         }
 
         /// <summary>
@@ -258,9 +259,7 @@ namespace LanlaTra.WebModule
             {
                 if (disposing)
                 {
-                    // Only the finding cache is released; the shared Instance is otherwise left as
-                    // is.
-                    Instance.SensorState?.FindingCache?.Dispose();
+                    // the shared finding cache is process-wide and is released when the AppDomain unloads
                 }
                 _disposed = true;
             }
