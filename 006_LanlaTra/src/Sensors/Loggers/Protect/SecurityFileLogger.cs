@@ -139,7 +139,7 @@ namespace LanlaTra.Sensors.Loggers.Protect
         private void FlushLogMessages()
         {
             // Returns before Flush when there is nothing to write.
-            if (_queue.Count <= 0)
+            if (_queue.Count <= 0 || _logWriter == null)
             {
                 return;
             }

@@ -129,7 +129,7 @@ namespace LanlaTra.Sensors.Loggers.Protect
 
         private void FlushLogMessages()
         {
-            if (_queue.Count > 0)
+            if (_queue.Count > 0 && _logWriter != null)
             {
                 while (_queue.TryDequeue(out var logItem))
                 {

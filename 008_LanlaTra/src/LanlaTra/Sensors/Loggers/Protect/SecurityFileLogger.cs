@@ -148,7 +148,7 @@ namespace LanlaTra.Sensors.Loggers.Protect
         private void FlushLogMessages()
         {
             // Skips the flush when nothing arrived since the last tick.
-            if (_queue.Count > 0)
+            if (_queue.Count > 0 && _logWriter != null)
             {
                 while (_queue.TryDequeue(out var item))
                 {

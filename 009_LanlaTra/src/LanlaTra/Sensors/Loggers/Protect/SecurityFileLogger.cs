@@ -117,7 +117,7 @@ namespace LanlaTra.Sensors.Loggers.Protect
 
         private void ProcessLogMessageQueue()
         {
-            if (queue.Count > 0)
+            if (queue.Count > 0 && outputStream != null)
             {
                 // Drains everything queued, including items added while draining, then flushes
                 // once per pass.

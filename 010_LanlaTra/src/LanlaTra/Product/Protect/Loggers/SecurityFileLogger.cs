@@ -66,6 +66,12 @@ namespace LanlaTra.Product.Protect.Loggers
                 return;
             }
 
+            // release the timer and writer of an earlier start before creating new ones
+            _logFlushTimer?.Dispose();
+            _logFlushTimer = null;
+            _logWriter?.Dispose();
+            _logWriter = null;
+
             // init all vars
             _rolloverMax = _config.GetIntValue("agent.logger.backups");
             // Clamp to at least 1. The value is also the zero-pad width of rolled file numbers, so
@@ -161,7 +167,7 @@ namespace LanlaTra.Product.Protect.Loggers
         {
             int count = _queue.Count;
 
-            if (count <= 0)
+            if (count <= 0 || _logWriter == null)
             {
                 return;
             }

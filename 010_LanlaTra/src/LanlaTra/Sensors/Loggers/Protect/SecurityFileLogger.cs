@@ -138,7 +138,7 @@ namespace LanlaTra.Sensors.Loggers.Protect
         /// </summary>
         private void FlushLogMessages()
         {
-            if (_queue.Count <= 0)
+            if (_queue.Count <= 0 || _logWriter == null)
             {
                 return;
             }
