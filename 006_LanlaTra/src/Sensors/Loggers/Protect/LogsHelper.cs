@@ -21,7 +21,14 @@ namespace LanlaTra.Sensors.Loggers.Protect
             if (String.IsNullOrEmpty(_hostAddress))
             {
                 IPHostEntry host;
-                host = Dns.GetHostEntry(Dns.GetHostName());
+                try
+                {
+                    host = Dns.GetHostEntry(Dns.GetHostName());
+                }
+                catch (SocketException)
+                {
+                    return null;
+                }
                 // There is no break, so when several IPv4 addresses exist the last one listed
                 // wins.
                 foreach (IPAddress ip in host.AddressList)

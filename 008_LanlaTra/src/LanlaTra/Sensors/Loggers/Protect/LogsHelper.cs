@@ -36,8 +36,16 @@ namespace LanlaTra.Sensors.Loggers.Protect
 				return _hostAddress;
 			}
 
-			var ipAddresses = Dns.GetHostEntry(Dns.GetHostName())
+			IPAddress[] ipAddresses;
+			try
+			{
+				ipAddresses = Dns.GetHostEntry(Dns.GetHostName())
 								 .AddressList;
+			}
+			catch (SocketException)
+			{
+				return null;
+			}
 			for (var index = 0; index < ipAddresses.Length; index++)
 			{
 				var ipAddress = ipAddresses[index];

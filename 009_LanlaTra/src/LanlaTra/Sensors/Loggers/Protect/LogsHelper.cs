@@ -29,7 +29,15 @@ namespace LanlaTra.Sensors.Loggers.Protect
             if (string.IsNullOrEmpty(_host))
             {
                 //get host
-                IPAddress[] addresses = Dns.GetHostEntry(Dns.GetHostName()).AddressList;
+                IPAddress[] addresses;
+                try
+                {
+                    addresses = Dns.GetHostEntry(Dns.GetHostName()).AddressList;
+                }
+                catch (SocketException)
+                {
+                    return null;
+                }
 
                 //find ip address
                 for (int e = 0; e < addresses.Length; e++)
