@@ -98,5 +98,13 @@ namespace LanlaTra.Product.Protect.Tests
 
             Assert.Empty(_reports.Samples);
         }
+
+        [Fact]
+        public void AWindowsCommandEndingWithAnOperatorIsTokenized()
+        {
+            var boundaries = new WindowsShellCommandTokenizer("dir &&").Tokenize();
+
+            Assert.Equal(new[] { 0, 3, 4 }, boundaries);
+        }
     }
 }
