@@ -99,7 +99,7 @@ namespace LanlaTra.Protect.Rules.SqlInjection.Semantic.Expressions.Conditions
             {
                 // Case-insensitive and culture-invariant to approximate the case-insensitive
                 // collations common in SQL databases.
-                regex = new Regex(regexStr, RegexOptions.IgnoreCase | RegexOptions.ExplicitCapture | RegexOptions.CultureInvariant | RegexOptions.Singleline);
+                regex = new Regex(regexStr, RegexOptions.IgnoreCase | RegexOptions.ExplicitCapture | RegexOptions.CultureInvariant | RegexOptions.Singleline, TimeSpan.FromMilliseconds(100));
             }
             catch (ArgumentException e)
             {
@@ -114,7 +114,15 @@ namespace LanlaTra.Protect.Rules.SqlInjection.Semantic.Expressions.Conditions
 
             // The anchors added when building mean the whole input must match, e.g. "abc" LIKE
             // "a%" is true but "abc" LIKE "b" is false.
-            return regex?.IsMatch(input);
+            try
+            {
+                return regex?.IsMatch(input);
+            }
+            catch (RegexMatchTimeoutException e)
+            {
+                Logging.LogWarning($"Regex match timed out, semantic analysis disregard expression. {e}");
+                return null;
+            }
         }
 
         private static IEnumerable<Token> TokenizeString(string pattern, char? escape)

@@ -97,7 +97,7 @@ namespace LanlaTra.Protect.Rules.SqlInjection.Semantic.Expressions.Conditions
             {
                 // A pattern such as an unclosed "[" yields an invalid regex. That lands in the
                 // catch below instead of failing the analysis.
-                regex = new Regex(re, RegexOptions.IgnoreCase | RegexOptions.ExplicitCapture | RegexOptions.CultureInvariant | RegexOptions.Singleline);
+                regex = new Regex(re, RegexOptions.IgnoreCase | RegexOptions.ExplicitCapture | RegexOptions.CultureInvariant | RegexOptions.Singleline, TimeSpan.FromMilliseconds(100));
             }
             catch (ArgumentException exception)
             {
@@ -112,7 +112,15 @@ namespace LanlaTra.Protect.Rules.SqlInjection.Semantic.Expressions.Conditions
                 return null;
             }
 
-            return regex.IsMatch(input);
+            try
+            {
+                return regex.IsMatch(input);
+            }
+            catch (RegexMatchTimeoutException exception)
+            {
+                Logging.LogWarning($"Regex match timed out, semantic analysis disregard expression. {exception}");
+                return null;
+            }
         }
 
         /// <summary>

@@ -111,7 +111,7 @@ namespace LanlaTra.Product.Protect.Rules.SqlInjection.Semantic.Expressions.Condi
 			{
 				// IgnoreCase with CultureInvariant gives case-insensitive matching that does not
 				// depend on the current culture.
-				regex = new Regex(regexStr, RegexOptions.IgnoreCase | RegexOptions.ExplicitCapture | RegexOptions.CultureInvariant | RegexOptions.Singleline);
+				regex = new Regex(regexStr, RegexOptions.IgnoreCase | RegexOptions.ExplicitCapture | RegexOptions.CultureInvariant | RegexOptions.Singleline, TimeSpan.FromMilliseconds(100));
 			}
 			catch (ArgumentException e)
 			{
@@ -120,7 +120,15 @@ namespace LanlaTra.Product.Protect.Rules.SqlInjection.Semantic.Expressions.Condi
 				return null;
 			}
 
-			return regex.IsMatch(input);
+			try
+			{
+				return regex.IsMatch(input);
+			}
+			catch (RegexMatchTimeoutException e)
+			{
+				Logger.Warn(e, "Regex match timed out, semantic analysis disregard expression.");
+				return null;
+			}
 		}
 
 		private struct Token

@@ -92,7 +92,8 @@ namespace LanlaTra.Product.Protect.Rules.SqlInjection.Semantic.Expressions.Condi
                 return new BooleanConstantSqlExpression { Value = result.Value };
             }
 
-            // A null result means the regex could not be built, so the expression stays unreduced.
+            // A null result means the regex could not be built or timed out, so the expression stays
+            // unreduced.
             return base.Reduce(parameters);
         }
 
@@ -118,7 +119,7 @@ namespace LanlaTra.Product.Protect.Rules.SqlInjection.Semantic.Expressions.Condi
                 // IgnoreCase makes matching case-insensitive, and CultureInvariant keeps that case
                 // folding independent of the current culture. Singleline lets "." match '\n', so
                 // % and _ match a newline too.
-                regex = new Regex(regexStr, RegexOptions.CultureInvariant | RegexOptions.ExplicitCapture | RegexOptions.IgnoreCase | RegexOptions.Singleline);
+                regex = new Regex(regexStr, RegexOptions.CultureInvariant | RegexOptions.ExplicitCapture | RegexOptions.IgnoreCase | RegexOptions.Singleline, TimeSpan.FromMilliseconds(100));
             }
             catch (ArgumentException ex)
             {
@@ -134,7 +135,15 @@ namespace LanlaTra.Product.Protect.Rules.SqlInjection.Semantic.Expressions.Condi
                 return null;
             }
 
-            return regex.IsMatch(input);
+            try
+            {
+                return regex.IsMatch(input);
+            }
+            catch (RegexMatchTimeoutException ex)
+            {
+                Logger.Warn(ex, "Regex match timed out, semantic analysis disregard expression.");
+                return null;
+            }
         }
 
         /// <summary>
