@@ -1,4 +1,5 @@
 using System.Collections.Generic;
+using System.Globalization;
 using DalteNo.TeamServerMessages.ApplicationActivity;
 using LanlaTra.Product.Protect.Rules.SqlInjection;
 using LanlaTra.Product.Protect.Rules.SqlInjection.Semantic.Expressions;
@@ -6,6 +7,7 @@ using LanlaTra.Product.Protect.Rules.SqlInjection.Semantic.Expressions.Condition
 using LanlaTra.Product.Protect.Rules.SqlInjection.Semantic.Expressions.Constants;
 using LanlaTra.Product.Protect.Rules.SqlInjection.Semantic.Expressions.Functions.Date;
 using LanlaTra.Product.Protect.Rules.SqlInjection.Semantic.Expressions.Functions.Generic;
+using LanlaTra.Product.Shared.Antlr;
 using LanlaTra.Protect.Rules.SqlInjection.Semantic.Expressions.Constants;
 using Xunit;
 
@@ -116,6 +118,21 @@ namespace LanlaTra.Product.Protect.Tests
             function.AddExpression(new NullConstantSqlExpression());
 
             Assert.IsType<UnknownSqlExpression>(function.Reduce());
+        }
+
+        [Fact]
+        public void QueryIsUppercasedForTheGrammarWhateverTheCulture()
+        {
+            var culture = CultureInfo.CurrentCulture;
+            try
+            {
+                CultureInfo.CurrentCulture = new CultureInfo("tr-TR");
+                Assert.Equal("SELECT ID FROM T WHERE ID = 1", new CaseInsensitiveAntlrInputStream("select id from t where id = 1").ToString());
+            }
+            finally
+            {
+                CultureInfo.CurrentCulture = culture;
+            }
         }
     }
 }
