@@ -272,6 +272,14 @@ namespace LanlaTra.Product.Assess.Tests
         }
 
         [Fact]
+        public void AParameterlessCollectionRuleReturningStringsGivesAnAction()
+        {
+            var policy = new AgentPolicyBuilder(Runtime).AddAssessRulesFromXml("<policy><propagators><method signature=\"System.String[] System.Collections.Specialized.NameValueCollection.get_AllKeys()\" command=\"KEEP\" source=\"O\" target=\"R\" /></propagators></policy>").Build();
+
+            Assert.NotNull(R<PropagatorActionFactory>().Create(policy.SigRules.OfType<PropagatorRule>().Single()));
+        }
+
+        [Fact]
         public void ANullObjectIsNotTracked()
         {
             StartRequest("/search");
