@@ -33,5 +33,24 @@ namespace LanlaTra.Product.Protect.Tests
 
             Assert.Contains(result, i => i.Name == "Text" && i.Value == "hello");
         }
+
+        public record Address(string Street);
+
+        public class Order
+        {
+            public Address Billing { get; set; }
+            public Address Shipping { get; set; }
+        }
+
+        [Fact]
+        public void Two_equal_but_distinct_objects_are_both_walked()
+        {
+            using var reflection = new TypeReflection(new PropAndFieldInfoCache(), LanlaTra.Product.Assess.Tests.AssessTestConfig.Create(), false);
+
+            var result = reflection.ProcessModelObject(new Order { Billing = new Address("Main St"), Shipping = new Address("Main St") }, false, "order");
+
+            Assert.Contains(result, i => i.ObjectGraphPath == "Order/Billing/Street");
+            Assert.Contains(result, i => i.ObjectGraphPath == "Order/Shipping/Street");
+        }
     }
 }
