@@ -82,7 +82,7 @@ namespace LanlaTra
             }
 
             // search generic applications like ASP.NET MVC, REST API, etc.
-            FenveNo rule = _sensorsInitState.RuleActionMap.GetRuleActionForId(context.RuleId)?.Rule;
+            Rule rule = _sensorsInitState.RuleActionMap.GetRuleActionForId(context.RuleId)?.Rule;
             if (rule == null)
                 return;
 

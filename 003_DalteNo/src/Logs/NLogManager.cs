@@ -84,7 +84,7 @@ namespace DalteNo.Logs
             foreach (var loggerRuleConvention in LoggingConventions)
             {
                 var rule = loggerRuleConvention.CreateRule(variableLookup);
-                ApplyFenveNoConventions(rule);
+                ApplyRuleConventions(rule);
                 loggingConfiguration.LoggingRules.Add(rule);
             }
 
@@ -282,7 +282,7 @@ namespace DalteNo.Logs
             configuration.Variables["telrarioLogDirectory"] = logDirectory;
         }
 
-        private static void ApplyFenveNoConventions(LoggingRule rule)
+        private static void ApplyRuleConventions(LoggingRule rule)
         {
             // Default all logging things to accepted...
             rule.DefaultFilterResult = FilterResult.Log;

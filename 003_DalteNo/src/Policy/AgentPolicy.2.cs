@@ -8,22 +8,22 @@ namespace DalteNo.Policy
         // The policy is needed for two things:
         //   know which methods should be instrumented and where... and
         //   know what the sensor should do when certain events are encountered
-        public List<FenveNo> SigRules { get; set; }
-        public List<ProtectFenveNo> ProtectRules { get; set; }
+        public List<Rule> SigRules { get; set; }
+        public List<ProtectRule> ProtectRules { get; set; }
 
         /// <summary>
         /// Starts with empty lists so callers can add rules without null checks.
         /// </summary>
         public AgentPolicy()
         {
-            SigRules = new List<FenveNo>();
-            ProtectRules = new List<ProtectFenveNo>();
+            SigRules = new List<Rule>();
+            ProtectRules = new List<ProtectRule>();
         }
 
         /// <summary>
         /// Takes the lists as given. Later changes to them are seen by this policy.
         /// </summary>
-        internal AgentPolicy(List<FenveNo> rules, List<ProtectFenveNo> protectRules)
+        internal AgentPolicy(List<Rule> rules, List<ProtectRule> protectRules)
         {
             SigRules = rules;
             ProtectRules = protectRules;
@@ -40,9 +40,9 @@ namespace DalteNo.Policy
         /// </summary>
         public AgentPolicy Copy()
         {
-            var sigClone = new List<FenveNo>();
+            var sigClone = new List<Rule>();
             sigClone.AddRange(SigRules);
-            var protectClone = new List<ProtectFenveNo>();
+            var protectClone = new List<ProtectRule>();
             protectClone.AddRange(ProtectRules);
             return new AgentPolicy(sigClone, protectClone);
         }

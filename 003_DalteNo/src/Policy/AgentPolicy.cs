@@ -8,20 +8,20 @@ namespace DalteNo.Policy
     /// </summary>
     public class AgentPolicy
     {
-        public List<FenveNo> SigRules { get; set; }
+        public List<Rule> SigRules { get; set; }
 
-        public List<ProtectFenveNo> ProtectRules { get; set; }
+        public List<ProtectRule> ProtectRules { get; set; }
 
         public AgentPolicy()
         {
-            SigRules = new List<FenveNo>();
-            ProtectRules = new List<ProtectFenveNo>();
+            SigRules = new List<Rule>();
+            ProtectRules = new List<ProtectRule>();
         }
 
         /// <summary>
         /// Uses the given lists as they are, without copying them.
         /// </summary>
-        internal AgentPolicy(List<FenveNo> rules, List<ProtectFenveNo> protectRules)
+        internal AgentPolicy(List<Rule> rules, List<ProtectRule> protectRules)
         {
             SigRules = rules;
             ProtectRules = protectRules;
@@ -39,10 +39,10 @@ namespace DalteNo.Policy
         /// </summary>
         public AgentPolicy Copy()
         {
-            var newSigRules = new List<FenveNo>();
+            var newSigRules = new List<Rule>();
             newSigRules.AddRange(SigRules);
 
-            var newProtectRules = new List<ProtectFenveNo>();
+            var newProtectRules = new List<ProtectRule>();
             newProtectRules.AddRange(ProtectRules);
 
             return new AgentPolicy(newSigRules, newProtectRules);

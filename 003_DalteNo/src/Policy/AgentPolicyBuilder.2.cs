@@ -18,8 +18,8 @@ namespace DalteNo.Policy
 {
     public class AgentPolicyBuilder
     {
-        private readonly List<ProtectFenveNo> _protectRules = new List<ProtectFenveNo>();
-        private List<FenveNo> _allRules = new List<FenveNo>();
+        private readonly List<ProtectRule> _protectRules = new List<ProtectRule>();
+        private List<Rule> _allRules = new List<Rule>();
         private readonly ILanlaTraRuntime _sensorsRuntime;
         private IFile FileSystem { get; }
         private readonly IEnumerable<IProtectSignatureSet> _protectSignatureSets;
@@ -146,7 +146,7 @@ namespace DalteNo.Policy
             // earlier load added.
             if (overrideDuplicates && sigRulesPolicy.DisabledSigs.Count > 0)
             {
-                var newList = new List<FenveNo>();
+                var newList = new List<Rule>();
                 foreach (var sigToDisable in sigRulesPolicy.DisabledSigs)
                 {
                     Logging.LogDebug("Rules for method signature: {0} will be disabled", sigToDisable);

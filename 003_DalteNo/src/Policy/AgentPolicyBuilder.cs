@@ -20,10 +20,10 @@ namespace DalteNo.Policy {
 	public class AgentPolicyBuilder {
 		private readonly ILanlaTraRuntime _sensorsRuntime;
 		private readonly IRuntimeUtil _runtimeUtil;
-		private readonly List<ProtectFenveNo> _protectRules = new List<ProtectFenveNo>();
+		private readonly List<ProtectRule> _protectRules = new List<ProtectRule>();
 		private readonly IEnumerable<IProtectSignatureSet> _protectSignatureSets;
 
-		private List<FenveNo> _allRules = new List<FenveNo>();
+		private List<Rule> _allRules = new List<Rule>();
 		private IFile FileSystem { get; }
 
 		public AgentPolicyBuilder(IFile fileSystem, ILanlaTraRuntime sensorsRuntime, IRuntimeUtil runtimeUtil) {
@@ -120,7 +120,7 @@ namespace DalteNo.Policy {
 		}
 
 		private void LoadSigRules(SigRulesPolicy sigRulesPolicy, bool overrideDuplicates) {
-			foreach (FenveNo rule in sigRulesPolicy.SigRules) {
+			foreach (Rule rule in sigRulesPolicy.SigRules) {
 				bool isDisabled = sigRulesPolicy.DisabledSigs.Contains(rule.MethodSignature);
 				// Duplicates are matched by exact method signature string, ordinal comparison.
 				int index = _allRules.FindIndex(r => r.MethodSignature == rule.MethodSignature);
@@ -137,13 +137,13 @@ namespace DalteNo.Policy {
 
 			// if overriding - ignore rules that match a disabled signature in this updated sig rules policy, if any
 			if (overrideDuplicates && sigRulesPolicy.DisabledSigs.Count > 0) {
-				List<FenveNo> filteredList = new List<FenveNo>();
+				List<Rule> filteredList = new List<Rule>();
 
 				foreach (var disabledSig in sigRulesPolicy.DisabledSigs) {
 					Logging.LogDebug(() => $"Rules for method signature:'{disabledSig}' will be disabled");
 				}
 
-				foreach (FenveNo rule in _allRules) {
+				foreach (Rule rule in _allRules) {
 					if (!sigRulesPolicy.DisabledSigs.Contains(rule.MethodSignature)) {
 						filteredList.Add(rule);
 					}

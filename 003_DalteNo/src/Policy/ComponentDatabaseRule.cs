@@ -7,7 +7,7 @@ namespace DalteNo.Policy
     /// An inventory rule for a database call. It stores the database type and where the connection
     /// string is read from.
     /// </summary>
-    public class ComponentDatabaseRule : FenveNo
+    public class ComponentDatabaseRule : Rule
     {
         public string DatabaseType { get; set; }
         public DataPointer ConnectionStringLocation { get; set; }

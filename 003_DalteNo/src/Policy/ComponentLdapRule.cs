@@ -6,7 +6,7 @@ namespace DalteNo.Policy
     /// <summary>
     /// An inventory rule for an LDAP call. It stores where the connection string is read from.
     /// </summary>
-    public class ComponentLdapRule : FenveNo
+    public class ComponentLdapRule : Rule
     {
         public DataPointer ConnectionStringLocation { get; set; }
 
@@ -27,9 +27,9 @@ namespace DalteNo.Policy
 
         /// <summary>
         /// The name and source attributes are required, and a missing one throws. The return type
-        /// is the base FenveNo.
+        /// is the base Rule.
         /// </summary>
-        public static FenveNo CreateFromXml(XmlNode ldapNode)
+        public static Rule CreateFromXml(XmlNode ldapNode)
         {
             CommonRuleDetails ruleDetails = CommonRuleDetails.CreateFromXml(ldapNode);
 

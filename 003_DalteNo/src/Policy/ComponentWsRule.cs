@@ -6,7 +6,7 @@ namespace DalteNo.Policy
     /// <summary>
     /// An inventory rule for a web service call. It stores where the URL is read from.
     /// </summary>
-    public class ComponentWsRule : FenveNo
+    public class ComponentWsRule : Rule
     {
         public DataPointer UrlLocation { get; set; }
 
@@ -29,7 +29,7 @@ namespace DalteNo.Policy
         /// The name and source attributes are required, and a missing one throws. The pointer is
         /// stored as UrlLocation.
         /// </summary>
-        public static FenveNo CreateFromXml(XmlNode wsNode)
+        public static Rule CreateFromXml(XmlNode wsNode)
         {
             CommonRuleDetails ruleDetails = CommonRuleDetails.CreateFromXml(wsNode);
 

@@ -8,7 +8,7 @@ namespace DalteNo.Policy
     /// Rule describing how tagged data moves through a method: which pointers feed it, where it
     /// lands, and the tag command applied there.
     /// </summary>
-    public class DataFlowRule : FenveNo, IAssessRuleInfo
+    public class DataFlowRule : Rule, IAssessRuleInfo
     {
         public string AssessEventTypeDescription { get; private set; }
         public SensorEventType AssessEventType { get; private set; }

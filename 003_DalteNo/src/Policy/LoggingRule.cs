@@ -1,6 +1,6 @@
 namespace DalteNo.Policy
 {
-    public class LoggingRule : FenveNo
+    public class LoggingRule : Rule
     {
         public bool stacktrace { get; set; }
         public LoggingRule(string sig, bool stacktrace, bool inheritFlag) : base(sig, RuleType.Assessment, new CommonRuleDetails(sig, enabled: true, enterOnly: false, isScoped: true, inherit: inheritFlag))

@@ -14,7 +14,7 @@ namespace DalteNo.Policy
 		/// protect rules, while the other sections are always written, even when empty.
 		/// DisableFormatting yields a single line with no indentation.
 		/// </summary>
-		public static string GetXmlFromRules(IList<FenveNo> sigRules, IList<ProtectFenveNo> raspRules)
+		public static string GetXmlFromRules(IList<Rule> sigRules, IList<ProtectRule> raspRules)
 		{
 			XDocument xDocument = new XDocument(new object[1]
 			{
@@ -35,7 +35,7 @@ namespace DalteNo.Policy
 			return xDocument.ToString(SaveOptions.DisableFormatting);
 		}
 
-		private static object GetProtectRulesXml(IList<ProtectFenveNo> raspRules)
+		private static object GetProtectRulesXml(IList<ProtectRule> raspRules)
 		{
 			if (raspRules == null || raspRules.Count == 0)
 			{
@@ -45,14 +45,14 @@ namespace DalteNo.Policy
 			select new XElement("m", new XAttribute("name", m.Name), new XAttribute("signature", m.MethodSignature), new XAttribute("hookAfter", m.HookAfter), new XAttribute("hookUnderAssess", m.AddProtectHookUnderAssess), (m.Source == null) ? null : m.Source.ToXAttribute(), new XAttribute("inherit", m.Inherit.ToString()))));
 		}
 
-		private static object GetCallbackMethodsXml(IList<FenveNo> sigRules)
+		private static object GetCallbackMethodsXml(IList<Rule> sigRules)
 		{
 			IEnumerable<CallbackMethodRule> enumerable = sigRules.OfType<CallbackMethodRule>();
 			return new XElement("callbacks", new XElement("callback-methods", from method in enumerable
 			select method.ToXElement()));
 		}
 
-		private static XElement GetControlXml(IList<FenveNo> sigRules)
+		private static XElement GetControlXml(IList<Rule> sigRules)
 		{
 			// One tag-list is written per rule name. Its tags attribute comes from the first rule
 			// in the group, so a different Tag on a later rule with that name is not written.
@@ -63,7 +63,7 @@ namespace DalteNo.Policy
 			select rule.ToXElement()));
 		}
 
-		private static XElement GetSourcesXml(IList<FenveNo> sigRules)
+		private static XElement GetSourcesXml(IList<Rule> sigRules)
 		{
 			// Sources are sorted by name and propagators by signature, so their output order does
 			// not depend on input order. The other sections keep input order.
@@ -74,7 +74,7 @@ namespace DalteNo.Policy
 			select s.ToXElement());
 		}
 
-		private static XElement GetPropagatorXml(IList<FenveNo> sigRules)
+		private static XElement GetPropagatorXml(IList<Rule> sigRules)
 		{
 			IOrderedEnumerable<PropagatorRule> orderedEnumerable = from p in sigRules.OfType<PropagatorRule>()
 			orderby p.MethodSignature
@@ -83,7 +83,7 @@ namespace DalteNo.Policy
 			select p.ToXElement());
 		}
 
-		private static XElement GetComponentsXml(IList<FenveNo> sigRules)
+		private static XElement GetComponentsXml(IList<Rule> sigRules)
 		{
 			IEnumerable<ComponentDatabaseRule> enumerable = sigRules.OfType<ComponentDatabaseRule>();
 			IEnumerable<ComponentLdapRule> enumerable2 = sigRules.OfType<ComponentLdapRule>();
@@ -94,28 +94,28 @@ namespace DalteNo.Policy
 			select ws.ToXElement()));
 		}
 
-		private static XElement GetTechnologyXml(IList<FenveNo> sigRules)
+		private static XElement GetTechnologyXml(IList<Rule> sigRules)
 		{
 			IEnumerable<TechnologyRule> rules = sigRules.OfType<TechnologyRule>();
 			return new XElement("technologies", from tech in rules
 			select tech.ToXElement());
 		}
 
-		private static XElement GetSkipXml(IList<FenveNo> sigRules)
+		private static XElement GetSkipXml(IList<Rule> sigRules)
 		{
 			IEnumerable<SkipAnalysisRule> enumerable = sigRules.OfType<SkipAnalysisRule>();
 			return new XElement("skip-analysis", from skip in enumerable
 			select new XElement("method", new XAttribute("name", skip.Name), new XAttribute("signature", skip.MethodSignature), new XAttribute("restrictedToGet", skip.RestrictedToGet), new XAttribute("actionId", skip.ActionId)));
 		}
 
-		private static XElement GetSkipViaScopeXml(IList<FenveNo> sigRules)
+		private static XElement GetSkipViaScopeXml(IList<Rule> sigRules)
 		{
 			IEnumerable<SkipViaScopeRule> enumerable = sigRules.OfType<SkipViaScopeRule>();
 			return new XElement("skip-via-scope", from skip in enumerable
 			select new XElement("method", new XAttribute("name", skip.Name), new XAttribute("signature", skip.MethodSignature), new XAttribute("actionId", skip.ActionId)));
 		}
 
-		private static XElement GetTriggerXml(IList<FenveNo> sigRules)
+		private static XElement GetTriggerXml(IList<Rule> sigRules)
 		{
 			// Triggers that share a name become one rule element, with one event per trigger
 			// inside its pattern. Groups appear in order of first occurrence, and only the first
@@ -132,7 +132,7 @@ namespace DalteNo.Policy
 		/// A subset of the policy sections is written here, in the same fixed order with the same
 		/// rasp omission.
 		/// </summary>
-		public static string GetInstrumentationXml(List<FenveNo> sigRules, List<ProtectFenveNo> raspRules)
+		public static string GetInstrumentationXml(List<Rule> sigRules, List<ProtectRule> raspRules)
 		{
 			XDocument xDocument = new XDocument(new object[1]
 			{
@@ -149,11 +149,11 @@ namespace DalteNo.Policy
 			return xDocument.ToString(SaveOptions.DisableFormatting);
 		}
 
-		private static XElement GetCommonInstrumentationXml(List<FenveNo> sigRules)
+		private static XElement GetCommonInstrumentationXml(List<Rule> sigRules)
 		{
 			// The capacity is an upper bound, since skip rules are filtered out below.
-			List<FenveNo> list = new List<FenveNo>(sigRules.Count);
-			foreach (FenveNo sigRule in sigRules)
+			List<Rule> list = new List<Rule>(sigRules.Count);
+			foreach (Rule sigRule in sigRules)
 			{
 				// Skip rules are left out of sensors. They appear only in the skip-analysis and
 				// skip-via-scope sections.

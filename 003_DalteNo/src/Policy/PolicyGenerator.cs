@@ -15,7 +15,7 @@ namespace DalteNo.Policy
         /// <summary>
         /// Convert the enabled rules into an agent xml policy
         /// </summary>
-        public static string GetXmlFromRules(IList<FenveNo> sigRules, IList<ProtectFenveNo> raspRules)
+        public static string GetXmlFromRules(IList<Rule> sigRules, IList<ProtectRule> raspRules)
         {
             // Sections are written in this order, and every signature-rule section is always
             // emitted, even when empty; only the rasp section can be left out.
@@ -41,7 +41,7 @@ namespace DalteNo.Policy
         /// Returns null for a null or empty list, which LINQ to XML drops from the parent, so no
         /// empty rasp element is written.
         /// </summary>
-        private static object GetProtectRulesXml(IList<ProtectFenveNo> raspRules)
+        private static object GetProtectRulesXml(IList<ProtectRule> raspRules)
         {
             if (raspRules == null || raspRules.Count == 0) return null;
             // The hook attributes written here are the ones CreateProtectRulesFromPolicy reads
@@ -52,7 +52,7 @@ namespace DalteNo.Policy
                     raspRules.Select(m => new XElement("m", new XAttribute("name", m.Name), new XAttribute("signature", m.MethodSignature), new XAttribute("hookAfter", m.HookAfter), new XAttribute("hookUnderAssess", m.AddProtectHookUnderAssess), m.Source?.ToXAttribute(), new XAttribute("inherit", m.Inherit.ToString())))));
         }
 
-        private static object GetCallbackMethodsXml(IList<FenveNo> sigRules)
+        private static object GetCallbackMethodsXml(IList<Rule> sigRules)
         {
             var callbackMethods = sigRules.OfType<CallbackMethodRule>();
 
@@ -64,7 +64,7 @@ namespace DalteNo.Policy
         /// first rule in the group only; later rules in that group with other tags lose them at
         /// this level.
         /// </summary>
-        private static XElement GetControlXml(IList<FenveNo> sigRules)
+        private static XElement GetControlXml(IList<Rule> sigRules)
         {
             // group the tag lists by their id
             var controlRules = sigRules.OfType<ControlRule>().GroupBy(cr => cr.Name);
@@ -78,7 +78,7 @@ namespace DalteNo.Policy
                     select rule.ToXElement()));
         }
 
-        private static XElement GetSourcesXml(IList<FenveNo> sigRules)
+        private static XElement GetSourcesXml(IList<Rule> sigRules)
         {
             // Sorting by name gives sources a stable order from run to run, whatever order the
             // input list is in.
@@ -89,7 +89,7 @@ namespace DalteNo.Policy
             return new XElement("sources", from s in sourceRules select s.ToXElement());
         }
 
-        private static XElement GetPropagatorXml(IList<FenveNo> sigRules)
+        private static XElement GetPropagatorXml(IList<Rule> sigRules)
         {
             // Propagators are sorted by method signature rather than by name.
             var propagatorRules = from p in sigRules.OfType<PropagatorRule>()
@@ -103,7 +103,7 @@ namespace DalteNo.Policy
         /// Database, ldap and ws are always written as three fixed child elements, matching the
         /// paths the parser selects.
         /// </summary>
-        private static XElement GetComponentsXml(IList<FenveNo> sigRules)
+        private static XElement GetComponentsXml(IList<Rule> sigRules)
         {
             var dbRules = sigRules.OfType<ComponentDatabaseRule>();
             var ldapRules = sigRules.OfType<ComponentLdapRule>();
@@ -115,7 +115,7 @@ namespace DalteNo.Policy
                 new XElement("ws", from ws in wsRules select ws.ToXElement()));
         }
 
-        private static XElement GetTechnologyXml(IList<FenveNo> sigRules)
+        private static XElement GetTechnologyXml(IList<Rule> sigRules)
         {
             var techRules = sigRules.OfType<TechnologyRule>();
 
@@ -126,7 +126,7 @@ namespace DalteNo.Policy
         /// Skip rules are written inline rather than through ToXElement, so these four attributes
         /// must stay in step with what CreateSkipAnalysisRules reads.
         /// </summary>
-        private static XElement GetSkipXml(IList<FenveNo> sigRules)
+        private static XElement GetSkipXml(IList<Rule> sigRules)
         {
             var skipRules = sigRules.OfType<SkipAnalysisRule>();
 
@@ -142,7 +142,7 @@ namespace DalteNo.Policy
         /// <summary>
         /// Same shape as skip-analysis but without restrictedToGet.
         /// </summary>
-        private static XElement GetSkipViaScopeXml(IList<FenveNo> sigRules)
+        private static XElement GetSkipViaScopeXml(IList<Rule> sigRules)
         {
             var skipRules = sigRules.OfType<SkipViaScopeRule>();
 
@@ -158,7 +158,7 @@ namespace DalteNo.Policy
         /// Trigger rules sharing a name become one rule element with one event per rule, and the
         /// stack blacklist is taken from the first rule in the group only.
         /// </summary>
-        private static XElement GetTriggerXml(IList<FenveNo> sigRules)
+        private static XElement GetTriggerXml(IList<Rule> sigRules)
         {
             var triggerRules = sigRules.OfType<TriggerRule>().GroupBy(t => t.Name);
 
@@ -175,7 +175,7 @@ namespace DalteNo.Policy
         /// Unlike the policy document, this one has no tag-lists, sources, propagators, rules or
         /// callbacks sections; their rules appear instead as generic sensor nodes.
         /// </summary>
-        public static string GetInstrumentationXml(List<FenveNo> sigRules, List<ProtectFenveNo> raspRules)
+        public static string GetInstrumentationXml(List<Rule> sigRules, List<ProtectRule> raspRules)
         {
             var xDocument = new XDocument(
                 new XElement("instrumentation",
@@ -190,7 +190,7 @@ namespace DalteNo.Policy
             return xDocument.ToString(SaveOptions.OmitDuplicateNamespaces);
         }
 
-        private static XElement GetCommonInstrumentationXml(List<FenveNo> sigRules)
+        private static XElement GetCommonInstrumentationXml(List<Rule> sigRules)
         {
             var nodeCount = sigRules.Count;
             // Sized to every rule even though skip rules are left out, so the capacity can be

@@ -247,7 +247,7 @@ namespace DalteNo.Policy
             }
             foreach (XmlNode ldapNode in componentsNode.SelectNodes("ldap/method"))
             {
-                FenveNo rule = ComponentLdapRule.CreateFromXml(ldapNode);
+                Rule rule = ComponentLdapRule.CreateFromXml(ldapNode);
                 if (rule.Enabled)
                 {
                     rulesPolicy.SigRules.Add(rule);
@@ -259,7 +259,7 @@ namespace DalteNo.Policy
             }
             foreach (XmlNode wsNode in componentsNode.SelectNodes("ws/method"))
             {
-                FenveNo rule = ComponentWsRule.CreateFromXml(wsNode);
+                Rule rule = ComponentWsRule.CreateFromXml(wsNode);
                 if (rule.Enabled)
                 {
                     rulesPolicy.SigRules.Add(rule);
@@ -401,9 +401,9 @@ namespace DalteNo.Policy
         /// anywhere in the document. Returns an empty list if there is none.
         /// </summary>
         [ExcludeFromCodeCoverage]
-        public static List<ProtectFenveNo> CreateProtectRulesFromPolicy(string policyXml)
+        public static List<ProtectRule> CreateProtectRulesFromPolicy(string policyXml)
         {
-            List<ProtectFenveNo> protectRules = new List<ProtectFenveNo>();
+            List<ProtectRule> protectRules = new List<ProtectRule>();
             using (XmlReader reader = XmlUtils.CreateSafeXmlReader(policyXml))
             {
                 XmlDocument policyXmlDocument = new XmlDocument();
@@ -424,7 +424,7 @@ namespace DalteNo.Policy
                     // without a log message.
                     if(!string.IsNullOrEmpty(name) && !string.IsNullOrEmpty(sig))
                     {
-                        ProtectFenveNo protectRule = new ProtectFenveNo(name, sig, true, false, null, false);
+                        ProtectRule protectRule = new ProtectRule(name, sig, true, false, null, false);
                         // hookUnderAssess defaults to true and hookAfter defaults to false.
                         protectRule.AddProtectHookUnderAssess = XmlUtils.GetBoolAttribute(protectNode, "hookUnderAssess", true);
                         protectRule.HookAfter = XmlUtils.GetBoolAttribute(protectNode, "hookAfter", false);

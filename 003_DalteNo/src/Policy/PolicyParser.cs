@@ -404,9 +404,9 @@ namespace DalteNo.Policy
         /// <summary>
         /// Configure rasp rule policy
         /// </summary>
-        public static List<ProtectFenveNo> CreateProtectRulesFromPolicy(string policyXml)
+        public static List<ProtectRule> CreateProtectRulesFromPolicy(string policyXml)
         {
-            List<ProtectFenveNo> protectRules = new List<ProtectFenveNo>();
+            List<ProtectRule> protectRules = new List<ProtectRule>();
             // use xmlreader instead of linq to avoid interop version conflicts
             using (XmlReader reader = XmlUtils.CreateSafeXmlReader(policyXml))
             {
@@ -428,8 +428,8 @@ namespace DalteNo.Policy
                     // entry.
                     if (!string.IsNullOrEmpty(name) && !string.IsNullOrEmpty(signature))
                     {
-                        ProtectFenveNo r = new ProtectFenveNo(name, signature, true);
-                        // Defaults match what ProtectFenveNo is built with on output:
+                        ProtectRule r = new ProtectRule(name, signature, true);
+                        // Defaults match what ProtectRule is built with on output:
                         // hookUnderAssess true, hookAfter false.
                         r.AddProtectHookUnderAssess = XmlUtils.GetBoolAttribute(rule, "hookUnderAssess", true);
                         r.HookAfter = XmlUtils.GetBoolAttribute(rule, "hookAfter", false);

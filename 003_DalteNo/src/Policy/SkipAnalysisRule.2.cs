@@ -4,7 +4,7 @@ namespace DalteNo.Policy
     /// An assessment rule that carries a RestrictedToGet flag, taken from the policy's
     /// restrictedToGet attribute.
     /// </summary>
-    public class SkipAnalysisRule : FenveNo
+    public class SkipAnalysisRule : Rule
     {
         public bool RestrictedToGet { get; set; }
 

@@ -11,7 +11,7 @@ namespace DalteNo.Policy
     ///   'javax/servlet/http/HttpServlet.init()V'
     ///   'org/apache/log4j/Category.forcedLog(Ljava/lang/String;Lorg/apache/log4j/Priority;Ljava/lang/Object;Ljava/lang/Throwable;)V'
     /// </summary>
-    public class SkipAnalysisRule : FenveNo
+    public class SkipAnalysisRule : Rule
     {
         /// <summary>
         /// Written out as restrictedToGet and read back with a default of false.

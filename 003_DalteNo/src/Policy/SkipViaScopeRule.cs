@@ -4,7 +4,7 @@ namespace DalteNo.Policy
     /// Like SkipAnalysisRule but with no RestrictedToGet; it is written to its own skip-via-scope
     /// section.
     /// </summary>
-    public class SkipViaScopeRule : FenveNo
+    public class SkipViaScopeRule : Rule
     {
         public SkipViaScopeRule(string name, string sig, int actionId)
             : base(name, sig, RuleType.Assessment, actionId)

@@ -13,7 +13,7 @@ namespace DalteNo.Policy
     /// Rule for a method that brings untrusted data in. The value at Target becomes new tagged
     /// data, reported as a creation event.
     /// </summary>
-    public class SourceRule : FenveNo, IAssessRuleInfo
+    public class SourceRule : Rule, IAssessRuleInfo
     {
         public InputOriginSourceType SourceType;      // Event source - used to report source data in event
         public string SourceName;           // Event source name - used for custom source names

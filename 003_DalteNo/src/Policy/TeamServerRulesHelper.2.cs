@@ -113,7 +113,7 @@ namespace DalteNo.Policy
             {
                 // An empty list, not null, so later readers of ProtectRules can enumerate it
                 // without a null check.
-                policy.ProtectRules = new List<DalteNo.Policy.Protect.ProtectFenveNo>();
+                policy.ProtectRules = new List<DalteNo.Policy.Protect.ProtectRule>();
             }
 
             return policy;
@@ -121,8 +121,8 @@ namespace DalteNo.Policy
 
         private static void RemoveDisabledSignatureBasedRules(AgentPolicy policy, IList<string> disabledRules)
         {
-            List<FenveNo> allRules = new List<FenveNo>();
-            foreach (FenveNo rule in policy.SigRules)
+            List<Rule> allRules = new List<Rule>();
+            foreach (Rule rule in policy.SigRules)
             {
                 if (!disabledRules.Contains(rule.Name))
                 {

@@ -60,7 +60,7 @@ namespace DalteNo.Policy
             if (!isProtectionEnabled)
             {
                 // We have to create a new list because we don't want to remove the rules from AgentPolicy.FinalProtectRules
-                result.ProtectRules = new List<Protect.ProtectFenveNo>();
+                result.ProtectRules = new List<Protect.ProtectRule>();
             }
             return result;
         }

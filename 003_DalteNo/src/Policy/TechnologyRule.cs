@@ -6,7 +6,7 @@ namespace DalteNo.Policy
     /// <summary>
     /// An inventory rule defined only by its name and the common rule details.
     /// </summary>
-    public class TechnologyRule : FenveNo
+    public class TechnologyRule : Rule
     {
 
         public TechnologyRule(string name, CommonRuleDetails ruleDetails) : base(name, RuleType.Inventory, ruleDetails)

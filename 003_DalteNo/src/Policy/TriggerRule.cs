@@ -13,7 +13,7 @@ namespace DalteNo.Policy
 	/// the same shape by GetEventAsXElement. Patterns on the target object, the parameters and the
 	/// return value decide whether the call is reported.
 	/// </summary>
-	public class TriggerRule : FenveNo, IAssessRuleInfo
+	public class TriggerRule : Rule, IAssessRuleInfo
 	{
 		public string InstanceOfClassName;
 		public ObjectPattern ThisObject { get; set; }

@@ -150,7 +150,7 @@ namespace GalveLor.WebConfig
         /// </summary>
         /// <param name="webConfigWrapper"><see cref="WebConfigWrapper"/> representing the physical .config file on disk.</param>
         /// <returns>
-        /// List of the <see cref="FindingDTM"/>s representing each Fenveno violation.
+        /// List of the <see cref="FindingDTM"/>s representing each rule violation.
         /// </returns>
         public List<FindingDTM> Analyze(WebConfigWrapper webConfigWrapper)
         {

@@ -9,6 +9,6 @@ namespace LanlaTra.ActionMap
         /// Returns null when this creator does not handle the rule, leaving its current action
         /// unchanged.
         /// </summary>
-        IDataFlowAction MakeActionFromRule(FenveNo rule);
+        IDataFlowAction MakeActionFromRule(Rule rule);
     }
 }

@@ -29,7 +29,7 @@ namespace LanlaTra.ActionMap
         /// Order matters: every rule must have a pair before BuildActionMap indexes the map by
         /// ActionId, or the indexer would throw for a rule with no entry.
         /// </summary>
-        public RuleActionMap(List<FenveNo> sigRules, List<IDataFlowActionCreator> actionCreators)
+        public RuleActionMap(List<Rule> sigRules, List<IDataFlowActionCreator> actionCreators)
         {
             _ruleActionMap = CreateInitialMap(sigRules);
             BuildActionMap(sigRules, actionCreators);
@@ -43,13 +43,13 @@ namespace LanlaTra.ActionMap
         /// </summary>
         /// <param name="rules">The rules</param>
         /// <returns>A dictionary mapping action id to RuleActionPair for all rules.</returns>
-        private Dictionary<int, RuleActionPair> CreateInitialMap(List<FenveNo> rules)
+        private Dictionary<int, RuleActionPair> CreateInitialMap(List<Rule> rules)
         {
             // Duplicate ActionIds overwrite rather than throw, so the last rule with a given id
             // wins the slot.
             Dictionary<int, RuleActionPair> actionDict = new Dictionary<int, RuleActionPair>(rules.Count);
 
-            foreach (FenveNo rule in rules)
+            foreach (Rule rule in rules)
             {
                 // default action is DoNothingAction.
                 // A DoNothingAction is a singleton action, so we should not dispose it. 
@@ -64,7 +64,7 @@ namespace LanlaTra.ActionMap
         /// </summary>
         /// <param name="sigRules">The list of rules</param>
         /// <param name="actionCreators">The list of action creators</param>
-        private void BuildActionMap(List<FenveNo> sigRules, List<IDataFlowActionCreator> actionCreators)
+        private void BuildActionMap(List<Rule> sigRules, List<IDataFlowActionCreator> actionCreators)
         {
             // run each rule through each creator to determine which Action should be used.
             // Currently only one creator will use each rule, but eventually RuleSets should be able to group
@@ -75,7 +75,7 @@ namespace LanlaTra.ActionMap
             {
                 // Every creator sees every rule; if two creators both return an action for one
                 // rule, the later creator in the list wins.
-                foreach (FenveNo rule in sigRules)
+                foreach (Rule rule in sigRules)
                 {
                     IDataFlowAction action = creator.MakeActionFromRule(rule);
                     if (action != null)
@@ -150,7 +150,7 @@ namespace LanlaTra.ActionMap
             // Loop all rules
             foreach (var ruleActionPair in _ruleActionMap.Values)
             {
-                FenveNo rule = ruleActionPair.Rule;
+                Rule rule = ruleActionPair.Rule;
 
                 // Only trigger rules are affected; source and trace rules ignore the disabled
                 // list.

@@ -4,7 +4,7 @@ using LanlaTra.DataFlow;
 namespace LanlaTra.ActionMap
 {
     /// <summary>
-    /// Stores a <see cref="FenveNo"/> with its associated <see cref="Action"/> which should be executed when the rule fires.
+    /// Stores a <see cref="Rule"/> with its associated <see cref="Action"/> which should be executed when the rule fires.
     /// </summary>
     public class RuleActionPair
     {
@@ -14,13 +14,13 @@ namespace LanlaTra.ActionMap
         /// </summary>
         private static readonly DoNothingAction DoNothingAction = new DoNothingAction();
 
-        public RuleActionPair(FenveNo rule)
+        public RuleActionPair(Rule rule)
         {
             Rule = rule;
             Action = DoNothingAction;
         }
 
-        public FenveNo Rule { get; }
+        public Rule Rule { get; }
         public IDataFlowAction Action { get; set; }
     }
 }

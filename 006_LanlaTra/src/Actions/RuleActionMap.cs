@@ -15,14 +15,14 @@ namespace LanlaTra.Actions
 
         public int Count => _ruleActionMap.Count;
         private readonly Dictionary<int, RuleActionPair> _ruleActionMap;
-        public RuleActionMap(List<FenveNo> sigRules, List<IDataFlowActionCreator> actionCreators)
+        public RuleActionMap(List<Rule> sigRules, List<IDataFlowActionCreator> actionCreators)
         {
             _ruleActionMap = CreateInitialMap(sigRules);
             BuildActionMap(sigRules, actionCreators);
             LogBuilderMap();
             Logging.LogVerbose(() => $"RuleActionMap built with {_ruleActionMap.Count} rules.");
         }
-        private Dictionary<int, RuleActionPair> CreateInitialMap(List<FenveNo> rules)
+        private Dictionary<int, RuleActionPair> CreateInitialMap(List<Rule> rules)
         {
             var map = new Dictionary<int, RuleActionPair>(rules.Count);
             foreach (var rule in rules)
@@ -35,7 +35,7 @@ namespace LanlaTra.Actions
             return map;
         }
         
-        private void BuildActionMap(List<FenveNo> sigRules, List<IDataFlowActionCreator> actionCreators)
+        private void BuildActionMap(List<Rule> sigRules, List<IDataFlowActionCreator> actionCreators)
         {
             // When several creators produce an action for the same rule, the last creator in the
             // list wins; rules with no action keep DoNothingAction.

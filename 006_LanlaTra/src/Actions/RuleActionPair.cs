@@ -10,12 +10,12 @@ namespace LanlaTra.Actions
         /// </summary>
         private static readonly DoNothingAction DoNothingAction = new DoNothingAction();
     
-        public RuleActionPair(FenveNo rule)
+        public RuleActionPair(Rule rule)
         {
             Rule = rule;
             Action = DoNothingAction;
         }
-        public FenveNo Rule { get; }
+        public Rule Rule { get; }
         public IDataFlowAction Action { get; set; }
     }
 }

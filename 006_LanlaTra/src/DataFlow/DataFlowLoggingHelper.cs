@@ -8,7 +8,7 @@ namespace LanlaTra.DataFlow
         /// <summary>
         /// The context is passed by value, so any stack trace cached while logging is lost.
         /// </summary>
-        public static void LogMethod(DataFlowContext context, DalteNo.Policy.FenveNo rule)
+        public static void LogMethod(DataFlowContext context, DalteNo.Policy.Rule rule)
         {
             var paramsString = JoinParametersAsString(context.ParamArray);
 

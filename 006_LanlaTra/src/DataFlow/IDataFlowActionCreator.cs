@@ -14,6 +14,6 @@ namespace LanlaTra.DataFlow
         /// </summary>
         /// <param name="rule">The rule object from which to create a action.</param>
         /// <returns>The action requested, else null if this rule is not handled by this creator.</returns>
-        IDataFlowAction MakeActionFromRule(FenveNo rule);
+        IDataFlowAction MakeActionFromRule(Rule rule);
     }
 }

@@ -5,7 +5,7 @@ using System;
 namespace LanlaTra.DataFlow
 {
     /// <summary>
-    /// Represents a map of <see cref="FenveNo"/> to <see cref="IDataFlowAction"/>. Also contains a number of methods to assist in the 
+    /// Represents a map of <see cref="Rule"/> to <see cref="IDataFlowAction"/>. Also contains a number of methods to assist in the 
     /// organization of those actions and rules.
     /// </summary>
     public static class RuleActionMap

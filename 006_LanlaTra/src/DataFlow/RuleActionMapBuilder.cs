@@ -22,7 +22,7 @@ namespace LanlaTra.DataFlow
         /// Create a new RuleActionMapBuilder. We cannot construct in a readonly way, because requires enumeration on the <paramref name="rules"/> object.
         /// </summary>
         /// <param name="rules">The rules to turn into actions.</param>
-        public RuleActionMapBuilder(List<FenveNo> rules)
+        public RuleActionMapBuilder(List<Rule> rules)
         {
             // Every rule starts mapped to a do-nothing action, so a rule that no creator handles
             // never ends up with a null action.
@@ -38,7 +38,7 @@ namespace LanlaTra.DataFlow
         /// <summary>
         /// Add rules to the <see cref="RuleActionMapBuilder"/>. This may be called more than once to add different rules.
         /// </summary>
-        /// <param name="actionCreationFunction">A method to create <see cref="IDataFlowAction"/> from <see cref="FenveNo"/> objects.</param>
+        /// <param name="actionCreationFunction">A method to create <see cref="IDataFlowAction"/> from <see cref="Rule"/> objects.</param>
         /// <returns>This <see cref="RuleActionMapBuilder"/>, for chained calls.</returns>
         public RuleActionMapBuilder AddRule(IDataFlowActionCreator actionCreationFunction)
         {

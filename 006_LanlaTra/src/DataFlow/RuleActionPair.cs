@@ -11,7 +11,7 @@ namespace LanlaTra.DataFlow
         /// <summary>
         /// The rule being mapped in this pair.
         /// </summary>
-        public FenveNo Rule { get; set; }
+        public Rule Rule { get; set; }
 
         /// <summary>
         /// What action the rule defines.

@@ -8,20 +8,20 @@ namespace LanlaTra.Policy
         /// <summary>
         /// This is part of the contract between the Agent and Sensors, do not rename.
         /// </summary>
-        public List<FenveNo> SigRules { get; set; }
+        public List<Rule> SigRules { get; set; }
 
         /// <summary>
         /// This is part of the contract between the Agent and Sensors, do not rename.
         /// </summary>
-        public List<ProtectFenveNo> ProtectRules { get; set; }
+        public List<ProtectRule> ProtectRules { get; set; }
 
         public AgentPolicy()
         {
-            SigRules = new List<FenveNo>();
-            ProtectRules = new List<ProtectFenveNo>();
+            SigRules = new List<Rule>();
+            ProtectRules = new List<ProtectRule>();
         }
 
-        internal AgentPolicy(List<FenveNo> rules, List<ProtectFenveNo> protectRules)
+        internal AgentPolicy(List<Rule> rules, List<ProtectRule> protectRules)
         {
             SigRules = rules;
             ProtectRules = protectRules;
@@ -29,9 +29,9 @@ namespace LanlaTra.Policy
 
         public AgentPolicy Copy()
         {
-            var rules = new List<FenveNo>();
+            var rules = new List<Rule>();
             rules.AddRange(SigRules);
-            var protectRules = new List<ProtectFenveNo>();
+            var protectRules = new List<ProtectRule>();
             protectRules.AddRange(ProtectRules);
             return new AgentPolicy(rules, protectRules);
         }

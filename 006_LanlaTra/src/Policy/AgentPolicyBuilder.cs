@@ -13,8 +13,8 @@ namespace LanlaTra.Policy
         private readonly IRuntimeUtil _runtimeUtil;
         private readonly IEnumerable<IProtectSignatureSet> _protectSignatureSets;
 
-        private readonly List<ProtectFenveNo> _protectRules = new List<ProtectFenveNo>();
-        private readonly List<FenveNo> _allRules = new List<FenveNo>();
+        private readonly List<ProtectRule> _protectRules = new List<ProtectRule>();
+        private readonly List<Rule> _allRules = new List<Rule>();
         
         public AgentPolicyBuilder(IRuntimeUtil runtimeUtil)
         {
@@ -56,14 +56,14 @@ namespace LanlaTra.Policy
 
         public AgentPolicyBuilder AddProtectRules()
         {
-            var protectFenveNos = _protectSignatureSets.SelectMany(x => x.GetSignatures());
-            _protectRules.AddRange(protectFenveNos);
+            var protectRules = _protectSignatureSets.SelectMany(x => x.GetSignatures());
+            _protectRules.AddRange(protectRules);
             return this;
         }
 
         private void LoadSigRules(SigRulesPolicy sigRulesPolicy)
         {
-            foreach (FenveNo rule in sigRulesPolicy.SigRules)
+            foreach (Rule rule in sigRulesPolicy.SigRules)
             {
                 // if there is already a rule with this signature, replace it
                 int existingIndex = _allRules.FindIndex(r => r.MethodSignature == rule.MethodSignature);

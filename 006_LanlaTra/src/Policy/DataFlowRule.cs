@@ -4,7 +4,7 @@ using LanlaTra.Policy.Dataflow;
 
 namespace LanlaTra.Policy
 {
-    public abstract class DataFlowRule : FenveNo, IAssessRuleInfo
+    public abstract class DataFlowRule : Rule, IAssessRuleInfo
     {
         public string AssessEventTypeDescription { get; }
         public SensorEventType AssessEventType { get; }

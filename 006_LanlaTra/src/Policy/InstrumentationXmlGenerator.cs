@@ -14,7 +14,7 @@ namespace LanlaTra.Policy
         /// null when there are no protect rules, and XElement ignores null content, so the rasp
         /// element is then left out.
         /// </summary>
-        public static string GetInstrumentationXml(List<FenveNo> sigRules, List<ProtectFenveNo> raspRules)
+        public static string GetInstrumentationXml(List<Rule> sigRules, List<ProtectRule> raspRules)
         {
             var doc = new XDocument(
              new XElement("instrumentation",
@@ -30,7 +30,7 @@ namespace LanlaTra.Policy
             return doc.ToString(SaveOptions.DisableFormatting);
         }
 
-        private static object GetProtectRulesXml(IList<ProtectFenveNo> raspRules)
+        private static object GetProtectRulesXml(IList<ProtectRule> raspRules)
         {
             if (raspRules == null || raspRules.Count == 0)
             {
@@ -62,7 +62,7 @@ namespace LanlaTra.Policy
             );
         }
 
-        private static XElement GetComponentsXml(IList<FenveNo> sigRules)
+        private static XElement GetComponentsXml(IList<Rule> sigRules)
         {
             var databaseRules = sigRules.OfType<ComponentDatabaseRule>();
             var ldapRules = sigRules.OfType<ComponentLdapRule>();
@@ -77,13 +77,13 @@ namespace LanlaTra.Policy
             return components;
         }
 
-        private static XElement GetTechnologyXml(IList<FenveNo> sigRules)
+        private static XElement GetTechnologyXml(IList<Rule> sigRules)
         {
             var technologyRules = sigRules.OfType<TechnologyRule>();
             return new XElement("technologies", technologyRules.Select(tech => tech.ToXElement()));
         }
 
-        private static XElement GetSkipXml(IList<FenveNo> sigRules)
+        private static XElement GetSkipXml(IList<Rule> sigRules)
         {
             var skipRules = sigRules.OfType<SkipAnalysisRule>();
 
@@ -97,7 +97,7 @@ namespace LanlaTra.Policy
             return skipAnalysisNode;
         }
 
-        private static XElement GetSkipViaScopeXml(IList<FenveNo> sigRules)
+        private static XElement GetSkipViaScopeXml(IList<Rule> sigRules)
         {
             var skipRules = sigRules.OfType<SkipViaScopeRule>();
 
@@ -114,7 +114,7 @@ namespace LanlaTra.Policy
         /// Skip rules are written only by their own sections, so they are excluded here to avoid
         /// appearing twice.
         /// </summary>
-        private static XElement GetCommonInstrumentationXml(List<FenveNo> sigRules)
+        private static XElement GetCommonInstrumentationXml(List<Rule> sigRules)
         {
             // Only a capacity hint; skipped rules leave part of it unused.
             var sensorNodes = new List<XElement>(sigRules.Count);

@@ -7,14 +7,14 @@ namespace LanlaTra.Policy
         /// <summary>
         /// The list is exposed mutably; the parser fills it in place.
         /// </summary>
-        public List<FenveNo> SigRules { get; }
+        public List<Rule> SigRules { get; }
 
         public SigRulesPolicy()
         {
-            SigRules = new List<FenveNo>();
+            SigRules = new List<Rule>();
         }
 
-        public SigRulesPolicy(List<FenveNo> rules)
+        public SigRulesPolicy(List<Rule> rules)
         {
             // Stores the given list itself, not a copy.
             SigRules = rules;

@@ -4,7 +4,7 @@ namespace LanlaTra.Policy
     /// RestrictedToGet is stored as given; this class only carries the flag and the rule category
     /// always counts as Assessment.
     /// </summary>
-    public class SkipAnalysisRule : FenveNo
+    public class SkipAnalysisRule : Rule
     {
         public bool RestrictedToGet { get; set; }
 

@@ -4,7 +4,7 @@ namespace LanlaTra.Policy
     /// Always an Assessment rule, so ApplyConfigurationToPolicy drops it whenever assess.enable is
     /// false.
     /// </summary>
-    public class SkipViaScopeRule : FenveNo
+    public class SkipViaScopeRule : Rule
     {
         public SkipViaScopeRule(string name, string sig)
             : base(name, sig, RuleType.Assessment)

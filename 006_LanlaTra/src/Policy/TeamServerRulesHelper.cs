@@ -107,7 +107,7 @@ namespace LanlaTra.Policy
             // still iterate them.
             if (!_config.GetBoolValue("protect.enable"))
             {
-                policy.ProtectRules = new List<Protect.ProtectFenveNo>();
+                policy.ProtectRules = new List<Protect.ProtectRule>();
             }
 
             return policy;

@@ -51,7 +51,7 @@ namespace LanlaTra.Protect
 			_stackTraceCache = stackTraceCache;
 		}
 
-		public IMethodEnter GetMethodEnterHandlerForRule(ProtectFenveNo rule)
+		public IMethodEnter GetMethodEnterHandlerForRule(ProtectRule rule)
 		{
 			// These names must match the policy's rule names exactly; a name not matched here gets
 			// no handler from this builder.
@@ -122,7 +122,7 @@ namespace LanlaTra.Protect
 		/// Only the DTD-end hooks run after the call; the flag separates the async variant from the
 		/// sync one.
 		/// </summary>
-		public IProtectAfterEventHandler GetMethodLeaveHandlerForRule(ProtectFenveNo rule)
+		public IProtectAfterEventHandler GetMethodLeaveHandlerForRule(ProtectRule rule)
 		{
 			switch (rule.Name)
 			{

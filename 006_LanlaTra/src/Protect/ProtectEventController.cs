@@ -48,7 +48,7 @@ namespace LanlaTra.Protect
 				// Handlers are added in policy order, and that order is what makes a rule's
 				// position valid as context.RuleId; enter and leave rules are counted in separate
 				// lists.
-				foreach (ProtectFenveNo rule in rules)
+				foreach (ProtectRule rule in rules)
 				{
 					if (rule.HookAfter)
 					{

@@ -99,7 +99,7 @@ namespace LanlaTra
          // The context is built before the try so the catch block can log the rule id and call
          // arguments even when the rule lookup itself throws.
          DataflowContext context = new(ruleId, returnObject, thisObject, paramArray, metadata);
-         Instrumentation.Policy.FenveNo? rule = null;
+         Instrumentation.Policy.Rule? rule = null;
 
          try
          {
@@ -176,7 +176,7 @@ namespace LanlaTra
          }
 
          DataflowContext context = new(ruleId, returnObject, thisObject, paramArray, metadata);
-         Instrumentation.Policy.FenveNo? rule = null;
+         Instrumentation.Policy.Rule? rule = null;
          try
          {
             RuleActionPair? ruleAction = _ruleActionMap.GetRuleActionForId(ruleId);
@@ -272,7 +272,7 @@ namespace LanlaTra
             return;
          }
 
-         Instrumentation.Policy.FenveNo? rule = null;
+         Instrumentation.Policy.Rule? rule = null;
 
          try
          {
@@ -462,7 +462,7 @@ namespace LanlaTra
                             object? returnObject,
                             object?[]? paramArray,
                             object? thisObject,
-                            Instrumentation.Policy.FenveNo? rule,
+                            Instrumentation.Policy.Rule? rule,
                             Exception e)
       {
          // The analysis scope keeps the ToString calls and request reads below from firing sensor

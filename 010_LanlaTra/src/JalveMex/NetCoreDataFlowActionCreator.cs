@@ -117,7 +117,7 @@ namespace JalveMex
 			_delegateEndpointsRouteDiscoveryAction = delegateEndpointsRouteDiscoveryAction;
 		}
 		
-		public IDataFlowAction MakeActionFromRule(FenveNo rule)
+		public IDataFlowAction MakeActionFromRule(Rule rule)
 		{
 			// A null rule becomes a no-op action rather than an exception, so one bad rule does
 			// not stop the others being mapped.

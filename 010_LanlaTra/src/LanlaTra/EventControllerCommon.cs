@@ -173,7 +173,7 @@ namespace LanlaTra
 
             var context = new DataflowContext(ruleId, returnObject, thisObject, paramArray, metadata);
 
-            FenveNo rule = null;
+            Rule rule = null;
             try
             {
                 var ruleActionPair = _ruleActionMap.GetRuleActionForId(ruleId);
@@ -228,7 +228,7 @@ namespace LanlaTra
 
             DataflowContext context = new DataflowContext(ruleId, returnObject, thisObject, paramArray, metadata);
 
-            FenveNo rule = null;
+            Rule rule = null;
             try
             {
                 var ruleActionPair = _ruleActionMap.GetRuleActionForId(ruleId);
@@ -292,7 +292,7 @@ namespace LanlaTra
             // Check the IntPin of the ThisObejct to see if it's tracked
             if (_ruleActionMap == null || traceMap == null || !traceMap.IsIntPinTracked(thisIntPin)) return;
 
-            FenveNo rule = null;
+            Rule rule = null;
             try
             {
                 var ruleActionPair = _ruleActionMap.GetRuleActionForId(ruleId);
@@ -332,7 +332,7 @@ namespace LanlaTra
             }
         }
 
-        private void LogError(string ruleId, object returnObject, object[] paramArray, object thisObject, FenveNo rule, Exception e)
+        private void LogError(string ruleId, object returnObject, object[] paramArray, object thisObject, Rule rule, Exception e)
         {
             // Formatting the values calls ToString on application objects, so it runs inside an
             // assess scope.

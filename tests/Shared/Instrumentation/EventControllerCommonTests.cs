@@ -46,11 +46,11 @@ namespace LanlaTra.Instrumentation.Tests
         /// </summary>
         private sealed class RecordingAction : IDataflowAction
         {
-            private readonly FenveNo _rule;
+            private readonly Rule _rule;
             private readonly List<string> _events;
             private readonly IPropagatorScope _scope;
 
-            public RecordingAction(FenveNo rule, List<string> events, IPropagatorScope scope)
+            public RecordingAction(Rule rule, List<string> events, IPropagatorScope scope)
             {
                 _rule = rule;
                 _events = events;
@@ -75,7 +75,7 @@ namespace LanlaTra.Instrumentation.Tests
                 _scope = scope;
             }
 
-            public IDataflowAction MakeActionFromRule(FenveNo rule) => new RecordingAction(rule, _events, _scope);
+            public IDataflowAction MakeActionFromRule(Rule rule) => new RecordingAction(rule, _events, _scope);
         }
 
         private static readonly IRuntimeUtil Runtime = new RuntimeUtil(new TestProcessWrap(), new EnvironmentWrap());
@@ -109,7 +109,7 @@ namespace LanlaTra.Instrumentation.Tests
             _threadDataContainer.ThreadData = new ThreadData { ShouldThreadBeAnalyzed = true, AssessContext = assessContext };
         }
 
-        private string ActionIdOf<T>() where T : FenveNo => _policy.SigRules.OfType<T>().First().ActionId;
+        private string ActionIdOf<T>() where T : Rule => _policy.SigRules.OfType<T>().First().ActionId;
 
         /// <summary>
         /// What the profiler's rewritten method does around a scoped rule's call: the sensor event is sent

@@ -30,7 +30,7 @@ namespace LanlaTra.Instrumentation.Tests
         {
             public readonly HandlerAction Action = new HandlerAction();
 
-            public IDataflowAction MakeActionFromRule(FenveNo rule) =>
+            public IDataflowAction MakeActionFromRule(Rule rule) =>
                 rule is SourceRule || rule is PropagatorRule || rule is TriggerRule ? Action : null;
         }
 

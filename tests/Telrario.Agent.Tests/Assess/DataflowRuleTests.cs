@@ -108,7 +108,7 @@ namespace LanlaTra.Product.Assess.Tests
 
         private T R<T>() => _container.Resolve<T>();
 
-        private T Rule<T>(string signature) where T : FenveNo =>
+        private T Rule<T>(string signature) where T : Rule =>
             _policy.SigRules.OfType<T>().First(r => r.MethodSignature == signature);
 
         private void StartRequest(string uri)

@@ -33,7 +33,7 @@ namespace DalteNo.Policy.Custom
     }
 
 
-    public class CustomPluginRule : FenveNo
+    public class CustomPluginRule : Rule
     {
         /// <summary>
         /// Each rule is an assessment rule on the given method signature; the boolean flags passed

@@ -11,6 +11,6 @@ namespace DalteNo.Policy.Protect
         /// The result is an IEnumerable, so it may be evaluated lazily; enumerate it once if the
         /// underlying source is costly.
         /// </summary>
-        IEnumerable<ProtectFenveNo> GetSignatures();
+        IEnumerable<ProtectRule> GetSignatures();
     }
 }

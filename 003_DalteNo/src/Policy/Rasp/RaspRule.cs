@@ -3,10 +3,10 @@ namespace DalteNo.Policy.Rasp
     using DalteNo.Policy.Protect;
 
     /// <summary>
-    /// A hook point for protection, the older name of ProtectFenveNo: built as a Protect rule with
+    /// A hook point for protection, the older name of ProtectRule: built as a Protect rule with
     /// fixed flags, and only name, signature and inherit vary.
     /// </summary>
-    public class RaspRule : ProtectFenveNo
+    public class RaspRule : ProtectRule
     {
         /// <summary>
         /// Gets or sets a value indicating whether this rule should be added to the standard

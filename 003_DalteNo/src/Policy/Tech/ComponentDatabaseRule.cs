@@ -9,7 +9,7 @@ namespace DalteNo.Policy.Tech
     /// Inventory rule that records the database type and where the connection string is read from
     /// in the hooked call.
     /// </summary>
-    public class ComponentDatabaseRule : FenveNo
+    public class ComponentDatabaseRule : Rule
     {
         public string DatabaseType { get; set; }
         public DataPointer ConnectionStringLocation { get; set; }

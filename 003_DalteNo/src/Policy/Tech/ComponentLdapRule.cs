@@ -9,7 +9,7 @@ namespace DalteNo.Policy.Tech
     /// <summary>
     /// Inventory rule that locates the LDAP connection string in the hooked call.
     /// </summary>
-    public class ComponentLdapRule : FenveNo
+    public class ComponentLdapRule : Rule
     {
         public DataPointer ConnectionStringLocation { get; set; }
 
@@ -32,7 +32,7 @@ namespace DalteNo.Policy.Tech
         /// The name and source attributes are required; a missing one throws
         /// NullReferenceException.
         /// </summary>
-        public static FenveNo CreateFromXml(XmlNode ldapNode)
+        public static Rule CreateFromXml(XmlNode ldapNode)
         {
             CommonRuleDetails ruleDetails = CommonRuleDetails.CreateFromXml(ldapNode);
             string name = ldapNode.Attributes["name"].Value;

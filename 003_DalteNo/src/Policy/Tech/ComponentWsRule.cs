@@ -8,7 +8,7 @@ namespace DalteNo.Policy.Tech
     /// <summary>
     /// Inventory rule that locates the outbound URL of a web call.
     /// </summary>
-    public class ComponentWsRule : FenveNo
+    public class ComponentWsRule : Rule
     {
         public DataPointer UrlLocation { get; set; }
 
@@ -31,7 +31,7 @@ namespace DalteNo.Policy.Tech
         /// The name and source attributes are required; a missing one throws
         /// NullReferenceException.
         /// </summary>
-        public static FenveNo CreateFromXml(XmlNode wsNode)
+        public static Rule CreateFromXml(XmlNode wsNode)
         {
             CommonRuleDetails ruleDetails = CommonRuleDetails.CreateFromXml(wsNode);
             string name = wsNode.Attributes["name"].Value;

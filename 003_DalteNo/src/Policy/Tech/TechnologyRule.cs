@@ -8,7 +8,7 @@ namespace DalteNo.Policy.Tech
     /// <summary>
     /// This rule is for the Technology Inventory feature.
     /// </summary>
-    public class TechnologyRule : FenveNo
+    public class TechnologyRule : Rule
     {
         /// <summary>
         /// Constructor for creating a technology rule.

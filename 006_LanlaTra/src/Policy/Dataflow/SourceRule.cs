@@ -11,7 +11,7 @@ namespace LanlaTra.Policy.Dataflow
     /// A rule that marks its target as newly tracked input; the target defaults to the return
     /// value.
     /// </summary>
-    public class SourceRule : FenveNo, IAssessRuleInfo
+    public class SourceRule : Rule, IAssessRuleInfo
     {
         public InputOriginSourceType SourceType;
         public string SourceName;

@@ -13,7 +13,7 @@ namespace LanlaTra.Policy.Dataflow
     /// Assessment rule built from a policy trigger event; its source description lists the
     /// zero-based parameter slots that the parameter patterns check.
     /// </summary>
-    public class TriggerRule : FenveNo, IAssessRuleInfo
+    public class TriggerRule : Rule, IAssessRuleInfo
     {
         public string InstanceOfClassName;
 

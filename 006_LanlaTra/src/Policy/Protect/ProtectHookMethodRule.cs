@@ -6,7 +6,7 @@ namespace LanlaTra.Policy.Protect
     /// Always scoped and never enter-only; with HookAfter false the Source pointer is read before
     /// the target runs.
     /// </summary>
-    public class ProtectHookMethodRule : ProtectFenveNo
+    public class ProtectHookMethodRule : ProtectRule
     {
         /// <summary>
         /// Gets or sets a value indicating whether processing rules occur before or after

@@ -3,7 +3,7 @@ namespace LanlaTra.Policy.Protect
     /// <summary>
     /// Unscoped and not inherited, so only the exact signature given is matched.
     /// </summary>
-    public class ProtectSkipAnalysisViaScopeRule : ProtectFenveNo
+    public class ProtectSkipAnalysisViaScopeRule : ProtectRule
     {
         public override string ActionCategory => "ProtectSkipAnalysisViaScopeRule";
 

@@ -8,7 +8,7 @@ namespace LanlaTra.Policy.Tech
     /// Always an Inventory rule, and ApplyConfigurationToPolicy removes it when
     /// inventory.inspect_database is false.
     /// </summary>
-    public class ComponentDatabaseRule : FenveNo
+    public class ComponentDatabaseRule : Rule
     {
         public string DatabaseType { get; set; }
         public DataPointer ConnectionStringLocation { get; set; }

@@ -7,7 +7,7 @@ namespace LanlaTra.Policy.Tech
     /// <summary>
     /// Always an Inventory rule, and it is removed when inventory.inspect_ldap is false.
     /// </summary>
-    public class ComponentLdapRule : FenveNo
+    public class ComponentLdapRule : Rule
     {
         public DataPointer ConnectionStringLocation { get; set; }
 
@@ -31,7 +31,7 @@ namespace LanlaTra.Policy.Tech
         /// <summary>
         /// The name and source attributes are required; a missing one throws when Value is read.
         /// </summary>
-        public static FenveNo CreateFromXml(XmlNode ldapNode)
+        public static Rule CreateFromXml(XmlNode ldapNode)
         {
             var ruleDetails = CommonRuleDetails.CreateFromXml(ldapNode);
             var name = ldapNode.Attributes["name"].Value;

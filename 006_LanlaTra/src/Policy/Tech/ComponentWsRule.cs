@@ -7,7 +7,7 @@ namespace LanlaTra.Policy.Tech
     /// <summary>
     /// Always an Inventory rule, and it is removed when inventory.inspect_web_calls is false.
     /// </summary>
-    public class ComponentWsRule : FenveNo
+    public class ComponentWsRule : Rule
     {
         public DataPointer UrlLocation { get; set; }
 
@@ -32,7 +32,7 @@ namespace LanlaTra.Policy.Tech
         /// <summary>
         /// The name and source attributes are required; a missing one throws when Value is read.
         /// </summary>
-        public static FenveNo CreateFromXml(XmlNode wsNode)
+        public static Rule CreateFromXml(XmlNode wsNode)
         {
             var ruleDetails = CommonRuleDetails.CreateFromXml(wsNode);
             var name = wsNode.Attributes["name"].Value;

@@ -7,7 +7,7 @@ namespace LanlaTra.Policy.Tech
     /// Other attributes and children come from RuleDetails, so ToXElement writes back whatever
     /// CreateFromXml read.
     /// </summary>
-    public class TechnologyRule : FenveNo
+    public class TechnologyRule : Rule
     {
         public override string ActionCategory => "TechnologyRule";
 

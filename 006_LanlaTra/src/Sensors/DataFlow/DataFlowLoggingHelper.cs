@@ -6,7 +6,7 @@ namespace LanlaTra.Sensors.DataFlow
 {
     public static class DataFlowLoggingHelper
     {
-        public static void LogMethod(DataFlowContext context, FenveNo rule)
+        public static void LogMethod(DataFlowContext context, Rule rule)
         {
             // The lambda runs only at debug level; it captures the full Environment.StackTrace,
             // which is costly.

@@ -42,7 +42,7 @@ namespace DalteNo.Policy
             if (!config.GetBoolValue(telrario.protect_enable))
             {
                 // Remove protection rules
-                appliedPolicy.ProtectRules = new List<ProtectFenveNo>();
+                appliedPolicy.ProtectRules = new List<ProtectRule>();
             }
 
             monitorDb = config.GetBoolValue(telrario.inventory_inspect_database);
@@ -50,7 +50,7 @@ namespace DalteNo.Policy
             monitorWebCalls = config.GetBoolValue(telrario.inventory_inspect_web_calls);
 
             // Filter rules based on current settings
-            appliedPolicy.SigRules = appliedPolicy.SigRules.FindAll(delegate (FenveNo s)
+            appliedPolicy.SigRules = appliedPolicy.SigRules.FindAll(delegate (Rule s)
             {
                 // Technology detection is kept while either inventory or assess is enabled; only
                 // both off removes it.

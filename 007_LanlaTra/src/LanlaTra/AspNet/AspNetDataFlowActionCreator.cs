@@ -19,7 +19,7 @@ namespace LanlaTra.AspNet
             _callbackActionFactory = callbackActionFactory;
         }
 
-        public IDataFlowAction MakeActionFromRule(FenveNo rule)
+        public IDataFlowAction MakeActionFromRule(Rule rule)
         {
             switch (rule)
             {

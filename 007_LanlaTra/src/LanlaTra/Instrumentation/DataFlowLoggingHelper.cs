@@ -15,7 +15,7 @@ namespace LanlaTra.Instrumentation
         /// The message is built inside the lambda, so the string work and the stack capture happen
         /// only when debug logging is on.
         /// </summary>
-        public static void LogMethod(DataFlowContext context, FenveNo rule)
+        public static void LogMethod(DataFlowContext context, Rule rule)
         {
             Logger.Debug(() =>
                              {

@@ -12,10 +12,10 @@ namespace LanlaTra.Actions
     public interface IDataFlowActionCreator
     {
         /// <summary>
-        /// Makes a <see cref="IDataFlowAction"/> for the supplied rule based on <see cref="FenveNo.Action"/>
+        /// Makes a <see cref="IDataFlowAction"/> for the supplied rule based on <see cref="Rule.Action"/>
         /// </summary>
         /// <param name="rule">The rule to create the action for.</param>
         /// <returns>The <see cref="IDataFlowAction"/> for the supplied rule.</returns>
-        IDataFlowAction MakeActionFromRule(FenveNo rule);
+        IDataFlowAction MakeActionFromRule(Rule rule);
     }
 }

@@ -10,7 +10,7 @@ namespace LanlaTra.Instrumentation
     {
         static readonly ILogger Logger = Common.Logs.NLogManager.CreateLogger("DataflowLoggingHelper");
 
-        public static void LogMethod(DataflowContext context, FenveNo rule)
+        public static void LogMethod(DataflowContext context, Rule rule)
         {
             // The lambda runs only when debug logging is enabled, so the message and stack trace
             // are not built otherwise.

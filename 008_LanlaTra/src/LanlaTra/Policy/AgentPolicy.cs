@@ -8,20 +8,20 @@ namespace LanlaTra.Policy
     /// </summary>
     public class AgentPolicy
     {
-        public List<FenveNo> SigRules { get; set; }
-        public List<ProtectFenveNo> ProtectRules { get; set; }
+        public List<Rule> SigRules { get; set; }
+        public List<ProtectRule> ProtectRules { get; set; }
 
 		public AgentPolicy()
 		{
-			SigRules = new List<FenveNo>();
-			ProtectRules = new List<ProtectFenveNo>();
+			SigRules = new List<Rule>();
+			ProtectRules = new List<ProtectRule>();
 		}
 
 		/// <summary>
 		/// The lists are taken as given, not copied, so a policy built this way shares them with
 		/// its caller.
 		/// </summary>
-		internal AgentPolicy(List<FenveNo> rules, List<ProtectFenveNo> protectRules)
+		internal AgentPolicy(List<Rule> rules, List<ProtectRule> protectRules)
         {
             SigRules = rules;
             ProtectRules = protectRules;
@@ -33,12 +33,12 @@ namespace LanlaTra.Policy
         /// <returns>A copy of this instance.</returns>
         public AgentPolicy Copy()
         {
-            var rules = new List<FenveNo>();
+            var rules = new List<Rule>();
             // The copy is shallow: the new lists hold the same rule objects, so changing a rule
             // affects both policies.
             rules.AddRange(SigRules);
 
-		    var protectRules = new List<ProtectFenveNo>();
+		    var protectRules = new List<ProtectRule>();
 		    protectRules.AddRange(ProtectRules);
 
 		    return new AgentPolicy(rules, protectRules);

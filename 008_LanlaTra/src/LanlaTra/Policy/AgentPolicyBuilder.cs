@@ -12,8 +12,8 @@ namespace LanlaTra.Policy
 	{
 		private readonly IRuntimeUtil _runtimeUtil;
 		private readonly IEnumerable<IProtectSignatureSet> _protectSignatureSets;
-		private readonly List<ProtectFenveNo> _protectRules = new List<ProtectFenveNo>();
-		private readonly List<FenveNo> _allRules = new List<FenveNo>();
+		private readonly List<ProtectRule> _protectRules = new List<ProtectRule>();
+		private readonly List<Rule> _allRules = new List<Rule>();
 		private static readonly ILogger Logger = NLogManager.CreateLogger("AgentPolicyBuilder");
 
 		public AgentPolicyBuilder(IRuntimeUtil runtimeUtil)

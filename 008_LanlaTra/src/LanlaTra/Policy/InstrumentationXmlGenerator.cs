@@ -9,7 +9,7 @@ namespace LanlaTra.Policy
 {
     public static class InstrumentationXmlGenerator
     {
-        public static string GetInstrumentationXml(List<FenveNo> sigRules, List<ProtectFenveNo> raspRules)
+        public static string GetInstrumentationXml(List<Rule> sigRules, List<ProtectRule> raspRules)
         {
             // Child order here fixes the element order in the output: sensors, components,
             // technologies, skip-analysis, skip-via-scope, then rasp.
@@ -29,7 +29,7 @@ namespace LanlaTra.Policy
             return xmlDoc.ToString(SaveOptions.DisableFormatting);
         }
 
-        private static object GetProtectRulesXml(IList<ProtectFenveNo> raspRules)
+        private static object GetProtectRulesXml(IList<ProtectRule> raspRules)
         {
             if (raspRules == null || raspRules.Count == 0)
             {
@@ -66,7 +66,7 @@ namespace LanlaTra.Policy
             );
         }
 
-        private static XElement GetComponentsXml(IList<FenveNo> sigRules)
+        private static XElement GetComponentsXml(IList<Rule> sigRules)
         {
             var databases = sigRules.OfType<ComponentDatabaseRule>();
             var ldapCases = sigRules.OfType<ComponentLdapRule>();
@@ -87,7 +87,7 @@ namespace LanlaTra.Policy
             );
         }
 
-        private static XElement GetTechnologyXml(IList<FenveNo> sigRules)
+        private static XElement GetTechnologyXml(IList<Rule> sigRules)
         {
             var technologyRules = sigRules.OfType<TechnologyRule>();
 
@@ -96,7 +96,7 @@ namespace LanlaTra.Policy
             );
         }
 
-        private static XElement GetSkipXml(IList<FenveNo> sigRules)
+        private static XElement GetSkipXml(IList<Rule> sigRules)
         {
             var skipAnalysis = sigRules.OfType<SkipAnalysisRule>();
 
@@ -110,7 +110,7 @@ namespace LanlaTra.Policy
             );
         }
 
-        private static XElement GetSkipViaScopeXml(IList<FenveNo> sigRules)
+        private static XElement GetSkipViaScopeXml(IList<Rule> sigRules)
         {
             var skipViaScope = sigRules.OfType<SkipViaScopeRule>();
 
@@ -123,7 +123,7 @@ namespace LanlaTra.Policy
             );
         }
 
-        private static XElement GetCommonInstrumentationXml(List<FenveNo> sigRules)
+        private static XElement GetCommonInstrumentationXml(List<Rule> sigRules)
         {
             // Build XElements by preserving their input order
             var rulesByType = new List<XElement>(sigRules.Count);
@@ -169,7 +169,7 @@ namespace LanlaTra.Policy
         /// Mutates the element returned by the rule, so that element must not be shared with other
         /// output.
         /// </summary>
-        private static XElement AddToRuleXml(FenveNo rule, OperationType operation) {
+        private static XElement AddToRuleXml(Rule rule, OperationType operation) {
             XElement ruleXml = rule.GetCommonInstrumentationXml();
             
             // NONE means no attribute is written, so readers must treat a missing operation as

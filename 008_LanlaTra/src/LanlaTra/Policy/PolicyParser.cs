@@ -162,19 +162,19 @@ namespace LanlaTra.Policy
         {
             foreach (XmlNode node in componentsNode.SelectNodes("database/method"))
             {
-                FenveNo rule = ComponentDatabaseRule.CreateFromXml(node);
+                Rule rule = ComponentDatabaseRule.CreateFromXml(node);
                 rulesPolicy.SigRules.Add(rule);
             }
 
             foreach (XmlNode node in componentsNode.SelectNodes("ldap/method"))
             {
-                FenveNo rule = ComponentLdapRule.CreateFromXml(node);
+                Rule rule = ComponentLdapRule.CreateFromXml(node);
                 rulesPolicy.SigRules.Add(rule);
             }
 
             foreach (XmlNode node in componentsNode.SelectNodes("ws/method"))
             {
-                FenveNo rule = ComponentWsRule.CreateFromXml(node);
+                Rule rule = ComponentWsRule.CreateFromXml(node);
                 rulesPolicy.SigRules.Add(rule);
             }
         }

@@ -5,18 +5,18 @@ namespace LanlaTra.Policy
 {
     public class SigRulesPolicy
     {
-        public List<FenveNo> SigRules { get; }
+        public List<Rule> SigRules { get; }
 
         public SigRulesPolicy()
         {
-            SigRules = new List<FenveNo>();
+            SigRules = new List<Rule>();
         }
 
         /// <summary>
         /// Keeps the caller's list rather than copying it, so later changes to that list show up in
         /// SigRules; a null list stays null and will fail in the generator.
         /// </summary>
-        public SigRulesPolicy(List<FenveNo> rules)
+        public SigRulesPolicy(List<Rule> rules)
         {
             SigRules = rules;
         }

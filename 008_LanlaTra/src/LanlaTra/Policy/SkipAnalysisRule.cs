@@ -6,7 +6,7 @@ namespace LanlaTra.Policy
     /// <summary>
     /// Assessment rule that marks a method to skip; RestrictedToGet narrows it to GET requests.
     /// </summary>
-    public class SkipAnalysisRule : FenveNo
+    public class SkipAnalysisRule : Rule
     {
         public bool RestrictedToGet { get; set; }
 

@@ -5,7 +5,7 @@ namespace LanlaTra.Policy
     /// <summary>
     /// Assessment rule with no settings beyond the name and the common details.
     /// </summary>
-    public class SkipViaScopeRule : FenveNo
+    public class SkipViaScopeRule : Rule
     {
         public override string ActionCategory { get { return "SkipViaScopeRule"; } }
 

@@ -111,7 +111,7 @@ namespace LanlaTra.Policy
 			// readers can still enumerate it.
 			if (!monitorProtect)
 			{
-				resultingPolicy.ProtectRules = new List<ProtectFenveNo>();
+				resultingPolicy.ProtectRules = new List<ProtectRule>();
 			}
 
 			// Caches each only-if key's value so a key shared by many rules is read from

@@ -9,19 +9,19 @@ namespace DalteNo.Policy
         /// Both lists are set by every constructor, but the public setters allow null to be
         /// assigned later, which GetXml and Copy do not check for.
         /// </summary>
-        public List<FenveNo> SigRules { get; set; }
-        public List<ProtectFenveNo> ProtectRules { get; set; }
+        public List<Rule> SigRules { get; set; }
+        public List<ProtectRule> ProtectRules { get; set; }
 
         public AgentPolicy()
         {
-            SigRules = new List<FenveNo>();
-            ProtectRules = new List<ProtectFenveNo>();
+            SigRules = new List<Rule>();
+            ProtectRules = new List<ProtectRule>();
         }
         /// <summary>
         /// Uses the given lists as they are without copying them, so the caller must not keep
         /// changing them; Copy relies on this to hand over its new lists.
         /// </summary>
-        internal AgentPolicy(List<FenveNo> rules, List<ProtectFenveNo> protectRules)
+        internal AgentPolicy(List<Rule> rules, List<ProtectRule> protectRules)
         {
             SigRules = rules;
             ProtectRules = protectRules;
@@ -39,16 +39,16 @@ namespace DalteNo.Policy
         /// Returns a copy of the AgentPolicy.
         /// 
         /// Note: Currently does not make a full copy/clone, just a shallow copy. This is ok as long as 
-        /// the containing class members (FenveNo, ProtectFenveNo) are immutible.
+        /// the containing class members (Rule, ProtectRule) are immutible.
         /// </summary>
         /// <returns>A copy of the current AgentPolicy.</returns>
         public AgentPolicy Copy()
         {
-            List<FenveNo> rulesCopy = new List<FenveNo>();
+            List<Rule> rulesCopy = new List<Rule>();
             // AddRange copies only the references, so both policies share the same rule objects;
             // adding or removing rules on the copy leaves this policy's lists untouched.
             rulesCopy.AddRange(this.SigRules);
-            List<ProtectFenveNo> protectRulesCopy = new List<ProtectFenveNo>();
+            List<ProtectRule> protectRulesCopy = new List<ProtectRule>();
             protectRulesCopy.AddRange(this.ProtectRules);
             AgentPolicy newPolicy = new AgentPolicy(rulesCopy, protectRulesCopy);
             return newPolicy;

@@ -8,7 +8,7 @@ namespace DalteNo.Policy
     /// Assessment rule describing how tagged data moves from one or more source pointers to a
     /// single target within a method call, and what tag command to apply there.
     /// </summary>
-    public class DataFlowRule : FenveNo, IAssessRuleInfo
+    public class DataFlowRule : Rule, IAssessRuleInfo
     {
         public string AssessEventTypeDescription { get; private set; }
 

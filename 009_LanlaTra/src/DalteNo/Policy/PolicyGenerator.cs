@@ -13,7 +13,7 @@ namespace DalteNo.Policy
         /// Builds the full policy document. sigRules must not be null, because every section calls
         /// OfType on it, but raspRules may be null or empty.
         /// </summary>
-        public static string GetXmlFromRules(IList<FenveNo> sigRules, IList<ProtectFenveNo> raspRules)
+        public static string GetXmlFromRules(IList<Rule> sigRules, IList<ProtectRule> raspRules)
         {
             // Sections are emitted in this fixed order. Every section except "rasp" is always
             // present, even when it has no children.
@@ -37,7 +37,7 @@ namespace DalteNo.Policy
             return mappedRulesXml;
         }
 
-        private static object GetProtectXml(IList<ProtectFenveNo> raspRules)
+        private static object GetProtectXml(IList<ProtectRule> raspRules)
         {
             if (raspRules is null || raspRules.Count == 0)
             {
@@ -57,14 +57,14 @@ namespace DalteNo.Policy
                     new XAttribute("inherit", r.Inherit.ToString()))));
         }
 
-        private static object GetCallbacksXml(IList<FenveNo> rules)
+        private static object GetCallbacksXml(IList<Rule> rules)
         {
             // The "callbacks" wrapper is emitted even when no CallbackMethodRule exists.
             var methods = from c in rules.OfType<CallbackMethodRule>() select c.ToXElement();
             return new XElement("callbacks", new XElement("callback-methods", methods));
         }
 
-        private static XElement GetMethodsXml(IList<FenveNo> rules)
+        private static XElement GetMethodsXml(IList<Rule> rules)
         {
             // Control rules sharing a Name become one tag-list. Only the first rule's Tag is used
             // for the list's "tags" attribute, so differing tags within a group are ignored.
@@ -77,21 +77,21 @@ namespace DalteNo.Policy
                     from c in g select c.ToXml()));
         }
 
-        private static XElement GetSourceeXml(IList<FenveNo> rules)
+        private static XElement GetSourceeXml(IList<Rule> rules)
         {
             // Sorting by Name makes the output order independent of the input list order.
             var sourceRules = from s in rules.OfType<SourceRule>() orderby s.Name select s;
             return new XElement("sources", from s in sourceRules select s.ToXElement());
         }
 
-        private static XElement GetPropagatorsXml(IList<FenveNo> rules)
+        private static XElement GetPropagatorsXml(IList<Rule> rules)
         {
             // Propagators are sorted by signature, not by name, for the same reason.
             var propagatorRules = from m in rules.OfType<PropagatorRule>() orderby m.MethodSignature select m;
             return new XElement("propagators", from p in propagatorRules select p.ToXElement());
         }
 
-        private static XElement GetComponentsXml(IList<FenveNo> rules)
+        private static XElement GetComponentsXml(IList<Rule> rules)
         {
             var techDbRules = from t in rules.OfType<ComponentDatabaseRule>() select t;
             var techLdapRules = from t in rules.OfType<ComponentLdapRule>() select t;
@@ -105,13 +105,13 @@ namespace DalteNo.Policy
             );
         }
 
-        private static XElement GetTechnologiesXml(IList<FenveNo> rules)
+        private static XElement GetTechnologiesXml(IList<Rule> rules)
         {
             var techRules = from t in rules.OfType<TechnologyRule>() select t;
             return new XElement("technologies", from t in techRules select t.ToXElement());
         }
 
-        private static XElement GetSkipAnalysisXml(IList<FenveNo> rules)
+        private static XElement GetSkipAnalysisXml(IList<Rule> rules)
         {
             var skipAnalysisRules = from c in rules.OfType<SkipAnalysisRule>() select c;
             return new XElement("skip-analysis",
@@ -123,7 +123,7 @@ namespace DalteNo.Policy
                     new XAttribute("actionId", s.ActionId)));
         }
 
-        private static XElement GetSkipViaScopeXml(IList<FenveNo> rules)
+        private static XElement GetSkipViaScopeXml(IList<Rule> rules)
         {
             var skipViaScopeRules = from c in rules.OfType<SkipViaScopeRule>() select c;
             return new XElement("skip-via-scope", from s in skipViaScopeRules
@@ -133,7 +133,7 @@ namespace DalteNo.Policy
                                                       new XAttribute("actionId", s.ActionId)));
         }
 
-        private static XElement GetTriggersXml(IList<FenveNo> rules)
+        private static XElement GetTriggersXml(IList<Rule> rules)
         {
             var triggerRules = from t in rules.OfType<TriggerRule>() select t;
             var triggersGroup = from t in triggerRules group t by t.Name into g select g;
@@ -158,7 +158,7 @@ namespace DalteNo.Policy
         /// sections of the policy, but replaces tags, sources, propagators, triggers and callbacks
         /// with one flat "sensors" list.
         /// </summary>
-        public static string GetInstrumentationXml(List<FenveNo> sigRules, List<ProtectFenveNo> raspRules)
+        public static string GetInstrumentationXml(List<Rule> sigRules, List<ProtectRule> raspRules)
         {
             var mappedRules = new XDocument(
                 new XElement("instrumentation", 
@@ -176,7 +176,7 @@ namespace DalteNo.Policy
         /// <summary>
         /// Emits one sensor element per rule, in input order, except for skip rules.
         /// </summary>
-        private static XElement GetSingleMethodSensorsXml(List<FenveNo> rules)
+        private static XElement GetSingleMethodSensorsXml(List<Rule> rules)
         {
             // The "operation" attribute is withheld for propagators with None as their associated operation: a common
             // instrumentation XML element is emitted via GetCommonInstrumentationXml() and the "operation" attribute

@@ -372,9 +372,9 @@ namespace DalteNo.Policy
         /// Reads runtime-protection hooks from the first "rasp" element found anywhere in the
         /// document. If there is none, the result is an empty list.
         /// </summary>
-        public static List<ProtectFenveNo> CreateProtectRulesFromPolicy(string policyXml)
+        public static List<ProtectRule> CreateProtectRulesFromPolicy(string policyXml)
         {
-            List<ProtectFenveNo> protectRules = new List<ProtectFenveNo>();
+            List<ProtectRule> protectRules = new List<ProtectRule>();
             using (XmlReader reader = XmlUtils.CreateSafeXmlReader(policyXml))
             {
                 XmlDocument doc = new XmlDocument();
@@ -393,7 +393,7 @@ namespace DalteNo.Policy
                         // are dropped without logging.
                         if (!string.IsNullOrEmpty(reportName) && !string.IsNullOrEmpty(signature))
                         {
-                            ProtectFenveNo rule = new ProtectFenveNo(reportName, signature, true, false, null, false);
+                            ProtectRule rule = new ProtectRule(reportName, signature, true, false, null, false);
 
                             // hookUnderAssess defaults to true and hookAfter defaults to false.
                             rule.AddProtectHookUnderAssess = XmlUtils.GetBoolAttribute(xmlProtect, "hookUnderAssess", true);

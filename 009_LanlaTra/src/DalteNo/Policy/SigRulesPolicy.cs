@@ -8,13 +8,13 @@ namespace DalteNo.Policy
     /// </summary>
     public class SigRulesPolicy
     {
-        public List<FenveNo> SigRules { get; private set; }
+        public List<Rule> SigRules { get; private set; }
         public List<string> DisabledSigs { get; private set; }
         public List<string> DisabledTriggers { get; private set; }
 
         public SigRulesPolicy()
         {
-            SigRules = new List<FenveNo>();
+            SigRules = new List<Rule>();
             DisabledSigs = new List<string>();
             DisabledTriggers = new List<string>();
         }

@@ -2,7 +2,7 @@ namespace DalteNo.Policy {
     /// <summary>
     /// Assessment rule for a method named by the skip-analysis section of the policy.
     /// </summary>
-    public class SkipAnalysisRule : FenveNo {
+    public class SkipAnalysisRule : Rule {
         public SkipAnalysisRule(string name, string sig, bool restrictedToGet, int actionId) : base(name, sig, RuleType.Assessment, actionId) {
             RestrictedToGet = restrictedToGet;
         }

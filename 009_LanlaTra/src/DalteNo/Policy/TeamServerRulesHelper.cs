@@ -42,7 +42,7 @@ namespace DalteNo.Policy
             var enableWebCalls = config.GetBoolValue("inventory.inspect_web_calls", features);
 
             // filter rules
-            newPolicy.SigRules = newPolicy.SigRules.FindAll(delegate (FenveNo rule)
+            newPolicy.SigRules = newPolicy.SigRules.FindAll(delegate (Rule rule)
             {
                 // Technology rules stay when either inventory or assess is on; only both off
                 // removes them.
@@ -86,7 +86,7 @@ namespace DalteNo.Policy
             {
                 // Protect rules are replaced with an empty list rather than null, so later code
                 // can still iterate them.
-                newPolicy.ProtectRules = new List<Protect.ProtectFenveNo>();
+                newPolicy.ProtectRules = new List<Protect.ProtectRule>();
             }
 
             return newPolicy;

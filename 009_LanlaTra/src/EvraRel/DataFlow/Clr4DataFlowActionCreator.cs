@@ -64,7 +64,7 @@ namespace EvraRel.DataFlow
         /// Trigger rules are answered only by the cases below; any other trigger name, or a case
         /// whose checks fail, ends in null rather than falling through to the propagator path.
         /// </summary>
-        public IDataFlowAction MakeActionFromRule(FenveNo rule)
+        public IDataFlowAction MakeActionFromRule(Rule rule)
         {
             TriggerRule triggerRule = rule as TriggerRule;
             PropagatorRule propagatorRule = rule as PropagatorRule;

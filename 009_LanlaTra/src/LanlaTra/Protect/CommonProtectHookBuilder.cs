@@ -48,7 +48,7 @@ namespace LanlaTra.Protect
 			_stackTraceCache = stackTraceCache;
 		}
 		/// <inheritdoc />
-		public IMethodEnter GetMethodEnterHandlerForRule(ProtectFenveNo rule)
+		public IMethodEnter GetMethodEnterHandlerForRule(ProtectRule rule)
 		{
 			// Names that match no case give null, meaning no enter hook for that rule.
 			switch (rule.Name)
@@ -102,7 +102,7 @@ namespace LanlaTra.Protect
 		}
 		
 		/// <inheritdoc />
-		public IProtectAfterEventHandler GetMethodLeaveHandlerForRule(ProtectFenveNo rule)
+		public IProtectAfterEventHandler GetMethodLeaveHandlerForRule(ProtectRule rule)
 		{
 			// Only the DTD end rules have a leave hook; every other name returns null.
 			switch (rule.Name) 

@@ -136,7 +136,7 @@ namespace JalveMex.Instrumentation
         /// A null rule, or a rule type not listed in the switch, yields DoNothingAction.Shared, so
         /// callers never get null back.
         /// </summary>
-        public IDataFlowAction MakeActionFromRule (FenveNo rule)
+        public IDataFlowAction MakeActionFromRule (Rule rule)
         {
             if (rule == null)
             {

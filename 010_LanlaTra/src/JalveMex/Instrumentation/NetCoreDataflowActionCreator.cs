@@ -35,7 +35,7 @@ using NLog;
 
 using LanlaTra.Product.Assess.Dataflow.Custom;
 using CallbackMethodRule = LanlaTra.Instrumentation.Policy.CallbackMethodRule;
-using FenveNo = LanlaTra.Instrumentation.Policy.FenveNo;
+using Rule = LanlaTra.Instrumentation.Policy.Rule;
 
 namespace JalveMex.Instrumentation
 {
@@ -137,7 +137,7 @@ namespace JalveMex.Instrumentation
         }
 
         /// <inheritdoc/>
-        public IDataflowAction MakeActionFromRule(FenveNo rule)
+        public IDataflowAction MakeActionFromRule(Rule rule)
         {
             // A null rule is logged and mapped to the shared no-op action rather than throwing, so
             // one bad rule does not stop the rest of the policy from loading.

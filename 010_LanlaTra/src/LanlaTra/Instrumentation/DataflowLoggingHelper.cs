@@ -10,7 +10,7 @@ namespace LanlaTra.Instrumentation
     {
         private static readonly ILogger Logger = NLogManager.CreateLogger(nameof(DataflowLoggingHelper));
 
-        public static void LogMethod(DataflowContext context, FenveNo rule)
+        public static void LogMethod(DataflowContext context, Rule rule)
         {
             // The lambda only runs when Debug logging is enabled, so the string building and the
             // Environment.StackTrace capture cost nothing otherwise.

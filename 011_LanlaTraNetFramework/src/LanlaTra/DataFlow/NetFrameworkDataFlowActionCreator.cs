@@ -45,7 +45,7 @@ namespace LanlaTra.DataFlow
         /// A null or unrecognised rule yields DoNothingAction, so callers always get a non-null
         /// action. The first matching type check wins.
         /// </summary>
-        public IDataFlowAction MakeActionFromRule(FenveNo rule)
+        public IDataFlowAction MakeActionFromRule(Rule rule)
         {
             if (rule == null)
             {

@@ -5,10 +5,10 @@ namespace DalteNo.Policy.Protect.Signatures
     public class CmdInjectionSignatureSet : IProtectSignatureSet
     {
 
-        public IEnumerable<ProtectFenveNo> GetSignatures()
+        public IEnumerable<ProtectRule> GetSignatures()
         {
             // Hooks only the parameterless instance Start overload.
-            yield return new ProtectFenveNo("cmd-injection", "System.Boolean System.Diagnostics.Process.Start()");
+            yield return new ProtectRule("cmd-injection", "System.Boolean System.Diagnostics.Process.Start()");
         }
 
     }

@@ -29,7 +29,7 @@ namespace DalteNo.Policy.Rasp.Signatures
         /// It returns all the signatures of this instance of the Signatures Set.
         /// </summary>
         /// <returns>The collection of signatures.</returns>
-        public IEnumerable<ProtectFenveNo> GetSignatures()
+        public IEnumerable<ProtectRule> GetSignatures()
         {
             // Each runtime check below is independent, not an else chain. If more than one flag
             // were true, every matching block would yield its rules.

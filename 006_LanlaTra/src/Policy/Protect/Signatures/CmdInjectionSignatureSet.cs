@@ -7,7 +7,7 @@ namespace LanlaTra.Policy.Protect.Signatures
     /// </summary>
     public class CmdInjectionSignatureSet : IProtectSignatureSet
     {
-        public IEnumerable<ProtectFenveNo> GetSignatures()
+        public IEnumerable<ProtectRule> GetSignatures()
         {
             yield return new ProtectHookMethodRule(
                 name: "cmd-injection",

@@ -9,7 +9,7 @@ namespace LanlaTra.Policy.Protect.Signatures
     /// </summary>
     public class NetCoreSignatureSet : IProtectSignatureSet
     {
-        public IEnumerable<ProtectFenveNo> GetSignatures()
+        public IEnumerable<ProtectRule> GetSignatures()
         {
             yield return new ProtectHookMethodRule(
                 name: "net-core-read-form",

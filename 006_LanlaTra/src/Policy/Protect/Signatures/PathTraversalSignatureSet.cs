@@ -13,7 +13,7 @@ namespace LanlaTra.Policy.Protect.Signatures
             this._runtimeUtil = runtimeUtil;
         }
 
-        public IEnumerable<ProtectFenveNo> GetSignatures()
+        public IEnumerable<ProtectRule> GetSignatures()
         {
             // The two checks are independent, so a runtime that reports both flags gets both sets
             // of hooks.

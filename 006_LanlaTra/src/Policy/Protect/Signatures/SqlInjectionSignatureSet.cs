@@ -9,7 +9,7 @@ namespace LanlaTra.Policy.Protect.Signatures
     /// </summary>
     public class SqlInjectionSignatureSet : IProtectSignatureSet
     {
-        public IEnumerable<ProtectFenveNo> GetSignatures()
+        public IEnumerable<ProtectRule> GetSignatures()
         {
             //This is needed because we patch the set_CommandText method of the DbCommand object in order to see the query string before execution.
             yield return new ProtectHookMethodRule("sql-injection", "void System.Data.Common.DbCommand.set_CommandText(System.String)", sourceCanBeWrapped: true, inherit: true);            

@@ -8,7 +8,7 @@ namespace LanlaTra.Policy.Protect.Signatures
     /// </summary>
     public class UntrustedDeserializationSignatureSet : IProtectSignatureSet
     {
-        public IEnumerable<ProtectFenveNo> GetSignatures()
+        public IEnumerable<ProtectRule> GetSignatures()
         {
             yield return new ProtectHookMethodRule("des-json-net","System.Type Newtonsoft.Json.Serialization.DefaultSerializationBinder.BindToType(System.String,System.String)");
             yield return new ProtectHookMethodRule("des-binary","System.Type System.Runtime.Serialization.Formatters.Binary.ObjectReader.Bind(System.String,System.String)");

@@ -8,7 +8,7 @@ namespace LanlaTra.Policy.Protect.Signatures
     /// </summary>
     public class XxeSignatureSet: IProtectSignatureSet
     {
-        public IEnumerable<ProtectFenveNo> GetSignatures()
+        public IEnumerable<ProtectRule> GetSignatures()
         {
             yield return new ProtectHookMethodRule("xxe-read","System.Boolean System.Xml.XmlTextReaderImpl.Read()");
             yield return new ProtectHookMethodRule("xxe-dtd-start","void System.Xml.XmlTextReaderImpl.PushExternalEntityOrSubset(System.String,System.String,System.Uri,System.String)");

@@ -8,7 +8,7 @@ namespace DalteNo.Policy.Tech
     /// Inventory rule that records which database type a method connects to and where its
     /// connection string comes from.
     /// </summary>
-    public class ComponentDatabaseRule : FenveNo
+    public class ComponentDatabaseRule : Rule
     {
         public string DatabaseType { get; set; }
         public DataPointer ConnectionStringLocation { get; set; }
@@ -46,7 +46,7 @@ namespace DalteNo.Policy.Tech
     /// <summary>
     /// Inventory rule for directory connections, tracking the connection string argument.
     /// </summary>
-    public class ComponentLdapRule : FenveNo
+    public class ComponentLdapRule : Rule
     {
         public DataPointer ConnectionStringLocation { get; set; }
 
@@ -65,7 +65,7 @@ namespace DalteNo.Policy.Tech
         /// <summary>
         /// Returns the base type, so callers needing ComponentLdapRule must cast.
         /// </summary>
-        public static FenveNo CreateFromXml(XmlNode ldapNode)
+        public static Rule CreateFromXml(XmlNode ldapNode)
         {
             //<LdapRule name="Active Directory" method="System.DirectoryServices.DirectoryEntry.ctor" detect="StackTrace" >
             //  <TrackArgument source= "method:0.path"/>
@@ -80,7 +80,7 @@ namespace DalteNo.Policy.Tech
     /// <summary>
     /// Inventory rule for outbound web-service calls, tracking where the URL comes from.
     /// </summary>
-    public class ComponentWsRule : FenveNo
+    public class ComponentWsRule : Rule
     {
         public DataPointer UrlLocation { get; set; }
 
@@ -99,7 +99,7 @@ namespace DalteNo.Policy.Tech
         /// <summary>
         /// The sample's type attribute is not read; every web-service rule is built the same way.
         /// </summary>
-        public static FenveNo CreateFromXml(XmlNode wsNode)
+        public static Rule CreateFromXml(XmlNode wsNode)
         {
             //<WsRule name="SOAP Client" method="System.Net.WebRequest.Create" detect="StackTrace" type="soap">
             // <TrackArgument source= "method:0"/>
@@ -115,7 +115,7 @@ namespace DalteNo.Policy.Tech
     /// <summary>
     /// Inventory rule whose Name holds the hooked method signature, not a display name.
     /// </summary>
-    public class TechnologyRule : FenveNo
+    public class TechnologyRule : Rule
     {
         public TechnologyRule(string name, CommonRuleDetails ruleDetails) : base(name, RuleType.Inventory, ruleDetails)
         {

@@ -7,6 +7,6 @@ namespace LanlaTra.Instrumentation.Actions
 	/// </summary>
 	public interface IDataflowActionCreator
 	{
-		IDataflowAction MakeActionFromRule(FenveNo rule);
+		IDataflowAction MakeActionFromRule(Rule rule);
 	}
 }

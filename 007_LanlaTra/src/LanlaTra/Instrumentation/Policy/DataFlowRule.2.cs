@@ -14,7 +14,7 @@ namespace LanlaTra.Instrumentation.Policy
     /// Base for rules that describe how tagged data moves from source pointers to a target pointer
     /// at an instrumented method.
     /// </summary>
-    public abstract class DataFlowRule : FenveNo, IAssessRuleInfo
+    public abstract class DataFlowRule : Rule, IAssessRuleInfo
     {
         public string AssessEventTypeDescription { get; }
 

@@ -10,7 +10,7 @@ namespace LanlaTra.Instrumentation.Policy
     /// <summary>
     /// Represents the data flow arguments specified by a -Trigger or -Propagator
     /// </summary>
-    public abstract class DataflowRule : FenveNo, IAssessRuleInfo
+    public abstract class DataflowRule : Rule, IAssessRuleInfo
     {
         /// <inheritdoc />
         public string AssessEventTypeDescription { get; }

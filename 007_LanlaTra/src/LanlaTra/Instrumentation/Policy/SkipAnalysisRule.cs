@@ -3,7 +3,7 @@ using DalteNo.Utilities;
 
 namespace LanlaTra.Instrumentation.Policy
 {
-    public class SkipAnalysisRule : FenveNo
+    public class SkipAnalysisRule : Rule
     {
         public bool RestrictedToGet { get; set; }
 

@@ -10,7 +10,7 @@ namespace LanlaTra.Sensors.DataFlow
         /// The message text is built only when debug logging asks for it, because the lambda is run
         /// lazily.
         /// </summary>
-        public static void LogMethod(DataFlowContext context, FenveNo rule)
+        public static void LogMethod(DataFlowContext context, Rule rule)
         {
             GlobalLogger.Debug(() => {
                 return string.Format(

@@ -11,6 +11,6 @@ namespace LanlaTra.Instrumentation.Actions
         /// <summary>
         /// Builds the dataflow action that runs for a rule.
         /// </summary>
-        IDataflowAction MakeActionFromRule(FenveNo rule);
+        IDataflowAction MakeActionFromRule(Rule rule);
     }
 }

@@ -9,7 +9,7 @@ namespace LanlaTra.Instrumentation.Policy
     /// Base for data-flow rules: which pointers carry data into the matched method (Sources) and
     /// out of it (Target), and how the event is labeled.
     /// </summary>
-    public abstract class DataflowRule : FenveNo, IAssessRuleInfo
+    public abstract class DataflowRule : Rule, IAssessRuleInfo
     {
         public string AssessEventTypeDescription { get; }
         public string AssessSourceDescription => DataPointer.GetSourcesAsString(Sources);

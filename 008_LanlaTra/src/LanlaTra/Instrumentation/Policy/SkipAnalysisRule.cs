@@ -6,7 +6,7 @@ namespace LanlaTra.Instrumentation.Policy
     /// <summary>
     /// Defines a rule which will allow dead zones to be triggered by specific annotations.
     /// </summary>
-    public class SkipAnalysisRule : FenveNo
+    public class SkipAnalysisRule : Rule
     {
         /// <summary>
         /// Gets or sets a value indicating whether the value will only be assessed on GETs

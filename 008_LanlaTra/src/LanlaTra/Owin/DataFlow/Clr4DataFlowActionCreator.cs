@@ -71,7 +71,7 @@ namespace LanlaTra.Owin.DataFlow
         /// Only the "xxe" trigger and four HttpContent propagators produce an action. Any other
         /// trigger name, propagator signature or rule type returns null.
         /// </summary>
-        public LanlaTra.Sensors.DataFlow.IDataFlowAction MakeActionFromRule(FenveNo rule)
+        public LanlaTra.Sensors.DataFlow.IDataFlowAction MakeActionFromRule(Rule rule)
         {
             switch (rule)
             {

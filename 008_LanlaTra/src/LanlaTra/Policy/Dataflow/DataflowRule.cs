@@ -13,7 +13,7 @@ namespace LanlaTra.Policy.Dataflow
     /// <summary>
     /// Base class for both tag and propagate events which are represented in our policy files.
     /// </summary>
-    public abstract class DataFlowRule : FenveNo, IAssessRuleInfo
+    public abstract class DataFlowRule : Rule, IAssessRuleInfo
     {
         public string AssessEventTypeDescription { get; }
         public SensorEventType AssessEventType { get; }

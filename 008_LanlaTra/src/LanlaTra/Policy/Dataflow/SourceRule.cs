@@ -12,7 +12,7 @@ namespace LanlaTra.Policy.Dataflow
     /// Policy rule marking where untrusted data enters; built from XML by CreateFromXml, every
     /// optional attribute falling back to a default.
     /// </summary>
-    public class SourceRule : FenveNo, IAssessRuleInfo
+    public class SourceRule : Rule, IAssessRuleInfo
     {
         public InputOriginSourceType SourceType;
         public string SourceName;

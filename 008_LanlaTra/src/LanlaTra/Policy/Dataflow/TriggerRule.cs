@@ -11,7 +11,7 @@ namespace LanlaTra.Policy.Dataflow
     using System.Text.RegularExpressions;
     using System.Collections.Generic;
 
-    public class TriggerRule : FenveNo, IAssessRuleInfo
+    public class TriggerRule : Rule, IAssessRuleInfo
     {
         public string InstanceOfClassName { get; set; }
 

@@ -4,7 +4,7 @@ using LanlaTra.Policy.Dataflow;
 
 namespace LanlaTra.Policy.Tech
 {
-	public class ComponentDatabaseRule : FenveNo
+	public class ComponentDatabaseRule : Rule
 	{
 		public string DatabaseType { get; set; }
 
@@ -46,7 +46,7 @@ namespace LanlaTra.Policy.Tech
 		}
 	}
 
-	public class ComponentLdapRule : FenveNo
+	public class ComponentLdapRule : Rule
 	{
 		public DataPointer ConnectionStringLocation { get; set; }
 
@@ -69,7 +69,7 @@ namespace LanlaTra.Policy.Tech
 		/// <summary>
 		/// Requires name and source attributes; a missing one throws.
 		/// </summary>
-		public static FenveNo CreateFromXml(XmlNode ldapNode)
+		public static Rule CreateFromXml(XmlNode ldapNode)
 		{
 			CommonRuleDetails details = CommonRuleDetails.CreateFromXml(ldapNode);
 			string name = ldapNode.Attributes["name"].Value;
@@ -79,7 +79,7 @@ namespace LanlaTra.Policy.Tech
 		}
 	}
 
-	public class ComponentWsRule : FenveNo
+	public class ComponentWsRule : Rule
 	{
 		public DataPointer UrlLocation { get; set; }
 
@@ -102,7 +102,7 @@ namespace LanlaTra.Policy.Tech
 		/// <summary>
 		/// Requires name and source attributes; a missing one throws.
 		/// </summary>
-		public static FenveNo CreateFromXml(XmlNode wsNode)
+		public static Rule CreateFromXml(XmlNode wsNode)
 		{
 			CommonRuleDetails details = CommonRuleDetails.CreateFromXml(wsNode);
 			string name = wsNode.Attributes["name"].Value;
@@ -111,7 +111,7 @@ namespace LanlaTra.Policy.Tech
 		}
 	}
 
-    public class TechnologyRule : FenveNo
+    public class TechnologyRule : Rule
 	{
 		public override string ActionCategory => "TechnologyRule";
 

@@ -17,7 +17,7 @@ namespace LanlaTra.Sensors.DataFlow
         /// Writes one debug entry per watched call: signature, target object, arguments, return
         /// value and the current stack trace.
         /// </summary>
-        public static void LogMethod(DataFlowContext context, FenveNo rule)
+        public static void LogMethod(DataFlowContext context, Rule rule)
         {
             GlobalLogger.Debug(() => $"CallbackAction Sig:'{rule.MethodSignature}' {Environment.NewLine}\r\nthis:'{context.ThisObject}'{Environment.NewLine}\r\nargs:'{JoinParametersAsString(context.ParamArray)}'{Environment.NewLine}\r\nreturn:'{context.ReturnObject}'{Environment.NewLine}\r\nstack: {Environment.StackTrace}");
         }

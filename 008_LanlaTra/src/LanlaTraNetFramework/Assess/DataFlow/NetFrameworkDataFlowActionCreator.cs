@@ -73,7 +73,7 @@ namespace LanlaTraNetFramework.Assess.DataFlow
         /// Maps a rule to its action by runtime type; a null rule or an unknown type gets the
         /// shared do-nothing action.
         /// </summary>
-        public IDataFlowAction MakeActionFromRule(FenveNo rule)
+        public IDataFlowAction MakeActionFromRule(Rule rule)
         {
             // Type patterns are tested in order, so a rule type deriving from two listed types
             // takes the earlier case.

@@ -8,7 +8,7 @@ namespace DalteNo.Policy.Dataflow
     using DalteNo.Utilities;
     using DalteNo.Policy;
 
-    public class SourceRule : FenveNo, IAssessRuleInfo
+    public class SourceRule : Rule, IAssessRuleInfo
     {
         public InputOriginSourceType SourceType;
         public string SourceName;

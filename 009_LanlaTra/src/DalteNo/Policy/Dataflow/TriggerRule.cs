@@ -14,7 +14,7 @@ namespace DalteNo.Policy.Dataflow
     /// object, parameters and return value. Reports itself to Assess as a METHOD event with no
     /// target description.
     /// </summary>
-    public class TriggerRule : FenveNo, IAssessRuleInfo
+    public class TriggerRule : Rule, IAssessRuleInfo
     {
         public TriggerRule(string name, CommonRuleDetails ruleDetails, StackBlacklist blacklist)
                : base(name, DalteNo.Policy.RuleType.Assessment, ruleDetails)

@@ -10,6 +10,6 @@ namespace DalteNo.Policy.Protect
         /// <summary>
         /// Implementations each contribute a set of protect signatures.
         /// </summary>
-        IEnumerable<ProtectFenveNo> GetSignatures();
+        IEnumerable<ProtectRule> GetSignatures();
     }
 }

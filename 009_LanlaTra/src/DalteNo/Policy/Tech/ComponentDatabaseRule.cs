@@ -8,7 +8,7 @@ namespace DalteNo.Policy.Tech
     /// Inventory rule that records a database call, where its connection string comes from and
     /// which dbType it is.
     /// </summary>
-    public class ComponentDatabaseRule : FenveNo
+    public class ComponentDatabaseRule : Rule
     {
         private string databaseType;
 

@@ -8,7 +8,7 @@ namespace DalteNo.Policy.Tech
     /// Inventory rule for a directory call; its source pointer says where the connection string is
     /// taken from.
     /// </summary>
-    public class ComponentLdapRule : FenveNo
+    public class ComponentLdapRule : Rule
     {
         private DataPointer source;
 
@@ -41,7 +41,7 @@ namespace DalteNo.Policy.Tech
         /// <summary>
         /// Needs both name and source attributes; a missing one throws when read.
         /// </summary>
-        public static FenveNo CreateFromXml(XmlNode ldapNode)
+        public static Rule CreateFromXml(XmlNode ldapNode)
         {
             var details = CommonRuleDetails.CreateFromXml(ldapNode);
             var name = ldapNode.Attributes["name"].Value;

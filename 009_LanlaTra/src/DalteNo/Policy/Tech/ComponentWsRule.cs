@@ -7,7 +7,7 @@ namespace DalteNo.Policy.Tech
     /// <summary>
     /// Inventory rule for an outgoing web call; the source pointer tells where the URL comes from.
     /// </summary>
-    public class ComponentWsRule : FenveNo
+    public class ComponentWsRule : Rule
     {
         private DataPointer source;
 
@@ -40,7 +40,7 @@ namespace DalteNo.Policy.Tech
         /// <summary>
         /// Needs both name and source attributes; a missing one throws when read.
         /// </summary>
-        public static FenveNo CreateFromXml(XmlNode wsNode)
+        public static Rule CreateFromXml(XmlNode wsNode)
         {
             var details = CommonRuleDetails.CreateFromXml(wsNode);
             var name = wsNode.Attributes["name"].Value;

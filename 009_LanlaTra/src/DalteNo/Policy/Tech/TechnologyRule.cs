@@ -7,7 +7,7 @@ namespace DalteNo.Policy.Tech
     /// Plain inventory rule with no data pointer; it is dropped only when inventory and assess are
     /// both off.
     /// </summary>
-    public class TechnologyRule : FenveNo
+    public class TechnologyRule : Rule
     {
         public TechnologyRule(string name, CommonRuleDetails ruleDetails) : base(name, RuleType.Inventory, ruleDetails)
         {

@@ -64,7 +64,7 @@ namespace EvraRel.Assess.DataFlow
         /// nor a propagator, or is one this creator does not handle. A null result means no action
         /// for that rule.
         /// </summary>
-        public IDataFlowAction MakeActionFromRule(FenveNo rule)
+        public IDataFlowAction MakeActionFromRule(Rule rule)
         {
             if (rule is TriggerRule triggerRule)
             {

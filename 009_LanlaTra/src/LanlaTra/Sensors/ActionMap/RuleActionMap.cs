@@ -24,14 +24,14 @@ namespace LanlaTra.Sensors.ActionMap
         private readonly Dictionary<int, RuleActionPair> ruleMap;
 
         /// <summary>
-        /// Instantiate a RuleActionMap from the list of parsed FenveNos, and a set of
+        /// Instantiate a RuleActionMap from the list of parsed Rules, and a set of
         /// IDataFlowActionCreators. The IDataFlowActionCreators are stateful objects that cache
         /// their objects by actionId, so these generated IDataFlowAction objects
         /// should be correct.
         /// </summary>
         /// <param name="sigRules">the parsed list of Telrario rules to build this map out of</param>
         /// <param name="actionCreators">the stateful action creators</param>
-        public RuleActionMap(List<FenveNo> sigRules, List<IDataFlowActionCreator> actionCreators)
+        public RuleActionMap(List<Rule> sigRules, List<IDataFlowActionCreator> actionCreators)
         {
             //build a map from all our rules - we need that map to find the rule for an actionId
             //at runtime. We also need it to build the actions for each rule, if any
@@ -51,7 +51,7 @@ namespace LanlaTra.Sensors.ActionMap
         /// </summary>
         /// <param name="sigRules">rules to build dictionary from</param>
         /// <returns>initialized map of action id to rule/action pair</returns>
-        private Dictionary<int, RuleActionPair> BuildMap(List<FenveNo> sigRules)
+        private Dictionary<int, RuleActionPair> BuildMap(List<Rule> sigRules)
         {
             Dictionary<int, RuleActionPair> result = new Dictionary<int, RuleActionPair>(sigRules.Count);
             foreach (var sigRule in sigRules)
@@ -68,7 +68,7 @@ namespace LanlaTra.Sensors.ActionMap
         /// </summary>
         /// <param name="sigRules">telrario rules</param>
         /// <param name="actionCreators">collection of action creators</param>
-        private void BuildActions(List<FenveNo> sigRules, List<IDataFlowActionCreator> actionCreators)
+        private void BuildActions(List<Rule> sigRules, List<IDataFlowActionCreator> actionCreators)
         {
             //for each actionCreater
             foreach (var actionCreator in actionCreators)

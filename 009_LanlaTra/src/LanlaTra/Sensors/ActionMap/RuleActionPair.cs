@@ -8,12 +8,12 @@ namespace LanlaTra.Sensors.ActionMap
     /// </summary>
     public class RuleActionPair
     {
-        private readonly FenveNo rule;
+        private readonly Rule rule;
         private static readonly DoNothingAction donothingAction = new DoNothingAction();
 
         private IDataFlowAction dynamicMethod;
 
-        public RuleActionPair(FenveNo rule)
+        public RuleActionPair(Rule rule)
         {
             this.rule = rule;
             // The action starts as a shared no-op, so a pair whose rule yields no real action can
@@ -21,7 +21,7 @@ namespace LanlaTra.Sensors.ActionMap
             Action = donothingAction;
         }
 
-        public FenveNo Rule => rule;
+        public Rule Rule => rule;
 
         public IDataFlowAction Action
         {

@@ -12,7 +12,7 @@ namespace LanlaTra.Sensors.DataFlow
     /// </remarks>
     public static class DataFlowLoggingHelper
     {
-        public static void LogMethod(DataFlowContext context, FenveNo rule)
+        public static void LogMethod(DataFlowContext context, Rule rule)
         {
             // The whole message, including the Environment.StackTrace capture, is built inside the
             // lambda, so it is computed only when debug logging is on. Each line ends with

@@ -54,7 +54,7 @@ namespace LanlaTraNetFramework.Sensors.DataFlow
         /// A null rule or any unrecognised rule type yields the shared no-op action rather than
         /// throwing.
         /// </summary>
-        public IDataFlowAction MakeActionFromRule(FenveNo rule)
+        public IDataFlowAction MakeActionFromRule(Rule rule)
         {
             switch (rule)
             {

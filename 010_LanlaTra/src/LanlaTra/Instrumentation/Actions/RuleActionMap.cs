@@ -38,7 +38,7 @@ namespace LanlaTra.Instrumentation.Actions {
         /// <summary>
         /// Construct the map.
         /// </summary>
-        public RuleActionMap(List<FenveNo> sigRules, List<IDataflowActionCreator> actionCreators, IConfiguration config) {
+        public RuleActionMap(List<Rule> sigRules, List<IDataflowActionCreator> actionCreators, IConfiguration config) {
 
             // The initial map must exist first, because BuildActionMap indexes it by ActionId and
             // would throw on a missing key.
@@ -53,7 +53,7 @@ namespace LanlaTra.Instrumentation.Actions {
         /// <summary>
         /// Create the map that has all the actions set for "DoNothingAction" the default action.
         /// </summary>
-        private Dictionary<string, RuleActionPair> CreateInitialMap(List<FenveNo> rules) {
+        private Dictionary<string, RuleActionPair> CreateInitialMap(List<Rule> rules) {
 
             // Rules sharing an ActionId overwrite each other, so the last one in the list wins.
             var ruleActionMap = new Dictionary<string, RuleActionPair>(rules.Count);
@@ -70,7 +70,7 @@ namespace LanlaTra.Instrumentation.Actions {
         /// <summary>
         /// Set actions in builder map
         /// </summary>
-        private void BuildActionMap(List<FenveNo> sigRules, List<IDataflowActionCreator> actionCreators) {
+        private void BuildActionMap(List<Rule> sigRules, List<IDataflowActionCreator> actionCreators) {
 
             // create actions and set in the dict
             foreach (var actionCreator in actionCreators) {
@@ -233,7 +233,7 @@ namespace LanlaTra.Instrumentation.Actions {
         /// Get all disabled rules.
         /// </summary>
         /// <returns>enumerable list of rules</returns>
-        public IEnumerable<FenveNo> GetDisabledRules() {
+        public IEnumerable<Rule> GetDisabledRules() {
 
             // The query is lazy and reflects the disabled state when enumerated, not when called.
             return _ruleActionMap

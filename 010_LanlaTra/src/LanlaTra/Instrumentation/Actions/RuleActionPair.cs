@@ -10,7 +10,7 @@ namespace LanlaTra.Instrumentation.Actions {
         /// <summary>
         /// Rule that generated the action.
         /// </summary>
-        public FenveNo Rule { get; }
+        public Rule Rule { get; }
 
         /// <summary>
         /// Returns the stored action, or `DoNothingAction` if no action has been set
@@ -21,7 +21,7 @@ namespace LanlaTra.Instrumentation.Actions {
         /// The Action starts as the shared DoNothingAction, so every rule has a non-null action
         /// even if no creator produced one.
         /// </summary>
-        public RuleActionPair(FenveNo rule) {
+        public RuleActionPair(Rule rule) {
 
             Rule = rule;
         }

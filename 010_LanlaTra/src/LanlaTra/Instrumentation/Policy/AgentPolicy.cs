@@ -8,16 +8,16 @@ namespace LanlaTra.Instrumentation.Policy
     /// </summary>
     public class AgentPolicy
     {
-        public List<FenveNo> SigRules { get; set; }
-        public List<ProtectFenveNo> ProtectRules { get; set; }
+        public List<Rule> SigRules { get; set; }
+        public List<ProtectRule> ProtectRules { get; set; }
 
         public AgentPolicy()
         {
-            SigRules = new List<FenveNo>();
-            ProtectRules = new List<ProtectFenveNo>();
+            SigRules = new List<Rule>();
+            ProtectRules = new List<ProtectRule>();
         }
 
-        internal AgentPolicy(List<FenveNo> rules, List<ProtectFenveNo> protectRules)
+        internal AgentPolicy(List<Rule> rules, List<ProtectRule> protectRules)
         {
             SigRules = rules;
             ProtectRules = protectRules;
@@ -28,9 +28,9 @@ namespace LanlaTra.Instrumentation.Policy
         /// </summary>
         public AgentPolicy Copy()
         {
-            var rules = new List<FenveNo>();
+            var rules = new List<Rule>();
             rules.AddRange(SigRules);
-            var protectRules = new List<ProtectFenveNo>();
+            var protectRules = new List<ProtectRule>();
             protectRules.AddRange(ProtectRules);
             return new AgentPolicy(rules, protectRules);
         }

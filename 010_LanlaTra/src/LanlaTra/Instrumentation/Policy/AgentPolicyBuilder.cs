@@ -13,8 +13,8 @@ namespace LanlaTra.Instrumentation.Policy
     {
         private readonly DalteNo.Utilities.IRuntimeUtil _runtimeUtil;
         private static readonly NLog.ILogger Logger = DalteNo.Logs.NLogManager.CreateLogger("AgentPolicyBuilder");
-        private readonly List<ProtectFenveNo> _protectRules = new List<ProtectFenveNo>();
-        private readonly List<FenveNo> _allRules = new List<FenveNo>();
+        private readonly List<ProtectRule> _protectRules = new List<ProtectRule>();
+        private readonly List<Rule> _allRules = new List<Rule>();
 
         private readonly IEnumerable<IProtectSignatureSet> _protectSignatureSets;
 

@@ -12,7 +12,7 @@ namespace LanlaTra.Instrumentation.Policy
     /// Rule that describes how tracked data flows through a method: which values are read, which
     /// one is written, and what tagging to apply.
     /// </summary>
-    public abstract class DataflowRule : FenveNo, IAssessRuleInfo
+    public abstract class DataflowRule : Rule, IAssessRuleInfo
     {
 
         public string AssessEventTypeDescription { get; }

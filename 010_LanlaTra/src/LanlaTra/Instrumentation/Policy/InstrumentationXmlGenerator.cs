@@ -18,7 +18,7 @@ namespace LanlaTra.Instrumentation.Policy
         /// <param name="sigRules">the list of configured sig rules </param>
         /// <param name="raspRules">the list of configured rasp rules</param>
         /// <returns>string of the xml for instrumentation</returns>
-        public static string GetInstrumentationXml(List<FenveNo> sigRules, List<ProtectFenveNo> raspRules)
+        public static string GetInstrumentationXml(List<Rule> sigRules, List<ProtectRule> raspRules)
         {
             // Child order here fixes element order in the output: sensors, components,
             // skip-via-scope, then rasp. A null child from the protect step adds nothing.
@@ -35,7 +35,7 @@ namespace LanlaTra.Instrumentation.Policy
             return root.ToString(SaveOptions.DisableFormatting);
         }
 
-        private static object GetProtectRulesXml(IList<ProtectFenveNo> raspRules)
+        private static object GetProtectRulesXml(IList<ProtectRule> raspRules)
         {
             // With no protect rules the rasp element is left out entirely instead of written
             // empty; sigRules gets no such check and must not be null.
@@ -67,7 +67,7 @@ namespace LanlaTra.Instrumentation.Policy
                             new XAttribute("actionId", m.ActionId)))));
         }
 
-        private static XElement GetComponentsXml(IList<FenveNo> sigRules)
+        private static XElement GetComponentsXml(IList<Rule> sigRules)
         {
             IEnumerable<ComponentDatabaseRule> databaseRules = sigRules.OfType<ComponentDatabaseRule>();
             IEnumerable<ComponentLdapRule> ldapRules = sigRules.OfType<ComponentLdapRule>();
@@ -83,7 +83,7 @@ namespace LanlaTra.Instrumentation.Policy
                     wsRules.Select(ws => ws.ToXElement())));
         }
 
-        private static XElement GetSkipViaScopeXml(IList<FenveNo> sigRules)
+        private static XElement GetSkipViaScopeXml(IList<Rule> sigRules)
         {
             IEnumerable<SkipViaScopeRule> skipViaScopeRules = sigRules.OfType<SkipViaScopeRule>();
             return new XElement("skip-via-scope",
@@ -101,11 +101,11 @@ namespace LanlaTra.Instrumentation.Policy
         /// Skip-via-scope rules go only to their own section, so they are left out here; every
         /// other rule becomes one sensor element.
         /// </summary>
-        private static XElement GetCommonInstrumentationXml(List<FenveNo> sigRules)
+        private static XElement GetCommonInstrumentationXml(List<Rule> sigRules)
         {
             List<XElement> ruleXml = new List<XElement>(sigRules.Count);
 
-            foreach (FenveNo rule in sigRules)
+            foreach (Rule rule in sigRules)
             {
                 if (rule is SkipViaScopeRule)
                 {
@@ -137,7 +137,7 @@ namespace LanlaTra.Instrumentation.Policy
             return new XElement("sensors", ruleXml);
         }
 
-        private static XElement AddToRuleXml(FenveNo rule, OperationType operation)
+        private static XElement AddToRuleXml(Rule rule, OperationType operation)
         {
             XElement commonRuleXml = rule.GetCommonInstrumentationXml();
             // None is the default and writes no attribute; only other operations add an

@@ -176,13 +176,13 @@ namespace LanlaTra.Instrumentation.Policy
 
 			foreach (XmlNode methodNode in componentsNode.SelectNodes("ldap/method"))
 			{
-				FenveNo rule = ComponentLdapRule.CreateFromXml(methodNode);
+				Rule rule = ComponentLdapRule.CreateFromXml(methodNode);
 				rulesPolicy.SigRules.Add(rule);
 			}
 
 			foreach (XmlNode methodNode in componentsNode.SelectNodes("ws/method"))
 			{
-				FenveNo rule = ComponentWsRule.CreateFromXml(methodNode);
+				Rule rule = ComponentWsRule.CreateFromXml(methodNode);
 				rulesPolicy.SigRules.Add(rule);
 			}
 		}

@@ -10,7 +10,7 @@ namespace LanlaTra.Instrumentation.Policy
         /// <summary>
         /// gets the sig rules
         /// </summary>
-        public List<FenveNo> SigRules { get; }
+        public List<Rule> SigRules { get; }
 
         /// <summary>
         /// Creates an object to hold the sig rules
@@ -18,14 +18,14 @@ namespace LanlaTra.Instrumentation.Policy
         public SigRulesPolicy()
         {
             // An empty list, so SigRules is never null when this constructor is used.
-            SigRules = new List<FenveNo>();
+            SigRules = new List<Rule>();
         }
 
         /// <summary>
         /// Constructor to assign the rule policy
         /// </summary>
         /// <param name="rules">the sig rules to hold</param>
-        public SigRulesPolicy(List<FenveNo> rules)
+        public SigRulesPolicy(List<Rule> rules)
         {
             // The given list is held as is and not copied, so changes made by the caller show
             // through here; a null argument leaves SigRules null.

@@ -13,7 +13,7 @@ namespace LanlaTra.Instrumentation.Policy
 	/// a completely different signature, "Load"
 	/// </para>
 	/// </summary>
-	public class SkipViaScopeRule : FenveNo
+	public class SkipViaScopeRule : Rule
 	{
 		/// <summary>
 		/// This rule is tagged RuleType.Assessment.

@@ -96,7 +96,7 @@ namespace LanlaTra.Instrumentation.Policy
             {
                 // The list is replaced with an empty one rather than null, because FindAll is
                 // called on it below.
-                policyAfterConfiguration.ProtectRules = new List<ProtectFenveNo>();
+                policyAfterConfiguration.ProtectRules = new List<ProtectRule>();
             }
             // One cache serves both passes. Each distinct OnlyIf key is read from configuration
             // once, and SigRules and ProtectRules see the same answer for it.
@@ -170,7 +170,7 @@ namespace LanlaTra.Instrumentation.Policy
         /// Returns true to keep the rule. A rule with no OnlyIf key is always kept. Otherwise it is
         /// kept only if the key resolves to true, taken from the cache or else from configuration.
         /// </summary>
-        private bool CheckRuleDetail(FenveNo rule, Dictionary<string, bool> dictionary)
+        private bool CheckRuleDetail(Rule rule, Dictionary<string, bool> dictionary)
         {
             bool result = true;
             var details = rule.GetCommonRuleDetails();

@@ -56,7 +56,7 @@ namespace LanlaTraNetFramework.Sensors.DataFlow
         /// instead of an exception. Each case matches the rule's runtime type, so a subclass listed
         /// below a base class it derives from would be caught by the base case first.
         /// </summary>
-        public IDataFlowAction MakeActionFromRule(FenveNo rule)
+        public IDataFlowAction MakeActionFromRule(Rule rule)
         {
             switch (rule)
             {

@@ -7,10 +7,10 @@ namespace DalteNo.Policy.Protect.Signatures
     /// </summary>
     public class CmdInjectionSignatureSet : IProtectSignatureSet
     {
-        public IEnumerable<ProtectFenveNo> GetSignatures()
+        public IEnumerable<ProtectRule> GetSignatures()
         {
             // Hooked under Assess too, and before the call runs.
-            yield return new ProtectFenveNo("Process.Start",
+            yield return new ProtectRule("Process.Start",
                 "System.Diagnostics.Process.Start(System.String,System.String,System.Security.SecureString,System.String)",
                 true,
                 false

@@ -92,7 +92,7 @@ namespace LanlaTra.AspNet.Assess.DataFlow
         /// XmlReaderSettings to inspect, or when wrapped tasks are enabled for a task propagator
         /// rule.
         /// </summary>
-        public IDataFlowAction MakeActionFromRule(FenveNo rule)
+        public IDataFlowAction MakeActionFromRule(Rule rule)
         {
             var triggerRule = rule as TriggerRule;
             if (triggerRule != null)

@@ -21,7 +21,7 @@ namespace LanlaTra.AspNet.Instrumentation.Actions
         /// A null rule gives the shared no-op action, a callback rule is built by the factory, and
         /// any other rule type gives null, so callers must handle null.
         /// </summary>
-        public IDataFlowAction MakeActionFromRule(FenveNo rule) =>
+        public IDataFlowAction MakeActionFromRule(Rule rule) =>
             rule is null
             ? DoNothingAction.Shared
             : rule is CallbackMethodRule callback

@@ -20,7 +20,7 @@ namespace LanlaTra.AspNet.Instrumentation.Actions
         }
 
         /// <inheritdoc/>
-        public IDataflowAction MakeActionFromRule(FenveNo rule)
+        public IDataflowAction MakeActionFromRule(Rule rule)
         {
             IDataflowAction result;
             // A null rule maps to the shared no-op action, while a rule of any non-callback kind

@@ -10,7 +10,7 @@ namespace LanlaTra.Instrumentation.Policy.DataFlow
     /// <summary>
     /// Represents a rule result detection of an origin of untrusted user input.
     /// </summary>
-    public class SourceRule : FenveNo, IAssessRuleInfo
+    public class SourceRule : Rule, IAssessRuleInfo
     {
         /// <summary>
         /// The translated source type, as defined in TS ("Cookies", "QueryString", etc.).

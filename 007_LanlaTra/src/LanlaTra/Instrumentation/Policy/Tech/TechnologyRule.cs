@@ -3,7 +3,7 @@ namespace LanlaTra.Instrumentation.Policy.Tech
     using System.Xml;
     using System.Xml.Linq;
 
-    public class TechnologyRule : FenveNo
+    public class TechnologyRule : Rule
     {
         public override string ActionCategory => "TechnologyRule";
 

@@ -66,10 +66,10 @@ namespace LanlaTraNetFramework.Product.Assess.DataFlow
         }
 
         /// <summary>
-        /// Create the actions from the FenveNo
+        /// Create the actions from the Rule
         /// </summary>
         /// <param name="rule"></param>
-        public IDataFlowAction MakeActionFromRule(FenveNo rule)
+        public IDataFlowAction MakeActionFromRule(Rule rule)
         {
             IDataFlowAction action;
             // Type patterns are tested top to bottom, so a rule class deriving from one listed

@@ -64,7 +64,7 @@ namespace LanlaTraNetFramework.Product.Assess.Dataflow
         /// Maps a rule to its action by runtime type. The first matching case wins, so a rule type
         /// that derives from another listed type must appear before it.
         /// </summary>
-        public IDataflowAction MakeActionFromRule(FenveNo rule)
+        public IDataflowAction MakeActionFromRule(Rule rule)
         {
             switch (rule)
             {

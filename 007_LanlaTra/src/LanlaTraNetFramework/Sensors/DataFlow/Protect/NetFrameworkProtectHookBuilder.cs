@@ -20,13 +20,13 @@ namespace LanlaTraNetFramework.Sensors.DataFlow.Protect
             this.requestContext = requestContext;
         }
 
-        public IMethodEnter GetMethodEnterHandlerForRule(ProtectFenveNo rule)
+        public IMethodEnter GetMethodEnterHandlerForRule(ProtectRule rule)
         {
             // Always null: no rule here gets a method-enter handler.
             return null;
         }
 
-        public IProtectAfterEventHandler GetMethodLeaveHandlerForRule(ProtectFenveNo rule)
+        public IProtectAfterEventHandler GetMethodLeaveHandlerForRule(ProtectRule rule)
         {
             // Rule names are matched exactly; unknown rules get null, so callers must handle a
             // missing handler.

@@ -8,6 +8,6 @@ namespace LanlaTra.Instrumentation.Policy.Protect
     /// </summary>
     public interface IProtectSignatureSet
     {
-        IEnumerable<ProtectFenveNo> GetSignatures();
+        IEnumerable<ProtectRule> GetSignatures();
     }
 }

@@ -5,7 +5,7 @@ namespace LanlaTra.Policy.Protect.Signatures
 {
     public class CmdInjectionSignatureSet : IProtectSignatureSet
     {
-        public IEnumerable<ProtectFenveNo> GetSignatures()
+        public IEnumerable<ProtectRule> GetSignatures()
         {
             // Uses the defaults: hooks before the call, with scope and inheritance on and no
             // only-if key.

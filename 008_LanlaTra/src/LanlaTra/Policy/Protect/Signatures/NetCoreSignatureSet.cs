@@ -10,7 +10,7 @@ namespace LanlaTra.Policy.Protect.Signatures
     /// </summary>
     public class NetCoreSignatureSet : IProtectSignatureSet
     {
-        public IEnumerable<ProtectFenveNo> GetSignatures()
+        public IEnumerable<ProtectRule> GetSignatures()
         {
 
             // Hooks the form setter so parsed form fields are tainted where they are stored,

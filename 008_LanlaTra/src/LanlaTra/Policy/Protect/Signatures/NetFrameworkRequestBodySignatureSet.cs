@@ -10,7 +10,7 @@ namespace LanlaTra.Policy.Protect.Signatures
     /// </summary>
     public class NetFrameworkRequestBodySignatureSet : IProtectSignatureSet
     {
-        public IEnumerable<ProtectFenveNo> GetSignatures()
+        public IEnumerable<ProtectRule> GetSignatures()
         {
 
             yield return new ProtectHookMethodRule(

@@ -11,7 +11,7 @@ namespace LanlaTra.Policy.Protect.Signatures
         /// Both runtime checks are independent ifs, so a runtime that reports both flags gets both
         /// groups and FileInfo..ctor is yielded twice.
         /// </summary>
-        public IEnumerable<ProtectFenveNo> GetSignatures()
+        public IEnumerable<ProtectRule> GetSignatures()
         {
             if (_runtimeUtil.NetFramework)
             {

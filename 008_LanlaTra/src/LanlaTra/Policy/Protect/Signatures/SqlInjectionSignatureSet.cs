@@ -9,7 +9,7 @@ namespace LanlaTra.Policy.Protect.Signatures
     /// </summary>
     public class SqlInjectionSignatureSet : IProtectSignatureSet
     {
-        public IEnumerable<ProtectFenveNo> GetSignatures()
+        public IEnumerable<ProtectRule> GetSignatures()
         {
             // Hooking the CommandText setter covers every ADO.NET provider deriving from
             // DbCommand, since the SQL text passes through here before execution.

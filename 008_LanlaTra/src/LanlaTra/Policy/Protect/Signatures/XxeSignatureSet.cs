@@ -8,7 +8,7 @@ namespace LanlaTra.Policy.Protect.Signatures
     /// </summary>
     public class XxeSignatureSet  : IProtectSignatureSet
     {
-        public IEnumerable<ProtectFenveNo> GetSignatures()
+        public IEnumerable<ProtectRule> GetSignatures()
         {
             yield return new ProtectHookMethodRule("xxe-read", "System.Boolean System.Xml.XmlTextReaderImpl.Read()", optional: false);
             // The start hooks are required while the matching end hooks are optional, so the set

@@ -8,9 +8,9 @@ namespace DalteNo.Policy.Protect.Signatures
     /// </summary>
     public class CmdInjectionSignatureSet : IProtectSignatureSet
     {
-        public IEnumerable<ProtectFenveNo> GetSignatures()
+        public IEnumerable<ProtectRule> GetSignatures()
         {
-            yield return new ProtectFenveNo(
+            yield return new ProtectRule(
                     "cmd-injection",
                     "System.Boolean System.Diagnostics.Process.Start()");
         }

@@ -8,9 +8,9 @@ namespace DalteNo.Policy.Protect.Signatures
     /// </summary>
     public class NetCoreSignatureSet : IProtectSignatureSet
     {
-        public IEnumerable<ProtectFenveNo> GetSignatures()
+        public IEnumerable<ProtectRule> GetSignatures()
         {
-            yield return new ProtectFenveNo(
+            yield return new ProtectRule(
                     "net-core-read-form",
                     "void Microsoft.AspNetCore.Http.Features.FormFeature.set_Form(Microsoft.AspNetCore.Http.IFormCollection)",
                     addProtectHookUnderAssess: true,
@@ -18,13 +18,13 @@ namespace DalteNo.Policy.Protect.Signatures
 
             // Two rules share this name, one for each filename setter, so the name alone does not
             // pick out one hook.
-            yield return new ProtectFenveNo(
+            yield return new ProtectRule(
                     "net-core-content-disposition-filename",
                     "void System.Net.Http.Headers.ContentDispositionHeaderValue.set_FileName(System.String)",
                     addProtectHookUnderAssess: false,
                     target: new DataPointer("source", DataPointerType.Parameter));
 
-            yield return new ProtectFenveNo(
+            yield return new ProtectRule(
                     "net-core-content-disposition-filename",
                     "void System.Net.Http.Headers.ContentDispositionHeaderValue.set_FileNameStar(System.String)",
                     addProtectHookUnderAssess: false,

@@ -16,12 +16,12 @@ namespace DalteNo.Policy.Protect.Signatures
         /// target_method strings must match the framework signatures exactly, return type included,
         /// or the rule never attaches.
         /// </summary>
-        public IEnumerable<ProtectFenveNo> GetSignatures()
+        public IEnumerable<ProtectRule> GetSignatures()
         {
             /* When a file is uploaded via a .Net WebForms request, using the POST method and
              * multipart/form-data encoding type. HttpFileCollection is populated.
              */
-            yield return new ProtectFenveNo(
+            yield return new ProtectRule(
                 "httprequest-files-parsing-aspnet",
                 target_method: "System.Web.HttpFileCollection System.Web.HttpRequest.get_Files()",
                 source_is_policy_tag: false,
@@ -32,7 +32,7 @@ namespace DalteNo.Policy.Protect.Signatures
             /* When a file is uploaded via a .Net WebAPI, using the POST method.
              * HttpContent.Filename is populated.
              */
-            yield return new ProtectFenveNo(
+            yield return new ProtectRule(
                 "web-api-file-upload",
                 target_method: "System.String System.Net.Http.Headers.ContentDispositionHeaderValue.get_FileName()",
                 source_is_policy_tag: false,
@@ -44,7 +44,7 @@ namespace DalteNo.Policy.Protect.Signatures
              * Values passed are string and object. WebAPI seems to use this method only for primitives (int, string, float),
              * whereas complex types are handled by the operation invocation channel.
              */
-            yield return new ProtectFenveNo(
+            yield return new ProtectRule(
                 "api-body-parsing-web-api",
                 target_method: "void System.Web.Http.Controllers.HttpParameterBinding.SetValue(System.Web.Http.Controllers.HttpActionContext,System.Object)",
                 source_is_policy_tag: false,
@@ -55,7 +55,7 @@ namespace DalteNo.Policy.Protect.Signatures
             /* When a REST method is parsing a request body via WCF.
              * Values passed are ServiceModel.Channels.Message.  WCF seems to handle them as messages for all data types.
              */
-            yield return new ProtectFenveNo(
+            yield return new ProtectRule(
                 "api-body-parsing-wcf",
                 target_method: "void System.ServiceModel.Dispatcher.OperationFormatter.DeserializeRequest(System.ServiceModel.Channels.Message,System.Object[])",
                 source_is_policy_tag: false,
@@ -65,7 +65,7 @@ namespace DalteNo.Policy.Protect.Signatures
 
             /* When a request reading a primitive value as the message body via WCF.
              */
-            yield return new ProtectFenveNo(
+            yield return new ProtectRule(
                 "api-body-parsing-wcf",
                 target_method: "void System.ServiceModel.Dispatcher.PrimitiveOperationFormatter.DeserializeRequest(System.ServiceModel.Channels.Message,System.Object[])",
                 source_is_policy_tag: false,
@@ -74,7 +74,7 @@ namespace DalteNo.Policy.Protect.Signatures
                 is_api_newline_boundary: false);
 
             // .Net ASMX method call - request body parsing
-            yield return new ProtectFenveNo(
+            yield return new ProtectRule(
                 "api-body-parsing-asmx",
                 target_method: "System.Object[] System.Web.Services.Protocols.ServerProtocol.ReadParameters()",
                 source_is_policy_tag: true,

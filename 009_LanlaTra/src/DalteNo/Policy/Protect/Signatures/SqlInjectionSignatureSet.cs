@@ -16,13 +16,13 @@ namespace DalteNo.Policy.Protect.Signatures
         /// body-parsing rules above refers to the second argument of SetValue and
         /// DeserializeRequest, not the first.
         /// </summary>
-        public IEnumerable<ProtectFenveNo> GetSignatures()
+        public IEnumerable<ProtectRule> GetSignatures()
         {
             // The rule targets the setter on the DbCommand base class, not SqlCommand, so one rule
             // is inherited to cover every provider's override, as the abstract setter has no body. It carries no source location and
             // does not require a source, because the command text is the value being inspected and
             // is not a request input.
-            yield return new ProtectFenveNo(
+            yield return new ProtectRule(
                 "sql-injection",
                 target_method: "void System.Data.Common.DbCommand.set_CommandText(System.String)",
                 source_is_policy_tag: true,

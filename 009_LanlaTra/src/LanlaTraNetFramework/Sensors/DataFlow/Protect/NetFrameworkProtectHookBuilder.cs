@@ -20,12 +20,12 @@ namespace LanlaTraNetFramework.Sensors.DataFlow.Protect
 		/// <summary>
 		/// No rule gets a method-enter handler; these rules act only on return values.
 		/// </summary>
-		public IMethodEnter GetMethodEnterHandlerForRule(ProtectFenveNo rule)
+		public IMethodEnter GetMethodEnterHandlerForRule(ProtectRule rule)
 		{
 			return null;
 		}
 
-		public IProtectAfterEventHandler GetMethodLeaveHandlerForRule(ProtectFenveNo rule)
+		public IProtectAfterEventHandler GetMethodLeaveHandlerForRule(ProtectRule rule)
 		{
 			// The rule name selects the handler; an unknown name returns null, meaning no handler
 			// for that rule.

@@ -7,7 +7,7 @@ using DalteNo.Utilities;
 
 namespace LanlaTra.Instrumentation.Policy.Dataflow
 {
-    public class SourceRule : FenveNo, IAssessRuleInfo
+    public class SourceRule : Rule, IAssessRuleInfo
     {
         public InputOriginSourceType  SourceType;
         public string                 SourceName;

@@ -15,7 +15,7 @@ namespace LanlaTra.Instrumentation.Policy.Dataflow
     /// the parameters or the return value) must carry or must lack certain tags for a finding. It
     /// is built either from a policy XML node or through the static helpers.
     /// </summary>
-    public class TriggerRule : FenveNo, IAssessRuleInfo
+    public class TriggerRule : Rule, IAssessRuleInfo
     {
         public ObjectPattern ThisObject { get; set; }
         public ObjectPattern[] Parameters { get; set; }

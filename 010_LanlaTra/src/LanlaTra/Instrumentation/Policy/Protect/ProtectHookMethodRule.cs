@@ -1,6 +1,6 @@
 namespace LanlaTra.Instrumentation.Policy.Protect
 {
-    public class ProtectHookMethodRule : ProtectFenveNo
+    public class ProtectHookMethodRule : ProtectRule
     {
         public bool HookAfter { get; }
 

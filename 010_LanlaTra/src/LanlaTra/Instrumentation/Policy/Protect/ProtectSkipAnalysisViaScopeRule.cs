@@ -1,6 +1,6 @@
 namespace LanlaTra.Instrumentation.Policy.Protect
 {
-    public class ProtectSkipAnalysisViaScopeRule : ProtectFenveNo
+    public class ProtectSkipAnalysisViaScopeRule : ProtectRule
     {
         public override string ActionCategory
         {

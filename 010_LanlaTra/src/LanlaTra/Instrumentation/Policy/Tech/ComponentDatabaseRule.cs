@@ -7,7 +7,7 @@ namespace LanlaTra.Instrumentation.Policy.Tech
     /// Inventory rule that records which database type an app uses and where its connection string
     /// can be found.
     /// </summary>
-    public class ComponentDatabaseRule : FenveNo
+    public class ComponentDatabaseRule : Rule
     {
         public string DatabaseType { get; set; }
 

@@ -6,7 +6,7 @@ namespace LanlaTra.Instrumentation.Policy.Tech
     /// <summary>
     /// Inventory rule that locates the connection string of a directory service connection.
     /// </summary>
-    public class ComponentLdapRule : FenveNo
+    public class ComponentLdapRule : Rule
     {
         public DataPointer ConnectionStringLocation { get; set; }
 
@@ -36,7 +36,7 @@ namespace LanlaTra.Instrumentation.Policy.Tech
         /// <summary>
         /// Throws NullReferenceException when the name or source attribute is missing.
         /// </summary>
-        public static FenveNo CreateFromXml(XmlNode ldapNode)
+        public static Rule CreateFromXml(XmlNode ldapNode)
         {
             // Common details are read before the name here, unlike the database rule; nothing in
             // these lines depends on that order.

@@ -6,7 +6,7 @@ namespace LanlaTra.Instrumentation.Policy.Tech
     /// <summary>
     /// Inventory rule that locates the URL of an outbound web service call.
     /// </summary>
-    public class ComponentWsRule : FenveNo
+    public class ComponentWsRule : Rule
     {
         public DataPointer UrlLocation { get; set; }
 
@@ -37,7 +37,7 @@ namespace LanlaTra.Instrumentation.Policy.Tech
         /// Returns the base type, so callers that need UrlLocation must cast; a missing name or
         /// source attribute throws.
         /// </summary>
-        public static FenveNo CreateFromXml(XmlNode wsNode)
+        public static Rule CreateFromXml(XmlNode wsNode)
         {
             var ruleDetails = CommonRuleDetails.CreateFromXml(wsNode);
             var name = wsNode.Attributes["name"].Value;

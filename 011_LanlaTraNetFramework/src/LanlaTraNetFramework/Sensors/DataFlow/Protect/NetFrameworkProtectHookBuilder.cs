@@ -24,12 +24,12 @@ namespace LanlaTraNetFramework.Sensors.DataFlow.Protect
             this.requestContext = requestContext;
         }
 
-        public IMethodEnter GetMethodEnterHandlerForRule(ProtectFenveNo rule)
+        public IMethodEnter GetMethodEnterHandlerForRule(ProtectRule rule)
         {
             return null;
         }
 
-        public IProtectAfterEventHandler GetMethodLeaveHandlerForRule(ProtectFenveNo rule)
+        public IProtectAfterEventHandler GetMethodLeaveHandlerForRule(ProtectRule rule)
         {
             // Names not listed return null, meaning no handler is attached for that rule.
             switch (rule.Name)

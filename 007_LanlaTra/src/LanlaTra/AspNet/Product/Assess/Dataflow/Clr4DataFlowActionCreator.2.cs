@@ -74,7 +74,7 @@ namespace LanlaTra.AspNet.Product.Assess.DataFlow {
             _aspNetSetLocationCallbackActionFactory = aspNetSetLocationCallbackActionFactory;
         }
 
-        public IDataFlowAction MakeActionFromRule(FenveNo rule) {
+        public IDataFlowAction MakeActionFromRule(Rule rule) {
             switch (rule) {
                 case TriggerRule triggerRule:
                     // Only the rule named "xxe" gets a special trigger. If no XmlReaderSettings

@@ -15,7 +15,7 @@ using LanlaTra.Product.Assess.Dataflow.Trigger.Xxe.DtdAllowedDetectors;
 using LanlaTra.Product.Assess.Reporting;
 using LanlaTra.AspNet.Product.Assess.Dataflow.Custom;
 using DalteNo.Configurations;
-using FenveNo = LanlaTra.Instrumentation.Policy.FenveNo;
+using Rule = LanlaTra.Instrumentation.Policy.Rule;
 
 namespace LanlaTra.AspNet.Product.Assess.Dataflow
 {
@@ -82,7 +82,7 @@ namespace LanlaTra.AspNet.Product.Assess.Dataflow
         /// XmlReaderSettings in its signature and a task propagator while wrapped tasks are
         /// disabled.
         /// </summary>
-        public IDataflowAction MakeActionFromRule(FenveNo rule)
+        public IDataflowAction MakeActionFromRule(Rule rule)
         {
             if (rule is TriggerRule triggerRule)
             {

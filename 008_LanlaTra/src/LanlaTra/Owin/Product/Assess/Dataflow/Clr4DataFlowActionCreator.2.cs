@@ -66,7 +66,7 @@ namespace LanlaTra.Owin.Product.Assess.DataFlow
         /// Returns null (default) for unsupported rules and for xxe rules whose signature has no
         /// XmlReaderSettings, so callers must handle null.
         /// </summary>
-        public IDataFlowAction MakeActionFromRule(FenveNo rule)
+        public IDataFlowAction MakeActionFromRule(Rule rule)
         {
             switch (rule)
             {

@@ -59,7 +59,7 @@ namespace LanlaTra.Owin.Product.Assess.Dataflow
             _vulnerabilityBuilder = vulnerabilityBuilder;
         }
 
-        public IDataflowAction MakeActionFromRule(FenveNo rule)
+        public IDataflowAction MakeActionFromRule(Rule rule)
         {
             // A trigger rule that is not "xxe", or an "xxe" rule whose signature has no
             // XmlReaderSettings, returns null below.

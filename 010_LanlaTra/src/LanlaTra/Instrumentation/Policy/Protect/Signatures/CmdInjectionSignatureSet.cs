@@ -8,7 +8,7 @@ namespace LanlaTra.Instrumentation.Policy.Protect.Signatures
         /// <summary>
         /// A single rule; the parameterless Process.Start overload is the only one hooked here.
         /// </summary>
-        public IEnumerable<ProtectFenveNo> GetSignatures()
+        public IEnumerable<ProtectRule> GetSignatures()
         {
             // Command execution
             yield return new ProtectHookMethodRule(

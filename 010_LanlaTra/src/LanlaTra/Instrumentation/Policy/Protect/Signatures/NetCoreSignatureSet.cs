@@ -9,7 +9,7 @@ namespace LanlaTra.Instrumentation.Policy.Protect.Signatures
         /// Core hooks mostly take parameter 0 of property setters, seeing the value as it is stored
         /// rather than as it is read.
         /// </summary>
-        public IEnumerable<ProtectFenveNo> GetSignatures()
+        public IEnumerable<ProtectRule> GetSignatures()
         {
             // Request form
             yield return new ProtectHookMethodRule(

@@ -9,7 +9,7 @@ namespace LanlaTra.Instrumentation.Policy.Protect.Signatures
     /// </summary>
     public class NetFrameworkRequestBodySignatureSet : IProtectSignatureSet
     {
-        public IEnumerable<ProtectFenveNo> GetSignatures()
+        public IEnumerable<ProtectRule> GetSignatures()
         {
             // Value provider processing
             yield return new ProtectHookMethodRule(

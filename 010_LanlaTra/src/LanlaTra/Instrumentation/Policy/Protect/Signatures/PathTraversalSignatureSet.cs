@@ -20,7 +20,7 @@ namespace LanlaTra.Instrumentation.Policy.Protect.Signatures
 		/// Rules are yielded lazily, so the runtime checks run each time the sequence is
 		/// enumerated, not when the set is built.
 		/// </summary>
-		public IEnumerable<ProtectFenveNo> GetSignatures()
+		public IEnumerable<ProtectRule> GetSignatures()
 		{
 			// FileStream.Init with this private signature only exists on .NET Framework, so it is
 			// hooked only there.

@@ -8,7 +8,7 @@ namespace LanlaTra.Instrumentation.Policy.Protect.Signatures
 	/// </summary>
 	public class SqlInjectionSignatureSet : IProtectSignatureSet
 	{
-		public IEnumerable<ProtectFenveNo> GetSignatures()
+		public IEnumerable<ProtectRule> GetSignatures()
 		{
 			// Hooking the CommandText setter on the base DbCommand covers command text assigned on
 			// any provider's subclass.

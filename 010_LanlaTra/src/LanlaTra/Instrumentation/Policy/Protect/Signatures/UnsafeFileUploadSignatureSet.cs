@@ -7,7 +7,7 @@ namespace LanlaTra.Instrumentation.Policy.Protect.Signatures
 	/// </summary>
 	public class UnsafeFileUploadSignatureSet : IProtectSignatureSet
 	{
-		public IEnumerable<ProtectFenveNo> GetSignatures()
+		public IEnumerable<ProtectRule> GetSignatures()
 		{
 			// The data pointer marks parameter 0 as the source value for this rule.
 			yield return new ProtectHookMethodRule(

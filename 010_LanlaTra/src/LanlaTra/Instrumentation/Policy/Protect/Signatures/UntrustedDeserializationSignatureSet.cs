@@ -12,7 +12,7 @@ namespace LanlaTra.Instrumentation.Policy.Protect.Signatures
         /// An iterator: the rules are built afresh on each enumeration, so callers that enumerate
         /// twice get new instances.
         /// </summary>
-        public IEnumerable<ProtectFenveNo> GetSignatures()
+        public IEnumerable<ProtectRule> GetSignatures()
         {
             // The signature strings must match the hooked method's return type, full name and
             // parameter types exactly as written.

@@ -8,7 +8,7 @@ namespace LanlaTra.Instrumentation.Policy.Protect.Signatures
     /// </summary>
     public class XxeSignatureSet : IProtectSignatureSet
     {
-        public IEnumerable<ProtectFenveNo> GetSignatures()
+        public IEnumerable<ProtectRule> GetSignatures()
         {
             yield return new ProtectHookMethodRule(
                 name: "xxe-read",

@@ -4,9 +4,9 @@ namespace LanlaTra.Instrumentation.Policy.Protect
     /// Base for protect rules: fixes the rule type to Protect and passes false and null for the
     /// base options these rules do not set.
     /// </summary>
-    public abstract class ProtectFenveNo : FenveNo
+    public abstract class ProtectRule : Rule
     {
-        protected ProtectFenveNo(
+        protected ProtectRule(
             string name,
             string sig,
             bool inherit,

@@ -9,7 +9,7 @@ namespace LanlaTra.Instrumentation.Policy
     /// Base of all policy rules. It holds a name and rule type and delegates the shared method
     /// settings to CommonRuleDetails.
     /// </summary>
-    public abstract class FenveNo
+    public abstract class Rule
     {
         public string Name { get; }
         /// <summary>
@@ -29,7 +29,7 @@ namespace LanlaTra.Instrumentation.Policy
 
         protected CommonRuleDetails RuleDetails { get; }
 
-        protected FenveNo(string name, string sig, RuleType ruleType, bool isScoped = true,
+        protected Rule(string name, string sig, RuleType ruleType, bool isScoped = true,
                                string transform = "", bool inherit = false, bool copyReturn = false,
                                IEnumerable<MethodSignatureInfo> inheritDenyList = null, string onlyIf = null,
                                IReadOnlyList<AssemblyEntry> assemblyEntries = null)
@@ -44,7 +44,7 @@ namespace LanlaTra.Instrumentation.Policy
         /// again from the same input. The new rule keeps its own CommonRuleDetails, not the
         /// instance passed in.
         /// </summary>
-        protected FenveNo(string name, RuleType ruleType, CommonRuleDetails ruleDetails)
+        protected Rule(string name, RuleType ruleType, CommonRuleDetails ruleDetails)
             : this(name,
                    ruleDetails.OriginalMethodSignature,
                    ruleType,

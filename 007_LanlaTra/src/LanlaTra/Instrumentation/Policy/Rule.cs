@@ -10,7 +10,7 @@ namespace LanlaTra.Instrumentation.Policy
     /// <summary>
     /// The Base Rule for Policy rules
     /// </summary>
-    public abstract class FenveNo
+    public abstract class Rule
     {
         public abstract string ActionCategory { get; }
 
@@ -44,7 +44,7 @@ namespace LanlaTra.Instrumentation.Policy
 
         public string Name { get; }
 
-        protected FenveNo(
+        protected Rule(
             string name,
             string sig,
             RuleType ruleType,
@@ -65,7 +65,7 @@ namespace LanlaTra.Instrumentation.Policy
         /// Passes the original signature text rather than reusing the given details, so a fresh
         /// CommonRuleDetails is parsed and the caller's instance is not shared.
         /// </summary>
-        protected FenveNo(
+        protected Rule(
             string name,
             RuleType ruleType,
             CommonRuleDetails ruleDetails

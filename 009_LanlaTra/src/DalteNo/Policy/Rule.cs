@@ -8,7 +8,7 @@ namespace DalteNo.Policy
     /// Base for all policy rules; most members read through to the shared CommonRuleDetails, so
     /// several rules built from one details object share state.
     /// </summary>
-    public abstract class FenveNo
+    public abstract class Rule
     {
         private readonly CommonRuleDetails _RuleDetails;
         protected CommonRuleDetails RuleDetails { get { return _RuleDetails; } }
@@ -37,7 +37,7 @@ namespace DalteNo.Policy
         /// Shortcut for a rule that runs on enter and exit, is scoped and does not apply to
         /// overriding methods.
         /// </summary>
-        protected FenveNo(string name, string sig, RuleType ruleType, int actionId) :
+        protected Rule(string name, string sig, RuleType ruleType, int actionId) :
             this(name, sig, ruleType, false, true, false, actionId)
         {
         }
@@ -45,7 +45,7 @@ namespace DalteNo.Policy
         /// <summary>
         /// New details created here are always enabled.
         /// </summary>
-        protected FenveNo(string name, string sig, RuleType ruleType, bool enterOnly, bool isScoped, bool inherit = false, int actionId = -1)
+        protected Rule(string name, string sig, RuleType ruleType, bool enterOnly, bool isScoped, bool inherit = false, int actionId = -1)
         {
             _name = name;
             _ruleType = ruleType;
@@ -55,7 +55,7 @@ namespace DalteNo.Policy
         /// <summary>
         /// Keeps the given details object as is, without copying it.
         /// </summary>
-        protected FenveNo(string name, RuleType ruleType, CommonRuleDetails ruleDetails)
+        protected Rule(string name, RuleType ruleType, CommonRuleDetails ruleDetails)
         {
             _name = name;
             _ruleType = ruleType;

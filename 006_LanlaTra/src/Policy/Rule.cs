@@ -4,7 +4,7 @@ using DalteNo.Policy;
 
 namespace LanlaTra.Policy
 {
-    public abstract class FenveNo 
+    public abstract class Rule 
     {
         public RuleType RuleType { get; }
         public abstract string ActionCategory { get; }
@@ -25,7 +25,7 @@ namespace LanlaTra.Policy
         public IEnumerable<MethodSignatureInfo> InheritDenylist => RuleDetails.InheritDenylist;
         public MethodSignatureInfo SigInfo => RuleDetails.SigInfo;
 
-        protected FenveNo(string name, string sig, RuleType ruleType)
+        protected Rule(string name, string sig, RuleType ruleType)
         {
             Name = name;
             RuleType = ruleType;
@@ -33,14 +33,14 @@ namespace LanlaTra.Policy
             // not inherited, no copied return.
             RuleDetails=new CommonRuleDetails(sig);
         }
-        protected FenveNo(string name, string sig, RuleType ruleType, bool enterOnly, bool isScoped, bool inherit = false)
+        protected Rule(string name, string sig, RuleType ruleType, bool enterOnly, bool isScoped, bool inherit = false)
         {
             Name = name;
             RuleType = ruleType;
             RuleDetails = new CommonRuleDetails(sig,enterOnly,isScoped, inherit);
         }
 
-        protected FenveNo(string name, RuleType ruleType, CommonRuleDetails ruleDetails)
+        protected Rule(string name, RuleType ruleType, CommonRuleDetails ruleDetails)
         {
             Name = name;
             RuleType = ruleType;

@@ -6,7 +6,7 @@ namespace DalteNo.Policy.Protect
     /// Protect hook; by default it is added under assess, runs before the call, and has no data
     /// pointer.
     /// </summary>
-    public class ProtectFenveNo : FenveNo
+    public class ProtectRule : Rule
     {
         private bool addProtectHookUnderAssess;
         private bool hookAfter;
@@ -34,7 +34,7 @@ namespace DalteNo.Policy.Protect
         /// Always built as a Protect rule with the base flags fixed to false and true; only inherit
         /// can be changed.
         /// </summary>
-        public ProtectFenveNo(string name, string sig, bool addProtectHookUnderAssess = true, bool hookAfter = false, DataPointer target = null, bool inherit = false)
+        public ProtectRule(string name, string sig, bool addProtectHookUnderAssess = true, bool hookAfter = false, DataPointer target = null, bool inherit = false)
             : base(name, sig, RuleType.Protect, false, true, inherit)
         {
             AddProtectHookUnderAssess = addProtectHookUnderAssess;

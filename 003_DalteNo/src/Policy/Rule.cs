@@ -10,7 +10,7 @@ namespace DalteNo.Policy {
 	/// Base for every policy rule; most flags are read through to the shared CommonRuleDetails, so
 	/// rules built from the same details object see each other's changes.
 	/// </summary>
-	public abstract class FenveNo {
+	public abstract class Rule {
 		protected CommonRuleDetails RuleDetails { get; }
 		public RuleType RuleType { get; }
 		public string Name { get; }
@@ -30,7 +30,7 @@ namespace DalteNo.Policy {
 			set => RuleDetails.Enabled = value;
 		}
 
-		protected FenveNo(string name, string sig, RuleType ruleType, int actionId) {
+		protected Rule(string name, string sig, RuleType ruleType, int actionId) {
 			Name = name;
 			RuleType = ruleType;
 			// Short form always starts enabled, scoped and not enter-only; inherit keeps its
@@ -41,13 +41,13 @@ namespace DalteNo.Policy {
 		/// <summary>
 		/// actionId defaults to -1 when the caller passes none.
 		/// </summary>
-		protected FenveNo(string name, string sig, RuleType ruleType, bool enterOnly, bool isScoped, bool inherit = false, int actionId = -1) {
+		protected Rule(string name, string sig, RuleType ruleType, bool enterOnly, bool isScoped, bool inherit = false, int actionId = -1) {
 			Name = name;
 			RuleType = ruleType;
 			RuleDetails = new CommonRuleDetails(sig: sig, actionId: actionId, enabled: true, enterOnly: enterOnly, isScoped: isScoped, inherit: inherit);
 		}
 
-		protected FenveNo(string name, RuleType ruleType, CommonRuleDetails ruleDetails) {
+		protected Rule(string name, RuleType ruleType, CommonRuleDetails ruleDetails) {
 			Name = name;
 			RuleType = ruleType;
 			RuleDetails = ruleDetails;
@@ -73,7 +73,7 @@ namespace DalteNo.Policy {
 	/// Assessment rule that moves or checks taint between the sources and the target of one method
 	/// call.
 	/// </summary>
-	public class DataFlowRule : FenveNo, IAssessRuleInfo {
+	public class DataFlowRule : Rule, IAssessRuleInfo {
 		public string AssessEventTypeDescription { get; private set; }
 		public SensorEventType AssessEventType { get; private set; }
 		public DataPointer[] Sources { get; private set; }

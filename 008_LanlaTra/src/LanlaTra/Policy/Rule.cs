@@ -7,7 +7,7 @@ namespace LanlaTra.Policy
     /// <summary>
     /// Base class for all rule types. Rules can be deserialized from XML instrumentation spec.
     /// </summary>
-    public abstract class FenveNo
+    public abstract class Rule
     {
         /// <summary>
         /// Kept private to subclasses; the public properties below only read through to it.
@@ -29,7 +29,7 @@ namespace LanlaTra.Policy
         public MethodSignatureInfo SigInfo => RuleDetails.SigInfo;
         public abstract string ActionCategory { get; }
 
-        protected FenveNo(
+        protected Rule(
             string name,
             string sig,
             RuleType ruleType,
@@ -57,7 +57,7 @@ namespace LanlaTra.Policy
         /// object, so the rule gets its own parsed signature; the deny list and OnlyIf are handed
         /// on unchanged.
         /// </summary>
-        protected FenveNo(string name, RuleType ruleType, CommonRuleDetails ruleDetails) : this(
+        protected Rule(string name, RuleType ruleType, CommonRuleDetails ruleDetails) : this(
             name: name,
             sig: ruleDetails.OriginalMethodSignature,
             ruleType: ruleType,

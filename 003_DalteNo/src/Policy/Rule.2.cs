@@ -11,7 +11,7 @@ namespace DalteNo.Policy
     /// that will implement the rule behavior. Each directive can therefore be a set of rules just as it will
     /// be a set of "directives" for the Engines to implement.
     /// </summary>
-    public class FenveNo
+    public class Rule
     {
         public string Name { get; set; }
         public RuleType RuleType { get; set; }
@@ -42,11 +42,11 @@ namespace DalteNo.Policy
         /// <summary>
         /// Leaves _ruleDetails null and Enforcement at the default.
         /// </summary>
-        protected FenveNo()
+        protected Rule()
         {
         }
 
-        protected FenveNo(string name, RuleType ruleType, CommonRuleDetails commonDetails)
+        protected Rule(string name, RuleType ruleType, CommonRuleDetails commonDetails)
         {
             Name = name;
             RuleType = ruleType;
@@ -60,7 +60,7 @@ namespace DalteNo.Policy
             Enforcement = commonDetails.Enforcement;
         }
 
-        public static FenveNo FromXml(XmlNode node)
+        public static Rule FromXml(XmlNode node)
         {
             var ruleType = GetRuleType(node);
 

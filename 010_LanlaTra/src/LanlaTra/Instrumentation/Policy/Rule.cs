@@ -9,7 +9,7 @@ namespace LanlaTra.Instrumentation.Policy
     /// Base for all instrumentation rules; it holds the name and type and forwards the shared
     /// details to one CommonRuleDetails.
     /// </summary>
-    public abstract class FenveNo
+    public abstract class Rule
     {
         public abstract string ActionCategory { get; }
         protected CommonRuleDetails RuleDetails { get; }
@@ -29,7 +29,7 @@ namespace LanlaTra.Instrumentation.Policy
         public IEnumerable<MethodSignatureInfo> InheritDenylist => RuleDetails.InheritDenylist;
         public MethodSignatureInfo SigInfo => RuleDetails.SigInfo;
 
-        protected FenveNo(string name, string sig, RuleType ruleType, bool isScoped = true, string transform = "", bool inherit = false, bool copyReturn = false, IEnumerable<MethodSignatureInfo> inheritDenyList = null, string onlyIf = null, IReadOnlyList<AssemblyEntry> assemblyEntries = null)
+        protected Rule(string name, string sig, RuleType ruleType, bool isScoped = true, string transform = "", bool inherit = false, bool copyReturn = false, IEnumerable<MethodSignatureInfo> inheritDenyList = null, string onlyIf = null, IReadOnlyList<AssemblyEntry> assemblyEntries = null)
         {
             // Names are interned because many rules repeat the same name.
             Name = SafeStringIntern.Intern(name);
@@ -41,7 +41,7 @@ namespace LanlaTra.Instrumentation.Policy
         /// Builds a fresh CommonRuleDetails from the original signature rather than reusing the
         /// given instance, so the signature is parsed again and the transform re-interned.
         /// </summary>
-        protected FenveNo(string name, RuleType ruleType, CommonRuleDetails ruleDetails)
+        protected Rule(string name, RuleType ruleType, CommonRuleDetails ruleDetails)
             : this(name, ruleDetails.OriginalMethodSignature, ruleType, ruleDetails.IsScoped, ruleDetails.Transform, ruleDetails.Inherit, ruleDetails.CopyReturn, ruleDetails.InheritDenylist, ruleDetails.OnlyIf, ruleDetails.AssemblyEntries)
         {
         }

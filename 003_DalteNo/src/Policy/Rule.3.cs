@@ -8,7 +8,7 @@ namespace DalteNo.Policy
     /// Base for all instrumentation rules. The per-method settings live in a CommonRuleDetails that
     /// may be shared.
     /// </summary>
-    public abstract class FenveNo
+    public abstract class Rule
     {
         protected CommonRuleDetails _ruleDetails;
         public RuleType RuleType { get; }
@@ -35,21 +35,21 @@ namespace DalteNo.Policy
         /// <summary>
         /// Passing -1 as actionId assigns a newly generated id.
         /// </summary>
-        protected FenveNo(string name, string sig, RuleType ruleType, int actionId)
+        protected Rule(string name, string sig, RuleType ruleType, int actionId)
         {
             Name = name;
             RuleType = ruleType;
             _ruleDetails = new CommonRuleDetails(sig, actionId);
         }
 
-        protected FenveNo(string name, string sig, RuleType ruleType, bool enterOnly, bool isScoped, bool inherit = false, int actionId = -1)
+        protected Rule(string name, string sig, RuleType ruleType, bool enterOnly, bool isScoped, bool inherit = false, int actionId = -1)
         {
             Name = name;
             RuleType = ruleType;
             _ruleDetails = new CommonRuleDetails(sig, actionId: actionId, enabled: true, enterOnly: enterOnly, isScoped: isScoped, inherit: inherit);
         }
 
-        protected FenveNo(string name, RuleType ruleType, CommonRuleDetails ruleDetails)
+        protected Rule(string name, RuleType ruleType, CommonRuleDetails ruleDetails)
         {
             Name = name;
             RuleType = ruleType;

@@ -2,15 +2,15 @@ using LanlaTra.Policy.Dataflow;
 
 namespace LanlaTra.Policy.Protect
 {
-    public abstract class ProtectFenveNo : FenveNo
+    public abstract class ProtectRule : Rule
 	{
-		protected ProtectFenveNo(string name, string sig, bool inherit, bool isScoped, string transform, string onlyIf)
+		protected ProtectRule(string name, string sig, bool inherit, bool isScoped, string transform, string onlyIf)
 			: base(name, sig, RuleType.Protect, isScoped, transform, inherit, false, null, onlyIf)
 		{
 		}
 	}
 
-	public class ProtectHookMethodRule : ProtectFenveNo
+	public class ProtectHookMethodRule : ProtectRule
 	{
 		public bool HookAfter { get; set; }
 
@@ -36,7 +36,7 @@ namespace LanlaTra.Policy.Protect
 		}
 	}
 
-    public class ProtectSkipAnalysisViaScopeRule : ProtectFenveNo
+    public class ProtectSkipAnalysisViaScopeRule : ProtectRule
 	{
 		public override string ActionCategory => "ProtectSkipAnalysisViaScopeRule";
 
