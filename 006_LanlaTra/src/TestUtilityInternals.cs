@@ -108,7 +108,7 @@ namespace LanlaTra
 				return false;
 			}
 
-			if (!assessContext.TraceMap.TryGetValue(obj, out RenvoTro trace))
+			if (!assessContext.TraceMap.TryGetValue(obj, out AssessTrace trace))
 			{
 				return false;
 			}

@@ -184,10 +184,10 @@ namespace LanlaTra.DataFlow
         /// Lazily yields type and name for each complete source event across all traces, in trace
         /// then event order.
         /// </summary>
-        static IEnumerable<SourceInfo> ExtractSourceNames(List<RenvoTro> previousTraces) {
+        static IEnumerable<SourceInfo> ExtractSourceNames(List<AssessTrace> previousTraces) {
 
             for (int i = 0; i < previousTraces.Count; i++) {
-                RenvoTro trace = previousTraces[i];
+                AssessTrace trace = previousTraces[i];
                 for (int j = 0; j < trace.Events.Count; j++) {
                     AssessEvent evt = trace.Events[j];
                     if (IsCompleteSource(evt)) {
@@ -238,10 +238,10 @@ namespace LanlaTra.DataFlow
             return triggerEvent;
         }
 
-        protected void AddSensorFindingToRequest(List<RenvoTro> previousTraces, AssessEvent traceEvent)
+        protected void AddSensorFindingToRequest(List<AssessTrace> previousTraces, AssessEvent traceEvent)
         {
             // With no previous traces the trace holds only the trigger event.
-            var trace = previousTraces == null ? new RenvoTro(traceEvent) : new RenvoTro(previousTraces, traceEvent);
+            var trace = previousTraces == null ? new AssessTrace(traceEvent) : new AssessTrace(previousTraces, traceEvent);
             if (Config.Instance.GetBoolValue("agent.logger.log_tag_ranges"))
             {
                 trace.LogTraceTagRanges();
@@ -364,7 +364,7 @@ namespace LanlaTra.DataFlow
                 {
                     return false;
                 }
-                RenvoTro ctrace = null;
+                AssessTrace ctrace = null;
                 // If tracking is not required, ctrace stays null and tag requirements are
                 // evaluated against null ranges.
                 if (Rule.ThisObject.RequiresTracked)
@@ -441,7 +441,7 @@ namespace LanlaTra.DataFlow
             {
                 return false;
             }
-            RenvoTro ctrace = null;
+            AssessTrace ctrace = null;
             if (pattern.RequiresTracked)
             {
                 if (_assessContext.TraceMap.TryGetValue(param, out ctrace))
@@ -513,7 +513,7 @@ namespace LanlaTra.DataFlow
         /// True when untrusted tags start at position 0, or right after a prefix matched by
         /// UnsafeStart; a value without a trace never qualifies.
         /// </summary>
-        private static bool DoesValueStartWithTaint(ObjectPattern pattern, object param, RenvoTro previousTrace)
+        private static bool DoesValueStartWithTaint(ObjectPattern pattern, object param, AssessTrace previousTrace)
         {
             if (previousTrace!= null && previousTrace.TopEvent != null)
             {

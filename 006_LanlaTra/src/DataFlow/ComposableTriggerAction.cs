@@ -217,7 +217,7 @@ namespace LanlaTra.DataFlow
             public InputOriginSourceType Type;
             public string Name;
         }
-        private static IEnumerable<SourceInfo> ExtractSourceNames(List<RenvoTro> previousTraces)
+        private static IEnumerable<SourceInfo> ExtractSourceNames(List<AssessTrace> previousTraces)
         {
             foreach (var trace in previousTraces)
             {
@@ -254,10 +254,10 @@ namespace LanlaTra.DataFlow
             }
         }
 
-        protected void CreateFinding(List<RenvoTro> previousTraces, AssessEvent traceEvent)
+        protected void CreateFinding(List<AssessTrace> previousTraces, AssessEvent traceEvent)
         {
             // Without earlier traces the finding consists of the trigger event alone.
-            RenvoTro trace = previousTraces == null ? new RenvoTro(traceEvent) : new RenvoTro(previousTraces, traceEvent);
+            AssessTrace trace = previousTraces == null ? new AssessTrace(traceEvent) : new AssessTrace(previousTraces, traceEvent);
 
             if (_config.GetBoolValue("agent.logger.log_tag_ranges"))
             {

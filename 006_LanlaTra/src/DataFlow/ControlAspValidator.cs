@@ -128,7 +128,7 @@ namespace LanlaTra.DataFlow
 
             // The trace map is keyed by the validated string itself; a value with no trace was
             // never tainted.
-            if (!_assessContext.TraceMap.TryGetValue(valueToValidate, out RenvoTro trace))
+            if (!_assessContext.TraceMap.TryGetValue(valueToValidate, out AssessTrace trace))
             {
                 // No trace to propagation
                 return;
@@ -149,7 +149,7 @@ namespace LanlaTra.DataFlow
             }
 
             MethodSnapshot methodSnapshot = SnapshotCreator.Instance.CaptureMethodCall(ref context, Rule.SigInfo, _sensorState.EnablePropagatorStackTraces, false);
-            AssessEvent evt = AssessEventFactory.CreateForPropagator(Rule, methodSnapshot, tagRanges, new List<RenvoTro>() { trace }, _assessContext);
+            AssessEvent evt = AssessEventFactory.CreateForPropagator(Rule, methodSnapshot, tagRanges, new List<AssessTrace>() { trace }, _assessContext);
 
             // EventProperties may be null from the factory, so it is created before the validator
             // details are added.

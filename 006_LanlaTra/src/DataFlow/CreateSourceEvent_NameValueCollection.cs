@@ -104,7 +104,7 @@ namespace LanlaTra.DataFlow
 			if (nvc == null)
 				return null;
 
-			RenvoTro s;
+			AssessTrace s;
 			// A collection already tracked keeps its first trace, and its keys are not processed
 			// again.
 			if (assessContext.TraceMap.TryGetValue(nvc, out s))
@@ -145,7 +145,7 @@ namespace LanlaTra.DataFlow
 					|| rule.SourceType == InputOriginSourceType.HttpHeader
 				)
 				{
-					RenvoTro keyTrace;
+					AssessTrace keyTrace;
 					// A key already tracked keeps its trace, since equal key strings map to one
 					// entry.
 					if (!assessContext.TraceMap.TryGetValue(key, out keyTrace))

@@ -81,7 +81,7 @@ namespace LanlaTra.DataFlow {
                 if (thisObject == null) {
                     return false;
                 }
-                RenvoTro previousTrace = null;
+                AssessTrace previousTrace = null;
                 if (_rule.ThisObject.RequiresTracked) {
                     if (_assessContext.TraceMap.TryGetValue(thisObject, out previousTrace)) {
                         tracking.ThisObjectTracked = true;
@@ -148,7 +148,7 @@ namespace LanlaTra.DataFlow {
             if (param == null) {
                 return false;
             }
-            RenvoTro previousTrace = null;
+            AssessTrace previousTrace = null;
 
             if (pattern.RequiresTracked) {
                 if (_assessContext.TraceMap.TryGetValue(param, out previousTrace)) {
@@ -206,7 +206,7 @@ namespace LanlaTra.DataFlow {
         /// For "/a/b?x=1", the range kept is 0..3. If the marker is at position 0 or absent, the
         /// full ranges are returned unchanged.
         /// </summary>
-        private TagRanges GetTagRangesForRequiresTaintBeforeQs(object param, RenvoTro previousTrace) {
+        private TagRanges GetTagRangesForRequiresTaintBeforeQs(object param, AssessTrace previousTrace) {
 
             // find the first '?'
             string paramStr = GetObjectAsString(param);
@@ -229,7 +229,7 @@ namespace LanlaTra.DataFlow {
         }
 
         // this just will check the outermost trace to see if it starts with untrusted
-        private static bool DoesValueStartWithTaint(ObjectPattern pattern, object param, RenvoTro previousTrace) {
+        private static bool DoesValueStartWithTaint(ObjectPattern pattern, object param, AssessTrace previousTrace) {
 
             if (previousTrace != null && previousTrace.TopEvent != null) {
                 var previousEvent = previousTrace.TopEvent;

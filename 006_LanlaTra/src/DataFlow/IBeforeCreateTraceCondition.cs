@@ -15,6 +15,6 @@ namespace LanlaTra.DataFlow
         /// <param name="target">The target object to be traced</param>
         /// <param name="previousTraces">The previous propagation traces for the target object</param>
         bool ShouldCancelPropagation(ref DataFlowContext context, object target, 
-            List<RenvoTro> previousTraces);
+            List<AssessTrace> previousTraces);
     }
 }

@@ -22,9 +22,9 @@ namespace LanlaTra.DataFlow
 		/// <summary>
 		/// Any existing entry is removed first so Add never fails on a duplicate key.
 		/// </summary>
-		public static void AddOrReplaceNewTrace(TraceMap traceMap, object target, RenvoTro trace)
+		public static void AddOrReplaceNewTrace(TraceMap traceMap, object target, AssessTrace trace)
 		{
-			RenvoTro storedTrace;
+			AssessTrace storedTrace;
 			if (traceMap.TryGetValue(target, out storedTrace))
 			{
 				traceMap.Remove(target);
@@ -32,7 +32,7 @@ namespace LanlaTra.DataFlow
 			traceMap.Add(target, trace);
 		}
 
-		public static bool DoPreviousTracesHaveLessThanEventLimit(List<RenvoTro> previousTraces)
+		public static bool DoPreviousTracesHaveLessThanEventLimit(List<AssessTrace> previousTraces)
 		{
 			// One trace at or over the limit is enough to fail the whole set.
 			for (int i = 0; i < previousTraces.Count; ++i)

@@ -33,7 +33,7 @@ namespace LanlaTra.DataFlow
             // Tag ranges are set on the event before it is wrapped, so the new trace carries them
             // when it is added and logged.
             sourceEvent.TagRanges = tagRanges;
-            RenvoTro ct = new RenvoTro(sourceEvent);
+            AssessTrace ct = new AssessTrace(sourceEvent);
 
             // add to trace
             assessContext.TraceMap.Add(taintedObject, ct);

@@ -93,7 +93,7 @@ namespace LanlaTra.DataFlow
 				if (previousEvent.InputOriginSourceType == InputOriginSourceType.HttpHeader && name != "Referer")
 					propagatorEvent.TagRanges.TagRangeList.RemoveAll(tr => tr.Tag == "CROSS_SITE");
 
-				var newTrace = new RenvoTro(tracking.PreviousTraces, propagatorEvent);
+				var newTrace = new AssessTrace(tracking.PreviousTraces, propagatorEvent);
 				tracking.AddTraceForMultipleTargetPropagator(returnValue, newTrace);
 				result = true;
 			}

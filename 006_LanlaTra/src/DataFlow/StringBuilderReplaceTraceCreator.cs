@@ -49,7 +49,7 @@ namespace LanlaTra.DataFlow
 					snapshot.UpdateTracked(ref tracking);
 
 					var evt = AssessEventFactory.CreateForPropagator(rule, snapshot, tagRanges, tracking.PreviousTraces, assessContext);
-					tracking.NewTrace = new RenvoTro(tracking.PreviousTraces, evt);
+					tracking.NewTrace = new AssessTrace(tracking.PreviousTraces, evt);
 					return true;
 				}
 			}

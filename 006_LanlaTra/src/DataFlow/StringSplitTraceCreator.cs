@@ -66,7 +66,7 @@ namespace LanlaTra.DataFlow
 						sensorState.EnablePropagatorStackTraces ? context.StackTrace : null);
 
 					var propagatorEvent = AssessEventFactory.CreateForPropagator(rule, snapshot, tagRanges, tracking.PreviousTraces, assessContext);
-					var newTrace = new RenvoTro(tracking.PreviousTraces, propagatorEvent);
+					var newTrace = new AssessTrace(tracking.PreviousTraces, propagatorEvent);
 					tracking.AddTraceForMultipleTargetPropagator(returnValue, newTrace);
 					result = true;
 				}

@@ -11,7 +11,7 @@ namespace LanlaTra.DataFlow
 {
     public class AlwaysPropagate : IBeforeCreateTraceCondition
     {
-        public bool ShouldCancelPropagation(ref DataFlowContext context, object target, List<RenvoTro> previousTraces)
+        public bool ShouldCancelPropagation(ref DataFlowContext context, object target, List<AssessTrace> previousTraces)
         {
             // Cancels when there are no earlier traces, so propagation only happens from
             // already-tainted data.
@@ -33,7 +33,7 @@ namespace LanlaTra.DataFlow
             _conditions = conditions.ToArray();
         }
 
-        public bool ShouldCancelPropagation(ref DataFlowContext context, object target, List<RenvoTro> previousTraces)
+        public bool ShouldCancelPropagation(ref DataFlowContext context, object target, List<AssessTrace> previousTraces)
         {
             // Short-circuits: the first condition that cancels wins, so cheaper checks belong
             // earlier.
@@ -51,7 +51,7 @@ namespace LanlaTra.DataFlow
 
     public class EventLimitReached : IBeforeCreateTraceCondition
     {
-        public bool ShouldCancelPropagation(ref DataFlowContext context, object target, List<RenvoTro> previousTraces)
+        public bool ShouldCancelPropagation(ref DataFlowContext context, object target, List<AssessTrace> previousTraces)
         {
             // Cancels with no earlier traces, or when those traces have hit the event limit.
             if (previousTraces.Count == 0 || !PropagationHelper.DoPreviousTracesHaveLessThanEventLimit(previousTraces))
@@ -79,7 +79,7 @@ namespace LanlaTra.DataFlow
             _paramType = paramType;
         }
 
-        public bool ShouldCancelPropagation(ref DataFlowContext context, object target, List<RenvoTro> previousTraces)
+        public bool ShouldCancelPropagation(ref DataFlowContext context, object target, List<AssessTrace> previousTraces)
         {
             // Assumes at least one earlier trace and one parameter; an empty list or parameter
             // array throws here.
@@ -108,7 +108,7 @@ namespace LanlaTra.DataFlow
 
     public class IgnoreServerVariableKeys : IBeforeCreateTraceCondition
     {
-        public bool ShouldCancelPropagation(ref DataFlowContext context, object target, List<RenvoTro> previousTraces)
+        public bool ShouldCancelPropagation(ref DataFlowContext context, object target, List<AssessTrace> previousTraces)
         {
             return previousTraces[0].TopEvent.InputOriginSourceType == InputOriginSourceType.SERVER_VARIABLE;
         }
@@ -125,7 +125,7 @@ namespace LanlaTra.DataFlow
     {
         private static Regex _isNumeric = new Regex("^[0-9]+$", RegexOptions.Compiled);
 
-        public bool ShouldCancelPropagation(ref DataFlowContext context, object target, List<RenvoTro> previousTraces)
+        public bool ShouldCancelPropagation(ref DataFlowContext context, object target, List<AssessTrace> previousTraces)
         {
             if (previousTraces[0].TopEvent.InputOriginSourceType == InputOriginSourceType.SERVER_VARIABLE)
             {
@@ -143,7 +143,7 @@ namespace LanlaTra.DataFlow
 
     public class IgnoreInternedStrings : IBeforeCreateTraceCondition
     {
-        public bool ShouldCancelPropagation(ref DataFlowContext context, object target, List<RenvoTro> previousTraces)
+        public bool ShouldCancelPropagation(ref DataFlowContext context, object target, List<AssessTrace> previousTraces)
         {
             string targetString = target as string;
             // An interned string is shared across the process, so tagging it would mark unrelated

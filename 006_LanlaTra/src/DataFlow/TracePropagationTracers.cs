@@ -14,7 +14,7 @@ namespace LanlaTra.DataFlow
     {
         public bool CreateTraces(ref DataFlowContext context, ref TrackingContext tracking, DataFlowRule rule, object target, IAssessContext assessContext, SensorsInitState sensorState)
         {
-            RenvoTro newTrace = CreateTraceIfCommandHasTags(ref context, ref tracking, rule, assessContext, sensorState);
+            AssessTrace newTrace = CreateTraceIfCommandHasTags(ref context, ref tracking, rule, assessContext, sensorState);
             if (newTrace != null)
             {
                 tracking.NewTrace = newTrace;
@@ -24,7 +24,7 @@ namespace LanlaTra.DataFlow
             return false;
         }
 
-        public static RenvoTro CreateTraceIfCommandHasTags(ref DataFlowContext context, ref TrackingContext tracking, DataFlowRule rule, IAssessContext assessContext, SensorsInitState sensorState)
+        public static AssessTrace CreateTraceIfCommandHasTags(ref DataFlowContext context, ref TrackingContext tracking, DataFlowRule rule, IAssessContext assessContext, SensorsInitState sensorState)
         {
             // At this point, we should know how to process the data.
             TagRanges tagRange = LanlaTra.Model.TagCommands.Propagation.PropagatorCommand(rule.Command, assessContext.TraceMap, tracking.PreviousTraces[0].TopEvent.TagRanges, context.ThisObject, context.ParamArray, context.ReturnObject, context.Original);
@@ -38,7 +38,7 @@ namespace LanlaTra.DataFlow
                 methodSnapshot.UpdateTracked(ref tracking);
 
                 AssessEvent evt = AssessEventFactory.CreateForPropagator(rule, methodSnapshot, tagRange, tracking.PreviousTraces, assessContext);
-                return new RenvoTro(tracking.PreviousTraces, evt);
+                return new AssessTrace(tracking.PreviousTraces, evt);
             }
 
             return null;
@@ -49,7 +49,7 @@ namespace LanlaTra.DataFlow
     {
         public bool CreateTraces(ref DataFlowContext context, ref TrackingContext tracking, DataFlowRule rule, object target, IAssessContext assessContext, SensorsInitState sensorState)
         {
-            RenvoTro newTrace = NormalTraceCreator.CreateTraceIfCommandHasTags(ref context, ref tracking, rule, assessContext, sensorState);
+            AssessTrace newTrace = NormalTraceCreator.CreateTraceIfCommandHasTags(ref context, ref tracking, rule, assessContext, sensorState);
             // Needs an earlier event to copy the origin type from; a single-event trace is
             // discarded.
             if (newTrace != null && newTrace.Events.Count > 1)
@@ -74,7 +74,7 @@ namespace LanlaTra.DataFlow
             IAssessContext assessContext, 
             SensorsInitState sensorState)
         {
-            RenvoTro newTrace = NormalTraceCreator.CreateTraceIfCommandHasTags(ref context, ref tracking, rule, assessContext, sensorState);
+            AssessTrace newTrace = NormalTraceCreator.CreateTraceIfCommandHasTags(ref context, ref tracking, rule, assessContext, sensorState);
             if (newTrace != null && newTrace.Events.Count > 1)
             {
                 AssessEvent prevEvent = newTrace.Events[newTrace.Events.Count - 2];

@@ -23,30 +23,30 @@ namespace LanlaTra.DataFlow
         /// <summary>
         /// The current list of traces, if any
         /// </summary>
-        public List<RenvoTro> PreviousTraces;
+        public List<AssessTrace> PreviousTraces;
 
         /// <summary>
         /// The new trace created by the trigger (if any) 
         /// </summary>
-        public RenvoTro NewTrace;
+        public AssessTrace NewTrace;
 
         /// <summary>
         /// The multiple new traces created by multiple trace propagation (if any)
         /// </summary>
-        public List<RenvoTro> NewTraces;
+        public List<AssessTrace> NewTraces;
 
         /// <summary>
         /// The multiple target objects created by multiple trace propagation (if any)
         /// </summary>
         public List<object> Targets;
 
-        public void AddTrace(RenvoTro trace)
+        public void AddTrace(AssessTrace trace)
         {
             // The struct is created with default, so lists start null and are created on first
             // add.
             if (PreviousTraces == null)
             {
-                PreviousTraces = new List<RenvoTro>();
+                PreviousTraces = new List<AssessTrace>();
             }
 
             PreviousTraces.Add(trace);
@@ -170,13 +170,13 @@ namespace LanlaTra.DataFlow
             }
         }
 
-        public void AddTraceForMultipleTargetPropagator(object target, RenvoTro trace)
+        public void AddTraceForMultipleTargetPropagator(object target, AssessTrace trace)
         {
             // NewTraces and Targets are appended together so the same index pairs a trace with its
             // target.
             if (NewTraces == null)
             {
-                NewTraces = new List<RenvoTro>();
+                NewTraces = new List<AssessTrace>();
             }
             if (Targets == null)
             {

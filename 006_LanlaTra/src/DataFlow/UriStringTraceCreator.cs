@@ -69,7 +69,7 @@ namespace LanlaTra.DataFlow
 					snapshot.UpdateTracked(ref tracking);
 
 					var evt = AssessEventFactory.CreateForPropagator(rule, snapshot, tagRanges, tracking.PreviousTraces, assessContext);
-					tracking.NewTrace = new RenvoTro(tracking.PreviousTraces, evt);
+					tracking.NewTrace = new AssessTrace(tracking.PreviousTraces, evt);
 					return true;
 				}
 			}
@@ -108,7 +108,7 @@ namespace LanlaTra.DataFlow
 		/// Only Uris whose trace starts at one of these request Url getters get the host-skipping
 		/// treatment.
 		/// </summary>
-		private bool IsUriFromHttpRequest(RenvoTro trace)
+		private bool IsUriFromHttpRequest(AssessTrace trace)
 		{
 			var firstEvent = trace.Events[0];
 			if (firstEvent.Signature == HttpReqProperty ||

@@ -10,9 +10,9 @@ namespace LanlaTra.Model
     /// </summary>
     public class TraceMap
     {
-        private IObjectWeakTable<object, RenvoTro> _traceMap;
+        private IObjectWeakTable<object, AssessTrace> _traceMap;
 
-        public TraceMap(IObjectWeakTable<object, RenvoTro> traceMap)
+        public TraceMap(IObjectWeakTable<object, AssessTrace> traceMap)
         {
             _traceMap = traceMap;
         }
@@ -21,7 +21,7 @@ namespace LanlaTra.Model
         /// Adds the specified 'key' and 'trace' to 'traceMap'
         /// if 'traceMap' doesn't already contain 'key'
         /// </summary>
-        public void Add(object key, RenvoTro trace)
+        public void Add(object key, AssessTrace trace)
         {
             // The table throws ArgumentException when the key is already present; swallowing it
             // keeps the first trace and makes Add a no-op on duplicates.
@@ -34,11 +34,11 @@ namespace LanlaTra.Model
             }
         }
 
-        public void AddOrReplace(object key, RenvoTro trace)
+        public void AddOrReplace(object key, AssessTrace trace)
         {
             // GetValue inserts 'trace' only when the key is absent, so a reference-equal result
             // means it was just added and nothing more is needed.
-            RenvoTro current = _traceMap.GetValue(key, t => trace);
+            AssessTrace current = _traceMap.GetValue(key, t => trace);
             
             // using ObjectWeakTable as TraceMap, value is set only when it doesn't already exist,
             // so this has to check to see that the values are different and then remove/add
@@ -51,7 +51,7 @@ namespace LanlaTra.Model
             }
         }
         
-        public bool TryGetValue(object key, out RenvoTro trace)
+        public bool TryGetValue(object key, out AssessTrace trace)
         {
             // A null key returns false here instead of reaching the table.
             if (key != null)
@@ -72,7 +72,7 @@ namespace LanlaTra.Model
 
         public bool IsTracked(object key) // n.b.: key may be null
         {
-            RenvoTro trace;
+            AssessTrace trace;
             return TryGetValue(key, out trace);
         }
     }

@@ -10,6 +10,6 @@ namespace LanlaTra.Utilities
         /// <summary>
         /// Logs a trace
         /// </summary>
-        void LogTrace(RenvoTro trace);
+        void LogTrace(AssessTrace trace);
     }
 }

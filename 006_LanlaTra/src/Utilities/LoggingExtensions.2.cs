@@ -5,7 +5,7 @@ namespace LanlaTra.Utilities
 {
     public class LoggingExtensions
     {
-        public static void LogTrace(RenvoTro trace)
+        public static void LogTrace(AssessTrace trace)
         {
             // Traces without a top event are skipped because the event type label comes from it.
             if (trace?.TopEvent == null)

@@ -37,7 +37,7 @@ namespace LanlaTra.Utilities
             }
         }
 
-        public void LogTrace(RenvoTro trace)
+        public void LogTrace(AssessTrace trace)
         {
             if (trace == null)
             {
@@ -64,7 +64,7 @@ namespace LanlaTra.Utilities
         /// Conversion errors are logged and turned into an empty string so that logging never
         /// throws into the traced code.
         /// </summary>
-        private string ToJson(RenvoTro trace)
+        private string ToJson(AssessTrace trace)
         {
             try
             {

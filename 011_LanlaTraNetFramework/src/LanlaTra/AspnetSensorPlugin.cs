@@ -603,7 +603,7 @@ namespace LanlaTra
             TraceMap traceMap = null;
             if (shouldRequestBeAnalyzed)
             {
-                traceMap = new TraceMap(_dataStructureFactory.BuildWeakMapObjectTable<object, RenvoTro>());
+                traceMap = new TraceMap(_dataStructureFactory.BuildWeakMapObjectTable<object, AssessTrace>());
                 _assessContext.SetTraceMapOnCurrentThread(traceMap);
             }
             // Add is called only after TryGetValue found no entry for this HttpRequest. Its

@@ -535,12 +535,12 @@ namespace LanlaTraNetFramework
             {
                 return false;
             }
-            RenvoTro renvoTro;
-            if (!assessContext2.TraceMap.TryGetValue(obj, out renvoTro))
+            AssessTrace assessTrace;
+            if (!assessContext2.TraceMap.TryGetValue(obj, out assessTrace))
             {
                 return false;
             }
-            foreach (TagRange tagRange in renvoTro.TopEvent.TagRanges.TagRangeList)
+            foreach (TagRange tagRange in assessTrace.TopEvent.TagRanges.TagRangeList)
             {
                 if (tagRange.Tag == tagName && tagRange.Start == startIndex && tagRange.Stop == endIndex)
                 {

@@ -325,7 +325,7 @@ namespace LanlaTra.Product.Assess.Tests
             var source = new AssessEvent { TagRanges = new TagRanges() };
             source.TagRanges.AddTagRange(0, 2, EventTag.Untrusted);
             var tracking = new LanlaTra.Product.Assess.Dataflow.Tracking.TrackingContext();
-            tracking.AddTraceForParameter(new RenvoTro(source), 0);
+            tracking.AddTraceForParameter(new AssessTrace(source), 0);
             var command = new LanlaTra.Product.Assess.Dataflow.TagCommands.IndexTagCommand();
             var tagged = new DataflowContext(null, null, new object[] { "abcdef", new Index(1) }, null);
             var untagged = new DataflowContext(null, null, new object[] { "abcdef", new Index(4) }, null);
@@ -349,7 +349,7 @@ namespace LanlaTra.Product.Assess.Tests
             var separator = new AssessEvent { TagRanges = new TagRanges() };
             separator.TagRanges.AddTagRange(0, 0, EventTag.Untrusted);
             var tracking = new LanlaTra.Product.Assess.Dataflow.Tracking.TrackingContext();
-            tracking.AddTraceForParameter(new RenvoTro(separator), 0);
+            tracking.AddTraceForParameter(new AssessTrace(separator), 0);
             var command = new LanlaTra.Product.Assess.Dataflow.TagCommands.JoinCommands.JoinSubsetTagCommand();
             var context = new DataflowContext(null, null, new object[] { ",", new[] { "a", "b", "c", "d" }, 1, 3 }, null);
 

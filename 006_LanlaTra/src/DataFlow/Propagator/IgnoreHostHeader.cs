@@ -19,7 +19,7 @@ namespace LanlaTra.DataFlow.Propagator
         /// argument is the name "host", in any letter case. Assumes previousTraces holds at least
         /// one entry.
         /// </summary>
-        public bool ShouldCancelPropagation(ref DataFlowContext context, object target, List<RenvoTro> previousTraces)
+        public bool ShouldCancelPropagation(ref DataFlowContext context, object target, List<AssessTrace> previousTraces)
         {
             InputOriginSourceType sourceType = previousTraces[0].TopEvent.InputOriginSourceType;
             if (sourceType == InputOriginSourceType.HttpHeader)

@@ -31,7 +31,7 @@ namespace LanlaTra.Model.TagCommands
             // The separator's ranges are taken once, from its top event, and reused at every gap.
             if (!String.IsNullOrEmpty(separator))
             {
-                RenvoTro trace;
+                AssessTrace trace;
                 if (traceMap.TryGetValue(separator, out trace))
                     separatorEvent = trace.TopEvent;
 
@@ -170,7 +170,7 @@ namespace LanlaTra.Model.TagCommands
         {
             if (clrObject != null)
             {
-                RenvoTro arrayValueTrace = null;
+                AssessTrace arrayValueTrace = null;
                 if (traceMap.TryGetValue(clrObject, out arrayValueTrace))
                 {
                     // Uses only the latest event's ranges for the tracked object.
@@ -285,11 +285,11 @@ namespace LanlaTra.Model.TagCommands
                     }
                 case TagCommand.CONCAT_OBJECT:
                     {
-                        RenvoTro thisTrace;
+                        AssessTrace thisTrace;
                         if (traceMap.TryGetValue(thisObject, out thisTrace))
                             tagRanges.AddTagRanges(thisTrace.TopEvent.TagRanges);
 
-                        RenvoTro appenderTrace;
+                        AssessTrace appenderTrace;
                         if (traceMap.TryGetValue(paramArray[0], out appenderTrace))
                         {
                             // The appended value sits at the end of the result, so its offset is
@@ -317,7 +317,7 @@ namespace LanlaTra.Model.TagCommands
                             substringFromBegin.Subset(sourceTagRanges, beginIndex, endIndex);
                             tagRanges.AddAndShiftTagRangeRight(substringFromBegin, shiftLength);
 
-                            RenvoTro thisTrace;
+                            AssessTrace thisTrace;
                             if (tagRanges.HasTags() && traceMap.TryGetValue(thisObject, out thisTrace))
                                 tagRanges.AddTagRanges(thisTrace.TopEvent.TagRanges);
                         }
@@ -380,7 +380,7 @@ namespace LanlaTra.Model.TagCommands
                     {
                         var index = (int)paramArray[0];
 
-                        RenvoTro thisTrace = null;
+                        AssessTrace thisTrace = null;
                         if (traceMap.TryGetValue(thisObject, out thisTrace))
                         {
                             tagRanges.AddTagRanges(thisTrace.TopEvent.TagRanges);
@@ -389,7 +389,7 @@ namespace LanlaTra.Model.TagCommands
                             tagRanges.Insert(index, paramArray[1].ToString().Length);
                         }
 
-                        RenvoTro insertTrace = null;
+                        AssessTrace insertTrace = null;
                         if (traceMap.TryGetValue(paramArray[1], out insertTrace))
                         {
                             tagRanges.AddAndShiftTagRangeRight(insertTrace.TopEvent.TagRanges, index);
@@ -405,10 +405,10 @@ namespace LanlaTra.Model.TagCommands
                         var insertedString = paramArray[1].ToString();
                         var numberOfInsertInsteances = (int)paramArray[2];
 
-                        RenvoTro thisTrace = null;
+                        AssessTrace thisTrace = null;
                         var thisIsTagged = traceMap.TryGetValue(thisObject, out thisTrace);
 
-                        RenvoTro insertTrace = null;
+                        AssessTrace insertTrace = null;
                         var insertIsTagged = traceMap.TryGetValue(insertedString, out insertTrace);
 
                         if (thisIsTagged)
@@ -431,10 +431,10 @@ namespace LanlaTra.Model.TagCommands
                         var offset = (int)paramArray[2];
                         var subsetLength = (int)paramArray[3];
 
-                        RenvoTro thisTrace = null;
+                        AssessTrace thisTrace = null;
                         var thisIsTagged = traceMap.TryGetValue(thisObject, out thisTrace);
 
-                        RenvoTro insertTrace = null;
+                        AssessTrace insertTrace = null;
                         var insertIsTagged = traceMap.TryGetValue(paramArray[1], out insertTrace);
 
                         if (thisIsTagged)
@@ -524,11 +524,11 @@ namespace LanlaTra.Model.TagCommands
                         var rangesForCaller = new TagRanges();
                         var rangesForParam = new TagRanges();
 
-                        RenvoTro calllertrace = null;
+                        AssessTrace calllertrace = null;
                         if (traceMap.TryGetValue(thisObject, out calllertrace))
                             rangesForCaller = calllertrace.TopEvent.TagRanges;
 
-                        RenvoTro paramtrace = null;
+                        AssessTrace paramtrace = null;
                         if (traceMap.TryGetValue(paramArray[1], out paramtrace))
                             rangesForParam = paramtrace.TopEvent.TagRanges;
 

@@ -52,7 +52,7 @@ namespace LanlaTra.Model.Trace
         /// <summary>
         /// Parent ids come from the top event of each previous trace, in list order.
         /// </summary>
-        public AssessEvent(MethodSnapshot method, long objectId, List<RenvoTro> previousTraces, IAssessRuleInfo eventDescription)
+        public AssessEvent(MethodSnapshot method, long objectId, List<AssessTrace> previousTraces, IAssessRuleInfo eventDescription)
         {
             _method = method;
             ObjectId = objectId;
@@ -66,7 +66,7 @@ namespace LanlaTra.Model.Trace
 
         public AssessEvent(MethodSnapshot method, 
             long objectId, 
-            List<RenvoTro> previousTraces,
+            List<AssessTrace> previousTraces,
             string eventTypeDescription,
             SensorEventType eventType,
             string signature,
@@ -104,7 +104,7 @@ namespace LanlaTra.Model.Trace
                 EventProperties["operation"] = operation;
             }
         }
-        private static long[] GetParentObjectIds(List<RenvoTro> previousTraces)
+        private static long[] GetParentObjectIds(List<AssessTrace> previousTraces)
         {
             // Null or empty input both give null rather than an empty array, so callers must check
             // for null.

@@ -24,7 +24,7 @@ namespace LanlaTra.Model.Trace
         /// <param name="method">Snapshot of method</param>
         /// <param name="objectId">unique object id</param>
         /// <param name="eventDescription">Event information. Event Type, this object, source and target objects</param>
-        public AssessEvent(MethodSnapshot method, long objectId, List<RenvoTro> previousTraces, IAssessRuleInfo eventDescription)
+        public AssessEvent(MethodSnapshot method, long objectId, List<AssessTrace> previousTraces, IAssessRuleInfo eventDescription)
         {
             // Properties such as ThisObject, Args, Stack and TimeInUtcTicks read straight through
             // this snapshot, so a null method makes each of them throw when read.
@@ -49,7 +49,7 @@ namespace LanlaTra.Model.Trace
         /// </summary>
         /// <param name="method">Snapshot of method</param>
         /// <param name="objectId">unique object id</param>
-        public AssessEvent(MethodSnapshot method, long objectId, List<RenvoTro> previousTraces, string eventTypeDescription, SensorEventType eventType, string signature, string sourceDescription, string targetDescription)
+        public AssessEvent(MethodSnapshot method, long objectId, List<AssessTrace> previousTraces, string eventTypeDescription, SensorEventType eventType, string signature, string sourceDescription, string targetDescription)
         {
             _method = method;
             ObjectId = objectId;
@@ -101,7 +101,7 @@ namespace LanlaTra.Model.Trace
         /// </summary>
         /// <param name="previousTraces">List of traces being propagated</param>
         /// <returns></returns>
-        private static long[] GetParentObjectIds(List<RenvoTro> previousTraces)
+        private static long[] GetParentObjectIds(List<AssessTrace> previousTraces)
         {
             if (previousTraces == null)
             {

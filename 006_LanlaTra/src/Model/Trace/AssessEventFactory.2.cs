@@ -18,11 +18,11 @@ namespace LanlaTra.Model.Trace
                 InputOriginSourceName = string.IsNullOrEmpty(sourceRule.SourceName) ? null : sourceRule.SourceName
             };
         }
-        public static AssessEvent CreateForTrigger(TriggerRule triggerRule, MethodSnapshot method, List<RenvoTro> previousTraces, IAssessContext assessContext)
+        public static AssessEvent CreateForTrigger(TriggerRule triggerRule, MethodSnapshot method, List<AssessTrace> previousTraces, IAssessContext assessContext)
         {
             return new AssessEvent(method, assessContext.GetNewEventId(), previousTraces, triggerRule);
         }
-        public static AssessEvent CreateForPropagator(DataFlowRule rule, MethodSnapshot method, TagRanges tagRanges, List<RenvoTro> previousTraces, IAssessContext assessContext)
+        public static AssessEvent CreateForPropagator(DataFlowRule rule, MethodSnapshot method, TagRanges tagRanges, List<AssessTrace> previousTraces, IAssessContext assessContext)
         {
             var assessEvent = new AssessEvent(method, assessContext.GetNewEventId(), previousTraces, rule)
             {
@@ -46,7 +46,7 @@ namespace LanlaTra.Model.Trace
             public string AssessSourceDescription { get; set; }
             public string AssessTargetDescription { get; set; }
         }
-        public static AssessEvent CreateCustomEvent(MethodSnapshot method, List<RenvoTro> previousTraces, string signature, 
+        public static AssessEvent CreateCustomEvent(MethodSnapshot method, List<AssessTrace> previousTraces, string signature, 
             SensorEventType eventType,
             string eventTypeDescription, 
             string eventSourceDescription, 

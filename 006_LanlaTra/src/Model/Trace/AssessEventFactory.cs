@@ -13,7 +13,7 @@ namespace LanlaTra.Model.Trace
     /// </summary>
     public static class AssessEventFactory
     {
-        public static AssessEvent CreateForPropagator(DataFlowRule rule, MethodSnapshot method, TagRanges tagRanges, List<RenvoTro> previousTraces, IAssessContext assessContext)
+        public static AssessEvent CreateForPropagator(DataFlowRule rule, MethodSnapshot method, TagRanges tagRanges, List<AssessTrace> previousTraces, IAssessContext assessContext)
         {
             // The new event's id comes from the context; the rule supplies the signature, the type
             // and the descriptions.
@@ -36,7 +36,7 @@ namespace LanlaTra.Model.Trace
         /// <param name="eventTargetDescription">Same as above, depends on if it's a propagator or just an ordinary event</param>
         /// <returns>Event instance to use</returns>
         public static AssessEvent CreateCustomEvent(MethodSnapshot method,
-            List<RenvoTro> previousTraces,
+            List<AssessTrace> previousTraces,
             string signature,
             SensorEventType eventType,
             string eventTypeDescription,

@@ -34,7 +34,7 @@ namespace LanlaTra.Sensors.DataFlow
 
                 // A target already in the map keeps its old trace, but the new one is still
                 // logged.
-                if (!assessContext.TraceMap.TryGetValue(val, out RenvoTro _))
+                if (!assessContext.TraceMap.TryGetValue(val, out AssessTrace _))
                 {
                     assessContext.TraceMap.Add(val, newTrace);
                 }

@@ -69,7 +69,7 @@ namespace LanlaTra.Sensors.DataFlow
                 AssessEvent evt = AssessEventFactory.CreateForPropagator(rule, snapshot, controlTags, tracking.PreviousTraces, assessContext);
                 // The new trace links all previous traces, not only the first one whose tags were
                 // used.
-                tracking.NewTrace = new RenvoTro(tracking.PreviousTraces, evt);
+                tracking.NewTrace = new AssessTrace(tracking.PreviousTraces, evt);
                 
                 return true;
             }

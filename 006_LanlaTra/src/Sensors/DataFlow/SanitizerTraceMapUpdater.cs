@@ -16,7 +16,7 @@ namespace LanlaTra.Sensors.DataFlow
             var newTrace = tracking.NewTrace;
 
             // The sanitized trace replaces the old one, so later sinks see the sanitizer tags.
-            if (assessContext.TraceMap.TryGetValue(target, out RenvoTro prevTrace))
+            if (assessContext.TraceMap.TryGetValue(target, out AssessTrace prevTrace))
             {
                 assessContext.TraceMap.Remove(target);
                 assessContext.TraceMap.Add(target, newTrace);

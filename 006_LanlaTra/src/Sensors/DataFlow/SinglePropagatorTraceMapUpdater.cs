@@ -16,7 +16,7 @@ namespace LanlaTra.Sensors.DataFlow
 
             // The first trace stored for a target wins; later propagations into the same object do
             // not replace it.
-            if (!assessContext.TraceMap.TryGetValue(target, out RenvoTro _))
+            if (!assessContext.TraceMap.TryGetValue(target, out AssessTrace _))
             {
                 assessContext.TraceMap.Add(target, newTrace);
             }

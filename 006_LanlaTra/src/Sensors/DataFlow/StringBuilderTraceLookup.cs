@@ -22,7 +22,7 @@ namespace LanlaTra.Sensors.DataFlow
             var found = base.GetPreviousTraces(sources, ref context, ref tracking, assessContext);
             if (found)
             {
-                if (assessContext.TraceMap.TryGetValue(context.ThisObject, out RenvoTro trace))
+                if (assessContext.TraceMap.TryGetValue(context.ThisObject, out AssessTrace trace))
                 {
                     tracking.ThisObjectTracked = true;
                     // Can add the same trace the THIS pointer already added in the base lookup.

@@ -22,7 +22,7 @@ namespace LanlaTra.Sensors.DataFlow
             }
             
             // Replaces any earlier trace, so the builder always points at its latest state.
-            if (assessContext.TraceMap.TryGetValue(target, out RenvoTro prevTrace))
+            if (assessContext.TraceMap.TryGetValue(target, out AssessTrace prevTrace))
             {
                 assessContext.TraceMap.Remove(target);
                 assessContext.TraceMap.Add(target, newTrace);

@@ -21,12 +21,12 @@ namespace LanlaTra.Sensors.DataFlow
         /// <summary>
         /// If there were prior traces propagated to from the source point, these are contained in PreviousTraces.
         /// </summary>
-        public List<RenvoTro> PreviousTraces;
+        public List<AssessTrace> PreviousTraces;
 
         /// <summary>
         /// If the PropagationRule triggered the creation of a new trace, this will be populated.
         /// </summary>
-        public RenvoTro NewTrace;
+        public AssessTrace NewTrace;
 
 
         /// <summary>
@@ -34,7 +34,7 @@ namespace LanlaTra.Sensors.DataFlow
         /// For example, the parameters can be tainted for the method call.
         /// NewTrace would be the trace that would be added to the parameters.
         /// </summary>
-        public List<RenvoTro> NewTraces;
+        public List<AssessTrace> NewTraces;
 
         /// <summary>
         /// Used when NewTraces is populated with multiple traces. These are the targets the traces are to be added to.
@@ -45,11 +45,11 @@ namespace LanlaTra.Sensors.DataFlow
         /// Allocates PreviousTraces on first use, so the list stays null when no prior trace was
         /// found.
         /// </summary>
-        public void AddTrace(RenvoTro trace)
+        public void AddTrace(AssessTrace trace)
         {
             if (PreviousTraces == null)
             {
-                PreviousTraces = new List<RenvoTro>();
+                PreviousTraces = new List<AssessTrace>();
             }
 
             PreviousTraces.Add(trace);
@@ -179,11 +179,11 @@ namespace LanlaTra.Sensors.DataFlow
         /// Adds to NewTraces and Targets together so that index k of one always pairs with index k
         /// of the other; adding to only one list would misalign every later pair.
         /// </summary>
-        public void AddTraceForMultipleTargetPropagator(object target, RenvoTro trace)
+        public void AddTraceForMultipleTargetPropagator(object target, AssessTrace trace)
         {
             if (NewTraces == null)
             {
-                NewTraces = new List<RenvoTro>();
+                NewTraces = new List<AssessTrace>();
             }
 
             if (Targets == null)

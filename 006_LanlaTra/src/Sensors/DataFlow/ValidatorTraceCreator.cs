@@ -51,7 +51,7 @@ namespace LanlaTra.Sensors.DataFlow
 
                     // Only this trace is given as the parent, so each event points back to its own
                     // trace.
-                    var prevList = new List<RenvoTro>() { trace };
+                    var prevList = new List<AssessTrace>() { trace };
 
                     AssessEvent evt = AssessEventFactory.CreateForPropagator(rule, snapshot, tags, prevList, assessContext);
                     trace.Events.Add(evt);

@@ -16,7 +16,7 @@ namespace LanlaTra.Sensors.Model
         /// <param name="trace">
         /// The trace state to be applied to the given object.
         /// </param>
-        void Add(object key, RenvoTro trace);
+        void Add(object key, AssessTrace trace);
 
         /// <summary>
         /// Set the trace state for the object. If it already exists modify the
@@ -28,7 +28,7 @@ namespace LanlaTra.Sensors.Model
         /// <param name="trace">
         /// The new trace state to be applied.
         /// </param>
-        void AddOrReplace(object key, RenvoTro trace);
+        void AddOrReplace(object key, AssessTrace trace);
 
         /// <summary>
         /// Check if the given object already has an associated trace state
@@ -71,6 +71,6 @@ namespace LanlaTra.Sensors.Model
         /// <returns>
         /// True, if the corresponding trace state is found. False, otherwise.
         /// </returns>
-        bool TryGetValue(object key, out RenvoTro trace);
+        bool TryGetValue(object key, out AssessTrace trace);
     }
 }

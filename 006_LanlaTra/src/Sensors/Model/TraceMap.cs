@@ -16,7 +16,7 @@ namespace LanlaTra.Sensors.Model
         /// Keys are held weakly, so an entry vanishes once its key object is collected, and lookups
         /// match by reference rather than by Equals.
         /// </summary>
-        private readonly ConditionalWeakTable<object, RenvoTro> _traceMap;
+        private readonly ConditionalWeakTable<object, AssessTrace> _traceMap;
         private readonly ILoggingExtensions _extensions;
 
         /// <summary>
@@ -24,7 +24,7 @@ namespace LanlaTra.Sensors.Model
         /// </summary>
         /// <param name="traceMap">The table holding the traces.</param>
         /// <param name="extensions">The logging extensions used to log added traces.</param>
-        public TraceMap(ConditionalWeakTable<object, RenvoTro> traceMap, ILoggingExtensions extensions)
+        public TraceMap(ConditionalWeakTable<object, AssessTrace> traceMap, ILoggingExtensions extensions)
         {
             _traceMap = traceMap;
             _extensions = extensions;
@@ -33,12 +33,12 @@ namespace LanlaTra.Sensors.Model
         /// <summary>
         /// Attempts to add a whole object along with its trace to the table using the given key.
         /// 
-        /// Unlike <see cref="AddOrReplace(object, RenvoTro)"/>, this method requires an existing mapping for neither the key (source value) nor the
+        /// Unlike <see cref="AddOrReplace(object, AssessTrace)"/>, this method requires an existing mapping for neither the key (source value) nor the
         /// trace (destination value). This means there are no siblings or abandoned traces as with the latter implementation.
         /// </summary>
         /// <param name="key">The key to be added.</param>
         /// <param name="trace">The trace to be added.</param>
-        public void Add(object key, RenvoTro trace)
+        public void Add(object key, AssessTrace trace)
         {
             try
             {
@@ -60,11 +60,11 @@ namespace LanlaTra.Sensors.Model
         /// </summary>
         /// <param name="key">The key to be added.</param>
         /// <param name="trace">The trace to be added.</param>
-        public void AddOrReplace(object key, RenvoTro trace)
+        public void AddOrReplace(object key, AssessTrace trace)
         {
             // GetValue inserts the new trace when the key is absent and returns it, so an
             // identical reference means the add has already happened.
-            RenvoTro previousTrace = _traceMap.GetValue(key, t => trace);
+            AssessTrace previousTrace = _traceMap.GetValue(key, t => trace);
             if (trace != previousTrace) // Previous trace and current trace are NOT identical: safe to replace.
             {
                 // Between Remove and Add another thread can insert first, in which case the Add is
@@ -84,7 +84,7 @@ namespace LanlaTra.Sensors.Model
         /// <param name="key">The key whose corresponding trace to get.</param>
         /// <param name="trace">The trace stored in the table.</param>
         /// <returns><c>true</c> if the key only has been found in the collection, or <c>false</c> otherwise.</returns>
-        public bool TryGetValue(object key, out RenvoTro trace)
+        public bool TryGetValue(object key, out AssessTrace trace)
         {
             // ConditionalWeakTable rejects null keys, so a null key is reported as "not found"
             // instead.

@@ -7,6 +7,6 @@ namespace LanlaTra.Utilities
     /// </summary>
     public interface ILoggingExtensions
     {
-        void LogTrace(RenvoTro trace);
+        void LogTrace(AssessTrace trace);
     }
 }

@@ -44,7 +44,7 @@ namespace LanlaTra.Utilities
             }
         }
 
-        public void LogTrace(RenvoTro trace)
+        public void LogTrace(AssessTrace trace)
         {
             if (trace == null)
                 return;
@@ -62,7 +62,7 @@ namespace LanlaTra.Utilities
                 trace.LogTraceTagRanges();
         }
 
-        private string ConvertTraceToJson(RenvoTro t)
+        private string ConvertTraceToJson(AssessTrace t)
         {
             try
             {

@@ -764,7 +764,7 @@ namespace LanlaTraNetFramework.Sensors
                 // Each analyzed request gets its own trace map and input source set. They are
                 // installed on this thread and saved in the map, so that other threads working on
                 // the same request share them.
-                traceMap = new TraceMap(new ConditionalWeakTable<object, RenvoTro>(), this.loggingExtensions);
+                traceMap = new TraceMap(new ConditionalWeakTable<object, AssessTrace>(), this.loggingExtensions);
                 this.assessContext.SetTraceMapOnCurrentThread(traceMap);
 
                 inputSources = new ConcurrentDictionary<InputOriginSourceType, List<string>>();

@@ -10,6 +10,6 @@ namespace LanlaTra.Utilities
         /// <summary>
         /// Log telrario trace, only logging trace data if debug logging enabled
         /// </summary>
-        void LogTrace(RenvoTro trace);
+        void LogTrace(AssessTrace trace);
     }
 }

@@ -10,7 +10,7 @@ namespace LanlaTra.Utilities
     public class LoggingExtensions : ILoggingExtensions
     {
         // Separate nlogger config so it can be set separately and its own file if desired
-        private static readonly ILogger Logger = NLogManager.CreateLogger("RenvoTroLogger");
+        private static readonly ILogger Logger = NLogManager.CreateLogger("AssessTraceLogger");
 
         private readonly EventConverter _eventConverter;
 
@@ -19,7 +19,7 @@ namespace LanlaTra.Utilities
             _eventConverter = eventConverter;
         }
 
-        public void LogTrace(RenvoTro trace)
+        public void LogTrace(AssessTrace trace)
         {
             // A null trace is ignored rather than logged.
             if (trace == null)
@@ -30,7 +30,7 @@ namespace LanlaTra.Utilities
             Logger.Trace(() => $"{trace.TopEvent.EventTypeDescription}:{ToJson(trace)}");
         }
 
-        private string ToJson(RenvoTro trace)
+        private string ToJson(AssessTrace trace)
         {
             string traceMessage;
             try

@@ -266,7 +266,7 @@ namespace LanlaTra.Utilities
                 if (traceMap is null)
                     return false;
 
-                if (!traceMap.TryGetValue(obj, out RenvoTro trace))
+                if (!traceMap.TryGetValue(obj, out AssessTrace trace))
                     return false;
 
                 // Only the top event's ranges are inspected, not those of earlier events in the
@@ -312,7 +312,7 @@ namespace LanlaTra.Utilities
                 List<Tuple<string, int, int>> tagList = new List<Tuple<string, int, int>>();
 
                 // Check for the event/trace
-                if (!traceMap.TryGetValue(obj, out RenvoTro trace))
+                if (!traceMap.TryGetValue(obj, out AssessTrace trace))
                     return tagList;
 
                 List<TagRange> tags = trace.TopEvent.TagRanges?.TagRangeList;

@@ -724,7 +724,7 @@ namespace LanlaTraNetFramework.Sensors
             if (shouldAnalyzeRequest)
             {
                 recreatedTraceMap = new TraceMap(
-                                                 dataStructureFactory.BuildWeakMapObjectTable<object, RenvoTro>(),
+                                                 dataStructureFactory.BuildWeakMapObjectTable<object, AssessTrace>(),
                                                  loggingExtensions);
                 assessContext.SetTraceMapOnCurrentThread(recreatedTraceMap);
 

@@ -103,7 +103,7 @@ namespace LanlaTra.Assess.DataFlow.Control
 
             // A new trace over the earlier ones is mapped to the returned string, so later uses of
             // that string carry the tag.
-            var newTrace = new RenvoTro(tracking.PreviousTraces, sanitizeEvent);
+            var newTrace = new AssessTrace(tracking.PreviousTraces, sanitizeEvent);
             return new TraceUpdatePlan(target, newTrace);
         }
     }

@@ -14,7 +14,7 @@ namespace LanlaTra.Assess.DataFlow.Propagation
         /// <summary>
         /// Returns false as soon as any one previous trace is full, so an empty list returns true.
         /// </summary>
-        public static bool DoPreviousTracesHaveLessThanEventLimit(List<RenvoTro> previousTraces)
+        public static bool DoPreviousTracesHaveLessThanEventLimit(List<AssessTrace> previousTraces)
         {
             for (var i = 0; i < previousTraces.Count; i++)
             {

@@ -98,7 +98,7 @@ namespace LanlaTra.Assess.DataFlow.Trigger
                     return false;
                 }
 
-                RenvoTro trace = null;
+                AssessTrace trace = null;
 
                 if (rule.ThisObject.RequiresTracked)
                 {
@@ -202,7 +202,7 @@ namespace LanlaTra.Assess.DataFlow.Trigger
             }
 
 
-            RenvoTro trace = null;
+            AssessTrace trace = null;
 
             if (pattern.RequiresTracked)
             {
@@ -264,7 +264,7 @@ namespace LanlaTra.Assess.DataFlow.Trigger
             return satisfied;
         }
 
-        private static TagRanges GetTagRangesForRequiresTaintBeforeQs(object param, RenvoTro previousTrace)
+        private static TagRanges GetTagRangesForRequiresTaintBeforeQs(object param, AssessTrace previousTrace)
         {
             var paramString = GetObjectAsString(param);
             // Looks for the first '?', and only if there is none, the first '#'.
@@ -298,7 +298,7 @@ namespace LanlaTra.Assess.DataFlow.Trigger
             }
         }
 
-        private static bool DoesValueStartWithTaint(DFSensors.ObjectPattern pattern, object param, RenvoTro previousTrace)
+        private static bool DoesValueStartWithTaint(DFSensors.ObjectPattern pattern, object param, AssessTrace previousTrace)
         {
             if (previousTrace?.TopEvent == null)
             {

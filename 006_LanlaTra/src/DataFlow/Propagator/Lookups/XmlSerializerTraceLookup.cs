@@ -29,7 +29,7 @@ namespace LanlaTra.DataFlow.Propagator.Lookups
                     for (var i = 0; i < types.Count; i++)
                     {
                         var type = types[i];
-                        if (assessContext.TraceMap.TryGetValue(type, out RenvoTro trace))
+                        if (assessContext.TraceMap.TryGetValue(type, out AssessTrace trace))
                         {
                             tracking.AddTrace(trace);
                             // Index 2 is marked again for each traced type found; it is marked

@@ -45,7 +45,7 @@ namespace LanlaTra.DataFlow.Trigger.Xxe
             }
 
             var tracking = new TrackingContext();
-            if (_assessContext.TraceMap.TryGetValue(xmlTextReader, out RenvoTro ctrace))
+            if (_assessContext.TraceMap.TryGetValue(xmlTextReader, out AssessTrace ctrace))
             {
                 tracking.ThisObjectTracked = true;
                 tracking.AddTrace(ctrace);

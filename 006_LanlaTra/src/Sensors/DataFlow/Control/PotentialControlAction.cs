@@ -80,7 +80,7 @@ namespace LanlaTra.Sensors.DataFlow.Control
 			if (string.IsNullOrEmpty(inputOriginalString))
 				return;
 			
-			RenvoTro inputOriginalTrace;
+			AssessTrace inputOriginalTrace;
 
 			// Inputs that carry no trace are left alone, because there is no flow to mark.
 			if (!assessContext.TraceMap.TryGetValue(inputOriginalString, out inputOriginalTrace))
@@ -163,7 +163,7 @@ namespace LanlaTra.Sensors.DataFlow.Control
 
 			var inputToCopyEvent = inputOriginalTrace.TopEvent;
 
-			var controlEvent = AssessEventFactory.CreateCustomEvent(snapshot, new List<RenvoTro>(){inputOriginalTrace},
+			var controlEvent = AssessEventFactory.CreateCustomEvent(snapshot, new List<AssessTrace>(){inputOriginalTrace},
 					methodSig, SensorEventType.CUSTOM_EVENT, "TAG", snapMemberTagInput, outputSnapMemTag, assessContext);
 
 			controlEvent.TagRanges = outputTagRanges;
@@ -175,7 +175,7 @@ namespace LanlaTra.Sensors.DataFlow.Control
 				// If the return object was a string literal, it will be interned
 				// it also won't be new, if so, create a new trace instead of clobbering
 				// the old one
-				var returnTrace = new RenvoTro(inputOriginalTrace, controlEvent);
+				var returnTrace = new AssessTrace(inputOriginalTrace, controlEvent);
 				
 				PropagationHelper.AddOrReplaceNewTrace(assessContext.TraceMap, outputObject, returnTrace);
 				returnTrace.LogTrace();

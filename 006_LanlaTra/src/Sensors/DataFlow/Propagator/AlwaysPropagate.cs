@@ -11,7 +11,7 @@ namespace LanlaTra.Sensors.DataFlow.Propagator
     public class AlwaysPropagate : IBeforeCreateTraceCondition
     {
 
-        public bool ShouldCancelPropagation(ref DataFlowContext context, object target, List<RenvoTro> previousTraces)
+        public bool ShouldCancelPropagation(ref DataFlowContext context, object target, List<AssessTrace> previousTraces)
         {
             if (previousTraces.Count == 0)
             {

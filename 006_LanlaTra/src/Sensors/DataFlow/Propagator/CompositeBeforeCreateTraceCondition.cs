@@ -19,7 +19,7 @@ namespace LanlaTra.Sensors.DataFlow.Propagator
       _conditions = conditions.ToArray();
     }
 
-    public bool ShouldCancelPropagation(ref DataFlowContext context, object target, List<RenvoTro> previousTraces)
+    public bool ShouldCancelPropagation(ref DataFlowContext context, object target, List<AssessTrace> previousTraces)
     {
       for (int i = 0; i < _conditions.Length; i++)
       {

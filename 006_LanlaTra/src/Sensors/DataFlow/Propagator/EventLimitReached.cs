@@ -13,7 +13,7 @@ namespace LanlaTra.Sensors.DataFlow.Propagator
     /// Cancels when there is nothing to propagate from, or when any earlier trace already holds
     /// EventLimit events or more.
     /// </summary>
-    public bool ShouldCancelPropagation(ref DataFlowContext context, object target, List<RenvoTro> previousTraces)
+    public bool ShouldCancelPropagation(ref DataFlowContext context, object target, List<AssessTrace> previousTraces)
     {
       // The empty check comes first, so later conditions that read previousTraces[0] can rely on
       // at least one trace existing.

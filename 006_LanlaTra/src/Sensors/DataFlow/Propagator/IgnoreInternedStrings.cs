@@ -13,7 +13,7 @@ namespace LanlaTra.Sensors.DataFlow.Propagator
     /// Interned strings are shared across the process, so mapping a trace to one would tag every
     /// use of that literal.
     /// </summary>
-    public bool ShouldCancelPropagation(ref DataFlowContext context, object target, List<RenvoTro> previousTraces)
+    public bool ShouldCancelPropagation(ref DataFlowContext context, object target, List<AssessTrace> previousTraces)
     {
       if (target is string targetAsString && string.IsInterned(targetAsString) != null)
         return true;

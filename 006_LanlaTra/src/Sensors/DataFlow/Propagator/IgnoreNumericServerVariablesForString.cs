@@ -16,7 +16,7 @@ namespace LanlaTra.Sensors.DataFlow.Propagator
     /// Cancels when the source is server variables and the target is a string made only of digits,
     /// such as "443"; "44a" and "" do not match.
     /// </summary>
-    public bool ShouldCancelPropagation(ref DataFlowContext context, object target, List<RenvoTro> previousTraces)
+    public bool ShouldCancelPropagation(ref DataFlowContext context, object target, List<AssessTrace> previousTraces)
     {
       var sourceType = previousTraces[0].TopEvent.InputOriginSourceType;
 

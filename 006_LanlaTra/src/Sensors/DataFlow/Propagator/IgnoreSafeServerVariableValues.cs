@@ -63,7 +63,7 @@ namespace LanlaTra.Sensors.DataFlow.Propagator
     /// Cancels only when the first trace came from server variables and the requested name is on
     /// the whitelist; every other case lets propagation continue.
     /// </summary>
-    public bool ShouldCancelPropagation(ref DataFlowContext context, object target, List<RenvoTro> previousTraces)
+    public bool ShouldCancelPropagation(ref DataFlowContext context, object target, List<AssessTrace> previousTraces)
     {
       // Reads only the first previous trace; an empty list would throw here.
       if (previousTraces[0].TopEvent.InputOriginSourceType == InputOriginSourceType.ServerVariables)

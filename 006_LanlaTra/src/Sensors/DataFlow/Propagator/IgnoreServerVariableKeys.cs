@@ -13,7 +13,7 @@ namespace LanlaTra.Sensors.DataFlow.Propagator
     /// Cancels every propagation whose first previous trace originated from server variables,
     /// whatever the target is.
     /// </summary>
-    public bool ShouldCancelPropagation(ref DataFlowContext context, object target, List<RenvoTro> previousTraces)
+    public bool ShouldCancelPropagation(ref DataFlowContext context, object target, List<AssessTrace> previousTraces)
     {
       return previousTraces[0].TopEvent.InputOriginSourceType == InputOriginSourceType.ServerVariables;
     }

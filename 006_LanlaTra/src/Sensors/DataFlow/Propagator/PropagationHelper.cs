@@ -13,7 +13,7 @@ namespace LanlaTra.Sensors.DataFlow.Propagator
     /// <summary>
     /// Checks if every trace in the list has fewer events than the EventLimit value.
     /// </summary>
-    public static bool DoPreviousTracesHaveLessThanEventLimit(List<RenvoTro> previousTraces)
+    public static bool DoPreviousTracesHaveLessThanEventLimit(List<AssessTrace> previousTraces)
     {
       // A single trace at or over the limit fails the whole list; an empty list yields true.
       for (int i = 0; i < previousTraces.Count; i++)

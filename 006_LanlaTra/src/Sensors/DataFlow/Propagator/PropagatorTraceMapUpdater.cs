@@ -17,7 +17,7 @@ namespace LanlaTra.Sensors.DataFlow.Propagator
     public void UpdateTraceMap(ref TrackingContext tracking, object target, IAssessContext assessContext)
     {
       var newTrace = tracking.NewTrace;
-      if (!assessContext.TraceMap.TryGetValue(target, out RenvoTro previousTrace))
+      if (!assessContext.TraceMap.TryGetValue(target, out AssessTrace previousTrace))
         assessContext.TraceMap.Add(target, newTrace);
     }
   }
@@ -40,7 +40,7 @@ namespace LanlaTra.Sensors.DataFlow.Propagator
       {
         var target2 = tracking.Targets[i];
         var newTrace = tracking.NewTraces[i];
-        if (!assessContext.TraceMap.TryGetValue(target2, out RenvoTro previousTrace))
+        if (!assessContext.TraceMap.TryGetValue(target2, out AssessTrace previousTrace))
           assessContext.TraceMap.Add(target2, newTrace);
       }
     }
@@ -61,7 +61,7 @@ namespace LanlaTra.Sensors.DataFlow.Propagator
       if (newTrace.Events.Count >= PropagationHelper.EventLimit)
         return;
 
-      if (assessContext.TraceMap.TryGetValue(target, out RenvoTro previousTrace))
+      if (assessContext.TraceMap.TryGetValue(target, out AssessTrace previousTrace))
       {
         // Remove then Add moves the entry to the end of the eviction order and replaces its trace.
         assessContext.TraceMap.Remove(target);
@@ -86,7 +86,7 @@ namespace LanlaTra.Sensors.DataFlow.Propagator
     {
       var newTrace = tracking.NewTrace;
 
-      if (assessContext.TraceMap.TryGetValue(target, out RenvoTro previousTrace))
+      if (assessContext.TraceMap.TryGetValue(target, out AssessTrace previousTrace))
       {
         assessContext.TraceMap.Remove(target);
         assessContext.TraceMap.Add(target, newTrace);

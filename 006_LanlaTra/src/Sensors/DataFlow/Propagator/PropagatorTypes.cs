@@ -22,7 +22,7 @@ namespace LanlaTra.Sensors.DataFlow.Propagator
         /// Returning true stops propagation after the earlier traces are found and before a new
         /// trace is made.
         /// </summary>
-        bool ShouldCancelPropagation(ref DataFlowContext context, object target, List<RenvoTro> previousTraces);
+        bool ShouldCancelPropagation(ref DataFlowContext context, object target, List<AssessTrace> previousTraces);
     }
 
     public interface IBeforeTraceLookupCondition

@@ -77,7 +77,7 @@ namespace LanlaTra.Sensors.DataFlow.Source
 			if (IgnoreInternedStringHeuristic.DoesStringMatchInternHeuristic(val))
 				return null;
 
-			RenvoTro trace;
+			AssessTrace trace;
 
 			// A string already in the trace map keeps its existing trace and is not tagged a
 			// second time.

@@ -86,7 +86,7 @@ namespace LanlaTra.Sensors.DataFlow.Source
             }
 
             // We don't have to worry about nulls because SourceCancelConditionChain checks for it
-            if (assessContext.TraceMap.TryGetValue(targetValue, out RenvoTro _))
+            if (assessContext.TraceMap.TryGetValue(targetValue, out AssessTrace _))
             {
                 return;
             }

@@ -103,7 +103,7 @@ namespace LanlaTra.Sensors.DataFlow.Source
                 }
 
                 // We don't have to worry about nulls because SourceCancelConditionChain checks for it
-                if (assessContext.TraceMap.TryGetValue(key, out RenvoTro _))
+                if (assessContext.TraceMap.TryGetValue(key, out AssessTrace _))
                 {
                     // No point in tracking this multiple times,
                     // we'll track the keys when we hit them

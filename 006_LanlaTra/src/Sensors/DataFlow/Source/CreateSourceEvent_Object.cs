@@ -24,7 +24,7 @@ namespace LanlaTra.Sensors.DataFlow.Source
             }
 
             // Check if we've been here before
-            if (assessContext.TraceMap.TryGetValue(obj, out RenvoTro _))
+            if (assessContext.TraceMap.TryGetValue(obj, out AssessTrace _))
             {
                 return null;
             }

@@ -44,7 +44,7 @@ namespace LanlaTra.Sensors.DataFlow.Source
 
             // Check if we've been here before
             // We don't have to worry about nulls because SourceCancelConditionChain checks for it
-            if (assessContext.TraceMap.TryGetValue(target, out RenvoTro _))
+            if (assessContext.TraceMap.TryGetValue(target, out AssessTrace _))
             {
                 return null;
             }

@@ -31,7 +31,7 @@ namespace LanlaTra.Sensors.DataFlow.Source
                 // Bail on null objects
                 // We don't have to worry about nulls because SourceCancelConditionChain checks for it
                 if (string.IsNullOrEmpty(target) ||
-                    assessContext.TraceMap.TryGetValue(target, out RenvoTro _))
+                    assessContext.TraceMap.TryGetValue(target, out AssessTrace _))
                 {
                     continue;
                 }

@@ -42,7 +42,7 @@ namespace LanlaTra.Sensors.DataFlow.Source
 			if (IgnoreInternedStringHeuristic.DoesStringMatchInternHeuristic(val))
 				return null;
 
-			RenvoTro trace;
+			AssessTrace trace;
 
 			if (assessContext.TraceMap.TryGetValue(val, out trace))
 			{

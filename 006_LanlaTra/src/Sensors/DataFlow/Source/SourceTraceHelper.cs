@@ -28,7 +28,7 @@ namespace LanlaTra.Sensors.DataFlow.Source
                 sourceEvent.TagRanges = tagRanges;
                 // Add is used without checking first, so callers must check TraceMap before
                 // calling.
-                traceMap.Add(taintedObject, new RenvoTro(sourceEvent));
+                traceMap.Add(taintedObject, new AssessTrace(sourceEvent));
             }
             if (assessContext.InputSources != null && AssessEventUtil.IsCompleteSource(sourceEvent))
             {

@@ -108,7 +108,7 @@ namespace LanlaTra.Model.Trace
         /// </summary>
         public AssessEvent(MethodSnapshot method,
             long objectId,
-            [MaybeNull] List<RenvoTro> previousTraces,
+            [MaybeNull] List<AssessTrace> previousTraces,
             IAssessRuleInfo eventDescription)
         {
             Method = method;
@@ -125,7 +125,7 @@ namespace LanlaTra.Model.Trace
 
         public AssessEvent(MethodSnapshot method,
             long objectId,
-            [MaybeNull] List<RenvoTro> previousTraces,
+            [MaybeNull] List<AssessTrace> previousTraces,
             string eventTypeDescription,
             SensorEventType eventType,
             string signature,
@@ -179,7 +179,7 @@ namespace LanlaTra.Model.Trace
         /// </summary>
         /// <param name="previousTraces"></param>
         /// <returns>An array of previous IDs, or NULL</returns>
-        private static long[] GetParentObjectIds(List<RenvoTro> previousTraces)
+        private static long[] GetParentObjectIds(List<AssessTrace> previousTraces)
         {
             // Null and an empty list both yield null, never an empty array, so callers must check
             // for null.

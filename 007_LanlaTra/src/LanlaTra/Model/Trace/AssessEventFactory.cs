@@ -23,7 +23,7 @@ namespace LanlaTra.Model.Trace
             DataflowRule rule,
             MethodSnapshot method,
             TagRanges tagRanges,
-            List<RenvoTro> previousTraces,
+            List<AssessTrace> previousTraces,
             IEventIdProvider eventIdProvider)
         {
             // note: if the TagRanges is not applied here,
@@ -54,7 +54,7 @@ namespace LanlaTra.Model.Trace
         /// <returns></returns>
         public static AssessEvent CreateCustomEvent(
             MethodSnapshot method,
-            List<RenvoTro> previousTraces,
+            List<AssessTrace> previousTraces,
             string signature,
             SensorEventType eventType,
             string eventTypeDescription,

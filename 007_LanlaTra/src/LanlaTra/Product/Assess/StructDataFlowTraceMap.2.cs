@@ -17,11 +17,11 @@ namespace LanlaTra.Product.Assess
         /// <summary>
         /// Weak keys let traced objects be collected without being kept alive by this map.
         /// </summary>
-        private readonly ConditionalWeakTable<object, RenvoTro> _traceMap;
+        private readonly ConditionalWeakTable<object, AssessTrace> _traceMap;
         /// <summary>
         /// Traces keyed by the long pin key, which the lookups here read.
         /// </summary>
-        private readonly ConcurrentDictionary<long, RenvoTro> _intPinTraceMap;
+        private readonly ConcurrentDictionary<long, AssessTrace> _intPinTraceMap;
         /// <summary>
         /// Stores weak GCHandle pointers, not arrays, so a tracked backing array can still be
         /// collected; these handles must be freed explicitly.
@@ -38,8 +38,8 @@ namespace LanlaTra.Product.Assess
             _extensions = extensions;
         }
 
-        /// <inheritdoc cref="ITraceMap.TryGetValue(long, out RenvoTro)"/>
-        public bool TryGetValue(long intPinKey, [NotNullWhen(true)] out RenvoTro trace)
+        /// <inheritdoc cref="ITraceMap.TryGetValue(long, out AssessTrace)"/>
+        public bool TryGetValue(long intPinKey, [NotNullWhen(true)] out AssessTrace trace)
         {
             return _intPinTraceMap.TryGetValue(intPinKey, out trace);
         }

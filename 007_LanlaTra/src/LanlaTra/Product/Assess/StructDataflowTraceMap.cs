@@ -15,23 +15,23 @@ namespace LanlaTra.Product.Assess
         /// Weak keys: an entry goes away when its object is collected, so tracking does not keep
         /// objects alive.
         /// </summary>
-        private readonly ConditionalWeakTable<object, RenvoTro> _traceMap;
+        private readonly ConditionalWeakTable<object, AssessTrace> _traceMap;
         /// <summary>
         /// Keyed by a long pin id rather than an object, so entries stay until removed.
         /// </summary>
-        private readonly ConcurrentDictionary<long, RenvoTro> _intPinTraceMap;
+        private readonly ConcurrentDictionary<long, AssessTrace> _intPinTraceMap;
         private readonly ConcurrentDictionary<long, (IntPtr handle, int startIndex, int length)> _spanRootBackingArrayMap;
         private readonly ILoggingExtensions _extensions;
 
         public StructDataflowTraceMap(ILoggingExtensions extensions)
         {
-            _traceMap = new ConditionalWeakTable<object, RenvoTro>();
-            _intPinTraceMap = new ConcurrentDictionary<long, RenvoTro>();
+            _traceMap = new ConditionalWeakTable<object, AssessTrace>();
+            _intPinTraceMap = new ConcurrentDictionary<long, AssessTrace>();
             _spanRootBackingArrayMap = new ConcurrentDictionary<long, (IntPtr, int, int)>();
             _extensions = extensions;
         }
 
-        public bool TryGetValue(long intPinKey, [NotNullWhen(true)] out RenvoTro? trace)
+        public bool TryGetValue(long intPinKey, [NotNullWhen(true)] out AssessTrace? trace)
         {
             return _intPinTraceMap.TryGetValue(intPinKey, out trace);
         }

@@ -13,16 +13,16 @@ namespace LanlaTra.Product.Assess
     /// </summary>
     public class TraceMap : ITraceMap
     {
-        private readonly ConditionalWeakTable<object, RenvoTro> _traceMap;
+        private readonly ConditionalWeakTable<object, AssessTrace> _traceMap;
         private readonly ILoggingExtensions _extensions;
 
         public TraceMap(ILoggingExtensions extensions)
         {
-            _traceMap = new ConditionalWeakTable<object, RenvoTro>();
+            _traceMap = new ConditionalWeakTable<object, AssessTrace>();
             _extensions = extensions;
         }
 
-        public void Add(object key, RenvoTro trace)
+        public void Add(object key, AssessTrace trace)
         {
             try
             {
@@ -40,7 +40,7 @@ namespace LanlaTra.Product.Assess
             }
         }
 
-        public void AddOrReplace(object key, RenvoTro trace)
+        public void AddOrReplace(object key, AssessTrace trace)
         {
             // GetValue adds trace when the key is absent and returns it, so reference equality
             // shows the new trace is already stored.
@@ -56,7 +56,7 @@ namespace LanlaTra.Product.Assess
             }
         }
 
-        public bool TryGetValue(object key, [NotNullWhen(true)] out RenvoTro? trace)
+        public bool TryGetValue(object key, [NotNullWhen(true)] out AssessTrace? trace)
         {
             // ConditionalWeakTable throws on a null key, so null is reported as untracked instead.
             if (key != null)
@@ -93,7 +93,7 @@ namespace LanlaTra.Product.Assess
             throw new NotImplementedException("TraceMap received unexpected call to unimplemented method: IsSpanRootTracked()");
         }
 
-        public bool TryGetValue(long intPinKey, [NotNullWhen(true)] out RenvoTro? trace)
+        public bool TryGetValue(long intPinKey, [NotNullWhen(true)] out AssessTrace? trace)
         {
             throw new NotImplementedException("TraceMap received unexpected call to unimplemented method: TryGetValue()");
         }

@@ -93,7 +93,7 @@ namespace LanlaTra.Model.Trace {
 		public AssessEvent(
 			MethodSnapshot method,
 			long objectId,
-			List<RenvoTro> previousTraces,
+			List<AssessTrace> previousTraces,
 			IAssessRuleInfo eventDescription
 		) {
 			Method = method;
@@ -110,7 +110,7 @@ namespace LanlaTra.Model.Trace {
 		public AssessEvent(
 			MethodSnapshot method,
 			long objectId,
-			List<RenvoTro> previousTraces,
+			List<AssessTrace> previousTraces,
 			string eventTypeDescription,
 			SensorEventType eventType,
 			string signature,
@@ -152,7 +152,7 @@ namespace LanlaTra.Model.Trace {
 		/// traces topped by events 7 and 9 give {7, 9}. A null or empty list gives null, not an
 		/// empty array.
 		/// </summary>
-		private static long[] GetParentObjectIds(List<RenvoTro> previousTraces) {
+		private static long[] GetParentObjectIds(List<AssessTrace> previousTraces) {
 			if (previousTraces == null) {
 				return null;
 			}

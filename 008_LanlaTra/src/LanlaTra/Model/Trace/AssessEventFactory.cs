@@ -10,7 +10,7 @@ namespace LanlaTra.Model.Trace {
 			DataflowRule rule,
 			EventCapture.MethodSnapshot method,
 			TagRanges tagRanges,
-			System.Collections.Generic.List<RenvoTro> previousTraces,
+			System.Collections.Generic.List<AssessTrace> previousTraces,
 			IEventIdProvider eventIdProvider
 		) {
 			// The tag ranges are assigned directly, not copied, so this event shares the caller's
@@ -22,7 +22,7 @@ namespace LanlaTra.Model.Trace {
 
 		public static AssessEvent CreateCustomEvent(
 			EventCapture.MethodSnapshot method,
-			System.Collections.Generic.List<RenvoTro> previousTraces,
+			System.Collections.Generic.List<AssessTrace> previousTraces,
 			string signature,
 			SensorEventType eventType,
 			string eventTypeDescription,

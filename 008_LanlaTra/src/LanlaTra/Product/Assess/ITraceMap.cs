@@ -5,7 +5,7 @@ using LanlaTra.Model.Trace;
 namespace LanlaTra.Product.Assess
 {
     /// <summary>
-    /// Maps tracked objects to their RenvoTro; IntPin (long) and SpanRoot keys have dedicated
+    /// Maps tracked objects to their AssessTrace; IntPin (long) and SpanRoot keys have dedicated
     /// lookups that scan only those entries.
     /// </summary>
     public interface ITraceMap
@@ -13,9 +13,9 @@ namespace LanlaTra.Product.Assess
         /// <summary>
         /// Use AddOrReplace when the key may already map to a trace.
         /// </summary>
-        void Add(object key, RenvoTro trace);
+        void Add(object key, AssessTrace trace);
 
-        void AddOrReplace(object key, RenvoTro trace);
+        void AddOrReplace(object key, AssessTrace trace);
 
         bool IsTracked(object key);
 
@@ -27,7 +27,7 @@ namespace LanlaTra.Product.Assess
         /// <summary>
         /// Returns false when the key is untracked; trace is non-null only on true.
         /// </summary>
-        bool TryGetValue(object key, [NotNullWhen(true)] out RenvoTro? trace);
+        bool TryGetValue(object key, [NotNullWhen(true)] out AssessTrace? trace);
 
         void ClearResources();
 
@@ -47,7 +47,7 @@ namespace LanlaTra.Product.Assess
         /// Attempts to get the value by IntPin, setting last accessed time if item exists. Only scans IntPin values for perf.
         /// Runtime typed key is a long
         /// </summary>
-        bool TryGetValue(long intPinKey, [NotNullWhen(true)] out RenvoTro? trace);
+        bool TryGetValue(long intPinKey, [NotNullWhen(true)] out AssessTrace? trace);
 
         /// <summary>
         /// Associates a backing array and details of where the array belongs in a large item with an IntPin key

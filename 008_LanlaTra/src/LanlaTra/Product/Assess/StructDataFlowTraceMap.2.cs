@@ -18,8 +18,8 @@ namespace LanlaTra.Product.Assess
     public class StructDataFlowTraceMap : ITraceMap
     {
         //It only makes sense to track traces for application data, application Hashcodes cannot be relied upon to do so
-        private readonly ConditionalWeakTable<object, RenvoTro> _traceMap;
-        private readonly ConcurrentDictionary<long, RenvoTro> _intPinTraceMap;
+        private readonly ConditionalWeakTable<object, AssessTrace> _traceMap;
+        private readonly ConcurrentDictionary<long, AssessTrace> _intPinTraceMap;
         /// <summary>
         /// Each value holds a weak GCHandle stored as an IntPtr, plus the span's start index and
         /// length within the array.
@@ -29,8 +29,8 @@ namespace LanlaTra.Product.Assess
 
         public StructDataFlowTraceMap(ILoggingExtensions extensions)
         {
-            _traceMap = new ConditionalWeakTable<object, RenvoTro>();
-            _intPinTraceMap = new ConcurrentDictionary<long, RenvoTro>();
+            _traceMap = new ConditionalWeakTable<object, AssessTrace>();
+            _intPinTraceMap = new ConcurrentDictionary<long, AssessTrace>();
             _extensions = extensions;
             _spanRootBackingArrayMap = new ConcurrentDictionary<long, (IntPtr SpanRootHandle, int StartIndex, int Length)>();
         }
@@ -38,7 +38,7 @@ namespace LanlaTra.Product.Assess
         /// <summary>
         /// Searches only the int-pin map. Traces in the weak table are never consulted here.
         /// </summary>
-        public bool TryGetValue(long intPinKey, [NotNullWhen(true)] out RenvoTro trace)
+        public bool TryGetValue(long intPinKey, [NotNullWhen(true)] out AssessTrace trace)
         {
             return _intPinTraceMap.TryGetValue(intPinKey, out trace);
         }

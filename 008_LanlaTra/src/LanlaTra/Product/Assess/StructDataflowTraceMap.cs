@@ -11,8 +11,8 @@ public partial class StructDataflowTraceMap : ITraceMap
 {
     readonly ILoggingExtensions _extensions;
 
-    private readonly ConditionalWeakTable<object, Model.Trace.RenvoTro> _traceMap;
-    private readonly ConcurrentDictionary<long, Model.Trace.RenvoTro> _intPinTraceMap;
+    private readonly ConditionalWeakTable<object, Model.Trace.AssessTrace> _traceMap;
+    private readonly ConcurrentDictionary<long, Model.Trace.AssessTrace> _intPinTraceMap;
     /// <summary>
     /// Each value holds a weak GCHandle as an IntPtr, plus the span's start index and length in its
     /// backing array.
@@ -27,7 +27,7 @@ public partial class StructDataflowTraceMap : ITraceMap
         _spanRootBackingArrayMap = new();
     }
 
-    public bool TryGetValue(long intPinKey, [NotNullWhen(true)] out Model.Trace.RenvoTro? trace)
+    public bool TryGetValue(long intPinKey, [NotNullWhen(true)] out Model.Trace.AssessTrace? trace)
     {
         return _intPinTraceMap.TryGetValue(intPinKey, out trace);
     }

@@ -13,16 +13,16 @@ namespace LanlaTra.Product.Assess;
 /// </summary>
 public class TraceMap: ITraceMap
 {
-    readonly ConditionalWeakTable<object, RenvoTro> _traceMap;
+    readonly ConditionalWeakTable<object, AssessTrace> _traceMap;
     readonly ILoggingExtensions _extensions;
 
     public TraceMap(ILoggingExtensions extensions)
     {
-        _traceMap = new ConditionalWeakTable<object, RenvoTro>();
+        _traceMap = new ConditionalWeakTable<object, AssessTrace>();
         _extensions = extensions;
     }
 
-    public void Add(object key, RenvoTro trace)
+    public void Add(object key, AssessTrace trace)
     {
         try
         {
@@ -37,7 +37,7 @@ public class TraceMap: ITraceMap
         }
     }
 
-    public void AddOrReplace(object key, RenvoTro trace)
+    public void AddOrReplace(object key, AssessTrace trace)
     {
         // Get the existing trace, or add this one if the object isn't in the TraceMap yet.
         var value = _traceMap.GetValue(key, _ => trace);
@@ -54,7 +54,7 @@ public class TraceMap: ITraceMap
         }
     }
 
-    public bool TryGetValue(object key, [NotNullWhen(true)] out RenvoTro? trace)
+    public bool TryGetValue(object key, [NotNullWhen(true)] out AssessTrace? trace)
     {
         // ConditionalWeakTable rejects a null key with ArgumentNullException, so a null key
         // reports false here instead.
@@ -96,7 +96,7 @@ public class TraceMap: ITraceMap
         throw new NotImplementedException("TraceMap received unexpected call to unimplemented method: IsSpanRootTracked()");
     }
 
-    public bool TryGetValue(long intPinKey, [NotNullWhen(true)] out RenvoTro? trace)
+    public bool TryGetValue(long intPinKey, [NotNullWhen(true)] out AssessTrace? trace)
     {
         throw new NotImplementedException("TraceMap received unexpected call to unimplemented method: TryGetValue()");
     }

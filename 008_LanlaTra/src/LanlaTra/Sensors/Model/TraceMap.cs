@@ -11,20 +11,20 @@ namespace LanlaTra.Sensors.Model
         /// Weak keys: an entry never keeps its object alive, so the trace disappears when the
         /// tracked object is collected, without any explicit removal.
         /// </summary>
-        private readonly ConditionalWeakTable<object, RenvoTro> _traceMap;
+        private readonly ConditionalWeakTable<object, AssessTrace> _traceMap;
 
         /// <summary>
         /// Numeric keys need a separate concurrent map, since values cannot serve as weak-table
         /// keys.
         /// </summary>
-        private readonly ConcurrentDictionary<long, RenvoTro> _intPinTraceMap;
+        private readonly ConcurrentDictionary<long, AssessTrace> _intPinTraceMap;
 
         private readonly ILoggingExtensions _extensions;
 
         public TraceMap(ILoggingExtensions extensions)
         {
-            _traceMap = new ConditionalWeakTable<object, RenvoTro>();
-            _intPinTraceMap = new ConcurrentDictionary<long, RenvoTro>();
+            _traceMap = new ConditionalWeakTable<object, AssessTrace>();
+            _intPinTraceMap = new ConcurrentDictionary<long, AssessTrace>();
             _extensions = extensions;
         }
 

@@ -63,7 +63,7 @@ namespace EvraRel.DataFlow.PersistentXSS
 
                 if (info.Query.Type == QueryType.Write)
                 {
-                    RenvoTro trace = null;
+                    AssessTrace trace = null;
                     List<int> taintedParams = new List<int>();
                     // Positions are recorded by parameter index, which SetTaintedData maps to
                     // columns through UpdatedColumns; non-string and empty values are never

@@ -97,7 +97,7 @@ namespace EvraRel.DataFlow.PersistentXSS
                     topEvent.SupplementalData["writeDateTimeUtc"] = writeQueryInfo.CreationDate;
                     topEvent.SupplementalData["writeRequestUrl"] = writeQueryInfo.OriginalRequestInfo;
 
-                    RenvoTro trace = new RenvoTro(topEvent);
+                    AssessTrace trace = new AssessTrace(topEvent);
                     // Keyed on the returned string itself, replacing any trace already stored for
                     // an equal value.
                     this.assess.TraceMap.AddOrReplace(context.ReturnObject, trace);

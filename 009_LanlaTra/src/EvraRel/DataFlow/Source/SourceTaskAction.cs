@@ -75,7 +75,7 @@ namespace EvraRel.DataFlow.Source
         }
         private void AddSourceForReturnObject(ref DataFlowContext context, Object sourceObject)
         {
-            RenvoTro trace;
+            AssessTrace trace;
             //see if there is an existing trace and dont create a new one if there is (will handle a case like asp.net mvc only calls action on first call, musicstore.getbrowsebyGenre and getbrowsebyArtist will call since it returns the stream)
             if (EventControllerCommon._traceMap.TryGetValue(sourceObject, out trace))
             {

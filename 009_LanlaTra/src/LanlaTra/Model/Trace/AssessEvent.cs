@@ -60,7 +60,7 @@ namespace LanlaTra.Model.Trace
         /// </summary>
         public AssessEvent(){}
         
-        public AssessEvent(MethodSnapshot method, long objectId, List<RenvoTro> previousTraces,
+        public AssessEvent(MethodSnapshot method, long objectId, List<AssessTrace> previousTraces,
             IAssessRuleInfo eventDescription)
         {
             this.method = method;
@@ -73,7 +73,7 @@ namespace LanlaTra.Model.Trace
             ParentObjectIds = GetParentObjectIds(previousTraces);
         }
 
-        public AssessEvent(MethodSnapshot method, long objectId, List<RenvoTro> previousTraces, string eventTypeDescription, SensorEventType eventType, string signature,
+        public AssessEvent(MethodSnapshot method, long objectId, List<AssessTrace> previousTraces, string eventTypeDescription, SensorEventType eventType, string signature,
             string sourceDescription, string targetDescription)
         {
             this.method = method;
@@ -118,7 +118,7 @@ namespace LanlaTra.Model.Trace
             EventProperties["operation"] = operation;
         }
 
-        private static long[] GetParentObjectIds(List<RenvoTro> previousTraces)
+        private static long[] GetParentObjectIds(List<AssessTrace> previousTraces)
         {
             if (previousTraces == null)
             {

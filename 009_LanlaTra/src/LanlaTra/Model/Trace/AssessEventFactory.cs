@@ -9,7 +9,7 @@ namespace LanlaTra.Model.Trace
     public static class AssessEventFactory
     {
         public static AssessEvent CreateForPropagator(DataFlowRule rule, MethodSnapshot method, TagRanges tagRanges,
-            List<RenvoTro> previousTraces, IAssessContext assessContext)
+            List<AssessTrace> previousTraces, IAssessContext assessContext)
         {
             var assessEvent = new AssessEvent(method, assessContext.GetNewEventId(), previousTraces, rule)
             {
@@ -29,7 +29,7 @@ namespace LanlaTra.Model.Trace
             public string AssessTargetDescription { get;set; }
         }
 
-        public static AssessEvent CreateCustomEvent(MethodSnapshot method, List<RenvoTro> previousTraces, string signature, SensorEventType eventType,
+        public static AssessEvent CreateCustomEvent(MethodSnapshot method, List<AssessTrace> previousTraces, string signature, SensorEventType eventType,
             string eventTypeDescription, string eventSourceDescription, string eventTargetDescription,
             IAssessContext assessContext, int? eventId = null)
         {

@@ -7,21 +7,21 @@ namespace LanlaTra.Sensors.Model
     using LanlaTra.Utilities;
 
     /// <summary>
-    /// Tightly wraps a <see cref="ConditionalWeakTable{TKey,TValue}"/> for <see cref="RenvoTro"/>s
+    /// Tightly wraps a <see cref="ConditionalWeakTable{TKey,TValue}"/> for <see cref="AssessTrace"/>s
     /// </summary>
     public class TraceMap : ITraceMap
     {
         /// <summary>
         /// The internal reference container
         /// </summary>
-        private readonly ConditionalWeakTable<object, RenvoTro> traceMap;
+        private readonly ConditionalWeakTable<object, AssessTrace> traceMap;
 
         /// <summary>
         /// Used to log each trace that is newly added.
         /// </summary>
         private readonly ILoggingExtensions extensions;
 
-        public TraceMap(ConditionalWeakTable<object, RenvoTro> traceMap, ILoggingExtensions extensions)
+        public TraceMap(ConditionalWeakTable<object, AssessTrace> traceMap, ILoggingExtensions extensions)
         {
             this.traceMap = traceMap;
             this.extensions = extensions;
@@ -32,7 +32,7 @@ namespace LanlaTra.Sensors.Model
         /// </summary>
         /// <param name="key"></param>
         /// <param name="trace"></param>
-        public void Add(object key, RenvoTro trace)
+        public void Add(object key, AssessTrace trace)
         {
             // ConditionalWeakTable.Add throws ArgumentException when the key already exists;
             // swallowing it keeps the first trace and skips logging for the duplicate.
@@ -50,7 +50,7 @@ namespace LanlaTra.Sensors.Model
         /// GetValue inserts the trace atomically when the key is absent. A different returned
         /// instance means another trace is already stored, and it is then swapped for the new one.
         /// </summary>
-        public void AddOrReplace(object key, RenvoTro trace)
+        public void AddOrReplace(object key, AssessTrace trace)
         {
             var thing = this.traceMap.GetValue(key, k => trace);
             if (thing != trace)
@@ -71,7 +71,7 @@ namespace LanlaTra.Sensors.Model
         /// <param name="key"></param>
         /// <param name="trace"></param>
         /// <returns></returns>
-        public bool TryGetValue(object key, out RenvoTro trace)
+        public bool TryGetValue(object key, out AssessTrace trace)
         {
             // ConditionalWeakTable throws on a null key, so a null key is reported as not found.
             if (key != null)

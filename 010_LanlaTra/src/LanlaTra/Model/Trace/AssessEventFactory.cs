@@ -24,7 +24,7 @@ namespace LanlaTra.Model.Trace
             DataflowRule rule,
             [NotNull] MethodSnapshot method,
             [CanBeNull] TagRanges tagRanges,
-            [CanBeNull] List<RenvoTro> previousTraces,
+            [CanBeNull] List<AssessTrace> previousTraces,
             IEventIdProvider eventIdProvider
         )
         {
@@ -44,7 +44,7 @@ namespace LanlaTra.Model.Trace
         /// </summary>
         public static AssessEvent CreateCustomEvent(
             [NotNull] MethodSnapshot method,
-            [CanBeNull] List<RenvoTro> previousTraces,
+            [CanBeNull] List<AssessTrace> previousTraces,
             string signature,
             SensorEventType eventType,
             string eventTypeDescription,

@@ -14,12 +14,12 @@ namespace LanlaTra.Product.Assess
     /// </summary>
     public class StructDataFlowTraceMap : ITraceMap
     {
-        private readonly ConditionalWeakTable<object, RenvoTro> _traceMap = new ConditionalWeakTable<object, RenvoTro>();
+        private readonly ConditionalWeakTable<object, AssessTrace> _traceMap = new ConditionalWeakTable<object, AssessTrace>();
 
         /// <summary>
         /// Keyed by value, so entries stay until removed, unlike the weak object table above.
         /// </summary>
-        private readonly ConcurrentDictionary<long, RenvoTro> _intPinTraceMap = new ConcurrentDictionary<long, RenvoTro>();
+        private readonly ConcurrentDictionary<long, AssessTrace> _intPinTraceMap = new ConcurrentDictionary<long, AssessTrace>();
         private readonly ConcurrentDictionary<long, (IntPtr, int, int)> _spanRootBackingArrayMap = new ConcurrentDictionary<long, (IntPtr, int, int)>();
         private readonly ILoggingExtensions _extensions;
 

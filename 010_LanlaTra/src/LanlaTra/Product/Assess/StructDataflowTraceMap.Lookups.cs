@@ -12,7 +12,7 @@ namespace LanlaTra.Product.Assess
     /// </summary>
     public partial class StructDataflowTraceMap
     {
-        public void Add(object key, RenvoTro trace)
+        public void Add(object key, AssessTrace trace)
         {
             if (key is long intPinKey)
             {
@@ -35,7 +35,7 @@ namespace LanlaTra.Product.Assess
             }
         }
 
-        public void AddOrReplace(object key, RenvoTro trace)
+        public void AddOrReplace(object key, AssessTrace trace)
         {
             if (key is long intPinKey)
             {
@@ -63,7 +63,7 @@ namespace LanlaTra.Product.Assess
             return _traceMap.Remove(key);
         }
 
-        public bool TryGetValue(object key, [NotNullWhen(true)] out RenvoTro? trace)
+        public bool TryGetValue(object key, [NotNullWhen(true)] out AssessTrace? trace)
         {
             if (key is long intPinKey)
             {
@@ -80,7 +80,7 @@ namespace LanlaTra.Product.Assess
             return false;
         }
 
-        public bool TryGetValue(long intPinKey, [NotNullWhen(true)] out RenvoTro? trace)
+        public bool TryGetValue(long intPinKey, [NotNullWhen(true)] out AssessTrace? trace)
         {
             if (_intPinTraceMap.TryGetValue(intPinKey, out var found))
             {

@@ -10,8 +10,8 @@ namespace LanlaTra.Product.Assess
 
     public partial class StructDataflowTraceMap : ITraceMap
     {
-        private readonly ConditionalWeakTable<object, RenvoTro> _traceMap;
-        private readonly ConcurrentDictionary<long, RenvoTro> _intPinTraceMap;
+        private readonly ConditionalWeakTable<object, AssessTrace> _traceMap;
+        private readonly ConcurrentDictionary<long, AssessTrace> _intPinTraceMap;
         /// <summary>
         /// Each value holds a weak GCHandle pointer plus the start index and length of the span
         /// inside its backing array.
@@ -21,8 +21,8 @@ namespace LanlaTra.Product.Assess
 
         public StructDataflowTraceMap(ILoggingExtensions extensions)
         {
-            _traceMap = new ConditionalWeakTable<object, RenvoTro>();
-            _intPinTraceMap = new ConcurrentDictionary<long, RenvoTro>();
+            _traceMap = new ConditionalWeakTable<object, AssessTrace>();
+            _intPinTraceMap = new ConcurrentDictionary<long, AssessTrace>();
             _spanRootBackingArrayMap = new ConcurrentDictionary<long, (IntPtr, int, int)>();
            	_extensions = extensions;
         }

@@ -16,16 +16,16 @@ namespace LanlaTra.Product.Assess
         /// This enables the various faux-hashmap concurrent dictionaries which get the exact object instance of what they have taint for.
         /// This helps with object.GetHashCode() collisions or object.Equals() overrides from .NET Framework.
         /// </summary>
-        private readonly ConditionalWeakTable<object, RenvoTro> _traceMap;
+        private readonly ConditionalWeakTable<object, AssessTrace> _traceMap;
         private readonly ILoggingExtensions _extensions;
 
         public TraceMap(ILoggingExtensions extensions)
         {
-            _traceMap = new ConditionalWeakTable<object, RenvoTro>();
+            _traceMap = new ConditionalWeakTable<object, AssessTrace>();
             _extensions = extensions;
         }
 
-        public void Add(object key, RenvoTro trace)
+        public void Add(object key, AssessTrace trace)
         {
             try
             {
@@ -42,10 +42,10 @@ namespace LanlaTra.Product.Assess
         }
 
         /// <summary>
-        /// Add or update a RenvoTro into the _traceMap. This method can throw exceptions.
+        /// Add or update a AssessTrace into the _traceMap. This method can throw exceptions.
         /// The concurrency characteristics are untested, but it appears ConditionalWeakTable handles them.
         /// </summary>
-        public void AddOrReplace(object key, RenvoTro trace)
+        public void AddOrReplace(object key, AssessTrace trace)
         {
             // get existing or add the given trace if none present
             var result = _traceMap.GetValue(key, (t) => trace);
@@ -78,13 +78,13 @@ namespace LanlaTra.Product.Assess
         /// <summary>
         /// A null key is never tracked (the weak table would throw on it).
         /// </summary>
-        public bool TryGetValue(object key, out RenvoTro trace)
+        public bool TryGetValue(object key, out AssessTrace trace)
         {
             trace = null;
             return key != null && _traceMap.TryGetValue(key, out trace);
         }
 
-        public bool TryGetValue(long intPinKey, out RenvoTro trace)
+        public bool TryGetValue(long intPinKey, out AssessTrace trace)
         {
             throw new NotImplementedException("TraceMap received unexpected call to unimplemented method: TryGetValue(long)");
         }

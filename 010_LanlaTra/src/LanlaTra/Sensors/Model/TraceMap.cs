@@ -9,18 +9,18 @@ namespace LanlaTra.Sensors.Model {
     /// Weakly keys traces by object, so tracking an object does not keep it alive.
     /// </summary>
     public class TraceMap : ITraceMap {
-        private readonly ConditionalWeakTable<object, RenvoTro> _traceMap;
+        private readonly ConditionalWeakTable<object, AssessTrace> _traceMap;
         
         /// <summary>
         /// Map of int pin key to trace.
         /// </summary>
-        private readonly ConcurrentDictionary<long, RenvoTro> _intPinTraceMap;
+        private readonly ConcurrentDictionary<long, AssessTrace> _intPinTraceMap;
 
         private readonly ILoggingExtensions _extensions;
 
         public TraceMap(ILoggingExtensions extensions) {
-            _traceMap = new ConditionalWeakTable<object, RenvoTro>();
-            _intPinTraceMap = new ConcurrentDictionary<long, RenvoTro>();
+            _traceMap = new ConditionalWeakTable<object, AssessTrace>();
+            _intPinTraceMap = new ConcurrentDictionary<long, AssessTrace>();
             _extensions = extensions;
         }
         

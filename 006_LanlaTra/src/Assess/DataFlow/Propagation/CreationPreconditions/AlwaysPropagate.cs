@@ -10,7 +10,7 @@ namespace LanlaTra.Assess.DataFlow.Propagation.CreationPreconditions
     /// </summary>
     public class AlwaysPropagate : IBeforeCreateTraceCondition
     {
-        public bool ShouldCancelPropagation(ref DataFlowContext context, object target, List<RenvoTro> previousTraces)
+        public bool ShouldCancelPropagation(ref DataFlowContext context, object target, List<AssessTrace> previousTraces)
         {
             // Despite its name, this cancels when there are no previous traces; in every other
             // case it allows propagation.

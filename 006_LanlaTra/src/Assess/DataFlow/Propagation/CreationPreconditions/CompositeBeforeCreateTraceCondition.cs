@@ -19,7 +19,7 @@ namespace LanlaTra.Assess.DataFlow.Propagation.CreationPreconditions
             this._conditions = conditions.ToArray();
         }
 
-        public bool ShouldCancelPropagation(ref DataFlowContext context, object target, List<RenvoTro> previousTraces)
+        public bool ShouldCancelPropagation(ref DataFlowContext context, object target, List<AssessTrace> previousTraces)
         {
             // The check stops at the first condition that cancels, so later conditions do not run;
             // order matters only for cost.

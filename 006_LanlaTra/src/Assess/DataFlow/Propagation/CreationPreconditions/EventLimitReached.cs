@@ -9,7 +9,7 @@ namespace LanlaTra.Assess.DataFlow.Propagation.CreationPreconditions
     /// </summary>
     public class EventLimitReached : IBeforeCreateTraceCondition
     {
-        public bool ShouldCancelPropagation(ref DataFlowContext context, object target, List<RenvoTro> previousTraces)
+        public bool ShouldCancelPropagation(ref DataFlowContext context, object target, List<AssessTrace> previousTraces)
         {
             // Propagation is cancelled when there is no previous trace to extend or when the limit
             // is reached.

@@ -19,7 +19,7 @@ namespace LanlaTra.Assess.DataFlow.Propagation.CreationPreconditions
     /// </summary>
     public class IgnoreHostHeader : IBeforeCreateTraceCondition
     {
-        public bool ShouldCancelPropagation(ref DataFlowContext context, object target, List<RenvoTro> previousTraces)
+        public bool ShouldCancelPropagation(ref DataFlowContext context, object target, List<AssessTrace> previousTraces)
         {
             // Only the first previous trace's top event is checked, so the list must be non-empty;
             // an empty list throws here.

@@ -8,7 +8,7 @@ namespace LanlaTra.Assess.DataFlow.Propagation.CreationPreconditions
 {
     public class IgnoreInternedStrings : IBeforeCreateTraceCondition
     {
-        public bool ShouldCancelPropagation(ref DataFlowContext context, object target, List<RenvoTro> previousTraces)
+        public bool ShouldCancelPropagation(ref DataFlowContext context, object target, List<AssessTrace> previousTraces)
         {
             // Non-string targets are never cancelled by this condition.
             var returnObj = target as string;

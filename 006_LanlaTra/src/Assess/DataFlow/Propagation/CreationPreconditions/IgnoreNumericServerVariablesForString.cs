@@ -16,7 +16,7 @@ namespace LanlaTra.Assess.DataFlow.Propagation.CreationPreconditions
         /// </summary>
         private static readonly Regex _isNumeric = new Regex(@"^[0-9]+$", RegexOptions.Compiled);
 
-        public bool ShouldCancelPropagation(ref DataFlowContext context, object target, List<RenvoTro> previousTraces)
+        public bool ShouldCancelPropagation(ref DataFlowContext context, object target, List<AssessTrace> previousTraces)
         {
             // Only values whose first previous trace came from a server variable are checked; the
             // list must be non-empty.

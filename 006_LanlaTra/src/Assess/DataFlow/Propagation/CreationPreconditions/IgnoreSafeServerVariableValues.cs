@@ -35,7 +35,7 @@ namespace LanlaTra.Assess.DataFlow.Propagation.CreationPreconditions
             _paramType = paramType;
         }
 
-        public bool ShouldCancelPropagation(ref DataFlowContext context, object target, List<RenvoTro> previousTraces)
+        public bool ShouldCancelPropagation(ref DataFlowContext context, object target, List<AssessTrace> previousTraces)
         {
             // ParamArray is indexed without a null or length check, so a lookup with no arguments
             // throws here rather than returning false.

@@ -16,7 +16,7 @@ namespace LanlaTra.Assess.DataFlow.Propagation.CreationPreconditions
 
     public class IgnoreServerVariableKeys : IBeforeCreateTraceCondition
     {
-        public bool ShouldCancelPropagation(ref DataFlowContext context, object target, List<RenvoTro> previousTraces)
+        public bool ShouldCancelPropagation(ref DataFlowContext context, object target, List<AssessTrace> previousTraces)
         {
             // Every trace whose first previous trace started as a server variable value is
             // cancelled, whatever the target; this assumes it is only attached to methods that

@@ -32,7 +32,7 @@ namespace LanlaTra.Assess.DataFlow.Propagation.CreationPreconditions
         /// Even without a match, creation is cancelled when there are no earlier traces, so this
         /// never starts a new trace.
         /// </summary>
-        public bool ShouldCancelPropagation(ref DataFlowContext context, object target, List<RenvoTro> previousTraces)
+        public bool ShouldCancelPropagation(ref DataFlowContext context, object target, List<AssessTrace> previousTraces)
         {
             if (target != null && _pattern.IsMatch(target.ToString()))
             {

@@ -61,7 +61,7 @@ namespace LanlaTra.Assess.DataFlow.Propagation.Creators
         }
 
         #region Implementation of IPropagationTraceBuilder
-        public RenvoTro Create(DataFlowRule rule, ref DataFlowContext context, TrackingContext tracking, ITagCommand tagCommand)
+        public AssessTrace Create(DataFlowRule rule, ref DataFlowContext context, TrackingContext tracking, ITagCommand tagCommand)
         {
             var newEvent = CreateEvent(rule, ref context, tracking, tagCommand);
             if(newEvent == null)
@@ -70,7 +70,7 @@ namespace LanlaTra.Assess.DataFlow.Propagation.Creators
             }
 
             // The new trace extends the previous traces with the new event on top.
-            return new RenvoTro(tracking.PreviousTraces, newEvent);
+            return new AssessTrace(tracking.PreviousTraces, newEvent);
         }
         #endregion
 

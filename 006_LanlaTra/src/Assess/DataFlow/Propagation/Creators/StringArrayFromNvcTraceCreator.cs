@@ -100,7 +100,7 @@ namespace LanlaTra.Assess.DataFlow.Propagation.Creators
                 var newTags = this.CreateTagRanges(s, sourceTags, includeXssTags);
                 var method = this.CaptureMethodSnapshot(context, s, thisObject, args);
                 var evt = this.CreatePropagationEvent(tracking, method, newTags, topEvt.InputOriginSourceType, keyName);
-                var traceToFollow = new RenvoTro(tracking.PreviousTraces, evt);
+                var traceToFollow = new AssessTrace(tracking.PreviousTraces, evt);
                 // Each element gets its own trace, keyed by that string instance.
                 plan.AddTrace(s, traceToFollow);
             }

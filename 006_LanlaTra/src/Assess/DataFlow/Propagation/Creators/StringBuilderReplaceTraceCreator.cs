@@ -61,7 +61,7 @@ namespace LanlaTra.Assess.DataFlow.Propagation.Creators
             methodSnapshot.UpdateTracked(tracking);
 
             var assessEvent = AssessEventFactory.CreateForPropagator(this.Rule, methodSnapshot, tags, tracking.PreviousTraces, this.AssessContext);
-            var trace = new RenvoTro(tracking.PreviousTraces, assessEvent);
+            var trace = new AssessTrace(tracking.PreviousTraces, assessEvent);
             return new TraceUpdatePlan(target, trace);
         }
     }

@@ -83,7 +83,7 @@ namespace LanlaTra.Assess.DataFlow.Propagation.Creators
 
                 var str2 = this.CreateMethodSnapshot(context, splitString, thisObject, args);
                 var evt = this.CreatePropagationEvent(tracking, str2, newTags);
-                var traceToFollow = new RenvoTro(tracking.PreviousTraces, evt);
+                var traceToFollow = new AssessTrace(tracking.PreviousTraces, evt);
 
                 plan.AddTrace(splitString, traceToFollow);
             }

@@ -44,7 +44,7 @@ namespace LanlaTra.Assess.DataFlow.Propagation.Creators
                 return null;
             }
 
-            RenvoTro traceToFollow;
+            AssessTrace traceToFollow;
 
             // A URI that comes straight from the request gets custom ranges that skip the host or
             // app path; other URIs use the normal builder.
@@ -68,7 +68,7 @@ namespace LanlaTra.Assess.DataFlow.Propagation.Creators
             return new TraceUpdatePlan(target, traceToFollow);
         }
 
-        private RenvoTro CreateTraceWithCustomTagsForUriSource(ref DataFlowContext context, TrackingContext tracking, object target, RenvoTro trace)
+        private AssessTrace CreateTraceWithCustomTagsForUriSource(ref DataFlowContext context, TrackingContext tracking, object target, AssessTrace trace)
         {
             var s = target as string;
             if (string.IsNullOrEmpty(s))
@@ -124,10 +124,10 @@ namespace LanlaTra.Assess.DataFlow.Propagation.Creators
 
             methodSnapshot.UpdateTracked(tracking);
             var assessEvent = AssessEventFactory.CreateForPropagator(this.Rule, methodSnapshot, tagsFromStart, tracking.PreviousTraces, this.AssessContext);
-            return new RenvoTro(tracking.PreviousTraces, assessEvent);
+            return new AssessTrace(tracking.PreviousTraces, assessEvent);
         }
 
-        private bool IsUriFromHttpRequest(RenvoTro trace)
+        private bool IsUriFromHttpRequest(AssessTrace trace)
         {
             var assessEvent = trace.TopEvent;
             return

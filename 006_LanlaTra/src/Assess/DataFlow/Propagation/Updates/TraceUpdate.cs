@@ -7,10 +7,10 @@ namespace LanlaTra.Assess.DataFlow.Propagation.Updates
     /// </summary>
     public class TraceUpdate
     {
-        public RenvoTro Trace { get; }
+        public AssessTrace Trace { get; }
         public object Target { get; }
 
-        public TraceUpdate(object target, RenvoTro trace)
+        public TraceUpdate(object target, AssessTrace trace)
         {
             Target = target;
             Trace = trace;

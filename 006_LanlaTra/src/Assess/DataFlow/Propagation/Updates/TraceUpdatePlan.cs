@@ -16,7 +16,7 @@ namespace LanlaTra.Assess.DataFlow.Propagation.Updates
         /// <summary>
         /// Convenience constructor for the single-target case.
         /// </summary>
-        public TraceUpdatePlan(object target, RenvoTro trace)
+        public TraceUpdatePlan(object target, AssessTrace trace)
         {
             AddTrace(target, trace);
         }
@@ -25,7 +25,7 @@ namespace LanlaTra.Assess.DataFlow.Propagation.Updates
 
         public List<TraceUpdate> Updates { get; private set; }
 
-        public void AddTrace(object target, RenvoTro trace)
+        public void AddTrace(object target, AssessTrace trace)
         {
             if (Updates == null)
             {

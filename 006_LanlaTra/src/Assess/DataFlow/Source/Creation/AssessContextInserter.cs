@@ -28,7 +28,7 @@ namespace LanlaTra.Assess.DataFlow.Source.Creation
         public void AddSource(object source, AssessEvent sourceEvent)
         {
             // add trace to trace map
-            _assessContext.TraceMap.Add(source, new RenvoTro(sourceEvent));
+            _assessContext.TraceMap.Add(source, new AssessTrace(sourceEvent));
 
             // track complete and untracked sources
             if (_assessContext.InputSources != null

@@ -18,7 +18,7 @@ namespace LanlaTra.Sensors.DataFlow.Propagator.Creators
         public override bool CreateTraces(ref DataFlowContext context, ref TrackingContext tracking,
             DataFlowRule rule, object target, IAssessContext assessContext)
         {
-            RenvoTro trace = NormalTraceCreator.CreateTraceIfCommandHasTags(ref context, ref tracking, rule, assessContext, _shouldCaptureStackTraces);
+            AssessTrace trace = NormalTraceCreator.CreateTraceIfCommandHasTags(ref context, ref tracking, rule, assessContext, _shouldCaptureStackTraces);
             if (trace != null)
             {
                 if (trace.Events.Count > 1)

@@ -21,7 +21,7 @@ namespace LanlaTra.Sensors.DataFlow.Propagator.Creators
         public override bool CreateTraces(ref DataFlowContext context, ref TrackingContext tracking,
             DataFlowRule rule, object target, IAssessContext assessContext)
         {
-            RenvoTro trace = CreateTraceIfCommandHasTags(ref context, ref tracking, rule, assessContext, _shouldCaptureStackTraces);
+            AssessTrace trace = CreateTraceIfCommandHasTags(ref context, ref tracking, rule, assessContext, _shouldCaptureStackTraces);
             if (trace != null)
             {
                 tracking.NewTrace = trace;
@@ -35,7 +35,7 @@ namespace LanlaTra.Sensors.DataFlow.Propagator.Creators
         /// previous trace's top-event tags and returns a trace only if tags remain, otherwise null.
         /// Expects PreviousTraces to hold at least one trace.
         /// </summary>
-        public static RenvoTro CreateTraceIfCommandHasTags(ref DataFlowContext context, ref TrackingContext tracking,
+        public static AssessTrace CreateTraceIfCommandHasTags(ref DataFlowContext context, ref TrackingContext tracking,
             DataFlowRule rule, IAssessContext assessContext, bool shouldCaptureStackTrace)
         {
             TagRanges tags = LanlaTra.Sensors.Model.TagCommands.Propagation.PropagatorCommand(rule.Command, assessContext.TraceMap, tracking.PreviousTraces[0].TopEvent.TagRanges,
@@ -47,7 +47,7 @@ namespace LanlaTra.Sensors.DataFlow.Propagator.Creators
                 MethodSnapshot snapshot = SnapshotCreator.Instance.CaptureMethodCall(ref context, rule.SigInfo, shouldCaptureStackTrace, false);
                 snapshot.UpdateTracked(ref tracking);
                 AssessEvent newEvent = AssessEventFactory.CreateForPropagator(rule, snapshot, tags, tracking.PreviousTraces, assessContext);
-                return new RenvoTro(tracking.PreviousTraces, newEvent);
+                return new AssessTrace(tracking.PreviousTraces, newEvent);
             }
             return null;
         }

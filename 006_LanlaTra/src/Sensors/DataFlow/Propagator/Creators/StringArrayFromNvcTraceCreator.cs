@@ -80,7 +80,7 @@ namespace LanlaTra.Sensors.DataFlow.Propagator.Creators
                 {
                     newEvent.TagRanges.TagRangeList.RemoveAll(range => range.Tag == "CROSS_SITE");
                 }
-                RenvoTro propagatorTrace = new RenvoTro(tracking.PreviousTraces, newEvent);
+                AssessTrace propagatorTrace = new AssessTrace(tracking.PreviousTraces, newEvent);
                 // Keyed by the item string; the tracker links each trace to its own result.
                 tracking.AddTraceForMultipleTargetPropagator(name, propagatorTrace);
                 success = true;

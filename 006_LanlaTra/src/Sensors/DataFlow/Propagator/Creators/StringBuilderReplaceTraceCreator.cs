@@ -57,7 +57,7 @@ namespace LanlaTra.Sensors.DataFlow.Propagator.Creators
 
                     snapshot.UpdateTracked(ref tracking);
                     AssessEvent newEvent = AssessEventFactory.CreateForPropagator(rule, snapshot, tagRangesForNewValue, tracking.PreviousTraces, assessContext);
-                    tracking.NewTrace = new RenvoTro(tracking.PreviousTraces, newEvent);
+                    tracking.NewTrace = new AssessTrace(tracking.PreviousTraces, newEvent);
                     return true;
                 }
             }
@@ -66,7 +66,7 @@ namespace LanlaTra.Sensors.DataFlow.Propagator.Creators
                 // Only the builder is tracked here; its tags sit in the first previous trace and
                 // the new value is untagged.
                 string returnObject = context.Original as string;
-                RenvoTro previous = tracking.PreviousTraces[0];
+                AssessTrace previous = tracking.PreviousTraces[0];
                 TagRanges tagRangesForReturn = LanlaTra.Sensors.Model.TagCommands.Propagation.StringBuilderReplaceTagCommand(context.ThisObject, previous.TopEvent.TagRanges,
                     context.ParamArray, null, returnObject);
                 if (!tagRangesForReturn.HasTags())

@@ -20,7 +20,7 @@ namespace LanlaTra.Sensors.DataFlow.Propagator.Creators
             int start = 0;
             string[] bits = target as string[];
             string fullString = context.ThisObject as string;
-            RenvoTro previousTrace = tracking.PreviousTraces[0];
+            AssessTrace previousTrace = tracking.PreviousTraces[0];
             SensorClrObject sensorClrObject = SnapshotCreator.Instance.CreateObject(context.ThisObject, rule.SigInfo.ClassType, false);
             sensorClrObject.Tracked = true;
             SensorClrObject[] args = SnapshotCreator.Instance.CreateArgs(context.ParamArray, rule.SigInfo.ParameterTypes, false);
@@ -50,7 +50,7 @@ namespace LanlaTra.Sensors.DataFlow.Propagator.Creators
                     returnObject.Tracked = true;
                     MethodSnapshot snapshot = new MethodSnapshot(sensorClrObject, args, returnObject, context.TimeUtcTicks, _shouldCaptureStackTraces ? context.StackTrace : null);
                     AssessEvent newEvent = AssessEventFactory.CreateForPropagator(rule, snapshot, tags, tracking.PreviousTraces, assessContext);
-                    RenvoTro nextTrace = new RenvoTro(tracking.PreviousTraces, newEvent);
+                    AssessTrace nextTrace = new AssessTrace(tracking.PreviousTraces, newEvent);
                     tracking.AddTraceForMultipleTargetPropagator(itemFromSplit, nextTrace);
                     success = true;
                 }

@@ -28,14 +28,14 @@ namespace LanlaTra.Sensors.DataFlow.Propagator.Creators
         public override bool CreateTraces(ref DataFlowContext context, ref TrackingContext tracking, DataFlowRule rule,
             object target, IAssessContext assessContext)
         {
-            List<RenvoTro> originalTraces = tracking.PreviousTraces;
+            List<AssessTrace> originalTraces = tracking.PreviousTraces;
             // No previous trace means no source tags to carry over.
             if (originalTraces == null || tracking.PreviousTraces.Count == 0)
             {
                 return false;
             }
 
-            RenvoTro trace = tracking.PreviousTraces[0];
+            AssessTrace trace = tracking.PreviousTraces[0];
             if (trace.Events == null || trace.Events.Count == 0)
             {
                 return false;
@@ -92,14 +92,14 @@ namespace LanlaTra.Sensors.DataFlow.Propagator.Creators
                 MethodSnapshot snapshot = SnapshotCreator.Instance.CaptureMethodCall(ref context, rule.SigInfo, _shouldCaptureStackTraces, false);
                 snapshot.UpdateTracked(ref tracking);
                 AssessEvent newEvent = AssessEventFactory.CreateForPropagator(rule, snapshot, tagRanges, tracking.PreviousTraces, assessContext);
-                tracking.NewTrace = new RenvoTro(tracking.PreviousTraces, newEvent);
+                tracking.NewTrace = new AssessTrace(tracking.PreviousTraces, newEvent);
                 return true;
 
             }
             else
             {
                 // Otherwise the behaviour is the same as the traditional normal propagator generation
-                RenvoTro trace2 = NormalTraceCreator.CreateTraceIfCommandHasTags(ref context, ref tracking, rule, assessContext, _shouldCaptureStackTraces);
+                AssessTrace trace2 = NormalTraceCreator.CreateTraceIfCommandHasTags(ref context, ref tracking, rule, assessContext, _shouldCaptureStackTraces);
                 // Events.Count > 0 also guards a trace returned with no events.
                 if (trace2 != null && trace2.Events.Count > 0)
                 {
@@ -114,7 +114,7 @@ namespace LanlaTra.Sensors.DataFlow.Propagator.Creators
         /// Only the first event of the trace matters: the URI construction path applies when the
         /// data started at one of the three request URL getters, matched by exact signature string.
         /// </summary>
-        private bool IsUriConstructionAllowed(RenvoTro trace)
+        private bool IsUriConstructionAllowed(AssessTrace trace)
         {
             AssessEvent firstEvent = trace.Events[0];
             if (firstEvent.Signature == HttpRequest_get_url_sig ||

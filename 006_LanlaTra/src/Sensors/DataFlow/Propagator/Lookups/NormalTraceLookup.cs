@@ -24,7 +24,7 @@ namespace LanlaTra.Sensors.DataFlow.Propagator.Lookups
         {
           case DataPointerType.This:
             {
-              if (assessContext.TraceMap.TryGetValue(context.ThisObject, out RenvoTro trace))
+              if (assessContext.TraceMap.TryGetValue(context.ThisObject, out AssessTrace trace))
               {
                 tracking.ThisObjectTracked = true;
                 tracking.AddTrace(trace);
@@ -33,7 +33,7 @@ namespace LanlaTra.Sensors.DataFlow.Propagator.Lookups
             }
           case DataPointerType.Parameter:
             {
-              if (assessContext.TraceMap.TryGetValue(context.ParamArray[source.ParameterIndex], out RenvoTro trace))
+              if (assessContext.TraceMap.TryGetValue(context.ParamArray[source.ParameterIndex], out AssessTrace trace))
               {
                 tracking.AddTrace(trace);
                 tracking.AddTrackedParameter(source.ParameterIndex);

@@ -23,7 +23,7 @@ namespace LanlaTra.Sensors.DataFlow.Propagator.Lookups
         {
           case DataPointerType.This:
             {
-              if (assessContext.TraceMap.TryGetValue(context.ThisObject, out RenvoTro trace))
+              if (assessContext.TraceMap.TryGetValue(context.ThisObject, out AssessTrace trace))
               {
                 tracking.ThisObjectTracked = true;
                 tracking.AddTrace(trace);
@@ -38,7 +38,7 @@ namespace LanlaTra.Sensors.DataFlow.Propagator.Lookups
                 for (int j = 0; j < stringParam.Length; j++)
                 {
                   var element = stringParam[j];
-                  if (assessContext.TraceMap.TryGetValue(element, out RenvoTro trace))
+                  if (assessContext.TraceMap.TryGetValue(element, out AssessTrace trace))
                   {
                     tracking.AddTrace(trace);
                     tracking.AddTrackedParameter(source.ParameterIndex);
@@ -47,7 +47,7 @@ namespace LanlaTra.Sensors.DataFlow.Propagator.Lookups
               }
               else
               {
-                if (assessContext.TraceMap.TryGetValue(parameter, out RenvoTro trace))
+                if (assessContext.TraceMap.TryGetValue(parameter, out AssessTrace trace))
                 {
                   tracking.AddTrace(trace);
                   tracking.AddTrackedParameter(source.ParameterIndex);

@@ -17,7 +17,7 @@ namespace LanlaTra.Sensors.DataFlow.Propagator.Lookups
     {
       if (base.GetPreviousTraces(sources, ref context, ref tracking, assessContext))
       {
-        if (assessContext.TraceMap.TryGetValue(context.ThisObject, out RenvoTro thisObjectTrace))
+        if (assessContext.TraceMap.TryGetValue(context.ThisObject, out AssessTrace thisObjectTrace))
         {
           tracking.ThisObjectTracked = true;
           tracking.PreviousTraces.Add(thisObjectTrace);

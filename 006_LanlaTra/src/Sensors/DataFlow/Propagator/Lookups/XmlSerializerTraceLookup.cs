@@ -31,7 +31,7 @@ namespace LanlaTra.Sensors.DataFlow.Propagator.Lookups
             for (int i = 0; i < types.Count; i++)
             {
               var type = types[i];
-              if (assessContext.TraceMap.TryGetValue(type, out RenvoTro trace))
+              if (assessContext.TraceMap.TryGetValue(type, out AssessTrace trace))
               {
                 tracking.AddTrace(trace);
                 tracking.AddTrackedParameter(2);

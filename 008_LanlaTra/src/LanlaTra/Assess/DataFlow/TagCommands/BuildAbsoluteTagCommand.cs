@@ -39,7 +39,7 @@ public class BuildAbsoluteTagCommand : ITagCommand
         return !tagRanges.HasTags() ? null : tagRanges;
     }
 
-    private void ProcessParameter(object parameter, RenvoTro? existingTrace, string returnData, TagRanges? tagRanges)
+    private void ProcessParameter(object parameter, AssessTrace? existingTrace, string returnData, TagRanges? tagRanges)
     {
         AssessEvent? topMethodEvent;
 

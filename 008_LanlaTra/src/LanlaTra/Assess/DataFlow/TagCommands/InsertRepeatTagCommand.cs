@@ -32,7 +32,7 @@ namespace LanlaTra.Assess.DataFlow.TagCommands
 
             TagRanges tags = null;
 
-            RenvoTro trace = tracking.GetTraceForThis();
+            AssessTrace trace = tracking.GetTraceForThis();
 
             if (trace != null)
             {
@@ -47,7 +47,7 @@ namespace LanlaTra.Assess.DataFlow.TagCommands
             {
                 int targetStart;
 
-                RenvoTro paramTrace = tracking.GetTraceForParameter(1);
+                AssessTrace paramTrace = tracking.GetTraceForParameter(1);
                 // If parameter 1 is tracked but has no trace, only this object's tags are
                 // returned, which may be null.
                 if (paramTrace == null)

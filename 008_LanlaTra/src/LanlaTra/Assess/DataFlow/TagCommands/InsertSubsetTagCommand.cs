@@ -23,7 +23,7 @@ namespace LanlaTra.Assess.DataFlow.TagCommands
 
             TagRanges tags = null;
 
-            RenvoTro trace = tracking.GetTraceForThis();
+            AssessTrace trace = tracking.GetTraceForThis();
 
             if (trace != null)
             {
@@ -35,7 +35,7 @@ namespace LanlaTra.Assess.DataFlow.TagCommands
 
             if (tracking.IsParameterTracked(1))
             {
-                RenvoTro paramTrace = tracking.GetTraceForParameter(1);
+                AssessTrace paramTrace = tracking.GetTraceForParameter(1);
                 if (paramTrace == null)
                 {
                     // If parameter 1 is tracked but has no trace, only this object's tags are

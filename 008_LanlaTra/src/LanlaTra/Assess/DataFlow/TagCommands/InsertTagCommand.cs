@@ -21,7 +21,7 @@ namespace LanlaTra.Assess.DataFlow.TagCommands
             if (!String.IsNullOrEmpty(stringToAdd))
             {
                 int Idx = (int)context.ParamArray[0];
-                RenvoTro strBld = tracking.GetTraceForThis();
+                AssessTrace strBld = tracking.GetTraceForThis();
                 if (strBld != null)
                 {
                     returnRange = new TagRanges();
@@ -32,7 +32,7 @@ namespace LanlaTra.Assess.DataFlow.TagCommands
 
                 if (tracking.IsParameterTracked(1))
                 {
-                    RenvoTro returnTrace = tracking.GetTraceForParameter(1);
+                    AssessTrace returnTrace = tracking.GetTraceForParameter(1);
                     if (returnTrace != null)
                     {
                         if (returnRange == null)

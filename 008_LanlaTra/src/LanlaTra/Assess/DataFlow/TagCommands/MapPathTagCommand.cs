@@ -22,7 +22,7 @@ namespace LanlaTra.Assess.DataFlow.TagCommands
 		{
             if (tracking.IsParameterTracked(0))
             {
-                RenvoTro previousTrace = tracking.GetTraceForParameter(0);
+                AssessTrace previousTrace = tracking.GetTraceForParameter(0);
                 if (previousTrace != null)
                 {
                     TagRanges sourceTagRanges = previousTrace.TopEvent.TagRanges;

@@ -16,7 +16,7 @@ namespace LanlaTra.Assess.DataFlow.TagCommands
         /// </summary>
         public TagRanges Execute(ref DataFlowContext context, TrackingContext tracking)
         {
-			RenvoTro previousTrace = tracking.GetTraceForParameter(0);
+			AssessTrace previousTrace = tracking.GetTraceForParameter(0);
 			if (previousTrace != null)
 			{
 				Int32 offset = (Int32)context.ParamArray[2];

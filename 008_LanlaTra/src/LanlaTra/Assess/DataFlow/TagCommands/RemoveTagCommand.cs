@@ -16,7 +16,7 @@ namespace LanlaTra.Assess.DataFlow.TagCommands
         /// </summary>
         public TagRanges Execute(ref DataFlowContext context, TrackingContext tracking)
         {
-            RenvoTro returnTrace = tracking.GetTraceForThis();
+            AssessTrace returnTrace = tracking.GetTraceForThis();
             if (returnTrace != null)
             {
                 Int32 idx = (Int32)context.ParamArray[0];

@@ -17,7 +17,7 @@ namespace LanlaTra.Assess.DataFlow.TagCommands
         /// </summary>
         public TagRanges Execute(ref DataFlowContext context, TrackingContext tracking)
         {
-            RenvoTro strBld = tracking.GetTraceForThis();
+            AssessTrace strBld = tracking.GetTraceForThis();
             if (strBld != null)
             {
                 TagRanges returnRange = new TagRanges();
@@ -39,7 +39,7 @@ namespace LanlaTra.Assess.DataFlow.TagCommands
 		/// </summary>
 		public TagRanges Execute(ref DataFlowContext context, TrackingContext tracking)
 		{
-			RenvoTro strBld = tracking.GetTraceForThis();
+			AssessTrace strBld = tracking.GetTraceForThis();
 			if (strBld != null)
 			{
                 if (context.Metadata is string oldValueString)
@@ -64,8 +64,8 @@ namespace LanlaTra.Assess.DataFlow.TagCommands
 		/// </summary>
 		public TagRanges Execute(ref DataFlowContext context, TrackingContext tracking)
 		{
-			RenvoTro strBld = tracking.GetTraceForThis();
-			RenvoTro returnTrace = tracking.GetTraceForParameter(1);
+			AssessTrace strBld = tracking.GetTraceForThis();
+			AssessTrace returnTrace = tracking.GetTraceForParameter(1);
 			if (strBld is null && returnTrace is null)
 			{
 				return null;
@@ -109,8 +109,8 @@ namespace LanlaTra.Assess.DataFlow.TagCommands
     {
         public TagRanges Execute(ref DataFlowContext context, TrackingContext tracking)
         {
-            RenvoTro thisTrace = tracking.GetTraceForThis();
-            RenvoTro paramTrace = tracking.GetTraceForParameter(1);
+            AssessTrace thisTrace = tracking.GetTraceForThis();
+            AssessTrace paramTrace = tracking.GetTraceForParameter(1);
             if (thisTrace != null || paramTrace != null)
             {
                 TagRanges returnRange = new TagRanges();

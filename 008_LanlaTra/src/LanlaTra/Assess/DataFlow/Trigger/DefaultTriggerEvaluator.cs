@@ -99,7 +99,7 @@ namespace LanlaTra.Assess.DataFlow.Trigger
                 {
                     return false;
                 }
-                RenvoTro previousTrace = null;
+                AssessTrace previousTrace = null;
 
                 // Check the Trace map if we need to see if the value was tracked by us.
                 if (rule.ThisObject.RequiresTracked)
@@ -243,7 +243,7 @@ namespace LanlaTra.Assess.DataFlow.Trigger
             {
                 return false;
             }
-            RenvoTro previousTrace = null;
+            AssessTrace previousTrace = null;
             // Check the trace map if the pattern requires the param to be tracked.  If it does, perform the lookup
             // - if the parameter doesn't exist in the map, or the tags are wrong, fail evaluation.
             if (pattern.RequiresTracked)
@@ -344,7 +344,7 @@ namespace LanlaTra.Assess.DataFlow.Trigger
         /// <param name="previousTrace">Previous trace which was stored in the trace map.</param>
         /// <returns>The previous tag ranges if no such substring exists, the substring tags if they hold any tags,
         /// otherwise null.</returns>
-        private static TagRanges GetTagRangesForRequiresTaintBeforeQs(object param, RenvoTro previousTrace)
+        private static TagRanges GetTagRangesForRequiresTaintBeforeQs(object param, AssessTrace previousTrace)
         {
             var str = GetObjectAsString(param);
             // For "a?b#c" the cut is at index 1, at '?'. The '#' is used only when there is no
@@ -378,7 +378,7 @@ namespace LanlaTra.Assess.DataFlow.Trigger
         /// <param name="param">Object to compare.</param>
         /// <param name="previousTrace">Previous trace or null if not tracked.</param>
         /// <returns></returns>
-        private static bool DoesValueStartWithTaint(ObjectPattern pattern, object param, RenvoTro previousTrace)
+        private static bool DoesValueStartWithTaint(ObjectPattern pattern, object param, AssessTrace previousTrace)
         {
             // The check needs the trace's last event, so an untracked value never starts with
             // taint.

@@ -26,18 +26,18 @@ public class SpanRootAssessEvent : AssessEvent
 /// A trace for a span root that forwards its events to the original trace,
 /// shifting their tag ranges by the span root offset.
 /// </summary>
-public class SpanRootTrace : RenvoTro
+public class SpanRootTrace : AssessTrace
 {
     private readonly Tuple<long, int, int> _spanRootKey;
 
-    public SpanRootTrace(RenvoTro renvoTro, Tuple<long, int, int> spanRootKey) :
-        base(new SpanRootAssessEvent(spanRootKey, renvoTro.TopEvent))
+    public SpanRootTrace(AssessTrace assessTrace, Tuple<long, int, int> spanRootKey) :
+        base(new SpanRootAssessEvent(spanRootKey, assessTrace.TopEvent))
     {
-        OriginalTrace = renvoTro;
+        OriginalTrace = assessTrace;
         _spanRootKey = spanRootKey;
     }
 
-    public RenvoTro OriginalTrace { get; init; }
+    public AssessTrace OriginalTrace { get; init; }
 
     public override void AddEvent(AssessEvent newEvent)
     {

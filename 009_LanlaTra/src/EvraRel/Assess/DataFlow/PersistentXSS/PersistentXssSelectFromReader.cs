@@ -95,10 +95,10 @@ namespace EvraRel.Assess.DataFlow.PersistentXSS
                         assessEvent.SupplementalData["writeRequestUrl"] = writeQueryItem.OriginalRequestInfo;
                        
 
-                        var renvoTro = new RenvoTro(assessEvent);
+                        var assessTrace = new AssessTrace(assessEvent);
                         // Keying the trace by the returned string lets later data flow find it,
                         // the same way writes look up parameters.
-                        _assessContext.TraceMap.AddOrReplace(context.ReturnObject, renvoTro);
+                        _assessContext.TraceMap.AddOrReplace(context.ReturnObject, assessTrace);
                     }
                 }
                 catch (Exception)

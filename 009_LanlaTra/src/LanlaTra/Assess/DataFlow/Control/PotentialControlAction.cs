@@ -135,7 +135,7 @@ namespace LanlaTra.Assess.DataFlow.Control
             );
             newEvent.TagRanges = ranges;
 
-            RenvoTro updatedTrace = new RenvoTro(trackingContext.PreviousTraces, newEvent);
+            AssessTrace updatedTrace = new AssessTrace(trackingContext.PreviousTraces, newEvent);
             return new TraceUpdatePlan(returnString, updatedTrace);
         }
     }

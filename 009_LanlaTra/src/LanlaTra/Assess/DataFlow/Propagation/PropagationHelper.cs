@@ -14,7 +14,7 @@ namespace LanlaTra.Assess.DataFlow.Propagation
         /// Returns false as soon as any one trace has reached the limit. An empty list returns
         /// true.
         /// </summary>
-        public static bool DoPreviousTracesHaveLessThanEventLimit(List<RenvoTro> previousTraces)
+        public static bool DoPreviousTracesHaveLessThanEventLimit(List<AssessTrace> previousTraces)
         {
             for (var i = 0; i < previousTraces.Count; i++)
             {

@@ -25,7 +25,7 @@ namespace LanlaTra.Assess.DataFlow.TagCommands
 
             TagRanges retTagRanges = null;
 
-            RenvoTro trace = tracking.GetTraceForThis();
+            AssessTrace trace = tracking.GetTraceForThis();
             if (trace != null)
             {
                 retTagRanges = new TagRanges();

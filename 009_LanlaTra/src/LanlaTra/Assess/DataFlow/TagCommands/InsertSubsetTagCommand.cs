@@ -23,7 +23,7 @@ namespace LanlaTra.Assess.DataFlow.TagCommands
 
             TagRanges retTagRanges = null;
 
-            RenvoTro trace = tracking.GetTraceForThis();
+            AssessTrace trace = tracking.GetTraceForThis();
             if (trace != null)
             {
                 retTagRanges = new TagRanges();
@@ -36,7 +36,7 @@ namespace LanlaTra.Assess.DataFlow.TagCommands
             if (!tracking.IsParameterTracked(1))
                 return retTagRanges; // just return what there is
 
-            RenvoTro paramTrace = tracking.GetTraceForParameter(1);
+            AssessTrace paramTrace = tracking.GetTraceForParameter(1);
             if (paramTrace != null)
             {
                 if (retTagRanges == null)

@@ -13,7 +13,7 @@ namespace LanlaTra.Assess.DataFlow.TagCommands
     {
         public TagRanges Execute(ref DataFlowContext context, TrackingContext tracking)
         {
-            RenvoTro trace = tracking.GetTraceForThis();
+            AssessTrace trace = tracking.GetTraceForThis();
 
             if (trace is null)
             {

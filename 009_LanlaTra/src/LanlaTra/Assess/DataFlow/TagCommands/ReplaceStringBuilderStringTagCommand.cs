@@ -16,8 +16,8 @@ namespace LanlaTra.Assess.DataFlow.TagCommands
     {
         public TagRanges Execute(ref DataFlowContext context, TrackingContext tracking)
         {
-            RenvoTro trace = tracking.GetTraceForThis();
-            RenvoTro newStringTrace = tracking.GetTraceForParameter(1);
+            AssessTrace trace = tracking.GetTraceForThis();
+            AssessTrace newStringTrace = tracking.GetTraceForParameter(1);
 
             // Either the builder or the replacement alone can carry tags into the result, so this
             // returns only when neither is tracked.

@@ -20,7 +20,7 @@ namespace LanlaTra.Assess.DataFlow.TagCommands
                 return null;
             }
 
-            RenvoTro trace = tracking.GetTraceForParameter(0);
+            AssessTrace trace = tracking.GetTraceForParameter(0);
 
             if (trace is null)
             {

@@ -87,7 +87,7 @@ namespace LanlaTra.Assess.DataFlow.Trigger
                     return false;
                 }
 
-                RenvoTro trace = null;
+                AssessTrace trace = null;
 
                 // When tracking is required, an untracked this object fails the match; otherwise
                 // tag matching gets null ranges.
@@ -202,7 +202,7 @@ namespace LanlaTra.Assess.DataFlow.Trigger
 
             bool parameterMatches = true;
 
-            RenvoTro trace = null;
+            AssessTrace trace = null;
 
             if (parameterPattern.RequiresTracked)
             {
@@ -277,7 +277,7 @@ namespace LanlaTra.Assess.DataFlow.Trigger
         /// Restricts ranges to the part before the first '?', or before '#' if there is no '?'; for
         /// "a/b?x=1" that is the first 3 characters.
         /// </summary>
-        private static TagRanges GetRangesBeforeQs(object fullParameter, RenvoTro trace)
+        private static TagRanges GetRangesBeforeQs(object fullParameter, AssessTrace trace)
         {
             var fullString = AsString(fullParameter);
             int queryStartIndex = fullString.IndexOf('?');
@@ -311,7 +311,7 @@ namespace LanlaTra.Assess.DataFlow.Trigger
         /// True when the value starts with untrusted data, either right after a matched unsafe
         /// prefix or at position 0.
         /// </summary>
-        private static bool MatchesStartPattern(ObjectPattern parameterPattern, object parameter, RenvoTro trace)
+        private static bool MatchesStartPattern(ObjectPattern parameterPattern, object parameter, AssessTrace trace)
         {
             if (trace?.TopEvent == null)
             {

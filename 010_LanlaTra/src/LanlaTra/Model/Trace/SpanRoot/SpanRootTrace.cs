@@ -8,14 +8,14 @@ namespace LanlaTra.Model.Trace.SpanRoot
     /// Wraps an existing trace so that every added event, and every snapshot read, goes to the
     /// original trace rather than this one.
     /// </summary>
-    public class SpanRootTrace : RenvoTro
+    public class SpanRootTrace : AssessTrace
     {
-        public RenvoTro OriginalTrace { get; init; }
+        public AssessTrace OriginalTrace { get; init; }
         private readonly Tuple<long, int, int> _spanRootKey;
 
-        public SpanRootTrace(RenvoTro renvoTro, Tuple<long, int, int> spanRootKey): base(new SpanRootAssessEvent(spanRootKey, renvoTro.TopEvent))
+        public SpanRootTrace(AssessTrace assessTrace, Tuple<long, int, int> spanRootKey): base(new SpanRootAssessEvent(spanRootKey, assessTrace.TopEvent))
         {
-            OriginalTrace = renvoTro;
+            OriginalTrace = assessTrace;
             _spanRootKey = spanRootKey;
         }
         public override void AddEvent(AssessEvent newEvent)

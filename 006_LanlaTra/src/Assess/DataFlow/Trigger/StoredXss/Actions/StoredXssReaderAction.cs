@@ -60,7 +60,7 @@ public class StoredXssReaderAction : IDataFlowAction
                                              taintedResult.TaintedColumnName)
                              + "sourcing value.");
 
-            RenvoTro trace = CreateSourceEvent(ref context, stringValue, taintedResult, columnIndex);
+            AssessTrace trace = CreateSourceEvent(ref context, stringValue, taintedResult, columnIndex);
 
             // The trace is keyed by the returned string object and replaces any earlier trace for
             // it, so later propagation starts from this source.
@@ -74,7 +74,7 @@ public class StoredXssReaderAction : IDataFlowAction
         }
     }
 
-    private RenvoTro CreateSourceEvent(ref DataFlowContext context,
+    private AssessTrace CreateSourceEvent(ref DataFlowContext context,
                                             string stringValue,
                                             TaintedStoredXssResult taintedResult,
                                             int columnIndex)
@@ -112,7 +112,7 @@ public class StoredXssReaderAction : IDataFlowAction
         assessEvent.SupplementalData["writeDateTimeUtc"]             = taintedResult.WriteTimestamp;
         assessEvent.SupplementalData["writeRequestUrl"]              = taintedResult.WriteRequestUrl;
 
-        return new RenvoTro(assessEvent);
+        return new AssessTrace(assessEvent);
     }
 
     private static readonly NLog.ILogger Logger = NLogManager.CreateLogger("StoredXssReaderAction");

@@ -55,7 +55,7 @@ namespace LanlaTra.AspNet.Assess.DataFlow.PersistentXSS
                         // Only string parameter values can match a trace; others are ignored.
                         string value = sqlCommand.Parameters[i].Value as string;
                         if (!string.IsNullOrEmpty(value)
-                            && _assessContext.TraceMap.TryGetValue(value, out RenvoTro trace)
+                            && _assessContext.TraceMap.TryGetValue(value, out AssessTrace trace)
                             && trace.TopEvent != null
                             && trace.TopEvent.TagRanges.GetTags().Contains("CROSS_SITE"))
                         {

@@ -261,7 +261,7 @@ namespace LanlaTra.AspNet.Assess.DataFlow.PersistentXSS
 					customEvent.SupplementalData["writeDateTimeUtc"] = writeQuery.CreationDate;
 					customEvent.SupplementalData["writeRequestUrl"] = writeQuery.OriginalRequestInfo;
 
-					var trace = new RenvoTro(customEvent);
+					var trace = new AssessTrace(customEvent);
 					// Keyed on the returned string so later sinks find this trace.
 					_assessContext.TraceMap.AddOrReplace(context.ReturnObject, trace);
 				}

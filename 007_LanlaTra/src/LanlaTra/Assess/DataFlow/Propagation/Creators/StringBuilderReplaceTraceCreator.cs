@@ -59,7 +59,7 @@ namespace LanlaTra.Assess.DataFlow.Propagation.Creators
                 return null;
             }
 
-            RenvoTro trace;
+            AssessTrace trace;
             AssessEvent assessEvent;
             // The snapshot is only captured once tags are known to exist, so untainted replaces
             // cost no capture.
@@ -69,7 +69,7 @@ namespace LanlaTra.Assess.DataFlow.Propagation.Creators
             method.UpdateTracked(tracking);
 
             assessEvent = AssessEventFactory.CreateForPropagator(Rule, method, tagRanges, tracking.PreviousTraces, AssessContext);
-            trace = new RenvoTro(tracking.PreviousTraces, assessEvent);
+            trace = new AssessTrace(tracking.PreviousTraces, assessEvent);
 
             // The new trace is attached to the target object, replacing whatever trace it had.
             return new TraceUpdatePlan(target, trace);

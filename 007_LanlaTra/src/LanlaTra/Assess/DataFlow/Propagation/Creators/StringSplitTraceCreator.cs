@@ -36,7 +36,7 @@ namespace LanlaTra.Assess.DataFlow.Propagation.Creators
 
             // Without a trace on the source string there are no tags to split, so nothing is
             // recorded.
-            RenvoTro thisTrace = tracking.GetTraceForThis();
+            AssessTrace thisTrace = tracking.GetTraceForThis();
             if (thisTrace == null)
                 return null;
 
@@ -79,7 +79,7 @@ namespace LanlaTra.Assess.DataFlow.Propagation.Creators
 
                 MethodSnapshot method = CreateMethodSnapshot(context, splitStrings[i], thisObject, arguments);
                 AssessEvent evt = CreatePropagationEvent(tracking, method, newTags);
-                RenvoTro result = new RenvoTro(tracking.PreviousTraces, evt);
+                AssessTrace result = new AssessTrace(tracking.PreviousTraces, evt);
                 // The plan keys each trace by the piece string itself.
                 plan.AddTrace(splitStrings[i], result);
             }

@@ -40,14 +40,14 @@ namespace LanlaTra.Assess.DataFlow.Propagation.Creators
             if (!tracking.IsThisTracked())
                 return null;
 
-            RenvoTro trace = tracking.GetTraceForThis();
+            AssessTrace trace = tracking.GetTraceForThis();
             // A trace with no events has no top event to inspect, so it is skipped.
             if (trace != null && trace.Events != null && trace.Events.Count != 0)
             {
                 if (IsUriFromHttpRequest(trace))
                 {
                     // The Uri came from the request, so apply the UriTagRange tagging logic.
-                    RenvoTro result = CreateTraceWithCustomTagsForUriSource(ref context, tracking, target, trace);
+                    AssessTrace result = CreateTraceWithCustomTagsForUriSource(ref context, tracking, target, trace);
                     // If custom tagging finds nothing, no trace is returned, even though a normal
                     // propagation might have produced one.
                     if (result != null)
@@ -56,7 +56,7 @@ namespace LanlaTra.Assess.DataFlow.Propagation.Creators
                 else
                 {
                     // Otherwise handle this like a normal propagation.
-                    RenvoTro result = _traceBuilder.Create(Rule, ref context, tracking, _tagCommand);
+                    AssessTrace result = _traceBuilder.Create(Rule, ref context, tracking, _tagCommand);
                     if (result != null)
                         return new TraceUpdatePlan(target, result);
                 }
@@ -65,8 +65,8 @@ namespace LanlaTra.Assess.DataFlow.Propagation.Creators
             return null;
         }
 
-        private RenvoTro CreateTraceWithCustomTagsForUriSource(ref DataFlowContext context, TrackingContext tracking,
-                                                                    object target, RenvoTro trace)
+        private AssessTrace CreateTraceWithCustomTagsForUriSource(ref DataFlowContext context, TrackingContext tracking,
+                                                                    object target, AssessTrace trace)
         {
             string targetStr = target as string;
             if (!string.IsNullOrEmpty(targetStr))
@@ -109,7 +109,7 @@ namespace LanlaTra.Assess.DataFlow.Propagation.Creators
                 AssessEvent assessEvent = AssessEventFactory.CreateForPropagator(Rule, method, newTags,
                                                                                     tracking.PreviousTraces, AssessContext);
 
-                return new RenvoTro(tracking.PreviousTraces, assessEvent);
+                return new AssessTrace(tracking.PreviousTraces, assessEvent);
             }
 
             return null;
@@ -118,7 +118,7 @@ namespace LanlaTra.Assess.DataFlow.Propagation.Creators
         /// <summary>
         /// Only Uris whose latest event is one of these request accessors get the custom tagging.
         /// </summary>
-        private bool IsUriFromHttpRequest(RenvoTro trace)
+        private bool IsUriFromHttpRequest(AssessTrace trace)
         {
             AssessEvent evt = trace.TopEvent;
             if (evt.Signature == "System.Uri System.Web.HttpRequest.get_Url()" ||

@@ -104,7 +104,7 @@ namespace LanlaTra.Product.Assess.DataFlow.Control
                 return;
             }
 
-            RenvoTro newTrace;
+            AssessTrace newTrace;
             // Only the default configuration is treated as a known sanitizer. A customised one may
             // allow unsafe markup, so it only keeps the existing tags.
             if (_sanitizerReflector.IsSanitizerUsingDefaultConfiguration(thisObject))

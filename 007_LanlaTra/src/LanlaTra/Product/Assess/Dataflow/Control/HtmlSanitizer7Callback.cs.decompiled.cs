@@ -88,25 +88,25 @@ public class HtmlSanitizer7Callback : IDataflowAction
 		{
 			return;
 		}
-		RenvoTro renvoTro;
+		AssessTrace assessTrace;
 		// Sanitizer settings can be changed, so the output is only treated as cleaned with the
 		// default configuration.
 		if (_sanitizerReflector.IsSanitizerUsingDefaultConfiguration(thisObject))
 		{
-			renvoTro = _traceBuilder.Create(_sanitizerRule, ref context, previousTraces, _sanitizerTagCommand);
+			assessTrace = _traceBuilder.Create(_sanitizerRule, ref context, previousTraces, _sanitizerTagCommand);
 		}
 		else
 		{
 			// The input text goes into the message inside a lambda, so the string is built only
 			// when Trace logging is enabled.
 			Logger.Trace(() => "HtmlSanitizer.Sanitize is NOT using default configuration. Security of HtmlSanitizer cannot be determined. Sanitize was called on '" + source + "' which will NOT be treated as sanitized.");
-			renvoTro = _traceBuilder.Create(_propagationRule, ref context, previousTraces, _keepTagCommand);
+			assessTrace = _traceBuilder.Create(_propagationRule, ref context, previousTraces, _keepTagCommand);
 		}
 		// The trace builder may return no trace. In that case the map for the return value is left
 		// as it is.
-		if (renvoTro != null)
+		if (assessTrace != null)
 		{
-			TraceUpdatePlan plan = new TraceUpdatePlan(context.ReturnObject, renvoTro);
+			TraceUpdatePlan plan = new TraceUpdatePlan(context.ReturnObject, assessTrace);
 			_sanitizerTraceMapUpdater.UpdateTraceMap(plan);
 		}
 	}

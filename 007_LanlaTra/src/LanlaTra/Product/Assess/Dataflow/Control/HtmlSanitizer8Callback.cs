@@ -140,7 +140,7 @@ namespace LanlaTra.Product.Assess.DataFlow.Control
             }
 
             // Keep or sanitize based on if options are not the default
-            RenvoTro trace;
+            AssessTrace trace;
             // Reflection failure counts as default, so the result is then marked HtmlEncoded.
             if (!_sanitizerReflector.IsSanitizerUsingDefaultConfiguration(thisObject))
             {

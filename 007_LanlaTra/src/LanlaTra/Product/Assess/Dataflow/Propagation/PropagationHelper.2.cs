@@ -16,7 +16,7 @@ namespace LanlaTra.Product.Assess.DataFlow.Propagation
         /// </summary>
         public static readonly int EventLimit = 100;
 
-        public static bool DoPreviousTracesHaveLessThanEventLimit(List<RenvoTro> previousTraces)
+        public static bool DoPreviousTracesHaveLessThanEventLimit(List<AssessTrace> previousTraces)
         {
             for (var index = 0; index < previousTraces.Count; index++)
             {

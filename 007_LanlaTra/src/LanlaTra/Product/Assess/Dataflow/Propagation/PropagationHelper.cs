@@ -14,7 +14,7 @@ namespace LanlaTra.Product.Assess.Dataflow.Propagation
         /// Returns true for an empty list; a single trace at or over the limit makes the whole
         /// result false.
         /// </summary>
-        public static bool DoPreviousTracesHaveLessThanEventLimit(List<RenvoTro> previousTraces)
+        public static bool DoPreviousTracesHaveLessThanEventLimit(List<AssessTrace> previousTraces)
         {
             for (var i = 0; i < previousTraces.Count; i++)
             {

@@ -9,8 +9,8 @@ namespace LanlaTra.Product.Assess.DataFlow.TagCommands
     {
         public TagRanges Execute(ref DataFlowContext context, TrackingContext tracking)
         {
-            var renvoTro = tracking.GetTraceForThis();
-            if (renvoTro == null)
+            var assessTrace = tracking.GetTraceForThis();
+            if (assessTrace == null)
             {
                 return null;
             }
@@ -23,7 +23,7 @@ namespace LanlaTra.Product.Assess.DataFlow.TagCommands
             }
 
             var subsetSource = (int)context.ParamArray[1];
-            var sourceTagRanges = renvoTro.TopEvent.TagRanges;
+            var sourceTagRanges = assessTrace.TopEvent.TagRanges;
             var destinationTagRanges = new TagRanges();
 
             // Every source tag is stretched over the whole new span from the source index to

@@ -25,12 +25,12 @@ namespace LanlaTra.Product.Assess.DataFlow.TagCommands
             var position = (int)context.ParamArray[0];
             TagRanges returnTagRanges = null;
 
-            var renvoTro = tracking.GetTraceForThis();
+            var assessTrace = tracking.GetTraceForThis();
 
-            if (renvoTro != null)
+            if (assessTrace != null)
             {
                 returnTagRanges = new TagRanges();
-                returnTagRanges.AddTagRanges(renvoTro.TopEvent.TagRanges);
+                returnTagRanges.AddTagRanges(assessTrace.TopEvent.TagRanges);
                 // Existing tags at or after the position move right by the full inserted length: 3
                 // copies of "ab" shift them by 6.
                 returnTagRanges.Insert(position, textToInsert.Length * repeatCount);

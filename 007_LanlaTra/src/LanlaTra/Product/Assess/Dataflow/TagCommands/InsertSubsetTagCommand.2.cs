@@ -26,12 +26,12 @@ namespace LanlaTra.Product.Assess.DataFlow.TagCommands
 
             TagRanges returnTagRanges = null;
 
-            var renvoTro = tracking.GetTraceForThis();
+            var assessTrace = tracking.GetTraceForThis();
 
-            if (renvoTro != null)
+            if (assessTrace != null)
             {
                 returnTagRanges = new TagRanges();
-                returnTagRanges.AddTagRanges(renvoTro.TopEvent.TagRanges);
+                returnTagRanges.AddTagRanges(assessTrace.TopEvent.TagRanges);
                 // Existing tags move right by the requested length, not by the array length.
                 returnTagRanges.Insert(position, length);
             }

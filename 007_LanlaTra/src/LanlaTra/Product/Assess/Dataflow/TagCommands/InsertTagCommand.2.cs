@@ -17,11 +17,11 @@ namespace LanlaTra.Product.Assess.DataFlow.TagCommands
             var position = (int)context.ParamArray[0];
             TagRanges returnTagRanges = null;
 
-            var renvoTro = tracking.GetTraceForThis();
-            if (renvoTro != null)
+            var assessTrace = tracking.GetTraceForThis();
+            if (assessTrace != null)
             {
                 returnTagRanges = new TagRanges();
-                returnTagRanges.AddTagRanges(renvoTro.TopEvent.TagRanges);
+                returnTagRanges.AddTagRanges(assessTrace.TopEvent.TagRanges);
                 // Tags on the target at or after the position move right by the inserted text's
                 // length.
                 returnTagRanges.Insert(position, textToInsert.Length);

@@ -8,9 +8,9 @@ namespace LanlaTra.Product.Assess.DataFlow.TagCommands
     {
         public TagRanges Execute(ref DataFlowContext context, TrackingContext tracking)
         {
-            var renvoTro = tracking.GetTraceForParameter(0);
+            var assessTrace = tracking.GetTraceForParameter(0);
 
-            if (renvoTro == null)
+            if (assessTrace == null)
             {
                 return null;
             }
@@ -18,7 +18,7 @@ namespace LanlaTra.Product.Assess.DataFlow.TagCommands
             var offset = (int)context.ParamArray[2];
             TagRanges tagRanges = null;
 
-            var cloneSourceTagRanges = renvoTro.TopEvent.TagRanges;
+            var cloneSourceTagRanges = assessTrace.TopEvent.TagRanges;
             tagRanges = new TagRanges();
             // Keeps only the tags among the first offset characters of the source, which then move
             // to the destination position.

@@ -8,8 +8,8 @@ namespace LanlaTra.Product.Assess.DataFlow.TagCommands
     {
         public TagRanges Execute(ref DataFlowContext context, TrackingContext tracking)
         {
-            var renvoTro = tracking.GetTraceForThis();
-            if (renvoTro == null)
+            var assessTrace = tracking.GetTraceForThis();
+            if (assessTrace == null)
             {
                 return null;
             }
@@ -21,14 +21,14 @@ namespace LanlaTra.Product.Assess.DataFlow.TagCommands
             // stay as they are.
             if (totalWidth <= sourceString.Length)
             {
-                destinationTagRanges.AddTagRanges(renvoTro.TopEvent.TagRanges);
+                destinationTagRanges.AddTagRanges(assessTrace.TopEvent.TagRanges);
                 return destinationTagRanges;
             }
 
             // Padding goes on the left, so every tag moves right by the pad count: a width of 8 on
             // a 5-character string moves them by 3.
             var offset = totalWidth - sourceString.Length;
-            destinationTagRanges.AddAndShiftTagRangeRight(renvoTro.TopEvent.TagRanges, offset);
+            destinationTagRanges.AddAndShiftTagRangeRight(assessTrace.TopEvent.TagRanges, offset);
 
             return destinationTagRanges;
         }

@@ -13,7 +13,7 @@ namespace LanlaTra.Product.Assess.DataFlow.TagCommands
 	{
 		public TagRanges Execute(ref DataFlowContext context, TrackingContext tracking)
 		{
-			RenvoTro trace = tracking.GetTraceForThis();
+			AssessTrace trace = tracking.GetTraceForThis();
 			if (trace == null)
 			{
 				return null;

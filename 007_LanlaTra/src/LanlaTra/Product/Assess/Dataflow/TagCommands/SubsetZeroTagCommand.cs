@@ -22,7 +22,7 @@ namespace LanlaTra.Product.Assess.DataFlow.TagCommands
 
 		public TagRanges Execute(ref DataFlowContext context, TrackingContext tracking)
 		{
-			RenvoTro trace;
+			AssessTrace trace;
 
 			// With no sources configured, or a first source that is not a parameter, the tags come
 			// from the instance.

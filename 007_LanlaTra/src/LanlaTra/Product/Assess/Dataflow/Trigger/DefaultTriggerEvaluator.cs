@@ -68,7 +68,7 @@ namespace LanlaTra.Product.Assess.DataFlow.Trigger
                     return false;
                 }
                 // 是否要求参数必须经过污点追踪。 
-                RenvoTro value = null;
+                AssessTrace value = null;
                 if (thisObject2.RequiresTracked)
                 {
                     if (_traceMapKeyAdapter.AdaptThis(thisObject) is var tKey && tKey != null && _threadDataContainer.ThreadData.AssessContext?.TraceMap is ITraceMap traceMap && traceMap.TryGetValue(tKey, out value))
@@ -158,7 +158,7 @@ namespace LanlaTra.Product.Assess.DataFlow.Trigger
             {
                 return false;
             }
-            RenvoTro previousTrace = null;
+            AssessTrace previousTrace = null;
             object tKey;
             bool flag = true;
             // 要求参数必须经过污点追踪。
@@ -232,7 +232,7 @@ namespace LanlaTra.Product.Assess.DataFlow.Trigger
         /// Keeps only the tags before the query string or, lacking '?', the fragment. Example:
         /// "a/b?x=1" keeps characters 0 to 2. A marker at position 0 or none uses all tags.
         /// </summary>
-        private static TagRanges GetTagRangesForRequiresTaintBeforeQs(object param, RenvoTro previousTrace)
+        private static TagRanges GetTagRangesForRequiresTaintBeforeQs(object param, AssessTrace previousTrace)
         {
             string objectAsString = GetObjectAsString(param);
             int num = objectAsString.IndexOf('?');
@@ -258,7 +258,7 @@ namespace LanlaTra.Product.Assess.DataFlow.Trigger
         /// Decides whether untrusted data controls the start of the value; for an http or https
         /// prefix the tags just after the scheme decide first.
         /// </summary>
-        private static bool DoesValueStartWithTaint(ObjectPattern pattern, object param, RenvoTro previousTrace)
+        private static bool DoesValueStartWithTaint(ObjectPattern pattern, object param, AssessTrace previousTrace)
         {
             if (previousTrace == null)
             {

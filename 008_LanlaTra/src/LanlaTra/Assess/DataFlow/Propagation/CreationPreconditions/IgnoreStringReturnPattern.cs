@@ -20,7 +20,7 @@ namespace LanlaTra.Assess.DataFlow.Propagation.CreationPreconditions
             _pattern = new Regex(regexPattern, RegexOptions.ExplicitCapture | RegexOptions.Compiled);
         }
 
-        public bool ShouldCancelPropagation(ref DataFlowContext context, object target, List<RenvoTro> previousTraces)
+        public bool ShouldCancelPropagation(ref DataFlowContext context, object target, List<AssessTrace> previousTraces)
         {
             // A null target skips the pattern test and falls through to the previous-traces check.
             if (target != null && _pattern.IsMatch(target.ToString()))

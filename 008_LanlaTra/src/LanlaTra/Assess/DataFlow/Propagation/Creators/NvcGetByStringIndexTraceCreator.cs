@@ -110,7 +110,7 @@ namespace LanlaTra.Assess.DataFlow.Propagation.Creators
 			}
 		}
 
-		private TraceUpdatePlan CreatePlanForHeaderServerVariable(AssessEvent nvcGetEvent, string keyName, RenvoTro trace, object target)
+		private TraceUpdatePlan CreatePlanForHeaderServerVariable(AssessEvent nvcGetEvent, string keyName, AssessTrace trace, object target)
 		{
 			// Strips the server-variable prefix, so "HTTP_USER_AGENT" is recorded under the header
 			// name "USER_AGENT".

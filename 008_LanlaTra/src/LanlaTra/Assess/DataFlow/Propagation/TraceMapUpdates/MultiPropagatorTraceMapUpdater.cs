@@ -21,7 +21,7 @@ namespace LanlaTra.Assess.DataFlow.Propagation.TraceMapUpdates
 			{
 				var update = plan.Updates[i];
 				// Targets that already have a trace keep it; only targets not yet tracked get one.
-				if (_assessContext.TraceMap.TryGetValue(update.Target, out RenvoTro _))
+				if (_assessContext.TraceMap.TryGetValue(update.Target, out AssessTrace _))
 				{
 					continue;
 				}

@@ -19,7 +19,7 @@ namespace LanlaTra.Assess.DataFlow.Propagation.TraceMapUpdates
 		{
 			// Only the first update is used; the plan must hold at least one.
 			TraceUpdate update = plan.Updates[0];
-			if (!_assessContext.TraceMap.TryGetValue(update.Target, out RenvoTro _))
+			if (!_assessContext.TraceMap.TryGetValue(update.Target, out AssessTrace _))
 			{
 				_assessContext.TraceMap.Add(update.Target, update.Trace);
 				return;

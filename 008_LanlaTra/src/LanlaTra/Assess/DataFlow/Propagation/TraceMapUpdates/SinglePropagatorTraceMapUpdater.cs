@@ -19,7 +19,7 @@ namespace LanlaTra.Assess.DataFlow.Propagation.TraceMapUpdates
 		{
 			TraceUpdate update = plan.Updates[0];
 			// An existing trace stays as it is and is never overwritten.
-			if (!_assessContext.TraceMap.TryGetValue(update.Target, out RenvoTro _))
+			if (!_assessContext.TraceMap.TryGetValue(update.Target, out AssessTrace _))
 			{
 				_assessContext.TraceMap.Add(update.Target, update.Trace);
 			}

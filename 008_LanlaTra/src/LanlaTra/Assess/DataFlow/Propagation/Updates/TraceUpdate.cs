@@ -9,9 +9,9 @@ namespace LanlaTra.Assess.DataFlow.Propagation.Updates
     {
         public object Target { get; }
 
-        public RenvoTro Trace { get; }
+        public AssessTrace Trace { get; }
 
-        public TraceUpdate(object target, RenvoTro trace)
+        public TraceUpdate(object target, AssessTrace trace)
         {
             Target = target;
             Trace = trace;

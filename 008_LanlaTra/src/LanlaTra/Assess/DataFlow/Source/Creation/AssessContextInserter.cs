@@ -36,7 +36,7 @@ namespace LanlaTra.Assess.DataFlow.Source.Creation
         /// <param name="sourceEvent">the assess event from target</param>
         public void AddSource(object source, AssessEvent sourceEvent)
         {
-            _assessContext.TraceMap.Add(source, new RenvoTro(sourceEvent));
+            _assessContext.TraceMap.Add(source, new AssessTrace(sourceEvent));
             // The count is raised for every added source, complete or not, so incomplete sources
             // still use up the cap.
             _assessContext.IncrementSourceEventCount();

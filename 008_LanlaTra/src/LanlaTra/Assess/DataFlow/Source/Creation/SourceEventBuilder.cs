@@ -112,7 +112,7 @@ namespace LanlaTra.Assess.DataFlow.Source.Creation
         {
             var callInfo = _snapshotCreator.CaptureMethodCall(ref context, rule.SigInfo, true, false);
             // No parent traces are passed, because a source event starts a new trace.
-            var sourceEvent = new AssessEvent(callInfo, _assessContext.GetNewEventId(), renvoTros: null, rule: rule)
+            var sourceEvent = new AssessEvent(callInfo, _assessContext.GetNewEventId(), assessTraces: null, rule: rule)
             {
                 InputOriginSourceType = rule.SourceType,
                 InputOriginSourceName = string.IsNullOrEmpty(rule.SourceName) ? null : rule.SourceName,

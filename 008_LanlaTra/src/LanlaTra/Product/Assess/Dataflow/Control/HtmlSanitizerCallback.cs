@@ -101,7 +101,7 @@ namespace LanlaTra.Product.Assess.Dataflow.Control
 				return;
 			}
 
-			RenvoTro trace;
+			AssessTrace trace;
 			// Any configuration that cannot be compared, including a failed reflection setup, is
 			// treated as default here.
 			if (_sanitizerReflector.IsSanitizerUsingDefaultConfiguration(thisObject))

@@ -16,7 +16,7 @@ namespace LanlaTra.Product.Assess.DataFlow.Propagation
         /// <summary>
         /// Compares the propagation count on the given traces compared to a static maximum.
         /// </summary>
-        public static bool DoPreviousTracesHaveLessThanEventLimit(List<RenvoTro> previousTraces)
+        public static bool DoPreviousTracesHaveLessThanEventLimit(List<AssessTrace> previousTraces)
         {
             // Stops at the first trace whose count has reached the limit. A trace with exactly 100
             // events already fails, and an empty list passes.

@@ -10,7 +10,7 @@ namespace LanlaTra.Product.Assess.Dataflow.Propagation
 		/// <summary>
 		/// Returns false if any single trace holds 100 or more events. An empty list returns true.
 		/// </summary>
-		public static bool DoPreviousTracesHaveLessThanEventLimit(List<RenvoTro> previousTraces)
+		public static bool DoPreviousTracesHaveLessThanEventLimit(List<AssessTrace> previousTraces)
 		{
 			foreach (var previousTrace in previousTraces)
 			{

@@ -30,7 +30,7 @@ namespace LanlaTra.Product.Assess.Dataflow.TagCommands
                 // still uses each element's own index in the array.
                 if (!string.IsNullOrEmpty(str))
                 {
-                    RenvoTro traceForCollectionParameter = tracking.GetTraceForCollectionParameter(0, index);
+                    AssessTrace traceForCollectionParameter = tracking.GetTraceForCollectionParameter(0, index);
                     if (traceForCollectionParameter != null)
                     {
                         tagranges.AddAndShiftTagRangeRight(traceForCollectionParameter.TopEvent.TagRanges, num);

@@ -25,7 +25,7 @@ namespace LanlaTra.Product.Assess.Dataflow.TagCommands
                 {
                     if (tracking.IsParameterTracked(index))
                     {
-                        RenvoTro traceForParameter = tracking.GetTraceForParameter(index);
+                        AssessTrace traceForParameter = tracking.GetTraceForParameter(index);
                         if (traceForParameter != null)
                         {
                             TagRanges tagRanges = traceForParameter.TopEvent.TagRanges;

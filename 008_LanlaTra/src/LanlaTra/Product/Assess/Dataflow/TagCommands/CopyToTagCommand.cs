@@ -14,7 +14,7 @@ namespace LanlaTra.Product.Assess.Dataflow.TagCommands
     {
         public TagRanges Execute(ref DataflowContext context, TrackingContext tracking)
         {
-            RenvoTro sourceTrace = tracking.GetTraceForThis();
+            AssessTrace sourceTrace = tracking.GetTraceForThis();
             if (sourceTrace == null)
                 return null;
             // Slots 0, 2 and 3 hold the source offset, target offset and count. Slot 1 is not

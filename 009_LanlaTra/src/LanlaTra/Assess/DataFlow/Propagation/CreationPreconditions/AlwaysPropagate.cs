@@ -9,7 +9,7 @@ namespace LanlaTra.Assess.DataFlow.Propagation.CreationPreconditions
 		/// <summary>
 		/// Returning true cancels, so a call with no tracked input never starts a trace of its own.
 		/// </summary>
-		public bool ShouldCancelPropagation(ref DataFlowContext context, object target, List<RenvoTro> previousTraces)
+		public bool ShouldCancelPropagation(ref DataFlowContext context, object target, List<AssessTrace> previousTraces)
 		{
 			// do not create new source events.
 			if (previousTraces.Count == 0)

@@ -17,7 +17,7 @@ namespace LanlaTra.Assess.DataFlow.Propagation.CreationPreconditions
 			this.conditions = conditions.ToArray();
 		}
 
-		public bool ShouldCancelPropagation(ref DataFlowContext context, object target, List<RenvoTro> previousTraces)
+		public bool ShouldCancelPropagation(ref DataFlowContext context, object target, List<AssessTrace> previousTraces)
 		{
 			// Checks run in list order and stop at the first cancel, so the event-limit check,
 			// which is first, always runs.

@@ -11,7 +11,7 @@ namespace LanlaTra.Assess.DataFlow.Propagation.CreationPreconditions
     public class EventLimitReached : IBeforeCreateTraceCondition
     {
         /// <inheritdoc />
-        public bool ShouldCancelPropagation(ref DataFlowContext context, object target, List<RenvoTro> previousTraces)
+        public bool ShouldCancelPropagation(ref DataFlowContext context, object target, List<AssessTrace> previousTraces)
         {
             // With no previous traces there is nothing to propagate from, so an empty list cancels
             // propagation outright.

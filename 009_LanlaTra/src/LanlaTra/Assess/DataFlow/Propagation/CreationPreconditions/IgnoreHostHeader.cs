@@ -14,7 +14,7 @@ namespace LanlaTra.Assess.DataFlow.Propagation.CreationPreconditions
     {
         /// <inheritdoc />
         public bool ShouldCancelPropagation(ref DataFlowContext context, object target,
-            List<RenvoTro> previousTraces)
+            List<AssessTrace> previousTraces)
         {
             // Only the first trace's top event decides the source type, so the list must hold at
             // least one trace.

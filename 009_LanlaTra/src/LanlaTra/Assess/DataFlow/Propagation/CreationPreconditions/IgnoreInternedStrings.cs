@@ -10,7 +10,7 @@ namespace LanlaTra.Assess.DataFlow.Propagation.CreationPreconditions
     public class IgnoreInternedStrings : IBeforeCreateTraceCondition
     {
         /// <inheritdoc />
-        public bool ShouldCancelPropagation(ref DataFlowContext context, object target, List<RenvoTro> previousTraces)
+        public bool ShouldCancelPropagation(ref DataFlowContext context, object target, List<AssessTrace> previousTraces)
         {
             // A string that is interned is shared across the process, so tracking it would tag
             // every use of that literal, not just this request's data.

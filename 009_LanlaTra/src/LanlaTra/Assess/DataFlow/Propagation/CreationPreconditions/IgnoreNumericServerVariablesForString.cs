@@ -14,7 +14,7 @@ namespace LanlaTra.Assess.DataFlow.Propagation.CreationPreconditions
     public class IgnoreNumericServerVariablesForString : IBeforeCreateTraceCondition
     {
         /// <inheritdoc />
-        public bool ShouldCancelPropagation(ref DataFlowContext context, object target, List<RenvoTro> previousTraces)
+        public bool ShouldCancelPropagation(ref DataFlowContext context, object target, List<AssessTrace> previousTraces)
         {
             // Only the first trace's top event is consulted, so an empty list throws here.
             switch (previousTraces[0].TopEvent.InputOriginSourceType)

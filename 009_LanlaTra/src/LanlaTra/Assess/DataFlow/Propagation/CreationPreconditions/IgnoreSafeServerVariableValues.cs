@@ -35,7 +35,7 @@ namespace LanlaTra.Assess.DataFlow.Propagation.CreationPreconditions
 
         /// <inheritdoc />
         public bool ShouldCancelPropagation(ref DataFlowContext context, object target,
-            List<RenvoTro> previousTraces)
+            List<AssessTrace> previousTraces)
         {
             if (previousTraces[0].TopEvent.InputOriginSourceType == InputOriginSourceType.SERVER_VARIABLE)
             {

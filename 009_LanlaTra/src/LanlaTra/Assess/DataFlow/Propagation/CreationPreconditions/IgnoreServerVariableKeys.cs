@@ -13,7 +13,7 @@ namespace LanlaTra.Assess.DataFlow.Propagation.CreationPreconditions
     public class IgnoreServerVariableKeys : IBeforeCreateTraceCondition
     {
         /// <inheritdoc />
-        public bool ShouldCancelPropagation(ref DataFlowContext context, object target, List<RenvoTro> previousTraces)
+        public bool ShouldCancelPropagation(ref DataFlowContext context, object target, List<AssessTrace> previousTraces)
         {
             // Any trace whose first top event came from a server variable is cancelled, regardless
             // of the target value.

@@ -121,7 +121,7 @@ namespace LanlaTra.Assess.DataFlow.Propagation.Creators
         /// <param name="tracking">Tracking context</param>
         /// <param name="tagCommand">Tag command</param>
         /// <returns>Trace</returns>
-        public RenvoTro Create(DataFlowRule rule, ref DataFlowContext context, TrackingContext tracking, ITagCommand tagCommand)
+        public AssessTrace Create(DataFlowRule rule, ref DataFlowContext context, TrackingContext tracking, ITagCommand tagCommand)
         {
             var evt = CreateEvent(rule, ref context, tracking, tagCommand);
 
@@ -132,7 +132,7 @@ namespace LanlaTra.Assess.DataFlow.Propagation.Creators
 
             // The new trace chains the earlier traces under the new event, and that event becomes
             // the top.
-            return new RenvoTro(tracking.PreviousTraces, evt);
+            return new AssessTrace(tracking.PreviousTraces, evt);
         }
 
         /// <summary>

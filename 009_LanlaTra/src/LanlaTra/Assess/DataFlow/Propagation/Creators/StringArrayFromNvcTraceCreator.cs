@@ -144,7 +144,7 @@ namespace LanlaTra.Assess.DataFlow.Propagation.Creators
             
                 var portMethodSnapshot = CaptureSnapshot(context, str, port, portSnapshot);
                 var evt = CreateAssessEvent(tracking, portMethodSnapshot, tags, inputSourceType, inputSourceName);
-                var returnWithTags = new RenvoTro(tracking.PreviousTraces, evt);
+                var returnWithTags = new AssessTrace(tracking.PreviousTraces, evt);
             
                 // Each non-skipped string gets its own trace in the plan, keyed by that string.
                 traceUpdatePlan.AddTrace(str, returnWithTags);

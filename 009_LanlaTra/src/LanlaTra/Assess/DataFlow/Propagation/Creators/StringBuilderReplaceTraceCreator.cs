@@ -87,7 +87,7 @@ namespace LanlaTra.Assess.DataFlow.Propagation.Creators
 
             // The new trace sits on top of the earlier traces. The plan then adds or replaces the
             // builder's entry in the trace map.
-            var newTrace = new RenvoTro(tracking.PreviousTraces, evt);
+            var newTrace = new AssessTrace(tracking.PreviousTraces, evt);
             
             // add or update string builders taint and trace in the global map
             return new TraceUpdatePlan(target, newTrace);

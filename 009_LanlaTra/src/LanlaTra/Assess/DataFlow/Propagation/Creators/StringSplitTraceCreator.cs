@@ -24,7 +24,7 @@ namespace LanlaTra.Assess.DataFlow.Propagation.Creators
 		/// </summary>
 		public override TraceUpdatePlan Create(ref DataFlowContext context, Tracking.TrackingContext tracking, object target)
 		{
-			RenvoTro tagPropagationContext = tracking.GetTraceForThis();
+			AssessTrace tagPropagationContext = tracking.GetTraceForThis();
 			// The loop body always returns on its first pass, so this only acts as a null check on
 			// the source trace.
 			while (tagPropagationContext != null)
@@ -79,7 +79,7 @@ namespace LanlaTra.Assess.DataFlow.Propagation.Creators
 					MethodSnapshot methodSnapshot = CreateMethodSnapshot(context, substring, thisObject, parameters);
 
 					AssessEvent newEvent = CreateEvent(tracking, methodSnapshot, newTags);
-					var newTrace = new RenvoTro(tracking.PreviousTraces, newEvent);
+					var newTrace = new AssessTrace(tracking.PreviousTraces, newEvent);
 					traceUpdatePlan.AddTrace(substring, newTrace);
 				}
 

@@ -37,7 +37,7 @@ namespace LanlaTra.Assess.DataFlow.Propagation.Creators
 				return null;
 			}
 
-			RenvoTro uriTagContext = tracking.GetTraceForThis();
+			AssessTrace uriTagContext = tracking.GetTraceForThis();
 			if (uriTagContext.Events == null || uriTagContext.Events.Count == 0)
 			{
 				return null;
@@ -47,7 +47,7 @@ namespace LanlaTra.Assess.DataFlow.Propagation.Creators
 			// nothing the general builder is not tried as a fallback.
 			if (this.IsContextFromRequest(uriTagContext))
 			{
-				RenvoTro trace = this.TryCreateFromRequest(ref context, tracking, target, uriTagContext);
+				AssessTrace trace = this.TryCreateFromRequest(ref context, tracking, target, uriTagContext);
 				if (trace != null)
 				{
 					return new TraceUpdatePlan(target, trace);
@@ -65,7 +65,7 @@ namespace LanlaTra.Assess.DataFlow.Propagation.Creators
 			return null;
 		}
 
-		private RenvoTro TryCreateFromRequest(ref DataFlowContext context, TrackingContext tracking, object target, RenvoTro uriTagContext)
+		private AssessTrace TryCreateFromRequest(ref DataFlowContext context, TrackingContext tracking, object target, AssessTrace uriTagContext)
 		{
 			if (!(target is string result) ||
 			    string.IsNullOrEmpty(result))
@@ -116,14 +116,14 @@ namespace LanlaTra.Assess.DataFlow.Propagation.Creators
 			methodSnapshot.UpdateTracked(tracking);
 
 			AssessEvent newEvent = AssessEventFactory.CreateForPropagator(this.Rule, methodSnapshot, newTags, tracking.PreviousTraces, this.AssessContext);
-			return new RenvoTro(tracking.PreviousTraces, newEvent);
+			return new AssessTrace(tracking.PreviousTraces, newEvent);
 		}
 
 		/// <summary>
 		/// Only URLs whose newest event came from one of these request getters take the heuristic
 		/// path.
 		/// </summary>
-		private bool IsContextFromRequest(RenvoTro uriTagContext)
+		private bool IsContextFromRequest(AssessTrace uriTagContext)
 		{
 			AssessEvent newestEvent = uriTagContext.TopEvent;
 			return newestEvent.Signature == "System.Uri System.Web.HttpRequest.get_Url()" ||

@@ -79,7 +79,7 @@ namespace LanlaTra.Assess.DataFlow.Propagation.Lookups
         private TrackingContext LookUp(object rootObject, IList<Type> types)
         {
             TrackingContext ret = null;
-            RenvoTro trace;
+            AssessTrace trace;
             if (this.assessContext.TraceMap.TryGetValue(rootObject, out trace))
             {
                 ret = new TrackingContext();
@@ -88,7 +88,7 @@ namespace LanlaTra.Assess.DataFlow.Propagation.Lookups
 
             for (var i = 0; i < types.Count; i++)
             {
-                RenvoTro rootNameTrace;
+                AssessTrace rootNameTrace;
                 if (this.assessContext.TraceMap.TryGetValue(types[i], out rootNameTrace))
                 {
                     if (ret == null)

@@ -23,7 +23,7 @@ namespace LanlaTra.Assess.DataFlow.Source.Creation
         public void AddSource(object source, AssessEvent sourceEvent)
         {
             // The trace is recorded even when the event is not counted as a complete input source.
-            assessContext.TraceMap.Add(source, new RenvoTro(sourceEvent));
+            assessContext.TraceMap.Add(source, new AssessTrace(sourceEvent));
 
             ConcurrentDictionary<InputOriginSourceType, System.Collections.Generic.List<string>> list = assessContext.InputSources;
 

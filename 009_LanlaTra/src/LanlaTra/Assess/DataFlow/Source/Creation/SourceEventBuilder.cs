@@ -30,7 +30,7 @@ namespace LanlaTra.Assess.DataFlow.Source.Creation
                 return null;
 
             // If string is already in TraceMap, it's a binding
-            if (assessContext.TraceMap.TryGetValue(target, out RenvoTro _))
+            if (assessContext.TraceMap.TryGetValue(target, out AssessTrace _))
                 return null;
 
             // The range is inclusive. A 5-character string starting at 0 gives a range of 0 to 4.
@@ -42,7 +42,7 @@ namespace LanlaTra.Assess.DataFlow.Source.Creation
         {
             // Create tag range based on entire string, except if disabled OR if signature is one that's of this type
             // OR if string already exists in trace map (indicating a binding)
-            if (target == null || target.Length <= 0 || assessContext.TraceMap.TryGetValue(target, out RenvoTro _))
+            if (target == null || target.Length <= 0 || assessContext.TraceMap.TryGetValue(target, out AssessTrace _))
                 return null;
 
             var tagRanges = CreateTaintedTagRange(rule.Tags, tagRangeStart, target.Length - 1);
@@ -52,7 +52,7 @@ namespace LanlaTra.Assess.DataFlow.Source.Creation
         public AssessEvent BuildForObjectTarget(SourceRule rule, object target, ref DataFlowContext context)
         {
             // If object already exists in Trace Map, it's a binding
-            if (assessContext.TraceMap.TryGetValue(target, out RenvoTro _))
+            if (assessContext.TraceMap.TryGetValue(target, out AssessTrace _))
                 return null;
 
             // Tag complete object; object will propagate only if propagated function is string/char[] compatible

@@ -35,7 +35,7 @@ namespace LanlaTraNetFramework.Assess.DataFlow.Propagation.Lookups
             TrackingContext tracking = null;
 
             if ( _assessContext.TraceMap.TryGetValue( context.ParamArray[0],
-                                                      out RenvoTro trace ) )
+                                                      out AssessTrace trace ) )
             {
                 tracking = new TrackingContext();
                 // The root type is parameter 0 of Initialize.

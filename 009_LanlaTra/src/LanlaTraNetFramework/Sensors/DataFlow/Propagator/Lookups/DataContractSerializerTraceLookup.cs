@@ -28,7 +28,7 @@ namespace LanlaTraNetFramework.Sensors.DataFlow.Propagator.Lookups
 		public TrackingContext GetPreviousTraces(ref DataFlowContext context, DataPointer[] sources)
 		{
 			TrackingContext ret = null;
-			if (assess.TraceMap.TryGetValue(context.ParamArray[0], out RenvoTro arg0Trace))
+			if (assess.TraceMap.TryGetValue(context.ParamArray[0], out AssessTrace arg0Trace))
 			{
 				ret = new TrackingContext();
 				ret.AddTraceForParameter(arg0Trace, 0);
@@ -44,7 +44,7 @@ namespace LanlaTraNetFramework.Sensors.DataFlow.Propagator.Lookups
 			for (int index = 0; index < serializer.KnownTypes.Count; index++)
 			{
 				Type testType = serializer.KnownTypes[index];
-				if (!assess.TraceMap.TryGetValue(testType, out RenvoTro trace))
+				if (!assess.TraceMap.TryGetValue(testType, out AssessTrace trace))
 				{
 					continue;
 				}

@@ -95,7 +95,7 @@ namespace LanlaTra.Product.Assess.DataFlow.Control
             // left as it is.
             if (previousTraces == null || !previousTraces.IsParameterTracked(0)) return;
 
-            RenvoTro traceToAdd;
+            AssessTrace traceToAdd;
             // A custom configuration may allow unsafe markup, so the result keeps the input's tags
             // instead of gaining HtmlEncoded.
             if (!_sanitizerReflector.IsSanitizerUsingDefaultConfiguration(sanitizer))

@@ -111,7 +111,7 @@ namespace LanlaTra.Product.Assess.Dataflow.Control
                 return;
             }
 
-            RenvoTro newTrace;
+            AssessTrace newTrace;
             // Only the default configuration earns the HtmlEncoded tag; custom allow lists may let
             // markup through, so those results keep the source tags without being marked
             // sanitized.

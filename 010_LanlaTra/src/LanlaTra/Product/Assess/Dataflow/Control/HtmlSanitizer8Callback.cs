@@ -144,7 +144,7 @@ namespace LanlaTra.Product.Assess.Dataflow.Control
                 return;
             }
 
-            RenvoTro sanitizerTrace;
+            AssessTrace sanitizerTrace;
             // Only an instance whose six allow-lists all equal the defaults gets the control rule.
             // Any change to a list falls back to plain propagation.
             if (_sanitizerReflector.IsSanitizerUsingDefaultConfiguration(obj))

@@ -10,7 +10,7 @@ namespace LanlaTra.Product.Assess.DataFlow.Propagation
         /// <summary>
         /// Returns false if any trace already holds 100 or more events; an empty list returns true.
         /// </summary>
-        public static bool DoPreviousTracesHaveLessThanEventLimit(List<RenvoTro> previousTraces)
+        public static bool DoPreviousTracesHaveLessThanEventLimit(List<AssessTrace> previousTraces)
         {
             for (int i = 0; i < previousTraces.Count; i++)
             {

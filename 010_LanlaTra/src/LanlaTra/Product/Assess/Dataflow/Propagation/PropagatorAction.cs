@@ -25,7 +25,7 @@ namespace LanlaTra.Product.Assess.Dataflow.Propagation
         /// <summary>
         /// False as soon as any trace has 100 or more events; an empty list yields true.
         /// </summary>
-        public static bool DoPreviousTracesHaveLessThanEventLimit(System.Collections.Generic.List<RenvoTro> previousTraces)
+        public static bool DoPreviousTracesHaveLessThanEventLimit(System.Collections.Generic.List<AssessTrace> previousTraces)
         {
             for (var i = 0; i < previousTraces.Count; i++)
             {

@@ -38,7 +38,7 @@ namespace LanlaTra.Product.Assess.Dataflow.TagCommands
 
                 // Element traces are looked up by the element's position in the array, which stays
                 // aligned even when earlier elements are skipped.
-                RenvoTro objStrTrace = tracking.GetTraceForCollectionParameter(0, strIndex);
+                AssessTrace objStrTrace = tracking.GetTraceForCollectionParameter(0, strIndex);
                 if (objStrTrace != null)
                 {
                     // Each element's ranges move right by the length of the text before it. With

@@ -24,7 +24,7 @@ namespace LanlaTra.Product.Assess.Dataflow.TagCommands
 
                 if (tracking.IsParameterTracked(ptrIndex))
                 {
-                    RenvoTro objStrTrace = tracking.GetTraceForParameter(ptrIndex);
+                    AssessTrace objStrTrace = tracking.GetTraceForParameter(ptrIndex);
                     if(objStrTrace != null)
                     {
                         TagRanges objTags = objStrTrace.TopEvent.TagRanges;

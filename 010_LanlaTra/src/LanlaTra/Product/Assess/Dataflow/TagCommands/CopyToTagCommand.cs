@@ -17,7 +17,7 @@ namespace LanlaTra.Product.Assess.Dataflow.TagCommands
         /// <inheritdoc />
         public TagRanges Execute(ref DataflowContext context, TrackingContext tracking)
         {
-            RenvoTro thisTrace = tracking.GetTraceForThis();
+            AssessTrace thisTrace = tracking.GetTraceForThis();
             if (thisTrace == null)
             {
                 return null;

@@ -124,7 +124,7 @@ namespace LanlaTra.Product.Assess.Dataflow.TagCommands
             if(context.RuleId.Contains("System.String System.Uri.get_PathAndQuery()") || context.RuleId.Contains("System.String System.Uri.get_Query()"))
             {
                 // Note: at this point we could add support for parsing and replacing tags, but not sure we want to have that much to maintain.
-                RenvoTro uriTrace = tracking.GetTraceForThis();
+                AssessTrace uriTrace = tracking.GetTraceForThis();
                 AssessEvent uriEvent = uriTrace?.TopEvent;
                 if(uriEvent != null && uriEvent.Signature.StartsWith("void System.Uri..ctor(System.String"))
                 {

@@ -20,7 +20,7 @@ namespace LanlaTra.Product.Assess.DataFlow.TagCommands
             TagRanges result = null;
             int stop = 0;
             int index = 0;
-            RenvoTro traceForThis = tracking.GetTraceForThis();
+            AssessTrace traceForThis = tracking.GetTraceForThis();
             if (traceForThis == null)
             {
                 return null;

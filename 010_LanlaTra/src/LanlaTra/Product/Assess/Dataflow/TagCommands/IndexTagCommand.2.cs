@@ -23,7 +23,7 @@ namespace LanlaTra.Product.Assess.DataFlow.TagCommands
         public TagRanges Execute(ref DataFlowContext context, TrackingContext tracking)
         {
             TagRanges resultTags = null;
-            RenvoTro trace = tracking.GetTraceForParameter(0);
+            AssessTrace trace = tracking.GetTraceForParameter(0);
             if (trace == null)
             {
                 return null;

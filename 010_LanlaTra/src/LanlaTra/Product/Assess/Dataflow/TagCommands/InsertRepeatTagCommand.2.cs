@@ -16,7 +16,7 @@ namespace LanlaTra.Product.Assess.DataFlow.TagCommands
         public TagRanges Execute(ref DataFlowContext context, TrackingContext tracking)
         {
             TagRanges result = null;
-            RenvoTro traceForThis = null;
+            AssessTrace traceForThis = null;
             int newEnd = 0;
             // A non-positive count or an empty string inserts nothing, so no result is produced.
             int count = (int)context.ParamArray[2];
@@ -46,7 +46,7 @@ namespace LanlaTra.Product.Assess.DataFlow.TagCommands
             {
                 return result;
             }
-            RenvoTro traceForParameter = tracking.GetTraceForParameter(1);
+            AssessTrace traceForParameter = tracking.GetTraceForParameter(1);
             if (traceForParameter == null)
             {
                 return result;

@@ -25,7 +25,7 @@ namespace LanlaTra.Product.Assess.DataFlow.TagCommands
             var start = (int)context.ParamArray[2];
             var count = (int)context.ParamArray[3];
             TagRanges result = null;
-            RenvoTro traceForThis = tracking.GetTraceForThis();
+            AssessTrace traceForThis = tracking.GetTraceForThis();
             if (traceForThis != null)
             {
                 result = new TagRanges();
@@ -38,7 +38,7 @@ namespace LanlaTra.Product.Assess.DataFlow.TagCommands
             {
                 return result;
             }
-            RenvoTro traceForParameter = tracking.GetTraceForParameter(1);
+            AssessTrace traceForParameter = tracking.GetTraceForParameter(1);
             if (traceForParameter == null)
             {
                 return result;

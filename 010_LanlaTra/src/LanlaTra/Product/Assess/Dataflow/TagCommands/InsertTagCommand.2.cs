@@ -16,25 +16,25 @@ namespace LanlaTra.Product.Assess.DataFlow.TagCommands
         public TagRanges Execute(ref DataFlowContext context, TrackingContext tracking)
         {
             TagRanges result = null;
-            RenvoTro renvoTro = null;
+            AssessTrace assessTrace = null;
             string text = context.ParamArray[1]?.ToString();
             bool isEmpty = string.IsNullOrEmpty(text);
             if (!isEmpty)
             {
                 var index = (int)context.ParamArray[0];
-                renvoTro = tracking.GetTraceForThis();
-                bool isThisUntracked = renvoTro == null;
+                assessTrace = tracking.GetTraceForThis();
+                bool isThisUntracked = assessTrace == null;
                 if(!isThisUntracked)
                 {
                     result = new TagRanges();
-                    result.AddTagRanges(renvoTro.TopEvent.TagRanges);
+                    result.AddTagRanges(assessTrace.TopEvent.TagRanges);
                     // Existing tags at or after the index are pushed right by the inserted length.
                     result.Insert(index, text.Length);
                 }
                 bool isParameterTracked = tracking.IsParameterTracked(1);
                 if (isParameterTracked)
                 {
-                    RenvoTro traceForParameter = tracking.GetTraceForParameter(1);
+                    AssessTrace traceForParameter = tracking.GetTraceForParameter(1);
                     bool hasParameterTrace = traceForParameter != null;
                     if (hasParameterTrace)
                     {

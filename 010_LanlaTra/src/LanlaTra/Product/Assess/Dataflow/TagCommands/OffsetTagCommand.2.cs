@@ -13,7 +13,7 @@ namespace LanlaTra.Product.Assess.DataFlow.TagCommands
         public TagRanges Execute(ref DataFlowContext context, TrackingContext tracking)
         {
             TagRanges tagRanges = null;
-            RenvoTro traceForParameter = tracking.GetTraceForParameter(0);
+            AssessTrace traceForParameter = tracking.GetTraceForParameter(0);
             if (traceForParameter == null)
             {
                 return null;

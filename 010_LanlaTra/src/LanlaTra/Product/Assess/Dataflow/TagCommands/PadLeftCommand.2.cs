@@ -16,7 +16,7 @@ namespace LanlaTra.Product.Assess.DataFlow.TagCommands
         {
             int totalWidth = 0;
             string text = null;
-            RenvoTro traceForThis = tracking.GetTraceForThis();
+            AssessTrace traceForThis = tracking.GetTraceForThis();
             if (traceForThis == null)
             {
                 return null;

@@ -88,7 +88,7 @@ namespace LanlaTra.Product.Assess.Dataflow.TagCommands
 			return tagRanges;
 
 			// Get the parameter trace (either top or specific) where we can get tag information from
-			RenvoTro GetThisOrTopParamTrace()
+			AssessTrace GetThisOrTopParamTrace()
 			{
 				// Source[0] is the parameter index to get, or 'this' for this object
 				if (_sources?.Length > 0)

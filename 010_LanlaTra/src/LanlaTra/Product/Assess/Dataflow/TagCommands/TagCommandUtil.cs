@@ -17,7 +17,7 @@ namespace LanlaTra.Product.Assess.Dataflow.TagCommands
         {
             // Sources are tried in order and the first tracked one wins; later sources are ignored
             // even if also tracked.
-            RenvoTro traceContext;
+            AssessTrace traceContext;
             for (var i = 0; i < sources.Length; i++)
             {
                 var sourcePointer = sources[i];

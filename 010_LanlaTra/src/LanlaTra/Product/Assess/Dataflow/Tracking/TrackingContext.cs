@@ -10,29 +10,29 @@ namespace LanlaTra.Product.Assess.Dataflow.Tracking
     /// </summary>
     public class TrackingContext
     {
-        private RenvoTro _thisTrace;
-        private Dictionary<int, RenvoTro> _parameterTraces;
-        private Dictionary<int, Dictionary<int, RenvoTro>> _collectionParameterTraces;
+        private AssessTrace _thisTrace;
+        private Dictionary<int, AssessTrace> _parameterTraces;
+        private Dictionary<int, Dictionary<int, AssessTrace>> _collectionParameterTraces;
 
         /// <summary>
         /// Every trace added to this context, the receiver's, the parameters' and the collection
         /// elements', in the order they were added.
         /// </summary>
-        public List<RenvoTro> PreviousTraces { get; } = new List<RenvoTro>();
+        public List<AssessTrace> PreviousTraces { get; } = new List<AssessTrace>();
 
         public bool HasPreviousTraces => PreviousTraces.Count > 0;
 
-        public void AddTraceForThis(RenvoTro trace)
+        public void AddTraceForThis(AssessTrace trace)
         {
             _thisTrace = trace;
             PreviousTraces.Add(trace);
         }
 
-        public void AddTraceForParameter(RenvoTro trace, int parameterIndex)
+        public void AddTraceForParameter(AssessTrace trace, int parameterIndex)
         {
             if (_parameterTraces == null)
             {
-                _parameterTraces = new Dictionary<int, RenvoTro>();
+                _parameterTraces = new Dictionary<int, AssessTrace>();
             }
 
             _parameterTraces[parameterIndex] = trace;
@@ -43,16 +43,16 @@ namespace LanlaTra.Product.Assess.Dataflow.Tracking
         /// Records the trace of one element of a collection parameter (a string array). The
         /// parameter then counts as tracked, while the trace of the parameter itself stays unset.
         /// </summary>
-        public void AddTraceForCollectionParameter(int parameterIndex, RenvoTro trace, int elementIndex)
+        public void AddTraceForCollectionParameter(int parameterIndex, AssessTrace trace, int elementIndex)
         {
             if (_collectionParameterTraces == null)
             {
-                _collectionParameterTraces = new Dictionary<int, Dictionary<int, RenvoTro>>();
+                _collectionParameterTraces = new Dictionary<int, Dictionary<int, AssessTrace>>();
             }
 
             if (!_collectionParameterTraces.TryGetValue(parameterIndex, out var elements))
             {
-                elements = new Dictionary<int, RenvoTro>();
+                elements = new Dictionary<int, AssessTrace>();
                 _collectionParameterTraces[parameterIndex] = elements;
             }
 
@@ -74,7 +74,7 @@ namespace LanlaTra.Product.Assess.Dataflow.Tracking
         /// <summary>
         /// Null when the receiver carries no trace.
         /// </summary>
-        public RenvoTro GetTraceForThis()
+        public AssessTrace GetTraceForThis()
         {
             return _thisTrace;
         }
@@ -83,7 +83,7 @@ namespace LanlaTra.Product.Assess.Dataflow.Tracking
         /// Null when the parameter itself carries no trace (a tracked collection parameter has
         /// traces only per element).
         /// </summary>
-        public RenvoTro GetTraceForParameter(int parameterIndex)
+        public AssessTrace GetTraceForParameter(int parameterIndex)
         {
             if (_parameterTraces != null && _parameterTraces.TryGetValue(parameterIndex, out var trace))
             {
@@ -96,7 +96,7 @@ namespace LanlaTra.Product.Assess.Dataflow.Tracking
         /// <summary>
         /// Null when that element of the collection parameter carries no trace.
         /// </summary>
-        public RenvoTro GetTraceForCollectionParameter(int parameterIndex, int elementIndex)
+        public AssessTrace GetTraceForCollectionParameter(int parameterIndex, int elementIndex)
         {
             if (_collectionParameterTraces != null
                 && _collectionParameterTraces.TryGetValue(parameterIndex, out var elements)

@@ -87,7 +87,7 @@ namespace LanlaTra.Product.Assess.Dataflow.Trigger
                 }
                 else
                 {
-                    RenvoTro previousTrace = null;
+                    AssessTrace previousTrace = null;
 
                     if (rule.ThisObject.RequiresTracked)
                     {
@@ -193,7 +193,7 @@ namespace LanlaTra.Product.Assess.Dataflow.Trigger
             }
 
             var returnValue = true;
-            RenvoTro previousTrace = null;
+            AssessTrace previousTrace = null;
 
             if (pattern.RequiresTracked)
             {
@@ -273,7 +273,7 @@ namespace LanlaTra.Product.Assess.Dataflow.Trigger
             yield return param;
         }
 
-        private static TagRanges GetTagRangesForRequiresTaintBeforeQs(object param, RenvoTro previousTrace)
+        private static TagRanges GetTagRangesForRequiresTaintBeforeQs(object param, AssessTrace previousTrace)
         {
             var paramString = GetObjectAsString(param);
             // The fragment marker is used only when there is no '?', so for "a#b?c" the cut is at
@@ -304,7 +304,7 @@ namespace LanlaTra.Product.Assess.Dataflow.Trigger
             return previousTrace.TopEvent.TagRanges;
         }
 
-        private static bool DoesValueStartWithTaint(ObjectPattern pattern, object param, RenvoTro previousTrace)
+        private static bool DoesValueStartWithTaint(ObjectPattern pattern, object param, AssessTrace previousTrace)
         {
             var myTaint = false;
 

@@ -29,7 +29,7 @@ namespace LanlaTraNetFramework.Sensors.DataFlow.Propagator.Lookups
             IAssessContext assessContext)
         {
             // A trace found for the root type is attributed to parameter 0.
-            if (assessContext.TraceMap.TryGetValue(context.ParamArray[0], out RenvoTro typeTrace))
+            if (assessContext.TraceMap.TryGetValue(context.ParamArray[0], out AssessTrace typeTrace))
             {
                 tracking.AddTraceForParameter(typeTrace, 0);
             }
@@ -39,7 +39,7 @@ namespace LanlaTraNetFramework.Sensors.DataFlow.Propagator.Lookups
                 for (int i = 0; i < serializer.KnownTypes.Count; ++i)
                 {
                     var type = serializer.KnownTypes[i];
-                    if (assessContext.TraceMap.TryGetValue(type, out RenvoTro trace))
+                    if (assessContext.TraceMap.TryGetValue(type, out AssessTrace trace))
                     {
                         // Each traced known type is attributed to parameter 1 at its position in
                         // KnownTypes, so a trace on KnownTypes[2] becomes element 2 of parameter

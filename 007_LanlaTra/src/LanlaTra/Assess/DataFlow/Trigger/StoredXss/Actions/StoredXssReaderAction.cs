@@ -61,7 +61,7 @@ namespace LanlaTra.Assess.DataFlow.Trigger.StoredXss.Actions
             _assessContext.TraceMap.AddOrReplace(context.ReturnObject, evt);
         }
 
-        private RenvoTro CreateSourceEvent(ref DataflowContext context, string stringValue, TaintedStoredXssResult taintedResult, int columnIndex)
+        private AssessTrace CreateSourceEvent(ref DataflowContext context, string stringValue, TaintedStoredXssResult taintedResult, int columnIndex)
         {
             var tagRanges = new TagRanges();
             // Ranges are inclusive: a 5-character value is tagged from 0 to 4, covering the whole
@@ -88,7 +88,7 @@ namespace LanlaTra.Assess.DataFlow.Trigger.StoredXss.Actions
             customEvent.SupplementalData["writeQuery"] = taintedResult.WriteSqlText;
             customEvent.SupplementalData["writeDateTimeUtc"] = taintedResult.WriteTimestamp;
             customEvent.SupplementalData["writeRequestUrl"] = taintedResult.WriteRequestUrl;
-            return new RenvoTro(customEvent);
+            return new AssessTrace(customEvent);
         }
     }
 }

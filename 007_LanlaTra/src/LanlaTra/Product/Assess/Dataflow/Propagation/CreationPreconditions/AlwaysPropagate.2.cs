@@ -6,7 +6,7 @@ namespace LanlaTra.Product.Assess.DataFlow.Propagation.CreationPreconditions
 {
     public class AlwaysPropagate : IBeforeCreateTraceCondition
     {
-        public bool ShouldCancelPropagation(ref DataFlowContext context, object target, List<RenvoTro> previousTraces)
+        public bool ShouldCancelPropagation(ref DataFlowContext context, object target, List<AssessTrace> previousTraces)
         {
             // Cancels only when there are no previous traces. Any tracked input lets propagation
             // go ahead.

@@ -11,7 +11,7 @@ namespace LanlaTra.Product.Assess.Dataflow.Propagation.CreationPreconditions
     /// </summary>
     public class AlwaysPropagate : IBeforeCreateTraceCondition
     {
-        public bool ShouldCancelPropagation(ref DataflowContext context, object target, List<RenvoTro> previousTraces)
+        public bool ShouldCancelPropagation(ref DataflowContext context, object target, List<AssessTrace> previousTraces)
         {
             // An empty list cancels; a null list throws here.
             if (previousTraces.Count == 0)

@@ -19,7 +19,7 @@ namespace LanlaTra.Product.Assess.DataFlow.Propagation.CreationPreconditions
             _conditions = conditions.ToArray();
         }
 
-        public bool ShouldCancelPropagation(ref DataFlowContext context, object target, List<RenvoTro> previousTraces)
+        public bool ShouldCancelPropagation(ref DataFlowContext context, object target, List<AssessTrace> previousTraces)
         {
             // Stops at the first condition that cancels, so later conditions may not run. An empty
             // list never cancels.

@@ -21,7 +21,7 @@ namespace LanlaTra.Product.Assess.Dataflow.Propagation.CreationPreconditions
             _conditions = conditions.ToArray();
         }
 
-        public bool ShouldCancelPropagation(ref DataflowContext context, object target, List<RenvoTro> previousTraces)
+        public bool ShouldCancelPropagation(ref DataflowContext context, object target, List<AssessTrace> previousTraces)
         {
             for (var i = 0; i < _conditions.Length; i++)
             {

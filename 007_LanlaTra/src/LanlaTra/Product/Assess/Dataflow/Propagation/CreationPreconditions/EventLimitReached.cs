@@ -13,7 +13,7 @@ namespace LanlaTra.Product.Assess.DataFlow.Propagation.CreationPreconditions
         public bool ShouldCancelPropagation(
             ref DataFlowContext context,
             object target,
-            List<RenvoTro> previousTraces)
+            List<AssessTrace> previousTraces)
         {
             if (previousTraces.Count == 0)
             {

@@ -12,7 +12,7 @@ namespace LanlaTra.Product.Assess.DataFlow.Propagation.CreationPreconditions
         public bool ShouldCancelPropagation(
             ref DataFlowContext context,
             object target,
-            List<RenvoTro> previousTraces)
+            List<AssessTrace> previousTraces)
         {
             // Assumes previousTraces is not empty, which the event limit check run before it
             // ensures.

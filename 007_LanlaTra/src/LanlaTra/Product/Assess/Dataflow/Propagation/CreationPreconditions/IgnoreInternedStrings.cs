@@ -20,7 +20,7 @@ namespace LanlaTra.Product.Assess.DataFlow.Propagation.CreationPreconditions
         public bool ShouldCancelPropagation(
             ref DataFlowContext context,
             object target,
-            List<RenvoTro> previousTraces)
+            List<AssessTrace> previousTraces)
         {
             // Non-string targets are always tracked.
             return target is string s && _stringInterningHeuristic.DoesStringMatchInternHeuristic(s);

@@ -18,7 +18,7 @@ namespace LanlaTra.Product.Assess.DataFlow.Propagation.CreationPreconditions
         public bool ShouldCancelPropagation(
             ref DataFlowContext context,
             object target,
-            List<RenvoTro> previousTraces)
+            List<AssessTrace> previousTraces)
         {
             // Assumes at least one previous trace; the event limit check guards this.
             var origin = previousTraces[0].TopEvent.InputOriginSourceType;

@@ -34,7 +34,7 @@ namespace LanlaTra.Product.Assess.DataFlow.Propagation.CreationPreconditions
         public bool ShouldCancelPropagation(
             ref DataFlowContext context,
             object target,
-            List<RenvoTro> previousTraces)
+            List<AssessTrace> previousTraces)
         {
             var origin = previousTraces[0].TopEvent.InputOriginSourceType;
             if (origin != InputOriginSourceType.SERVER_VARIABLE)

@@ -15,7 +15,7 @@ namespace LanlaTra.Product.Assess.DataFlow.Propagation.CreationPreconditions
         public bool ShouldCancelPropagation(
             ref DataFlowContext context,
             object target,
-            List<RenvoTro> previousTraces)
+            List<AssessTrace> previousTraces)
         {
             // Cancels for any server-variable origin regardless of the key value, so other sources
             // keep their keys tracked.

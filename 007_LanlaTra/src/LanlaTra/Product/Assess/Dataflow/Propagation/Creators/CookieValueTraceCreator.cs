@@ -43,7 +43,7 @@ namespace LanlaTra.Product.Assess.DataFlow.Propagation.Creators
         public override TraceUpdatePlan Create(ref DataFlowContext context, TrackingContext tracking, object target)
         {
             var newTrace = TraceBuilder.Create(Rule, ref context, tracking, TagCommand);
-            RenvoTro curTrace = newTrace;
+            AssessTrace curTrace = newTrace;
 
             if (curTrace is null)
             {

@@ -50,7 +50,7 @@ namespace LanlaTra.Product.Assess.DataFlow.Propagation.Creators
             ref DataFlowContext context, TrackingContext tracking, object target)
         {
             var newTrace = TraceBuilder.Create(Rule, ref context, tracking, TagCommand);
-            RenvoTro curTrace = newTrace;
+            AssessTrace curTrace = newTrace;
 
             if (curTrace is null)
             {

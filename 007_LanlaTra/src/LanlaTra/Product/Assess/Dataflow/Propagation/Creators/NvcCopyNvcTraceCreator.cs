@@ -41,7 +41,7 @@ namespace LanlaTra.Product.Assess.DataFlow.Propagation.Creators
         {
             // Get new trace.
             var newTrace = TraceBuilder.Create(Rule, ref context, tracking, TagCommand);
-            RenvoTro curTrace = newTrace;
+            AssessTrace curTrace = newTrace;
 
             if (curTrace is null)
             {

@@ -13,7 +13,7 @@ using LanlaTra.Product.Assess.DataFlow.TagCommands;
 namespace LanlaTra.Product.Assess.DataFlow.Propagation.Creators
 {
     /// <summary>
-    /// This is the trace creator for the get by string index method of NameValueCollection. RenvoTro will be created
+    /// This is the trace creator for the get by string index method of NameValueCollection. AssessTrace will be created
     /// at this point if taints exists
     /// </summary>
     public class NvcGetByStringIndexTraceCreator : SingleTargetTraceCreator
@@ -144,7 +144,7 @@ namespace LanlaTra.Product.Assess.DataFlow.Propagation.Creators
         private TraceUpdatePlan CreatePlanForHeaderServerVariable(
             AssessEvent nvcGetEvent,
             string keyName,
-            RenvoTro trace,
+            AssessTrace trace,
             object target)
         {
             // Strips the prefix so the recorded name is the header part, for example HTTP_REFERER

@@ -47,7 +47,7 @@ namespace LanlaTra.Product.Assess.DataFlow.Propagation.Creators
         }
 
         /// <summary>
-        /// Creates an assess event. Does not create a RenvoTro. If the RenvoTro is being returned as an updated
+        /// Creates an assess event. Does not create a AssessTrace. If the AssessTrace is being returned as an updated
         /// object, then this method should not be used. This is for the case when we need to create an
         /// event to attach ad-hoc data.
         /// </summary>
@@ -75,7 +75,7 @@ namespace LanlaTra.Product.Assess.DataFlow.Propagation.Creators
             return BuildAssessEvent(rule, ref context, tracking, tags);
         }
         
-        public RenvoTro Create(DataFlowRule rule, ref DataFlowContext context, TrackingContext tracking, ITagCommand tagCommand)
+        public AssessTrace Create(DataFlowRule rule, ref DataFlowContext context, TrackingContext tracking, ITagCommand tagCommand)
         {
             var assessEvent = CreateEvent(rule, ref context, tracking, tagCommand);
 
@@ -85,7 +85,7 @@ namespace LanlaTra.Product.Assess.DataFlow.Propagation.Creators
             }
 
             // The new trace chains onto the earlier traces, with this event as its newest entry.
-            return new RenvoTro(tracking.PreviousTraces, assessEvent);
+            return new AssessTrace(tracking.PreviousTraces, assessEvent);
         }
 
         private AssessEvent BuildAssessEvent(DataFlowRule rule, ref DataFlowContext context, TrackingContext tracking, TagRanges tags)

@@ -93,7 +93,7 @@ namespace LanlaTra.Product.Assess.DataFlow.Propagation.Creators
 					var tagRanges = CreateTagRanges(newMember, sourceTags, shouldXssTagsBeIncluded);
 					var method = CaptureMethodSnapshot(context, newMember, thisObject, args);
 					var evt = CreatePropagationEvent(tracking, method, tagRanges, sourceType, keyName);
-					var trace = new RenvoTro(tracking.PreviousTraces, evt);
+					var trace = new AssessTrace(tracking.PreviousTraces, evt);
 					plan.AddTrace(newMember, trace);
 				}
 			}

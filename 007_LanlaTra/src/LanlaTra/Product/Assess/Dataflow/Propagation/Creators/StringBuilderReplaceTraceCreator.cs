@@ -56,7 +56,7 @@ namespace LanlaTra.Product.Assess.DataFlow.Propagation.Creators
 			method.UpdateTracked(tracking);
 
 			var evt = AssessEventFactory.CreateForPropagator(Rule, method, tagRanges, tracking.PreviousTraces, _eventIdProvider);
-			var trace = new RenvoTro(tracking.PreviousTraces, evt);
+			var trace = new AssessTrace(tracking.PreviousTraces, evt);
 			// The trace is keyed to target, the value the call returned, and not necessarily the
 			// builder.
 			return new TraceUpdatePlan(target, trace);

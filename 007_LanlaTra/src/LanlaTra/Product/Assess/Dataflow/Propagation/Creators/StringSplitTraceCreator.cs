@@ -82,7 +82,7 @@ namespace LanlaTra.Product.Assess.DataFlow.Propagation.Creators
 
 				var method = CreateMethodSnapshot(context, newMember, thisObject, args);
 				var evt = CreatePropagationEvent(tracking, method, tagRanges);
-				var trace = new RenvoTro(tracking.PreviousTraces, evt);
+				var trace = new AssessTrace(tracking.PreviousTraces, evt);
 				plan.AddTrace(newMember, trace);
 			}
 			

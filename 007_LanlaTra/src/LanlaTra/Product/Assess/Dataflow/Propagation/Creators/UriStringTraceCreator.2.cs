@@ -62,15 +62,15 @@ namespace LanlaTra.Product.Assess.DataFlow.Propagation.Creators
                 return new TraceUpdatePlan(target, traceWithCustomTagsForUriSource);
             }
 
-            var renvoTro = _traceBuilder.Create(Rule, ref context, tracking, _tagCommand);
-            if (renvoTro == null)
+            var assessTrace = _traceBuilder.Create(Rule, ref context, tracking, _tagCommand);
+            if (assessTrace == null)
             {
                 return null;
             }
-            return new TraceUpdatePlan(target, renvoTro);
+            return new TraceUpdatePlan(target, assessTrace);
         }
 
-        private RenvoTro CreateTraceWithCustomTagsForUriSource(ref DataFlowContext context, TrackingContext tracking, object target,
+        private AssessTrace CreateTraceWithCustomTagsForUriSource(ref DataFlowContext context, TrackingContext tracking, object target,
             AssessEvent topEvent)
         {
             if (!(target is string targetString) ||
@@ -121,7 +121,7 @@ namespace LanlaTra.Product.Assess.DataFlow.Propagation.Creators
             snapshot.UpdateTracked(tracking);
             var customTopEvent = AssessEventFactory.CreateForPropagator(Rule, snapshot, customTagRanges, tracking.PreviousTraces, _eventIdProvider);
             // The new event sits on top of the previous traces.
-            return new RenvoTro(tracking.PreviousTraces, customTopEvent);
+            return new AssessTrace(tracking.PreviousTraces, customTopEvent);
         }
 
         // Whether the Uri was returned by `System.Uri System.Web.HttpRequest.get_Url()`, `System.Uri System.Web.UnvalidatedRequestValues.get_Url()`

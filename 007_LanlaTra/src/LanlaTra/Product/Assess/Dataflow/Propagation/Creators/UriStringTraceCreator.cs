@@ -66,7 +66,7 @@ namespace LanlaTra.Product.Assess.Dataflow.Propagation.Creators
             return null;
         }
 
-        private RenvoTro CreateTraceWithCustomTagsForUriSource(ref DataflowContext context,
+        private AssessTrace CreateTraceWithCustomTagsForUriSource(ref DataflowContext context,
             TrackingContext tracking,
             object target,
             AssessEvent topEvent)
@@ -128,7 +128,7 @@ namespace LanlaTra.Product.Assess.Dataflow.Propagation.Creators
                                                                 tagRangeBuilder,
                                                                 tracking.PreviousTraces,
                                                                 _eventIdProvider);
-            return new RenvoTro(tracking.PreviousTraces, @event);
+            return new AssessTrace(tracking.PreviousTraces, @event);
         }
 
         /// <summary>

@@ -40,8 +40,8 @@ namespace LanlaTra.Product.Assess.DataFlow.Propagation.Lookups
 				// trace map holds.
 				string value = pathStringAndQueryStringAccessor.GetValue();
 				ITraceMap traceMap = this._threadDataContainer.ThreadData.AssessContext?.TraceMap;
-				RenvoTro renvoTro;
-				if (traceMap != null && traceMap.TryGetValue(value, out renvoTro))
+				AssessTrace assessTrace;
+				if (traceMap != null && traceMap.TryGetValue(value, out assessTrace))
 				{
 					// The context is created only on a first hit, so null means no source was
 					// tracked.
@@ -49,7 +49,7 @@ namespace LanlaTra.Product.Assess.DataFlow.Propagation.Lookups
 					{
 						trackingContext = new TrackingContext();
 					}
-					trackingContext.AddTraceForParameter(renvoTro, dataPointer.ParameterIndex);
+					trackingContext.AddTraceForParameter(assessTrace, dataPointer.ParameterIndex);
 				}
 			}
 			return trackingContext;

@@ -29,27 +29,27 @@ namespace LanlaTra.Product.Assess.DataFlow.Propagation.Lookups
 				}
 				DataPointer dataPointer = sources[num];
 				DataPointerType type = dataPointer.Type;
-				RenvoTro renvoTro;
+				AssessTrace assessTrace;
 				if (type == DataPointerType.ThisObject)
 				{
-					if (traceMap.TryGetValue(context.ThisObject, out renvoTro))
+					if (traceMap.TryGetValue(context.ThisObject, out assessTrace))
 					{
 						if (trackingContext == null)
 						{
 							trackingContext = new TrackingContext();
 						}
-						trackingContext.AddTraceForThis(renvoTro);
+						trackingContext.AddTraceForThis(assessTrace);
 					}
 				}
 				else if (type == DataPointerType.Parameter)
 				{
-					if (traceMap.TryGetValue(context.ParamArray[dataPointer.ParameterIndex], out renvoTro))
+					if (traceMap.TryGetValue(context.ParamArray[dataPointer.ParameterIndex], out assessTrace))
 					{
 						if (trackingContext == null)
 						{
 							trackingContext = new TrackingContext();
 						}
-						trackingContext.AddTraceForParameter(renvoTro, dataPointer.ParameterIndex);
+						trackingContext.AddTraceForParameter(assessTrace, dataPointer.ParameterIndex);
 					}
 				}
 			}

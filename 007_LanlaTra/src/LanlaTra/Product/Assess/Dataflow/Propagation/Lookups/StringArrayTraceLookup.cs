@@ -29,14 +29,14 @@ namespace LanlaTra.Product.Assess.DataFlow.Propagation.Lookups
 				DataPointer dataPointer = sources[num];
 				if (dataPointer.Type == DataPointerType.ThisObject)
 				{
-					RenvoTro renvoTro;
-					if (traceMap.TryGetValue(context.ThisObject, out renvoTro))
+					AssessTrace assessTrace;
+					if (traceMap.TryGetValue(context.ThisObject, out assessTrace))
 					{
 						if (trackingContext == null)
 						{
 							trackingContext = new TrackingContext();
 						}
-						trackingContext.AddTraceForThis(renvoTro);
+						trackingContext.AddTraceForThis(assessTrace);
 					}
 				}
 				else if (dataPointer.Type == DataPointerType.Parameter)
@@ -47,14 +47,14 @@ namespace LanlaTra.Product.Assess.DataFlow.Propagation.Lookups
 					// object.
 					if (array == null)
 					{
-						RenvoTro renvoTro2;
-						if (traceMap.TryGetValue(obj, out renvoTro2))
+						AssessTrace assessTrace2;
+						if (traceMap.TryGetValue(obj, out assessTrace2))
 						{
 							if (trackingContext == null)
 							{
 								trackingContext = new TrackingContext();
 							}
-							trackingContext.AddTraceForParameter(renvoTro2, dataPointer.ParameterIndex);
+							trackingContext.AddTraceForParameter(assessTrace2, dataPointer.ParameterIndex);
 						}
 					}
 					else
@@ -62,8 +62,8 @@ namespace LanlaTra.Product.Assess.DataFlow.Propagation.Lookups
 						for (int i = 0; i < array.Length; i++)
 						{
 							string text = array[i];
-							RenvoTro renvoTro3;
-							if (traceMap.TryGetValue(text, out renvoTro3))
+							AssessTrace assessTrace3;
+							if (traceMap.TryGetValue(text, out assessTrace3))
 							{
 								if (trackingContext == null)
 								{
@@ -71,7 +71,7 @@ namespace LanlaTra.Product.Assess.DataFlow.Propagation.Lookups
 								}
 								// The element index is kept so later steps can tell which entry
 								// carried the trace.
-								trackingContext.AddTraceForCollectionParameter(dataPointer.ParameterIndex, renvoTro3, i);
+								trackingContext.AddTraceForCollectionParameter(dataPointer.ParameterIndex, assessTrace3, i);
 							}
 						}
 					}

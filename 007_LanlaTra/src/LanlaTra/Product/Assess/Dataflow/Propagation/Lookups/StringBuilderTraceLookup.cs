@@ -25,11 +25,11 @@ namespace LanlaTra.Product.Assess.DataFlow.Propagation.Lookups
 				return trackingContext;
 			}
 			ITraceMap traceMap = this.ThreadDataContainer.ThreadData.AssessContext?.TraceMap;
-			RenvoTro renvoTro;
+			AssessTrace assessTrace;
 			// The builder is looked up here even when the rule's sources did not name this object.
-			if (traceMap != null && traceMap.TryGetValue(context.ThisObject, out renvoTro))
+			if (traceMap != null && traceMap.TryGetValue(context.ThisObject, out assessTrace))
 			{
-				trackingContext.AddTraceForThis(renvoTro);
+				trackingContext.AddTraceForThis(assessTrace);
 			}
 			return trackingContext;
 		}

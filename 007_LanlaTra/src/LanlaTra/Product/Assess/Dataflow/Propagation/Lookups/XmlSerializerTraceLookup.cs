@@ -70,7 +70,7 @@ namespace LanlaTra.Product.Assess.DataFlow.Propagation.Lookups
         private TrackingContext LookupTypeParameters(object typeParameter, IList<Type> knownTypes)
         {
             Type extraType = null;
-            RenvoTro traceToAdd;
+            AssessTrace traceToAdd;
             TrackingContext contextToReturn = null;
 
             var assessContext = _threadDataContainer.ThreadData.AssessContext;

@@ -21,10 +21,10 @@ namespace LanlaTra.Product.Assess.DataFlow.Propagation.TraceMapUpdates
 				return;
 			}
 			TraceUpdate traceUpdate = plan.Updates[0];
-			RenvoTro renvoTro = traceUpdate.Trace;
+			AssessTrace assessTrace = traceUpdate.Trace;
 			// Traces already at the event limit are not extended, so the trace map stays as it
 			// was.
-			if (renvoTro.EventsCount >= PropagationHelper.EventLimit)
+			if (assessTrace.EventsCount >= PropagationHelper.EventLimit)
 			{
 				return;
 			}
@@ -39,19 +39,19 @@ namespace LanlaTra.Product.Assess.DataFlow.Propagation.TraceMapUpdates
 			int item2 = tuple.Item2;
 			int item3 = tuple.Item3;
 			ITraceMap traceMap = this._threadDataContainer.ThreadData.AssessContext?.TraceMap;
-			RenvoTro renvoTro2 = null;
+			AssessTrace assessTrace2 = null;
 			// The earlier trace for this key is taken out before the new one is added, so Add
 			// never meets a duplicate key and the old ranges can still be merged below.
-			if (traceMap != null && traceMap.TryGetValue(item, out renvoTro2))
+			if (traceMap != null && traceMap.TryGetValue(item, out assessTrace2))
 			{
 				traceMap.Remove(item);
 			}
 			// This changes the new trace's own top-event ranges in place before the trace is
 			// stored.
-			SpanRootTraceMapUpdater.UpdateTagRangesForParent(renvoTro.TopEvent.TagRanges, renvoTro2, item2, item3);
+			SpanRootTraceMapUpdater.UpdateTagRangesForParent(assessTrace.TopEvent.TagRanges, assessTrace2, item2, item3);
 			if (traceMap != null)
 			{
-				traceMap.Add(item, renvoTro);
+				traceMap.Add(item, assessTrace);
 			}
 			Array array;
 			int num;
@@ -62,20 +62,20 @@ namespace LanlaTra.Product.Assess.DataFlow.Propagation.TraceMapUpdates
 			{
 				return;
 			}
-			RenvoTro renvoTro3 = null;
-			if (traceMap != null && traceMap.TryGetValue(array, out renvoTro3) && traceMap != null)
+			AssessTrace assessTrace3 = null;
+			if (traceMap != null && traceMap.TryGetValue(array, out assessTrace3) && traceMap != null)
 			{
 				traceMap.Remove(array);
 			}
-			AssessEvent assessEvent = renvoTro.TopEvent;
+			AssessEvent assessEvent = assessTrace.TopEvent;
 			// A copied top event is built so the backing-array offsets are applied to the copy
 			// instead of to the event already stored under the span key.
 			AssessEvent assessEvent2 = new AssessEvent(assessEvent.Method, assessEvent.ObjectId, assessEvent.ParentObjectIds, assessEvent.EventTypeDescription, assessEvent.EventType, assessEvent.Signature, assessEvent.SourceDescription, assessEvent.TargetDescription, assessEvent.TagRanges);
-			SpanRootTraceMapUpdater.UpdateTagRangesForParent(assessEvent2.TagRanges, renvoTro3, num, num2);
-			RenvoTro renvoTro4 = new RenvoTro(renvoTro, assessEvent2);
+			SpanRootTraceMapUpdater.UpdateTagRangesForParent(assessEvent2.TagRanges, assessTrace3, num, num2);
+			AssessTrace assessTrace4 = new AssessTrace(assessTrace, assessEvent2);
 			if (traceMap != null)
 			{
-				traceMap.Add(array, renvoTro4);
+				traceMap.Add(array, assessTrace4);
 			}
 		}
 
@@ -83,7 +83,7 @@ namespace LanlaTra.Product.Assess.DataFlow.Propagation.TraceMapUpdates
 		/// Moves tag ranges relative to a slice starting at spanStartIndex and folds in any ranges
 		/// of the previous trace for the same key; a null tagRanges does nothing.
 		/// </summary>
-		private static void UpdateTagRangesForParent(TagRanges tagRanges, RenvoTro previousTrace, int spanStartIndex, int spanSliceLength)
+		private static void UpdateTagRangesForParent(TagRanges tagRanges, AssessTrace previousTrace, int spanStartIndex, int spanSliceLength)
 		{
 			if (tagRanges == null)
 			{

@@ -16,30 +16,30 @@ namespace LanlaTra.Product.Assess.DataFlow.Propagation.TraceMapUpdates
 		public void UpdateTraceMap(TraceUpdatePlan plan)
 		{
 			TraceUpdate traceUpdate = ((plan.Updates != null) ? plan.Updates[0] : null);
-			RenvoTro renvoTro = ((traceUpdate != null) ? traceUpdate.Trace : null);
+			AssessTrace assessTrace = ((traceUpdate != null) ? traceUpdate.Trace : null);
 			// A null trace makes this null, and a lifted comparison with null is false, so the
 			// limit check lets it through to the null test below.
-			int? num = ((renvoTro != null) ? new int?(renvoTro.EventsCount) : null);
+			int? num = ((assessTrace != null) ? new int?(assessTrace.EventsCount) : null);
 			if (num >= PropagationHelper.EventLimit)
 			{
 				return;
 			}
 			object obj = ((traceUpdate != null) ? traceUpdate.Target : null);
-			if (obj != null && renvoTro != null)
+			if (obj != null && assessTrace != null)
 			{
 				ITraceMap traceMap = this._threadDataContainer.ThreadData.AssessContext?.TraceMap;
 				if (traceMap != null)
 				{
-					RenvoTro renvoTro2;
+					AssessTrace assessTrace2;
 					// Remove then Add replaces the entry, because the builder keeps its identity
 					// while its content changes.
-					if (traceMap.TryGetValue(obj, out renvoTro2))
+					if (traceMap.TryGetValue(obj, out assessTrace2))
 					{
 						traceMap.Remove(obj);
-						traceMap.Add(obj, renvoTro);
+						traceMap.Add(obj, assessTrace);
 						return;
 					}
-					traceMap.Add(obj, renvoTro);
+					traceMap.Add(obj, assessTrace);
 				}
 			}
 		}

@@ -21,7 +21,7 @@ public class TraceUpdatePlan
     {
     }
 
-    public TraceUpdatePlan(object? target, RenvoTro trace)
+    public TraceUpdatePlan(object? target, AssessTrace trace)
     {
         AddTrace(target, trace);
     }
@@ -29,7 +29,7 @@ public class TraceUpdatePlan
     /// <summary>
     /// Duplicate targets are not merged; each call appends one more entry.
     /// </summary>
-    public void AddTrace(object? target, RenvoTro trace)
+    public void AddTrace(object? target, AssessTrace trace)
     {
         if (Updates == null)
         {

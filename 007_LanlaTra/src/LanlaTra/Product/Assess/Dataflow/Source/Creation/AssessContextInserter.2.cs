@@ -24,7 +24,7 @@ namespace LanlaTra.Product.Assess.DataFlow.Source.Creation
         public void AddSource(object source, AssessEvent sourceEvent)
         {
             IAssessContext assessContext = _threadDataContainer.ThreadData.AssessContext;
-            assessContext?.TraceMap.Add(source, new RenvoTro(sourceEvent));
+            assessContext?.TraceMap.Add(source, new AssessTrace(sourceEvent));
             assessContext?.IncrementSourceEventCount();
 
             var inputSources = _threadDataContainer.ThreadData.AssessContext?.InputSources;

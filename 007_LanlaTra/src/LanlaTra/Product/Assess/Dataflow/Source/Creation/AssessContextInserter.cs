@@ -27,7 +27,7 @@ namespace LanlaTra.Product.Assess.Dataflow.Source.Creation
 			if (assessContext is not null)
 			{
 				// Counts each source event even when the origin name is already recorded.
-				assessContext.TraceMap.Add(source, new RenvoTro(sourceEvent));
+				assessContext.TraceMap.Add(source, new AssessTrace(sourceEvent));
 				assessContext.IncrementSourceEventCount();
 			}
 

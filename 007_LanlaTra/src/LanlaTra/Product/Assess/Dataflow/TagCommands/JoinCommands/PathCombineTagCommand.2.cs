@@ -32,7 +32,7 @@ namespace LanlaTra.Product.Assess.DataFlow.TagCommands.JoinCommands
 
                 if (tracking.IsParameterTracked(index))
                 {
-                    RenvoTro trace = tracking.GetTraceForParameter(index);
+                    AssessTrace trace = tracking.GetTraceForParameter(index);
                     if (trace != null)
                     {
                         var paramTagRanges = trace.TopEvent.TagRanges;

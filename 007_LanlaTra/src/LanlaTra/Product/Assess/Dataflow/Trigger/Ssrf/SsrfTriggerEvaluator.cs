@@ -46,7 +46,7 @@ namespace LanlaTra.Product.Assess.DataFlow.Trigger.Ssrf
 
             // The argument may itself be a trace; otherwise the thread's trace map is searched for
             // the argument value.
-            var stringTrace = urlObject as RenvoTro ??
+            var stringTrace = urlObject as AssessTrace ??
                 (_threadDataContainer.ThreadData.AssessContext?.TraceMap is ITraceMap traceMap &&
                   traceMap.TryGetValue(urlObject, out var mappedTrace) ? mappedTrace : null);
 

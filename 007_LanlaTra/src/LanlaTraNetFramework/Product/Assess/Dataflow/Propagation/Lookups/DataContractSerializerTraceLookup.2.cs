@@ -42,7 +42,7 @@ namespace LanlaTraNetFramework.Product.Assess.DataFlow.Propagation.Lookups
             {
                 // The root type passed as the first argument is looked up by identity in the trace
                 // map.
-                if (tracesByKeyHash.TryGetValue(context.ParamArray[0], out RenvoTro trace))
+                if (tracesByKeyHash.TryGetValue(context.ParamArray[0], out AssessTrace trace))
                 {
                     trackingContext = new TrackingContext();
                     trackingContext.AddTraceForParameter(trace, 0);
@@ -56,7 +56,7 @@ namespace LanlaTraNetFramework.Product.Assess.DataFlow.Propagation.Lookups
                 for (int i = 0; i < dataContractSerializer.KnownTypes.Count; i++)
                 {
                     var knownType = dataContractSerializer.KnownTypes[i];
-                    if (tracesByKeyHash != null && tracesByKeyHash.TryGetValue(knownType, out RenvoTro trace))
+                    if (tracesByKeyHash != null && tracesByKeyHash.TryGetValue(knownType, out AssessTrace trace))
                     {
                         if (trackingContext == null)
                         {

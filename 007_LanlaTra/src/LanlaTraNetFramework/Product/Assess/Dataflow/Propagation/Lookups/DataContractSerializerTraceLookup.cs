@@ -39,7 +39,7 @@ namespace LanlaTraNetFramework.Product.Assess.Dataflow.Propagation.Lookups
             ITraceMap traceMap = _threadDataContainer.ThreadData.AssessContext?.TraceMap;
 
             //first argument should be type information. this is the entity being serialized
-            if (traceMap != null && traceMap.TryGetValue(context.ParamArray[0], out RenvoTro objectTrace))
+            if (traceMap != null && traceMap.TryGetValue(context.ParamArray[0], out AssessTrace objectTrace))
             {
                 trackingContext = new TrackingContext();
                 trackingContext.AddTraceForParameter(objectTrace, 0);
@@ -51,7 +51,7 @@ namespace LanlaTraNetFramework.Product.Assess.Dataflow.Propagation.Lookups
                 {
                     knownType = dataContractSerializer.KnownTypes[index];//need this in its own variable in order to perform a lookup against the context map
 
-                    if (traceMap != null && traceMap.TryGetValue(knownType, out RenvoTro knownTypeTrace))
+                    if (traceMap != null && traceMap.TryGetValue(knownType, out AssessTrace knownTypeTrace))
                     {
                         // Created only on first hit, so the result stays null when neither the
                         // argument nor any known type is traced.

@@ -58,7 +58,7 @@ namespace LanlaTra.Assess.DataFlow.Trigger.StoredXss.Actions
             _assessContext.TraceMap.AddOrReplace(context.ReturnObject, evt);
         }
 
-        private RenvoTro CreateSourceEvent(
+        private AssessTrace CreateSourceEvent(
             ref DataFlowContext context,
             string stringValue,
             TaintedStoredXssResult taintedResult,
@@ -83,7 +83,7 @@ namespace LanlaTra.Assess.DataFlow.Trigger.StoredXss.Actions
             telrarioEvent.SupplementalData["writeQuery"] = taintedResult.WriteSqlText;
             telrarioEvent.SupplementalData["writeDateTimeUtc"] = taintedResult.WriteTimestamp;
             telrarioEvent.SupplementalData["writeRequestUrl"] = taintedResult.WriteRequestUrl;
-            return new RenvoTro(telrarioEvent);
+            return new AssessTrace(telrarioEvent);
         }
     }
 }

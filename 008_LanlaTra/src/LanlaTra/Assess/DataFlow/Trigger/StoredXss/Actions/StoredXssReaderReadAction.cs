@@ -68,7 +68,7 @@ namespace LanlaTra.Assess.DataFlow.Trigger.StoredXss.Actions
         /// Builds a propagation event marked as a tainted-database origin, with supplemental data
         /// tying the read back to the earlier write.
         /// </summary>
-        private RenvoTro CreateSourceEvent(
+        private AssessTrace CreateSourceEvent(
             ref DataFlowContext context,
             string stringValue,
             TaintedStoredXssResult taintedResult,
@@ -110,7 +110,7 @@ namespace LanlaTra.Assess.DataFlow.Trigger.StoredXss.Actions
             e.SupplementalData["writeDateTimeUtc"] = taintedResult.WriteTimestamp;
             e.SupplementalData["writeRequestUrl"] = taintedResult.WriteRequestUrl;
 
-            var trace = new RenvoTro(e);
+            var trace = new AssessTrace(e);
 
             return trace;
         }

@@ -16,7 +16,7 @@ namespace LanlaTra.Product.Assess.DataFlow.Propagation.CreationPreconditions
             _conditions = conditions.ToArray();
         }
 
-        public bool ShouldCancelPropagation(ref DataFlowContext context, object target, List<RenvoTro> previousTraces)
+        public bool ShouldCancelPropagation(ref DataFlowContext context, object target, List<AssessTrace> previousTraces)
         {
             for (int i = 0; i < _conditions.Length; i++)
             {

@@ -35,7 +35,7 @@ namespace LanlaTra.Product.Assess.DataFlow.Propagation.CreationPreconditions
         public bool ShouldCancelPropagation(
             ref DataFlowContext context,
             object target,
-            List<RenvoTro> previousTraces)
+            List<AssessTrace> previousTraces)
         {
             // A null target skips the pattern test, so only the trace count decides; any match
             // anywhere in the string cancels, unless the pattern is anchored.

@@ -108,7 +108,7 @@ namespace LanlaTra.Product.Assess.Dataflow.Propagation.Creators
 
                 var method = this.CaptureMethodSnapshot(context, current, thisObject, args);
                 var evt = this.CreatePropagationEvent(tracking, method, tags, sourceType, keyName);
-                var trace = new RenvoTro(tracking.PreviousTraces, evt);
+                var trace = new AssessTrace(tracking.PreviousTraces, evt);
 
                 updatePlan.AddTrace(current, trace);
             }

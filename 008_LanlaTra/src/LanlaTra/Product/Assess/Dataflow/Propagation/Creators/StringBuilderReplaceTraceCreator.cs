@@ -70,7 +70,7 @@ namespace LanlaTra.Product.Assess.Dataflow.Propagation.Creators
                 var method = this.SnapshotCreator.CaptureMethodCall(ref context, this.Rule.SigInfo, this.ShouldCaptureStackTraces);
                 method.UpdateTracked(tracking);
                 var evt = AssessEventFactory.CreateForPropagator(this.Rule, method, tags, tracking.PreviousTraces, this._eventIdProvider);
-                var trace = new RenvoTro(tracking.PreviousTraces, evt);
+                var trace = new AssessTrace(tracking.PreviousTraces, evt);
                 // The plan is keyed on target, so the builder after the replace carries the new
                 // trace.
                 return new TraceUpdatePlan(target, trace);

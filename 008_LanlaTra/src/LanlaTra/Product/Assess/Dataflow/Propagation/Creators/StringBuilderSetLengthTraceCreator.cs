@@ -63,7 +63,7 @@ namespace LanlaTra.Product.Assess.Dataflow.Propagation.Creators
 
                 // The event is added to the existing trace of this object in place, not put in a
                 // new plan. If this has no trace, the event is built and then dropped.
-                RenvoTro trace = tracking.GetTraceForThis();
+                AssessTrace trace = tracking.GetTraceForThis();
                 trace?.AddEvent(evt);
             }
             else if (context.ThisObject != null)

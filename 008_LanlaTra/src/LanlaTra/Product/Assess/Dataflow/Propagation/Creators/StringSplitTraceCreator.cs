@@ -104,7 +104,7 @@ namespace LanlaTra.Product.Assess.Dataflow.Propagation.Creators
                 var method = this.CreateMethodSnapshot(context, current, thisObject, args);
 
                 var evt = this.CreatePropagationEvent(tracking, method, tags);
-                var trace = new RenvoTro(tracking.PreviousTraces, evt);
+                var trace = new AssessTrace(tracking.PreviousTraces, evt);
 
                 // The plan is keyed on each piece's string instance.
                 updatePlan.AddTrace(current, trace);

@@ -102,7 +102,7 @@ namespace JalveMex.Product.Assess.Dataflow.Trigger.CmdInjection
         private bool TryFindTaintedArgumentList(Collection<string> argumentList, ref DataflowContext context, TrackingContext tracking, out AssessEvent assessEvent)
         {
             string arg = null;
-            RenvoTro trace = null;
+            AssessTrace trace = null;
             // With no assess context or trace map for this thread, nothing can be tracked and the
             // method returns false.
             ITraceMap map = _threadDataContainer.ThreadData.AssessContext?.TraceMap;

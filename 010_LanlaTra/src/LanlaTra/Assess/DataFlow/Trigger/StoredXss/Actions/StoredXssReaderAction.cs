@@ -49,7 +49,7 @@ namespace LanlaTra.Assess.DataFlow.Trigger.StoredXss.Actions
                     Logger.Trace(() => $"The column at index {colIndex} ('{taintedResult.TaintedColumnName}') is considered tainted via stored-xss, " +
                                       $"sourcing value.");
 
-                    RenvoTro traceEvent = CreateSourceEvent(ref context, stringResult, taintedResult, colIndex);
+                    AssessTrace traceEvent = CreateSourceEvent(ref context, stringResult, taintedResult, colIndex);
                     // Keyed on the returned string object, so later uses of that exact instance
                     // carry this trace.
                     _assessContext.TraceMap.AddOrReplace(context.ReturnObject, traceEvent);
@@ -64,7 +64,7 @@ namespace LanlaTra.Assess.DataFlow.Trigger.StoredXss.Actions
         }
 
         //This methods creates a source trace event in the case that the data read from a command is marked as tainted.
-        private RenvoTro CreateSourceEvent(ref DataFlowContext context, string stringValue, TaintedStoredXssResult taintedResult, int columnIndex)
+        private AssessTrace CreateSourceEvent(ref DataFlowContext context, string stringValue, TaintedStoredXssResult taintedResult, int columnIndex)
         {
             var tags = new TagRanges();
             // Both tags cover the whole value; for a 5-character string the range is 0 to 4
@@ -91,7 +91,7 @@ namespace LanlaTra.Assess.DataFlow.Trigger.StoredXss.Actions
             assessEvent.SupplementalData["writeQuery"] = taintedResult.WriteSqlText;
             assessEvent.SupplementalData["writeDateTimeUtc"] = taintedResult.WriteTimestamp;
             assessEvent.SupplementalData["writeRequestUrl"] = taintedResult.WriteRequestUrl;
-            return new RenvoTro(assessEvent);
+            return new AssessTrace(assessEvent);
         }
     }
 }

@@ -7,7 +7,7 @@ namespace LanlaTra.Product.Assess.Dataflow.Propagation.CreationPreconditions {
 		/// <summary>
 		/// Cancels only when there are no previous traces; otherwise propagation always goes ahead.
 		/// </summary>
-		public bool ShouldCancelPropagation(ref DataflowContext context, object target, List<RenvoTro> previousTraces) {
+		public bool ShouldCancelPropagation(ref DataflowContext context, object target, List<AssessTrace> previousTraces) {
 			if (previousTraces.Count == 0) {
 				return true;
 			}

@@ -22,7 +22,7 @@ namespace LanlaTra.Product.Assess.DataFlow.Propagation.CreationPreconditions
             _conditions = conditions.ToArray();
         }
 
-        public bool ShouldCancelPropagation(ref DataFlowContext context, object target, List<RenvoTro> previousTraces)
+        public bool ShouldCancelPropagation(ref DataFlowContext context, object target, List<AssessTrace> previousTraces)
         {
             for (var i = 0; i < _conditions.Length; ++i)
             {

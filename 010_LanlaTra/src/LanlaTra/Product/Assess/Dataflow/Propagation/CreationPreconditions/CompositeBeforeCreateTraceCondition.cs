@@ -17,7 +17,7 @@ namespace LanlaTra.Product.Assess.Dataflow.Propagation.CreationPreconditions {
         }
 
         /// <inheritdoc />
-        public bool ShouldCancelPropagation(ref DataflowContext context, object target, List<RenvoTro> previousTraces) {
+        public bool ShouldCancelPropagation(ref DataflowContext context, object target, List<AssessTrace> previousTraces) {
             for (int index = 0; index < _conditions.Length; index++) {
                 if (_conditions[index].ShouldCancelPropagation(ref context, target, previousTraces)) {
                     return true;

@@ -10,7 +10,7 @@ namespace LanlaTra.Product.Assess.Dataflow.Propagation.CreationPreconditions
     /// </summary>
     public class EventLimitReached : IBeforeCreateTraceCondition
     {
-        public bool ShouldCancelPropagation(ref DataflowContext context, object target, List<RenvoTro> previousTraces)
+        public bool ShouldCancelPropagation(ref DataflowContext context, object target, List<AssessTrace> previousTraces)
         {
             // Checking Count first also keeps the helper from being called with an empty list.
             if (previousTraces.Count != 0 && PropagationHelper.DoPreviousTracesHaveLessThanEventLimit(previousTraces))

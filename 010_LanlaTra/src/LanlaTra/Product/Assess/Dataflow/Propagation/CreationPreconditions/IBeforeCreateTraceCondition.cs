@@ -6,6 +6,6 @@ namespace LanlaTra.Product.Assess.Dataflow.Propagation.CreationPreconditions
 {
     public interface IBeforeCreateTraceCondition
     {
-        bool ShouldCancelPropagation(ref DataflowContext context, object target, List<RenvoTro> previousTraces);
+        bool ShouldCancelPropagation(ref DataflowContext context, object target, List<AssessTrace> previousTraces);
     }
 }

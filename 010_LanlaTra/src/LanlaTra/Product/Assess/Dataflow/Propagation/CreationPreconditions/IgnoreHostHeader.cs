@@ -18,7 +18,7 @@ namespace LanlaTra.Product.Assess.Dataflow.Propagation.CreationPreconditions
         /// before this one, which cancels on an empty list. The "host" match ignores case, so
         /// "Host" and "HOST" also cancel.
         /// </summary>
-        public bool ShouldCancelPropagation(ref DataflowContext context, object target, List<RenvoTro> previousTraces)
+        public bool ShouldCancelPropagation(ref DataflowContext context, object target, List<AssessTrace> previousTraces)
         {
             if (previousTraces[0].TopEvent.InputOriginSourceType == InputOriginSourceType.HEADER && context.ParamArray?.Length > 0 &&
                 context.ParamArray[0] is string paramString && string.Equals("host", paramString, StringComparison.OrdinalIgnoreCase))

@@ -20,7 +20,7 @@ namespace LanlaTra.Product.Assess.Dataflow.Propagation.CreationPreconditions
             _stringInterningHeuristic = stringInterningHeuristic;
         }
 
-        public bool ShouldCancelPropagation(ref DataflowContext context, object target, List<RenvoTro> previousTraces)
+        public bool ShouldCancelPropagation(ref DataflowContext context, object target, List<AssessTrace> previousTraces)
         {
             // Non-string or null targets never cancel.
             return target is string targetString && _stringInterningHeuristic.DoesStringMatchInternHeuristic(targetString);

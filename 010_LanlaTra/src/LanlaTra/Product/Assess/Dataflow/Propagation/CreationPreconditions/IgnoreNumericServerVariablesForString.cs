@@ -14,7 +14,7 @@ namespace LanlaTra.Product.Assess.Dataflow.Propagation.CreationPreconditions
     {
         private static readonly Regex _isNumeric = new Regex("^[0-9]+$", RegexOptions.Compiled);
 
-        public bool ShouldCancelPropagation(ref DataflowContext context, object target, List<RenvoTro> previousTraces)
+        public bool ShouldCancelPropagation(ref DataflowContext context, object target, List<AssessTrace> previousTraces)
         {
             // Assumes previousTraces is non-empty, relying on the earlier event limit check.
             if (previousTraces[0].TopEvent.InputOriginSourceType == InputOriginSourceType.SERVER_VARIABLE &&

@@ -65,7 +65,7 @@ namespace LanlaTra.Product.Assess.Dataflow.Propagation.CreationPreconditions
             _paramType = paramType;
         }
 
-        public bool ShouldCancelPropagation(ref DataflowContext context, object target, List<RenvoTro> previousTraces)
+        public bool ShouldCancelPropagation(ref DataflowContext context, object target, List<AssessTrace> previousTraces)
         {
             // Only values whose first trace came from a server variable are candidates.
             if (previousTraces[0].TopEvent.InputOriginSourceType != InputOriginSourceType.SERVER_VARIABLE) return false;

@@ -11,7 +11,7 @@ namespace LanlaTra.Product.Assess.Dataflow.Propagation.CreationPreconditions
     /// </summary>
     public class IgnoreServerVariableKeys : IBeforeCreateTraceCondition
     {
-        public bool ShouldCancelPropagation(ref DataflowContext context, object target, List<RenvoTro> previousTraces)
+        public bool ShouldCancelPropagation(ref DataflowContext context, object target, List<AssessTrace> previousTraces)
         {
             return previousTraces[0].TopEvent.InputOriginSourceType == InputOriginSourceType.SERVER_VARIABLE;
         }

@@ -20,7 +20,7 @@ namespace LanlaTra.Product.Assess.Dataflow.Propagation.CreationPreconditions
             _pattern = new Regex(regexPattern, RegexOptions.Compiled|RegexOptions.ExplicitCapture);
         }
 
-        public bool ShouldCancelPropagation(ref DataflowContext context, object target, List<RenvoTro> previousTraces)
+        public bool ShouldCancelPropagation(ref DataflowContext context, object target, List<AssessTrace> previousTraces)
         {
             if (target != null && _pattern.IsMatch(target.ToString()))
                 return true;

@@ -9,6 +9,6 @@ namespace LanlaTra.Product.Assess.Dataflow.Propagation.Creators
     public interface IPropagationTraceBuilder
     {
         AssessEvent CreateEvent(DataflowRule rule, ref DataflowContext context, TrackingContext tracking, ITagCommand tagCommand);
-        RenvoTro Create(DataflowRule rule, ref DataflowContext context, TrackingContext tracking, ITagCommand tagCommand);
+        AssessTrace Create(DataflowRule rule, ref DataflowContext context, TrackingContext tracking, ITagCommand tagCommand);
     }
 }

@@ -124,7 +124,7 @@ namespace LanlaTra.Product.Assess.Dataflow.Propagation.Creators
 			}
 		}
 
-		private TraceUpdatePlan CreatePlanForHeaderServerVariable(AssessEvent nvcGetEvent, string keyName, RenvoTro trace, object target)
+		private TraceUpdatePlan CreatePlanForHeaderServerVariable(AssessEvent nvcGetEvent, string keyName, AssessTrace trace, object target)
 		{
 			// Only called when the name starts with the prefix, so removing its length always
 			// leaves the header part.

@@ -72,7 +72,7 @@ namespace LanlaTra.Product.Assess.Dataflow.Propagation.Creators
 			return BuildAssessEvent(rule, ref context, tracking, tags);
 		}
 
-		public RenvoTro Create(DataflowRule rule, ref DataflowContext context, TrackingContext tracking, ITagCommand tagCommand)
+		public AssessTrace Create(DataflowRule rule, ref DataflowContext context, TrackingContext tracking, ITagCommand tagCommand)
 		{
 			var assessEvent = CreateEvent(rule, ref context, tracking, tagCommand);
 
@@ -82,7 +82,7 @@ namespace LanlaTra.Product.Assess.Dataflow.Propagation.Creators
 			}
 
 			// The new trace links the previous traces to this event as its top.
-			return new RenvoTro(tracking.PreviousTraces, assessEvent);
+			return new AssessTrace(tracking.PreviousTraces, assessEvent);
 		}
 
 		private AssessEvent BuildAssessEvent(DataflowRule rule, ref DataflowContext context, TrackingContext tracking, TagRanges tags)

@@ -114,7 +114,7 @@ namespace LanlaTra.Product.Assess.DataFlow.Propagation.Creators
                     var methodSnapshot = CaptureMethodSnapshot(context, retSTring, thisReference, parameterReferences);
 
                     var newEvent = CreatePropagationEvent(tracking, methodSnapshot, newTags, inputOriginSourceType, keyName);
-                    var newTrace = new RenvoTro(tracking.PreviousTraces, newEvent);
+                    var newTrace = new AssessTrace(tracking.PreviousTraces, newEvent);
                     plan.AddTrace(retSTring, newTrace);
                 }
                 

@@ -109,7 +109,7 @@ namespace LanlaTra.Product.Assess.Dataflow.Propagation.Creators
                 {
                     var method = CaptureMethodSnapshot(context, returnName, thisObject, args);
                     var newEvent = CreatePropagationEvent(tracking, method, returnTagRanges, sourceType, keyName);
-                    var trace = new RenvoTro(tracking.PreviousTraces, newEvent);
+                    var trace = new AssessTrace(tracking.PreviousTraces, newEvent);
                     // Traces are keyed by the returned string, so two equal values in the array
                     // map to the same key.
                     threadReturns.AddTrace(returnName, trace);

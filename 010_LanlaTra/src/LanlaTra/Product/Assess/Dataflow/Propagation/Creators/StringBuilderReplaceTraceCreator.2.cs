@@ -64,7 +64,7 @@ namespace LanlaTra.Product.Assess.DataFlow.Propagation.Creators
             var newEvent = AssessEventFactory.CreateForPropagator(Rule, updatedThis, tags, tracking.PreviousTraces,
                 _eventIdProvider);
 
-            var newTrace = new RenvoTro(tracking.PreviousTraces, newEvent);
+            var newTrace = new AssessTrace(tracking.PreviousTraces, newEvent);
             // The plan replaces the target's trace with one holding this event.
             return new TraceUpdatePlan(target, newTrace);
         }

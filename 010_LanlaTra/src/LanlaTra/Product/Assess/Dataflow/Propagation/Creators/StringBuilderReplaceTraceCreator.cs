@@ -64,7 +64,7 @@ namespace LanlaTra.Product.Assess.Dataflow.Propagation.Creators
             method.UpdateTracked(tracking);
             var propagationEvent = AssessEventFactory.CreateForPropagator(Rule, method, tagRanges, tracking.PreviousTraces, _eventIdProvider);
 
-            var trace = new RenvoTro(tracking.PreviousTraces, propagationEvent);
+            var trace = new AssessTrace(tracking.PreviousTraces, propagationEvent);
             // The new trace is attached to the call's return value, not the builder itself.
             return new TraceUpdatePlan(target, trace);
         }

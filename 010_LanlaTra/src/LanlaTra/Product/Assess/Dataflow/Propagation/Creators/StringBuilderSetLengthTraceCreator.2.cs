@@ -49,7 +49,7 @@ namespace LanlaTra.Product.Assess.DataFlow.Propagation.Creators
                     TagRanges = tags
                 };
                 newEvent.AddOperationProperty(Rule.Operation);
-                RenvoTro currentTrace = tracking.GetTraceForThis();
+                AssessTrace currentTrace = tracking.GetTraceForThis();
                 // The event is added in place, so this method always returns null.
                 currentTrace?.AddEvent(newEvent);
             }

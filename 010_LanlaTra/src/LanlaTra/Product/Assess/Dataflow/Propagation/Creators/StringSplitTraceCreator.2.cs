@@ -117,7 +117,7 @@ namespace LanlaTra.Product.Assess.DataFlow.Propagation.Creators
 
                 var newEvent = CreatePropagationEvent(tracking, methodSnapshot, newTags);
 
-                var newTrace = new RenvoTro(tracking.PreviousTraces, newEvent);
+                var newTrace = new AssessTrace(tracking.PreviousTraces, newEvent);
 
                 // The plan is keyed by the piece's string instance, so each returned array element
                 // is matched to its own trace.

@@ -82,7 +82,7 @@ namespace LanlaTra.Product.Assess.Dataflow.Propagation.Creators
                 {
                     var method = CreateMethodSnapshot(context, currentString, thisObject, args);
                     var newEvent = CreatePropagationEvent(tracking, method, newTags);
-                    var newTrace = new RenvoTro(tracking.PreviousTraces, newEvent);
+                    var newTrace = new AssessTrace(tracking.PreviousTraces, newEvent);
                     // Pieces are keyed by their text, so equal pieces share one key.
                     threadReturns.AddTrace(currentString, newTrace);
                 }

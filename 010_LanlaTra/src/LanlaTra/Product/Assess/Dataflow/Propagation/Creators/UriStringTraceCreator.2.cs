@@ -74,7 +74,7 @@ namespace LanlaTra.Product.Assess.DataFlow.Propagation.Creators
             return null;
         }
 
-        private RenvoTro CreateTraceWithCustomTagsForUriSource(ref DataFlowContext context, TrackingContext tracking, Object target, AssessEvent topEvent)
+        private AssessTrace CreateTraceWithCustomTagsForUriSource(ref DataFlowContext context, TrackingContext tracking, Object target, AssessEvent topEvent)
         {
             // An empty string has no range to tag.
             if (!(target is String targetString) || String.IsNullOrEmpty(targetString))
@@ -134,7 +134,7 @@ namespace LanlaTra.Product.Assess.DataFlow.Propagation.Creators
             var snapshot = SnapshotCreator.CaptureMethodCall(ref context, Rule.SigInfo, this.ShouldCaptureStackTraces);
             snapshot.UpdateTracked(tracking);
             var assessEvent = AssessEventFactory.CreateForPropagator(Rule, snapshot, remappedTagRanges, tracking.PreviousTraces, _eventIdProvider);
-            return new RenvoTro(tracking.PreviousTraces, assessEvent);
+            return new AssessTrace(tracking.PreviousTraces, assessEvent);
         }
 
         /// <summary>

@@ -42,7 +42,7 @@ namespace LanlaTra.Product.Assess.Dataflow.Propagation.Creators {
 				return null;
 			}
 
-			RenvoTro trace = tracking.GetTraceForThis();
+			AssessTrace trace = tracking.GetTraceForThis();
 			AssessEvent topEvent = trace?.TopEvent;
 			// Without a top event there is no source signature to check and no tag ranges to
 			// narrow.
@@ -52,7 +52,7 @@ namespace LanlaTra.Product.Assess.Dataflow.Propagation.Creators {
 
 			// We need to handle the Uri coming from a HttpRequest/UnvalidatedRequestValues separately.
 			if (IsUriFromHttpRequest(topEvent)) {
-				RenvoTro uriTrace = CreateTraceWithCustomTagsForUriSource(ref context, tracking, target, topEvent);
+				AssessTrace uriTrace = CreateTraceWithCustomTagsForUriSource(ref context, tracking, target, topEvent);
 				if (uriTrace == null) {
 					return null;
 				}
@@ -60,15 +60,15 @@ namespace LanlaTra.Product.Assess.Dataflow.Propagation.Creators {
 				return new TraceUpdatePlan(target, uriTrace);
 			}
 
-			RenvoTro renvoTro = _traceBuilder.Create(Rule, ref context, tracking, _tagCommand);
-			if (renvoTro == null) {
+			AssessTrace assessTrace = _traceBuilder.Create(Rule, ref context, tracking, _tagCommand);
+			if (assessTrace == null) {
 				return null;
 			}
 
-			return new TraceUpdatePlan(target, renvoTro);
+			return new TraceUpdatePlan(target, assessTrace);
 		}
 
-		private RenvoTro CreateTraceWithCustomTagsForUriSource(ref DataflowContext context, TrackingContext tracking, object target, AssessEvent topEvent) {
+		private AssessTrace CreateTraceWithCustomTagsForUriSource(ref DataflowContext context, TrackingContext tracking, object target, AssessEvent topEvent) {
 			var uriString = target as string;
 			if (string.IsNullOrEmpty(uriString)) {
 				return null;
@@ -117,7 +117,7 @@ namespace LanlaTra.Product.Assess.Dataflow.Propagation.Creators {
 			MethodSnapshot methodSnapshot = SnapshotCreator.CaptureMethodCall(ref context, Rule.SigInfo, ShouldCaptureStackTraces, false);
 			methodSnapshot.UpdateTracked(tracking);
 			AssessEvent topAssessEvent = AssessEventFactory.CreateForPropagator(Rule, methodSnapshot, newTags, tracking.PreviousTraces, _eventIdProvider);
-			return new RenvoTro(tracking.PreviousTraces, topAssessEvent);
+			return new AssessTrace(tracking.PreviousTraces, topAssessEvent);
 		}
 
 		private bool IsUriFromHttpRequest(AssessEvent topEvent) {

@@ -64,7 +64,7 @@ namespace LanlaTra.Product.Assess.Dataflow.Propagation.Lookups
                     continue;
                 }
 
-                if (!traceMap.TryGetValue(hashCode, out RenvoTro previousTrace))
+                if (!traceMap.TryGetValue(hashCode, out AssessTrace previousTrace))
                 {
                     continue;
                 }

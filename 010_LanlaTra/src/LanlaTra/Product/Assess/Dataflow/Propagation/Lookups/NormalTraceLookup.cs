@@ -36,7 +36,7 @@ namespace LanlaTra.Product.Assess.Dataflow.Propagation.Lookups
                 // Sources that are neither this nor a parameter are ignored.
                 if (source.Type == DataPointerType.ThisObject)
                 {
-                    if (!traceMap.TryGetValue(context.ThisObject, out RenvoTro previousTrace))
+                    if (!traceMap.TryGetValue(context.ThisObject, out AssessTrace previousTrace))
                     {
                         continue;
                     }
@@ -52,7 +52,7 @@ namespace LanlaTra.Product.Assess.Dataflow.Propagation.Lookups
                 {
                     // Indexes the argument array by the rule's parameter index, so the index must
                     // be within the call's arguments.
-                    if (!traceMap.TryGetValue(context.ParamArray[source.ParameterIndex], out RenvoTro previousTrace))
+                    if (!traceMap.TryGetValue(context.ParamArray[source.ParameterIndex], out AssessTrace previousTrace))
                     {
                         continue;
                     }

@@ -35,7 +35,7 @@ namespace LanlaTra.Product.Assess.Dataflow.Propagation.Lookups
 
                 if (source.Type == DataPointerType.ThisObject)
                 {
-                    if (!traceMap.TryGetValue(context.ThisObject, out RenvoTro previousTrace))
+                    if (!traceMap.TryGetValue(context.ThisObject, out AssessTrace previousTrace))
                     {
                         continue;
                     }
@@ -62,7 +62,7 @@ namespace LanlaTra.Product.Assess.Dataflow.Propagation.Lookups
                                 continue;
                             }
 
-                            if (!traceMap.TryGetValue(stringVal, out RenvoTro previousTrace))
+                            if (!traceMap.TryGetValue(stringVal, out AssessTrace previousTrace))
                             {
                                 continue;
                             }
@@ -84,7 +84,7 @@ namespace LanlaTra.Product.Assess.Dataflow.Propagation.Lookups
                             continue;
                         }
 
-                        if (!traceMap.TryGetValue(paramValue, out RenvoTro previousTrace))
+                        if (!traceMap.TryGetValue(paramValue, out AssessTrace previousTrace))
                         {
                             continue;
                         }

@@ -39,7 +39,7 @@ namespace LanlaTra.Product.Assess.Dataflow.Propagation.Lookups
                 return trackingContext;
             }
 
-            if (!traceMap.TryGetValue(context.ThisObject, out RenvoTro previousTrace))
+            if (!traceMap.TryGetValue(context.ThisObject, out AssessTrace previousTrace))
             {
                 return trackingContext;
             }

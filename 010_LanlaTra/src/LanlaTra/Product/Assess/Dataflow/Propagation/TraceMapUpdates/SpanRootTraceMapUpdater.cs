@@ -49,7 +49,7 @@ namespace LanlaTra.Product.Assess.Dataflow.Propagation.TraceMapUpdates
                 var traceMap = assessContext?.TraceMap;
 
                 // Then remove the parent trace for this object if present
-                RenvoTro parentTrace = null;
+                AssessTrace parentTrace = null;
                 if (traceMap != null)
                 {
                     // The old trace is taken out before the new one is added, so the key holds
@@ -83,7 +83,7 @@ namespace LanlaTra.Product.Assess.Dataflow.Propagation.TraceMapUpdates
                 }
 
                 // Remove the parent trace for this span if present
-                var parentSpanTrace = default(RenvoTro);
+                var parentSpanTrace = default(AssessTrace);
                 if (traceMap != null)
                 {
                     if (traceMap.TryGetValue(backingSpanArray, out parentSpanTrace))
@@ -117,7 +117,7 @@ namespace LanlaTra.Product.Assess.Dataflow.Propagation.TraceMapUpdates
 
                 // The backing trace is derived from the slice trace, so both keys share one
                 // history up to this event.
-                var backingTrace = new RenvoTro(trace, backingEvent);
+                var backingTrace = new AssessTrace(trace, backingEvent);
 
                 // Move src object ID -> backing trace mapping
                 if (traceMap != null)
@@ -133,7 +133,7 @@ namespace LanlaTra.Product.Assess.Dataflow.Propagation.TraceMapUpdates
         /// Merges the parent's ranges in front of the new ones. Ranges inside the slice window are
         /// removed first so they are not counted twice. With a null tagRanges nothing is done.
         /// </summary>
-        private static void UpdateTagRangesForParent(TagRanges tagRanges, RenvoTro previousTrace, int spanStartIndex, int spanSliceLength)
+        private static void UpdateTagRangesForParent(TagRanges tagRanges, AssessTrace previousTrace, int spanStartIndex, int spanSliceLength)
         {
             // Get rid of any tag ranges in the previous trace that are covered by the new event
             var key = default(TagRange);

@@ -18,9 +18,9 @@ namespace LanlaTra.Product.Assess.Dataflow.Propagation.Updates
         /// The trace to store under Target; it can replace an existing entry or be skipped if one
         /// exists, depending on the updater.
         /// </summary>
-        public RenvoTro Trace { get; }
+        public AssessTrace Trace { get; }
 
-        public TraceUpdate(object target, RenvoTro trace)
+        public TraceUpdate(object target, AssessTrace trace)
         {
             Target = target;
             Trace = trace;

@@ -20,12 +20,12 @@ namespace LanlaTra.Product.Assess.Dataflow.Propagation.Updates
 
         public TraceUpdatePlan() { }
 
-        public TraceUpdatePlan(object target, RenvoTro trace)
+        public TraceUpdatePlan(object target, AssessTrace trace)
         {
             AddTrace(target, trace);
         }
 
-        public void AddTrace(object target, RenvoTro trace)
+        public void AddTrace(object target, AssessTrace trace)
         {
             if (Updates == null)
             {

@@ -27,7 +27,7 @@ namespace LanlaTra.Product.Assess.Dataflow.Source.Creation
             var assessContext = _threadDataContainer.ThreadData.AssessContext;
             if (assessContext != null)
             {
-                assessContext.TraceMap.Add(source, new RenvoTro(sourceEvent));
+                assessContext.TraceMap.Add(source, new AssessTrace(sourceEvent));
                 assessContext.IncrementSourceEventCount();
             }
 

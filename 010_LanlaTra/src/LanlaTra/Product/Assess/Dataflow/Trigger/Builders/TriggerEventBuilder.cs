@@ -40,7 +40,7 @@ namespace LanlaTra.Product.Assess.Dataflow.Trigger.Builders
         /// </summary>
         private static TagRanges GetTaintedTagRanges(TriggerRule rule, TrackingContext tracking)
         {
-            RenvoTro trace = tracking.GetTraceForThis();
+            AssessTrace trace = tracking.GetTraceForThis();
             if (trace == null && rule.Parameters != null)
             {
                 for (var i = 0; i < rule.Parameters.Length && trace == null; i++)

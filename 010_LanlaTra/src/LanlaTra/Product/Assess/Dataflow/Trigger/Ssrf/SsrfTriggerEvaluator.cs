@@ -45,16 +45,16 @@ namespace LanlaTra.Product.Assess.Dataflow.Trigger.Ssrf
                 return false;
             }
 
-            RenvoTro renvoTro = null;
+            AssessTrace assessTrace = null;
             var traceMap = _threadDataContainer.ThreadData.AssessContext?.TraceMap;
-            // With no trace map, the lookup is skipped and renvoTro stays null, so the
+            // With no trace map, the lookup is skipped and assessTrace stays null, so the
             // tag-range check below returns false.
-            if (traceMap != null && !traceMap.TryGetValue(argumentValue, out renvoTro))
+            if (traceMap != null && !traceMap.TryGetValue(argumentValue, out assessTrace))
             {
                 return false;
             }
 
-            var trace = renvoTro?.TopEvent ?? null;
+            var trace = assessTrace?.TopEvent ?? null;
             if (trace?.TagRanges == null)
             {
                 return false;
@@ -62,7 +62,7 @@ namespace LanlaTra.Product.Assess.Dataflow.Trigger.Ssrf
 
             // The trace is recorded before the URL check, so tracking holds it even when the URL
             // is judged harmless.
-            tracking.AddTraceForParameter(renvoTro, parameterIndex);
+            tracking.AddTraceForParameter(assessTrace, parameterIndex);
 
             return _urlEvaluator.IsUrlDangerous(pattern, argumentValue, trace.TagRanges);
         }

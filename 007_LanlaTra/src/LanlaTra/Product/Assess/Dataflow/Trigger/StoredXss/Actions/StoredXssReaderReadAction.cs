@@ -53,7 +53,7 @@ namespace LanlaTra.Product.Assess.DataFlow.Trigger.StoredXss.Actions
             }
         }
 
-        private RenvoTro CreateSourceEvent(ref DataFlowContext context, string stringValue, TaintedStoredXssResult taintedResult, int columnIndex)
+        private AssessTrace CreateSourceEvent(ref DataFlowContext context, string stringValue, TaintedStoredXssResult taintedResult, int columnIndex)
         {
             var methodSnapshot = _snapshotCreator.CaptureMethodCall(ref context, _rule.SigInfo, true, false);
             var tagRanges = new TagRanges();
@@ -92,7 +92,7 @@ namespace LanlaTra.Product.Assess.DataFlow.Trigger.StoredXss.Actions
             assessEvent.SupplementalData["writeDateTimeUtc"] = taintedResult.WriteTimestamp;
             assessEvent.SupplementalData["writeRequestUrl"] = taintedResult.WriteRequestUrl;
 
-            return new RenvoTro(assessEvent);
+            return new AssessTrace(assessEvent);
         }
 
         private readonly TriggerRule _rule;

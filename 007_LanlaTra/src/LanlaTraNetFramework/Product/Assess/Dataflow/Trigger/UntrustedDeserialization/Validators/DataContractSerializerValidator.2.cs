@@ -32,7 +32,7 @@ namespace LanlaTraNetFramework.Product.Assess.DataFlow.Trigger.UntrustedDeserial
             // With no assess context or trace map, no trace is added and the result rests on
             // whatever tracking already holds.
             var traceMap = _threadDataContainer.ThreadData.AssessContext?.TraceMap;
-            if (traceMap != null && traceMap.TryGetValue(thisObject, out RenvoTro thisTrace))
+            if (traceMap != null && traceMap.TryGetValue(thisObject, out AssessTrace thisTrace))
             {
                 tracking.AddTraceForThis(thisTrace);
             }

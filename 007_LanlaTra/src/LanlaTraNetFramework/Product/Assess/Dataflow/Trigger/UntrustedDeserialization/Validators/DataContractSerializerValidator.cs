@@ -39,7 +39,7 @@ namespace LanlaTraNetFramework.Product.Assess.Dataflow.Trigger.UntrustedDeserial
             var traceMap = assessContext?.TraceMap;
             if (traceMap != null)
             {
-                if (traceMap.TryGetValue(thisObject, out RenvoTro trace))
+                if (traceMap.TryGetValue(thisObject, out AssessTrace trace))
                 {
                     tracking.AddTraceForThis(trace);
                 }

@@ -73,7 +73,7 @@ namespace LanlaTra.Product.Assess.Dataflow.Trigger.StoredXss.Actions
                 // Lookup is by the parameter's string value, so any parameter whose text matches a
                 // tracked value is reported by name.
                 var traceMap = threadData.AssessContext?.TraceMap;
-                if (traceMap == null || !traceMap.TryGetValue(paramValue, out RenvoTro paramTrace))
+                if (traceMap == null || !traceMap.TryGetValue(paramValue, out AssessTrace paramTrace))
                     continue;
                 var paramTags = paramTrace.TopEvent.TagRanges?.GetTags();
                 if (paramTags == null || !paramTags.Contains(EventTag.Xss))

@@ -64,7 +64,7 @@ namespace LanlaTra.Product.Assess.Dataflow.Trigger.StoredXss.Actions
             traceMap.AddOrReplace(stringValue, traceEvent);
         }
 
-        private RenvoTro CreateSourceEvent(ref DataflowContext context, string stringValue, TaintedStoredXssResult taintedResult, int columnIndex)
+        private AssessTrace CreateSourceEvent(ref DataflowContext context, string stringValue, TaintedStoredXssResult taintedResult, int columnIndex)
         {
             // Generate the event
             var snapshot = _snapshotCreator.CaptureMethodCall(ref context, _rule.SigInfo, true, false);
@@ -104,7 +104,7 @@ namespace LanlaTra.Product.Assess.Dataflow.Trigger.StoredXss.Actions
             topEvent.SupplementalData["writeDateTimeUtc"] = taintedResult.WriteTimestamp;
             topEvent.SupplementalData["writeRequestUrl"] = taintedResult.WriteRequestUrl;
 
-            return new RenvoTro(topEvent);
+            return new AssessTrace(topEvent);
         }
     }
 }

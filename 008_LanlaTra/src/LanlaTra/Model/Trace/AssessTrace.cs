@@ -1,7 +1,7 @@
 using System.Collections.Generic;
 
 namespace LanlaTra.Model.Trace {
-	public class RenvoTro {
+	public class AssessTrace {
 		// Adding/Removing events from this list needs to be thread safe: We append while it might be trying to snapshot
 		// at the same time
 		readonly List<AssessEvent> _events;
@@ -12,12 +12,12 @@ namespace LanlaTra.Model.Trace {
 		public AssessEvent TopEvent { get; private set; }
 
 
-		public RenvoTro(AssessEvent sourceEvent) {
+		public AssessTrace(AssessEvent sourceEvent) {
 			_events = new List<AssessEvent> { sourceEvent };
 			TopEvent = sourceEvent;
 		}
 
-		public RenvoTro(List<RenvoTro> previousTraces, AssessEvent traceEvent) {
+		public AssessTrace(List<AssessTrace> previousTraces, AssessEvent traceEvent) {
 			_events = new List<AssessEvent>();
 
 			// Each previous trace's events are appended in list order, ahead of the new event. A
@@ -34,7 +34,7 @@ namespace LanlaTra.Model.Trace {
 			TopEvent = traceEvent;
 		}
 
-		public RenvoTro(RenvoTro previousTrace, AssessEvent traceEvent) {
+		public AssessTrace(AssessTrace previousTrace, AssessEvent traceEvent) {
 			_events = new List<AssessEvent>();
 			// previousTrace must not be null.
 			_events.AddRange(previousTrace.GetEventsSnapshot());

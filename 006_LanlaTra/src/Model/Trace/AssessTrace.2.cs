@@ -10,7 +10,7 @@ namespace LanlaTra.Model.Trace
 {
     // This class is essentially a wrapper for the traditional event list used by several Trigger methods in the Agent.
 
-    public class RenvoTro
+    public class AssessTrace
     {
         /// <summary>
         /// Events is settable, so it can be null; TopEvent allows for that but
@@ -18,19 +18,19 @@ namespace LanlaTra.Model.Trace
         /// </summary>
         public List<AssessEvent> Events { get; set; }
         
-        public RenvoTro()
+        public AssessTrace()
         {
             Events = new List<AssessEvent>();
         }
 
         // convenience constructor
-        public RenvoTro(AssessEvent sourceEvent)
+        public AssessTrace(AssessEvent sourceEvent)
         {
             this.Events = new List<AssessEvent>() {sourceEvent};
         }
         
         // copy constructor
-        public RenvoTro(RenvoTro previousTrace)
+        public AssessTrace(AssessTrace previousTrace)
         {
             // The list is copied, so adding to the new trace leaves the earlier trace unchanged,
             // while the events themselves stay shared.
@@ -38,7 +38,7 @@ namespace LanlaTra.Model.Trace
         }
 
         // construct a new trace from an earlier trace with one event added
-        public RenvoTro(RenvoTro previousTrace, AssessEvent traceEvent)
+        public AssessTrace(AssessTrace previousTrace, AssessEvent traceEvent)
         {
             // Copy first, then append, so every branch that grows from one earlier trace keeps its
             // own event list.
@@ -47,7 +47,7 @@ namespace LanlaTra.Model.Trace
         }
         
         // construct a new trace from multiple earlier traces with one event added
-        public RenvoTro(List<RenvoTro> previousTraces, AssessEvent traceEvent)
+        public AssessTrace(List<AssessTrace> previousTraces, AssessEvent traceEvent)
         {
             // Earlier traces are joined in list order and then the new event goes last, so
             // TopEvent is always the event that merged them. An empty list gives a trace holding

@@ -10,17 +10,17 @@ namespace LanlaTra.Model.Trace
     /// An ordered chain of events; the last one is the most recent and is the one whose ObjectId
     /// becomes a parent id for the next event.
     /// </summary>
-    public class RenvoTro
+    public class AssessTrace
     {
         /// <summary>
         /// Constructor
         /// </summary>
-        public RenvoTro()
+        public AssessTrace()
         {
             Events = new List<AssessEvent>();
         }
 
-        public RenvoTro(AssessEvent sourceEvent)
+        public AssessTrace(AssessEvent sourceEvent)
         {
             Events = new List<AssessEvent> { sourceEvent };
         }
@@ -29,7 +29,7 @@ namespace LanlaTra.Model.Trace
         /// Constructor
         /// </summary>
         /// <param name="previousTrace"></param>
-        public RenvoTro(RenvoTro previousTrace)
+        public AssessTrace(AssessTrace previousTrace)
         {
             // Copies the list, not the events, so adding to this trace leaves the previous trace
             // unchanged, but the two traces share the same event objects.
@@ -37,7 +37,7 @@ namespace LanlaTra.Model.Trace
         }
 
         // Create a copy of the original values (not a copy of the referenced object)
-        public RenvoTro(RenvoTro previousTrace, AssessEvent traceEvent)
+        public AssessTrace(AssessTrace previousTrace, AssessEvent traceEvent)
         {
             Events = new List<AssessEvent>(previousTrace.Events);
             Events.Add(traceEvent);
@@ -48,7 +48,7 @@ namespace LanlaTra.Model.Trace
         /// </summary>
         /// <param name="previousTraces">Existing traces</param>
         /// <param name="traceEvent">New Event to add to trace</param>
-        public RenvoTro(List<RenvoTro> previousTraces, AssessEvent traceEvent)
+        public AssessTrace(List<AssessTrace> previousTraces, AssessEvent traceEvent)
         {
             Events = new List<AssessEvent>();
             // Events from every previous trace are joined in list order, then the new event goes

@@ -5,7 +5,7 @@ namespace LanlaTra.Model.Trace
     /// Holds the ordered chain of events behind a finding; the last event is the most recent step
     /// and is reported as TopEvent.
     /// </summary>
-    public class RenvoTro
+    public class AssessTrace
     {
         List<AssessEvent> _events;
 
@@ -15,7 +15,7 @@ namespace LanlaTra.Model.Trace
             set => _events = value;
         }
 
-        public RenvoTro()
+        public AssessTrace()
         {
             Events = new List<AssessEvent>();
         }
@@ -23,7 +23,7 @@ namespace LanlaTra.Model.Trace
         /// <summary>
         /// The trace starts with the source event as its only entry.
         /// </summary>
-        public RenvoTro(AssessEvent sourceEvent)
+        public AssessTrace(AssessEvent sourceEvent)
         {
             Events = new List<AssessEvent> {sourceEvent};
         }
@@ -32,14 +32,14 @@ namespace LanlaTra.Model.Trace
         /// copy constructor
         /// </summary>
         /// <param name="previousTrace"></param>
-        public RenvoTro(RenvoTro previousTrace)
+        public AssessTrace(AssessTrace previousTrace)
         {
             // Copies the list so that adding to this trace leaves the previous trace unchanged,
             // though both lists still share the same event objects.
             Events = new List<AssessEvent>(previousTrace.Events);
         }
 
-        public RenvoTro(RenvoTro previousTrace, AssessEvent traceEvent)
+        public AssessTrace(AssessTrace previousTrace, AssessEvent traceEvent)
         {
             // Each derived trace gets its own list, so branches built from one parent never see
             // each other's added events.
@@ -47,7 +47,7 @@ namespace LanlaTra.Model.Trace
             Events.Add(traceEvent);
         }
 
-        public RenvoTro(List<RenvoTro> previousTraces, AssessEvent traceEvent)
+        public AssessTrace(List<AssessTrace> previousTraces, AssessEvent traceEvent)
         {
             // Merges several parent traces in the order given, then puts the new event last;
             // events shared by more than one parent appear once per parent.

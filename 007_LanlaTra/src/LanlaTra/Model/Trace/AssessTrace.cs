@@ -9,12 +9,12 @@ namespace LanlaTra.Model.Trace
     /// <summary>
     /// An assess event trace. This is the DFD between two hook points, and shows how data "flows" between them.
     /// </summary>
-    public class RenvoTro
+    public class AssessTrace
     {
         public int EventsCount => _events.Count;
         public AssessEvent TopEvent { get; private set; }
 
-        public RenvoTro(AssessEvent sourceEvent)
+        public AssessTrace(AssessEvent sourceEvent)
         {
             _events = new List<AssessEvent> { sourceEvent };
             TopEvent = sourceEvent;
@@ -24,7 +24,7 @@ namespace LanlaTra.Model.Trace
         /// The new trace holds every event of every previous trace in order, followed by the new
         /// event, which becomes the top event; a null list leaves only the new event.
         /// </summary>
-        public RenvoTro([MaybeNull] List<RenvoTro> previousTraces, AssessEvent traceEvent)
+        public AssessTrace([MaybeNull] List<AssessTrace> previousTraces, AssessEvent traceEvent)
         {
             _events = new List<AssessEvent>();
 
@@ -42,7 +42,7 @@ namespace LanlaTra.Model.Trace
             TopEvent = traceEvent;
         }
 
-        public RenvoTro([NotNull] RenvoTro previousTrace, AssessEvent traceEvent)
+        public AssessTrace([NotNull] AssessTrace previousTrace, AssessEvent traceEvent)
         {
             _events = new List<AssessEvent>();
             _events.AddRange(previousTrace.GetEventsSnapshot());
@@ -67,7 +67,7 @@ namespace LanlaTra.Model.Trace
 
         /// <summary>
         /// Retrieve a snapshot of the current events.
-        /// Added to address an inconsistent iteration issue, if RenvoTro.AddEvent or MethodTracker.PopAndParentMethodTracker are called during an iteration.
+        /// Added to address an inconsistent iteration issue, if AssessTrace.AddEvent or MethodTracker.PopAndParentMethodTracker are called during an iteration.
         /// </summary>
         /// <returns>A thread-safe list of AssessEvents.</returns>
         public virtual IReadOnlyList<AssessEvent> GetEventsSnapshot()

@@ -8,14 +8,14 @@ namespace LanlaTra.Model.Trace
     /// A chain of events ending in TopEvent; adding is locked so snapshots always see a consistent
     /// count.
     /// </summary>
-    public class RenvoTro
+    public class AssessTrace
     {
         private readonly object _addLock = new object();
         private readonly List<AssessEvent> _events;
         public int EventsCount => _events.Count;
         public AssessEvent TopEvent { get; private set; }
 
-        public RenvoTro(AssessEvent sourceEvent)
+        public AssessTrace(AssessEvent sourceEvent)
         {
             _events = new List<AssessEvent> {sourceEvent};
             TopEvent = sourceEvent;
@@ -25,14 +25,14 @@ namespace LanlaTra.Model.Trace
         /// Copies the events of each earlier trace in list order, then appends this event; a null
         /// list gives a trace of one event.
         /// </summary>
-        public RenvoTro(List<RenvoTro> previousTraces, AssessEvent traceEvent)
+        public AssessTrace(List<AssessTrace> previousTraces, AssessEvent traceEvent)
         {
             _events = new List<AssessEvent>();
             if (previousTraces != null)
             {
-                foreach (var renvoTro in previousTraces)
+                foreach (var assessTrace in previousTraces)
                 {
-                    _events.AddRange(renvoTro.GetEventsSnapshot());
+                    _events.AddRange(assessTrace.GetEventsSnapshot());
                 }
             }
             _events.Add(traceEvent);
@@ -42,7 +42,7 @@ namespace LanlaTra.Model.Trace
         /// <summary>
         /// The earlier trace must not be null; its events come before the new one.
         /// </summary>
-        public RenvoTro(RenvoTro previousTrace, AssessEvent traceEvent)
+        public AssessTrace(AssessTrace previousTrace, AssessEvent traceEvent)
         {
             _events = new List<AssessEvent>();
             _events.AddRange(previousTrace.GetEventsSnapshot());
