@@ -187,7 +187,7 @@ namespace DalteNo
                     typeof(AssessEventDetailValueConverter),
                     typeof(AutoUpdateBehaviorValueConverter),
                     typeof(CertificateLocationValueConverter),
-                    typeof(ElroBexValueConverter),
+                    typeof(LoggingLevelValueConverter),
                     typeof(ExceptionLoggingModeValueConverter),
                     typeof(FindTypeValueConverter),
                     typeof(LogLevelValueConverter),

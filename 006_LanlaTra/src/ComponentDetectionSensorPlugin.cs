@@ -91,7 +91,7 @@ namespace LanlaTra
             request.Activity.SetFramework(technology);
             request.Activity.AddTechnology(technology);
 
-            Logging.Log(ElroBex.TRACE, () => $"Adding Technology Event for {technology}");
+            Logging.Log(LoggingLevel.TRACE, () => $"Adding Technology Event for {technology}");
         }
 
         /// <summary>
@@ -124,7 +124,7 @@ namespace LanlaTra
 
             activity.AddDbComponent(dbComponent);
 
-            Logging.Log(ElroBex.TRACE, () => $"Adding Database event for {dbComponent.DbType}");
+            Logging.Log(LoggingLevel.TRACE, () => $"Adding Database event for {dbComponent.DbType}");
         }
 
         /// <summary>
@@ -151,7 +151,7 @@ namespace LanlaTra
             activity.AddLdapComponent(connStringObj.ToString());
 
             // The log line writes the full connection string at trace level.
-            Logging.Log(ElroBex.TRACE, () => $"Adding Ldap event for connString: {connStringObj.ToString()}");
+            Logging.Log(LoggingLevel.TRACE, () => $"Adding Ldap event for connString: {connStringObj.ToString()}");
         }
 
         /// <summary>
@@ -192,7 +192,7 @@ namespace LanlaTra
             activity.AddWsComponent(normalizedUrl);
             activity.AddWsComponent(normalizedUrl);
 
-            Logging.Log(ElroBex.TRACE, () => $"Adding WS event for url: {urlString}");
+            Logging.Log(LoggingLevel.TRACE, () => $"Adding WS event for url: {urlString}");
         }
 
         /// <summary>

@@ -256,7 +256,7 @@ namespace LanlaTra
             {
                 var requestedUri = requestContext == null ? string.Empty : requestContext.Uri;
                 // A debug level log contains much more data.
-                if (Logging.LogLevel >= ElroBex.Debug)
+                if (Logging.LogLevel >= LoggingLevel.Debug)
                 {
                     var objReturnString = GetStringValueOfObject(returnObject);
                     // The array is formatted once as an obj[]{...} string, so the Join only has

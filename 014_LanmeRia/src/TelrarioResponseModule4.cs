@@ -98,7 +98,7 @@ namespace LanmeRia
 
             foreach (var technology in technologies)
             {
-                Logging.DebugLog(ElroBex.Trace, () => $"Coverage - technology found: {technology}");
+                Logging.DebugLog(LoggingLevel.Trace, () => $"Coverage - technology found: {technology}");
                 // Technology names must match these strings exactly; an unknown name adds no
                 // analyzer, and RouteAnalyzerManager.Init still runs even if the list is empty.
                 switch (technology)
@@ -181,7 +181,7 @@ namespace LanmeRia
                     webModuleShared.Initialize(
                         HttpRuntime.TargetFramework,
                         HttpRuntime.IISVersion.ToString(),
-                        CoreConfig.Instance?.LogLevel ?? ElroBex.Information);
+                        CoreConfig.Instance?.LogLevel ?? LoggingLevel.Information);
 
                     // tell event controller if this is archived or not
                     EventControllerCommon.IsArchived = webModuleShared.IsArchived;
@@ -292,7 +292,7 @@ namespace LanmeRia
                         throw new MissingFieldException("Could not set EventControllerCommon IsAppDomainSetup field. This application will not be analyzed.");
                     }
 
-                    Logging.LogAlways(ElroBex.Information, "ResponseModule completed configuration and the AppDomain is setup for Telrario instrumentation.");
+                    Logging.LogAlways(LoggingLevel.Information, "ResponseModule completed configuration and the AppDomain is setup for Telrario instrumentation.");
                 }
                 catch (Exception e)
                 {
@@ -357,7 +357,7 @@ namespace LanmeRia
                 }
                 catch (Exception ex)
                 {
-                    Logging.LogEvent(ElroBex.Information, $"Error initializing Azure Message client: {ex}");
+                    Logging.LogEvent(LoggingLevel.Information, $"Error initializing Azure Message client: {ex}");
                 }
             }
             else
@@ -457,7 +457,7 @@ namespace LanmeRia
             // The platform is decided from the handler chosen for this request, which is known
             // only after mapping.
             AspNetPlatform.SetBasedOnRequestHandler(app.Context.CurrentHandler);
-            Logging.DebugLog(ElroBex.Debug, () => $"TelrarioResponseModule4.PostMapRequestHandler.  CurrentHandler: {app.Context.CurrentHandler}");
+            Logging.DebugLog(LoggingLevel.Debug, () => $"TelrarioResponseModule4.PostMapRequestHandler.  CurrentHandler: {app.Context.CurrentHandler}");
         }
 
         private void CurrentDomain_DomainUnload(object sender, EventArgs e)
@@ -555,7 +555,7 @@ namespace LanmeRia
 
         public void AddCpmHeader(string headerName, string headerValue)
         {
-            Logging.Log(ElroBex.Trace, () => $"{nameof(TelrarioResponseModule4)}.{nameof(AddCpmHeader)}: - {headerName}: {headerValue}");
+            Logging.Log(LoggingLevel.Trace, () => $"{nameof(TelrarioResponseModule4)}.{nameof(AddCpmHeader)}: - {headerName}: {headerValue}");
             // Does nothing when BeginRequest has not yet created a handler for this module
             // instance.
             _responseAnalysisHandler?.CpmHeaders_Add(headerName, headerValue);
@@ -565,7 +565,7 @@ namespace LanmeRia
         {
             using (new ScopeHelper(webModuleShared.ConfigAndPolicy.Config.Assessment.Enabled))
             {
-                Logging.Log(ElroBex.Trace, () => $"{nameof(TelrarioResponseModule4)}.{nameof(SendHeadersIfReady)} - {context.Request.PhysicalApplicationPath}");
+                Logging.Log(LoggingLevel.Trace, () => $"{nameof(TelrarioResponseModule4)}.{nameof(SendHeadersIfReady)} - {context.Request.PhysicalApplicationPath}");
                 _responseAnalysisHandler?.CpmHeaders_Complete();
             }
         }

@@ -220,14 +220,14 @@ namespace DalvaRia
                 configLevel = "info";
             }
 
-            ElroBex logLevel = Logging.ParseLogLevel(configLevel);
+            LoggingLevel logLevel = Logging.ParseLogLevel(configLevel);
 
             // Only the first call initializes and logs the command line; later calls just change
             // the level when it differs.
             if (!Logging.IsInitialized)
             {
                 Logging.Initialize(logName, logLevel, CalroTix.DefaultLogDirectory, config);
-                Logging.LogAlways(ElroBex.Info, "AzureUtility called with command line - {0}", Environment.CommandLine);
+                Logging.LogAlways(LoggingLevel.Info, "AzureUtility called with command line - {0}", Environment.CommandLine);
             }
             else if(Logging.LogLevel != logLevel)
             {
@@ -365,7 +365,7 @@ namespace DalvaRia
 
                     if (fileAnalysisResults.Findings != null && fileAnalysisResults.Findings.Count > 0)
                     {
-                        Logging.LogAlways(ElroBex.Info, "File analysis found [{0}] findings. Sending to TeamServer.", fileAnalysisResults.Findings.Count);
+                        Logging.LogAlways(LoggingLevel.Info, "File analysis found [{0}] findings. Sending to TeamServer.", fileAnalysisResults.Findings.Count);
 
                         foreach (DalteNo.TeamServerMessages.Finding.FindingDTM finding in fileAnalysisResults.Findings)
                         {
@@ -400,7 +400,7 @@ namespace DalvaRia
                     // catch below.
                     Task.WhenAll(sendTasks).ContinueWith((a) => 
                     {
-                        Logging.LogAlways(ElroBex.Info, $"Completed {a.Result.Length} requests to TeamServer.");
+                        Logging.LogAlways(LoggingLevel.Info, $"Completed {a.Result.Length} requests to TeamServer.");
                     }).GetAwaiter().GetResult();
                 }
 

@@ -70,7 +70,7 @@ namespace DalteNo.CommonConfig
             // Reads the real process environment directly, not the injected IEnvironment used by
             // GetValue.
             IDictionary environmentVars = System.Environment.GetEnvironmentVariables();
-            if (Logging.LogLevel == ElroBex.Verbose)
+            if (Logging.LogLevel == LoggingLevel.Verbose)
             {
                 Logging.LogVerbose("EnvironmentConfigProvider Environment variables:");
                 Dictionary<string, string?> logValues = new Dictionary<string, string?>(environmentVars.Count);

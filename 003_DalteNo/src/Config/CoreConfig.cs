@@ -59,7 +59,7 @@ namespace DalteNo.Config
 		/// <summary>
 		/// Agent log level.
 		/// </summary>
-		public ElroBex LogLevel { get { return (ElroBex)LogLevelNameToInt(this.Source.Values.GetAppSetting("LogLevel", "warn")); } }
+		public LoggingLevel LogLevel { get { return (LoggingLevel)LogLevelNameToInt(this.Source.Values.GetAppSetting("LogLevel", "warn")); } }
 
 		/// <summary>
 		/// This is the version of the core entry assembly (usually w3wp.exe), or the DalteNo assembly version if no entry assembly is found.

@@ -47,7 +47,7 @@ namespace DalteNo.Logs
         /// <summary>
         /// Enqueues a message if possible. No guarantees are made about the state of your request.
         /// </summary>
-        public void EnqueueMessage(ElroBex logLevel, string message, object[] args = null, bool shouldAlwaysBeLogged = false)
+        public void EnqueueMessage(LoggingLevel logLevel, string message, object[] args = null, bool shouldAlwaysBeLogged = false)
         {
             lock (this.bufferLock)
             {

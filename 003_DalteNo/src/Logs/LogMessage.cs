@@ -12,7 +12,7 @@ namespace DalteNo.Logs
 
         private readonly string dateTimeStamp;
 
-        private readonly ElroBex logLevel;
+        private readonly LoggingLevel logLevel;
 
         private readonly string message;
 
@@ -39,7 +39,7 @@ namespace DalteNo.Logs
         /// <summary>
         /// Indicate what level the message should be logged at.
         /// </summary>
-        public ElroBex LogLevel
+        public LoggingLevel LogLevel
         {
             get => this.logLevel;
         }
@@ -71,7 +71,7 @@ namespace DalteNo.Logs
         /// <summary>
         /// Creates a new log message
         /// </summary>
-        public LogMessage(ElroBex logLevel, string message, object[] args = null, bool shouldAlwaysBeLogged = false)
+        public LogMessage(LoggingLevel logLevel, string message, object[] args = null, bool shouldAlwaysBeLogged = false)
         {
             // The array reference is stored as given, so later changes by the caller to its
             // elements show up here.

@@ -11,7 +11,7 @@ namespace DalteNo.Logs
 {
     /// <summary>
     /// Global, statically available API for event logging. It takes care of
-    /// static logger initialization and <see cref="ElroBex"/> determination.
+    /// static logger initialization and <see cref="LoggingLevel"/> determination.
     /// </summary>
     public static class Logging
     {
@@ -19,15 +19,15 @@ namespace DalteNo.Logs
         /// Gets the current logging level.
         /// </summary>
         [Obsolete("LogLevels should be sourced from IConfiguration.")]
-        public static ElroBex LogLevel { get; private set; }
+        public static LoggingLevel LogLevel { get; private set; }
 
         /// <summary>
         /// Parses the log level received from the TeamServer Assess response.
-        /// Will default to <see cref="ElroBex.Warning"/> for unrecognized logging levels.
+        /// Will default to <see cref="LoggingLevel.Warning"/> for unrecognized logging levels.
         /// </summary>
         /// <param name="name">The name of the log level received from the TeamServer.</param>
-        /// <returns>A <see cref="ElroBex"/> matching the source name, else <see cref="ElroBex.Warning"/>.</returns>
-        public static ElroBex ParseLogLevel(string name)
+        /// <returns>A <see cref="LoggingLevel"/> matching the source name, else <see cref="LoggingLevel.Warning"/>.</returns>
+        public static LoggingLevel ParseLogLevel(string name)
         {
             // Throws if name is null; callers must supply a value. Matching is case-insensitive,
             // so "WARN" and "warn" map alike.
@@ -36,57 +36,57 @@ namespace DalteNo.Logs
             switch (value)
             {
                 case "trace":
-                    return ElroBex.Verbose;
+                    return LoggingLevel.Verbose;
                 case "debug":
-                    return ElroBex.Debug;
+                    return LoggingLevel.Debug;
                 case "info":
-                    return ElroBex.Info;
+                    return LoggingLevel.Info;
                 case "warn":
-                    return ElroBex.Warning;
+                    return LoggingLevel.Warning;
                 case "error":
-                    return ElroBex.Error;
+                    return LoggingLevel.Error;
                 // NLog's Fatal has no counterpart here, so it collapses to Error; a config asking
                 // for "fatal" will also admit Error-level messages.
                 case "fatal": // we don't currently have a 'fatal' level, treat it like an error but it's not recommended...
-                    return ElroBex.Error;
+                    return LoggingLevel.Error;
                 // Both "disabled" and "off" turn logging fully off, which maps to NLog's Off
                 // threshold.
                 case "disabled": // this is the value that the TeamServer currently sets for 'DISABLED'...
-                    return ElroBex.LoggingDisabled;
+                    return LoggingLevel.LoggingDisabled;
                 case "off":
-                    return ElroBex.LoggingDisabled;
+                    return LoggingLevel.LoggingDisabled;
                 // Unknown names fall back to Warning rather than throwing, so a typo in config
                 // leaves logging at a moderate level instead of failing startup.
                 default: // something was supplied, but unknown, so warn...
-                    return ElroBex.Warning;
+                    return LoggingLevel.Warning;
             }
         }
 
         /// <summary>
-        /// Converts loglevel from teamserver <see cref="LogLevel"/> to <see cref="ElroBex"/>
+        /// Converts loglevel from teamserver <see cref="LogLevel"/> to <see cref="LoggingLevel"/>
         /// </summary>
         /// <param name="level"><see cref="LogLevel"/> log level from teamserver.</param>
-        /// <returns><see cref="ElroBex"/> converted.</returns>
-        public static ElroBex ConvertLogLevel(DalteNo.TeamServerMessages.LogLevel level)
+        /// <returns><see cref="LoggingLevel"/> converted.</returns>
+        public static LoggingLevel ConvertLogLevel(DalteNo.TeamServerMessages.LogLevel level)
         {
             // Any enum value not listed, including one added later on the server side, falls back
             // to Warning.
             switch (level)
             {
                 case DalteNo.TeamServerMessages.LogLevel.DEBUG:
-                    return ElroBex.Debug;
+                    return LoggingLevel.Debug;
                 case DalteNo.TeamServerMessages.LogLevel.DISABLED:
-                    return ElroBex.LoggingDisabled;
+                    return LoggingLevel.LoggingDisabled;
                 case DalteNo.TeamServerMessages.LogLevel.ERROR:
-                    return ElroBex.Error;
+                    return LoggingLevel.Error;
                 case DalteNo.TeamServerMessages.LogLevel.INFO:
-                    return ElroBex.Info;
+                    return LoggingLevel.Info;
                 case DalteNo.TeamServerMessages.LogLevel.TRACE:
-                    return ElroBex.Verbose;
+                    return LoggingLevel.Verbose;
                 case DalteNo.TeamServerMessages.LogLevel.WARN:
-                    return ElroBex.Warning;
+                    return LoggingLevel.Warning;
                 default:
-                    return ElroBex.Warning;
+                    return LoggingLevel.Warning;
             }
         }
 
@@ -100,7 +100,7 @@ namespace DalteNo.Logs
         /// Initializes the logging providers and calibrates the <see cref="LogLevel"/>
         /// and sets the initial value based on the values supplied.
         /// </summary>
-        public static void Initialize(string logSource, ElroBex logLevel, string logDirectory, IConfiguration config)
+        public static void Initialize(string logSource, LoggingLevel logLevel, string logDirectory, IConfiguration config)
         {
             // The threshold is set before the file targets are configured, so the buffered replay
             // that ConfigureAndReload triggers is filtered at the new level.
@@ -124,7 +124,7 @@ namespace DalteNo.Logs
         /// </summary>
         /// <param name="logLevel">The log level the message pertains to.</param>
         /// <param name="eventMessage">The log message to send with the event.</param>
-        public static void LogEvent(ElroBex logLevel, string eventMessage)
+        public static void LogEvent(LoggingLevel logLevel, string eventMessage)
         {
         }
 

@@ -164,27 +164,27 @@ namespace DalteNo.Logs
         /// <summary>
         /// Re-configures the log level for this instance with the supplied <paramref name="logLevel"/>.
         /// </summary>
-        public static void ReconfigureLogLevelAndReload(ElroBex logLevel)
+        public static void ReconfigureLogLevelAndReload(LoggingLevel logLevel)
         {
             LogLevel nLogLevel;
             switch (logLevel)
             {
-                case ElroBex.LoggingDisabled:
+                case LoggingLevel.LoggingDisabled:
                     nLogLevel = LogLevel.Off;
                     break;
-                case ElroBex.Error:
+                case LoggingLevel.Error:
                     nLogLevel = LogLevel.Error;
                     break;
-                case ElroBex.Warning:
+                case LoggingLevel.Warning:
                     nLogLevel = LogLevel.Warn;
                     break;
-                case ElroBex.Info:
+                case LoggingLevel.Info:
                     nLogLevel = LogLevel.Info;
                     break;
-                case ElroBex.Debug:
+                case LoggingLevel.Debug:
                     nLogLevel = LogLevel.Debug;
                     break;
-                case ElroBex.Verbose:
+                case LoggingLevel.Verbose:
                     nLogLevel = LogLevel.Trace;
                     break;
                 default:
@@ -241,7 +241,7 @@ namespace DalteNo.Logs
         /// Parses the log level received from the TeamServer Assess response.
         /// </summary>
         /// <param name="name">The name of the log level received from the TeamServer.</param>
-        private static ElroBex ParseLogLevel(string name)
+        private static LoggingLevel ParseLogLevel(string name)
         {
             // Duplicates Logging.ParseLogLevel; the two maps must be kept in step.
             var value = name.ToLower();
@@ -249,23 +249,23 @@ namespace DalteNo.Logs
             switch (value)
             {
                 case "trace":
-                    return ElroBex.Verbose;
+                    return LoggingLevel.Verbose;
                 case "debug":
-                    return ElroBex.Debug;
+                    return LoggingLevel.Debug;
                 case "info":
-                    return ElroBex.Info;
+                    return LoggingLevel.Info;
                 case "warn":
-                    return ElroBex.Warning;
+                    return LoggingLevel.Warning;
                 case "error":
-                    return ElroBex.Error;
+                    return LoggingLevel.Error;
                 case "fatal": // we don't currently have a 'fatal' level, treat it like an error but it's not recommended...
-                    return ElroBex.Error;
+                    return LoggingLevel.Error;
                 case "disabled": // this is the value that the TeamServer currently sets for 'DISABLED'...
-                    return ElroBex.LoggingDisabled;
+                    return LoggingLevel.LoggingDisabled;
                 case "off":
-                    return ElroBex.LoggingDisabled;
+                    return LoggingLevel.LoggingDisabled;
                 default: // something was supplied, but unknown, so warn...
-                    return ElroBex.Warning;
+                    return LoggingLevel.Warning;
             }
         }
 

@@ -66,7 +66,7 @@ namespace DalteNo.Utilities
         /// A message is written when LogLevel &gt;= its level. This relies on the enum running from
         /// LoggingDisabled up to Verbose, the same range Initialize checks.
         /// </summary>
-        public static ElroBex LogLevel { get; private set; }
+        public static LoggingLevel LogLevel { get; private set; }
 
         private static Logging _instance = new Logging();
         private static object _initLock = new object();
@@ -82,52 +82,52 @@ namespace DalteNo.Utilities
         /// Case-insensitive. "fatal" maps to Error, "off" and "disabled" map to LoggingDisabled,
         /// and any unknown name falls back to Warning. A null name throws from ToLower.
         /// </summary>
-        public static ElroBex ParseLogLevel(string name)
+        public static LoggingLevel ParseLogLevel(string name)
         {
             switch (name.ToLower())
             {
                 case "trace":
-                    return ElroBex.Verbose;
+                    return LoggingLevel.Verbose;
                 case "debug":
-                    return ElroBex.Debug;
+                    return LoggingLevel.Debug;
                 case "info":
-                    return ElroBex.Info;
+                    return LoggingLevel.Info;
                 case "warn":
-                    return ElroBex.Warning;
+                    return LoggingLevel.Warning;
                 case "error":
-                    return ElroBex.Error;
+                    return LoggingLevel.Error;
                 case "fatal":
-                    return ElroBex.Error;
+                    return LoggingLevel.Error;
                 case "disabled":
-                    return ElroBex.LoggingDisabled;
+                    return LoggingLevel.LoggingDisabled;
                 case "off":
-                    return ElroBex.LoggingDisabled;
+                    return LoggingLevel.LoggingDisabled;
             }
 
-            return ElroBex.Warning;
+            return LoggingLevel.Warning;
         }
 
         /// <summary>
         /// Unlisted values fall back to Warning, the same as ParseLogLevel.
         /// </summary>
-        public static ElroBex ConvertLogLevel(TeamServerMessages.LogLevel level)
+        public static LoggingLevel ConvertLogLevel(TeamServerMessages.LogLevel level)
         {
             switch (level)
             {
                 case TeamServerMessages.LogLevel.DEBUG:
-                    return ElroBex.Debug;
+                    return LoggingLevel.Debug;
                 case TeamServerMessages.LogLevel.DISABLED:
-                    return ElroBex.LoggingDisabled;
+                    return LoggingLevel.LoggingDisabled;
                 case TeamServerMessages.LogLevel.ERROR:
-                    return ElroBex.Error;
+                    return LoggingLevel.Error;
                 case TeamServerMessages.LogLevel.INFO:
-                    return ElroBex.Info;
+                    return LoggingLevel.Info;
                 case TeamServerMessages.LogLevel.TRACE:
-                    return ElroBex.Verbose;
+                    return LoggingLevel.Verbose;
                 case TeamServerMessages.LogLevel.WARN:
-                    return ElroBex.Warning;
+                    return LoggingLevel.Warning;
                 default:
-                    return ElroBex.Warning;
+                    return LoggingLevel.Warning;
             }
         }
 
@@ -135,7 +135,7 @@ namespace DalteNo.Utilities
         /// Only the first successful call takes effect. While IsInitialized is still false
         /// (disabled or failed), a later call runs the whole body again.
         /// </summary>
-        public static void Initialize(string logSource, ElroBex logLevel, string logDirectory, IConfig config)
+        public static void Initialize(string logSource, LoggingLevel logLevel, string logDirectory, IConfig config)
         {
             lock (_initLock)
             {
@@ -146,7 +146,7 @@ namespace DalteNo.Utilities
 
                 _logSource = logSource;
                 // Values outside the defined range, such as a cast integer, fall back to Warning.
-                LogLevel = (logLevel >= ElroBex.LoggingDisabled && logLevel <= ElroBex.Verbose) ? logLevel : ElroBex.Warning;
+                LogLevel = (logLevel >= LoggingLevel.LoggingDisabled && logLevel <= LoggingLevel.Verbose) ? logLevel : LoggingLevel.Warning;
 
                 // Subscribed before the disabled check so that a config change can still reach
                 // ConfigChanged while file logging is off.
@@ -156,7 +156,7 @@ namespace DalteNo.Utilities
                     config.ConfigChanged += ConfigChanged;
                 }
 
-                if (LogLevel == ElroBex.LoggingDisabled)
+                if (LogLevel == LoggingLevel.LoggingDisabled)
                 {
                     //logging disabled - no need to initialize anything
                     return;
@@ -189,7 +189,7 @@ namespace DalteNo.Utilities
                 {
                     // Failures go only to the event log. IsInitialized stays false, so later file
                     // logging is skipped and the host keeps running.
-                    LogEvent(ElroBex.Error, string.Format("Error initializing logging:\r\n{0}", ex));
+                    LogEvent(LoggingLevel.Error, string.Format("Error initializing logging:\r\n{0}", ex));
                 }
             }
         }
@@ -202,7 +202,7 @@ namespace DalteNo.Utilities
 
                 if (LogLevel != newLogLevel)
                 {
-                    if (LogLevel == ElroBex.LoggingDisabled)
+                    if (LogLevel == LoggingLevel.LoggingDisabled)
                     {
                         //we need to re-initialize if we're turning logging back on
                         Initialize(_logSource, newLogLevel, _logDirectory, null);
@@ -210,7 +210,7 @@ namespace DalteNo.Utilities
                     else
                     {
                         //need to make sure this shows up in the log regardless of where we're changing log levels to
-                        LogAlways(ElroBex.Info, "Log level changed from '{0}' to 'CommonConfig.Config.Instance.LogLevel'", LogLevel);
+                        LogAlways(LoggingLevel.Info, "Log level changed from '{0}' to 'CommonConfig.Config.Instance.LogLevel'", LogLevel);
                         LogLevel = newLogLevel;
                     }
                 }
@@ -239,7 +239,7 @@ namespace DalteNo.Utilities
             }
         }
 
-        protected void WriteLogMessage(ElroBex logLevel, string logMessageFormat, params object[] args)
+        protected void WriteLogMessage(LoggingLevel logLevel, string logMessageFormat, params object[] args)
         {
             WriteLogMessage(logLevel, true, logMessageFormat, args);
         }
@@ -248,7 +248,7 @@ namespace DalteNo.Utilities
         /// When formatMessage is false, the message keeps its own line breaks. When true, they are
         /// escaped so each entry stays on one line.
         /// </summary>
-        protected void WriteLogMessage(ElroBex logLevel, bool formatMessage, string logMessageFormat, params object[] args)
+        protected void WriteLogMessage(LoggingLevel logLevel, bool formatMessage, string logMessageFormat, params object[] args)
         {
             // Rolling and writing share this lock, so two threads cannot roll at once or write to
             // a writer that is being closed.
@@ -274,12 +274,12 @@ namespace DalteNo.Utilities
                     catch (LoggingException ex)
                     {
                         //turn off logging and continue so we don't crash the host process.
-                        LogEvent(ElroBex.Error, string.Format("Logging Exception while rolling log files. Logging will be disabled:{0}{1}", Environment.NewLine, ex));
-                        LogLevel = ElroBex.LoggingDisabled;
+                        LogEvent(LoggingLevel.Error, string.Format("Logging Exception while rolling log files. Logging will be disabled:{0}{1}", Environment.NewLine, ex));
+                        LogLevel = LoggingLevel.LoggingDisabled;
                         IsInitialized = false;
                     }
                     // Drops the current message when the roll just disabled logging.
-                    if (LogLevel == ElroBex.LoggingDisabled)
+                    if (LogLevel == LoggingLevel.LoggingDisabled)
                     {
                         return;
                     }
@@ -374,9 +374,9 @@ namespace DalteNo.Utilities
 
         public static void LogVerbose(string logMessageFormat, params object[] args)
         {
-            if (IsInitialized && LogLevel >= ElroBex.Verbose)
+            if (IsInitialized && LogLevel >= LoggingLevel.Verbose)
             {
-                _instance.WriteLogMessage(ElroBex.Verbose, logMessageFormat, args);
+                _instance.WriteLogMessage(LoggingLevel.Verbose, logMessageFormat, args);
             }
         }
 
@@ -386,59 +386,59 @@ namespace DalteNo.Utilities
         /// </summary>
         public static void LogVerbose(Func<string> msgFunc)
         {
-            Log(ElroBex.Verbose, msgFunc);
+            Log(LoggingLevel.Verbose, msgFunc);
         }
 
         public static void LogDebug(string logMessageFormat, params object[] args)
         {
-            if (IsInitialized && LogLevel >= ElroBex.Debug)
+            if (IsInitialized && LogLevel >= LoggingLevel.Debug)
             {
-                _instance.WriteLogMessage(ElroBex.Debug, logMessageFormat, args);
+                _instance.WriteLogMessage(LoggingLevel.Debug, logMessageFormat, args);
             }
         }
 
         public static void LogDebug(Func<string> msgFunc)
         {
-            Log(ElroBex.Debug, msgFunc);
+            Log(LoggingLevel.Debug, msgFunc);
         }
 
         public static void LogInfo(string logMessageFormat, params object[] args)
         {
-            if (IsInitialized && LogLevel >= ElroBex.Info)
+            if (IsInitialized && LogLevel >= LoggingLevel.Info)
             {
-                _instance.WriteLogMessage(ElroBex.Info, logMessageFormat, args);
+                _instance.WriteLogMessage(LoggingLevel.Info, logMessageFormat, args);
             }
         }
 
         public static void LogInfo(Func<string> msgFunc)
         {
-            Log(ElroBex.Info, msgFunc);
+            Log(LoggingLevel.Info, msgFunc);
         }
 
         public static void LogWarning(string logMessageFormat, params object[] args)
         {
-            if (IsInitialized && LogLevel >= ElroBex.Warning)
+            if (IsInitialized && LogLevel >= LoggingLevel.Warning)
             {
-                _instance.WriteLogMessage(ElroBex.Warning, logMessageFormat, args);
+                _instance.WriteLogMessage(LoggingLevel.Warning, logMessageFormat, args);
             }
         }
 
         public static void LogWarning(Func<string> msgFunc)
         {
-            Log(ElroBex.Warning, msgFunc);
+            Log(LoggingLevel.Warning, msgFunc);
         }
 
         public static void LogError(string logMessageFormat, params object[] args)
         {
-            if (IsInitialized && LogLevel >= ElroBex.Error)
+            if (IsInitialized && LogLevel >= LoggingLevel.Error)
             {
-                _instance.WriteLogMessage(ElroBex.Error, logMessageFormat, args);
+                _instance.WriteLogMessage(LoggingLevel.Error, logMessageFormat, args);
             }
         }
 
         public static void LogError(Func<string> msgFunc)
         {
-            Log(ElroBex.Error, msgFunc);
+            Log(LoggingLevel.Error, msgFunc);
         }
 
         /// <summary>
@@ -446,24 +446,24 @@ namespace DalteNo.Utilities
         /// is defined.
         /// </summary>
         [Conditional("DEBUG")] // These methods are ONLY used for local debugging and are only available in DEBUG
-        public static void DebugLog(ElroBex logLevel, Func<string> msgFunc)
+        public static void DebugLog(LoggingLevel logLevel, Func<string> msgFunc)
         {
             Log(logLevel, msgFunc);
         }
 
         [Conditional("DEBUG")] // These methods are ONLY used for local debugging and are only available in DEBUG
-        public static void DebugLog(ElroBex logLevel, string logMessageFormat, params object[] args)
+        public static void DebugLog(LoggingLevel logLevel, string logMessageFormat, params object[] args)
         {
             Log(logLevel, logMessageFormat, args);
         }
 
         [Conditional("DEBUG")] // same as the above except this one logs regardless of the log level
-        public static void DebugLogAlways(ElroBex logLevel, string logMessageFormat, params object[] args)
+        public static void DebugLogAlways(LoggingLevel logLevel, string logMessageFormat, params object[] args)
         {
             LogAlways(logLevel, logMessageFormat, args);
         }
 
-        public static void Log(ElroBex logLevel, Func<string> msgFunc)
+        public static void Log(LoggingLevel logLevel, Func<string> msgFunc)
         {
             if (IsInitialized && LogLevel >= logLevel)
             {
@@ -472,7 +472,7 @@ namespace DalteNo.Utilities
             }
         }
 
-        public static void Log(ElroBex logLevel, string logMessageFormat, params object[] args)
+        public static void Log(LoggingLevel logLevel, string logMessageFormat, params object[] args)
         {
             if (IsInitialized && LogLevel >= logLevel)
             {
@@ -484,7 +484,7 @@ namespace DalteNo.Utilities
         /// The text is written unescaped and is not passed to string.Format, so multi-line output
         /// keeps its line breaks.
         /// </summary>
-        public static void LogWithNewLines(ElroBex logLevel, string logMessageFormat)
+        public static void LogWithNewLines(LoggingLevel logLevel, string logMessageFormat)
         {
             if (IsInitialized && LogLevel >= logLevel)
             {
@@ -496,7 +496,7 @@ namespace DalteNo.Utilities
         /// Skips the level check but still requires IsInitialized, so nothing is written while
         /// logging is disabled.
         /// </summary>
-        public static void LogAlways(ElroBex logLevel, string logMessageFormat, params object[] args)
+        public static void LogAlways(LoggingLevel logLevel, string logMessageFormat, params object[] args)
         {
             if (IsInitialized)
             {
@@ -504,7 +504,7 @@ namespace DalteNo.Utilities
             }
         }
 
-        public static void LogAlways(ElroBex logLevel, Func<string> msgFunc)
+        public static void LogAlways(LoggingLevel logLevel, Func<string> msgFunc)
         {
             if (IsInitialized)
             {
@@ -517,25 +517,25 @@ namespace DalteNo.Utilities
         /// Independent of Initialize, so it also covers cases where the file log is unavailable.
         /// Verbose, Debug and Info all map to Information.
         /// </summary>
-        public static void LogEvent(ElroBex logLevel, string eventMessage)
+        public static void LogEvent(LoggingLevel logLevel, string eventMessage)
         {
             EventLogEntryType logEntryType;
 
             switch (logLevel)
             {
-                case ElroBex.Verbose:
+                case LoggingLevel.Verbose:
                     logEntryType = EventLogEntryType.Information;
                     break;
-                case ElroBex.Debug:
+                case LoggingLevel.Debug:
                     logEntryType = EventLogEntryType.Information;
                     break;
-                case ElroBex.Info:
+                case LoggingLevel.Info:
                     logEntryType = EventLogEntryType.Information;
                     break;
-                case ElroBex.Warning:
+                case LoggingLevel.Warning:
                     logEntryType = EventLogEntryType.Warning;
                     break;
-                case ElroBex.Error:
+                case LoggingLevel.Error:
                     logEntryType = EventLogEntryType.Error;
                     break;
                 default:

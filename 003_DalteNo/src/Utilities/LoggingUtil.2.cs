@@ -62,7 +62,7 @@ namespace DalteNo.Utilities
             catch (Exception ex)
             {
                 // On failure the sanitized name is still returned.
-                Logging.LogEvent(ElroBex.Error, ex.ToString());
+                Logging.LogEvent(LoggingLevel.Error, ex.ToString());
             }
 
             return name;
@@ -94,7 +94,7 @@ namespace DalteNo.Utilities
             {
                 // Only ArgumentException is caught. The name is returned in whatever state it
                 // reached.
-                Logging.LogEvent(ElroBex.Error, "Error getting Asp.NET Log Name - " + ex);
+                Logging.LogEvent(LoggingLevel.Error, "Error getting Asp.NET Log Name - " + ex);
             }
 
             return aspName;

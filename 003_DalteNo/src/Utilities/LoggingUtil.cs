@@ -70,7 +70,7 @@ namespace DalteNo.Utilities
             {
                 // Any failure here only costs the user suffix; the sanitized name is still
                 // returned.
-                Logging.LogEvent(ElroBex.Error, e.ToString() );
+                Logging.LogEvent(LoggingLevel.Error, e.ToString() );
             }
             return retValue;
         }
@@ -93,7 +93,7 @@ namespace DalteNo.Utilities
             catch(ArgumentException ex)
             {
                 //catch any issue getting the app name, not sure if possible
-                Logging.LogEvent(ElroBex.Error, "Error getting Asp.NET Log Name - " + ex.ToString() );
+                Logging.LogEvent(LoggingLevel.Error, "Error getting Asp.NET Log Name - " + ex.ToString() );
             }
 
             return appName;

@@ -76,7 +76,7 @@ namespace DalteNo.Utilities
         {
             // Checked here so the string building and encoding are skipped when Debug is off.
             // LogDebug also checks IsInitialized.
-            if (Logging.LogLevel >= ElroBex.Debug)
+            if (Logging.LogLevel >= LoggingLevel.Debug)
             {
                 // Passed without args, so the line is written verbatim and braces in values are
                 // not treated as format items.
@@ -86,7 +86,7 @@ namespace DalteNo.Utilities
 
         public static void LogMetric(string category, string subCategory, string appName, string propertyName, string propertyValue)
         {
-            if (Logging.LogLevel >= ElroBex.Debug)
+            if (Logging.LogLevel >= LoggingLevel.Debug)
             {
                 Logging.LogDebug(Message(category, subCategory, appName, propertyName, propertyValue));
             }
@@ -94,7 +94,7 @@ namespace DalteNo.Utilities
 
         public static void LogMetric(string category, string subCategory, string appName, string propertyName, string propertyValue, string propertyName2, string propertyValue2)
         {
-            if (Logging.LogLevel >= ElroBex.Debug)
+            if (Logging.LogLevel >= LoggingLevel.Debug)
             {
                 Logging.LogDebug(Message(category, subCategory, appName, propertyName, propertyValue, propertyName2, propertyValue2));
             }
@@ -102,7 +102,7 @@ namespace DalteNo.Utilities
 
         public static void LogMetric(string category, string subCategory, string appName, IDictionary<string, string> properties)
         {
-            if (Logging.LogLevel >= ElroBex.Debug)
+            if (Logging.LogLevel >= LoggingLevel.Debug)
             {
                 Logging.LogDebug(Message(category, subCategory, appName, properties));
             }

@@ -108,7 +108,7 @@ namespace ZalriDex
             // with ShouldUpdate false and no settings.
             if (newConfigVersion > configVersion)
             {
-                Logging.LogAlways(ElroBex.INFO,
+                Logging.LogAlways(LoggingLevel.INFO,
                     () => $"LocalMessageClient: New Sensor config for {appInfo.AppName}. Config version: {newConfigVersion}");
 
                 // Rebuilt from the feature config held on the server info, which the activity job
@@ -131,7 +131,7 @@ namespace ZalriDex
                 return updatedSensorConfig;
             }
 
-            Logging.Log(ElroBex.FINE, () => $"LocalMessageClient: Sensor config unchanged for {appInfo.AppName}. Config version: {newConfigVersion}");
+            Logging.Log(LoggingLevel.FINE, () => $"LocalMessageClient: Sensor config unchanged for {appInfo.AppName}. Config version: {newConfigVersion}");
 
             var sensorConfigUpdateDto = new SensorConfigUpdateDTO
             {
@@ -211,7 +211,7 @@ namespace ZalriDex
                     // cast directly and throw on a mismatch.
                     if (sensorMessage.Payload is FindingsMessageDTO payload)
                     {
-                        Logging.Log(ElroBex.DEBUG, () => $"LocalMessageClient: Sending message of type {sensorMessage.Type} with {payload.Findings.Count} findings.");
+                        Logging.Log(LoggingLevel.DEBUG, () => $"LocalMessageClient: Sending message of type {sensorMessage.Type} with {payload.Findings.Count} findings.");
 
                         EnqueueFindings(payload, appInfo, serverInfo);
                     }
@@ -224,7 +224,7 @@ namespace ZalriDex
 
                     var possibleSecurityControlRequest = new PossibleSecurityControlRequest(serverInfo, appInfo, payload.Controls);
 
-                    Logging.Log(ElroBex.DEBUG, () => $"LocalMessageClient: Sending message of type {sensorMessage.Type} with {payload.Controls.Count} controls");
+                    Logging.Log(LoggingLevel.DEBUG, () => $"LocalMessageClient: Sending message of type {sensorMessage.Type} with {payload.Controls.Count} controls");
 
                     _teamServerCommunication.EnqueueRequest(possibleSecurityControlRequest);
                     break;
@@ -235,7 +235,7 @@ namespace ZalriDex
                     var activity = JsonUtil.DeserializeObject<AppActivityRequestJson>(payload.ApplicationActivityRequestJson);
                     var appActivityRequest = new AppActivityRequest(serverInfo, appInfo, activity);
 
-                    Logging.Log(ElroBex.DEBUG, () => $"LocalMessageClient: Sending message of type {sensorMessage.Type} with {activity.Inventory.RequestCount} requests");
+                    Logging.Log(LoggingLevel.DEBUG, () => $"LocalMessageClient: Sending message of type {sensorMessage.Type} with {activity.Inventory.RequestCount} requests");
 
                     _teamServerCommunication.EnqueueRequest(appActivityRequest);
                     break;
@@ -255,7 +255,7 @@ namespace ZalriDex
                         }
                     }
 
-                    Logging.Log(ElroBex.DEBUG, () => $"LocalMessageClient: Sending message of type {sensorMessage.Type} with {payload.AppUpdate.Libraries.Count} libraries");
+                    Logging.Log(LoggingLevel.DEBUG, () => $"LocalMessageClient: Sending message of type {sensorMessage.Type} with {payload.AppUpdate.Libraries.Count} libraries");
 
                     _teamServerCommunication.EnqueueRequest(appUpdateRequest);
                     break;

@@ -21,7 +21,7 @@ namespace ZalriDex
             var logLevel = Logging.ParseLogLevel(config.GetStringValue("agent.logger.level", null, null));
             // Expected responses are logged only at DEBUG or more verbose; unexpected ones always
             // are.
-            ShouldLogExpectedResponses = logLevel >= ElroBex.Debug;
+            ShouldLogExpectedResponses = logLevel >= LoggingLevel.Debug;
             ShouldLogUnexpectedResponses = true;
         }
 
@@ -47,7 +47,7 @@ namespace ZalriDex
         internal void ChangeConfig(DalteNo.CommonConfig.Config config)
         {
             var logLevel = Logging.ParseLogLevel(config.GetStringValue("agent.logger.level", null, null));
-            ShouldLogExpectedResponses = logLevel >= ElroBex.Debug;
+            ShouldLogExpectedResponses = logLevel >= LoggingLevel.Debug;
             ShouldLogUnexpectedResponses = true;
         }
     }

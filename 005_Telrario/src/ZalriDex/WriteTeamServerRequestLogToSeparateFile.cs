@@ -23,7 +23,7 @@ namespace ZalriDex
             var logLevel = Logging.ParseLogLevel(config.GetStringValue("agent.logger.level", null, null));
             // Expected responses are logged only at DEBUG or more verbose; unexpected ones always
             // are.
-            ShouldLogExpectedResponses = logLevel >= ElroBex.DEBUG;
+            ShouldLogExpectedResponses = logLevel >= LoggingLevel.DEBUG;
             ShouldLogUnexpectedResponses = true;
             _localClientTeamServerLogger = localClientTeamServerLogger;
         }
@@ -47,7 +47,7 @@ namespace ZalriDex
         public void ChangeConfig(DalteNo.CommonConfig.Config config)
         {
             var logLevel = Logging.ParseLogLevel(config.GetStringValue("agent.logger.level", null, null));
-            ShouldLogExpectedResponses = logLevel >= ElroBex.DEBUG;
+            ShouldLogExpectedResponses = logLevel >= LoggingLevel.DEBUG;
             ShouldLogUnexpectedResponses = true;
             // The flags change first, then the logger itself picks up the new config.
             _localClientTeamServerLogger.ChangeConfig(config);

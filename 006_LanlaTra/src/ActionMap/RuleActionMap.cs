@@ -94,7 +94,7 @@ namespace LanlaTra.ActionMap
         private void LogBuilderMap()
         {
             // Returns early at any level other than Debug; at Debug nothing further runs either.
-            if (Logging.LogLevel != ElroBex.Debug)
+            if (Logging.LogLevel != LoggingLevel.Debug)
             {
                 return;
             }
@@ -145,7 +145,7 @@ namespace LanlaTra.ActionMap
             // Read the current config
             var disabledRules = GetDisabledRulesFromConfig(config, appSettings);
 
-            Logging.Log(ElroBex.Debug, () => "Disabled rules:" + string.Join(",", disabledRules));
+            Logging.Log(LoggingLevel.Debug, () => "Disabled rules:" + string.Join(",", disabledRules));
 
             // Loop all rules
             foreach (var ruleActionPair in _ruleActionMap.Values)

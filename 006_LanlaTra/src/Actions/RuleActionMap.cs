@@ -55,7 +55,7 @@ namespace LanlaTra.Actions
 
         private void LogBuilderMap()
         {
-            if (Logging.LogLevel != ElroBex.Debug)
+            if (Logging.LogLevel != LoggingLevel.Debug)
             {
                 // skip this stepd unless debug is on
                 return;

@@ -74,7 +74,7 @@ namespace LanlaTra.Client
                     }
                     catch (Exception e)
                     {
-                        Logging.Log(ElroBex.Trace, () =>
+                        Logging.Log(LoggingLevel.Trace, () =>
                                 $"MessageQueue: Unhandled exception sending {msg.Type} message.  Error: {e}");
                     }
                 }

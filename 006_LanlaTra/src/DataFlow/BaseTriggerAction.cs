@@ -104,7 +104,7 @@ namespace LanlaTra.DataFlow
             if (tracking.PreviousTraces?.Count > 0)
             {
                 var sourceEvents = ExtractSourceNames(tracking.PreviousTraces).ToArray();
-                Logging.Log(ElroBex.Verbose, () => "SourceEvents: [ " + string.Join(",", sourceEvents.Select(e => string.Format("[{0},{1}]", e.Type, e.Name)).ToArray()) + " ]");
+                Logging.Log(LoggingLevel.Verbose, () => "SourceEvents: [ " + string.Join(",", sourceEvents.Select(e => string.Format("[{0},{1}]", e.Type, e.Name)).ToArray()) + " ]");
 
                 // If no trace has a complete source, no input exclusion can apply, so the finding
                 // stands.
@@ -258,7 +258,7 @@ namespace LanlaTra.DataFlow
             }
 
             trace.LogTrace();
-            Logging.Log(ElroBex.Information, () =>  $"Dataflow Finding '{finding.RuleId}' for {_requestContext.Current?.Uri ?? "unknown"}. Framework: {_requestContext.Current?.Activity?.Framework}");
+            Logging.Log(LoggingLevel.Information, () =>  $"Dataflow Finding '{finding.RuleId}' for {_requestContext.Current?.Uri ?? "unknown"}. Framework: {_requestContext.Current?.Activity?.Framework}");
 
             // Plugins see the finding before it is sent, so changes they make reach the reporting
             // service.

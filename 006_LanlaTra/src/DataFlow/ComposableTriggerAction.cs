@@ -141,7 +141,7 @@ namespace LanlaTra.DataFlow
                 // Materialised once because the sequence is enumerated by several All checks
                 // below.
                 var sourceEvents = ExtractSourceNames(tracking.PreviousTraces).ToArray();
-                Logging.Log(ElroBex.Verbose, () => $"SourceEvents: [ {string.Join(",", sourceEvents.Select(e => string.Format("[{0},{1}]", e.Type, e.Name)).ToArray())} ]");
+                Logging.Log(LoggingLevel.Verbose, () => $"SourceEvents: [ {string.Join(",", sourceEvents.Select(e => string.Format("[{0},{1}]", e.Type, e.Name)).ToArray())} ]");
                 
                 // no source events, no exclusion 
                 if (sourceEvents?.Length == 0)
@@ -279,7 +279,7 @@ namespace LanlaTra.DataFlow
 
             trace.LogTrace();
 
-            Logging.Log(ElroBex.Info, 
+            Logging.Log(LoggingLevel.Info, 
                 () => $"Dataflow Finding '{finding.RuleId}' for {_requestContext.Current?.Uri ?? "unknown"}. Framework: {_requestContext.Current?.Activity?.Framework}");
 
             // Plugins run before sending, so any change they make to the finding is what gets

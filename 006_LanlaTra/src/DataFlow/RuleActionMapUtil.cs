@@ -37,7 +37,7 @@ namespace LanlaTra.DataFlow
             }
             else if (disabledRules.Count > 0)
             {
-                Logging.Log(ElroBex.TRACE, () => $"Disabled rules:{string.Join(",", disabledRules.ToArray())}");
+                Logging.Log(LoggingLevel.TRACE, () => $"Disabled rules:{string.Join(",", disabledRules.ToArray())}");
             }
 
             // Disable rules as needed

@@ -40,7 +40,7 @@ namespace LanlaTra.Inventory
             // The argument object is recorded as text through ToString.
             requestContext.Activity.AddLdapComponent(argObject.ToString());
 
-            Logging.Log(ElroBex.Debug, () => "Adding Ldap event for connString: " + argObject);
+            Logging.Log(LoggingLevel.Debug, () => "Adding Ldap event for connString: " + argObject);
         }
     }
 }

@@ -100,7 +100,7 @@ namespace LanlaTra.Model
                 // Only a real change updates propagator stack traces and file lookup.
                 if (prevStackTraceConfig != newStackTraceConfig)
                 {
-                    Logging.LogAlways(ElroBex.INFO, $"Stack trace configuration changed to: {newStackTraceConfig}");
+                    Logging.LogAlways(LoggingLevel.INFO, $"Stack trace configuration changed to: {newStackTraceConfig}");
                     _sensorsState.EnablePropagatorStackTraces = newStackTraceConfig != StackTraceConfiguration.ASSESSMENT_ONLY;
 
                     var shouldLookup = newStackTraceConfig == StackTraceConfiguration.ALL_SIGNAL_SOURCES_AND_SINKS;
@@ -122,7 +122,7 @@ namespace LanlaTra.Model
             {
                 if (bool.TryParse(cachingEnabled, out var parsedCache) && StackTraceCache.ShouldCacheStackTraces != parsedCache)
                 {
-                    Logging.LogAlways(ElroBex.INFO, "Stack trace should cache configuration changed to: " + parsedCache);
+                    Logging.LogAlways(LoggingLevel.INFO, "Stack trace should cache configuration changed to: " + parsedCache);
                     _stackTraceDictionary.ClearCache();
                     
                     // Reinitialized with the new caching flag but the file lookup setting kept as

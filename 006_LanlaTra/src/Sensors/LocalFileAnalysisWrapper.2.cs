@@ -54,7 +54,7 @@ namespace LanlaTra.Sensors {
                                                                                                            CleanParam(appName), CleanParam(findingTags));
 
             
-            Logging.LogAlways(ElroBex.Info, "Preparing file analysis:  [{0} {1}]", program, args);
+            Logging.LogAlways(LoggingLevel.Info, "Preparing file analysis:  [{0} {1}]", program, args);
 
             ProcessStartInfo startInfo = new ProcessStartInfo {
                 FileName = program,

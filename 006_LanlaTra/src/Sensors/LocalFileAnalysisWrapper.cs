@@ -75,7 +75,7 @@ namespace LanlaTra.Sensors
 
             string args = sb.ToString();
 
-            Common.Utilities.Logging.LogAlways(Common.Utilities.ElroBex.FileAnalysis, "Preparing file analysis:  [{0} {1}]", azureUtilPath, args);
+            Common.Utilities.Logging.LogAlways(Common.Utilities.LoggingLevel.FileAnalysis, "Preparing file analysis:  [{0} {1}]", azureUtilPath, args);
 
             // No shell means the arguments go straight to the executable and no window is created.
             ProcessStartInfo startInfo = new ProcessStartInfo

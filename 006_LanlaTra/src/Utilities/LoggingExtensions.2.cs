@@ -16,7 +16,7 @@ namespace LanlaTra.Utilities
             var eventType = trace.TopEvent.EventTypeDescription;
 
             // The lambda defers ToJson so serialization happens only when trace level is enabled.
-            Logging.Log(ElroBex.Trace, () => $"{eventType}:{trace.ToJson()}");
+            Logging.Log(LoggingLevel.Trace, () => $"{eventType}:{trace.ToJson()}");
         }
     }
 }

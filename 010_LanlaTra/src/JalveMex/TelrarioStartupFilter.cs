@@ -119,7 +119,7 @@ namespace JalveMex
         
         private static void LogCatastrophicError(string errorMessage)
         {
-            new EventLogger().LogEvent(ElroBex.Error, errorMessage);
+            new EventLogger().LogEvent(LoggingLevel.Error, errorMessage);
         }
     }
 }

@@ -327,7 +327,7 @@ namespace LanlaTra
             {
                 Logging.LogVerbose("AspnetPluginCommon.AspnetRequestStart - calling SetRequestInfo");
                 shouldRequestBeAnalyzed = SetRequestInfo(context.Request);
-                Logging.Log(ElroBex.Debug, () =>
+                Logging.Log(LoggingLevel.Debug, () =>
                     $"ASP.NET Request Start.  RequestData.url: {context.Request.HttpMethod} {context.Request.Url.AbsolutePath}. ShouldRequestBeAnalyzed: {shouldRequestBeAnalyzed}.");
             }
             catch (Exception e) when (!(e is SecurityException))
@@ -399,7 +399,7 @@ namespace LanlaTra
                         }
                         catch (HttpException hex)
                         {
-                            Logging.Log(ElroBex.Debug, () => $"Could not set assess finding header: {hex}");
+                            Logging.Log(LoggingLevel.Debug, () => $"Could not set assess finding header: {hex}");
                         }
                     }
                 }
@@ -422,7 +422,7 @@ namespace LanlaTra
                     Logging.LogVerbose("Skipping NullRequestData on SignalR request.");
                 }
 
-                Logging.Log(ElroBex.Debug, () =>
+                Logging.Log(LoggingLevel.Debug, () =>
                      $"ASP.NET Request End.  Request: {httpRequest.HttpMethod} {httpRequest.Url.AbsolutePath}. " +
                      $"Response - ({httpContext.Response.StatusCode}).");
             }
@@ -448,7 +448,7 @@ namespace LanlaTra
             }
             catch (HttpException hex)
             {
-                Logging.Log(ElroBex.Debug, () => $"Could not set assess finding header: {hex}");
+                Logging.Log(LoggingLevel.Debug, () => $"Could not set assess finding header: {hex}");
             }
         }
 
@@ -553,7 +553,7 @@ namespace LanlaTra
                 if (contextMapEntry.ShouldRequestBeAnalyzed && Config.Instance.GetBoolValue("assess.enable")
                     && !ReferenceEquals(_assessContext.TraceMap, contextMapEntry.AssessTraceMap))
                 {
-                    Logging.Log(ElroBex.Trace, "Initializing thread's traceMap with existing tracemap HttpRequest context map");
+                    Logging.Log(LoggingLevel.Trace, "Initializing thread's traceMap with existing tracemap HttpRequest context map");
                     _assessContext.SetTraceMapOnCurrentThread(contextMapEntry.AssessTraceMap);
                 }
 
@@ -679,11 +679,11 @@ namespace LanlaTra
 
             using (new ScopeHelper(_assessContext))
             {
-                if (Logging.LogLevel == ElroBex.Trace)
+                if (Logging.LogLevel == LoggingLevel.Trace)
                 {
                     var contextUrl = httpContext?.Request.Url.ToString();
                     Logging.Log(
-                        ElroBex.Trace,
+                        LoggingLevel.Trace,
                         () => "AspnetPlugin: AssociateWithCurrentThread, context url: " + contextUrl);
                 }
 
@@ -720,7 +720,7 @@ namespace LanlaTra
                     RequestActivity activity = _requestContext.Current?.Activity;
                     if (activity == null)
                     {
-                        Logging.Log(ElroBex.Info, () => $"RequestActivity was null during MvcControllerInvokeAction for {actionName}");
+                        Logging.Log(LoggingLevel.Info, () => $"RequestActivity was null during MvcControllerInvokeAction for {actionName}");
                         return;
                     }
 
@@ -758,7 +758,7 @@ namespace LanlaTra
                         // Example: a controller type "HomeController", action "Index" and
                         // parameters "int id" give "HomeController.Index(int id)".
                         var routeSignature = $"{controller}.{actionName}({mvcParameters})";
-                        Logging.Log(ElroBex.Debug, () => $"Coverage - {nameof(AspnetSensorPlugin)}.{nameof(MvcControllerInvokeAction)} - observed {routeSignature}");
+                        Logging.Log(LoggingLevel.Debug, () => $"Coverage - {nameof(AspnetSensorPlugin)}.{nameof(MvcControllerInvokeAction)} - observed {routeSignature}");
                         activity.SupplementalData.GetOrAdd(FindingProperties.ObservedRouteSignature, k => routeSignature);
                     }
                 }
@@ -767,7 +767,7 @@ namespace LanlaTra
             {
                 using (new ScopeHelper(_assessContext))
                 {
-                    Logging.Log(ElroBex.Warn, () => $"{nameof(AspnetSensorPlugin)}.{nameof(MvcControllerInvokeAction)} - Error getting MVC properties. Error: {e}.");
+                    Logging.Log(LoggingLevel.Warn, () => $"{nameof(AspnetSensorPlugin)}.{nameof(MvcControllerInvokeAction)} - Error getting MVC properties. Error: {e}.");
                 }
             }
         }

@@ -92,7 +92,7 @@ namespace LanlaTra
                 // is true.
                 if (_clrType == BaseTelrarioResponseModule.ClrType.Clr2 && !_config.GetBoolValue("agent.dotnet.enable_clr2_analysis"))
                 {
-                    Logging.LogAlways(ElroBex.Info, "Clr2Enabled set to false, skipping analysis.  TelrarioModule should not be loaded.");
+                    Logging.LogAlways(LoggingLevel.Info, "Clr2Enabled set to false, skipping analysis.  TelrarioModule should not be loaded.");
                     SetModuleEnabled(false);
                     return false;
                 }
@@ -153,7 +153,7 @@ namespace LanlaTra
                 // Set again because only a successful SetAppDomainReady confirms the requested
                 // state.
                 sensorsInitState.ShouldIgnoreApplication = !enabled;
-                Logging.LogAlways(ElroBex.Info, enabled ? "TelrarioModule completed configuration and the AppDomain is setup for Telrario instrumentation." : "TelrarioModule completed configuration and the AppDomain will not be analyzed by Telrario.");
+                Logging.LogAlways(LoggingLevel.Info, enabled ? "TelrarioModule completed configuration and the AppDomain is setup for Telrario instrumentation." : "TelrarioModule completed configuration and the AppDomain will not be analyzed by Telrario.");
             }
         }
 
@@ -187,7 +187,7 @@ namespace LanlaTra
             {
                 var aspNetName = LoggingUtil.GetAspNetName();
                 Logging.Initialize(LoggingUtil.GetLogName("Module_" + aspNetName), Logging.ParseLogLevel(logLevel));
-                Logging.LogAlways(ElroBex.Info, "Logging initialized to " + logLevel);
+                Logging.LogAlways(LoggingLevel.Info, "Logging initialized to " + logLevel);
             }
             else if (Logging.IsInitialized && Logging.LogLevel != Logging.ParseLogLevel(logLevel))
             {
@@ -221,7 +221,7 @@ namespace LanlaTra
             // application is not analysed.
             if (configPolicy.AppStatus != ApplicationStatus.Configure)
             {
-                Logging.LogAlways(ElroBex.Info, "TelrarioHttpModule: Application will not be analyzed. Application Status:{0}", configPolicy.AppStatus);
+                Logging.LogAlways(LoggingLevel.Info, "TelrarioHttpModule: Application will not be analyzed. Application Status:{0}", configPolicy.AppStatus);
                 return null;
             }
 

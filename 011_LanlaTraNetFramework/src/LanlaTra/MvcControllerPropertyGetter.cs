@@ -200,7 +200,7 @@ namespace LanlaTra
             }
             catch (Exception ex)
             {
-                Logging.Log(ElroBex.Warn, () => $"Coverage - {nameof(MvcControllerPropertyGetter)}.{nameof(GetParameters)}: Error: {ex}");
+                Logging.Log(LoggingLevel.Warn, () => $"Coverage - {nameof(MvcControllerPropertyGetter)}.{nameof(GetParameters)}: Error: {ex}");
             }
 
             return null;

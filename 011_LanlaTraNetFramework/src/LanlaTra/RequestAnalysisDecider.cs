@@ -108,7 +108,7 @@ namespace LanlaTra
             {
                 if (!InDefendMode || (InDefendMode && IsPathExcluded(path, ExclusionMode.Defend)))
                 {
-                    Logging.Log(ElroBex.Debug, () => "ResponseData will not be collected for:" + path + " (matched exclusion)");
+                    Logging.Log(LoggingLevel.Debug, () => "ResponseData will not be collected for:" + path + " (matched exclusion)");
                     return true;
                 }
             }
@@ -117,7 +117,7 @@ namespace LanlaTra
             {
                 if (!InAssessMode || (InAssessMode && IsPathExcluded(path, ExclusionMode.Assess)))
                 {
-                    Logging.Log(ElroBex.Debug, () => "ResponseData will not be collected for:" + path + " (matched exclusion)");
+                    Logging.Log(LoggingLevel.Debug, () => "ResponseData will not be collected for:" + path + " (matched exclusion)");
                     return true;
                 }
             }

@@ -118,7 +118,7 @@ namespace Telrario.Agent.Tests.DalteNo
             var converters = new ValueConvertersContainer(new IValueConverter[]
             {
                 new StringValueConverter(), new BoolValueConverter(), new IntValueConverter(), new ArrayValueConverter(),
-                new global::DalteNo.Configurations.Internals.ValueConverters.Enums.ElroBexValueConverter()
+                new global::DalteNo.Configurations.Internals.ValueConverters.Enums.LoggingLevelValueConverter()
             });
             var keys = new KeyGenerator();
             var validator = new ConfigValidator(new ConfigKeySource(), converters, new CsvValidator(), new MetadataValidator(), keyMap, new TelrarioUrlValidator());

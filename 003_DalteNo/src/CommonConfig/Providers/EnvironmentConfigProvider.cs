@@ -78,7 +78,7 @@ namespace DalteNo.CommonConfig.Providers
 
             // The copy and sort exist only for readable verbose output and are skipped at other
             // log levels.
-            if (Logging.LogLevel == ElroBex.Verbose)
+            if (Logging.LogLevel == LoggingLevel.Verbose)
             {
                 Logging.LogVerbose(() => "EnvironmentConfigProvider Environment variables:");
                 var environmentVariablesDict = new Dictionary<string, string>(environmentVariables.Count);

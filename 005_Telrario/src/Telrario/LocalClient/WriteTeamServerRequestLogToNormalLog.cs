@@ -26,7 +26,7 @@ namespace Telrario.LocalClient
 
 			// we log errors and above when agent is at info or below
 			// meaning we suppress the team server when the agent log level is, say, warn or error
-			this.ShouldLogExpectedResponses = logLevel >= ElroBex.Debug;
+			this.ShouldLogExpectedResponses = logLevel >= LoggingLevel.Debug;
 
 			// we always log the unexpected responses
 			this.ShouldLogUnexpectedResponses = true;
@@ -43,7 +43,7 @@ namespace Telrario.LocalClient
 		public bool ShouldLogUnexpectedResponses { get; private set; }
 
 		/// <summary>
-		/// Write the message to the agent log as a <see cref="ElroBex.ERROR"/>
+		/// Write the message to the agent log as a <see cref="LoggingLevel.ERROR"/>
 		/// </summary>
 		/// <param name="logMessage">Log message.</param>
 		public void LogError(string logMessage)
@@ -88,7 +88,7 @@ namespace Telrario.LocalClient
 
 			// we log errors and above when agent is at info or below
 			// meaning we suppress the team server when the agent log level is, say, warn or error
-			this.ShouldLogExpectedResponses = logLevel >= ElroBex.Debug;
+			this.ShouldLogExpectedResponses = logLevel >= LoggingLevel.Debug;
 
 			// we always log the unexpected responses
 			this.ShouldLogUnexpectedResponses = true;

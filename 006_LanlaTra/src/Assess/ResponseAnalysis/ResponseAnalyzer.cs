@@ -95,7 +95,7 @@ namespace LanlaTra.Assess.ResponseAnalysis {
 
             // Checking the level first skips the header loop and the body substring when verbose
             // logging is off; the lambdas defer building each message as well.
-            if (Logging.LogLevel == Common.Logs.ElroBex.Verbose) {
+            if (Logging.LogLevel == Common.Logs.LoggingLevel.Verbose) {
                 if (response.ResponseHeaders != null) {
                     foreach (TelrarioHttpHeader h in response.ResponseHeaders) {
                         Logging.LogVerbose(() => "ResponseAnalyzer - Header: " + h.Name + "; Value: " + h.Value);

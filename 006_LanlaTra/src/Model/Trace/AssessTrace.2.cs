@@ -100,7 +100,7 @@ namespace LanlaTra.Model.Trace
         {
             try
             {
-                Logging.LogWithNewLines(ElroBex.TRACE, this.GetTagRangeDebugString());
+                Logging.LogWithNewLines(LoggingLevel.TRACE, this.GetTagRangeDebugString());
             }
             catch (Exception e)
             {

@@ -377,7 +377,7 @@ namespace LanlaTra.Plugins.Rasp
 			}
 
 			// Only print rule settings at verbose level to avoid needless looping.
-			if (Logging.LogLevel == ElroBex.Verbose)
+			if (Logging.LogLevel == LoggingLevel.Verbose)
 			{
 				foreach (var entry in _ruleSettings)
 				{
@@ -453,14 +453,14 @@ namespace LanlaTra.Plugins.Rasp
 			// For some observed requests (css, image), the event which creates the RaspContext wasn't running. Not sure why.
 			if (currentContext == null)
 			{
-				Logging.Log(ElroBex.Warn, () => "OnRequestStart:  RaspContext was null, cancelling.  Url: " + request?.Uri);
+				Logging.Log(LoggingLevel.Warn, () => "OnRequestStart:  RaspContext was null, cancelling.  Url: " + request?.Uri);
 				return;
 			}
 
 			// Whitelist the request IP if needed
 			if (IsWhitelisted(currentContext))
 			{
-				Logging.Log(ElroBex.Debug, () =>
+				Logging.Log(LoggingLevel.Debug, () =>
 					"IP " + currentContext.RemoteIp + "/" + currentContext.XForwardedForIp +
 					" on whitelist.  Disabling RASP Analysis.");
 				currentContext.IsWhitelisted = true;

@@ -40,7 +40,7 @@ namespace LanlaTra.ResponseAnalysis.Rules
                     if (header.Value.StartsWith(AUTH_BASIC, StringComparison.OrdinalIgnoreCase) ||
                         header.Value.StartsWith(AUTH_DIGEST, StringComparison.OrdinalIgnoreCase))
                     {
-                        Logging.Log(ElroBex.Verbose, () => "SensorFinding [insecure-auth-protocol] found for: " + header.Value);
+                        Logging.Log(LoggingLevel.Verbose, () => "SensorFinding [insecure-auth-protocol] found for: " + header.Value);
                         var finding = ResponseAnalyzer.CreateFinding("insecure-auth-protocol", response);
                         // Only a 20-character snippet of the header value is kept as evidence.
                         finding.Evidence = "WWW-Authenticate: " + StringUtil.Snippet(header.Value, 20);

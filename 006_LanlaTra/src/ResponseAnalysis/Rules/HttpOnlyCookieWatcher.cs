@@ -68,7 +68,7 @@ namespace LanlaTra.ResponseAnalysis.Rules
                     finding.Evidence = header.ToString();
                     results.Add(finding);
 
-                    Logging.Log(ElroBex.Verbose, () => "SensorFinding [httponly] found for: " + response.RequestUrl + " on cookie:" + cookieName);
+                    Logging.Log(LoggingLevel.Verbose, () => "SensorFinding [httponly] found for: " + response.RequestUrl + " on cookie:" + cookieName);
                 }
             }
         }

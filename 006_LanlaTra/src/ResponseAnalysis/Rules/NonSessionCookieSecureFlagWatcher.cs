@@ -62,7 +62,7 @@ namespace LanlaTra.ResponseAnalysis.Rules
                 finding.Evidence = header.ToString();
                 findings.Add(finding);
 
-                Logging.Log(ElroBex.Verbose, () => "SensorFinding [cookie-header-missing-flags] found for: " + response.RequestUrl + " on cookie:" + cookieName);
+                Logging.Log(LoggingLevel.Verbose, () => "SensorFinding [cookie-header-missing-flags] found for: " + response.RequestUrl + " on cookie:" + cookieName);
             }
         }
     }

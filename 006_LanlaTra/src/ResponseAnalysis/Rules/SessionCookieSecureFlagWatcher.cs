@@ -62,7 +62,7 @@ namespace LanlaTra.ResponseAnalysis.Rules
                     finding.Evidence = header.ToString();
                     results.Add(finding);
 
-                    Logging.Log(ElroBex.Verbose, () => "SensorFinding [secure-flag-missing] found for: " + response.RequestUrl + " on cookie:" + cookieName);
+                    Logging.Log(LoggingLevel.Verbose, () => "SensorFinding [secure-flag-missing] found for: " + response.RequestUrl + " on cookie:" + cookieName);
                 }
             }
         }

@@ -35,7 +35,7 @@ namespace LanlaTra.ResponseAnalysis.Rules
                     _reported = true;
                     
                     DalteNo.Logs.Logging.Log(
-                        DalteNo.Utilities.ElroBex.EVENT,
+                        DalteNo.Utilities.LoggingLevel.EVENT,
                         () =>
                         {
                             return "SensorFinding [x-powered-by-header] found for: " + response.RequestUrl;

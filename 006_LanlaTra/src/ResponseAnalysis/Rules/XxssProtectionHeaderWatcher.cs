@@ -41,7 +41,7 @@ namespace LanlaTra.ResponseAnalysis.Rules
 
             if (header_exists)
             {
-                Logging.Log(ElroBex.Verbose, () => "SensorFinding [xxssprotection-header-disabled] found for: " + response.RequestUrl);
+                Logging.Log(LoggingLevel.Verbose, () => "SensorFinding [xxssprotection-header-disabled] found for: " + response.RequestUrl);
                 FindingSensors finding = ResponseAnalyzer.CreateFinding("xxssprotection-header-disabled", response);
                 findings.Add(finding);
             }

@@ -205,7 +205,7 @@ namespace LanlaTra.Sensors.ApplicationActivity
             // The observation is added on every request, including the one that created the entry.
             coverageData.AddObservation(method, validCoverageUri, isInventory: true);
 
-            Logging.Log(ElroBex.Trace , () => "Coverage - ApplicationActivityTracker.RecordRouteCoverageEvent - observed route: " + JsonConvert.SerializeObject(coverageData));
+            Logging.Log(LoggingLevel.Trace , () => "Coverage - ApplicationActivityTracker.RecordRouteCoverageEvent - observed route: " + JsonConvert.SerializeObject(coverageData));
         }
 
         public AttackerActivity GetProtectActivityForSource(AttackerSource source)

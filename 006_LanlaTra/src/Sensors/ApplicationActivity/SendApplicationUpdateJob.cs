@@ -59,7 +59,7 @@ namespace LanlaTra.Sensors.ApplicationActivity
 
             if (newAssemblyFound || maxIntervalReached)
             {
-                Logging.Log(ElroBex.DEBUG, () => $"AppUpdate - newAssembly: {newAssemblyFound}, maxInterval: {maxIntervalReached}");
+                Logging.Log(LoggingLevel.DEBUG, () => $"AppUpdate - newAssembly: {newAssemblyFound}, maxInterval: {maxIntervalReached}");
                 var dto = new ApplicationUpdateDTO
                 {
                     AppPath = _sensorsInitState.Application.PhysicalPath,
@@ -67,7 +67,7 @@ namespace LanlaTra.Sensors.ApplicationActivity
                     AppUpdate = GetAppUpdateDTM()
                 };
                 SensorMessage sensorMessage = new SensorMessage(ProfilerMessageType.SendApplicationUpdate, dto);
-                Logging.Log(ElroBex.DEBUG,
+                Logging.Log(LoggingLevel.DEBUG,
                     () => $"Enqueuing AppUpdate message for server: {dto.ServerPath}, app: {dto.AppPath}. Libraries[{dto.AppUpdate?.Libraries?.Count ?? 0}]");
                 MessageQueue.EnqueueMessage(sensorMessage);
                 // Marks the send time used by both conditions above, so the same assemblies are

@@ -40,7 +40,7 @@ namespace LanlaTra.Sensors.ApplicationActivity
                 // value avoids repeats for idle apps.
                 if (currentRequestCount > _lastTotalRequestCount)
                 {
-                    DalteNo.Utilities.Logging.Log(ElroBex.VERBOSE, () => $"Sending RemoteStatus message with {currentRequestCount} requests");
+                    DalteNo.Utilities.Logging.Log(LoggingLevel.VERBOSE, () => $"Sending RemoteStatus message with {currentRequestCount} requests");
                     var message = new SensorMessage(ProfilerMessageType.SendRemoteStatus, new RemoteStatusDTO
                     {
                         AppPath = _sensorsInitState.Application.PhysicalPath,

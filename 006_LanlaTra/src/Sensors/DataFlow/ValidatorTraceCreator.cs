@@ -42,7 +42,7 @@ namespace LanlaTra.Sensors.DataFlow
                     length = ((string)target).Length;
                 }
                 TagRanges tags = LanlaTra.Model.TagCommands.Propagation.ControlTagCommand(trace.TopEvent.TagRanges, length, _tag);
-                Logging.Log(ElroBex.Trace, () => string.Format("Validator tags: {0}", tags));
+                Logging.Log(LoggingLevel.Trace, () => string.Format("Validator tags: {0}", tags));
 
                 if (tags.HasTags())
                 {

@@ -64,7 +64,7 @@ namespace LanlaTra.Sensors.Rasp
 			if (logToCef)
 				_protectLogs.LogSuccessfulAttack(ruleId, sample);
 
-			Logging.Log(ElroBex.Trace, () => $"Recording sample in {attackResult}: {JsonUtil.SerializeObject(sample)}");
+			Logging.Log(LoggingLevel.Trace, () => $"Recording sample in {attackResult}: {JsonUtil.SerializeObject(sample)}");
 
 			var source = BuildAttackerSource();
 			var ruleActivity = GetProtectionRuleActivity(ruleId, source);

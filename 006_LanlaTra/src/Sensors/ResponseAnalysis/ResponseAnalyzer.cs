@@ -174,7 +174,7 @@ namespace LanlaTra.Sensors.ResponseAnalysis
             var clickjackHeader = ClickjackingWatcher.CheckFrameBreaking(serverHeaders);
             if (clickjackHeader != null)
             {
-                Logging.LogAlways(ElroBex.INFO, "The clickjacking response rule will be disabled for this application - Framebreaking header [{0}: {1}].",
+                Logging.LogAlways(LoggingLevel.INFO, "The clickjacking response rule will be disabled for this application - Framebreaking header [{0}: {1}].",
                     clickjackHeader.Name, clickjackHeader.Value);
                 return true;
             }
@@ -202,21 +202,21 @@ namespace LanlaTra.Sensors.ResponseAnalysis
 
             // The checks are guarded by log level so that the loops over the headers are skipped
             // unless TRACE is active.
-            if (Logging.LogLevel == ElroBex.TRACE)
+            if (Logging.LogLevel == LoggingLevel.TRACE)
             {
                 // log the headers and body structure
                 if (response.ResponseHeaders != null)
                 {
                     foreach (var header in response.ResponseHeaders)
                     {
-                        Logging.Log(ElroBex.TRACE, () => $"ResponseAnalyzer - Header: {header.Name}" +
+                        Logging.Log(LoggingLevel.TRACE, () => $"ResponseAnalyzer - Header: {header.Name}" +
                                                                   $"; Value: {header.Value}");
                     }
                 }
 
                 if (!string.IsNullOrEmpty(response.ResponseBody))
                 {
-                    Logging.Log(ElroBex.TRACE, () => $"{nameof(ResponseAnalyzer)}.{nameof(Analyze)}: " +
+                    Logging.Log(LoggingLevel.TRACE, () => $"{nameof(ResponseAnalyzer)}.{nameof(Analyze)}: " +
                                                               $"response[{response.ResponseBody.Length}]:" +
                                                               $"{response.ResponseBody.Substring(0, Math.Min(response.ResponseBody.Length, 80))}...");
                 }

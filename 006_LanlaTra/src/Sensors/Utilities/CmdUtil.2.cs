@@ -48,9 +48,9 @@ namespace LanlaTra.Sensors.Utilities
 			{
 				if (_serverPath == null)
 				{
-					Logging.LogAlways(ElroBex.UNKNOWN, "Command Line: {0}", Environment.CommandLine);
+					Logging.LogAlways(LoggingLevel.UNKNOWN, "Command Line: {0}", Environment.CommandLine);
 					_serverPath = DetermineServerPath();
-					Logging.LogAlways(ElroBex.UNKNOWN, "Executable: {0}", _serverPath);
+					Logging.LogAlways(LoggingLevel.UNKNOWN, "Executable: {0}", _serverPath);
 				}
 				return _serverPath;
 			}

@@ -101,7 +101,7 @@ namespace LanlaTra.AspNet
         private static void LogCatastrophicError(string errorMessage)
         {
             // Writes to the event log because this runs when normal logging may not be available.
-            new EventLogger().LogEvent(ElroBex.Error, errorMessage);
+            new EventLogger().LogEvent(LoggingLevel.Error, errorMessage);
         }
     }
 }

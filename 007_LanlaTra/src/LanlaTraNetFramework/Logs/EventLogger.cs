@@ -9,24 +9,24 @@ namespace LanlaTraNetFramework.Logs
     /// </summary>
     public class EventLogger : IEventLogger
     {
-        public void LogEvent(ElroBex logLevel, string eventMessage)
+        public void LogEvent(LoggingLevel logLevel, string eventMessage)
         {
             EventLogEntryType eventType;
             // Verbose, Debug, Info and any unlisted level map to Information; only Warning and
             // Error keep their own type.
             switch (logLevel)
             {
-                case ElroBex.Verbose:
+                case LoggingLevel.Verbose:
                     eventType = EventLogEntryType.Information;
                     break;
-                case ElroBex.Debug:
-                case ElroBex.Info:
+                case LoggingLevel.Debug:
+                case LoggingLevel.Info:
                     eventType = EventLogEntryType.Information;
                     break;
-                case ElroBex.Warning:
+                case LoggingLevel.Warning:
                     eventType = EventLogEntryType.Warning;
                     break;
-                case ElroBex.Error:
+                case LoggingLevel.Error:
                     eventType = EventLogEntryType.Error;
                     break;
                 default:

@@ -19,72 +19,72 @@ namespace DalteNo.Logs
 
         public static NLog.ILogger GlobalLogger => s_globalLogger;
 
-        private static ElroBex _logLevel;
+        private static LoggingLevel _logLevel;
 
         [Obsolete("LogLevels should be sourced from IConfiguration.")]
-        public static ElroBex LogLevel
+        public static LoggingLevel LogLevel
         {
             get => _logLevel;
             private set => _logLevel = value;
         }
 
-        public static ElroBex ParseLogLevel(string name)
+        public static LoggingLevel ParseLogLevel(string name)
         {
             // Matching ignores case. A null name throws. Unknown names fall back to Warning
             // instead of failing.
             switch (name.ToLower())
             {
                 case "trace":
-                    return ElroBex.Verbose;
+                    return LoggingLevel.Verbose;
 
                 case "debug":
-                    return ElroBex.Debug;
+                    return LoggingLevel.Debug;
 
                 case "info":
-                    return ElroBex.Info;
+                    return LoggingLevel.Info;
 
                 case "warn":
-                    return ElroBex.Warning;
+                    return LoggingLevel.Warning;
 
                 case "error":
-                    return ElroBex.Error;
+                    return LoggingLevel.Error;
 
                 // There is no separate fatal level, so "fatal" maps to Error.
                 case "fatal":
-                    return ElroBex.Error;
+                    return LoggingLevel.Error;
 
                 case "disabled":
-                    return ElroBex.LoggingDisabled;
+                    return LoggingLevel.LoggingDisabled;
 
                 // "off" is an alias of "disabled".
                 case "off":
-                    return ElroBex.LoggingDisabled;
+                    return LoggingLevel.LoggingDisabled;
 
                 default:
-                    return ElroBex.Warning;
+                    return LoggingLevel.Warning;
             }
         }
 
-        public static ElroBex ConvertLogLevel(DalteNo.TeamServerMessages.LogLevel level)
+        public static LoggingLevel ConvertLogLevel(DalteNo.TeamServerMessages.LogLevel level)
         {
             switch ( level )
             {
                 
                 case DalteNo.TeamServerMessages.LogLevel.DEBUG:
-                    return ElroBex.Debug;
+                    return LoggingLevel.Debug;
                 case DalteNo.TeamServerMessages.LogLevel.DISABLED:
-                    return ElroBex.LoggingDisabled;
+                    return LoggingLevel.LoggingDisabled;
                 case DalteNo.TeamServerMessages.LogLevel.ERROR:
-                    return ElroBex.Error;
+                    return LoggingLevel.Error;
                 case DalteNo.TeamServerMessages.LogLevel.INFO:
-                    return ElroBex.Info;
+                    return LoggingLevel.Info;
                 case DalteNo.TeamServerMessages.LogLevel.TRACE:
-                    return ElroBex.Verbose;
+                    return LoggingLevel.Verbose;
                 case DalteNo.TeamServerMessages.LogLevel.WARN:
-                    return ElroBex.Warning;
+                    return LoggingLevel.Warning;
                 default:
                     // Unknown server levels fall back to Warning, matching ParseLogLevel.
-                    return ElroBex.Warning;
+                    return LoggingLevel.Warning;
             }
         }
 
@@ -95,7 +95,7 @@ namespace DalteNo.Logs
         /// <param name="logLevel">the level to configure the loggers with</param>
         /// <param name="logDirectory">the root to use to initialize the log directory structure</param>
         /// <param name="config">if not null, monitored for log level changes</param>
-        public static void Initialize(string logSource, ElroBex logLevel,
+        public static void Initialize(string logSource, LoggingLevel logLevel,
                                       string logDirectory, DalteNo.Configurations.IConfiguration config)
         {
             // The level is applied before the target configuration is reloaded. Messages logged
@@ -111,26 +111,26 @@ namespace DalteNo.Logs
 
         }
 
-        public static void LogEvent(ElroBex logLevel, string eventMessage)
+        public static void LogEvent(LoggingLevel logLevel, string eventMessage)
         {
             // Verbose, Debug, Info and LoggingDisabled all map to Information, because the event
             // log has no finer levels.
             EventLogEntryType entryType = EventLogEntryType.Information;
             switch (logLevel)
             {
-                case ElroBex.Verbose:
+                case LoggingLevel.Verbose:
                     entryType = EventLogEntryType.Information;
                     break;
-                case ElroBex.Debug:                     
+                case LoggingLevel.Debug:                     
                         entryType = EventLogEntryType.Information; 
                     break;
-                case ElroBex.Info:                     
+                case LoggingLevel.Info:                     
                         entryType = EventLogEntryType.Information; 
                     break;
-                case ElroBex.Warning:                     
+                case LoggingLevel.Warning:                     
                         entryType = EventLogEntryType.Warning; 
                     break;
-                case ElroBex.Error:
+                case LoggingLevel.Error:
                     entryType = EventLogEntryType.Error;
                     break;
                 default:

@@ -55,7 +55,7 @@ namespace DalteNo.Logs {
             catch(Exception e) {
                 // Any failure while reading the user or domain name is logged, and the sanitized
                 // name is returned without a suffix.
-                Logging.LogEvent(ElroBex.Error, e.ToString());
+                Logging.LogEvent(LoggingLevel.Error, e.ToString());
             }
 
             return updated;
@@ -82,7 +82,7 @@ namespace DalteNo.Logs {
             }
             catch(ArgumentException e) {
                 // RegEx.Replace can throw this - shouldn't happen as the string is a constant
-                Logging.LogEvent(ElroBex.Error, "Error getting Asp.NET Log Name - " + e.ToString());
+                Logging.LogEvent(LoggingLevel.Error, "Error getting Asp.NET Log Name - " + e.ToString());
             }
             return retValue;
         }

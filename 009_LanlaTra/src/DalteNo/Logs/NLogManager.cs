@@ -117,30 +117,30 @@ namespace DalteNo.Logs {
 
         /// <summary>
         /// Sets the log level on the currently running Telrario instance, 
-        /// using the supplied ElroBex.
+        /// using the supplied LoggingLevel.
         /// </summary>
-        /// <param name="logLevel">A valid ElroBex.</param>
-        public static void ReconfigureLogLevelAndReload(ElroBex logLevel) {
+        /// <param name="logLevel">A valid LoggingLevel.</param>
+        public static void ReconfigureLogLevelAndReload(LoggingLevel logLevel) {
 
             // Warn is the fallback for any value not listed in the switch.
             NLog.LogLevel nlogLevel = LogLevel.Warn;
             switch(logLevel) {
-                case ElroBex.LoggingDisabled:
+                case LoggingLevel.LoggingDisabled:
                     nlogLevel = LogLevel.Off;
                     break;
-                case ElroBex.Error:
+                case LoggingLevel.Error:
                     nlogLevel = LogLevel.Error;
                     break;
-                case ElroBex.Warning:
+                case LoggingLevel.Warning:
                     nlogLevel = LogLevel.Warn;
                     break;
-                case ElroBex.Info:
+                case LoggingLevel.Info:
                     nlogLevel = LogLevel.Info;
                     break;
-                case ElroBex.Debug:
+                case LoggingLevel.Debug:
                     nlogLevel = LogLevel.Debug;
                     break;
-                case ElroBex.Verbose:
+                case LoggingLevel.Verbose:
                     nlogLevel = LogLevel.Trace;
                     break;
             }
@@ -172,28 +172,28 @@ namespace DalteNo.Logs {
             rule.Filters.Add(new RepeatedMessageFilter());
         }
 
-        private static ElroBex FromString(string me) {
+        private static LoggingLevel FromString(string me) {
             // Case-insensitive. "fatal" maps to Error, and unknown text maps to Warning. A null
             // argument throws here.
             switch(me.ToLower()) {
                 case "trace":
-                    return ElroBex.Verbose;
+                    return LoggingLevel.Verbose;
                 case "debug":
-                    return ElroBex.Debug;
+                    return LoggingLevel.Debug;
                 case "info":
-                    return ElroBex.Info;
+                    return LoggingLevel.Info;
                 case "warn":
-                    return ElroBex.Warning;
+                    return LoggingLevel.Warning;
                 case "error":
-                    return ElroBex.Error;
+                    return LoggingLevel.Error;
                 case "fatal":
-                    return ElroBex.Error;
+                    return LoggingLevel.Error;
                 case "disabled":
-                    return ElroBex.LoggingDisabled;
+                    return LoggingLevel.LoggingDisabled;
                 case "off":
-                    return ElroBex.LoggingDisabled;
+                    return LoggingLevel.LoggingDisabled;
                 default:
-                    return ElroBex.Warning;
+                    return LoggingLevel.Warning;
             }
 
         }

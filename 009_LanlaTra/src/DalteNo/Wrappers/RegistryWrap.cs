@@ -27,7 +27,7 @@ namespace DalteNo.Wrappers {
 			using (var key = hklm.OpenSubKey(keyName, false)) {
 				// A missing value inside an existing key returns defaultValue.
 				if (key != null) return key.GetValue(valueName, defaultValue);
-				Logging.LogEvent(ElroBex.Warning, $"RegistryWrap: Could not open registry at {keyName}:{valueName}");
+				Logging.LogEvent(LoggingLevel.Warning, $"RegistryWrap: Could not open registry at {keyName}:{valueName}");
 				return defaultValue;
 			}
 		}

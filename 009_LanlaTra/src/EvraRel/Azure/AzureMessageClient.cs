@@ -111,7 +111,7 @@ namespace EvraRel.Azure
                 return Path.Combine(Environment.GetEnvironmentVariable("HOME"), @"site\wwwroot\bin");
             }
 
-            Logging.Log(ElroBex.ERROR, "Could not determine profiler dll path.");
+            Logging.Log(LoggingLevel.ERROR, "Could not determine profiler dll path.");
             // The result goes to InternalCodeConfigProvider even when it is null.
             return null;
         }
@@ -127,7 +127,7 @@ namespace EvraRel.Azure
             // returned unchanged.
             if (updatedConfigVersion > configVersion)
             {
-                Logging.LogAlways(ElroBex.INFO, () => string.Format(CultureInfo.CurrentCulture, "AzureClient: New Sensor config for {0}. Config version: {1}", applicationInfo.AppName, updatedConfigVersion));
+                Logging.LogAlways(LoggingLevel.INFO, () => string.Format(CultureInfo.CurrentCulture, "AzureClient: New Sensor config for {0}. Config version: {1}", applicationInfo.AppName, updatedConfigVersion));
                 SensorConfigDTO values = NordaRel.SensorConfigHelper.GetSensorConfig(_mockServiceConfig, serverInfo.FeatureConfig.Features, applicationInfo.CreationSettings, updatedConfigVersion);
                 return new SensorConfigUpdateDTO()
                 {
@@ -144,7 +144,7 @@ namespace EvraRel.Azure
             }
             else
             {
-                Logging.Log(ElroBex.TRACE, () => string.Format(CultureInfo.CurrentCulture, "AzureClient: Sensor config unchanged for {0}. Config version: {1}", applicationInfo.AppName, updatedConfigVersion));
+                Logging.Log(LoggingLevel.TRACE, () => string.Format(CultureInfo.CurrentCulture, "AzureClient: Sensor config unchanged for {0}. Config version: {1}", applicationInfo.AppName, updatedConfigVersion));
                 return new SensorConfigUpdateDTO()
                 {
                     ConfigVersion = configVersion,

@@ -13,7 +13,7 @@ namespace EvraRel.Azure
         /// </summary>
         public AzureTeamServerRequestLog()
         {
-            ShouldLogExpectedResponses = Logging.LogLevel >= ElroBex.Debug;
+            ShouldLogExpectedResponses = Logging.LogLevel >= LoggingLevel.Debug;
             ShouldLogUnexpectedResponses = true;
         }
 

@@ -28,7 +28,7 @@ namespace EvraRel.RouteCoverage
         /// </remarks>
         public bool Init(Action<IEnumerable<RouteBasedCoverageDTM>> discoveredRoutesCallback)
         {
-            Logging.Log(ElroBex.Debug, () => "Coverage - entering MvcRouteAnalyzer.Init");
+            Logging.Log(LoggingLevel.Debug, () => "Coverage - entering MvcRouteAnalyzer.Init");
 
             var assemblies = AppDomain.CurrentDomain.GetAssemblies();
             _routePatterns = RouteAnalyzerUtils.GetRoutePatterns(assemblies);
@@ -36,7 +36,7 @@ namespace EvraRel.RouteCoverage
             // false tells the caller this analyzer found no route patterns.
             if (_routePatterns == null || !_routePatterns.Any())
             {
-                Logging.Log(ElroBex.Debug, () => "Coverage - MvcRouteAnalyzer.Init - route pattern was not found");
+                Logging.Log(LoggingLevel.Debug, () => "Coverage - MvcRouteAnalyzer.Init - route pattern was not found");
                 return false;
             }
 
@@ -51,7 +51,7 @@ namespace EvraRel.RouteCoverage
                 }
                 catch (Exception ex)
                 {
-                    Logging.Log(ElroBex.Error, () => $"Coverage - {nameof(MvcRouteAnalyzer)}.{nameof(Init)} - Error getting routes from {assembly.FullName}. Error: {ex.ToString()}");
+                    Logging.Log(LoggingLevel.Error, () => $"Coverage - {nameof(MvcRouteAnalyzer)}.{nameof(Init)} - Error getting routes from {assembly.FullName}. Error: {ex.ToString()}");
                 }
             }
             return true;
@@ -60,7 +60,7 @@ namespace EvraRel.RouteCoverage
 
         public void CurrentDomain_Assemblyload(AssemblyLoadEventArgs assemblyLoadEventArgs, Action<IEnumerable<RouteBasedCoverageDTM>> discoveredRoutesCallback)
         {
-            Logging.Log(ElroBex.Debug, () => "Coverage - MvcRouteAnalyzer.CurrentDomain_Assemblyload - assembly: " +  assemblyLoadEventArgs.LoadedAssembly.FullName);
+            Logging.Log(LoggingLevel.Debug, () => "Coverage - MvcRouteAnalyzer.CurrentDomain_Assemblyload - assembly: " +  assemblyLoadEventArgs.LoadedAssembly.FullName);
             // Patterns are only set by Init, so assemblies loaded before Init, or after an Init
             // that found none, add no routes.
             if (_routePatterns != null && _routePatterns.Any())

@@ -27,7 +27,7 @@ namespace EvraRel.RouteCoverage
         /// </remarks>
         public bool Init(Action<IEnumerable<RouteBasedCoverageDTM>> discoveredRoutesCallback)
         {
-            Logging.Log(ElroBex.Debug, () => "Coverage - entering WebApiRouteAnalyzer.Init");
+            Logging.Log(LoggingLevel.Debug, () => "Coverage - entering WebApiRouteAnalyzer.Init");
 
             var assemblies = AppDomain.CurrentDomain.GetAssemblies();
             _routePatterns = RouteAnalyzerUtils.GetRoutePatterns(assemblies);
@@ -35,7 +35,7 @@ namespace EvraRel.RouteCoverage
             // stays idle as well.
             if (_routePatterns == null || !_routePatterns.Any())
             {
-                Logging.Log(ElroBex.Debug, () => "Coverage - WebApiRouteAnalyzer.Init - route pattern was not found");
+                Logging.Log(LoggingLevel.Debug, () => "Coverage - WebApiRouteAnalyzer.Init - route pattern was not found");
                 return false;
             }
 
@@ -50,7 +50,7 @@ namespace EvraRel.RouteCoverage
                 }
                 catch (Exception ex)
                 {
-                    Logging.Log(ElroBex.Error, () => $"Coverage - {nameof(WebApiRouteAnalyzer)}.{nameof(Init)} - Error getting Web API routes from {assembly.FullName}. Error: {ex.ToString()}");
+                    Logging.Log(LoggingLevel.Error, () => $"Coverage - {nameof(WebApiRouteAnalyzer)}.{nameof(Init)} - Error getting Web API routes from {assembly.FullName}. Error: {ex.ToString()}");
                 }
             }
             return true;
@@ -58,7 +58,7 @@ namespace EvraRel.RouteCoverage
 
         public void CurrentDomain_Assemblyload(AssemblyLoadEventArgs assemblyLoadEventArgs, Action<IEnumerable<RouteBasedCoverageDTM>> discoveredRoutesCallback)
         {
-            Logging.Log(ElroBex.Info, () => "Coverage - WebApiRouteAnalyzer.CurrentDomain_Assemblyload - assembly: " + assemblyLoadEventArgs.LoadedAssembly.FullName);
+            Logging.Log(LoggingLevel.Info, () => "Coverage - WebApiRouteAnalyzer.CurrentDomain_Assemblyload - assembly: " + assemblyLoadEventArgs.LoadedAssembly.FullName);
             // Without patterns from a successful Init, newly loaded assemblies are ignored.
             if (_routePatterns != null && _routePatterns.Any())
             {

@@ -62,12 +62,12 @@ namespace SelmeVo.IO
 							// A missing value yields defaultValue here, as on the non-native path.
 							return configKey.GetValue(valueName, defaultValue);
 						}
-						Logging.LogEvent(ElroBex.Log, "RegistryWrap: Could not open registry at " + keyName + ":" + valueName);
+						Logging.LogEvent(LoggingLevel.Log, "RegistryWrap: Could not open registry at " + keyName + ":" + valueName);
 					}
 				}
 				else
 				{
-					Logging.LogEvent(ElroBex.Log, "RegistryWrap: Could not open HKLM registry.");
+					Logging.LogEvent(LoggingLevel.Log, "RegistryWrap: Could not open HKLM registry.");
 				}
 			}
 

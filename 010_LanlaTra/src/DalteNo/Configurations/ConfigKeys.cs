@@ -184,7 +184,7 @@ namespace DalteNo.Configurations
         public const string agent_dotnet_web_module_whitelist = "agent.dotnet.web_module_whitelist";
         [ConfigKey("agent.logger.backups", typeof(int))]
         public const string agent_logger_backups = "agent.logger.backups";
-        [ConfigKey("agent.logger.level", typeof(ElroBex))]
+        [ConfigKey("agent.logger.level", typeof(LoggingLevel))]
         public const string agent_logger_level = "agent.logger.level";
         [ConfigKey("agent.logger.log_tag_ranges", typeof(bool))]
         public const string agent_logger_log_tag_ranges = "agent.logger.log_tag_ranges";

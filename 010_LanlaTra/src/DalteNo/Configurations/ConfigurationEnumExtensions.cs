@@ -29,16 +29,16 @@ namespace DalteNo.Configurations
         }
 
         /// <summary>
-        /// Returns the specified ElroBex for this Configuration object.
+        /// Returns the specified LoggingLevel for this Configuration object.
         /// </summary>
         /// <param name="config"></param>
-        /// <param name="name">The ElroBex key.</param>
-        /// <returns>The value of the specified ElroBex.</returns>
-        public static ElroBex GetElroBexValue(this IConfiguration config, string name)
+        /// <param name="name">The LoggingLevel key.</param>
+        /// <returns>The value of the specified LoggingLevel.</returns>
+        public static LoggingLevel GetLoggingLevelValue(this IConfiguration config, string name)
         {
-            // ElroBex is a different enum from TeamServerLogLevel. Reading one key
+            // LoggingLevel is a different enum from TeamServerLogLevel. Reading one key
             // through the wrong helper converts it against the other enum's names.
-            return config.GetValue<ElroBex>(name);
+            return config.GetValue<LoggingLevel>(name);
         }
 
         /// <summary>

@@ -5,6 +5,6 @@ namespace DalteNo.Logs
     /// </summary>
     public interface IEventLogger
     {
-        void LogEvent(ElroBex logLevel, string eventMessage);
+        void LogEvent(LoggingLevel logLevel, string eventMessage);
     }
 }

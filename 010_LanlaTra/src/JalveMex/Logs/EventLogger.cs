@@ -6,11 +6,11 @@ namespace JalveMex.Logs
 {
     public class EventLogger : IEventLogger
     {
-        public void LogEvent(ElroBex logLevel, string eventMessage)
+        public void LogEvent(LoggingLevel logLevel, string eventMessage)
         {
             // Only error-level events are written, to standard error; every other level is dropped
             // without output.
-            if (logLevel is ElroBex.Error)
+            if (logLevel is LoggingLevel.Error)
             {
                 Console.Error.WriteLine(eventMessage);
             }

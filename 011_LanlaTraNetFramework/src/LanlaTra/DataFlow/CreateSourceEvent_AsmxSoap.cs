@@ -123,7 +123,7 @@ namespace LanlaTra.DataFlow
                 // operations, so both report routes in one format.
                 string routeSignature = WcfRouteDiscoverer.GetSignature(mi.MethodInfo.DeclaringType, mi.MethodInfo.MethodInfo);
                 activity.SupplementalData.GetOrAdd(FindingProperties.ObservedRouteSignature, (k) => routeSignature);
-                Logging.Log(ElroBex.Debug, $"Coverage - Observed operation method '{routeSignature}' on service {activity.Url}");
+                Logging.Log(LoggingLevel.Debug, $"Coverage - Observed operation method '{routeSignature}' on service {activity.Url}");
             }
 
             // Exactly one source event is returned per SOAP call.

@@ -17,7 +17,7 @@ namespace LanlaTra.RouteCoverage
     {
         public bool Init(Action<IEnumerable<RouteBasedCoverageDTM>> discoveredRoutesCallback)
         {
-            Logging.Log(ElroBex.Debug, () => "Coverage - entering AsmxRouteDiscoverer.Init");
+            Logging.Log(LoggingLevel.Debug, () => "Coverage - entering AsmxRouteDiscoverer.Init");
 
             // This covers only assemblies already loaded. CurrentDomain_AssemblyLoad handles
             // assemblies loaded later.
@@ -33,7 +33,7 @@ namespace LanlaTra.RouteCoverage
             Assembly assembly,
             Action<IEnumerable<RouteBasedCoverageDTM>> discoveredRoutesCallback)
         {
-            Logging.Log(ElroBex.Debug, () => "Coverage - AsmxRouteDiscoverer.AnalyzeAssembly - assembly: " + assembly.FullName);
+            Logging.Log(LoggingLevel.Debug, () => "Coverage - AsmxRouteDiscoverer.AnalyzeAssembly - assembly: " + assembly.FullName);
 
             // Only assemblies that ShouldAssemblyBeInspected accepts for System.Web.Services are
             // scanned.
@@ -45,7 +45,7 @@ namespace LanlaTra.RouteCoverage
 
         private static void GetRoutes(Assembly assembly, Action<IEnumerable<RouteBasedCoverageDTM>> discoveredRoutesCallback)
         {
-            Logging.Log(ElroBex.Debug, () => "Coverage - AsmxRouteDiscoverer.GetRoutes - assembly: " + assembly.FullName);
+            Logging.Log(LoggingLevel.Debug, () => "Coverage - AsmxRouteDiscoverer.GetRoutes - assembly: " + assembly.FullName);
 
             // GetTypes throws ReflectionTypeLoadException if any type in the assembly cannot be
             // loaded; in that case only the types that did load are scanned.
@@ -102,7 +102,7 @@ namespace LanlaTra.RouteCoverage
                 {
                     var signature = AsmxRouteDiscoverer.GetSignature(serviceType, operation);
 
-                    Logging.Log(ElroBex.Debug, () => "Coverage - Found operation method " + signature + " with serviceType " + serviceType.FullName + ". Operation Name: " + operation.Name + ".");
+                    Logging.Log(LoggingLevel.Debug, () => "Coverage - Found operation method " + signature + " with serviceType " + serviceType.FullName + ". Operation Name: " + operation.Name + ".");
 
                     // Creating unique route
                     var route = serviceType.Name + ".asmx";
@@ -120,7 +120,7 @@ namespace LanlaTra.RouteCoverage
                 }
             }
 
-            Logging.Log(ElroBex.Debug, () => $"Coverage - {nameof(AsmxRouteDiscoverer)}.{nameof(GetRoutes)} - route count: {routeList?.Count}");
+            Logging.Log(LoggingLevel.Debug, () => $"Coverage - {nameof(AsmxRouteDiscoverer)}.{nameof(GetRoutes)} - route count: {routeList?.Count}");
 
             discoveredRoutesCallback(routeList);
         }

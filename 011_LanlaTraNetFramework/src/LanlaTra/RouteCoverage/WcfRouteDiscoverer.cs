@@ -17,7 +17,7 @@ namespace LanlaTra.RouteCoverage
     {
         public bool Init(Action<IEnumerable<RouteBasedCoverageDTM>> discoveredRoutesCallback)
         {
-            Logging.Log(ElroBex.Debug, () => "Coverage - entering WcfRouteDiscoverer.Init");
+            Logging.Log(LoggingLevel.Debug, () => "Coverage - entering WcfRouteDiscoverer.Init");
 
             foreach (var currentAssembly in AppDomain.CurrentDomain.GetAssemblies())
             {
@@ -29,7 +29,7 @@ namespace LanlaTra.RouteCoverage
 
         private static void AnalyzeAssembly(Assembly assembly, Action<IEnumerable<RouteBasedCoverageDTM>> discoveredRoutesCallback)
         {
-            Logging.Log(ElroBex.Debug, () => "Coverage - WcfRouteDiscoverer.AnalyzeAssembly - assembly: " + assembly.FullName);
+            Logging.Log(LoggingLevel.Debug, () => "Coverage - WcfRouteDiscoverer.AnalyzeAssembly - assembly: " + assembly.FullName);
 
             if (RouteCoverageUtils.ShouldAssemblyBeInspected(assembly, "System.ServiceModel"))
             {
@@ -39,7 +39,7 @@ namespace LanlaTra.RouteCoverage
 
         private static void GetRoutes(Assembly assembly, Action<IEnumerable<RouteBasedCoverageDTM>> discoveredRoutesCallback)
         {
-            Logging.Log(ElroBex.Debug, () => "Coverage - WcfRouteDiscoverer.GetRoutes - Analyzing " + assembly.FullName);
+            Logging.Log(LoggingLevel.Debug, () => "Coverage - WcfRouteDiscoverer.GetRoutes - Analyzing " + assembly.FullName);
 
             Type[] allTypes;
             try
@@ -106,7 +106,7 @@ namespace LanlaTra.RouteCoverage
                         // method's name and parameters.
                         var signature = WcfRouteDiscoverer.GetSignature(serviceType, operation.Method);
 
-                        Logging.Log(ElroBex.Trace, "Found operation method " + signature + " with serviceType " + operationType.FullName + ". Operation Name: " + operation.Operation.Name + ". Operation Action: " + operation.Operation.Action + ". Operation ReplyAction: " + operation.Operation.ReplyAction);
+                        Logging.Log(LoggingLevel.Trace, "Found operation method " + signature + " with serviceType " + operationType.FullName + ". Operation Name: " + operation.Operation.Name + ". Operation Action: " + operation.Operation.Action + ". Operation ReplyAction: " + operation.Operation.ReplyAction);
 
                         // Creating unique route
                         var route = serviceType.Name + ".svc";
@@ -122,7 +122,7 @@ namespace LanlaTra.RouteCoverage
                 }
             }
 
-            Logging.Log(ElroBex.Debug, () => $"Coverage - {nameof(WcfRouteDiscoverer)}.{nameof(GetRoutes)} - route count: {routeList?.Count}");
+            Logging.Log(LoggingLevel.Debug, () => $"Coverage - {nameof(WcfRouteDiscoverer)}.{nameof(GetRoutes)} - route count: {routeList?.Count}");
 
             discoveredRoutesCallback(routeList);
         }

@@ -37,7 +37,7 @@ public class WebFormsRouteDiscoverer : IRouteDiscoverer
 		{
 			AppPhysicalPath = System.Web.HttpRuntime.AppDomainAppPath;
 		}
-		Logging.Log(ElroBex.Trace, () => $"Coverage - entering {nameof(WebFormsRouteDiscoverer)}.{nameof(Init)}");
+		Logging.Log(LoggingLevel.Trace, () => $"Coverage - entering {nameof(WebFormsRouteDiscoverer)}.{nameof(Init)}");
 
 		// Find all Web Forms "page" files (*.apsx, excluding codebehind .cs files) in the web content folder hierarchy		
 		List<string> pageFiles;
@@ -53,10 +53,10 @@ public class WebFormsRouteDiscoverer : IRouteDiscoverer
 		}
 		catch (Exception ex)
 		{
-			Logging.Log(ElroBex.Warn, () => $"Coverage - {nameof(WebFormsRouteDiscoverer)}.{nameof(Init)}: error getting WebForms files. Exception: {ex}");
+			Logging.Log(LoggingLevel.Warn, () => $"Coverage - {nameof(WebFormsRouteDiscoverer)}.{nameof(Init)}: error getting WebForms files. Exception: {ex}");
 			return false;
 		}
-		Logging.Log(ElroBex.Trace, () => $"Coverage - {nameof(WebFormsRouteDiscoverer)}.{nameof(Init)}: found {pageFiles.Count} files.");
+		Logging.Log(LoggingLevel.Trace, () => $"Coverage - {nameof(WebFormsRouteDiscoverer)}.{nameof(Init)}: found {pageFiles.Count} files.");
 		if (pageFiles.Count == 0)
 		{
 			// An empty folder counts as success, and the callback is never invoked.
@@ -78,7 +78,7 @@ public class WebFormsRouteDiscoverer : IRouteDiscoverer
 			}
 			catch (Exception ex)
 			{
-				Logging.Log(ElroBex.Warn, () => $"Coverage - Error mapping webforms route.  pageFile: {pageFile}, route: {routeSig}, pageUrl: {pageUrl}. Exception: {ex}");
+				Logging.Log(LoggingLevel.Warn, () => $"Coverage - Error mapping webforms route.  pageFile: {pageFile}, route: {routeSig}, pageUrl: {pageUrl}. Exception: {ex}");
 				// One bad file is logged and skipped, so the other routes are still reported.
 				continue;
 			}
@@ -88,7 +88,7 @@ public class WebFormsRouteDiscoverer : IRouteDiscoverer
 				routes.Add(new RouteBasedCoverageDTM(routeSig, "ASP.NET Web Forms", "GET", pageUrl));
 			}
 		}
-		Logging.Log(ElroBex.Trace, () => $"Coverage - {nameof(WebFormsRouteDiscoverer)}.{nameof(Init)} - route count: {routes?.Count}");
+		Logging.Log(LoggingLevel.Trace, () => $"Coverage - {nameof(WebFormsRouteDiscoverer)}.{nameof(Init)} - route count: {routes?.Count}");
 		discoveredRoutesCallback(routes);
 		return true;
 	}

@@ -81,13 +81,13 @@ namespace LanlaTra.Sensors
         {
             if (!string.IsNullOrEmpty(path))
             {
-                Logging.Log(ElroBex.Debug, () => $"SignalR detected - AppPath [{HttpRuntime.AppDomainAppVirtualPath}] SignalRPath [{path}]");
+                Logging.Log(LoggingLevel.Debug, () => $"SignalR detected - AppPath [{HttpRuntime.AppDomainAppVirtualPath}] SignalRPath [{path}]");
                 // For example, an app path of "/app" and a SignalR path of "/signalr" give
                 // "/app/signalr", and a root app "/" gives "/signalr". Responses under that path
                 // are excluded from capture.
                 SignalRPath = (path.StartsWith("/", StringComparison.Ordinal) ? HttpRuntime.AppDomainAppVirtualPath?.TrimEnd('/') : HttpRuntime.AppDomainAppVirtualPath) + path;
                 ResponseCaptureDecider.AddIgnorePathUrl(SignalRPath);
-                Logging.Log(ElroBex.Debug, () => $"SignalR responses matching {SignalRPath} will not be analyzed.");
+                Logging.Log(LoggingLevel.Debug, () => $"SignalR responses matching {SignalRPath} will not be analyzed.");
                 Initialized = true;
             }
             else
@@ -116,7 +116,7 @@ namespace LanlaTra.Sensors
             // and only after a non-empty path has been mapped.
             if (Initialized && httpContext.Request.Path.StartsWith(SignalRPath) && _requestContext.Current != null)
             {
-                Logging.Log(ElroBex.Debug, () => $"ASP.NET SignalR request identified - {httpContext.Request.Path}");
+                Logging.Log(LoggingLevel.Debug, () => $"ASP.NET SignalR request identified - {httpContext.Request.Path}");
                 TraceHelper.SetPlatform("ASP.NET SignalR", _requestContext);
             }
         }

@@ -218,7 +218,7 @@ namespace LanlaTra.Sensors
             {
                 // Any reflection error is logged and turned into a null result instead of being
                 // thrown.
-                Logging.Log(ElroBex.Error, () => $"Coverage - {nameof(WebApiControllerPropertyGetter)}.{nameof(GetParameters)} - Error: {ex}");
+                Logging.Log(LoggingLevel.Error, () => $"Coverage - {nameof(WebApiControllerPropertyGetter)}.{nameof(GetParameters)} - Error: {ex}");
             }
 
             return null;

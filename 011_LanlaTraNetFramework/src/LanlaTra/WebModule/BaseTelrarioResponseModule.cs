@@ -235,7 +235,7 @@ namespace LanlaTra.WebModule
         /// <param name="headerValue">the value of the header</param>
         private void AddCpmHeader(string headerName, string headerValue)
         {
-            Logging.Log(ElroBex.Debug, () => nameof(BaseTelrarioResponseModule) + "." + nameof(AddCpmHeader) + ": - " + headerName + ": " + headerValue);
+            Logging.Log(LoggingLevel.Debug, () => nameof(BaseTelrarioResponseModule) + "." + nameof(AddCpmHeader) + ": - " + headerName + ": " + headerValue);
             _responseAnalysisHandler?.CpmHeaders_Add(headerName, headerValue);
         }
 
@@ -248,7 +248,7 @@ namespace LanlaTra.WebModule
         {
             using (new ScopeHelper(Instance.Context.Assess, assessmentEnabled))
             {
-                Logging.Log(ElroBex.Debug, () => $"{nameof(BaseTelrarioResponseModule)}.{nameof(SendHeadersIfReady)} - " + context.Request.PhysicalApplicationPath);
+                Logging.Log(LoggingLevel.Debug, () => $"{nameof(BaseTelrarioResponseModule)}.{nameof(SendHeadersIfReady)} - " + context.Request.PhysicalApplicationPath);
                 _responseAnalysisHandler?.CpmHeaders_Complete();
             }
         }

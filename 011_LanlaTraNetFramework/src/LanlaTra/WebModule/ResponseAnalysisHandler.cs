@@ -90,7 +90,7 @@ namespace LanlaTra.WebModule
         /// </summary>
         public ResponseCaptureDecision RequestBegin(HttpContext httpContext, string realAppName)
         {
-            Logging.Log(ElroBex.DEBUG, () => $"ResponseAnalysisHandler.RequestBegin. DefendContext: " + _requestContext.Current?.DefendContext?.RemoteIp);
+            Logging.Log(LoggingLevel.DEBUG, () => $"ResponseAnalysisHandler.RequestBegin. DefendContext: " + _requestContext.Current?.DefendContext?.RemoteIp);
 
             var hasInvokedRequestStart = _aspNetPlugin.AspnetRequestStart(httpContext);
             _signalRPlugin?.BeginRequest(httpContext);
@@ -115,7 +115,7 @@ namespace LanlaTra.WebModule
             }
             else
             {
-                Logging.Log(ElroBex.DEBUG, () => "Agent will NOT collect response data for: " + httpContext.Request.Url);
+                Logging.Log(LoggingLevel.DEBUG, () => "Agent will NOT collect response data for: " + httpContext.Request.Url);
                 // A null response definition makes PreSendContent return early for this request.
                 _currentResponse = null;
             }
@@ -129,7 +129,7 @@ namespace LanlaTra.WebModule
         /// </summary>
         public void BodyCapturedComplete(byte[] capturedBodyBytes)
         {
-            Logging.Log(ElroBex.DEBUG, () => "ResponseAnalysisHandler.BodyCapturedComplete - " + _currentResponse?.RequestUrl);
+            Logging.Log(LoggingLevel.DEBUG, () => "ResponseAnalysisHandler.BodyCapturedComplete - " + _currentResponse?.RequestUrl);
 
             if (_currentResponse != null)
             {
@@ -141,7 +141,7 @@ namespace LanlaTra.WebModule
         public void PreSendContent(HttpContext context)
         {
             var httpResponse = context?.Response;
-            Logging.Log(ElroBex.DEBUG, () => $"{nameof(ResponseAnalysisHandler)}.{nameof(PreSendContent)}. Current Response: {_currentResponse?.RequestUrl ?? "null"}. Context: {context?.Request.Url}.");
+            Logging.Log(LoggingLevel.DEBUG, () => $"{nameof(ResponseAnalysisHandler)}.{nameof(PreSendContent)}. Current Response: {_currentResponse?.RequestUrl ?? "null"}. Context: {context?.Request.Url}.");
 
             if (_currentResponse == null || httpResponse == null)
             {
@@ -175,7 +175,7 @@ namespace LanlaTra.WebModule
             var shouldRunAnalysisAtPSCAndCPMBeginResponse = !_responseAnalysisFinished && _cpmHeadersComplete;
             if (shouldRunAnalysisAtPreSendContent || shouldRunAnalysisAtPSCAndCPMBeginResponse)
             {
-                Logging.Log(ElroBex.DEBUG, () => $"{nameof(ResponseAnalysisHandler)}.{nameof(PreSendContent)}: {_currentResponse.RequestUrl} - Analyze. Context: {_requestContext.Current}, " +
+                Logging.Log(LoggingLevel.DEBUG, () => $"{nameof(ResponseAnalysisHandler)}.{nameof(PreSendContent)}: {_currentResponse.RequestUrl} - Analyze. Context: {_requestContext.Current}, " +
                     $" DefendContext: {_requestContext.Current?.DefendContext?.RemoteIp}");
 
                 CompleteResponse(context);
@@ -362,7 +362,7 @@ namespace LanlaTra.WebModule
         /// </summary>
         private void Analyze()
         {
-            Logging.Log(ElroBex.DEBUG, () => "ResponseAnalysisHandler.Analyze - " + _currentResponse.RequestUrl);
+            Logging.Log(LoggingLevel.DEBUG, () => "ResponseAnalysisHandler.Analyze - " + _currentResponse.RequestUrl);
 
             // If neither of these are true, we aren't interested in the body, and are done with this request
             if (!_inDefendMode && !_inAssessMode)

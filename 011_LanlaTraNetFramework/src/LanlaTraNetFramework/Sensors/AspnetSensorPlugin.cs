@@ -810,7 +810,7 @@ namespace LanlaTraNetFramework.Sensors
 
             using (new ScopeHelper(assessContext))
             {
-                if (Logging.LogLevel == ElroBex.Verbose)
+                if (Logging.LogLevel == LoggingLevel.Verbose)
                 {
                     Logging.LogVerbose(() => $"AspnetPlugin: AssociateWithCurrentThread, context url: {context.Request.Url}");
                 }

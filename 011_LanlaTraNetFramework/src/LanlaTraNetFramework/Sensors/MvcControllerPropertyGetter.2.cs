@@ -178,7 +178,7 @@ namespace LanlaTraNetFramework.Sensors {
                     }
                 }
 
-                Logging.Log(ElroBex.Warn, () => $"Coverage - {nameof(MvcControllerPropertyGetter)}.{nameof(GetParameters)}: Error: {ex}");
+                Logging.Log(LoggingLevel.Warn, () => $"Coverage - {nameof(MvcControllerPropertyGetter)}.{nameof(GetParameters)}: Error: {ex}");
             }
             return null;
         }

@@ -203,7 +203,7 @@ namespace LanlaTraNetFramework.Sensors {
                 return stringBuilder.ToString();
             }
             catch (Exception ex) {
-                Logging.Log(ElroBex.Warn, () => $"Coverage - {nameof(WebApiControllerPropertyGetter)}.{nameof(GetParameters)} - Error: {ex}");
+                Logging.Log(LoggingLevel.Warn, () => $"Coverage - {nameof(WebApiControllerPropertyGetter)}.{nameof(GetParameters)} - Error: {ex}");
             }
 
             return null;

@@ -210,7 +210,7 @@ namespace NordaRel.Http
 
             if (ipHostInfo?.AddressList?.Length > 0 && !ipHostInfo.AddressList[0].Equals(_currentTeamServerIp))
             {
-                Logging.LogAlways(ElroBex.Error, "TeamServer DNS change detected. Refreshing connection.");
+                Logging.LogAlways(LoggingLevel.Error, "TeamServer DNS change detected. Refreshing connection.");
                 InitializeHttpClientFromConfig();
             }
         }

@@ -41,7 +41,7 @@ namespace NordaRel.LocalClient
             // Every value is quoted as its own argument, in a fixed order after the "FileAnalysis"
             // mode word.
             var args = $"\"{FILE_ANALYSIS_ARG}\" \"{CleanParam(serverPath)}\" \"{CleanParam(virtualPath)}\" \"{CleanParam(physicalPath)}\" \"{CleanParam(siteName)}\" \"{CleanParam(appDomainName)}\" \"{CleanParam(appName)}\" \"{CleanParam(findingTags)}\"";
-            Logging.LogAlways(ElroBex.Info, "Preparing file analysis:  [{0} {1}]", dllpath, args);
+            Logging.LogAlways(LoggingLevel.Info, "Preparing file analysis:  [{0} {1}]", dllpath, args);
 
             var psi = new ProcessStartInfo
             {

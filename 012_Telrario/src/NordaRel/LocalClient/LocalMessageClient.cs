@@ -64,7 +64,7 @@ namespace NordaRel.LocalClient
             // Only a strictly newer version triggers an update. An equal or higher caller version
             // falls through to the "unchanged" reply.
             if (latestConfigVersion > configVersion) {
-                Logging.LogAlways(ElroBex.Debug, () =>
+                Logging.LogAlways(LoggingLevel.Debug, () =>
                     string.Format("LocalMessageClient: New Sensor config for {0}. Config version: {1}",
                         appInfo.AppName, latestConfigVersion));
 
@@ -88,7 +88,7 @@ namespace NordaRel.LocalClient
                 return sensorConfigUpdateDTO;
             }
 
-            Logging.Log(ElroBex.Info, () =>
+            Logging.Log(LoggingLevel.Info, () =>
                 string.Format("LocalMessageClient: Sensor config unchanged for {0}. Config version: {1}",
                     appInfo.AppName, latestConfigVersion));
 

@@ -4,7 +4,7 @@ namespace NordaRel.Logs
 {
     public class ClientLogger : IClientLogger
     {
-        public void Write(ElroBex level, string message, params object[] args)
+        public void Write(LoggingLevel level, string message, params object[] args)
         {
             Logging.Log(level, message, args);
         }

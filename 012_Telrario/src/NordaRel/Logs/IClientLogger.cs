@@ -5,7 +5,7 @@ namespace NordaRel.Logs
 {
     public interface IClientLogger
     {
-        void Write(ElroBex level, string message, params object[] args);
+        void Write(LoggingLevel level, string message, params object[] args);
 
         void LogTraceFate(TeamServerBaseRequest request, string ruleId);
     }

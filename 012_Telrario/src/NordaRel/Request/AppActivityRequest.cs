@@ -171,7 +171,7 @@ namespace NordaRel.Request
                         // Only JsonException is caught here; a body without settings changes nothing.
                         if(appResponseDTM?.Settings != null && !appResponseDTM.Settings.Equals(Application.CreationSettings))
                         {
-                            Logging.LogAlways(ElroBex.Warn, $"Application settings for {Application.AppName} have been updated in TeamSever.  Agent settings will be updated shortly.");
+                            Logging.LogAlways(LoggingLevel.Warn, $"Application settings for {Application.AppName} have been updated in TeamSever.  Agent settings will be updated shortly.");
                             Application.CreationSettings = appResponseDTM.Settings;
                             Application.IncrementConfigVersion();
                         }

@@ -134,7 +134,7 @@ namespace NordaRel.Request
 
                 Logging.LogInfo("Received Server Config from TeamServer for " + Server.ServerName + " - '" + Server.ServerPath + "' ");
                 // The full server configuration is only written to the debug log.
-                Logging.DebugLog(ElroBex.Debug, "Server data: " + responseBody);
+                Logging.DebugLog(LoggingLevel.Debug, "Server data: " + responseBody);
                 tsResponse.ResponseBody = responseBody;
 
                 // A malformed body is not caught here, so a deserialization exception propagates

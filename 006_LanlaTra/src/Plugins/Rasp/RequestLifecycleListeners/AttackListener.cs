@@ -157,7 +157,7 @@ namespace LanlaTra.Plugins.Rasp.RequestLifecycleListeners
       var queryString = request.QueryString;
       var uri = request.Uri;
       var exclusionManager = ExclusionManager.Instance;
-      Logging.Log(ElroBex.Verbose, () => "AttackListener.OnRequestStart: Uri: " + uri + ", qs: " + queryString);
+      Logging.Log(LoggingLevel.Verbose, () => "AttackListener.OnRequestStart: Uri: " + uri + ", qs: " + queryString);
 
       // These flags are worked out once per request. When one is false, the per-input exclusion
       // lookup is skipped for that input kind. A null ExclusionManager counts as "no exclusions".
@@ -177,7 +177,7 @@ namespace LanlaTra.Plugins.Rasp.RequestLifecycleListeners
         // First check if the rule is excluded
         if (exclusionManager?.IsDisabledByUrl(ExclusionMode.Defend, ruleId, uri) == true)
         {
-          Logging.Log(ElroBex.Verbose, () => "Not inspecting " + ruleId + " rule for " + uri + " due to URL exclusion");
+          Logging.Log(LoggingLevel.Verbose, () => "Not inspecting " + ruleId + " rule for " + uri + " due to URL exclusion");
           // Skipping here also skips rule.OnRequestStart below, so a URL-excluded rule gets no
           // start notification for this request.
           continue;
@@ -193,7 +193,7 @@ namespace LanlaTra.Plugins.Rasp.RequestLifecycleListeners
           }
           else
           {
-            Logging.Log(ElroBex.Verbose, () => "Ignoring querystring for " + ruleId + " on " + uri + " due to Input exclusion");
+            Logging.Log(LoggingLevel.Verbose, () => "Ignoring querystring for " + ruleId + " on " + uri + " due to Input exclusion");
           }
         }
 
@@ -215,7 +215,7 @@ namespace LanlaTra.Plugins.Rasp.RequestLifecycleListeners
             }
             else
             {
-              Logging.Log(ElroBex.Verbose, () => "Ignoring cookie names for " + ruleId + " on " + uri + " due to Input exclusion");
+              Logging.Log(LoggingLevel.Verbose, () => "Ignoring cookie names for " + ruleId + " on " + uri + " due to Input exclusion");
             }
           }
         }
@@ -235,7 +235,7 @@ namespace LanlaTra.Plugins.Rasp.RequestLifecycleListeners
             }
             else
             {
-              Logging.Log(ElroBex.Verbose, () => "Ignoring cookie values for " + ruleId + " on " + uri + " due to Input exclusion");
+              Logging.Log(LoggingLevel.Verbose, () => "Ignoring cookie values for " + ruleId + " on " + uri + " due to Input exclusion");
             }
           }
         }
@@ -282,7 +282,7 @@ namespace LanlaTra.Plugins.Rasp.RequestLifecycleListeners
             }
             else
             {
-              Logging.Log(ElroBex.Verbose, () => "Ignoring header for " + ruleId + " on " + uri + " due to Input exclusion");
+              Logging.Log(LoggingLevel.Verbose, () => "Ignoring header for " + ruleId + " on " + uri + " due to Input exclusion");
             }
           }
         }
@@ -342,7 +342,7 @@ namespace LanlaTra.Plugins.Rasp.RequestLifecycleListeners
               || (anyParameterExclusions &&
                   exclusionManager.IsInputExclusion(ExclusionMode.Defend, rule.Id, request.Uri,
                     ExclusionInputType.Parameter, parameterName)); // ReSharper disable once PossibleNullReferenceException - anyParameterExclusions tells us not to call if it's null
-          Logging.Log(ElroBex.Verbose,
+          Logging.Log(LoggingLevel.Verbose,
             () => $"{rule.Id} - RaspRuleParameterListener.OnParameterResolved: Excluded: {parameterExcluded}, Uri: {request.Uri}, parameter: {parameterName}");
 
           if (parameterExcluded)
@@ -948,7 +948,7 @@ namespace LanlaTra.Plugins.Rasp.RequestLifecycleListeners
         // With no ExclusionManager, nothing is skipped.
         if (IsBodyExclusion(rule.Id, request))
         {
-          Logging.Log(ElroBex.Verbose, () => "AttackListener.OnBodyInputReceived: Excluded: " + input.Value + ", Uri: " + request.Uri + ", field: " + input.Name);
+          Logging.Log(LoggingLevel.Verbose, () => "AttackListener.OnBodyInputReceived: Excluded: " + input.Value + ", Uri: " + request.Uri + ", field: " + input.Name);
           continue;
         }
 

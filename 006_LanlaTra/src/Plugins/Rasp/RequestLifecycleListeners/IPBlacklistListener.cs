@@ -49,7 +49,7 @@ namespace LanlaTra.Plugins.Rasp.RequestLifecycleListeners
                 IpBlocklistEntry blockEntry = _ipBlacklist[i];
                 if (!string.IsNullOrEmpty(remoteIp) && IPUtil.IpAddressMatchesBlocklistEntry(remoteIp, blockEntry))
                 {
-                    Logging.Log(ElroBex.Debug, () => "Remote IP " + blockEntry.Uuid + " matched blacklist " + blockEntry.StringAddress + " (IP=" + remoteIp + ", X-Forwarded-For=" + xForwardFor + ")");
+                    Logging.Log(LoggingLevel.Debug, () => "Remote IP " + blockEntry.Uuid + " matched blacklist " + blockEntry.StringAddress + " (IP=" + remoteIp + ", X-Forwarded-For=" + xForwardFor + ")");
                     RecordBlacklistEvent(blockEntry, remoteIp);
                     // Throwing stops the request; recording happens first because nothing after
                     // the throw runs.
@@ -57,7 +57,7 @@ namespace LanlaTra.Plugins.Rasp.RequestLifecycleListeners
                 }
                 if (!String.IsNullOrEmpty(xForwardFor) && IPUtil.IpAddressMatchesBlocklistEntry(xForwardFor, blockEntry))
                 {
-                    Logging.Log(ElroBex.Debug, () => "X-Forward IP " + blockEntry.Uuid + " matched blacklist " + blockEntry.StringAddress + " (IP=" + remoteIp + ", X-Forwarded-For=" + xForwardFor + ")");
+                    Logging.Log(LoggingLevel.Debug, () => "X-Forward IP " + blockEntry.Uuid + " matched blacklist " + blockEntry.StringAddress + " (IP=" + remoteIp + ", X-Forwarded-For=" + xForwardFor + ")");
                     RecordBlacklistEvent(blockEntry, xForwardFor);
                     throw new AttackBlockedException("IP Address " + blockEntry.StringAddress + " matched ip blacklist.  Response blocked.");
                 }

@@ -41,7 +41,7 @@ namespace LanlaTra.Rasp.Rules.MethodTampering
             {
                 bool shouldBlock = _raspManager.IsRuleBlocking(this);
                 RaspContext context = _raspManager.CurrentContext;
-                Logging.Log(ElroBex.Trace, () => string.Format("{0}.{1}. Should Block: {2}. Context: {3}", nameof(MethodTamperingRaspRule), nameof(OnRequestStart), shouldBlock, context));
+                Logging.Log(LoggingLevel.Trace, () => string.Format("{0}.{1}. Should Block: {2}. Context: {3}", nameof(MethodTamperingRaspRule), nameof(OnRequestStart), shouldBlock, context));
                 UserInputDTM userInput = new UserInputDTM()
                 {
                     Value = request.Method,

@@ -34,7 +34,7 @@ namespace LanlaTra.Sensors.DataFlow.Control
 		{
 			if (string.IsNullOrEmpty(methodSig))
 			{
-				Logging.Log(ElroBex.Warn, () =>
+				Logging.Log(LoggingLevel.Warn, () =>
 				{
 					return "Potential security control received null method sig from profiler. Stack:" + Environment.StackTrace;
 				});
@@ -44,7 +44,7 @@ namespace LanlaTra.Sensors.DataFlow.Control
 
 			if (context.ParamArray == null)
 			{
-				Logging.Log(ElroBex.Warn, () =>
+				Logging.Log(LoggingLevel.Warn, () =>
 				{
 					return "Potential security control does not have parameters. Stack:" + Environment.StackTrace;
 				});
@@ -69,7 +69,7 @@ namespace LanlaTra.Sensors.DataFlow.Control
 			
 			if (inputOriginalStringIndex == -1)
 			{
-				Logging.Log(ElroBex.Warn, () =>
+				Logging.Log(LoggingLevel.Warn, () =>
 				{
 					return "Potential security control does not have a string parameter. Stack:" + Environment.StackTrace;
 				});

@@ -34,7 +34,7 @@ namespace LanlaTra.Sensors.DataFlow.Source
         public AssessEvent[] ExecuteSensorEventLogic(SourceRule rule, ref DataFlowContext context, IAssessContext assessContext)
         {
             var modelObject = context.GetSpecifiedObject(rule.Target);
-            Logging.Log(ElroBex.Trace, () => string.Format("SourceActionDeserializer modelObject null:{0}, type:{1} for method:{2}. (Rule.Target:{3})", modelObject == null, modelObject?.GetType().FullName, rule.MethodSignature, rule.Target));
+            Logging.Log(LoggingLevel.Trace, () => string.Format("SourceActionDeserializer modelObject null:{0}, type:{1} for method:{2}. (Rule.Target:{3})", modelObject == null, modelObject?.GetType().FullName, rule.MethodSignature, rule.Target));
             if (modelObject == null)
             {
                 return null;
@@ -85,7 +85,7 @@ namespace LanlaTra.Sensors.DataFlow.Source
                     }
                 }
 
-                Logging.Log(ElroBex.Trace, () =>
+                Logging.Log(LoggingLevel.Trace, () =>
                     $"Finished processing model object for type:{modelObject.GetType().FullName} with {results.Count} inputs found and created {sourceEvents.Count} source events.");
             }
 

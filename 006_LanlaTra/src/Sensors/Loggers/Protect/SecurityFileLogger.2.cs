@@ -91,7 +91,7 @@ namespace LanlaTra.Sensors.Loggers.Protect
 			{
 				// rather than spew into stdout if we can't write the file, we are just gonna disable
 				Logging.LogEvent(
-					ElroBex.Warn,
+					LoggingLevel.Warn,
 					$"Error creating security log directory in {_currentFileName}. Error: \r\n{e}");
 				// With this flag false, Log drops every message, and no flush timer is ever
 				// created.
@@ -161,7 +161,7 @@ namespace LanlaTra.Sensors.Loggers.Protect
 						catch (Exception e)
 						{
 							Logging.LogEvent(
-								ElroBex.Warn,
+								LoggingLevel.Warn,
 								$"Logging Exception while rolling security log files. Logging will be disabled.\r\n{e}");
 							// After a failed roll, both the level and the flag stop all further
 							// logging; items still queued are left unwritten.

@@ -99,7 +99,7 @@ namespace LanlaTra.Sensors.Loggers.Protect
             }
             catch (Exception e)
             {
-                Logging.LogEvent(ElroBex.Error, $"Error creating security log directory in {_currentFileName}. Error: \r\n{e}");
+                Logging.LogEvent(LoggingLevel.Error, $"Error creating security log directory in {_currentFileName}. Error: \r\n{e}");
                 _loggingInitalized = false;
                 return;
             }
@@ -166,7 +166,7 @@ namespace LanlaTra.Sensors.Loggers.Protect
                     }
                     catch (Exception e)
                     {
-                        Logging.LogEvent(ElroBex.Error, $"Logging Exception while rolling security log files. Logging will be disabled.\r\n{e}");
+                        Logging.LogEvent(LoggingLevel.Error, $"Logging Exception while rolling security log files. Logging will be disabled.\r\n{e}");
 
                         // An error occurred, log messages will not be written
                         LogLevel = LogLevel.OFF;

@@ -91,7 +91,7 @@ namespace LanlaTra.Sensors.Rasp.RequestLifecycleListeners
             // if we found a match, log it
             if (matchingBot != null)
             {
-                Logging.Log(ElroBex.Debug, () => $"User Agent - {userAgent} - matched the disallowed value: {matchingBot}.");
+                Logging.Log(LoggingLevel.Debug, () => $"User Agent - {userAgent} - matched the disallowed value: {matchingBot}.");
                 // Reporting failures are only logged. The finally still throws, so a failure to
                 // record the event never lets the bot through.
                 try

@@ -159,7 +159,7 @@ namespace LanlaTra.Sensors.Rasp.VirtualPatches
                 if (!progress.HasMoreConditions)
                 {
                     // we've had a match for every condition in this patch, so this request is disallowed
-                    Logging.Log(ElroBex.Debug, () => $"Virtual Patch [{patch.Uuid}] - {patch.Name}: {condition.Input} condition hit for {request.Uri} on input {condition.Input}, value {value}");
+                    Logging.Log(LoggingLevel.Debug, () => $"Virtual Patch [{patch.Uuid}] - {patch.Name}: {condition.Input} condition hit for {request.Uri} on input {condition.Input}, value {value}");
                     string message = "The virtual patch " + patch.Name + " - " + patch.Uuid + " was triggered by this request.";
                     _protectLogs.LogVirtualPatch(patch.Uuid, message);
                     RaspRuleSampleDTM sample = new RaspRuleSampleDTM();

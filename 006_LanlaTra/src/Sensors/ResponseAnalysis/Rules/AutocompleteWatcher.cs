@@ -63,7 +63,7 @@ namespace LanlaTra.Sensors.ResponseAnalysis.Rules
                         // The form match always contains a '>', so IndexOf never returns -1 here.
                         int end = start + match.Value.IndexOf('>');
                         
-                        Logging.Log(ElroBex.DEBUG, () => $"SensorFinding [autocomplete-missing] found for: {response?.RequestUrl}.  Start: {start}, End: {end}");
+                        Logging.Log(LoggingLevel.DEBUG, () => $"SensorFinding [autocomplete-missing] found for: {response?.RequestUrl}.  Start: {start}, End: {end}");
                         finding.Properties.Add(AUTOCOMPLETE_MISSING_PROP_NAME, htmlFRagment);
                         finding.Properties.Add(AUTOCOMPLETE_MISSING_PROP_START_NAME, start.ToString());
                         finding.Properties.Add(AUTOCOMPLETE_MISSING_PROP_END_NAME, end.ToString());

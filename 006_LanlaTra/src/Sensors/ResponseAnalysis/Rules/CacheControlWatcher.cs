@@ -81,7 +81,7 @@ namespace LanlaTra.Sensors.ResponseAnalysis.Rules
             // Create a finding in telemetry and add to the results parameter
             if (!foundCacheControlNoCache || !foundCacheControlNoStore)
             {
-                Logging.Log(ElroBex.DEBUG, () => $"SensorFinding [cache-controls-missing] found for: {response?.RequestUrl}");
+                Logging.Log(LoggingLevel.DEBUG, () => $"SensorFinding [cache-controls-missing] found for: {response?.RequestUrl}");
                 var finding = ResponseAnalyzer.CreateFinding("cache-controls-missing", response);
                 PopulateDataProperty(finding, cacheInstructions);
                 findings.Add(finding);

@@ -31,7 +31,7 @@ namespace LanlaTra.Sensors.ResponseAnalysis.Rules
                 return;
             }
 
-            Logging.Log(ElroBex.DEBUG, () => $"SensorFinding [clickjacking-control-missing] found for: {response?.RequestUrl}");
+            Logging.Log(LoggingLevel.DEBUG, () => $"SensorFinding [clickjacking-control-missing] found for: {response?.RequestUrl}");
             FindingSensors finding = ResponseAnalyzer.CreateFinding("clickjacking-control-missing", response);
             results.Add(finding);
         }

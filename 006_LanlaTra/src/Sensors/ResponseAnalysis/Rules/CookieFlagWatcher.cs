@@ -91,7 +91,7 @@ namespace LanlaTra.Sensors.ResponseAnalysis.Rules
                 // The evidence is the whole Set-Cookie header, which may hold several cookies.
                 finding.Evidence = header.ToString();
                 results.Add(finding);
-                Logging.Log(ElroBex.DEBUG, () => $"SensorFinding [httponly] found for: {response.RequestUrl} on cookie:{cookieName}");
+                Logging.Log(LoggingLevel.DEBUG, () => $"SensorFinding [httponly] found for: {response.RequestUrl} on cookie:{cookieName}");
             }
         }
 
@@ -103,7 +103,7 @@ namespace LanlaTra.Sensors.ResponseAnalysis.Rules
                 finding.Properties.Add(FINDING_PROPERTY_HEADER_NAME, cookieName);
                 finding.Evidence = header.ToString();
                 results.Add(finding);
-                Logging.Log(ElroBex.DEBUG, () => $"SensorFinding [secure-flag-missing] found for: {response.RequestUrl} on cookie:{cookieName}");
+                Logging.Log(LoggingLevel.DEBUG, () => $"SensorFinding [secure-flag-missing] found for: {response.RequestUrl} on cookie:{cookieName}");
             }
         }
     }

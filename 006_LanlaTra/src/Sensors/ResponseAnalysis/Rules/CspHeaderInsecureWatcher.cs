@@ -33,7 +33,7 @@ namespace LanlaTra.Sensors.ResponseAnalysis.Rules
                 // failed.
                 if (!IsSafe(instructions))
                 {
-                    Logging.Log(ElroBex.Debug, () => $"SensorFinding [csp-header-insecure] found for: {response.RequestUrl}");
+                    Logging.Log(LoggingLevel.Debug, () => $"SensorFinding [csp-header-insecure] found for: {response.RequestUrl}");
                     var finding = ResponseAnalyzer.CreateFinding("csp-header-insecure", response);
                     findings.Add(finding);
                 }

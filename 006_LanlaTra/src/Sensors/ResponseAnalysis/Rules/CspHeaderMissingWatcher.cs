@@ -21,7 +21,7 @@ namespace LanlaTra.Sensors.ResponseAnalysis.Rules
 
             if (CspHeaderUtil.GetCspHeaderValue(response) == null)
             {
-                Logging.Log(ElroBex.debug, () => $"SensorFinding [csp-header-missing] found for: {response.RequestUrl}");
+                Logging.Log(LoggingLevel.debug, () => $"SensorFinding [csp-header-missing] found for: {response.RequestUrl}");
                 var finding = ResponseAnalyzer.CreateFinding("csp-header-missing", response);
                 findings.Add(finding);
             }

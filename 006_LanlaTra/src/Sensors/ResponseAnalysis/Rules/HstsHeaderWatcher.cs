@@ -77,7 +77,7 @@ namespace LanlaTra.Sensors.ResponseAnalysis.Rules
             // Also reached when no header matched, since isValid keeps its initial false.
             if (!isValid)
             {
-                Logging.Log(ElroBex.debug, () => $"SensorFinding [hsts-header-missing] found for: {response.RequestUrl}");
+                Logging.Log(LoggingLevel.debug, () => $"SensorFinding [hsts-header-missing] found for: {response.RequestUrl}");
                 var finding = ResponseAnalyzer.CreateFinding("hsts-header-missing", response);
                 findings.Add(finding);
             }

@@ -38,7 +38,7 @@ namespace LanlaTra.Sensors.ResponseAnalysis.Rules
                     // is case sensitive, so "basic xyz" in lowercase raises no finding.
                     if (header.Value.StartsWith(AUTH_BASIC, StringComparison.Ordinal))
                     {
-                        Logging.Log(ElroBex.DEBUG, () => $"SensorFinding [insecure-auth-protocol] (Basic) found for: " + response.RequestUrl);
+                        Logging.Log(LoggingLevel.DEBUG, () => $"SensorFinding [insecure-auth-protocol] (Basic) found for: " + response.RequestUrl);
                         FindingSensors sensorFinding = ResponseAnalyzer.CreateFinding("insecure-auth-protocol", response);
                         // Evidence is cut down with Snippet(20) so that only a short prefix of the
                         // credential value is recorded.
@@ -47,7 +47,7 @@ namespace LanlaTra.Sensors.ResponseAnalysis.Rules
                     }
                     else if (header.Value.StartsWith(AUTH_DIGEST, StringComparison.Ordinal))
                     {
-                        Logging.Log(ElroBex.DEBUG, () => $"SensorFinding [insecure-auth-protocol] (Digest) found for: {response.RequestUrl}");
+                        Logging.Log(LoggingLevel.DEBUG, () => $"SensorFinding [insecure-auth-protocol] (Digest) found for: {response.RequestUrl}");
                         FindingSensors sensorFinding = ResponseAnalyzer.CreateFinding("insecure-auth-protocol", response);
                         sensorFinding.Evidence = AUTH_HEADER + ": " + header.Value.Snippet(20);
                         findings.Add(sensorFinding);

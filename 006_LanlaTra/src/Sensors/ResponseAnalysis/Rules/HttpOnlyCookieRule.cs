@@ -86,7 +86,7 @@ namespace LanlaTra.Sensors.ResponseAnalysis.Rules
                 // The message is built in a delegate so no string is made unless the EVENT level
                 // is logged.
                 Logging.Log(
-                    ElroBex.EVENT,
+                    LoggingLevel.EVENT,
                     () =>
                         {
                             StringBuilder sb = new StringBuilder();

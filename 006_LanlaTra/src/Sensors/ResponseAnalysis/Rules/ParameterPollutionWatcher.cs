@@ -55,7 +55,7 @@ namespace LanlaTra.Sensors.ResponseAnalysis.Rules
                         // if it doesn't have a matching actions hit, let's flag it.
                         if (!_regexFormPatternContainsAction.IsMatch(test))
                         {
-                            Logging.Log(ElroBex.debug, () => $"SensorFinding [parameter-pollution] found for: {response.RequestUrl}");
+                            Logging.Log(LoggingLevel.debug, () => $"SensorFinding [parameter-pollution] found for: {response.RequestUrl}");
                             var start = match.Index;
                             var end = match.Index + match.Length;
                             var finding = ResponseAnalyzer.CreateFinding("parameter-pollution", response);

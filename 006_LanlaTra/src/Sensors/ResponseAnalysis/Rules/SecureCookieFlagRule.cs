@@ -84,7 +84,7 @@ namespace LanlaTra.Sensors.ResponseAnalysis.Rules
                 results.Add(finding);
                 // The log text is built lazily, only when EVENT logging is active.
                 Logging.Log(
-                    ElroBex.EVENT,
+                    LoggingLevel.EVENT,
                     () =>
                         {
                             StringBuilder sb = new StringBuilder();

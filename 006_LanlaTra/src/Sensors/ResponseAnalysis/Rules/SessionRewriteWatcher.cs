@@ -52,7 +52,7 @@ namespace LanlaTra.Sensors.ResponseAnalysis.Rules
                 if (header.Name != null && header.Value != null && appVirtualPath != null &&
                     header.Name == SESSION_REWRITE_HEADER && _regexRewritePattern.IsMatch(header.Value))
                 {
-                    Logging.Log(ElroBex.debug, () => $"SensorFinding [session-rewriting] found for: {response?.RequestUrl}");
+                    Logging.Log(LoggingLevel.debug, () => $"SensorFinding [session-rewriting] found for: {response?.RequestUrl}");
                     var finding = ResponseAnalyzer.CreateFinding("session-rewriting", response);
                     // Escaped so characters in the virtual path are matched literally.
                     var regex = new Regex(Regex.Escape(appVirtualPath), RegexOptions.IgnoreCase);

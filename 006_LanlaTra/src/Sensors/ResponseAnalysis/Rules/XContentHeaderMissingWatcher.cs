@@ -41,7 +41,7 @@ namespace LanlaTra.Sensors.ResponseAnalysis.Rules
 
             if (!validFlag)
             {
-                Logging.Log(ElroBex.debug, () => $"SensorFinding [xcontenttype-header-missing] found for: {response.RequestUrl}");
+                Logging.Log(LoggingLevel.debug, () => $"SensorFinding [xcontenttype-header-missing] found for: {response.RequestUrl}");
                 var finding = ResponseAnalyzer.CreateFinding("xcontenttype-header-missing", response);
                 findings.Add(finding);
             }

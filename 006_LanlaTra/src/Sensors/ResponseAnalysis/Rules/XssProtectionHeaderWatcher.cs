@@ -42,7 +42,7 @@ namespace LanlaTra.Sensors.ResponseAnalysis.Rules
 
             if (headerDisabled)
             {
-                Logging.Log(ElroBex.DEBUG, () => $"SensorFinding [xxssprotection-header-disabled] found for: " + response.RequestUrl);
+                Logging.Log(LoggingLevel.DEBUG, () => $"SensorFinding [xxssprotection-header-disabled] found for: " + response.RequestUrl);
                 FindingSensors sensorFinding = ResponseAnalyzer.CreateFinding("xxssprotection-header-disabled", response);
                 findings.Add(sensorFinding);
             }

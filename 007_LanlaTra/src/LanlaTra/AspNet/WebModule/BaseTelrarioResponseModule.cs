@@ -40,7 +40,7 @@ namespace LanlaTra.AspNet.WebModule
 		{
 			// Host setup runs once per process; each module instance still creates its own
 			// instance and hooks its own events.
-			var initResult = TelrarioHostBuilder.InitializeOnce<JalsaTixHost>(Configure, message => new EventLogger().LogEvent(ElroBex.Error, message));
+			var initResult = TelrarioHostBuilder.InitializeOnce<JalsaTixHost>(Configure, message => new EventLogger().LogEvent(LoggingLevel.Error, message));
 			if (initResult.Success)
 			{
 				_instance = initResult.Host.CreateInstance();

@@ -160,7 +160,7 @@ namespace LanlaTra.Telemetry.Performance
         {"featureProtectEnabled", _config.GetBoolValue("protect.enable").ToString()},
         {"agentLibEnabled", _config.GetBoolValue("agent.dotnet.feature_flags.enable_agent_lib").ToString()},
         {"teamServerEnvironment", _teamServerEnvironmentGetter.GetTeamServerEnvironment().ToString()},
-        {"loggingLevel", _config.GetElroBexValue("agent.logger.level").ToString()},
+        {"loggingLevel", _config.GetLoggingLevelValue("agent.logger.level").ToString()},
         {"hosting_w3wp", _processHostGetter.IsW3wp().ToString()},
         {"hosting_out_of_process", _processHostGetter.IsOutOfProcess().ToString()},
         {"hosting_iis_express", _processHostGetter.IsIisExpress().ToString()},

@@ -150,28 +150,28 @@ namespace Telrario.TeamServer.ResponseProcessor
             for (int i = 0; i < reactions.Count; i++)
             {
                 Reaction reaction = reactions[i];
-                ElroBex level = ConvertLogLevel(reaction.Level);
+                LoggingLevel level = ConvertLogLevel(reaction.Level);
 
                 var messageString = $"AppCreate Reaction Operation:'{reaction.Operation}' Message:'{reaction.Message}'.";
 
                 switch (level)
                 {
-                    case ElroBex.Error:
+                    case LoggingLevel.Error:
                         Logger.Error(messageString);
                         break;
-                    case ElroBex.Warning:
+                    case LoggingLevel.Warning:
                         Logger.Warn(messageString);
                         break;
-                    case ElroBex.Info:
+                    case LoggingLevel.Info:
                         Logger.Info(messageString);
                         break;
-                    case ElroBex.Debug:
+                    case LoggingLevel.Debug:
                         Logger.Debug(messageString);
                         break;
-                    case ElroBex.Verbose:
+                    case LoggingLevel.Verbose:
                         Logger.Trace(messageString);
                         break;
-                    case ElroBex.LoggingDisabled:
+                    case LoggingLevel.LoggingDisabled:
                         break;
                 }
 
@@ -184,25 +184,25 @@ namespace Telrario.TeamServer.ResponseProcessor
             }
         }
 
-        public static ElroBex ConvertLogLevel(TeamServerLogLevel level)
+        public static LoggingLevel ConvertLogLevel(TeamServerLogLevel level)
         {
             switch (level)
             {
                 case TeamServerLogLevel.DEBUG:
-                    return ElroBex.Debug;
+                    return LoggingLevel.Debug;
                 case TeamServerLogLevel.DISABLED:
-                    return ElroBex.LoggingDisabled;
+                    return LoggingLevel.LoggingDisabled;
                 case TeamServerLogLevel.ERROR:
-                    return ElroBex.Error;
+                    return LoggingLevel.Error;
                 case TeamServerLogLevel.INFO:
-                    return ElroBex.Info;
+                    return LoggingLevel.Info;
                 case TeamServerLogLevel.TRACE:
-                    return ElroBex.Verbose;
+                    return LoggingLevel.Verbose;
                 case TeamServerLogLevel.WARN:
-                    return ElroBex.Warning;
+                    return LoggingLevel.Warning;
                 // Unknown server levels fall back to Warning so the reaction is still logged.
                 default:
-                    return ElroBex.Warning;
+                    return LoggingLevel.Warning;
             }
         }
     }

@@ -63,7 +63,7 @@ namespace DalteNo.CommonConfig.Providers
             var allEnvironmentVariables = System.Environment.GetEnvironmentVariables();
             // The full variable listing is built only at Verbose level, so other levels skip the
             // copy and sort.
-            if (Logging.LogLevel == ElroBex.Verbose)
+            if (Logging.LogLevel == LoggingLevel.Verbose)
             {
                 Logging.LogVerbose(() => "EnvironmentConfigProvider Environment variables:");
                 var nonTelrarioEnvKeys = new Dictionary<string, string>(allEnvironmentVariables.Count);

@@ -62,7 +62,7 @@ namespace LanlaTra.Assess.ResponseAnalysis
 
             switch (Logging.LogLevel)
             {
-                case ElroBex.VerboseAndAbove:
+                case LoggingLevel.VerboseAndAbove:
                     if (response.ResponseHeaders != null)
                     {
                         foreach (var header in response.ResponseHeaders)

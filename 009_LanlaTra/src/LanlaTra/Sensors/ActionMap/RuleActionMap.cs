@@ -93,7 +93,7 @@ namespace LanlaTra.Sensors.ActionMap
         /// </summary>
         private void DebugPrintRuleMap()
         {
-            if (Logging.LogLevel != ElroBex.Verbose)
+            if (Logging.LogLevel != LoggingLevel.Verbose)
             {
                 return;
             }

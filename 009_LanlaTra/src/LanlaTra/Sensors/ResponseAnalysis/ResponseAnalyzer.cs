@@ -165,7 +165,7 @@ namespace LanlaTra.Sensors.ResponseAnalysis
 				response.ResponseHeaders.AddRange(this.serverHeaders);
 			}
 
-			if (Logging.LogLevel == ElroBex.Verbose)
+			if (Logging.LogLevel == LoggingLevel.Verbose)
 			{
 				if (response.ResponseHeaders != null)
 				{

@@ -3,7 +3,7 @@ using System.Runtime.Serialization;
 namespace DalteNo.TeamServerMessages.ServerStartup
 {
     /// <summary>
-    /// Ordinals 0 to 5 line up with ElroBex.
+    /// Ordinals 0 to 5 line up with LoggingLevel.
     /// </summary>
     [DataContract]
     public enum TeamServerLogLevel

@@ -33,7 +33,7 @@ namespace LanlaTra.Assess.ResponseAnalysis
         private bool _responseBodyAnalysisEnabled;
         private bool _responseHeaderAnalysisEnabled;
 
-        private ElroBex _logLevel;
+        private LoggingLevel _logLevel;
 
         public ResponseAnalyzer(
             IConfiguration config,
@@ -53,7 +53,7 @@ namespace LanlaTra.Assess.ResponseAnalysis
 
             _config.ConfigChanged += OnConfigChanged;
 
-            _logLevel = _config.GetElroBexValue("agent.logger.level");
+            _logLevel = _config.GetLoggingLevelValue("agent.logger.level");
         }
 
         private void OnConfigChanged(object sender, ConfigValuesChangedEventArgs e)
@@ -62,7 +62,7 @@ namespace LanlaTra.Assess.ResponseAnalysis
             // are refreshed on every change event.
             if (e.ChangedValueKeys.Contains("agent.logger.level"))
             {
-                _logLevel = _config.GetElroBexValue("agent.logger.level");
+                _logLevel = _config.GetLoggingLevelValue("agent.logger.level");
             }
 
             _responseBodyAnalysisEnabled = _config.GetBoolValue("assess.enable_scan_response");
@@ -89,7 +89,7 @@ namespace LanlaTra.Assess.ResponseAnalysis
 
             // Tracing is gated on the cached level, so the header loop and body preview cost
             // nothing unless the level is Verbose.
-            if (_logLevel == ElroBex.Verbose)
+            if (_logLevel == LoggingLevel.Verbose)
             {
                 if (response.ResponseHeaders != null)
                 {

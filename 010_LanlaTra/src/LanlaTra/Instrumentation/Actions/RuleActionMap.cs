@@ -102,7 +102,7 @@ namespace LanlaTra.Instrumentation.Actions {
 
             // Per-entry tracing is skipped unless the configured level is Verbose, since it walks
             // every entry.
-            if (config.GetElroBexValue("agent.logger.level") != ElroBex.Verbose)
+            if (config.GetLoggingLevelValue("agent.logger.level") != LoggingLevel.Verbose)
                 return;
 
             foreach (var pair in _ruleActionMap)

@@ -182,23 +182,23 @@ namespace Telrario.TeamServer.ResponseProcessor
                         var message = $"AppCreate Reaction Operation:'{reaction.Operation}' Message:'{reaction.Message}'.";
                         switch (logLevel)
                         {
-                            case ElroBex.Error:
+                            case LoggingLevel.Error:
                                 Logger.Error(message);
                                 break;
 
-                            case ElroBex.Warning:
+                            case LoggingLevel.Warning:
                                 Logger.Warn(message);
                                 break;
 
-                            case ElroBex.Info:
+                            case LoggingLevel.Info:
                                 Logger.Info(message);
                                 break;
 
-                            case ElroBex.Debug:
+                            case LoggingLevel.Debug:
                                 Logger.Debug(message);
                                 break;
 
-                            case ElroBex.Verbose:
+                            case LoggingLevel.Verbose:
                                 Logger.Trace(message);
                                 break;
                         }
@@ -226,25 +226,25 @@ namespace Telrario.TeamServer.ResponseProcessor
         /// </summary>
         /// <param name="level"></param>
         /// <returns></returns>
-        public static ElroBex ConvertLogLevel(TeamServerLogLevel level)
+        public static LoggingLevel ConvertLogLevel(TeamServerLogLevel level)
         {
             switch (level)
             {
                 case TeamServerLogLevel.DEBUG:
-                    return ElroBex.Debug;
+                    return LoggingLevel.Debug;
                 case TeamServerLogLevel.DISABLED:
-                    return ElroBex.LoggingDisabled;
+                    return LoggingLevel.LoggingDisabled;
                 case TeamServerLogLevel.ERROR:
-                    return ElroBex.Error;
+                    return LoggingLevel.Error;
                 case TeamServerLogLevel.INFO:
-                    return ElroBex.Info;
+                    return LoggingLevel.Info;
                 case TeamServerLogLevel.TRACE:
-                    return ElroBex.Verbose;
+                    return LoggingLevel.Verbose;
                 case TeamServerLogLevel.WARN:
-                    return ElroBex.Warning;
+                    return LoggingLevel.Warning;
             }
             // Reached for any level value not listed above, including values outside the enum.
-            return ElroBex.Warning;
+            return LoggingLevel.Warning;
         }
     }
 }

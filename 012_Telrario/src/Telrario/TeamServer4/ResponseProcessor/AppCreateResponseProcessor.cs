@@ -106,19 +106,19 @@ namespace Telrario.TeamServer4.ResponseProcessor
 
 				switch (level)
 				{
-					case ElroBex.Error:
+					case LoggingLevel.Error:
 						Logging.GlobalLogger.Error(message);
 						break;
-					case ElroBex.Warn:
+					case LoggingLevel.Warn:
 						Logging.GlobalLogger.Warn(message);
 						break;
-					case ElroBex.Info:
+					case LoggingLevel.Info:
 						Logging.GlobalLogger.Info(message);
 						break;
-					case ElroBex.Debug:
+					case LoggingLevel.Debug:
 						Logging.GlobalLogger.Debug(message);
 						break;
-					case ElroBex.Trace:
+					case LoggingLevel.Trace:
 						Logging.GlobalLogger.Trace(message);
 						break;
 				}

@@ -401,7 +401,7 @@ namespace LanlaTra.Plugins.Rasp.Rules.Sqlinjection
 
                             if (shouldBlock)
                             {
-                                Logging.Log(ElroBex.DEBUG, () => $"SQL injection detected in {type.ToString()} query. Text: {query}. Start position: {injection.Start}.  End position {injection.End}");
+                                Logging.Log(LoggingLevel.DEBUG, () => $"SQL injection detected in {type.ToString()} query. Text: {query}. Start position: {injection.Start}.  End position {injection.End}");
                                 // Throwing here is what stops the query from running; callers in
                                 // the instrumentation must let this exception propagate.
                                 throw new AttackBlockedException("SQL injection detected");
@@ -411,12 +411,12 @@ namespace LanlaTra.Plugins.Rasp.Rules.Sqlinjection
                     }
                     else
                     {
-                        Logging.Log(ElroBex.TRACE, () => $"No injections found in {type} query - {query}");
+                        Logging.Log(LoggingLevel.TRACE, () => $"No injections found in {type} query - {query}");
                     }
                 }
                 else
                 {
-                    Logging.Log(ElroBex.TRACE, () => $"No SQL Injection inputs to look for during {type} query - {query}");
+                    Logging.Log(LoggingLevel.TRACE, () => $"No SQL Injection inputs to look for during {type} query - {query}");
                 }
             }
             else

@@ -225,7 +225,7 @@ namespace LanlaTra.Plugins.Rasp.Rules.Xss
 
                 if (shouldBlock)
                 {
-                    Logging.Log(ElroBex.DEBUG, () => "Blocking detected XSS. Vector: " + vector);
+                    Logging.Log(LoggingLevel.DEBUG, () => "Blocking detected XSS. Vector: " + vector);
                     // The first reflected input found in block mode stops the loop; later inputs
                     // are neither checked nor reported.
                     throw new AttackBlockedException("XSS detected");

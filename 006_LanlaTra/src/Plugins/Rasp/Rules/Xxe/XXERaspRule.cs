@@ -95,7 +95,7 @@ namespace LanlaTra.Plugins.Rasp.Rules.Xxe
 
 		private static void XmlStartDoc(object thisObject)
 		{
-			Logging.Log(ElroBex.DEBUG, () => string.Format(
+			Logging.Log(LoggingLevel.DEBUG, () => string.Format(
 				"XXERaspRule - XmlStartDoc START this:{0}", thisObject.GetHashCode()));
 
 			XXERaspRule._xmlContext = new XmlContext();
@@ -131,7 +131,7 @@ namespace LanlaTra.Plugins.Rasp.Rules.Xxe
 
 			bool isExternal = XXERaspRule.IsExternalEntityId(systemId);
 
-			Logging.Log(ElroBex.DEBUG, () => string.Format(
+			Logging.Log(LoggingLevel.DEBUG, () => string.Format(
 				"PushExternalEntityOrSubset isExternal:{4} publicId:{0}, systemId:{1}, baseUri:{2}, entityName:{3}",
 				paramArray[0], paramArray[1], paramArray[2], paramArray[3], isExternal));
 
@@ -187,7 +187,7 @@ namespace LanlaTra.Plugins.Rasp.Rules.Xxe
 
 			bool isExternal = XXERaspRule.IsExternalEntityId(entityWrapper.SystemId);
 
-			Logging.Log(ElroBex.DEBUG, () => string.Format(
+			Logging.Log(LoggingLevel.DEBUG, () => string.Format(
 				"XXERaspRule CLR2 DTD - systemId:{0} isExternal:{1}",
 				entityWrapper.SystemId, isExternal));
 
@@ -311,13 +311,13 @@ namespace LanlaTra.Plugins.Rasp.Rules.Xxe
 				XXERaspRule._xmlContext.EffectiveAttack = true;
 			}
 
-			Logging.Log(ElroBex.DEBUG, () => string.Format("OnDtdParseEnd thisObject:{0} parsed:{1}, isExternal:{2}, publicId:{3}, systemId:{4}",
+			Logging.Log(LoggingLevel.DEBUG, () => string.Format("OnDtdParseEnd thisObject:{0} parsed:{1}, isExternal:{2}, publicId:{3}, systemId:{4}",
 				thisObject.GetHashCode(), entityResolvedSuccessfully, isExternal, entityWrapper.PublicId, entityWrapper.SystemId));
 		}
 
 		private void XmlEndDoc(object thisObject)
 		{
-			Logging.Log(ElroBex.DEBUG, () => string.Format(
+			Logging.Log(LoggingLevel.DEBUG, () => string.Format(
 				"XXERaspRule - XmlEndDoc END this:{0}", thisObject.GetHashCode()));
 
 			if (XXERaspRule._xmlContext == null)

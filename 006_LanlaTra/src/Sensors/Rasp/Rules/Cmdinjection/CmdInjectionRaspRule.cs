@@ -157,7 +157,7 @@ namespace LanlaTra.Sensors.Rasp.Rules.Cmdinjection
                 {
                     CmdInjectionDetailsDTM injection = injections[i];
                     ReportInjection(injection, stack, shouldBlock);
-                    Logging.Log(ElroBex.TRACE, () => String.Format("Cmd injection detected. Text: {0}. Start position: {1}.  End position {2}. Will be blocked:{3}", fullCommand, injection.StartIndex, injection.EndIndex, shouldBlock));
+                    Logging.Log(LoggingLevel.TRACE, () => String.Format("Cmd injection detected. Text: {0}. Start position: {1}.  End position {2}. Will be blocked:{3}", fullCommand, injection.StartIndex, injection.EndIndex, shouldBlock));
                 }
 
                 if (shouldBlock)

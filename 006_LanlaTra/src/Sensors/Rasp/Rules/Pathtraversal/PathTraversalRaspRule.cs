@@ -169,7 +169,7 @@ namespace LanlaTra.Sensors.Rasp.Rules.Pathtraversal
 
             if (RaspManager.Instance.SinksDisabled)
             {
-                Logging.Log(ElroBex.Debug, () => "PathTraversalRule: Ignoring command because sinks disabled - " + filePath);
+                Logging.Log(LoggingLevel.Debug, () => "PathTraversalRule: Ignoring command because sinks disabled - " + filePath);
                 return;
             }
 
@@ -184,7 +184,7 @@ namespace LanlaTra.Sensors.Rasp.Rules.Pathtraversal
             List<UserInputDTM> inputs = currentContext.GetInputs(Id);
             if (inputs == null || inputs.Count == 0)
             {
-                Logging.Log(ElroBex.Trace, () => "PathTraversalRule: No rules worth watching were found during file opening - " + filePath);
+                Logging.Log(LoggingLevel.Trace, () => "PathTraversalRule: No rules worth watching were found during file opening - " + filePath);
                 return;
             }
 
@@ -205,7 +205,7 @@ namespace LanlaTra.Sensors.Rasp.Rules.Pathtraversal
                 {
                     PathTraversalDetailsDTM injection = pathTraversalMatches[i];
                     ReportInjection(injection, stack, shouldBlock);
-                    Logging.Log(ElroBex.Debug, () => string.Format("Path Traversal injection detected. Path: {0}, Input: {1}. Vector: {2}.", injection.Path, injection.Input.Type, injection.Input.GetVector()));
+                    Logging.Log(LoggingLevel.Debug, () => string.Format("Path Traversal injection detected. Path: {0}, Input: {1}. Vector: {2}.", injection.Path, injection.Input.Type, injection.Input.GetVector()));
                 }
 
                 // All matches are reported before the throw, so blocking loses no samples.

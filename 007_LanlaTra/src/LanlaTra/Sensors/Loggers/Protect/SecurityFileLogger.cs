@@ -80,7 +80,7 @@ namespace LanlaTra.Sensors.Loggers.Protect
             {
                 // _currentFileName may still be null here if the directory could not be created,
                 // so the message can name no file.
-                _eventLogger.LogEvent(ElroBex.Error, $"Error creating security log directory in {_currentFileName}. Error: \r\n{e}");
+                _eventLogger.LogEvent(LoggingLevel.Error, $"Error creating security log directory in {_currentFileName}. Error: \r\n{e}");
                 _loggingInitalized = false;
                 return;
             }
@@ -153,7 +153,7 @@ namespace LanlaTra.Sensors.Loggers.Protect
                         }
                         catch (Exception e)
                         {
-                            _eventLogger.LogEvent(ElroBex.Error, "Logging Exception while rolling security log files. Logging will be disabled.\r\n" + e);
+                            _eventLogger.LogEvent(LoggingLevel.Error, "Logging Exception while rolling security log files. Logging will be disabled.\r\n" + e);
                             _loggingInitalized = false;
                             // Setting DISABLED also makes the Is*Enabled checks report false, so
                             // callers stop building messages.

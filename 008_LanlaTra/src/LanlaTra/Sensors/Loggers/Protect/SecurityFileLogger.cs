@@ -94,7 +94,7 @@ namespace LanlaTra.Sensors.Loggers.Protect
                 }
                 catch (Exception ex)
                 {
-                    _eventLogger.LogEvent(ElroBex.Error, string.Format("Error creating security log directory in {0}. Error: \r\n{1}", _currentFileName, ex));
+                    _eventLogger.LogEvent(LoggingLevel.Error, string.Format("Error creating security log directory in {0}. Error: \r\n{1}", _currentFileName, ex));
                     _loggingInitalized = false;
                     return;
                 }
@@ -172,7 +172,7 @@ namespace LanlaTra.Sensors.Loggers.Protect
                         }
                         catch (Exception ex)
                         {
-                            _eventLogger.LogEvent(ElroBex.Warn, "Logging Exception while rolling security log files. Logging will be disabled.\r\n" + ex);
+                            _eventLogger.LogEvent(LoggingLevel.Warn, "Logging Exception while rolling security log files. Logging will be disabled.\r\n" + ex);
 
                             // Disabling the level and the flag makes Log drop everything from now
                             // on.

@@ -78,7 +78,7 @@ namespace LanlaTra.Sensors.Loggers.Protect
             }
             catch (Exception ex)
             {
-                Logging.LogEvent(ElroBex.Error, $"Error creating security log directory in {fullFilePath}. Error: {System.Environment.NewLine}{ex.ToString()}");
+                Logging.LogEvent(LoggingLevel.Error, $"Error creating security log directory in {fullFilePath}. Error: {System.Environment.NewLine}{ex.ToString()}");
                 isEnabled = false;
                 return;
             }
@@ -141,7 +141,7 @@ namespace LanlaTra.Sensors.Loggers.Protect
                         }
                         catch (Exception ex)
                         {
-                            Logging.LogEvent(ElroBex.Error, $"Logging Exception while rolling security log files. Logging will be disabled.\r\n{ex}");
+                            Logging.LogEvent(LoggingLevel.Error, $"Logging Exception while rolling security log files. Logging will be disabled.\r\n{ex}");
                             // Setting DISABLED also makes the Is*Enabled checks report false after
                             // a failed roll.
                             logLevel = LogLevel.DISABLED;

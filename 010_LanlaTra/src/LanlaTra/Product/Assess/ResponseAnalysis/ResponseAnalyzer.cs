@@ -27,7 +27,7 @@ namespace LanlaTra.Product.Assess.ResponseAnalysis
         /// </summary>
         private bool _responseBodyAnalysisEnabled;
         private bool _responseHeaderAnalysisEnabled;
-        private ElroBex _logLevel;
+        private LoggingLevel _logLevel;
 
         public ResponseAnalyzer(
             IConfiguration config,
@@ -44,7 +44,7 @@ namespace LanlaTra.Product.Assess.ResponseAnalysis
             _headersAnalyzer = headersAnalyzer;
             _bodyAnalyzer = bodyAnalyzer;
             _config = config;
-            _logLevel = _config.GetElroBexValue("agent.logger.level");
+            _logLevel = _config.GetLoggingLevelValue("agent.logger.level");
             // Dispose unsubscribes this handler. Without that, the config would keep this analyzer
             // alive.
             _config.ConfigChanged += OnConfigChanged;
@@ -58,7 +58,7 @@ namespace LanlaTra.Product.Assess.ResponseAnalysis
         {
             if (e.ChangedValueKeys.Contains("agent.logger.level"))
             {
-                _logLevel = _config.GetElroBexValue("agent.logger.level");
+                _logLevel = _config.GetLoggingLevelValue("agent.logger.level");
             }
 
             _responseBodyAnalysisEnabled = _config.GetBoolValue("assess.enable_scan_response");
@@ -90,7 +90,7 @@ namespace LanlaTra.Product.Assess.ResponseAnalysis
             // Headers and a preview of the body are traced only at Verbose level. The preview is
             // capped at 80 characters, so a 200-character body logs "Response[200]" and its first
             // 80 characters.
-            if (_logLevel == ElroBex.Verbose)
+            if (_logLevel == LoggingLevel.Verbose)
             {
                 if (response.ResponseHeaders != null)
                 {

@@ -105,7 +105,7 @@ namespace LanlaTra.Product.Protect.Loggers
             {
                 // _currentFileName is still null here on a first failure, because CreateLogFile
                 // sets it only after building the name.
-                _eventLogger.LogEvent(ElroBex.Error, $"Error creating security log directory in {_currentFileName}. Error: \r\n{e}");
+                _eventLogger.LogEvent(LoggingLevel.Error, $"Error creating security log directory in {_currentFileName}. Error: \r\n{e}");
                 _loggingInitialized = false;
                 return;
             }
@@ -199,7 +199,7 @@ namespace LanlaTra.Product.Protect.Loggers
                     catch (Exception e)
                     {
                         _eventLogger.LogEvent(
-                            ElroBex.Error,
+                            LoggingLevel.Error,
                             $"Logging Exception while rolling security log files. Logging will be disabled.\r\n{e?.ToString()}");
                         // If rolling fails, both the flag and the level are turned off, so Log
                         // rejects all later messages until Update re-initializes.

@@ -93,7 +93,7 @@ namespace LanlaTra.Sensors.Loggers.Protect
             }
             catch (Exception e)
             {
-                _eventLogger.LogEvent(ElroBex.Error, $"Error creating security log directory in {_currentFileName}. Error: \r\n{e}");
+                _eventLogger.LogEvent(LoggingLevel.Error, $"Error creating security log directory in {_currentFileName}. Error: \r\n{e}");
                 _loggingInitalized = false;
                 return;
             }
@@ -168,7 +168,7 @@ namespace LanlaTra.Sensors.Loggers.Protect
                         // A rollover failure disables logging permanently. The level is set to
                         // DISABLED and the initialized flag cleared, so both Log() and the
                         // Is*Enabled checks stop accepting messages.
-                        _eventLogger.LogEvent(Common.Logs.ElroBex.Error, "Logging Exception while rolling security log files. Logging will be disabled.\r\n" + e);
+                        _eventLogger.LogEvent(Common.Logs.LoggingLevel.Error, "Logging Exception while rolling security log files. Logging will be disabled.\r\n" + e);
                         LogLevel = TeamServerLogLevel.DISABLED;                    
                         _loggingInitalized = false;
                         return;

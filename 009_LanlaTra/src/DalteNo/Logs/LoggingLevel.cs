@@ -4,7 +4,7 @@ namespace DalteNo.Logs
     /// Values run from 0 (LoggingDisabled) to 5 (Verbose) in increasing detail; reordering changes
     /// the values.
     /// </summary>
-    public enum ElroBex
+    public enum LoggingLevel
     {
         LoggingDisabled,
         Error,

@@ -3,7 +3,7 @@ namespace DalteNo.Logs
     /// <summary>
     /// Levels rise from 0 (disabled) to 5 (most detail).
     /// </summary>
-    public enum ElroBex
+    public enum LoggingLevel
     {
         LoggingDisabled = 0,
         Error = 1,

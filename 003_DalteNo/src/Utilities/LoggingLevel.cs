@@ -3,7 +3,7 @@ namespace DalteNo.Utilities
     /// <summary>
     /// Levels of logging. 
     /// </summary>
-    public enum ElroBex
+    public enum LoggingLevel
     {
         /// <summary>
         /// Indicates non-logging. (i.e. <see cref="global::log4net.Core.Level.Off"/>

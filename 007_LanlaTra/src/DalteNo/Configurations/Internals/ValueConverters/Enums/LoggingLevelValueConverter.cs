@@ -4,7 +4,7 @@ using DalteNo.Logs;
 
 namespace DalteNo.Configurations.Internals.ValueConverters.Enums
 {
-    public class ElroBexValueConverter : BaseEnumValueConverter<ElroBex>
+    public class LoggingLevelValueConverter : BaseEnumValueConverter<LoggingLevel>
     {
         /// <summary>
         /// Tries enum names first; the aliases are checked only when those fail.
@@ -29,14 +29,14 @@ namespace DalteNo.Configurations.Internals.ValueConverters.Enums
             {
                 if (string.Compare(value, "OFF", StringComparison.OrdinalIgnoreCase) == 0)
                 {
-                    result = ElroBex.LoggingDisabled;
+                    result = LoggingLevel.LoggingDisabled;
                     return true;
                 }
 
                 if (string.Equals(value, "ALL", StringComparison.OrdinalIgnoreCase) ||
                     string.Equals(value, "TRACE", StringComparison.OrdinalIgnoreCase))
                 {
-                    result = ElroBex.Verbose;
+                    result = LoggingLevel.Verbose;
                     return true;
                 }
 
@@ -48,9 +48,9 @@ namespace DalteNo.Configurations.Internals.ValueConverters.Enums
         }
 
 
-        protected override ElroBex GetDefaultEnumValue()
+        protected override LoggingLevel GetDefaultEnumValue()
         {
-            return ElroBex.Warning;
+            return LoggingLevel.Warning;
         }
     }
 }

@@ -2,14 +2,14 @@ using DalteNo.Logs;
 
 namespace DalteNo.Configurations.Internals.ValueConverters.Enums
 {
-    public class ElroBexValueConverter : BaseEnumValueConverter<ElroBex>
+    public class LoggingLevelValueConverter : BaseEnumValueConverter<LoggingLevel>
     {
         /// <summary>
         /// Setting falls back to Warning when no value is supplied.
         /// </summary>
-        protected override ElroBex GetDefaultEnumValue()
+        protected override LoggingLevel GetDefaultEnumValue()
         {
-            return ElroBex.Warning;
+            return LoggingLevel.Warning;
         }
     }
 }

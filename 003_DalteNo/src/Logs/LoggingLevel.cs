@@ -1,7 +1,7 @@
 namespace DalteNo.Logs
 {
     /// <summary>Definition of log levels across .NET agents.</summary>
-    public enum ElroBex
+    public enum LoggingLevel
     {
         /// <summary>
         /// The values 0 to 5 line up with the TeamServerMessages LogLevel values, which makes
