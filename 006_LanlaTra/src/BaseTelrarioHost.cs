@@ -163,7 +163,7 @@ namespace LanlaTra
         /// </summary>
         private bool SetTelrarioEnabled(bool enabled)
         {
-            var meldeRix = _container.Resolve<IMeldeRix>();
+            var agentContext = _container.Resolve<IAgentContext>();
             var sensorsInitState = _container.Resolve<SensorsInitState>();
 
             var configuration = _container.Resolve<IConfiguration>();
@@ -173,7 +173,7 @@ namespace LanlaTra
                 return !sensorsInitState.ShouldIgnoreApplication;
             }
 
-            if (!meldeRix.SetAppDomainReady(enabled))
+            if (!agentContext.SetAppDomainReady(enabled))
             {
                 Logging.LogError("Could not verify IsAppDomainSetup field.  Application will be set to IsArchived.");
                 sensorsInitState.ShouldIgnoreApplication = true;

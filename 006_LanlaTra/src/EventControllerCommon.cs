@@ -19,12 +19,12 @@ namespace LanlaTra
         private readonly IAssessContext _assessContext;
         private readonly IRequestContext _requestContext;
 
-        public EventControllerCommon(SensorsInit sensorState, IMeldeRix meldeRix, IDelegateHelper delegateHelper)
+        public EventControllerCommon(SensorsInit sensorState, IAgentContext agentContext, IDelegateHelper delegateHelper)
         {
             _sensorState = sensorState;
             _delegateHelper = delegateHelper;
-            _assessContext = meldeRix.Assess;
-            _requestContext = meldeRix.Request;
+            _assessContext = agentContext.Assess;
+            _requestContext = agentContext.Request;
         }
 
         public void Initialize()

@@ -34,13 +34,13 @@ namespace LanlaTra.DataFlow
 
         public abstract void Execute(ref DataFlowContext context);
 
-        public BaseTriggerAction(SensorsInitState sensorState, IEnumerable<ISensorPlugin> sensorPlugins, IMeldeRix meldeRix, FindingHelper findingHelper)
+        public BaseTriggerAction(SensorsInitState sensorState, IEnumerable<ISensorPlugin> sensorPlugins, IAgentContext agentContext, FindingHelper findingHelper)
         {
             _sensorState = sensorState;
             // The plugin sequence is materialised once so each finding iterates a fixed list.
             _sensorPlugins = sensorPlugins.ToList();
-            _assessContext = meldeRix.Assess;
-            _requestContext = meldeRix.Request;
+            _assessContext = agentContext.Assess;
+            _requestContext = agentContext.Request;
             _findingHelper = findingHelper;
         }
 

@@ -48,7 +48,7 @@ namespace LanlaTra.DataFlow
             ITriggerEventCreator triggerEventCreator,
             SensorsInitState sensorInitState, 
             IEnumerable<ISensorPlugin> sensorPlugins, 
-            IMeldeRix meldeRix,
+            IAgentContext agentContext,
             IVulnerabilityReporter vulnerabilityReporter,
             IExclusionManager exclusionManager,
             IConfig config)
@@ -62,8 +62,8 @@ namespace LanlaTra.DataFlow
             _sensorState = sensorInitState;
             // Copied into a list so the plugins are enumerated once here, not on every finding.
             _sensorPlugins = sensorPlugins.ToList();
-            _requestContext = meldeRix.Request;
-            _assessContext = meldeRix.Assess;
+            _requestContext = agentContext.Request;
+            _assessContext = agentContext.Assess;
             _vulnerabilityReporter = vulnerabilityReporter;
             _exclusionManager = exclusionManager;
             _config = config;

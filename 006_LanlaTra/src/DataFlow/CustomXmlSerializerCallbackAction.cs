@@ -55,12 +55,12 @@ namespace LanlaTra.DataFlow
             SensorsInitState sensorState, 
             IAssessContext assessContext, 
             IEnumerable<ISensorPlugin> sensorPlugins, 
-            IMeldeRix meldeRix, 
+            IAgentContext agentContext, 
             IVulnerabilityReporter vulnerabilityReporter, 
             IExclusionManager exclusionManager,
             IConfig config)
         {
-            _triggerAction = CreateTriggerAction(sensorState, assessContext, sensorPlugins, meldeRix, vulnerabilityReporter, exclusionManager, config);
+            _triggerAction = CreateTriggerAction(sensorState, assessContext, sensorPlugins, agentContext, vulnerabilityReporter, exclusionManager, config);
             _propagatorAction = CreatePropagatorAction(sensorState, assessContext);
         }
 
@@ -78,7 +78,7 @@ namespace LanlaTra.DataFlow
             SensorsInitState sensorState, 
             IAssessContext assessContext, 
             IEnumerable<ISensorPlugin> sensorPlugins,
-            IMeldeRix meldeRix,
+            IAgentContext agentContext,
             IVulnerabilityReporter vulnerabilityReporter,
             IExclusionManager exclusionManager,
             IConfig config)
@@ -94,7 +94,7 @@ namespace LanlaTra.DataFlow
                 triggerRule, null, 
                 new DefaultRuleTriggerEvaluator(triggerRule, assessContext),
                 new DefaultTriggerEventCreator(triggerRule, assessContext),
-                sensorState, sensorPlugins, meldeRix, vulnerabilityReporter, exclusionManager, config);
+                sensorState, sensorPlugins, agentContext, vulnerabilityReporter, exclusionManager, config);
         }
 
         private IDataFlowAction CreatePropagatorAction(SensorsInitState sensorState, IAssessContext assessContext)

@@ -9,8 +9,8 @@ namespace LanlaTra.DataFlow
 {
     public class HeaderInjectTriggerAction : BaseTriggerAction
     {
-        public HeaderInjectTriggerAction(TriggerRule triggerRule, SensorsInitState sensorInitState, IEnumerable<ISensorPlugin> sensorPlugins, IMeldeRix meldeRix, FindingHelper findingHelper)
-            : base(sensorInitState, sensorPlugins, meldeRix, findingHelper)
+        public HeaderInjectTriggerAction(TriggerRule triggerRule, SensorsInitState sensorInitState, IEnumerable<ISensorPlugin> sensorPlugins, IAgentContext agentContext, FindingHelper findingHelper)
+            : base(sensorInitState, sensorPlugins, agentContext, findingHelper)
         {
             Rule = triggerRule;
         }

@@ -20,14 +20,14 @@ namespace LanlaTra.DataFlow
         private readonly IAfterCreateSourceEvent _afterCreateSourceEvent;
         private readonly IAfterSourceAction _afterSourceAction;
 
-        private readonly IMeldeRix _meldeRix;
+        private readonly IAgentContext _agentContext;
 
         public SourceRule Rule { get; protected set; }
 
-        public SourceActionCustom(SourceRule rule, IMeldeRix meldeRix, ISourceCancelCondition cancelCondition, ICreateSourceEvent createSourceEvent, IAfterCreateSourceEvent afterCreateSourceEvent, IAfterSourceAction afterSourceAction)
+        public SourceActionCustom(SourceRule rule, IAgentContext agentContext, ISourceCancelCondition cancelCondition, ICreateSourceEvent createSourceEvent, IAfterCreateSourceEvent afterCreateSourceEvent, IAfterSourceAction afterSourceAction)
         {
             Rule = rule;
-            _meldeRix = meldeRix;
+            _agentContext = agentContext;
             _cancelCondition = cancelCondition;
             _createSourceEvent = createSourceEvent;
             _afterCreateSourceEvent = afterCreateSourceEvent;  // optional
@@ -41,7 +41,7 @@ namespace LanlaTra.DataFlow
             // below runs inside that scope; scoped rules skip it.
             if (!Rule.IsScoped)
             {
-                scopeHelper = new ScopeHelper(_meldeRix.Assess);
+                scopeHelper = new ScopeHelper(_agentContext.Assess);
             }
             // The finally disposes the helper on every path, including the early return on
             // cancellation and any exception, so the scope never leaks into later calls.
@@ -54,7 +54,7 @@ namespace LanlaTra.DataFlow
                 }
 
                 // actually create the source event
-                Model.Trace.AssessEvent[] events = _createSourceEvent.ExecuteSensorEventLogic(Rule, ref context, _meldeRix.Assess);
+                Model.Trace.AssessEvent[] events = _createSourceEvent.ExecuteSensorEventLogic(Rule, ref context, _agentContext.Assess);
 
                 // compose with optional adjustment step
                 if (_afterCreateSourceEvent != null && events != null && events.Length > 0)
@@ -63,7 +63,7 @@ namespace LanlaTra.DataFlow
                     // runs when the creator returns null or an empty array.
                     foreach (Model.Trace.AssessEvent evt in events)
                     {
-                        _afterCreateSourceEvent.AdjustSensorEvent(evt, _meldeRix.Request);
+                        _afterCreateSourceEvent.AdjustSensorEvent(evt, _agentContext.Request);
                     }
                 }
 

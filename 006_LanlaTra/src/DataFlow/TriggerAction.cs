@@ -11,8 +11,8 @@ namespace LanlaTra.DataFlow
     {
         private readonly bool _checkBlacklist;
 
-        public TriggerAction(TriggerRule rule, LanlaTra.Sensors.SensorsInitState sensorInitState, IEnumerable<ISensorPlugin> sensorPlugins, IMeldeRix meldeRix,
-            FindingHelper findingHelper) : base(sensorInitState, sensorPlugins, meldeRix, findingHelper)
+        public TriggerAction(TriggerRule rule, LanlaTra.Sensors.SensorsInitState sensorInitState, IEnumerable<ISensorPlugin> sensorPlugins, IAgentContext agentContext,
+            FindingHelper findingHelper) : base(sensorInitState, sensorPlugins, agentContext, findingHelper)
         {
             Rule = rule;
             // Computed once so calls skip the stack match when the rule has no blacklist.

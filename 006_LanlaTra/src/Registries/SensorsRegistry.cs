@@ -60,7 +60,7 @@ namespace LanlaTra.Registries
             container.Register<IFindingCache, FindingHashTable>(DryIoc.Reuse.Singleton);
             container.Register<IVulnerabilityReporter, VulnerabilityReporter>(DryIoc.Reuse.Singleton);
             container.Register<IVulnerabilityExclusionManager, VulnerabilityExclusionManager>();
-            container.Register<IMeldeRix, MeldeRix>(DryIoc.Reuse.Singleton);
+            container.Register<IAgentContext, AgentContext>(DryIoc.Reuse.Singleton);
             container.Register<IExclusionManager, ExclusionManager>(DryIoc.Reuse.Singleton);
             container.Register<BackgroundFindingsManager>(DryIoc.Reuse.Singleton);
 

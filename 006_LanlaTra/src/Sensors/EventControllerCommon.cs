@@ -35,7 +35,7 @@ namespace LanlaTra.Sensors
 
         public EventControllerCommon(
             SensorsInitState sensorState,
-            IMeldeRix meldeRix,
+            IAgentContext agentContext,
             IDelegateHelper delegateHelper,
             PotentialSanitizerAction potentialSanitizerAction,
             PotentialValidatorAction potentialValidatorAction)
@@ -45,8 +45,8 @@ namespace LanlaTra.Sensors
             _potentialSanitizerAction = potentialSanitizerAction;
             _potentialValidatorAction = potentialValidatorAction;
 
-            _assessContext = meldeRix.Assess;
-            _requestContext = meldeRix.Request;
+            _assessContext = agentContext.Assess;
+            _requestContext = agentContext.Request;
         }
 
         public void Initialize()

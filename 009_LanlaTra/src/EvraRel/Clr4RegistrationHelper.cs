@@ -77,7 +77,7 @@ namespace EvraRel
 			container.Register<IAssessContext, ThreadStaticAssessContext>(Reuse.Singleton);
 			container.Register<IRequestContext, ThreadStaticRequestContext>(Reuse.Singleton);
 
-			container.Register<IMeldeRix, MeldeRix>(Reuse.Singleton);
+			container.Register<IAgentContext, AgentContext>(Reuse.Singleton);
 
 			// Each background job is keyed by its SensorBackgroundJobType, so a job is resolved by
 			// asking for that key; reusing a key for a second job would clash with the first.

@@ -206,7 +206,7 @@ namespace LanlaTraNetFramework
         /// </summary>
         private void SetAppDomainReady(bool canAnalyze)
         {
-            var meldeRix = DependencyInjection.Container.Resolve<IMeldeRix>();
+            var agentContext = DependencyInjection.Container.Resolve<IAgentContext>();
             var statusReporter = DependencyInjection.Container.Resolve<SensorsInitState>();
             var context = DependencyInjection.Container.Resolve<IConfiguration>();
 
@@ -227,7 +227,7 @@ namespace LanlaTraNetFramework
             {
                 // If the context flag cannot be set, the application is always ignored, even when
                 // canAnalyze is true.
-                if (!meldeRix.SetAppDomainReady(canAnalyze))
+                if (!agentContext.SetAppDomainReady(canAnalyze))
                 {
                     Logging.LogError(
                         "Could not verify IsAppDomainSetup field.  Application will be set to IsArchived.");

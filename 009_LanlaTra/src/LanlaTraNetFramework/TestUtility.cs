@@ -14,31 +14,31 @@ namespace LanlaTraNetFramework
         public static bool IsTracked(object obj)
         {
             var container = DependencyInjection.Container;
-            IAssessContext meldeRix = null;
+            IAssessContext agentContext = null;
             if (container != null)
             {
-                meldeRix = container.Resolve<IAssessContext>();
+                agentContext = container.Resolve<IAssessContext>();
             }
 
             // Compared with true so a null context or trace map gives false.
-            return meldeRix?.TraceMap?.IsTracked(obj) == true;
+            return agentContext?.TraceMap?.IsTracked(obj) == true;
         }
         
         public static bool TraceContainsTag(object obj, string tagName, int startIndex, int endIndex)
         {
             var container = DependencyInjection.Container;
-            IAssessContext meldeRix = null;
+            IAssessContext agentContext = null;
             if (container != null)
             {
-                meldeRix = container.Resolve<IAssessContext>();
+                agentContext = container.Resolve<IAssessContext>();
             }
 
-            if (meldeRix?.TraceMap == null)
+            if (agentContext?.TraceMap == null)
             {
                 return false;
             }
 
-            if (!meldeRix.TraceMap.TryGetValue(obj, out var trace))
+            if (!agentContext.TraceMap.TryGetValue(obj, out var trace))
             {
                 return false;
             }
@@ -59,20 +59,20 @@ namespace LanlaTraNetFramework
         public static bool IsScoped()
         {
             var container = DependencyInjection.Container;
-            IAssessContext meldeRix = null;
+            IAssessContext agentContext = null;
             if (container != null)
             {
-                meldeRix = container.Resolve<IAssessContext>();
+                agentContext = container.Resolve<IAssessContext>();
             }
 
-            if (meldeRix == null)
+            if (agentContext == null)
             {
                 return false;
             }
 
             // Tells whether the caller is currently inside a propagator scope of the assess
             // context.
-            return meldeRix.IsInsidePropagatorScope;
+            return agentContext.IsInsidePropagatorScope;
         }
     }
 }

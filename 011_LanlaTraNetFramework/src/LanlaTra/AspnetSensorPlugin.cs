@@ -54,7 +54,7 @@ namespace LanlaTra
             Config config,
             IDataStructureFactory dataStructureFactory,
             IThreadContextMap threadContextContextMap,
-            IMeldeRix meldeRix,
+            IAgentContext agentContext,
             SensorsInitState sensorsInitState)
         {
             _sensorConfig = config;
@@ -62,8 +62,8 @@ namespace LanlaTra
             _threadContextMap = threadContextContextMap;
             _sensorsInitState = sensorsInitState;
             _contextRequestMap = _dataStructureFactory.BuildWeakMapObjectTable<HttpRequest, ContextMapEntry>();
-            _assessContext = meldeRix.Assess as ThreadStaticAssessContext;
-            _requestContext = meldeRix.Request;
+            _assessContext = agentContext.Assess as ThreadStaticAssessContext;
+            _requestContext = agentContext.Request;
 
             // Initialize Get HttpContext delegate
             SetHttpContextDelegate();

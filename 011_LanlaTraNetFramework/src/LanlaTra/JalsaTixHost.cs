@@ -122,7 +122,7 @@ namespace LanlaTra
         /// </summary>
         private void SetModuleEnabled(bool enabled)
         {
-            var meldeRix = Resolver.Resolve<IMeldeRix>(DependencyInjection.Container);
+            var agentContext = Resolver.Resolve<IAgentContext>(DependencyInjection.Container);
             var sensorsInitState = Resolver.Resolve<global::LanlaTra.Sensors.SensorsInitState>(DependencyInjection.Container);
             var config = Resolver.Resolve<IConfig>(DependencyInjection.Container);
 
@@ -143,7 +143,7 @@ namespace LanlaTra
             {
                 // If the app domain cannot be marked ready, the application is ignored even when
                 // enabled was true.
-                if (!meldeRix.SetAppDomainReady(enabled))
+                if (!agentContext.SetAppDomainReady(enabled))
                 {
                     Logging.LogError("Could not verify IsAppDomainSetup field.  Application will be set to IsArchived.");
                     sensorsInitState.ShouldIgnoreApplication = true;

@@ -333,7 +333,7 @@ namespace LanlaTraNetFramework
         /// </summary>
         private void SetAppDomainReady(bool isReady)
         {
-            IMeldeRix context = DryIoc.Resolver.Resolve<IMeldeRix>(LanlaTra.DependencyInjection.Container, DryIoc.IfUnresolved.Throw);
+            IAgentContext context = DryIoc.Resolver.Resolve<IAgentContext>(LanlaTra.DependencyInjection.Container, DryIoc.IfUnresolved.Throw);
             SensorsInitState sensorsInitState = DryIoc.Resolver.Resolve<SensorsInitState>(LanlaTra.DependencyInjection.Container, DryIoc.IfUnresolved.Throw);
             IConfig config = DryIoc.Resolver.Resolve<IConfig>(LanlaTra.DependencyInjection.Container, DryIoc.IfUnresolved.Throw);
             // Set at once so ShouldIgnoreApplication already matches isReady if a later step

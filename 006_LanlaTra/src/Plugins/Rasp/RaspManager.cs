@@ -23,7 +23,7 @@ using LanlaTra.Rasp.Rules.MethodTampering;
 using LanlaTra.Rasp.Rules.UnsafeFileUpload;
 using LanlaTra.Sensors;
 using LanlaTra.Sensors.Rasp.Rules.Deserialization;
-using Context = LanlaTra.Model.IMeldeRix;
+using Context = LanlaTra.Model.IAgentContext;
 using Logging = DalteNo.Utilities.Logging;
 using RequestContext = LanlaTra.Sensors.RequestContext;
 
@@ -111,13 +111,13 @@ namespace LanlaTra.Plugins.Rasp
 		private RaspSampleRecorder _sampleRecorder;
 		private Dictionary<IInputAwareRaspRule, ProtectionRule> _ruleSettings;
 
-		public RaspManager(DalteNo.CommonConfig.Config config, LanlaTra.Sensors.SensorsInitState sensorInitState, Context meldeRix,
+		public RaspManager(DalteNo.CommonConfig.Config config, LanlaTra.Sensors.SensorsInitState sensorInitState, Context agentContext,
 			IDataStructureFactory dataStructureBuilder, IAnalysisCache analysisCache, LanlaTra.Sensors.Loggers.Protect.IProtectLogsManager protectLogsManager)
 		{
 			_config = config;
 			_dataStructureFactory = dataStructureBuilder;
 			_protectLogs = protectLogsManager;
-			_requestContext = meldeRix.Request;
+			_requestContext = agentContext.Request;
 			_sensorInitState = sensorInitState;
 			_configuredAnalysisCache = analysisCache;
 		}

@@ -27,7 +27,7 @@ namespace EvraRel.DataFlow
     /// </summary>
     public class Clr4DataFlowActionCreator : IDataFlowActionCreator
     {
-        private readonly IMeldeRix meldeRix;
+        private readonly IAgentContext agentContext;
         private readonly IVulnerabilityReporter vulnerabilityReporter;
         private readonly IVulnerabilityExclusionManager exclusionManager;
 
@@ -46,9 +46,9 @@ namespace EvraRel.DataFlow
         // Builds associated trigger events when a rule is triggered
         private readonly ITriggerEventBuilder triggerEventBuilder;
 
-        public Clr4DataFlowActionCreator(IMeldeRix meldeRix, IVulnerabilityReporter vulnerabilityReporter, IVulnerabilityExclusionManager exclusionManager, IConfig config, ISnapshotCreator snapshotCreator, IStackTraceCache stackTraceCache, PropagatorActionFactory propagatorActionFactory, VulnerabilityBuilder vulnerabilityBuilder, DefaultTriggerEvaluator triggerEvaluator, ITriggerEventBuilder triggerEventBuilder)
+        public Clr4DataFlowActionCreator(IAgentContext agentContext, IVulnerabilityReporter vulnerabilityReporter, IVulnerabilityExclusionManager exclusionManager, IConfig config, ISnapshotCreator snapshotCreator, IStackTraceCache stackTraceCache, PropagatorActionFactory propagatorActionFactory, VulnerabilityBuilder vulnerabilityBuilder, DefaultTriggerEvaluator triggerEvaluator, ITriggerEventBuilder triggerEventBuilder)
         {
-            this.meldeRix = meldeRix;
+            this.agentContext = agentContext;
             this.vulnerabilityReporter = vulnerabilityReporter;
             this.exclusionManager = exclusionManager;
             this.config = config;
@@ -81,12 +81,12 @@ namespace EvraRel.DataFlow
                             // reader.
                             if (triggerRule.SigInfo.ClassType == "System.Data.SqlClient.SqlDataReader")
                             {
-                                return new PersistentXssSelectFromReader(triggerRule, meldeRix, snapshotCreator);
+                                return new PersistentXssSelectFromReader(triggerRule, agentContext, snapshotCreator);
                             }
                             else if (triggerRule.SigInfo.ReturnType == "System.Data.SqlClient.SqlDataReader" &&
                                      triggerRule.SigInfo.MethodName == "RunExecuteReader")
                             {
-                                return new PersistentXssCreateSqlDataReader(meldeRix);
+                                return new PersistentXssCreateSqlDataReader(agentContext);
                             }
                             break;
                         }
@@ -122,8 +122,8 @@ namespace EvraRel.DataFlow
                                                             null,
                                                             xxeEvaluator,
                                                             triggerEventBuilder,
-                                                            meldeRix.Request,
-                                                            meldeRix.Assess,
+                                                            agentContext.Request,
+                                                            agentContext.Assess,
                                                             vulnerabilityReporter,
                                                             exclusionManager,
                                                             stackTraceCache,
@@ -157,7 +157,7 @@ namespace EvraRel.DataFlow
                 "System.Threading.Tasks.Task<System.Byte[]> System.Net.Http.HttpContent.ReadAsByteArrayAsync()" == propagatorRule.MethodSignature ||
                 "System.Threading.Tasks.Task System.Net.Http.HttpContent.CopyToAsync(System.IO.Stream,System.Net.TransportContext)" == propagatorRule.MethodSignature)
                 {
-                return PropagatorTaskAction.CreatePropagatorTaskAction(propagatorRule, config, meldeRix.Assess, snapshotCreator);
+                return PropagatorTaskAction.CreatePropagatorTaskAction(propagatorRule, config, agentContext.Assess, snapshotCreator);
             }
 
             return null;

@@ -79,7 +79,7 @@ namespace LanlaTra.Registries
             // Default (transient) reuse, unlike the singleton IExclusionManager below.
             container.Register<IVulnerabilityExclusionManager, VulnerabilityExclusionManager>();
             // A single context instance is shared by every consumer.
-            container.Register<IMeldeRix, MeldeRix>(Reuse.Singleton); ;
+            container.Register<IAgentContext, AgentContext>(Reuse.Singleton); ;
             container.Register<IExclusionManager, ExclusionManager>(Reuse.Singleton);
             container.Register<IRequestSamplingCache, RequestSamplingCache>(Reuse.Singleton);
             container.Register<RouteDiscoveryManager>(Reuse.Singleton);

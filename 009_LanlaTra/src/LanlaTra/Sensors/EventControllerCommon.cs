@@ -29,7 +29,7 @@ namespace LanlaTra.Sensors
 
         public EventControllerCommon(
             SensorsInitState sensorState,
-            IMeldeRix meldeRix,
+            IAgentContext agentContext,
             IDelegateHelper delegateHelper,
             PotentialSanitizerAction potentialSanitizerAction,
             PotentialValidatorAction potentialValidatorAction)
@@ -38,8 +38,8 @@ namespace LanlaTra.Sensors
             this.delegateHelper = delegateHelper;
             this.potentialSanitizerAction = potentialSanitizerAction;
             this.potentialValidatorAction = potentialValidatorAction;
-            assessContext = meldeRix.Assess;
-            requestContext = meldeRix.Request;
+            assessContext = agentContext.Assess;
+            requestContext = agentContext.Request;
         }
 
         public void Initialize()

@@ -107,7 +107,7 @@ namespace LanlaTraNetFramework.Sensors
         /// <param name="config">The config.</param>
         /// <param name="protectManager">The protect manager.</param>
         /// <param name="threadContextContextMap">The thread context context map.</param>
-        /// <param name="meldeRix">The melderix.</param>
+        /// <param name="agentContext">The agent context.</param>
         /// <param name="sensorsInitState">State of the initialize sensors.</param>
         /// <param name="exclusionManager">The exclusion manager.</param>
         /// <param name="delegateHelper">The delegate helper.</param>
@@ -121,7 +121,7 @@ namespace LanlaTraNetFramework.Sensors
             IConfiguration config,
             IProtectManager protectManager,
             IThreadContextMap threadContextContextMap,
-            IMeldeRix meldeRix,
+            IAgentContext agentContext,
             SensorsInitState sensorsInitState,
             IExclusionManager exclusionManager,
             IDelegateHelper delegateHelper,
@@ -140,8 +140,8 @@ namespace LanlaTraNetFramework.Sensors
             this.initState = sensorsInitState;
             this.exclusionManager = exclusionManager;
             this.delegateHelper = delegateHelper;
-            this.assessContext = meldeRix.Assess as ThreadStaticAssessContext;
-            this.requestContext = meldeRix.Request;
+            this.assessContext = agentContext.Assess as ThreadStaticAssessContext;
+            this.requestContext = agentContext.Request;
             this.csrfRequestHandlerGenerator = csrfRequestHandlerGenerator;
             this.dateTime = dateTime;
             this.requestSamplingCache = requestSamplingCache;

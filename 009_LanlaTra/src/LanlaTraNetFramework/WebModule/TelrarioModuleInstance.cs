@@ -17,7 +17,7 @@ namespace LanlaTraNetFramework.WebModule
 		
 		public SensorsInitState SensorState { get; set; }
 
-		public IMeldeRix Context { get; set; }
+		public IAgentContext Context { get; set; }
 
 		public IConfiguration Config { get; set; }
 
@@ -30,7 +30,7 @@ namespace LanlaTraNetFramework.WebModule
 
 		public TelrarioModuleInstance(
 			SensorsInitState sensorState,
-			IMeldeRix context,
+			IAgentContext context,
 			IConfiguration config,
 			Func<CsrfHelper> csrfHelperFactory,
 			IProtectManager protectManager,

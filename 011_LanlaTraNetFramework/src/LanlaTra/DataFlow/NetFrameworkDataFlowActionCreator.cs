@@ -16,7 +16,7 @@ namespace LanlaTra.DataFlow
     public class NetFrameworkDataFlowActionCreator : IDataFlowActionCreator
     {
         private readonly SensorsInitState _sensorInitState;
-        private readonly IMeldeRix _meldeRix;
+        private readonly IAgentContext _agentContext;
         private readonly SourceActionFactory _sourceActionFactory;
         private readonly Sensors.DataFlow.PropagatorActionFactory _propagatorActionFactory;
         private readonly ControlActionFactory _controlActionFactory;
@@ -29,16 +29,16 @@ namespace LanlaTra.DataFlow
         public NetFrameworkDataFlowActionCreator(
             SensorsInitState sensorInitState, 
             IEnumerable<ISensorPlugin> sensorPlugins,
-            IMeldeRix meldeRix,
+            IAgentContext agentContext,
             IFindingHelper findingHelper)
         {
             _sensorInitState = sensorInitState;
-            _meldeRix = meldeRix;
+            _agentContext = agentContext;
 
-            _controlActionFactory = new ControlActionFactory(_sensorInitState, _meldeRix.Assess);
-            _sourceActionFactory = new SourceActionFactory(_sensorInitState, _meldeRix);
-            _propagatorActionFactory = new Sensors.DataFlow.PropagatorActionFactory(_meldeRix.Assess, _sensorInitState);
-            _triggerActionFactory = new TriggerActionFactory(_sensorInitState, sensorPlugins, meldeRix, findingHelper);
+            _controlActionFactory = new ControlActionFactory(_sensorInitState, _agentContext.Assess);
+            _sourceActionFactory = new SourceActionFactory(_sensorInitState, _agentContext);
+            _propagatorActionFactory = new Sensors.DataFlow.PropagatorActionFactory(_agentContext.Assess, _sensorInitState);
+            _triggerActionFactory = new TriggerActionFactory(_sensorInitState, sensorPlugins, agentContext, findingHelper);
         }
 
         /// <summary>
@@ -74,27 +74,27 @@ namespace LanlaTra.DataFlow
 
             if (rule is CallbackMethodRule callbackRule)
             {
-                return new NetFrameworkCallbackAction(callbackRule, _meldeRix.Assess);
+                return new NetFrameworkCallbackAction(callbackRule, _agentContext.Assess);
             }
 
             if (rule is TechnologyRule technologyRule)
             {
-                return new TechnologyAction(technologyRule, _meldeRix.Request);
+                return new TechnologyAction(technologyRule, _agentContext.Request);
             }
 
             if (rule is ComponentDatabaseRule databaseRule)
             {
-                return new DatabaseComponentAction(databaseRule, _meldeRix.Request);
+                return new DatabaseComponentAction(databaseRule, _agentContext.Request);
             }
 
             if (rule is ComponentLdapRule ldapRule)
             {
-                return new LdapComponentAction(ldapRule, _meldeRix.Request);
+                return new LdapComponentAction(ldapRule, _agentContext.Request);
             }
 
             if (rule is ComponentWsRule webServiceRule)
             {
-                return new WebServiceComponentAction(webServiceRule, _meldeRix.Request);
+                return new WebServiceComponentAction(webServiceRule, _agentContext.Request);
             }
 
             return new DoNothingAction();
@@ -107,7 +107,7 @@ namespace LanlaTra.DataFlow
             // control rule goes through the shared factory.
             if (controlRule.Name == "asp-validators")
             {
-                dataFlowAction = new ControlAspValidator(controlRule, _meldeRix.Assess, _sensorInitState);
+                dataFlowAction = new ControlAspValidator(controlRule, _agentContext.Assess, _sensorInitState);
             }
             else
             {

@@ -49,9 +49,9 @@ namespace LanlaTra.WebModule
         private readonly IFindingHelper _findingHelper;
         private readonly IRequestContext _requestContext;
 
-        public ResponseAnalysisHandler(IMeldeRix meldeRix, IFindingHelper findingHelper)
+        public ResponseAnalysisHandler(IAgentContext agentContext, IFindingHelper findingHelper)
         {
-            _requestContext = meldeRix.Request;
+            _requestContext = agentContext.Request;
             _findingHelper = findingHelper;
         }
 

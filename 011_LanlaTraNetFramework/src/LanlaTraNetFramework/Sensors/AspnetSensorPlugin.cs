@@ -73,7 +73,7 @@ namespace LanlaTraNetFramework.Sensors
             IProtectManager protectManager,
             IDataStructureFactory dataStructureFactory,
             IThreadContextMap threadContextContextMap,
-            IMeldeRix meldeRix,
+            IAgentContext agentContext,
             SensorsInitState sensorsInitState,
             IConfigurationManager configurationManager,
             IExclusionManager exclusionManager,
@@ -95,8 +95,8 @@ namespace LanlaTraNetFramework.Sensors
             this.exclusionManager = exclusionManager;
             this.delegateHelper = delegateHelper;
             contextMap = dataStructureFactory.BuildWeakMapObjectTable<HttpRequest, ContextMapEntry>();
-            this.assessContext = meldeRix.Assess as ThreadStaticAssessContext;
-            this.requestContext = meldeRix.Request;
+            this.assessContext = agentContext.Assess as ThreadStaticAssessContext;
+            this.requestContext = agentContext.Request;
             this.csrfRequestHandlerGenerator = csrfRequestHandlerGenerator;
             this.file = file;
             this.sensorPluginsFactory = sensorPluginsFactory;

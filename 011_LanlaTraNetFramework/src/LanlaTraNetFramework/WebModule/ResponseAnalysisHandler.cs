@@ -52,9 +52,9 @@ namespace LanlaTraNetFramework.WebModule
         private bool analysisFinished;
         private const string ContentTypeHeaderName = "content-type";
 
-        public ResponseAnalysisHandler(IMeldeRix meldeRix, IVulnerabilityReporter vulnerabilityReporter, IProtectManager protectManager)
+        public ResponseAnalysisHandler(IAgentContext agentContext, IVulnerabilityReporter vulnerabilityReporter, IProtectManager protectManager)
         {
-            requestContext = meldeRix.Request;
+            requestContext = agentContext.Request;
             this.vulnerabilityReporter = vulnerabilityReporter;
             this.protectManager = protectManager;
         }

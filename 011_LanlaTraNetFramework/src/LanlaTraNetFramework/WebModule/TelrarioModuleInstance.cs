@@ -19,7 +19,7 @@ namespace LanlaTraNetFramework.WebModule
         private readonly Func<CsrfHelper> _csrfHelperFactory;
         private readonly Func<ResponseAnalysisHandler> _responseAnalysisHandlerFactory;
         private SensorsInitState _sensorState;
-        private IMeldeRix _context;
+        private IAgentContext _context;
         private IConfig _config;
 
         public SensorsInitState SensorState
@@ -28,7 +28,7 @@ namespace LanlaTraNetFramework.WebModule
             set => _sensorState = value;
         }
 
-        public IMeldeRix Context  
+        public IAgentContext Context  
         {
             get => _context;
             set => _context = value;
@@ -49,7 +49,7 @@ namespace LanlaTraNetFramework.WebModule
         /// called.
         /// </summary>
         public TelrarioModuleInstance(SensorsInitState sensorState,
-            IMeldeRix context,
+            IAgentContext context,
             IConfig config,
             Func<CsrfHelper> csrfHelperFactory,
             IProtectManager protectManager,

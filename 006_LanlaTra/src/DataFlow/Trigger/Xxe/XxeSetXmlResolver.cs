@@ -16,8 +16,8 @@ namespace LanlaTra.DataFlow.Trigger.Xxe
     /// </summary>
     public class XxeSetXmlResolver : BaseTriggerAction
     {
-        public XxeSetXmlResolver(TriggerRule triggerRule, SensorsInitState sensorInitState, IEnumerable<LanlaTra.Sensors.ISensorPlugin> sensorPlugins, IMeldeRix meldeRix, FindingHelper findingHelper)
-            : base(sensorInitState, sensorPlugins, meldeRix, findingHelper)
+        public XxeSetXmlResolver(TriggerRule triggerRule, SensorsInitState sensorInitState, IEnumerable<LanlaTra.Sensors.ISensorPlugin> sensorPlugins, IAgentContext agentContext, FindingHelper findingHelper)
+            : base(sensorInitState, sensorPlugins, agentContext, findingHelper)
         {
             Rule = triggerRule;
         }

@@ -13,11 +13,11 @@ namespace LanlaTra.Sensors.DataFlow.Source
         private readonly ICreateSourceEvent _createSourceEvent;
         private readonly IAfterCreateSourceEvent _afterCreateSourceEvent;
         private readonly IAfterSourceAction _afterSourceAction;
-        private readonly IMeldeRix _meldeRix;
+        private readonly IAgentContext _agentContext;
         public SourceRule Rule { get; protected set; }
         public SourceActionCustom(
             SourceRule rule,
-            IMeldeRix meldeRix,
+            IAgentContext agentContext,
             ISourceCancelCondition cancelCondition,
             ICreateSourceEvent createSourceEvent,
             IAfterCreateSourceEvent afterCreateSourceEvent,
@@ -25,7 +25,7 @@ namespace LanlaTra.Sensors.DataFlow.Source
             )
         {
             Rule = rule;
-            _meldeRix = meldeRix;
+            _agentContext = agentContext;
             _cancelCondition = cancelCondition;
             _createSourceEvent = createSourceEvent;
             _afterCreateSourceEvent = afterCreateSourceEvent;
@@ -41,7 +41,7 @@ namespace LanlaTra.Sensors.DataFlow.Source
             // early return or exceptions still close it.
             if (!Rule.IsScoped)
             {
-                scopeHelper = new ScopeHelper(_meldeRix.Assess);
+                scopeHelper = new ScopeHelper(_agentContext.Assess);
             }
             try
             {
@@ -54,7 +54,7 @@ namespace LanlaTra.Sensors.DataFlow.Source
                 }
 
                 // Sensors that do create source events return back the created source events
-                AssessEvent[] createdSourceEvents = _createSourceEvent.ExecuteSensorEventLogic(Rule, ref context, _meldeRix.Assess);
+                AssessEvent[] createdSourceEvents = _createSourceEvent.ExecuteSensorEventLogic(Rule, ref context, _agentContext.Assess);
                 // Allow for change in source events that are created
                 if (_afterCreateSourceEvent != null &&
                     createdSourceEvents != null &&
@@ -62,7 +62,7 @@ namespace LanlaTra.Sensors.DataFlow.Source
                 {
                     foreach (var sourceEvent in createdSourceEvents)
                     {
-                        _afterCreateSourceEvent.AdjustSensorEvent(sourceEvent, _meldeRix.Request);
+                        _afterCreateSourceEvent.AdjustSensorEvent(sourceEvent, _agentContext.Request);
                     }
                 }
                 // Allow for clean up code does need to happen after the source events have been created

@@ -17,8 +17,8 @@ namespace LanlaTra.Sensors.DataFlow.Trigger
     {
         private const int MAX_BAD_HASH_ALGORITHM_COUNT = 500;
         
-        public CryptoBadMacAction(TriggerRule triggerRule, SensorsInitState sensorState, IEnumerable<ISensorPlugin> sensorPlugins, IMeldeRix meldeRix, FindingHelper findingHelper)
-            : base(triggerRule, sensorState, sensorPlugins, meldeRix, findingHelper)
+        public CryptoBadMacAction(TriggerRule triggerRule, SensorsInitState sensorState, IEnumerable<ISensorPlugin> sensorPlugins, IAgentContext agentContext, FindingHelper findingHelper)
+            : base(triggerRule, sensorState, sensorPlugins, agentContext, findingHelper)
         {            
         }
 

@@ -31,7 +31,7 @@ namespace LanlaTra.Owin.DataFlow
     {
         private readonly LanlaTra.Sensors.SensorsInitState sensorState;
         private readonly IEnumerable<LanlaTra.Sensors.ISensorPlugin> sensorPlugins;
-        private readonly LanlaTra.Sensors.Model.IMeldeRix meldeRix;
+        private readonly LanlaTra.Sensors.Model.IAgentContext agentContext;
         private readonly LanlaTra.Assess.Reporting.IVulnerabilityReporter vulnerabilityReporter;
         private readonly LanlaTra.Sensors.Exclusions.IExclusionManager exclusionManager;
         private readonly DalteNo.CommonConfig.IConfig config;
@@ -43,7 +43,7 @@ namespace LanlaTra.Owin.DataFlow
         public Clr4DataFlowActionCreator(
             LanlaTra.Sensors.SensorsInitState sensorState,
             IEnumerable<LanlaTra.Sensors.ISensorPlugin> sensorPlugins,
-            LanlaTra.Sensors.Model.IMeldeRix meldeRix,
+            LanlaTra.Sensors.Model.IAgentContext agentContext,
             LanlaTra.Assess.Reporting.IVulnerabilityReporter vulnerabilityReporter,
             LanlaTra.Sensors.Exclusions.IExclusionManager exclusionManager,
             DalteNo.CommonConfig.IConfig config,
@@ -54,7 +54,7 @@ namespace LanlaTra.Owin.DataFlow
         {
             this.sensorState = sensorState;
             this.sensorPlugins = sensorPlugins;
-            this.meldeRix = meldeRix;
+            this.agentContext = agentContext;
             this.vulnerabilityReporter = vulnerabilityReporter;
             this.exclusionManager = exclusionManager;
             this.config = config;
@@ -64,7 +64,7 @@ namespace LanlaTra.Owin.DataFlow
             // The propagator factory is built once here so every XXE trigger shares it instead of
             // building one per rule.
             this.propagatorActionFactory =
-                new PropagatorActionFactory(config, meldeRix.Assess, this.sensorState.Application, snapshotCreator, this.stackTraceCache);
+                new PropagatorActionFactory(config, agentContext.Assess, this.sensorState.Application, snapshotCreator, this.stackTraceCache);
         }
 
         /// <summary>
@@ -108,11 +108,11 @@ namespace LanlaTra.Owin.DataFlow
 
                                         return this.propagatorActionFactory.Create(rule2);
                                     },
-                                    new DefaultRuleTriggerEvaluator(triggerRule, this.meldeRix.Assess)),
-                                new DefaultTriggerEventCreator(triggerRule, this.meldeRix.Assess, this.snapshotCreator),
+                                    new DefaultRuleTriggerEvaluator(triggerRule, this.agentContext.Assess)),
+                                new DefaultTriggerEventCreator(triggerRule, this.agentContext.Assess, this.snapshotCreator),
                                 this.sensorState,
                                 this.sensorPlugins,
-                                this.meldeRix,
+                                this.agentContext,
                                 this.vulnerabilityReporter,
                                 this.exclusionManager,
                                 this.config,
@@ -148,7 +148,7 @@ namespace LanlaTra.Owin.DataFlow
                 return PropagatorTaskAction.CreatePropagatorTaskAction(
                     propagatorRule,
                     this.config,
-                    this.meldeRix.Assess,
+                    this.agentContext.Assess,
                     this.snapshotCreator);
             }
 

@@ -32,8 +32,8 @@ namespace LanlaTra.Owin.Middleware
         /// <param name="config">
         /// The configuration.
         /// </param>
-        /// <param name="meldeRix">
-        /// The MeldeRix.
+        /// <param name="agentContext">
+        /// The AgentContext.
         /// </param>
         /// <param name="assessContext">
         /// The Assess Context.
@@ -43,7 +43,7 @@ namespace LanlaTra.Owin.Middleware
         /// </param>
         public TelrarioOwinMiddleware(
             IConfig config,
-            IMeldeRix meldeRix,
+            IAgentContext agentContext,
             IAssessContext assessContext,
             IOwinRequestAnalysisDecider requestAnalysisDecider)
         {
@@ -51,8 +51,8 @@ namespace LanlaTra.Owin.Middleware
             this._isProtectEnabled = config.GetBoolValue("protect.enable");
             // The "as" cast yields null when the assess context is another implementation; the
             // finally block below then throws when assess is enabled.
-            this._assessContext = meldeRix.Assess as AsyncLocalAssessContext;
-            this._requestContext = meldeRix.Request;
+            this._assessContext = agentContext.Assess as AsyncLocalAssessContext;
+            this._requestContext = agentContext.Request;
             this._requestAnalysisDecider = requestAnalysisDecider;
         }
 

@@ -24,7 +24,7 @@ namespace EvraRel.Assess.DataFlow
     /// </summary>
     public class Clr4DataFlowActionCreator : IDataFlowActionCreator
     {
-        private readonly IMeldeRix meldeRix;
+        private readonly IAgentContext agentContext;
         private readonly IVulnerabilityReporter vulnerabilityReporter;
         private readonly IVulnerabilityExclusionManager exclusionManager;
         private readonly IConfiguration config;
@@ -35,7 +35,7 @@ namespace EvraRel.Assess.DataFlow
         private readonly DefaultTriggerEvaluator triggerEvaluator;
         private readonly ITriggerEventBuilder evidenceEventBuilder;
 
-        public Clr4DataFlowActionCreator(IMeldeRix meldeRix,
+        public Clr4DataFlowActionCreator(IAgentContext agentContext,
             IVulnerabilityReporter vulnerabilityReporter,
             IVulnerabilityExclusionManager exclusionManager,
             IConfiguration config,
@@ -47,7 +47,7 @@ namespace EvraRel.Assess.DataFlow
             ITriggerEventBuilder triggerEventBuilder
             )
         {
-            this.meldeRix = meldeRix;
+            this.agentContext = agentContext;
             this.vulnerabilityReporter = vulnerabilityReporter;
             this.exclusionManager = exclusionManager;
             this.config = config;
@@ -77,12 +77,12 @@ namespace EvraRel.Assess.DataFlow
                         // treated as a reader-creating rule, even if its return type also matches.
                         if (triggerRule.SigInfo.ClassType == "System.Data.SqlClient.SqlDataReader")
                         {
-                            return new PersistentXssSelectFromReader(triggerRule, this.meldeRix, snapshotCreator);
+                            return new PersistentXssSelectFromReader(triggerRule, this.agentContext, snapshotCreator);
                         }
                         else if (triggerRule.SigInfo.ReturnType == "System.Data.SqlClient.SqlDataReader" &&
                             triggerRule.SigInfo.MethodName == "RunExecuteReader")
                         {
-                            return new PersistentXssCreateSqlDataReader(meldeRix);
+                            return new PersistentXssCreateSqlDataReader(agentContext);
                         }
                         // Other stored-xss signatures fall through and yield null.
                         break;
@@ -112,8 +112,8 @@ namespace EvraRel.Assess.DataFlow
                             return new ComposableTriggerAction(triggerRule
                                 , triggerEvaluator: evaluator
                                 , evidenceEventBuilder: evidenceEventBuilder
-                                , requestContext: meldeRix.Request
-                                , assessContext: meldeRix.Assess
+                                , requestContext: agentContext.Request
+                                , assessContext: agentContext.Assess
                                 , vulnerabilityReporter: vulnerabilityReporter
                                 , exclusionManager: exclusionManager
                                 , stackTraceCache: stackTraceCache
@@ -144,7 +144,7 @@ namespace EvraRel.Assess.DataFlow
                 rule.MethodSignature == "System.Threading.Tasks.Task<System.Byte[]> System.Net.Http.HttpContent.ReadAsByteArrayAsync()" ||
                 rule.MethodSignature == "System.Threading.Tasks.Task System.Net.Http.HttpContent.CopyToAsync(System.IO.Stream,System.Net.TransportContext)")
             {
-                return PropagatorTaskAction.CreatePropagatorTaskAction(rule, config, this.meldeRix.Assess, this.snapshotCreator);
+                return PropagatorTaskAction.CreatePropagatorTaskAction(rule, config, this.agentContext.Assess, this.snapshotCreator);
             }
 
             return null;

@@ -21,10 +21,10 @@ namespace EvraRel.DataFlow.PersistentXSS
         private readonly IAssessContext assess;
         private readonly IRequestContext request;
 
-        public PersistentXssCreateSqlDataReader(IMeldeRix meldeRix)
+        public PersistentXssCreateSqlDataReader(IAgentContext agentContext)
         {
-            this.assess = meldeRix.Assess;
-            this.request = meldeRix.Request;
+            this.assess = agentContext.Assess;
+            this.request = agentContext.Request;
         }
 
         /// <summary>

@@ -30,11 +30,11 @@ namespace EvraRel.DataFlow.PersistentXSS
             }
         }
 
-        public PersistentXssSelectFromReader(TriggerRule rule, IMeldeRix meldeRix, ISnapshotCreator snapshotCreator)
+        public PersistentXssSelectFromReader(TriggerRule rule, IAgentContext agentContext, ISnapshotCreator snapshotCreator)
         {
             this._rule = rule;
-            this.assess = meldeRix.Assess;
-            this.request = meldeRix.Request;
+            this.assess = agentContext.Assess;
+            this.request = agentContext.Request;
             this.snapshotCreator = snapshotCreator;
         }
 

@@ -22,7 +22,7 @@ namespace LanlaTraNetFramework.Sensors.DataFlow
     public class NetFrameworkDataFlowActionCreator : IDataFlowActionCreator
     {
         private readonly DoNothingAction DoNothingAction = new DoNothingAction();
-        private readonly IMeldeRix meldeRix;
+        private readonly IAgentContext agentContext;
         private readonly SourceActionFactory sourceActionFactory;
         private readonly PropagatorActionFactory propagatorActionFactory;
         private readonly ControlActionFactory controlActionFactory;
@@ -31,7 +31,7 @@ namespace LanlaTraNetFramework.Sensors.DataFlow
         private readonly ILoggingExtensions loggingExtensions;
         private readonly IPropagationTraceBuilder propagationTraceBuilder;
 
-        public NetFrameworkDataFlowActionCreator(IMeldeRix meldeRix, 
+        public NetFrameworkDataFlowActionCreator(IAgentContext agentContext, 
             SourceActionFactory sourceActionFactory, 
             PropagatorActionFactory propagatorActionFactory, 
             ControlActionFactory controlActionFactory, 
@@ -40,7 +40,7 @@ namespace LanlaTraNetFramework.Sensors.DataFlow
             ILoggingExtensions loggingExtensions,
             IPropagationTraceBuilder propagationTraceBuilder)
         {
-            this.meldeRix = meldeRix;
+            this.agentContext = agentContext;
             this.sourceActionFactory = sourceActionFactory;
             this.propagatorActionFactory = propagatorActionFactory;
             this.controlActionFactory = controlActionFactory;
@@ -74,15 +74,15 @@ namespace LanlaTraNetFramework.Sensors.DataFlow
                     return _callbackActionFactory.Create(callbackRule);
                 case TechnologyRule technologyRule:
                     
-                    // Technology and component actions capture meldeRix.Request at
+                    // Technology and component actions capture agentContext.Request at
                     // creation, not when they run.
-                    return new TechnologyAction(technologyRule, meldeRix.Request);
+                    return new TechnologyAction(technologyRule, agentContext.Request);
                 case ComponentDatabaseRule databaseRule:
-                    return new DatabaseComponentAction(databaseRule, meldeRix.Request);
+                    return new DatabaseComponentAction(databaseRule, agentContext.Request);
                 case ComponentLdapRule ldapRule:
-                    return new LdapComponentAction(ldapRule, meldeRix.Request);
+                    return new LdapComponentAction(ldapRule, agentContext.Request);
                 case ComponentWsRule wsRule:
-                    return new WebServiceComponentAction(wsRule, meldeRix.Request);
+                    return new WebServiceComponentAction(wsRule, agentContext.Request);
                 default:
                     return DoNothingAction;
             }
@@ -97,7 +97,7 @@ namespace LanlaTraNetFramework.Sensors.DataFlow
                 // Validators are built directly rather than through the factory, because they act
                 // on the data immediately, like a sink that completes as part of its own
                 // processing.
-                return new ControlAspValidator(controlRule, new AspNetValidatorReflector(), new NormalTraceLookup(meldeRix.Assess), new ControlTagCommand(controlRule.Sources, controlRule.Target, controlRule.Tag), propagationTraceBuilder, loggingExtensions);
+                return new ControlAspValidator(controlRule, new AspNetValidatorReflector(), new NormalTraceLookup(agentContext.Assess), new ControlTagCommand(controlRule.Sources, controlRule.Target, controlRule.Tag), propagationTraceBuilder, loggingExtensions);
             }
 
             return controlActionFactory.Create(controlRule);

@@ -20,7 +20,7 @@ namespace LanlaTraNetFramework.Sensors.DataFlow
     public class NetFrameworkDataFlowActionCreator : IDataFlowActionCreator
     {
         private readonly IConfig _config;
-        private readonly IMeldeRix _meldeRix;
+        private readonly IAgentContext _agentContext;
         private readonly SourceActionFactory _sourceActionFactory;
         private readonly PropagatorActionFactory _propagatorActionFactory;
         private readonly ControlActionFactory _controlActionFactory;
@@ -30,7 +30,7 @@ namespace LanlaTraNetFramework.Sensors.DataFlow
         private readonly ISnapshotCreator _snapshotCreator;
 
         public NetFrameworkDataFlowActionCreator(IConfig config,
-                                                 IMeldeRix meldeRix,
+                                                 IAgentContext agentContext,
                                                  SourceActionFactory sourceActionFactory,
                                                  PropagatorActionFactory propagatorActionFactory,
                                                  ControlActionFactory controlActionFactory,
@@ -40,7 +40,7 @@ namespace LanlaTraNetFramework.Sensors.DataFlow
                                                  ISnapshotCreator snapshotCreator)
         {
             _config = config;
-            _meldeRix = meldeRix;
+            _agentContext = agentContext;
 
             _sourceActionFactory = sourceActionFactory;
             _propagatorActionFactory = propagatorActionFactory;
@@ -84,19 +84,19 @@ namespace LanlaTraNetFramework.Sensors.DataFlow
                     {
                         // Inventory actions receive the current request from the context when they
                         // are created.
-                        return new TechnologyAction(technologyRule, _meldeRix.Request);
+                        return new TechnologyAction(technologyRule, _agentContext.Request);
                     }
                 case ComponentDatabaseRule componentDatabaseRule:
                     {
-                        return new DatabaseComponentAction(componentDatabaseRule, _meldeRix.Request);
+                        return new DatabaseComponentAction(componentDatabaseRule, _agentContext.Request);
                     }
                 case ComponentLdapRule componentLdapRule:
                     {
-                        return new LdapComponentAction(componentLdapRule, _meldeRix.Request);
+                        return new LdapComponentAction(componentLdapRule, _agentContext.Request);
                     }
                 case ComponentWsRule componentWsRule:
                     {
-                        return new WebServiceComponentAction(componentWsRule, _meldeRix.Request);
+                        return new WebServiceComponentAction(componentWsRule, _agentContext.Request);
                     }
                 default:
                     {
@@ -113,7 +113,7 @@ namespace LanlaTraNetFramework.Sensors.DataFlow
         {
             if (controlRule.Name == "asp-validators")
             {
-                return new ControlAspValidator(controlRule, _meldeRix.Assess, _config, _snapshotCreator, _loggingExtensions);
+                return new ControlAspValidator(controlRule, _agentContext.Assess, _config, _snapshotCreator, _loggingExtensions);
             }
             return _controlActionFactory.Create(controlRule);
         }

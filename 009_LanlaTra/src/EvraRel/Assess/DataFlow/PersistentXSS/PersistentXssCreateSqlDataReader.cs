@@ -18,10 +18,10 @@ namespace EvraRel.Assess.DataFlow.PersistentXSS
         private readonly IAssessContext _assessContext;
         private readonly IRequestContext _requestContext;
 
-        public PersistentXssCreateSqlDataReader(IMeldeRix meldeRix)
+        public PersistentXssCreateSqlDataReader(IAgentContext agentContext)
         {
-            _assessContext = meldeRix.Assess;
-            _requestContext = meldeRix.Request;
+            _assessContext = agentContext.Assess;
+            _requestContext = agentContext.Request;
         }
 
         /// <summary>

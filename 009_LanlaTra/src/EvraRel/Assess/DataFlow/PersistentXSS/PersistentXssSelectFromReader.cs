@@ -33,11 +33,11 @@ namespace EvraRel.Assess.DataFlow.PersistentXSS
 
         private TriggerRule Rule { get { return _rule; } }
 
-        public PersistentXssSelectFromReader(TriggerRule rule, IMeldeRix meldeRix, ISnapshotCreator snapshotCreator)
+        public PersistentXssSelectFromReader(TriggerRule rule, IAgentContext agentContext, ISnapshotCreator snapshotCreator)
         {
             _rule = rule;
-            _assessContext = meldeRix.Assess;
-            _requestContext = meldeRix.Request;
+            _assessContext = agentContext.Assess;
+            _requestContext = agentContext.Request;
             _snapshotCreator = snapshotCreator;
         }
 

@@ -18,7 +18,7 @@ namespace LanlaTraNetFramework.Assess.DataFlow.Callbacks
     public class CallbackActionFactory
     {
         private readonly IConfiguration config;
-        private readonly IMeldeRix meldeRix;
+        private readonly IAgentContext agentContext;
         private readonly IVulnerabilityExclusionManager exclusionManager;
         private readonly IVulnerabilityReporter vulnerabilityReporter;
         private readonly ISnapshotCreator snapshotCreator;
@@ -27,12 +27,12 @@ namespace LanlaTraNetFramework.Assess.DataFlow.Callbacks
         private readonly DefaultTriggerEvaluator triggerEvaluator;
         private readonly ITriggerEventBuilder triggerEventBuilder;
 
-        public CallbackActionFactory(IConfiguration config, IMeldeRix meldeRix, IVulnerabilityExclusionManager exclusionManager,
+        public CallbackActionFactory(IConfiguration config, IAgentContext agentContext, IVulnerabilityExclusionManager exclusionManager,
             IVulnerabilityReporter vulnerabilityReporter, ISnapshotCreator snapshotCreator, IStackTraceCache stackTraceCache, 
             VulnerabilityBuilder vulnerabilityBuilder, DefaultTriggerEvaluator triggerEvaluator, ITriggerEventBuilder triggerEventBuilder)
         {
             this.config = config;
-            this.meldeRix = meldeRix;
+            this.agentContext = agentContext;
             this.exclusionManager = exclusionManager;
             this.vulnerabilityReporter = vulnerabilityReporter;
             this.snapshotCreator = snapshotCreator;
@@ -48,7 +48,7 @@ namespace LanlaTraNetFramework.Assess.DataFlow.Callbacks
             switch (callbackRule.Name)
             {
                 case "XmlSerializerCallbackAction":
-                    return new XmlSerializerCallbackAction(meldeRix.Request, meldeRix.Assess, vulnerabilityReporter, 
+                    return new XmlSerializerCallbackAction(agentContext.Request, agentContext.Assess, vulnerabilityReporter, 
                         exclusionManager, config, snapshotCreator, stackTraceCache, 
                         vulnerabilityBuilder, triggerEvaluator, triggerEventBuilder);
 
@@ -56,14 +56,14 @@ namespace LanlaTraNetFramework.Assess.DataFlow.Callbacks
                 // constructors, so each call here adds another subscriber that lives as long as
                 // the configuration.
                 case MvcControllerActionBindingCallbackAction.CallbackRuleName:
-                    return new MvcControllerActionBindingCallbackAction(config, meldeRix);
+                    return new MvcControllerActionBindingCallbackAction(config, agentContext);
 
                 case WebApiInvokeCallbackAction.CallbackRuleName:
-                    return new WebApiInvokeCallbackAction(config, meldeRix);
+                    return new WebApiInvokeCallbackAction(config, agentContext);
 
                 default:
                     // The default action keeps the rule so it can honor its IsScoped flag.
-                    return new DefaultNetFrameworkCallbackAction(callbackRule, meldeRix.Assess);
+                    return new DefaultNetFrameworkCallbackAction(callbackRule, agentContext.Assess);
             }
         }
     }

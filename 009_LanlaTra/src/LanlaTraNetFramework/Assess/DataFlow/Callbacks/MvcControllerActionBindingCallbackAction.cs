@@ -25,11 +25,11 @@ namespace LanlaTraNetFramework.Assess.DataFlow.Callbacks
         private MvcHelper mvcHelper;
         private bool rcEnabled;
 
-        public MvcControllerActionBindingCallbackAction(IConfiguration config, IMeldeRix meldeRix)
+        public MvcControllerActionBindingCallbackAction(IConfiguration config, IAgentContext agentContext)
         {
             this.config = config;
-            this.requestContext = meldeRix.Request;
-            this.assessContext = meldeRix.Assess;
+            this.requestContext = agentContext.Request;
+            this.assessContext = agentContext.Assess;
 
             this.config.ConfigChanged += UpdateConfiguration;
             // Route coverage needs both assess and route coverage enabled; kept current by

@@ -24,11 +24,11 @@ namespace LanlaTraNetFramework.Assess.DataFlow.Callbacks
         private WebApiHelper httpControllerHelper;
         private bool rcEnabled;
 
-        public WebApiInvokeCallbackAction(IConfiguration config, IMeldeRix meldeRix)
+        public WebApiInvokeCallbackAction(IConfiguration config, IAgentContext agentContext)
         {
             this.config = config;
-            this.requestContext = meldeRix.Request;
-            this.assessContext = meldeRix.Assess;
+            this.requestContext = agentContext.Request;
+            this.assessContext = agentContext.Assess;
 
             this.config.ConfigChanged += UpdateConfiguration;
             rcEnabled = config.GetBoolValue("assess.enable") && config.GetBoolValue("agent.route_coverage.enable");

@@ -14,7 +14,7 @@ namespace LanlaTraNetFramework.Sensors.DataFlow.Callbacks
     public class CallbackActionFactory
     {
         private readonly IConfig config;
-        private readonly IMeldeRix meldeRix;
+        private readonly IAgentContext agentContext;
         private readonly IVulnerabilityExclusionManager exclusionManager;
         private readonly IVulnerabilityReporter vulnerabilityReporter;
         private readonly ISnapshotCreator snapshotCreator;
@@ -25,7 +25,7 @@ namespace LanlaTraNetFramework.Sensors.DataFlow.Callbacks
 
         public CallbackActionFactory(
             IConfig config,
-            IMeldeRix meldeRix,
+            IAgentContext agentContext,
             IVulnerabilityExclusionManager exclusionManager,
             IVulnerabilityReporter vulnerabilityReporter,
             ISnapshotCreator snapshotCreator,
@@ -36,7 +36,7 @@ namespace LanlaTraNetFramework.Sensors.DataFlow.Callbacks
             )
         {
             this.config = config;
-            this.meldeRix = meldeRix;
+            this.agentContext = agentContext;
             this.exclusionManager = exclusionManager;
             this.vulnerabilityReporter = vulnerabilityReporter;
             this.snapshotCreator = snapshotCreator;
@@ -59,8 +59,8 @@ namespace LanlaTraNetFramework.Sensors.DataFlow.Callbacks
                 // findings.
                 case "XmlSerializerCallbackAction":
                     return new XmlSerializerCallbackAction(
-                        meldeRix.Request,
-                        meldeRix.Assess,
+                        agentContext.Request,
+                        agentContext.Assess,
                         vulnerabilityReporter,
                         exclusionManager,
                         config,
@@ -76,19 +76,19 @@ namespace LanlaTraNetFramework.Sensors.DataFlow.Callbacks
                     return new MvcControllerActionBindingCallbackAction(
                         callbackRule,
                         config,
-                        meldeRix
+                        agentContext
                         );
                 case "WebApiInvokeAction":
                     return new WebApiInvokeCallbackAction(
                         config,
-                        meldeRix
+                        agentContext
                         );
                 default:
                     // The default action takes only the rule and the assess context, so a rule
                     // that needs more than logging must get its own case above.
                     return new DefaultNetFrameworkCallbackAction(
                         callbackRule,
-                        meldeRix.Assess
+                        agentContext.Assess
                     );
             }
         }

@@ -28,12 +28,12 @@ namespace LanlaTraNetFramework.Sensors.DataFlow.Callbacks
 		public MvcControllerActionBindingCallbackAction(
 			CallbackMethodRule callbackRule,
 			IConfig config,
-			IMeldeRix meldeRix)
+			IAgentContext agentContext)
 		{
 			this.callbackRule = callbackRule;
 			this.config = config;
-			request = meldeRix.Request;
-			assess = meldeRix.Assess;
+			request = agentContext.Request;
+			assess = agentContext.Assess;
 		}
 
 		public void Execute(ref DataFlowContext context)

@@ -26,11 +26,11 @@ namespace LanlaTraNetFramework.Sensors.DataFlow.Callbacks
 		/// </summary>
 		private RouteFinder routeFinder;
 
-		public WebApiInvokeCallbackAction(IConfig config, IMeldeRix meldeRix)
+		public WebApiInvokeCallbackAction(IConfig config, IAgentContext agentContext)
 		{
 			this.config = config;
-			request = meldeRix.Request;
-			assess = meldeRix.Assess;
+			request = agentContext.Request;
+			assess = agentContext.Assess;
 		}
 
 		public void Execute(ref DataFlowContext context)

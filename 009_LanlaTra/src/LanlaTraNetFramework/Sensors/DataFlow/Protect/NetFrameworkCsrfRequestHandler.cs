@@ -28,14 +28,14 @@ namespace LanlaTraNetFramework.Sensors.DataFlow.Protect
 		private readonly CsrfProtectRule csrfProtectRule;
 		private readonly CsrfHelper csrfHelper;
 
-		public NetFrameworkCsrfRequestHandler(IMeldeRix meldeRix,
+		public NetFrameworkCsrfRequestHandler(IAgentContext agentContext,
 			IProtectSampleRecorder sampleRecorder,
 			IConfiguration config,
 			CsrfHelper csrfHelper,
 			IDataMaskingManager dataMaskingManager,
 			IProtectRuleModeEvaluator ruleModeEvaluator)
 		{
-			requestContext = meldeRix.Request;
+			requestContext = agentContext.Request;
 			var isProtectEnabled = config.GetBoolValue("protect.enable");
 			var csrfProtectionMode = ruleModeEvaluator.GetMode(config, "protect.rules.csrf.mode", "csrf");
 			// Both the global protect switch and a non-OFF CSRF mode are required; otherwise every

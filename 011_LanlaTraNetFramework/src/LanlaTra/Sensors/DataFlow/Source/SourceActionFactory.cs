@@ -14,12 +14,12 @@ namespace LanlaTra.Sensors.DataFlow.Source
     public class SourceActionFactory
     {
         private readonly SensorsInitState _sensorInitState;
-        private readonly IMeldeRix _meldeRix;
+        private readonly IAgentContext _agentContext;
 
-        public SourceActionFactory(SensorsInitState sensorInitState, IMeldeRix meldeRix)
+        public SourceActionFactory(SensorsInitState sensorInitState, IAgentContext agentContext)
         {
             _sensorInitState = sensorInitState;
-            _meldeRix = meldeRix;
+            _agentContext = agentContext;
         }
 
         public SourceActionCustom Create(SourceRule rule)
@@ -28,7 +28,7 @@ namespace LanlaTra.Sensors.DataFlow.Source
             var cancelCondition = CreateCancelCondition(rule);
             var afterCreate = CreateAfterCreateSourceEvent(rule);
             var afterSrc = CreateAfterSourceAction(rule);
-            return new SourceActionCustom(rule, _meldeRix, cancelCondition, createEvent, afterCreate, afterSrc);
+            return new SourceActionCustom(rule, _agentContext, cancelCondition, createEvent, afterCreate, afterSrc);
         }
 
         /// <summary>
@@ -76,7 +76,7 @@ namespace LanlaTra.Sensors.DataFlow.Source
             {
                 // Deserializer rules are checked only after every string-returning signature, so a
                 // deserializer that returns a string gets the string handler.
-                return new CreateSourceEvent_Deserializer(_meldeRix.Request);
+                return new CreateSourceEvent_Deserializer(_agentContext.Request);
             }
             else if (rule.SigInfo.ReturnType == "System.Collections.Generic.IEnumerable<System.String>")
             {
@@ -88,7 +88,7 @@ namespace LanlaTra.Sensors.DataFlow.Source
             }
             else if (rule.Name == "ASMX SOAP Sources")
             {
-                return new CreateSourceEvent_AsmxSoap(_sensorInitState, _meldeRix.Request);
+                return new CreateSourceEvent_AsmxSoap(_sensorInitState, _agentContext.Request);
             }
             else 
             {
@@ -139,13 +139,13 @@ namespace LanlaTra.Sensors.DataFlow.Source
                 rule.MethodSignature == "System.String System.ServiceModel.Channels.Message.ToString()")
             {
                 // In these signatures the message is the instance the method is called on.
-                afterSourceAction = new WcfSetRequestBody(MessageTypeLocation.This, _meldeRix.Request);
+                afterSourceAction = new WcfSetRequestBody(MessageTypeLocation.This, _agentContext.Request);
             }
             if (rule.MethodSignature == "void System.ServiceModel.Dispatcher.OperationFormatter.DeserializeRequest(System.ServiceModel.Channels.Message,System.Object[])" ||
                 rule.MethodSignature == "void System.ServiceModel.Dispatcher.PrimitiveOperationFormatter.DeserializeRequest(System.ServiceModel.Channels.Message,System.Object[])")
             {
                 // In DeserializeRequest the message is the first argument, not the instance.
-                afterSourceAction = new WcfSetRequestBody(MessageTypeLocation.P0, _meldeRix.Request);
+                afterSourceAction = new WcfSetRequestBody(MessageTypeLocation.P0, _agentContext.Request);
             }
 
             return afterSourceAction;

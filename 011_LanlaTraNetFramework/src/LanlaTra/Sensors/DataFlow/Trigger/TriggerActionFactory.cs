@@ -16,7 +16,7 @@ namespace LanlaTra.Sensors.DataFlow.Trigger {
     /// XXE and untrusted-deserialization rules.
     /// </summary>
     public class TriggerActionFactory {
-        private readonly IMeldeRix _meldeRix;
+        private readonly IAgentContext _agentContext;
         private readonly SensorsInitState _sensorInitState;
         private readonly IEnumerable<ISensorPlugin> _sensorPlugins;
         private readonly IFindingHelper _findingHelper;
@@ -25,14 +25,14 @@ namespace LanlaTra.Sensors.DataFlow.Trigger {
         public TriggerActionFactory(
             SensorsInitState sensorInitState,
             IEnumerable<ISensorPlugin> sensorPlugins,
-            IMeldeRix meldeRix,
+            IAgentContext agentContext,
             IFindingHelper findingHelper
         ) {
-            _meldeRix = meldeRix;
+            _agentContext = agentContext;
             _sensorInitState = sensorInitState;
             _sensorPlugins = sensorPlugins;
             _findingHelper = findingHelper;
-            _propagatorActionFactory = new PropagatorActionFactory(_meldeRix.Assess, _sensorInitState);
+            _propagatorActionFactory = new PropagatorActionFactory(_agentContext.Assess, _sensorInitState);
         }
 
         public IDataFlowAction Create(TriggerRule rule) {
@@ -56,7 +56,7 @@ namespace LanlaTra.Sensors.DataFlow.Trigger {
                 // Setting a resolver on XmlTextReader is judged by its own evaluator, with no DTD
                 // detector or import propagator.
                 if (rule.MethodSignature == "void System.Xml.XmlTextReader.set_XmlResolver(System.Xml.XmlResolver)") {
-                    triggerEvaluator = new XxeSetXmlResolverTriggerEvaluator(_meldeRix.Assess);
+                    triggerEvaluator = new XxeSetXmlResolverTriggerEvaluator(_agentContext.Assess);
                 }
                 else {
                     triggerEvaluator = new XxeTriggerEvaluator(
@@ -79,7 +79,7 @@ namespace LanlaTra.Sensors.DataFlow.Trigger {
                             Logging.LogVerbose($"MakeXxePropagatorRule - {rule.MethodSignature}. Action: {importPropagatorAction},  {Environment.StackTrace}.");
                             return importPropagatorAction;
                         },
-                        new DefaultRuleTriggerEvaluator(rule, _meldeRix.Assess)
+                        new DefaultRuleTriggerEvaluator(rule, _agentContext.Assess)
                     );
                 }
             }
@@ -87,15 +87,15 @@ namespace LanlaTra.Sensors.DataFlow.Trigger {
                 if (rule.Name == "untrusted-deserialization") {
                     triggerEvaluator = new Trigger.UntrustedDeserialization.UntrustedDeserializationTriggerEvaluator(
                         rule,
-                        new DefaultRuleTriggerEvaluator(rule, _meldeRix.Assess)
+                        new DefaultRuleTriggerEvaluator(rule, _agentContext.Assess)
                     );
                 }
                 else {
-                    triggerEvaluator = new DefaultRuleTriggerEvaluator(rule, _meldeRix.Assess);
+                    triggerEvaluator = new DefaultRuleTriggerEvaluator(rule, _agentContext.Assess);
                 }
             }
 
-            ITriggerEventCreator triggerEventCreator = new DefaultTriggerEventCreator(rule, _meldeRix.Assess);
+            ITriggerEventCreator triggerEventCreator = new DefaultTriggerEventCreator(rule, _agentContext.Assess);
 
             return new ComposableTriggerAction(
                 rule,
@@ -104,7 +104,7 @@ namespace LanlaTra.Sensors.DataFlow.Trigger {
                 triggerEventCreator,
                 _sensorInitState,
                 _sensorPlugins,
-                _meldeRix,
+                _agentContext,
                 _findingHelper
             );
         }

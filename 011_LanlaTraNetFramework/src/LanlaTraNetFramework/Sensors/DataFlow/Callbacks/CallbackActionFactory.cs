@@ -21,7 +21,7 @@ namespace LanlaTraNetFramework.Sensors.DataFlow.Callbacks
     {
         private readonly IConfig config;
 
-        private readonly IMeldeRix meldeRix;
+        private readonly IAgentContext agentContext;
 
         private readonly IExclusionManager exclusionManager;
 
@@ -39,7 +39,7 @@ namespace LanlaTraNetFramework.Sensors.DataFlow.Callbacks
 
         public CallbackActionFactory(
             IConfig config,
-            IMeldeRix meldeRix,
+            IAgentContext agentContext,
             IExclusionManager exclusionManager,
             SensorsInitState sensorInitState,
             IEnumerable<ISensorPlugin> sensorPlugins,
@@ -49,7 +49,7 @@ namespace LanlaTraNetFramework.Sensors.DataFlow.Callbacks
             IStackTraceCache stackTraceCache)
         {
             this.config = config;
-            this.meldeRix = meldeRix;
+            this.agentContext = agentContext;
             this.exclusionManager = exclusionManager;
             this.sensorInitState = sensorInitState;
             this.plugins = sensorPlugins;
@@ -71,9 +71,9 @@ namespace LanlaTraNetFramework.Sensors.DataFlow.Callbacks
                 case "CustomXmlSerializerCallbackAction":
                     return new CustomXmlSerializerCallbackAction(
                         this.sensorInitState,
-                        this.meldeRix.Assess,
+                        this.agentContext.Assess,
                         this.plugins,
-                        this.meldeRix,
+                        this.agentContext,
                         this.vulnerabilityReporter,
                         this.exclusionManager,
                         this.config,
@@ -81,12 +81,12 @@ namespace LanlaTraNetFramework.Sensors.DataFlow.Callbacks
                         this.snapshotCreator,
                         this.stackTraceCache);
                 case MvcControllerActionBindingCallbackAction.CallbackRuleName:
-                    return new MvcControllerActionBindingCallbackAction(callbackRule, this.config, this.meldeRix);
+                    return new MvcControllerActionBindingCallbackAction(callbackRule, this.config, this.agentContext);
                 case "WebApiInvokeAction":
-                    return new WebApiInvokeCallbackAction(this.config, this.meldeRix);
+                    return new WebApiInvokeCallbackAction(this.config, this.agentContext);
                 default:
                     // The default action only logs the call.
-                    return new DefaultNetFrameworkCallbackAction(callbackRule, this.meldeRix.Assess);
+                    return new DefaultNetFrameworkCallbackAction(callbackRule, this.agentContext.Assess);
             }
         }
     }

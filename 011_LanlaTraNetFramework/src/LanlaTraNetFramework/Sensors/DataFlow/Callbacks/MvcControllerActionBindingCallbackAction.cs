@@ -29,12 +29,12 @@ namespace LanlaTraNetFramework.Sensors.DataFlow.Callbacks
 
         private readonly IAssessContext assessContext;
 
-        public MvcControllerActionBindingCallbackAction(CallbackMethodRule callbackRule, IConfig config, IMeldeRix meldeRix)
+        public MvcControllerActionBindingCallbackAction(CallbackMethodRule callbackRule, IConfig config, IAgentContext agentContext)
         {
             this.callbackRule = callbackRule;
             this.config = config;
-            this.requestContext = meldeRix.Request;
-            this.assessContext = meldeRix.Assess;
+            this.requestContext = agentContext.Request;
+            this.assessContext = agentContext.Assess;
         }
 
         public void Execute(ref DataFlowContext context)

@@ -22,11 +22,11 @@ namespace LanlaTraNetFramework.Sensors.DataFlow.Callbacks
         private readonly IAssessContext _assessContext;
         private WebApiControllerPropertyGetter _webApiQueryData;
 
-        public WebApiInvokeCallbackAction(IConfig config, IMeldeRix meldeRix)
+        public WebApiInvokeCallbackAction(IConfig config, IAgentContext agentContext)
         {
             _config = config;
-            _requestContext = meldeRix.Request;
-            _assessContext = meldeRix.Assess;
+            _requestContext = agentContext.Request;
+            _assessContext = agentContext.Assess;
         }
 
         public void Execute(ref DataFlowContext context)

@@ -35,13 +35,13 @@ namespace LanlaTraNetFramework.Sensors.DataFlow.Protect
         private readonly CsrfHelper csrfHelper;
 
         public NetFrameworkCsrfRequestHandler(
-            IMeldeRix meldeRix,
+            IAgentContext agentContext,
             IProtectSampleRecorder sampleRecorder,
             IConfig config,
             CsrfHelper csrfHelper,
             IDataMaskingManager dataMaskingManager)
         {
-            this.requestContext = meldeRix.Request;
+            this.requestContext = agentContext.Request;
             var pmode = config.GetStringValue("protect.rules.csrf.mode");
             var enabledConfig = config.GetBoolValue("protect.enable");
             var mode = ConfigUtil.ParseProtectionMode(pmode, ProtectionMode.NotSpecified);

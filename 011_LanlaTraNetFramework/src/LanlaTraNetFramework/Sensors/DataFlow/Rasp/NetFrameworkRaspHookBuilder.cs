@@ -8,11 +8,11 @@ namespace LanlaTraNetFramework.Sensors.DataFlow.Rasp
 {
     public class NetFrameworkRaspHookBuilder : IRaspHookBuilder
     {
-        private IMeldeRix _meldeRix;
+        private IAgentContext _agentContext;
 
-        public NetFrameworkRaspHookBuilder(IMeldeRix meldeRix)
+        public NetFrameworkRaspHookBuilder(IAgentContext agentContext)
         {
-            _meldeRix = meldeRix;
+            _agentContext = agentContext;
         }
 
         /// <summary>
@@ -29,13 +29,13 @@ namespace LanlaTraNetFramework.Sensors.DataFlow.Rasp
             switch (rule.Name)
             {
                 case "httprequest-files-parsing-aspnet":
-                    return new HttpRequestFilesEventHandler(_meldeRix.Request);
+                    return new HttpRequestFilesEventHandler(_agentContext.Request);
 
                 case "api-body-parsing-web-api":
                 case "api-body-parsing-wcf":
                 case "api-body-parsing-asmx":
                     // All three body-parsing rules share a handler; rule.Source tells them apart.
-                    return new BodyParsingEventHandler(rule.Source, _meldeRix.Request);
+                    return new BodyParsingEventHandler(rule.Source, _agentContext.Request);
 
                 default:
                     return null;

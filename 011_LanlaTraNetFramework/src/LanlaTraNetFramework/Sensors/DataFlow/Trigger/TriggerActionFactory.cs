@@ -28,7 +28,7 @@ namespace LanlaTraNetFramework.Sensors.DataFlow.Trigger
 	/// </summary>
 	public class TriggerActionFactory
 	{
-		private readonly IMeldeRix _meldeRix;
+		private readonly IAgentContext _agentContext;
 		private readonly SensorsInitState _sensorInitState;
 		private readonly IEnumerable<ISensorPlugin> _sensorPlugins;
 		private readonly IVulnerabilityReporter _vulnerabilityReporter;
@@ -43,7 +43,7 @@ namespace LanlaTraNetFramework.Sensors.DataFlow.Trigger
 		public TriggerActionFactory(
 			SensorsInitState sensorInitState,
 			IEnumerable<ISensorPlugin> sensorPlugins,
-			IMeldeRix meldeRix,
+			IAgentContext agentContext,
 			IVulnerabilityReporter vulnerabilityReporter,
 			IExclusionManager exclusionManager,
 			IDataStructureFactory dataStructureFactory,
@@ -52,7 +52,7 @@ namespace LanlaTraNetFramework.Sensors.DataFlow.Trigger
 			ILoggingExtensions loggingExtensions,
 			ISnapshotCreator snapshotCreator)
 		{
-			_meldeRix = meldeRix;
+			_agentContext = agentContext;
 			_sensorInitState = sensorInitState;
 			_sensorPlugins = sensorPlugins;
 			_vulnerabilityReporter = vulnerabilityReporter;
@@ -66,7 +66,7 @@ namespace LanlaTraNetFramework.Sensors.DataFlow.Trigger
 			// on demand.
 			_propagatorActionFactory = new PropagatorActionFactory(
 				config,
-				_meldeRix.Assess,
+				_agentContext.Assess,
 				_sensorInitState.Application,
 				_snapshotCreator,
 				_stackTraceCache);
@@ -99,7 +99,7 @@ namespace LanlaTraNetFramework.Sensors.DataFlow.Trigger
 				// or propagator.
 				if (rule.MethodSignature == "void System.Xml.XmlTextReader.set_XmlResolver(System.Xml.XmlResolver)")
 				{
-					triggerEvaluator = new XxeSetXmlResolverTriggerEvaluator(_meldeRix.Assess);
+					triggerEvaluator = new XxeSetXmlResolverTriggerEvaluator(_agentContext.Assess);
 				}
 				else
 				{
@@ -107,7 +107,7 @@ namespace LanlaTraNetFramework.Sensors.DataFlow.Trigger
 						rule,
 						GetDtdAllowedDetector(rule),
 						() => MakeXxePropagatorRule(rule),
-						new DefaultRuleTriggerEvaluator(rule, _meldeRix.Assess));
+						new DefaultRuleTriggerEvaluator(rule, _agentContext.Assess));
 				}
 			} 
 			else if (rule.Name == "untrusted-deserialization")
@@ -120,22 +120,22 @@ namespace LanlaTraNetFramework.Sensors.DataFlow.Trigger
 					new JsonNetSerializerValidator(_dataStructureFactory),
 					new ObjectStateFormatterValidator(),
 					new LosFormatterValidator(),
-					new DataContractSerializerValidator(_meldeRix.Assess),
+					new DataContractSerializerValidator(_agentContext.Assess),
 					new JavaScriptSerializerValidator(_dataStructureFactory)
 				};
 
 				triggerEvaluator = new UntrustedDeserializationTriggerEvaluator(
-					new DefaultRuleTriggerEvaluator(rule, _meldeRix.Assess),
+					new DefaultRuleTriggerEvaluator(rule, _agentContext.Assess),
 					typeDeterminers);
 			}
 			else
 			{
-				triggerEvaluator = new DefaultRuleTriggerEvaluator(rule, _meldeRix.Assess);
+				triggerEvaluator = new DefaultRuleTriggerEvaluator(rule, _agentContext.Assess);
 			}
 
 			ITriggerEventCreator eventCreator = new DefaultTriggerEventCreator(
 				rule,
-				_meldeRix.Assess,
+				_agentContext.Assess,
 				_snapshotCreator);
 
 			return new ComposableTriggerAction(
@@ -145,7 +145,7 @@ namespace LanlaTraNetFramework.Sensors.DataFlow.Trigger
 				eventCreator,
 				_sensorInitState,
 				_sensorPlugins,
-				_meldeRix,
+				_agentContext,
 				_vulnerabilityReporter,
 				_exclusionManager,
 				_config,

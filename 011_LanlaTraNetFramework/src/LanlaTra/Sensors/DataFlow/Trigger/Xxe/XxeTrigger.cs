@@ -18,8 +18,8 @@ namespace LanlaTra.Sensors.DataFlow.Trigger.Xxe
 
         public IDtdAllowedDetector DtdAllowedDetector { get; }
 
-        public XxeTrigger(TriggerRule triggerRule, IDtdAllowedDetector dtdAllowedDetector, SensorsInitState sensorInitState, IEnumerable<ISensorPlugin> sensorPlugins, IMeldeRix meldeRix, FindingHelper findingHelper)
-            : base(sensorInitState, sensorPlugins, meldeRix, findingHelper)
+        public XxeTrigger(TriggerRule triggerRule, IDtdAllowedDetector dtdAllowedDetector, SensorsInitState sensorInitState, IEnumerable<ISensorPlugin> sensorPlugins, IAgentContext agentContext, FindingHelper findingHelper)
+            : base(sensorInitState, sensorPlugins, agentContext, findingHelper)
         {
             Rule = triggerRule;
             DtdAllowedDetector = dtdAllowedDetector;
@@ -31,7 +31,7 @@ namespace LanlaTra.Sensors.DataFlow.Trigger.Xxe
                 _xmlReaderPropagator = true;
                 // Create XmlReader prop action
                 var propRule = new PropagatorRule(Rule.GetCommonRuleDetails(), new[] { new DataPointer("source", DataPointerType.ARGUMENT, 0) }, new DataPointer("target", DataPointerType.RETURN), TagCommand.ADD, OperationType.CREATE);
-                _propAction = NetFrameworkDataFlowActionCreator.BuildPropagatorAction(propRule, sensorInitState, meldeRix.Assess);
+                _propAction = NetFrameworkDataFlowActionCreator.BuildPropagatorAction(propRule, sensorInitState, agentContext.Assess);
             }
         }
 

@@ -10,7 +10,7 @@ namespace LanlaTra.Sensors.Model
     /// Per-request context that also toggles a static IsAppDomainSetup flag found by reflection on
     /// the container class.
     /// </summary>
-    public class MeldeRix : IMeldeRix
+    public class AgentContext : IAgentContext
     {
         private readonly IDelegateHelper _delegateHelper;
         private readonly IRequestContext _requestContext;
@@ -27,7 +27,7 @@ namespace LanlaTra.Sensors.Model
         /// </summary>
         public bool IsAppDomainSetup => _isAppDomainSetup != null && (bool)_isAppDomainSetup.GetValue(null);
 
-        public MeldeRix(IRequestContext requestContext, IAssessContext assessContext, IDelegateHelper delegateHelper)
+        public AgentContext(IRequestContext requestContext, IAssessContext assessContext, IDelegateHelper delegateHelper)
         {
             _delegateHelper = delegateHelper;
             _requestContext = requestContext;

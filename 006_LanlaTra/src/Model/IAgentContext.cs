@@ -1,9 +1,9 @@
 namespace LanlaTra.Model
 {
     /// <summary>
-    /// Provides access to melderix objects for the current thread, and global app domain.
+    /// Provides access to agent context objects for the current thread, and global app domain.
     /// </summary>
-    public interface IMeldeRix
+    public interface IAgentContext
     {
         IRequestContext Request { get; }
         IAssessContext Assess { get; }

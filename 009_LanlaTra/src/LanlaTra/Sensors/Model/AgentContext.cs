@@ -6,10 +6,10 @@ using LanlaTra.Sensors.Utilities;
 namespace LanlaTra.Sensors.Model
 {
     /// <summary>
-    /// MeldeRix gives access to the request and Assess contexts and controls
+    /// AgentContext gives access to the request and Assess contexts and controls
     /// whether the app domain is ready for analysis.
     /// </summary>
-    public class MeldeRix : IMeldeRix
+    public class AgentContext : IAgentContext
     {
         /// <summary>
         /// Used to find the container class only when SetAppDomainReady is called.
@@ -30,12 +30,12 @@ namespace LanlaTra.Sensors.Model
         public bool IsAppDomainSetup => _isAppSetupForAnalysis != null && (bool)_isAppSetupForAnalysis.GetValue(null);
 
         /// <summary>
-        /// Constructor for MeldeRix
+        /// Constructor for AgentContext
         /// </summary>
         /// <param name="requestContext">General context object used for incoming requests</param>
         /// <param name="assessContext">Context object used for Assess</param>
         /// <param name="delegateHelper">Helper used to find the app domain container class</param>
-        public MeldeRix(IRequestContext requestContext, IAssessContext assessContext, IDelegateHelper delegateHelper)
+        public AgentContext(IRequestContext requestContext, IAssessContext assessContext, IDelegateHelper delegateHelper)
         {
             _delegateHelper = delegateHelper;
             Request = requestContext;

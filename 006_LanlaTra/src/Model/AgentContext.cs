@@ -8,7 +8,7 @@ namespace LanlaTra.Model
     /// <summary>
     /// Holds the request and assess contexts and a flag read through reflection on a static field.
     /// </summary>
-    public class MeldeRix : IMeldeRix
+    public class AgentContext : IAgentContext
     {
         private readonly IDelegateHelper _delegateHelper;
         private FieldInfo _isAppDomainSetupField;
@@ -28,7 +28,7 @@ namespace LanlaTra.Model
             }
         }
 
-        public MeldeRix(IRequestContext requestContext, IAssessContext assessContext, IDelegateHelper delegateHelper)
+        public AgentContext(IRequestContext requestContext, IAssessContext assessContext, IDelegateHelper delegateHelper)
         {
             _delegateHelper = delegateHelper;
             Request = requestContext;

@@ -6,7 +6,7 @@ using LanlaTra.Sensors.Utilities;
 
 namespace LanlaTra.Sensors.Model
 {
-    public class MeldeRix : IMeldeRix
+    public class AgentContext : IAgentContext
     {
         private readonly IDelegateHelper _delegateHelper;
 
@@ -45,7 +45,7 @@ namespace LanlaTra.Sensors.Model
             }
         }
 
-        public MeldeRix(IRequestContext requestContext, IAssessContext assessContext, IDelegateHelper delegateHelper)
+        public AgentContext(IRequestContext requestContext, IAssessContext assessContext, IDelegateHelper delegateHelper)
         {
             _delegateHelper = delegateHelper;
             Request = requestContext;

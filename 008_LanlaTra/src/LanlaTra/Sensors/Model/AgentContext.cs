@@ -12,7 +12,7 @@ namespace LanlaTra.Sensors.Model
     /// Holds the request and assess contexts and reports whether the container class's static
     /// IsAppDomainSetup flag is set.
     /// </summary>
-    public class MeldeRix : IMeldeRix
+    public class AgentContext : IAgentContext
     {
         public IRequestContext Request => requestContext;
         public IAssessContext Assess => assessContext;
@@ -39,7 +39,7 @@ namespace LanlaTra.Sensors.Model
         private readonly IAssessContext assessContext;
         private FieldInfo IsAppDomainSetupField;
 
-        public MeldeRix(IRequestContext requestContext, IAssessContext assessContext,
+        public AgentContext(IRequestContext requestContext, IAssessContext assessContext,
             IDelegateHelper delegateHelper)
         {
             this.delegateHelper = delegateHelper;

@@ -1,11 +1,11 @@
 namespace LanlaTra.Sensors.Model
 {
     /// <summary>
-    /// The <see cref="IMeldeRix"/> class. Has all the context information
+    /// The <see cref="IAgentContext"/> class. Has all the context information
     /// for the Agent. This class gets initialized (Setup) first in the environment,
     /// and should happen before any sensor is used or any processing is done.
     /// </summary>
-    public interface IMeldeRix
+    public interface IAgentContext
     {
         /// <summary>
         /// <see cref="IRequestContext"/> instance if available.
