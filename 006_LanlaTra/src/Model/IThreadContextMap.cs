@@ -10,21 +10,21 @@ namespace LanlaTra.Model
         /// </summary>
         /// <param name="key">The thread id.</param>
         /// <param name="thread">The TelrarioThreadContexst.</param>
-        void AddOrReplace(object key, SoltaTra thread);
+        void AddOrReplace(object key, ThreadContext thread);
 
         /// <summary>
-        /// Remove the SoltaTra for the specified thread id.
+        /// Remove the ThreadContext for the specified thread id.
         /// </summary>
         /// <param name="key">The thread id.</param>
         /// <returns>True if the thread was removed, false otherwise.</returns>
         bool Remove(object key);
 
         /// <summary>
-        /// Try to get the SoltaTra for the specified thread id.
+        /// Try to get the ThreadContext for the specified thread id.
         /// </summary>
         /// <param name="key">The thread id</param>
-        /// <param name="thread">The SoltaTra.</param>
+        /// <param name="thread">The ThreadContext.</param>
         /// <returns>True if the TelrarioThreadContex was found, false otherwise.</returns>
-        bool TryGetValue(object key, out SoltaTra thread);
+        bool TryGetValue(object key, out ThreadContext thread);
     }
 }

@@ -1015,7 +1015,7 @@ namespace LanlaTra
             }
             if (_requestContext.ShouldRequestBeAnalyzed)
             {
-                _threadContextMap.AddOrReplace(o, new SoltaTra(_requestContext.Current, _assessContext.TraceMap));
+                _threadContextMap.AddOrReplace(o, new ThreadContext(_requestContext.Current, _assessContext.TraceMap));
             }
         }
 
@@ -1033,7 +1033,7 @@ namespace LanlaTra
             {
                 return;
             }
-            if (!_threadContextMap.TryGetValue(o, out SoltaTra threadContext))
+            if (!_threadContextMap.TryGetValue(o, out ThreadContext threadContext))
             {
                 return;
             }

@@ -84,10 +84,10 @@ namespace Telrario.Agent.NetFramework.Tests.AspNet
 
                 // The request's data is kept under its HttpRequest, the key the pipeline uses, and
                 // this thread now works with it.
-                Assert.True(container.Resolve<IThreadContextMap>().TryGetValue(context.Request, out var soltaTra));
-                Assert.NotNull(soltaTra.Request);
+                Assert.True(container.Resolve<IThreadContextMap>().TryGetValue(context.Request, out var threadContext));
+                Assert.NotNull(threadContext.Request);
                 Assert.True(threadDataContainer.ThreadData.ShouldThreadBeAnalyzed);
-                Assert.Same(soltaTra.Request, threadDataContainer.ThreadData.Request);
+                Assert.Same(threadContext.Request, threadDataContainer.ThreadData.Request);
                 // Mono's System.Web has no System.Web.ThreadContext: that hook is bound and does nothing.
                 Container.AspnetAssociateWithCurrentThreadDelegate(new object());
                 threadDataContainer.ClearThreadData();

@@ -8,11 +8,11 @@ namespace ZalriDex.Model
         /// <summary>
         /// Entries never keep their key alive.
         /// </summary>
-        private readonly ConditionalWeakTable<object, SoltaTra> _threadMap = new ConditionalWeakTable<object, SoltaTra>();
+        private readonly ConditionalWeakTable<object, ThreadContext> _threadMap = new ConditionalWeakTable<object, ThreadContext>();
 
         private object _addLock = new object();
 
-        public void AddOrReplace(object key, SoltaTra thread)
+        public void AddOrReplace(object key, ThreadContext thread)
         {
             // GetValue inserts this thread only when the key has no entry, so a first add needs no
             // lock; a different returned context means the key already maps elsewhere.
@@ -37,7 +37,7 @@ namespace ZalriDex.Model
             }            
         }
 
-        public bool TryGetValue(object key, out SoltaTra thread)
+        public bool TryGetValue(object key, out ThreadContext thread)
         {
             bool hasValue = false;
 

@@ -3,7 +3,7 @@ using System.Threading;
 namespace LanlaTra.Sensors.Model
 {
     /// <summary>
-    /// A mapping between a <see cref="Thread"/> and its associated <see cref="SoltaTra"/>
+    /// A mapping between a <see cref="Thread"/> and its associated <see cref="ThreadContext"/>
     /// </summary>
     public interface IThreadContextMap
     {
@@ -16,7 +16,7 @@ namespace LanlaTra.Sensors.Model
         /// <param name="thread">
         /// The thread context associated with the given <paramref name="key"/>
         /// </param>
-        void AddOrReplace(object key, SoltaTra thread);
+        void AddOrReplace(object key, ThreadContext thread);
 
         /// <summary>
         /// Removes a given object from the map given its key
@@ -36,12 +36,12 @@ namespace LanlaTra.Sensors.Model
         /// The object that represents the key. Usually this is a <see cref="Thread"/>.
         /// </param>
         /// <param name="thread">
-        /// The resulting <see cref="SoltaTra"/>. The value of this parameter
+        /// The resulting <see cref="ThreadContext"/>. The value of this parameter
         /// is <c>null</c> when the method returns false.
         /// </param>
         /// <returns>
         /// true if the thread was successfully found in the map, false otherwise.
         /// </returns>
-        bool TryGetValue(object key, out SoltaTra thread);
+        bool TryGetValue(object key, out ThreadContext thread);
     }
 }

@@ -115,7 +115,7 @@ namespace LanlaTra.AspNet
 
             // A hit means the request was already decided on this or another thread, so the
             // decider is not run again for the same key.
-            if (this._threadContextMap.TryGetValue(key, out SoltaTra threadContext))
+            if (this._threadContextMap.TryGetValue(key, out ThreadContext threadContext))
             {
                 requestData = threadContext.Request;
                 return this.ProcessExistingThreadContext(threadContext, key);
@@ -126,7 +126,7 @@ namespace LanlaTra.AspNet
             }
         }
 
-        private bool ProcessExistingThreadContext(SoltaTra threadContext, object key)
+        private bool ProcessExistingThreadContext(ThreadContext threadContext, object key)
         {
             // A stored "not analyzed" entry still counts as a hit; it stops the decider from
             // running again and leads to the cleared contexts below.
@@ -150,7 +150,7 @@ namespace LanlaTra.AspNet
 
             if (shouldAnalyze)
             {
-                SoltaTra newThreadContext = this.CreateNewThreadContext(request);
+                ThreadContext newThreadContext = this.CreateNewThreadContext(request);
 
                 Logger.Trace(() => $"Created new ThreadContext for thread with key:{key.GetHashCode()}");
 
@@ -164,14 +164,14 @@ namespace LanlaTra.AspNet
                 requestData = null;
                 // A placeholder with no request data records the negative decision; ChildThread
                 // returns early on its null Request.
-                this._threadContextMap.AddOrReplace(key, new SoltaTra(false, null, null, null, null, null, default(CorrelationId), System.Threading.Thread.CurrentThread.ManagedThreadId));
+                this._threadContextMap.AddOrReplace(key, new ThreadContext(false, null, null, null, null, null, default(CorrelationId), System.Threading.Thread.CurrentThread.ManagedThreadId));
                 this.SetContextMembersToNull();
                 return false;
             }
 
         }
 
-        private SoltaTra CreateNewThreadContext(RequestWrapper request)
+        private ThreadContext CreateNewThreadContext(RequestWrapper request)
         {
             // Request data is always built for an analyzed request; the protect flag is passed in,
             // and only the assess flag decides whether tracking state is added below.
@@ -179,7 +179,7 @@ namespace LanlaTra.AspNet
 
             if (_isAssessEnabled)
             {
-                return new SoltaTra(
+                return new ThreadContext(
                     true,
                     requestData,
                     new TraceMap(this._loggingExtensions), 
@@ -195,7 +195,7 @@ namespace LanlaTra.AspNet
                 // With assess off, only the decision and the request data are kept;
                 // SetContextMembersFromThreadContext skips the assess members, so the null trace
                 // map, input sources, throttle and response state are never read.
-                return new SoltaTra(true, requestData, null, null, null, null, default(CorrelationId), System.Threading.Thread.CurrentThread.ManagedThreadId);
+                return new ThreadContext(true, requestData, null, null, null, null, default(CorrelationId), System.Threading.Thread.CurrentThread.ManagedThreadId);
             }
         }
 
@@ -207,7 +207,7 @@ namespace LanlaTra.AspNet
         /// </param>
         /// <param name="existingThreadContext">false for new thread contexts</param>
         private void SetContextMembersFromThreadContext(
-            SoltaTra threadContext,
+            ThreadContext threadContext,
             bool existingThreadContext)
         {
             this._requestContext.ShouldRequestBeAnalyzed =

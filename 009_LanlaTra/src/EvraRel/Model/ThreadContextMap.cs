@@ -4,7 +4,7 @@ namespace EvraRel.Model
     using System.Runtime.CompilerServices;
 
     /// <summary>
-    /// Links a thread, or an object living on its stack, to a SoltaTra without keeping
+    /// Links a thread, or an object living on its stack, to a ThreadContext without keeping
     /// the key alive; an entry goes away once its key is collected.
     /// </summary>
     public class ThreadContextMap : IThreadContextMap
@@ -17,7 +17,7 @@ namespace EvraRel.Model
         /// </summary>
         /// <param name="key">The thread is the key set in the ConditionalWeakTable</param>
         /// <param name="thread">The value we are setting for the thread key</param>
-        public void AddOrReplace(object key, SoltaTra thread)
+        public void AddOrReplace(object key, ThreadContext thread)
         {
             // GetValue either adds the supplied context or returns the one already stored, and
             // does both in one step.
@@ -56,12 +56,12 @@ namespace EvraRel.Model
         }
 
         /// <summary>
-        /// Try to get the SoltaTra for the given Key from the Conditional Weak TThread Table
+        /// Try to get the ThreadContext for the given Key from the Conditional Weak TThread Table
         /// </summary>
         /// <param name="key">Object used as a key for the CONDITIONALWEAKTABLE for storing the contextMap - should be the managed thread or a stack variable on the managed thread</param>
-        /// <param name="thread">The SoltaTra stored in the threadMap</param>
+        /// <param name="thread">The ThreadContext stored in the threadMap</param>
         /// <returns></returns>
-        public bool TryGetValue(object key, out SoltaTra thread)
+        public bool TryGetValue(object key, out ThreadContext thread)
         {
             // ConditionalWeakTable throws on a null key, so null is answered as not found.
             if (key == null)
@@ -82,8 +82,8 @@ namespace EvraRel.Model
         }
 
         /// <summary>
-        /// Conditional Weak Table to map a Managed thread or stack variable on a managed thread to a SoltaTra object
+        /// Conditional Weak Table to map a Managed thread or stack variable on a managed thread to a ThreadContext object
         /// </summary>
-        private ConditionalWeakTable<object, SoltaTra> _threadMap = new ConditionalWeakTable<object, SoltaTra>();
+        private ConditionalWeakTable<object, ThreadContext> _threadMap = new ConditionalWeakTable<object, ThreadContext>();
     }
 }

@@ -1040,7 +1040,7 @@ namespace LanlaTraNetFramework.Sensors
             // same handle.
             if (o != null && threadContextContextMap != null && this.requestContext.ShouldRequestBeAnalyzed)
             {
-                threadContextContextMap.AddOrReplace(o, new SoltaTra(this.requestContext.Current, this.assessContext?.TraceMap, this.assessContext?.InputSources));
+                threadContextContextMap.AddOrReplace(o, new ThreadContext(this.requestContext.Current, this.assessContext?.TraceMap, this.assessContext?.InputSources));
             }
         }
 

@@ -1025,7 +1025,7 @@ namespace LanlaTraNetFramework.Sensors
             {
                 // The request data, trace map and input sources are stored under the object passed
                 // in, which a child thread presents later to pick up the same context.
-                ThreadContextMap.AddOrReplace(o, new SoltaTra(requestContext.Current, assessContext?.TraceMap, assessContext?.InputSources));
+                ThreadContextMap.AddOrReplace(o, new ThreadContext(requestContext.Current, assessContext?.TraceMap, assessContext?.InputSources));
             }
         }
 
@@ -1041,7 +1041,7 @@ namespace LanlaTraNetFramework.Sensors
                 return;
             }
 
-            if (!ThreadContextMap.TryGetValue(o, out SoltaTra threadContext))
+            if (!ThreadContextMap.TryGetValue(o, out ThreadContext threadContext))
             {
                 return;
             }

@@ -11,7 +11,7 @@ namespace NordaRel.Model
         /// <summary>
         /// Wrapped ConditionalWeakTable
         /// </summary>
-        private ConditionalWeakTable<object, SoltaTra> _threadMap = new ConditionalWeakTable<object, SoltaTra>();
+        private ConditionalWeakTable<object, ThreadContext> _threadMap = new ConditionalWeakTable<object, ThreadContext>();
 
         /// <summary>
         /// Serializes the remove-then-add replacement so two replacers of the same key do not
@@ -20,10 +20,10 @@ namespace NordaRel.Model
         private object _addLock = new object();
 
         /// <inheritdoc/>
-        public void AddOrReplace(object key, SoltaTra thread)
+        public void AddOrReplace(object key, ThreadContext thread)
         {
             // Adds the value only if the key is absent; otherwise it returns the existing entry.
-            SoltaTra orig = _threadMap.GetValue(key, (t) => { return thread; });
+            ThreadContext orig = _threadMap.GetValue(key, (t) => { return thread; });
             if (thread != orig)
             {
                 lock (_addLock)
@@ -44,7 +44,7 @@ namespace NordaRel.Model
         }
 
         /// <inheritdoc/>
-        public bool TryGetValue(object key, out SoltaTra thread)
+        public bool TryGetValue(object key, out ThreadContext thread)
         {
             // ConditionalWeakTable throws on a null key, so a null key is answered as not found.
             if (key != null)

@@ -9,10 +9,10 @@ namespace Telrario.LocalClient.Model
     /// </summary>
     public class ThreadContextMap : IThreadContextMap
     {
-        private ConditionalWeakTable<object, SoltaTra> _threadMap = new ConditionalWeakTable<object, SoltaTra>();
+        private ConditionalWeakTable<object, ThreadContext> _threadMap = new ConditionalWeakTable<object, ThreadContext>();
         private readonly object _addLock = new object();
 
-        public void AddOrReplace(object key, SoltaTra thread)
+        public void AddOrReplace(object key, ThreadContext thread)
         {
             // GetValue inserts the given context only if the key has none; if it returns the same
             // instance, the key was new or already held this context.
@@ -44,7 +44,7 @@ namespace Telrario.LocalClient.Model
             }
         }
 
-        public bool TryGetValue(object key, out SoltaTra thread)
+        public bool TryGetValue(object key, out ThreadContext thread)
         {
             // ConditionalWeakTable throws on a null key, so null is reported as not found.
             if (key == null)

@@ -5,7 +5,7 @@ namespace LanlaTra.AspNet.Framework
 {
     public interface IRequestDataManager
     {
-        bool GetOrCreateRequestDataForThread(object key, RequestWrapper httpRequest, out SoltaTra threadContext);
+        bool GetOrCreateRequestDataForThread(object key, RequestWrapper httpRequest, out ThreadContext threadContext);
         void HandleRequestEnd(object key);
     }
 }

@@ -77,14 +77,14 @@ namespace LanlaTra.AspNet.Framework
         }
 
         /// <summary>
-        /// Gets a <see cref="SoltaTra"/> for the specified thread, if one is present.
+        /// Gets a <see cref="ThreadContext"/> for the specified thread, if one is present.
         /// If no thread context is present, one is created and stored for the specified thread.
         /// </summary>
         /// <param name="key">Unique identifier for the request and it's associated ASP.NET threads.</param>
         /// <param name="httpRequest">Http request to build threadContext from.</param>
         /// <param name="threadContext">out: Telrario thread data.  If thread context doesn't exist, one is created.</param>
         /// <returns>True, if request should be analyzed; false otherwise.</returns>
-        public bool GetOrCreateRequestDataForThread(object key, RequestWrapper httpRequest, out SoltaTra threadContext)
+        public bool GetOrCreateRequestDataForThread(object key, RequestWrapper httpRequest, out ThreadContext threadContext)
         {
             // A null key cannot be looked up or stored, so the thread is reset to a non-analyzed
             // state and any assess context it held is ended first.
@@ -111,7 +111,7 @@ namespace LanlaTra.AspNet.Framework
         /// <param name="threadContext">Thread context data from an existing thread.</param>
         /// <param name="key">Unique identifier for the request and it's associated ASP.NET threads.</param>
         /// <returns>True, if request should be analyzed; false otherwise.</returns>
-        private bool ProcessExistingThreadContext(SoltaTra threadContext, object key)
+        private bool ProcessExistingThreadContext(ThreadContext threadContext, object key)
         {
             // A stored context can carry a negative decision; in that case this thread is cleared
             // rather than given the stored data.
@@ -129,16 +129,16 @@ namespace LanlaTra.AspNet.Framework
         }
 
         /// <summary>
-        /// Creates a new <see cref="SoltaTra"/> for the running thread and initializes telrario thread data.
+        /// Creates a new <see cref="ThreadContext"/> for the running thread and initializes telrario thread data.
         /// <para />
         /// NOTE: It's assumed that these threads are starting in aspnet with no parent / child relationships.
         /// Therefore, it's safe to clear the thread data and start over with this thread context.
         /// </summary>
         /// <param name="key">Unique identifier for the request and it's associated ASP.NET threads.</param>
         /// <param name="request">Http request to build threadContext from.</param>
-        /// <param name="threadContext">out: Telrario data to be returned representing the newly-created <see cref="SoltaTra"/></param>
+        /// <param name="threadContext">out: Telrario data to be returned representing the newly-created <see cref="ThreadContext"/></param>
         /// <returns>True, if request should be analyzed; false otherwise.</returns>
-        private bool ProcessNewThreadContext(object key, RequestWrapper request, out SoltaTra threadContext)
+        private bool ProcessNewThreadContext(object key, RequestWrapper request, out ThreadContext threadContext)
         {
             // The decision is made once per key; later threads with the same key reuse the stored
             // result.
@@ -148,7 +148,7 @@ namespace LanlaTra.AspNet.Framework
             {
                 // A negative decision is still stored so later threads with the same key skip the
                 // decider and return false straight away.
-                threadContext = new SoltaTra(
+                threadContext = new ThreadContext(
                     shouldRequestBeAnalyzed: false,
                     request: null,
                     requestActivity: null,
@@ -182,11 +182,11 @@ namespace LanlaTra.AspNet.Framework
         }
 
         /// <summary>
-        /// Creates <see cref="SoltaTra"/> for the currently-running thread.
+        /// Creates <see cref="ThreadContext"/> for the currently-running thread.
         /// </summary>
         /// <param name="request">Http request to build threadContext from.</param>
         /// <returns>Telrario thread context for currently-running thread.</returns>
-        private SoltaTra CreateNewThreadContext(RequestWrapper request)
+        private ThreadContext CreateNewThreadContext(RequestWrapper request)
         {
             var requestData = _requestDataFactory.Create(request);
 
@@ -201,7 +201,7 @@ namespace LanlaTra.AspNet.Framework
             var protectContext =
                 !_isProtectEnabled ? null : _requestDataFactory.CreateProtectContext(request);
 
-            return new SoltaTra(
+            return new ThreadContext(
                 shouldRequestBeAnalyzed: true,
                 request: requestData,
                 requestActivity: new RequestActivity(),
@@ -214,11 +214,11 @@ namespace LanlaTra.AspNet.Framework
         }
 
         /// <summary>
-        /// Sets telrario thread data with the information given in the provided <see cref="SoltaTra"/>.
+        /// Sets telrario thread data with the information given in the provided <see cref="ThreadContext"/>.
         /// </summary>
         /// <param name="threadContext">Source of telrario thread data.</param>
-        /// <param name="existingThreadContext">Specifies if the given <see cref="SoltaTra"/> has been previously used by another thread.</param>
-        private void SetContextMembersFromThreadContext(SoltaTra threadContext, bool existingThreadContext)
+        /// <param name="existingThreadContext">Specifies if the given <see cref="ThreadContext"/> has been previously used by another thread.</param>
+        private void SetContextMembersFromThreadContext(ThreadContext threadContext, bool existingThreadContext)
         {
             // Returning to the parent thread with unchanged references skips rebuilding the thread
             // data and keeps the profiler as it is.

@@ -18,8 +18,8 @@ namespace LanlaTra.AspNet.Threading
         /// Weak keys let an entry go away once the request key is collected, even if
         /// HandleRequestEnd never runs.
         /// </summary>
-        private readonly ConditionalWeakTable<object, SoltaTra> _threadMap =
-            new ConditionalWeakTable<object, SoltaTra>();
+        private readonly ConditionalWeakTable<object, ThreadContext> _threadMap =
+            new ConditionalWeakTable<object, ThreadContext>();
 
         // since supported versions of .net, are not guaranteed to have a removeThenAdd on the table and
         // ConditionalWeakTable isn't actually purely thread safe for add and removes without adding this lock object
@@ -31,7 +31,7 @@ namespace LanlaTra.AspNet.Threading
         /// </summary>
         /// <param name="key"></param>
         /// <param name="threadContext"></param>
-        public void AddOrReplace(object key, SoltaTra threadContext)
+        public void AddOrReplace(object key, ThreadContext threadContext)
         {
             // GetValue adds the value when the key is absent. It returns a different instance only
             // when an entry already exists, and only that case needs the remove-and-add below.
@@ -48,7 +48,7 @@ namespace LanlaTra.AspNet.Threading
                         try
                         {
                             this._threadMap.Add(key, threadContext);
-                            Logger.Warn($"Existing SoltaTra associated with request {key.GetHashCode()} was replaced. This is not expected. Request data for this thread may be incorrect.");
+                            Logger.Warn($"Existing ThreadContext associated with request {key.GetHashCode()} was replaced. This is not expected. Request data for this thread may be incorrect.");
                         }
                         catch (System.ArgumentException ex)
                         {
@@ -60,7 +60,7 @@ namespace LanlaTra.AspNet.Threading
                     }
                     else
                     {
-                        Logger.Warn($"Failed to find and remove existing SoltaTra associated with request {key.GetHashCode()}. This is not expected. Request data for this thread may be incorrect.");
+                        Logger.Warn($"Failed to find and remove existing ThreadContext associated with request {key.GetHashCode()}. This is not expected. Request data for this thread may be incorrect.");
                     }
                 }
             }
@@ -71,7 +71,7 @@ namespace LanlaTra.AspNet.Threading
         /// </summary>
         /// <param name="key"></param>
         /// <param name="threadContext"></param>
-        public bool TryGetValue(object key, out SoltaTra threadContext)
+        public bool TryGetValue(object key, out ThreadContext threadContext)
         {
             // ConditionalWeakTable throws on a null key, so null is reported as not found.
             if (key != null)

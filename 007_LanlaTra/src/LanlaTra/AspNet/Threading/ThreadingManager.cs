@@ -61,7 +61,7 @@ namespace LanlaTra.AspNet.Threading
             {
                 Logger.Trace(() => $"Host thread: request should NOT be analyzed.");
 
-                this._threadContextMap.AddOrReplace(key, new SoltaTra(
+                this._threadContextMap.AddOrReplace(key, new ThreadContext(
                     false,
                     this._requestContext.Current,
                     null,
@@ -90,7 +90,7 @@ namespace LanlaTra.AspNet.Threading
             // The snapshot takes the host thread's live objects, so child threads write into the
             // same trace map, input sources and throttle. The correlation id is captured here so
             // log scopes on child threads match the host.
-            var newThreadContext = new SoltaTra(
+            var newThreadContext = new ThreadContext(
                 true,
                 request,
                 this._assessContext?.TraceMap,
@@ -117,7 +117,7 @@ namespace LanlaTra.AspNet.Threading
             }
 
             bool found =
-                this._threadContextMap.TryGetValue(key, out SoltaTra threadContext);
+                this._threadContextMap.TryGetValue(key, out ThreadContext threadContext);
 
             if (!found)
             {

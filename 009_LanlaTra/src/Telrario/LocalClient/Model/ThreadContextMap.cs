@@ -7,22 +7,22 @@ using System.Runtime.CompilerServices;
 namespace Telrario.LocalClient.Model
 {
     /// <summary>
-    /// An unsynchronized dictionary that maps threads to their SoltaTra data.
+    /// An unsynchronized dictionary that maps threads to their ThreadContext data.
     /// This should never be used with an unmanaged runtime as the ConditionalWeakTable that backs
     /// this map uses enumeration for internal cleanup.
     /// </summary>
     public class ThreadContextMap : IThreadContextMap
     {
-        private ConditionalWeakTable<object, SoltaTra> contexts = new ConditionalWeakTable<object, SoltaTra>();
+        private ConditionalWeakTable<object, ThreadContext> contexts = new ConditionalWeakTable<object, ThreadContext>();
         private object lockObj = new object();
 
         /// <summary>
         /// The key is a weak reference. An entry lives only as long as its key object.
         /// </summary>
-        public void AddOrReplace(object key, SoltaTra thread)
+        public void AddOrReplace(object key, ThreadContext thread)
         {
-            SoltaTra incomingThread = thread;
-            SoltaTra tempThread;
+            ThreadContext incomingThread = thread;
+            ThreadContext tempThread;
 
             //Do an initial try get to avoid locking for the vast majority of cases.
             tempThread = contexts.GetValue(key, (obj) =>
@@ -60,7 +60,7 @@ namespace Telrario.LocalClient.Model
             }
         }
 
-        public bool TryGetValue(object key, out SoltaTra thread)
+        public bool TryGetValue(object key, out ThreadContext thread)
         {
             // ConditionalWeakTable throws on a null key, so a null key reports not found instead.
             if (key == null)

@@ -48,12 +48,12 @@ namespace LanlaTra.AspNet.Framework.Pipeline
             // Creates or reuses this thread's request data for the key. The context may be set
             // even when the request is not analyzed, so response capture still begins and gets the
             // analysis flag.
-            var shouldBeAnalyzed = _requestDataManager.GetOrCreateRequestDataForThread(key, requestWrapper, out var soltaTra);
+            var shouldBeAnalyzed = _requestDataManager.GetOrCreateRequestDataForThread(key, requestWrapper, out var threadContext);
 
-            if (soltaTra != null)
+            if (threadContext != null)
             {
-                var requestData = soltaTra.Request;
-                var responseState = soltaTra.ResponseState;
+                var requestData = threadContext.Request;
+                var responseState = threadContext.ResponseState;
                 // Capture starts only when both the request and the response state exist;
                 // otherwise the response is never captured.
                 if (requestData != null && responseState != null)
@@ -68,7 +68,7 @@ namespace LanlaTra.AspNet.Framework.Pipeline
             {
                 // The context is null-checked again because listeners may be notified without one;
                 // ProtectInfo then holds nulls.
-                _listeners.BeginRequest(httpContext, new ProtectInfo(soltaTra?.Request, soltaTra?.RequestActivity, soltaTra?.ProtectContext));
+                _listeners.BeginRequest(httpContext, new ProtectInfo(threadContext?.Request, threadContext?.RequestActivity, threadContext?.ProtectContext));
             }
         }
 

@@ -5,8 +5,8 @@ namespace LanlaTra.AspNet.Framework.Threading
     /// </summary>
     public interface IThreadContextMap
     {
-        void AddOrReplace(object key, SoltaTra threadContext);
-        bool TryGetValue(object key, out SoltaTra threadContext);
+        void AddOrReplace(object key, ThreadContext threadContext);
+        bool TryGetValue(object key, out ThreadContext threadContext);
         bool Remove(object key);
     }
 }

@@ -15,10 +15,10 @@ namespace LanlaTra.AspNet.Framework.Threading
         /// A ConditionalWeakTable holds entries only while the key object is alive, so contexts for
         /// requests that never reach HandleRequestEnd are released with their key.
         /// </summary>
-        private readonly ConditionalWeakTable<object, SoltaTra> _threadMap = new ConditionalWeakTable<object, SoltaTra>();
+        private readonly ConditionalWeakTable<object, ThreadContext> _threadMap = new ConditionalWeakTable<object, ThreadContext>();
         private readonly object _addLock = new object();
 
-        public void AddOrReplace(object key, SoltaTra threadContext)
+        public void AddOrReplace(object key, ThreadContext threadContext)
         {
             // GetValue inserts the given context only if the key is absent; a different returned
             // instance means another context was already stored.
@@ -41,7 +41,7 @@ namespace LanlaTra.AspNet.Framework.Threading
                             // thread between Remove and Add, for example a GetValue call, which
                             // does not take this lock.
                             _threadMap.Add(key, threadContext);
-                            Logger.Warn($"Existing SoltaTra associated with request {key.GetHashCode()} was replaced. This is not expected. Request data for this thread may be incorrect.");
+                            Logger.Warn($"Existing ThreadContext associated with request {key.GetHashCode()} was replaced. This is not expected. Request data for this thread may be incorrect.");
                         }
                         catch (ArgumentException e)
                         {
@@ -50,7 +50,7 @@ namespace LanlaTra.AspNet.Framework.Threading
                     }
                     else
                     {
-                        Logger.Warn($"Failed to find and remove existing SoltaTra associated with request {key.GetHashCode()}. This is not expected. Request data for this thread may be incorrect.");
+                        Logger.Warn($"Failed to find and remove existing ThreadContext associated with request {key.GetHashCode()}. This is not expected. Request data for this thread may be incorrect.");
                     }
                 }
                 finally
@@ -63,7 +63,7 @@ namespace LanlaTra.AspNet.Framework.Threading
             }
         }
 
-        public bool TryGetValue(object key, out SoltaTra threadContext)
+        public bool TryGetValue(object key, out ThreadContext threadContext)
         {
             // ConditionalWeakTable throws on a null key, so null is answered as not found here.
             if (key == null)

@@ -55,7 +55,7 @@ namespace LanlaTra.AspNet.Framework.Threading
             {
                 Logger.Trace(() => $"Host thread: request should NOT be analyzed.");
                 // A context marked as not analyzed is stored, so a child thread clears its flag.
-                _threadContextMap.AddOrReplace(key, new SoltaTra(
+                _threadContextMap.AddOrReplace(key, new ThreadContext(
                     shouldRequestBeAnalyzed: false,
                     request: null,
                     requestActivity: null,
@@ -80,7 +80,7 @@ namespace LanlaTra.AspNet.Framework.Threading
             // The new context shares the host's request, activity, response state and assess and
             // protect contexts by reference, so work on a child thread updates the same objects
             // the host sees.
-            var threadContext = new SoltaTra(
+            var threadContext = new ThreadContext(
                 shouldRequestBeAnalyzed: true,
                 request: request,
                 requestActivity: threadData.RequestActivity,

@@ -25,7 +25,7 @@ namespace LanlaTra.AspNet.Instrumentation.DiagnosticTimings
         }
 
         /// <see cref="IRequestDataManager"/>
-        public bool GetOrCreateRequestDataForThread(object key, RequestWrapper httpRequest, out SoltaTra threadContext)
+        public bool GetOrCreateRequestDataForThread(object key, RequestWrapper httpRequest, out ThreadContext threadContext)
         {
             // The step is recorded only if it meets the minimum timing; the return inside using
             // still disposes the step after the call completes, so the out value is set before

@@ -6,12 +6,12 @@ namespace LanlaTra.Model
     /// <summary>
     /// Pairs one request's data with its assess trace map.
     /// </summary>
-    public class SoltaTra
+    public class ThreadContext
     {
         public Sensors.RequestContext RequestData { get; private set; }
         public TraceMap AssessTraceMap { get; private set; }
 
-        public SoltaTra(Sensors.RequestContext requestData, TraceMap assessTraceMap)
+        public ThreadContext(Sensors.RequestContext requestData, TraceMap assessTraceMap)
         {
             RequestData = requestData;
             AssessTraceMap = assessTraceMap;

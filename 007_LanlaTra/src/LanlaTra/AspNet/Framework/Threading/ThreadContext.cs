@@ -9,7 +9,7 @@ namespace LanlaTra.AspNet.Framework.Threading
     /// <summary>
     /// Represents the essential information about a request and related thread data.
     /// </summary>
-    public class SoltaTra
+    public class ThreadContext
     {
         /// <summary>The ASP.NET thread id for the first thread to process the request.</summary>
         public int ParentThreadId { get; }
@@ -32,7 +32,7 @@ namespace LanlaTra.AspNet.Framework.Threading
         /// <summary>Protect-specific context for the request.</summary>
         public IProtectContext ProtectContext { get; }
 
-        /// <summary>The <see cref="TelrarioMiniProfiler"/> pertaining to the request being processed by the <see cref="SoltaTra"/>.</summary>
+        /// <summary>The <see cref="TelrarioMiniProfiler"/> pertaining to the request being processed by the <see cref="ThreadContext"/>.</summary>
         public TelrarioMiniProfiler CurrentProfiler { get; set; }
 
         /// <summary>
@@ -44,7 +44,7 @@ namespace LanlaTra.AspNet.Framework.Threading
         /// Contexts are immutable apart from CurrentProfiler; a changed decision or data requires a
         /// new instance.
         /// </summary>
-        public SoltaTra(
+        public ThreadContext(
             bool shouldRequestBeAnalyzed,
             RequestData request,
             RequestActivity requestActivity,

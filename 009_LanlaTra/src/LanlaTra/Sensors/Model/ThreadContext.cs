@@ -9,7 +9,7 @@ namespace LanlaTra.Sensors.Model
     /// <summary>
     /// Holds the request data, the Assess trace map and the input sources of a thread.
     /// </summary>
-    public class SoltaTra
+    public class ThreadContext
     {
         /// <summary>
         /// General context used by all request-based actions for the harvester
@@ -30,7 +30,7 @@ namespace LanlaTra.Sensors.Model
         /// <summary>
         /// Stores the given references as they are, without copying or checking them for null.
         /// </summary>
-        public SoltaTra(RequestContext requestData, ITraceMap assessTraceMap, ConcurrentDictionary<InputOriginSourceType, List<string>> inputSources)
+        public ThreadContext(RequestContext requestData, ITraceMap assessTraceMap, ConcurrentDictionary<InputOriginSourceType, List<string>> inputSources)
         {
             RequestData = requestData;
             AssessTraceMap = assessTraceMap;

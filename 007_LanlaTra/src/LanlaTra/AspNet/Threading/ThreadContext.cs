@@ -15,9 +15,9 @@ namespace LanlaTra.AspNet.Threading
     /// that request can restore it. Everything except CurrentProfiler is fixed at construction. The
     /// collections are shared references, not copies.
     /// </summary>
-    public class SoltaTra
+    public class ThreadContext
     {
-        public SoltaTra(
+        public ThreadContext(
             bool                                                                  shouldRequestBeAnalyzed,
             RequestData                                                           request,
             ITraceMap                                                             assessTraceMap,

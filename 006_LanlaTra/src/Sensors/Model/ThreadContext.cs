@@ -10,7 +10,7 @@ namespace LanlaTra.Sensors.Model
     /// Groups one request's data, its assess trace map and the inputs seen so far, keyed by origin
     /// type.
     /// </summary>
-    public class SoltaTra
+    public class ThreadContext
     {
         public RequestContext RequestData { get; }
         public ITraceMap AssessTraceMap { get; }
@@ -21,7 +21,7 @@ namespace LanlaTra.Sensors.Model
         /// </summary>
         public ConcurrentDictionary<InputOriginSourceType, List<string>> InputSources { get; }
 
-        public SoltaTra(RequestContext requestData, ITraceMap assessTraceMap, ConcurrentDictionary<InputOriginSourceType, List<string>> inputSources)
+        public ThreadContext(RequestContext requestData, ITraceMap assessTraceMap, ConcurrentDictionary<InputOriginSourceType, List<string>> inputSources)
         {
             RequestData = requestData;
             AssessTraceMap = assessTraceMap;

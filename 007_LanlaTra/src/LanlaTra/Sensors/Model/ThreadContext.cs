@@ -10,7 +10,7 @@ namespace LanlaTra.Sensors.Model
     /// Per-thread view of the current request, its trace map and its input sources, fixed at
     /// construction.
     /// </summary>
-    public class SoltaTra
+    public class ThreadContext
     {
         private readonly RequestContext _requestData;
         private readonly ITraceMap _assessTraceMap;
@@ -23,7 +23,7 @@ namespace LanlaTra.Sensors.Model
         /// </summary>
         public ConcurrentDictionary<InputOriginSourceType, List<string>> InputSources => _inputSources;
 
-        public SoltaTra(RequestContext requestData, ITraceMap assessTraceMap, ConcurrentDictionary<InputOriginSourceType, List<string>> inputSources)
+        public ThreadContext(RequestContext requestData, ITraceMap assessTraceMap, ConcurrentDictionary<InputOriginSourceType, List<string>> inputSources)
         {
             _requestData = requestData;
             _assessTraceMap = assessTraceMap;
