@@ -140,10 +140,10 @@ namespace DalvaRia
             var configProvider = new PrioritizedConfigProvider(new List<IConfigProvider>
             {
                 new EnvironmentConfigProvider(environmentWrap),
-                new FileConfigProvider(CalroTix.GetDataDirectoryForSensors(environmentWrap), fileWrap, environmentWrap, fileWatcherWrap, new DebounceFactory(), 2000),
+                new FileConfigProvider(TelrarioDirectories.GetDataDirectoryForSensors(environmentWrap), fileWrap, environmentWrap, fileWatcherWrap, new DebounceFactory(), 2000),
                 new LegacyAzureEnvConfigProvider(environmentWrap),
                 new AppWebConfigProvider(new ConfigurationManagerWrap()),
-                new InternalCodeConfigProvider(CalroTix.GetInstallDirectorySensors(), null),
+                new InternalCodeConfigProvider(TelrarioDirectories.GetInstallDirectorySensors(), null),
                 new DefaultConfigProvider()
             });
             // Config.Initialize sets the shared instance; the returned Config.Instance is that
@@ -226,7 +226,7 @@ namespace DalvaRia
             // the level when it differs.
             if (!Logging.IsInitialized)
             {
-                Logging.Initialize(logName, logLevel, CalroTix.DefaultLogDirectory, config);
+                Logging.Initialize(logName, logLevel, TelrarioDirectories.DefaultLogDirectory, config);
                 Logging.LogAlways(LoggingLevel.Info, "AzureUtility called with command line - {0}", Environment.CommandLine);
             }
             else if(Logging.LogLevel != logLevel)

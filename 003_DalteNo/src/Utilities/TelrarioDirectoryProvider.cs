@@ -15,7 +15,7 @@ namespace DalteNo.Utilities
     /// Note that not all directories for the Java Sensor or Node.js Sensor are in this class.
     /// </summary>
     /// <remarks>This is not a singleton to allow for unit testing. The singleton methods
-    /// are in <see cref="CalroTix"/>.
+    /// are in <see cref="TelrarioDirectories"/>.
     /// </remarks>
     public class TelrarioDirectoryProvider : ITelrarioDirectoryProvider
     {
@@ -53,7 +53,7 @@ namespace DalteNo.Utilities
         private readonly string _executingAssemblyPath;
 
         /// <summary>
-        /// Testable constructor. <see cref="CalroTix"/>
+        /// Testable constructor. <see cref="TelrarioDirectories"/>
         /// </summary>
         public TelrarioDirectoryProvider(IEnvironment environment, bool isNetCore, bool isAzureEnvironment, string executingAssemblyPath)
         {

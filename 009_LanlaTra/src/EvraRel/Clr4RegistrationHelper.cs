@@ -49,7 +49,7 @@ namespace EvraRel
 				isDotnetCore: false,
 				isFullFramework: true,
 				isContainer: false, 
-				dataDirectory: CalroTix.GetDataDirectory(x.Resolve<IEnvironment>())));
+				dataDirectory: TelrarioDirectories.GetDataDirectory(x.Resolve<IEnvironment>())));
 
 			container.Register<IThreadContextMap, ThreadContextMap>(Reuse.Singleton);
 			container.Register<IStackTraceDictionary, StackTraceDictionary>(Reuse.Singleton);

@@ -42,7 +42,7 @@ namespace Telrario.AzureUtility
             {
                 new EnvironmentConfigProvider(env),
                 new FileConfigProvider(
-                    CalroTix.GetDataDirectoryForSensors(env),
+                    TelrarioDirectories.GetDataDirectoryForSensors(env),
                     file,
                     env,
                     watcher,
@@ -53,7 +53,7 @@ namespace Telrario.AzureUtility
                 new AppWebConfigProvider(new ConfigurationManagerWrap()),
                 new TeamServerConfigProvider(),
                 new InternalCodeConfigProvider(
-                    CalroTix.GetInstallDirectorySensors(),
+                    TelrarioDirectories.GetInstallDirectorySensors(),
                     null
                 ),
                 new DefaultConfigProvider()

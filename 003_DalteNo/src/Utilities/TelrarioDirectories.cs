@@ -12,7 +12,7 @@ namespace DalteNo.Utilities
     /// 
     /// The actual environment aware implementation lives <see cref="TelrarioDirectoryProvider"/>.
     ///</summary>
-    public static class CalroTix
+    public static class TelrarioDirectories
     {
         /// <summary>
         /// Not cached: every read builds a new provider and re-reads the environment variables and
