@@ -8,7 +8,7 @@
  * no IL rewriting; in examples/netcore the calls that the rewritten methods would make are made
  * by the example itself (stubs/Profiler/InstrumentationContainer.cs).
  *
- * Built by build/Telrario.Agent.NetCore/Profiler.targets with gcc into
+ * Built by stubs/Profiler/Profiler.StandIn.csproj with gcc into
  * build/native/TelrarioProfiler.so and copied to runtimes/linux-<arch>/native/, where
  * ProfilerPathProvider looks for it.
  *
