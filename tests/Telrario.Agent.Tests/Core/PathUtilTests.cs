@@ -3,7 +3,7 @@ using Xunit;
 
 namespace Telrario.Agent.Tests.Core
 {
-    public class UtilitiesMendTests
+    public class PathUtilTests
     {
         [Fact]
         public void File_extension_of_a_url_with_a_query_is_taken_after_the_host()
