@@ -3,7 +3,7 @@ using Xunit;
 
 namespace LanlaTra.Instrumentation.Tests.Instr
 {
-    public class DiagnosticTimingsMendTests
+    public class DiagnosticTimingsTests
     {
         [Fact]
         public void Sensor_overhead_adds_module_and_middleware_time()
