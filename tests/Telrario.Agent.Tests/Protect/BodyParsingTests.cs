@@ -6,7 +6,7 @@ using Xunit;
 
 namespace LanlaTra.Product.Protect.Tests
 {
-    public class BodyParsingMendTests
+    public class BodyParsingTests
     {
         [Fact]
         public void Json_property_names_from_the_body_are_inputs()
