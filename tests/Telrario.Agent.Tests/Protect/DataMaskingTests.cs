@@ -16,7 +16,7 @@ using Xunit;
 
 namespace LanlaTra.Product.Protect.Tests
 {
-    public class DataMaskingMendTests
+    public class DataMaskingTests
     {
         [Fact]
         public void Encoded_post_body_masks_the_value_of_a_sensitive_parameter()
