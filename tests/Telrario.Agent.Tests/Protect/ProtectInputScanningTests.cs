@@ -13,7 +13,7 @@ namespace LanlaTra.Product.Protect.Tests
     /// <summary>
     /// Protect's input decoding, XML body parsing and XSS searchers on plain input.
     /// </summary>
-    public class ProtectMendTests
+    public class ProtectInputScanningTests
     {
         [Fact]
         public void EntityAfterALoneAmpersandIsDecoded()
