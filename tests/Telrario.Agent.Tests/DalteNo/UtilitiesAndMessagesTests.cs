@@ -9,7 +9,7 @@ using Xunit;
 
 namespace Telrario.Agent.Tests.DalteNo
 {
-    public class DalteNoMendTests
+    public class UtilitiesAndMessagesTests
     {
         [Fact]
         public void Event_properties_read_back_from_xml_with_the_elements_after_them()
