@@ -124,7 +124,7 @@ namespace LanlaTra.ApplicationActivity
             }
             else if (!string.IsNullOrEmpty(normalizedUrl))
             {
-                // Bug: TRACE-338 only record the URL if it exists
+                // Only record the URL if it exists
                 _urls.GetOrAdd(normalizedUrl, u => (byte)1);
             }
         }

@@ -125,7 +125,7 @@ namespace LanlaTra.Policy
             {
                 return;
             }
-            // Prevent modeling duplicate sanitizers, see TELRARIO-15243 for details.
+            // Prevent modeling duplicate sanitizers.
             var addedSanitizers = new HashSet<string>();
             for (var i = 0; i < sanitizers.Count; i++)
             {
@@ -156,7 +156,7 @@ namespace LanlaTra.Policy
             {
                 return;
             }
-            // Prevent modeling duplicate validators, see TELRARIO-15243 for details.
+            // Prevent modeling duplicate validators.
             var addedValidators = new HashSet<string>();
             for (int i = 0; i < validators.Count; i++)
             {

@@ -52,7 +52,7 @@ namespace LanlaTra.Sensors
 		private ConcurrentDictionary<string, bool> _loggedTelrarioFindings;
 		private ConcurrentDictionary<string, List<string>> _parameters;
 		private ConcurrentDictionary<string, List<string>> _headers;
-		// COR-21469 Limit rule evaluation / reporting for race conditions
+		// Limit rule evaluation / reporting for race conditions
 		private int _findingsCount = 0;
 		private bool _requestValidationDisabledFindingWasSeen = false;
 		private bool _cryptoBadMacFindingWasSeen = false;
@@ -438,7 +438,6 @@ namespace LanlaTra.Sensors
 			};
 
 			// Application the observed route signature supplemental data if we have it
-			// SEN-225
 			if (Activity.TryGetSupplementalData(
 					FindingProperties.ObservedRouteSignature,
 					out var observedRouteSignature))

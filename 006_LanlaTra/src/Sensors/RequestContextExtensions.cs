@@ -28,7 +28,6 @@ namespace LanlaTra.Sensors
 
 			var acceptHeader = context.GetHeaderValue("Accept");
 
-			// COR-18780
 			return !string.IsNullOrEmpty(acceptHeader) && acceptHeader.Length >= 1
 				&& !acceptHeader.StartsWith("*/*") && ResponseDefinition.IsMediaContentType(acceptHeader);
 		}

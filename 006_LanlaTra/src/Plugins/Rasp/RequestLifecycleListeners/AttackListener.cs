@@ -901,7 +901,6 @@ namespace LanlaTra.Plugins.Rasp.RequestLifecycleListeners
           _raspManager.SampleRecorder.RecordObservedAttempt(rule, input);
         }
       }
-      // Bug-212
       // Only one of the scanners scans the QS - if the QS by itself generates a BLOCK_AT_ENTRY event
       // then report it, otherwise only report an effective event from the query parameter scan
       if (qsInput != null && !effectiveParameterInputFound)

@@ -514,15 +514,15 @@ namespace LanlaTra.Sensors.Loggers.Protect
             {
                 // Backslashes must be doubled before bars are escaped. Otherwise the backslash
                 // added by the next line would itself be doubled.
-                message = message.Replace(@"\", @"\\"); //CAL-2075
-                message = message.Replace("|", @"\|"); //CAL-2052
+                message = message.Replace(@"\", @"\\");
+                message = message.Replace("|", @"\|");
                 // CRLF is replaced before a lone LF, so each Windows line ending becomes one \n
                 // and not two.
                 message = message.Replace("\r\n", @"\n");
                 message = message.Replace("\n", @"\n");
             }
 
-            //BUG: CAL-2095 Sometimes AppInfo is not passed, wrap in case where app is null
+            //Sometimes AppInfo is not passed, wrap in case where app is null
             string appName = string.Empty;
             // Without app info the app field stays empty, while an info object with a null name
             // gives "-".

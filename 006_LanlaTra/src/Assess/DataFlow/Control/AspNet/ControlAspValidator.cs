@@ -64,7 +64,7 @@ namespace LanlaTra.Assess.DataFlow.Control.AspNet
             {
                 if (!result)
                 {
-                    // Bug: TRACE-562, if validation failed, there is no point in continuing
+                    // If validation failed, there is no point in continuing
                     return;
                 }
             }
@@ -98,7 +98,6 @@ namespace LanlaTra.Assess.DataFlow.Control.AspNet
                 return;
             }
 
-            // Bug: TRACE-1540
             // We want to propagate the validator control value
             context.ThisObject = details.ValidatedControlValue;
 
