@@ -21,20 +21,20 @@ namespace DalteNo.CommonConfig
         /// </summary>
         public const string BadBotsPatternOverride = "Telrario.Defend.BotBlocking.Patterns";
 
-        // BZ3587 - rule by rule pattern server-side configuration
+        // Rule by rule pattern server-side configuration
         // By sending 'Telrario.Defend.Xss.Patterns' with the attack config
         // We can override the patterns used for each xss attack with our custom ones
         public const string XssPatternOverride = "Telrario.Defend.Xss.Patterns";
 
-        // BZ3777 - Similar pattern to the section above, but will always be set, so we
+        // Similar pattern to the section above, but will always be set, so we
         // can determine which rasp rules we should enable/disable
         public const string XssKeywordsOverride = "Telrario.Defend.Xss.Keywords";
 
-        // BZ3857 - XSS protection rule blocks over-matched location and seems generally over-matched across the app.
+        // XSS protection rule blocks over-matched location and seems generally over-matched across the app.
         // This is to allow for overriding XSS protection in cases where threshold doesn't mean anything
         public const string XssDisableThreshold = "Telrario.Defend.Xss.Threshold";
 
-        // BZ4016 - Config key to enable defend sinks and their done state
+        // Config key to enable defend sinks and their done state
         // This is used to toggle protection rules done at defend sinks
         public const string EnableDefendSinks = "Telrario.Defend.Sinks";
 
@@ -47,16 +47,14 @@ namespace DalteNo.CommonConfig
 
         public const string RemoteStatusIntervalTime = "Telrario.Inventory.Remote.Interval";
 
-        // BZ3313 - Enable junit/nunit testing
+        // Enable junit/nunit testing
         // This is used to determine if the test is run in unit test context
         // to avoid server config overriding local test config.
         public const string IsUnitTestContext = "Telrario.IsUnitTestContext";
 
-        // TELRARIO_550
         // Dump config sent over from TeamServer
         public const string LogConfigValues = "Telrario.LogConfigValues";
 
-        // TELRARIO_550
         // Set the install container class
         public const string InstrumentationContainerClass = "Telrario.InstrumentationContainerClass";
     }
