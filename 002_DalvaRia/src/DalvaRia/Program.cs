@@ -125,8 +125,7 @@ namespace DalvaRia
             var builder = new DalteNo.Policy.AgentPolicyBuilder(new FileWrap(), new LanlaTraRuntime(false, useIntPtr, isDotnetCore, new Version(), "?"));
             builder.AddAssessRules_FromXml(policy, true);
             builder.AddProtectRules();
-            var azurePolicy = builder.Build();
-            return azurePolicy;
+            return builder.Build();
         }
 
         private static Config InitializeConfig()
