@@ -60,9 +60,7 @@ namespace DalteNo.Logs
         /// </summary>
         public static ILogger CreateLogger(string namedLogger)
         {
-            var logger = LogFactory.GetLogger(namedLogger);
-
-            return logger;
+            return LogFactory.GetLogger(namedLogger);
         }
 
         /// <summary>

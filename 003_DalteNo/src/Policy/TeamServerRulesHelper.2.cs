@@ -255,8 +255,7 @@ namespace DalteNo.Policy
                 return String.Empty;
             }
 
-            string ret = sig.Replace("*", String.Empty);
-            return ret;
+            return sig.Replace("*", String.Empty);
         }
     }
 }
