@@ -150,7 +150,7 @@ namespace DalteNo.Config
         /// </summary>
         public bool DisableJitInlining { get { return _source.Values.GetAppSetting("DisableJitInlining", false); } }
 
-        private static StackTraceConfiguration ParseStackConfigSeting(string setting)
+        private static StackTraceConfiguration ParseStackConfigSetting(string setting)
         {
             // A null value or any unknown value falls back to Full; "all", "some" and "none" are
             // accepted as aliases.
@@ -170,17 +170,17 @@ namespace DalteNo.Config
         /// <summary>
         /// Configure how stack traces are captured by the agent and transmitted to Team Server
         /// </summary>
-        public StackTraceConfiguration StackTrace { get { return ParseStackConfigSeting(_source.Values.GetAppSetting("StackTraceConfig", "full")); } }
+        public StackTraceConfiguration StackTrace { get { return ParseStackConfigSetting(_source.Values.GetAppSetting("StackTraceConfig", "full")); } }
         public AssessEventDetail AssessEventDetail
         {
             get
             {
                 var setting = _source.Values.GetAppSetting("AssessEventDetail", "minimal");
-                return ParseAssessEventDetailSeting(setting);
+                return ParseAssessEventDetailSetting(setting);
             }
         }
 
-        private AssessEventDetail ParseAssessEventDetailSeting(string setting)
+        private AssessEventDetail ParseAssessEventDetailSetting(string setting)
         {
             // Everything except "full", ignoring case, falls back to Minimal.
             if (setting == null) { return DalteNo.Config.AssessEventDetail.Minimal; }
@@ -196,9 +196,9 @@ namespace DalteNo.Config
         /// Configure how thread stack traces are captured by the agent and transmitted to Team Server
         /// </summary>
         
-        public Policy.ThreadAnalysis ThreadAnalysis { get { return ParseThreadAnalysisSeting(_source.Values.GetAppSetting("ThreadAnalysis", "full")); } }
+        public Policy.ThreadAnalysis ThreadAnalysis { get { return ParseThreadAnalysisSetting(_source.Values.GetAppSetting("ThreadAnalysis", "full")); } }
 
-        private static Policy.ThreadAnalysis ParseThreadAnalysisSeting(string setting)
+        private static Policy.ThreadAnalysis ParseThreadAnalysisSetting(string setting)
         {
             Policy.ThreadAnalysis ret = Policy.ThreadAnalysis.Full;
             // Only "web", ignoring case, selects Web; null or any other value gives Full.
