@@ -159,10 +159,10 @@ namespace ZalriDex
                     break;
             }
 
-            var verison = environment.OsVersion.Version.ToString();
-            if (! string.IsNullOrEmpty(verison))
+            var version = environment.OsVersion.Version.ToString();
+            if (! string.IsNullOrEmpty(version))
             {
-                osName += " " + verison;
+                osName += " " + version;
             }
 
             // The architecture comes from the real process environment, not the injected
