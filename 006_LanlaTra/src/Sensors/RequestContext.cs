@@ -536,10 +536,9 @@ namespace LanlaTra.Sensors
 					headerList.GetOrAdd(header.Key, key => new List<string>(new[] { header.Value }));
 				}
 			}
-			var context = new RequestContext(method, uri.Port, uri.Scheme, "1.1", uri.LocalPath, query, parameterList,
+			return new RequestContext(method, uri.Port, uri.Scheme, "1.1", uri.LocalPath, query, parameterList,
 				headerList, new ConcurrentDictionary<string, object>(),
 				new RequestActivity(), new ProtectContext(), new CsrfContext());
-			return context;
 		}
 
 		private static string GetCookieHeaderWithMaskingApplied(string originalValue, IDataMaskingManager dataMaskingManager, UserInputDTM userInput)
