@@ -378,7 +378,7 @@ namespace LanlaTra.Protect.RequestLifecycleListeners
         {
             switch(type)
             {
-                case UserInputType.COOKIE_VALUE: // CON-30839
+                case UserInputType.COOKIE_VALUE:
                     if (AspNetUtil.IsAspNetFrameworkField(name))
                     {
                         return true;

@@ -47,7 +47,7 @@ namespace LanlaTra.AspNet.Model.Http
             var headers = CreateHeaders(request);
             var requestData = new RequestData(httpMethod, port, scheme, version, url, queryString, parameters, headers);
 
-            // process querystring params to avoid IndexOutOfRange exceptions: CONT-10948
+            // process querystring params to avoid IndexOutOfRange exceptions
             AddQueryStringParameters(requestData, request);
 
             return requestData;
@@ -60,9 +60,9 @@ namespace LanlaTra.AspNet.Model.Http
         private static string GetQueryString(string query)
         {
             // In .netcore it returns the query with an extra '?' at the beginning of the 
-            // query string while its not true for .net framework. CONT-6510
+            // query string while its not true for .net framework.
             // For multiple query parameters, the value of the parameter can contain a '?'.
-            // For ex: http://localhost:83/test-1.x-aspnet-mvc_psql?firstInput=bar&something=foo?xsd  CONT-7478
+            // For ex: http://localhost:83/test-1.x-aspnet-mvc_psql?firstInput=bar&something=foo?xsd
             // Checks if the startsWith is needed only once, since further characters are always after a '&'
             if (query == null || 
                 !query.StartsWith("?", StringComparison.Ordinal))
@@ -153,12 +153,12 @@ namespace LanlaTra.AspNet.Model.Http
 
             foreach (var key in queryString.AllKeys)
             {
-                // NOTE: skip any null keys -- which can happen with the request contains a naked "?" in the string - CONT-6445
+                // NOTE: skip any null keys -- which can happen with the request contains a naked "?" in the string
                 if (string.IsNullOrEmpty(key))
                 {
                     continue;
                 }
-                // check for NRE, thrown by ASPNET code in some cases - CONT-9882
+                // check for NRE, thrown by ASPNET code in some cases
                 string[] values;
                 try
                 {
