@@ -33,7 +33,7 @@ namespace DalteNo.Utilities
     }
 
     /// <summary>
-    /// Wrapper around XML serialization for writing to XML - CSHARP-268
+    /// Wrapper around XML serialization for writing to XML
     /// </summary>
     public static class XmlUtils
     {

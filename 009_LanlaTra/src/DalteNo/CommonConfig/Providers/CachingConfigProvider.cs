@@ -276,7 +276,7 @@ namespace DalteNo.CommonConfig.Providers
                     }
                     else
                     {
-                        // DAT-46884 IConfigProvider could return any number type.
+                        // IConfigProvider could return any number type.
                         result = Convert.ToInt32(value);
                     }
                 }
@@ -342,7 +342,7 @@ namespace DalteNo.CommonConfig.Providers
                     }
                     else
                     {
-                        // DAT-46884 IConfigProvider could return bools as string OR bool
+                        // IConfigProvider could return bools as string OR bool
                         result = (bool)value;
                     }
                 }
