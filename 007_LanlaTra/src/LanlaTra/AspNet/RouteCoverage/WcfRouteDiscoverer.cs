@@ -62,7 +62,7 @@ namespace LanlaTra.AspNet.RouteCoverage
 			Type operationContractAttribute = typeof(OperationContractAttribute);
 			// Keeps types with a ServiceContractAttribute (inherited included) but drops those
 			// marked GeneratedCode, so generated client proxies are not reported as routes.
-			List<Type> list = loadableTypes.Select((Type t) => new
+			List<Type> contractTypes = loadableTypes.Select((Type t) => new
 			{
 				t,
 				serviceAttr = t.GetCustomAttributes(serviceModelAttribute, inherit: true)
@@ -74,24 +74,24 @@ namespace LanlaTra.AspNet.RouteCoverage
 				.Where(a => a.generatedCodeAttr != null && a.generatedCodeAttr.Length == 0)
 				.Select(a => a.a.t)
 				.ToList();
-			if (list.Count == 0)
+			if (contractTypes.Count == 0)
 			{
 				return;
 			}
 			List<DiscoveredRouteCallbackItem> routeList = new List<DiscoveredRouteCallbackItem>();
-			foreach (Type operationType in list)
+			foreach (Type operationType in contractTypes)
 			{
 				// Copied into a local so the lambda below captures this iteration's contract type.
 				Type operationType2 = operationType;
 				// Only concrete classes count as implementations, the contract itself when it is one;
 				// a contract with no implementation in this same assembly yields nothing.
-				List<Type> list2 = loadableTypes.Where((Type t) => operationType2.IsAssignableFrom(t) && t.IsClass && !t.IsAbstract).ToList();
-				if (list2.Count != 0)
+				List<Type> implementationTypes = loadableTypes.Where((Type t) => operationType2.IsAssignableFrom(t) && t.IsClass && !t.IsAbstract).ToList();
+				if (implementationTypes.Count != 0)
 				{
 					// Only public instance methods declared on the contract type are checked for
 					// OperationContractAttribute.
 					MethodInfo[] methodBaseList = operationType2.GetMethods(BindingFlags.Instance | BindingFlags.Public);
-					var list3 = (from m in methodBaseList
+					var operations = (from m in methodBaseList
 					select new
 					{
 						m = m,
@@ -101,16 +101,16 @@ namespace LanlaTra.AspNet.RouteCoverage
 						Method = a.m,
 						OperationContractAttribute = (OperationContractAttribute)a.operationAttr[0]
 					}).ToList();
-					if (list3.Count != 0)
+					if (operations.Count != 0)
 					{
 						// Produces implementations times operations entries: two classes with
 						// three operations give six signatures.
-						foreach (Type item in list2)
+						foreach (Type implementationType in implementationTypes)
 						{
-							foreach (var method2 in list3)
+							foreach (var operation in operations)
 							{
-								Type serviceType = GetTypeWithoutUnityWrapper(item);
-								string signature = _routeSignatureBuilder.CreateSignature(serviceType, method2.Method);
+								Type serviceType = GetTypeWithoutUnityWrapper(implementationType);
+								string signature = _routeSignatureBuilder.CreateSignature(serviceType, operation.Method);
 								routeList.Add(new DiscoveredRouteCallbackItem(signature, "WCF Service"));
 							}
 						}
@@ -164,9 +164,9 @@ namespace LanlaTra.AspNet.RouteCoverage
 			}
 			object[] customAttributes = method.GetCustomAttributes(typeof(WebInvokeAttribute), inherit: true);
 			object[] array = customAttributes;
-			foreach (object obj in array)
+			foreach (object attribute in array)
 			{
-				WebInvokeAttribute webInvokeAttribute = (WebInvokeAttribute)obj;
+				WebInvokeAttribute webInvokeAttribute = (WebInvokeAttribute)attribute;
 				if (!string.IsNullOrEmpty(webInvokeAttribute.Method))
 				{
 					return webInvokeAttribute.Method;

@@ -37,14 +37,14 @@ namespace LanlaTra.Framework.AzureFunctions
         /// </summary>
         private (string endpoint, string entityPath) Parse(string connectionString)
         {
-            var array = connectionString.Split(new[] { ';' }, StringSplitOptions.RemoveEmptyEntries);
+            var segments = connectionString.Split(new[] { ';' }, StringSplitOptions.RemoveEmptyEntries);
 
             string endpoint = string.Empty;
             string entityPath = null;
 
-            for (int i = 0; i < array.Length; i++)
+            for (int i = 0; i < segments.Length; i++)
             {
-                string[] keyValue = array[i].Split(new[] { '=' });
+                string[] keyValue = segments[i].Split(new[] { '=' });
 
                 // Segments without '=' are ignored.
                 if (keyValue.Length < 2)

@@ -92,9 +92,9 @@ namespace DalteNo.Logs.Internal.Targets
 
             if (exception is AggregateException aggregate)
             {
-                foreach (var aggregate2 in aggregate.InnerExceptions)
+                foreach (var innerException in aggregate.InnerExceptions)
                 {
-                    foreach (var inner in GetExceptionTree(aggregate2))
+                    foreach (var inner in GetExceptionTree(innerException))
                     {
                         yield return inner;
                     }
