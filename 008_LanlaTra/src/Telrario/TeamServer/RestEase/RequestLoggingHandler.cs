@@ -65,8 +65,8 @@ namespace Telrario.TeamServer.RestEase
                     await RenderRequest(writer, request, suppressRenderingBody, startTime, lastId);
                     // Every line gets the arrow and id, plus one trailing bare prefix. This lets
                     // request and response lines be matched by id.
-                    string result = await TakeStringAndPrefix(stream, $"-> {correlationId}   ");
-                    CommunicationLogger.Debug(result);
+                    string requestLog = await TakeStringAndPrefix(stream, $"-> {correlationId}   ");
+                    CommunicationLogger.Debug(requestLog);
                 }
                 // Times only the inner handler, so log rendering is excluded from the duration.
                 var requestStopwatch = Stopwatch.StartNew();
@@ -83,15 +83,15 @@ namespace Telrario.TeamServer.RestEase
                 if (!suppressDebugString)
                 {
                     await RenderResponse(writer, response, suppressRenderingBody, requestDuration);
-                    string result2 = await TakeStringAndPrefix(stream, $"<- {correlationId}   ");
+                    string responseLog = await TakeStringAndPrefix(stream, $"<- {correlationId}   ");
 
                     if (isError)
                     {
-                        CommunicationLogger.Warn(result2);
+                        CommunicationLogger.Warn(responseLog);
                     }
                     else
                     {
-                        CommunicationLogger.Debug(result2);
+                        CommunicationLogger.Debug(responseLog);
                     }
 
                 }
@@ -102,11 +102,11 @@ namespace Telrario.TeamServer.RestEase
                 if (isError && suppressDebugString)
                 {
                     await RenderRequest(writer, request, suppressRenderingBody, startTime, lastId);
-                    string result = await TakeStringAndPrefix(stream, $"-> {correlationId}   ");
-                    CommunicationLogger.Warn(result);
+                    string requestLog = await TakeStringAndPrefix(stream, $"-> {correlationId}   ");
+                    CommunicationLogger.Warn(requestLog);
                     await RenderResponse(writer, response, suppressRenderingBody, requestDuration);
-                    string result2 = await TakeStringAndPrefix(stream, $"<- {correlationId}   ");
-                    CommunicationLogger.Warn(result2);
+                    string responseLog = await TakeStringAndPrefix(stream, $"<- {correlationId}   ");
+                    CommunicationLogger.Warn(responseLog);
                 }
 
                 return response;
