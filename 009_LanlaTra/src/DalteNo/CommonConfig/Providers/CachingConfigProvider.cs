@@ -159,7 +159,7 @@ namespace DalteNo.CommonConfig.Providers
                 // Reached only when neither features nor appSettings was given, so override
                 // results never enter the shared cache; the update delegate keeps the newest value
                 // if two threads raced.
-                mConfigStringCache.AddOrUpdate(name, result, (str, value1) => value1);
+                mConfigStringCache.AddOrUpdate(name, result, (key, existingValue) => existingValue);
             }
             return result;
         }
@@ -224,7 +224,7 @@ namespace DalteNo.CommonConfig.Providers
             {
                 // Null results are cached too; a key with no value stays null until Reset clears
                 // the cache.
-                mConfigStringArrayCache.AddOrUpdate(name, result, (str, value1) => value1);
+                mConfigStringArrayCache.AddOrUpdate(name, result, (key, existingValue) => existingValue);
             }
             return result;
         }
@@ -293,7 +293,7 @@ namespace DalteNo.CommonConfig.Providers
             }
             if (workWasDone)
             {
-                mConfigIntCache.AddOrUpdate(name, result, (str, value1) => value1);
+                mConfigIntCache.AddOrUpdate(name, result, (key, existingValue) => existingValue);
             }
             return result;
         }
@@ -359,7 +359,7 @@ namespace DalteNo.CommonConfig.Providers
             }
             if (workWasDone)
             {
-                mConfigBoolCache.AddOrUpdate(name, result, (str, value1) => value1);
+                mConfigBoolCache.AddOrUpdate(name, result, (key, existingValue) => existingValue);
             }
             return result;
         }
