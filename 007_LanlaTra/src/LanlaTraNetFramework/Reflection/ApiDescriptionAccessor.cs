@@ -29,12 +29,11 @@ namespace LanlaTraNetFramework.Reflection
         {
             get
             {
-                var _ = Instance is not null
+                return Instance is not null
                 && _getRelativePathDelegate is not null
                 && _getHttpMethodDelegate is not null
                 && _getActionDescriptorDelegate is not null
                 && _getParameterDescriptionsDelegate is not null;
-                return _;
             }
         }
 

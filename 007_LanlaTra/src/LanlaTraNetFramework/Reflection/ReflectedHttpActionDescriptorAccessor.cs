@@ -28,11 +28,10 @@ namespace LanlaTraNetFramework.Reflection
         {
             get
             {
-                var _ = Instance is not null
+                return Instance is not null
                 && _getControllerDescriptorDelegate is not null
                 && _getMethodInfoDelegate is not null
                 && _getActionNameDelegate is not null;
-                return _;
             }
         }
 

@@ -43,8 +43,7 @@ namespace DalteNo.TeamServerMessages.AppCreate
             var strategy = MatchStrategy.ToString();
             // A null or empty list prints as "<NONE>" rather than an empty string.
             var urls = Urls != null && Urls.Count > 0 ? string.Join(", ", Urls) : "<NONE>";
-            var result = string.Format(fmt, baseStr, strategy, urls);
-            return result;
+            return string.Format(fmt, baseStr, strategy, urls);
         }
     }
 }

@@ -33,9 +33,7 @@ public class ThreadSafeCache<TKey, TValue>
 
 			// The keys are copied while the lock is held, because the inner key view is live and
 			// would change under other threads.
-			var keys = _cache.GetKeys().ToList();
-
-			return keys;
+			return _cache.GetKeys().ToList();
 		}
 		finally
 		{

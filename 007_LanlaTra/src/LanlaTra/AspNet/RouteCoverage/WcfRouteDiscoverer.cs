@@ -81,16 +81,14 @@ namespace LanlaTra.AspNet.RouteCoverage
 			List<DiscoveredRouteCallbackItem> routeList = new List<DiscoveredRouteCallbackItem>();
 			foreach (Type operationType in contractTypes)
 			{
-				// Copied into a local so the lambda below captures this iteration's contract type.
-				Type operationType2 = operationType;
 				// Only concrete classes count as implementations, the contract itself when it is one;
 				// a contract with no implementation in this same assembly yields nothing.
-				List<Type> implementationTypes = loadableTypes.Where((Type t) => operationType2.IsAssignableFrom(t) && t.IsClass && !t.IsAbstract).ToList();
+				List<Type> implementationTypes = loadableTypes.Where((Type t) => operationType.IsAssignableFrom(t) && t.IsClass && !t.IsAbstract).ToList();
 				if (implementationTypes.Count != 0)
 				{
 					// Only public instance methods declared on the contract type are checked for
 					// OperationContractAttribute.
-					MethodInfo[] methodBaseList = operationType2.GetMethods(BindingFlags.Instance | BindingFlags.Public);
+					MethodInfo[] methodBaseList = operationType.GetMethods(BindingFlags.Instance | BindingFlags.Public);
 					var operations = (from m in methodBaseList
 					select new
 					{
@@ -163,8 +161,7 @@ namespace LanlaTra.AspNet.RouteCoverage
 				return "GET";
 			}
 			object[] customAttributes = method.GetCustomAttributes(typeof(WebInvokeAttribute), inherit: true);
-			object[] array = customAttributes;
-			foreach (object attribute in array)
+			foreach (object attribute in customAttributes)
 			{
 				WebInvokeAttribute webInvokeAttribute = (WebInvokeAttribute)attribute;
 				if (!string.IsNullOrEmpty(webInvokeAttribute.Method))

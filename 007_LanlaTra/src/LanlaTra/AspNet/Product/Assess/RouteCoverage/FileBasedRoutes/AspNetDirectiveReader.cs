@@ -268,8 +268,7 @@ namespace LanlaTra.AspNet.Product.Assess.RouteCoverage.FileBasedRoutes
 
                 // Space, tab, CR and LF all separate pairs, so attributes may span several lines.
                 var attributesCollection = _keyValueParser.Parse(attributes.ToString(), '=', ' ', '\t', '\r', '\n');
-                var directive = new AspNetDirective(name.ToString(), attributesCollection);
-                return directive;
+                return new AspNetDirective(name.ToString(), attributesCollection);
             }
         }
 
