@@ -50,8 +50,7 @@ namespace DalteNo.Policy
             rulesCopy.AddRange(this.SigRules);
             List<ProtectRule> protectRulesCopy = new List<ProtectRule>();
             protectRulesCopy.AddRange(this.ProtectRules);
-            AgentPolicy newPolicy = new AgentPolicy(rulesCopy, protectRulesCopy);
-            return newPolicy;
+            return new AgentPolicy(rulesCopy, protectRulesCopy);
         }
 
         public string GetInstrumentationXml()

@@ -32,9 +32,7 @@ namespace DalteNo.Policy
                 )
             );
             // DisableFormatting produces the XML on one line with no indentation whitespace.
-            var mappedRulesXml = mappedRules.ToString(SaveOptions.DisableFormatting);
-
-            return mappedRulesXml;
+            return mappedRules.ToString(SaveOptions.DisableFormatting);
         }
 
         private static object GetProtectXml(IList<ProtectRule> raspRules)
@@ -168,9 +166,7 @@ namespace DalteNo.Policy
                     GetSkipAnalysisXml(sigRules),
                     GetSkipViaScopeXml(sigRules),
                     GetProtectXml(raspRules)));
-            var mappedRulesXml = mappedRules.ToString(SaveOptions.DisableFormatting);
-
-            return mappedRulesXml;
+            return mappedRules.ToString(SaveOptions.DisableFormatting);
         }
 
         /// <summary>

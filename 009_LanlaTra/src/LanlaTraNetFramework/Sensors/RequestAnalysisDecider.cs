@@ -125,19 +125,18 @@ namespace LanlaTraNetFramework.Sensors
 		/// </summary>
 		private bool IsPathExcluded(string path)
 		{
-			string path2 = path;
-			if (string.IsNullOrEmpty(path2)) {
+			if (string.IsNullOrEmpty(path)) {
 				return false;
 			}
-			if (InAssessMode && IsDisabledByExclusion(path2, ExclusionMode.Assess)) {
-				if (!InProtectMode || IsDisabledByExclusion(path2, ExclusionMode.Protect)) {
-					Logging.LogVerbose(() => $"ResponseData will not be collected for:{path2} (matched exclusion)");
+			if (InAssessMode && IsDisabledByExclusion(path, ExclusionMode.Assess)) {
+				if (!InProtectMode || IsDisabledByExclusion(path, ExclusionMode.Protect)) {
+					Logging.LogVerbose(() => $"ResponseData will not be collected for:{path} (matched exclusion)");
 					return true;
 				}
 			}
-			if (InProtectMode && IsDisabledByExclusion(path2, ExclusionMode.Protect)) {
-				if (!InAssessMode || IsDisabledByExclusion(path2, ExclusionMode.Assess)) {
-					Logging.LogVerbose(() => $"ResponseData will not be collected for:{path2} (matched exclusion)");
+			if (InProtectMode && IsDisabledByExclusion(path, ExclusionMode.Protect)) {
+				if (!InAssessMode || IsDisabledByExclusion(path, ExclusionMode.Assess)) {
+					Logging.LogVerbose(() => $"ResponseData will not be collected for:{path} (matched exclusion)");
 					return true;
 				}
 			}

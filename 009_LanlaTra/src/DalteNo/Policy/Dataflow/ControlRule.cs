@@ -252,8 +252,7 @@ namespace DalteNo.Policy.Dataflow
 
             // Only the "*" source markers are stripped to form the id, so two signatures that
             // differ only in their stars get the same id.
-            string safeRuleId = api.Replace("*", string.Empty);
-            return safeRuleId;
+            return api.Replace("*", string.Empty);
         }
     }
 }
