@@ -157,7 +157,7 @@ namespace DalteNo.CommonConfig.Providers
             if (workWasDone)
             {
                 // Reached only when neither features nor appSettings was given, so override
-                // results never enter the shared cache; the update delegate keeps the newest value
+                // results never enter the shared cache; the update delegate keeps the value cached first
                 // if two threads raced.
                 mConfigStringCache.AddOrUpdate(name, result, (key, existingValue) => existingValue);
             }
