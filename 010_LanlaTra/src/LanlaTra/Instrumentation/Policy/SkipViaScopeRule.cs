@@ -6,7 +6,7 @@ namespace LanlaTra.Instrumentation.Policy
 	/// This rule has the purpose of indicating that if an override exists
 	/// that occurs while the containing method is on the stack,
 	/// then that override call should be skipped.
-	/// <para>For example, this rule was created to resolve TELRARIO-1812.
+	/// <para>For example, this rule was created to resolve the following case.
 	/// In that scenario, an XLinq call of "Parse" has multiple overrides,
 	/// and that "Parse" request was being evaluated for a call to LINQ.
 	/// The evaluation of a LINQ call was resulting in the inspection of

@@ -43,7 +43,7 @@ namespace Telrario.TeamServer.Handlers
                 // Length needs a seekable stream; a non-seekable one throws NotSupportedException
                 // here.
                 Stream stream = await request.Content.ReadAsStreamAsync();
-                // PROTECT-15127 should only compress when the request size is greater than a statically defined limit
+                // Should only compress when the request size is greater than a statically defined limit
                 if (stream.Length > CompressionLimitBytes)
                 {
                     RecyclableMemoryStream compressedStream = new RecyclableMemoryStream(StreamManager); 

@@ -98,7 +98,7 @@ namespace Telrario.TeamServer.Http
 
             var apiKey = _config.GetStringValue("api.api_key");
 
-            // PROTECT-8064 All Teamserver requests require an API key
+            // All Teamserver requests require an API key
             var addApiKeyHeader = httpClient.DefaultRequestHeaders.TryAddWithoutValidation("API-Key", apiKey);
             // A failed add is only logged. The client is still installed, and its requests go out
             // without this header.

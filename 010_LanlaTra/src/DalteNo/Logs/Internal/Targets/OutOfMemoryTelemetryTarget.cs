@@ -40,7 +40,7 @@ namespace DalteNo.Logs.Internal.Targets
                     return true;
                 }
 
-                // See RUBY-3723 and RUBY-4258 - these COM HRESULTs correlate
+                // These COM HRESULTs correlate
                 // with an OutOfMemoryException.
                 if (exception is COMException comException &&
                     (comException.HResult == -2147023441 ||
@@ -49,7 +49,7 @@ namespace DalteNo.Logs.Internal.Targets
                     return true;
                 }
 
-                // See RUBY-3454 - This happens in Core 2.1 when trying to load from the
+                // This happens in Core 2.1 when trying to load from the
                 // binary cache and then failing. Results in an OOM exception being in
                 // the telemetry log.
                 if (exception is InvalidOperationException invalidOperationException

@@ -39,7 +39,7 @@ namespace LanlaTra.Product.Assess.Dataflow.TagCommands
                 return null;
             }
            
-            // TELRARIO-28990: Wrap logic in try/catch block.
+            // Wrap logic in try/catch block.
             // Copy the existing tag ranges, and remove ranges where a tag was removed
             var newTagRanges = new TagRanges();
             // A bad cast or a failure while rebuilding ranges is logged rather than raised into
@@ -50,7 +50,7 @@ namespace LanlaTra.Product.Assess.Dataflow.TagCommands
                 // The fourth parameter is passed through as endIndex to
                 // ReplaceStringBuilderString.
                 var endIndex = (int) context.ParamArray[3];
-                // Handles a zero length builder. See TELRARIO-32822 and dataflow-24.aspx
+                // Handles a zero length builder. See dataflow-24.aspx
                 newTagRanges.ReplaceStringBuilderString(
                     oldCharsTrace != null ? oldCharsTrace.TopEvent.TagRanges : new TagRanges(),
                     context.ThisObject as StringBuilder, context.ParamArray[0] as string, 

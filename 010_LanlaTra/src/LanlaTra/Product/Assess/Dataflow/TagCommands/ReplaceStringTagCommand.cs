@@ -33,7 +33,7 @@ namespace LanlaTra.Product.Assess.Dataflow.TagCommands
 
             // Copy the existing tag ranges, and remove ranges where a tag was removed
             var newTagRanges = new TagRanges();
-            // Handles a zero length builder. See TELRARIO-32822 and dataflow-24.aspx
+            // Handles a zero length builder. See dataflow-24.aspx
             newTagRanges.ReplaceString(
                 oldCharsTrace != null ? oldCharsTrace.TopEvent.TagRanges : new TagRanges(), 
                 context.ThisObject as string, context.ParamArray[0] as string, 

@@ -48,7 +48,7 @@ namespace LanlaTra.Product.Assess.Reporting.Mutators
                 }
                 else
                 {
-                    // Fix the issue in CSHARP-2591 by replacing _aspx. with .aspx
+                    // Fix the signature by replacing _aspx. with .aspx
                     var indexOfAspx = stackFrameMessage.Signature.IndexOf(Aspx, System.StringComparison.Ordinal);
                     // A match at position 0 is left unchanged, so at least one character must come
                     // before "_aspx.".

@@ -234,7 +234,7 @@ namespace LanlaTra.Product.Protect.Rules.CmdInjection
 		}
 
 		/// <summary>
-		/// Stop risking high CPU consumption such as in CONTRA-39070 and processing extremely large body
+		/// Stop risking high CPU consumption and processing extremely large body
 		/// uploads and building up large Lists with Reverse().
 		/// </summary>
 		private const int _maxBodyItemsToAnalyze = 200;

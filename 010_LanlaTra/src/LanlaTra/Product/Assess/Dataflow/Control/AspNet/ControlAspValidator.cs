@@ -69,7 +69,7 @@ namespace LanlaTra.Product.Assess.Dataflow.Control.AspNet
             {
                 if (!result)
                 {
-                    // Bug: TRACE-562, if validation failed, there is no point in continuing
+                    // If validation failed, there is no point in continuing
                     return;
                 }
             }
@@ -103,7 +103,6 @@ namespace LanlaTra.Product.Assess.Dataflow.Control.AspNet
                 return;
             }
 
-            // Bug: TRACE-1540
             // We want to propagate the validator control value
             context.ThisObject = details.ValidatedControlValue;
 
