@@ -45,7 +45,6 @@ namespace LanlaTraNetFramework.Sensors.DataFlow.Trigger.Xxe
                 return false;
             }
 
-            //TELRARIO-11137
             if (readerSettings.ProhibitDtd)
                 return false;
 
