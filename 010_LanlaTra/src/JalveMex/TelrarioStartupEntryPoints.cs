@@ -49,10 +49,10 @@ namespace JalveMex
         /// Falls back to a DLL named after the requested assembly beside this assembly; returning
         /// null lets resolution fail as usual.
         /// </summary>
-        private static Assembly Context_Resolving(AssemblyLoadContext arg1, AssemblyName arg2)
+        private static Assembly Context_Resolving(AssemblyLoadContext loadContext, AssemblyName assemblyName)
         {
             var installDirectory = Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location);
-            var path = Path.Combine(installDirectory, arg2.Name + ".dll");
+            var path = Path.Combine(installDirectory, assemblyName.Name + ".dll");
             if (File.Exists(path))
             {
                 return Assembly.LoadFile(path);

@@ -76,7 +76,7 @@ namespace Telrario.AgentLib
         {
             // The results pointer is freed in the finally block even when the call failed, so
             // FreeEvalResult must tolerate whatever the native side leaves there on error.
-            var errorCode = _bindings.EvaluateInput(input, inputType, ruleSet, options, out var num, out var results);
+            var errorCode = _bindings.EvaluateInput(input, inputType, ruleSet, options, out var resultCount, out var results);
             IReadOnlyList<EvalResult> result;
             try
             {
@@ -89,7 +89,7 @@ namespace Telrario.AgentLib
                 var current = results;
                 // The native count is a pointer-sized unsigned value; comparing as ulong avoids
                 // narrowing it to int.
-                for (ulong i = 0uL; i < (ulong)num; i++)
+                for (ulong i = 0uL; i < (ulong)resultCount; i++)
                 {
                     var cevalResult = Marshal.PtrToStructure<CEvalResult>(current);
                     // Advance by one struct size per element: with a size of 88 bytes, element 2
@@ -116,7 +116,7 @@ namespace Telrario.AgentLib
 
         public IReadOnlyList<EvalResult> EvaluateHeaderInput(string headerName, string headerValue, RuleTypes ruleSet, EvalOptions options)
         {
-            var errorCode = _bindings.EvaluateHeaderInput(headerName, headerValue, ruleSet, options, out var num, out var results);
+            var errorCode = _bindings.EvaluateHeaderInput(headerName, headerValue, ruleSet, options, out var resultCount, out var results);
             IReadOnlyList<EvalResult> result;
             try
             {
@@ -129,7 +129,7 @@ namespace Telrario.AgentLib
                 var current = results;
                 // Same walk as EvaluateInput; the pointer advance happens after the copy here,
                 // which reads the same elements in the same order.
-                for (ulong i = 0uL; i < (ulong)num; i++)
+                for (ulong i = 0uL; i < (ulong)resultCount; i++)
                 {
                     var cevalResult = Marshal.PtrToStructure<CEvalResult>(current);
                     list.Add(new EvalResult
@@ -157,21 +157,21 @@ namespace Telrario.AgentLib
         {
             // Three parallel arrays: index i of values, keys and types all describe inputList[i],
             // so they must be filled together.
-            var array = new string[inputList.Count];
-            var array2 = new string[inputList.Count];
-            var array3 = new ulong[inputList.Count];
+            var inputValues = new string[inputList.Count];
+            var inputKeys = new string[inputList.Count];
+            var inputTypes = new ulong[inputList.Count];
             for (var i = 0; i < inputList.Count; i++)
             {
                 var evaluateInputBatchItem = inputList[i];
-                array2[i] = evaluateInputBatchItem.Key;
-                array3[i] = (ulong)evaluateInputBatchItem.Type;
-                array[i] = evaluateInputBatchItem.Value;
+                inputKeys[i] = evaluateInputBatchItem.Key;
+                inputTypes[i] = (ulong)evaluateInputBatchItem.Type;
+                inputValues[i] = evaluateInputBatchItem.Value;
             }
             var inputs = new AgentLibFlatbuffersBatch.Inputs
             {
-                input_values = array,
-                input_keys = array2,
-                input_types = array3,
+                input_values = inputValues,
+                input_keys = inputKeys,
+                input_types = inputTypes,
                 eval_options = (ulong)options,
                 rules = (ulong)ruleTypes
             };
@@ -261,17 +261,17 @@ namespace Telrario.AgentLib
             {
                 return AllRulesCount;
             }
-            var num = 0;
+            var count = 0;
             foreach (var ruleTypes in AllRules)
             {
                 // Requires the whole flag to be present, so a composite enum member counts only
                 // when all of its bits are set.
                 if ((rules & ruleTypes) != 0 && (rules & ruleTypes) != RuleTypes.All && (rules & ruleTypes) == ruleTypes)
                 {
-                    num++;
+                    count++;
                 }
             }
-            return num;
+            return count;
         }
 
         /// <summary>
@@ -287,11 +287,11 @@ namespace Telrario.AgentLib
             else
             {
                 var list = new List<string>();
-                foreach (var text in originalMatchedIds)
+                foreach (var matchedId in originalMatchedIds)
                 {
-                    if (text != "0")
+                    if (matchedId != "0")
                     {
-                        list.Add(text);
+                        list.Add(matchedId);
                     }
                 }
                 result = list;

@@ -317,7 +317,7 @@ namespace JalveMex.Product.Protect
                     // i.e. class TaskServiceGeneric<TResult> : Task<TResult>
                     // https://msdn.microsoft.com/en-us/library/dd270696(v=vs.110).aspx
 
-                    var genericType2 = genericTypes[genericIndex];
+                    var resultType = genericTypes[genericIndex];
                     var methodInfo = typeof(ProtectTaskEventController).GetMethod(
                         nameof(PerformSensorCallbackForReturnFast),
                         BindingFlags.Instance | BindingFlags.NonPublic);
@@ -326,7 +326,7 @@ namespace JalveMex.Product.Protect
                     {
                         var reflectionObject = new
                         {
-                            methodInfo = methodInfo.MakeGenericMethod(genericType2),
+                            methodInfo = methodInfo.MakeGenericMethod(resultType),
                             type
                         };
 

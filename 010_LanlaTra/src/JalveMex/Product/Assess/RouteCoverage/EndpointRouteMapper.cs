@@ -183,23 +183,23 @@ namespace JalveMex.Product.Assess.RouteCoverage
                         continue;
                     }
 
-                    var location2 = RequestDelegateHelper.GetLocationInformation(routeEndpointBuilder);
+                    var delegateLocation = RequestDelegateHelper.GetLocationInformation(routeEndpointBuilder);
                     // Filtering happens before the unknown-location check, so a filter is never
                     // called with a null location or url.
-                    if (url != null && location2 != null && _routeFilters.Any(i => i.MatchesFilter(location2, url)))
+                    if (url != null && delegateLocation != null && _routeFilters.Any(i => i.MatchesFilter(delegateLocation, url)))
                     {
                         continue;
                     }
 
                     // Endpoints whose delegate cannot be traced to a named method are left out
                     // rather than reported with a meaningless location.
-                    if (string.IsNullOrEmpty(location2) || location2 == "Unknown")
+                    if (string.IsNullOrEmpty(delegateLocation) || delegateLocation == "Unknown")
                     {
                         continue;
                     }
 
                     var method = GetRouteVerb(GetMetadataItems(routeEndpointBuilder, defaultEndpointConventionBuilderAccessor));
-                    routes.Add(new DiscoveredRouteItem($"Endpoint in {location2}: {url}", "ASP.NET Core MVC", method, url));
+                    routes.Add(new DiscoveredRouteItem($"Endpoint in {delegateLocation}: {url}", "ASP.NET Core MVC", method, url));
                 }
                 catch (Exception e)
                 {

@@ -169,7 +169,7 @@ namespace LanlaTra.Product.Protect.Rules
         }
 
         /// <inheritdoc />
-        public void SaveResolvedPath(string path, UserInputDTM input) => _resolvedPaths.AddOrUpdate(path, input1 => input, (s, input1) => input);
+        public void SaveResolvedPath(string path, UserInputDTM input) => _resolvedPaths.AddOrUpdate(path, key => input, (key, existing) => input);
 
         /// <inheritdoc />
         public bool TryGetResolvedPath(string path, out UserInputDTM input) => _resolvedPaths.TryGetValue(path, out input);

@@ -551,8 +551,8 @@ namespace LanlaTra.Product.Shared.BodyParsing
                     {
                         if (kvp.Key != null)
                         {
-                            var type1 = keyTypeIsGeneric ? kvp.Key.GetType() : keyType;
-                            ProcessModelObject(kvp.Key, type1, data);
+                            var keyObjectType = keyTypeIsGeneric ? kvp.Key.GetType() : keyType;
+                            ProcessModelObject(kvp.Key, keyObjectType, data);
                         }
                     }
 
@@ -560,8 +560,8 @@ namespace LanlaTra.Product.Shared.BodyParsing
                     {
                         if (kvp.Value != null)
                         {
-                            var type2 = valTypeIsGeneric ? kvp.Value.GetType() : valType;
-                            ProcessModelObject(kvp.Value, type2, data);
+                            var valueObjectType = valTypeIsGeneric ? kvp.Value.GetType() : valType;
+                            ProcessModelObject(kvp.Value, valueObjectType, data);
                         }
                     }
                 }

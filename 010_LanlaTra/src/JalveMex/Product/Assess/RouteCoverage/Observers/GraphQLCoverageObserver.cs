@@ -88,10 +88,10 @@ namespace JalveMex.Product.Assess.RouteCoverage.Observers
                 // CreateRouteObservations is lazy, so the reflection failures it hits surface
                 // while this loop runs and are caught by the handler below rather than escaping
                 // the request.
-                foreach (var (query2, signature) in CreateRouteObservations(context.ReturnObject, schemaQueryName))
+                foreach (var (observedQuery, signature) in CreateRouteObservations(context.ReturnObject, schemaQueryName))
                 {
                     requestActivity.AddOrUpdateSupplementalData(FindingProperties.ObservedRouteSignature, signature);
-                    Logger.Trace(() => $"Coverage - Observed '{signature}' from GraphQL Query '{query2}'");
+                    Logger.Trace(() => $"Coverage - Observed '{signature}' from GraphQL Query '{observedQuery}'");
                 }
             }
             catch (Exception e)

@@ -106,8 +106,8 @@ namespace LanlaTra.Product.Assess.Dataflow.Control
         {
             // The configuration check needs the sanitizer instance; without one nothing is
             // recorded.
-            var obj = context.ThisObject;
-            if (obj == null)
+            var sanitizer = context.ThisObject;
+            if (sanitizer == null)
             {
                 return;
             }
@@ -147,7 +147,7 @@ namespace LanlaTra.Product.Assess.Dataflow.Control
             AssessTrace sanitizerTrace;
             // Only an instance whose six allow-lists all equal the defaults gets the control rule.
             // Any change to a list falls back to plain propagation.
-            if (_sanitizerReflector.IsSanitizerUsingDefaultConfiguration(obj))
+            if (_sanitizerReflector.IsSanitizerUsingDefaultConfiguration(sanitizer))
             {
                 sanitizerTrace = _traceBuilder.Create(_sanitizerRule, ref context, previousTrace, _sanitizerTagCommand);
             }

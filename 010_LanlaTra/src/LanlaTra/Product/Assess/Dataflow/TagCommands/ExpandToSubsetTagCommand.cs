@@ -20,22 +20,22 @@ namespace LanlaTra.Product.Assess.Dataflow.TagCommands
         {
             if (tracking.GetTraceForThis() is not { } trace) return null;
 
-            var index2 = (int)context.ParamArray[2];
+            var length = (int)context.ParamArray[2];
             // A zero length expands nothing, so no ranges are produced instead of an empty span.
-            if (index2 == 0) return null;
+            if (length == 0) return null;
 
-            var index1 = (int)context.ParamArray[1];
+            var start = (int)context.ParamArray[1];
 
             var sourceTagRanges = trace.TopEvent.TagRanges;
             var tagRangesNew = new TagRanges();
 
             // Stop is inclusive, so a length of 3 starting at 4 marks positions 4 through 6.
-            var stop = index1 + index2 - 1;
+            var stop = start + length - 1;
             // Every source tag is spread over the whole expanded span, whatever its original
             // position; only the tag identities carry over.
             foreach (var tagRange in sourceTagRanges.TagRangeList)
             {
-                tagRangesNew.AddTagRange(index1, stop, tagRange.Tag);
+                tagRangesNew.AddTagRange(start, stop, tagRange.Tag);
             }
 
             return tagRangesNew;

@@ -59,7 +59,7 @@ namespace JalveMex.Product.Assess.Dataflow.Trigger.UnvalidatedRedirect
                 // redirect.
                 case "void Microsoft.AspNetCore.Http.IHeaderDictionary.set_Item(System.String,Microsoft.Extensions.Primitives.StringValues)":
                     // 2 parameters: the right trace is the one that has the tag "Location"
-                    if (context.ParamArray.Length == 2 && context.ParamArray[0] is string param0 && param0.Equals("location", StringComparison.OrdinalIgnoreCase))
+                    if (context.ParamArray.Length == 2 && context.ParamArray[0] is string headerName && headerName.Equals("location", StringComparison.OrdinalIgnoreCase))
                     {
                         return base.IsSatisfied(rule, ref context, tracking);
                     }

@@ -18,24 +18,24 @@ namespace LanlaTra.Product.Assess.Dataflow.Trigger.Ssrf
 
         public bool IsUrlDangerous(ObjectPattern pattern, object url, TagRanges tagRanges)
         {
-            string str = null;
+            string urlText = null;
             try
             {
                 // Overridden ToString may throw. The failure is logged at debug level and treated
                 // as a safe URL, not passed up into the hooked call.
-                str = url.ToString();
+                urlText = url.ToString();
             } catch(Exception ex)
             {
                 Logger.Debug(() => $"Exception thrown by object.ToString in {nameof(ObjectUrlEvaluator)}. Exception:{ex}");
             }
 
             // An object with no text cannot form a URL, so it is never reported.
-            if (string.IsNullOrEmpty(str))
+            if (string.IsNullOrEmpty(urlText))
             {
                 return false;
             }
 
-            return _stringUrlEvaluator.IsUrlDangerous(pattern, str, tagRanges);
+            return _stringUrlEvaluator.IsUrlDangerous(pattern, urlText, tagRanges);
         }
     }
 }

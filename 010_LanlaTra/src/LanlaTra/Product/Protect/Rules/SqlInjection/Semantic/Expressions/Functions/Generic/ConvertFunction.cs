@@ -20,10 +20,10 @@ namespace LanlaTra.Product.Protect.Rules.SqlInjection.Semantic.Expressions.Funct
             {
                 // Style defaults to 0 when it is absent or not a numeric constant.
                 var style = 0;
-                if (parameters.TryGetReduced(2, out NumberConstantSqlExpression style2))
+                if (parameters.TryGetReduced(2, out NumberConstantSqlExpression styleExpression))
                 {
                     // Fractional styles are truncated toward zero, so 120.9 becomes 120.
-                    style = (int)Math.Truncate(style2.CoerceToDecimal());
+                    style = (int)Math.Truncate(styleExpression.CoerceToDecimal());
                 }
 
                 if (TryReduce(dataType, value, style, out SqlExpression expression))
