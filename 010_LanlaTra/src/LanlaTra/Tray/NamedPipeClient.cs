@@ -54,7 +54,7 @@ namespace LanlaTra.Tray
 
                 // The length written is the whole frame including the header, e.g. a 20 byte body
                 // gives 28.
-                int messageLength = (int)buffer.Length;
+                int messageLength = buffer.Length;
                 // 1. write the type (int) to the buffer
                 WriteIntToBuffer(type, buffer, 0);
                 // 2. write message length to buffer

@@ -47,9 +47,9 @@ namespace Telrario.LocalClient.Jobs
 			_fileSystem = fileSystem;
 			_dateTime = dateTime;
 			_process = process;
-			// Age is read in milliseconds and truncated to int, so values above about 24.8 days
-			// overflow the cast.
-			_maxLogFileAge = (int)configuration.GetIntValue("agent.dotnet.log_cleanup_maximum_age_ms");
+			// Age is read in milliseconds as an int, so values above about 24.8 days do not
+			// fit.
+			_maxLogFileAge = configuration.GetIntValue("agent.dotnet.log_cleanup_maximum_age_ms");
 			_runningWithService = runtimeUtil.IsRunningWithService();
 		}
 

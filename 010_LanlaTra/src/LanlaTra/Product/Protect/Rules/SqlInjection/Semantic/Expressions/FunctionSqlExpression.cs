@@ -103,7 +103,7 @@ namespace LanlaTra.Product.Protect.Rules.SqlInjection.Semantic.Expressions
 
                 if (_parameters[index] is T exprAsType)
                 {
-                    expression = exprAsType as T;
+                    expression = exprAsType;
                 }
 
                 return expression != null;

@@ -177,7 +177,7 @@ namespace LanlaTra.Product.Protect.Rules.SqlInjection.Semantic.Expressions.Funct
                     var timeSpanInNano = timeSpan.Ticks;
                     // One tick is 100 ns, so the precision is 100 ns. This multiplication is
                     // unchecked, so a span longer than about 292 years wraps around.
-                    diffDate = (long)(timeSpanInNano * 100L);
+                    diffDate = timeSpanInNano * 100L;
                     break;
                 default:
                     // Unmatched date parts yield long.MinValue, which the range check in Reduce
