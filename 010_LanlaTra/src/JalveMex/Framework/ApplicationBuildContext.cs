@@ -229,8 +229,7 @@ namespace JalveMex.Framework
 
             try
             {
-                var service = _applicationServiceProvider.GetService(type);
-                return service;
+                return _applicationServiceProvider.GetService(type);
             }
             catch (Exception e)
             {

@@ -461,9 +461,7 @@ namespace LanlaTra.Utilities
                 return resolved == withSeparator ? path : resolved;
             }
 
-            string fullPath = accumulator.ToString();
-
-            return fullPath;
+            return accumulator.ToString();
         }
     }
 }

@@ -191,43 +191,37 @@ namespace LanlaTra.Instrumentation.Delegates
         private static SingleObjectDelegate WrapDebugHelper(SingleObjectDelegate callback)
         {
             var actionHelper = new DebugHelperActionSingleObject(callback);
-            var wrappedDelegate = new SingleObjectDelegate(actionHelper.DebugSafeInvoker);
-            return wrappedDelegate;
+            return new SingleObjectDelegate(actionHelper.DebugSafeInvoker);
         }
 
         private static WrappedDataflowDelegate WrapDebugHelper(WrappedDataflowDelegate callback)
         {
             var dataflowHelper = new DebugHelperWrappedDataflow(callback);
-            var wrappedDelegate = new WrappedDataflowDelegate(dataflowHelper.DebugSafeInvokerWithResult);
-            return wrappedDelegate;
+            return new WrappedDataflowDelegate(dataflowHelper.DebugSafeInvokerWithResult);
         }
 
         private static DataflowDelegate WrapDebugHelper(DataflowDelegate callback)
         {
             var dataflowHelper = new DebugHelperActionDataflow(callback);
-            var wrappedDelegate = new DataflowDelegate(dataflowHelper.DebugSafeInvoker);
-            return wrappedDelegate;
+            return new DataflowDelegate(dataflowHelper.DebugSafeInvoker);
         }
         
         private static DataflowWithReturnDelegate WrapDebugHelper(DataflowWithReturnDelegate callback)
         {
             var dataflowHelper = new DebugHelperActionDataflowWithReturn(callback);
-            var wrappedDelegate = new DataflowWithReturnDelegate(dataflowHelper.DebugSafeInvokerWithResult);
-            return wrappedDelegate;
+            return new DataflowWithReturnDelegate(dataflowHelper.DebugSafeInvokerWithResult);
         }
 
         private static RefStructSliceDelegate WrapDebugHelper(RefStructSliceDelegate callback)
         {
             var dataflowHelper = new DebugHelperActionRefStructSlice(callback);
-            var wrappedDelegate = new RefStructSliceDelegate(dataflowHelper.DebugSafeInvoker);
-            return wrappedDelegate;
+            return new RefStructSliceDelegate(dataflowHelper.DebugSafeInvoker);
         }
 
         private static SingleObjectWithReturnDelegate WrapDebugHelper(SingleObjectWithReturnDelegate callback)
         {
             var actionHelper = new DebugHelperActionSingleObjectWithReturn(callback);
-            var wrappedDelegate = new SingleObjectWithReturnDelegate(actionHelper.DebugSafeInvokerWithReturn);
-            return wrappedDelegate;
+            return new SingleObjectWithReturnDelegate(actionHelper.DebugSafeInvokerWithReturn);
         }
 
         /// <summary>

@@ -21,8 +21,7 @@ namespace LanlaTra.Instrumentation.DiagnosticTimings
 		public override int GetHashCode()
 		{
 			// The tuple hash accepts a null RuleId.
-			var hashCode = (RuleId, HandlerType).GetHashCode();
-			return hashCode;
+			return (RuleId, HandlerType).GetHashCode();
 		}
 	}
 }

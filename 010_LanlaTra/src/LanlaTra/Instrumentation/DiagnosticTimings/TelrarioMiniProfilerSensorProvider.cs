@@ -211,9 +211,7 @@ namespace LanlaTra.Instrumentation.DiagnosticTimings
 				return CachedNoOpDisposable;
 			}
 
-			IDisposable timer = new SensorCallbackTimer(profiler, pair);
-
-			return timer;
+			return new SensorCallbackTimer(profiler, pair);
 		}
 
 		/// <summary>
@@ -234,9 +232,7 @@ namespace LanlaTra.Instrumentation.DiagnosticTimings
 
 			// Keyed by rule id plus the concrete handler type, so two handlers under one rule
 			// accumulate separately.
-			IDisposable timer = new ProtectSensorCallbackTimer(profiler, ruleId, methodEnter.GetType());
-
-			return timer;
+			return new ProtectSensorCallbackTimer(profiler, ruleId, methodEnter.GetType());
 		}
 
 		/// <summary>
@@ -255,9 +251,7 @@ namespace LanlaTra.Instrumentation.DiagnosticTimings
 				return CachedNoOpDisposable;
 			}
 
-			IDisposable timer = new ProtectSensorCallbackTimer(profiler, ruleId, afterEventHandler.GetType());
-
-			return timer;
+			return new ProtectSensorCallbackTimer(profiler, ruleId, afterEventHandler.GetType());
 		}
 
 		public void EventsObserved(int sourceCount, int propagationCount)

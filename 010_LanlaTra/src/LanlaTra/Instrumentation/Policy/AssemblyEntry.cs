@@ -100,8 +100,7 @@ namespace LanlaTra.Instrumentation.Policy
         private static bool IsValidVersionFormat(string versionString)
         {
             // Valid formats: A.B.C.D
-            var hasThreeDots = versionString.Count(c => c == '.') == 3;
-            return hasThreeDots;
+            return versionString.Count(c => c == '.') == 3;
         }
     }
 }

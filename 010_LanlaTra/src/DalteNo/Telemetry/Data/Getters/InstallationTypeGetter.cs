@@ -27,12 +27,10 @@ namespace DalteNo.Telemetry.Data.Getters
                 // Returns "" when the key exists without the value, and null when the key is
                 // missing; a non-string value makes the cast throw, which is caught and reported
                 // as null.
-                var installationType = (string)Registry.GetValue(
+                return (string)Registry.GetValue(
                     @"HKEY_LOCAL_MACHINE\SOFTWARE\Microsoft\Windows NT\CurrentVersion",
                     "InstallationType",
                     "");
-
-                return installationType;
             }
             catch (Exception)
             {

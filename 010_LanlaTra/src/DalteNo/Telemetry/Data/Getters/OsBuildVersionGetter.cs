@@ -47,8 +47,7 @@ namespace DalteNo.Telemetry.Data.Getters
                 string key = @"HKEY_LOCAL_MACHINE\SOFTWARE\Microsoft\Windows NT\CurrentVersion";
                 // The default is an empty string, so a missing ReleaseId value yields "" rather
                 // than null; only an exception while reading the registry yields null.
-                string? result = (string?) Microsoft.Win32.Registry.GetValue(key, "ReleaseId", "");
-                return result;
+                return (string?) Microsoft.Win32.Registry.GetValue(key, "ReleaseId", "");
             }
             catch
             {

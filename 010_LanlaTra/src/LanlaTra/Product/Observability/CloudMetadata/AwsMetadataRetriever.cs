@@ -61,8 +61,7 @@ namespace LanlaTra.Product.Observability.CloudMetadata
                 // This pause spaces the token request from the first metadata request, on top of
                 // the pause taken before each request.
                 await _requestRateLimiter.PauseForRateLimiting(cancellationToken);
-                var metadataJson = await GetMetadata(httpClient, token, cancellationToken);
-                return metadataJson;
+                return await GetMetadata(httpClient, token, cancellationToken);
             }
         }
 

@@ -76,9 +76,7 @@ namespace Telrario.TeamServer.Clients.TeamServer
             var username = _config.GetStringValue("api.user_name");
             var serviceKey = _config.GetStringValue("api.service_key");
 
-            var authHeader = HttpUtil.CreateAuthKey(username, serviceKey);
-
-            return authHeader;
+            return HttpUtil.CreateAuthKey(username, serviceKey);
         }
 
         private void OnConfigChanged(object sender, ConfigValuesChangedEventArgs e)

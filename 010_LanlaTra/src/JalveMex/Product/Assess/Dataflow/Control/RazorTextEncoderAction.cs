@@ -79,9 +79,8 @@ namespace JalveMex.Product.Assess.Dataflow.Control
 			// other.
 			if (tag == Untrusted) return DoNothingAction.Shared;
 			var controlRule = MakeControlRule(encoderType, tag);
-			var controlAction = _controlActionFactory
+			return _controlActionFactory
 				.Create(controlRule);
-			return controlAction;
 		}
 
 		/// <summary>

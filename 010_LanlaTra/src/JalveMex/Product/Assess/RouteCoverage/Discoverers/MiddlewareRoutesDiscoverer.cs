@@ -69,9 +69,7 @@ namespace JalveMex.Product.Assess.RouteCoverage.Discoverers
         {
             var middlewareAccessors = buildContext.GetRouterMiddleware();
 
-            var allRoutes = middlewareAccessors.SelectMany(ProcessRouterMiddleware);
-
-            return allRoutes;
+            return middlewareAccessors.SelectMany(ProcessRouterMiddleware);
         }
 
         private List<DiscoveredRouteItem> ProcessRouterMiddleware(IMiddlewareAccessor routerMiddlewareAccessor)

@@ -77,8 +77,7 @@ namespace LanlaTra.Product.Assess.Reporting.Mutators
             if (signature == "unknown.null()")
                 return true;
 
-            var shouldBeRemoved = signature.StartsWith("Telrario", System.StringComparison.Ordinal);
-            return shouldBeRemoved;
+            return signature.StartsWith("Telrario", System.StringComparison.Ordinal);
         }
 
         private List<StackDTM> RemoveFrames(IReadOnlyList<StackDTM> stackFrames, ICollection<int> framesToRemove)

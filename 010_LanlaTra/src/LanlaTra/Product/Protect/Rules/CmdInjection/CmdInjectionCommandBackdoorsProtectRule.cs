@@ -178,8 +178,7 @@ namespace LanlaTra.Product.Protect.Rules.CmdInjection
 					// blocking mode the exception below stops it.
 					inputSource.Effective = !shouldBlock;
 					inputSource.Time = DateTime.UtcNow;
-					var sampleReport = BuildReport(fullCommand, inputSource, shouldBlock, stack, protectDataSanitizer);
-					return sampleReport;
+					return BuildReport(fullCommand, inputSource, shouldBlock, stack, protectDataSanitizer);
 				}
 			}
 

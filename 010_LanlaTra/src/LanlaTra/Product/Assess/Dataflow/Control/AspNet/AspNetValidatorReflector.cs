@@ -30,9 +30,7 @@ namespace LanlaTra.Product.Assess.Dataflow.Control.AspNet
             // Expects Initialize to have returned true and ThisObject to be a
             // BaseCompareValidator, because the property comes from that type.
             var result = _validationTypeProp.GetValue(context.ThisObject, null);
-            var resultString = result.ToString();
-
-            return resultString;
+            return result.ToString();
         }
 
         /// <summary>

@@ -99,9 +99,7 @@ namespace LanlaTra.Product.Assess.Dataflow.Propagation.LookupPreconditions
                 return conditions[0];
             }
 
-            var condition = new CompositeBeforeTraceLookupCondition(conditions);
-
-            return condition;
+            return new CompositeBeforeTraceLookupCondition(conditions);
         }
 
         private static void AddIgnoreUnchangedStringForParameters(List<IBeforeTraceLookupCondition> conditions

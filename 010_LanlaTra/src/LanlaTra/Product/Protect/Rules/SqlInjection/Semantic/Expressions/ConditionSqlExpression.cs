@@ -33,8 +33,7 @@ namespace LanlaTra.Product.Protect.Rules.SqlInjection.Semantic.Expressions
 
         public override string ToString()
         {
-            string output = ConditionName + "(" + string.Join(", ", Expressions.Select(x => x.ToString()).ToArray()) + ")";
-            return output;
+            return ConditionName + "(" + string.Join(", ", Expressions.Select(x => x.ToString()).ToArray()) + ")";
         }
 
 #pragma warning disable SA1201 // Elements must appear in the correct order

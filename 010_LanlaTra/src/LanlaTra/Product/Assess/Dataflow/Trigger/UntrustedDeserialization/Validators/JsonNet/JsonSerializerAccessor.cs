@@ -56,9 +56,7 @@ namespace LanlaTra.Product.Assess.Dataflow.Trigger.UntrustedDeserialization.Vali
                 return null;
             }
             
-            var result = _typeNameHandlingAccessor(_instance);
-
-            return result;
+            return _typeNameHandlingAccessor(_instance);
         }
 
         public JsonContractResolverAccessor GetContractResolver()

@@ -340,8 +340,7 @@ namespace LanlaTra.Product.Assess.Dataflow.Trigger.UntrustedDeserialization.Vali
                     var creatorParametersValue = creatorParametersMethodInfo.Invoke(instance, new object[] { });
                     // The result is whatever the library's GetClosestMatchProperty returns for
                     // this name, which may be null.
-                    var closestMatchValue = getClosestMatchPropertyMethodInfo.Invoke(creatorParametersValue, new object[] { parameterName });
-                    return closestMatchValue;
+                    return getClosestMatchPropertyMethodInfo.Invoke(creatorParametersValue, new object[] { parameterName });
                 });
             }
 

@@ -246,9 +246,7 @@ namespace LanlaTra.Product.Protect.Rules.SqlInjection.Semantic.Expressions.Funct
             var hex = BitConverter.ToString(Encoding.UTF8.GetBytes(input));
             hex = hex.Replace("-", "");
 
-            var hexString = "0X" + hex;
-
-            return hexString;
+            return "0X" + hex;
         }
 
 
@@ -268,18 +266,14 @@ namespace LanlaTra.Product.Protect.Rules.SqlInjection.Semantic.Expressions.Funct
                 byteArray[index] = Convert.ToByte(hexInput.Substring(index * 2, 2), 16);
             }
 
-            var inputString = Encoding.UTF8.GetString(byteArray);
-
-            return inputString;
+            return Encoding.UTF8.GetString(byteArray);
         }
 
 
         private static string IntegerToHexString(int input)
         {
             // Negative input gives two's-complement hex, e.g. -1 gives "0XFFFFFFFF".
-            var hexString = $"0X{input:X}";
-
-            return hexString;
+            return $"0X{input:X}";
         }
 
 
