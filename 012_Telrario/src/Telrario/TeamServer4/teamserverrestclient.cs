@@ -210,9 +210,7 @@ namespace Telrario.TeamServer4
         {
             var username = config.GetStringValue("api.user_name");
             var secret = config.GetStringValue("api.service_key");
-            var authKey = HttpUtil.CreateAuthKey(username, secret);
-
-            return authKey;
+            return HttpUtil.CreateAuthKey(username, secret);
         }
 
         private static string CreateUserAgentProduct(IRuntimeUtil runtimeUtil)
@@ -270,9 +268,8 @@ namespace Telrario.TeamServer4
                 var bytes = Encoding.UTF8.GetBytes(parameterValue);
                 // Example: "ab?" gives "YWI/" and is sent as "YWI_"; "a" gives "YQ==" and is sent
                 // as "YQ".
-                var encoded = Convert.ToBase64String(bytes)
+                return Convert.ToBase64String(bytes)
                     .TrimEnd(Chars).Replace('+', '-').Replace('/', '_');
-                return encoded;
             }
         }
     }
