@@ -7,6 +7,7 @@ using LanlaTra.Product.Protect.Rules.SqlInjection.Semantic.Expressions.Condition
 using LanlaTra.Product.Protect.Rules.SqlInjection.Semantic.Expressions.Constants;
 using LanlaTra.Product.Protect.Rules.SqlInjection.Semantic.Expressions.Functions.Date;
 using LanlaTra.Product.Protect.Rules.SqlInjection.Semantic.Expressions.Functions.Generic;
+using LanlaTra.Product.Protect.Rules.SqlInjection.Semantic.Expressions.Functions.Strings;
 using LanlaTra.Product.Shared.Antlr;
 using LanlaTra.Protect.Rules.SqlInjection.Semantic.Expressions.Constants;
 using Xunit;
@@ -118,6 +119,15 @@ namespace LanlaTra.Product.Protect.Tests
             function.AddExpression(new NullConstantSqlExpression());
 
             Assert.IsType<UnknownSqlExpression>(function.Reduce());
+        }
+
+        [Fact]
+        public void UpperOfAStringIsItsUpperCase()
+        {
+            var upper = new UpperFunction();
+            upper.AddExpression(new StringConstantSqlExpression { Value = "abc" });
+
+            Assert.Equal("ABC", Assert.IsType<StringConstantSqlExpression>(upper.Reduce()).Value);
         }
 
         [Fact]

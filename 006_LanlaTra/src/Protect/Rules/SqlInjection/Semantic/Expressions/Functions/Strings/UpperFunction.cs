@@ -14,7 +14,7 @@ namespace LanlaTra.Protect.Rules.SqlInjection.Semantic.Expressions.Functions.Str
         {
             if (parameters.Count == 1 && parameters.TryGetReduced(0, out StringConstantSqlExpression input))
             {
-                return input.CloneWithoutContext();
+                return new StringConstantSqlExpression { Value = input.Value.ToUpperInvariant() };
             }
             return base.Reduce(parameters);
         }

@@ -21,11 +21,10 @@ namespace LanlaTra.Protect.Rules.SqlInjection.Semantic.Expressions.Functions.Str
                 return base.Reduce(parameters);
             }
 
-            // A string constant folds to a copy of itself without context. Its text is not changed
-            // here.
+            // A string constant folds to its upper-case form, without context.
             if (parameters.TryGetReduced<StringConstantSqlExpression>(0, out var stringExpression))
             {
-                return stringExpression.CloneWithoutContext();
+                return new StringConstantSqlExpression { Value = stringExpression.Value.ToUpperInvariant() };
             }
 
             // Any argument that is not a string constant is left to the base reduction.

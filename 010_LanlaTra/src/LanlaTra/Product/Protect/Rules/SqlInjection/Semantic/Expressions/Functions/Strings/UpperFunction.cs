@@ -4,7 +4,7 @@ namespace LanlaTra.Product.Protect.Rules.SqlInjection.Semantic.Expressions.Funct
 	using LanlaTra.Product.Protect.Rules.SqlInjection.Semantic.Expressions.Constants;
 
 	/// <summary>
-	/// Folds a single constant string argument into a context-free copy of that string constant.
+	/// Folds a single constant string argument into a context-free string constant of its upper-case form.
 	/// </summary>
 	public class UpperFunction : FunctionSqlExpression
 	{
@@ -14,7 +14,7 @@ namespace LanlaTra.Product.Protect.Rules.SqlInjection.Semantic.Expressions.Funct
 			if (parameters.Count == 1 &&
 				parameters.TryGetReduced(0, out StringConstantSqlExpression valueStringExpression))
 			{
-				return valueStringExpression.CloneWithoutContext();
+				return new StringConstantSqlExpression { Value = valueStringExpression.Value.ToUpperInvariant() };
 			}
 
 			return base.Reduce(parameters);
