@@ -120,9 +120,8 @@ namespace LanlaTra.Protect.Rules.Cmdinjection
             matchingInput.Time = DateTime.UtcNow;
 
             var sample = BuildReport(fullCommand, matchingInput, chainingIndex, shouldBlock, stack);
-            // Unlike input tracing, an unblocked chaining hit is reported as suspicious rather
-            // than effective, since no input is proven to be the source.
-            var result = shouldBlock ? RuleAttackResult.ATTACK_BLOCKED : RuleAttackResult.ATTACK_SUSPICIOUS;
+            // As with input tracing, an unblocked chaining hit ran, so it is reported as effective.
+            var result = shouldBlock ? RuleAttackResult.ATTACK_BLOCKED : RuleAttackResult.ATTACK_EFFECTIVE;
 
             _sampleRecorder.RecordSample(requestContext, Id, sample, result, true);
 

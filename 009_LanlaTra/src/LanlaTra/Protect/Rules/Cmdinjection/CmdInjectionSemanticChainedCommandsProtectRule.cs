@@ -124,7 +124,7 @@ namespace LanlaTra.Protect.Rules.Cmdinjection
             userInput.Time = DateTime.UtcNow;
 
             var sample = CreateSample(fullCommand, userInput, indexOfInvalidCommand, blocked, stack);
-            _sampleRecorder.RecordSample(context, Id, sample, blocked ? RuleAttackResult.BLOCKED : RuleAttackResult.SUSPICIOUS, true);
+            _sampleRecorder.RecordSample(context, Id, sample, blocked ? RuleAttackResult.BLOCKED : RuleAttackResult.EXPLOITED, true);
 
             if (blocked)
             {
