@@ -122,12 +122,15 @@ namespace LanlaTra.Product.Protect.Tests
         }
 
         [Fact]
-        public void UpperOfAStringIsItsUpperCase()
+        public void UpperAndLowerOfAStringChangeItsCase()
         {
             var upper = new UpperFunction();
             upper.AddExpression(new StringConstantSqlExpression { Value = "abc" });
+            var lower = new LanlaTra.Protect.Rules.SqlInjection.Semantic.Expressions.Functions.Strings.LowerFunction();
+            lower.AddExpression(new StringConstantSqlExpression { Value = "ABC" });
 
             Assert.Equal("ABC", Assert.IsType<StringConstantSqlExpression>(upper.Reduce()).Value);
+            Assert.Equal("abc", Assert.IsType<StringConstantSqlExpression>(lower.Reduce()).Value);
         }
 
         [Fact]

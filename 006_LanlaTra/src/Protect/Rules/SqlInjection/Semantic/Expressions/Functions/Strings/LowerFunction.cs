@@ -7,7 +7,7 @@ namespace LanlaTra.Protect.Rules.SqlInjection.Semantic.Expressions.Functions.Str
     public class LowerFunction : FunctionSqlExpression
     {
         /// <summary>
-        /// Only the string constant is reduced here; its case is never changed.
+        /// A string constant is reduced to its lower-case form.
         /// </summary>
         public override string FunctionName { get; set; } = "LOWER";
 
@@ -16,9 +16,9 @@ namespace LanlaTra.Protect.Rules.SqlInjection.Semantic.Expressions.Functions.Str
             if (parameters.Count == 1 &&
                 parameters.TryGetReduced<StringConstantSqlExpression>(0, out StringConstantSqlExpression str))
             {
-                // The copy drops the argument's context so that the caller's context can be
+                // The new constant drops the argument's context so that the caller's context can be
                 // applied to it.
-                return str.CloneWithoutContext();
+                return new StringConstantSqlExpression { Value = str.Value.ToLowerInvariant() };
             }
 
             return base.Reduce(parameters);

@@ -16,8 +16,8 @@ namespace LanlaTra.Protect.Rules.SqlInjection.Semantic.Expressions.Functions.Str
             if (parameters.Count == expectedParameterCount &&
                 parameters.TryGetReduced(0, out StringConstantSqlExpression reducedValue))
             {
-                // The text is returned unchanged, only detached from its context.
-                return reducedValue.CloneWithoutContext();
+                // The text is returned in lower case, detached from its context.
+                return new StringConstantSqlExpression { Value = reducedValue.Value.ToLowerInvariant() };
             }
 
             return base.Reduce(parameters);
