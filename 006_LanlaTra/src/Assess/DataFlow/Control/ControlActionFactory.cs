@@ -72,7 +72,7 @@ namespace LanlaTra.Assess.DataFlow.Control
 
         private IDataFlowAction CreateValidator(ControlRule controlRule, SelectTargetDelegate selectTargetFunction, IBeforeTraceLookupCondition beforeLookupCondition)
         {
-            // Boolean-returning validators skip calls that return true; Boolean.Parse is left out
+            // Boolean-returning validators skip calls that return false; Boolean.Parse is left out
             // because its bool result is the parsed input, not a pass or fail verdict.
             if ((controlRule.MethodSignature != "System.Boolean System.Boolean.Parse(System.String)") &&
                 controlRule.SigInfo.ReturnType == "System.Boolean")
@@ -80,7 +80,7 @@ namespace LanlaTra.Assess.DataFlow.Control
                 beforeLookupCondition = new CompositeBeforeTraceLookupCondition(new List<IBeforeTraceLookupCondition>
                 {
                     beforeLookupCondition,
-                    new CancelOnTrueBoolReturn()
+                    new CancelOnFalseBoolReturn()
                 });
             }
 

@@ -5,8 +5,8 @@ namespace LanlaTra.Sensors.DataFlow.Propagator
   public class CancelOnTrueBoolReturn : IBeforeTraceLookupCondition
   {
     /// <summary>
-    /// Despite the class name, propagation is cancelled when the method returns false; true and
-    /// non-bool returns continue.
+    /// Propagation is cancelled when the method returns true; false and non-bool returns
+    /// continue.
     /// </summary>
     public bool ShouldCancelPropagation(ref DataFlowContext context, object target, DataPointer[] sources)
     {
@@ -14,7 +14,7 @@ namespace LanlaTra.Sensors.DataFlow.Propagator
       {
         if (context.ReturnObject is bool)
         {
-          if ((bool)context.ReturnObject == false)
+          if ((bool)context.ReturnObject == true)
           {
             return true;
           }

@@ -6,15 +6,15 @@ namespace LanlaTra.Assess.DataFlow.Propagation.LookupPreconditions
     {
         #region Implementation of IBeforeTraceLookupCondition
         /// <summary>
-        /// Despite the class name, propagation is cancelled when the return value is false. A
-        /// non-bool or null return never cancels.
+        /// Propagation is cancelled when the return value is true. A non-bool or null return never
+        /// cancels.
         /// </summary>
         public bool ShouldCancelPropagation(ref DataFlowContext context, object target)
         {
             var obj = context.ReturnObject;
             if (obj is bool boolResult)
             {
-                if (!boolResult)
+                if (boolResult)
                 {
                     return true;
                 }
