@@ -356,6 +356,33 @@ namespace LanlaTra.Product.Assess.Tests
             Assert.Equal(new[] { (1, 1), (3, 3) }, command.Execute(ref context, tracking).TagRangeList.Select(r => (r.Start, r.Stop)));
         }
 
+        /// <summary>
+        /// Path.Combine adds no separator after a part ending with one and skips an empty part:
+        /// "dir/", "" and "in" give "dir/in", so "in" is tagged at 4..5.
+        /// </summary>
+        [Theory]
+        [InlineData(true)]
+        [InlineData(false)]
+        public void ACombinedPathTagsAPartWhereItLandsAfterATrailingSeparatorAndAnEmptyPart(bool asArray)
+        {
+            var input = new AssessEvent { TagRanges = new TagRanges() };
+            input.TagRanges.AddTagRange(0, 1, EventTag.Untrusted);
+            var tracking = new LanlaTra.Product.Assess.Dataflow.Tracking.TrackingContext();
+            var parts = new[] { "dir" + System.IO.Path.DirectorySeparatorChar, "", "in" };
+            if (asArray)
+            {
+                tracking.AddTraceForCollectionParameter(0, new AssessTrace(input), 2);
+            }
+            else
+            {
+                tracking.AddTraceForParameter(new AssessTrace(input), 2);
+            }
+            var context = new DataflowContext(null, null, asArray ? new object[] { parts } : parts.ToArray<object>(), null);
+            var command = new LanlaTra.Product.Assess.Dataflow.TagCommands.JoinCommands.PathCombineTagCommand();
+
+            Assert.Equal(new[] { (4, 5) }, command.Execute(ref context, tracking).TagRangeList.Select(r => (r.Start, r.Stop)));
+        }
+
         [Fact]
         public void AJsonSerializerWithoutATargetTypeIsJudgedByItsTypeNameHandling()
         {

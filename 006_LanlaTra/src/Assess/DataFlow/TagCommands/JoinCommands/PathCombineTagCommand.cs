@@ -1,3 +1,4 @@
+using System;
 using System.IO;
 using LanlaTra.Assess.DataFlow.Tracking;
 using LanlaTra.Model.Trace;
@@ -17,11 +18,12 @@ namespace LanlaTra.Assess.DataFlow.TagCommands.JoinCommands
 
         /// <summary>
         /// The array overload joins like String.Join. Separators are one DirectorySeparatorString
-        /// wide and untagged.
+        /// wide and untagged, and as in Path.Combine none follows an empty element or one that
+        /// already ends with a separator, so each element is measured with its own.
         /// </summary>
         public override TagRanges Execute(ref DataFlowContext context, TrackingContext tracking)
         {
-            if (context.ParamArray[0] is string[] strings) return JoinWithSeparatorTagRanges(tracking, strings, 0, strings.Length, null, DirectorySeparatorString.Length);
+            if (context.ParamArray[0] is string[] strings) return JoinWithSeparatorTagRanges(tracking, Array.ConvertAll(strings, s => string.IsNullOrEmpty(s) || s.EndsWith(DirectorySeparatorString) ? s : s + DirectorySeparatorString), 0, strings.Length, null, 0);
 
             // Create a "Path Sink" map
             var tagRange = new TagRanges();
@@ -34,9 +36,9 @@ namespace LanlaTra.Assess.DataFlow.TagCommands.JoinCommands
                 // We assume all parameters are string or string[]
                 if (!(context.ParamArray[paramIndex] is string path)) continue;
 
-                // A path that already ends with the separator gets none added, so offsets stay
-                // aligned with the combined result.
-                var skip = path.EndsWith(DirectorySeparatorString);
+                // An empty path or one that already ends with the separator gets none added, so
+                // offsets stay aligned with the combined result.
+                var skip = path.Length == 0 || path.EndsWith(DirectorySeparatorString);
 
                 if(tracking.IsParameterTracked(paramIndex))
                 {

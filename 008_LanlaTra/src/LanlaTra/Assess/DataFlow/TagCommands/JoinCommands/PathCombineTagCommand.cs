@@ -34,8 +34,10 @@ namespace LanlaTra.Assess.DataFlow.TagCommands.JoinCommands
             if (strArray != null)
             {
                 // A string array in the first slot is the params-array form, so the whole array is
-                // joined with the separator length between elements.
-                return JoinWithSeparatorTagRanges(tracking, strArray, 0, strArray.Length, null, DirectorySeparatorString.Length);
+                // joined with a separator after each element that is not empty and does not already
+                // end with one, as Path.Combine does.
+                var parts = Array.ConvertAll(strArray, s => string.IsNullOrEmpty(s) || s.EndsWith(DirectorySeparatorString) ? s : s + DirectorySeparatorString);
+                return JoinWithSeparatorTagRanges(tracking, parts, 0, parts.Length, null, 0);
             }
             var map = new TagRanges();
             var index1 = 0;
@@ -46,7 +48,7 @@ namespace LanlaTra.Assess.DataFlow.TagCommands.JoinCommands
                 {
                     // Checked before the tracking test because untracked arguments must still
                     // advance the offset.
-                    var flag = param.EndsWith(DirectorySeparatorString);
+                    var flag = param.Length == 0 || param.EndsWith(DirectorySeparatorString);
                     if (tracking.IsParameterTracked(j))
                     {
                         var paramTrace = tracking.GetTraceForParameter(j);
@@ -59,8 +61,8 @@ namespace LanlaTra.Assess.DataFlow.TagCommands.JoinCommands
                         }
                     }
                     // With a one-character separator, "a" then "b" puts "b" at 2, and "a" plus
-                    // separator then "b" also puts "b" at 2. Non-string arguments never move the
-                    // offset.
+                    // separator then "b" also puts "b" at 2. An empty argument adds no separator,
+                    // and non-string arguments never move the offset.
                     index1 = !flag
                             ? index1 + (param.Length + DirectorySeparatorString.Length)
                             : index1 + param.Length;

@@ -1,3 +1,4 @@
+using System;
 using System.IO;
 using LanlaTra.Assess.DataFlow.Tracking;
 using LanlaTra.Model.Trace;
@@ -26,10 +27,11 @@ namespace LanlaTra.Assess.DataFlow.TagCommands.JoinCommands
         {
             // Some of the overloads of System.IO.Path.Combine takes in a string array, so we have to convert that to list of objects
             var partsOfPath = context.ParamArray[0] as string[];
-            // With a string array argument, the shared join helper handles the whole array with
-            // separators between parts.
+            // With a string array argument, the shared join helper handles the whole array with a
+            // separator after each part that is not empty and does not already end with one, as
+            // Path.Combine does.
             if (partsOfPath != null)
-                return JoinWithSeparatorTagRanges(tracking, partsOfPath, 0, partsOfPath.Length, null, separatorString.Length);
+                return JoinWithSeparatorTagRanges(tracking, Array.ConvertAll(partsOfPath, p => string.IsNullOrEmpty(p) || p.EndsWith(separatorString) ? p : p + separatorString), 0, partsOfPath.Length, null, 0);
 
             var tagRanges = new TagRanges();
             var offset = 0;
@@ -54,8 +56,9 @@ namespace LanlaTra.Assess.DataFlow.TagCommands.JoinCommands
                 }
 
                 // For "a" then "b", "a" adds 1 + 1 for the separator, so tags of "b" move right by
-                // 2. For "a\" then "b", only 2 is added, since no separator is inserted.
-                if (endsWithSeparator)
+                // 2. For "a\" then "b", only 2 is added, since no separator is inserted; nor is one
+                // after an empty part.
+                if (part.Length == 0 || endsWithSeparator)
                     offset += part.Length;
                 else
                     offset += part.Length + separatorString.Length;

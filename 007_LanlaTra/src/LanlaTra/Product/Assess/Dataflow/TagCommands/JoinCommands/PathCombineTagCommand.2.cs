@@ -17,11 +17,13 @@ namespace LanlaTra.Product.Assess.DataFlow.TagCommands.JoinCommands
         public override TagRanges Execute(ref DataFlowContext context, TrackingContext tracking)
         {
             // When the paths arrive as one array, the shared separator-aware join is used with no
-            // separator string but the separator's length.
+            // separator string. As in Path.Combine, no separator follows an empty element or one
+            // that already ends with a separator, so each element is measured with its own.
             if (context.ParamArray[0] is string[] toJoin)
             {
-                return JoinWithSeparatorTagRanges(tracking, toJoin, 0, toJoin.Length, null,
-                    DirectorySeparatorString.Length);
+                return JoinWithSeparatorTagRanges(tracking,
+                    Array.ConvertAll(toJoin, s => string.IsNullOrEmpty(s) || s.EndsWith(DirectorySeparatorString) ? s : s + DirectorySeparatorString),
+                    0, toJoin.Length, null, 0);
             }
 
             var result = new TagRanges();
@@ -40,10 +42,10 @@ namespace LanlaTra.Product.Assess.DataFlow.TagCommands.JoinCommands
                     }
                 }
 
-                // A part that already ends with the separator adds no separator, so the next part
-                // starts right after it. For "a\" then "b", "b" starts at 2, not 3.
+                // An empty part or a part that already ends with the separator adds no separator,
+                // so the next part starts right after it. For "a\" then "b", "b" starts at 2, not 3.
                 var endsWithSep = toJoinVal.EndsWith(DirectorySeparatorString);
-                if (endsWithSep)
+                if (toJoinVal.Length == 0 || endsWithSep)
                 {
                     currentStart += toJoinVal.Length;
                     continue;

@@ -1,4 +1,5 @@
 using LanlaTra.Product.Assess.Dataflow.Tracking;
+using System;
 using System.IO;
 using LanlaTra.Model.Trace;
 using LanlaTra.Instrumentation;
@@ -32,7 +33,7 @@ namespace LanlaTra.Product.Assess.Dataflow.TagCommands.JoinCommands
 					}
 
 					// A separator is counted after a piece only when the piece lacks one; e.g.
-					// "a\" then "b" puts "b" at 2, "a" then "b" also at 2.
+					// "a\" then "b" puts "b" at 2, "a" then "b" also at 2. An empty piece gets none.
 					var isStrEndingWithCharacter = str.EndsWith(DirectorySeparatorString);
 					if (tracking.IsParameterTracked(i))
 					{
@@ -44,7 +45,7 @@ namespace LanlaTra.Product.Assess.Dataflow.TagCommands.JoinCommands
 						}
 					}
 
-					if (isStrEndingWithCharacter)
+					if (str.Length == 0 || isStrEndingWithCharacter)
 					{
 						currentLength += str.Length;
 					}
@@ -57,9 +58,10 @@ namespace LanlaTra.Product.Assess.Dataflow.TagCommands.JoinCommands
 				return result;
 			}
 
-			// Array form assumes one separator between every element regardless of trailing
-			// separators.
-			return JoinWithSeparatorTagRanges(tracking, stringArray, 0, stringArray.Length, null, DirectorySeparatorString.Length);
+			// Array form: as in Path.Combine, no separator follows an empty element or one that
+			// already ends with a separator, so each element is measured with its own.
+			var parts = Array.ConvertAll(stringArray, s => string.IsNullOrEmpty(s) || s.EndsWith(DirectorySeparatorString) ? s : s + DirectorySeparatorString);
+			return JoinWithSeparatorTagRanges(tracking, parts, 0, parts.Length, null, 0);
 		}
 	}
 }

@@ -20,8 +20,10 @@ namespace LanlaTra.Product.Assess.Dataflow.TagCommands.JoinCommands
             if (values != null)
             {
                 // When a single string array is passed, the shared join logic is used with no
-                // separator value. Each gap is counted as the length of one directory separator.
-                return JoinWithSeparatorTagRanges(tracking, values, 0, values.Length, separatorTagRanges: null, DirectorySeparatorString.Length);
+                // separator value. As in Path.Combine, no separator follows an empty element or one
+                // that already ends with a separator, so each element is measured with its own.
+                var parts = Array.ConvertAll(values, value => string.IsNullOrEmpty(value) || value.EndsWith(DirectorySeparatorString) ? value : value + DirectorySeparatorString);
+                return JoinWithSeparatorTagRanges(tracking, parts, 0, parts.Length, separatorTagRanges: null, 0);
             }
 
             // Separate string arguments are handled here. Null arguments add no ranges and do not
@@ -50,10 +52,10 @@ namespace LanlaTra.Product.Assess.Dataflow.TagCommands.JoinCommands
                     }
                 }
 
-                // No separator is counted after a part that already ends with one. This keeps the
-                // offsets in line with the joined output.
+                // No separator is counted after an empty part or a part that already ends with one.
+                // This keeps the offsets in line with the joined output.
                 bool argEndsWithSeparator = arg.EndsWith(DirectorySeparatorString);
-                if (argEndsWithSeparator)
+                if (arg.Length == 0 || argEndsWithSeparator)
                 {
                     totalPositionOffset += arg.Length;
                 }
