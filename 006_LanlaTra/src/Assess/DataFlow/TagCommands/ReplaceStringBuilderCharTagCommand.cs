@@ -5,8 +5,8 @@ using LanlaTra.Sensors.DataFlow;
 namespace LanlaTra.Assess.DataFlow.TagCommands
 {
     /// <summary>
-    /// For a StringBuilder char replace, context.Original holds the text after the call and
-    /// ThisObject the builder's text before it; each is read by that role.
+    /// For a StringBuilder char replace, context.Original holds the builder's text before the call
+    /// and ThisObject the builder after it; each is read by that role.
     /// </summary>
     public class ReplaceStringBuilderCharTagCommand : ITagCommand
     {
@@ -22,8 +22,8 @@ namespace LanlaTra.Assess.DataFlow.TagCommands
 
             var destinationTags = new TagRanges();
             // A direct cast, so a value in Original that is not a string throws here.
-            var newChar = (string) context.Original;
-            var oldChar = context.ThisObject.ToString();
+            var oldChar = (string) context.Original;
+            var newChar = context.ThisObject.ToString();
             destinationTags.ReplaceChar(tags, oldChar, newChar);
             return destinationTags;
         }
