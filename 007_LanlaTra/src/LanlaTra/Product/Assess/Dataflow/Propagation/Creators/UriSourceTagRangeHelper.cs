@@ -44,9 +44,9 @@ namespace LanlaTra.Product.Assess.Dataflow.Propagation.Creators
         private int DetermineStart(Uri uri, string target)
         {
             var extension = PathUtil.GetFileExtension(target);
-            // This loop runs at most once. An extension that is not a handler extension puts the
-            // start right after it, so "/a/file.jpg/x" gives 11.
-            while (!string.IsNullOrWhiteSpace(extension) && !IsRecognizedExtension(extension))
+            // This loop runs at most once. A handler extension puts the start right after it, so
+            // "/a/page.aspx/x" gives 12.
+            while (!string.IsNullOrWhiteSpace(extension) && IsRecognizedExtension(extension))
             {
                 var extensionIndex = target.IndexOf(extension, StringComparison.InvariantCultureIgnoreCase);
                 if (extensionIndex > -1)
