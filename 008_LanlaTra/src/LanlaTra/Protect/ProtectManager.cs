@@ -73,9 +73,9 @@ namespace LanlaTra.Protect
 			_rules.ConfigureSearchers(patternSearcherSettings);
 			_botBlocker.ConfigureSearchers(patternSearcherSettings);
 
-			Configure(_config, protectSettings, appProtectSettings);
-
 			Enabled = _config.GetBoolValue("protect.enable");
+
+			Configure(_config, protectSettings, appProtectSettings);
 		}
 
 		public void Configure(IConfiguration config, ProtectSettings protectSettings, AppProtectSettings appProtectSettings)
