@@ -107,8 +107,8 @@ namespace LanlaTra.Protect.Rules.Deserialization
         /// </summary>
         public void OnDeserializing(string typeName, string deserializerName)
         {
-            // Checked first so an unconfigured rule never pays for a stack trace.
-            if (Mode == ProtectionMode.NOT_CONFIGURED)
+            // Checked first so an unconfigured or disabled rule never pays for a stack trace.
+            if (Mode == ProtectionMode.NOT_CONFIGURED || Mode == ProtectionMode.OFF)
             {
                 return;
             }
@@ -196,14 +196,14 @@ namespace LanlaTra.Protect.Rules.Deserialization
         }
 
         /// <summary>
-        /// Like OnDeserializing, this returns at once when the rule is not configured.
+        /// Like OnDeserializing, this returns at once when the rule is not configured or is OFF.
         /// </summary>
         public void OnCommandExecuted(
             string fileName,
             string arguments,
             List<ProtectionRuleSampleStackTraceElement> stack)
         {
-            if (Mode == ProtectionMode.NOT_CONFIGURED)
+            if (Mode == ProtectionMode.NOT_CONFIGURED || Mode == ProtectionMode.OFF)
             {
                 return;
             }
