@@ -11,6 +11,7 @@ using LanlaTra.Product.Assess.Tests;
 using LanlaTra.Product.Protect.Rules;
 using LanlaTra.Product.Protect.Rules.CmdInjection;
 using LanlaTra.Product.Protect.Rules.Evaluators;
+using LanlaTra.Product.Protect.Rules.PathTraversal;
 using Xunit;
 
 namespace LanlaTra.Product.Protect.Tests
@@ -89,6 +90,21 @@ namespace LanlaTra.Product.Protect.Tests
             rule.OnCommandExecuted("ping", "-c 1 127.0.0.1", Array.Empty<ProtectionRuleSampleStackTraceElement>());
 
             Assert.Empty(_reports.Samples);
+        }
+
+        [Fact]
+        public void MonitorModeReportsACommandOfAppCodeReadingASystemFileAsExploited()
+        {
+            var threads = new AsyncLocalThreadDataContainer();
+            threads.ThreadData = new ThreadData { Request = RequestData.CreateForTesting("GET", "http://127.0.0.1/hosts") };
+            _reports.Mode = ProtectionMode.MONITORING;
+            var rule = new PathTraversalSemanticFileSecurityBypassProtectRule(AssessTestConfig.Create(), threads, _reports, new RuleExclusionManager(new ExclusionManager()), null, _reports, _reports, null);
+            rule.Configure();
+
+            rule.OnCommandExecuted("cat", "/etc/hosts", new[] { new ProtectionRuleSampleStackTraceElement("ShopApp.Reports", "Show", "Reports.cs", 12) });
+
+            var (ruleId, _, result) = Assert.Single(_reports.Samples);
+            Assert.Equal(("path-traversal-semantic-file-security-bypass", RuleAttackResult.Exploited), (ruleId, result));
         }
 
         [Fact]

@@ -199,8 +199,8 @@ namespace LanlaTra.Protect.Rules.Pathtraversal
 				Timestamp = new ProtectRuleSampleTimestamp(DateTime.UtcNow)
 			};
 
-			// Unlike the input-tracing rule, a non-blocking hit here is recorded as Suspicious.
-			RuleAttackResult result = shouldBlock ? RuleAttackResult.Blocked : RuleAttackResult.Suspicious;
+			// As in the input-tracing rule, a non-blocking hit here is recorded as Exploited.
+			RuleAttackResult result = shouldBlock ? RuleAttackResult.Blocked : RuleAttackResult.Exploited;
 			_sampleRecorder.RecordSample(context, RuleId, sample, result, true);
 		}
 	}

@@ -233,9 +233,9 @@ namespace LanlaTra.Protect.Rules.Pathtraversal
             // There is no triggering input to take a time from, so the current UTC time is used.
             protectRuleSampleDTM.Timestamp = new ProtectRuleSampleTimestamp(DateTime.UtcNow);
 
-            // If the request is not blocked, a finding is reported only as suspicious, because no
-            // request input was tied to it.
-            RuleAttackResult ruleAttackResult = !block ? RuleAttackResult.SUSPICIOUS : RuleAttackResult.BLOCKED_BY_RULE;
+            // If the request is not blocked, the file access or command goes ahead, so the finding
+            // is reported as exploited.
+            RuleAttackResult ruleAttackResult = !block ? RuleAttackResult.EXPLOITED : RuleAttackResult.BLOCKED_BY_RULE;
             RuleAttackResult evaluationResult = ruleAttackResult;
 
             this.sampleRecorder.RecordSample(requestContext, RuleId, protectRuleSampleDTM, evaluationResult, true);

@@ -310,9 +310,9 @@ namespace LanlaTra.Product.Protect.Rules.PathTraversal
                 Input = userInput,
                 Timestamp = new ProtectRuleSampleTimestamp(DateTime.UtcNow)
             };
-            // Blocked attacks are reported as EXPLOITED and monitored ones as PROBED. Both are
+            // Blocked attacks are reported as BLOCKED and monitored ones as EXPLOITED. Both are
             // marked ConfirmedAttack.
-            var attackResult = shouldBlock ? RuleAttackResult.EXPLOITED : RuleAttackResult.PROBED;
+            var attackResult = shouldBlock ? RuleAttackResult.BLOCKED : RuleAttackResult.EXPLOITED;
 
             _sampleRecorder.RecordSample(protectInfo, Id, protectSample, attackResult, recordTrace: true);
         }

@@ -312,9 +312,9 @@ namespace LanlaTra.Product.Protect.Rules.PathTraversal
                              Input = input,
                              Timestamp = new ProtectRuleSampleTimestamp(DateTime.UtcNow)
                          };
-            // Blocking mode is reported as Blocked; monitor-only mode is reported as
-            // Suspicious.
-            var sampleResult = shouldBlock ? RuleAttackResult.Blocked : RuleAttackResult.Suspicious;
+            // Blocking mode is reported as Blocked; monitor-only mode, where the file access or
+            // command goes ahead, is reported as Exploited.
+            var sampleResult = shouldBlock ? RuleAttackResult.Blocked : RuleAttackResult.Exploited;
             _sampleRecorder.RecordSample(protectInfo, Id, sample, sampleResult, true);
         }
     }
