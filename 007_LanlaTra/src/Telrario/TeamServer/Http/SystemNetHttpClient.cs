@@ -191,8 +191,8 @@ namespace Telrario.TeamServer.Http
                 }
             }
 
-            // Trace requests are sent without the Report-Hash header.
-            if (!(request is TraceRequest))
+            // Only trace requests carry a Report-Hash header.
+            if (request is TraceRequest)
             {
                 httpRequest.Headers.Add("Report-Hash", request.GetDataHash().ToString());
             }
