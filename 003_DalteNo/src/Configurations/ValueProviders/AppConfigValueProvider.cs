@@ -12,10 +12,10 @@ namespace DalteNo.Configurations.ValueProviders
         private readonly AppConfigValueSource _source;
 
         /// <summary>
-        /// Providers with a lower Order are preferred, so a value of 20 ranks below the YAML
+        /// Providers with a lower Order are preferred, so a value of 35 ranks below the YAML
         /// providers.
         /// </summary>
-        public override int Order => 20; // Favor *.yaml over App.config
+        public override int Order => 35; // Favor *.yaml over App.config
 
         public override string FriendlyName => "netframework-app-config";
 
