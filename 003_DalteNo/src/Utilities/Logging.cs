@@ -198,7 +198,7 @@ namespace DalteNo.Utilities
         {
             if (e.ChangedValueKeys.Contains("agent.logger.level"))
             {
-                var newLogLevel = LogLevel;
+                var newLogLevel = ParseLogLevel(((IConfig)sender).GetStringValue("agent.logger.level"));
 
                 if (LogLevel != newLogLevel)
                 {
@@ -210,7 +210,7 @@ namespace DalteNo.Utilities
                     else
                     {
                         //need to make sure this shows up in the log regardless of where we're changing log levels to
-                        LogAlways(LoggingLevel.Info, "Log level changed from '{0}' to 'CommonConfig.Config.Instance.LogLevel'", LogLevel);
+                        LogAlways(LoggingLevel.Info, "Log level changed from '{0}' to '{1}'", LogLevel, newLogLevel);
                         LogLevel = newLogLevel;
                     }
                 }

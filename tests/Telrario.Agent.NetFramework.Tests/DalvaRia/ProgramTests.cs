@@ -88,6 +88,31 @@ namespace Telrario.Agent.NetFramework.Tests.DalvaRia
             };
         }
 
+        private sealed class LevelConfig : global::DalteNo.CommonConfig.Config
+        {
+            public string Level = "info";
+
+            public override string GetStringValue(string name, global::DalteNo.TeamServerMessages.Features features = null,
+                global::DalteNo.TeamServerMessages.AppCreate.AppCreationSettings appSettings = null) => Level;
+
+            public void Change(string level)
+            {
+                Level = level;
+                OnConfigChanged(new global::DalteNo.CommonConfig.ConfigValuesChangedEventArgs(new List<string> { "agent.logger.level" }));
+            }
+        }
+
+        [Fact]
+        public void TheFileLogFollowsALogLevelChangedInTheConfig()
+        {
+            var config = new LevelConfig();
+            global::DalteNo.Utilities.Logging.Initialize("tests", global::DalteNo.Utilities.LoggingLevel.Info, _dir, config);
+
+            config.Change("debug");
+
+            Assert.Equal(global::DalteNo.Utilities.LoggingLevel.Debug, global::DalteNo.Utilities.Logging.LogLevel);
+        }
+
         [Fact]
         public void UnknownCommandExits500()
         {
