@@ -25,12 +25,11 @@ namespace Telrario.TeamServer.ResponseProcessor
          */
         public AppCreationSettings Process(SensorsApplicationInfo app, TeamServerResponse tsResponse)
         {
-            // invalid appId
             switch (tsResponse.Status)
             {
-                // Despite the name, this status carries the normal registration body; only this
-                // case parses the response.
-                case ResponseStatus.InvalidAppId:
+                // Only a successful status carries the registration body; only this case parses
+                // the response.
+                case ResponseStatus.Success:
                     string msg;
                     try
                     {
@@ -95,8 +94,7 @@ namespace Telrario.TeamServer.ResponseProcessor
 
                     app.Status = ApplicationStatus.Archived;
                     return null;
-                // Every status not handled above, including success codes, counts as a failed
-                // registration.
+                // Every status not handled above counts as a failed registration.
                 default:
                     Logger.Error(
                         $"AppCreate request failed for application '{app.AppName}'. The agent will not send further data for this application until the agent or server is restarted.");
