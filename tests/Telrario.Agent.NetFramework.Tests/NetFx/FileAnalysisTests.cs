@@ -11,6 +11,7 @@ using LanlaTra.AspNet.Assess.FileAnalysis.ConfigFile;
 using LanlaTra.AspNet.Assess.FileAnalysis.Rules;
 using LanlaTra.AspNet.Assess.FileAnalysis.Rules.AspxRules;
 using LanlaTra.AspNet.Assess.FileAnalysis.Rules.ConfigRules;
+using LanlaTra.AspNet.Assess.FileAnalysis.Utils;
 using LanlaTra.Instrumentation.Tests;
 using Xunit;
 
@@ -102,6 +103,16 @@ namespace Telrario.Agent.NetFramework.Tests.NetFx
 
             Assert.Equal("custom-errors-off", finding.RuleId);
             Assert.Equal("admin", finding.Properties["locationPath"]);
+        }
+
+        [Fact]
+        public void XmlLinesAreFoundAfterAPartialMatchBreaksOnARepeatedParent()
+        {
+            var parser = new XmlFileLineParser("<root>\n<a>\n<a>\n<b />\n</a>\n</a>\n</root>");
+
+            var lines = parser.GetMatchingLines("<a><b /></a>");
+
+            Assert.Equal(new[] { 3, 4, 5 }, lines.Select(l => l.LineNumber));
         }
 
         [Fact]

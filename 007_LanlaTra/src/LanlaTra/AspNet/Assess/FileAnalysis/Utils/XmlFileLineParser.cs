@@ -52,11 +52,14 @@ namespace LanlaTra.AspNet.Assess.FileAnalysis.Utils
 				// of the last element whose attributes were checked; -1 means unset.
 				var count = -1;
 				var matchStop = -1;
+				var compareAgain = false;
 
 				// The pattern reader goes first, so the loop stops once the pattern is used up or
-				// the document ends.
-				while (matchNodeXml.Read() && reader.Read())
+				// the document ends. A node that broke a partial match is not read past: it is
+				// compared again with the first pattern node.
+				while (matchNodeXml.Read() && (compareAgain || reader.Read()))
 				{
+					compareAgain = false;
 					if (matchNodeXml.DoesMatch(reader.NodeType, reader.Name, reader.Value))
 					{
 						IXmlLineInfo lineInfo = (IXmlLineInfo)reader;
@@ -90,6 +93,7 @@ namespace LanlaTra.AspNet.Assess.FileAnalysis.Utils
 					}
 					else if (count != -1 || matchStop != -1)
 					{
+						compareAgain = count != -1;
 						count = -1;
 						matchStop = -1;
 					}

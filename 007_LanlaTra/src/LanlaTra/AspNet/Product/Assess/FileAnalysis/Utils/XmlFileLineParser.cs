@@ -62,11 +62,14 @@ namespace LanlaTra.AspNet.Assess.FileAnalysis.Utils
             {
                 int firstMatchLineNumber = -1;
                 int lastMatchLineNumber = -1;
+                bool compareAgain = false;
 
                 // Both reads come first, so the loop ends when either stream runs out, and on a
-                // match the reader is left just past the matched fragment.
-                while (searcher.Read() && reader.Read())
+                // match the reader is left just past the matched fragment. A node that broke a
+                // partial match is not read past: it is compared again with the first pattern node.
+                while (searcher.Read() && (compareAgain || reader.Read()))
                 {
+                    compareAgain = false;
                     if (searcher.DoesMatch(reader.NodeType, reader.Name, reader.Value))
                     {
                         // XmlReader.Create returns a reader that implements IXmlLineInfo, with
@@ -105,6 +108,7 @@ namespace LanlaTra.AspNet.Assess.FileAnalysis.Utils
                     else
                     {
                         // if the node doesn't match, start over
+                        compareAgain = firstMatchLineNumber != -1;
                         firstMatchLineNumber = -1;
                         lastMatchLineNumber = -1;
                     }
