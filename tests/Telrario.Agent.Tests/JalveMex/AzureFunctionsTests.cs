@@ -4,6 +4,7 @@ using System.Data.SqlClient;
 using System.Linq;
 using System.Reflection;
 using System.Threading.Tasks;
+using JalveMex.Product.Assess.RouteCoverage.AzureFunctions;
 using Microsoft.Azure.WebJobs;
 using Microsoft.Azure.WebJobs.Host.Executors;
 using Telrario;
@@ -57,6 +58,13 @@ namespace JalveMex.Tests
         public void A_function_with_another_trigger_is_left_unwrapped()
         {
             Assert.Null(InvokerFor(nameof(Functions.Manual)));
+        }
+
+        [Fact]
+        public void A_function_type_named_with_its_assembly_is_resolved()
+        {
+            var type = typeof(Functions);
+            Assert.Equal(type, new FunctionTypeProvider().Resolve(new[] { type.Assembly }, type.FullName + ", " + type.Assembly.GetName().Name));
         }
 
         private static object InvokerFor(string function)

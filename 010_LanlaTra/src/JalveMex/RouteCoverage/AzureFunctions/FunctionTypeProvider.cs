@@ -1,6 +1,7 @@
 using System;
 using System.Linq;
 using System.Reflection;
+using System.Reflection.Metadata;
 using System.Collections.Generic;
 
 namespace JalveMex.RouteCoverage.AzureFunctions
@@ -23,6 +24,14 @@ namespace JalveMex.RouteCoverage.AzureFunctions
         /// </summary>
         public Type Resolve(IEnumerable<Assembly> assemblies, string typeName, string assemblyName = null)
         {
+            // A type name that carries its assembly name, such as "Ns.Type, Asm", is split into the
+            // type's full name and, unless one is given, the assembly name.
+            if (TypeName.TryParse(typeName.AsSpan(), out var parsed) && parsed.AssemblyName != null)
+            {
+                typeName = parsed.FullName;
+                assemblyName = string.IsNullOrEmpty(assemblyName) ? parsed.AssemblyName.Name : assemblyName;
+            }
+
             var type = assemblies
                 .Where(i => string.IsNullOrEmpty(assemblyName) || i.GetName().Name == assemblyName)
                 .SelectMany(i => i.DefinedTypes)
