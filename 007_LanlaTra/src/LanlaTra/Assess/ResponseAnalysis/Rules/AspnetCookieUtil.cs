@@ -122,8 +122,7 @@ namespace LanlaTra.Assess.ResponseAnalysis.Rules
                     continue;
                 }
 
-                // Case-sensitive, so "Expires=" is not treated as a date fragment and its date
-                // stays split.
+                // Case-insensitive, so "Expires=" is treated as a date fragment like "expires=".
                 if (str.IndexOf("expires=", StringComparison.OrdinalIgnoreCase) < 0)
                 {
                     cookies.Add(str);
