@@ -46,8 +46,8 @@ public class FileInfoPathResolutionHandler : IProtectAfterEventHandler
 
     public void HandleEvent(object thisObject, object[] parameters, object retObject)
     {
-        // Pairing is only done in BLOCK_AT_PERIMETER mode.
-        if (_pathTraversalRule.Mode != Common.TeamServerMessages.AppCreate.ProtectionMode.BLOCK_AT_PERIMETER)
+        // Pairing is only done in MONITORING mode, the one mode in which the rule matches it.
+        if (_pathTraversalRule.Mode != Common.TeamServerMessages.AppCreate.ProtectionMode.MONITORING)
         {
             return;
         }

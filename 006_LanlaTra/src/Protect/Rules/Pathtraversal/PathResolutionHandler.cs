@@ -13,9 +13,9 @@ namespace LanlaTra.Protect.Rules.Pathtraversal
 
         public void HandleEvent(object thisObject, object[] parameters, object retObject)
         {
-            // Only perimeter-blocking mode acts on resolved paths; every other mode leaves this
-            // handler inert.
-            if (_rule.Mode != ProtectionMode.BLOCK_AT_PERIMETER)
+            // Only monitoring mode acts on resolved paths, the one mode in which the rule matches
+            // them; every other mode leaves this handler inert.
+            if (_rule.Mode != ProtectionMode.MONITORING)
             {
                 return;
             }
