@@ -146,9 +146,9 @@ namespace LanlaTra.Protect.RequestLifecycleListeners
                 // instant.
                 ipSamples.Timestamp = new ProtectRuleSampleTimestamp(ipSamples.Input.Time);
 
-                // Samples are always reported as exploited and confirmed, because the request is
-                // blocked.
-                _sampleRecorder.RecordSample(requestData, RuleId, ipSamples, RuleAttackResult.Exploited, false);
+                // Samples are always reported as blocked on entry and confirmed, because the request
+                // is blocked.
+                _sampleRecorder.RecordSample(requestData, RuleId, ipSamples, RuleAttackResult.BlockedOnEntry, false);
             }
             catch (Exception e)
             {
