@@ -5,6 +5,7 @@ using LanlaTra.Product.Protect.Rules.SqlInjection;
 using LanlaTra.Product.Protect.Rules.SqlInjection.Semantic.Expressions;
 using LanlaTra.Product.Protect.Rules.SqlInjection.Semantic.Expressions.Conditions;
 using LanlaTra.Product.Protect.Rules.SqlInjection.Semantic.Expressions.Constants;
+using LanlaTra.Product.Protect.Rules.SqlInjection.Semantic.Expressions.FlowControls;
 using LanlaTra.Product.Protect.Rules.SqlInjection.Semantic.Expressions.Functions.Date;
 using LanlaTra.Product.Protect.Rules.SqlInjection.Semantic.Expressions.Functions.Generic;
 using LanlaTra.Product.Protect.Rules.SqlInjection.Semantic.Expressions.Functions.Strings;
@@ -99,6 +100,19 @@ namespace LanlaTra.Product.Protect.Tests
             condition.AddExpression(list);
 
             Assert.True(Assert.IsType<BooleanConstantSqlExpression>(condition.Reduce()).Value);
+        }
+
+        [Fact]
+        public void SearchedCaseFallingToAnUnknownElseIsUnknown()
+        {
+            var when = new WhenControl();
+            when.AddExpression(new BooleanConstantSqlExpression { Value = false });
+            when.AddExpression(new IntegerConstantSqlExpression { Value = 1 });
+            var caseControl = new CaseControl();
+            caseControl.AddExpression(when);
+            caseControl.AddExpression(new UnknownSqlExpression());
+
+            Assert.IsType<UnknownSqlExpression>(caseControl.Reduce());
         }
 
         [Fact]

@@ -114,6 +114,13 @@ namespace LanlaTra.Protect.Rules.SqlInjection.Semantic.Expressions.FlowControls
                     return defaultExpression;
                 }
 
+                // An ELSE value that is not constant makes the whole case expression unknown.
+                if (parameters.Count >= 2
+                    && !parameters.TryGetReduced(parameters.Count - 1, out WhenControl _))
+                {
+                    return base.Reduce(parameters);
+                }
+
                 return new NullConstantSqlExpression();
             }
 

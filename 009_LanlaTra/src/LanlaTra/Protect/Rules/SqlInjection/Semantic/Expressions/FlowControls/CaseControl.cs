@@ -91,6 +91,8 @@ namespace LanlaTra.Protect.Rules.SqlInjection.Semantic.Expressions.FlowControls
                         // Here two parameters suffice, since there is no input parameter before
                         // the WHENs.
                         if (parameters.TryGetReduced(parameters.Count - 1, out ConstantSqlExpression constant)) return constant;
+                        // An ELSE value that is not constant makes the whole case expression unknown
+                        if (!parameters.TryGetReduced(parameters.Count - 1, out WhenControl _)) return base.Reduce(parameters);
                     }
                     // Otherwise, we return null
                     return new NullConstantSqlExpression();

@@ -90,10 +90,12 @@ namespace LanlaTra.Product.Protect.Rules.SqlInjection.Semantic.Expressions.FlowC
                 // find a else success
                 if (parameters.Count >= 2)
                 {
-                    // If the last parameter is not a constant, for example when it is a WHEN, the
-                    // result is NULL, as it is when no ELSE is present.
+                    // If the last parameter is a WHEN, there is no ELSE and the result is NULL.
                     if (parameters.TryGetReduced(parameters.Count - 1, out ConstantSqlExpression caseElse))
                         return caseElse;
+                    // An ELSE value that is not constant makes the whole case expression unknown
+                    else if (!parameters.TryGetReduced(parameters.Count - 1, out WhenControl _))
+                        return base.Reduce(parameters);
                 }
 
                 return new NullConstantSqlExpression();
