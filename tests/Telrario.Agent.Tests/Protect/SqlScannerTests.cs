@@ -116,6 +116,12 @@ namespace LanlaTra.Product.Protect.Tests
         }
 
         [Fact]
+        public void HexLongerThanSixteenDigitsKeepsItsLastEightBytes()
+        {
+            Assert.Equal(1m, new BinaryConstantSqlExpression { Value = "0x0100000000000000001" }.CoerceToDecimal());
+        }
+
+        [Fact]
         public void DateAddPastTheLastYearIsUnknown()
         {
             var dateAdd = new DateAddFunction();

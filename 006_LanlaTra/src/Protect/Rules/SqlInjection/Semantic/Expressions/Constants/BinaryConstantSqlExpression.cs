@@ -14,9 +14,10 @@ namespace LanlaTra.Protect.Rules.SqlInjection.Semantic.Expressions.Constants
         public string Value { get; set; }
         
         /// <summary>
-        /// Converted value, using <see cref="Convert"/> 
+        /// Converted value, using <see cref="Convert"/>; as when SQL Server converts binary to
+        /// bigint, only the last 16 hex digits count
         /// </summary>
-        public long BinaryValue => Convert.ToInt64(this.Value, 16);
+        public long BinaryValue => Convert.ToInt64(this.Value?.Substring(Math.Max(this.Value.Length - 16, this.Value.StartsWith("0x", StringComparison.OrdinalIgnoreCase) ? 2 : 0)), 16);
 
         /// <summary>
         /// The value is parsed from Value as base 16, so Value must be valid hex text or the

@@ -10,10 +10,11 @@ namespace LanlaTra.Protect.Rules.SqlInjection.Semantic.Expressions.Constants
         public string Value { get; set; }
 
         /// <summary>
-        /// Parsed as base 16 on every read, so "FF" gives 255. Text that is not hex throws
-        /// FormatException, and more than 16 hex digits throws OverflowException.
+        /// Parsed as base 16 on every read, so "FF" gives 255. As when SQL Server converts binary
+        /// to bigint, only the last 16 hex digits count. Text that is not hex throws
+        /// FormatException.
         /// </summary>
-        public long BinaryValue => Convert.ToInt64( Value, 16 );
+        public long BinaryValue => Convert.ToInt64( Value?.Substring( Math.Max( Value.Length - 16, Value.StartsWith( "0x", StringComparison.OrdinalIgnoreCase ) ? 2 : 0 ) ), 16 );
 
         public override decimal CoerceToDecimal()
         {
