@@ -352,8 +352,8 @@ namespace LanlaTra.Protect.Rules.SqlInjection
                 Timestamp = new ProtectRuleSampleTimestamp(injection.Input.Time)
             };
 
-            // When not blocking, the attack is recorded as Probed; it still reached the database.
-            var result = shouldBlock ? RuleAttackResult.Blocked : RuleAttackResult.Probed;
+            // When not blocking, the attack is recorded as Exploited; it still reached the database.
+            var result = shouldBlock ? RuleAttackResult.Blocked : RuleAttackResult.Exploited;
 
             _sampleRecorder.RecordSample(data, RuleId, reportedInjection, result, true);
         }

@@ -322,8 +322,8 @@ namespace LanlaTra.Protect.Rules.SqlInjection
                 Input = injection.Input,
                 Timestamp = new ProtectRuleSampleTimestamp(injection.Input.Time)
             };
-            // An attack counts as Effective only when it is blocked.
-            RuleAttackResult ruleAttackResult = shouldBlock ? RuleAttackResult.Effective : RuleAttackResult.Ineffective;
+            // An injection found in the query is Blocked when blocking, else Exploited.
+            RuleAttackResult ruleAttackResult = shouldBlock ? RuleAttackResult.Blocked : RuleAttackResult.Exploited;
 
             _sampleRecorder.RecordSample(data, RuleId, protectRuleSample, ruleAttackResult, analyzePayload: true);
         }
