@@ -132,11 +132,8 @@ namespace DalteNo.TeamServerMessages
         {
             if (!string.IsNullOrEmpty(finding.Evidence))
             {
-                finding.Evidence = finding.Evidence.Replace("&", "&amp;")
-                                                    .Replace("<", "&lt;")
-                                                    .Replace(">", "&gt;")
-                                                    .Replace("\"", "&quot;")
-                                                    .Replace("'", "&apos;");
+                // The serializer escapes the markup characters itself; only characters XML cannot
+                // hold are removed here.
                 finding.Evidence = XmlUtils.RemoveInvalidXmlChars(finding.Evidence);
             }
         }
