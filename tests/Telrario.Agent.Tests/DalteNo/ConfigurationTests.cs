@@ -186,5 +186,14 @@ namespace Telrario.Agent.Tests.DalteNo
             Assert.DoesNotContain(alone, issue => issue.IssueType == ConfigErrorType.MutuallyExclusiveSessionKeys);
             Assert.Contains(both, issue => issue.IssueType == ConfigErrorType.MutuallyExclusiveSessionKeys);
         }
+
+        [Fact]
+        public void Session_keys_are_also_read_under_their_web_config_app_setting_names()
+        {
+            var translator = new ApplicationSpecificConfigTranslator();
+
+            Assert.Contains("Telrario.SessionId", translator.TranslateKey("application.session_id"));
+            Assert.Contains("Telrario.SessionMetadata", translator.TranslateKey("application.session_metadata"));
+        }
     }
 }

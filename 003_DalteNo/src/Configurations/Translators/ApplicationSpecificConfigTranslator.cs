@@ -64,6 +64,10 @@ namespace DalteNo.Configurations.Translators
             { "inventory.tags", "Telrario.LibraryTags" },
 
             { "assess.tags", "Telrario.FindingTags" },
+
+            { "application.session_id", "Telrario.SessionId" },
+
+            { "application.session_metadata", "Telrario.SessionMetadata" },
         };
     }
 }

@@ -25,8 +25,7 @@ namespace DalteNo.Configurations.Translators
             };
 
         /// <summary>
-        /// Only a subset of the application keys has an older app setting name; session_id,
-        /// session_metadata and code have none.
+        /// Only a subset of the application keys has an older app setting name; code has none.
         /// </summary>
         static readonly Dictionary<string, string> LegacyAppSettingKey =
             new Dictionary<string, string>
@@ -37,6 +36,8 @@ namespace DalteNo.Configurations.Translators
                 { "application.version",    "Telrario.AppVersion"  },
                 { "inventory.tags",         "Telrario.LibraryTags" },
                 { "assess.tags",            "Telrario.FindingTags" },
+                { "application.session_id",       "Telrario.SessionId"       },
+                { "application.session_metadata", "Telrario.SessionMetadata" },
             };
 
         public Models.KeyDialect Dialect

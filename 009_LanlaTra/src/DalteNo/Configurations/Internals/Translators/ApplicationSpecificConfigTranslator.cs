@@ -27,8 +27,7 @@ namespace DalteNo.Configurations.Internals.Translators
         };
 
         /// <summary>
-        /// Short names for a subset of keys; application.code, session_id and session_metadata have
-        /// none.
+        /// Short names for a subset of keys; application.code has none.
         /// </summary>
         private static readonly Dictionary<string, string> SimpleKeys = new Dictionary<string, string>
         {
@@ -38,6 +37,8 @@ namespace DalteNo.Configurations.Internals.Translators
             { "application.version", "Telrario.AppVersion" },
             { "inventory.tags", "Telrario.LibraryTags" },
             { "assess.tags", "Telrario.FindingTags" },
+            { "application.session_id", "Telrario.SessionId" },
+            { "application.session_metadata", "Telrario.SessionMetadata" },
         };
 
         /// <summary>
