@@ -50,5 +50,15 @@ namespace Telrario.Agent.Tests.DalteNo
             Assert.True(new TargetFrameworkVersionParser().TryParse(".NETCoreApp,Version=v10.0", out var version));
             Assert.Equal(new System.Version(10, 0), version);
         }
+
+        [Fact]
+        public void Type_found_in_one_assembly_is_not_given_for_a_lookup_in_another()
+        {
+            var provider = new global::LanlaTra.Utilities.Reflection.TypeProvider();
+            var name = typeof(UtilitiesAndMessagesTests).ToString();
+
+            Assert.True(provider.TryGetTypeByName(name, "Telrario.Agent.Tests", out _));
+            Assert.False(provider.TryGetTypeByName(name, "Telrario.Agent", out _));
+        }
     }
 }

@@ -69,7 +69,7 @@ namespace LanlaTra.Utilities.Reflection
 
         public bool TryGetTypesByName(string[] typeNames, string[] assemblyNames, out ITypeWrap[] types)
         {
-            return TryGetTypesByName(typeNames, () => GetAssembliesFromNames(assemblyNames), out types);
+            return TryGetTypesByName(typeNames, () => GetAssembliesFromNames(assemblyNames), out types, assemblyNames);
         }
 
         private IAssemblyWrap[] GetAssembliesFromNames(string[] assemblyNames)
@@ -81,11 +81,11 @@ namespace LanlaTra.Utilities.Reflection
                              .ToArray();
         }
 
-        private bool TryGetTypesByName(string[] typeNames, Func<IAssemblyWrap[]> assemblyProvider, out ITypeWrap[] types)
+        private bool TryGetTypesByName(string[] typeNames, Func<IAssemblyWrap[]> assemblyProvider, out ITypeWrap[] types, string[] assemblyNames = null)
         {
             types = null;
 
-            var typesList = GetCachedTypes(typeNames);
+            var typesList = GetCachedTypes(typeNames, assemblyNames);
             // The cache is used only when every requested name is cached; a partial hit searches
             // the assemblies again for all names.
             if (typesList.Count == typeNames.Length)
@@ -148,12 +148,14 @@ namespace LanlaTra.Utilities.Reflection
             return false;
         }
 
-        private IList<ITypeWrap> GetCachedTypes(string[] typeNames)
+        private IList<ITypeWrap> GetCachedTypes(string[] typeNames, string[] assemblyNames)
         {
             var cachedTypes = new List<ITypeWrap>();
             for (int i = 0; i < typeNames.Length; i++)
             {
-                if (_cachedTypes.TryGetValue(typeNames[i], out var value))
+                // A type cached from an assembly the lookup does not name is not used.
+                if (_cachedTypes.TryGetValue(typeNames[i], out var value)
+                    && (assemblyNames == null || assemblyNames.Contains(value.Instance.Assembly.GetName().Name, StringComparer.OrdinalIgnoreCase)))
                 {
                     cachedTypes.Add(value);
                 }

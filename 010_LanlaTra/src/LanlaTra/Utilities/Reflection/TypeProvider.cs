@@ -107,7 +107,8 @@ namespace LanlaTra.Utilities.Reflection
             return TryGetTypesByName(
                 typeNames: typeNames,
                 assemblyProvider: () => GetAssembliesFromNames(assemblyNames),
-                types: out types);
+                types: out types,
+                assemblyNames: assemblyNames);
         }
 
         /// <summary>
@@ -132,12 +133,12 @@ namespace LanlaTra.Utilities.Reflection
         /// <returns>
         ///     <c>true</c> if a type was located, <c>false</c> otherwise.
         /// </returns>
-        private bool TryGetTypesByName(string[] typeNames, Func<IAssemblyWrap[]> assemblyProvider, out ITypeWrap[] types)
+        private bool TryGetTypesByName(string[] typeNames, Func<IAssemblyWrap[]> assemblyProvider, out ITypeWrap[] types, string[] assemblyNames = null)
         {
             types = null;
 
             // defensive: search cache first
-            IList<ITypeWrap> buffer = GetCachedTypes(typeNames);
+            IList<ITypeWrap> buffer = GetCachedTypes(typeNames, assemblyNames);
             // The cache is used only when every name is cached; a partial hit falls through to a
             // full assembly scan.
             if (buffer.Count == typeNames.Length)
@@ -199,14 +200,15 @@ namespace LanlaTra.Utilities.Reflection
             return false;
         }
 
-        private IList<ITypeWrap> GetCachedTypes(string[] typeNames)
+        private IList<ITypeWrap> GetCachedTypes(string[] typeNames, string[] assemblyNames)
         {
             var found = new List<ITypeWrap>();
-            // A name absent from the cache is skipped, so the list's order no longer matches
-            // typeNames when some are missing.
+            // A name absent from the cache, or cached from an assembly not named, is skipped, so
+            // the list's order no longer matches typeNames when some are missing.
             for (var i = 0; i < typeNames.Length; i++)
             {
-                if (_cachedTypes.TryGetValue(typeNames[i], out ITypeWrap type))
+                if (_cachedTypes.TryGetValue(typeNames[i], out ITypeWrap type)
+                    && (assemblyNames == null || assemblyNames.Contains(type.Instance.Assembly.GetName().Name, StringComparer.OrdinalIgnoreCase)))
                 {
                     found.Add(type);
                 }
