@@ -40,7 +40,6 @@ namespace LanmeRia
         private static volatile bool _configured;
         private static readonly Object _initLock = new Object();
         private ResponseAnalysisHandler _responseAnalysisHandler;
-        private bool _disposed;
 
         private static readonly WebModuleShared webModuleShared = new WebModuleShared();
 
@@ -466,25 +465,10 @@ namespace LanmeRia
             EventControllerCommon.FindingCache?.Dispose();
         }
 
-        private void Dispose(bool disposing)
-        {
-            if (_disposed)
-                return;
-
-            // Only managed cleanup happens here; with disposing false nothing is released, though
-            // _disposed is still set.
-            if (disposing)
-            {
-                // the shared finding cache is process-wide and is released when the AppDomain unloads
-            }
-
-            _disposed = true;
-        }
-
         public void Dispose()
         {
-            Dispose(true);
-            GC.SuppressFinalize(this);
+            // Nothing per instance to release: the shared finding cache is process-wide and is
+            // disposed when the AppDomain unloads.
         }
 
         private static PropertyInfo _cpmResponseHeaderGetName = null;

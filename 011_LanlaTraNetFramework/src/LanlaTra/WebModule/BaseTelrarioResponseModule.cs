@@ -25,8 +25,6 @@ namespace LanlaTra.WebModule
     /// </summary>
     public abstract class BaseTelrarioResponseModule : IHttpModule, IDisposable
     {
-        bool _disposed;
-
         private ResponseAnalysisHandler _responseAnalysisHandler;
         private static PropertyInfo _cpmResponseHeaderGetName;
         private static PropertyInfo _cpmResponseHeaderGetValue;
@@ -253,22 +251,10 @@ namespace LanlaTra.WebModule
             }
         }
 
-        private void Dispose(bool disposing)
-        {
-            if (!_disposed)
-            {
-                if (disposing)
-                {
-                    // the shared finding cache is process-wide and is released when the AppDomain unloads
-                }
-                _disposed = true;
-            }
-        }
-
         public void Dispose()
         {
-            Dispose(true);
-            GC.SuppressFinalize(this);
+            // Nothing per instance to release: the shared finding cache is process-wide and is
+            // disposed when the AppDomain unloads.
         }
     }
 }
