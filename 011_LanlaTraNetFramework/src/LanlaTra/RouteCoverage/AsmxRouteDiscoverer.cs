@@ -47,17 +47,8 @@ namespace LanlaTra.RouteCoverage
         {
             Logging.Log(LoggingLevel.Debug, () => "Coverage - AsmxRouteDiscoverer.GetRoutes - assembly: " + assembly.FullName);
 
-            // GetTypes throws ReflectionTypeLoadException if any type in the assembly cannot be
-            // loaded; in that case only the types that did load are scanned.
-            Type[] allTypes;
-            try
-            {
-                allTypes = assembly.GetTypes();
-            }
-            catch (ReflectionTypeLoadException ex)
-            {
-                allTypes = ex.Types.Where(t => t != null).ToArray();
-            }
+            // Types that fail to load are skipped; only the loadable ones are scanned.
+            var allTypes = assembly.GetLoadableTypes();
 
             var webServiceAttributeType = typeof(WebServiceAttribute);
             var webServiceType = typeof(WebService);

@@ -41,15 +41,8 @@ namespace LanlaTra.RouteCoverage
         {
             Logging.Log(LoggingLevel.Debug, () => "Coverage - WcfRouteDiscoverer.GetRoutes - Analyzing " + assembly.FullName);
 
-            Type[] allTypes;
-            try
-            {
-                allTypes = assembly.GetTypes();
-            }
-            catch (ReflectionTypeLoadException ex)
-            {
-                allTypes = ex.Types.Where(t => t != null).ToArray();
-            }
+            // Types that fail to load are skipped; only the loadable ones are scanned.
+            var allTypes = assembly.GetLoadableTypes();
             var serviceModelAttribute = typeof(ServiceContractAttribute);
             var operationContractAttribute = typeof(OperationContractAttribute);
             var generatedCodeAttribute = typeof(System.CodeDom.Compiler.GeneratedCodeAttribute);
