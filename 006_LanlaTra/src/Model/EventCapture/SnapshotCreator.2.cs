@@ -25,7 +25,7 @@ namespace LanlaTra.Model.EventCapture
         private AssessEventDetail _assessEventDetail;
 
         /// <summary>
-        ///     Quick access definition of these objects, since they are used VERY frequently.
+        ///     Templates for booleans; each bool snapshot is a new copy of one.
         /// </summary>
         private static SensorClrObject _trueBool = new SensorClrObject
         {
@@ -173,7 +173,6 @@ namespace LanlaTra.Model.EventCapture
                 return null;
             }
 
-            // So we get deduplicating instances of these commonly used objects (perhaps emitting an optimized compare bytecode).
             if (o.GetType() == typeof(bool))
             {
                 // Both true and false are copied from shared templates, so no hash code is ever

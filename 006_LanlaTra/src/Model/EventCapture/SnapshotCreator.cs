@@ -30,8 +30,8 @@ namespace LanlaTra.Model.EventCapture
         private IStackTraceCache _stackTraceCache;
 
         /// <summary>
-        /// Shared instances for booleans; callers must not mutate them, since Tracked would change
-        /// for every boolean.
+        /// Templates for booleans; each bool snapshot is a new copy of one, so tracking set on it
+        /// stays with that snapshot.
         /// </summary>
         private static readonly SensorClrObject _trueBool = new SensorClrObject
         {

@@ -104,8 +104,8 @@ namespace LanlaTra.Sensors.Loggers.Protect
                 return;
             }
 
-            // The timer starts only after the writer exists, so flushes never run against a null
-            // writer.
+            // The timer starts only after the writer exists; a failed roll can leave it null, which
+            // FlushLogMessages checks.
             _logFlushTimer = new PeriodicActionRunner(FlushLogMessages, _flushTimeout, true);
 
             _loggingInitalized = true;
@@ -138,7 +138,7 @@ namespace LanlaTra.Sensors.Loggers.Protect
 
         private void FlushLogMessages()
         {
-            // Returns before Flush when there is nothing to write.
+            // Returns before Flush when there is nothing to write or no writer after a failed roll.
             if (_queue.Count <= 0 || _logWriter == null)
             {
                 return;

@@ -68,8 +68,8 @@ namespace LanlaTra.Protect.Rules.SqlInjection.Semantic.Expressions.Conditions
 
                 var resultCondition = InputMatchesPattern(left, right, escapeCharacter);
 
-                // Null means the pattern could not be turned into a regex, so the condition stays
-                // unreduced.
+                // Null means the pattern could not be turned into a regex or the match timed out,
+                // so the condition stays unreduced.
                 if (resultCondition != null)
                     return new BooleanConstantSqlExpression { Value = resultCondition.Value };
             }

@@ -66,8 +66,8 @@ namespace LanlaTra.Protect.Rules.SqlInjection.Semantic.Expressions.Conditions
                             escape = escapeStringValue.Length > 0 ? escapeStringValue[0] : (char?)null;
                         }
 
-                        // Null means the pattern could not be turned into a regex, so the
-                        // condition stays unknown.
+                        // Null means the pattern could not be turned into a regex or the match
+                        // timed out, so the condition stays unknown.
                         var result = LikeRegex(left.Value, right.Value, escape);
                         if (result.HasValue)
                         {

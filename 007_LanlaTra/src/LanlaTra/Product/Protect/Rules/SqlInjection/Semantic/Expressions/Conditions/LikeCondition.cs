@@ -83,8 +83,8 @@ namespace LanlaTra.Product.Protect.Rules.SqlInjection.Semantic.Expressions.Condi
 				escape = escapeValue.Length > 0 ? escapeValue[0] : (char?) null;
 			}
 
-			// Null means the pattern could not become a regex, and the condition stays unreduced
-			// instead of guessing.
+			// Null means the pattern could not become a regex or the match timed out, and the
+			// condition stays unreduced instead of guessing.
 			var result = InputMatchesPattern(input.Value, pattern.Value, escape);
 			if (result.HasValue)
 			{
