@@ -136,8 +136,8 @@ namespace LanlaTra.Sensors.Loggers.Protect
 
 		private void FlushLogMessages()
 		{
-			// this is called from the worker thread
-			if (_queue.GetCount() > 0)
+			// this is called from the worker thread; a failed roll below can leave no writer
+			if (_queue.GetCount() > 0 && _logWriter != null)
 			{
 				while (_queue.TryDequeue(out var logItem))
 				{
