@@ -110,8 +110,8 @@ namespace LanlaTra.Sensors.Loggers.Protect
 		{
 			if (_securityFileLogger?.IsTraceEnabled() == true)
 			{
-				// Only this trace path applies data masking; the higher-level methods write the
-				// sanitized raw value.
+				// This trace path and the attack logs apply data masking; the other signature
+				// events write the sanitized raw value.
 				var message = inputType + " " + SanitizeForLog(name) + ProtRuleSafeSignatureMsg + ruleId + ProtRuleDivider + GetValueWithDataMaskingApplied(name, value, null, UserInputType.UNKNOWN);
 				var fullLog = BuildLogBase(LogType.PROTECTION, LogLevel.TRACE, message, CefProtectionRuleId, ruleId, _securityFileLogger.Application);
 				fullLog.Append(' ');
@@ -166,7 +166,7 @@ namespace LanlaTra.Sensors.Loggers.Protect
 					message.Append(ProtRuleAttemptedAttackMsg);
 					message.Append(ruleId);
 					message.Append(ProtRuleDivider);
-					message.Append(SanitizeForLog(input.Value));
+					message.Append(GetValueWithDataMaskingApplied(input.Name, input.Value, input, input.Type));
 				}
 				else
 				{
@@ -216,7 +216,7 @@ namespace LanlaTra.Sensors.Loggers.Protect
 					message.Append(ProtRuleConfirmedAttackMsg);
 					message.Append(ruleId);
 					message.Append(ProtRuleDivider);
-					message.Append(SanitizeForLog(input.Value));
+					message.Append(GetValueWithDataMaskingApplied(input.Name, input.Value, input, input.Type));
 				}
 				else
 				{
