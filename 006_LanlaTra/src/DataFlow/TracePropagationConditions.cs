@@ -363,9 +363,8 @@ namespace LanlaTra.DataFlow
     {
         public bool ShouldCancelPropagation(ref DataFlowContext context, object target, DataPointer[] sources)
         {
-            // Despite the class name, this cancels when the bool return is false; true or non-bool
-            // returns continue.
-            if (context.ReturnObject != null && context.ReturnObject is bool isOk && !isOk)
+            // Cancels when the bool return is true; false or non-bool returns continue.
+            if (context.ReturnObject != null && context.ReturnObject is bool isOk && isOk)
             {
                 return true;
             }
