@@ -439,15 +439,12 @@ namespace LanlaTra.Protect.Rules.Xxe
         /// </summary>
         public static bool IsExternalEntityId(string systemId)
         {
-            if (IsHttpWithDtdDeclartion(systemId))
-            {
-                return true;
-            }
-
             // Don't do any conversion, just compare the string as sent
-            // Protocols: file: ftp: jar: gopher:
+            // Protocols: http: https: file: ftp: jar: gopher:
 
-            if (systemId.StartsWith("file:", StringComparison.OrdinalIgnoreCase)
+            if (systemId.StartsWith("http:", StringComparison.OrdinalIgnoreCase)
+                || systemId.StartsWith("https:", StringComparison.OrdinalIgnoreCase)
+                || systemId.StartsWith("file:", StringComparison.OrdinalIgnoreCase)
                 || systemId.StartsWith("ftp:", StringComparison.OrdinalIgnoreCase)
                 || systemId.StartsWith("jar:", StringComparison.OrdinalIgnoreCase)
                 || systemId.StartsWith("gopher:", StringComparison.OrdinalIgnoreCase))
@@ -477,18 +474,6 @@ namespace LanlaTra.Protect.Rules.Xxe
 
             // Absolute windows path
             return WINDOWS_FILE_PATTERN.IsMatch(systemId);
-        }
-
-        private static bool IsHttpWithDtdDeclartion(string systemId)
-        {
-            // Any HTTP(S) id counts as external, whatever it ends in.
-            if (systemId.StartsWith("http:", StringComparison.OrdinalIgnoreCase) ||
-                systemId.StartsWith("https:", StringComparison.OrdinalIgnoreCase))
-            {
-                return true;
-            }
-
-            return false;
         }
 
         // This method sets sample.Blocked based on the attackResult
