@@ -376,13 +376,13 @@ namespace LanlaTra.Plugins.Rasp.Rules.Xxe
 		}
 
 		/// <summary>
-		/// Assumes a non-null id. Plain http(s) ids count only when they end in .dtd; any id
-		/// starting with '/' or '.' or containing a parent step counts as a path.
+		/// Assumes a non-null id. Any http(s) id counts, whatever it ends in; any id starting
+		/// with '/' or '.' or containing a parent step counts as a path.
 		/// </summary>
 		public static bool IsExternalEntityId(string systemId)
 		{
-			if (IsHttpWithDtdDeclartion(systemId) == true) { return true; }
-
+			if (systemId.StartsWith("http:", StringComparison.OrdinalIgnoreCase)) { return true; }
+			if (systemId.StartsWith("https:", StringComparison.OrdinalIgnoreCase)) { return true; }
 			if (systemId.StartsWith("file:", StringComparison.OrdinalIgnoreCase)) { return true; }
 			if (systemId.StartsWith("ftp:", StringComparison.OrdinalIgnoreCase)) { return true; }
 			if (systemId.StartsWith("jar:", StringComparison.OrdinalIgnoreCase)) { return true; }
@@ -405,17 +405,6 @@ namespace LanlaTra.Plugins.Rasp.Rules.Xxe
 			}
 
 			return WINDOWS_FILE_PATTERN.IsMatch(systemId);
-		}
-
-		private static bool IsHttpWithDtdDeclartion(string systemId)
-		{
-			if ((systemId.StartsWith("http:", StringComparison.OrdinalIgnoreCase) ||
-				systemId.StartsWith("https:", StringComparison.OrdinalIgnoreCase)) &&
-				systemId.EndsWith(".dtd", StringComparison.OrdinalIgnoreCase))
-			{
-				return true;
-			}
-			return false;
 		}
 
 		private static void ReportXxeAttack(XxeDetailsDTM injection, List<ProtectionRuleSampleStackTraceElement> stack, RuleAttackResult attackResult)
