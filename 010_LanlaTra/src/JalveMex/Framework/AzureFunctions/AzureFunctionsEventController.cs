@@ -505,7 +505,9 @@ namespace JalveMex.Framework.AzureFunctions
         private void EndTriggeredRequest()
         {
             IThreadData threadData = _threadDataContainer.ThreadData;
-            if (threadData == null || !ReferenceEquals(threadData, _invocationThreadData.Value))
+            // The container may hand back a fresh wrapper on each read, so this invocation's own
+            // record, not the container's object, tells whether its RequestStart set thread data.
+            if (_invocationThreadData.Value == null)
             {
                 Logger.Warn($"{nameof(EndTriggeredRequest)} - ThreadData was not set for this invocation.");
                 return;
