@@ -111,16 +111,7 @@ namespace JalveMex.Framework
                     {
                         // A single ReadAsync may return fewer bytes than the destination length,
                         // so reads repeat until the buffer is full or the stream ends.
-                        var total = 0;
-                        while (total < destination.Length)
-                        {
-                            var read = await httpRequest.Body.ReadAsync(destination, offset: total, destination.Length - total);
-                            if (read == 0)
-                            {
-                                break;
-                            }
-                            total += read;
-                        }
+                        await httpRequest.Body.ReadAtLeastAsync(destination, destination.Length, throwOnEndOfStream: false);
                     });
             }
             catch (IOException)
