@@ -67,10 +67,7 @@ namespace LanlaTra.Product.Protect.Loggers
             }
 
             // release the timer and writer of an earlier start before creating new ones
-            _logFlushTimer?.Dispose();
-            _logFlushTimer = null;
-            _logWriter?.Dispose();
-            _logWriter = null;
+            ReleaseTimerAndWriter();
 
             // init all vars
             _rolloverMax = _config.GetIntValue("agent.logger.backups");
@@ -265,22 +262,20 @@ namespace LanlaTra.Product.Protect.Loggers
 
             if (disposing)
             {
-                // The timer is disposed before the writer so that a flush tick is less likely to
-                // write to a closed stream.
-                if (_logFlushTimer != null)
-                {
-                    _logFlushTimer.Dispose();
-                    _logFlushTimer = null;
-                }
-
-                if (_logWriter != null)
-                {
-                    _logWriter.Dispose();
-                    _logWriter = null;
-                }
+                ReleaseTimerAndWriter();
             }
 
             _disposed = true;
+        }
+
+        private void ReleaseTimerAndWriter()
+        {
+            // The timer is disposed before the writer so that a flush tick is less likely to
+            // write to a closed stream.
+            _logFlushTimer?.Dispose();
+            _logFlushTimer = null;
+            _logWriter?.Dispose();
+            _logWriter = null;
         }
 
         #endregion IDisposable Support
