@@ -79,7 +79,6 @@ namespace DalteNo.Utilities
             var timer = _timer;
             lock (timer)
             {
-                _stopped = true;
                 if (_timer.Enabled)
                 {
                     _timer.Stop();
