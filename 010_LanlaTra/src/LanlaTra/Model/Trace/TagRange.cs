@@ -124,8 +124,8 @@ namespace LanlaTra.Model.Trace
         /// <returns>The relationship of this range to the sub-string.</returns>
         public TagRangeRelationship CompareRange(int start, int stop)
         {
-            // Checks run in order, and the first match wins; an exact match with Start < stop is
-            // classified as RangeWithin before the RangeEqual check is reached.
+            // Checks run in order, and the first match wins; an exact match is classified as
+            // RangeWithin before the RangeEqual check is reached.
             if (Start < start && Stop < start)
             {
                 return TagRangeRelationship.RangeBelow;
