@@ -1,6 +1,5 @@
 using LanlaTra.Product.Assess.Wrappers;
 using Microsoft.AspNetCore.Http;
-using Microsoft.Extensions.Primitives;
 
 namespace JalveMex.Assess.Wrappers
 {
@@ -29,7 +28,7 @@ namespace JalveMex.Assess.Wrappers
             // An existing header gets the new value added as a further value alongside its current values.
             if (_httpResponse.Headers.ContainsKey(name))
             {
-                _httpResponse.Headers[name] = StringValues.Concat(_httpResponse.Headers[name], value);
+                _httpResponse.Headers.Append(name, value);
                 return;
             }
 
