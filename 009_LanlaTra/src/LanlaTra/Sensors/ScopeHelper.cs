@@ -16,13 +16,11 @@ namespace LanlaTra.Sensors
         private readonly IAssessContext assessContext;
         private readonly bool performsClean;
         private bool isSensorExitInvoked;
-        private readonly bool assessmentEnabled;
 
         public ScopeHelper(IAssessContext assessContext) : this(assessContext, true) {}
 
         public ScopeHelper(IAssessContext assessContext, bool assessmentEnabled)
         {
-            this.assessmentEnabled = assessmentEnabled;
             this.assessContext = assessContext;
 
             // The propagator scope is only entered when assessment is enabled, and only claimed
