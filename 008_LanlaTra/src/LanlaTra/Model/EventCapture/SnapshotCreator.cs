@@ -141,8 +141,8 @@ public class SnapshotCreator : ISnapshotCreator, IDisposable
             return null;
         }
 
-        // Every bool maps to one of two shared static instances, so changing a returned object
-        // changes it for all snapshots.
+        // Every bool is a new copy of one of two shared templates, so tracking set on one
+        // snapshot stays with it.
         if (o.GetType() == typeof(bool))
         {
             var template = (bool)o ? TrueBool : FalseBool;

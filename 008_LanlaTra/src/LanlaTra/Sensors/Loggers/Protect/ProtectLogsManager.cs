@@ -300,8 +300,8 @@ namespace LanlaTra.Sensors.Loggers.Protect
             // need a lot more information than "attack stopped", e.g. what the value was, where from, which rule
             var logText = $"{locationText} {SanitizeForLog(name)}{ProtRuleSafeSignatureMsg}{ruleId}{ProtRuleDivider}{GetValueWithDataMaskingApplied(name, value, null, inputType)}";
 
-            // Only this method passes the value through data masking; the other signature-match
-            // methods sanitize it directly.
+            // This method and the attack messages pass the value through data masking; the other
+            // signature-match methods sanitize it directly.
             var fullText = BuildLogBase(LogType.SECURITY, TeamServerLogLevel.TRACE, logText, CefProtectionRuleId, ruleId);
 
             // Prepending after the base is built keeps the timestamp ahead of the host field.

@@ -85,7 +85,7 @@ namespace LanlaTra.Protect.Rules.SqlInjection.Semantic.Expressions.Conditions
 
         /// <summary>
         /// Converts the LIKE pattern to an anchored regex and matches the whole input, ignoring
-        /// case and culture. Returns null when the regex cannot be built.
+        /// case and culture. Returns null when the regex cannot be built or the match times out.
         /// </summary>
         private static bool? LikeRegex(string input, string pattern, char? escape)
         {
