@@ -54,7 +54,7 @@ namespace JalveMex.Framework.AzureFunctions
         private readonly ITraceMapFactory _traceMapFactory;
 
         private readonly AsyncLocal<IDisposable> _invocationRequestScope = new AsyncLocal<IDisposable>();
-        private readonly AsyncLocal<object> _invocationThreadData = new AsyncLocal<object>();
+        private readonly AsyncLocal<bool> _invocationSetThreadData = new AsyncLocal<bool>();
         private bool _shouldAnalyze;
         private bool _protectEnabled;
         private bool _routeCoverageEnabled;
@@ -274,7 +274,7 @@ namespace JalveMex.Framework.AzureFunctions
                     return Task.CompletedTask;
                 }
 
-                _invocationThreadData.Value = null;
+                _invocationSetThreadData.Value = false;
                 IInvokedEntryPoint invokedEntryPoint = _invokedEntryPointFactory.Create(method, parameters);
 
                 if (invokedEntryPoint == null || invokedEntryPoint.EntryPoint == null)
@@ -416,7 +416,7 @@ namespace JalveMex.Framework.AzureFunctions
             // ThreadData must be set before SetRequestSource and OnRequestStart, which read the
             // current request through the container.
             _threadDataContainer.ThreadData = threadData;
-            _invocationThreadData.Value = threadData;
+            _invocationSetThreadData.Value = true;
 
             SetRequestSource(requestData, instance, invokedEntryPoint.FunctionParameterValues);
             _protectManager.OnRequestStart(new ProtectInfo(requestData, requestActivity, protectCtx));
@@ -507,7 +507,7 @@ namespace JalveMex.Framework.AzureFunctions
             IThreadData threadData = _threadDataContainer.ThreadData;
             // The container may hand back a fresh wrapper on each read, so this invocation's own
             // record, not the container's object, tells whether its RequestStart set thread data.
-            if (_invocationThreadData.Value == null)
+            if (!_invocationSetThreadData.Value)
             {
                 Logger.Warn($"{nameof(EndTriggeredRequest)} - ThreadData was not set for this invocation.");
                 return;
