@@ -8,7 +8,8 @@ using Xunit;
 namespace Telrario.Agent.NetFramework.Tests.DalvaRia
 {
     /// <summary>
-    /// DalvaRia's commands, each run as its own process the way the hosting side runs it.
+    /// DalvaRia's commands, each run as its own process the way the hosting side runs it, and the
+    /// file log they write, whose level follows the config.
     /// </summary>
     public class ProgramTests : IDisposable
     {
