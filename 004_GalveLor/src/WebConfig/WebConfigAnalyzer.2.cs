@@ -80,11 +80,9 @@ namespace GalveLor.WebConfig
             String webConfigWithLegacyCasModelSetting = String.Empty;
             foreach (WebConfigWrapper wcw in webConfigFiles)
             {
-                // Assumes the trust section is always returned for a mapped web configuration; a
-                // failure here aborts the whole application's analysis.
-                // Mono's TrustSection has no LegacyCasModel property, so the attribute is read from
-                // the file's own trust element.
-                if (wcw.VerifyAttributeValue(wcw.GetTrustSection().SectionInformation.GetRawXml(), "legacyCasModel", "true"))
+                // Mono's TrustSection has no LegacyCasModel property and rejects the attribute, so
+                // the attribute is read from the file's own trust element.
+                if (wcw.VerifyAttributeValue(wcw.SelectNodeForPath("/configuration/system.web/trust")?.OuterXml, "legacyCasModel", "true"))
                 {
                     found = true;
                     webConfigWithLegacyCasModelSetting = wcw.GetFilePath();

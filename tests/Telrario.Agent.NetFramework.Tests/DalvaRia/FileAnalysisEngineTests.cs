@@ -84,6 +84,13 @@ namespace Telrario.Agent.NetFramework.Tests.DalvaRia
         }
 
         [Fact]
+        public void TrustElementWithLegacyCasModelLeavesTheRulesRunning()
+        {
+            var results = Analyze(UnsafeWebConfig.Replace("<system.web>", "<system.web>\n    <trust level=\"Full\" legacyCasModel=\"true\" />"));
+            Assert.Equal(Flagged, results.Findings.Select(f => f.RuleId).Intersect(Flagged).OrderBy(r => r));
+        }
+
+        [Fact]
         public void PasswordWithAHyphenIsMaskedWhole()
         {
             Assert.Equal("1: <user password=\"******\" />", SnippetUtil.RemoveSensitiveData("1: <user password=\"ab-cd\" />"));
