@@ -91,6 +91,15 @@ namespace Telrario.Agent.NetFramework.Tests.DalvaRia
         }
 
         [Fact]
+        public void MembershipProviderWithoutNonalphanumericCharactersIsFlagged()
+        {
+            var results = Analyze(SafeWebConfig.Replace("<system.web>", "<system.web>\n    <membership><providers><clear /><add name=\"Sql\" type=\"System.Web.Security.SqlMembershipProvider\" " +
+                "minRequiredNonalphanumericCharacters=\"0\" minRequiredPasswordLength=\"8\" /></providers></membership>"));
+            var finding = Assert.Single(results.Findings, f => f.RuleId == "weak-membership-config");
+            Assert.Equal("0", finding.Properties["MinRequiredNonAlphanumericCharacters"]);
+        }
+
+        [Fact]
         public void PasswordWithAHyphenIsMaskedWhole()
         {
             Assert.Equal("1: <user password=\"******\" />", SnippetUtil.RemoveSensitiveData("1: <user password=\"ab-cd\" />"));

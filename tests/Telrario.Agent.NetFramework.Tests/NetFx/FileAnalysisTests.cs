@@ -45,6 +45,7 @@ namespace Telrario.Agent.NetFramework.Tests.NetFx
                 "    <compilation debug=\"true\" />\n" +
                 "    <customErrors mode=\"Off\" />\n" +
                 "    <trace enabled=\"true\" localOnly=\"false\" />\n" +
+                "    <membership><providers><add name=\"Sql\" minRequiredNonalphanumericCharacters=\"0\" /></providers></membership>\n" +
                 "  </system.web>\n" +
                 "</configuration>\n");
             File.WriteAllText(Path.Combine(_app, "safe", "web.config"),
@@ -66,13 +67,14 @@ namespace Telrario.Agent.NetFramework.Tests.NetFx
                 new IConfigFileRule[]
                 {
                     new DebugCompileRule(builder), new CustomErrorsRule(builder),
-                    new TraceEnabledRule(builder), new PlaintextConnectionStringRule(builder)
+                    new TraceEnabledRule(builder), new PlaintextConnectionStringRule(builder), new WeakMembershipConfigRule(builder)
                 });
 
             var findings = engine.FindVulnerabilities(_app, new List<string> { Path.Combine(_app, "safe") }, CancellationToken.None).ToList();
 
-            Assert.Equal(new[] { "compilation-debug", "custom-errors-off", "plaintext-conn-strings", "trace-enabled" },
+            Assert.Equal(new[] { "compilation-debug", "custom-errors-off", "plaintext-conn-strings", "trace-enabled", "weak-membership-config" },
                 findings.Select(f => f.RuleId).OrderBy(id => id));
+            Assert.Equal("0", findings.Single(f => f.RuleId == "weak-membership-config").Properties["minRequiredNonalphanumericCharacters"]);
             Assert.All(findings, f => Assert.Equal("\\web.config", f.Properties["path"]));
             var connectionStrings = findings.Single(f => f.RuleId == "plaintext-conn-strings");
             Assert.Contains("<add name=\"db\"", connectionStrings.Properties["snippet"]);

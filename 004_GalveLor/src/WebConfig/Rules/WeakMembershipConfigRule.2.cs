@@ -13,7 +13,7 @@ namespace GalveLor.WebConfig.Rules
     public class WeakMembershipConfigRule : BaseWebConfigRule
     {
         public const string MaxInvalidPasswordAttempts = "maxInvalidPasswordAttempts";
-        public const string MinRequiredNonAlphanumericCharacters = "minRequiredNonAlphanumericCharacters";
+        public const string MinRequiredNonAlphanumericCharacters = "minRequiredNonalphanumericCharacters";
         public const string MinRequiredPasswordLength = "minRequiredPasswordLength";
         public const string PasswordAttemptWindow = "passwordAttemptWindow";
 

@@ -21,7 +21,7 @@ namespace GalveLor.WebConfig.Rules
         #region Public Constants
 
         public const string MaxInvalidPasswordAttempts = "maxInvalidPasswordAttempts";
-        public const string MinRequiredNonAlphanumericCharacters = "minRequiredNonAlphanumericCharacters";
+        public const string MinRequiredNonAlphanumericCharacters = "minRequiredNonalphanumericCharacters";
         public const string MinRequiredPasswordLength = "minRequiredPasswordLength";
         public const string PasswordAttemptWindow = "passwordAttemptWindow";
 

@@ -45,7 +45,7 @@ namespace EvraRel.Assess.FileAnalysis.Rules.ConfigRules
                                 keyValuePairs.Add(xmlNode2.Name, xmlNode2.Value);
                         }
 
-                        if (xmlNode1.SelectSingleNode("@minRequiredNonAlphanumericCharacters") is XmlNode xmlNode3 &&
+                        if (xmlNode1.SelectSingleNode("@minRequiredNonalphanumericCharacters") is XmlNode xmlNode3 &&
                             int.TryParse(xmlNode3.Value, out result))
                         {
                             // Zero required non-alphanumeric characters counts as weak.

@@ -69,7 +69,7 @@ namespace LanlaTra.AspNet.Assess.FileAnalysis.Rules.ConfigRules
 					}
                 }
 
-				var minRequiredNonAlphanumericCharacters = node.SelectSingleNode("@minRequiredNonAlphanumericCharacters");
+				var minRequiredNonAlphanumericCharacters = node.SelectSingleNode("@minRequiredNonalphanumericCharacters");
 				// Zero or a negative count means no symbol is required in passwords, so it is
 				// flagged.
 				if (minRequiredNonAlphanumericCharacters != null && Int32.TryParse(minRequiredNonAlphanumericCharacters.Value, out intValue))

@@ -10,7 +10,7 @@ namespace LanlaTra.AspNet.Assess.FileAnalysis.Rules.ConfigRules
     /// Checks to see if membership provider wasn't configured weakly.
     /// Sub-rules:
     /// maxInvalidPasswordAttempts less than or equal to 5
-    /// minRequiredNonAlphanumericCharacters greater than or equal to 1
+    /// minRequiredNonalphanumericCharacters greater than or equal to 1
     /// minRequiredPasswordLength greater than or equal to 8
     /// passwordAttemptWindow greater than or equal to 30
     /// </summary>
@@ -63,7 +63,7 @@ namespace LanlaTra.AspNet.Assess.FileAnalysis.Rules.ConfigRules
                             }
                         }
 
-                        if (node.SelectSingleNode("@minRequiredNonAlphanumericCharacters") is XmlNode minNonAlphaNumericChars)
+                        if (node.SelectSingleNode("@minRequiredNonalphanumericCharacters") is XmlNode minNonAlphaNumericChars)
                         {
                             if (int.TryParse(minNonAlphaNumericChars.Value, out int tempVal))
                             {
