@@ -29,7 +29,7 @@ namespace LanlaTra.Client
             {
                 // Any failure is logged and null is returned, so callers must handle a null policy
                 // and config.
-                policyConfig = _client.GetConfigurationAndPolicyForApp(appInfo);
+                policyConfig = _client.GetConfigurationAndPolicyForApp(appInfo, false);
             }
             catch (Exception ex)
             {

@@ -25,7 +25,7 @@ namespace LanlaTra.Client
             ConfigPolicyDTO response = null;
             try
             {
-                response = _messageClient.GetConfigurationAndPolicyForApp(appInfo);
+                response = _messageClient.GetConfigurationAndPolicyForApp(appInfo, false);
             }
             catch (System.Exception e)
             {
