@@ -59,7 +59,7 @@ namespace LanlaTra.Sensors.Rasp
 				sample.Stack = StackTraceHelper.GenerateRaspStackTrace();
 
 			// Blocked is derived from the outcome, overriding any value the caller set.
-			sample.Blocked = attackResult == RuleAttackResult.Blocked || attackResult == RuleAttackResult.BlockedAtPerimeter;
+			sample.Blocked = attackResult == RuleAttackResult.Blocked || attackResult == RuleAttackResult.BlockedOnEntry;
 
 			if (logToCef)
 				_protectLogs.LogSuccessfulAttack(ruleId, sample);
@@ -87,7 +87,7 @@ namespace LanlaTra.Sensors.Rasp
 					}
 					break;
 
-				case RuleAttackResult.BlockedAtPerimeter:
+				case RuleAttackResult.BlockedOnEntry:
 					AddAttack(ruleActivity.BlockedAtPerimeter);
 					if (ruleActivity.BlockedAtPerimeter.Total < BLOCKED_AT_PERIMETER_SAMPLES_PER_PERIOD)
 					{

@@ -101,7 +101,7 @@ namespace LanlaTra.Plugins.Rasp.RequestLifecycleListeners
 
                 // The CEF entry was already written above, so the recorder is told not to log it
                 // again.
-                RaspManager.Instance.SampleRecorder.RecordSample(ruleId, sample, RuleAttackResult.BlockedAtPerimeter, logToCef: false);
+                RaspManager.Instance.SampleRecorder.RecordSample(ruleId, sample, RuleAttackResult.BlockedOnEntry, logToCef: false);
             }
             catch (Exception e)
             {

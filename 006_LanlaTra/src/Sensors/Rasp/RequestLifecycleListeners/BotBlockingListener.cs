@@ -127,7 +127,7 @@ namespace LanlaTra.Sensors.Rasp.RequestLifecycleListeners
             };
             // The sample timestamp reuses the input time so both record the same instant.
             sample.Timestamp = new RaspRuleSampleTimestamp(sample.Input.Time);
-            RaspManager.Instance.SampleRecorder.RecordSample(BotBlockingListener.ruleId, sample, RuleAttackResult.attackBlocked, false);
+            RaspManager.Instance.SampleRecorder.RecordSample(BotBlockingListener.ruleId, sample, RuleAttackResult.BlockedOnEntry, false);
         }
 
         public void OnBodyInputReceived(RequestContext request, BodyParsingInput input)

@@ -166,7 +166,7 @@ namespace LanlaTra.Sensors.Rasp.VirtualPatches
                     sample.Details = new JRaw(JsonUtil.SerializeObject(new DalteNo.TeamServerMessages.Details.VirtualPatchDetailsDTM { Uuid = patch.Uuid }));
                     sample.Blocked = true;
                     sample.Timestamp = new RaspRuleSampleTimestamp(DateTime.UtcNow);
-                    RaspManager.Instance.SampleRecorder.RecordSample(VirtualPatchManager.ruleId, sample, RuleAttackResult.attackBlocked, false);
+                    RaspManager.Instance.SampleRecorder.RecordSample(VirtualPatchManager.ruleId, sample, RuleAttackResult.BlockedOnEntry, false);
                     AttackBlockedException ex = new AttackBlockedException(message);
                     // The exception is stored on the defend context as well as thrown, so later
                     // request stages can see the block even if a caller swallows the throw.
